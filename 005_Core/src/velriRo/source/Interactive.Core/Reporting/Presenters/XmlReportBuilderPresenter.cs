@@ -1,0 +1,28 @@
+using JetBrains.Annotations;
+using JetBrains.velriRo.Interactive.Core.Reporting.Presenters.Interface;
+using JetBrains.velriRo.Interactive.Core.SnapshotCore.WorkspacePresentation;
+using JetBrains.velriRo.Workspace.Contract.Reporting;
+
+namespace JetBrains.velriRo.Interactive.Core.Reporting.Presenters
+{
+    [SnapshotPresentationComponent]
+    internal class XmlReportBuilderPresenter : IXmlReportBuilderPresenter
+    {
+        [NotNull]
+        private readonly IXmlReportBuilder myBuilder;
+
+        [NotNull]
+        private readonly IReportBuilderPresenterStrategy myStrategy;
+
+        public XmlReportBuilderPresenter([NotNull] IXmlReportBuilder builder,
+            [NotNull] IReportBuilderPresenterStrategy strategy)
+        {
+            myBuilder = builder ?? throw new System.ArgumentNullException(nameof(builder));
+            myStrategy = strategy ?? throw new System.ArgumentNullException(nameof(strategy));
+        }
+
+        public string PresentableFormatName => "XML";
+
+        public string DefaultExtension => ".xml";
+    }
+}

@@ -1,0 +1,7 @@
+namespace JetBrains.ReSharper.Build.Tools
+{
+  public interface ILibGenerator
+  {
+    bool Generate();
+  }
+}

@@ -1,0 +1,5 @@
+namespace JetBrains.Profiler.Configurations {
+  public enum Property {
+    IsEnabled = 0
+  }
+}

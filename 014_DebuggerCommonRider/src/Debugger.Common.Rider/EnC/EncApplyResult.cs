@@ -1,0 +1,7 @@
+namespace Debugger.Common.EnC;
+
+public enum EncApplyResult
+{
+  Succeeded,
+  Failed,
+}

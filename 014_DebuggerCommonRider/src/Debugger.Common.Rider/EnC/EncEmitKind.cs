@@ -1,0 +1,8 @@
+namespace Debugger.Common.EnC;
+
+public enum EncEmitKind
+{
+  Succeeded,
+  HasErrors,
+  Failed
+}

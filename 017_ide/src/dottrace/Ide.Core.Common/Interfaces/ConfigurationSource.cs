@@ -1,0 +1,9 @@
+namespace JetBrains.DotTrace.Ide.Core.Common.Interfaces
+{
+    public enum ConfigurationSource
+    {
+        CustomApplication,
+        StartupProject,
+        Tests
+    }
+}

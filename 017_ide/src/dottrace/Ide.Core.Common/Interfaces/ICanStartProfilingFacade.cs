@@ -1,0 +1,7 @@
+namespace JetBrains.DotTrace.Ide.Core.Common.Interfaces
+{
+    public interface ICanStartProfilingFacade
+    {
+        void SetCanStart(bool enabled);
+    }
+}

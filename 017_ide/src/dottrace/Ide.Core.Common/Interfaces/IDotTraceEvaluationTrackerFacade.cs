@@ -1,0 +1,7 @@
+namespace JetBrains.DotTrace.Ide.Core.Common.Interfaces
+{
+    public interface IDotTraceEvaluationTrackerFacade
+    {
+        void FireEntityUsed();
+    }
+}

@@ -1,0 +1,9 @@
+using JetBrains.Common.Util.DataPipes;
+
+namespace JetBrains.DotTrace.Ide.Core.Common.Interfaces
+{
+    public interface IIdeIntegrationSolutionSettingsProvider
+    {
+        IDataController<bool> FilterSnapshotsBySolution { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using JetBrains.Rider.Model.UIAutomation;
+
+namespace JetBrains.DotTrace.Ide.Rider
+{
+  public interface IBeSnapshotBuilder
+  {
+    BeControl Data { get; }
+  }
+}

@@ -1,0 +1,9 @@
+using JetBrains.Application.BuildScript.Application.Zones;
+using JetBrains.DotTrace.Common.DalInterface.Zones;
+using JetBrains.DotTrace.Ide.Rider.Common;
+
+namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
+{
+  [ZoneMarker]
+  public class ZoneMarker : IRequire<ISnapshotFeaturesZone> { }
+}

@@ -1,0 +1,19 @@
+namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface
+{
+  public interface IStatementCoverageDetails
+  {
+  }
+
+  public class SimpleCoverageDetails : IStatementCoverageDetails
+  {
+    public static SimpleCoverageDetails Covered = new SimpleCoverageDetails(true);
+    public static SimpleCoverageDetails Uncovered = new SimpleCoverageDetails(false);
+
+    private SimpleCoverageDetails(bool isCovered)
+    {
+      IsCovered = isCovered;
+    }
+
+    public bool IsCovered { get; }
+  }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace DPA.Plugin.Model {
+  public static class IssueTypeEx {
+    public static string Present(this IssueType type) {
+      switch (type) {
+        case IssueType.Closure:
+          return "Closure Object";
+        case IssueType.Loh:
+          return "Large Object Heap";
+        case IssueType.TopSoh:
+          return "Small Object Heap";
+        default:
+          throw new ArgumentOutOfRangeException(nameof(type), type, null);
+      }
+    }
+  }
+}

@@ -1,0 +1,6 @@
+namespace DPA.Plugin.Dal.Storage {
+  public interface IStorageStatistics
+  {
+    void LogStatistics();
+  }
+}

@@ -1,0 +1,10 @@
+using JetBrains.DataFlow;
+
+namespace DPA.Plugin.Implementation {
+  public interface IDetacher
+  {
+    string EventName { get; }
+
+    void Detach();
+  }
+}

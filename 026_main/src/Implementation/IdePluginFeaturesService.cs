@@ -1,0 +1,7 @@
+using JetBrains.DataFlow;
+
+namespace DPA.Plugin.Implementation {
+  public interface ICompletionSource {
+    IReadonlyCollectionEvents<string> LaunchedProcesses { get; }
+  }
+}

@@ -1,0 +1,7 @@
+using DPA.Plugin.Model;
+
+namespace DPA.Plugin.Assembler {
+  public interface IBuildConfigurationSolutionScopeFactory {
+    IBuildConfigurationCachedScope GetBuildConfigurationCachedScope(BuildConfigurationInfo buildConfigurationInfo);
+  }
+}

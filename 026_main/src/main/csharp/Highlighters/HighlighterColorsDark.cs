@@ -1,0 +1,5 @@
+namespace DPA.Plugin.Highlighters {
+  public static class HighlighterColorsDark {
+    public const string IssueFrame = "#5B4739";
+  }
+}

@@ -1,0 +1,5 @@
+namespace DPA.Plugin.Highlighters {
+  public static class HighlighterColorsLight {
+    public const string IssueFrame = "#FFE7D6";
+  }
+}

@@ -1,0 +1,7 @@
+namespace DPA.Plugin.Implementation.Etw.ChunkedRingBufferStreamingSection {
+  public enum ChunkedRingBufferSectionType : int
+  {
+    Index = 1,
+    Data = 2
+  }
+}

@@ -1,0 +1,7 @@
+using DPA.Plugin.Model;
+
+namespace DPA.Plugin.Implementation {
+  public interface IProcessFilterService {
+    bool PassFilter(string processName);
+  }
+}

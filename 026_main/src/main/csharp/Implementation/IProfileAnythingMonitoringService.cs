@@ -1,0 +1,6 @@
+namespace DPA.Plugin.Implementation {
+  public interface IProfileAnythingMonitoringService
+  {
+    bool IsProfilingInProgress();
+  }
+}

@@ -1,0 +1,8 @@
+using DPA.Plugin.Model.Runtime;
+
+namespace DPA.Plugin.Implementation.Inspector {
+  public interface IStackframeResolver
+  {
+    RuntimeStackFrame Resolve(ulong instructionPointer);
+  }
+}

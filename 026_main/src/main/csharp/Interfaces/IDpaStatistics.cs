@@ -1,0 +1,7 @@
+using DPA.Plugin.Model.Id;
+
+namespace DPA.Plugin.Interfaces {
+  public interface IDpaStatistics {
+    void TrackActivity(string activityId);
+  }
+}

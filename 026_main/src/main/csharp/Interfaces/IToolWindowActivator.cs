@@ -1,0 +1,6 @@
+namespace DPA.Plugin.Interfaces {
+  public interface IToolWindowActivator
+  {
+    void Activate();
+  }
+}

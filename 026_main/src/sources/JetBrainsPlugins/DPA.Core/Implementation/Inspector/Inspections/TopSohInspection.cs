@@ -1,0 +1,29 @@
+using JetBrains.Annotations;
+using DPA.Plugin.Model;
+using DPA.Plugin.Model.Id;
+using JetBrains.Common.Util.DataPipes;
+using JetBrains.Lifetimes;
+
+namespace DPA.Plugin.Implementation.Inspector.Inspections
+{
+  [UsedImplicitly]
+  public class TopSohInspection : AllocationInspection
+  {
+    public TopSohInspection(Lifetime lifetime, 
+     [NotNull] IEtwEventsProvider etwEventsProvider,
+     [NotNull] IAsyncDataControllerGroup asyncDataControllerGroup,
+      SessionId sessionId,
+      [NotNull] CallstackForest callstackForest) : 
+      base(lifetime, etwEventsProvider, asyncDataControllerGroup, sessionId, callstackForest)
+    {
+    }
+
+    protected override bool IsMatched(AllocationTick allocationTick)
+    {
+      return allocationTick.Tick.AllocationKind == EtwStreamingDal.AllocationTick.SohAllocationKind
+             && !allocationTick.Tick.TypeName.Contains("<>c_");
+    }
+
+    protected override IssueType Type => IssueType.TopSoh;
+  }
+}
