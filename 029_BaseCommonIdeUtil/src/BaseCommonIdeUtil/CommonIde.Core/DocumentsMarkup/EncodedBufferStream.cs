@@ -89,6 +89,7 @@ namespace JetBrains.Common.Ide.Core.DocumentsMarkup
       }
       
       myBuffer.CopyTo(myBufferPosition, myTextBuffer, 0, bufferReadCount);
+      if (bufferReadCount > 1 && char.IsHighSurrogate(myTextBuffer[bufferReadCount - 1])) bufferReadCount--; // keep a surrogate pair in one portion
       myBufferPosition += bufferReadCount;
 
       // Encoding chars will produce different number of bytes, so we need to save unread bytes and read them next time

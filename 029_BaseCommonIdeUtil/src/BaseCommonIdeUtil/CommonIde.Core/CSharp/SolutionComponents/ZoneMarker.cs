@@ -1,5 +1,4 @@
 using JetBrains.Application.BuildScript.Application.Zones;
-using JetBrains.ProjectModel.Build;
 
 namespace JetBrains.Common.Ide.Core.SolutionComponents
 {

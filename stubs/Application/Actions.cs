@@ -1,0 +1,49 @@
+// Stand-in for the platform's action system: [Action] classes, found by id, are updated and then executed.
+using System;
+
+namespace JetBrains.Application.UI.Actions
+{
+  public sealed class ActionPresentation
+  {
+    public string Text { get; set; }
+  }
+
+  public delegate bool DelegateUpdate();
+
+  public delegate void DelegateExecute();
+}
+
+namespace JetBrains.Application.UI.ActionsRevised.Menu
+{
+  using JetBrains.Application.DataContext;
+  using JetBrains.Application.UI.Actions;
+
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class ActionAttribute : Attribute
+  {
+    public ActionAttribute(string text) : this("", text) { }
+
+    public ActionAttribute(string actionId, string text)
+    {
+      ActionId = actionId;
+      Text = text;
+    }
+
+    public string ActionId { get; }
+    public string Text { get; }
+
+    /// <summary>The explicit id, else the class name without its "Action" suffix.</summary>
+    public static string GetId(Type actionType)
+    {
+      var id = ((ActionAttribute) GetCustomAttribute(actionType, typeof(ActionAttribute))).ActionId;
+      if (!string.IsNullOrEmpty(id)) return id;
+      return actionType.Name.EndsWith("Action") ? actionType.Name.Substring(0, actionType.Name.Length - "Action".Length) : actionType.Name;
+    }
+  }
+
+  public interface IExecutableAction
+  {
+    bool Update(IDataContext context, ActionPresentation presentation, DelegateUpdate nextUpdate);
+    void Execute(IDataContext context, DelegateExecute nextExecute);
+  }
+}

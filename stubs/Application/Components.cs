@@ -1,0 +1,162 @@
+// Stand-in for the platform's component model: [ShellComponent]s and [SolutionComponent]s are created by constructor
+// injection in a container per level (the shell, then each opened solution), when the zones they require are on.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using JetBrains.Application.BuildScript.Application.Zones;
+using JetBrains.Application.Environment;
+using JetBrains.Lifetimes;
+
+namespace JetBrains.Application
+{
+  [AttributeUsage(AttributeTargets.Class)]
+  public class ShellComponentAttribute : Attribute { }
+}
+
+namespace JetBrains.Application.Components
+{
+  /// <summary>The zones that are on: the host's environment zones and those that enabled activators turn on.</summary>
+  public sealed class ZoneSet
+  {
+    private readonly Dictionary<string, List<Type>> myRequirementsByNamespace = new Dictionary<string, List<Type>>();
+    private readonly HashSet<Type> myActiveZones;
+
+    public ZoneSet(IReadOnlyCollection<Assembly> assemblies, IEnumerable<Type> environmentZones)
+    {
+      myActiveZones = new HashSet<Type>(environmentZones);
+      var types = assemblies.SelectMany(assembly => assembly.GetTypes()).ToList();
+      foreach (var marker in types.Where(type => type.GetCustomAttribute<ZoneMarkerAttribute>(false)?.RequiredZones.Length == 0))
+      {
+        if (!myRequirementsByNamespace.TryGetValue(marker.Namespace ?? "", out var requirements))
+          myRequirementsByNamespace[marker.Namespace ?? ""] = requirements = new List<Type>();
+        requirements.AddRange(GenericArguments(marker, typeof(IRequire<>)));
+      }
+
+      var activators = types.Where(type => type.IsDefined(typeof(ZoneActivatorAttribute), false)).ToList();
+      for (var changed = true; changed;)
+      {
+        changed = false;
+        foreach (var activator in activators.Where(IsEnabled).ToList())
+        {
+          activators.Remove(activator);
+          if (!((IActivateDynamic) System.Activator.CreateInstance(activator)).ActivatorEnabled()) continue;
+          foreach (var zone in GenericArguments(activator, typeof(IActivate<>)))
+            changed |= myActiveZones.Add(zone);
+        }
+      }
+    }
+
+    /// <summary>The zones of the platform stand-in: the host's own environment.</summary>
+    public static IEnumerable<Type> PlatformZones =>
+      typeof(IZone).Assembly.GetTypes().Where(type => type.IsInterface && type.IsDefined(typeof(ZoneDefinitionAttribute), false));
+
+    public IReadOnlyCollection<Type> ActiveZones => myActiveZones;
+
+    /// <summary>True when every zone that the markers of the type's namespace (and those above it) require is on.</summary>
+    public bool IsEnabled(Type type)
+    {
+      var required = (type.GetCustomAttribute<ZoneMarkerAttribute>(false)?.RequiredZones ?? Type.EmptyTypes).ToList();
+      var ns = type.Namespace ?? "";
+      for (var i = ns.Length; i > 0; i = ns.LastIndexOf('.', i - 1))
+        if (myRequirementsByNamespace.TryGetValue(ns.Substring(0, i), out var requirements))
+          required.AddRange(requirements);
+      return required.All(myActiveZones.Contains);
+    }
+
+    private static IEnumerable<Type> GenericArguments(Type type, Type genericInterface) =>
+      type.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericInterface).Select(i => i.GetGenericArguments()[0]);
+  }
+
+  /// <summary>Creates the components of one level by constructor injection and ends them with its lifetime.</summary>
+  public sealed class ComponentContainer : IDisposable
+  {
+    private readonly ComponentContainer myParent;
+    private readonly LifetimeDefinition myLifetimeDefinition;
+    private readonly List<Type> myTypes;
+    private readonly Dictionary<Type, object> myInstances = new Dictionary<Type, object>();
+    private readonly HashSet<Type> myCreating = new HashSet<Type>();
+    private readonly Action<object> myOnCreated;
+
+    public ComponentContainer(Lifetime parentLifetime, string id, ComponentContainer parent, IEnumerable<Type> componentTypes,
+      Action<object> onCreated)
+    {
+      myParent = parent;
+      myLifetimeDefinition = Lifetime.Define(parentLifetime, id);
+      var types = componentTypes.ToList();
+      // where a base class and its subclass are both components, the subclass serves requests for the base
+      myTypes = types.Where(type => !types.Any(other => other != type && type.IsAssignableFrom(other))).ToList();
+      myOnCreated = onCreated ?? (_ => { });
+    }
+
+    public Lifetime Lifetime => myLifetimeDefinition.Lifetime;
+
+    public void Register(object instance) => myInstances[instance.GetType()] = instance;
+
+    /// <summary>Creates every component of this level.</summary>
+    public void Compose()
+    {
+      foreach (var type in myTypes) GetOrCreate(type);
+    }
+
+    public T GetComponent<T>() where T : class =>
+      (T) TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`");
+
+    public IEnumerable<T> GetComponents<T>() => ResolveAll(typeof(T)).Cast<T>();
+
+    public object TryResolve(Type type)
+    {
+      var candidates = myInstances.Keys.Concat(myTypes).Distinct().Where(type.IsAssignableFrom).ToList();
+      if (candidates.Count > 1)
+        throw new InvalidOperationException($"Several components serve {type.FullName}: {string.Join(", ", candidates.Select(c => c.FullName))}");
+      return candidates.Count == 1 ? GetOrCreate(candidates[0]) : myParent?.TryResolve(type);
+    }
+
+    /// <summary>Creates an object that is not a component of the container, giving its constructor what it asks for.</summary>
+    public object CreateTransient(Type type)
+    {
+      var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+      return constructor.Invoke(constructor.GetParameters().Select(p => ResolveParameter(type, p)).ToArray());
+    }
+
+    private List<object> ResolveAll(Type type)
+    {
+      var all = myParent?.ResolveAll(type) ?? new List<object>();
+      all.AddRange(myInstances.Keys.Concat(myTypes).Distinct().Where(type.IsAssignableFrom).Select(GetOrCreate));
+      return all;
+    }
+
+    private object GetOrCreate(Type type)
+    {
+      if (myInstances.TryGetValue(type, out var existing)) return existing;
+      if (!myCreating.Add(type)) throw new InvalidOperationException("Circular component dependency at " + type.FullName);
+      var instance = CreateTransient(type);
+      myCreating.Remove(type);
+      myInstances[type] = instance;
+      if (instance is IDisposable disposable) Lifetime.OnTermination(disposable);
+      myOnCreated(instance);
+      return instance;
+    }
+
+    private object ResolveParameter(Type owner, ParameterInfo parameter)
+    {
+      var type = parameter.ParameterType;
+      if (type == typeof(Lifetime)) return Lifetime;
+      if (type.IsGenericType && type.GetGenericTypeDefinition().IsInterface && type.GetGenericArguments().Length == 1 &&
+          typeof(IEnumerable<>).MakeGenericType(type.GetGenericArguments()).IsAssignableFrom(type))
+      {
+        var itemType = type.GetGenericArguments()[0];
+        var items = ResolveAll(itemType);
+        var array = Array.CreateInstance(itemType, items.Count);
+        for (var i = 0; i < items.Count; i++) array.SetValue(items[i], i);
+        return array;
+      }
+      var value = TryResolve(type);
+      if (value != null) return value;
+      if (parameter.HasDefaultValue) return parameter.DefaultValue;
+      throw new InvalidOperationException($"{owner.FullName} asks for {type.FullName}, which no component serves");
+    }
+
+    public void Dispose() => myLifetimeDefinition.Terminate();
+  }
+}

@@ -1,0 +1,36 @@
+// Stand-in for JetBrains.Collections.Viewable signals: Fire calls every handler advised for a lifetime still alive.
+using System;
+using System.Collections.Generic;
+using JetBrains.Lifetimes;
+
+namespace JetBrains.Collections.Viewable
+{
+  public interface ISource<out T>
+  {
+    void Advise(Lifetime lifetime, Action<T> handler);
+  }
+
+  public interface ISignal<T> : ISource<T>
+  {
+    void Fire(T value);
+  }
+
+  public class Signal<T> : ISignal<T>
+  {
+    private readonly List<Action<T>> myHandlers = new List<Action<T>>();
+
+    public void Advise(Lifetime lifetime, Action<T> handler)
+    {
+      if (lifetime.IsNotAlive) return;
+      lock (myHandlers) myHandlers.Add(handler);
+      lifetime.OnTermination(() => { lock (myHandlers) myHandlers.Remove(handler); });
+    }
+
+    public void Fire(T value)
+    {
+      Action<T>[] handlers;
+      lock (myHandlers) handlers = myHandlers.ToArray();
+      foreach (var handler in handlers) handler(value);
+    }
+  }
+}

@@ -1,0 +1,80 @@
+// Stand-in for the IDE that loads the plug-ins: it turns the zones on, creates the shell components, opens a solution
+// with its solution components, and runs actions with a data context holding the solution.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using JetBrains.Application;
+using JetBrains.Application.Components;
+using JetBrains.Application.DataContext;
+using JetBrains.Application.UI.Actions;
+using JetBrains.Application.UI.ActionsRevised.Menu;
+using JetBrains.Lifetimes;
+using JetBrains.ProjectModel;
+using JetBrains.ProjectModel.DataContext;
+
+namespace JetBrains.Host
+{
+  public sealed class HostEnvironment : IDisposable
+  {
+    private readonly LifetimeDefinition myLifetimeDefinition = new LifetimeDefinition();
+    private readonly List<Type> myTypes;
+    private readonly Action<object> myOnCreated;
+    private Solution mySolution;
+
+    /// <param name="environmentZones">the host's own zones; by default every zone of the platform stand-in</param>
+    public HostEnvironment(IEnumerable<Assembly> pluginAssemblies, IEnumerable<Type> environmentZones = null, Action<object> onCreated = null)
+    {
+      var assemblies = pluginAssemblies.Append(typeof(ComponentContainer).Assembly).Distinct().ToList();
+      Zones = new ZoneSet(assemblies, environmentZones ?? ZoneSet.PlatformZones);
+      myTypes = assemblies.SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsClass && !type.IsAbstract && Zones.IsEnabled(type)).ToList();
+      myOnCreated = onCreated;
+      Shell = new ComponentContainer(myLifetimeDefinition.Lifetime, "Shell", null, TypesWith<ShellComponentAttribute>(), onCreated);
+      Shell.Compose();
+    }
+
+    /// <summary>The assemblies of the plug-ins this program was built with.</summary>
+    public static Assembly[] PluginAssemblies => new[] { Assembly.Load("Plugins") };
+
+    public ZoneSet Zones { get; }
+    public ComponentContainer Shell { get; }
+    public ISolution Solution => mySolution;
+
+    public ISolution OpenSolution(string path)
+    {
+      CloseSolution();
+      var container = new ComponentContainer(Shell.Lifetime, "Solution", Shell, TypesWith<SolutionComponentAttribute>(), myOnCreated);
+      mySolution = JetBrains.ProjectModel.Solution.Open(path, container);
+      container.Register(mySolution);
+      container.Compose();
+      return mySolution;
+    }
+
+    public void CloseSolution()
+    {
+      mySolution?.Container.Dispose();
+      mySolution = null;
+    }
+
+    /// <returns>null when no action has the id, else whether its update let it execute</returns>
+    public bool? ExecuteAction(string actionId)
+    {
+      var actionType = myTypes.FirstOrDefault(type => type.IsDefined(typeof(ActionAttribute), false) && ActionAttribute.GetId(type) == actionId);
+      if (actionType == null) return null;
+      var action = (IExecutableAction) (mySolution?.Container ?? Shell).CreateTransient(actionType);
+      var context = new DataContext();
+      if (mySolution != null) context.Add(ProjectModelDataConstants.SOLUTION, mySolution);
+      if (!action.Update(context, new ActionPresentation(), () => false)) return false;
+      action.Execute(context, () => { });
+      return true;
+    }
+
+    private IEnumerable<Type> TypesWith<TAttribute>() where TAttribute : Attribute => myTypes.Where(type => type.IsDefined(typeof(TAttribute), false));
+
+    public void Dispose()
+    {
+      CloseSolution();
+      myLifetimeDefinition.Terminate();
+    }
+  }
+}

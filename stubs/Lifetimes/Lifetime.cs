@@ -1,0 +1,101 @@
+// Stand-in for JetBrains.Lifetimes: a lifetime is a scope that runs its termination actions, last added first,
+// when its definition (or the parent it was defined in) is terminated.
+using System;
+using System.Collections.Generic;
+
+namespace JetBrains.Lifetimes
+{
+  public readonly struct Lifetime : IEquatable<Lifetime>
+  {
+    private readonly LifetimeDefinition myDefinition;
+
+    internal Lifetime(LifetimeDefinition definition) { myDefinition = definition; }
+
+    private LifetimeDefinition Definition => myDefinition ?? LifetimeDefinition.EternalDefinition;
+
+    public static Lifetime Eternal => LifetimeDefinition.EternalDefinition.Lifetime;
+    public static Lifetime Terminated => LifetimeDefinition.TerminatedDefinition.Lifetime;
+
+    public bool IsAlive => Definition.IsAlive;
+    public bool IsNotAlive => !IsAlive;
+    public bool IsEternal => Definition == LifetimeDefinition.EternalDefinition;
+
+    public static LifetimeDefinition Define(Lifetime parent, string id = null) => new LifetimeDefinition(parent, id);
+
+    public LifetimeDefinition CreateNested() => new LifetimeDefinition(this);
+
+    public Lifetime OnTermination(Action action)
+    {
+      Definition.Add(action);
+      return this;
+    }
+
+    public Lifetime OnTermination(IDisposable disposable) => OnTermination(disposable.Dispose);
+
+    public bool Equals(Lifetime other) => Definition == other.Definition;
+    public override bool Equals(object obj) => obj is Lifetime other && Equals(other);
+    public override int GetHashCode() => Definition.GetHashCode();
+    public static bool operator ==(Lifetime a, Lifetime b) => a.Equals(b);
+    public static bool operator !=(Lifetime a, Lifetime b) => !a.Equals(b);
+    public override string ToString() => "Lifetime `" + Definition.Id + "`";
+  }
+
+  public class LifetimeDefinition : IDisposable
+  {
+    internal static readonly LifetimeDefinition EternalDefinition = new LifetimeDefinition("Eternal");
+    internal static readonly LifetimeDefinition TerminatedDefinition = CreateTerminated();
+
+    private readonly List<Action> myActions = new List<Action>();
+    private bool myTerminated;
+
+    private LifetimeDefinition(string id) { Id = id; }
+
+    public LifetimeDefinition() : this(Lifetime.Eternal) { }
+
+    public LifetimeDefinition(Lifetime parent, string id = null)
+    {
+      Id = id ?? "Anonymous";
+      if (parent.IsAlive) parent.OnTermination(Terminate);
+      else myTerminated = true;
+    }
+
+    private static LifetimeDefinition CreateTerminated()
+    {
+      var definition = new LifetimeDefinition("Terminated");
+      definition.Terminate();
+      return definition;
+    }
+
+    public string Id { get; }
+    public Lifetime Lifetime => new Lifetime(this);
+    public bool IsAlive { get { lock (myActions) return !myTerminated; } }
+
+    internal void Add(Action action)
+    {
+      lock (myActions)
+      {
+        if (!myTerminated)
+        {
+          myActions.Add(action);
+          return;
+        }
+      }
+      action();
+    }
+
+    public void Terminate()
+    {
+      Action[] actions;
+      lock (myActions)
+      {
+        if (myTerminated || this == EternalDefinition) return;
+        myTerminated = true;
+        actions = myActions.ToArray();
+        myActions.Clear();
+      }
+      for (var i = actions.Length - 1; i >= 0; i--) actions[i]();
+    }
+
+    public void Dispose() => Terminate();
+  }
+}

@@ -1,0 +1,48 @@
+// Stand-in for the JetBrains.Util collection helpers the parts call.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+
+namespace JetBrains.Util
+{
+  public static class EmptyArray
+  {
+    public static T[] GetInstance<T>() => EmptyArray<T>.Instance;
+  }
+
+  public static class EmptyArray<T>
+  {
+    public static readonly T[] Instance = new T[0];
+  }
+
+  public static class CollectionUtil
+  {
+    public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
+
+    public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
+    {
+      if (dictionary.TryGetValue(key, out var existing)) return existing;
+      dictionary[key] = value;
+      return value;
+    }
+  }
+
+  /// <summary>Keys are held weakly: an entry goes away with its key.</summary>
+  public class WeakToStrongDictionary<TKey, TValue> where TKey : class where TValue : class
+  {
+    private readonly ConditionalWeakTable<TKey, TValue> myTable = new ConditionalWeakTable<TKey, TValue>();
+
+    public bool TryGetValue(TKey key, out TValue value) => myTable.TryGetValue(key, out value);
+
+    public TValue this[TKey key]
+    {
+      set
+      {
+        myTable.Remove(key);
+        myTable.Add(key, value);
+      }
+    }
+
+    public bool Remove(TKey key) => myTable.Remove(key);
+  }
+}

@@ -1,0 +1,25 @@
+// Stand-in for JetBrains.Util.RelativePath: a relative path whose parts are joined by `/` and compared case-insensitively.
+using System;
+
+namespace JetBrains.Util
+{
+  public sealed class RelativePath : IEquatable<RelativePath>
+  {
+    private RelativePath(string path) { Path = path.Replace('\\', '/').Trim('/'); }
+
+    public string Path { get; }
+
+    public static explicit operator RelativePath(string path) => new RelativePath(path);
+    public static RelativePath operator /(RelativePath left, string right) => new RelativePath(left.Path + "/" + right);
+
+    public bool Equals(RelativePath other) => other != null && string.Equals(Path, other.Path, StringComparison.OrdinalIgnoreCase);
+    public override bool Equals(object obj) => Equals(obj as RelativePath);
+    public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(Path);
+    public override string ToString() => Path;
+  }
+
+  public static class RelativePathEx
+  {
+    public static RelativePath AsRelativePath(this string path) => (RelativePath)path;
+  }
+}
