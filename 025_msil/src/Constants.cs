@@ -20,9 +20,9 @@ namespace JetBrains.Launcher.Msil
         public const MethodImplOptions MethodImplOptions_AggressiveInlining = MethodImplOptions.AggressiveInlining;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)] // ensure never to have the performance overhead of a method call
-        public static bool FAILED(uint hr) => (hr & 0x80000000) != 0;
+        public static bool FAILED(this uint hr) => (hr & 0x80000000) != 0;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)] // ensure never to have the performance overhead of a method call
-        public static bool FAILED(int hr) => hr < 0;
+        public static bool FAILED(this int hr) => hr < 0;
     }
 }

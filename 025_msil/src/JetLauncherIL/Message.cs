@@ -269,7 +269,7 @@ namespace JetBrains.Launcher.Msil
         if (_env.IsRunningUnderWindows)
         {
           m_hOutput = Kernel32Dll.GetStdHandle(WinBase.STD_OUTPUT_HANDLE);
-          if (m_hOutput == null || (nint)m_hOutput == WinDef.INVALID_HANDLE_VALUE)
+          if (m_hOutput == null || (nint)m_hOutput == (nint)WinDef.INVALID_HANDLE_VALUE)
             m_OutputHandleType = StdHandleType.None;
           else
           {
@@ -298,7 +298,7 @@ namespace JetBrains.Launcher.Msil
         if (_env.IsRunningUnderWindows)
         {
           m_hInput = Kernel32Dll.GetStdHandle(WinBase.STD_INPUT_HANDLE);
-          if (m_hInput == null || (nint)m_hInput == WinDef.INVALID_HANDLE_VALUE)
+          if (m_hInput == null || (nint)m_hInput == (nint)WinDef.INVALID_HANDLE_VALUE)
             m_InputHandleType = StdHandleType.None;
           else
           {

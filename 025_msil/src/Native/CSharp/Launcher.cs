@@ -85,7 +85,7 @@ internal static class Launcher
           IntPtr appdm = IntPtr.Zero;
           void* ppUnk = &appdm;
           appdomain.CreateInstanceFrom(
-            fileName: CEnvironment.GetOwnPath(),
+            assemblyFile: CEnvironment.GetOwnPath(),
             typeName: typeof (LauncherManagedCore).FullName,
             ignoreCase: false,
             bindingAttr: BindingFlags.Public | BindingFlags.Instance | BindingFlags.CreateInstance | BindingFlags.ExactBinding,

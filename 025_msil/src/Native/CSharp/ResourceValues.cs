@@ -62,7 +62,7 @@ internal class ResourceValues
           return null;
         if (!File.Exists(sMaybePathToZipFile))
           return null;
-        var zipfile = global::ICSharpCode.SharpZipLib.Zip.ZipFile.TryOpenFile(sMaybePathToZipFile);
+        var zipfile = new global::ICSharpCode.SharpZipLib.Zip.ZipFile(sMaybePathToZipFile);
         if (zipfile == null)
           return null;
         return new ZipResSource(zipfile);

@@ -7,7 +7,7 @@ namespace JetBrains.Launcher.Msil.BorrowFromShell
   {
     public static bool Contains(this string s, char value) => s.IndexOf(value) != -1;
 
-    public static int Count(string s, char ch)
+    public static int Count(this string s, char ch)
     {
       if (s == null)
         return 0;
@@ -20,7 +20,7 @@ namespace JetBrains.Launcher.Msil.BorrowFromShell
       return n;
     }
 
-    public static string DropMiddleIfLong(string text, int nMaxLen)
+    public static string DropMiddleIfLong(this string text, int nMaxLen)
     {
       if (text == null)
         throw new ArgumentNullException("text");
@@ -84,7 +84,7 @@ namespace JetBrains.Launcher.Msil.BorrowFromShell
       return s.Length != 0 && !s.Contains(' ') || s.Length > 0 && s[0] == '“' && s[s.Length - 1] == '”' ? s : ("“" + s + "”");
     }
 
-    public static string ToStringWithLeading(int value, int maxvalue)
+    public static string ToStringWithLeading(this int value, int maxvalue)
     {
       if (value >= maxvalue)
         return value.ToString(System.Globalization.CultureInfo.InvariantCulture);
