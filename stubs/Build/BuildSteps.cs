@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using JetBrains.Application.BuildScript.Compile;
 using JetBrains.Application.BuildScript.Solution;
 using JetBrains.Util;
@@ -24,11 +25,16 @@ namespace JetBrains.Build
         .Where(method => method.IsDefined(typeof(BuildStepAttribute)));
       foreach (var step in steps)
       {
-        var arguments = step.GetParameters().Select(p => inputs.FirstOrDefault(p.ParameterType.IsInstanceOfType)).ToArray();
-        if (arguments.Contains(null)) continue;
+        var parameters = step.GetParameters();
+        var arguments = parameters.Select(p => p.IsOut ? null : inputs.FirstOrDefault(p.ParameterType.IsInstanceOfType)).ToArray();
+        if (parameters.Any(p => !p.IsOut && arguments[p.Position] == null)) continue;
         var result = step.Invoke(null, arguments);
-        if (result is IEnumerable many) artifacts.AddRange(many.Cast<object>());
-        else if (result != null) artifacts.Add(result);
+        if (result is Task task) result = task.GetType().GetProperty("Result")?.GetValue(task);
+        foreach (var output in parameters.Where(p => p.IsOut).Select(p => arguments[p.Position]).Prepend(result))
+        {
+          if (output is IEnumerable many) artifacts.AddRange(many.Cast<object>());
+          else if (output != null) artifacts.Add(output);
+        }
       }
       return artifacts;
     }
@@ -122,5 +128,60 @@ namespace JetBrains.Application.Build.Validation
         return package == null ? null : new PackageZoningInvalid(package);
       }
     }
+  }
+}
+
+namespace JetBrains.Application.BuildScript
+{
+  /// <summary>The folder the product is built in.</summary>
+  public sealed class ProductHomeDirArtifact
+  {
+    public ProductHomeDirArtifact(FileSystemPath productHomeDir) { ProductHomeDir = productHomeDir; }
+
+    public FileSystemPath ProductHomeDir { get; }
+  }
+}
+
+namespace JetBrains.Application.BuildScript.DepsJson
+{
+  /// <summary>Asks for a .deps.json to be generated for the host assembly of a subplatform.</summary>
+  public sealed class DepsJsonFile
+  {
+    public string Host { get; set; }
+    public SubplatformName Subplatform { get; set; }
+  }
+}
+
+namespace JetBrains.Util.Storage
+{
+  /// <summary>A file's name and content, taken once.</summary>
+  public sealed class ImmutableFileItem
+  {
+    private ImmutableFileItem(string name, byte[] content)
+    {
+      Name = name;
+      Content = content;
+    }
+
+    public string Name { get; }
+    public byte[] Content { get; }
+
+    public static ImmutableFileItem CreateFromDisk(FileSystemPath path) => new ImmutableFileItem(path.Name, System.IO.File.ReadAllBytes(path.FullPath));
+  }
+}
+
+namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.BuildScript
+{
+  /// <summary>Asks for a file to be copied into the output of a subplatform.</summary>
+  public sealed class CopyFileToOutputRequest
+  {
+    public CopyFileToOutputRequest(JetBrains.Util.Storage.ImmutableFileItem file, SubplatformName subplatform)
+    {
+      File = file;
+      Subplatform = subplatform;
+    }
+
+    public JetBrains.Util.Storage.ImmutableFileItem File { get; }
+    public SubplatformName Subplatform { get; }
   }
 }

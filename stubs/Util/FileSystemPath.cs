@@ -17,6 +17,8 @@ namespace JetBrains.Util
     public string Name => Path.GetFileName(FullPath);
     public FileSystemPath Directory => IsEmpty ? Empty : Parse(Path.GetDirectoryName(FullPath) ?? "");
     public FileSystemPath Combine(string relativePath) => Parse(Path.Combine(FullPath, relativePath));
+    public static FileSystemPath operator /(FileSystemPath path, RelativePath relativePath) => path.Combine(relativePath.Path);
+    public static FileSystemPath operator /(FileSystemPath path, string relativePath) => path.Combine(relativePath);
     public bool ExistsFile => File.Exists(FullPath);
     public bool ExistsDirectory => System.IO.Directory.Exists(FullPath);
 

@@ -9,6 +9,7 @@ namespace JetBrains.Util
 
     public string Path { get; }
 
+    public static RelativePath Parse(string path) => new RelativePath(path);
     public static explicit operator RelativePath(string path) => new RelativePath(path);
     public static RelativePath operator /(RelativePath left, string right) => new RelativePath(left.Path + "/" + right);
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using JetBrains.Application.Build.Validation;
 using JetBrains.Application.BuildScript.PackageSpecification;
@@ -23,12 +22,9 @@ namespace Tests.Activators
     public void HostStartedOnASolutionCreatesTheCommonIdeComponents()
     {
       using var solution = new TestSolution();
-      var host = Process.Start(new ProcessStartInfo("dotnet", $"{typeof(HostEnvironment).Assembly.Location} {solution.Folder}")
-        { RedirectStandardOutput = true })!;
-      var output = host.StandardOutput.ReadToEnd();
-      host.WaitForExit();
+      var (exitCode, output) = ProgramRun.Run(typeof(HostEnvironment).Assembly, solution.Folder);
 
-      Assert.Equal(0, host.ExitCode);
+      Assert.Equal(0, exitCode);
       Assert.Contains("Created JetBrains.Common.Ide.Core.SolutionComponents.DocumentsMarkup.DocumentChecksumsCalculator", output);
       Assert.Contains("Created JetBrains.Common.Ide.Core.SolutionComponents.DocumentsMarkup.DocumentChecksumsCache", output);
       Assert.Contains("Closed solution", output);
