@@ -21,6 +21,7 @@ namespace JetBrains.Lifetimes
     public bool IsEternal => Definition == LifetimeDefinition.EternalDefinition;
 
     public static LifetimeDefinition Define(Lifetime parent, string id = null) => new LifetimeDefinition(parent, id);
+    public static LifetimeDefinition Define() => new LifetimeDefinition(Eternal);
 
     public LifetimeDefinition CreateNested() => new LifetimeDefinition(this);
 

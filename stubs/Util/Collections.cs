@@ -1,4 +1,5 @@
 // Stand-in for the JetBrains.Util collection helpers the parts call.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -25,6 +26,69 @@ namespace JetBrains.Util
       dictionary[key] = value;
       return value;
     }
+  }
+
+  public static class EmptyList<T>
+  {
+    public static readonly IReadOnlyList<T> Instance = new T[0];
+  }
+
+  public static class EnumerableEx
+  {
+    public static bool IsEmpty<T>(this IEnumerable<T> items) => !items.Any();
+    public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();
+    public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
+
+    public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
+      items.Select(selector).Where(item => item != null);
+
+    /// <summary>The item with the least key; default when there is none.</summary>
+    public static T TakeMin<T>(this IEnumerable<T> items, Func<T, int> key)
+    {
+      var (min, minKey, found) = (default(T), 0, false);
+      foreach (var item in items)
+        if (!found || key(item) < minKey) (min, minKey, found) = (item, key(item), true);
+      return min;
+    }
+
+    public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+    {
+      foreach (var item in items) collection.Add(item);
+    }
+
+    /// <summary>The first item of each key.</summary>
+    public static IEnumerable<T> Distinct<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key)
+    {
+      var seen = new HashSet<TKey>();
+      return items.Where(item => seen.Add(key(item)));
+    }
+
+    public static int IndexOf<T>(this IReadOnlyList<T> list, T item)
+    {
+      for (var i = 0; i < list.Count; i++)
+        if (EqualityComparer<T>.Default.Equals(list[i], item)) return i;
+      return -1;
+    }
+  }
+
+  /// <summary>A key maps to a set of values.</summary>
+  public class OneToSetMap<TKey, TValue>
+  {
+    private readonly Dictionary<TKey, HashSet<TValue>> myMap;
+
+    public OneToSetMap() : this(EqualityComparer<TKey>.Default) { }
+    public OneToSetMap(IEqualityComparer<TKey> comparer) { myMap = new Dictionary<TKey, HashSet<TValue>>(comparer); }
+
+    public ICollection<TValue> this[TKey key] => myMap.TryGetValue(key, out var values) ? values : (ICollection<TValue>)new TValue[0];
+
+    public void Add(TKey key, TValue value)
+    {
+      if (!myMap.TryGetValue(key, out var values)) myMap[key] = values = new HashSet<TValue>();
+      values.Add(value);
+    }
+
+    public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
+    public void Clear() => myMap.Clear();
   }
 
   /// <summary>Keys are held weakly: an entry goes away with its key.</summary>

@@ -20,7 +20,30 @@ namespace JetBrains.Util
     public bool ExistsFile => File.Exists(FullPath);
     public bool ExistsDirectory => System.IO.Directory.Exists(FullPath);
 
-    public bool Equals(FileSystemPath other) => other != null && FullPath == other.FullPath;
+    /// <summary>Empty for no path; a relative path stays relative. Off Windows `\` separates too.</summary>
+    public static FileSystemPath TryParse(string path)
+    {
+      if (string.IsNullOrEmpty(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0) return Empty;
+      if (Path.DirectorySeparatorChar == '/') path = path.Replace('\\', '/');
+      return Path.IsPathRooted(path) ? Parse(path) : new FileSystemPath(path);
+    }
+
+    public bool IsAbsolute => Path.IsPathRooted(FullPath);
+    /// <summary>False for a Windows drive path off Windows.</summary>
+    public bool IsValidOnCurrentOS => !IsEmpty && (Path.DirectorySeparatorChar == '\\' || !(FullPath.Length > 1 && FullPath[1] == ':'));
+    public bool IsRelativeToDriveRoot() => !IsAbsolute && (FullPath.StartsWith("/") || FullPath.StartsWith("\\"));
+    public FileSystemPath MakeAbsoluteBasedOn(FileSystemPath directory) => directory.Combine(FullPath);
+    public FileSystemPath Parent => Directory;
+    public string ExtensionWithDot => Path.GetExtension(FullPath);
+    public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));
+    public byte[] ReadAllBytes() => File.ReadAllBytes(FullPath);
+    public Stream OpenFileForReading() => File.OpenRead(FullPath);
+    public FileSystemPath[] GetChildFiles() => Array.ConvertAll(System.IO.Directory.GetFiles(FullPath), Parse);
+    public static FileSystemPath operator /(FileSystemPath path, string relativePath) => path.Combine(relativePath);
+    public static bool operator ==(FileSystemPath left, FileSystemPath right) => Equals(left, right);
+    public static bool operator !=(FileSystemPath left, FileSystemPath right) => !Equals(left, right);
+
+    public bool Equals(FileSystemPath other) => !ReferenceEquals(other, null) && FullPath == other.FullPath;
     public override bool Equals(object obj) => Equals(obj as FileSystemPath);
     public override int GetHashCode() => FullPath.GetHashCode();
     public override string ToString() => FullPath;

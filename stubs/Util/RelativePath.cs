@@ -8,6 +8,13 @@ namespace JetBrains.Util
     private RelativePath(string path) { Path = path.Replace('\\', '/').Trim('/'); }
 
     public string Path { get; }
+    public string Name => Path.Substring(Path.LastIndexOf('/') + 1);
+
+    public static RelativePath Parse(string path) => new RelativePath(path);
+    public static RelativePath TryParse(string path) => new RelativePath(path ?? "");
+
+    public bool StartsWith(RelativePath prefix) =>
+      prefix.Path.Length == 0 || Equals(prefix) || Path.StartsWith(prefix.Path + "/", StringComparison.OrdinalIgnoreCase);
 
     public static explicit operator RelativePath(string path) => new RelativePath(path);
     public static RelativePath operator /(RelativePath left, string right) => new RelativePath(left.Path + "/" + right);

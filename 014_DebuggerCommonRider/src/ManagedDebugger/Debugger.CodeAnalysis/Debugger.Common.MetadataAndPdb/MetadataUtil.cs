@@ -50,7 +50,7 @@ namespace Debugger.Common.MetadataAndPdb {
     public static AssemblyMetadata CreateAssemblyMetadata(Lifetime lifetime, [NotNull] FileSystemPath path) {
       using (var cookie = lifetime.UsingExecuteIfAlive()) {
         if (!cookie.Succeed) throw new LifetimeCanceledException(lifetime);
-        return new AssemblyMetadata(CreateModuleMetadata(lifetime, path), moduleName => {
+        return RoslynMetadataUtil.CreateAssemblyMetadata(CreateModuleMetadata(lifetime, path), moduleName => {
           var modulePath = path.Directory / moduleName;
           return CreateModuleMetadata(lifetime, modulePath);
         }).WithLifetime(lifetime);

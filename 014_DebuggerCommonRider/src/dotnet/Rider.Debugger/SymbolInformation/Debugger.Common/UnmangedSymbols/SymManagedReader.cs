@@ -14,9 +14,10 @@ using JetBrains.Lifetimes;
 using JetBrains.Metadata.Debug.Pdb;
 using JetBrains.Metadata.Utils.PE.Directories;
 using JetBrains.Util;
-using JetBrains.Util.dataStructures;
+using JetBrains.Util.DataStructures;
 using JetBrains.Util.Interop;
 using JetBrains.Util.Logging;
+using Microsoft.DiaSymReader;
 
 namespace Debugger.Common.ManagedSymbols.UnmangedSymbols;
 

@@ -1,13 +1,14 @@
 using System;
 using System.IO;
 using Debugger.Common.ManagedSymbols.PdbSymbols;
-using Debugger.Common.Metadata;
+using Debugger.Common.MetadataAndPdb;
 using Debugger.Common.PathResolution;
 using Debugger.Common.SymReaders;
 using Debugger.Common.Utils;
 using JetBrains.Diagnostics;
 using JetBrains.Lifetimes;
 using JetBrains.Metadata.Debug.Pdb;
+using JetBrains.Metadata.Utils.PE.Directories;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 
@@ -33,7 +34,7 @@ public class SymManagedReaderFactory : IManagedSymbolReaderFactory
   public SymbolsData CreateManagedSymbolReaderForAssembly(Lifetime lifetime, FileSystemPath assemblyPath, DebugSymbolsKind symbolsKind,
     IMetadataImportHolder metadataImportHolder, IPathResolutionManager pathResolutionManager)
   {
-    if (!(symbolsKind is DebugSymbolsKind.EmbeddedPdb or DebugSymbolsKind.PdbOnly))
+    if (!(symbolsKind is DebugSymbolsKind.Any or DebugSymbolsKind.PdbOnly))
       return null;
     if (!assemblyPath.IsValidAndExistFile())
       return null;
@@ -73,7 +74,7 @@ public class SymManagedReaderFactory : IManagedSymbolReaderFactory
   {
     var result = myLogger.Catch(() =>
     {
-      if (!(symbolsKind is DebugSymbolsKind.EmbeddedPdb or DebugSymbolsKind.PdbOnly))
+      if (!(symbolsKind is DebugSymbolsKind.Any or DebugSymbolsKind.PdbOnly))
         return null;
       if (!symbolFilePath.IsValidAndExistFile())
         return null;

@@ -3,6 +3,7 @@ using System.Linq;
 using Debugger.Common.ManagedSymbols.PdbSymbols;
 using JetBrains.Annotations;
 using JetBrains.Util;
+using Microsoft.DiaSymReader;
 
 namespace Debugger.Common.ManagedSymbols.UnmangedSymbols;
 

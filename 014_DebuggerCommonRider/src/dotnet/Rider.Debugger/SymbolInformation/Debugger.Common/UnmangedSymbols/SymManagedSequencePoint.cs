@@ -1,5 +1,7 @@
 using Debugger.Common.ManagedSymbols.PdbSymbols;
 using JetBrains.Annotations;
+using JetBrains.Util;
+using Microsoft.DiaSymReader;
 
 namespace Debugger.Common.ManagedSymbols.UnmangedSymbols;
 

@@ -1,5 +1,6 @@
 using Debugger.Common.ManagedSymbols.PdbSymbols;
 using JetBrains.Annotations;
+using Microsoft.DiaSymReader;
 
 namespace Debugger.Common.ManagedSymbols.UnmangedSymbols;
 

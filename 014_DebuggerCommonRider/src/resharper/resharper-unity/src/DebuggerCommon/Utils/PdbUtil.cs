@@ -11,7 +11,7 @@ namespace Debugger.Common.Utils
     private static readonly ILogger ourLogger = Logger.GetLogger(typeof(PdbUtil));
 
     [NotNull]
-    public static FileSystemPath ResolvePdb([NotNull] FileSystemPath assemblyPath)
+    public static FileSystemPath ResolvePdb([NotNull] this FileSystemPath assemblyPath)
     {
       var pdbPath = assemblyPath.ChangeExtension("pdb");
 

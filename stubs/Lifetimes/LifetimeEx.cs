@@ -1,0 +1,55 @@
+// Stand-in for the JetBrains.Lifetimes helpers: keeping values and resources for a lifetime, work started on it.
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace JetBrains.Lifetimes
+{
+  public class LifetimeCanceledException : OperationCanceledException
+  {
+    public LifetimeCanceledException(Lifetime lifetime) : base(lifetime + " is not alive") { }
+  }
+
+  /// <summary>Says whether the lifetime was alive when the guarded code began.</summary>
+  public readonly struct ExecuteIfAliveCookie : IDisposable
+  {
+    internal ExecuteIfAliveCookie(bool succeed) { Succeed = succeed; }
+    public bool Succeed { get; }
+    public void Dispose() { }
+  }
+
+  public static class LifetimeEx
+  {
+    public static ExecuteIfAliveCookie UsingExecuteIfAlive(this Lifetime lifetime) => new ExecuteIfAliveCookie(lifetime.IsAlive);
+
+    public static void ThrowIfNotAlive(this Lifetime lifetime)
+    {
+      if (lifetime.IsNotAlive) throw new LifetimeCanceledException(lifetime);
+    }
+
+    /// <summary>Disposes the value when the lifetime ends.</summary>
+    public static T WithLifetime<T>(this T value, Lifetime lifetime) where T : IDisposable
+    {
+      lifetime.OnTermination(value);
+      return value;
+    }
+
+    /// <summary>Holds the object strongly until the lifetime ends.</summary>
+    public static void KeepAlive(this Lifetime lifetime, object value) => lifetime.OnTermination(() => GC.KeepAlive(value));
+
+    /// <summary>Opens a value now and closes it when the lifetime ends.</summary>
+    public static T Bracket<T>(this Lifetime lifetime, Func<T> opening, Action<T> closing)
+    {
+      lifetime.ThrowIfNotAlive();
+      var value = opening();
+      lifetime.OnTermination(() => closing(value));
+      return value;
+    }
+
+    public static Task StartAsync(this Lifetime lifetime, TaskScheduler scheduler, Func<Task> action)
+    {
+      lifetime.ThrowIfNotAlive();
+      return Task.Factory.StartNew(action, CancellationToken.None, TaskCreationOptions.None, scheduler).Unwrap();
+    }
+  }
+}

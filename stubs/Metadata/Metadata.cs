@@ -1,0 +1,189 @@
+// Stand-in for JetBrains.Metadata's assembly metadata reader and writer, as far as the debugger's Edit & Continue goes:
+// an assembly's metadata is kept per generation (the image's, then each applied delta's, read with
+// System.Reflection.Metadata); the writer writes them in turn and merges no tables.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Metadata;
+using AssemblyNameInfo = JetBrains.Metadata.Utils.AssemblyNameInfo;
+using System.Reflection.PortableExecutable;
+using JetBrains.Metadata.Access;
+using JetBrains.Metadata.EditAndContinue;
+using JetBrains.Metadata.Reader.API;
+using JetBrains.Metadata.Utils;
+using JetBrains.Util;
+
+namespace JetBrains.Metadata.Access
+{
+  public readonly struct MetadataToken : IEquatable<MetadataToken>
+  {
+    public static readonly MetadataToken Nil = default;
+
+    public MetadataToken(uint value) { Value = value; }
+
+    public uint Value { get; }
+    public bool Equals(MetadataToken other) => Value == other.Value;
+    public override bool Equals(object obj) => obj is MetadataToken other && Equals(other);
+    public override int GetHashCode() => (int)Value;
+    public override string ToString() => Value.ToString("X8");
+  }
+
+  public interface IMetadataAccess
+  {
+    /// <summary>The metadata of each generation, the image's first.</summary>
+    IReadOnlyList<byte[]> MetadataBlocks { get; }
+  }
+}
+
+namespace JetBrains.Metadata.EditAndContinue
+{
+  public interface IEncMetadataAccess : IMetadataAccess
+  {
+    int Generation { get; }
+    Guid EncId { get; }
+  }
+
+  internal sealed class AppliedDeltaMetadataAccess : IEncMetadataAccess
+  {
+    public AppliedDeltaMetadataAccess(IMetadataAccess previous, IEncMetadataAccess delta)
+    {
+      MetadataBlocks = previous.MetadataBlocks.Concat(delta.MetadataBlocks).ToList();
+      Generation = delta.Generation;
+      EncId = delta.EncId;
+    }
+
+    public IReadOnlyList<byte[]> MetadataBlocks { get; }
+    public int Generation { get; }
+    public Guid EncId { get; }
+  }
+}
+
+namespace JetBrains.Metadata.EditAndContinue.Writer
+{
+  public static class MetadataWriter
+  {
+    /// <summary>Writes the image's metadata as the header gives it, then the metadata of each later generation.</summary>
+    public static void WriteMetadata(byte[] header, IMetadataAccess access, BinaryWriter writer)
+    {
+      writer.Write(header);
+      foreach (var block in access.MetadataBlocks.Skip(1)) writer.Write(block);
+    }
+  }
+}
+
+namespace JetBrains.Metadata.Access.ILReader
+{
+  /// <summary>The metadata of a PE image or of an Edit &amp; Continue delta, with its module row's generation ids.</summary>
+  public sealed class ILReaderMetadataAccess : IEncMetadataAccess
+  {
+    public ILReaderMetadataAccess(Stream stream, FileSystemPath location, DateTime timestamp, Func<bool> isAlive)
+    {
+      var bytes = new MemoryStream();
+      stream.CopyTo(bytes);
+      var metadata = bytes.ToArray();
+      if (metadata.Length > 1 && metadata[0] == 'M' && metadata[1] == 'Z')
+        using (var peReader = new PEReader(new MemoryStream(metadata)))
+          metadata = peReader.GetMetadata().GetContent().ToArray();
+      using (var provider = MetadataReaderProvider.FromMetadataImage(System.Collections.Immutable.ImmutableArray.Create(metadata)))
+      {
+        var reader = provider.GetMetadataReader();
+        var module = reader.GetModuleDefinition();
+        Generation = module.Generation;
+        EncId = reader.GetGuid(module.GenerationId);
+        EncBaseId = reader.GetGuid(module.BaseGenerationId);
+      }
+      MetadataBlocks = new[] { metadata };
+      Location = location;
+    }
+
+    public IReadOnlyList<byte[]> MetadataBlocks { get; }
+    public FileSystemPath Location { get; }
+    public int Generation { get; }
+    public Guid EncId { get; }
+    public Guid EncBaseId { get; }
+  }
+}
+
+namespace JetBrains.Metadata.Reader.API
+{
+  public interface IImageBodyReader : IDisposable
+  {
+  }
+
+  public interface IMetadataAssembly
+  {
+    IMetadataAccess MetadataAccess { get; }
+    FileSystemPath Location { get; }
+    IMetadataAssembly ApplyDelta(IEncMetadataAccess delta, Func<AssemblyNameInfo, bool> referencesToResolve);
+    IImageBodyReader CreateImageBodyReader();
+  }
+}
+
+namespace JetBrains.Metadata.Reader.Impl
+{
+  public sealed class MetadataAssembly : IMetadataAssembly
+  {
+    public MetadataAssembly(IMetadataAccess metadataAccess, FileSystemPath location)
+    {
+      MetadataAccess = metadataAccess;
+      Location = location;
+    }
+
+    public IMetadataAccess MetadataAccess { get; }
+    public FileSystemPath Location { get; }
+
+    public IMetadataAssembly ApplyDelta(IEncMetadataAccess delta, Func<AssemblyNameInfo, bool> referencesToResolve) =>
+      new MetadataAssembly(new AppliedDeltaMetadataAccess(MetadataAccess, delta), Location);
+
+    public IImageBodyReader CreateImageBodyReader() => new ImageBodyReader(this, Location.OpenFileForReading());
+  }
+
+  /// <summary>Reads method bodies from the assembly's image.</summary>
+  public sealed class ImageBodyReader : IImageBodyReader
+  {
+    private readonly PEReader myPeReader;
+
+    public ImageBodyReader(IMetadataAssembly assembly, Stream image)
+    {
+      Assembly = assembly;
+      myPeReader = new PEReader(image);
+    }
+
+    public IMetadataAssembly Assembly { get; }
+    public void Dispose() => myPeReader.Dispose();
+  }
+}
+
+namespace JetBrains.Metadata.Utils
+{
+  public sealed class AssemblyNameInfo
+  {
+    public AssemblyNameInfo(AssemblyName name) { Name = name; }
+    public AssemblyName Name { get; }
+    public override string ToString() => Name.FullName;
+  }
+}
+
+namespace JetBrains.Metadata.Utils.PE
+{
+  public sealed class StreamBinaryReader
+  {
+    public StreamBinaryReader(Stream stream) { Stream = stream; }
+    public Stream Stream { get; }
+  }
+
+  /// <summary>A PE image, read at once.</summary>
+  public sealed class PEFile
+  {
+    public PEFile(StreamBinaryReader reader)
+    {
+      using (var peReader = new PEReader(reader.Stream, PEStreamOptions.LeaveOpen | PEStreamOptions.PrefetchEntireImage))
+        MetadataHeader = peReader.GetMetadata().GetContent().ToArray();
+    }
+
+    /// <summary>The image's metadata, from its root header on.</summary>
+    public byte[] MetadataHeader { get; }
+  }
+}
