@@ -11,7 +11,6 @@ namespace JetBrains.Util
 
   public interface ILogger
   {
-    string Category { get; }
     bool IsEnabled(LoggingLevel level);
     void Log(LoggingLevel level, string message, Exception exception = null);
   }

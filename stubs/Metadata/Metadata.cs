@@ -95,11 +95,9 @@ namespace JetBrains.Metadata.Access.ILReader
         EncBaseId = reader.GetGuid(module.BaseGenerationId);
       }
       MetadataBlocks = new[] { metadata };
-      Location = location;
     }
 
     public IReadOnlyList<byte[]> MetadataBlocks { get; }
-    public FileSystemPath Location { get; }
     public int Generation { get; }
     public Guid EncId { get; }
     public Guid EncBaseId { get; }
@@ -147,11 +145,9 @@ namespace JetBrains.Metadata.Reader.Impl
 
     public ImageBodyReader(IMetadataAssembly assembly, Stream image)
     {
-      Assembly = assembly;
       myPeReader = new PEReader(image);
     }
 
-    public IMetadataAssembly Assembly { get; }
     public void Dispose() => myPeReader.Dispose();
   }
 }

@@ -37,14 +37,12 @@ namespace JetBrains.Metadata.Debug
   {
     private readonly MetadataReaderProvider myProvider;
 
-    internal DebugData(byte[] portablePdb, string name)
+    internal DebugData(byte[] portablePdb)
     {
       myProvider = MetadataReaderProvider.FromPortablePdbImage(ImmutableArray.Create(portablePdb));
       Reader = myProvider.GetMetadataReader();
-      Name = name;
     }
 
-    public string Name { get; }
     public MetadataReader Reader { get; }
   }
 }
@@ -72,21 +70,21 @@ namespace JetBrains.Metadata.Debug.Pdb
     public static PdbFile ReadPdb(FileSystemPath pdbPath)
     {
       var bytes = pdbPath.ReadAllBytes();
-      return PdbUtils.GetPdbType(bytes) == DebugInfoType.PortablePdb ? new PdbFile(new DebugData(bytes, pdbPath.FullPath)) : null;
+      return PdbUtils.GetPdbType(bytes) == DebugInfoType.PortablePdb ? new PdbFile(new DebugData(bytes)) : null;
     }
 
     /// <summary>The PDB embedded in the assembly.</summary>
     public static DebugData ReadPdb(FileSystemPath assemblyPath, DebugInfoType type)
     {
       var bytes = type == DebugInfoType.PortablePdb ? PdbUtils.TryGetDecompressedEmbeddedPortablePdb(assemblyPath) : null;
-      return bytes == null ? null : new DebugData(bytes, assemblyPath.FullPath);
+      return bytes == null ? null : new DebugData(bytes);
     }
 
     public static DebugData ReadPdb(Stream stream, string name)
     {
       var bytes = new MemoryStream();
       stream.CopyTo(bytes);
-      return PdbUtils.GetPdbType(bytes.ToArray()) == DebugInfoType.PortablePdb ? new DebugData(bytes.ToArray(), name) : null;
+      return PdbUtils.GetPdbType(bytes.ToArray()) == DebugInfoType.PortablePdb ? new DebugData(bytes.ToArray()) : null;
     }
 
     /// <summary>The document names of a portable PDB, or of the one embedded in an assembly.</summary>

@@ -47,6 +47,8 @@ namespace Tests.DebuggerSymbols
       var add = reader.GetMethod(sample.MethodToken("Add"));
       Assert.Same(document, Assert.Single(add.Documents));
       Assert.Equal(new[] { 7, SampleAssembly.AddReturnLine, 11 }, add.SequencePoints.Select(sp => sp.StartLine));
+      Assert.Contains("System", add.GetImports().Select(import => import.Namespace));
+      Assert.Equal(new[] { sample.SourcePath }, ManagedSymbolReaderUtil.GetAllDocumentNamesForDirectory(FileSystemPath.Parse(sample.Folder)));
 
       var (method, points) = Assert.Single(document.ResolveBestMethodAndSequencePoints(SampleAssembly.AddReturnLine, 0, false));
       Assert.Equal(sample.MethodToken("Add"), method.Token);
