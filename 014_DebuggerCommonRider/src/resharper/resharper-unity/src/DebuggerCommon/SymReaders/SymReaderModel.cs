@@ -10,7 +10,6 @@ namespace Debugger.Common.SymReaders
   {
     Lifetime Lifetime { get; }
     IMetadataImport MetadataImport { get; }
-    bool IsValid { get; }
   }
 
   public interface IDiaSymReaderNativeInterop
