@@ -152,24 +152,6 @@ namespace JetBrains.Application.BuildScript.DepsJson
   }
 }
 
-namespace JetBrains.Util.Storage
-{
-  /// <summary>A file's name and content, taken once.</summary>
-  public sealed class ImmutableFileItem
-  {
-    private ImmutableFileItem(string name, byte[] content)
-    {
-      Name = name;
-      Content = content;
-    }
-
-    public string Name { get; }
-    public byte[] Content { get; }
-
-    public static ImmutableFileItem CreateFromDisk(FileSystemPath path) => new ImmutableFileItem(path.Name, System.IO.File.ReadAllBytes(path.FullPath));
-  }
-}
-
 namespace JetBrains.ReSharperAutomationTools.CommandLine.Common.BuildScript
 {
   /// <summary>Asks for a file to be copied into the output of a subplatform.</summary>

@@ -41,7 +41,7 @@ namespace Tests.HostTools
       var artifacts = BuildStepRunner.Run(program, homeDir,
         new AllAssembliesOnSources(new Dictionary<SubplatformName, string[]> { [subplatform] = new[] { program.GetName().Name! } }));
       var copy = Assert.Single(artifacts.OfType<CopyFileToOutputRequest>());
-      Assert.Equal(Path.GetFileName(config), copy.File.Name);
+      Assert.Equal(Path.GetFileName(config), copy.File.RelativePath.ToString());
       Assert.Equal(subplatform, copy.Subplatform);
       var depsJson = Assert.Single(artifacts.OfType<DepsJsonFile>());
       Assert.Equal("JetBrains.ReSharperAutomationTools.ReSharperHost.EnvironmentAnalyzer", depsJson.Host);
