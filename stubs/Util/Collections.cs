@@ -15,8 +15,16 @@ namespace JetBrains.Util
     public static readonly T[] Instance = new T[0];
   }
 
+  public static class ArrayUtil
+  {
+    public static T[] Add<T>(T[] array, T item) => array.Concat(new[] { item }).ToArray();
+    public static T[] RemoveAt<T>(T[] array, int index) => array.Take(index).Concat(array.Skip(index + 1)).ToArray();
+  }
+
   public static class CollectionUtil
   {
+    public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, T item) => Enumerable.Concat(items, new[] { item });
+
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
 
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)

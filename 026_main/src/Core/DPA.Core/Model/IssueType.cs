@@ -1,6 +1,13 @@
 using System;
 
 namespace DPA.Plugin.Model {
+  public enum IssueType {
+    Closure,
+    Loh,
+    TopSoh,
+    LeakedAllocation
+  }
+
   public static class IssueTypeEx {
     public static string Present(this IssueType type) {
       switch (type) {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using DPA.Plugin.Dal;
-using DPA.Plugin.Model;
+using BuildConfigurationInfo = DPA.Plugin.Model.BuildConfigurationInfo;
 using DPA.Plugin.Model.Id;
 using JetBrains.Annotations;
 using JetBrains.Application.PersistentMap;

@@ -28,11 +28,11 @@ namespace DPA.Plugin.Dal.Storage.Impl.Util
       myIdGenerator = idGenerator;
 
       var persistentValuePersistentMap = storageScope.GetMap(
-        name + "Values", idMarshaller, valueMarshaller, useSynchronization: true);
+        name + "Values", idMarshaller, valueMarshaller, true);
 
       var persistentHashPersistentMap = storageScope.GetMap(
         name + "Hashes", UnsafeMarshallers.IntMarshaller,
-        UnsafeMarshallers.GetArrayMarshaller(idMarshaller.Unmarshal, idMarshaller.Marshal), useSynchronization: true);
+        UnsafeMarshallers.GetArrayMarshaller(idMarshaller.Unmarshal, idMarshaller.Marshal), true);
 
       myValuePersistentMap =
         new OptimizedPersistentSortedMap<TId, TValue>(lifetime, persistentValuePersistentMap)

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using DPA.Plugin.Dal;
-using DPA.Plugin.Model;
+using DocumentPosition = DPA.Plugin.Model.DocumentPosition;
 using DPA.Plugin.Model.Id;
 using JetBrains.Annotations;
 using JetBrains.Util;

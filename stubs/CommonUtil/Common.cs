@@ -1,0 +1,88 @@
+// Stand-in for the dotTrace common library's helpers (JetBrains.Common.Util): an optional value, a binary heap and the
+// short names of a CLR type name.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace JetBrains.Common.Util
+{
+  public readonly struct Maybe<T>
+  {
+    private readonly T myValue;
+
+    public Maybe(T value)
+    {
+      myValue = value;
+      HasValue = true;
+    }
+
+    public static readonly Maybe<T> Nothing = default;
+
+    public bool HasValue { get; }
+    public T Value => HasValue ? myValue : throw new InvalidOperationException("Nothing has no value");
+
+    public static implicit operator Maybe<T>(T value) => new Maybe<T>(value);
+  }
+
+  /// <summary>A heap whose top, which Pop takes, is its greatest item by the comparison.</summary>
+  public class BinaryHeap<T> : IEnumerable<T>
+  {
+    private readonly List<T> myItems = new List<T>();
+    private readonly Comparison<T> myComparison;
+
+    public BinaryHeap(Comparison<T> comparison) { myComparison = comparison; }
+
+    public int Count => myItems.Count;
+
+    public void Push(T item)
+    {
+      myItems.Add(item);
+      for (var i = myItems.Count - 1; i > 0 && Greater(i, (i - 1) / 2); i = (i - 1) / 2) Swap(i, (i - 1) / 2);
+    }
+
+    public T Pop()
+    {
+      var top = myItems[0];
+      myItems[0] = myItems[myItems.Count - 1];
+      myItems.RemoveAt(myItems.Count - 1);
+      for (var i = 0;;)
+      {
+        var greatest = i;
+        foreach (var child in new[] { 2 * i + 1, 2 * i + 2 })
+          if (child < myItems.Count && Greater(child, greatest)) greatest = child;
+        if (greatest == i) return top;
+        Swap(i, greatest);
+        i = greatest;
+      }
+    }
+
+    private bool Greater(int i, int j) => myComparison(myItems[i], myItems[j]) > 0;
+
+    private void Swap(int i, int j)
+    {
+      var item = myItems[i];
+      myItems[i] = myItems[j];
+      myItems[j] = item;
+    }
+
+    public IEnumerator<T> GetEnumerator() => myItems.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+  }
+}
+
+namespace JetBrains.Common.Util.Metadata
+{
+  public class CLRTypeName
+  {
+    /// <param name="typeName">Namespace.Outer+Inner</param>
+    public CLRTypeName(string typeName)
+    {
+      var types = typeName.Split('+');
+      types[0] = types[0].Substring(types[0].LastIndexOf('.') + 1);
+      Types = types;
+    }
+
+    /// <summary>The names of the type and those it is nested in, outermost first, without the namespace.</summary>
+    public IEnumerable<string> Types { get; }
+  }
+}
