@@ -15,7 +15,7 @@ namespace JetBrains.Util
     public static bool IsRunningUnderWindows => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
   }
 
-  public static class StringUtil
+  public static partial class StringUtil
   {
     public static bool IsNullOrWhitespace(string s) => string.IsNullOrWhiteSpace(s);
 

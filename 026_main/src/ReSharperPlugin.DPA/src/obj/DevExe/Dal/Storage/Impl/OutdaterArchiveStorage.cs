@@ -148,17 +148,17 @@ namespace DPA.Plugin.Dal.Storage.Impl
 
     private void AssertModuleFree(ModuleInstanceId moduleInstanceId)
     {
-      if (myMethodInstanceStorage.Any(f => f.Value.ModuleInstanceId == moduleInstanceId)) Debugger.Launch();
+      if (myMethodInstanceStorage.Any(f => f.Value.ModuleInstanceId == moduleInstanceId)) System.Diagnostics.Debugger.Launch();
     }
 
     private void AssertMethodFree(MethodInstanceId methodInstanceId)
     {
-      if (myActualIssues.Any(f => f.Value.Contains(methodInstanceId))) Debugger.Launch();
+      if (myActualIssues.Any(f => f.Value.Contains(methodInstanceId))) System.Diagnostics.Debugger.Launch();
     }
 
     private void AssertIssueExists(IssueId issueId)
     {
-      if (!myActualIssues.ContainsKey(issueId)) Debugger.Launch();
+      if (!myActualIssues.ContainsKey(issueId)) System.Diagnostics.Debugger.Launch();
     }
 
     private static readonly ILogger ourLogger = Logger.GetLogger<OutdaterArchiveStorage>();
