@@ -10,7 +10,6 @@ using JetBrains.Rd.Impl;
 using JetBrains.Rd.Tasks;
 using JetBrains.Rd.Util;
 using JetBrains.Serialization;
-using JetBrains.Threading;
 using JetBrains.Annotations;
 
 namespace JetBrains.Rider.Model.HotReloadAgentModel

@@ -4,6 +4,7 @@ using JetBrains.Lifetimes;
 using JetBrains.Rd;
 using JetBrains.Rd.Base;
 using JetBrains.Rd.Util;
+using JetBrains.Rider.FSharp.TypeProvidersProtocol.Server;
 
 namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Client
 {

@@ -6,6 +6,7 @@ using JetBrains.Rd.Base;
 using JetBrains.Rd.Impl;
 using JetBrains.Rd.Util;
 using JetBrains.Serialization;
+using JetBrains.Rider.FSharp.TypeProvidersProtocol.Server;
 
 namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Client
 {

@@ -6,6 +6,7 @@ using JetBrains.Rd.Util;
 using JetBrains.Serialization;
 using System;
 using System.Collections.Generic;
+using JetBrains.Rider.FSharp.TypeProvidersProtocol.Server;
 
 namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Client
 {

@@ -10,6 +10,7 @@ using JetBrains.Rd.Impl;
 using JetBrains.Rd.Util;
 using JetBrains.Rd.Base;
 using JetBrains.Rd.Tasks;
+using JetBrains.Rider.FSharp.TypeProvidersProtocol.Client;
  // ReSharper disable InconsistentNaming
 
 namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Server

@@ -14,6 +14,8 @@ using ResourceDictionary = Xamarin.Forms.ResourceDictionary;
 
 namespace JetBrains.HotReloadAgent.XamarinForms
 {
+  using Application = Xamarin.Forms.Application; // JetBrains.Application, the platform's namespace, would be found first
+
   readonly struct ResourceId : IEquatable<ResourceId>
   {
     public string AssemblyName { get; }

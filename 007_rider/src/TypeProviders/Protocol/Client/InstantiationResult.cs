@@ -5,6 +5,7 @@ using JetBrains.Rd;
 using JetBrains.Rd.Base;
 using JetBrains.Rd.Impl;
 using JetBrains.Rd.Util;
+using JetBrains.Rider.FSharp.TypeProvidersProtocol.Server;
 // ReSharper disable UnusedVariable
 // ReSharper disable InconsistentNaming
 

@@ -10,6 +10,7 @@ using JetBrains.Rd.Tasks;
 using JetBrains.Rd.Util;
 using JetBrains.Serialization;
 using JetBrains.Util;
+using JetBrains.Rider.FSharp.TypeProvidersProtocol.Client;
 namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Server
 {
   public sealed class RdProvidedMethodInfoProcessModel : RdBindableBase

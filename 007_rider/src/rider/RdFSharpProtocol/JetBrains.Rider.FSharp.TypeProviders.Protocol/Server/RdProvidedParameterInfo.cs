@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using JetBrains.Collections;
 using JetBrains.Collections.Viewable;
 using JetBrains.Diagnostics;
@@ -9,6 +10,7 @@ using JetBrains.Rd.Tasks;
 using JetBrains.Rd.Util;
 using JetBrains.Serialization;
 using JetBrains.Util;
+using JetBrains.Rider.FSharp.TypeProvidersProtocol.Client;
 namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Server
 {
   public sealed class RdProvidedParameterInfo : IPrintable, IEquatable<RdProvidedParameterInfo>
@@ -119,7 +121,7 @@ namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Server
       return Equals(Name, other.Name) && IsIn.Equals(other.IsIn) && IsOut.Equals(other.IsOut) &&
              IsOptional.Equals(other.IsOptional) && ParameterType.Equals(other.ParameterType) &&
              Equals(RawDefaultValue, other.RawDefaultValue) && HasDefaultValue.Equals(other.HasDefaultValue) &&
-             Equals(CustomAttributes, other.CustomAttributes);
+             (CustomAttributes == null ? other.CustomAttributes == null : other.CustomAttributes != null && CustomAttributes.SequenceEqual(other.CustomAttributes));
     }
 
     //hash code trait

@@ -5,19 +5,13 @@ namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Server
   using JetBrains.Collections;
   using JetBrains.Collections.Viewable;
   using JetBrains.Diagnostics;
-  using JetBrains.DataFlow;
   using JetBrains.Lifetimes;
-  using JetBrains.Platform.RdFramework.Base;
   using JetBrains.Rd;
   using JetBrains.Rd.Base;
-  using JetBrains.Rd.Attributes;
-  using JetBrains.Rd.Collections;
   using JetBrains.Rd.Impl;
   using JetBrains.Rd.Util;
-  using JetBrains.Rd.Ext;
   using JetBrains.Rd.Tasks;
   using JetBrains.Serialization;
-  using JetBrains.Threading;
   
   
   /// <summary>

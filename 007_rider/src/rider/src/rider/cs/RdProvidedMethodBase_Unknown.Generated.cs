@@ -1,23 +1,18 @@
 namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Server
 {
   using System;
+  using System.Linq;
   using JetBrains.Annotations;
   using JetBrains.Collections;
   using JetBrains.Collections.Viewable;
   using JetBrains.Diagnostics;
-  using JetBrains.DataFlow;
   using JetBrains.Lifetimes;
-  using JetBrains.Platform.RdFramework.Base;
   using JetBrains.Rd;
   using JetBrains.Rd.Base;
-  using JetBrains.Rd.Attributes;
-  using JetBrains.Rd.Collections;
   using JetBrains.Rd.Impl;
   using JetBrains.Rd.Util;
-  using JetBrains.Rd.Ext;
   using JetBrains.Rd.Tasks;
   using JetBrains.Serialization;
-  using JetBrains.Threading;
   
   
   public sealed class RdProvidedMethodBase_Unknown : RdProvidedMethodBase
@@ -39,7 +34,7 @@ namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Server
     {
       if (ReferenceEquals(null, other)) return false;
       if (ReferenceEquals(this, other)) return true;
-      return DeclaringType == other.DeclaringType && Flags == other.Flags && Equals(GenericArguments, other.GenericArguments) && Equals(Name, other.Name) && EntityId == other.EntityId;
+      return DeclaringType == other.DeclaringType && Flags == other.Flags && (GenericArguments == null ? other.GenericArguments == null : other.GenericArguments != null && GenericArguments.SequenceEqual(other.GenericArguments)) && Equals(Name, other.Name) && EntityId == other.EntityId;
     }
     
     public override int GetHashCode() //override

@@ -7,6 +7,7 @@ using JetBrains.Rd.Impl;
 using JetBrains.Rd.Util;
 using JetBrains.Rd.Tasks;
 using JetBrains.Serialization;
+using JetBrains.Rider.FSharp.TypeProvidersProtocol.Server;
 
 
 namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Client

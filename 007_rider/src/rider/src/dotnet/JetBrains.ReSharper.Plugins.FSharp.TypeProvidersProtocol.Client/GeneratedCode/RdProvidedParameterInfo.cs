@@ -1,11 +1,13 @@
 #pragma warning disable 1591
 using System;
+using System.Linq;
 using JetBrains.Collections;
 using JetBrains.Rd;
 using JetBrains.Rd.Base;
 using JetBrains.Rd.Impl;
 using JetBrains.Rd.Util;
 using JetBrains.Serialization;
+using JetBrains.Rider.FSharp.TypeProvidersProtocol.Server;
 
 namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Client
 {
@@ -80,7 +82,7 @@ namespace JetBrains.Rider.FSharp.TypeProvidersProtocol.Client
     public bool Equals(RdProvidedParameterInfo other) {
       if (other == null) return false;
       if (ReferenceEquals(this, other)) return true;
-      return Equals(Name, other.Name) && IsIn == other.IsIn && IsOut == other.IsOut && IsOptional == other.IsOptional && ParameterType == other.ParameterType && Equals(RawDefaultValue, other.RawDefaultValue) && HasDefaultValue == other.HasDefaultValue && Equals(CustomAttributes, other.CustomAttributes);
+      return Equals(Name, other.Name) && IsIn == other.IsIn && IsOut == other.IsOut && IsOptional == other.IsOptional && ParameterType == other.ParameterType && Equals(RawDefaultValue, other.RawDefaultValue) && HasDefaultValue == other.HasDefaultValue && (CustomAttributes == null ? other.CustomAttributes == null : other.CustomAttributes != null && CustomAttributes.SequenceEqual(other.CustomAttributes));
     }
     override public int GetHashCode() {
       unchecked

@@ -1,0 +1,137 @@
+// Stand-in for Rd's bindable entities (JetBrains.Rd.Base): a model identifies its children by their names under its
+// own id, binds them under itself to the protocol, and entities that talk over the wire subscribe to it by id.
+using System;
+using System.Collections.Generic;
+using JetBrains.Collections.Viewable;
+using JetBrains.Lifetimes;
+using JetBrains.Rd.Util;
+using JetBrains.Serialization;
+
+namespace JetBrains.Rd.Base
+{
+  public interface IPrintable
+  {
+    void Print(PrettyPrinter printer);
+  }
+
+  public interface IRdBindable : IPrintable
+  {
+    RdId RdId { get; set; }
+    void Identify(Identities identities, RdId id);
+    void Bind(Lifetime lifetime, IRdDynamic parent, string name);
+  }
+
+  public abstract class RdBindableBase : IRdBindable, IRdDynamic
+  {
+    private IRdDynamic myParent;
+
+    protected List<KeyValuePair<string, object>> BindableChildren { get; } = new List<KeyValuePair<string, object>>();
+
+    public RdId RdId { get; set; }
+
+    /// <summary>The path of names from the model bound to the protocol down to this entity.</summary>
+    public string Location { get; private set; } = "<unbound>";
+
+    public IProtocol Proto => myParent?.Proto;
+    public SerializationCtx SerializationContext => myParent.SerializationContext;
+
+    public void Identify(Identities identities, RdId id)
+    {
+      RdId = id;
+      foreach (var child in BindableChildren)
+        (child.Value as IRdBindable)?.Identify(identities, identities.Mix(id, child.Key));
+    }
+
+    public void Bind(Lifetime lifetime, IRdDynamic parent, string name)
+    {
+      myParent = parent;
+      Location = parent is RdBindableBase bindable ? bindable.Location + "." + name : name;
+      lifetime.OnTermination(() => myParent = null);
+      Init(lifetime);
+    }
+
+    protected virtual void Init(Lifetime lifetime)
+    {
+      foreach (var child in BindableChildren)
+        (child.Value as IRdBindable)?.Bind(lifetime, this, child.Key);
+    }
+
+    public virtual void Print(PrettyPrinter printer) => printer.Print($"{GetType().Name} `{Location}` ({RdId})");
+
+    public override string ToString()
+    {
+      var printer = new SingleLinePrettyPrinter();
+      Print(printer);
+      return printer.ToString();
+    }
+  }
+
+  /// <summary>A model of its own (an extension), registering its serializers with the protocol it is bound to.</summary>
+  public abstract class RdExtBase : RdBindableBase
+  {
+    protected abstract long SerializationHash { get; }
+    protected abstract Action<ISerializers> Register { get; }
+
+    protected override void Init(Lifetime lifetime)
+    {
+      Proto.Serializers.RegisterToplevelOnce(GetType(), Register);
+      base.Init(lifetime);
+    }
+  }
+
+  /// <summary>An entity that sends and receives messages under its id.</summary>
+  public abstract class RdReactiveBase : RdBindableBase, IRdWireable
+  {
+    public IScheduler WireScheduler => Proto?.Scheduler;
+
+    protected override void Init(Lifetime lifetime)
+    {
+      base.Init(lifetime);
+      Proto.Wire.Advise(lifetime, this);
+    }
+
+    public abstract void OnWireReceived(UnsafeReader reader);
+  }
+
+  public static class RdBindableEx
+  {
+    public static T WithId<T>(this T bindable, RdId id) where T : IRdBindable
+    {
+      bindable.RdId = id;
+      return bindable;
+    }
+  }
+
+  public static class PrintableEx
+  {
+    public static void PrintEx<T>(this T value, PrettyPrinter printer)
+    {
+      switch (value)
+      {
+        case null:
+          printer.Print("<null>");
+          break;
+        case IPrintable printable:
+          printable.Print(printer);
+          break;
+        case string text:
+          printer.Print("\"" + text + "\"");
+          break;
+        case System.Collections.IEnumerable items:
+          printer.Print("[");
+          var first = true;
+          foreach (var item in items)
+          {
+            if (!first) printer.Print(", ");
+            first = false;
+            item.PrintEx(printer);
+          }
+          printer.Print("]");
+          break;
+        default:
+          printer.Print(value.ToString());
+          break;
+      }
+    }
+  }
+}

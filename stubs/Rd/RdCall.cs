@@ -1,0 +1,179 @@
+// Stand-in for Rd calls (JetBrains.Rd.Tasks): the calling side sends a request under a new task id; the handling side
+// runs the handler set on its endpoint and sends the task's outcome back to that id.
+using System;
+using System.Threading.Tasks;
+using JetBrains.Lifetimes;
+using JetBrains.Rd.Base;
+using JetBrains.Serialization;
+
+namespace JetBrains.Rd.Tasks
+{
+  public interface IRdTask<T>
+  {
+    Task<T> AsTask();
+  }
+
+  public class RdTask<T> : IRdTask<T>
+  {
+    private readonly TaskCompletionSource<T> mySource =
+      new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public static RdTask<T> Successful(T value)
+    {
+      var task = new RdTask<T>();
+      task.mySource.SetResult(value);
+      return task;
+    }
+
+    public static RdTask<T> Faulted(Exception exception)
+    {
+      var task = new RdTask<T>();
+      task.mySource.SetException(exception);
+      return task;
+    }
+
+    internal TaskCompletionSource<T> Source => mySource;
+
+    public Task<T> AsTask() => mySource.Task;
+  }
+
+  public interface IRdCall<in TReq, TRes>
+  {
+    IRdTask<TRes> Start(TReq request);
+    TRes Sync(TReq request);
+  }
+
+  public interface IRdEndpoint<TReq, TRes>
+  {
+    void Set(Func<Lifetime, TReq, RdTask<TRes>> handler);
+  }
+
+  public class RdCall<TReq, TRes> : RdReactiveBase, IRdCall<TReq, TRes>, IRdEndpoint<TReq, TRes>
+  {
+    private static readonly TimeSpan ourSyncTimeout = TimeSpan.FromSeconds(10);
+
+    private const int Succeeded = 0, Cancelled = 1, Faulted = 2;
+
+    private readonly CtxReadDelegate<TReq> myReadRequest;
+    private readonly CtxWriteDelegate<TReq> myWriteRequest;
+    private readonly CtxReadDelegate<TRes> myReadResponse;
+    private readonly CtxWriteDelegate<TRes> myWriteResponse;
+    private Func<Lifetime, TReq, RdTask<TRes>> myHandler;
+    private Lifetime myBindLifetime;
+
+    public RdCall(CtxReadDelegate<TReq> readRequest, CtxWriteDelegate<TReq> writeRequest,
+      CtxReadDelegate<TRes> readResponse, CtxWriteDelegate<TRes> writeResponse)
+    {
+      myReadRequest = readRequest;
+      myWriteRequest = writeRequest;
+      myReadResponse = readResponse;
+      myWriteResponse = writeResponse;
+    }
+
+    public bool ValueCanBeNull { get; set; }
+
+    public static RdCall<TReq, TRes> Read(SerializationCtx ctx, UnsafeReader reader,
+      CtxReadDelegate<TReq> readRequest, CtxWriteDelegate<TReq> writeRequest,
+      CtxReadDelegate<TRes> readResponse, CtxWriteDelegate<TRes> writeResponse) =>
+      new RdCall<TReq, TRes>(readRequest, writeRequest, readResponse, writeResponse).WithId(RdId.Read(reader));
+
+    public static void Write(SerializationCtx ctx, UnsafeWriter writer, RdCall<TReq, TRes> value) =>
+      value.RdId.Write(writer);
+
+    protected override void Init(Lifetime lifetime)
+    {
+      myBindLifetime = lifetime;
+      base.Init(lifetime);
+    }
+
+    public void Set(Func<Lifetime, TReq, RdTask<TRes>> handler) => myHandler = handler;
+
+    public IRdTask<TRes> Start(TReq request)
+    {
+      var proto = Proto ?? throw new InvalidOperationException($"Call {this} is not bound");
+      var ctx = SerializationContext;
+      var task = new RdTask<TRes>();
+      var taskId = proto.Identities.Next(RdId);
+      var waiting = Lifetime.Define(myBindLifetime);
+      proto.Wire.Advise(waiting.Lifetime, new Response(taskId, reader =>
+      {
+        waiting.Terminate();
+        switch (reader.ReadInt())
+        {
+          case Succeeded:
+            task.Source.SetResult(myReadResponse(ctx, reader));
+            break;
+          case Cancelled:
+            task.Source.SetCanceled();
+            break;
+          default:
+            task.Source.SetException(new Exception(reader.ReadString()));
+            break;
+        }
+      }));
+      proto.Wire.Send(RdId, writer =>
+      {
+        taskId.Write(writer);
+        myWriteRequest(ctx, writer, request);
+      });
+      return task;
+    }
+
+    public TRes Sync(TReq request)
+    {
+      var task = Start(request).AsTask();
+      if (!((IAsyncResult) task).AsyncWaitHandle.WaitOne(ourSyncTimeout))
+        throw new TimeoutException($"No response to {this} in {ourSyncTimeout}");
+      return task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>A request: the task id, then the request value.</summary>
+    public override void OnWireReceived(UnsafeReader reader)
+    {
+      var proto = Proto;
+      var ctx = SerializationContext;
+      var taskId = RdId.Read(reader);
+      var request = myReadRequest(ctx, reader);
+      RdTask<TRes> result;
+      try
+      {
+        result = myHandler?.Invoke(myBindLifetime, request) ??
+                 throw new InvalidOperationException($"No handler is set for {this}");
+      }
+      catch (Exception e)
+      {
+        result = RdTask<TRes>.Faulted(e);
+      }
+      result.AsTask().ContinueWith(outcome => proto.Wire.Send(taskId, writer =>
+      {
+        if (outcome.IsCanceled) writer.Write(Cancelled);
+        else if (outcome.IsFaulted)
+        {
+          writer.Write(Faulted);
+          var error = outcome.Exception.GetBaseException();
+          writer.Write($"{error.GetType().Name}: {error.Message}");
+        }
+        else
+        {
+          writer.Write(Succeeded);
+          myWriteResponse(ctx, writer, outcome.Result);
+        }
+      }), TaskContinuationOptions.ExecuteSynchronously);
+    }
+
+    private sealed class Response : IRdWireable
+    {
+      private readonly Action<UnsafeReader> myOnResponse;
+
+      public Response(RdId id, Action<UnsafeReader> onResponse)
+      {
+        RdId = id;
+        myOnResponse = onResponse;
+      }
+
+      public RdId RdId { get; }
+      public Collections.Viewable.IScheduler WireScheduler => null;
+      public void OnWireReceived(UnsafeReader reader) => myOnResponse(reader);
+    }
+  }
+}
