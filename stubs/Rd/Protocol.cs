@@ -18,7 +18,6 @@ namespace JetBrains.Rd
 
   public interface IProtocol : IRdDynamic
   {
-    string Name { get; }
     ISerializers Serializers { get; }
     Identities Identities { get; }
     IScheduler Scheduler { get; }
@@ -112,7 +111,6 @@ namespace JetBrains.Rd.Impl
     public Protocol(string name, ISerializers serializers, Identities identities, IScheduler scheduler, IWire wire,
       Lifetime lifetime)
     {
-      Name = name;
       Serializers = serializers;
       Identities = identities;
       Scheduler = scheduler;
@@ -120,7 +118,6 @@ namespace JetBrains.Rd.Impl
       SerializationContext = new SerializationCtx(serializers);
     }
 
-    public string Name { get; }
     public ISerializers Serializers { get; }
     public Identities Identities { get; }
     public IScheduler Scheduler { get; }

@@ -39,7 +39,7 @@ namespace JetBrains.Rd.Impl
       }
 
       protected Lifetime Lifetime { get; }
-      public string Id { get; }
+      protected string Id { get; }
 
       public void Send(RdId id, Action<UnsafeWriter> writeMessage)
       {
@@ -105,9 +105,9 @@ namespace JetBrains.Rd.Impl
         {
           loop();
         }
-        catch (Exception e) when (Lifetime.IsNotAlive && (e is SocketException || e is ObjectDisposedException))
+        catch (Exception e)
         {
-          // closed with its lifetime
+          if (Lifetime.IsAlive) Log.GetLog(Id).Error(e, $"Wire {Id} stopped");
         }
       }) { Name = "SocketWire " + Id, IsBackground = true }.Start();
 

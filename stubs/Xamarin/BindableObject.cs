@@ -9,10 +9,8 @@ namespace Xamarin.Forms
   {
     public delegate void BindingPropertyChangedDelegate(BindableObject bindable, object oldValue, object newValue);
 
-    private BindableProperty(string propertyName, Type returnType, object defaultValue,
-      BindingPropertyChangedDelegate propertyChanged)
+    private BindableProperty(Type returnType, object defaultValue, BindingPropertyChangedDelegate propertyChanged)
     {
-      PropertyName = propertyName;
       ReturnType = returnType;
       DefaultValue = defaultValue;
       PropertyChanged = propertyChanged;
@@ -20,9 +18,8 @@ namespace Xamarin.Forms
 
     public static BindableProperty Create(string propertyName, Type returnType, Type declaringType,
       object defaultValue = null, BindingPropertyChangedDelegate propertyChanged = null) =>
-      new BindableProperty(propertyName, returnType, defaultValue, propertyChanged);
+      new BindableProperty(returnType, defaultValue, propertyChanged);
 
-    public string PropertyName { get; }
     public Type ReturnType { get; }
     public object DefaultValue { get; }
     internal BindingPropertyChangedDelegate PropertyChanged { get; }

@@ -15,10 +15,7 @@ namespace Xamarin.Forms
     public ResourceDictionary Resources { get; set; }
   }
 
-  public interface IResourceDictionary
-  {
-    bool TryGetValue(string key, out object value);
-  }
+  public interface IResourceDictionary { }
 
   public class ResourceDictionary : IResourceDictionary
   {
@@ -26,8 +23,6 @@ namespace Xamarin.Forms
 
     public void Add(string key, object value) => myValues.Add(key, value);
     public void Clear() => myValues.Clear();
-    public int Count => myValues.Count;
-    public bool TryGetValue(string key, out object value) => myValues.TryGetValue(key, out value);
   }
 
   public class VisualElement : BindableObject

@@ -57,9 +57,7 @@ namespace Xamarin.Forms.Xaml
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class XamlFilePathAttribute : Attribute
   {
-    public XamlFilePathAttribute(string filePath = "") { FilePath = filePath; }
-
-    public string FilePath { get; }
+    public XamlFilePathAttribute(string filePath = "") { }
   }
 
   public class XamlParseException : Exception
