@@ -1,17 +1,15 @@
-// Stand-in for JetBrains.Core.Unit: the one value of signals that carry none, and the helpers for such signals.
-using System;
+// Stand-in for JetBrains.Core.Unit: the one value of a call or signal that carries nothing, and firing such a signal.
 using JetBrains.Core;
-using JetBrains.Lifetimes;
 
 namespace JetBrains.Core
 {
-  public readonly struct Unit : IEquatable<Unit>
+  public sealed class Unit
   {
-    public static readonly Unit Instance = default;
+    public static readonly Unit Instance = new Unit();
 
-    public bool Equals(Unit other) => true;
-    public override bool Equals(object obj) => obj is Unit;
-    public override int GetHashCode() => 0;
+    private Unit() { }
+
+    public override string ToString() => "<unit>";
   }
 }
 
@@ -20,6 +18,5 @@ namespace JetBrains.Collections.Viewable
   public static class UnitSignalEx
   {
     public static void Fire(this ISignal<Unit> signal) => signal.Fire(Unit.Instance);
-    public static void Advise(this ISource<Unit> source, Lifetime lifetime, Action handler) => source.Advise(lifetime, _ => handler());
   }
 }

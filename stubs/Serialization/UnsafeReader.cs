@@ -1,6 +1,7 @@
 // Stand-in for JetBrains.Serialization.UnsafeReader: reads back, from raw memory, what UnsafeWriter wrote.
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace JetBrains.Serialization
 {
@@ -9,11 +10,25 @@ namespace JetBrains.Serialization
     private readonly byte* myData;
     private readonly int myLength;
     private int myPosition;
+    private GCHandle myPinned;
 
     public UnsafeReader(byte* data, int length)
     {
       myData = data;
       myLength = length;
+    }
+
+    /// <summary>Reads the bytes, kept pinned while the reader lives.</summary>
+    public UnsafeReader(byte[] data)
+    {
+      myPinned = GCHandle.Alloc(data, GCHandleType.Pinned);
+      myData = (byte*) myPinned.AddrOfPinnedObject();
+      myLength = data.Length;
+    }
+
+    ~UnsafeReader()
+    {
+      if (myPinned.IsAllocated) myPinned.Free();
     }
 
     /// <summary>Points at the next <paramref name="count"/> bytes and moves past them.</summary>
@@ -25,6 +40,7 @@ namespace JetBrains.Serialization
       return result;
     }
 
+    public bool ReadBool() => *ReadRaw(1) != 0;
     public int ReadInt() => *(int*) ReadRaw(sizeof(int));
     public uint ReadUInt() => *(uint*) ReadRaw(sizeof(uint));
     public long ReadLong() => *(long*) ReadRaw(sizeof(long));

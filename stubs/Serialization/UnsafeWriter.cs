@@ -15,6 +15,7 @@ namespace JetBrains.Serialization
       myStream.Write(bytes, 0, count);
     }
 
+    public void Write(bool value) => myStream.WriteByte(value ? (byte) 1 : (byte) 0);
     public void Write(int value) => Write((byte*) &value, sizeof(int));
     public void Write(uint value) => Write((byte*) &value, sizeof(uint));
     public void Write(long value) => Write((byte*) &value, sizeof(long));

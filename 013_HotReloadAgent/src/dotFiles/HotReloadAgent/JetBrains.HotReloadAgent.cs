@@ -227,7 +227,7 @@ namespace JetBrains.HotReloadAgent
 
     public static void Log(string message)
     {
-      Debugger.Log(1, Name, $"{message}\n");
+      System.Diagnostics.Debugger.Log(1, Name, $"{message}\n");
     }
   }
 
