@@ -15,6 +15,12 @@ namespace JetBrains.Collections.Viewable
     void Fire(T value);
   }
 
+  /// <summary>A value whose changes are advised; a new handler gets the current value first, if there is one.</summary>
+  public interface IViewableProperty<T> : ISource<T>
+  {
+    T Value { get; set; }
+  }
+
   public class Signal<T> : ISignal<T>
   {
     private readonly List<Action<T>> myHandlers = new List<Action<T>>();

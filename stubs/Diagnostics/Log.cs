@@ -29,6 +29,11 @@ namespace JetBrains.Diagnostics
       public void Error(Exception exception, string message) => Console.Error.WriteLine($"ERROR {message} {exception}");
     }
   }
+
+  public static class LogEx
+  {
+    public static void Error(this ILog log, string format, params object[] args) => log.Error(null, string.Format(format, args));
+  }
 }
 
 namespace JetBrains.Diagnostics.Internal

@@ -2,6 +2,7 @@
 // when its definition (or the parent it was defined in) is terminated.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace JetBrains.Lifetimes
 {
@@ -32,6 +33,9 @@ namespace JetBrains.Lifetimes
     }
 
     public Lifetime OnTermination(IDisposable disposable) => OnTermination(disposable.Dispose);
+
+    /// <summary>Canceled when the lifetime ends.</summary>
+    public static implicit operator CancellationToken(Lifetime lifetime) => lifetime.Definition.CancellationToken;
 
     public bool Equals(Lifetime other) => Definition == other.Definition;
     public override bool Equals(object obj) => obj is Lifetime other && Equals(other);
@@ -82,6 +86,24 @@ namespace JetBrains.Lifetimes
         }
       }
       action();
+    }
+
+    private CancellationTokenSource myCancellation;
+
+    internal CancellationToken CancellationToken
+    {
+      get
+      {
+        if (this == EternalDefinition) return CancellationToken.None;
+        lock (myActions)
+          if (myCancellation == null)
+          {
+            myCancellation = new CancellationTokenSource();
+            if (myTerminated) myCancellation.Cancel();
+            else myActions.Add(myCancellation.Cancel);
+          }
+        return myCancellation.Token;
+      }
     }
 
     public void Terminate()

@@ -1,21 +1,31 @@
 // Stand-in for JetBrains logging (JetBrains.Util.ILogger, JetBrains.Util.Logging.Logger, JetBrains.Diagnostics helpers):
-// a logger per category writes the messages at or above Logger.Level to the standard error.
+// a logger per category writes the messages at or above Logger.Level to the standard error and hands them to the
+// listeners attached for its category (a file listener, or the program's own).
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using JetBrains.Diagnostics;
+using JetBrains.Lifetimes;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 
 namespace JetBrains.Util
 {
-  public enum LoggingLevel { TRACE, VERBOSE, INFO, WARN, ERROR }
+  /// <summary>The more severe, the less.</summary>
+  public enum LoggingLevel { OFF, FATAL, ERROR, WARN, INFO, VERBOSE, TRACE }
 
-  public interface ILogger
+  public enum ExceptionOrigin { CompilerAndRuntime }
+
+  public interface ILogger : ILog
   {
     bool IsEnabled(LoggingLevel level);
     void Log(LoggingLevel level, string message, Exception exception = null);
   }
 
-  public static class LoggerEx
+  public static class ILoggerEx
   {
     public static bool IsTraceEnabled(this ILogger logger) => logger.IsEnabled(LoggingLevel.TRACE);
     public static void Trace(this ILogger logger, string message) => logger.Log(LoggingLevel.TRACE, message);
@@ -26,6 +36,8 @@ namespace JetBrains.Util
     public static void Info(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.INFO, string.Format(format, args));
     public static void Warn(this ILogger logger, string message) => logger.Log(LoggingLevel.WARN, message);
     public static void Warn(this ILogger logger, Exception exception, string message) => logger.Log(LoggingLevel.WARN, message, exception);
+    public static void Warn(this ILogger logger, Exception exception, ExceptionOrigin origin, string message) => logger.Log(LoggingLevel.WARN, $"{message} ({origin})", exception);
+    public static void Trace(this ILogger logger, Exception exception, string message) => logger.Log(LoggingLevel.TRACE, message, exception);
     public static void Error(this ILogger logger, string message) => logger.Log(LoggingLevel.ERROR, message);
     public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
 
@@ -42,6 +54,19 @@ namespace JetBrains.Util
         return default;
       }
     }
+
+    /// <summary>Runs the calculation and logs how long it took.</summary>
+    public static T DoCalculation<T>(this ILogger logger, string name, string comment, Func<T> calculation)
+    {
+      var stopwatch = Stopwatch.StartNew();
+      var result = calculation();
+      logger.Log(LoggingLevel.VERBOSE, $"{name}{(comment == null ? "" : " (" + comment + ")")} took {stopwatch.ElapsedMilliseconds} ms");
+      return result;
+    }
+
+    public static T DoCalculation<T>(this ILogger logger, string name, Func<T> calculation) => logger.DoCalculation(name, null, calculation);
+
+    public static IDisposable StopwatchCookie(this ILogger logger, string activity) => logger.Trace().StopwatchCookie(activity);
   }
 }
 
@@ -49,22 +74,105 @@ namespace JetBrains.Util.Logging
 {
   public static class Logger
   {
+    private static readonly List<KeyValuePair<string, ILogEventListener>> ourListeners = new List<KeyValuePair<string, ILogEventListener>>();
+
     public static LoggingLevel Level { get; set; } = LoggingLevel.WARN;
 
     public static ILogger GetLogger<T>() => GetLogger(typeof(T));
     public static ILogger GetLogger(Type type) => new CategoryLogger(type.FullName);
+
+    /// <summary>The listener gets the events of the categories that start with the given one, while the lifetime lasts.</summary>
+    public static void AttachListener<T>(Lifetime lifetime, Func<T> createListener, string category, string id) where T : ILogEventListener
+    {
+      var entry = new KeyValuePair<string, ILogEventListener>(category, createListener());
+      lock (ourListeners) ourListeners.Add(entry);
+      lifetime.OnTermination(() => { lock (ourListeners) ourListeners.Remove(entry); });
+    }
+
+    /// <summary>Runs the action; an exception it throws is logged, not thrown.</summary>
+    public static void Catch(Action action)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).Error(e);
+      }
+    }
 
     private sealed class CategoryLogger : ILogger
     {
       public CategoryLogger(string category) { Category = category; }
 
       public string Category { get; }
-      public bool IsEnabled(LoggingLevel level) => level >= Level;
+      public bool IsEnabled(LoggingLevel level) => level <= Level;
 
       public void Log(LoggingLevel level, string message, Exception exception = null)
       {
-        if (IsEnabled(level)) Console.Error.WriteLine($"{level} {Category}: {message}{(exception == null ? "" : " " + exception)}");
+        if (!IsEnabled(level)) return;
+        Console.Error.WriteLine($"{level} {Category}: {message}{(exception == null ? "" : " " + exception)}");
+        ILogEventListener[] listeners;
+        lock (ourListeners) listeners = ourListeners.Where(l => Category.StartsWith(l.Key)).Select(l => l.Value).ToArray();
+        foreach (var listener in listeners) listener.OnLogEvent(new LogEvent(Category, level, message, exception));
       }
+
+      public void Error(Exception exception, string message) => Log(LoggingLevel.ERROR, message ?? exception?.Message, exception);
+    }
+  }
+
+  public interface ILogEventListener
+  {
+    void OnLogEvent(LogEvent logEvent);
+  }
+
+  public sealed class LogEvent
+  {
+    public LogEvent(string category, LoggingLevel level, string message, Exception exception)
+    {
+      Category = category;
+      Level = level;
+      Message = message;
+      Exception = exception;
+    }
+
+    public string Category { get; }
+    public LoggingLevel Level { get; }
+    public string Message { get; }
+    public Exception Exception { get; }
+    public string FullMessage => Exception == null ? Message : Message + Environment.NewLine + Exception;
+  }
+
+  /// <summary>Appends each event as a line to the file the pattern names: {env.NAME}, {pname} and {date} are filled in.</summary>
+  public sealed class FileLogEventListener : ILogEventListener
+  {
+    private readonly string myPath;
+
+    public FileLogEventListener(string pathPattern, bool append)
+    {
+      myPath = pathPattern.Replace("{pname}", Process.GetCurrentProcess().ProcessName).Replace("{date}", DateTime.Now.ToString("yyyy-MM-dd"));
+      foreach (var variable in Environment.GetEnvironmentVariables().Keys.Cast<string>())
+        myPath = myPath.Replace("{env." + variable + "}", Environment.GetEnvironmentVariable(variable));
+      Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(myPath)));
+      if (!append) File.WriteAllText(myPath, "");
+    }
+
+    public void OnLogEvent(LogEvent logEvent)
+    {
+      lock (this) File.AppendAllText(myPath, $"{DateTime.Now:HH:mm:ss.fff} {logEvent.Level} {logEvent.Category}: {logEvent.FullMessage}{Environment.NewLine}");
+    }
+  }
+
+  /// <summary>Log configuration from a file: the level of its root element, as in &lt;configuration&gt;&lt;root level="INFO" /&gt;.</summary>
+  public sealed class LogManager
+  {
+    public static readonly LogManager Instance = new LogManager();
+
+    public void Initialize(FileSystemPath configPath)
+    {
+      var level = (string) XDocument.Load(configPath.FullPath).Root?.Element("root")?.Attribute("level");
+      if (Enum.TryParse(level, true, out LoggingLevel parsed)) Logger.Level = parsed;
     }
   }
 }

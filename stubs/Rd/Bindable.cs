@@ -84,6 +84,9 @@ namespace JetBrains.Rd.Base
   {
     public IScheduler WireScheduler => Proto?.Scheduler;
 
+    /// <summary>May be used from any thread: the stand-in never checks threads, so this changes nothing.</summary>
+    public bool Async { get; set; }
+
     protected override void Init(Lifetime lifetime)
     {
       base.Init(lifetime);
@@ -104,6 +107,13 @@ namespace JetBrains.Rd.Base
 
   public static class PrintableEx
   {
+    public static string PrintToString<T>(this T value)
+    {
+      var printer = new SingleLinePrettyPrinter();
+      value.PrintEx(printer);
+      return printer.ToString();
+    }
+
     public static void PrintEx<T>(this T value, PrettyPrinter printer)
     {
       switch (value)

@@ -31,6 +31,8 @@ namespace JetBrains.Rd.Impl
 {
   public class Serializers : ISerializers
   {
+    public static readonly CtxReadDelegate<bool> ReadBool = (ctx, reader) => reader.ReadBool();
+    public static readonly CtxWriteDelegate<bool> WriteBool = (ctx, writer, value) => writer.Write(value);
     public static readonly CtxReadDelegate<int> ReadInt = (ctx, reader) => reader.ReadInt();
     public static readonly CtxWriteDelegate<int> WriteInt = (ctx, writer, value) => writer.Write(value);
     public static readonly CtxReadDelegate<string> ReadString = (ctx, reader) => reader.ReadString();
@@ -116,6 +118,10 @@ namespace JetBrains.Rd.Impl
       writer.Write(value.Length);
       foreach (var item in value) inner(ctx, writer, item);
     };
+
+    public static CtxReadDelegate<List<T>> List<T>(CtxReadDelegate<T> inner) => (ctx, reader) => new List<T>(inner.Array()(ctx, reader));
+
+    public static CtxWriteDelegate<List<T>> List<T>(CtxWriteDelegate<T> inner) => (ctx, writer, value) => inner.Array()(ctx, writer, value.ToArray());
 
     /// <summary>Whether there is a value, then the value.</summary>
     public static CtxReadDelegate<T> NullableClass<T>(this CtxReadDelegate<T> inner) where T : class =>

@@ -1,5 +1,6 @@
-// Stand-in for the JetBrains.Util data structures the parts call: a list addressed by the index Add gives, and a small
-// list that lives on the stack.
+// Stand-in for the JetBrains.Util data structures the parts call: a list addressed by the index Add gives, a small
+// list that lives on the stack, and user data held under typed keys.
+using System;
 using System.Collections.Generic;
 
 namespace JetBrains.Util.DataStructures
@@ -35,5 +36,47 @@ namespace JetBrains.Util.dataStructures
 
     public void Add(T item) => (myItems ?? (myItems = new List<T>())).Add(item);
     public T[] ToArray() => myItems?.ToArray() ?? new T[0];
+  }
+}
+
+namespace JetBrains.Util
+{
+  public sealed class Key<T>
+  {
+    public Key(string name) { Name = name; }
+    public string Name { get; }
+    public override string ToString() => Name;
+  }
+
+  public interface IUserDataHolder
+  {
+    bool TryGetData<T>(Key<T> key, out T value);
+    void PutData<T>(Key<T> key, T value);
+  }
+
+  public class UserDataHolder : IUserDataHolder
+  {
+    private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
+
+    public bool TryGetData<T>(Key<T> key, out T value)
+    {
+      var found = myData.TryGetValue(key, out var data);
+      value = found ? (T) data : default;
+      return found;
+    }
+
+    public void PutData<T>(Key<T> key, T value) => myData[key] = value;
+  }
+
+  public static class UserDataHolderEx
+  {
+    /// <summary>The value under the key, made by the factory the first time; callers that race must not mind.</summary>
+    public static T GetOrCreateDataNoLock<T>(this IUserDataHolder holder, Key<T> key, Func<T> create)
+    {
+      if (holder.TryGetData(key, out var value)) return value;
+      value = create();
+      holder.PutData(key, value);
+      return value;
+    }
   }
 }

@@ -36,6 +36,9 @@ namespace JetBrains.Util
     public FileSystemPath MakeAbsoluteBasedOn(FileSystemPath directory) => directory.Combine(FullPath);
     public FileSystemPath Parent => Directory;
     public string ExtensionWithDot => Path.GetExtension(FullPath);
+    public string ExtensionNoDot => ExtensionWithDot.TrimStart('.');
+    public FileSystemPath AddSuffix(string suffix) => new FileSystemPath(FullPath + suffix);
+    public static FileSystemPath CreateByCanonicalPath(string path) => Parse(path);
     public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));
     public byte[] ReadAllBytes() => File.ReadAllBytes(FullPath);
     public Stream OpenFileForReading() => File.OpenRead(FullPath);

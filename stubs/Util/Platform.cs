@@ -13,6 +13,25 @@ namespace JetBrains.Util
   public static class PlatformUtil
   {
     public static bool IsRunningUnderWindows => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
+
+    public enum Platform { Unknown, Windows, MacOsX, Linux }
+
+    public static Platform RuntimePlatform =>
+      IsRunningUnderWindows ? Platform.Windows :
+      RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? Platform.MacOsX :
+      RuntimeInformation.IsOSPlatform(OSPlatform.Linux) ? Platform.Linux : Platform.Unknown;
+  }
+
+  /// <summary>The company's folders of the current user.</summary>
+  public static class CompanySpecificFolderLocations
+  {
+    public static FileSystemPath LocalAppdata =>
+      FileSystemPath.Parse(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create)) / "JetBrains";
+  }
+
+  public static class AssemblyEx
+  {
+    public static FileSystemPath GetPath(this System.Reflection.Assembly assembly) => FileSystemPath.Parse(assembly.Location);
   }
 
   public static partial class StringUtil

@@ -10,7 +10,7 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.EnvironmentAnalyzer
     {
       if (args.Any(x => x.Equals("/AttachDebugger::True", StringComparison.OrdinalIgnoreCase)))
       {
-        Debugger.Launch();
+        System.Diagnostics.Debugger.Launch();
       }
 
       var solutionPath = args.Single(x => x.StartsWith("/Path::", StringComparison.OrdinalIgnoreCase))
