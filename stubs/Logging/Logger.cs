@@ -14,7 +14,7 @@ using JetBrains.Util.Logging;
 
 namespace JetBrains.Util
 {
-  /// <summary>The more severe, the less.</summary>
+  /// <summary>From the most severe: a level enables itself and those before it.</summary>
   public enum LoggingLevel { OFF, FATAL, ERROR, WARN, INFO, VERBOSE, TRACE }
 
   public enum ExceptionOrigin { CompilerAndRuntime }

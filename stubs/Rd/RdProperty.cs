@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using JetBrains.Collections.Viewable;
 using JetBrains.Lifetimes;
 using JetBrains.Rd.Base;
-using JetBrains.Rd.Util;
 using JetBrains.Serialization;
 
 namespace JetBrains.Rd.Impl
@@ -56,13 +55,6 @@ namespace JetBrains.Rd.Impl
       myValue = value;
       myHasValue = true;
       myChange.Fire(value);
-    }
-
-    public override void Print(PrettyPrinter printer)
-    {
-      base.Print(printer);
-      printer.Print(" = ");
-      myValue.PrintEx(printer);
     }
   }
 }

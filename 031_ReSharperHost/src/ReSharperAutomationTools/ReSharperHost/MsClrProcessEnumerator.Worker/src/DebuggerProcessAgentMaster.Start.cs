@@ -42,7 +42,7 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
         while (myLifetime.IsAlive) model.LogError.Fire(await myLogChannel.ReceiveAsync());
       }, myLifetime);
 
-      WhenHeartBeatNotAlive(model, () =>
+      _ = WhenHeartBeatNotAlive(model, () =>
       {
         ILoggerEx.Info(myLogger, "The heartbeat has stopped");
         myDef.Terminate();
