@@ -1,11 +1,17 @@
-// Stand-in for the dotTrace common library's helpers (JetBrains.Common.Util): an optional value, a binary heap and the
-// short names of a CLR type name.
+// Stand-in for the dotTrace common library's helpers (JetBrains.Common.Util): a read-only list, an optional value, a
+// binary heap and the short names of a CLR type name.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace JetBrains.Common.Util
 {
+  public static class CollectionsEx
+  {
+    public static IReadOnlyList<T> ToReadonlyList<T>(this IEnumerable<T> items) => items.ToList();
+  }
+
   public readonly struct Maybe<T>
   {
     private readonly T myValue;

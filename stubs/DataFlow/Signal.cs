@@ -8,5 +8,6 @@ namespace JetBrains.DataFlow
   public class Signal<T> : Collections.Viewable.Signal<T>, ISignal<T>
   {
     public Signal(Lifetime lifetime, string id) { }
+    public Signal(string id) { }
   }
 }

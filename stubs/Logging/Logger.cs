@@ -9,6 +9,9 @@ namespace JetBrains.Util
 {
   public enum LoggingLevel { TRACE, VERBOSE, INFO, WARN, ERROR }
 
+  /// <summary>Where an exception comes from: the product's own fault, or the world outside it (files, processes).</summary>
+  public enum ExceptionOrigin { Other, OuterWorld }
+
   public interface ILogger
   {
     bool IsEnabled(LoggingLevel level);
@@ -25,8 +28,13 @@ namespace JetBrains.Util
     public static void Info(this ILogger logger, string message) => logger.Log(LoggingLevel.INFO, message);
     public static void Info(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.INFO, string.Format(format, args));
     public static void Warn(this ILogger logger, string message) => logger.Log(LoggingLevel.WARN, message);
+    public static void Warn(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.WARN, string.Format(format, args));
     public static void Warn(this ILogger logger, Exception exception, string message) => logger.Log(LoggingLevel.WARN, message, exception);
+    public static void Warn(this ILogger logger, Exception exception, ExceptionOrigin origin = ExceptionOrigin.Other, string comment = null) =>
+      logger.Log(LoggingLevel.WARN, $"{comment} ({origin})", exception);
     public static void Error(this ILogger logger, string message) => logger.Log(LoggingLevel.ERROR, message);
+    public static void Error(this ILogger logger, Exception exception, ExceptionOrigin origin, string comment) =>
+      logger.Log(LoggingLevel.ERROR, $"{comment} ({origin})", exception);
     public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
 
     /// <summary>Runs the function; an exception it throws is logged and gives the default value.</summary>
@@ -53,6 +61,19 @@ namespace JetBrains.Util.Logging
 
     public static ILogger GetLogger<T>() => GetLogger(typeof(T));
     public static ILogger GetLogger(Type type) => new CategoryLogger(type.FullName);
+
+    /// <summary>Runs the action; an exception it throws is logged.</summary>
+    public static void Catch(Action action)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).Error(e);
+      }
+    }
 
     private sealed class CategoryLogger : ILogger
     {

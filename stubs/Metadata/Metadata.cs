@@ -1,6 +1,7 @@
 // Stand-in for JetBrains.Metadata's assembly metadata reader and writer, as far as the debugger's Edit & Continue goes:
 // an assembly's metadata is kept per generation (the image's, then each applied delta's, read with
-// System.Reflection.Metadata); the writer writes them in turn and merges no tables.
+// System.Reflection.Metadata); the writer writes them in turn and merges no tables. The provider reads an assembly's
+// metadata from disk.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,8 @@ namespace JetBrains.Metadata.Access
 
     public MetadataToken(uint value) { Value = value; }
 
+    public static implicit operator MetadataToken(uint value) => new MetadataToken(value);
+
     public uint Value { get; }
     public bool Equals(MetadataToken other) => Value == other.Value;
     public override bool Equals(object obj) => obj is MetadataToken other && Equals(other);
@@ -34,6 +37,26 @@ namespace JetBrains.Metadata.Access
   {
     /// <summary>The metadata of each generation, the image's first.</summary>
     IReadOnlyList<byte[]> MetadataBlocks { get; }
+  }
+
+  public sealed class MethodProperties
+  {
+    public MethodProperties(string name, MetadataToken declaringType)
+    {
+      Name = name;
+      DeclaringType = declaringType;
+    }
+
+    public string Name { get; }
+    public MetadataToken DeclaringType { get; }
+  }
+
+  public sealed class TypeDefProperties
+  {
+    public TypeDefProperties(string fullName) { FullName = fullName; }
+
+    /// <summary>Namespace.Outer+Inner</summary>
+    public string FullName { get; }
   }
 }
 
@@ -93,6 +116,7 @@ namespace JetBrains.Metadata.Access.ILReader
         Generation = module.Generation;
         EncId = reader.GetGuid(module.GenerationId);
         EncBaseId = reader.GetGuid(module.BaseGenerationId);
+        Mvid = reader.GetGuid(module.Mvid);
       }
       MetadataBlocks = new[] { metadata };
     }
@@ -101,6 +125,24 @@ namespace JetBrains.Metadata.Access.ILReader
     public int Generation { get; }
     public Guid EncId { get; }
     public Guid EncBaseId { get; }
+    public Guid Mvid { get; }
+  }
+
+  /// <summary>Reads the metadata of assemblies on disk.</summary>
+  public sealed class ILReaderMetadataProvider
+  {
+    public static readonly ILReaderMetadataProvider Instance = new ILReaderMetadataProvider();
+
+    public ILReaderMetadataAccess GetFromFile(FileSystemPath path, Func<bool> isAlive)
+    {
+      using (var stream = path.OpenFileForReading())
+        return new ILReaderMetadataAccess(stream, path, path.FileModificationTimeUtc, isAlive);
+    }
+
+    /// <summary>Nothing to do: the metadata is read into memory and holds no file open.</summary>
+    public void DisposeMetadataAccess(IMetadataAccess metadataAccess)
+    {
+    }
   }
 }
 
@@ -176,8 +218,14 @@ namespace JetBrains.Metadata.Utils.PE
     public PEFile(StreamBinaryReader reader)
     {
       using (var peReader = new PEReader(reader.Stream, PEStreamOptions.LeaveOpen | PEStreamOptions.PrefetchEntireImage))
+      {
         MetadataHeader = peReader.GetMetadata().GetContent().ToArray();
+        Image = peReader.GetEntireImage().GetContent().ToArray();
+      }
     }
+
+    /// <summary>The whole image.</summary>
+    public byte[] Image { get; }
 
     /// <summary>The image's metadata, from its root header on.</summary>
     public byte[] MetadataHeader { get; }

@@ -8,7 +8,9 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
+using System.Reflection.Metadata.Ecma335;
 using System.Text;
+using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Utils.PE.Directories;
 using JetBrains.Util;
 
@@ -44,6 +46,70 @@ namespace JetBrains.Metadata.Debug
     }
 
     public MetadataReader Reader { get; }
+
+    /// <summary>The methods with their sequence points, by token.</summary>
+    public IReadOnlyList<MethodDebugInfo> Methods => Reader.MethodDebugInformation.Select(handle => new MethodDebugInfo(
+      new MetadataToken((uint)MetadataTokens.GetToken(handle.ToDefinitionHandle())),
+      Reader.GetMethodDebugInformation(handle).GetSequencePoints().Select(point => new SequencePoint(point.Offset,
+        MetadataTokens.GetRowNumber(point.Document), point.StartLine, point.StartColumn, point.EndLine, point.EndColumn)).ToList())).ToList();
+
+    /// <summary>The source documents, indexed by their row numbers.</summary>
+    public IReadOnlyList<DocumentDebugInfo> Documents => Reader.Documents.Select(handle =>
+    {
+      var document = Reader.GetDocument(handle);
+      return new DocumentDebugInfo(MetadataTokens.GetRowNumber(handle), Reader.GetString(document.Name), Reader.GetGuid(document.HashAlgorithm),
+        Reader.GetBlobBytes(document.Hash));
+    }).ToList();
+  }
+
+  /// <summary>Where an IL offset of a method lies in a source document; line 0xFEEFEE marks hidden code.</summary>
+  public readonly struct SequencePoint
+  {
+    public SequencePoint(int ilOffset, int documentIndex, int startLine, int startColumn, int endLine, int endColumn)
+    {
+      IlOffset = ilOffset;
+      DocumentIndex = documentIndex;
+      StartLine = startLine;
+      StartColumn = startColumn;
+      EndLine = endLine;
+      EndColumn = endColumn;
+    }
+
+    public int IlOffset { get; }
+    public int DocumentIndex { get; }
+    public int StartLine { get; }
+    public int StartColumn { get; }
+    public int EndLine { get; }
+    public int EndColumn { get; }
+    public bool IsHidden => StartLine == 0xFEEFEE;
+  }
+
+  public sealed class MethodDebugInfo
+  {
+    public MethodDebugInfo(MetadataToken token, IReadOnlyList<SequencePoint> sequencePoints)
+    {
+      Token = token;
+      SequencePoints = sequencePoints;
+    }
+
+    public MetadataToken Token { get; }
+    public IReadOnlyList<SequencePoint> SequencePoints { get; }
+  }
+
+  public sealed class DocumentDebugInfo
+  {
+    public DocumentDebugInfo(int index, string url, Guid checksumAlgorithmId, byte[] checksum)
+    {
+      Index = index;
+      URL = url;
+      ChecksumAlgorithmId = checksumAlgorithmId;
+      Checksum = checksum;
+    }
+
+    public int Index { get; }
+    public string URL { get; }
+    public Guid ChecksumAlgorithmId { get; }
+    public byte[] Checksum { get; }
   }
 }
 
@@ -64,8 +130,14 @@ namespace JetBrains.Metadata.Debug.Pdb
     public uint Stamp { get; }
   }
 
+  /// <summary>How much of a PDB to read; here all of it is read on demand.</summary>
+  public enum PdbParseLevel { Methods }
+
   public static class PdbReader
   {
+    /// <returns>null unless the file is a portable PDB</returns>
+    public static PdbFile ReadPdb(FileSystemPath pdbPath, PdbParseLevel level) => ReadPdb(pdbPath);
+
     /// <returns>null unless the file is a portable PDB</returns>
     public static PdbFile ReadPdb(FileSystemPath pdbPath)
     {

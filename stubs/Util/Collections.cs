@@ -34,6 +34,12 @@ namespace JetBrains.Util
       dictionary[key] = value;
       return value;
     }
+
+    public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TValue> create)
+    {
+      if (dictionary.TryGetValue(key, out var existing)) return existing;
+      return dictionary[key] = create();
+    }
   }
 
   public static class EmptyList<T>
@@ -116,5 +122,44 @@ namespace JetBrains.Util
     }
 
     public bool Remove(TKey key) => myTable.Remove(key);
+  }
+
+  /// <summary>Where a target is, or would be, in a list sorted by a key.</summary>
+  public readonly struct BinarySearchResult
+  {
+    private readonly int myNotAbove, myNotBelow;
+
+    public BinarySearchResult(int notAbove, int notBelow)
+    {
+      myNotAbove = notAbove;
+      myNotBelow = notBelow;
+    }
+
+    /// <summary>The last index whose key is not above the target, or -1.</summary>
+    public int NearestIndexNotAboveTargetOrMinus1 => myNotAbove;
+    /// <summary>The last index whose key is not above the target, or 0.</summary>
+    public int NearestIndexNotAboveTargetOrFirst => Math.Max(myNotAbove, 0);
+    /// <summary>The first index whose key is not below the target, or the count.</summary>
+    public int NearestIndexNotBelowTargetOrCount => myNotBelow;
+  }
+
+  public static class BinarySearchEx
+  {
+    public static BinarySearchResult BinarySearch<T, TKey>(this IList<T> list, TKey target, Func<T, TKey> key) where TKey : IComparable<TKey>
+    {
+      int FirstIndex(Func<int, bool> isAfter)
+      {
+        int low = 0, high = list.Count;
+        while (low < high)
+        {
+          var middle = (low + high) / 2;
+          if (isAfter(key(list[middle]).CompareTo(target))) high = middle;
+          else low = middle + 1;
+        }
+        return low;
+      }
+
+      return new BinarySearchResult(FirstIndex(comparison => comparison > 0) - 1, FirstIndex(comparison => comparison >= 0));
+    }
   }
 }

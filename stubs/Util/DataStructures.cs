@@ -1,5 +1,5 @@
-// Stand-in for the JetBrains.Util data structures the parts call: a list addressed by the index Add gives, and a small
-// list that lives on the stack.
+// Stand-in for the JetBrains.Util data structures the parts call: a list addressed by the index Add gives, a small
+// list that lives on the stack, and a hash map.
 using System.Collections.Generic;
 
 namespace JetBrains.Util.DataStructures
@@ -22,6 +22,11 @@ namespace JetBrains.Util.DataStructures
       get => myItems[index];
       set => myItems[index] = value;
     }
+  }
+
+  /// <summary>A hash map kept in chunks, for many entries; here a dictionary.</summary>
+  public class ChunkHashMap<TKey, TValue> : Dictionary<TKey, TValue>
+  {
   }
 }
 

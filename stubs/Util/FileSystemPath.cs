@@ -19,6 +19,7 @@ namespace JetBrains.Util
     public FileSystemPath Combine(string relativePath) => Parse(Path.Combine(FullPath, relativePath));
     public static FileSystemPath operator /(FileSystemPath path, RelativePath relativePath) => path.Combine(relativePath.Path);
     public bool ExistsFile => File.Exists(FullPath);
+    public DateTime FileModificationTimeUtc => File.GetLastWriteTimeUtc(FullPath);
     public bool ExistsDirectory => System.IO.Directory.Exists(FullPath);
 
     /// <summary>Empty for no path; a relative path stays relative. Off Windows `\` separates too.</summary>

@@ -1,6 +1,8 @@
 // Stand-in for the JetBrains.Util text helpers the parts call: text ranges, joining and hex text.
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 
 namespace JetBrains.Util
 {
@@ -21,5 +23,17 @@ namespace JetBrains.Util
   {
     public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
     public static string ToHexString(this byte[] bytes) => string.Concat(bytes.Select(b => b.ToString("X2")));
+
+    /// <summary>The items as the appender writes them, between separators.</summary>
+    public static string AggregateString<T>(this IEnumerable<T> items, string separator, Action<StringBuilder, T> appender)
+    {
+      var builder = new StringBuilder();
+      foreach (var item in items)
+      {
+        if (builder.Length > 0) builder.Append(separator);
+        appender(builder, item);
+      }
+      return builder.ToString();
+    }
   }
 }

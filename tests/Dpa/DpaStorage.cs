@@ -31,6 +31,7 @@ namespace Tests.Dpa
       Archive = new OutdaterArchiveStorage(lifetime, scope, ids);
     }
 
+    public Lifetime Lifetime => myLifetime.Lifetime;
     public StorageLocation Location { get; }
     public StringStorage Strings { get; }
     public ProcessesStorage Processes { get; }

@@ -11,7 +11,7 @@ using JetBrains.Metadata.Utils;
 using JetBrains.Metadata.Utils.PE;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
-using static DPA.Plugin.Implementation.ActualIssuesService;
+using DPA.Plugin.Implementation.ActualIssuesService;
 using MethodBodyHashesCalculator = JetBrains.Common.Util.Metadata.LowLevelMetadata.Hashes.MethodBodyHashesCalculator;
 using LowLevelMetadataWithoutCache = JetBrains.Common.Util.Metadata.LowLevelMetadata.LowLevelMetadataWithoutCache;
 

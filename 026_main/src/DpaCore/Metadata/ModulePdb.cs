@@ -7,6 +7,7 @@ using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Debug;
 using JetBrains.Metadata.Debug.Pdb;
 using JetBrains.Util;
+using SequencePoint = JetBrains.Metadata.Debug.SequencePoint;
 
 namespace DPA.Plugin.Metadata
 {

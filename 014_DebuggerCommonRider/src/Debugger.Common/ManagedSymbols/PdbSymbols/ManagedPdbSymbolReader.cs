@@ -11,6 +11,7 @@ using JetBrains.Metadata.Access;
 using JetBrains.Metadata.Debug;
 using JetBrains.Metadata.Utils.PE.Directories;
 using JetBrains.Util;
+using SequencePoint = System.Reflection.Metadata.SequencePoint;
 
 namespace Debugger.Common.ManagedSymbols.PdbSymbols;
 

@@ -1,6 +1,7 @@
 using DPA.Plugin.Dal;
 using DPA.Plugin.Model;
 using DPA.Plugin.Model.Id;
+using StackTrace = DPA.Plugin.Model.StackTrace;
 
 namespace DPA.Plugin.Implementation.SuspicionMatcherService
 {

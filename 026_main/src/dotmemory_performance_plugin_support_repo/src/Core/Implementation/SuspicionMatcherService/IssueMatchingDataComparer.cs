@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using DPA.Plugin.Dal;
 using DPA.Plugin.Model;
 using DPA.Plugin.Util;
+using StackTrace = DPA.Plugin.Model.StackTrace;
 
 namespace DPA.Plugin.Implementation.SuspicionMatcherService
 {

@@ -1,5 +1,5 @@
 using System;
-using DPA.Plugin.Dal;
+using MethodBodyHash = DPA.Plugin.Dal.MethodBodyHash;
 using DPA.Plugin.EtwStreamingDal;
 using DPA.Plugin.Metadata;
 using DPA.Plugin.Model;

@@ -1,0 +1,186 @@
+// Stand-in for the platform's observable collections and properties of JetBrains.DataFlow: a dictionary and a list that
+// tell their handlers each item added or removed, and a property that tells each change of its value.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using JetBrains.Collections.Viewable;
+using JetBrains.Lifetimes;
+using JetBrains.Util;
+using JetBrains.Util.Logging;
+
+namespace JetBrains.DataFlow
+{
+  /// <summary>A signal without a value.</summary>
+  public interface ISimpleSignal
+  {
+  }
+
+  public sealed class AddRemoveEventArgs<T>
+  {
+    public AddRemoveEventArgs(AddRemove action, T value)
+    {
+      Action = action;
+      Value = value;
+    }
+
+    public AddRemove Action { get; }
+    public T Value { get; }
+  }
+
+  public interface IReadonlyCollectionEvents<T> : IEnumerable<T>
+  {
+    ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
+  }
+
+  public interface ICollectionEvents<T> : IReadonlyCollectionEvents<T>, ICollection<T>
+  {
+  }
+
+  public interface IDictionaryEvents<TKey, TValue> : IDictionary<TKey, TValue>
+  {
+    ISignal<AddRemoveEventArgs<KeyValuePair<TKey, TValue>>> AddRemove { get; }
+  }
+
+  /// <summary>A collection whose changes are told to the handlers of AddRemove, after they are made.</summary>
+  public abstract class CollectionEvents<T, TCollection> : IReadonlyCollectionEvents<T> where TCollection : ICollection<T>, new()
+  {
+    protected readonly TCollection Items = new TCollection();
+
+    public ISignal<AddRemoveEventArgs<T>> AddRemove { get; } = new Signal<AddRemoveEventArgs<T>>("AddRemove");
+
+    /// <summary>Whether an exception of a handler is logged rather than thrown to the one who changed the collection.</summary>
+    public bool SuppressItemErrors { get; set; }
+
+    public int Count => Items.Count;
+    public bool IsReadOnly => false;
+
+    public void Add(T item)
+    {
+      Items.Add(item);
+      Fire(Collections.Viewable.AddRemove.Add, item);
+    }
+
+    public bool Remove(T item)
+    {
+      if (!Items.Remove(item)) return false;
+      Fire(Collections.Viewable.AddRemove.Remove, item);
+      return true;
+    }
+
+    public void Clear()
+    {
+      foreach (var item in new List<T>(Items)) Remove(item);
+    }
+
+    public bool Contains(T item) => Items.Contains(item);
+    public void CopyTo(T[] array, int arrayIndex) => Items.CopyTo(array, arrayIndex);
+    public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+    private void Fire(AddRemove action, T item)
+    {
+      try
+      {
+        AddRemove.Fire(new AddRemoveEventArgs<T>(action, item));
+      }
+      catch (Exception e) when (SuppressItemErrors)
+      {
+        Logger.GetLogger(GetType()).Error(e);
+      }
+    }
+  }
+
+  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  {
+    public ListEvents(Lifetime lifetime, string id) { }
+  }
+
+  public class DictionaryEvents<TKey, TValue> : CollectionEvents<KeyValuePair<TKey, TValue>, Dictionary<TKey, TValue>>, IDictionaryEvents<TKey, TValue>
+  {
+    public DictionaryEvents(Lifetime lifetime, string id) { }
+
+    public ICollection<TKey> Keys => Items.Keys;
+    public ICollection<TValue> Values => Items.Values;
+    public bool ContainsKey(TKey key) => Items.ContainsKey(key);
+    public bool TryGetValue(TKey key, out TValue value) => Items.TryGetValue(key, out value);
+    public void Add(TKey key, TValue value) => Add(new KeyValuePair<TKey, TValue>(key, value));
+    public bool Remove(TKey key) => Items.TryGetValue(key, out var value) && Remove(new KeyValuePair<TKey, TValue>(key, value));
+
+    /// <summary>Setting a key's value removes the pair it was in.</summary>
+    public TValue this[TKey key]
+    {
+      get => Items[key];
+      set
+      {
+        Remove(key);
+        Add(key, value);
+      }
+    }
+  }
+
+  public static class CollectionEventsEx
+  {
+    /// <summary>Calls the handler for each item there and each added later, with a lifetime that ends when the item is removed.</summary>
+    public static void ForEachItem<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler)
+    {
+      var itemLifetimes = new Dictionary<T, LifetimeDefinition>();
+      collection.AddRemove.Advise(lifetime, args =>
+      {
+        if (args.Action == AddRemove.Add)
+          handler((itemLifetimes[args.Value] = Lifetime.Define(lifetime)).Lifetime, args.Value);
+        else if (itemLifetimes.TryGetValue(args.Value, out var itemLifetime) && itemLifetimes.Remove(args.Value))
+          itemLifetime.Terminate();
+      });
+      foreach (var item in new List<T>(collection))
+        handler((itemLifetimes[item] = Lifetime.Define(lifetime)).Lifetime, item);
+    }
+
+    public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
+      signal.Advise(lifetime, args =>
+      {
+        if (args.Action == AddRemove.Add) handler(args);
+      });
+  }
+
+  public sealed class PropertyChangedEventArgs<T>
+  {
+    public PropertyChangedEventArgs(T old, T @new)
+    {
+      Old = old;
+      New = @new;
+    }
+
+    public T Old { get; }
+    public T New { get; }
+    public bool HasNew => true;
+    /// <summary>Whether the event only tells a new handler the value there already: never here, a handler hears changes only.</summary>
+    public bool IsAcknowledging => false;
+  }
+
+  public interface IProperty<T>
+  {
+    T Value { get; set; }
+    ISignal<PropertyChangedEventArgs<T>> Change { get; }
+  }
+
+  public class Property<T> : IProperty<T>
+  {
+    private T myValue;
+
+    public Property(Lifetime lifetime, string id) { }
+
+    public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
+
+    public T Value
+    {
+      get => myValue;
+      set
+      {
+        if (EqualityComparer<T>.Default.Equals(myValue, value)) return;
+        var old = myValue;
+        myValue = value;
+        Change.Fire(new PropertyChangedEventArgs<T>(old, value));
+      }
+    }
+  }
+}
