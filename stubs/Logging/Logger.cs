@@ -17,7 +17,9 @@ namespace JetBrains.Util
   /// <summary>From the most severe: a level enables itself and those before it.</summary>
   public enum LoggingLevel { OFF, FATAL, ERROR, WARN, INFO, VERBOSE, TRACE }
 
-  public enum ExceptionOrigin { CompilerAndRuntime }
+  /// <summary>Where an exception comes from: the product's own fault, the world outside it (files, processes), or the
+  /// compiler and runtime.</summary>
+  public enum ExceptionOrigin { Other, OuterWorld, CompilerAndRuntime }
 
   public interface ILogger : ILog
   {
@@ -35,10 +37,14 @@ namespace JetBrains.Util
     public static void Info(this ILogger logger, string message) => logger.Log(LoggingLevel.INFO, message);
     public static void Info(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.INFO, string.Format(format, args));
     public static void Warn(this ILogger logger, string message) => logger.Log(LoggingLevel.WARN, message);
+    public static void Warn(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.WARN, string.Format(format, args));
     public static void Warn(this ILogger logger, Exception exception, string message) => logger.Log(LoggingLevel.WARN, message, exception);
-    public static void Warn(this ILogger logger, Exception exception, ExceptionOrigin origin, string message) => logger.Log(LoggingLevel.WARN, $"{message} ({origin})", exception);
+    public static void Warn(this ILogger logger, Exception exception, ExceptionOrigin origin = ExceptionOrigin.Other, string comment = null) =>
+      logger.Log(LoggingLevel.WARN, $"{comment} ({origin})", exception);
     public static void Trace(this ILogger logger, Exception exception, string message) => logger.Log(LoggingLevel.TRACE, message, exception);
     public static void Error(this ILogger logger, string message) => logger.Log(LoggingLevel.ERROR, message);
+    public static void Error(this ILogger logger, Exception exception, ExceptionOrigin origin, string comment) =>
+      logger.Log(LoggingLevel.ERROR, $"{comment} ({origin})", exception);
     public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
 
     /// <summary>Runs the function; an exception it throws is logged and gives the default value.</summary>
@@ -89,7 +95,7 @@ namespace JetBrains.Util.Logging
       lifetime.OnTermination(() => { lock (ourListeners) ourListeners.Remove(entry); });
     }
 
-    /// <summary>Runs the action; an exception it throws is logged, not thrown.</summary>
+    /// <summary>Runs the action; an exception it throws is logged.</summary>
     public static void Catch(Action action)
     {
       try

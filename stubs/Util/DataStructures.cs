@@ -1,5 +1,5 @@
 // Stand-in for the JetBrains.Util data structures the parts call: a list addressed by the index Add gives, a small
-// list that lives on the stack, and user data held under typed keys.
+// list that lives on the stack, a hash map, and user data held under typed keys.
 using System;
 using System.Collections.Generic;
 
@@ -23,6 +23,11 @@ namespace JetBrains.Util.DataStructures
       get => myItems[index];
       set => myItems[index] = value;
     }
+  }
+
+  /// <summary>A hash map kept in chunks, for many entries; here a dictionary.</summary>
+  public class ChunkHashMap<TKey, TValue> : Dictionary<TKey, TValue>
+  {
   }
 }
 
