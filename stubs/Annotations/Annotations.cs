@@ -16,18 +16,11 @@ namespace JetBrains.Annotations
   public sealed class PublicAPIAttribute : Attribute { }
 
   [AttributeUsage(AttributeTargets.All)]
-  public sealed class ThreadUnsafeAttribute : Attribute { }
-
-  [AttributeUsage(AttributeTargets.All)]
   public sealed class UsedImplicitlyAttribute : Attribute { }
-
-  [AttributeUsage(AttributeTargets.Class | AttributeTargets.Parameter | AttributeTargets.GenericParameter)]
-  public sealed class MeansImplicitUseAttribute : Attribute { }
 
   [AttributeUsage(AttributeTargets.Constructor | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Delegate)]
   public sealed class StringFormatMethodAttribute : Attribute
   {
-    public StringFormatMethodAttribute(string formatParameterName) { FormatParameterName = formatParameterName; }
-    public string FormatParameterName { get; }
+    public StringFormatMethodAttribute(string formatParameterName) { }
   }
 }

@@ -5,7 +5,6 @@ namespace JetBrains.Application.UI.Actions
 {
   public sealed class ActionPresentation
   {
-    public string Text { get; set; }
   }
 
   public delegate bool DelegateUpdate();
@@ -21,16 +20,9 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class ActionAttribute : Attribute
   {
-    public ActionAttribute(string text) : this("", text) { }
-
-    public ActionAttribute(string actionId, string text)
-    {
-      ActionId = actionId;
-      Text = text;
-    }
+    public ActionAttribute(string actionId, string text) { ActionId = actionId; }
 
     public string ActionId { get; }
-    public string Text { get; }
 
     /// <summary>The explicit id, else the class name without its "Action" suffix.</summary>
     public static string GetId(Type actionType)

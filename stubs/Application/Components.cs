@@ -102,8 +102,6 @@ namespace JetBrains.Application.Components
     public T GetComponent<T>() where T : class =>
       (T) TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`");
 
-    public IEnumerable<T> GetComponents<T>() => ResolveAll(typeof(T)).Cast<T>();
-
     public object TryResolve(Type type)
     {
       var candidates = myInstances.Keys.Concat(myTypes).Distinct().Where(type.IsAssignableFrom).ToList();

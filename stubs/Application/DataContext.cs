@@ -5,9 +5,7 @@ namespace JetBrains.Application.DataContext
 {
   public sealed class DataConstant<T> where T : class
   {
-    public DataConstant(string name) { Name = name; }
-
-    public string Name { get; }
+    public DataConstant(string name) { }
   }
 
   public interface IDataContext

@@ -36,13 +36,11 @@ namespace JetBrains.Application.BuildScript.Application
     public ProductNameAndVersionArtifact(string companyName, string companyNameLegal, string productName, JetSemanticVersion version)
     {
       CompanyName = companyName;
-      CompanyNameLegal = companyNameLegal;
       ProductName = productName;
       Version = version;
     }
 
     public string CompanyName { get; }
-    public string CompanyNameLegal { get; }
     public string ProductName { get; }
     public JetSemanticVersion Version { get; }
   }
@@ -66,18 +64,16 @@ namespace JetBrains.Application.BuildScript.Compile
 
 namespace JetBrains.Application.BuildScript.Install.Launcher
 {
-  public enum LauncherSubsystem { Console, Windows }
+  public enum LauncherSubsystem { Console }
 
   public sealed class LauncherConfig
   {
     public LauncherConfig(ProcessorArchitecture architecture, LauncherSubsystem subsystem = LauncherSubsystem.Console)
     {
       Architecture = architecture;
-      Subsystem = subsystem;
     }
 
     public ProcessorArchitecture Architecture { get; }
-    public LauncherSubsystem Subsystem { get; }
 
     /// <summary>What the launcher of this architecture adds to the product name: nothing for any CPU.</summary>
     public string GetDefaultExeFileSuffix() =>
@@ -131,14 +127,13 @@ namespace JetBrains.Application.BuildScript.Install.Launcher
     {
       public SubplatformName Subplatform { get; private set; }
       public LauncherConfig[] Configurations { get; private set; } = new LauncherConfig[0];
-      public string AppIcon { get; private set; }
       public LauncherCommandLineBuilder CommandLine { get; private set; } = new LauncherCommandLineBuilder();
       public ProductNameAndVersionArtifact Product { get; private set; }
 
       public StuffingParams WithSubplatform(SubplatformName subplatform) => With(p => p.Subplatform = subplatform);
       public StuffingParams WithConfigurations(params LauncherConfig[] configurations) => With(p => p.Configurations = configurations);
       /// <summary>Shown by Windows only: the appended resources carry no icon.</summary>
-      public StuffingParams WithAppIcon(string icon) => With(p => p.AppIcon = icon);
+      public StuffingParams WithAppIcon(string icon) => this;
       public StuffingParams WithCommandLine(LauncherCommandLineBuilder commandLine) => With(p => p.CommandLine = commandLine);
       public StuffingParams WithProduct(ProductNameAndVersionArtifact product) => With(p => p.Product = product);
 

@@ -113,24 +113,10 @@ namespace JetBrains.Application.BuildScript.Compile
     public LibraryLicenseEntry(string ownerPackage, string libraryName, string projectUrl, JetSemanticVersion version, string licenseUrl,
       string licenseName, string copyright, List<string> authors)
     {
-      OwnerPackage = ownerPackage;
       LibraryName = libraryName;
-      ProjectUrl = projectUrl;
-      Version = version;
-      LicenseUrl = licenseUrl;
-      LicenseName = licenseName;
-      Copyright = copyright;
-      Authors = authors;
     }
 
-    public string OwnerPackage { get; }
     public string LibraryName { get; }
-    public string ProjectUrl { get; }
-    public JetSemanticVersion Version { get; }
-    public string LicenseUrl { get; }
-    public string LicenseName { get; }
-    public string Copyright { get; }
-    public List<string> Authors { get; }
   }
 
   /// <summary>The license of a third-party library that a subplatform ships, with the files it covers.</summary>
@@ -151,15 +137,6 @@ namespace JetBrains.Application.BuildScript.Compile
   /// <summary>A file the build packs into a subplatform's package.</summary>
   public sealed class SubplatformFileForPackaging
   {
-    public SubplatformFileForPackaging(SubplatformName subplatformName, ImmutableFileItem file, PackageFileRole role)
-    {
-      SubplatformName = subplatformName;
-      File = file;
-      Role = role;
-    }
-
-    public SubplatformName SubplatformName { get; }
-    public ImmutableFileItem File { get; }
-    public PackageFileRole Role { get; }
+    public SubplatformFileForPackaging(SubplatformName subplatformName, ImmutableFileItem file, PackageFileRole role) { }
   }
 }

@@ -2,8 +2,7 @@
 // and each change of it, the controllers that set it, and pipes made of them. Everything is told on the thread that
 // sets the value.
 using System;
-using System.Collections.Generic;
-using JetBrains.Collections.Viewable;
+using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
 
@@ -67,28 +66,15 @@ namespace JetBrains.Common.Util.DataPipes
     public static void SubscribeSafe<T>(this IDataProvider<T> provider, Lifetime lifetime, Action<T> handler) =>
       provider.Subscribe(lifetime, value => JetBrains.Util.Logging.Logger.Catch(() => handler(value)));
 
-    private sealed class DataController<T> : IAsyncDataController<T>
+    /// <summary>The platform's property (JetBrains.DataFlow), told to a subscriber at once and then at each change.</summary>
+    private sealed class DataController<T> : Property<T>, IAsyncDataController<T>
     {
-      private readonly Signal<T> myChanged = new Signal<T>();
-      private T myValue;
-
-      public DataController(T value) { myValue = value; }
-
-      public T Value
-      {
-        get => myValue;
-        set
-        {
-          if (EqualityComparer<T>.Default.Equals(myValue, value)) return;
-          myValue = value;
-          myChanged.Fire(value);
-        }
-      }
+      public DataController(T value) : base(Lifetime.Eternal, null) { Value = value; }
 
       public void Subscribe(Lifetime lifetime, Action<T> handler)
       {
-        handler(myValue);
-        myChanged.Advise(lifetime, handler);
+        handler(Value);
+        Change.Advise(lifetime, args => handler(args.New));
       }
     }
 

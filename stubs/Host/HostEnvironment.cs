@@ -38,7 +38,6 @@ namespace JetBrains.Host
 
     public ZoneSet Zones { get; }
     public ComponentContainer Shell { get; }
-    public ISolution Solution => mySolution;
 
     public ISolution OpenSolution(string path)
     {

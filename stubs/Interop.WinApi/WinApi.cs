@@ -8,8 +8,7 @@ namespace JetBrains.Interop.WinApi
   {
     PROCESSOR_ARCHITECTURE_INTEL = 0,
     PROCESSOR_ARCHITECTURE_MSIL = 8,
-    PROCESSOR_ARCHITECTURE_AMD64 = 9,
-    PROCESSOR_ARCHITECTURE_ARM64 = 12
+    PROCESSOR_ARCHITECTURE_AMD64 = 9
   }
 
   public static unsafe class Kernel32Dll

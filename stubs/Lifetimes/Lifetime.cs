@@ -19,7 +19,6 @@ namespace JetBrains.Lifetimes
 
     public bool IsAlive => Definition.IsAlive;
     public bool IsNotAlive => !IsAlive;
-    public bool IsEternal => Definition == LifetimeDefinition.EternalDefinition;
 
     public static LifetimeDefinition Define(Lifetime parent, string id = null) => new LifetimeDefinition(parent, id);
     public static LifetimeDefinition Define() => new LifetimeDefinition(Eternal);
@@ -40,8 +39,6 @@ namespace JetBrains.Lifetimes
     public bool Equals(Lifetime other) => Definition == other.Definition;
     public override bool Equals(object obj) => obj is Lifetime other && Equals(other);
     public override int GetHashCode() => Definition.GetHashCode();
-    public static bool operator ==(Lifetime a, Lifetime b) => a.Equals(b);
-    public static bool operator !=(Lifetime a, Lifetime b) => !a.Equals(b);
     public override string ToString() => "Lifetime `" + Definition.Id + "`";
   }
 

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Reflection.Metadata;
 using AssemblyNameInfo = JetBrains.Metadata.Utils.AssemblyNameInfo;
 using System.Reflection.PortableExecutable;
@@ -198,9 +197,6 @@ namespace JetBrains.Metadata.Utils
 {
   public sealed class AssemblyNameInfo
   {
-    public AssemblyNameInfo(AssemblyName name) { Name = name; }
-    public AssemblyName Name { get; }
-    public override string ToString() => Name.FullName;
   }
 }
 

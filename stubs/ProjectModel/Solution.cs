@@ -15,17 +15,14 @@ namespace JetBrains.ProjectModel
 
   public interface ISolution
   {
-    string Name { get; }
     FileSystemPath SolutionFilePath { get; }
     FileSystemPath SolutionDirectory { get; }
     IEnumerable<IProject> GetAllProjects();
     T GetComponent<T>() where T : class;
-    IEnumerable<T> GetComponents<T>();
   }
 
   public interface IProject
   {
-    FileSystemPath ProjectFileLocation { get; }
     IEnumerable<IProjectFile> GetAllProjectFiles();
   }
 
@@ -62,12 +59,10 @@ namespace JetBrains.ProjectModel
     }
 
     public ComponentContainer Container { get; }
-    public string Name => Path.GetFileNameWithoutExtension(SolutionFilePath.FullPath);
     public FileSystemPath SolutionFilePath { get; }
     public FileSystemPath SolutionDirectory => SolutionFilePath.Directory;
     public IEnumerable<IProject> GetAllProjects() => myProjects;
     public T GetComponent<T>() where T : class => Container.GetComponent<T>();
-    public IEnumerable<T> GetComponents<T>() => Container.GetComponents<T>();
 
     private sealed class Project : IProject
     {
@@ -75,7 +70,6 @@ namespace JetBrains.ProjectModel
 
       public Project(FileSystemPath projectFileLocation)
       {
-        ProjectFileLocation = projectFileLocation;
         var folder = projectFileLocation.Directory.FullPath;
         myFiles = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
           .Where(file => !IsOutput(folder, file) && file != projectFileLocation.FullPath)
@@ -83,7 +77,6 @@ namespace JetBrains.ProjectModel
           .ToList();
       }
 
-      public FileSystemPath ProjectFileLocation { get; }
       public IEnumerable<IProjectFile> GetAllProjectFiles() => myFiles;
 
       private static bool IsOutput(string folder, string file)

@@ -44,7 +44,7 @@ namespace JetBrains.Util
 
   public static class EmptyList<T>
   {
-    public static readonly IReadOnlyList<T> Instance = new T[0];
+    public static readonly IReadOnlyList<T> Instance = EmptyArray<T>.Instance;
   }
 
   public static class EnumerableEx

@@ -1,4 +1,4 @@
-// Stand-in for JetBrains.Util platform helpers: the OS, strings, paths (symlinks resolved by the OS) and native libraries.
+// Stand-in for JetBrains.Util platform helpers: the OS, paths (symlinks resolved by the OS) and native libraries.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -32,22 +32,6 @@ namespace JetBrains.Util
   public static class AssemblyEx
   {
     public static FileSystemPath GetPath(this System.Reflection.Assembly assembly) => FileSystemPath.Parse(assembly.Location);
-  }
-
-  public static partial class StringUtil
-  {
-    public static bool IsNullOrWhitespace(string s) => string.IsNullOrWhiteSpace(s);
-
-    /// <summary>The same on every platform and run (FNV-1a), of the invariant lower case unless case sensitive.</summary>
-    public static int GetPlatformIndependentHashCode(this string s, bool caseSensitive)
-    {
-      unchecked
-      {
-        var hash = (int)2166136261;
-        foreach (var c in caseSensitive ? s : s.ToLowerInvariant()) hash = (hash ^ c) * 16777619;
-        return hash;
-      }
-    }
   }
 
   public static class Lazy

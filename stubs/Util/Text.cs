@@ -1,4 +1,5 @@
-// Stand-in for the JetBrains.Util text helpers the parts call: text ranges, joining and hex text.
+// Stand-in for the JetBrains.Util text helpers the parts call: text ranges, joining, hex text and platform-independent
+// string hashes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,8 +20,21 @@ namespace JetBrains.Util
     public int Length => EndOffset - StartOffset;
   }
 
-  public static partial class StringUtil
+  public static class StringUtil
   {
+    public static bool IsNullOrWhitespace(string s) => string.IsNullOrWhiteSpace(s);
+
+    /// <summary>The same on every platform and run (FNV-1a), of the invariant lower case unless case sensitive.</summary>
+    public static int GetPlatformIndependentHashCode(this string s, bool caseSensitive)
+    {
+      unchecked
+      {
+        var hash = (int)2166136261;
+        foreach (var c in caseSensitive ? s : s.ToLowerInvariant()) hash = (hash ^ c) * 16777619;
+        return hash;
+      }
+    }
+
     public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
     public static string[] SplitByNewLine(this string text) => text.Split(new[] { "\r\n", "\n", "\r" }, System.StringSplitOptions.None);
     public static string ToHexString(this byte[] bytes) => string.Concat(bytes.Select(b => b.ToString("X2")));
