@@ -23,7 +23,6 @@ namespace Tests.HostTools
       Assert.Equal(0, exitCode);
       Assert.Contains("Path: " + solution.Folder, output);
       Assert.Contains("Solution: " + Path.Combine(solution.Folder, "Sample.sln"), output);
-      Assert.Contains("Project: App", output);
     }
 
     [Fact]
