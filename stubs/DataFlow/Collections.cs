@@ -144,8 +144,13 @@ namespace JetBrains.DataFlow
 
   public sealed class PropertyChangedEventArgs<T>
   {
-    public PropertyChangedEventArgs(T old, T @new) { New = @new; }
+    public PropertyChangedEventArgs(T old, T @new)
+    {
+      Old = old;
+      New = @new;
+    }
 
+    public T Old { get; }
     public T New { get; }
     public bool HasNew => true;
     /// <summary>Whether the event only tells a new handler the value there already: never here, a handler hears changes only.</summary>

@@ -43,7 +43,34 @@ namespace JetBrains.Util
     public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));
     public byte[] ReadAllBytes() => File.ReadAllBytes(FullPath);
     public Stream OpenFileForReading() => File.OpenRead(FullPath);
-    public FileSystemPath[] GetChildFiles() => Array.ConvertAll(System.IO.Directory.GetFiles(FullPath), Parse);
+    public FileSystemPath[] GetChildFiles(string pattern = "*", PathSearchFlags flags = PathSearchFlags.None) =>
+      ExistsDirectory ? Array.ConvertAll(System.IO.Directory.GetFiles(FullPath, pattern), Parse) : new FileSystemPath[0];
+    public FileSystemPath[] GetChildDirectories(string pattern) =>
+      ExistsDirectory ? Array.ConvertAll(System.IO.Directory.GetDirectories(FullPath, pattern), Parse) : new FileSystemPath[0];
+    public string NameWithoutExtension => Path.GetFileNameWithoutExtension(FullPath);
+    public long GetFileLength() => new FileInfo(FullPath).Length;
+    public DateTime FileLastAccessedTimeUtc => File.GetLastAccessTimeUtc(FullPath);
+    /// <summary>The file's times, or null when there is no file.</summary>
+    public FileSystemPathInfo Info => ExistsFile ? new FileSystemPathInfo(File.GetCreationTimeUtc(FullPath), File.GetLastWriteTimeUtc(FullPath)) : null;
+    public FileSystemPath GetRootDir() => Parse(Path.GetPathRoot(FullPath));
+    public System.Collections.Generic.IEnumerable<FileSystemPath> GetParentDirectories()
+    {
+      for (var directory = Directory; !directory.IsEmpty && directory != this; directory = directory.Directory == directory ? Empty : directory.Directory)
+        yield return directory;
+    }
+    public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
+    /// <summary>Deletes the file, or the folder with all it holds.</summary>
+    public void Delete()
+    {
+      if (ExistsDirectory) System.IO.Directory.Delete(FullPath, true);
+      else File.Delete(FullPath);
+    }
+    public Stream OpenStream(FileMode mode, FileAccess access) => File.Open(FullPath, mode, access);
+    public Stream OpenFileForAppend() => new FileStream(FullPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+    public void WriteStream(Action<Stream> write)
+    {
+      using (var stream = File.Create(FullPath)) write(stream);
+    }
     public static FileSystemPath operator /(FileSystemPath path, string relativePath) => path.Combine(relativePath);
     public static bool operator ==(FileSystemPath left, FileSystemPath right) => Equals(left, right);
     public static bool operator !=(FileSystemPath left, FileSystemPath right) => !Equals(left, right);
@@ -52,5 +79,39 @@ namespace JetBrains.Util
     public override bool Equals(object obj) => Equals(obj as FileSystemPath);
     public override int GetHashCode() => FullPath.GetHashCode();
     public override string ToString() => FullPath;
+  }
+
+  public enum PathSearchFlags { None }
+
+  public sealed class FileSystemPathInfo
+  {
+    public FileSystemPathInfo(DateTime creationTimeUtc, DateTime modificationTimeUtc)
+    {
+      CreationTimeUtc = creationTimeUtc;
+      ModificationTimeUtc = modificationTimeUtc;
+    }
+
+    public DateTime CreationTimeUtc { get; }
+    public DateTime ModificationTimeUtc { get; }
+  }
+
+  public static class FileSystemDefinition
+  {
+    /// <summary>Creates an empty file of a new name (the prefix, a random part, the extension) in the folder.</summary>
+    public static FileSystemPath CreateTemporaryFile(FileSystemPath folder, string extension, string prefix)
+    {
+      while (true)
+      {
+        var path = folder.Combine(prefix + Guid.NewGuid().ToString("N").Substring(0, 8) + extension);
+        try
+        {
+          new FileStream(path.FullPath, FileMode.CreateNew).Dispose();
+          return path;
+        }
+        catch (IOException) when (path.ExistsFile)
+        {
+        }
+      }
+    }
   }
 }

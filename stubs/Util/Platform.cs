@@ -43,6 +43,9 @@ namespace JetBrains.Util
   {
     public static bool IsNullOrEmpty(this FileSystemPath path) => path == null || path.IsEmpty;
     public static bool IsValidAndExistFile(this FileSystemPath path) => !path.IsNullOrEmpty() && path.IsValidOnCurrentOS && path.ExistsFile;
+    public static bool IsValidAndExistDirectory(this FileSystemPath path) => !path.IsNullOrEmpty() && path.IsValidOnCurrentOS && path.ExistsDirectory;
+    public static FileSystemPath Combine(Environment.SpecialFolder folder, string relativePath) => FileSystemPath.Parse(Environment.GetFolderPath(folder)).Combine(relativePath);
+    public static void Delete(FileSystemPath path) => path.Delete();
   }
 
   public sealed class FileSystemPathFullNameComparer : IEqualityComparer<FileSystemPath>

@@ -1,0 +1,304 @@
+// Stand-in for the dotTrace profiler host's API (JetBrains.Profiler.Profile, .Host, .Identities, JetBrains.ProfilingInstance):
+// a profiling run reports the cores that connect (one per profiled process, with the state of its measuring), their
+// alerts and snapshots, and its end, to the viewers that subscribe before it starts; result handlers take these reports
+// one by one. The run itself is MeasureProfilingInstance (Core/).
+using System;
+using System.Collections.Generic;
+using JetBrains.Application;
+using JetBrains.DataFlow;
+using JetBrains.Interop.WinApi;
+using JetBrains.Lifetimes;
+using JetBrains.Profiler.Host;
+using JetBrains.Profiler.Identities;
+using JetBrains.Profiler.Profile;
+using JetBrains.Util;
+
+namespace JetBrains.Interop.WinApi
+{
+  public enum HResults
+  {
+    S_OK = 0,
+    /// <summary>The runtime cannot hand its start to the profiler (no diagnostic port that it connects to).</summary>
+    COR_PRF_RUNTIME_TOO_OLD_FOR_DEFERRAL = unchecked((int) 0x80131387),
+  }
+}
+
+namespace JetBrains.Profiler.Identities
+{
+  public sealed class CoreIdentity : IEquatable<CoreIdentity>
+  {
+    public CoreIdentity(Guid coreGuid, Guid processGuid)
+    {
+      CoreGuid = coreGuid;
+      ProcessGuid = processGuid;
+    }
+
+    public Guid CoreGuid { get; }
+    public Guid ProcessGuid { get; }
+
+    public string ToLog() => "core " + CoreGuid + " of process " + ProcessGuid;
+
+    public bool Equals(CoreIdentity other) => other != null && CoreGuid == other.CoreGuid && ProcessGuid == other.ProcessGuid;
+    public override bool Equals(object obj) => Equals(obj as CoreIdentity);
+    public override int GetHashCode() => CoreGuid.GetHashCode() ^ ProcessGuid.GetHashCode();
+  }
+}
+
+namespace JetBrains.Profiler.Host
+{
+  public enum InstructionSet { X86, X64, ARM64 }
+
+  public enum RuntimeType { Unknown, CLR, CoreCLR, Silverlight, Mono }
+
+  public sealed class RuntimeInfo
+  {
+    public RuntimeInfo(RuntimeType type, Version version)
+    {
+      Type = type;
+      Version = version;
+    }
+
+    public RuntimeType Type { get; }
+    public Version Version { get; }
+  }
+
+  public sealed class ProfileeProcessInfo
+  {
+    public int ProcessId { get; set; }
+    public string Executable { get; set; }
+    public string CommandLine { get; set; }
+    public string UserName { get; set; }
+    public InstructionSet InstructionSet { get; set; }
+    public RuntimeInfo Runtime { get; set; }
+  }
+}
+
+namespace JetBrains.Profiler.Profile
+{
+  public enum MeasureCoreHostProfileStates
+  {
+    NOT_INITALIZED = 0,
+    /// <summary>Connected, not measuring.</summary>
+    StateRunning = 1, CORE_READY = StateRunning,
+    StateRunningMeasuring = 2, CAPTURING = StateRunningMeasuring,
+    StateRunningToCompleteMeasuring = 3,
+    StateRunningToDropMeasuring = 4,
+    StateFinishing = 5,
+    StateDisconnected = 6, CORE_ERROR = StateDisconnected,
+  }
+
+  public enum StartProgressFinish { StartSession, Progress, FinishSession }
+
+  /// <summary>A step of a core's long operation: writing a snapshot, from its start to its finish.</summary>
+  public sealed class OperationEventArgs
+  {
+    public OperationEventArgs(StartProgressFinish action, double progress)
+    {
+      Action = action;
+      Progress = progress;
+    }
+
+    public StartProgressFinish Action { get; }
+    public double Progress { get; }
+  }
+
+  public sealed class AlertEventArgs
+  {
+    public AlertEventArgs(string message, HResults hResult)
+    {
+      Message = message;
+      HResult = hResult;
+    }
+
+    public string Message { get; }
+    public HResults HResult { get; }
+  }
+
+  public sealed class SnapshotDoneEventArgs
+  {
+    public SnapshotDoneEventArgs(FileSystemPath indexFile) { IndexFile = indexFile; }
+
+    public FileSystemPath IndexFile { get; }
+  }
+
+  public sealed class LogDoneEventArgs
+  {
+  }
+
+  /// <summary>The exit code of the profiled application, once it has ended.</summary>
+  public delegate int? ExitCodeGetter();
+
+  /// <summary>The profiler core in one profiled process.</summary>
+  public interface ICoreHostProfile
+  {
+    CoreIdentity CoreIdentity { get; }
+    ProfileeProcessInfo ProfileeProcessInfo { get; }
+    ISignal<OperationEventArgs> Operation { get; }
+    ISignal<AlertEventArgs> Alert { get; }
+    ISignal<SnapshotDoneEventArgs> SnapshotDone { get; }
+  }
+
+  public interface IMeasureCoreHostProfile : ICoreHostProfile
+  {
+    IProperty<MeasureCoreHostProfileStates> MeasureState { get; }
+  }
+
+  /// <summary>What a profiling run reports: its cores while they are connected, the host's alerts, its end.</summary>
+  public interface IHostProfileSubscription
+  {
+    IReadonlyCollectionEvents<ICoreHostProfile> Connections { get; }
+    ISignal<AlertEventArgs> HostAlert { get; }
+    ISignal<ExitCodeGetter> ProfilingFinished { get; }
+  }
+
+  /// <summary>Told of a profiling run before it starts, with the run's lifetime.</summary>
+  public interface ICustomProfilingViewer
+  {
+    void BeforeProfilingStarted(Lifetime profilerLifetime, IHostProfileSubscription hostProfileSubscription);
+  }
+
+  /// <summary>The user interface of the profiler host.</summary>
+  public interface IHostUI
+  {
+  }
+
+  public sealed class MessageInfo
+  {
+    public MessageInfo(AlertEventArgs args)
+    {
+      Message = args.Message;
+      HResult = args.HResult;
+    }
+
+    public MessageInfo(AlertEventArgs args, int processId, string executable) : this(args)
+    {
+      ProcessId = processId;
+      Executable = executable;
+    }
+
+    public string Message { get; set; }
+    public HResults HResult { get; }
+    public int ProcessId { get; }
+    public string Executable { get; }
+  }
+
+  /// <summary>Keeps the messages of a profiling run.</summary>
+  public interface ILogKeeper
+  {
+    event Action<MessageInfo> MessageAdded;
+    void AddMessage(MessageInfo message);
+  }
+}
+
+namespace JetBrains.Profiler.Launcher
+{
+  public sealed class NoHostUI : IHostUI
+  {
+    public static readonly IHostUI Instance = new NoHostUI();
+  }
+}
+
+namespace JetBrains.ProfilingInstance
+{
+  public interface IProfilerResultsHandler
+  {
+    void OnHostAlert(AlertEventArgs args);
+    void OnCoreAlert(AlertEventArgs args, int processId, string executable);
+    void OnCoreConnected(CoreIdentity coreIdentity, ProfileeProcessInfo profileeProcessInfo);
+    void OnLogDone(LogDoneEventArgs args, ProfileeProcessInfo processInfo);
+    void OnSnapshotDone(SnapshotDoneEventArgs args, ProfileeProcessInfo processInfo);
+    void OnProfilingFinished(ExitCodeGetter exitCodeGetter);
+  }
+
+  /// <summary>The hosts that profile: this machine, or a remote agent. Only this machine profiles here.</summary>
+  public interface IHostManager
+  {
+  }
+
+  [ShellComponent]
+  public class HostManager : IHostManager
+  {
+  }
+
+  public interface IMeasureProfilingInstance
+  {
+    /// <summary>Ends every profiled process.</summary>
+    void KillAllCores();
+  }
+
+  /// <summary>Changes the alerts of a run before the handlers get them.</summary>
+  public interface IResultsHandlersModifier
+  {
+    AlertEventArgs Modify(AlertEventArgs args);
+  }
+
+  /// <summary>Gives the alerts of the HRESULTs it knows its own text.</summary>
+  public class ResultsHandlersModifierBase : IResultsHandlersModifier
+  {
+    private readonly Dictionary<HResults, string> myMessages;
+
+    public ResultsHandlersModifierBase(Dictionary<HResults, string> messages) { myMessages = messages; }
+
+    public AlertEventArgs Modify(AlertEventArgs args) =>
+      myMessages.TryGetValue(args.HResult, out var message) ? new AlertEventArgs(message, args.HResult) : args;
+  }
+
+  /// <summary>Handles alerts by the two functions given.</summary>
+  public class DelegateResultHandler : IProfilerResultsHandler
+  {
+    private readonly Action<AlertEventArgs> myOnHostAlert;
+    private readonly Action<AlertEventArgs, int, string> myOnCoreAlert;
+
+    public DelegateResultHandler(Action<AlertEventArgs> onHostAlert, Action<AlertEventArgs, int, string> onCoreAlert)
+    {
+      myOnHostAlert = onHostAlert;
+      myOnCoreAlert = onCoreAlert;
+    }
+
+    public void OnHostAlert(AlertEventArgs args) => myOnHostAlert(args);
+    public void OnCoreAlert(AlertEventArgs args, int processId, string executable) => myOnCoreAlert(args, processId, executable);
+    public void OnCoreConnected(CoreIdentity coreIdentity, ProfileeProcessInfo profileeProcessInfo) { }
+    public void OnLogDone(LogDoneEventArgs args, ProfileeProcessInfo processInfo) { }
+    public void OnSnapshotDone(SnapshotDoneEventArgs args, ProfileeProcessInfo processInfo) { }
+    public void OnProfilingFinished(ExitCodeGetter exitCodeGetter) { }
+  }
+
+  /// <summary>A viewer that hands what the run reports to the handlers added, each for its lifetime, alerts changed by
+  /// the modifier.</summary>
+  public class ProfilerResultsHandlersCollection : ICustomProfilingViewer
+  {
+    private readonly IResultsHandlersModifier myModifier;
+    private readonly List<IProfilerResultsHandler> myHandlers = new List<IProfilerResultsHandler>();
+
+    public ProfilerResultsHandlersCollection(Application.Threading.IThreading threading, IResultsHandlersModifier modifier)
+    {
+      myModifier = modifier;
+    }
+
+    public void AddProfilerResultsHandler(Lifetime lifetime, IProfilerResultsHandler handler)
+    {
+      lock (myHandlers) myHandlers.Add(handler);
+      lifetime.OnTermination(() => { lock (myHandlers) myHandlers.Remove(handler); });
+    }
+
+    public void BeforeProfilingStarted(Lifetime profilerLifetime, IHostProfileSubscription subscription)
+    {
+      subscription.HostAlert.Advise(profilerLifetime, args => ForEach(handler => handler.OnHostAlert(myModifier.Modify(args))));
+      subscription.Connections.ForEachItem(profilerLifetime, (coreLifetime, core) =>
+      {
+        var info = core.ProfileeProcessInfo;
+        ForEach(handler => handler.OnCoreConnected(core.CoreIdentity, info));
+        core.Alert.Advise(coreLifetime, args => ForEach(handler => handler.OnCoreAlert(myModifier.Modify(args), info.ProcessId, info.Executable)));
+        core.SnapshotDone.Advise(coreLifetime, args => ForEach(handler => handler.OnSnapshotDone(args, info)));
+      });
+      subscription.ProfilingFinished.Advise(profilerLifetime, getter => ForEach(handler => handler.OnProfilingFinished(getter)));
+    }
+
+    private void ForEach(Action<IProfilerResultsHandler> action)
+    {
+      IProfilerResultsHandler[] handlers;
+      lock (myHandlers) handlers = myHandlers.ToArray();
+      foreach (var handler in handlers) action(handler);
+    }
+  }
+}
