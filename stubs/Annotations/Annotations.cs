@@ -23,4 +23,8 @@ namespace JetBrains.Annotations
   {
     public StringFormatMethodAttribute(string formatParameterName) { }
   }
+
+  /// <summary>The class is not safe to use from several threads at once.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class ThreadUnsafeAttribute : Attribute { }
 }

@@ -93,6 +93,24 @@ namespace JetBrains.DataFlow
   public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
   {
     public ListEvents(Lifetime lifetime, string id) { }
+
+    public ListEvents<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
+    public void Add(T item, StandardPreconditions.ReadonlyToken token) => Add(item);
+    public bool Remove(T item, StandardPreconditions.ReadonlyToken token) => Remove(item);
+  }
+
+  public class CollectionEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  {
+    public CollectionEvents(Lifetime lifetime, string id) { }
+  }
+
+  public static class StandardPreconditions
+  {
+    /// <summary>What the owner of a collection or property made read-only for others changes it with.</summary>
+    public sealed class ReadonlyToken
+    {
+      public ReadonlyToken(string name) { }
+    }
   }
 
   public class DictionaryEvents<TKey, TValue> : CollectionEvents<KeyValuePair<TKey, TValue>, Dictionary<TKey, TValue>>, IDictionaryEvents<TKey, TValue>
@@ -135,6 +153,14 @@ namespace JetBrains.DataFlow
         handler((itemLifetimes[item] = Lifetime.Define(lifetime)).Lifetime, item);
     }
 
+    /// <summary>As ForEachItem; the handler is called on the thread that changes the collection.</summary>
+    public static void ForEachItemFreeThreaded<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
+      collection.ForEachItem(lifetime, handler);
+
+    /// <summary>Advises the handler; an exception it throws is logged.</summary>
+    public static void AdviseHandleException<T>(this ISignal<T> signal, Lifetime lifetime, Action<T> handler) =>
+      signal.Advise(lifetime, value => Logger.Catch(() => handler(value)));
+
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       signal.Advise(lifetime, args =>
       {
@@ -169,6 +195,10 @@ namespace JetBrains.DataFlow
 
     public Property(Lifetime lifetime, string id) { }
 
+    public Property(string id, T value) { myValue = value; }
+
+    public Property<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
+
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
 
     public T Value
@@ -182,5 +212,12 @@ namespace JetBrains.DataFlow
         Change.Fire(new PropertyChangedEventArgs<T>(old, value));
       }
     }
+  }
+
+  public static class PropertyEx
+  {
+    /// <summary>Sets the value of a property made read-only, with its token.</summary>
+    public static void SetValue<T>(this IProperty<T> property, T value, StandardPreconditions.ReadonlyToken token) => property.Value = value;
+    public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
   }
 }

@@ -14,6 +14,18 @@ namespace JetBrains.Common.Util.DataPipes
     void Subscribe(Lifetime lifetime, Action<T> handler);
   }
 
+  public interface IDataController<T> : IDataProvider<T>
+  {
+    T Value { get; set; }
+    /// <summary>Tells the subscribers the value again, changed in place.</summary>
+    void RaiseChanged();
+  }
+
+  /// <summary>Tells its subscribers that something changed.</summary>
+  public interface IDataSignal : IDataProvider<object>
+  {
+  }
+
   public interface IAsyncDataProvider<out T> : IDataProvider<T>
   {
   }
@@ -31,6 +43,20 @@ namespace JetBrains.Common.Util.DataPipes
   public static class DataProviders
   {
     public static AsyncDataControllerGroup CreateAsyncGroup() => new AsyncDataControllerGroup();
+
+    public static IDataController<T> Create<T>(T value) => new DataController<T>(value);
+
+    /// <summary>The value (a collection changed in place), told anew at each RaiseChanged.</summary>
+    public static IDataController<T> AsDataController<T>(this T value) => new DataController<T>(value);
+
+    public static IDataProvider<TResult> Transform<T, TResult>(this IDataProvider<T> provider, Func<T, TResult> transform) =>
+      new Pipe<TResult>((lifetime, handler) => provider.Subscribe(lifetime, value => handler(transform(value))));
+
+    public static IDataProvider<T> ToDataProvider<T>(this IProperty<T> property) => new Pipe<T>((lifetime, handler) =>
+    {
+      handler(property.Value);
+      property.Change.Advise(lifetime, args => handler(args.New));
+    });
 
     public static IAsyncDataController<T> CreateAsync<T>(T value, AsyncDataControllerGroup group = null) => new DataController<T>(value);
 
@@ -67,14 +93,19 @@ namespace JetBrains.Common.Util.DataPipes
       provider.Subscribe(lifetime, value => JetBrains.Util.Logging.Logger.Catch(() => handler(value)));
 
     /// <summary>The platform's property (JetBrains.DataFlow), told to a subscriber at once and then at each change.</summary>
-    private sealed class DataController<T> : Property<T>, IAsyncDataController<T>
+    private sealed class DataController<T> : Property<T>, IAsyncDataController<T>, IDataController<T>
     {
+      private readonly Signal<T> myRaised = new Signal<T>("RaiseChanged");
+
       public DataController(T value) : base(Lifetime.Eternal, null) { Value = value; }
+
+      public void RaiseChanged() => myRaised.Fire(Value);
 
       public void Subscribe(Lifetime lifetime, Action<T> handler)
       {
         handler(Value);
         Change.Advise(lifetime, args => handler(args.New));
+        myRaised.Advise(lifetime, handler);
       }
     }
 

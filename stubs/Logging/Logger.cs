@@ -48,6 +48,44 @@ namespace JetBrains.Util
     public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
 
     /// <summary>Runs the function; an exception it throws is logged and gives the default value.</summary>
+    public static void LogMessage(this ILogger logger, LoggingLevel level, string format, params object[] args) =>
+      logger.Log(level, args.Length == 0 ? format : format.Contains("{") ? string.Format(format, args) : format + " " + string.Join(" ", args));
+    public static void LogException(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.ERROR, exception.Message, exception);
+    /// <summary>Logs the exception as a warning: the user is not told.</summary>
+    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.WARN, exception.Message, exception);
+
+    public static void CatchSilent(this ILogger logger, Action action) => logger.CatchSilent(() =>
+    {
+      action();
+      return 0;
+    });
+
+    public static T CatchSilent<T>(this ILogger logger, Func<T> func)
+    {
+      try
+      {
+        return func();
+      }
+      catch (Exception e)
+      {
+        logger.LogExceptionSilently(e);
+        return default(T);
+      }
+    }
+
+    /// <summary>Runs the action; an exception it throws is only traced.</summary>
+    public static void CatchIgnore(this ILogger logger, Action action)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        logger.Log(LoggingLevel.TRACE, e.Message, e);
+      }
+    }
+
     public static T Catch<T>(this ILogger logger, Func<T> func)
     {
       try
@@ -107,6 +145,25 @@ namespace JetBrains.Util.Logging
         GetLogger(typeof(Logger)).Error(e);
       }
     }
+
+    /// <summary>The function's value, or the default when it throws (logged).</summary>
+    public static T CatchSilent<T>(Func<T> func, T defaultValue)
+    {
+      try
+      {
+        return func();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).LogExceptionSilently(e);
+        return defaultValue;
+      }
+    }
+
+    public static void LogMessage(string format, params object[] args) => LogMessage(LoggingLevel.INFO, format, args);
+    public static void LogMessage(LoggingLevel level, string format, params object[] args) => GetLogger(typeof(Logger)).LogMessage(level, format, args);
+    public static void LogException(Exception exception) => GetLogger(typeof(Logger)).LogException(exception);
+    public static void LogExceptionSilently(Exception exception) => GetLogger(typeof(Logger)).LogExceptionSilently(exception);
 
     private sealed class CategoryLogger : ILogger
     {

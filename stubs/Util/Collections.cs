@@ -27,6 +27,13 @@ namespace JetBrains.Util
     public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, T item) => Enumerable.Concat(items, new[] { item });
 
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
+    public static IList<T> AsIList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
+    public static T[] ToArray<T>(IEnumerable<T> items) => items.ToArray();
+
+    public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+    {
+      foreach (var item in items) action(item);
+    }
 
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
     {
@@ -163,5 +170,32 @@ namespace JetBrains.Util
 
       return new BinarySearchResult(FirstIndex(comparison => comparison > 0) - 1, FirstIndex(comparison => comparison >= 0));
     }
+  }
+
+  /// <summary>A list equal to another of equal items in the same order.</summary>
+  public class EquatableList<T> : List<T>, IEquatable<EquatableList<T>>
+  {
+    public EquatableList(IEnumerable<T> items) : base(items) { }
+
+    public bool Equals(EquatableList<T> other) => other != null && this.SequenceEqual(other);
+    public override bool Equals(object obj) => Equals(obj as EquatableList<T>);
+    public override int GetHashCode() => this.Aggregate(17, (hash, item) => hash * 31 + (item?.GetHashCode() ?? 0));
+  }
+
+  public struct Pair<TFirst, TSecond>
+  {
+    public Pair(TFirst first, TSecond second)
+    {
+      First = first;
+      Second = second;
+    }
+
+    public TFirst First { get; }
+    public TSecond Second { get; }
+  }
+
+  public static class Pair
+  {
+    public static Pair<TFirst, TSecond> Of<TFirst, TSecond>(TFirst first, TSecond second) => new Pair<TFirst, TSecond>(first, second);
   }
 }

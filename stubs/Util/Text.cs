@@ -22,7 +22,13 @@ namespace JetBrains.Util
 
   public static class StringUtil
   {
-    public static bool IsNullOrWhitespace(string s) => string.IsNullOrWhiteSpace(s);
+    public static bool IsNullOrWhitespace(this string s) => string.IsNullOrWhiteSpace(s);
+    public static bool IsNullOrEmpty(string s) => string.IsNullOrEmpty(s);
+
+    /// <summary>The enum member of that name (its case ignored), or null.</summary>
+    public static T? ToEnum<T>(this string s) where T : struct => Enum.TryParse(s, true, out T value) ? value : (T?) null;
+
+    public static string AggregateString<T>(this IEnumerable<T> items, Action<StringBuilder, T> appender) => items.AggregateString("", appender);
 
     /// <summary>The same on every platform and run (FNV-1a), of the invariant lower case unless case sensitive.</summary>
     public static int GetPlatformIndependentHashCode(this string s, bool caseSensitive)
@@ -50,5 +56,44 @@ namespace JetBrains.Util
       }
       return builder.ToString();
     }
+  }
+}
+
+namespace JetBrains.Util.Extension
+{
+  public static class StringEx
+  {
+    public static string FormatEx(this string format, params object[] args) => string.Format(format, args);
+  }
+}
+
+namespace JetBrains.Util.Special
+{
+  public static class ObjectEx
+  {
+    /// <summary>The value, after the action has been done with it.</summary>
+    public static T With<T>(this T value, Action<T> action)
+    {
+      action(value);
+      return value;
+    }
+  }
+}
+
+namespace JetBrains.Util
+{
+  public static class XmlUtil
+  {
+    public static System.Collections.Generic.IEnumerable<System.Xml.XmlElement> SelectElements(this System.Xml.XmlNode node, string xpath) =>
+      node.SelectNodes(xpath)?.OfType<System.Xml.XmlElement>() ?? Enumerable.Empty<System.Xml.XmlElement>();
+
+    public static System.Xml.XmlElement SelectSingleElement(this System.Xml.XmlNode node, string xpath) => node.SelectSingleNode(xpath) as System.Xml.XmlElement;
+  }
+
+  /// <summary>Messages to the user: written to the standard error, there being no window to show them in.</summary>
+  public static class MessageBox
+  {
+    public static void ShowExclamation(string message, string caption) => Console.Error.WriteLine(caption + ": " + message);
+    public static void ShowError(string message, string caption) => Console.Error.WriteLine(caption + ": " + message);
   }
 }
