@@ -7,6 +7,8 @@ using JetBrains.Threading;
 
 namespace JetBrains.Application.Threading
 {
+  public interface IThreading { }
+
   public interface IShellLocks
   {
     TaskHost Tasks { get; }

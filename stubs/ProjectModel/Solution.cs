@@ -102,4 +102,11 @@ namespace JetBrains.ProjectModel.DataContext
     public static readonly JetBrains.Application.DataContext.DataConstant<ISolution> SOLUTION =
       new JetBrains.Application.DataContext.DataConstant<ISolution>("SOLUTION");
   }
+
+  public static class SolutionDataContextEx
+  {
+    /// <summary>A data context holding the solution (what settings bound to the solution's context read).</summary>
+    public static JetBrains.Application.DataContext.IDataContext ToDataContext(this ISolution solution) =>
+      new JetBrains.Application.DataContext.DataContext().Add(ProjectModelDataConstants.SOLUTION, solution);
+  }
 }
