@@ -1,13 +1,18 @@
 // Stand-in for the platform's text documents (JetBrains.Text, JetBrains.DocumentModel, JetBrains.DocumentManagers):
-// a project file's document holds the file's text, decoded with the encoding its bytes show (a BOM, else UTF-8).
+// a project file's document holds the file's text, decoded with the encoding its bytes show (a BOM, else UTF-8); an edit,
+// or the file changed on disk, changes the document and is reported through the change manager.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using JetBrains.Application.changes;
 using JetBrains.DocumentModel;
+using JetBrains.DocumentManagers.impl;
+using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.Text;
+using JetBrains.Util;
 
 namespace JetBrains.Text
 {
@@ -24,6 +29,7 @@ namespace JetBrains.Text
     public StringBuffer(string text) { myText = text; }
 
     public int Length => myText.Length;
+    public override string ToString() => myText;
     public void CopyTo(int sourceIndex, char[] destinationArray, int destinationIndex, int length) =>
       myText.CopyTo(sourceIndex, destinationArray, destinationIndex, length);
   }
@@ -35,18 +41,34 @@ namespace JetBrains.DocumentModel
   {
     IBuffer Buffer { get; }
     Encoding Encoding { get; }
+    void ReplaceText(TextRange range, string text);
   }
 
   public sealed class Document : IDocument
   {
-    public Document(IBuffer buffer, Encoding encoding)
+    private readonly Action<IDocument> myChanged;
+
+    public Document(IBuffer buffer, Encoding encoding, Action<IDocument> changed)
     {
       Buffer = buffer;
       Encoding = encoding;
+      myChanged = changed;
     }
 
-    public IBuffer Buffer { get; }
+    public IBuffer Buffer { get; private set; }
     public Encoding Encoding { get; }
+
+    public void ReplaceText(TextRange range, string text)
+    {
+      var old = Buffer.ToString();
+      SetText(old.Substring(0, range.StartOffset) + text + old.Substring(range.EndOffset));
+    }
+
+    internal void SetText(string text)
+    {
+      Buffer = new StringBuffer(text);
+      myChanged(this);
+    }
   }
 }
 
@@ -66,6 +88,23 @@ namespace JetBrains.DocumentManagers
   public class DocumentManager
   {
     private readonly Dictionary<IProjectFile, IDocument> myDocuments = new Dictionary<IProjectFile, IDocument>();
+    private readonly ChangeManager myChangeManager;
+
+    public DocumentManager(Lifetime lifetime, ISolution solution, ChangeManager changeManager)
+    {
+      myChangeManager = changeManager;
+      // a file changed on disk changes its open document, as the IDE reloads it
+      var watcher = new FileSystemWatcher(solution.SolutionDirectory.FullPath) { IncludeSubdirectories = true };
+      watcher.Changed += (_, args) =>
+      {
+        KeyValuePair<IProjectFile, IDocument> open;
+        lock (myDocuments) open = myDocuments.FirstOrDefault(pair => pair.Key.Location.FullPath == args.FullPath);
+        if (open.Value is Document document && TryRead(open.Key, out var text, out Encoding _) && text != document.Buffer.ToString())
+          document.SetText(text);
+      };
+      watcher.EnableRaisingEvents = true;
+      lifetime.OnTermination(watcher);
+    }
 
     public IChangeProvider ChangeProvider { get; } = new DocumentChangeProvider();
 
@@ -74,13 +113,24 @@ namespace JetBrains.DocumentManagers
       lock (myDocuments)
       {
         if (myDocuments.TryGetValue(projectFile, out var document)) return document;
-        if (!projectFile.Location.ExistsFile) return null;
-        var bytes = File.ReadAllBytes(projectFile.Location.FullPath);
-        var encoding = DetectEncoding(bytes);
-        var preamble = encoding.GetPreamble().Length;
-        document = new Document(new StringBuffer(encoding.GetString(bytes, preamble, bytes.Length - preamble)), encoding);
+        if (!TryRead(projectFile, out var text, out var encoding)) return null;
+        document = new Document(new StringBuffer(text), encoding,
+          changed => myChangeManager.Changed2.Fire(new ChangeEventArgs(new ChangeMap(ChangeProvider, new ProjectFileDocumentChange(changed)))));
         return myDocuments[projectFile] = document;
       }
+    }
+
+    private static bool TryRead(IProjectFile projectFile, out string text, out Encoding encoding)
+    {
+      text = null;
+      encoding = null;
+      byte[] bytes;
+      try { bytes = File.ReadAllBytes(projectFile.Location.FullPath); }
+      catch (IOException) { return false; } // missing, or still being written
+      encoding = DetectEncoding(bytes);
+      var preamble = encoding.GetPreamble().Length;
+      text = encoding.GetString(bytes, preamble, bytes.Length - preamble);
+      return true;
     }
 
     private static Encoding DetectEncoding(byte[] bytes)

@@ -3,10 +3,14 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
+using JetBrains.Application.changes;
 using JetBrains.Common.Ide.Core.DocumentsMarkup;
 using JetBrains.DocumentManagers;
 using JetBrains.Host;
+using JetBrains.Lifetimes;
 using JetBrains.Metadata.Debug;
+using JetBrains.Util;
 using Xunit;
 
 namespace Tests.CommonIde
@@ -35,6 +39,32 @@ namespace Tests.CommonIde
         Assert.Equal(SHA1.HashData(bytes), cache.GetOrCalculateChecksum(document, HashAlgorithms.Sha1));
         Assert.Equal(SHA256.HashData(bytes), cache.GetOrCalculateChecksum(document, HashAlgorithms.Sha256));
       }
+    }
+
+    [Fact]
+    public void AnEditOrAFileChangedOnDiskGivesTheNewChecksum()
+    {
+      using var solutionFolder = new TestSolution();
+      var path = Path.Combine(solutionFolder.ProjectFolder, "Program.cs");
+      File.WriteAllText(path, "class Program { }");
+      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
+      var solution = host.OpenSolution(solutionFolder.Folder);
+      var cache = solution.GetComponent<IDocumentChecksumsCache>();
+      var document = solution.GetComponent<DocumentManager>().TryGetDocument(solution.GetAllProjects().Single().GetAllProjectFiles().Single(file => file.Location.Name == "Program.cs"));
+      Assert.Equal(SHA1.HashData(File.ReadAllBytes(path)), cache.GetOrCalculateChecksum(document, HashAlgorithms.Sha1));
+
+      document.ReplaceText(new TextRange(6, 13), "Edited");
+      Assert.Equal(SHA1.HashData(Encoding.UTF8.GetBytes("class Edited { }")), cache.GetOrCalculateChecksum(document, HashAlgorithms.Sha1));
+
+      var onDisk = SHA1.HashData(Encoding.UTF8.GetBytes("class OnDisk { }"));
+      var reloaded = new TaskCompletionSource();
+      using var changes = new LifetimeDefinition();
+      solution.GetComponent<ChangeManager>().Changed2.Advise(changes.Lifetime, _ =>
+      {
+        if (cache.GetOrCalculateChecksum(document, HashAlgorithms.Sha1).SequenceEqual(onDisk)) reloaded.TrySetResult();
+      });
+      File.WriteAllText(path, "class OnDisk { }");
+      Assert.True(reloaded.Task.Wait(TimeSpan.FromSeconds(30)), "the document was not reloaded from disk");
     }
 
     [Fact]

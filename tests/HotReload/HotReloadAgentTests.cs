@@ -49,7 +49,8 @@ namespace Tests.HotReload
 
       Assert.Equal("Edited", page.Title);
       Assert.Equal("Hot", ((Label) page.Content).Text);
-      Assert.Equal(1.0, page.Opacity);
+      // the agent fades the page back in after Appearing: wait for that fade's end
+      Assert.True(SpinWait.SpinUntil(() => page.Opacity == 1.0, ourTimeout));
       Assert.Empty(myMessages);
     }
 
