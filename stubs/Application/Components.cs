@@ -140,6 +140,7 @@ namespace JetBrains.Application.Components
     {
       var type = parameter.ParameterType;
       if (type == typeof(Lifetime)) return Lifetime;
+      if (type == typeof(Util.ILogger)) return Util.Logging.Logger.GetLogger(owner);
       if (type.IsGenericType && type.GetGenericTypeDefinition().IsInterface && type.GetGenericArguments().Length == 1 &&
           typeof(IEnumerable<>).MakeGenericType(type.GetGenericArguments()).IsAssignableFrom(type))
       {

@@ -1,10 +1,25 @@
-// Stand-in for JetBrains.Collections.CollectionEx: a hash code made from a collection's items.
+// Stand-in for JetBrains.Collections.CollectionEx: a hash code made from a collection's items; a tree walk.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace JetBrains.Collections
 {
   public static class CollectionEx
   {
+    /// <summary>The root and every node below it, each before its children.</summary>
+    public static IEnumerable<T> TraverseTree<T>(this T root, System.Func<T, IEnumerable<T>> children)
+    {
+      var stack = new Stack<T>(new[] { root });
+      while (stack.Count > 0)
+      {
+        var node = stack.Pop();
+        yield return node;
+        var below = children(node);
+        if (below != null)
+          foreach (var child in below.Reverse()) stack.Push(child);
+      }
+    }
+
     public static int ContentHashCode<T>(this IEnumerable<T> items)
     {
       unchecked

@@ -198,6 +198,8 @@ namespace JetBrains.DataFlow
     public Property(string id, T value) { myValue = value; }
 
     public Property<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
+    public void SetValue(T value) => Value = value;
+    public void SetValue(T value, StandardPreconditions.ReadonlyToken token) => Value = value;
 
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
 
@@ -219,5 +221,12 @@ namespace JetBrains.DataFlow
     /// <summary>Sets the value of a property made read-only, with its token.</summary>
     public static void SetValue<T>(this IProperty<T> property, T value, StandardPreconditions.ReadonlyToken token) => property.Value = value;
     public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
+  }
+
+  public static class SignalEx
+  {
+    /// <summary>Fires into the target what the function makes of each value the source fires.</summary>
+    public static void FlowInto<TSource, TTarget>(this ISignal<TSource> source, Lifetime lifetime, ISignal<TTarget> target, Func<TSource, TTarget> convert) =>
+      source.Advise(lifetime, value => target.Fire(convert(value)));
   }
 }

@@ -22,7 +22,7 @@ namespace JetBrains.Common.Util.DataPipes
   }
 
   /// <summary>Tells its subscribers that something changed.</summary>
-  public interface IDataSignal : IDataProvider<object>
+  public interface IDataSignal
   {
   }
 

@@ -12,6 +12,7 @@ using JetBrains.Application.UI.ActionsRevised.Menu;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
+using JetBrains.Util;
 
 namespace JetBrains.Host
 {
@@ -23,13 +24,16 @@ namespace JetBrains.Host
     private Solution mySolution;
 
     /// <param name="environmentZones">the host's own zones; by default every zone of the platform stand-in</param>
-    public HostEnvironment(IEnumerable<Assembly> pluginAssemblies, IEnumerable<Type> environmentZones = null, Action<object> onCreated = null)
+    /// <param name="hostInfo">the product the host is; by default Rider, its data in the user's local application data</param>
+    public HostEnvironment(IEnumerable<Assembly> pluginAssemblies, IEnumerable<Type> environmentZones = null, Action<object> onCreated = null,
+      HostInfo hostInfo = null)
     {
       var assemblies = pluginAssemblies.Append(typeof(ComponentContainer).Assembly).Distinct().ToList();
       Zones = new ZoneSet(assemblies, environmentZones ?? ZoneSet.PlatformZones);
       myTypes = assemblies.SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsClass && !type.IsAbstract && Zones.IsEnabled(type)).ToList();
       myOnCreated = onCreated;
       Shell = new ComponentContainer(myLifetimeDefinition.Lifetime, "Shell", null, TypesWith<ShellComponentAttribute>(), onCreated);
+      Shell.Register(hostInfo ?? new HostInfo("JetBrains Rider", CompanySpecificFolderLocations.LocalAppdata / "Rider"));
       Shell.Compose();
     }
 

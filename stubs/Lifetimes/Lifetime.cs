@@ -25,6 +25,12 @@ namespace JetBrains.Lifetimes
 
     public LifetimeDefinition CreateNested() => new LifetimeDefinition(this);
 
+    /// <summary>Runs the action with a lifetime that ends when it returns.</summary>
+    public static void Using(Action<Lifetime> action)
+    {
+      using (var definition = new LifetimeDefinition()) action(definition.Lifetime);
+    }
+
     public Lifetime OnTermination(Action action)
     {
       Definition.Add(action);

@@ -146,6 +146,12 @@ namespace JetBrains.Util.Logging
       }
     }
 
+    public static void CatchSilent(Action action) => CatchSilent(() =>
+    {
+      action();
+      return 0;
+    }, 0);
+
     /// <summary>The function's value, or the default when it throws (logged).</summary>
     public static T CatchSilent<T>(Func<T> func, T defaultValue)
     {

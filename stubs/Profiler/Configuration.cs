@@ -140,8 +140,6 @@ namespace JetBrains.Profiler.Windows.Info
 {
   using JetBrains.Profiler.Configuration.Info;
 
-  public enum ProfilingType { Performance = 0, Timeline = 1 }
-
   /// <summary>The measure kinds under the names of the configuration files of each profiler version.</summary>
   public enum MeasureType
   {
@@ -161,6 +159,18 @@ namespace JetBrains.Profiler.Windows.Info
     TotalAllocatedMemory = 5,
   }
 
+}
+
+namespace JetBrains.Profiler
+{
+  /// <summary>The kind of profiling: performance (sampling, tracing, line-by-line) or timeline.</summary>
+  public enum ProfilingType { Performance = 0, Timeline = 1 }
+}
+
+namespace JetBrains.Profiler.Windows
+{
+  using JetBrains.Profiler.Windows.Info;
+
   public static class MeasureTypeEx
   {
     public static string UiRepresentation(this MeasureType measureType)
@@ -173,6 +183,11 @@ namespace JetBrains.Profiler.Windows.Info
       }
     }
   }
+}
+
+namespace JetBrains.Profiler.Windows.Info
+{
+  using JetBrains.Profiler.Configuration.Info;
 
   public class PerformanceInfo : IInfo
   {

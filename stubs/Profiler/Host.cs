@@ -151,12 +151,6 @@ namespace JetBrains.Profiler.Profile
     ISignal<ExitCodeGetter> ProfilingFinished { get; }
   }
 
-  /// <summary>Told of a profiling run before it starts, with the run's lifetime.</summary>
-  public interface ICustomProfilingViewer
-  {
-    void BeforeProfilingStarted(Lifetime profilerLifetime, IHostProfileSubscription hostProfileSubscription);
-  }
-
   /// <summary>The user interface of the profiler host.</summary>
   public interface IHostUI
   {
@@ -200,6 +194,12 @@ namespace JetBrains.Profiler.Launcher
 
 namespace JetBrains.ProfilingInstance
 {
+  /// <summary>Told of a profiling run before it starts, with the run's lifetime.</summary>
+  public interface ICustomProfilingViewer
+  {
+    void BeforeProfilingStarted(Lifetime profilerLifetime, IHostProfileSubscription hostProfileSubscription);
+  }
+
   public interface IProfilerResultsHandler
   {
     void OnHostAlert(AlertEventArgs args);

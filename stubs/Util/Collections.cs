@@ -30,6 +30,11 @@ namespace JetBrains.Util
     public static IList<T> AsIList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
     public static T[] ToArray<T>(IEnumerable<T> items) => items.ToArray();
 
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default(TValue);
+
+    public static ulong Sum<T>(this IEnumerable<T> items, Func<T, ulong> selector) => items.Aggregate(0UL, (sum, item) => sum + selector(item));
+
     public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
     {
       foreach (var item in items) action(item);

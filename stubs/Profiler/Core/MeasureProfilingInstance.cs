@@ -21,6 +21,7 @@ using JetBrains.Profiler.Configuration;
 using JetBrains.Profiler.Host;
 using JetBrains.Profiler.Identities;
 using JetBrains.Profiler.Profile;
+using JetBrains.ProfilingInstance;
 using JetBrains.Profiler.Snapshot;
 using JetBrains.Profiler.Windows.Argument;
 using JetBrains.Profiler.Windows.Info;

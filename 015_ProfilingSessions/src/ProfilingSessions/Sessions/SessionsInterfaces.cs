@@ -93,6 +93,12 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
     UIComponents Build();
   }
 
+  /// <summary>The icon of an application's file.</summary>
+  public interface IAppIconExtractor
+  {
+    System.Windows.Media.ImageSource GetAppIcon(FileSystemPath path);
+  }
+
   public interface IPerformElevation
   {
     ProfileConfiguration IfNecessary(ProfileConfiguration config);

@@ -19,7 +19,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
 
     public delegate void CoreAddedOrRemovedDelegate(ICoreHostProfile core);
 
-    private static readonly ILogger Logger = Logging.Logger.GetLogger(typeof(ConnectionsManager));
+    private static readonly ILogger Logger = JetBrains.Util.Logging.Logger.GetLogger(typeof(ConnectionsManager));
 
     private readonly Dictionary<IMeasureCoreHostProfile, MeasureCoreHostProfileStates> myLiveCoresStates
       = new Dictionary<IMeasureCoreHostProfile, MeasureCoreHostProfileStates>();

@@ -19,7 +19,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
   public class CoreEventsControlled : ICurrentSessionController, IProfilerResultsHandler
   {
     private readonly CurrentSessionTracker myTracker;
-    private readonly ILogger myLogger = Logging.Logger.GetLogger(typeof(CoreEventsControlled));
+    private readonly ILogger myLogger = JetBrains.Util.Logging.Logger.GetLogger(typeof(CoreEventsControlled));
     private readonly ProfileConfiguration myConfig;
 
     public CoreEventsControlled(CurrentSessionTracker tracker, ProfileConfiguration config)

@@ -19,7 +19,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
   public class LifetimeControlled : ICurrentSessionController, IProfilerResultsHandler
   {
     protected readonly CurrentSessionTracker myTracker;
-    private readonly ILogger myLogger = Logging.Logger.GetLogger(typeof(LifetimeControlled));
+    private readonly ILogger myLogger = JetBrains.Util.Logging.Logger.GetLogger(typeof(LifetimeControlled));
 
     protected ProfileConfiguration myConfig;
 

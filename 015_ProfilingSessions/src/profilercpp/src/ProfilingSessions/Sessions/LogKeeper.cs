@@ -13,7 +13,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
       "Unable to profile the application: .NET Framework v1.x/v2.0/v3.x is not supported by the timeline profiling mode. " +
       "Please use another mode (e.g., sampling) to profile the application.";
 
-    private static readonly JetBrains.Util.ILogger ourLogger = Logging.Logger.GetLogger(typeof(LogKeeper));
+    private static readonly JetBrains.Util.ILogger ourLogger = JetBrains.Util.Logging.Logger.GetLogger(typeof(LogKeeper));
 
     private readonly List<MessageInfo> myMessages = new List<MessageInfo>();
 

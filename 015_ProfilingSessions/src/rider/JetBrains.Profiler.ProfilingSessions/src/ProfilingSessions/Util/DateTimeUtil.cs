@@ -9,12 +9,12 @@ namespace JetBrains.Profiler.ProfilingSessions.Util
     private const string myFormat = @"M\/d\/yyyy h\:mm\:ss tt";
     private static readonly CultureInfo myCulture = CultureInfo.CreateSpecificCulture("en-US");
 
-    public static string DateToString(DateTime dateTime)
+    public static string DateToString(this DateTime dateTime)
     {
       return dateTime.ToUniversalTime().ToString(myFormat, myCulture);
     }
 
-    public static DateTime StringToDate(string str)
+    public static DateTime StringToDate(this string str)
     {
       const DateTimeStyles myStyle = DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal;
       if (DateTime.TryParseExact(str, myFormat, myCulture, myStyle, out var time))

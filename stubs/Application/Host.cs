@@ -1,0 +1,73 @@
+// Stand-in for what the platform knows of the host product (JetBrains.Application): its name and its folders, which the
+// host hands in; the window branding and product configurations taken from it; whether the application is active.
+using JetBrains.Application.BuildScript.Application;
+using JetBrains.DataFlow;
+using JetBrains.Util;
+
+namespace JetBrains.Application
+{
+  /// <summary>The host product, as the program that loads the plug-ins describes it.</summary>
+  public sealed class HostInfo
+  {
+    public HostInfo(string productName, FileSystemPath hostFolder)
+    {
+      ProductName = productName;
+      HostFolder = hostFolder;
+    }
+
+    public string ProductName { get; }
+
+    /// <summary>The folder of the host's own data.</summary>
+    public FileSystemPath HostFolder { get; }
+  }
+
+  public enum HostFolderLifetime { PersistentData, TempFolder }
+
+  public static class CompanyGlobalHostFolderLocations
+  {
+    public static FileSystemPath GetHostFolder(HostInfo hostInfo, HostFolderLifetime lifetime) =>
+      hostInfo.HostFolder / (lifetime == HostFolderLifetime.PersistentData ? "Data" : "Temp");
+  }
+}
+
+namespace JetBrains.Application.BuildScript.Application
+{
+  public interface IWindowBranding
+  {
+    string ProductDisplayName { get; }
+  }
+
+  [ShellComponent]
+  public class WindowBranding : IWindowBranding
+  {
+    public WindowBranding(HostInfo hostInfo) { ProductDisplayName = hostInfo.ProductName; }
+
+    public string ProductDisplayName { get; }
+  }
+}
+
+namespace JetBrains.Application.Environment.RunsProducts
+{
+  /// <summary>The products the host runs; the host stand-in never runs in internal mode.</summary>
+  [ShellComponent]
+  public class ProductConfigurations
+  {
+    public bool IsInternal => false;
+  }
+}
+
+namespace JetBrains.Application.Environment.Helpers
+{
+  public static class ProductConfigurationsEx
+  {
+    public static bool IsInternalMode(this RunsProducts.ProductConfigurations configurations) => configurations.IsInternal;
+  }
+}
+
+namespace JetBrains.Application.UI.Components
+{
+  public interface IIsApplicationActiveState
+  {
+    IProperty<bool> IsApplicationActive { get; }
+  }
+}

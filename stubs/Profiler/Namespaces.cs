@@ -1,0 +1,13 @@
+// Stand-in for the namespaces of the profiler's and the platform's libraries that the dotTrace parts (015) import and use
+// nothing of. Compiled into Plugins (an empty namespace exists only in its own assembly), not into Stubs.
+namespace JetBrains.DataStructures { }
+namespace JetBrains.Application.Zones { }
+namespace JetBrains.Util.Media.Tooltips { }
+namespace JetBrains.Util.Storage { }
+namespace JetBrains.Util.Threading.Tasks { }
+namespace JetBrains.ProfilingInstance.Api { }
+namespace JetBrains.ProfilingInstance.Api.Impl { }
+namespace JetBrains.ProfilingInstance.Diagnostics { }
+namespace JetBrains.Profiler.Windows.Impl { }
+namespace JetBrains.Profiler.Windows.HostCommon { }
+namespace JetBrains.Profiler.Windows.WinUtil { }
