@@ -79,7 +79,7 @@ namespace JetBrains.Profiler.Snapshot.Storage
 
     /// <summary>The index file and those beside it named after it.</summary>
     public static IEnumerable<FileSystemPath> GetFiles(FileSystemPath indexFile) =>
-      new[] { indexFile }.Concat(indexFile.Directory.GetChildFiles(indexFile.Name + ".*"));
+      new[] { indexFile }.Concat(indexFile.Directory.GetChildFiles(indexFile.Name + ".*")).Distinct();
 
     public static void Delete(IProgressIndicator progress, FileSystemPath indexFile)
     {

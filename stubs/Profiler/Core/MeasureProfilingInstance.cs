@@ -98,12 +98,15 @@ namespace JetBrains.ProfilingInstance
         var process = myProcess = Process.Start(startInfo);
         process.EnableRaisingEvents = true;
         process.Exited += (_, __) => connecting.CancelAfter(TimeSpan.FromSeconds(1));
-        DiagnosticsClientConnector client;
+        DiagnosticsClientConnector client = null;
         try
         {
           client = connector.GetAwaiter().GetResult();
         }
         catch (OperationCanceledException)
+        {
+        }
+        if (client?.Instance == null)
         {
           mySubscription.HostAlert.Fire(new AlertEventArgs($"The runtime of {argument.FileName} (pid {process.Id}) did not connect to the profiler",
             HResults.COR_PRF_RUNTIME_TOO_OLD_FOR_DEFERRAL));

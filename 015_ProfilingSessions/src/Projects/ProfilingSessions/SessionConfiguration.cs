@@ -24,7 +24,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
       PresentablePath = GetAppPath();
       Arguments = parser.ExtractArguments();
       myHashCode = ApplicationKind != ApplicationKind.Attach ? new EquatableList<object>(new List<object> { ApplicationKind, HostType, AppOptions, ProfilingOptions }).GetHashCode() 
-                                                             : new EquatableList<object>(new List<object> { ApplicationKind, HostType, AppOptions.Discriminants, ProfilingOptions }).GetHashCode();
+                                                             : new EquatableList<object>(new List<object> { ApplicationKind, HostType, new EquatableList<Option>(AppOptions.Discriminants), ProfilingOptions }).GetHashCode();
     }
 
     public HostType HostType { get; }
@@ -76,7 +76,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
          this.ApplicationKind.Equals(other.ApplicationKind)
         && this.HostType.Equals(other.HostType)
         && ((this.ApplicationKind != ApplicationKind.Attach && this.AppOptions.Equals(other.AppOptions)) ||
-            (this.ApplicationKind == ApplicationKind.Attach && this.AppOptions.Discriminants.Equals(other.AppOptions.Discriminants)))
+            (this.ApplicationKind == ApplicationKind.Attach && this.AppOptions.Discriminants.SequenceEqual(other.AppOptions.Discriminants)))
         && this.ProfilingOptions.Equals(other.ProfilingOptions);
     }
 

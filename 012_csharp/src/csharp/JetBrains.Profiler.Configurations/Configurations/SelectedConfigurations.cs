@@ -60,7 +60,7 @@ namespace JetBrains.Profiler.Configurations
     [CanBeNull]
     private ConfigurationId GetDefault(Runtime runtime)
     {
-      return ToConfigurationId(myDefaultMap[runtime]);
+      return ToConfigurationId(myDefaultMap.TryGetValue(runtime, out var guid) ? guid : Guid.Empty);
     }
 
     public static SelectedConfigurations Build(IContextBoundSettingsStore liveSettings, IDataSignal updateSignal,

@@ -11,19 +11,19 @@ namespace JetBrains.Profiler.Configurations
   public static class Requests
   {
     [CanBeNull]
-    public static DictNode<Runtime> GetActionRoot(Os os, ProfilingAction action) =>
+    public static DictNode<Runtime> GetActionRoot(this Os os, ProfilingAction action) =>
       (DictNode<Runtime>) GetOsRoot(os)?.GetValueSafe(action);
 
     [CanBeNull]
-    public static DictNode<ProfilingAction> GetOsRoot(Os os) => (DictNode<ProfilingAction>) Root.Instance.GetValueSafe(os);
+    public static DictNode<ProfilingAction> GetOsRoot(this Os os) => (DictNode<ProfilingAction>) Root.Instance.GetValueSafe(os);
 
     public static Node GetRoot() => Root.Instance;
 
     [CanBeNull]
-    public static Node FirstNodeOfType(Type type) => FirstNodeOfType(Root.Instance, type);
+    public static Node FirstNodeOfType(this Type type) => FirstNodeOfType(Root.Instance, type);
 
     [CanBeNull]
-    public static Node FirstNodeOfType([NotNull] Node root, Type type) =>
+    public static Node FirstNodeOfType([NotNull] this Node root, Type type) =>
       root.TraverseTree(n => n.Children).FirstOrDefault(n => n.GetType() == type);
 
     public static List<Runtime> GetRuntimes(DictNode<Runtime> actionRoot, Type containsNodeType)

@@ -1,5 +1,6 @@
 namespace JetBrains.Profiler.Configurations {
   public enum Property {
-    IsEnabled = 0
+    IsEnabled = 0,
+    Enabled = IsEnabled
   }
 }

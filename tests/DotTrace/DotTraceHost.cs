@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using JetBrains.Application;
+using JetBrains.Application.Threading;
+using JetBrains.Host;
+using JetBrains.Util;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+
+namespace Tests.DotTrace
+{
+  /// <summary>The host with its data in a temp folder, and a small program to profile, compiled there.</summary>
+  public sealed class DotTraceHost : IDisposable
+  {
+    private const string ProfileeSource = @"using System;
+public static class Program
+{
+  public static double Work(int n)
+  {
+    double sum = 0;
+    for (var i = 1; i < n; i++) sum += Math.Sqrt(i) * Math.Sin(i);
+    return sum;
+  }
+
+  public static int Main()
+  {
+    var watch = System.Diagnostics.Stopwatch.StartNew();
+    double total = 0;
+    while (watch.ElapsedMilliseconds < 500) total += Work(100000);
+    Console.WriteLine(total);
+    return 3;
+  }
+}";
+
+    public DotTraceHost(string folder = null)
+    {
+      Folder = folder ?? Path.Combine(Path.GetTempPath(), "dottrace-tests-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(Folder);
+      Host = new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("Tests", FileSystemPath.Parse(Folder)));
+    }
+
+    public string Folder { get; }
+    public HostEnvironment Host { get; private set; }
+    public T Get<T>() where T : class => Host.Shell.GetComponent<T>();
+    public IThreading Threading => Get<IThreading>();
+
+    /// <summary>Ends the host's components and starts them again on the same folder.</summary>
+    public void Restart()
+    {
+      Host.Dispose();
+      Host = new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("Tests", FileSystemPath.Parse(Folder)));
+    }
+
+    /// <summary>Profilee.dll, which computes for half a second in Program.Work and exits with 3.</summary>
+    public string CompileProfilee()
+    {
+      var path = Path.Combine(Folder, "Profilee.dll");
+      var compilation = CSharpCompilation.Create("Profilee", new[] { CSharpSyntaxTree.ParseText(ProfileeSource) },
+        DebuggerSymbols.SampleAssembly.FrameworkReferences(), new CSharpCompilationOptions(OutputKind.ConsoleApplication));
+      var result = compilation.Emit(path);
+      if (!result.Success) throw new InvalidOperationException(string.Join("\n", result.Diagnostics));
+      File.WriteAllText(Path.ChangeExtension(path, ".runtimeconfig.json"),
+        $"{{\"runtimeOptions\":{{\"tfm\":\"net{Environment.Version.Major}.0\",\"framework\":{{\"name\":\"Microsoft.NETCore.App\",\"version\":\"{Environment.Version}\"}}}}}}");
+      return path;
+    }
+
+    /// <summary>Waits for the signal the code raises, failing after a minute.</summary>
+    public static void Await(ManualResetEventSlim happened, string what) =>
+      Xunit.Assert.True(happened.Wait(TimeSpan.FromMinutes(1)), "Timed out waiting for " + what);
+
+    public void Dispose()
+    {
+      Host.Dispose();
+      Directory.Delete(Folder, true);
+    }
+  }
+}
