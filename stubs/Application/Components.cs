@@ -110,11 +110,13 @@ namespace JetBrains.Application.Components
       return candidates.Count == 1 ? GetOrCreate(candidates[0]) : myParent?.TryResolve(type);
     }
 
-    /// <summary>Creates an object that is not a component of the container, giving its constructor what it asks for.</summary>
-    public object CreateTransient(Type type)
+    /// <summary>Creates an object that is not a component of the container, giving its constructor what it asks for:
+    /// the given values first (by type), then components.</summary>
+    public object CreateTransient(Type type, params object[] given)
     {
       var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
-      return constructor.Invoke(constructor.GetParameters().Select(p => ResolveParameter(type, p)).ToArray());
+      return constructor.Invoke(constructor.GetParameters()
+        .Select(p => given.FirstOrDefault(p.ParameterType.IsInstanceOfType) ?? ResolveParameter(type, p)).ToArray());
     }
 
     private List<object> ResolveAll(Type type)

@@ -1,4 +1,5 @@
-// Stand-in for JetBrains.Collections.Viewable signals: Fire calls every handler advised for a lifetime still alive.
+// Stand-in for JetBrains.Collections.Viewable signals and properties: Fire calls every handler advised for a lifetime
+// still alive; a property tells a new handler its value, then each change.
 using System;
 using System.Collections.Generic;
 using JetBrains.Lifetimes;
@@ -18,6 +19,32 @@ namespace JetBrains.Collections.Viewable
   /// <summary>A value whose changes are advised; a new handler gets the current value first, if there is one.</summary>
   public interface IViewableProperty<T> : ISource<T>
   {
+    T Value { get; set; }
+  }
+
+  public class ViewableProperty<T> : IViewableProperty<T>
+  {
+    private readonly Signal<T> myChange = new Signal<T>();
+    private T myValue;
+
+    public ViewableProperty(T value = default) { myValue = value; }
+
+    public T Value
+    {
+      get => myValue;
+      set
+      {
+        if (EqualityComparer<T>.Default.Equals(myValue, value)) return;
+        myValue = value;
+        myChange.Fire(value);
+      }
+    }
+
+    public void Advise(Lifetime lifetime, Action<T> handler)
+    {
+      myChange.Advise(lifetime, handler);
+      if (lifetime.IsAlive) handler(myValue);
+    }
   }
 
   public class Signal<T> : ISignal<T>

@@ -154,6 +154,7 @@ namespace JetBrains.DataFlow
 
   public interface IProperty<T>
   {
+    string Id { get; }
     T Value { get; set; }
     ISignal<PropertyChangedEventArgs<T>> Change { get; }
   }
@@ -162,7 +163,15 @@ namespace JetBrains.DataFlow
   {
     private T myValue;
 
-    public Property(Lifetime lifetime, string id) { }
+    public Property(Lifetime lifetime, string id) { Id = id; }
+    public Property(Lifetime lifetime, string id, T value) : this(id, value) { }
+    public Property(string id, T value)
+    {
+      Id = id;
+      myValue = value;
+    }
+
+    public string Id { get; }
 
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
 

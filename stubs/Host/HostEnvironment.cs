@@ -1,5 +1,5 @@
 // Stand-in for the IDE that loads the plug-ins: it turns the zones on, creates the shell components, opens a solution
-// with its solution components, and runs actions with a data context holding the solution.
+// with its solution components, runs actions with a data context holding the solution, and builds options pages.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,8 +7,13 @@ using System.Reflection;
 using JetBrains.Application;
 using JetBrains.Application.Components;
 using JetBrains.Application.DataContext;
+using JetBrains.Application.Settings;
+using JetBrains.Application.Settings.Extentions;
+using JetBrains.Application.UI.Options;
+using JetBrains.Application.UI.Options.OptionsDialog;
 using JetBrains.Application.UI.Actions;
 using JetBrains.Application.UI.ActionsRevised.Menu;
+using JetBrains.IDE.UI.Options;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
@@ -66,6 +71,19 @@ namespace JetBrains.Host
       if (!action.Update(context, new ActionPresentation(), () => false)) return false;
       action.Execute(context, () => { });
       return true;
+    }
+
+    /// <summary>Builds the options page as the settings dialog does: in a settings transaction (dropped when the lifetime
+    /// ends), with the page's context and its settings context.</summary>
+    /// <returns>null when no options page has the id</returns>
+    public BeSimpleOptionsPage BuildOptionsPage(Lifetime lifetime, string pageId)
+    {
+      var pageType = myTypes.FirstOrDefault(type => type.GetCustomAttribute<OptionsPageAttribute>(false)?.Id == pageId);
+      if (pageType == null) return null;
+      var store = Shell.GetComponent<ISettingsStore>();
+      var transaction = store.CreateNestedTransaction(lifetime, "Options dialog");
+      var context = new OptionsSettingsSmartContext(lifetime, transaction, ContextRange.ApplicationWide, store.BindToContextTransient(ContextRange.ApplicationWide));
+      return (BeSimpleOptionsPage) (mySolution?.Container ?? Shell).CreateTransient(pageType, lifetime, new OptionsPageContext(true), context);
     }
 
     private IEnumerable<Type> TypesWith<TAttribute>() where TAttribute : Attribute => myTypes.Where(type => type.IsDefined(typeof(TAttribute), false));

@@ -1,7 +1,10 @@
-// Stand-in for the IDE: `Host <solution folder or .sln> [--action <ActionId>]...` loads the plug-ins, opens the solution,
-// runs the named actions, closes the solution and exits.
+// Stand-in for the IDE: `Host <solution folder or .sln> [--action <ActionId>]... [--options-page <PageId>]...` loads the
+// plug-ins, opens the solution, runs the named actions, prints the named options pages' controls with their values,
+// closes the solution and exits.
 using System;
 using System.Collections.Generic;
+using JetBrains.Lifetimes;
+using JetBrains.Rd.Util;
 
 namespace JetBrains.Host
 {
@@ -11,14 +14,16 @@ namespace JetBrains.Host
     {
       string solutionPath = null;
       var actions = new List<string>();
+      var optionsPages = new List<string>();
       for (var i = 0; i < args.Length; i++)
       {
         if (args[i] == "--action" && i + 1 < args.Length) actions.Add(args[++i]);
+        else if (args[i] == "--options-page" && i + 1 < args.Length) optionsPages.Add(args[++i]);
         else solutionPath = args[i];
       }
       if (solutionPath == null)
       {
-        Console.Error.WriteLine("Usage: Host <solution folder or .sln> [--action <ActionId>]...");
+        Console.Error.WriteLine("Usage: Host <solution folder or .sln> [--action <ActionId>]... [--options-page <PageId>]...");
         return 1;
       }
 
@@ -31,6 +36,14 @@ namespace JetBrains.Host
           var executed = host.ExecuteAction(actionId);
           Console.WriteLine("Action " + actionId + (executed == null ? ": not found" : executed.Value ? ": executed" : ": disabled"));
         }
+        foreach (var pageId in optionsPages)
+          using (var dialog = new LifetimeDefinition())
+          {
+            var page = host.BuildOptionsPage(dialog.Lifetime, pageId);
+            var printer = new PrettyPrinter();
+            using (printer.IndentCookie()) page?.Print(printer);
+            Console.Write("Options page " + pageId + (page == null ? ": not found" + Environment.NewLine : ":" + Environment.NewLine + printer));
+          }
         host.CloseSolution();
         Console.WriteLine("Closed solution " + solution.SolutionFilePath);
       }

@@ -302,7 +302,7 @@ namespace JetBrains.Application.Settings
     {
       myPath = path;
       myStorage.Load(path.FullPath);
-      myStore = new ContextBoundSettingsStore(new SettingsSchema(), () => new[] { myStorage });
+      myStore = new ContextBoundSettingsStore(null, new SettingsSchema(), () => new[] { myStorage });
       if (flushingStrategy == FlushingStrategy.Immediately) myStorage.Changed.Advise(lifetime, _ => Flush());
       lifetime.OnTermination(Flush);
     }

@@ -60,6 +60,8 @@ namespace JetBrains.Application.Settings
 
   public interface IContextBoundSettingsStore
   {
+    /// <summary>The store this is bound to (null for a settings file).</summary>
+    ISettingsStore SettingsStore { get; }
     ISettingsSchema Schema { get; }
     TEntryValue GetValue<TKeyClass, TEntryValue>(Expression<Func<TKeyClass, TEntryValue>> lambdaExpression);
     object GetValue(SettingsScalarEntry entry);
@@ -83,6 +85,8 @@ namespace JetBrains.Application.Settings
   public interface IContextBoundSettingsStoreLive : IContextBoundSettingsStore
   {
     ISignal<SettingsStoreChangeArgs> Changed { get; }
+    /// <summary>A property holding the entry's value: it follows the store, and a value set on it is written to the store.</summary>
+    IProperty<TEntryValue> GetValueProperty<TKeyClass, TEntryValue>(Lifetime lifetime, Expression<Func<TKeyClass, TEntryValue>> lambdaExpression);
   }
 
   public interface IContextBoundSettingsStoreImplementation : IContextBoundSettingsStore { }
@@ -132,11 +136,8 @@ namespace JetBrains.Application.Settings
 
   public static class SettingsStoreEx
   {
-    /// <summary>A property holding the entry's value: it follows the store, and a value set on it is written to the store.</summary>
     public static IProperty<TEntryValue> GetValueProperty<TKeyClass, TEntryValue>(this IContextBoundSettingsStoreLive store, Lifetime lifetime,
-      Expression<Func<TKeyClass, TEntryValue>> lambdaExpression) =>
-      BindProperty(lifetime, store.Changed, SettingsSchema.EntryOf(lambdaExpression), () => store.GetValue(lambdaExpression),
-        value => store.SetValue(lambdaExpression, value));
+      Expression<Func<TKeyClass, TEntryValue>> lambdaExpression) => store.GetValueProperty(lifetime, lambdaExpression);
 
     public static void AdviseChange(this IContextBoundSettingsStoreLive store, Lifetime lifetime, SettingsEntry entry, Action handler) =>
       store.Changed.Advise(lifetime, args =>
@@ -172,13 +173,15 @@ namespace JetBrains.Application.Settings
   {
     private readonly Func<IReadOnlyList<SettingsStorage>> myLayers;
 
-    public ContextBoundSettingsStore(ISettingsSchema schema, Func<IReadOnlyList<SettingsStorage>> layers)
+    public ContextBoundSettingsStore(ISettingsStore store, ISettingsSchema schema, Func<IReadOnlyList<SettingsStorage>> layers)
     {
+      SettingsStore = store;
       Schema = schema;
       myLayers = layers;
       Changed = new LayersSignal(layers);
     }
 
+    public ISettingsStore SettingsStore { get; }
     public ISettingsSchema Schema { get; }
     public ISignal<SettingsStoreChangeArgs> Changed { get; }
 
@@ -249,6 +252,10 @@ namespace JetBrains.Application.Settings
       ReadIndexed((SettingsIndexedEntry) SettingsSchema.EntryOf(lambdaExpression), null).Values.Cast<TEntryValue>().ToList();
 
     public TKeyClass GetKey<TKeyClass>(ISettingsOptimization optimization) => ReadKey<TKeyClass>(null);
+
+    public IProperty<TEntryValue> GetValueProperty<TKeyClass, TEntryValue>(Lifetime lifetime, Expression<Func<TKeyClass, TEntryValue>> lambdaExpression) =>
+      SettingsStoreEx.BindProperty(lifetime, Changed, SettingsSchema.EntryOf(lambdaExpression), () => GetValue(lambdaExpression),
+        value => SetValue(lambdaExpression, value));
 
     /// <summary>Tells the changes of every layer.</summary>
     private sealed class LayersSignal : ISignal<SettingsStoreChangeArgs>
@@ -367,7 +374,7 @@ namespace JetBrains.Application.Settings.Store
     internal ISettingsStoreInTransaction CreateTransaction() => new Transaction(this);
 
     private ContextBoundSettingsStore Bind(Func<IEnumerable<SettingsStorage>> layers) =>
-      new ContextBoundSettingsStore(Schema, () => layers().Select(Over).ToList());
+      new ContextBoundSettingsStore(this, Schema, () => layers().Select(Over).ToList());
 
     private static IEnumerable<SettingsStorage> ByPriority(IEnumerable<ISettingsStorageMountPoint> mountPoints) =>
       mountPoints.OrderByDescending(mountPoint => mountPoint.Priority).Select(mountPoint => mountPoint.Storage);
@@ -406,7 +413,7 @@ namespace JetBrains.Application.Settings.Store
         var old = migration.GetKeysToMigrate(Schema).SelectMany(key => key.Entries).Concat(migration.GetEntriesToMigrate(Schema))
           .SelectMany(entry => storage.Removals(entry, null)).ToList();
         if (old.Count == 0) continue;
-        migration.Migrate(new ContextBoundSettingsStore(Schema, () => new[] { storage }));
+        migration.Migrate(new ContextBoundSettingsStore(this, Schema, () => new[] { storage }));
         storage.Write(old);
       }
     }

@@ -1,0 +1,49 @@
+// Stand-in for the platform's UI services that the plug-ins' pages are given: the help system (opens the product's
+// help page of a keyword), the window branding, the file dialogs, and the product configurations (internal mode when
+// the IDE was started with /internal).
+using System;
+using System.Linq;
+
+namespace JetBrains.Application.UI.Help
+{
+  [ShellComponent]
+  public class HelpSystem
+  {
+    public void ShowHelp(string keyword) => Console.WriteLine("Help: " + keyword);
+  }
+}
+
+namespace JetBrains.Application.BuildScript.Application
+{
+  public interface IWindowBranding { }
+
+  [ShellComponent]
+  public class WindowBranding : IWindowBranding { }
+}
+
+namespace JetBrains.Application.UI.Controls.FileSystem
+{
+  public interface ICommonFileDialogs { }
+
+  [ShellComponent]
+  public class CommonFileDialogs : ICommonFileDialogs { }
+}
+
+namespace JetBrains.Application.Environment.RunsProducts
+{
+  [ShellComponent]
+  public class ProductConfigurations
+  {
+    internal bool IsInternal { get; } = System.Environment.GetCommandLineArgs().Contains("/internal", StringComparer.OrdinalIgnoreCase);
+  }
+}
+
+namespace JetBrains.Application.Environment.Helpers
+{
+  using JetBrains.Application.Environment.RunsProducts;
+
+  public static class ProductConfigurationsEx
+  {
+    public static bool IsInternalMode(this ProductConfigurations configurations) => configurations.IsInternal;
+  }
+}

@@ -1,0 +1,243 @@
+// Stand-in for Rider's Be controls (JetBrains.Rider.Model.UIAutomation), the controls that the backend builds for the
+// frontend to show (options pages, dialogs, tool window tabs): each holds its values in viewable properties and prints
+// itself with them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using JetBrains.Collections.Viewable;
+using JetBrains.Rd.Base;
+using JetBrains.Rd.Util;
+using JetBrains.Rider.Model;
+
+namespace JetBrains.Rider.Model.UIAutomation
+{
+  public enum GridOrientation { Horizontal, Vertical }
+  public enum BeSizingType { Fill, Star, Content }
+  public enum BeMarginType { None, Small, Basic }
+  public enum BeFontSize { Par }
+  public enum BeScrollSettings { Both }
+  public enum ValidationStates { Success, Error }
+
+  public sealed class BeMargin
+  {
+    internal BeMargin(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+
+    public int Left { get; }
+    public int Top { get; }
+    public int Right { get; }
+    public int Bottom { get; }
+  }
+
+  public static class BeMargins
+  {
+    public static BeMargin Create(int left, int top, int right = 0, int bottom = 0) => new BeMargin(left, top, right, bottom);
+
+    public static BeMargin Create((BeMarginType type, int value) left, (BeMarginType type, int value) top,
+      (BeMarginType type, int value) right, (BeMarginType type, int value) bottom) => new BeMargin(left.value, top.value, right.value, bottom.value);
+  }
+
+  public abstract class BeControl : IPrintable
+  {
+    public IViewableProperty<bool> Enabled { get; } = new ViewableProperty<bool>(true);
+    public BeMargin Margin { get; set; }
+
+    /// <summary>One line for the control (and its own lines below it, indented, for the controls it holds).</summary>
+    public abstract void Print(PrettyPrinter printer);
+
+    protected void PrintLine(PrettyPrinter printer, string text) => printer.Println(text + (Enabled.Value ? "" : " (disabled)"));
+  }
+
+  public class BeLabel : BeControl
+  {
+    public BeLabel(RichTextModel text) { Text = text; }
+
+    public RichTextModel Text { get; }
+    public BeFontSize? FontSize { get; set; }
+
+    public override void Print(PrettyPrinter printer) => PrintLine(printer, "Label: " + Text);
+  }
+
+  public class BeSpacer : BeControl
+  {
+    public override void Print(PrettyPrinter printer) => PrintLine(printer, "Spacer");
+  }
+
+  public class BeCheckbox : BeControl
+  {
+    public BeCheckbox(string text) { Text = text; }
+
+    public string Text { get; }
+    public IViewableProperty<bool> Property { get; } = new ViewableProperty<bool>();
+
+    public override void Print(PrettyPrinter printer) => PrintLine(printer, (Property.Value ? "[x] " : "[ ] ") + Text);
+  }
+
+  public class BeTextBox : BeControl
+  {
+    private readonly List<Func<string, string>> myRules = new List<Func<string, string>>();
+
+    public IViewableProperty<string> Text { get; } = new ViewableProperty<string>();
+    /// <summary>What the first failing validation rule says of the text, null while all pass.</summary>
+    public IViewableProperty<string> ValidationError { get; } = new ViewableProperty<string>();
+
+    internal void AddRule(Func<string, string> rule)
+    {
+      myRules.Add(rule);
+      Validate();
+    }
+
+    internal void Validate() => ValidationError.Value = myRules.Select(rule => rule(Text.Value ?? "")).FirstOrDefault(error => error != null);
+
+    public override void Print(PrettyPrinter printer) =>
+      PrintLine(printer, "TextBox: \"" + Text.Value + "\"" + (ValidationError.Value == null ? "" : " (error: " + ValidationError.Value + ")"));
+  }
+
+  public class BeComboBox : BeTextBox
+  {
+    public BeComboBox(IEnumerable<string> items) { Items = items.ToList(); }
+
+    public IReadOnlyList<string> Items { get; }
+
+    public override void Print(PrettyPrinter printer) => PrintLine(printer, "ComboBox: \"" + Text.Value + "\" of [" + string.Join(", ", Items) + "]");
+  }
+
+  public class BeSpinner : BeControl
+  {
+    public BeSpinner(int min, int max) { Min = min; Max = max; }
+
+    public int Min { get; }
+    public int Max { get; }
+    public IViewableProperty<int> Value { get; } = new ViewableProperty<int>();
+
+    public override void Print(PrettyPrinter printer) => PrintLine(printer, $"Spinner [{Min}..{Max}]: {Value.Value}");
+  }
+
+  public class BeButton : BeControl
+  {
+    private readonly Action myAction;
+
+    public BeButton(string text, Action action)
+    {
+      Text = text;
+      myAction = action;
+    }
+
+    public string Text { get; }
+
+    /// <summary>What the frontend does when the user presses it.</summary>
+    public void Click()
+    {
+      if (Enabled.Value) myAction();
+    }
+
+    public override void Print(PrettyPrinter printer) => PrintLine(printer, "Button: " + Text);
+  }
+
+  public class BeLinkButton : BeButton
+  {
+    public BeLinkButton(string text, Action action) : base(text, action) { }
+
+    public override void Print(PrettyPrinter printer) => PrintLine(printer, "Link: " + Text);
+  }
+
+  /// <summary>One choice of several; the selected one by its index.</summary>
+  public class BeRadioGroup : BeControl
+  {
+    public BeRadioGroup(string caption, IEnumerable<string> options)
+    {
+      Caption = caption;
+      Options = options.ToList();
+    }
+
+    public string Caption { get; }
+    public IReadOnlyList<string> Options { get; }
+    public IViewableProperty<int> Selected { get; } = new ViewableProperty<int>(-1);
+
+    public override void Print(PrettyPrinter printer) =>
+      PrintLine(printer, Caption + " " + string.Join("  ", Options.Select((option, index) => (index == Selected.Value ? "(o) " : "( ) ") + option)));
+  }
+
+  /// <summary>A control with its description before it.</summary>
+  public class BeLabeledControl : BeControl
+  {
+    public BeLabeledControl(string description, BeControl control)
+    {
+      Description = description;
+      Control = control;
+    }
+
+    public string Description { get; }
+    public BeControl Control { get; }
+
+    public override void Print(PrettyPrinter printer)
+    {
+      printer.Print(Description + " ");
+      Control.Print(printer);
+    }
+  }
+
+  public class BeGrid : BeControl
+  {
+    public BeGrid(GridOrientation orientation) { Orientation = orientation; }
+
+    public GridOrientation Orientation { get; }
+    public List<(BeControl control, BeSizingType sizing)> Items { get; } = new List<(BeControl, BeSizingType)>();
+
+    public override void Print(PrettyPrinter printer)
+    {
+      PrintLine(printer, "Grid (" + Orientation + ")");
+      using (printer.IndentCookie())
+        foreach (var (control, _) in Items) control.Print(printer);
+    }
+  }
+
+  /// <summary>Rows of elements under columns given as `auto,*`.</summary>
+  public class BeSpanGrid : BeControl
+  {
+    public BeSpanGrid(string columns) { Columns = columns; }
+
+    public string Columns { get; }
+    public List<List<BeControl>> Rows { get; } = new List<List<BeControl>>();
+
+    public void AddColumnElementToNewRow(BeControl element, BeSizingType sizing = BeSizingType.Fill, int columnSpan = 1) =>
+      Rows.Add(new List<BeControl> { element });
+
+    public void AddColumnElementToLastRow(BeControl element) => Rows.Last().Add(element);
+
+    public override void Print(PrettyPrinter printer)
+    {
+      PrintLine(printer, "Grid (" + Columns + ")");
+      using (printer.IndentCookie())
+        foreach (var control in Rows.SelectMany(row => row)) control.Print(printer);
+    }
+  }
+
+  /// <summary>A dialog's content; the frontend's OK applies it.</summary>
+  public class BeDialog : BeControl
+  {
+    private readonly Action myOk;
+
+    public BeDialog(string title, BeControl content, Action ok)
+    {
+      Title = title;
+      Content = content;
+      myOk = ok;
+    }
+
+    public string Title { get; }
+    public BeControl Content { get; }
+    public event Action Closed;
+
+    public void Ok()
+    {
+      myOk();
+      Closed?.Invoke();
+    }
+
+    public override void Print(PrettyPrinter printer)
+    {
+      PrintLine(printer, "Dialog: " + Title);
+      using (printer.IndentCookie()) Content.Print(printer);
+    }
+  }
+}
