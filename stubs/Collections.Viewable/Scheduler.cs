@@ -1,5 +1,5 @@
 // Stand-in for JetBrains.Collections.Viewable schedulers: a scheduler runs queued actions, one at a time, on its own
-// thread until its lifetime ends.
+// thread until its lifetime ends; the synchronous one runs them at once on the thread that queues them.
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
@@ -54,5 +54,18 @@ namespace JetBrains.Collections.Viewable
         }
       }
     }
+  }
+
+  public sealed class SynchronousScheduler : IScheduler
+  {
+    public static readonly SynchronousScheduler Instance = new SynchronousScheduler();
+
+    private SynchronousScheduler() { }
+
+    /// <summary>Marks the scheduler as the one in use for the lifetime: the stand-in checks no threads, so this
+    /// changes nothing.</summary>
+    public void SetActive(Lifetime lifetime) { }
+
+    public void Queue(Action action) => action();
   }
 }

@@ -46,6 +46,14 @@ namespace JetBrains.Lifetimes
       return value;
     }
 
+    /// <summary>Runs the opening now and the closing when the lifetime ends.</summary>
+    public static void Bracket(this Lifetime lifetime, Action opening, Action closing)
+    {
+      lifetime.ThrowIfNotAlive();
+      opening();
+      lifetime.OnTermination(closing);
+    }
+
     public static Task StartAsync(this Lifetime lifetime, TaskScheduler scheduler, Func<Task> action)
     {
       lifetime.ThrowIfNotAlive();

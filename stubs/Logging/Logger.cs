@@ -14,9 +14,6 @@ using JetBrains.Util.Logging;
 
 namespace JetBrains.Util
 {
-  /// <summary>From the most severe: a level enables itself and those before it.</summary>
-  public enum LoggingLevel { OFF, FATAL, ERROR, WARN, INFO, VERBOSE, TRACE }
-
   /// <summary>Where an exception comes from: the product's own fault, the world outside it (files, processes), or the
   /// compiler and runtime.</summary>
   public enum ExceptionOrigin { Other, OuterWorld, CompilerAndRuntime }
@@ -185,6 +182,9 @@ namespace JetBrains.Util.Logging
 
 namespace JetBrains.Diagnostics
 {
+  /// <summary>From the most severe: a level enables itself and those before it.</summary>
+  public enum LoggingLevel { OFF, FATAL, ERROR, WARN, INFO, VERBOSE, TRACE }
+
   /// <summary>The logger's trace level, got only while it is enabled.</summary>
   public sealed class TraceLog
   {

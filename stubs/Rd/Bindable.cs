@@ -66,16 +66,21 @@ namespace JetBrains.Rd.Base
     }
   }
 
-  /// <summary>A model of its own (an extension), registering its serializers with the protocol it is bound to.</summary>
+  /// <summary>A model of its own (an extension), registering its serializers with the protocol it is bound to; it is
+  /// connected while its wire is (a wire within the process always is).</summary>
   public abstract class RdExtBase : RdBindableBase
   {
     protected abstract long SerializationHash { get; }
     protected abstract Action<ISerializers> Register { get; }
 
+    public ViewableProperty<bool> Connected { get; } = new ViewableProperty<bool>(false);
+
     protected override void Init(Lifetime lifetime)
     {
       Proto.Serializers.RegisterToplevelOnce(GetType(), Register);
       base.Init(lifetime);
+      if (Proto.Wire is Impl.SocketWire.Base wire) wire.Connected.Advise(lifetime, connected => Connected.Value = connected);
+      else Connected.Value = true;
     }
   }
 

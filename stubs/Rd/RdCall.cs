@@ -37,6 +37,22 @@ namespace JetBrains.Rd.Tasks
     public Task<T> AsTask() => mySource.Task;
   }
 
+  public static class RdTaskEx
+  {
+    /// <summary>An Rd task that ends as the task does.</summary>
+    public static RdTask<T> ToRdTask<T>(this Task<T> task)
+    {
+      var result = new RdTask<T>();
+      task.ContinueWith(outcome =>
+      {
+        if (outcome.IsCanceled) result.Source.SetCanceled();
+        else if (outcome.IsFaulted) result.Source.SetException(outcome.Exception.GetBaseException());
+        else result.Source.SetResult(outcome.Result);
+      }, TaskContinuationOptions.ExecuteSynchronously);
+      return result;
+    }
+  }
+
   public interface IRdCall<in TReq, TRes>
   {
     IRdTask<TRes> Start(TReq request);

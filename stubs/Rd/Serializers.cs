@@ -1,8 +1,12 @@
 // Stand-in for Rd serialization (JetBrains.Rd, JetBrains.Rd.Impl): value readers and writers, and the polymorphic
-// registry that writes a value's type id before it, so that the reading side finds the matching reader.
+// registry that writes a value's type id before it, so that the reading side finds the matching reader; a registrar
+// may add the types it knows.
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using JetBrains.Core;
+using JetBrains.Lifetimes;
+using JetBrains.Rd.Reflection;
 using JetBrains.Serialization;
 
 namespace JetBrains.Rd
@@ -49,6 +53,11 @@ namespace JetBrains.Rd.Impl
     private readonly Dictionary<Type, Action<SerializationCtx, UnsafeWriter, object>> myWriters =
       new Dictionary<Type, Action<SerializationCtx, UnsafeWriter, object>>();
     private readonly HashSet<Type> myToplevels = new HashSet<Type>();
+
+    public Serializers() { }
+
+    /// <summary>Serializers that also hold the types the registrar registers.</summary>
+    public Serializers(Lifetime lifetime, TaskScheduler scheduler, ITypesRegistrar registrar) => registrar.RegisterTypes(this);
 
     /// <summary>The id a type is written under: both sides compute it from the type's name alone.</summary>
     private static long TypeId(Type type) => RdId.Nil.Mix(type.Name).Value;

@@ -41,6 +41,9 @@ namespace JetBrains.Rd.Impl
       protected Lifetime Lifetime { get; }
       protected string Id { get; }
 
+      /// <summary>True while a connection whose peer said hello lasts.</summary>
+      public ViewableProperty<bool> Connected { get; } = new ViewableProperty<bool>(false);
+
       public void Send(RdId id, Action<UnsafeWriter> writeMessage)
       {
         var writer = new UnsafeWriter();
@@ -84,6 +87,7 @@ namespace JetBrains.Rd.Impl
             myPending.Clear();
             myStream = stream;
           }
+          Connected.Value = true;
           while (TryReadFrame(stream, out var message)) myBroker.Dispatch(message);
         }
         catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is SocketException)
@@ -95,6 +99,7 @@ namespace JetBrains.Rd.Impl
           lock (myLock)
             if (myStream == stream) myStream = null;
           stream.Dispose();
+          if (saidHello) Connected.Value = false;
         }
         return saidHello;
       }

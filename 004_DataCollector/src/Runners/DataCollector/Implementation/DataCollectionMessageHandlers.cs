@@ -31,14 +31,14 @@ namespace JetBrains.ReSharper.TestRunner.DataCollector.Implementation
 
     public DataCollectorInitializationResult Execute(DataCollectorInitializationRequest request)
     {
-      var rootDir = Path.Combine(request.VisualStudioDirectory, "PrivateAssemblies\\DataCollectors");
+      var rootDir = Path.Combine(request.VisualStudioDirectory, "PrivateAssemblies", "DataCollectors");
       if (!Directory.Exists(rootDir))
       {
         myLogger.Error("Cannot instantiate data collectors. Directory does not exist: " + rootDir);
         return new DataCollectorInitializationResult(new Dictionary<string, string>());
       }
 
-      var testPlatformDir = Path.Combine(request.VisualStudioDirectory, "Extensions\\TestPlatform");
+      var testPlatformDir = Path.Combine(request.VisualStudioDirectory, "Extensions", "TestPlatform");
       if (!Directory.Exists(testPlatformDir))
       {
         myLogger.Error("Cannot instantiate data collectors. Directory does not exist: " + testPlatformDir);
