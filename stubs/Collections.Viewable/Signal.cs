@@ -1,5 +1,4 @@
-// Stand-in for JetBrains.Collections.Viewable signals and properties: Fire calls every handler advised for a lifetime
-// still alive; a property tells a new handler its value, then each change.
+// Stand-in for JetBrains.Collections.Viewable signals: Fire calls every handler advised for a lifetime still alive.
 using System;
 using System.Collections.Generic;
 using JetBrains.Lifetimes;
@@ -20,31 +19,6 @@ namespace JetBrains.Collections.Viewable
   public interface IViewableProperty<T> : ISource<T>
   {
     T Value { get; set; }
-  }
-
-  public class ViewableProperty<T> : IViewableProperty<T>
-  {
-    private readonly Signal<T> myChange = new Signal<T>();
-    private T myValue;
-
-    public ViewableProperty(T value = default) { myValue = value; }
-
-    public T Value
-    {
-      get => myValue;
-      set
-      {
-        if (EqualityComparer<T>.Default.Equals(myValue, value)) return;
-        myValue = value;
-        myChange.Fire(value);
-      }
-    }
-
-    public void Advise(Lifetime lifetime, Action<T> handler)
-    {
-      myChange.Advise(lifetime, handler);
-      if (lifetime.IsAlive) handler(myValue);
-    }
   }
 
   public class Signal<T> : ISignal<T>

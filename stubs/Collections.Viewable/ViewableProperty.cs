@@ -10,7 +10,7 @@ namespace JetBrains.Collections.Viewable
     private readonly Signal<T> myChange = new Signal<T>();
     private T myValue;
 
-    public ViewableProperty(T value) { myValue = value; }
+    public ViewableProperty(T value = default) { myValue = value; }
 
     public T Value
     {
