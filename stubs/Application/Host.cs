@@ -1,6 +1,5 @@
 // Stand-in for what the platform knows of the host product (JetBrains.Application): its name and its folders, which the
-// host hands in; the window branding and product configurations taken from it; whether the application is active.
-using JetBrains.Application.BuildScript.Application;
+// host hands in; whether the application is active.
 using JetBrains.DataFlow;
 using JetBrains.Util;
 
@@ -27,40 +26,6 @@ namespace JetBrains.Application
   {
     public static FileSystemPath GetHostFolder(HostInfo hostInfo, HostFolderLifetime lifetime) =>
       hostInfo.HostFolder / (lifetime == HostFolderLifetime.PersistentData ? "Data" : "Temp");
-  }
-}
-
-namespace JetBrains.Application.BuildScript.Application
-{
-  public interface IWindowBranding
-  {
-    string ProductDisplayName { get; }
-  }
-
-  [ShellComponent]
-  public class WindowBranding : IWindowBranding
-  {
-    public WindowBranding(HostInfo hostInfo) { ProductDisplayName = hostInfo.ProductName; }
-
-    public string ProductDisplayName { get; }
-  }
-}
-
-namespace JetBrains.Application.Environment.RunsProducts
-{
-  /// <summary>The products the host runs; the host stand-in never runs in internal mode.</summary>
-  [ShellComponent]
-  public class ProductConfigurations
-  {
-    public bool IsInternal => false;
-  }
-}
-
-namespace JetBrains.Application.Environment.Helpers
-{
-  public static class ProductConfigurationsEx
-  {
-    public static bool IsInternalMode(this RunsProducts.ProductConfigurations configurations) => configurations.IsInternal;
   }
 }
 

@@ -1,24 +1,38 @@
-// Stand-in for the platform's icon ids (JetBrains.UI.Icons) and the ids of icons compiled into C# classes
-// (JetBrains.Application.Icons.CompiledIconsCs): an icon is named by the class that holds it; nothing draws it.
-using System;
-
+// Stand-in for the platform's icons (JetBrains.UI.Icons): an icon is known by its id; the themed icon packs that the
+// plug-ins name hold the ids of their icons.
 namespace JetBrains.UI.Icons
 {
-  public abstract class IconId
+  public sealed class IconId
   {
+    public IconId(string name) { Name = name; }
+
+    public string Name { get; }
+
+    public override string ToString() => Name;
   }
 }
 
-namespace JetBrains.Application.Icons.CompiledIconsCs
+namespace JetBrains.Application.UI.Icons.CommonThemedIcons
 {
-  public sealed class CompiledIconCsId : JetBrains.UI.Icons.IconId
+  public static class CommonThemedIcons
   {
-    public CompiledIconCsId(Type iconClass) { IconClass = iconClass; }
+    public sealed class Filter { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("Common.Filter"); }
+  }
+}
 
-    public Type IconClass { get; }
+namespace JetBrains.ProjectModel.Resources
+{
+  public static class ProjectModelThemedIcons
+  {
+    public sealed class Assembly { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("ProjectModel.Assembly"); }
+  }
+}
 
-    public override bool Equals(object obj) => obj is CompiledIconCsId other && other.IconClass == IconClass;
-    public override int GetHashCode() => IconClass.GetHashCode();
-    public override string ToString() => IconClass.Name;
+namespace JetBrains.ReSharper.Psi.Resources
+{
+  public static class PsiSymbolsThemedIcons
+  {
+    public sealed class Class { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("PsiSymbols.Class"); }
+    public sealed class Method { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("PsiSymbols.Method"); }
   }
 }
