@@ -204,8 +204,6 @@ namespace JetBrains.DataFlow
 
     public string Id { get; }
 
-    public Property(string id, T value) { myValue = value; }
-
     public Property<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
     public void SetValue(T value) => Value = value;
     public void SetValue(T value, StandardPreconditions.ReadonlyToken token) => Value = value;
