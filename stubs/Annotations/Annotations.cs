@@ -23,4 +23,8 @@ namespace JetBrains.Annotations
   {
     public StringFormatMethodAttribute(string formatParameterName) { }
   }
+
+  /// <summary>The classes marked with an attribute so marked are used by reflection (components).</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class MeansImplicitUseAttribute : Attribute { }
 }

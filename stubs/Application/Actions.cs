@@ -5,6 +5,7 @@ namespace JetBrains.Application.UI.Actions
 {
   public sealed class ActionPresentation
   {
+    public bool Visible { get; set; } = true;
   }
 
   public delegate bool DelegateUpdate();
@@ -22,7 +23,13 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
   {
     public ActionAttribute(string actionId, string text) { ActionId = actionId; }
 
+    /// <summary>An action whose id is its class name without the "Action" suffix.</summary>
+    public ActionAttribute(string text) { }
+
     public string ActionId { get; }
+    /// <summary>The action's number in the IDE's action list (not its id here).</summary>
+    public int Id { get; set; }
+    public System.Type Icon { get; set; }
 
     /// <summary>The explicit id, else the class name without its "Action" suffix.</summary>
     public static string GetId(Type actionType)
@@ -38,4 +45,10 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
     bool Update(IDataContext context, ActionPresentation presentation, DelegateUpdate nextUpdate);
     void Execute(IDataContext context, DelegateExecute nextExecute);
   }
+}
+
+namespace JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu
+{
+  /// <summary>An action whose update the IDE runs on the main thread.</summary>
+  public interface INeedMainThreadToUpdateAction { }
 }

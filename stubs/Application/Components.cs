@@ -14,6 +14,32 @@ namespace JetBrains.Application
   public class ShellComponentAttribute : Attribute { }
 }
 
+namespace JetBrains.Application.Parts
+{
+  /// <summary>Marks the classes that a container of some level creates; each level has its own attribute.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public abstract class ComponentAttribute : Attribute { }
+}
+
+namespace JetBrains.Application.Environment
+{
+  /// <summary>The plug-in classes whose zones are on, from which containers of any level pick their components.</summary>
+  public sealed class ShellPartCatalogSet
+  {
+    public ShellPartCatalogSet(IReadOnlyCollection<Type> types, Action<object> onCreated)
+    {
+      Types = types;
+      OnCreated = onCreated;
+    }
+
+    public IReadOnlyCollection<Type> Types { get; }
+    /// <summary>What the host does with each component created (prints it).</summary>
+    public Action<object> OnCreated { get; }
+
+    public IEnumerable<Type> TypesWith(Type attributeType) => Types.Where(type => type.IsDefined(attributeType, false));
+  }
+}
+
 namespace JetBrains.Application.Components
 {
   /// <summary>The zones that are on: the host's environment zones and those that enabled activators turn on.</summary>
@@ -42,9 +68,17 @@ namespace JetBrains.Application.Components
           activators.Remove(activator);
           if (!((IActivateDynamic) System.Activator.CreateInstance(activator)).ActivatorEnabled()) continue;
           foreach (var zone in GenericArguments(activator, typeof(IActivate<>)))
-            changed |= myActiveZones.Add(zone);
+            changed |= Activate(zone);
         }
       }
+    }
+
+    /// <summary>Turns the zone on, and the zones its definition requires.</summary>
+    private bool Activate(Type zone)
+    {
+      if (!myActiveZones.Add(zone)) return false;
+      foreach (var required in GenericArguments(zone, typeof(IRequire<>))) Activate(required);
+      return true;
     }
 
     /// <summary>The zones of the platform stand-in: the host's own environment.</summary>
@@ -140,6 +174,7 @@ namespace JetBrains.Application.Components
     {
       var type = parameter.ParameterType;
       if (type == typeof(Lifetime)) return Lifetime;
+      if (type == typeof(JetBrains.Util.ILogger)) return JetBrains.Util.Logging.Logger.GetLogger(owner);
       if (type.IsGenericType && type.GetGenericTypeDefinition().IsInterface && type.GetGenericArguments().Length == 1 &&
           typeof(IEnumerable<>).MakeGenericType(type.GetGenericArguments()).IsAssignableFrom(type))
       {

@@ -17,6 +17,11 @@ namespace JetBrains.Application.DataContext
   {
     private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
 
+    public DataContext(JetBrains.Application.Components.ComponentContainer container = null) { Container = container; }
+
+    /// <summary>The components of the level the context was made at (the shell, or the solution).</summary>
+    public JetBrains.Application.Components.ComponentContainer Container { get; }
+
     public DataContext Add<T>(DataConstant<T> constant, T value) where T : class
     {
       myData[constant] = value;
@@ -24,5 +29,14 @@ namespace JetBrains.Application.DataContext
     }
 
     public T GetData<T>(DataConstant<T> constant) where T : class => myData.TryGetValue(constant, out var value) ? (T) value : null;
+  }
+
+  public static class DataContextEx
+  {
+    public static T TryGetComponent<T>(this IDataContext context) where T : class =>
+      (context as DataContext)?.Container?.TryResolve(typeof(T)) as T;
+
+    public static T GetComponent<T>(this IDataContext context) where T : class =>
+      context.TryGetComponent<T>() ?? throw new System.InvalidOperationException("No component " + typeof(T).FullName + " in the data context");
   }
 }

@@ -1,32 +1,73 @@
-// Stand-in for the platform's shell locks component (JetBrains.Application.Threading), its task host and the reentrancy
-// guard of a thread (JetBrains.Threading).
+// Stand-in for the platform's threading (JetBrains.Application.Threading): the shell locks component with its main
+// thread (a dispatcher thread of its own, where guarded work runs one action at a time), its task host, and the
+// reentrancy guard of a thread (JetBrains.Threading).
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Threading.Tasks;
 using JetBrains.Application.Threading.Tasks;
 using JetBrains.Lifetimes;
 using JetBrains.Threading;
 
 namespace JetBrains.Application.Threading
 {
-  public interface IShellLocks
+  public interface IThreading
   {
     TaskHost Tasks { get; }
+    JetDispatcher Dispatcher { get; }
+  }
+
+  public interface IShellLocks : IThreading
+  {
   }
 
   [ShellComponent]
   public class ShellLocks : IShellLocks
   {
-    public ShellLocks(Lifetime lifetime) { Tasks = new TaskHost(lifetime, ReentrancyGuard.Current); }
+    public ShellLocks(Lifetime lifetime)
+    {
+      Dispatcher = new JetDispatcher(lifetime, "Main");
+      Tasks = new TaskHost(lifetime, ReentrancyGuard.Current, Dispatcher);
+    }
 
     public TaskHost Tasks { get; }
+    public JetDispatcher Dispatcher { get; }
+  }
+
+  public static class ThreadingEx
+  {
+    /// <summary>Runs the action now on the main thread, else queues it there; nothing runs once the lifetime has ended.</summary>
+    public static void ExecuteOrQueue(this IThreading threading, Lifetime lifetime, string name, Action action)
+    {
+      if (threading.Dispatcher.CheckAccess()) { if (lifetime.IsAlive) action(); }
+      else threading.Dispatcher.BeginInvoke(lifetime, name, action);
+    }
+
+    public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
+      threading.ExecuteOrQueue(lifetime, name, action);
   }
 }
 
 namespace JetBrains.Application.Threading.Tasks
 {
-  /// <summary>Where the tasks of a lifetime would run; nothing here schedules any.</summary>
+  public enum Scheduling { MainGuard, MainDispatcher, FreeThreaded }
+
+  /// <summary>Where the tasks of a lifetime run: on the thread pool, or queued to the main thread.</summary>
   public sealed class TaskHost
   {
-    public TaskHost(Lifetime lifetime, ReentrancyGuard guard) { }
+    public TaskHost(Lifetime lifetime, ReentrancyGuard guard) : this(lifetime, guard, null) { }
+
+    /// <param name="dispatcher">the main thread; without one, guarded tasks run on the thread pool</param>
+    public TaskHost(Lifetime lifetime, ReentrancyGuard guard, JetDispatcher dispatcher)
+    {
+      GuardedMainThreadScheduler = dispatcher?.Scheduler ?? TaskScheduler.Default;
+    }
+
+    public TaskScheduler Scheduler => TaskScheduler.Default;
+    public TaskScheduler GuardedMainThreadScheduler { get; }
+
+    public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
+      Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
   }
 }
 
@@ -38,5 +79,71 @@ namespace JetBrains.Threading
 
     /// <summary>The guard of the current thread.</summary>
     public static ReentrancyGuard Current => ourCurrent ?? (ourCurrent = new ReentrancyGuard());
+  }
+
+  public delegate void OnWaitTimeout();
+
+  /// <summary>The main thread: a thread of its own that runs the queued actions one at a time until its lifetime ends.</summary>
+  public sealed class JetDispatcher
+  {
+    private readonly BlockingCollection<Action> myQueue = new BlockingCollection<Action>();
+    private readonly Thread myThread;
+    [ThreadStatic] private static JetDispatcher ourCurrent;
+
+    public JetDispatcher(Lifetime lifetime, string name)
+    {
+      myThread = new Thread(() =>
+      {
+        ourCurrent = this;
+        foreach (var action in myQueue.GetConsumingEnumerable()) Run(action);
+      }) { Name = name, IsBackground = true };
+      myThread.Start();
+      Scheduler = new DispatcherTaskScheduler(this);
+      lifetime.OnTermination(myQueue.CompleteAdding);
+    }
+
+    public TaskScheduler Scheduler { get; }
+
+    public bool CheckAccess() => Thread.CurrentThread == myThread;
+
+    /// <summary>The host creates and ends components off the main thread, so this stand-in checks nothing.</summary>
+    public void AssertAccess() { }
+
+    public void BeginInvoke(Lifetime lifetime, string name, Action action) => Queue(() => { if (lifetime.IsAlive) action(); });
+
+    internal void Queue(Action action)
+    {
+      try { myQueue.Add(action); }
+      catch (InvalidOperationException) { /* the dispatcher's lifetime has ended: nothing runs any more */ }
+    }
+
+    private static void Run(Action action)
+    {
+      try { action(); }
+      catch (Exception e) { JetBrains.Util.Logging.Logger.GetLogger(typeof(JetDispatcher)).Log(JetBrains.Util.LoggingLevel.ERROR, "Main thread action failed", e); }
+    }
+
+    /// <summary>Waits for the task; on the main thread it runs the queued actions meanwhile, so that the task can use that thread.</summary>
+    public static void RunOrSleep(Task task, TimeSpan timeout, OnWaitTimeout onTimeout = null)
+    {
+      var dispatcher = ourCurrent;
+      var deadline = timeout == TimeSpan.MaxValue ? DateTime.MaxValue : DateTime.UtcNow + timeout;
+      while (!task.IsCompleted)
+      {
+        if (DateTime.UtcNow >= deadline) { onTimeout?.Invoke(); return; }
+        if (dispatcher != null && dispatcher.myQueue.TryTake(out var action, 10)) Run(action);
+        else if (dispatcher == null) ((IAsyncResult) task).AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(100));
+      }
+      task.GetAwaiter().GetResult();
+    }
+
+    private sealed class DispatcherTaskScheduler : TaskScheduler
+    {
+      private readonly JetDispatcher myDispatcher;
+      public DispatcherTaskScheduler(JetDispatcher dispatcher) { myDispatcher = dispatcher; }
+      protected override void QueueTask(Task task) => myDispatcher.Queue(() => TryExecuteTask(task));
+      protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => myDispatcher.CheckAccess() && TryExecuteTask(task);
+      protected override System.Collections.Generic.IEnumerable<Task> GetScheduledTasks() => null;
+    }
   }
 }

@@ -1,12 +1,28 @@
 // Stand-in for the dotTrace common library's helpers (JetBrains.Common.Util): a read-only list, an optional value, a
-// binary heap and the short names of a CLR type name.
+// binary heap, a lifetime kept for one operation and the short names of a CLR type name.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using JetBrains.Lifetimes;
 
 namespace JetBrains.Common.Util
 {
+  /// <summary>A lifetime made for one operation and ended when it is disposed.</summary>
+  public sealed class TransientLifetime : IDisposable
+  {
+    private readonly LifetimeDefinition myDefinition;
+
+    public TransientLifetime(string id) { myDefinition = new LifetimeDefinition(Lifetime.Eternal, id); }
+    public TransientLifetime(Lifetime parent) { myDefinition = new LifetimeDefinition(parent); }
+
+    public Lifetime Lifetime => myDefinition.Lifetime;
+
+    public static implicit operator Lifetime(TransientLifetime transient) => transient.Lifetime;
+
+    public void Dispose() => myDefinition.Terminate();
+  }
+
   public static class CollectionsEx
   {
     public static IReadOnlyList<T> ToReadonlyList<T>(this IEnumerable<T> items) => items.ToList();

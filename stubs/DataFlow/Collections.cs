@@ -164,6 +164,8 @@ namespace JetBrains.DataFlow
 
     public Property(Lifetime lifetime, string id) { }
 
+    public Property(Lifetime lifetime, string id, T value) { myValue = value; }
+
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
 
     public T Value

@@ -30,6 +30,7 @@ namespace JetBrains.Host
       myTypes = assemblies.SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsClass && !type.IsAbstract && Zones.IsEnabled(type)).ToList();
       myOnCreated = onCreated;
       Shell = new ComponentContainer(myLifetimeDefinition.Lifetime, "Shell", null, TypesWith<ShellComponentAttribute>(), onCreated);
+      Shell.Register(new JetBrains.Application.Environment.ShellPartCatalogSet(myTypes, onCreated));
       Shell.Compose();
     }
 
@@ -56,12 +57,13 @@ namespace JetBrains.Host
     }
 
     /// <returns>null when no action has the id, else whether its update let it execute</returns>
-    public bool? ExecuteAction(string actionId)
+    /// <param name="context">what the action works on beside the solution (a focused tool window's selection)</param>
+    public bool? ExecuteAction(string actionId, DataContext context = null)
     {
       var actionType = myTypes.FirstOrDefault(type => type.IsDefined(typeof(ActionAttribute), false) && ActionAttribute.GetId(type) == actionId);
       if (actionType == null) return null;
       var action = (IExecutableAction) (mySolution?.Container ?? Shell).CreateTransient(actionType);
-      var context = new DataContext();
+      context = context ?? new DataContext(mySolution?.Container ?? Shell);
       if (mySolution != null) context.Add(ProjectModelDataConstants.SOLUTION, mySolution);
       if (!action.Update(context, new ActionPresentation(), () => false)) return false;
       action.Execute(context, () => { });

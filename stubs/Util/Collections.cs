@@ -45,6 +45,7 @@ namespace JetBrains.Util
   public static class EmptyList<T>
   {
     public static readonly IReadOnlyList<T> Instance = EmptyArray<T>.Instance;
+    public static readonly IList<T> InstanceList = EmptyArray<T>.Instance;
   }
 
   public static class EnumerableEx
@@ -65,6 +66,18 @@ namespace JetBrains.Util
       foreach (var item in items)
         if (!found || key(item) < minKey) (min, minKey, found) = (item, key(item), true);
       return min;
+    }
+
+    public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default;
+
+    /// <summary>Adds the entry, and removes it when the lifetime ends.</summary>
+    public static void Add<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, JetBrains.Lifetimes.Lifetime lifetime, TKey key, TValue value)
+    {
+      dictionary.Add(key, value);
+      lifetime.OnTermination(() => dictionary.Remove(key));
     }
 
     public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
@@ -88,6 +101,12 @@ namespace JetBrains.Util
   }
 
   /// <summary>A key maps to a set of values.</summary>
+  public class JetHashSet<T> : HashSet<T>
+  {
+    public JetHashSet() { }
+    public JetHashSet(IEnumerable<T> items) : base(items) { }
+  }
+
   public class OneToSetMap<TKey, TValue>
   {
     private readonly Dictionary<TKey, HashSet<TValue>> myMap;

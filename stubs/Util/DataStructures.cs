@@ -29,6 +29,10 @@ namespace JetBrains.Util.DataStructures
   public class ChunkHashMap<TKey, TValue> : Dictionary<TKey, TValue>
   {
   }
+
+  public class ChunkHashSet<T> : HashSet<T>
+  {
+  }
 }
 
 namespace JetBrains.Util.dataStructures

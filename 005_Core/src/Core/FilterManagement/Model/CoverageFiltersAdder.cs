@@ -47,5 +47,10 @@ namespace JetBrains.velriRo.Interactive.Core.FilterManagement.Model
 
       return true;
     }
+
+    public Task AddCoverageFilterAsync(AppliedManualNodesFilter[] filters, bool affectResultsImmediately)
+    {
+      return TryAddExcludeFiltersByCoverageNodes(filters.SelectMany(filter => filter.NodeIds));
+    }
   }
 }

@@ -24,5 +24,11 @@ namespace JetBrains.velriRo.Interactive.Core.Reporting.Presenters
         public string PresentableFormatName => "Detailed XML";
 
         public string DefaultExtension => ".xml";
+
+        public void Build()
+        {
+            myStrategy.PerformBuild(this, (fileName, includeSensitiveInfo, progressId) =>
+                myBuilder.BuildReport(fileName, includeSensitiveInfo, progressId));
+        }
     }
 }

@@ -1,0 +1,72 @@
+// Stand-in for the platform's progress and background tasks (JetBrains.Application.Progress, .UI.Progress): a task that
+// runs with a progress indicator (the IDE shows it in a dialog; here it runs at once, on the calling thread, and its
+// progress goes to the log).
+using System;
+using JetBrains.Util;
+using JetBrains.Util.Logging;
+
+namespace JetBrains.Application.Progress
+{
+  public interface IProgressIndicator : IDisposable
+  {
+    void Start(int units);
+    IProgressIndicator CreateSubProgress();
+    string CurrentItemText { get; set; }
+  }
+
+  public sealed class ProgressIndicator : IProgressIndicator
+  {
+    private readonly string myName;
+    private string myText;
+
+    public ProgressIndicator(string name) { myName = name; }
+
+    public void Start(int units) { }
+    public IProgressIndicator CreateSubProgress() => new ProgressIndicator(myName);
+
+    public string CurrentItemText
+    {
+      get => myText;
+      set { myText = value; Logger.GetLogger(typeof(ProgressIndicator)).Verbose(myName + ": " + value); }
+    }
+
+    public void Dispose() { }
+  }
+}
+
+namespace JetBrains.Application.UI.Progress
+{
+  using JetBrains.Application.Progress;
+
+  public enum TaskCancelable { No, Yes }
+
+  public interface ITaskExecutor
+  {
+    bool ExecuteTask(string title, TaskCancelable cancelable, Action<IProgressIndicator> task);
+  }
+
+  [ShellComponent]
+  public class UITaskExecutor
+  {
+    public ITaskExecutor FreeThreaded { get; } = new Executor();
+
+    private sealed class Executor : ITaskExecutor
+    {
+      public bool ExecuteTask(string title, TaskCancelable cancelable, Action<IProgressIndicator> task)
+      {
+        task(new ProgressIndicator(title));
+        return true;
+      }
+    }
+  }
+}
+
+namespace JetBrains.Util
+{
+  /// <summary>The IDE's message boxes: here the message goes to the log.</summary>
+  public static class MessageBox
+  {
+    public static void ShowError(string message, string caption) =>
+      Logger.GetLogger(typeof(MessageBox)).Error(caption + ": " + message);
+  }
+}

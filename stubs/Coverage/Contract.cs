@@ -1,0 +1,417 @@
+// Stand-in for the coverage workspace's contract (JetBrains.velriRo.Workspace.*): what the IDE side of the coverage
+// tool asks of a workspace and of the snapshot open in it. The services are implemented by the engine stand-in
+// (Engine.cs); the data types here are the real ones, small.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using JetBrains.Application.Parts;
+using JetBrains.velriRo.Workspace.Contract.Reactive;
+using JetBrains.DataFlow;
+using JetBrains.Lifetimes;
+using JetBrains.Util.Dotnet.TargetFrameworkIds;
+using JetBrains.velriRo.Shared.CoverageTree;
+using JetBrains.velriRo.Shared.LightContainer;
+using JetBrains.velriRo.Workspace.Contract.CoverageTree;
+using JetBrains.velriRo.Workspace.Contract.Infrastructure;
+
+namespace JetBrains.velriRo.Workspace
+{
+  /// <summary>A coverage workspace: its own components and the container of the snapshot open in it, if any.</summary>
+  public interface IWorkspace
+  {
+    Lifetime Lifetime { get; }
+    ILightContainer WorkspaceContainer { get; }
+    IProperty<ILightContainer> SnapshotContainer { get; }
+  }
+
+  public static class WorkspaceEx
+  {
+    public static T GetComponent<T>(this IWorkspace workspace) where T : class => workspace.WorkspaceContainer.GetComponent<T>();
+  }
+
+  public sealed class WorkspaceId : IEquatable<WorkspaceId>
+  {
+    private readonly Guid myId;
+
+    public WorkspaceId(Guid id) { myId = id; }
+
+    public bool Equals(WorkspaceId other) => other != null && myId == other.myId;
+    public override bool Equals(object obj) => Equals(obj as WorkspaceId);
+    public override int GetHashCode() => myId.GetHashCode();
+    public override string ToString() => myId.ToString("N");
+    public static bool operator ==(WorkspaceId a, WorkspaceId b) => Equals(a, b);
+    public static bool operator !=(WorkspaceId a, WorkspaceId b) => !Equals(a, b);
+  }
+
+  /// <summary>Marks the classes that each snapshot's container creates, beside the engine's own services.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public class SnapshotClientModelComponentAttribute : ComponentAttribute { }
+
+  /// <summary>Marks the classes that each workspace's container creates.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public class WorkspaceClientModelComponentAttribute : ComponentAttribute { }
+}
+
+namespace JetBrains.velriRo.Shared.CoverageTree
+{
+  public sealed class CoverageNodeKind
+  {
+    private readonly string myName;
+
+    public CoverageNodeKind(string name, bool isFunction = false)
+    {
+      myName = name;
+      IsFunction = isFunction;
+    }
+
+    public bool IsFunction { get; }
+
+    public static readonly CoverageNodeKind Root = new CoverageNodeKind("Root");
+    public static readonly CoverageNodeKind Assembly = new CoverageNodeKind("Assembly");
+    public static readonly CoverageNodeKind Namespace = new CoverageNodeKind("Namespace");
+    public static readonly CoverageNodeKind Type = new CoverageNodeKind("Type");
+    public static readonly CoverageNodeKind Method = new CoverageNodeKind("Method", true);
+    public static readonly CoverageNodeKind Property = new CoverageNodeKind("Property");
+    public static readonly CoverageNodeKind Event = new CoverageNodeKind("Event");
+    public static readonly CoverageNodeKind AnonymousMethod = new CoverageNodeKind("AnonymousMethod", true);
+    public static readonly CoverageNodeKind OwnCoverage = new CoverageNodeKind("OwnCoverage", true);
+
+    public override string ToString() => myName;
+  }
+
+  public static class SolutionBasedCoverageNodeKind
+  {
+    public static readonly CoverageNodeKind Project = new CoverageNodeKind("Project");
+    public static readonly CoverageNodeKind SolutionFolder = new CoverageNodeKind("SolutionFolder");
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.Reactive
+{
+  /// <summary>A value the engine tells, which may not be known yet.</summary>
+  public interface IReadonlyReactiveProperty<T>
+  {
+    JetBrains.Core.Maybe<T> Maybe { get; }
+  }
+
+  public sealed class ReactiveProperty<T> : IReadonlyReactiveProperty<T>
+  {
+    public JetBrains.Core.Maybe<T> Maybe { get; private set; }
+
+    public T Value
+    {
+      get => Maybe.ValueOrDefault;
+      set => Maybe = new JetBrains.Core.Maybe<T>(value);
+    }
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.TaskMonitor
+{
+  using JetBrains.velriRo.Workspace.Contract.Filtering;
+
+  public static class TaskMonitorEx
+  {
+    /// <summary>Runs the engine's query and shows it under the progress of the id while it runs.</summary>
+    public static Task<CoverageNodeId[]> GetExcludedNodeIdsFromFilterAsyncPublishingProgress(this IManualNodesFilterConfigurator configurator,
+      CoverageNodeId[] nodeIds, ProgressId progressId) => configurator.GetExcludedNodeIdsFromFilterAsync(nodeIds);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.CoverageTree
+{
+  public readonly struct CoverageNodeId : IEquatable<CoverageNodeId>
+  {
+    public CoverageNodeId(int value) { Value = value; }
+
+    public int Value { get; }
+
+    public bool Equals(CoverageNodeId other) => Value == other.Value;
+    public override bool Equals(object obj) => obj is CoverageNodeId other && Equals(other);
+    public override int GetHashCode() => Value;
+    public override string ToString() => "#" + Value;
+    public static bool operator ==(CoverageNodeId a, CoverageNodeId b) => a.Equals(b);
+    public static bool operator !=(CoverageNodeId a, CoverageNodeId b) => !a.Equals(b);
+  }
+
+  /// <summary>A node of the coverage tree: its kind, name and statements covered out of all.</summary>
+  public sealed class NodeInfo
+  {
+    public NodeInfo(CoverageNodeId id, CoverageNodeId? parentId, CoverageNodeKind kind, string shortPresentableName, int coveredStatements, int totalStatements)
+    {
+      Id = id;
+      ParentId = parentId;
+      Kind = kind;
+      ShortPresentableName = shortPresentableName;
+      CoveredStatements = coveredStatements;
+      TotalStatements = totalStatements;
+    }
+
+    public CoverageNodeId Id { get; }
+    public CoverageNodeId? ParentId { get; }
+    public CoverageNodeKind Kind { get; }
+    public string ShortPresentableName { get; }
+    public int CoveredStatements { get; }
+    public int TotalStatements { get; }
+    public int CoveragePercent => TotalStatements == 0 ? 0 : CoveredStatements * 100 / TotalStatements;
+
+    public override string ToString() => $"{Kind} {ShortPresentableName} {CoveragePercent}% ({CoveredStatements}/{TotalStatements})";
+  }
+
+  /// <summary>The nodes of the snapshot's coverage tree, as the manual and target framework filters leave them.</summary>
+  public interface ICoverageTreeStructureProvider
+  {
+    Task<NodeInfo[]> GetChildrenAsync(CoverageNodeId? parentId);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.CoverageTreeQuickSearch
+{
+  public sealed class QuickSearchMatchingNodeInfo
+  {
+    public QuickSearchMatchingNodeInfo(CoverageNodeId nodeId, int[] matchingSymbolIndices)
+    {
+      NodeId = nodeId;
+      MatchingSymbolIndices = matchingSymbolIndices;
+    }
+
+    public CoverageNodeId NodeId { get; }
+    public int[] MatchingSymbolIndices { get; }
+  }
+
+  public sealed class QuickSearchResult
+  {
+    public QuickSearchResult(QuickSearchMatchingNodeInfo[] matchingNodes, CoverageNodeId[] parentIds)
+    {
+      MatchingNodes = matchingNodes;
+      ParentIds = parentIds;
+    }
+
+    public QuickSearchMatchingNodeInfo[] MatchingNodes { get; }
+    public CoverageNodeId[] ParentIds { get; }
+  }
+
+  public interface ICoverageTreeQuickSearchService
+  {
+    Task<QuickSearchResult> GetQuickSearchResultAsync(string filter);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.Infrastructure
+{
+  /// <summary>The id of a progress that the engine publishes while it works.</summary>
+  public class ProgressId
+  {
+    public ProgressId(Guid id) { Id = id; }
+
+    public Guid Id { get; }
+  }
+
+  public sealed class NullProgressId : ProgressId
+  {
+    public static readonly NullProgressId Instance = new NullProgressId();
+
+    private NullProgressId() : base(Guid.Empty) { }
+  }
+
+  public sealed class CustomWebProxySettings
+  {
+    public CustomWebProxySettings(string hostname, int port, string username, string password)
+    {
+      Hostname = hostname;
+      Port = port;
+      Username = username;
+      Password = password;
+    }
+
+    public static readonly CustomWebProxySettings Default = new CustomWebProxySettings(null, 0, null, null);
+
+    public string Hostname { get; }
+    public int Port { get; }
+    public string Username { get; }
+    public string Password { get; }
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.Filtering
+{
+  /// <summary>Masks of the code to measure or not: module, module version, class, function.</summary>
+  public sealed class CoverageFilter
+  {
+    public CoverageFilter(string moduleMask, string moduleVersionMask = "*", string classMask = "*", string functionMask = "*", bool isEnabled = true)
+    {
+      ModuleMask = moduleMask;
+      ModuleVersionMask = moduleVersionMask;
+      ClassMask = classMask;
+      FunctionMask = functionMask;
+      IsEnabled = isEnabled;
+    }
+
+    public string ModuleMask { get; }
+    public string ModuleVersionMask { get; }
+    public string ClassMask { get; }
+    public string FunctionMask { get; }
+    public bool IsEnabled { get; }
+
+    public override string ToString() => $"{ModuleMask};{ModuleVersionMask};{ClassMask};{FunctionMask}";
+  }
+
+  public sealed class CoverageFilterSet
+  {
+    public CoverageFilterSet(IEnumerable<CoverageFilter> includeFilters, IEnumerable<CoverageFilter> excludeFilters)
+    {
+      IncludeFilters = includeFilters.ToArray();
+      ExcludeFilters = excludeFilters.ToArray();
+    }
+
+    public CoverageFilter[] IncludeFilters { get; }
+    public CoverageFilter[] ExcludeFilters { get; }
+  }
+
+  /// <summary>Code marked with an attribute whose class matches the mask is not measured.</summary>
+  public sealed class AttributeFilter
+  {
+    public AttributeFilter(string classMask, bool isEnabled = true)
+    {
+      ClassMask = classMask;
+      IsEnabled = isEnabled;
+    }
+
+    public string ClassMask { get; }
+    public bool IsEnabled { get; }
+  }
+
+  public sealed class AttributeFilterSet
+  {
+    public AttributeFilterSet(IEnumerable<AttributeFilter> excludeFilters) { ExcludeFilters = excludeFilters.ToArray(); }
+
+    public AttributeFilter[] ExcludeFilters { get; }
+  }
+
+  /// <summary>Nodes excluded by hand from the results of a snapshot.</summary>
+  public sealed class AppliedManualNodesFilter
+  {
+    public AppliedManualNodesFilter(CoverageNodeId[] nodeIds, bool excludeAllExcept)
+    {
+      NodeIds = nodeIds;
+      ExcludeAllExcept = excludeAllExcept;
+    }
+
+    public CoverageNodeId[] NodeIds { get; }
+    public bool ExcludeAllExcept { get; }
+  }
+
+  public interface IManualNodesFilterConfigurator
+  {
+    IEnumerable<CoverageNodeId> NodesForbiddenForExclude { get; }
+    IEnumerable<CoverageNodeId> NodesForbiddenForExcludeAllExcept { get; }
+    IReadonlyReactiveProperty<bool> HasCurrentlyExcludedNodes { get; }
+    Task ExcludeNodes(CoverageNodeId[] nodeIds, ProgressId progressId);
+    Task ExcludeAllNodesExcept(CoverageNodeId[] nodeIds, ProgressId progressId);
+    Task ResetExcludedNodes();
+    /// <summary>The nodes that excluding these takes along: those below them.</summary>
+    Task<CoverageNodeId[]> GetExcludedNodeIdsFromFilterAsync(CoverageNodeId[] nodeIds);
+    Task ConfigureFilterAsync(CoverageNodeId[] nodeIds, ProgressId progressId);
+  }
+
+  public interface IAutoPropertiesFilterConfigurator
+  {
+    IReadonlyReactiveProperty<bool> HasCurrentlyExcludedNodes { get; }
+  }
+
+  public interface IDocumentsFilterConfigurator
+  {
+    IReadonlyReactiveProperty<bool> HasCurrentlyExcludedNodes { get; }
+    Task SetFilteredDocumentMasks(string[] masks);
+  }
+
+  /// <summary>Makes the runtime filters that leave the code of a node out of later coverage.</summary>
+  public interface ICoverageFiltersFactory
+  {
+    Task<IEnumerable<CoverageFilter>> TryCreateExcludeFiltersByCoverageNode(CoverageNodeId nodeId);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.Filtering.TargetFrameworkFilter
+{
+  public interface ITargetFrameworkFilterConfigurator
+  {
+    IProperty<TargetFrameworkId[]> AllTargetFrameworks { get; }
+    Task Reset(IEnumerable<TargetFrameworkId> excludedTargetFrameworks);
+    Task IncludeTargetFramework(TargetFrameworkId targetFramework);
+    Task ExcludeTargetFramework(TargetFrameworkId targetFramework);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.Grouping
+{
+  public interface INamespaceGroupingConfigurator
+  {
+    IProperty<bool> GroupingEnabled { get; }
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.DocumentsMarkup.PathMapping
+{
+  public interface IPathMappingRootConsumer
+  {
+    /// <summary>The folder under which the snapshot's source files are looked for when they are not where the PDBs say.</summary>
+    Task SetPathMappingRoot(string root);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.SnapshotCore
+{
+  public interface ISnapshotLocationProvider
+  {
+    IProperty<string> SnapshotLocation { get; }
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.WorkspaceCore
+{
+  public enum SnapshotPersistenceMode { OnWorkspaceClosed, Never }
+
+  /// <summary>The snapshot open in a workspace.</summary>
+  public interface IWorkspaceSnapshotManager
+  {
+    IProperty<SnapshotPersistenceMode> SnapshotPersistenceMode { get; }
+    /// <summary>Opens the cumulative snapshot saved at the path, or makes an empty one there.</summary>
+    Task OpenOrCreateCumulativeSnapshotAsync(string snapshotPath, bool create, ProgressId progressId);
+  }
+
+  public interface IWorkspacePresentableNameManager
+  {
+    IReadonlyReactiveProperty<string> PresentableName { get; }
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.Reporting
+{
+  public interface IHtmlReportBuilder
+  {
+    Task BuildReport(string fileName, bool includeSensitiveInfo, bool singlePage, string[] additionalInputDirectories,
+      CustomWebProxySettings proxySettings, ProgressId progressId);
+  }
+
+  public interface IJsonReportBuilder
+  {
+    Task BuildReport(string fileName, bool includeSensitiveInfo, ProgressId progressId);
+  }
+
+  public interface IXmlReportBuilder
+  {
+    Task BuildReport(string fileName, bool includeSensitiveInfo, ProgressId progressId);
+  }
+
+  public interface IDetailedXmlReportBuilder
+  {
+    Task BuildReport(string fileName, bool includeSensitiveInfo, ProgressId progressId);
+  }
+
+  public interface INDependReportBuilder
+  {
+    Task BuildReport(string fileName, bool includeSensitiveInfo, ProgressId progressId);
+  }
+}

@@ -1,0 +1,211 @@
+// Stand-in for the coverage engine and its workspace host process: workspaces made for a solution, each with its own
+// container and the container of the snapshot open in it; the snapshot is kept in an XML file (Snapshot.cs) and shown
+// as a coverage tree (CoverageTree.cs). The engine's shell services: the workspaces open, the filters of generated code
+// and of the runtime's modules, loggers.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using JetBrains.Application;
+using JetBrains.Application.Environment;
+using JetBrains.Application.Progress;
+using JetBrains.DataFlow;
+using JetBrains.Lifetimes;
+using JetBrains.ProjectModel;
+using JetBrains.Util;
+using JetBrains.Util.Logging;
+using JetBrains.velriRo.ClientCore.Filtering.Model.Interface;
+using JetBrains.velriRo.ClientCore.Workspaces.Model.Interface;
+using JetBrains.velriRo.Shared.LightContainer;
+using JetBrains.velriRo.Shared.Logging;
+using JetBrains.velriRo.Shared.TypedContext;
+using JetBrains.velriRo.Workspace;
+using JetBrains.velriRo.Workspace.ContainersFactory;
+using JetBrains.velriRo.Workspace.Contract.Filtering;
+using JetBrains.velriRo.Workspace.Contract.Infrastructure;
+using JetBrains.velriRo.Workspace.Contract.WorkspaceCore;
+
+namespace JetBrains.velriRo.Engine
+{
+  [ShellComponent]
+  public class WorkspacesRegistry : IWorkspacesRegistry
+  {
+    public ViewableWorkspaces Workspaces { get; } = new ViewableWorkspaces();
+    IEnumerable<IWorkspace> IWorkspacesRegistry.Workspaces => Workspaces;
+  }
+
+  /// <summary>The workspaces open, each for the lifetime it stays open.</summary>
+  public sealed class ViewableWorkspaces : IEnumerable<IWorkspace>
+  {
+    private readonly List<IWorkspace> myItems = new List<IWorkspace>();
+    private readonly Signal<IWorkspace> myAdded = new Signal<IWorkspace>("WorkspaceAdded");
+
+    public int Count { get { lock (myItems) return myItems.Count; } }
+
+    public void Add(IWorkspace workspace)
+    {
+      lock (myItems) myItems.Add(workspace);
+      workspace.Lifetime.OnTermination(() => { lock (myItems) myItems.Remove(workspace); });
+      myAdded.Fire(workspace);
+    }
+
+    /// <summary>Calls the handler for each workspace open now and later, with the workspace's lifetime.</summary>
+    public void View(Lifetime lifetime, Action<Lifetime, IWorkspace> handler)
+    {
+      myAdded.Advise(lifetime, workspace => handler(Intersect(lifetime, workspace.Lifetime), workspace));
+      foreach (var workspace in this.ToList()) handler(Intersect(lifetime, workspace.Lifetime), workspace);
+    }
+
+    private static Lifetime Intersect(Lifetime lifetime, Lifetime other)
+    {
+      var definition = Lifetime.Define(lifetime);
+      other.OnTermination(definition.Terminate);
+      return definition.Lifetime;
+    }
+
+    public IEnumerator<IWorkspace> GetEnumerator() { lock (myItems) return myItems.ToList().GetEnumerator(); }
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+  }
+
+  [ShellComponent]
+  public class GeneratedCodeFiltersProvider : IGeneratedCodeFiltersProvider
+  {
+    public IEnumerable<AttributeFilter> GetAttributeFilters() => new[]
+    {
+      new AttributeFilter("System.CodeDom.Compiler.GeneratedCodeAttribute"),
+      new AttributeFilter("System.Runtime.CompilerServices.CompilerGeneratedAttribute")
+    };
+  }
+
+  [ShellComponent]
+  public class SystemModuleFiltersProvider : ISystemModuleFiltersProvider
+  {
+    public IEnumerable<string> GetExcludeModuleMasks() => new[] { "mscorlib", "netstandard", "System", "System.*", "Microsoft.*" };
+  }
+
+  [ShellComponent]
+  public class LoggerProvider : ILoggerProvider
+  {
+    public ILogger GetLogger(string category) => Logger.GetLogger(Type.GetType(category) ?? typeof(LoggerProvider));
+  }
+
+  /// <summary>Builds the containers of workspaces and snapshots from the plug-in classes marked for them.</summary>
+  [ShellComponent]
+  public class WorkspaceContainersFactory : ShellBasedWorkspaceContainersFactoryBase<WorkspaceClientModelComponentAttribute, SnapshotClientModelComponentAttribute>
+  {
+    public WorkspaceContainersFactory(ShellPartCatalogSet partsCatalogSet) : base(partsCatalogSet) { }
+  }
+
+  /// <summary>The objects a workspace was made with; for a solution's own workspace, the solution's components too.</summary>
+  public sealed class WorkspaceContext : TypedContext, IWorkspaceContext
+  {
+    private readonly ISolution mySolution;
+
+    public WorkspaceContext(ISolution solution) { mySolution = solution; }
+
+    public new T TryGetValue<T>() where T : class =>
+      base.TryGetValue<T>() ?? ((mySolution as JetBrains.ProjectModel.Solution)?.Container.TryResolve(typeof(T)) as T);
+
+    T ITypedContext.TryGetValue<T>() => TryGetValue<T>();
+  }
+
+  public sealed class CoverageWorkspace : IWorkspace, IWorkspaceHealthTracker, IWorkspaceProgressTracker
+  {
+    public CoverageWorkspace(Lifetime lifetime, WorkspaceContainersFactory containersFactory, ILightContainer parent, WorkspaceContext context)
+    {
+      Lifetime = lifetime;
+      SnapshotContainer = new Property<ILightContainer>(lifetime, "Workspace.SnapshotContainer");
+      var snapshotManager = new WorkspaceSnapshotManager(lifetime, this, containersFactory, context);
+      WorkspaceContainer = containersFactory.CreateWorkspaceContainer(lifetime, parent,
+        new WorkspaceId(Guid.NewGuid()), this, snapshotManager, context);
+    }
+
+    public Lifetime Lifetime { get; }
+    public ILightContainer WorkspaceContainer { get; }
+    public IProperty<ILightContainer> SnapshotContainer { get; }
+
+    /// <summary>The engine runs in the IDE's process here: nothing can break between them.</summary>
+    public bool HasCommunicationIssues => false;
+
+    public IWorkspaceProgress CreateProgress(Lifetime lifetime) => new WorkspaceProgress();
+
+    private sealed class WorkspaceProgress : IWorkspaceProgress
+    {
+      public ProgressId Id { get; } = new ProgressId(Guid.NewGuid());
+      public void Bind(Lifetime lifetime, IProgressIndicator indicator) { }
+    }
+  }
+
+  /// <summary>Makes the workspaces of a solution: their containers are under the solution's.</summary>
+  [SolutionComponent]
+  public class WorkspaceFactory : IWorkspaceFactory
+  {
+    private readonly ISolution mySolution;
+    private readonly WorkspaceContainersFactory myContainersFactory;
+    private readonly WorkspacesRegistry myWorkspacesRegistry;
+
+    public WorkspaceFactory(ISolution solution, WorkspaceContainersFactory containersFactory, WorkspacesRegistry workspacesRegistry)
+    {
+      mySolution = solution;
+      myContainersFactory = containersFactory;
+      myWorkspacesRegistry = workspacesRegistry;
+    }
+
+    public Task<WorkspaceCreationResult> CreateCoreAsync(Lifetime lifetime) => Task.Run(() =>
+    {
+      var definition = Lifetime.Define(lifetime, "Workspace");
+      var parent = new LightContainer(((JetBrains.ProjectModel.Solution) mySolution).Container);
+      var workspace = new CoverageWorkspace(definition.Lifetime, myContainersFactory, parent, new WorkspaceContext(mySolution));
+      myWorkspacesRegistry.Workspaces.Add(workspace);
+      return new WorkspaceCreationResult(workspace, definition);
+    });
+  }
+
+  /// <summary>Opens snapshots in a workspace: the snapshot's data, its model and its container of components.</summary>
+  public sealed class WorkspaceSnapshotManager : IWorkspaceSnapshotManager
+  {
+    private readonly Lifetime myLifetime;
+    private readonly CoverageWorkspace myWorkspace;
+    private readonly WorkspaceContainersFactory myContainersFactory;
+    private readonly WorkspaceContext myContext;
+    private LifetimeDefinition mySnapshotLifetime;
+
+    public WorkspaceSnapshotManager(Lifetime lifetime, CoverageWorkspace workspace, WorkspaceContainersFactory containersFactory, WorkspaceContext context)
+    {
+      myLifetime = lifetime;
+      myWorkspace = workspace;
+      myContainersFactory = containersFactory;
+      myContext = context;
+      SnapshotPersistenceMode = new Property<SnapshotPersistenceMode>(lifetime, "SnapshotPersistenceMode", JetBrains.velriRo.Workspace.Contract.WorkspaceCore.SnapshotPersistenceMode.OnWorkspaceClosed);
+    }
+
+    public IProperty<SnapshotPersistenceMode> SnapshotPersistenceMode { get; }
+
+    /// <summary>The model of the snapshot open, null while none is.</summary>
+    public CoverageSnapshotModel Model { get; private set; }
+
+    public Task OpenOrCreateCumulativeSnapshotAsync(string snapshotPath, bool create, ProgressId progressId) => Task.Run(() =>
+    {
+      var snapshot = create ? new CoverageSnapshot() : CoverageSnapshot.Load(snapshotPath);
+      if (create) snapshot.Save(snapshotPath);
+      Open(snapshot, snapshotPath);
+    });
+
+    private void Open(CoverageSnapshot snapshot, string snapshotPath)
+    {
+      mySnapshotLifetime?.Terminate();
+      mySnapshotLifetime = Lifetime.Define(myLifetime, "Snapshot");
+      var snapshotLifetime = mySnapshotLifetime.Lifetime;
+      var model = new CoverageSnapshotModel(snapshotLifetime, snapshot, snapshotPath);
+      Model = model;
+      snapshotLifetime.OnTermination(() =>
+      {
+        if (SnapshotPersistenceMode.Value == JetBrains.velriRo.Workspace.Contract.WorkspaceCore.SnapshotPersistenceMode.OnWorkspaceClosed) snapshot.Save(snapshotPath);
+        if (Model == model) Model = null;
+      });
+      var container = myContainersFactory.CreateSnapshotContainer(snapshotLifetime, myWorkspace.WorkspaceContainer, model, myContext);
+      myWorkspace.SnapshotContainer.SetValue(snapshotLifetime, container);
+    }
+  }
+}

@@ -1,0 +1,127 @@
+// Stand-in for the platform's property helpers of JetBrains.DataFlow: reacting to a property's value (now and after each
+// change) for a lifetime per value, bindings between properties, the property that never changes, and signals that only
+// their owner may fire.
+using System;
+using System.Collections.Generic;
+using JetBrains.Lifetimes;
+
+namespace JetBrains.DataFlow
+{
+  public static class PropertyEx
+  {
+    public static void Advise_HasNew<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime,
+      Action<PropertyChangedEventArgs<T>> handler) => change.Advise(lifetime, args => { if (args.HasNew) handler(args); });
+
+    public static void Advise_NewNotNull<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime,
+      Action<PropertyChangedEventArgs<T>> handler) where T : class => change.Advise(lifetime, args => { if (args.New != null) handler(args); });
+
+    public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
+
+    /// <summary>Sets the value, and takes it back to the default when the lifetime ends (if it is still that value).</summary>
+    public static void SetValue<T>(this IProperty<T> property, Lifetime lifetime, T value)
+    {
+      property.Value = value;
+      lifetime.OnTermination(() =>
+      {
+        if (EqualityComparer<T>.Default.Equals(property.Value, value)) property.Value = default;
+      });
+    }
+
+    /// <summary>Keeps the target's value the source's, for the lifetime.</summary>
+    public static void FlowInto<T>(this IProperty<T> source, Lifetime lifetime, IProperty<T> target)
+    {
+      target.Value = source.Value;
+      source.Change.Advise(lifetime, args => target.Value = args.New);
+    }
+  }
+
+  public static class PropertyBinding
+  {
+    public static void CreateBidirectional<T>(Lifetime lifetime, IProperty<T> first, IProperty<T> second)
+    {
+      second.Value = first.Value;
+      first.Change.Advise(lifetime, args => second.Value = args.New);
+      second.Change.Advise(lifetime, args => first.Value = args.New);
+    }
+
+    public static IProperty<bool> CreateNot(IProperty<bool> source, Lifetime lifetime) => Create(source, lifetime, value => !value);
+
+    public static IProperty<bool> CreateIsNotNull<T>(IProperty<T> source, Lifetime lifetime) where T : class => Create(source, lifetime, value => value != null);
+
+    private static IProperty<TResult> Create<T, TResult>(IProperty<T> source, Lifetime lifetime, Func<T, TResult> map)
+    {
+      var result = new Property<TResult>(lifetime, "PropertyBinding", map(source.Value));
+      source.Change.Advise(lifetime, args => result.Value = map(args.New));
+      return result;
+    }
+  }
+
+  /// <summary>A property that has the default value and never changes.</summary>
+  public sealed class NullProperty<T> : IProperty<T>
+  {
+    public static readonly NullProperty<T> Instance = new NullProperty<T>();
+
+    public T Value { get => default; set { } }
+    public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("NullProperty.Change");
+  }
+}
+
+namespace JetBrains
+{
+  using JetBrains.DataFlow;
+
+  /// <summary>Seen from every JetBrains namespace, as the platform's own are.</summary>
+  public static class PropertyLifetimesEx
+  {
+    /// <summary>Calls the handler with the current value and each new one, each for a lifetime that ends with the value.</summary>
+    public static void ForEachValue<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler)
+    {
+      LifetimeDefinition current = null;
+      void OnValue(T value)
+      {
+        current?.Terminate();
+        if (lifetime.IsNotAlive) return;
+        current = Lifetime.Define(lifetime);
+        handler(current.Lifetime, value);
+      }
+      property.Change.Advise(lifetime, args => OnValue(args.New));
+      OnValue(property.Value);
+    }
+
+    public static void ForEachValue_NotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
+      property.ForEachValue(lifetime, (valueLifetime, value) => { if (value != null) handler(valueLifetime, value); });
+
+    public static void WhenNotNull<T>(this IProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
+      property.ForEachValue_NotNull(lifetime, handler);
+
+    public static void WhenTrue(this IProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler) =>
+      property.ForEachValue(lifetime, (valueLifetime, value) => { if (value) handler(valueLifetime); });
+  }
+}
+
+namespace JetBrains.DataFlow.StandardPreconditions
+{
+  /// <summary>Proves who may fire a signal made read-only with it.</summary>
+  public sealed class ReadonlyToken
+  {
+    public ReadonlyToken(string name) { }
+  }
+
+  public static class ReadonlyEx
+  {
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, ReadonlyToken> ourTokens =
+      new System.Runtime.CompilerServices.ConditionalWeakTable<object, ReadonlyToken>();
+
+    public static ISignal<T> EnsureReadonly<T>(this ISignal<T> signal, Lifetime lifetime, ReadonlyToken token)
+    {
+      ourTokens.Add(signal, token);
+      return signal;
+    }
+
+    public static void Fire<T>(this ISignal<T> signal, T value, ReadonlyToken token)
+    {
+      if (!ourTokens.TryGetValue(signal, out var owner) || owner != token) throw new InvalidOperationException("The signal is read-only");
+      signal.Fire(value);
+    }
+  }
+}
