@@ -1,12 +1,13 @@
 // Stand-in for the coverage workspace's container builder (JetBrains.velriRo.Workspace.ContainersFactory): the container
 // of a workspace holds the plug-in classes marked with the workspace attribute, that of a snapshot those marked with the
-// snapshot attribute, each over its parent's container and with the context objects it is given.
+// snapshot attribute, each over its parent's container and with the context objects it is given (and their values).
 using System;
 using System.Linq;
 using JetBrains.Application.Components;
 using JetBrains.Application.Environment;
 using JetBrains.Lifetimes;
 using JetBrains.velriRo.Shared.LightContainer;
+using JetBrains.velriRo.Shared.TypedContext;
 
 namespace JetBrains.velriRo.Workspace.ContainersFactory
 {
@@ -26,7 +27,10 @@ namespace JetBrains.velriRo.Workspace.ContainersFactory
     protected ILightContainer Create(Lifetime lifetime, string id, Type attributeType, ComponentContainer parent, object[] contextComponents)
     {
       var container = new ComponentContainer(lifetime, id, parent, myPartsCatalogSet.TypesWith(attributeType), myPartsCatalogSet.OnCreated);
-      foreach (var component in contextComponents.Where(c => c != null)) container.Register(component);
+      // a typed context's values are components too
+      foreach (var component in contextComponents.Where(c => c != null)
+                 .SelectMany(c => c is TypedContext context ? context.Values.Prepend(c) : new[] { c }))
+        container.Register(component);
       var lightContainer = new LightContainer(container);
       container.Register(lightContainer);
       container.Compose();

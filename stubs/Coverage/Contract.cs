@@ -89,21 +89,29 @@ namespace JetBrains.velriRo.Shared.CoverageTree
 
 namespace JetBrains.velriRo.Workspace.Contract.Reactive
 {
-  /// <summary>A value the engine tells, which may not be known yet.</summary>
-  public interface IReadonlyReactiveProperty<T>
+  /// <summary>A value the engine tells, which may not be known yet; the engine tells it again after each change it makes.</summary>
+  public interface IReadonlyReactiveProperty<T> : JetBrains.Collections.Viewable.ISource<T>
   {
     JetBrains.Core.Maybe<T> Maybe { get; }
   }
 
   public sealed class ReactiveProperty<T> : IReadonlyReactiveProperty<T>
   {
+    private readonly JetBrains.Collections.Viewable.Signal<T> myChange = new JetBrains.Collections.Viewable.Signal<T>();
+
     public JetBrains.Core.Maybe<T> Maybe { get; private set; }
 
     public T Value
     {
       get => Maybe.ValueOrDefault;
-      set => Maybe = new JetBrains.Core.Maybe<T>(value);
+      set
+      {
+        Maybe = new JetBrains.Core.Maybe<T>(value);
+        myChange.Fire(value);
+      }
     }
+
+    public void Advise(Lifetime lifetime, Action<T> handler) => myChange.Advise(lifetime, handler);
   }
 }
 

@@ -11,8 +11,13 @@ using JetBrains.Util.Logging;
 namespace JetBrains.DataFlow
 {
   /// <summary>A signal without a value.</summary>
-  public interface ISimpleSignal
+  public interface ISimpleSignal : Collections.Viewable.ISignal<JetBrains.Core.Unit>
   {
+  }
+
+  public class SimpleSignal : Collections.Viewable.Signal<JetBrains.Core.Unit>, ISimpleSignal
+  {
+    public SimpleSignal(Lifetime lifetime, string id) { }
   }
 
   public sealed class AddRemoveEventArgs<T>

@@ -108,6 +108,19 @@ namespace JetBrains.Util.Logging
       }
     }
 
+    /// <summary>Runs the action; what it throws is logged as a message only, and goes no further.</summary>
+    public static void CatchIgnore(Action action, string comment)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).Log(LoggingLevel.INFO, comment ?? e.Message);
+      }
+    }
+
     private sealed class CategoryLogger : ILogger
     {
       public CategoryLogger(string category) { Category = category; }

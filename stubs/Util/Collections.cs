@@ -46,6 +46,7 @@ namespace JetBrains.Util
   {
     public static readonly IReadOnlyList<T> Instance = EmptyArray<T>.Instance;
     public static readonly IList<T> InstanceList = EmptyArray<T>.Instance;
+    public static readonly IEnumerable<T> Enumerable = EmptyArray<T>.Instance;
   }
 
   public static class EnumerableEx

@@ -38,6 +38,7 @@ namespace JetBrains.Util
     public FileSystemPath Parent => Directory;
     public string ExtensionWithDot => Path.GetExtension(FullPath);
     public string ExtensionNoDot => ExtensionWithDot.TrimStart('.');
+    public string NameWithoutExtension => Path.GetFileNameWithoutExtension(FullPath);
     public FileSystemPath AddSuffix(string suffix) => new FileSystemPath(FullPath + suffix);
     public static FileSystemPath CreateByCanonicalPath(string path) => Parse(path);
     public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));

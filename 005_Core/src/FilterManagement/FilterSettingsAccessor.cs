@@ -4,6 +4,7 @@ using JetBrains.Application.Settings;
 using JetBrains.Application.Settings.WellKnownRootKeys;
 using JetBrains.Collections;
 using JetBrains.DataFlow;
+using JetBrains.Lifetimes;
 using JetBrains.velriRo.Interactive.Core.FilterManagement.Model.Interface;
 using JetBrains.velriRo.Interactive.Core.Filtering.Model.Interface;
 using JetBrains.velriRo.Workspace.Contract.Filtering;
@@ -20,6 +21,19 @@ namespace JetBrains.velriRo.Interactive.Core.FilterManagement.Model
     private readonly SettingsIndexedEntry myExcludeCoverageFiltersSettingsEntry;
     private readonly SettingsIndexedEntry myExcludeAttributeFiltersSettingsEntry;
 
+    public FilterSettingsAccessor(Lifetime lifetime, ISettingsStore settingsStore)
+    {
+      mySettingsStore = settingsStore;
+      myContextBoundSettingsStore = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
+      myIncludeCoverageFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.IncludeCoverageFiltersExpression);
+      myExcludeCoverageFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.ExcludeCoverageFiltersExpression);
+      myExcludeAttributeFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.ExcludeAttributeFiltersExpression);
+      var filterSettingsChanged = new SimpleSignal(lifetime, "FilterSettingsAccessor.FilterSettingsChanged");
+      foreach (var entry in new[] { myIncludeCoverageFiltersSettingsEntry, myExcludeCoverageFiltersSettingsEntry, myExcludeAttributeFiltersSettingsEntry })
+        myContextBoundSettingsStore.AdviseChange(lifetime, entry, () => filterSettingsChanged.Fire(JetBrains.Core.Unit.Instance));
+      FilterSettingsChanged = filterSettingsChanged;
+    }
+
     public ISimpleSignal FilterSettingsChanged { get; }
 
     public CoverageFilterSet GetCoverageFilters()
@@ -29,13 +43,13 @@ namespace JetBrains.velriRo.Interactive.Core.FilterManagement.Model
 
       foreach (var (s, flag) in myContextBoundSettingsStore.EnumIndexedValues(myIncludeCoverageFiltersSettingsEntry))
       {
-        if ((bool) flag && CoverageFilterSettingsStringParser.TryParse((string) s, out var filter))
+        if ((bool) flag && CoverageFilterSettingsStringParser.TryParse((string) s, out CoverageFilter filter))
           includeFilters.Add(filter);
       }
 
       foreach (var (s, flag) in myContextBoundSettingsStore.EnumIndexedValues(myExcludeCoverageFiltersSettingsEntry))
       {
-        if ((bool) flag && CoverageFilterSettingsStringParser.TryParse((string) s, out var filter))
+        if ((bool) flag && CoverageFilterSettingsStringParser.TryParse((string) s, out CoverageFilter filter))
           excludeFilters.Add(filter);
       }
 

@@ -9,6 +9,7 @@ using JetBrains.velriRo.Interactive.Core.SnapshotCore.WorkspacePresentation;
 using JetBrains.velriRo.Shared.Tasks;
 using JetBrains.velriRo.Workspace.Contract.Filtering;
 using JetBrains.Util;
+using JetBrains.Lifetimes;
 
 namespace JetBrains.velriRo.Interactive.Core.Filtering.Presenters
 {
@@ -19,6 +20,28 @@ namespace JetBrains.velriRo.Interactive.Core.Filtering.Presenters
     private readonly IDocumentsFilterConfigurator myDocumentsFilterConfigurator;
     private readonly IManualNodesFilterConfigurator myManualNodesFilterConfigurator;
     private readonly ILogger myLogger;
+
+    public FilterableCoverageTreeFeaturePresenter(Lifetime lifetime,
+      IAutoPropertiesFilterConfigurator autoPropertiesFilterConfigurator,
+      IDocumentsFilterConfigurator documentsFilterConfigurator,
+      IManualNodesFilterConfigurator manualNodesFilterConfigurator,
+      ISettingsStore settingsStore,
+      ILogger logger)
+    {
+      myAutoPropertiesFilterConfigurator = autoPropertiesFilterConfigurator;
+      myDocumentsFilterConfigurator = documentsFilterConfigurator;
+      myManualNodesFilterConfigurator = manualNodesFilterConfigurator;
+      myLogger = logger;
+      var excludedNodesChanged = new SimpleSignal(lifetime, "FilterableCoverageTreeFeaturePresenter.ExcludedNodesChanged");
+      ExcludedNodesChanged = excludedNodesChanged;
+      foreach (var hasExcludedNodes in new[] { manualNodesFilterConfigurator.HasCurrentlyExcludedNodes, documentsFilterConfigurator.HasCurrentlyExcludedNodes })
+        hasExcludedNodes.Advise(lifetime, _ => excludedNodesChanged.Fire(JetBrains.Core.Unit.Instance));
+
+      var contextBoundSettingsStore = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
+      UpdateDocumentsFilter(contextBoundSettingsStore);
+      contextBoundSettingsStore.AdviseChange(lifetime, contextBoundSettingsStore.Schema.GetIndexedEntry(FilteringSettings.FileMasksExpression),
+        () => UpdateDocumentsFilter(contextBoundSettingsStore));
+    }
 
     public bool HasNodesExcludedByFilteringSettings =>
       myDocumentsFilterConfigurator.HasCurrentlyExcludedNodes.Maybe.ValueOrDefault ||
