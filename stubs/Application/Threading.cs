@@ -120,7 +120,7 @@ namespace JetBrains.Threading
     private static void Run(Action action)
     {
       try { action(); }
-      catch (Exception e) { JetBrains.Util.Logging.Logger.GetLogger(typeof(JetDispatcher)).Log(JetBrains.Util.LoggingLevel.ERROR, "Main thread action failed", e); }
+      catch (Exception e) { JetBrains.Util.Logging.Logger.GetLogger(typeof(JetDispatcher)).Error(e, "Main thread action failed"); }
     }
 
     /// <summary>Waits for the task; on the main thread it runs the queued actions meanwhile, so that the task can use that thread.</summary>

@@ -178,8 +178,6 @@ namespace JetBrains.DataFlow
 
     public string Id { get; }
 
-    public Property(Lifetime lifetime, string id, T value) { myValue = value; }
-
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
 
     public T Value

@@ -61,6 +61,7 @@ namespace JetBrains.DataFlow
   {
     public static readonly NullProperty<T> Instance = new NullProperty<T>();
 
+    public string Id => "NullProperty";
     public T Value { get => default; set { } }
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("NullProperty.Change");
   }
