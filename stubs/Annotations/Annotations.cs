@@ -24,6 +24,10 @@ namespace JetBrains.Annotations
     public StringFormatMethodAttribute(string formatParameterName) { }
   }
 
+  /// <summary>The classes marked with an attribute so marked are used by reflection (components).</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class MeansImplicitUseAttribute : Attribute { }
+
   /// <summary>The class is not safe to use from several threads at once.</summary>
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class ThreadUnsafeAttribute : Attribute { }

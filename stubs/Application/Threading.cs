@@ -1,15 +1,13 @@
-// Stand-in for the platform's shell locks component (JetBrains.Application.Threading): the main thread, a thread of its
-// own that runs what is queued to it one at a time, and the task host; the reentrancy guard of a thread and the
-// dispatcher's message pump (JetBrains.Threading).
+// Stand-in for the platform's threading (JetBrains.Application.Threading): the shell locks component with its main
+// thread (a dispatcher thread of its own, where guarded work runs one action at a time), its task host, and the
+// reentrancy guard of a thread (JetBrains.Threading).
 using System;
 using System.Collections.Concurrent;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Application.Threading.Tasks;
 using JetBrains.Lifetimes;
 using JetBrains.Threading;
-using JetBrains.Util.Logging;
 
 namespace JetBrains.Application.Threading
 {
@@ -17,10 +15,6 @@ namespace JetBrains.Application.Threading
   {
     TaskHost Tasks { get; }
     JetDispatcher Dispatcher { get; }
-    void AssertMainThread();
-    /// <summary>Runs the action now on the main thread, else queues it there.</summary>
-    void ExecuteOrQueue(string name, Action action);
-    void ExecuteOrQueue(Lifetime lifetime, string name, Action action);
   }
 
   public interface IShellLocks : IThreading
@@ -32,38 +26,56 @@ namespace JetBrains.Application.Threading
   {
     public ShellLocks(Lifetime lifetime)
     {
-      Tasks = new TaskHost(lifetime, ReentrancyGuard.Current);
-      Dispatcher = new JetDispatcher(lifetime);
+      Dispatcher = new JetDispatcher(lifetime, "Main");
+      Tasks = new TaskHost(lifetime, ReentrancyGuard.Current, Dispatcher);
     }
 
     public TaskHost Tasks { get; }
     public JetDispatcher Dispatcher { get; }
+  }
 
-    public void AssertMainThread()
+  public static class ThreadingEx
+  {
+    /// <summary>Runs the action now on the main thread, else queues it there; nothing runs once the lifetime has ended.</summary>
+    public static void ExecuteOrQueue(this IThreading threading, Lifetime lifetime, string name, Action action)
     {
-      if (!Dispatcher.CheckAccess()) throw new InvalidOperationException("Not on the main thread: " + Thread.CurrentThread.Name);
+      if (threading.Dispatcher.CheckAccess()) { if (lifetime.IsAlive) action(); }
+      else threading.Dispatcher.BeginInvoke(lifetime, name, action);
     }
 
-    public void ExecuteOrQueue(string name, Action action) => ExecuteOrQueue(Lifetime.Eternal, name, action);
+    public static void ExecuteOrQueue(this IThreading threading, string name, Action action) => threading.ExecuteOrQueue(Lifetime.Eternal, name, action);
 
-    public void ExecuteOrQueue(Lifetime lifetime, string name, Action action)
-    {
-      if (Dispatcher.CheckAccess()) action();
-      else Dispatcher.BeginInvoke(lifetime, name, action);
-    }
+    public static void AssertMainThread(this IThreading threading) => threading.Dispatcher.AssertAccess();
+
+    public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
+      threading.ExecuteOrQueue(lifetime, name, action);
   }
 }
 
 namespace JetBrains.Application.Threading.Tasks
 {
-  /// <summary>Runs the tasks of a lifetime on the thread pool.</summary>
+  public enum Scheduling { MainGuard, MainDispatcher, FreeThreaded }
+
+  /// <summary>Where the tasks of a lifetime run: on the thread pool, or queued to the main thread.</summary>
   public sealed class TaskHost
   {
-    public TaskHost(Lifetime lifetime, ReentrancyGuard guard) { }
+    public TaskHost(Lifetime lifetime, ReentrancyGuard guard) : this(lifetime, guard, null) { }
+
+    /// <param name="dispatcher">the main thread; without one, guarded tasks run on the thread pool</param>
+    public TaskHost(Lifetime lifetime, ReentrancyGuard guard, JetDispatcher dispatcher)
+    {
+      GuardedMainThreadScheduler = dispatcher?.Scheduler ?? TaskScheduler.Default;
+    }
+
+    public TaskScheduler Scheduler => TaskScheduler.Default;
+    public TaskScheduler GuardedMainThreadScheduler { get; }
 
     public Task Create(Lifetime lifetime, Action action) => new Task(action, lifetime);
 
-    public void Start(Task task) => task.Start(TaskScheduler.Default);
+    public void Start(Task task) => task.Start(Scheduler);
+
+    public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
+      Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
   }
 }
 
@@ -77,32 +89,35 @@ namespace JetBrains.Threading
     public static ReentrancyGuard Current => ourCurrent ?? (ourCurrent = new ReentrancyGuard());
   }
 
-  /// <summary>The main thread: it runs the actions queued to it, one at a time, until its lifetime ends.</summary>
+  public delegate void OnWaitTimeout();
+
+  /// <summary>The main thread: a thread of its own that runs the queued actions one at a time until its lifetime ends.</summary>
   public sealed class JetDispatcher
   {
     private readonly BlockingCollection<Action> myQueue = new BlockingCollection<Action>();
     private readonly Thread myThread;
+    [ThreadStatic] private static JetDispatcher ourCurrent;
 
-    public JetDispatcher(Lifetime lifetime)
+    public JetDispatcher(Lifetime lifetime, string name)
     {
       myThread = new Thread(() =>
       {
-        foreach (var action in myQueue.GetConsumingEnumerable()) action();
-      }) { Name = "Main thread", IsBackground = true };
+        ourCurrent = this;
+        foreach (var action in myQueue.GetConsumingEnumerable()) Run(action);
+      }) { Name = name, IsBackground = true };
       myThread.Start();
+      Scheduler = new DispatcherTaskScheduler(this);
       lifetime.OnTermination(myQueue.CompleteAdding);
     }
 
+    public TaskScheduler Scheduler { get; }
+
     public bool CheckAccess() => Thread.CurrentThread == myThread;
 
-    public void BeginInvoke(Lifetime lifetime, string name, Action action)
-    {
-      if (!myQueue.IsAddingCompleted)
-        myQueue.Add(() =>
-        {
-          if (lifetime.IsAlive) Logger.Catch(action);
-        });
-    }
+    /// <summary>The host creates and ends components off the main thread, so this stand-in checks nothing.</summary>
+    public void AssertAccess() { }
+
+    public void BeginInvoke(Lifetime lifetime, string name, Action action) => Queue(() => { if (lifetime.IsAlive) action(); });
 
     /// <summary>Runs the action on the main thread and waits for it; what it throws is thrown here.</summary>
     public void Invoke(string name, Action action)
@@ -115,7 +130,7 @@ namespace JetBrains.Threading
       Exception error = null;
       using (var done = new ManualResetEventSlim())
       {
-        myQueue.Add(() =>
+        Queue(() =>
         {
           try { action(); }
           catch (Exception e) { error = e; }
@@ -123,10 +138,45 @@ namespace JetBrains.Threading
         });
         done.Wait();
       }
-      if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+      if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
     }
 
     /// <summary>Lets the main thread run what is queued to it: it always does here.</summary>
     public static void PumpMessagesOnce() { }
+
+    internal void Queue(Action action)
+    {
+      try { myQueue.Add(action); }
+      catch (InvalidOperationException) { /* the dispatcher's lifetime has ended: nothing runs any more */ }
+    }
+
+    private static void Run(Action action)
+    {
+      try { action(); }
+      catch (Exception e) { JetBrains.Util.Logging.Logger.GetLogger(typeof(JetDispatcher)).Error(e, "Main thread action failed"); }
+    }
+
+    /// <summary>Waits for the task; on the main thread it runs the queued actions meanwhile, so that the task can use that thread.</summary>
+    public static void RunOrSleep(Task task, TimeSpan timeout, OnWaitTimeout onTimeout = null)
+    {
+      var dispatcher = ourCurrent;
+      var deadline = timeout == TimeSpan.MaxValue ? DateTime.MaxValue : DateTime.UtcNow + timeout;
+      while (!task.IsCompleted)
+      {
+        if (DateTime.UtcNow >= deadline) { onTimeout?.Invoke(); return; }
+        if (dispatcher != null && dispatcher.myQueue.TryTake(out var action, 10)) Run(action);
+        else if (dispatcher == null) ((IAsyncResult) task).AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(100));
+      }
+      task.GetAwaiter().GetResult();
+    }
+
+    private sealed class DispatcherTaskScheduler : TaskScheduler
+    {
+      private readonly JetDispatcher myDispatcher;
+      public DispatcherTaskScheduler(JetDispatcher dispatcher) { myDispatcher = dispatcher; }
+      protected override void QueueTask(Task task) => myDispatcher.Queue(() => TryExecuteTask(task));
+      protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => myDispatcher.CheckAccess() && TryExecuteTask(task);
+      protected override System.Collections.Generic.IEnumerable<Task> GetScheduledTasks() => null;
+    }
   }
 }

@@ -11,8 +11,13 @@ using JetBrains.Util.Logging;
 namespace JetBrains.DataFlow
 {
   /// <summary>A signal without a value.</summary>
-  public interface ISimpleSignal
+  public interface ISimpleSignal : Collections.Viewable.ISignal<JetBrains.Core.Unit>
   {
+  }
+
+  public class SimpleSignal : Collections.Viewable.Signal<JetBrains.Core.Unit>, ISimpleSignal
+  {
+    public SimpleSignal(Lifetime lifetime, string id) { }
   }
 
   public sealed class AddRemoveEventArgs<T>
@@ -104,14 +109,6 @@ namespace JetBrains.DataFlow
     public CollectionEvents(Lifetime lifetime, string id) { }
   }
 
-  public static class StandardPreconditions
-  {
-    /// <summary>What the owner of a collection or property made read-only for others changes it with.</summary>
-    public sealed class ReadonlyToken
-    {
-      public ReadonlyToken(string name) { }
-    }
-  }
 
   public class DictionaryEvents<TKey, TValue> : CollectionEvents<KeyValuePair<TKey, TValue>, Dictionary<TKey, TValue>>, IDictionaryEvents<TKey, TValue>
   {
@@ -221,13 +218,6 @@ namespace JetBrains.DataFlow
         Change.Fire(new PropertyChangedEventArgs<T>(old, value));
       }
     }
-  }
-
-  public static class PropertyEx
-  {
-    /// <summary>Sets the value of a property made read-only, with its token.</summary>
-    public static void SetValue<T>(this IProperty<T> property, T value, StandardPreconditions.ReadonlyToken token) => property.Value = value;
-    public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
   }
 
   public static class SignalEx

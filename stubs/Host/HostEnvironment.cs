@@ -39,6 +39,7 @@ namespace JetBrains.Host
       myOnCreated = onCreated;
       Shell = new ComponentContainer(myLifetimeDefinition.Lifetime, "Shell", null, TypesWith<ShellComponentAttribute>(), onCreated);
       Shell.Register(hostInfo ?? new HostInfo("JetBrains Rider", CompanySpecificFolderLocations.LocalAppdata / "Rider"));
+      Shell.Register(new JetBrains.Application.Environment.ShellPartCatalogSet(myTypes, onCreated));
       Shell.Compose();
     }
 
@@ -65,12 +66,13 @@ namespace JetBrains.Host
     }
 
     /// <returns>null when no action has the id, else whether its update let it execute</returns>
-    public bool? ExecuteAction(string actionId)
+    /// <param name="context">what the action works on beside the solution (a focused tool window's selection)</param>
+    public bool? ExecuteAction(string actionId, DataContext context = null)
     {
       var actionType = myTypes.FirstOrDefault(type => type.IsDefined(typeof(ActionAttribute), false) && ActionAttribute.GetId(type) == actionId);
       if (actionType == null) return null;
       var action = (IExecutableAction) (mySolution?.Container ?? Shell).CreateTransient(actionType);
-      var context = new DataContext();
+      context = context ?? new DataContext(mySolution?.Container ?? Shell);
       if (mySolution != null) context.Add(ProjectModelDataConstants.SOLUTION, mySolution);
       if (!action.Update(context, new ActionPresentation(), () => false)) return false;
       action.Execute(context, () => { });

@@ -48,8 +48,6 @@ namespace JetBrains.Util
     public static void LogMessage(this ILogger logger, LoggingLevel level, string format, params object[] args) =>
       logger.Log(level, args.Length == 0 ? format : format.Contains("{") ? string.Format(format, args) : format + " " + string.Join(" ", args));
     public static void LogException(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.ERROR, exception.Message, exception);
-    /// <summary>Logs the exception as a warning: the user is not told.</summary>
-    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.WARN, exception.Message, exception);
 
     public static void CatchSilent(this ILogger logger, Action action) => logger.CatchSilent(() =>
     {
@@ -168,6 +166,19 @@ namespace JetBrains.Util.Logging
     public static void LogException(Exception exception) => GetLogger(typeof(Logger)).LogException(exception);
     public static void LogExceptionSilently(Exception exception) => GetLogger(typeof(Logger)).LogExceptionSilently(exception);
 
+    /// <summary>Runs the action; what it throws is logged as a message only, and goes no further.</summary>
+    public static void CatchIgnore(Action action, string comment)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).Log(LoggingLevel.INFO, comment ?? e.Message);
+      }
+    }
+
     private sealed class CategoryLogger : ILogger
     {
       public CategoryLogger(string category) { Category = category; }
@@ -285,5 +296,14 @@ namespace JetBrains.Diagnostics
     /// <summary>The value, or an exception when it is null.</summary>
     public static T NotNull<T>(this T value, string message = null) where T : class =>
       value ?? throw new InvalidOperationException(message ?? typeof(T).Name + " is null");
+  }
+}
+
+namespace JetBrains.Util.Logging
+{
+  public static class LoggerEx
+  {
+    /// <summary>Logs the exception as a warning: the user is not told.</summary>
+    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.WARN, exception.Message, exception);
   }
 }

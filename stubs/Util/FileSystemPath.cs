@@ -38,6 +38,7 @@ namespace JetBrains.Util
     public FileSystemPath Parent => Directory;
     public string ExtensionWithDot => Path.GetExtension(FullPath);
     public string ExtensionNoDot => ExtensionWithDot.TrimStart('.');
+    public string NameWithoutExtension => Path.GetFileNameWithoutExtension(FullPath);
     public FileSystemPath AddSuffix(string suffix) => new FileSystemPath(FullPath + suffix);
     public static FileSystemPath CreateByCanonicalPath(string path) => Parse(path);
     public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));
@@ -47,7 +48,6 @@ namespace JetBrains.Util
       ExistsDirectory ? Array.ConvertAll(System.IO.Directory.GetFiles(FullPath, pattern), Parse) : new FileSystemPath[0];
     public FileSystemPath[] GetChildDirectories(string pattern) =>
       ExistsDirectory ? Array.ConvertAll(System.IO.Directory.GetDirectories(FullPath, pattern), Parse) : new FileSystemPath[0];
-    public string NameWithoutExtension => Path.GetFileNameWithoutExtension(FullPath);
     public long GetFileLength() => new FileInfo(FullPath).Length;
     public DateTime FileLastAccessedTimeUtc => File.GetLastAccessTimeUtc(FullPath);
     /// <summary>The file's times, or null when there is no file.</summary>

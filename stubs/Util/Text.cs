@@ -79,21 +79,3 @@ namespace JetBrains.Util.Special
     }
   }
 }
-
-namespace JetBrains.Util
-{
-  public static class XmlUtil
-  {
-    public static System.Collections.Generic.IEnumerable<System.Xml.XmlElement> SelectElements(this System.Xml.XmlNode node, string xpath) =>
-      node.SelectNodes(xpath)?.OfType<System.Xml.XmlElement>() ?? Enumerable.Empty<System.Xml.XmlElement>();
-
-    public static System.Xml.XmlElement SelectSingleElement(this System.Xml.XmlNode node, string xpath) => node.SelectSingleNode(xpath) as System.Xml.XmlElement;
-  }
-
-  /// <summary>Messages to the user: written to the standard error, there being no window to show them in.</summary>
-  public static class MessageBox
-  {
-    public static void ShowExclamation(string message, string caption) => Console.Error.WriteLine(caption + ": " + message);
-    public static void ShowError(string message, string caption) => Console.Error.WriteLine(caption + ": " + message);
-  }
-}

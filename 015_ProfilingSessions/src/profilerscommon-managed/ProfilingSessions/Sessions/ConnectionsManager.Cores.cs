@@ -1,3 +1,4 @@
+using JetBrains.Application.Threading;
 using JetBrains.Profiler.Profile;
 using JetBrains.Util;
 

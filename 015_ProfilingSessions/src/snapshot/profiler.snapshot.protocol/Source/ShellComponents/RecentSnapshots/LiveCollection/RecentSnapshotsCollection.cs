@@ -12,6 +12,7 @@ using JetBrains.Collections;
 using JetBrains.Common.Util.DataPipes;
 using JetBrains.Common.Util.Snapshot.Recent;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.Diagnostics;
 using JetBrains.Lifetimes;
 using JetBrains.Profiler.ProfilingSessions.RecentSnapshots;
