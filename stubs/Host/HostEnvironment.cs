@@ -1,5 +1,6 @@
 // Stand-in for the IDE that loads the plug-ins: it turns the zones on, creates the shell components, opens a solution
-// with its solution components, runs actions with a data context holding the solution, and builds options pages.
+// (in the protocol too, whose frontend is bound in-process) with its solution components, runs actions with a data
+// context holding the solution, and builds options pages.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +18,7 @@ using JetBrains.IDE.UI.Options;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
+using SolutionModel = JetBrains.Rider.Model.SolutionModel;
 
 namespace JetBrains.Host
 {
@@ -50,6 +52,7 @@ namespace JetBrains.Host
       var container = new ComponentContainer(Shell.Lifetime, "Solution", Shell, TypesWith<SolutionComponentAttribute>(), myOnCreated);
       mySolution = JetBrains.ProjectModel.Solution.Open(path, container);
       container.Register(mySolution);
+      Shell.GetComponent<SolutionModel>().OpenSolution(container.Lifetime, mySolution);
       container.Compose();
       return mySolution;
     }

@@ -1,10 +1,11 @@
 // Stand-in for the IDE: `Host <solution folder or .sln> [--action <ActionId>]... [--options-page <PageId>]...` loads the
 // plug-ins, opens the solution, runs the named actions, prints the named options pages' controls with their values,
-// closes the solution and exits.
+// closes the solution and exits; meanwhile it prints what the backend sets or fires on the frontend's models.
 using System;
 using System.Collections.Generic;
 using JetBrains.Lifetimes;
 using JetBrains.Rd.Util;
+using JetBrains.Rider.Model;
 
 namespace JetBrains.Host
 {
@@ -29,6 +30,7 @@ namespace JetBrains.Host
 
       using (var host = new HostEnvironment(HostEnvironment.PluginAssemblies, onCreated: component => Console.WriteLine("Created " + component.GetType().FullName)))
       {
+        host.Shell.GetComponent<SolutionModel>().FrontendReceived.Advise(Lifetime.Eternal, received => Console.WriteLine("Frontend: " + received));
         var solution = host.OpenSolution(solutionPath);
         Console.WriteLine("Opened solution " + solution.SolutionFilePath);
         foreach (var actionId in actions)

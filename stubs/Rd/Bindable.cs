@@ -26,6 +26,7 @@ namespace JetBrains.Rd.Base
     private IRdDynamic myParent;
 
     protected List<KeyValuePair<string, object>> BindableChildren { get; } = new List<KeyValuePair<string, object>>();
+    internal IEnumerable<KeyValuePair<string, object>> Children => BindableChildren;
 
     public RdId RdId { get; set; }
 
