@@ -15,6 +15,10 @@ namespace JetBrains.DataFlow
     public static void Advise_NewNotNull<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime,
       Action<PropertyChangedEventArgs<T>> handler) where T : class => change.Advise(lifetime, args => { if (args.New != null) handler(args); });
 
+    /// <summary>Calls the handler each time the flag turns true.</summary>
+    public static void Advise_RaisingFront(this Collections.Viewable.ISignal<PropertyChangedEventArgs<bool>> change, Lifetime lifetime,
+      Action handler) => change.Advise(lifetime, args => { if (args.New) handler(); });
+
     public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
 
     /// <summary>Sets the value, and takes it back to the default when the lifetime ends (if it is still that value).</summary>

@@ -212,6 +212,90 @@ namespace JetBrains.Rider.Model.UIAutomation
     }
   }
 
+  public sealed class BeControlSize
+  {
+    internal BeControlSize(int width, int height) { Width = width; Height = height; }
+
+    public int Width { get; }
+    public int Height { get; }
+  }
+
+  public static class BeControlSizes
+  {
+    public static BeControlSize GetCustomSize(int width, int height) => new BeControlSize(width, height);
+  }
+
+  /// <summary>A tree whose nodes are rows of controls with a checkbox (checked, unchecked, or mixed: null); a node's
+  /// children show while it is expanded.</summary>
+  public class BeTreeWithCheckBoxes : BeControl
+  {
+    public BeTreeConfiguration Configuration { get; } = new BeTreeConfiguration();
+    public List<BeTreeNode> Nodes { get; } = new List<BeTreeNode>();
+
+    public override void Print(PrettyPrinter printer)
+    {
+      PrintLine(printer, "Tree");
+      using (printer.IndentCookie())
+        foreach (var node in Nodes) node.Print(printer);
+    }
+  }
+
+  public sealed class BeTreeConfiguration
+  {
+    public IViewableProperty<BeScrollSettings> AutoScroll { get; } = new ViewableProperty<BeScrollSettings>();
+  }
+
+  public sealed class BeTreeNode
+  {
+    internal BeTreeNode(CheckBoxListNodeProperties checkBox, TreeNodeProperties tree)
+    {
+      CheckBox = checkBox;
+      Tree = tree;
+    }
+
+    public CheckBoxListNodeProperties CheckBox { get; }
+    public TreeNodeProperties Tree { get; }
+    public List<BeControl> Row { get; } = new List<BeControl>();
+    public List<BeTreeNode> Children { get; } = new List<BeTreeNode>();
+
+    internal void Print(PrettyPrinter printer)
+    {
+      var included = CheckBox.Included.Value;
+      printer.Print(included == null ? "[-] " : included.Value ? "[x] " : "[ ] ");
+      if (CheckBox.ListNodeProperties.Selected.Value) printer.Print("(selected) ");
+      foreach (var control in Row) control.Print(printer);
+      if (!Tree.Expanded.Value) return;
+      using (printer.IndentCookie())
+        foreach (var child in Children) child.Print(printer);
+    }
+  }
+
+  public sealed class CheckBoxListNodeProperties
+  {
+    internal CheckBoxListNodeProperties(JetBrains.DataFlow.IProperty<bool?> included, ListNodeProperties listNodeProperties)
+    {
+      Included = included;
+      ListNodeProperties = listNodeProperties;
+    }
+
+    public JetBrains.DataFlow.IProperty<bool?> Included { get; }
+    public ListNodeProperties ListNodeProperties { get; }
+  }
+
+  public sealed class ListNodeProperties
+  {
+    internal ListNodeProperties(JetBrains.DataFlow.IProperty<bool> selected) { Selected = selected; }
+
+    public JetBrains.DataFlow.IProperty<bool> Selected { get; }
+  }
+
+  public sealed class TreeNodeProperties
+  {
+    internal TreeNodeProperties(JetBrains.DataFlow.IProperty<bool> expanded) { Expanded = expanded; }
+
+    public JetBrains.DataFlow.IProperty<bool> Expanded { get; }
+  }
+
   /// <summary>A dialog's content; the frontend's OK applies it.</summary>
   public class BeDialog : BeControl
   {

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using JetBrains.Application.Threading;
 using JetBrains.Collections.Viewable;
 using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
@@ -92,6 +93,28 @@ namespace JetBrains.IDE.UI.Extensions
       return label;
     }
 
+    /// <summary>A tree of the items and, under each, the items its children give (following the collections as they
+    /// change); each node's row is what the factory makes for the item, its checkbox and its tree properties.</summary>
+    public static BeTreeWithCheckBoxes GetBeTreeWithCheckBoxes<T>(this IReadonlyCollectionEvents<T> items, Lifetime lifetime,
+      Func<Lifetime, T, CheckBoxListNodeProperties, TreeNodeProperties, List<BeControl>> createRow, Func<T, IReadonlyCollectionEvents<T>> children)
+    {
+      var tree = new BeTreeWithCheckBoxes();
+      AddNodes(lifetime, items, tree.Nodes, createRow, children);
+      return tree;
+    }
+
+    private static void AddNodes<T>(Lifetime lifetime, IReadonlyCollectionEvents<T> items, List<BeTreeNode> nodes,
+      Func<Lifetime, T, CheckBoxListNodeProperties, TreeNodeProperties, List<BeControl>> createRow, Func<T, IReadonlyCollectionEvents<T>> children) =>
+      items.ForEachItem(lifetime, (nodeLifetime, item) =>
+      {
+        var node = new BeTreeNode(new CheckBoxListNodeProperties(new Property<bool?>("Included", false),
+          new ListNodeProperties(new Property<bool>("Selected", false))), new TreeNodeProperties(new Property<bool>("Expanded", false)));
+        node.Row.AddRange(createRow(nodeLifetime, item, node.CheckBox, node.Tree));
+        nodes.Add(node);
+        nodeLifetime.OnTermination(() => nodes.Remove(node));
+        AddNodes(nodeLifetime, children(item), node.Children, createRow, children);
+      });
+
     /// <summary>The target takes the source's value, converted, now and at each change.</summary>
     public static void FlowIntoRd<T, TTarget>(this IProperty<T> source, Lifetime lifetime, IViewableProperty<TTarget> target, Func<T, TTarget> convert)
     {
@@ -130,6 +153,24 @@ namespace JetBrains.IDE.UI.Extensions.Validation
   }
 }
 
+namespace JetBrains.ReSharper.Feature.Services.UI.Validation
+{
+  public static class BeTextValidationExtensions
+  {
+    public static T WithTextNotEmpty<T>(this T textBox, Lifetime lifetime) where T : BeTextBox
+    {
+      textBox.AddRule(text => text.Trim().Length == 0 ? "The value can't be empty" : null);
+      return textBox;
+    }
+
+    public static T WithValidFileName<T>(this T textBox, Lifetime lifetime, string name) where T : BeTextBox
+    {
+      textBox.AddRule(text => text.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) < 0 ? null : name + " can't contain characters not allowed in a file name");
+      return textBox;
+    }
+  }
+}
+
 namespace JetBrains.IDE.UI.Extensions.PathActions
 {
   /// <summary>Checks of a path that a folder chooser makes: it exists, it is no system folder, a relative one has a base.</summary>
@@ -141,6 +182,8 @@ namespace JetBrains.IDE.UI
   public interface IDialogHost
   {
     void Show(Func<Lifetime, BeDialog> createDialog);
+    void ShowModal(Lifetime lifetime, IShellLocks shellLocks, string id, string title, Func<Lifetime, BeControl> createContent, Action onOk,
+      Action onCancel = null, BeControlSize size = null);
   }
 
   /// <summary>Keeps the dialog shown until the frontend's OK closes it.</summary>
@@ -164,6 +207,11 @@ namespace JetBrains.IDE.UI
       };
       Dialog.Value = dialog;
     }
+
+    /// <summary>Shows the content as a dialog whose OK runs the action; nothing here waits for it to close.</summary>
+    public void ShowModal(Lifetime lifetime, IShellLocks shellLocks, string id, string title, Func<Lifetime, BeControl> createContent, Action onOk,
+      Action onCancel = null, BeControlSize size = null) =>
+      Show(dialogLifetime => new BeDialog(title, createContent(dialogLifetime), onOk));
   }
 
   public interface IIconHost { }
