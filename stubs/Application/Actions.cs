@@ -6,6 +6,7 @@ namespace JetBrains.Application.UI.Actions
   public sealed class ActionPresentation
   {
     public bool Visible { get; set; } = true;
+    public string Text { get; set; }
   }
 
   public delegate bool DelegateUpdate();
@@ -19,7 +20,7 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
   using JetBrains.Application.UI.Actions;
 
   [AttributeUsage(AttributeTargets.Class)]
-  public sealed class ActionAttribute : Attribute
+  public class ActionAttribute : Attribute
   {
     public ActionAttribute(string actionId, string text) { ActionId = actionId; }
 
@@ -30,6 +31,8 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
     /// <summary>The action's number in the IDE's action list (not its id here).</summary>
     public int Id { get; set; }
     public System.Type Icon { get; set; }
+    public string DefaultShortcutText { get; set; }
+    public JetBrains.Application.Shortcuts.ShortcutManager.ShortcutScope ShortcutScope { get; set; }
 
     /// <summary>The explicit id, else the class name without its "Action" suffix.</summary>
     public static string GetId(Type actionType)
@@ -40,7 +43,7 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
     }
   }
 
-  public interface IExecutableAction
+  public interface IExecutableAction : JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu.IAction
   {
     bool Update(IDataContext context, ActionPresentation presentation, DelegateUpdate nextUpdate);
     void Execute(IDataContext context, DelegateExecute nextExecute);
@@ -51,4 +54,29 @@ namespace JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu
 {
   /// <summary>An action whose update the IDE runs on the main thread.</summary>
   public interface INeedMainThreadToUpdateAction { }
+
+  /// <summary>An action or a group of actions, put into menus by the groups it names (IInsertLast/IInsertFirst) or
+  /// by a group's constructor, whose parameters are its actions in order.</summary>
+  public interface IAction { }
+
+  public interface IInsertLast<TGroup> { }
+
+  public interface IInsertFirst<TGroup> { }
+
+  public enum ActionGroupInsertStyles { None, Standard, Separated, Embedded, OnlyInSpecifiedMenu }
+
+  /// <summary>A group of actions; with an id, an action itself.</summary>
+  public sealed class ActionGroupAttribute : JetBrains.Application.UI.ActionsRevised.Menu.ActionAttribute
+  {
+    public ActionGroupAttribute(ActionGroupInsertStyles insertStyles) : base(null, null) { }
+    public ActionGroupAttribute(string actionId, ActionGroupInsertStyles insertStyles) : base(actionId, null) { }
+
+    public string Description { get; set; }
+    public string Text { get; set; }
+  }
+}
+
+namespace JetBrains.Application.Shortcuts.ShortcutManager
+{
+  public enum ShortcutScope { Global, TextEditor }
 }

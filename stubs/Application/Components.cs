@@ -81,9 +81,12 @@ namespace JetBrains.Application.Components
       return true;
     }
 
-    /// <summary>The zones of the platform stand-in: the host's own environment.</summary>
+    /// <summary>The zones of the platform stand-in: the host's own environment (the Windows zone on Windows, the internal
+    /// zone in internal mode).</summary>
     public static IEnumerable<Type> PlatformZones =>
-      typeof(IZone).Assembly.GetTypes().Where(type => type.IsInterface && type.IsDefined(typeof(ZoneDefinitionAttribute), false));
+      typeof(IZone).Assembly.GetTypes().Where(type => type.IsInterface && type.IsDefined(typeof(ZoneDefinitionAttribute), false))
+        .Where(type => type != typeof(IWindowsNtHostZone) || JetBrains.Util.PlatformUtil.IsRunningUnderWindows)
+        .Where(type => type != typeof(IInternalVisibilityZone) || new JetBrains.Application.Environment.RunsProducts.ProductConfigurations().IsInternal);
 
     public IReadOnlyCollection<Type> ActiveZones => myActiveZones;
 
@@ -102,8 +105,18 @@ namespace JetBrains.Application.Components
       type.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericInterface).Select(i => i.GetGenericArguments()[0]);
   }
 
+  public interface IComponentContainer
+  {
+    object TryResolve(Type type);
+  }
+
+  public static class ComponentContainerEx
+  {
+    public static T TryGetComponent<T>(this IComponentContainer container) where T : class => (T) container.TryResolve(typeof(T));
+  }
+
   /// <summary>Creates the components of one level by constructor injection and ends them with its lifetime.</summary>
-  public sealed class ComponentContainer : IDisposable
+  public sealed class ComponentContainer : IComponentContainer, IDisposable
   {
     private readonly ComponentContainer myParent;
     private readonly LifetimeDefinition myLifetimeDefinition;
@@ -152,6 +165,8 @@ namespace JetBrains.Application.Components
       return constructor.Invoke(constructor.GetParameters()
         .Select(p => given.FirstOrDefault(p.ParameterType.IsInstanceOfType) ?? ResolveParameter(type, p)).ToArray());
     }
+
+    public IEnumerable<T> GetComponents<T>() where T : class => ResolveAll(typeof(T)).Cast<T>();
 
     private List<object> ResolveAll(Type type)
     {

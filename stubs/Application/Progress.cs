@@ -84,5 +84,15 @@ namespace JetBrains.Util
 
     public static void ShowError(string message, string caption) =>
       Logger.GetLogger(typeof(MessageBox)).Error(caption + ": " + message);
+
+    /// <summary>The answer the user gives to a question: yes, unless the one who plays the user says otherwise.</summary>
+    public static Func<string, string, bool> YesNoAnswer { get; set; } = (message, caption) => true;
+
+    public static bool ShowYesNo(string message, string caption)
+    {
+      var answer = YesNoAnswer(message, caption);
+      Console.WriteLine("Question: " + message + (answer ? " Yes" : " No"));
+      return answer;
+    }
   }
 }

@@ -31,10 +31,29 @@ namespace JetBrains.Application.BuildScript.Application
 
 namespace JetBrains.Application.UI.Controls.FileSystem
 {
-  public interface ICommonFileDialogs { }
+  using JetBrains.Util;
 
+  public interface ICommonFileDialogs
+  {
+    /// <returns>the file chosen, or null when cancelled</returns>
+    FileSystemPath SaveFile(string title, string proposedFileName);
+  }
+
+  /// <summary>The dialogs as a user who takes what they propose: a file is saved in the host's Documents folder.</summary>
   [ShellComponent]
-  public class CommonFileDialogs : ICommonFileDialogs { }
+  public class CommonFileDialogs : ICommonFileDialogs
+  {
+    private readonly HostInfo myHostInfo;
+
+    public CommonFileDialogs(HostInfo hostInfo) { myHostInfo = hostInfo; }
+
+    public FileSystemPath SaveFile(string title, string proposedFileName)
+    {
+      var path = myHostInfo.HostFolder / "Documents" / proposedFileName;
+      Console.WriteLine(title + ": save as " + path);
+      return path;
+    }
+  }
 }
 
 namespace JetBrains.Application.Environment.RunsProducts

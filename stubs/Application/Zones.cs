@@ -18,6 +18,12 @@ namespace JetBrains.Application.BuildScript.Application.Zones
   }
 
   public interface IRequire<TZone> where TZone : IZone { }
+
+  /// <summary>On when the IDE runs on Windows.</summary>
+  [ZoneDefinition] public interface IWindowsNtHostZone : IZone { }
+
+  /// <summary>On in the product's internal mode (/internal on the command line).</summary>
+  [ZoneDefinition] public interface IInternalVisibilityZone : IZone { }
 }
 
 namespace JetBrains.Application.Environment

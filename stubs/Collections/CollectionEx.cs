@@ -20,6 +20,10 @@ namespace JetBrains.Collections
       }
     }
 
+    /// <summary>The nodes below the root (and the root), each before its children; a node where stop holds is not gone into.</summary>
+    public static IEnumerable<T> TraverseTree<T>(this T root, System.Func<T, IEnumerable<T>> children, System.Func<T, bool> stop, bool includeRoot) =>
+      root.TraverseTree(node => stop != null && stop(node) ? null : children(node)).Skip(includeRoot ? 0 : 1);
+
     public static int ContentHashCode<T>(this IEnumerable<T> items)
     {
       unchecked

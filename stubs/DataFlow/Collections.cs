@@ -95,7 +95,9 @@ namespace JetBrains.DataFlow
     }
   }
 
-  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  public interface IListEvents<T> : ICollectionEvents<T> { }
+
+  public class ListEvents<T> : CollectionEvents<T, List<T>>, IListEvents<T>
   {
     public ListEvents(Lifetime lifetime, string id) { }
 
@@ -157,6 +159,21 @@ namespace JetBrains.DataFlow
     /// <summary>Advises the handler; an exception it throws is logged.</summary>
     public static void AdviseHandleException<T>(this ISignal<T> signal, Lifetime lifetime, Action<T> handler) =>
       signal.Advise(lifetime, value => Logger.Catch(() => handler(value)));
+
+    /// <summary>Keeps the target holding what the function makes of the source's items that pass the filter, while the
+    /// lifetime lasts (the target is cleared when it ends).</summary>
+    public static void FlowInto<TSource, TTarget>(this IReadonlyCollectionEvents<TSource> source, Lifetime lifetime, ICollectionEvents<TTarget> target,
+      Func<TSource, TTarget> convert, Func<TSource, bool> filter)
+    {
+      target.Clear();
+      source.ForEachItem(lifetime, (itemLifetime, item) =>
+      {
+        if (!filter(item)) return;
+        var converted = convert(item);
+        target.Add(converted);
+        itemLifetime.OnTermination(() => target.Remove(converted));
+      });
+    }
 
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       signal.Advise(lifetime, args =>

@@ -2,6 +2,8 @@
 // and each change of it, the controllers that set it, and pipes made of them. Everything is told on the thread that
 // sets the value.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
@@ -19,6 +21,19 @@ namespace JetBrains.Common.Util.DataPipes
     T Value { get; set; }
     /// <summary>Tells the subscribers the value again, changed in place.</summary>
     void RaiseChanged();
+  }
+
+  /// <summary>The last value of a provider, kept for a lifetime.</summary>
+  public interface IDataSink<T>
+  {
+    T Value { get; }
+    IDataProvider<T> Provider { get; }
+  }
+
+  /// <summary>Tells the values of its source, which may be replaced.</summary>
+  public interface IDataProxy<T> : IDataProvider<T>
+  {
+    IDataProvider<T> Source { set; }
   }
 
   /// <summary>Tells its subscribers that something changed.</summary>
@@ -45,6 +60,40 @@ namespace JetBrains.Common.Util.DataPipes
     public static AsyncDataControllerGroup CreateAsyncGroup() => new AsyncDataControllerGroup();
 
     public static IDataController<T> Create<T>(T value) => new DataController<T>(value);
+
+    public static IDataProvider<T> CreateConst<T>(T value) => new Pipe<T>((lifetime, handler) => handler(value));
+
+    public static IDataProxy<T> CreateProxy<T>() => new Proxy<T>();
+
+    /// <summary>The transform of each value, or the default for a default value.</summary>
+    public static IDataProvider<TResult> TransformSafe<T, TResult>(this IDataProvider<T> provider, Func<T, TResult> transform) =>
+      provider.Transform(value => value == null ? default : transform(value));
+
+    public static IDataProvider<bool> Invert(this IDataProvider<bool> provider) => provider.Transform(value => !value);
+
+    /// <summary>The values, told once the thread that set them is done; here, at once.</summary>
+    public static IDataProvider<T> DeferUpdate<T>(this IDataProvider<T> provider) => provider;
+
+    /// <summary>The items of the collection, told anew at each change.</summary>
+    public static IDataProvider<IReadOnlyCollection<T>> ToDataProvider<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime) =>
+      new Pipe<IReadOnlyCollection<T>>((subscription, handler) =>
+      {
+        handler(collection.ToList());
+        collection.AddRemove.Advise(subscription, _ => handler(collection.ToList()));
+      });
+
+    public static IDataSink<T> ToSink<T>(this IDataProvider<T> provider, Lifetime lifetime) => new Sink<T>(provider, lifetime);
+
+    /// <summary>A property holding the provider's last value.</summary>
+    public static IProperty<T> ToProperty<T>(this IDataProvider<T> provider, Lifetime lifetime, string id)
+    {
+      var property = new Property<T>(lifetime, id);
+      provider.Subscribe(lifetime, value => property.Value = value);
+      return property;
+    }
+
+    public static void BindToRd<T>(this IDataProvider<T> provider, Lifetime lifetime, JetBrains.Collections.Viewable.IViewableProperty<T> target) =>
+      provider.Subscribe(lifetime, value => target.Value = value);
 
     /// <summary>The value (a collection changed in place), told anew at each RaiseChanged.</summary>
     public static IDataController<T> AsDataController<T>(this T value) => new DataController<T>(value);
@@ -107,6 +156,28 @@ namespace JetBrains.Common.Util.DataPipes
         Change.Advise(lifetime, args => handler(args.New));
         myRaised.Advise(lifetime, handler);
       }
+    }
+
+    private sealed class Sink<T> : IDataSink<T>
+    {
+      public Sink(IDataProvider<T> provider, Lifetime lifetime)
+      {
+        Provider = provider;
+        provider.Subscribe(lifetime, value => Value = value);
+      }
+
+      public T Value { get; private set; }
+      public IDataProvider<T> Provider { get; }
+    }
+
+    private sealed class Proxy<T> : IDataProxy<T>
+    {
+      private readonly Property<IDataProvider<T>> mySource = new Property<IDataProvider<T>>("Proxy.Source", null);
+
+      public IDataProvider<T> Source { set => mySource.Value = value; }
+
+      public void Subscribe(Lifetime lifetime, Action<T> handler) =>
+        mySource.ForEachValue(lifetime, (sourceLifetime, source) => source?.Subscribe(sourceLifetime, handler));
     }
 
     private sealed class Pipe<T> : IAsyncDataProvider<T>

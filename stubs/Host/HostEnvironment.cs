@@ -43,6 +43,7 @@ namespace JetBrains.Host
       Shell.Register(hostInfo ?? new HostInfo("JetBrains Rider", CompanySpecificFolderLocations.LocalAppdata / "Rider"));
       Shell.Register(new JetBrains.Application.Environment.ShellPartCatalogSet(myTypes, onCreated));
       Shell.Compose();
+      JetBrains.ReSharper.Resources.Shell.Shell.Start(Shell);
     }
 
     /// <summary>The assemblies of the plug-ins this program was built with.</summary>
@@ -72,7 +73,7 @@ namespace JetBrains.Host
     /// <param name="context">what the action works on beside the solution (a focused tool window's selection)</param>
     public bool? ExecuteAction(string actionId, DataContext context = null)
     {
-      var actionType = myTypes.FirstOrDefault(type => type.IsDefined(typeof(ActionAttribute), false) && ActionAttribute.GetId(type) == actionId);
+      var actionType = myTypes.FirstOrDefault(type => type.IsDefined(typeof(ActionAttribute), false) && typeof(IExecutableAction).IsAssignableFrom(type) && ActionAttribute.GetId(type) == actionId);
       if (actionType == null) return null;
       var action = (IExecutableAction) (mySolution?.Container ?? Shell).CreateTransient(actionType);
       context = context ?? new DataContext(mySolution?.Container ?? Shell);

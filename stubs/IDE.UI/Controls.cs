@@ -13,7 +13,19 @@ namespace JetBrains.Rider.Model.UIAutomation
 {
   public enum GridOrientation { Horizontal, Vertical }
   public enum BeSizingType { Fill, Star, Content }
-  public enum BeMarginType { None, Small, Basic }
+  public enum BeMarginType { None, Small, Basic, Pixel, PixelScaled, SpaceUnit }
+
+  [Flags]
+  public enum BeCommonBehavior { None = 0, IsDefaultButton = 1, DialogOkButton = 2, DialogCancelButton = 4, IsDefaultCancelButton = 8 }
+
+  /// <summary>A margin's size in its unit.</summary>
+  public sealed class BeMarginItem
+  {
+    public BeMarginItem(BeMarginType type, int value) { Type = type; Value = value; }
+
+    public BeMarginType Type { get; }
+    public int Value { get; }
+  }
   public enum BeFontSize { Par }
   public enum BeScrollSettings { Both }
   public enum ValidationStates { Success, Error }
@@ -21,6 +33,7 @@ namespace JetBrains.Rider.Model.UIAutomation
   public sealed class BeMargin
   {
     internal BeMargin(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+    public BeMargin(BeMarginItem left, BeMarginItem top, BeMarginItem right, BeMarginItem bottom) : this(left.Value, top.Value, right.Value, bottom.Value) { }
 
     public int Left { get; }
     public int Top { get; }
@@ -45,13 +58,42 @@ namespace JetBrains.Rider.Model.UIAutomation
     public abstract void Print(PrettyPrinter printer);
 
     protected void PrintLine(PrettyPrinter printer, string text) => printer.Println(text + (Enabled.Value ? "" : " (disabled)"));
+
+    /// <summary>On the wire a control goes as its printed lines, which the frontend's copy shows.</summary>
+    public static readonly JetBrains.Rd.CtxReadDelegate<BeControl> Read = (ctx, reader) =>
+      reader.ReadString() is string text ? new BePrintedControl(text) : null;
+
+    public static readonly JetBrains.Rd.CtxWriteDelegate<BeControl> Write = (ctx, writer, value) =>
+    {
+      if (value == null)
+      {
+        writer.Write((string) null);
+        return;
+      }
+      var printer = new PrettyPrinter();
+      value.Print(printer);
+      writer.Write(printer.ToString());
+    };
+  }
+
+  /// <summary>A control as the frontend received it.</summary>
+  public sealed class BePrintedControl : BeControl
+  {
+    private readonly string myText;
+
+    public BePrintedControl(string text) { myText = text; }
+
+    public override void Print(PrettyPrinter printer)
+    {
+      foreach (var line in myText.TrimEnd().Split('\n')) printer.Println(line.TrimEnd('\r'));
+    }
   }
 
   public class BeLabel : BeControl
   {
     public BeLabel(RichTextModel text) { Text = text; }
 
-    public RichTextModel Text { get; }
+    public RichTextModel Text { get; set; }
     public BeFontSize? FontSize { get; set; }
 
     public override void Print(PrettyPrinter printer) => PrintLine(printer, "Label: " + Text);
@@ -140,6 +182,15 @@ namespace JetBrains.Rider.Model.UIAutomation
     public override void Print(PrettyPrinter printer) => PrintLine(printer, "Link: " + Text);
   }
 
+  public class BeIcon : BeControl
+  {
+    public BeIcon(JetBrains.UI.Icons.IconId icon) { Icon = icon; }
+
+    public JetBrains.UI.Icons.IconId Icon { get; }
+
+    public override void Print(PrettyPrinter printer) => PrintLine(printer, "Icon: " + Icon);
+  }
+
   /// <summary>One choice of several; the selected one by its index.</summary>
   public class BeRadioGroup : BeControl
   {
@@ -182,6 +233,8 @@ namespace JetBrains.Rider.Model.UIAutomation
 
     public GridOrientation Orientation { get; }
     public List<(BeControl control, BeSizingType sizing)> Items { get; } = new List<(BeControl, BeSizingType)>();
+
+    public void AddElement(BeControl control) => Items.Add((control, BeSizingType.Content));
 
     public override void Print(PrettyPrinter printer)
     {
@@ -311,6 +364,14 @@ namespace JetBrains.Rider.Model.UIAutomation
     public string Title { get; }
     public BeControl Content { get; }
     public event Action Closed;
+    public List<(string Text, Action Action, BeCommonBehavior Behavior)> Buttons { get; } = new List<(string, Action, BeCommonBehavior)>();
+
+    /// <summary>The frontend's click on a button: runs its action and closes the dialog.</summary>
+    public void Click(string text)
+    {
+      Buttons.Single(button => button.Text == text).Action?.Invoke();
+      Closed?.Invoke();
+    }
 
     public void Ok()
     {
@@ -321,7 +382,11 @@ namespace JetBrains.Rider.Model.UIAutomation
     public override void Print(PrettyPrinter printer)
     {
       PrintLine(printer, "Dialog: " + Title);
-      using (printer.IndentCookie()) Content.Print(printer);
+      using (printer.IndentCookie())
+      {
+        Content.Print(printer);
+        foreach (var button in Buttons) printer.Println("[" + button.Text + "]");
+      }
     }
   }
 }

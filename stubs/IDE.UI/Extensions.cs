@@ -33,6 +33,10 @@ namespace JetBrains.IDE.UI.Extensions
       GetGrid(orientation, controls.Select(control => (control, BeSizingType.Content)).ToArray());
 
     public static BeLinkButton GetLinkButton(string text, Lifetime lifetime, Action action) => new BeLinkButton(text, action);
+
+    public static BeGrid GetGrid(GridOrientation orientation) => new BeGrid(orientation);
+
+    public static BeLabel GetRichText(string text) => text.GetBeLabel();
   }
 
   public static class BeCreationExtensions
@@ -40,6 +44,27 @@ namespace JetBrains.IDE.UI.Extensions
     public static BeLabel GetBeLabel(this string text) => new BeLabel(new RichText(text).ToModelRichText());
 
     public static BeLabel GetBeRichText(this RichTextModel text, object tooltip, bool wrap, object color) => new BeLabel(text);
+
+    public static BeLabel GetBeRichText(this RichText text) => new BeLabel(text.ToModelRichText());
+
+    /// <summary>A label showing the property's text, kept up to date.</summary>
+    public static BeLabel GetBeRichText(this IProperty<RichText> text, Lifetime lifetime)
+    {
+      var label = new BeLabel(text.Value?.ToModelRichText() ?? new RichText("").ToModelRichText());
+      text.Change.Advise(lifetime, change => label.Text = change.New.ToModelRichText());
+      return label;
+    }
+
+    public static BeIcon GetBeIcon(this JetBrains.UI.Icons.IconId icon, IconHostBase iconHost) => new BeIcon(icon);
+
+    /// <summary>The control as the content of a dialog, whose buttons are added to it.</summary>
+    public static BeDialog InDialog(this BeControl control, string title, string id) => new BeDialog(title, control, () => { });
+
+    public static BeDialog WithCustomButton(this BeDialog dialog, string text, Lifetime lifetime, Action action, BeCommonBehavior behavior)
+    {
+      dialog.Buttons.Add((text, action, behavior));
+      return dialog;
+    }
 
     public static BeLabel GetMultilineLabel(this string text, string separator) => new BeLabel(new RichText(text).ToModelRichText());
 

@@ -31,6 +31,11 @@ namespace JetBrains.Lifetimes
       using (var definition = new LifetimeDefinition()) action(definition.Lifetime);
     }
 
+    public static T Using<T>(Func<Lifetime, T> action)
+    {
+      using (var definition = new LifetimeDefinition()) return action(definition.Lifetime);
+    }
+
     public Lifetime OnTermination(Action action)
     {
       Definition.Add(action);

@@ -274,6 +274,8 @@ namespace JetBrains.Profiler.Windows.Argument
   public class MetroArgument : IArgument
   {
     public string DisplayName { get; set; }
+    public string PackageFullName { get; set; }
+    public string AppUserModelId { get; set; }
   }
 
   public class WcfHostArgument : IArgument

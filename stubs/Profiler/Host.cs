@@ -210,16 +210,6 @@ namespace JetBrains.ProfilingInstance
     void OnProfilingFinished(ExitCodeGetter exitCodeGetter);
   }
 
-  /// <summary>The hosts that profile: this machine, or a remote agent. Only this machine profiles here.</summary>
-  public interface IHostManager
-  {
-  }
-
-  [ShellComponent]
-  public class HostManager : IHostManager
-  {
-  }
-
   public interface IMeasureProfilingInstance
   {
     /// <summary>Ends every profiled process.</summary>
@@ -300,5 +290,47 @@ namespace JetBrains.ProfilingInstance
       lock (myHandlers) handlers = myHandlers.ToArray();
       foreach (var handler in handlers) action(handler);
     }
+  }
+}
+
+namespace JetBrains.Profiler.Configuration
+{
+  /// <summary>The hosts that profile: this machine, or a remote agent. Only this machine profiles here.</summary>
+  public interface IHostManager
+  {
+  }
+
+  [ShellComponent]
+  public class HostManager : IHostManager
+  {
+  }
+}
+
+namespace JetBrains.Profiler.Host
+{
+  using JetBrains.Profiler.Configuration;
+
+  /// <summary>A Windows Store package installed on the host, with its applications.</summary>
+  public sealed class PackageInfo
+  {
+    public string FullName { get; set; }
+    public ApplicationInfo[] Applications { get; set; }
+
+    public sealed class ApplicationInfo
+    {
+      public string AppUserModelId { get; set; }
+    }
+  }
+
+  /// <summary>The machine that profiles, as its host parameters name it.</summary>
+  public sealed class ProfilerHost
+  {
+    /// <summary>The Windows Store packages: none off Windows, and not listed here on Windows either.</summary>
+    public PackageInfo[] GetMetroPackages() => new PackageInfo[0];
+  }
+
+  public static class HostUtil
+  {
+    public static ProfilerHost CreateHost(IHostParameters parameters, Lifetime lifetime, IHostManager hostManager) => new ProfilerHost();
   }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the namespaces of the profiler's and the platform's libraries that the dotTrace parts (015) import and use
+// Stand-in for the namespaces of the profiler's and the platform's libraries that the dotTrace parts (015, 017) import and use
 // nothing of. Compiled into Plugins (an empty namespace exists only in its own assembly), not into Stubs.
 namespace JetBrains.DataStructures { }
 namespace JetBrains.Application.Zones { }
@@ -11,3 +11,12 @@ namespace JetBrains.ProfilingInstance.Diagnostics { }
 namespace JetBrains.Profiler.Windows.Impl { }
 namespace JetBrains.Profiler.Windows.HostCommon { }
 namespace JetBrains.Profiler.Windows.WinUtil { }
+// and that the IDE integration (017) imports
+namespace JetBrains.Application.UI.PersistentState { }
+namespace JetBrains.Application.UI.PersistentMap { }
+namespace JetBrains.IDE.UI.Extensions.Properties { }
+namespace JetBrains.IDE.UI.OptionsDialog { }
+namespace JetBrains.ReSharper.Feature.Services.Menu { }
+namespace JetBrains.ReSharper.Psi.CSharp.DeclaredElements { }
+namespace JetBrains.Common.Util.Goto { }
+namespace JetBrains.Profiler.Configuration.HostParameters { }

@@ -13,6 +13,9 @@ namespace JetBrains.ProjectModel
   [AttributeUsage(AttributeTargets.Class)]
   public class SolutionComponentAttribute : Attribute { }
 
+  [JetBrains.Application.BuildScript.Application.Zones.ZoneDefinition]
+  public interface IProjectModelZone : JetBrains.Application.BuildScript.Application.Zones.IZone { }
+
   public interface ISolution
   {
     FileSystemPath SolutionFilePath { get; }

@@ -12,3 +12,10 @@ namespace JetBrains.ReSharper.Host.Product
   [ZoneDefinition]
   public interface IRiderProductEnvironmentZone : IZone { }
 }
+
+namespace JetBrains.Rider.Model
+{
+  /// <summary>The protocol models with the frontend.</summary>
+  [ZoneDefinition]
+  public interface IRiderModelZone : IZone { }
+}

@@ -8,18 +8,38 @@ namespace JetBrains.UI.RichText
 {
   public class RichText
   {
-    public RichText(string text) { Text = text; }
+    private readonly List<RichStringModel> myParts = new List<RichStringModel>();
 
-    public string Text { get; }
+    public RichText(string text) : this(text, new TextStyle(System.Drawing.FontStyle.Regular)) { }
+
+    public RichText(string text, TextStyle style) { Append(text, style); }
+
+    public string Text => string.Concat(myParts.Select(part => part.Text));
+    internal IEnumerable<RichStringModel> Parts => myParts;
+
+    public RichText Append(string text) => Append(text, new TextStyle(System.Drawing.FontStyle.Regular));
+
+    public RichText Append(string text, TextStyle style)
+    {
+      myParts.Add(new RichStringModel(text, fontStyle: (style.FontStyle & System.Drawing.FontStyle.Bold) != 0 ? FontStyle.BOLD : FontStyle.REGULAR));
+      return this;
+    }
 
     public static implicit operator RichText(string text) => new RichText(text);
 
     public override string ToString() => Text;
   }
 
+  public sealed class TextStyle
+  {
+    public TextStyle(System.Drawing.FontStyle fontStyle) { FontStyle = fontStyle; }
+
+    public System.Drawing.FontStyle FontStyle { get; }
+  }
+
   public static class RichTextEx
   {
-    public static RichTextModel ToModelRichText(this RichText text) => new RichTextModel(new[] { new RichStringModel(text.Text) });
+    public static RichTextModel ToModelRichText(this RichText text) => new RichTextModel(text.Parts);
     public static RichTextModel ToModelRichText(this RichStringModel text) => new RichTextModel(new[] { text });
   }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the JetBrains.Util collection helpers the parts call.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -62,6 +63,7 @@ namespace JetBrains.Util
   {
     public static bool IsEmpty<T>(this IEnumerable<T> items) => !items.Any();
     public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();
+    public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items) => items ?? Enumerable.Empty<T>();
     /// <summary>The items but nulls (every caller imports JetBrains.Util).</summary>
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
@@ -214,6 +216,39 @@ namespace JetBrains.Util
 
     public TFirst First { get; }
     public TSecond Second { get; }
+
+    public void Deconstruct(out TFirst first, out TSecond second)
+    {
+      first = First;
+      second = Second;
+    }
+  }
+
+  /// <summary>Keys, each with a list of values, in the order the keys came.</summary>
+  public class OneToListMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, IList<TValue>>>
+  {
+    private readonly List<KeyValuePair<TKey, IList<TValue>>> myItems = new List<KeyValuePair<TKey, IList<TValue>>>();
+
+    private IList<TValue> Find(TKey key) => myItems.FirstOrDefault(item => EqualityComparer<TKey>.Default.Equals(item.Key, key)).Value;
+
+    public void Add(TKey key, TValue value) => AddValueRange(key, new[] { value });
+
+    public void AddValueRange(TKey key, IEnumerable<TValue> values)
+    {
+      var list = Find(key);
+      if (list == null) myItems.Add(new KeyValuePair<TKey, IList<TValue>>(key, list = new List<TValue>()));
+      foreach (var value in values) list.Add(value);
+    }
+
+    public IList<TValue> this[TKey key] => Find(key) ?? new List<TValue>();
+
+    public void RemoveKey(TKey key) => myItems.RemoveAll(item => EqualityComparer<TKey>.Default.Equals(item.Key, key));
+
+    public IEnumerable<TKey> Keys => myItems.Select(item => item.Key);
+    public IEnumerable<TValue> Values => myItems.SelectMany(item => item.Value);
+
+    public IEnumerator<KeyValuePair<TKey, IList<TValue>>> GetEnumerator() => myItems.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   public static class Pair

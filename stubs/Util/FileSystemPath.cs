@@ -19,6 +19,9 @@ namespace JetBrains.Util
     public FileSystemPath Combine(string relativePath) => Parse(Path.Combine(FullPath, relativePath));
     public static FileSystemPath operator /(FileSystemPath path, RelativePath relativePath) => path.Combine(relativePath.Path);
     public bool ExistsFile => File.Exists(FullPath);
+    public Existence Exists => ExistsFile ? Existence.File : ExistsDirectory ? Existence.Directory : Existence.Missing;
+
+    public enum Existence { Missing, File, Directory }
     public DateTime FileModificationTimeUtc => File.GetLastWriteTimeUtc(FullPath);
     public bool ExistsDirectory => System.IO.Directory.Exists(FullPath);
 

@@ -15,6 +15,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Cleanup
     public SnapshotsSettingsProvider(Lifetime lifetime, ISettingsStore settingsStore, HostInfo hostInfo)
     {
       var settings = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
+      IsAutoSaveEnabled = settings.GetValueProperty(lifetime, (DotTraceCleanupSettings s) => s.IsAutoSaveEnabled);
       CleanupThreshold = settings.GetValueProperty(lifetime, (DotTraceCleanupSettings s) => s.CleanupThreshhold);
       CleanupSizeThreshold = settings.GetValueProperty(lifetime, (DotTraceCleanupSettings s) => s.CleanupSizeThreshhold);
       CurrentSnapshotsStore = new Property<FileSystemPath>("SnapshotsSettingsProvider.CurrentSnapshotsStore",
@@ -24,6 +25,8 @@ namespace JetBrains.Profiler.ProfilingSessions.Cleanup
     public IProperty<FileSystemPath> CurrentSnapshotsStore { get; }
 
     public IEnumerable<FileSystemPath> OldStorePaths => EmptyList<FileSystemPath>.Instance;
+
+    public IProperty<bool> IsAutoSaveEnabled { get; }
 
     public IProperty<int> CleanupThreshold { get; }
 

@@ -65,6 +65,8 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
     bool TryDeleteSession(SessionData session);
     ISignal<SessionData> OnRegister { get; }
     ISignal<SessionData> OnUnregister { get; }
+    /// <summary>Whether a session is running.</summary>
+    IProperty<bool> HasRegisteredSession { get; }
   }
 
   /// <summary>The session of a profiling run, made and finished from what the run reports.</summary>
@@ -109,6 +111,8 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
   {
     IProperty<FileSystemPath> CurrentSnapshotsStore { get; }
     IEnumerable<FileSystemPath> OldStorePaths { get; }
+    /// <summary>Whether every snapshot taken is kept in the temporary storage.</summary>
+    IProperty<bool> IsAutoSaveEnabled { get; }
     /// <summary>Days a temporary snapshot is kept after it was last opened; 0 for ever.</summary>
     IProperty<int> CleanupThreshold { get; }
     /// <summary>Gigabytes the temporary snapshots may take; 0 for no limit.</summary>

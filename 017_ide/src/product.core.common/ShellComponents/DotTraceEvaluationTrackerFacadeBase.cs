@@ -5,7 +5,7 @@ using JetBrains.DotTrace.Ide.Core.Common.Interfaces;
 namespace JetBrains.DotTrace.Ide.Core.Common.ShellComponents
 {
   [ShellComponent]
-  public class DotTraceEvaluationTrackerFacadeBase : IDotTraceEvaluationTrackerFacade
+  public class DotTraceEvaluationTrackerFacadeBase : IDotTraceEvaluationTrackerFacade, IDotTraceActionInterceptor
 
   {
     public virtual void FireEntityUsed()

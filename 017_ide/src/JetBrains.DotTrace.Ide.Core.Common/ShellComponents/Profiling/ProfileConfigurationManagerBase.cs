@@ -21,7 +21,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.ShellComponents.Profiling
     [NotNull]
     private readonly MetroAppUserModelIdHelper myMetroAppUserModelIdHelper;
 
-    protected ProfileConfigurationManagerBase(
+    public ProfileConfigurationManagerBase(
       [NotNull] MetroAppUserModelIdHelper metroAppUserModelIdHelper,
       [NotNull] IProfileConfigurationEditor profileConfigurationEditor,
       [NotNull] ICanStartProfiling canStartProfiling)

@@ -4,6 +4,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Interfaces
     {
         CustomApplication,
         StartupProject,
-        Tests
+        Tests,
+        UnitTestPerformance
     }
 }

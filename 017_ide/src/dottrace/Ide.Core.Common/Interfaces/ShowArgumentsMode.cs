@@ -4,6 +4,9 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Interfaces
     {
         Show,
         DontShow,
-        DontShowDontValidate
+        DontShowDontValidate,
+        DoNotShow,
+        ForUnitTest,
+        Never
     }
 }

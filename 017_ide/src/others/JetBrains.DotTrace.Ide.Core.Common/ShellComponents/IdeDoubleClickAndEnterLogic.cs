@@ -13,6 +13,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.ShellComponents
   using JetBrains.DotTrace.DataStructures.ViewModelSharedInterfaces;
   using JetBrains.DotTrace.Ide.Core.Common.Helpers.Actions;
   using JetBrains.Lifetimes;
+  using NotNullAttribute = JetBrains.Annotations.NotNullAttribute;
 
   [ShellComponent]
   public class IdeDoubleClickAndEnterLogic : IDoubleClickAndEnterLogic

@@ -254,7 +254,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Options
     private void OnDialogSubmit(Lifetime lifetime, Property<string> categoryProperty, Property<string> moduleProperty, FakeRoot fakeRoot)
     {
       CategoryItem existingCategory = null;
-      foreach (var item in fakeRoot.TraverseTree(node => node.Children, null, false))
+      foreach (var item in fakeRoot.TraverseTree<TreeItem>(node => node.Children, null, false))
       {
         switch (item)
         {
@@ -291,7 +291,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Options
       var initialCategory = GetCurrentCategory(selectedNode.Value)?.Text ?? string.Empty;
       categoryProperty.Value = initialCategory;
       var categories = fakeRoot
-        .TraverseTree(item => item is FakeRoot root ? root.Children : Enumerable.Empty<TreeItem>(), null, true)
+        .TraverseTree<TreeItem>(item => item is FakeRoot root ? root.Children : Enumerable.Empty<TreeItem>(), null, true)
         .OfType<CategoryItem>()
         .Select(item => item.Text)
         .ToList();

@@ -19,6 +19,7 @@ using JetBrains.Rider.Model;
 using JetBrains.Rider.Model.UIAutomation;
 using JetBrains.UI.RichText;
 using JetBrains.Util;
+using FontStyle = System.Drawing.FontStyle;
 
 namespace JetBrains.DotTrace.Ide.Core.Common.SolutionComponents.Ui.DiskManagement
 {

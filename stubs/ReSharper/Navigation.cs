@@ -1,0 +1,226 @@
+// Stand-in for ReSharper's feature services of navigation (JetBrains.ReSharper.Feature.Services.Navigation...): the
+// "Navigate To" providers that gather the context searches (feature parts) applicable to the caret and run them, their
+// actions, and the navigation to a declaration in the editor (the frontend opens the file; here it is printed and told).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using JetBrains.Application;
+using JetBrains.Application.BuildScript.Application.Zones;
+using JetBrains.Application.Components;
+using JetBrains.Application.DataContext;
+using JetBrains.Application.Environment;
+using JetBrains.Application.UI.Actions;
+using JetBrains.Application.UI.ActionsRevised.Menu;
+using JetBrains.Application.UI.Controls;
+using JetBrains.Application.UI.Controls.JetPopupMenu;
+using JetBrains.Application.UI.PopupLayout;
+using JetBrains.ReSharper.Feature.Services.Navigation.ContextNavigation;
+using JetBrains.ReSharper.Psi;
+using JetBrains.ReSharper.Psi.DataContext;
+using JetBrains.ReSharper.Psi.Tree;
+using JetBrains.Util;
+
+namespace JetBrains.ReSharper.Resources.Shell
+{
+  [ZoneDefinition] public interface PsiFeaturesImplZone : IZone { }
+
+  /// <summary>The shell's components, for code that has no container at hand.</summary>
+  public sealed class Shell
+  {
+    private readonly ComponentContainer myContainer;
+
+    private Shell(ComponentContainer container) { myContainer = container; }
+
+    public static Shell Instance { get; private set; }
+
+    /// <summary>Made by the IDE once its shell is up.</summary>
+    public static void Start(ComponentContainer container) => Instance = new Shell(container);
+
+    public T GetComponent<T>() where T : class => myContainer.GetComponent<T>();
+  }
+}
+
+namespace JetBrains.Application
+{
+  /// <summary>A part of a feature, made by the feature's container when it is first asked for.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class ShellFeaturePartAttribute : Attribute { }
+
+  public interface IFeaturePartsContainer
+  {
+    IEnumerable<T> GetFeatureParts<T>(Func<T, bool> predicate) where T : class;
+  }
+
+  [ShellComponent]
+  public class FeaturePartsContainer : IFeaturePartsContainer
+  {
+    private readonly Lazy<List<object>> myParts;
+
+    public FeaturePartsContainer(ShellPartCatalogSet catalog) =>
+      myParts = new Lazy<List<object>>(() => catalog.TypesWith(typeof(ShellFeaturePartAttribute)).Select(Activator.CreateInstance).ToList());
+
+    public IEnumerable<T> GetFeatureParts<T>(Func<T, bool> predicate) where T : class => myParts.Value.OfType<T>().Where(predicate);
+  }
+}
+
+namespace JetBrains.ReSharper.Feature.Services.ActionsMenu
+{
+  /// <summary>A provider of the workflows of a menu, in its group.</summary>
+  public interface IWorkflowProvider<TWorkflow, TGroup> { }
+}
+
+namespace JetBrains.ReSharper.Feature.Services.Navigation
+{
+  /// <summary>A search that a "Navigate To" provider runs from the caret.</summary>
+  public interface IContextSearch
+  {
+    bool IsAvailable(IDataContext context);
+    bool IsContextApplicable(IDataContext context);
+  }
+
+  /// <summary>A place in a file of the solution.</summary>
+  public sealed class ProjectFileTextRange
+  {
+    public ProjectFileTextRange(FileSystemPath file, int offset)
+    {
+      File = file;
+      Offset = offset;
+    }
+
+    public FileSystemPath File { get; }
+    public int Offset { get; }
+
+    public override string ToString()
+    {
+      var text = System.IO.File.ReadAllText(File.FullPath).Substring(0, Offset);
+      return $"{File}:{text.Count(c => c == '\n') + 1}:{Offset - text.LastIndexOf('\n')}";
+    }
+  }
+
+  /// <summary>The editor's navigations: the frontend opens the file at the place.</summary>
+  [ShellComponent]
+  public class NavigationManager
+  {
+    public Collections.Viewable.ISignal<ProjectFileTextRange> Navigated { get; } = new Collections.Viewable.Signal<ProjectFileTextRange>();
+
+    public void Navigate(ProjectFileTextRange range, bool transferFocus)
+    {
+      Console.WriteLine("Navigate to " + range);
+      Navigated.Fire(range);
+    }
+  }
+
+  public interface IDeclaredElementNavigationService
+  {
+    /// <summary>Goes to the declaration of the only candidate, else offers them in a menu.</summary>
+    void ExecuteCandidates(IEnumerable<IDeclaredElement> candidates, PopupWindowContextSource source, bool transferFocus);
+  }
+
+  [ShellComponent]
+  public class DeclaredElementNavigationService : IDeclaredElementNavigationService
+  {
+    private readonly JetPopupMenus myMenus;
+    private readonly NavigationManager myNavigationManager;
+
+    public DeclaredElementNavigationService(JetPopupMenus menus, NavigationManager navigationManager)
+    {
+      myMenus = menus;
+      myNavigationManager = navigationManager;
+    }
+
+    public void ExecuteCandidates(IEnumerable<IDeclaredElement> candidates, PopupWindowContextSource source, bool transferFocus)
+    {
+      var ranges = candidates.SelectMany(element => element.GetDeclarations())
+        .Select(declaration => new ProjectFileTextRange(declaration.GetSourceFilePath(), declaration.GetNameOffset())).ToList();
+      var menu = myMenus.Create();
+      menu.Caption.Value = WindowlessControlAutomation.Create("Declarations");
+      menu.ItemKeys.AddRange(ranges);
+      menu.DescribeItem.Advise(item =>
+      {
+        item.Descriptor.Text = item.Key.ToString();
+        item.Descriptor.Style = MenuItemStyle.Enabled;
+      });
+      menu.ItemClicked.Advise(key => myNavigationManager.Navigate((ProjectFileTextRange) key, transferFocus));
+      myMenus.ShowModal(menu, JetPopupMenu.ShowWhen.AutoExecuteIfSingleEnabledItem, null);
+    }
+  }
+}
+
+namespace JetBrains.ReSharper.Feature.Services.Navigation.NavigationExtensions
+{
+  public static class NavigationExtensions
+  {
+    public static void Navigate(this ProjectFileTextRange range, PopupWindowContextSource source, bool transferFocus) =>
+      Resources.Shell.Shell.Instance.GetComponent<NavigationManager>().Navigate(range, transferFocus);
+  }
+}
+
+namespace JetBrains.ReSharper.Feature.Services.Navigation.ContextNavigation
+{
+  /// <summary>A "Navigate To" provider: a shell component.</summary>
+  public sealed class ContextNavigationProviderAttribute : ShellComponentAttribute { }
+
+  public enum NavigationActionGroup { Important, Blessed, Other }
+
+  /// <summary>The "Navigate To" workflow.</summary>
+  public sealed class ContextNavigation { }
+
+  public interface INavigateFromHereProvider { }
+
+  /// <summary>Where a navigation shows its results.</summary>
+  public interface INavigationExecutionHost { }
+
+  public sealed class DefaultNavigationExecutionHost : INavigationExecutionHost
+  {
+    public static readonly DefaultNavigationExecutionHost Instance = new DefaultNavigationExecutionHost();
+  }
+
+  /// <summary>The "Navigate To | Open in" group of the menu.</summary>
+  public sealed class ContextNavigateOpenInGroup { }
+
+  public static class ContextNavigationUtil
+  {
+    /// <summary>The node of that kind at the caret (the selected node or one around it).</summary>
+    public static T GetSelectedTreeNode<T>(IDataContext context) where T : class, ITreeNode =>
+      context.GetData(PsiDataConstants.SELECTED_TREE_NODES)?.Select(node => node.GetContainingNode<T>(true)).FirstOrDefault(node => node != null);
+  }
+
+  public interface IContextNavigationProvider
+  {
+    bool IsAvailable(IDataContext context);
+    void Execute(IDataContext context, INavigationExecutionHost host);
+  }
+
+  /// <summary>Gathers the searches of its kind that apply to the context, and runs the available ones.</summary>
+  public abstract class ContextNavigationProviderBase<TSearch> : IContextNavigationProvider where TSearch : class, IContextSearch
+  {
+    private readonly IFeaturePartsContainer myManager;
+
+    protected ContextNavigationProviderBase(IFeaturePartsContainer manager) { myManager = manager; }
+
+    protected abstract NavigationActionGroup ActionGroup { get; }
+    protected abstract string GetActionId(IDataContext dataContext);
+    protected abstract string GetNavigationMenuTitle(IDataContext dataContext);
+    protected abstract void Execute(IDataContext dataContext, IEnumerable<TSearch> searches, INavigationExecutionHost host);
+
+    private List<TSearch> AvailableSearches(IDataContext context) =>
+      myManager.GetFeatureParts<TSearch>(search => search.IsContextApplicable(context)).Where(search => search.IsAvailable(context)).ToList();
+
+    public bool IsAvailable(IDataContext context) => AvailableSearches(context).Count > 0;
+
+    /// <summary>The menu item's title, when the searches are available.</summary>
+    public string GetMenuTitle(IDataContext context) => IsAvailable(context) ? GetNavigationMenuTitle(context) : null;
+
+    public void Execute(IDataContext context, INavigationExecutionHost host) => Execute(context, AvailableSearches(context), host);
+  }
+
+  /// <summary>The action of a provider: available when the provider's searches are.</summary>
+  public abstract class ContextNavigationActionBase<TProvider> : IExecutableAction where TProvider : class, IContextNavigationProvider
+  {
+    public bool Update(IDataContext context, ActionPresentation presentation, DelegateUpdate nextUpdate) =>
+      context.TryGetComponent<TProvider>()?.IsAvailable(context) == true;
+
+    public void Execute(IDataContext context, DelegateExecute nextExecute) =>
+      context.GetComponent<TProvider>().Execute(context, DefaultNavigationExecutionHost.Instance);
+  }
+}

@@ -1,0 +1,392 @@
+// Stand-in for ReSharper's PSI (JetBrains.ReSharper.Psi[.Tree|.CSharp.Tree]): the solution's C# code as a tree of nodes
+// with the elements they declare (types, methods, constructors, properties and their accessors, fields, lambdas), read
+// by Roslyn (Microsoft.CodeAnalysis.CSharp) from the projects' .cs files, and found again by their CLR names.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using JetBrains.Application.BuildScript.Application.Zones;
+using JetBrains.ProjectModel;
+using JetBrains.ReSharper.Psi.CSharp.Tree;
+using JetBrains.ReSharper.Psi.Tree;
+using JetBrains.Util;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+
+namespace JetBrains.ReSharper.Psi
+{
+  public interface IClrTypeName
+  {
+    /// <summary>"Ns.Outer+Inner`1", as metadata names the type.</summary>
+    string FullName { get; }
+  }
+
+  public interface IDeclaredElement
+  {
+    string ShortName { get; }
+    IList<IDeclaration> GetDeclarations();
+  }
+
+  public interface ITypeElement : IDeclaredElement
+  {
+    IClrTypeName GetClrName();
+    IEnumerable<ITypeMember> GetMembers();
+  }
+
+  public interface ITypeMember : IDeclaredElement
+  {
+    ITypeElement GetContainingType();
+    bool IsStatic { get; }
+    bool IsAbstract { get; }
+  }
+
+  public interface IDeclaredType
+  {
+    IClrTypeName GetClrName();
+  }
+
+  public interface IParameter
+  {
+    string ShortName { get; }
+    IDeclaredType Type { get; }
+  }
+
+  public interface IParametersOwner : IDeclaredElement
+  {
+    IList<IParameter> Parameters { get; }
+  }
+
+  /// <summary>A method, constructor (".ctor", ".cctor") or accessor ("get_Name").</summary>
+  public interface IFunction : ITypeMember, IParametersOwner { }
+
+  public interface IMethod : IFunction { }
+
+  public interface IProperty : ITypeMember
+  {
+    IMethod Getter { get; }
+    IMethod Setter { get; }
+  }
+
+  public interface IField : ITypeMember { }
+
+  /// <summary>A lambda or anonymous method, in the member it is written in.</summary>
+  public interface IAnonymousMethod : IParametersOwner
+  {
+    ITypeElement GetContainingType();
+    ITypeMember GetContainingTypeMember();
+  }
+
+  /// <summary>Analysis of code for one target framework; here the code is read once for all.</summary>
+  public static class CompilationContextCookie
+  {
+    public static IDisposable GetExplicitUniversalContextIfNotSet() => null;
+  }
+
+  public static class PsiServicesEx
+  {
+    public static PsiServices GetPsiServices(this ISolution solution) => solution.GetComponent<PsiServices>();
+  }
+
+  /// <summary>The code of the solution's projects, read at the first question.</summary>
+  [SolutionComponent]
+  public class PsiServices
+  {
+    private readonly ISolution mySolution;
+    private readonly Lazy<CSharpCompilation> myCompilation;
+
+    public PsiServices(ISolution solution)
+    {
+      mySolution = solution;
+      myCompilation = new Lazy<CSharpCompilation>(Compile);
+    }
+
+    private CSharpCompilation Compile()
+    {
+      var trees = mySolution.GetAllProjects().SelectMany(project => project.GetAllProjectFiles())
+        .Where(file => file.Location.ExtensionWithDot == ".cs")
+        .Select(file => CSharpSyntaxTree.ParseText(System.IO.File.ReadAllText(file.Location.FullPath), path: file.Location.FullPath));
+      var platform = ((string) AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES") ?? "").Split(System.IO.Path.PathSeparator)
+        .Where(path => path.Length > 0).Select(path => MetadataReference.CreateFromFile(path));
+      return CSharpCompilation.Create("Solution", trees, platform, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
+    }
+
+    public ICSharpFile GetPsiFile(FileSystemPath path)
+    {
+      var tree = myCompilation.Value.SyntaxTrees.FirstOrDefault(t => t.FilePath == path.FullPath);
+      return tree == null ? null : (ICSharpFile) TreeNode.Wrap(this, tree.GetRoot());
+    }
+
+    /// <summary>The source types with that CLR name ("Ns.Outer+Inner").</summary>
+    public IEnumerable<ITypeElement> GetTypeElements(string clrName) =>
+      AllTypes(myCompilation.Value.Assembly.GlobalNamespace).Where(type => ClrName(type) == clrName).Select(type => (ITypeElement) Element(type));
+
+    private static IEnumerable<INamedTypeSymbol> AllTypes(INamespaceOrTypeSymbol container) =>
+      container.GetMembers().OfType<INamespaceOrTypeSymbol>().SelectMany(member =>
+        member is INamedTypeSymbol type ? new[] { type }.Concat(AllTypes(type)) : AllTypes(member));
+
+    internal SemanticModel Model(SyntaxTree tree) => myCompilation.Value.GetSemanticModel(tree);
+
+    internal static string ClrName(ITypeSymbol type)
+    {
+      switch (type)
+      {
+        case IArrayTypeSymbol array: return ClrName(array.ElementType) + "[]";
+        case INamedTypeSymbol named when named.ContainingType != null: return ClrName(named.ContainingType) + "+" + named.MetadataName;
+        default:
+          return type.ContainingNamespace == null || type.ContainingNamespace.IsGlobalNamespace
+            ? type.MetadataName : type.ContainingNamespace.ToDisplayString() + "." + type.MetadataName;
+      }
+    }
+
+    internal IDeclaredElement Element(ISymbol symbol)
+    {
+      switch (symbol)
+      {
+        case INamedTypeSymbol type: return new TypeElement(this, type);
+        case IMethodSymbol method when method.MethodKind == MethodKind.AnonymousFunction: return new AnonymousMethod(this, method);
+        case IMethodSymbol method: return new Method(this, method);
+        case IPropertySymbol property: return new Property(this, property);
+        case IFieldSymbol field: return new Field(this, field);
+        default: return null;
+      }
+    }
+
+    private sealed class ClrTypeName : IClrTypeName
+    {
+      public ClrTypeName(string fullName) { FullName = fullName; }
+      public string FullName { get; }
+      public override string ToString() => FullName;
+    }
+
+    private sealed class DeclaredType : IDeclaredType
+    {
+      private readonly ITypeSymbol myType;
+      private readonly bool myByRef;
+
+      public DeclaredType(ITypeSymbol type, bool byRef)
+      {
+        myType = type;
+        myByRef = byRef;
+      }
+
+      public IClrTypeName GetClrName() => new ClrTypeName(ClrName(myType) + (myByRef ? "&" : ""));
+    }
+
+    private sealed class Parameter : IParameter
+    {
+      public Parameter(IParameterSymbol parameter)
+      {
+        ShortName = parameter.Name;
+        Type = new DeclaredType(parameter.Type, parameter.RefKind != RefKind.None);
+      }
+
+      public string ShortName { get; }
+      public IDeclaredType Type { get; }
+    }
+
+    private abstract class SymbolElement<TSymbol> : IDeclaredElement where TSymbol : ISymbol
+    {
+      protected SymbolElement(PsiServices services, TSymbol symbol)
+      {
+        Services = services;
+        Symbol = symbol;
+      }
+
+      protected PsiServices Services { get; }
+      protected TSymbol Symbol { get; }
+
+      public virtual string ShortName => Symbol.MetadataName;
+      public bool IsStatic => Symbol.IsStatic;
+      public bool IsAbstract => Symbol.IsAbstract;
+
+      public IList<IDeclaration> GetDeclarations() =>
+        Symbol.DeclaringSyntaxReferences.Select(reference => TreeNode.Wrap(Services, reference.GetSyntax())).OfType<IDeclaration>().ToList();
+
+      public ITypeElement GetContainingType() => Symbol.ContainingType == null ? null : new TypeElement(Services, Symbol.ContainingType);
+
+      public IList<IParameter> Parameters => ((Symbol as IMethodSymbol)?.Parameters ?? default).Select(p => (IParameter) new Parameter(p)).ToList();
+
+      public override bool Equals(object obj) => obj is SymbolElement<TSymbol> other && SymbolEqualityComparer.Default.Equals(Symbol, other.Symbol);
+      public override int GetHashCode() => SymbolEqualityComparer.Default.GetHashCode(Symbol);
+      public override string ToString() => Symbol.ToDisplayString();
+    }
+
+    private sealed class TypeElement : SymbolElement<INamedTypeSymbol>, ITypeElement
+    {
+      public TypeElement(PsiServices services, INamedTypeSymbol symbol) : base(services, symbol) { }
+
+      public IClrTypeName GetClrName() => new ClrTypeName(ClrName(Symbol));
+
+      public IEnumerable<ITypeMember> GetMembers() => Symbol.GetMembers()
+        .Where(member => !(member is IMethodSymbol method && method.AssociatedSymbol != null)).Select(Services.Element).OfType<ITypeMember>();
+    }
+
+    private sealed class Method : SymbolElement<IMethodSymbol>, IMethod
+    {
+      public Method(PsiServices services, IMethodSymbol symbol) : base(services, symbol) { }
+    }
+
+    private sealed class Property : SymbolElement<IPropertySymbol>, IProperty
+    {
+      public Property(PsiServices services, IPropertySymbol symbol) : base(services, symbol) { }
+
+      public IMethod Getter => Symbol.GetMethod == null ? null : new Method(Services, Symbol.GetMethod);
+      public IMethod Setter => Symbol.SetMethod == null ? null : new Method(Services, Symbol.SetMethod);
+    }
+
+    private sealed class Field : SymbolElement<IFieldSymbol>, IField
+    {
+      public Field(PsiServices services, IFieldSymbol symbol) : base(services, symbol) { }
+    }
+
+    private sealed class AnonymousMethod : SymbolElement<IMethodSymbol>, IAnonymousMethod
+    {
+      public AnonymousMethod(PsiServices services, IMethodSymbol symbol) : base(services, symbol) { }
+
+      public override string ShortName => "lambda";
+
+      /// <summary>The member the lambda is written in (its field, for a field's initializer).</summary>
+      public ITypeMember GetContainingTypeMember()
+      {
+        var syntax = Symbol.DeclaringSyntaxReferences.FirstOrDefault()?.GetSyntax();
+        var member = syntax?.Ancestors().FirstOrDefault(node => node is MemberDeclarationSyntax && !(node is BaseTypeDeclarationSyntax));
+        var declarator = member is BaseFieldDeclarationSyntax field ? field.Declaration.Variables.First(v => v.Span.Contains(syntax.Span)) : member;
+        return declarator == null ? null : Services.Element(Services.Model(syntax.SyntaxTree).GetDeclaredSymbol(declarator)) as ITypeMember;
+      }
+
+      ITypeElement IAnonymousMethod.GetContainingType() => GetContainingTypeMember()?.GetContainingType();
+    }
+  }
+}
+
+namespace JetBrains.ReSharper.Psi.Tree
+{
+  public interface ITreeNode
+  {
+    ITreeNode Parent { get; }
+  }
+
+  public interface IDeclaration : ITreeNode
+  {
+    IDeclaredElement DeclaredElement { get; }
+    FileSystemPath GetSourceFilePath();
+    /// <summary>Where the declared name starts in the file.</summary>
+    int GetNameOffset();
+  }
+
+  public interface IFunctionDeclaration : IDeclaration { }
+
+  public static class TreeNodeEx
+  {
+    public static T GetContainingNode<T>(this ITreeNode node, bool returnThis = false) where T : class, ITreeNode
+    {
+      for (var current = returnThis ? node : node?.Parent; current != null; current = current.Parent)
+        if (current is T found) return found;
+      return null;
+    }
+  }
+
+  internal class TreeNode : ITreeNode
+  {
+    protected TreeNode(PsiServices services, SyntaxNode syntax)
+    {
+      Services = services;
+      Syntax = syntax;
+    }
+
+    protected PsiServices Services { get; }
+    public SyntaxNode Syntax { get; }
+
+    public ITreeNode Parent => Syntax.Parent == null ? null : Wrap(Services, Syntax.Parent);
+
+    public static ITreeNode Wrap(PsiServices services, SyntaxNode syntax)
+    {
+      switch (syntax)
+      {
+        case CompilationUnitSyntax _: return new CSharpFile(services, syntax);
+        case BaseMethodDeclarationSyntax _:
+        case AccessorDeclarationSyntax _: return new FunctionDeclaration(services, syntax);
+        case PropertyDeclarationSyntax _: return new PropertyDeclaration(services, syntax);
+        case AnonymousFunctionExpressionSyntax _: return new LambdaExpression(services, syntax);
+        case BaseTypeDeclarationSyntax _:
+        case VariableDeclaratorSyntax _: return new Declaration(services, syntax);
+        default: return new TreeNode(services, syntax);
+      }
+    }
+
+    public override string ToString() => Syntax.Kind() + " " + Syntax.Span;
+  }
+
+  internal class Declaration : TreeNode, IDeclaration
+  {
+    public Declaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+
+    public IDeclaredElement DeclaredElement
+    {
+      get
+      {
+        var model = Services.Model(Syntax.SyntaxTree);
+        return Services.Element(Syntax is AnonymousFunctionExpressionSyntax ? model.GetSymbolInfo(Syntax).Symbol : model.GetDeclaredSymbol(Syntax));
+      }
+    }
+
+    public FileSystemPath GetSourceFilePath() => FileSystemPath.Parse(Syntax.SyntaxTree.FilePath);
+
+    public int GetNameOffset()
+    {
+      var name = Syntax.ChildTokens().FirstOrDefault(token => token.IsKind(SyntaxKind.IdentifierToken) || token.IsKind(SyntaxKind.GetKeyword) || token.IsKind(SyntaxKind.SetKeyword));
+      return name == default ? Syntax.SpanStart : name.SpanStart;
+    }
+  }
+
+  internal sealed class FunctionDeclaration : Declaration, IFunctionDeclaration
+  {
+    public FunctionDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+  }
+
+  internal sealed class PropertyDeclaration : Declaration, IPropertyDeclaration
+  {
+    public PropertyDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+  }
+
+  internal sealed class LambdaExpression : Declaration, ILambdaExpression
+  {
+    public LambdaExpression(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+  }
+
+  internal sealed class CSharpFile : TreeNode, ICSharpFile
+  {
+    public CSharpFile(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+
+    public ITreeNode FindNodeAt(int offset) => Wrap(Services, Syntax.FindToken(offset).Parent ?? Syntax);
+  }
+}
+
+namespace JetBrains.ReSharper.Psi.CSharp.Tree
+{
+  public interface ILambdaExpression : IDeclaration { }
+
+  public interface IPropertyDeclaration : IDeclaration { }
+
+  public interface ICSharpFile : ITreeNode
+  {
+    /// <summary>The innermost node at the offset.</summary>
+    ITreeNode FindNodeAt(int offset);
+  }
+}
+
+namespace JetBrains.ReSharper.Psi.CSharp
+{
+  [ZoneDefinition] public interface ILanguageCSharpZone : IZone { }
+}
+
+namespace JetBrains.ReSharper.Psi.DataContext
+{
+  using JetBrains.Application.DataContext;
+
+  public static class PsiDataConstants
+  {
+    /// <summary>The nodes at the editor's caret or selection.</summary>
+    public static readonly DataConstant<ITreeNode[]> SELECTED_TREE_NODES = new DataConstant<ITreeNode[]>("SELECTED_TREE_NODES");
+  }
+}
