@@ -18,6 +18,7 @@ namespace JetBrains.Collections.Viewable
   /// <summary>A value whose changes are advised; a new handler gets the current value first, if there is one.</summary>
   public interface IViewableProperty<T> : ISource<T>
   {
+    T Value { get; set; }
   }
 
   public class Signal<T> : ISignal<T>

@@ -1,6 +1,7 @@
 // Stand-in for JetBrains logging (JetBrains.Util.ILogger, JetBrains.Util.Logging.Logger, JetBrains.Diagnostics helpers):
 // a logger per category writes the messages at or above Logger.Level to the standard error and hands them to the
-// listeners attached for its category (a file listener, or the program's own).
+// listeners attached for its category (a file listener, or the program's own), or to those of every category down to
+// their own level.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -81,6 +82,7 @@ namespace JetBrains.Util.Logging
   public static class Logger
   {
     private static readonly List<KeyValuePair<string, ILogEventListener>> ourListeners = new List<KeyValuePair<string, ILogEventListener>>();
+    private static readonly List<KeyValuePair<LoggingLevel, ILogEventListener>> ourOmnipresentListeners = new List<KeyValuePair<LoggingLevel, ILogEventListener>>();
 
     public static LoggingLevel Level { get; set; } = LoggingLevel.WARN;
 
@@ -93,6 +95,14 @@ namespace JetBrains.Util.Logging
       var entry = new KeyValuePair<string, ILogEventListener>(category, createListener());
       lock (ourListeners) ourListeners.Add(entry);
       lifetime.OnTermination(() => { lock (ourListeners) ourListeners.Remove(entry); });
+    }
+
+    /// <summary>The listener gets the events of every category at or above its level, while the lifetime lasts.</summary>
+    internal static void AttachOmnipresentListener(Lifetime lifetime, ILogEventListener listener, LoggingLevel level)
+    {
+      var entry = new KeyValuePair<LoggingLevel, ILogEventListener>(level, listener);
+      lock (ourListeners) ourOmnipresentListeners.Add(entry);
+      lifetime.OnTermination(() => { lock (ourListeners) ourOmnipresentListeners.Remove(entry); });
     }
 
     /// <summary>Runs the action; an exception it throws is logged.</summary>
@@ -113,14 +123,19 @@ namespace JetBrains.Util.Logging
       public CategoryLogger(string category) { Category = category; }
 
       public string Category { get; }
-      public bool IsEnabled(LoggingLevel level) => level <= Level;
+      public bool IsEnabled(LoggingLevel level)
+      {
+        lock (ourListeners) return level <= Level || ourOmnipresentListeners.Any(l => level <= l.Key);
+      }
 
       public void Log(LoggingLevel level, string message, Exception exception = null)
       {
         if (!IsEnabled(level)) return;
-        Console.Error.WriteLine($"{level} {Category}: {message}{(exception == null ? "" : " " + exception)}");
         ILogEventListener[] listeners;
-        lock (ourListeners) listeners = ourListeners.Where(l => Category.StartsWith(l.Key)).Select(l => l.Value).ToArray();
+        lock (ourListeners)
+          listeners = ourOmnipresentListeners.Where(l => level <= l.Key).Select(l => l.Value)
+            .Concat(level <= Level ? ourListeners.Where(l => Category.StartsWith(l.Key)).Select(l => l.Value) : new ILogEventListener[0]).ToArray();
+        if (level <= Level) Console.Error.WriteLine($"{level} {Category}: {message}{(exception == null ? "" : " " + exception)}");
         foreach (var listener in listeners) listener.OnLogEvent(new LogEvent(Category, level, message, exception));
       }
 
@@ -155,6 +170,8 @@ namespace JetBrains.Util.Logging
   {
     private readonly string myPath;
 
+    public FileLogEventListener(FileSystemPath path) : this(path.FullPath, true) { }
+
     public FileLogEventListener(string pathPattern, bool append)
     {
       myPath = pathPattern.Replace("{pname}", Process.GetCurrentProcess().ProcessName).Replace("{date}", DateTime.Now.ToString("yyyy-MM-dd"));
@@ -170,10 +187,22 @@ namespace JetBrains.Util.Logging
     }
   }
 
+  /// <summary>A log configuration, with none of the appenders and levels the real model may hold.</summary>
+  public sealed class XmlLogConfigModel
+  {
+  }
+
   /// <summary>Log configuration from a file: the level of its root element, as in &lt;configuration&gt;&lt;root level="INFO" /&gt;.</summary>
   public sealed class LogManager
   {
     public static readonly LogManager Instance = new LogManager();
+
+    /// <summary>Takes the configuration; the model holds no levels, so the default one (warnings and errors) is set.</summary>
+    public void SetConfig(XmlLogConfigModel config, bool merge) => Logger.Level = LoggingLevel.WARN;
+
+    /// <summary>The listener gets the events of every category at or above the level, while the lifetime lasts.</summary>
+    public void AddOmnipresentLogger(Lifetime lifetime, ILogEventListener listener, LoggingLevel level) =>
+      Logger.AttachOmnipresentListener(lifetime, listener, level);
 
     public void Initialize(FileSystemPath configPath)
     {
@@ -217,6 +246,11 @@ namespace JetBrains.Diagnostics
 
 namespace JetBrains.Diagnostics
 {
+  public static class Assertion
+  {
+    public static T NotNull<T>(T value, string message) where T : class => value.NotNull(message);
+  }
+
   public static class AssertionEx
   {
     /// <summary>The value, or an exception when it is null.</summary>

@@ -195,8 +195,16 @@ namespace JetBrains.Metadata.Reader.Impl
 
 namespace JetBrains.Metadata.Utils
 {
+  /// <summary>An assembly's name, version, culture and public key token, as in its full name.</summary>
   public sealed class AssemblyNameInfo
   {
+    private AssemblyNameInfo(System.Reflection.AssemblyName name) { AssemblyName = name; }
+
+    public static AssemblyNameInfo Parse(string fullName) => new AssemblyNameInfo(new System.Reflection.AssemblyName(fullName));
+
+    internal System.Reflection.AssemblyName AssemblyName { get; }
+    public string FullName => AssemblyName.FullName;
+    public override string ToString() => FullName;
   }
 }
 

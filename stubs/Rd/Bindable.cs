@@ -24,6 +24,9 @@ namespace JetBrains.Rd.Base
   public abstract class RdBindableBase : IRdBindable, IRdDynamic
   {
     private IRdDynamic myParent;
+    private Identities myIdentities;
+    private Lifetime myBindLifetime;
+    private readonly Dictionary<string, object> myExtensions = new Dictionary<string, object>();
 
     protected List<KeyValuePair<string, object>> BindableChildren { get; } = new List<KeyValuePair<string, object>>();
 
@@ -38,6 +41,7 @@ namespace JetBrains.Rd.Base
     public void Identify(Identities identities, RdId id)
     {
       RdId = id;
+      myIdentities = identities;
       foreach (var child in BindableChildren)
         (child.Value as IRdBindable)?.Identify(identities, identities.Mix(id, child.Key));
     }
@@ -45,6 +49,7 @@ namespace JetBrains.Rd.Base
     public void Bind(Lifetime lifetime, IRdDynamic parent, string name)
     {
       myParent = parent;
+      myBindLifetime = lifetime;
       Location = parent is RdBindableBase bindable ? bindable.Location + "." + name : name;
       lifetime.OnTermination(() => myParent = null);
       Init(lifetime);
@@ -54,6 +59,25 @@ namespace JetBrains.Rd.Base
     {
       foreach (var child in BindableChildren)
         (child.Value as IRdBindable)?.Bind(lifetime, this, child.Key);
+    }
+
+    /// <summary>A model of its own under this entity, made once by name; both sides give it the same id.</summary>
+    public T GetOrCreateExtension<T>(string name, Func<T> create) where T : class
+    {
+      lock (myExtensions)
+      {
+        if (myExtensions.TryGetValue(name, out var existing)) return (T) existing;
+        var extension = create();
+        myExtensions[name] = extension;
+        BindableChildren.Add(new KeyValuePair<string, object>(name, extension));
+        var identities = myIdentities ?? Proto?.Identities;
+        if (extension is IRdBindable bindable && identities != null)
+        {
+          bindable.Identify(identities, identities.Mix(RdId, name));
+          if (Proto != null) bindable.Bind(myBindLifetime, this, name);
+        }
+        return extension;
+      }
     }
 
     public virtual void Print(PrettyPrinter printer) => printer.Print($"{GetType().Name} `{Location}` ({RdId})");

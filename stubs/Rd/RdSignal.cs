@@ -34,5 +34,10 @@ namespace JetBrains.Rd.Impl
     public void Advise(Lifetime lifetime, Action<T> handler) => mySignal.Advise(lifetime, handler);
 
     public override void OnWireReceived(UnsafeReader reader) => mySignal.Fire(myReadValue(SerializationContext, reader));
+
+    public static RdSignal<T> Read(SerializationCtx ctx, UnsafeReader reader, CtxReadDelegate<T> readValue, CtxWriteDelegate<T> writeValue) =>
+      new RdSignal<T>(readValue, writeValue).WithId(RdId.Read(reader));
+
+    public static void Write(SerializationCtx ctx, UnsafeWriter writer, RdSignal<T> signal) => signal.RdId.Write(writer);
   }
 }

@@ -35,6 +35,8 @@ namespace JetBrains.Rd.Impl
     public static readonly CtxWriteDelegate<bool> WriteBool = (ctx, writer, value) => writer.Write(value);
     public static readonly CtxReadDelegate<int> ReadInt = (ctx, reader) => reader.ReadInt();
     public static readonly CtxWriteDelegate<int> WriteInt = (ctx, writer, value) => writer.Write(value);
+    public static readonly CtxReadDelegate<long> ReadLong = (ctx, reader) => reader.ReadLong();
+    public static readonly CtxWriteDelegate<long> WriteLong = (ctx, writer, value) => writer.Write(value);
     public static readonly CtxReadDelegate<string> ReadString = (ctx, reader) => reader.ReadString();
     public static readonly CtxWriteDelegate<string> WriteString = (ctx, writer, value) => writer.Write(value);
     public static readonly CtxReadDelegate<int[]> ReadIntArray = ReadInt.Array();

@@ -28,6 +28,21 @@ namespace JetBrains.Util
 
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
 
+    /// <summary>The value under the key, or the default value.</summary>
+    public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default;
+
+    /// <summary>The first key whose value equals the given one, or the default key.</summary>
+    public static TKey FindKey<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TValue value) =>
+      dictionary.FirstOrDefault(entry => EqualityComparer<TValue>.Default.Equals(entry.Value, value)).Key;
+
+    /// <summary>The same items, in any order.</summary>
+    public static bool IsEquivalentTo<T>(this ICollection<T> items, ICollection<T> others) =>
+      items.Count == others.Count && items.All(others.Contains) && others.All(items.Contains);
+
+    /// <summary>The same items in the same order.</summary>
+    public static bool EqualEnumerables<T>(this IEnumerable<T> items, IEnumerable<T> others) => items.SequenceEqual(others);
+
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
     {
       if (dictionary.TryGetValue(key, out var existing)) return existing;

@@ -4,6 +4,20 @@ using System.IO;
 
 namespace JetBrains.Util
 {
+  /// <summary>Whether a parsed path's text is shared with equal paths: the stand-in never shares, so this changes nothing.</summary>
+  public enum FileSystemPathInternStrategy { INTERN, TRY_GET_INTERNED_BUT_DO_NOT_INTERN, DO_NOT_INTERN }
+
+  public static class FileSystemDefinition
+  {
+    /// <summary>A new folder in the parent, named by the prefix and a unique suffix.</summary>
+    public static FileSystemPath CreateTemporaryDirectory(FileSystemPath parent, string prefix)
+    {
+      var directory = parent / (prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+      System.IO.Directory.CreateDirectory(directory.FullPath);
+      return directory;
+    }
+  }
+
   public sealed class FileSystemPath : IEquatable<FileSystemPath>
   {
     public static readonly FileSystemPath Empty = new FileSystemPath("");
@@ -11,6 +25,7 @@ namespace JetBrains.Util
     private FileSystemPath(string fullPath) { FullPath = fullPath; }
 
     public static FileSystemPath Parse(string path) => path.Length == 0 ? Empty : new FileSystemPath(Path.GetFullPath(path));
+    public static FileSystemPath Parse(string path, FileSystemPathInternStrategy internStrategy) => Parse(path);
 
     public string FullPath { get; }
     public bool IsEmpty => FullPath.Length == 0;
@@ -45,6 +60,24 @@ namespace JetBrains.Util
     public Stream OpenFileForReading() => File.OpenRead(FullPath);
     public FileSystemPath[] GetChildFiles() => Array.ConvertAll(System.IO.Directory.GetFiles(FullPath), Parse);
     public static FileSystemPath operator /(FileSystemPath path, string relativePath) => path.Combine(relativePath);
+
+    /// <summary>The path as seen from the folder, `..` where it lies outside.</summary>
+    public RelativePath MakeRelativeTo(FileSystemPath folder)
+    {
+      var parts = FullPath.Split(Path.DirectorySeparatorChar);
+      var folderParts = folder.FullPath.Split(Path.DirectorySeparatorChar);
+      var common = 0;
+      while (common < parts.Length && common < folderParts.Length && parts[common] == folderParts[common]) common++;
+      var up = string.Concat(System.Linq.Enumerable.Repeat("../", folderParts.Length - common));
+      return RelativePath.Parse(up + string.Join("/", parts, common, parts.Length - common));
+    }
+
+    /// <summary>Deletes the file, or the folder with all it holds.</summary>
+    public void Delete()
+    {
+      if (ExistsDirectory) System.IO.Directory.Delete(FullPath, true);
+      else if (ExistsFile) File.Delete(FullPath);
+    }
     public static bool operator ==(FileSystemPath left, FileSystemPath right) => Equals(left, right);
     public static bool operator !=(FileSystemPath left, FileSystemPath right) => !Equals(left, right);
 

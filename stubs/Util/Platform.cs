@@ -27,6 +27,8 @@ namespace JetBrains.Util
   {
     public static FileSystemPath LocalAppdata =>
       FileSystemPath.Parse(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create)) / "JetBrains";
+
+    public static FileSystemPath TempFolder => FileSystemPath.Parse(Path.GetTempPath()) / "JetBrains";
   }
 
   public static class AssemblyEx

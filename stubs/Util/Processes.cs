@@ -83,7 +83,11 @@ namespace JetBrains.Util
       {
         try
         {
-          using (var parent = Process.GetProcessById(pid)) parent.WaitForExit();
+          using (var parent = Process.GetProcessById(pid))
+          {
+            parent.WaitForExit();
+            while (!parent.HasExited) Thread.Sleep(200); // Mono does not wait for a process it did not start
+          }
         }
         catch (ArgumentException)
         {

@@ -8,6 +8,7 @@ namespace JetBrains.Util
     private RelativePath(string path) { Path = path.Replace('\\', '/').Trim('/'); }
 
     public string Path { get; }
+    public string FullPath => Path;
     public string Name => Path.Substring(Path.LastIndexOf('/') + 1);
 
     public static RelativePath Parse(string path) => new RelativePath(path);

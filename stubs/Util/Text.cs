@@ -23,6 +23,7 @@ namespace JetBrains.Util
   public static class StringUtil
   {
     public static bool IsNullOrWhitespace(string s) => string.IsNullOrWhiteSpace(s);
+    public static bool IsNullOrEmpty(this string s) => string.IsNullOrEmpty(s);
 
     /// <summary>The same on every platform and run (FNV-1a), of the invariant lower case unless case sensitive.</summary>
     public static int GetPlatformIndependentHashCode(this string s, bool caseSensitive)

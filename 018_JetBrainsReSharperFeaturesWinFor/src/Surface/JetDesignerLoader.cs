@@ -40,8 +40,15 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External.Surface
             mySurface = surface;
             myDesignerUpdate = designerUpdate;
             myServiceContainer = surface.Container;
-            myLocalizationProvider = new CodeDomLocalizationProvider(
-                myServiceContainer, CodeDomLocalizationModel.PropertyReflection);
+            try
+            {
+                myLocalizationProvider = new CodeDomLocalizationProvider(
+                    myServiceContainer, CodeDomLocalizationModel.PropertyReflection);
+            }
+            catch (NotImplementedException)
+            {
+                // Mono's System.Design has no localization provider: localizable values are then serialized as code
+            }
             TypeResolutionService = myServiceContainer.GetService<ITypeResolutionService>();
             myResourceService = mySurface.GetService<IResourceService>() as JetResourceService;
 
@@ -81,12 +88,13 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External.Surface
 
         protected override void Initialize()
         {
+            base.Initialize();
+
             var serializationManager = myServiceContainer.GetService<IDesignerSerializationManager>()
                                            .NotNull("IDesignerSerializationManager != null");
             serializationManager.AddSerializationProvider(new JetSerializationProvider(myServiceContainer));
-            serializationManager.AddSerializationProvider(myLocalizationProvider);
-
-            base.Initialize();
+            if (myLocalizationProvider != null)
+                serializationManager.AddSerializationProvider(myLocalizationProvider);
 
             mySurface.AddService(new JetUndoEngine(mySurface));
             myUndoEngine = mySurface.GetService<JetUndoEngine>();

@@ -19,6 +19,6 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External
     public bool IsActive => true;
     public bool OutOfOrderExecution => false;
 
-    public void Run() => Application.Run();
+    public void Run() => System.Windows.Forms.Application.Run();
   }
 }

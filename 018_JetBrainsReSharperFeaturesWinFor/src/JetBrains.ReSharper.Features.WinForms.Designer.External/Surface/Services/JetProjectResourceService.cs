@@ -4,6 +4,7 @@ using JetBrains.Collections.Viewable;
 using JetBrains.ReSharper.Features.WinForms.Designer.External.Surface.Services.Resources;
 using JetBrains.ReSharper.Features.WinForms.Designer.Protocol.Model;
 using JetBrains.Util;
+using ProjectResource = JetBrains.ReSharper.Features.WinForms.Designer.Protocol.Model.ProjectResource;
 
 namespace JetBrains.ReSharper.Features.WinForms.Designer.External.Surface.Services
 {

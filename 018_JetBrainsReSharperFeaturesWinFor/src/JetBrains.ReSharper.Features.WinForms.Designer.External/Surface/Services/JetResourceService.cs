@@ -51,7 +51,7 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External.Surface.Servic
       var resources = new List<Resource>();
       foreach (var (info, resourceFile) in myResources)
       {
-        if (resourceFile.State == ResourceFile.ResourceFileState.Changed)
+        if (resourceFile.State == ResourceFile.ResourceState.Dirty)
           resources.Add(new Resource(info.IetfLanguageTag, resourceFile.Buffer));
       }
 

@@ -48,8 +48,8 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External
     public WinFormsDesignerEndPoint()
         : base("WINFORMS_DESIGNER_PARENT_PROCESS_PID")
     {
-      Application.EnableVisualStyles();
-      Application.SetCompatibleTextRenderingDefault(false);
+      System.Windows.Forms.Application.EnableVisualStyles();
+      System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
       mySurfaceManager = new DesignSurfaceManager();
     }
 
@@ -62,7 +62,7 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External
       LogManager.Instance.AddOmnipresentLogger(lifetime, fileListener, LoggingLevel.TRACE);
     }
 
-    protected override WinFormsProcessModel InitModel(Lifetime lifetime, Protocol protocol)
+    protected override WinFormsProcessModel InitModel(Lifetime lifetime, JetBrains.Rd.Impl.Protocol protocol)
     {
       Logger.Info("Init model");
 
@@ -268,11 +268,12 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External
         surfaceManager.AddService(jetProjectResourceService);
       }
 
-      var toolboxService = new JetToolboxService(surfaceManager);
-      surfaceManager.AddService<IToolboxService>(toolboxService);
-
       var typeDiscoveryService = new JetTypeDiscoveryService(typeResolutionService);
       surfaceManager.AddService<ITypeDiscoveryService>(typeDiscoveryService);
+
+      // Mono's ToolboxService constructor throws NotImplementedException: there the designer has no toolbox service
+      var toolboxService = new JetToolboxService(surfaceManager);
+      surfaceManager.AddService<IToolboxService>(toolboxService);
     }
 
 
@@ -291,6 +292,7 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External
 
     protected override void Run(Lifetime lifetime, [NotNull] WinFormsApplication dispatcher)
     {
+      lifetime.OnTermination(System.Windows.Forms.Application.ExitThread);
       dispatcher.Run();
     }
 

@@ -1,0 +1,32 @@
+// Stand-in for JetBrains.Collections.Viewable's reactive helpers: viewing a property (each value for a lifetime that ends
+// with the next value) and handling a source's first value only.
+using System;
+using JetBrains.Lifetimes;
+
+namespace JetBrains.Collections.Viewable
+{
+  public static class ReactiveEx
+  {
+    public static void View<T>(this IViewableProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler)
+    {
+      LifetimeDefinition current = null;
+      property.Advise(lifetime, value =>
+      {
+        current?.Terminate();
+        current = lifetime.CreateNested();
+        handler(current.Lifetime, value);
+      });
+    }
+
+    public static void AdviseOnce<T>(this ISource<T> source, Lifetime lifetime, Action<T> handler)
+    {
+      var once = lifetime.CreateNested();
+      source.Advise(once.Lifetime, value =>
+      {
+        if (!once.IsAlive) return;
+        once.Terminate();
+        handler(value);
+      });
+    }
+  }
+}
