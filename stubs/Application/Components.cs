@@ -68,8 +68,13 @@ namespace JetBrains.Application.Components
       type.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericInterface).Select(i => i.GetGenericArguments()[0]);
   }
 
+  public interface IComponentContainer
+  {
+    T GetComponent<T>();
+  }
+
   /// <summary>Creates the components of one level by constructor injection and ends them with its lifetime.</summary>
-  public sealed class ComponentContainer : IDisposable
+  public sealed class ComponentContainer : IComponentContainer, IDisposable
   {
     private readonly ComponentContainer myParent;
     private readonly LifetimeDefinition myLifetimeDefinition;
@@ -99,8 +104,8 @@ namespace JetBrains.Application.Components
       foreach (var type in myTypes) GetOrCreate(type);
     }
 
-    public T GetComponent<T>() where T : class =>
-      (T) TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`");
+    public T GetComponent<T>() =>
+      (T) (TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`"));
 
     public object TryResolve(Type type)
     {

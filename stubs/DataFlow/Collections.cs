@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Collections.Viewable;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
@@ -11,12 +12,27 @@ using JetBrains.Util.Logging;
 namespace JetBrains.DataFlow
 {
   /// <summary>A signal without a value.</summary>
-  public interface ISimpleSignal
+  public interface ISimpleSignal : ISignal<JetBrains.Core.Unit>
   {
+  }
+
+  public class SimpleSignal : Signal<JetBrains.Core.Unit>, ISimpleSignal
+  {
+    public SimpleSignal(Lifetime lifetime, string id) : base(lifetime, id) { }
+  }
+
+  public static class SimpleSignalEx
+  {
+    public static void Fire(this ISimpleSignal signal) => signal.Fire(JetBrains.Core.Unit.Instance);
+
+    public static void Advise(this ISimpleSignal signal, Lifetime lifetime, Action handler) => signal.Advise(lifetime, _ => handler());
   }
 
   public sealed class AddRemoveEventArgs<T>
   {
+    /// <summary>Whether the event only tells a new handler an item there already: never here.</summary>
+    public bool IsAcknowledging => false;
+
     public AddRemoveEventArgs(AddRemove action, T value)
     {
       Action = action;
@@ -133,6 +149,14 @@ namespace JetBrains.DataFlow
       });
       foreach (var item in new List<T>(collection))
         handler((itemLifetimes[item] = Lifetime.Define(lifetime)).Lifetime, item);
+    }
+
+    /// <summary>How many items the collection holds, kept up to date while the lifetime lasts.</summary>
+    public static IProperty<int> CreateCount<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime)
+    {
+      var count = new Property<int>(lifetime, "Count") { Value = collection.Count() };
+      collection.AddRemove.Advise(lifetime, args => count.Value += args.Action == AddRemove.Add ? 1 : -1);
+      return count;
     }
 
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>

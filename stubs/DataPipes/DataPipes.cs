@@ -23,16 +23,29 @@ namespace JetBrains.Common.Util.DataPipes
     T Value { get; set; }
   }
 
+  /// <summary>The last value of a provider, kept while a lifetime lasts.</summary>
+  public interface IDataSink<out T>
+  {
+    T Value { get; }
+    IDataProvider<T> Provider { get; }
+  }
+
+  public sealed class DataUpdate<T>
+  {
+    public DataUpdate(T value) { Value = value; }
+    public T Value { get; }
+  }
+
   /// <summary>Controllers whose values change together.</summary>
-  public sealed class AsyncDataControllerGroup
+  public interface IAsyncDataControllerGroup
   {
   }
 
   public static class DataProviders
   {
-    public static AsyncDataControllerGroup CreateAsyncGroup() => new AsyncDataControllerGroup();
+    public static IAsyncDataControllerGroup CreateAsyncGroup() => new AsyncDataControllerGroup();
 
-    public static IAsyncDataController<T> CreateAsync<T>(T value, AsyncDataControllerGroup group = null) => new DataController<T>(value);
+    public static IAsyncDataController<T> CreateAsync<T>(T value, IAsyncDataControllerGroup group = null) => new DataController<T>(value);
 
     /// <summary>The value the function makes of the two providers' values, made anew when either changes.</summary>
     public static IAsyncDataProvider<TResult> Combine<T1, T2, TResult>(this IDataProvider<T1> first, IDataProvider<T2> second, Func<T1, T2, TResult> combine) =>
@@ -54,13 +67,47 @@ namespace JetBrains.Common.Util.DataPipes
     /// <summary>The values of the provider, told on the main thread; here, on the thread that sets them.</summary>
     public static IDataProvider<T> SwitchToMainThread<T>(this IDataProvider<T> provider) => provider;
 
-    /// <summary>The values of the provider, each traced to the logger as the function presents it.</summary>
-    public static IDataProvider<T> TraceUpdates<T>(this IDataProvider<T> provider, ILogger logger, string name, Func<T, string> present) =>
+    /// <summary>The values of the provider; the action sees each update before the subscribers do.</summary>
+    public static IDataProvider<T> TrackBeforeChange<T>(this IDataProvider<T> provider, Action<DataUpdate<T>> action) =>
       new Pipe<T>((lifetime, handler) => provider.Subscribe(lifetime, value =>
       {
-        logger.Trace("{0}: {1}", name, present(value));
+        action(new DataUpdate<T>(value));
         handler(value);
       }));
+
+    public static IDataProvider<TResult> Transform<T, TResult>(this IDataProvider<T> provider, Func<T, TResult> transform) =>
+      new Pipe<TResult>((lifetime, handler) => provider.Subscribe(lifetime, value => handler(transform(value))));
+
+    /// <summary>The values that pass the predicate.</summary>
+    public static IDataProvider<T> Filter<T>(this IDataProvider<T> provider, Func<T, bool> predicate) =>
+      new Pipe<T>((lifetime, handler) => provider.Subscribe(lifetime, value =>
+      {
+        if (predicate(value)) handler(value);
+      }));
+
+    public static IAsyncDataProvider<TResult> Combine<T1, T2, T3, T4, TResult>(this IDataProvider<T1> first, IDataProvider<T2> second,
+      IDataProvider<T3> third, IDataProvider<T4> fourth, Func<T1, T2, T3, T4, TResult> combine) =>
+      first.Combine(second, (a, b) => (a, b)).Combine(third.Combine(fourth, (c, d) => (c, d)), (ab, cd) => combine(ab.a, ab.b, cd.c, cd.d));
+
+    /// <summary>Calls the handler once, with the first value that passes the predicate.</summary>
+    public static void SubscribeFirst<T>(this IDataProvider<T> provider, Lifetime lifetime, Func<T, bool> predicate, Action<T> handler)
+    {
+      var subscription = Lifetime.Define(lifetime);
+      provider.Subscribe(subscription.Lifetime, value =>
+      {
+        if (!predicate(value) || subscription.Lifetime.IsNotAlive) return;
+        subscription.Terminate();
+        handler(value);
+      });
+    }
+
+    /// <summary>The property's value now and each new one.</summary>
+    public static IDataProvider<T> ToDataProvider<T>(this IProperty<T> property) =>
+      new Pipe<T>((lifetime, handler) =>
+      {
+        handler(property.Value);
+        property.Change.Advise(lifetime, args => handler(args.New));
+      });
 
     /// <summary>Subscribes the handler; an exception it throws is logged.</summary>
     public static void SubscribeSafe<T>(this IDataProvider<T> provider, Lifetime lifetime, Action<T> handler) =>
@@ -76,6 +123,22 @@ namespace JetBrains.Common.Util.DataPipes
         handler(Value);
         Change.Advise(lifetime, args => handler(args.New));
       }
+    }
+
+    private sealed class Sink<T> : IDataSink<T>
+    {
+      public Sink(IDataProvider<T> provider, Lifetime lifetime)
+      {
+        Provider = provider;
+        provider.Subscribe(lifetime, value => Value = value);
+      }
+
+      public T Value { get; private set; }
+      public IDataProvider<T> Provider { get; }
+    }
+
+    private sealed class AsyncDataControllerGroup : IAsyncDataControllerGroup
+    {
     }
 
     private sealed class Pipe<T> : IAsyncDataProvider<T>

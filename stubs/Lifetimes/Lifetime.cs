@@ -20,8 +20,39 @@ namespace JetBrains.Lifetimes
     public bool IsAlive => Definition.IsAlive;
     public bool IsNotAlive => !IsAlive;
 
+    /// <summary>The name of the lifetime's definition.</summary>
+    public string Id
+    {
+      get => Definition.Id;
+      set => Definition.Id = value;
+    }
+
     public static LifetimeDefinition Define(Lifetime parent, string id = null) => new LifetimeDefinition(parent, id);
     public static LifetimeDefinition Define() => new LifetimeDefinition(Eternal);
+    public static LifetimeDefinition Define(string id) => new LifetimeDefinition(Eternal, id);
+
+    /// <summary>A nested definition, given to the action (if any) as soon as it is made.</summary>
+    public static LifetimeDefinition Define(Lifetime parent, string id, Action<LifetimeDefinition> atomicAction)
+    {
+      var definition = new LifetimeDefinition(parent, id);
+      atomicAction?.Invoke(definition);
+      return definition;
+    }
+
+    /// <summary>Runs the action with a lifetime that ends when it returns.</summary>
+    public static void Using(Action<Lifetime> action)
+    {
+      using var definition = new LifetimeDefinition();
+      action(definition.Lifetime);
+    }
+
+    /// <summary>A lifetime that ends when this one or the other ends.</summary>
+    public Lifetime Intersect(Lifetime other)
+    {
+      var definition = new LifetimeDefinition(this);
+      other.OnTermination(definition.Terminate);
+      return definition.Lifetime;
+    }
 
     public LifetimeDefinition CreateNested() => new LifetimeDefinition(this);
 
@@ -68,7 +99,7 @@ namespace JetBrains.Lifetimes
       return definition;
     }
 
-    public string Id { get; }
+    public string Id { get; set; }
     public Lifetime Lifetime => new Lifetime(this);
     public bool IsAlive { get { lock (myActions) return !myTerminated; } }
 
@@ -117,5 +148,21 @@ namespace JetBrains.Lifetimes
     }
 
     public void Dispose() => Terminate();
+  }
+
+  /// <summary>Lifetimes one after the other: the next one begins when the one before it is terminated.</summary>
+  public sealed class SequentialLifetimes
+  {
+    private readonly Lifetime myParent;
+    private LifetimeDefinition myCurrent;
+
+    public SequentialLifetimes(Lifetime parent) { myParent = parent; }
+
+    public Lifetime Next()
+    {
+      myCurrent?.Terminate();
+      myCurrent = new LifetimeDefinition(myParent);
+      return myCurrent.Lifetime;
+    }
   }
 }

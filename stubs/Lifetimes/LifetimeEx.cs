@@ -18,8 +18,50 @@ namespace JetBrains.Lifetimes
     public void Dispose() { }
   }
 
+  /// <summary>Whether guarded code ran (the lifetime was alive), and what it gave.</summary>
+  public readonly struct LifetimeResult<T>
+  {
+    internal LifetimeResult(bool succeed, T value)
+    {
+      Succeed = succeed;
+      Value = value;
+    }
+
+    public bool Succeed { get; }
+    public T Value { get; }
+  }
+
   public static class LifetimeEx
   {
+    public static CancellationToken ToCancellationToken(this Lifetime lifetime) => lifetime;
+
+    /// <summary>Runs the action if the lifetime is alive.</summary>
+    public static LifetimeResult<bool> TryExecute(this Lifetime lifetime, Action action, bool wrapExceptions = false)
+    {
+      if (lifetime.IsNotAlive) return default;
+      action();
+      return new LifetimeResult<bool>(true, true);
+    }
+
+    public static LifetimeResult<T> TryExecute<T>(this Lifetime lifetime, Func<T> action, bool wrapExceptions = false) =>
+      lifetime.IsAlive ? new LifetimeResult<T>(true, action()) : default;
+
+    /// <summary>If the lifetime is alive, opens now and closes when it ends.</summary>
+    public static LifetimeResult<T> TryBracket<T>(this Lifetime lifetime, Func<T> opening, Action<T> closing)
+    {
+      if (lifetime.IsNotAlive) return default;
+      var value = opening();
+      lifetime.OnTermination(() => closing(value));
+      return new LifetimeResult<T>(true, value);
+    }
+
+    public static LifetimeResult<bool> TryBracket(this Lifetime lifetime, Action opening, Action closing) =>
+      lifetime.TryBracket(() =>
+      {
+        opening();
+        return true;
+      }, _ => closing());
+
     public static ExecuteIfAliveCookie UsingExecuteIfAlive(this Lifetime lifetime) => new ExecuteIfAliveCookie(lifetime.IsAlive);
 
     public static void ThrowIfNotAlive(this Lifetime lifetime)
@@ -44,6 +86,13 @@ namespace JetBrains.Lifetimes
       var value = opening();
       lifetime.OnTermination(() => closing(value));
       return value;
+    }
+
+    public static void Bracket(this Lifetime lifetime, Action opening, Action closing)
+    {
+      lifetime.ThrowIfNotAlive();
+      opening();
+      lifetime.OnTermination(closing);
     }
 
     public static Task StartAsync(this Lifetime lifetime, TaskScheduler scheduler, Func<Task> action)

@@ -61,6 +61,31 @@ namespace JetBrains.Util
       }
     }
 
+    /// <summary>Runs the action; an exception it throws is logged.</summary>
+    public static void Catch(this ILogger logger, Action action) => logger.Catch(() =>
+    {
+      action();
+      return true;
+    });
+
+    /// <summary>Runs the action; an exception it throws is only traced.</summary>
+    public static void CatchIgnore(this ILogger logger, Action action)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        logger.Trace(e, "ignored");
+      }
+    }
+
+    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.VERBOSE, exception.Message, exception);
+
+    public static void Error(this ILogger logger, Exception exception, string format, params object[] args) =>
+      logger.Log(LoggingLevel.ERROR, string.Format(format, args), exception);
+
     /// <summary>Runs the calculation and logs how long it took.</summary>
     public static T DoCalculation<T>(this ILogger logger, string name, string comment, Func<T> calculation)
     {
@@ -86,6 +111,9 @@ namespace JetBrains.Util.Logging
 
     public static ILogger GetLogger<T>() => GetLogger(typeof(T));
     public static ILogger GetLogger(Type type) => new CategoryLogger(type.FullName);
+    public static ILogger GetLogger(string category) => new CategoryLogger(category);
+
+    public static void LogException(Exception exception) => GetLogger(typeof(Logger)).Error(exception);
 
     /// <summary>The listener gets the events of the categories that start with the given one, while the lifetime lasts.</summary>
     public static void AttachListener<T>(Lifetime lifetime, Func<T> createListener, string category, string id) where T : ILogEventListener

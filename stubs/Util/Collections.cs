@@ -28,6 +28,13 @@ namespace JetBrains.Util
 
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
 
+    /// <summary>The key's value, or the default one if the key is not there.</summary>
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default) =>
+      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+
+    public static TValue GetValueSafe<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default) =>
+      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
     {
       if (dictionary.TryGetValue(key, out var existing)) return existing;
@@ -54,6 +61,14 @@ namespace JetBrains.Util
     /// <summary>The items but nulls (every caller imports JetBrains.Util).</summary>
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
+    public static T? FirstOrNull<T>(this IEnumerable<T> items, Func<T, bool> predicate) where T : struct
+    {
+      foreach (var item in items)
+        if (predicate(item)) return item;
+      return null;
+    }
+
+    public static HashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new HashSet<T>(items);
 
     public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
       items.Select(selector).Where(item => item != null);
@@ -143,6 +158,25 @@ namespace JetBrains.Util
     public int NearestIndexNotAboveTargetOrFirst => Math.Max(myNotAbove, 0);
     /// <summary>The first index whose key is not below the target, or the count.</summary>
     public int NearestIndexNotBelowTargetOrCount => myNotBelow;
+  }
+
+  public static class BinarySearchUtil
+  {
+    /// <summary>The index of the item the comparer gives 0 for, or -(where it would go + 1); the comparer tells how the
+    /// target compares with an item of the list (below 0: the target goes after it).</summary>
+    public static int BinarySearch<T>(IList<T> list, Func<T, int> comparer)
+    {
+      int low = 0, high = list.Count - 1;
+      while (low <= high)
+      {
+        var middle = (low + high) / 2;
+        var comparison = comparer(list[middle]);
+        if (comparison == 0) return middle;
+        if (comparison > 0) low = middle + 1;
+        else high = middle - 1;
+      }
+      return -(low + 1);
+    }
   }
 
   public static class BinarySearchEx

@@ -1,6 +1,7 @@
-// Stand-in for JetBrains.Util.Concurrency.JetThreadApartment and JetBrains.Util.Internal.Memory: the apartment of the
-// current thread, and raw memory copies.
+// Stand-in for JetBrains.Util.Concurrency.JetThreadApartment, JetBrains.Util.Threading and JetBrains.Util.Internal.Memory:
+// the apartment of the current thread, a wait handle awaited as a task, and raw memory copies.
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace JetBrains.Util.Concurrency
 {
@@ -8,6 +9,25 @@ namespace JetBrains.Util.Concurrency
   {
     /// <summary>Makes the current thread a single-threaded apartment where the system has apartments (Windows).</summary>
     public static void STAThread() => Thread.CurrentThread.TrySetApartmentState(ApartmentState.STA);
+  }
+}
+
+namespace JetBrains.Util.Threading
+{
+  public static class WaitHandleEx
+  {
+    /// <summary>Completes when the handle is signaled; canceled with the token.</summary>
+    public static Task ToTask(this WaitHandle handle, CancellationToken cancellationToken = default)
+    {
+      var completion = new TaskCompletionSource<bool>();
+      var registration = ThreadPool.RegisterWaitForSingleObject(handle, (_, __) => completion.TrySetResult(true), null, Timeout.Infinite, true);
+      cancellationToken.Register(() =>
+      {
+        registration.Unregister(null);
+        completion.TrySetCanceled();
+      });
+      return completion.Task;
+    }
   }
 }
 

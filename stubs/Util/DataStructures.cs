@@ -7,21 +7,73 @@ namespace JetBrains.Util.DataStructures
 {
   public class ChunkList<T>
   {
-    private readonly List<T> myItems;
+    private T[] myItems;
 
-    public ChunkList(int capacity) { myItems = new List<T>(capacity); }
+    public ChunkList(int capacity) { myItems = new T[Math.Max(capacity, 1)]; }
 
     /// <returns>the index of the item</returns>
     public int Add(T item)
     {
-      myItems.Add(item);
-      return myItems.Count - 1;
+      if (Count == myItems.Length) Array.Resize(ref myItems, Count * 2);
+      myItems[Count] = item;
+      return Count++;
     }
+
+    public T this[int index]
+    {
+      get => GetByRef(index);
+      set => GetByRef(index) = value;
+    }
+
+    public int Count { get; private set; }
+
+    public ref T GetByRef(int index)
+    {
+      if ((uint) index >= (uint) Count) throw new ArgumentOutOfRangeException(nameof(index));
+      return ref myItems[index];
+    }
+  }
+
+  /// <summary>An array of a fixed length, kept in chunks; here one array.</summary>
+  public class ChunkArray<T> : IEnumerable<T>
+  {
+    private T[] myItems;
+
+    public ChunkArray(int length) { myItems = new T[length]; }
+
+    public int Length => myItems.Length;
+    public int Count => myItems.Length;
 
     public T this[int index]
     {
       get => myItems[index];
       set => myItems[index] = value;
+    }
+
+    public ref T GetByRef(int index) => ref myItems[index];
+
+    public void Fill(T value)
+    {
+      for (var i = 0; i < myItems.Length; i++) myItems[i] = value;
+    }
+
+    public static void Resize(ref ChunkArray<T> array, int length) => Array.Resize(ref array.myItems, length);
+
+    public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>) myItems).GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+  }
+
+  public static class PrimeFinder
+  {
+    /// <summary>The least prime not below the number.</summary>
+    public static int NextPrime(int number)
+    {
+      for (var candidate = Math.Max(number, 2);; candidate++)
+      {
+        var prime = true;
+        for (var divisor = 2; prime && (long) divisor * divisor <= candidate; divisor++) prime = candidate % divisor != 0;
+        if (prime) return candidate;
+      }
     }
   }
 
@@ -46,6 +98,11 @@ namespace JetBrains.Util.dataStructures
 
 namespace JetBrains.Util
 {
+  public static class Sizeof
+  {
+    public static int Type<T>() where T : struct => System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
+  }
+
   public sealed class Key<T>
   {
     public Key(string name) { Name = name; }

@@ -45,6 +45,20 @@ namespace JetBrains.Util
     public Stream OpenFileForReading() => File.OpenRead(FullPath);
     public FileSystemPath[] GetChildFiles() => Array.ConvertAll(System.IO.Directory.GetFiles(FullPath), Parse);
     public static FileSystemPath operator /(FileSystemPath path, string relativePath) => path.Combine(relativePath);
+    /// <summary>The path as the file functions of the OS take it.</summary>
+    public string FileAccessPath => FullPath;
+    public void DeleteFile() => File.Delete(FullPath);
+    public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
+    public string QuoteIfNeeded() => FullPath.IndexOf(' ') >= 0 ? "\"" + FullPath + "\"" : FullPath;
+
+    /// <summary>Opens the file; the handle is the caller's to close.</summary>
+    public Microsoft.Win32.SafeHandles.SafeFileHandle OpenFileHandle(FileMode mode, FileAccess access, FileShare share,
+      JetBrains.Interop.WinApi.Constants.FileFlagsAndAttributes flagsAndAttributes)
+    {
+      var stream = new FileStream(FullPath, mode, access, share, 1, FileOptions.None);
+      GC.SuppressFinalize(stream);
+      return stream.SafeFileHandle;
+    }
     public static bool operator ==(FileSystemPath left, FileSystemPath right) => Equals(left, right);
     public static bool operator !=(FileSystemPath left, FileSystemPath right) => !Equals(left, right);
 

@@ -33,5 +33,10 @@ namespace DPA.Plugin.Implementation
     {
       return myEvent?.Set();
     }
+
+    public void Detach()
+    {
+      SignalDetach();
+    }
   }
 }

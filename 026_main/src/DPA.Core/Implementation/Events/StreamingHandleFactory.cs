@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.IO;
 using JetBrains.Annotations;
 using JetBrains.Interop.WinApi;
-using JetBrains.Interop.WinApi.Declarations;
 using JetBrains.Util;
 using Microsoft.Win32.SafeHandles;
 

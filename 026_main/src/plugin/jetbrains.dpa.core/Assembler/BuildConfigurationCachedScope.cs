@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using Armature;
 using Armature.Core;
-using DPA.Plugin.Core.Lifetimes;
-using DPA.Plugin.CoreLib.Extensions.Lifetimes;
 using DPA.Plugin.Interfaces;
 using DPA.Plugin.Model;
 using DPA.Plugin.Model.Id;

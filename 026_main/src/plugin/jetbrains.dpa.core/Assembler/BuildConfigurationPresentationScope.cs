@@ -1,5 +1,3 @@
-using DPA.Plugin.Core.Lifetimes;
-using DPA.Plugin.CoreLib.Extensions.Lifetimes;
 using JetBrains.Annotations;
 using JetBrains.Lifetimes;
 

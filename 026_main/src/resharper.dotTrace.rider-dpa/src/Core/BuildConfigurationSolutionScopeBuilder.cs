@@ -5,7 +5,6 @@ using DPA.Plugin.Dal.Storage;
 using DPA.Plugin.Dal.Storage.Impl;
 using DPA.Plugin.Dal.Storage.Impl.Cleaner;
 using DPA.Plugin.Implementation;
-using DPA.Plugin.Implementation.Highlightings;
 using DPA.Plugin.Implementation.Inspector.Inspections;
 using DPA.Plugin.Implementation.SuspicionMatcherService;
 using DPA.Plugin.Interfaces;
@@ -22,23 +21,8 @@ using  DPA.Plugin.Model;
 // ReSharper disable CheckNamespace
 namespace DPA.Plugin.Assembler
 {
-  public static class BuildConfigurationSolutionScopeBuilder
+  public static partial class BuildConfigurationSolutionScopeBuilder
   {
-    public static void RegisterFrontendBuildConfigurationCashedScopeComponents([NotNull] this Builder builder)
-    {
-      builder.Treat<ICodebaseFilterService>().AsCreated<CodebaseFilterService>().AsSingleton();
-      builder.Treat<SequencePointAggregator>().AsIs().AsSingleton();
-      builder.Treat<HighlightingTooltipProvider>().AsIs().AsSingleton();
-      builder.Treat<SuppressActionsGenerator>().AsIs().AsSingleton();
-      builder.Treat<ModifiedRangeStorage>().AsIs().AsSingleton();
-      builder.Treat<FilterBySequencePoint>().AsIs().AsSingleton();
-      builder.Treat<IDataProvider<ProcessingState>>().AsCreatedWith<IReadyIssuesProvider, ICodebaseFilterService>(
-        (readyIssuesProvider, codebaseFilterService) =>
-          readyIssuesProvider.State.Combine(codebaseFilterService.State,
-            (readyIssuesState, codebaseState) =>
-              readyIssuesState == ProcessingState.Ready ? codebaseState : ProcessingState.Processing)).AsSingleton();
-    }
-
     public static void RegisterBackendBuildConfigurationCashedScopeComponents([NotNull] this Builder builder,
       string moniker = null)
     {

@@ -17,10 +17,10 @@ namespace DPA.Plugin.Implementation.Inspector
     public Inspector(Lifetime lifetime, SessionId sessionId, IAsyncDataControllerGroup asyncDataControllerGroup, [NotNull] ICollection<IInspection> inspections)
     {
       if (inspections == null) throw new ArgumentNullException(nameof(inspections));
-      IAsyncDataProvider<ProcessingState> processingState = DataProviders.CreateAsync(ProcessingState.Ready, asyncDataControllerGroup);
+      IAsyncDataProvider<ProcessingState> processingState = DataProviders.CreateAsync(Interfaces.ProcessingState.Ready, asyncDataControllerGroup);
       foreach (var inspection in inspections)
       {
-        processingState = processingState.Combine(inspection.ProcessingState, (state1, state2) => (state1 == ProcessingState.Ready) && (state2 == ProcessingState.Ready) ? ProcessingState.Ready : ProcessingState.Processing);
+        processingState = processingState.Combine(inspection.ProcessingState, (state1, state2) => (state1 == Interfaces.ProcessingState.Ready) && (state2 == Interfaces.ProcessingState.Ready) ? Interfaces.ProcessingState.Ready : Interfaces.ProcessingState.Processing);
         inspection.OnSuspicion.Advise(lifetime, OnInspectionSuspicion);
       }
 

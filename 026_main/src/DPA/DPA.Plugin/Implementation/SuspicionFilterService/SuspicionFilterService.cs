@@ -22,7 +22,7 @@ namespace DPA.Plugin.Implementation.SuspicionFilterService
     [NotNull] private readonly IDpaSessionStatistics myDpaSessionStatistics;
     private readonly IReadOnlyDictionary<IssueType, long> myAllocationTotalAmountThresholds;
     private readonly Dictionary<IssueType, LimitedSuspicionList> myLimitedSuspicionLists;
-    private readonly IAsyncDataController<ProcessingState> myProcessingStateController = DataProviders.CreateAsync(ProcessingState.Processing);
+    private readonly IAsyncDataController<ProcessingState> myProcessingStateController = DataProviders.CreateAsync(Interfaces.ProcessingState.Processing);
 
     private int mySuspicionsUnderThresholdCount;
     private int mySuspicionsOverThresholdCount;
@@ -41,7 +41,7 @@ namespace DPA.Plugin.Implementation.SuspicionFilterService
       myAllocationTotalAmountThresholds = inspectingRelevanceThreshold.GetAllocationTotalAmountThresholds();
       myLimitedSuspicionLists = myAllocationTotalAmountThresholds.ToDictionary(f => f.Key, _ => new LimitedSuspicionList(inspectingRelevanceThreshold.IssuesCount));
       inspector.OnSuspicion.Advise(lifetime, OnInspectionSuspicion);
-      inspector.ProcessingState.SubscribeFirst(lifetime, f => f == ProcessingState.Ready, _ => OnInspectorReady());
+      inspector.ProcessingState.SubscribeFirst(lifetime, f => f == Interfaces.ProcessingState.Ready, _ => OnInspectorReady());
     }
 
     private void OnInspectorReady()
@@ -56,7 +56,7 @@ namespace DPA.Plugin.Implementation.SuspicionFilterService
       }
 
       ourLogger.Info("SessionId: {0}, {1} received, {2} over threshold, {3} under threshold", mySessionId, mySuspicionsTotalCount, mySuspicionsOverThresholdCount, mySuspicionsUnderThresholdCount);
-      myProcessingStateController.Value = ProcessingState.Ready;
+      myProcessingStateController.Value = Interfaces.ProcessingState.Ready;
     }
 
     public ISignal<Suspicion> OnSuspicion { get; } = new Signal<Suspicion>(nameof(OnSuspicion));

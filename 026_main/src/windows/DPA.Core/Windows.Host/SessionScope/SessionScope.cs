@@ -20,6 +20,7 @@ using JetBrains.Common.Util.DataPipes;
 using JetBrains.Common.Util.Tasks;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
+using SessionInfo = DPA.Plugin.Model.SessionInfo;
 
 namespace DPA.Plugin.Assembler
 {

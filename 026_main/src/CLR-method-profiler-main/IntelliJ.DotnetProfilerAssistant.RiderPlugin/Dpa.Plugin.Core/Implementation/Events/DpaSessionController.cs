@@ -8,6 +8,7 @@ using JetBrains.Common.Util.Tasks;
 using JetBrains.Core;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
+using Logging = JetBrains.Util.Logging;
 using Microsoft.Win32.SafeHandles;
 
 namespace DPA.Plugin.Implementation.Events

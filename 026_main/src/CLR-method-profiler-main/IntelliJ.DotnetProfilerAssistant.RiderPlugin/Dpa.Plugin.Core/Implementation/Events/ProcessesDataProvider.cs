@@ -10,6 +10,7 @@ using JetBrains.Common.Util.Tasks;
 using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
+using Logging = JetBrains.Util.Logging;
 
 namespace DPA.Plugin.Implementation.Events
 {
@@ -102,6 +103,13 @@ namespace DPA.Plugin.Implementation.Events
             }
 
             ourLogger.Verbose("HandleStreamingAsync finished");
+        }
+
+        public void StartProcessing()
+        {
+            var storage = OpenStreaming();
+            myEtwSessionController.CreateProcessSession(myLifetime, storage.StorageFileHandle);
+            HandleStreamingAsync();
         }
 
         public ISignal<ProcessStart> OnProcessStart { get; }

@@ -38,7 +38,7 @@ namespace DPA.Plugin.Implementation.Inspector.Inspections
       myCallstackForest = callstackForest ?? throw new ArgumentNullException(nameof(callstackForest));
 
       etwEventsProvider.OnAllocationTick.Advise(lifetime, OnAllocationTick);
-      myProcessingStateDataController = DataProviders.CreateAsync(ProcessingState.Processing, asyncDataControllerGroup);
+      myProcessingStateDataController = DataProviders.CreateAsync(Interfaces.ProcessingState.Processing, asyncDataControllerGroup);
 
       OnSuspicion = new Signal<Suspicion>(lifetime, "OnSuspicion" + GetType().Name);
 
@@ -52,7 +52,7 @@ namespace DPA.Plugin.Implementation.Inspector.Inspections
           ProceedSuspicion(typeStatistics, pair.Key, pair.Value);
 
       ourLogger.Info("SessionId: {0}, {1} inspection generate {2} suspicions containing {3} with user frames", mySessionId, Type, myTotalSuspicionCount, myTotalSuspicionWithUserFrameCount);
-      myProcessingStateDataController.Value = ProcessingState.Ready;
+      myProcessingStateDataController.Value = Interfaces.ProcessingState.Ready;
     }
 
     private void ProceedSuspicion(TypeStatistics type, CallstackForest.NodeEntry leafNodeEntry, Statistics statistics)

@@ -1,0 +1,170 @@
+// Stand-in for dotTrace's task helpers (JetBrains.Common.Util.Tasks): a lifetime for asynchronous work, a scheduler
+// that runs the work of its groups a few items at a time, the group created last first, and the dispatcher of the
+// thread that plays the UI thread.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using JetBrains.Collections.Viewable;
+using JetBrains.Lifetimes;
+
+namespace JetBrains.Common.Util.Tasks
+{
+  /// <summary>What a scheduled task is given about its own run.</summary>
+  public interface IExecutionController
+  {
+  }
+
+  public interface ICanScheduleTask
+  {
+    Task Schedule(Action<IExecutionController> task);
+    Task<T> Schedule<T>(Func<IExecutionController, T> task);
+  }
+
+  /// <summary>A lifetime whose work is started only while it is alive, and canceled by its token when it ends.</summary>
+  public sealed class AsyncLifetime
+  {
+    public AsyncLifetime(Lifetime lifetime, string id)
+    {
+      Instance = lifetime;
+      Id = id;
+    }
+
+    public Lifetime Instance { get; }
+    public string Id { get; }
+    public CancellationToken Token => Instance;
+
+    public Task TrackTask(Func<Task> start) => Instance.IsAlive ? start() : Task.FromCanceled(Token);
+
+    public Task<T> TrackTask<T>(Func<Task<T>> start) => Instance.IsAlive ? start() : Task.FromCanceled<T>(Token);
+
+    public static implicit operator Lifetime(AsyncLifetime lifetime) => lifetime.Instance;
+  }
+
+  public interface IStaThreadDispatcher
+  {
+    void BeginInvoke(Action action);
+  }
+
+  /// <summary>Runs actions in order on the UI thread: the synchronization context's, else one thread of the process.</summary>
+  public sealed class StaThreadDispatcher : IStaThreadDispatcher
+  {
+    private static readonly Lazy<SingleThreadScheduler> ourMainThread =
+      new Lazy<SingleThreadScheduler>(() => SingleThreadScheduler.RunOnSeparateThread(Lifetime.Eternal, "Main thread"));
+
+    private readonly SynchronizationContext myContext;
+
+    private StaThreadDispatcher(SynchronizationContext context) { myContext = context; }
+
+    public static IStaThreadDispatcher GetCurrent() => new StaThreadDispatcher(SynchronizationContext.Current);
+
+    public void BeginInvoke(Action action)
+    {
+      if (myContext != null) myContext.Post(_ => action(), null);
+      else ourMainThread.Value.Queue(action);
+    }
+  }
+}
+
+namespace JetBrains.Common.Util.Tasks.Impl
+{
+  public sealed class PriorityTaskScheduler
+  {
+    private readonly AsyncLifetime myLifetime;
+    private readonly int myConcurrencyLevel;
+    private readonly TaskScheduler myScheduler;
+    private readonly List<Group> myGroups = new List<Group>();
+    private int myRunning;
+
+    public PriorityTaskScheduler(AsyncLifetime lifetime, int concurrencyLevel, TaskScheduler scheduler)
+    {
+      myLifetime = lifetime;
+      myConcurrencyLevel = concurrencyLevel;
+      myScheduler = scheduler;
+    }
+
+    /// <summary>A group whose work goes before that of the groups created earlier.</summary>
+    public ICanScheduleTask CreateGroup(AsyncLifetime lifetime)
+    {
+      var group = new Group(this, lifetime);
+      lock (myGroups) myGroups.Insert(0, group);
+      lifetime.Instance.OnTermination(() => { lock (myGroups) myGroups.Remove(group); });
+      return group;
+    }
+
+    private void Enqueue(Group group, Action work)
+    {
+      lock (myGroups)
+      {
+        group.Queue.Enqueue(work);
+        if (myRunning >= myConcurrencyLevel) return;
+        myRunning++;
+      }
+      Task.Factory.StartNew(Pump, myLifetime.Token, TaskCreationOptions.None, myScheduler);
+    }
+
+    private void Pump()
+    {
+      while (true)
+      {
+        Action work = null;
+        lock (myGroups)
+        {
+          if (myGroups.FirstOrDefault(group => group.Queue.TryDequeue(out work)) == null)
+          {
+            myRunning--;
+            return;
+          }
+        }
+        work();
+      }
+    }
+
+    private sealed class Group : ICanScheduleTask
+    {
+      private readonly PriorityTaskScheduler myOwner;
+      private readonly AsyncLifetime myLifetime;
+      public readonly ConcurrentQueue<Action> Queue = new ConcurrentQueue<Action>();
+
+      public Group(PriorityTaskScheduler owner, AsyncLifetime lifetime)
+      {
+        myOwner = owner;
+        myLifetime = lifetime;
+      }
+
+      public Task Schedule(Action<IExecutionController> task) => Schedule<object>(controller =>
+      {
+        task(controller);
+        return null;
+      });
+
+      public Task<T> Schedule<T>(Func<IExecutionController, T> task)
+      {
+        var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        myOwner.Enqueue(this, () =>
+        {
+          if (myLifetime.Token.IsCancellationRequested)
+          {
+            completion.TrySetCanceled(myLifetime.Token);
+            return;
+          }
+          try
+          {
+            completion.TrySetResult(task(null));
+          }
+          catch (OperationCanceledException e)
+          {
+            completion.TrySetCanceled(e.CancellationToken);
+          }
+          catch (Exception e)
+          {
+            completion.TrySetException(e);
+          }
+        });
+        return completion.Task;
+      }
+    }
+  }
+}
