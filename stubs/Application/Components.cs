@@ -109,6 +109,7 @@ namespace JetBrains.Application.Components
 
     public object TryResolve(Type type)
     {
+      if (type == typeof(IComponentContainer)) return this;
       var candidates = myInstances.Keys.Concat(myTypes).Distinct().Where(type.IsAssignableFrom).ToList();
       if (candidates.Count > 1)
         throw new InvalidOperationException($"Several components serve {type.FullName}: {string.Join(", ", candidates.Select(c => c.FullName))}");

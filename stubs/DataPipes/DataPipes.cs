@@ -109,6 +109,8 @@ namespace JetBrains.Common.Util.DataPipes
         property.Change.Advise(lifetime, args => handler(args.New));
       });
 
+    public static IDataSink<T> ToSink<T>(this IDataProvider<T> provider, Lifetime lifetime) => new Sink<T>(provider, lifetime);
+
     /// <summary>Subscribes the handler; an exception it throws is logged.</summary>
     public static void SubscribeSafe<T>(this IDataProvider<T> provider, Lifetime lifetime, Action<T> handler) =>
       provider.Subscribe(lifetime, value => JetBrains.Util.Logging.Logger.Catch(() => handler(value)));

@@ -121,7 +121,7 @@ namespace DPA.Plugin.DpaCollector.EventPipe
       end.Lifetime.OnTermination(() =>
       {
         stop.Cancel();
-        ourLogger.Catch(() => session?.Stop());
+        if (thread.IsAlive) ourLogger.CatchIgnore(() => session?.Stop());
         thread.Join();
         session?.Dispose();
         writing.Terminate();
@@ -158,7 +158,7 @@ namespace DPA.Plugin.DpaCollector.EventPipe
           var stack = new List<ulong>();
           for (var frame = source.TraceLog.GetCallStackForEvent(e); frame != null; frame = frame.Caller)
             stack.Add(frame.CodeAddress.Address);
-          data.Write(e.PointerSize == 4 ? EventType.GcAllocations32 : EventType.GcAllocations64, e.TimeStampQPC, writer =>
+          data.Write(e.PointerSize == 4 ? EventType.GcAllocations32 : EventType.GcAllocations64, e.TimeStamp.Ticks, writer =>
           {
             writer.Write(stack.Count);
             foreach (var address in stack)
@@ -203,7 +203,7 @@ namespace DPA.Plugin.DpaCollector.EventPipe
     }
 
     private static void WriteModule(RingWriter section, EventType type, ModuleLoadUnloadTraceData e) =>
-      section.Write(type, e.TimeStampQPC, writer =>
+      section.Write(type, e.TimeStamp.Ticks, writer =>
       {
         writer.Write((ulong) e.ModuleID);
         WriteString(writer, e.ModuleILPath);
@@ -211,7 +211,7 @@ namespace DPA.Plugin.DpaCollector.EventPipe
       });
 
     private static void WriteMethod(RingWriter section, EventType type, MethodLoadUnloadVerboseTraceData e) =>
-      section.Write(type, e.TimeStampQPC, writer =>
+      section.Write(type, e.TimeStamp.Ticks, writer =>
       {
         writer.Write((ulong) e.MethodID);
         writer.Write((ulong) e.ModuleID);
@@ -224,7 +224,7 @@ namespace DPA.Plugin.DpaCollector.EventPipe
       });
 
     private static void WriteOffsets(RingWriter section, EventType type, MethodILToNativeMapTraceData e) =>
-      section.Write(type, e.TimeStampQPC, writer =>
+      section.Write(type, e.TimeStamp.Ticks, writer =>
       {
         writer.Write((ulong) e.MethodID);
         writer.Write(e.CountOfMapEntries);

@@ -6,6 +6,7 @@ using JetBrains.Util.Logging;
 
 namespace DPA.Plugin.ShellComponents;
 
+[JetBrains.Application.ShellComponent]
 public class DpaStatistics : IDpaStatistics
 {
     public const string GroupId = "DPA Usage Statistics";
