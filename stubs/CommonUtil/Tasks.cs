@@ -48,23 +48,15 @@ namespace JetBrains.Common.Util.Tasks
     void BeginInvoke(Action action);
   }
 
-  /// <summary>Runs actions in order on the UI thread: the synchronization context's, else one thread of the process.</summary>
+  /// <summary>Runs actions in order on the UI thread: here a thread of its own, one for the process.</summary>
   public sealed class StaThreadDispatcher : IStaThreadDispatcher
   {
-    private static readonly Lazy<SingleThreadScheduler> ourMainThread =
-      new Lazy<SingleThreadScheduler>(() => SingleThreadScheduler.RunOnSeparateThread(Lifetime.Eternal, "Main thread"));
+    private static readonly Lazy<StaThreadDispatcher> ourMainThread = new Lazy<StaThreadDispatcher>(() => new StaThreadDispatcher());
+    private readonly SingleThreadScheduler myScheduler = SingleThreadScheduler.RunOnSeparateThread(Lifetime.Eternal, "Main thread");
 
-    private readonly SynchronizationContext myContext;
+    public static IStaThreadDispatcher GetCurrent() => ourMainThread.Value;
 
-    private StaThreadDispatcher(SynchronizationContext context) { myContext = context; }
-
-    public static IStaThreadDispatcher GetCurrent() => new StaThreadDispatcher(SynchronizationContext.Current);
-
-    public void BeginInvoke(Action action)
-    {
-      if (myContext != null) myContext.Post(_ => action(), null);
-      else ourMainThread.Value.Queue(action);
-    }
+    public void BeginInvoke(Action action) => myScheduler.Queue(action);
   }
 }
 

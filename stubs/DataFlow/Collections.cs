@@ -30,14 +30,15 @@ namespace JetBrains.DataFlow
 
   public sealed class AddRemoveEventArgs<T>
   {
-    /// <summary>Whether the event only tells a new handler an item there already: never here.</summary>
-    public bool IsAcknowledging => false;
-
-    public AddRemoveEventArgs(AddRemove action, T value)
+    public AddRemoveEventArgs(AddRemove action, T value, bool isAcknowledging = false)
     {
       Action = action;
       Value = value;
+      IsAcknowledging = isAcknowledging;
     }
+
+    /// <summary>Whether the event only tells a new handler of an item that was there already.</summary>
+    public bool IsAcknowledging { get; }
 
     public AddRemove Action { get; }
     public T Value { get; }
@@ -57,12 +58,30 @@ namespace JetBrains.DataFlow
     ISignal<AddRemoveEventArgs<KeyValuePair<TKey, TValue>>> AddRemove { get; }
   }
 
-  /// <summary>A collection whose changes are told to the handlers of AddRemove, after they are made.</summary>
+  /// <summary>
+  /// A collection whose changes are told to the handlers of AddRemove, after they are made; a handler advised is first
+  /// told of each item there (acknowledging adds).
+  /// </summary>
   public abstract class CollectionEvents<T, TCollection> : IReadonlyCollectionEvents<T> where TCollection : ICollection<T>, new()
   {
     protected readonly TCollection Items = new TCollection();
 
-    public ISignal<AddRemoveEventArgs<T>> AddRemove { get; } = new Signal<AddRemoveEventArgs<T>>("AddRemove");
+    protected CollectionEvents() { AddRemove = new AcknowledgingSignal(this); }
+
+    public ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
+
+    private sealed class AcknowledgingSignal : Signal<AddRemoveEventArgs<T>>, ISignal<AddRemoveEventArgs<T>>
+    {
+      private readonly CollectionEvents<T, TCollection> myOwner;
+      public AcknowledgingSignal(CollectionEvents<T, TCollection> owner) : base("AddRemove") { myOwner = owner; }
+
+      void Collections.Viewable.ISource<AddRemoveEventArgs<T>>.Advise(Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler)
+      {
+        foreach (var item in new List<T>(myOwner.Items))
+          handler(new AddRemoveEventArgs<T>(Collections.Viewable.AddRemove.Add, item, true));
+        Advise(lifetime, handler);
+      }
+    }
 
     /// <summary>Whether an exception of a handler is logged rather than thrown to the one who changed the collection.</summary>
     public bool SuppressItemErrors { get; set; }
@@ -147,14 +166,12 @@ namespace JetBrains.DataFlow
         else if (itemLifetimes.TryGetValue(args.Value, out var itemLifetime) && itemLifetimes.Remove(args.Value))
           itemLifetime.Terminate();
       });
-      foreach (var item in new List<T>(collection))
-        handler((itemLifetimes[item] = Lifetime.Define(lifetime)).Lifetime, item);
     }
 
     /// <summary>How many items the collection holds, kept up to date while the lifetime lasts.</summary>
     public static IProperty<int> CreateCount<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime)
     {
-      var count = new Property<int>(lifetime, "Count") { Value = collection.Count() };
+      var count = new Property<int>(lifetime, "Count");
       collection.AddRemove.Advise(lifetime, args => count.Value += args.Action == AddRemove.Add ? 1 : -1);
       return count;
     }

@@ -1,89 +1,218 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
+using DPA.Plugin.Assembler;
+using DPA.Plugin.Dal;
+using DPA.Plugin.EtwStreamingDal;
 using DPA.Plugin.Implementation;
 using DPA.Plugin.Interfaces;
 using DPA.Plugin.Interfaces.Services;
-using DPA.Plugin.Model;
+using DPA.Plugin.Model.Id;
 using DPA.Plugin.SolutionComponents;
 using JetBrains.Common.Util.DataPipes;
+using JetBrains.DataFlow;
+using JetBrains.DPA.StorageReader;
+using JetBrains.Host;
+using JetBrains.Lifetimes;
 using Xunit;
+using Issue = DPA.Plugin.Model.Issue;
+using StackFrame = DPA.Plugin.Dal.StackFrame;
+using StackTrace = DPA.Plugin.Dal.StackTrace;
+using IssueType = DPA.Plugin.Model.IssueType;
+using BuildConfigurationInfo = DPA.Plugin.Model.BuildConfigurationInfo;
 
 namespace Tests.Dpa
 {
   public class DpaEngineTests
   {
-    private sealed class Thresholds : IThresholdSettings
+    /// <summary>The thresholds and filters that the user's settings would give.</summary>
+    private sealed class Settings : IThresholdSettings, IFilterSettings
     {
-      private readonly IAsyncDataController<IReadOnlyDictionary<IssueType, long>> myController = DataProviders.CreateAsync<IReadOnlyDictionary<IssueType, long>>(
+      private readonly IAsyncDataController<IReadOnlyDictionary<IssueType, long>> myThresholds = DataProviders.CreateAsync<IReadOnlyDictionary<IssueType, long>>(
         new Dictionary<IssueType, long> { { IssueType.Closure, 50 << 20 }, { IssueType.TopSoh, 100 << 20 }, { IssueType.Loh, 50 << 20 }, { IssueType.LeakedAllocation, 0 } });
-      public Thresholds() { Sink = myController.ToSink(JetBrains.Lifetimes.Lifetime.Eternal); }
-      public IDataSink<IReadOnlyDictionary<IssueType, long>> Sink { get; }
-      public IDataProvider<IReadOnlyDictionary<IssueType, long>> DataProvider => myController;
-      public void SetThreshold(IssueType type, long valueInBytes) => throw new NotSupportedException();
-    }
 
-    private sealed class Filters : IFilterSettings
-    {
+      public Settings() { Sink = myThresholds.ToSink(Lifetime.Eternal); }
+
+      public IDataSink<IReadOnlyDictionary<IssueType, long>> Sink { get; }
+      public IDataProvider<IReadOnlyDictionary<IssueType, long>> DataProvider => myThresholds;
+      public void SetThreshold(IssueType type, long valueInBytes) => throw new NotSupportedException();
       public IDataProvider<FilterState> Provider { get; } = DataProviders.CreateAsync(new FilterState(new IssueFilter[0], new IssueFilter[0]));
       public void AddExcludeFilter(IssueFilter filter) => throw new NotSupportedException();
     }
 
-    [Fact]
-    public async Task AttachedSessionLeavesLohAndClosureIssuesNamingTheProgramsMethods()
+    private static DpaSolution Open(TestSolution folder = null)
     {
-      using var dpa = new DpaSolution(new Thresholds(), new Filters());
-      await DpaSolution.WhenValue(dpa.Build<IReadyIssuesProvider>().State, ProcessingState.Ready);
-      var program = DpaSampleProgram.Start("wait");
-      var pid = int.Parse(program.StandardOutput.ReadLine()!.Split(' ')[1]);
-      var header = dpa.NextSessionHeader();
-      await dpa.Configuration.StartSessionAsync(new ProcessInfo(DpaSampleProgram.Path, pid), true, false, false);
-      Assert.Equal(pid, (await header).ProcessId);
-      program.StandardInput.WriteLine();
-      program.WaitForExit();
+      var settings = new Settings();
+      return new DpaSolution(folder, settings, settings);
+    }
+
+    private static string FirstUserMethod(Issue issue) => issue.StackTrace.FirstUserFrame?.Method.NameParts.Name;
+
+    [Fact]
+    public async Task InitLoadsTheConfigurationsArchivedIssuesAndTheMutedOnes()
+    {
+      using var folder = new TestSolution();
+      IssueId shown, muted;
+      using (var host = new HostEnvironment(HostEnvironment.PluginAssemblies))
+      using (var storage = new DpaStorage(host, host.OpenSolution(folder.Folder), DpaSolution.ConfigurationId))
+      {
+        shown = WriteArchivedIssue(storage, "AllocateLargeArrays");
+        muted = WriteArchivedIssue(storage, "AllocateClosures");
+        storage.Issues.ExcludeIssue(muted);
+      }
+
+      using var dpa = Open(folder);
       await dpa.WhenIssuesReady();
 
-      var issues = dpa.Build<IReadyIssuesProvider>().ActualIssues.Values.ToList();
-      foreach (var issue in issues) Console.WriteLine($"{issue.Type} {issue.AllocatedTypeName} {issue.Occurrence.TotalAmount} {string.Join(" < ", issue.StackTrace.StackFrames.Select(f => f.Method.NameParts.Name))}");
-      Assert.Contains(issues, issue => issue.Type == IssueType.Loh);
-      Assert.Contains(issues, issue => issue.Type == IssueType.Closure);
+      Assert.Equal(new[] { shown }, dpa.Issues.Select(issue => issue.IssueId));
+      Assert.Equal(new[] { muted }, dpa.Build<IIssuesExcludeService>().ExcludedIssues.Keys);
+      Assert.Same(dpa.Configuration, dpa.Scope.GetBuildConfigurationCachedScope(new BuildConfigurationInfo { Identity = new BuildConfigurationId(DpaSolution.ConfigurationId) }));
+    }
+
+    private static IssueId WriteArchivedIssue(DpaStorage storage, string method)
+    {
+      StringId String(string value) => storage.Strings.PersistString(value).Id;
+      var module = storage.Metadata.Modules.Persist(new Module(String("Allocations.dll")));
+      var nameParts = storage.Metadata.MethodNameParts.Persist(new MethodNameParts(String("DpaSample.Program"), String(method), String("void  ()")));
+      var frame = storage.Suspicions.StackFrames.Persist(new StackFrame(storage.Metadata.Methods.Persist(new Method(nameParts, module)), SequencePointId.Empty, 0));
+      var session = storage.Suspicions.Sessions.Persist(new SessionInfo(String("Allocations"), String("/tmp/Allocations.dll"), DateTime.UtcNow));
+      var occurrence = storage.Suspicions.Occurrences.Persist(new Occurrence(session, 60 << 20));
+      var issue = storage.Issues.CreateIssue(new DPA.Plugin.Dal.Issue(IssueType.Loh, occurrence, storage.Suspicions.StackTraces.Persist(new StackTrace(new[] { frame })),
+        new IssueMatcherHash(method.GetHashCode()), String("System.Byte[]")));
+      var moduleInstance = storage.Archive.CreateModuleInstance(new ModuleInstance(Guid.NewGuid(), String("Allocations.dll")));
+      storage.Archive.AddActiveIssue(issue, new[] { storage.Archive.CreateMethodInstance(new MethodInstance(String("DpaSample.Program"), String(method), moduleInstance, new MethodBodyHash(1))) });
+      return issue;
     }
 
     [Fact]
-    public async Task DebugInjectorStreamsTheDebuggeeStartedByTheDebuggerWorker()
+    public async Task AttachedProcessLeavesLohAndClosureIssuesThatTheStorageReaderDumps()
     {
-      var sw0 = System.Diagnostics.Stopwatch.StartNew();
-      var path = DpaSampleProgram.Path;
-      Console.WriteLine("compiled " + sw0.ElapsedMilliseconds);
-      var dpa = new DpaSolution(new Thresholds(), new Filters());
-      Console.WriteLine("created " + sw0.ElapsedMilliseconds);
-      await DpaSolution.WhenValue(dpa.Build<IReadyIssuesProvider>().State, ProcessingState.Ready);
-      Console.WriteLine("init " + sw0.ElapsedMilliseconds);
+      using var folder = new TestSolution();
+      string storagePath;
+      List<Issue> issues;
+      using (var dpa = Open(folder))
+      {
+        await dpa.WhenIssuesReady();
+        await dpa.RunAttached(DpaSampleProgram.Path);
+        issues = dpa.Issues;
+        storagePath = dpa.StoragePath;
+      }
+
+      var loh = issues.Single(issue => issue.Type == IssueType.Loh);
+      Assert.Equal("System.Byte[]", loh.AllocatedTypeName);
+      Assert.Equal("AllocateLargeArrays", FirstUserMethod(loh));
+      Assert.EndsWith("Allocations.cs", loh.StackTrace.FirstUserFrame.SequencePoint.Document.Url);
+      Assert.Equal("AllocateClosures", FirstUserMethod(issues.Single(issue => issue.Type == IssueType.Closure)));
+
+      var xml = Path.Combine(folder.Folder, "dpa.xml");
+      var (exitCode, output) = ProgramRun.Run(typeof(DpaMain).Assembly, $"\"{storagePath}\" \"{xml}\"");
+      Assert.True(exitCode == 0, output);
+      var dumped = XElement.Load(xml).Element("BuildConfigurations")!.Element("BuildConfiguration")!.Element("ExpanedIssues")!.Elements("Issue").ToList();
+      var dumpedLoh = dumped.Single(issue => (string) issue.Attribute("Type") == "Loh");
+      Assert.Contains(dumpedLoh.Element("StackTrace")!.Elements("StackFrame"),
+        frame => (string) frame.Element("Method")!.Element("MethodNameParts")!.Element("Name")!.Attribute("String") == "AllocateLargeArrays");
+    }
+
+    [Fact]
+    public async Task StreamGivesTheRundownThenTheRuntimeEventsUntilTheProcessEnds()
+    {
+      using var dpa = Open();
+      await dpa.WhenIssuesReady();
+      var events = new List<string>();
+      var ticks = 0;
+      dpa.Build<ISessionsControllerFacade>().Sessions.AddRemove.Advise_Add(dpa.Lifetime, args =>
+      {
+        var stream = ((IEtwSession) args.Value).StreamingDataProvider;
+        stream.OnMethodLoad.Advise(dpa.Lifetime, load => events.Add(load.Name));
+        stream.OnModuleLoad.Advise(dpa.Lifetime, load => events.Add(Path.GetFileName(load.IlPath)));
+        stream.RundownFinished.Advise(dpa.Lifetime, () => events.Add("rundown finished"));
+        stream.OnCompoundAllocationTick.Advise(dpa.Lifetime, _ => ticks++);
+        stream.StreamingFinished.Advise(dpa.Lifetime, () => events.Add("finished"));
+      });
+
+      await dpa.RunAttached(DpaSampleProgram.Path);
+
+      var rundownFinished = events.IndexOf("rundown finished");
+      Assert.InRange(events.IndexOf("Allocations.dll"), 0, rundownFinished);
+      Assert.InRange(events.IndexOf("Main"), 0, rundownFinished);
+      Assert.True(events.IndexOf("AllocateLargeArrays") > rundownFinished);
+      Assert.Equal("finished", events.Last());
+      Assert.True(ticks > 1000, $"{ticks} allocation ticks");
+    }
+
+    [Fact]
+    public async Task ChildProcessOfAWatchedProcessGetsASessionOfItsOwn()
+    {
+      using var dpa = Open();
+      await dpa.WhenIssuesReady();
+      var parent = Process.Start(new ProcessStartInfo("sh") { ArgumentList = { "-c", $"dotnet \"{DpaSampleProgram.Path}\" wait; exit" }, RedirectStandardInput = true, RedirectStandardOutput = true })!;
+      var header = dpa.NextSessionHeader();
+
+      await dpa.Configuration.StartSessionAsync(new ProcessInfo("/bin/sh", parent.Id), true, true, true);
+
+      var child = DpaSampleProgram.ReadPid(parent);
+      Assert.Equal(child, (await header).ProcessId);
+      parent.StandardInput.WriteLine();
+      await parent.WaitForExitAsync();
+      await dpa.WhenIssuesReady();
+      Assert.Contains(dpa.Issues, issue => issue.Type == IssueType.Loh);
+    }
+
+    [Fact]
+    public async Task DetachedSessionEndsBeforeTheProcessDoes()
+    {
+      using var dpa = Open();
+      await dpa.WhenIssuesReady();
+      var program = DpaSampleProgram.Start(DpaSampleProgram.Path, new[] { "wait" });
+      var header = dpa.NextSessionHeader();
+      var sessionId = await dpa.Configuration.StartSessionAsync(new ProcessInfo(DpaSampleProgram.Path, DpaSampleProgram.ReadPid(program)), true, false, false);
+      await header;
+
+      await dpa.Configuration.DetachSessionAsync(sessionId);
+      await dpa.WhenIssuesReady();
+      program.StandardInput.WriteLine();
+      await program.WaitForExitAsync();
+
+      Assert.Empty(dpa.Build<ISessionsControllerFacade>().Sessions);
+      Assert.Empty(dpa.Issues);
+    }
+
+    [Fact]
+    public async Task ProcessThatAllocatesLittleLeavesNoIssues()
+    {
+      using var dpa = Open();
+      await dpa.WhenIssuesReady();
+      await dpa.RunAttached(DpaSampleProgram.Path, "quiet");
+      Assert.Empty(dpa.Issues);
+    }
+
+    [Fact]
+    public async Task DebugInjectorStreamsTheProgramTheDebuggerWorkerStarts()
+    {
+      using var dpa = Open();
+      await dpa.WhenIssuesReady();
       var header = dpa.NextSessionHeader();
       var started = (await dpa.Configuration.TryStartSuspendedRunSessionAsync(new ProcessInfo(DpaSampleProgram.Path), false, true)).Value;
-      var startInfo = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-      foreach (var argument in new[] { typeof(JetBrains.Debugger.Worker.Program).Assembly.Location, typeof(JetBrains.DPA.DebugInjector.DpaDebugInjector).Assembly.Location,
-                 started.Handle.Handle.ToString(), started.Handle.OwnerPid.ToString(), DpaSampleProgram.Path, "wait" })
-        startInfo.ArgumentList.Add(argument);
-      var sw = System.Diagnostics.Stopwatch.StartNew();
-      var worker = System.Diagnostics.Process.Start(startInfo)!;
-      var pid = int.Parse(worker.StandardOutput.ReadLine()!.Split(' ')[1]);
-      Console.WriteLine("ready " + sw.ElapsedMilliseconds);
-      Assert.Equal(pid, (await header).ProcessId);
-      Console.WriteLine("header " + sw.ElapsedMilliseconds);
-      worker.StandardInput.WriteLine();
-      worker.WaitForExit();
-      Console.WriteLine("exit " + sw.ElapsedMilliseconds);
-      await dpa.WhenIssuesReady();
-      Console.WriteLine("issues " + sw.ElapsedMilliseconds);
+      var worker = Process.Start(new ProcessStartInfo("dotnet")
+      {
+        ArgumentList =
+        {
+          typeof(JetBrains.Debugger.Worker.Program).Assembly.Location, typeof(JetBrains.DPA.DebugInjector.DpaDebugInjector).Assembly.Location,
+          started.Handle.Handle.ToString(), started.Handle.OwnerPid.ToString(), DpaSampleProgram.Path, "wait"
+        },
+        RedirectStandardInput = true, RedirectStandardOutput = true
+      })!;
 
-      var issues = dpa.Build<IReadyIssuesProvider>().ActualIssues.Values.ToList();
-      foreach (var issue in issues) Console.WriteLine($"{issue.Type} {issue.AllocatedTypeName} {issue.Occurrence.TotalAmount} {string.Join(" < ", issue.StackTrace.StackFrames.Select(f => f.Method.NameParts.Name))}");
-      Assert.Contains(issues, issue => issue.Type == IssueType.Loh);
-      Console.WriteLine("before dispose " + sw0.ElapsedMilliseconds);
-      dpa.Dispose();
-      Console.WriteLine("disposed " + sw0.ElapsedMilliseconds);
+      Assert.Equal(DpaSampleProgram.ReadPid(worker), (await header).ProcessId);
+      worker.StandardInput.WriteLine();
+      await worker.WaitForExitAsync();
+      await dpa.WhenIssuesReady();
+      Assert.Equal(0, worker.ExitCode);
+      Assert.Equal("AllocateLargeArrays", FirstUserMethod(dpa.Issues.Single(issue => issue.Type == IssueType.Loh)));
     }
   }
 }

@@ -9,8 +9,8 @@ using DPA.Plugin.Assembler;
 using DPA.Plugin.Dal.Storage;
 using DPA.Plugin.Dal.Storage.Impl;
 using DPA.Plugin.EtwStreamingDal;
-using DPA.Plugin.Implementation;
 using DPA.Plugin.Interfaces;
+using DPA.Plugin.Interfaces.Services;
 using DPA.Plugin.Model;
 using DPA.Plugin.Model.Id;
 using DPA.Plugin.SolutionComponents;
@@ -31,32 +31,43 @@ using Tests.DebuggerSymbols;
 namespace Tests.Dpa
 {
   /// <summary>
-  /// DPA put together as the IDE puts it: the host's solution, its DPA scope (set up as 003's and 001's configurators
-  /// do, from the host's components) and the scope of one build configuration.
+  /// DPA put together as the IDE puts it: the host's solution, its DPA scope (set up from the host's components as
+  /// 003's and 001's scope configurators do) and the scope of the solution's build configuration.
   /// </summary>
   public sealed class DpaSolution : IDisposable
   {
-    private readonly TestSolution mySolutionFolder = new TestSolution();
+    public const string ConfigurationId = "Debug|AnyCPU";
     private readonly LifetimeDefinition myLifetime = new LifetimeDefinition();
+    private readonly TestSolution myOwnFolder;
 
-    public DpaSolution(IThresholdSettings thresholds = null, IFilterSettings filters = null)
+    public DpaSolution(TestSolution folder = null, IThresholdSettings thresholds = null, IFilterSettings filters = null)
     {
+      Folder = folder ?? (myOwnFolder = new TestSolution());
       Host = new HostEnvironment(HostEnvironment.PluginAssemblies);
-      Solution = Host.OpenSolution(mySolutionFolder.Folder);
+      Solution = Host.OpenSolution(Folder.Folder);
       Scope = new DpaSolutionScope(myLifetime.Lifetime, new Configurator(Solution.GetComponent<IComponentContainer>(), thresholds, filters));
       Configuration = (BuildConfigurationCachedScope) Scope.GetBuildConfigurationCachedScope(
-        new BuildConfigurationInfo { Identity = new BuildConfigurationId("Debug|AnyCPU"), Name = "Debug" });
+        new BuildConfigurationInfo { Identity = new BuildConfigurationId(ConfigurationId), Name = "Debug" });
     }
 
+    public TestSolution Folder { get; }
     public HostEnvironment Host { get; }
     public ISolution Solution { get; }
     public DpaSolutionScope Scope { get; }
     public BuildConfigurationCachedScope Configuration { get; }
-    public string StoragePath => Solution.GetComponent<ISolutionCaches>().GetCacheFolder().Combine("DPA").FullPath;
+    public Lifetime Lifetime => myLifetime.Lifetime;
+
+    /// <summary>The database as the storage reader takes it.</summary>
+    public string StoragePath => Solution.GetComponent<ISolutionCaches>().GetCacheFolder().Combine("DPA").FullPath + ".00";
 
     public T Build<T>() => Configuration.Builder.Build<T>();
 
-    /// <summary>Completes when the state provider gives the value (now, or later).</summary>
+    public List<Issue> Issues => Build<IReadyIssuesProvider>().ActualIssues.Values.ToList();
+
+    /// <summary>Completes when every session has ended and the issues are final (at first: when the configuration is loaded).</summary>
+    public Task WhenIssuesReady() => WhenValue(Build<IReadyIssuesProvider>().State, ProcessingState.Ready);
+
+    /// <summary>Completes when the provider gives the value, now or later.</summary>
     public static Task WhenValue<T>(IDataProvider<T> provider, T value)
     {
       var reached = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -64,28 +75,38 @@ namespace Tests.Dpa
       return reached.Task;
     }
 
-    /// <summary>Completes with a session's stream header when the collector has begun writing it.</summary>
+    /// <summary>Completes with the stream header of the next session once the collector writes its stream.</summary>
     public Task<SessionHeader> NextSessionHeader()
     {
       var header = new TaskCompletionSource<SessionHeader>(TaskCreationOptions.RunContinuationsAsynchronously);
-      var added = Lifetime.Define(myLifetime.Lifetime);
-      Build<ISessionsControllerFacade>().Sessions.AddRemove.Advise(added.Lifetime, args =>
+      var waiting = Lifetime.Define(myLifetime.Lifetime);
+      Build<ISessionsControllerFacade>().Sessions.AddRemove.Advise(waiting.Lifetime, args =>
       {
         if (args.Action != JetBrains.Collections.Viewable.AddRemove.Add || args.Value is not IEtwSession session) return;
-        added.Terminate();
+        waiting.Terminate();
         session.StreamingDataProvider.OnSessionHeader.Advise(myLifetime.Lifetime, value => header.TrySetResult(value));
       });
       return header.Task;
     }
 
-    /// <summary>Completes when every session has ended and the issues are ready.</summary>
-    public Task WhenIssuesReady() => WhenValue(Build<DPA.Plugin.Interfaces.Services.IReadyIssuesProvider>().State, ProcessingState.Ready);
+    /// <summary>Attaches DPA to the sample program run with the arguments, as Rider's attach does; lets it run to its end.</summary>
+    public async Task<SessionId> RunAttached(string program, params string[] arguments)
+    {
+      var process = DpaSampleProgram.Start(program, arguments.Prepend("wait"));
+      var header = NextSessionHeader();
+      var sessionId = await Configuration.StartSessionAsync(new ProcessInfo(program, DpaSampleProgram.ReadPid(process)), true, false, false);
+      await header;
+      process.StandardInput.WriteLine();
+      await process.WaitForExitAsync();
+      await WhenIssuesReady();
+      return sessionId;
+    }
 
     public void Dispose()
     {
       myLifetime.Terminate();
       Host.Dispose();
-      mySolutionFolder.Dispose();
+      myOwnFolder?.Dispose();
     }
 
     private sealed class Configurator : IDpaScopeConfigurator
@@ -117,8 +138,8 @@ namespace Tests.Dpa
 
       public void SetupBuildConfigurationCachedScope(BuildConfigurationCachedScope scope)
       {
-        BuildConfigurationSolutionScopeBuilder.RegisterBackendBuildConfigurationCashedScopeComponents(scope.Builder);
-        BuildConfigurationSolutionScopeBuilder.Init(scope);
+        scope.Builder.RegisterBackendBuildConfigurationCashedScopeComponents();
+        scope.Init();
       }
 
       public void SetupBuildConfigurationPresentationScope(BuildConfigurationPresentationScope scope)
@@ -127,33 +148,43 @@ namespace Tests.Dpa
     }
   }
 
-  /// <summary>The program the DPA tests watch (Sample/Allocations.cs), compiled once with its portable PDB.</summary>
+  /// <summary>
+  /// The program the DPA tests watch (Sample/Allocations.cs), compiled with its portable PDB; also as changed by the
+  /// symbol CHANGED (another body for one of its methods).
+  /// </summary>
   public static class DpaSampleProgram
   {
-    private static readonly Lazy<string> ourPath = new Lazy<string>(Compile);
+    private static readonly Lazy<string> ourPath = new Lazy<string>(() => Compile());
+    private static readonly Lazy<string> ourChangedPath = new Lazy<string>(() => Compile("CHANGED"));
 
     public static string Path => ourPath.Value;
+    public static string ChangedPath => ourChangedPath.Value;
 
-    public static Process Start(string arguments, bool underDpa = false)
+    public static Process Start(string program, IEnumerable<string> arguments)
     {
-      var startInfo = new ProcessStartInfo("dotnet", $"\"{Path}\" {arguments}") { RedirectStandardInput = true, RedirectStandardOutput = true };
+      var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+      foreach (var argument in arguments.Prepend(program)) startInfo.ArgumentList.Add(argument);
       return Process.Start(startInfo)!;
     }
 
-    private static string Compile()
+    /// <summary>The pid the program prints when it starts.</summary>
+    public static int ReadPid(Process process) => int.Parse(process.StandardOutput.ReadLine()!.Split(' ')[1]);
+
+    private static string Compile(params string[] symbols)
     {
       var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dpa-sample-" + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(folder);
       var source = System.IO.Path.Combine(AppContext.BaseDirectory, "Dpa", "Sample", "Allocations.cs");
-      var tree = CSharpSyntaxTree.ParseText(SourceText.From(File.ReadAllText(source), System.Text.Encoding.UTF8), path: source);
+      var tree = CSharpSyntaxTree.ParseText(SourceText.From(File.ReadAllText(source), System.Text.Encoding.UTF8),
+        new CSharpParseOptions(preprocessorSymbols: symbols), source);
       var compilation = CSharpCompilation.Create("Allocations", new[] { tree }, SampleAssembly.FrameworkReferences(),
         new CSharpCompilationOptions(OutputKind.ConsoleApplication, optimizationLevel: OptimizationLevel.Debug));
       var path = System.IO.Path.Combine(folder, "Allocations.dll");
+      var pdbPath = System.IO.Path.ChangeExtension(path, ".pdb");
       using (var pe = File.Create(path))
-      using (var pdb = File.Create(System.IO.Path.ChangeExtension(path, ".pdb")))
+      using (var pdb = File.Create(pdbPath))
       {
-        var result = compilation.Emit(pe, pdb, options: new EmitOptions(debugInformationFormat: DebugInformationFormat.PortablePdb,
-          pdbFilePath: System.IO.Path.ChangeExtension(path, ".pdb")));
+        var result = compilation.Emit(pe, pdb, options: new EmitOptions(debugInformationFormat: DebugInformationFormat.PortablePdb, pdbFilePath: pdbPath));
         if (!result.Success) throw new InvalidOperationException(string.Join("\n", result.Diagnostics));
       }
       File.WriteAllText(System.IO.Path.ChangeExtension(path, ".runtimeconfig.json"),

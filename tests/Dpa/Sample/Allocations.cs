@@ -3,7 +3,8 @@ using System;
 namespace DpaSample
 {
   // A program that allocates beyond DPA's thresholds: large arrays (LOH) and closures in a loop. With "quiet" it
-  // allocates little; with "wait" it waits for a line on its input before allocating.
+  // allocates little; with "wait" it waits for a line on its input before allocating. Compiled with CHANGED, one of its
+  // methods has another body.
   public static class Program
   {
     private static long ourTotal;
@@ -27,7 +28,11 @@ namespace DpaSample
     {
       for (var i = 0; i < 500; i++)
       {
+#if CHANGED
+        var buffer = new byte[210000];
+#else
         var buffer = new byte[200000];
+#endif
         ourTotal += buffer.Length;
       }
     }
