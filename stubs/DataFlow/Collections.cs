@@ -12,13 +12,13 @@ using JetBrains.Util.Logging;
 namespace JetBrains.DataFlow
 {
   /// <summary>A signal without a value.</summary>
-  public interface ISimpleSignal : ISignal<JetBrains.Core.Unit>
+  public interface ISimpleSignal : Collections.Viewable.ISignal<JetBrains.Core.Unit>
   {
   }
 
-  public class SimpleSignal : Signal<JetBrains.Core.Unit>, ISimpleSignal
+  public class SimpleSignal : Collections.Viewable.Signal<JetBrains.Core.Unit>, ISimpleSignal
   {
-    public SimpleSignal(Lifetime lifetime, string id) : base(lifetime, id) { }
+    public SimpleSignal(Lifetime lifetime, string id) { }
   }
 
   public static class SimpleSignalEx
@@ -195,6 +195,7 @@ namespace JetBrains.DataFlow
 
   public interface IProperty<T>
   {
+    string Id { get; }
     T Value { get; set; }
     ISignal<PropertyChangedEventArgs<T>> Change { get; }
   }
@@ -203,7 +204,15 @@ namespace JetBrains.DataFlow
   {
     private T myValue;
 
-    public Property(Lifetime lifetime, string id) { }
+    public Property(Lifetime lifetime, string id) { Id = id; }
+    public Property(Lifetime lifetime, string id, T value) : this(id, value) { }
+    public Property(string id, T value)
+    {
+      Id = id;
+      myValue = value;
+    }
+
+    public string Id { get; }
 
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
 

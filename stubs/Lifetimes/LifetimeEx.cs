@@ -88,6 +88,7 @@ namespace JetBrains.Lifetimes
       return value;
     }
 
+    /// <summary>Runs the opening now and the closing when the lifetime ends.</summary>
     public static void Bracket(this Lifetime lifetime, Action opening, Action closing)
     {
       lifetime.ThrowIfNotAlive();

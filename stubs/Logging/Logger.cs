@@ -14,9 +14,6 @@ using JetBrains.Util.Logging;
 
 namespace JetBrains.Util
 {
-  /// <summary>From the most severe: a level enables itself and those before it.</summary>
-  public enum LoggingLevel { OFF, FATAL, ERROR, WARN, INFO, VERBOSE, TRACE }
-
   /// <summary>Where an exception comes from: the product's own fault, the world outside it (files, processes), or the
   /// compiler and runtime.</summary>
   public enum ExceptionOrigin { Other, OuterWorld, CompilerAndRuntime }
@@ -81,8 +78,6 @@ namespace JetBrains.Util
       }
     }
 
-    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.VERBOSE, exception.Message, exception);
-
     public static void Error(this ILogger logger, Exception exception, string format, params object[] args) =>
       logger.Log(LoggingLevel.ERROR, string.Format(format, args), exception);
 
@@ -133,6 +128,19 @@ namespace JetBrains.Util.Logging
       catch (Exception e)
       {
         GetLogger(typeof(Logger)).Error(e);
+      }
+    }
+
+    /// <summary>Runs the action; what it throws is logged as a message only, and goes no further.</summary>
+    public static void CatchIgnore(Action action, string comment)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).Log(LoggingLevel.INFO, comment ?? e.Message);
       }
     }
 
@@ -213,6 +221,9 @@ namespace JetBrains.Util.Logging
 
 namespace JetBrains.Diagnostics
 {
+  /// <summary>From the most severe: a level enables itself and those before it.</summary>
+  public enum LoggingLevel { OFF, FATAL, ERROR, WARN, INFO, VERBOSE, TRACE }
+
   /// <summary>The logger's trace level, got only while it is enabled.</summary>
   public sealed class TraceLog
   {
@@ -220,6 +231,12 @@ namespace JetBrains.Diagnostics
 
     public ILogger Logger { get; }
     public void Log(string message) => Logger.Log(LoggingLevel.TRACE, message);
+  }
+
+  public static class LogExceptionEx
+  {
+    /// <summary>Logs the exception without reporting it as an error.</summary>
+    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.VERBOSE, exception.Message, exception);
   }
 
   public static class TraceLogEx

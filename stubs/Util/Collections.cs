@@ -28,11 +28,8 @@ namespace JetBrains.Util
 
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
 
-    /// <summary>The key's value, or the default one if the key is not there.</summary>
-    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default) =>
-      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
-
-    public static TValue GetValueSafe<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue = default) =>
+    /// <summary>The key's value, or the default value given if the key is not there.</summary>
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
       dictionary.TryGetValue(key, out var value) ? value : defaultValue;
 
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
@@ -52,6 +49,8 @@ namespace JetBrains.Util
   public static class EmptyList<T>
   {
     public static readonly IReadOnlyList<T> Instance = EmptyArray<T>.Instance;
+    public static readonly IList<T> InstanceList = EmptyArray<T>.Instance;
+    public static readonly IEnumerable<T> Enumerable = EmptyArray<T>.Instance;
   }
 
   public static class EnumerableEx
@@ -68,7 +67,6 @@ namespace JetBrains.Util
       return null;
     }
 
-    public static HashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new HashSet<T>(items);
 
     public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
       items.Select(selector).Where(item => item != null);
@@ -80,6 +78,18 @@ namespace JetBrains.Util
       foreach (var item in items)
         if (!found || key(item) < minKey) (min, minKey, found) = (item, key(item), true);
       return min;
+    }
+
+    public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default;
+
+    /// <summary>Adds the entry, and removes it when the lifetime ends.</summary>
+    public static void Add<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, JetBrains.Lifetimes.Lifetime lifetime, TKey key, TValue value)
+    {
+      dictionary.Add(key, value);
+      lifetime.OnTermination(() => dictionary.Remove(key));
     }
 
     public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
@@ -103,6 +113,12 @@ namespace JetBrains.Util
   }
 
   /// <summary>A key maps to a set of values.</summary>
+  public class JetHashSet<T> : HashSet<T>
+  {
+    public JetHashSet() { }
+    public JetHashSet(IEnumerable<T> items) : base(items) { }
+  }
+
   public class OneToSetMap<TKey, TValue>
   {
     private readonly Dictionary<TKey, HashSet<TValue>> myMap;

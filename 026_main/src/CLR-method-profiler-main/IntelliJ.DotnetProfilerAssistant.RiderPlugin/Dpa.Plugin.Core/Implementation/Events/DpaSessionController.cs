@@ -6,6 +6,7 @@ using DPA.Plugin.Interfaces;
 using JetBrains.Annotations;
 using JetBrains.Common.Util.Tasks;
 using JetBrains.Core;
+using JetBrains.Diagnostics;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
 using Logging = JetBrains.Util.Logging;
