@@ -43,15 +43,14 @@ namespace JetBrains.Application.Threading
       else threading.Dispatcher.BeginInvoke(lifetime, name, action);
     }
 
+    public static void ExecuteOrQueue(this IThreading threading, string name, Action action) => threading.ExecuteOrQueue(Lifetime.Eternal, name, action);
+
+    public static void AssertMainThread(this IThreading threading) => threading.Dispatcher.AssertAccess();
+
     public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
       threading.ExecuteOrQueue(lifetime, name, action);
 
-    public static void AssertMainThread(this IThreading threading) => threading.Dispatcher.AssertAccess();
   }
-
-  /// <summary>Marks a class whose members are to be called on the main thread only.</summary>
-  [AttributeUsage(AttributeTargets.Class)]
-  public sealed class ThreadUnsafeAttribute : Attribute { }
 }
 
 namespace JetBrains.Application.Threading.Tasks
@@ -71,6 +70,10 @@ namespace JetBrains.Application.Threading.Tasks
 
     public TaskScheduler Scheduler => TaskScheduler.Default;
     public TaskScheduler GuardedMainThreadScheduler { get; }
+
+    public Task Create(Lifetime lifetime, Action action) => new Task(action, lifetime);
+
+    public void Start(Task task) => task.Start(Scheduler);
 
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
@@ -116,6 +119,31 @@ namespace JetBrains.Threading
     public void AssertAccess() { }
 
     public void BeginInvoke(Lifetime lifetime, string name, Action action) => Queue(() => { if (lifetime.IsAlive) action(); });
+
+    /// <summary>Runs the action on the main thread and waits for it; what it throws is thrown here.</summary>
+    public void Invoke(string name, Action action)
+    {
+      if (CheckAccess())
+      {
+        action();
+        return;
+      }
+      Exception error = null;
+      using (var done = new ManualResetEventSlim())
+      {
+        Queue(() =>
+        {
+          try { action(); }
+          catch (Exception e) { error = e; }
+          finally { done.Set(); }
+        });
+        done.Wait();
+      }
+      if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    /// <summary>Lets the main thread run what is queued to it: it always does here.</summary>
+    public static void PumpMessagesOnce() { }
 
     internal void Queue(Action action)
     {

@@ -14,6 +14,18 @@ namespace JetBrains.Common.Util.DataPipes
     void Subscribe(Lifetime lifetime, Action<T> handler);
   }
 
+  public interface IDataController<T> : IDataProvider<T>
+  {
+    T Value { get; set; }
+    /// <summary>Tells the subscribers the value again, changed in place.</summary>
+    void RaiseChanged();
+  }
+
+  /// <summary>Tells its subscribers that something changed.</summary>
+  public interface IDataSignal
+  {
+  }
+
   public interface IAsyncDataProvider<out T> : IDataProvider<T>
   {
   }
@@ -45,6 +57,20 @@ namespace JetBrains.Common.Util.DataPipes
   {
     public static IAsyncDataControllerGroup CreateAsyncGroup() => new AsyncDataControllerGroup();
 
+    public static IDataController<T> Create<T>(T value) => new DataController<T>(value);
+
+    /// <summary>The value (a collection changed in place), told anew at each RaiseChanged.</summary>
+    public static IDataController<T> AsDataController<T>(this T value) => new DataController<T>(value);
+
+    public static IDataProvider<TResult> Transform<T, TResult>(this IDataProvider<T> provider, Func<T, TResult> transform) =>
+      new Pipe<TResult>((lifetime, handler) => provider.Subscribe(lifetime, value => handler(transform(value))));
+
+    public static IDataProvider<T> ToDataProvider<T>(this IProperty<T> property) => new Pipe<T>((lifetime, handler) =>
+    {
+      handler(property.Value);
+      property.Change.Advise(lifetime, args => handler(args.New));
+    });
+
     public static IAsyncDataController<T> CreateAsync<T>(T value, IAsyncDataControllerGroup group = null) => new DataController<T>(value);
 
     /// <summary>The value the function makes of the two providers' values, made anew when either changes.</summary>
@@ -75,9 +101,6 @@ namespace JetBrains.Common.Util.DataPipes
         handler(value);
       }));
 
-    public static IDataProvider<TResult> Transform<T, TResult>(this IDataProvider<T> provider, Func<T, TResult> transform) =>
-      new Pipe<TResult>((lifetime, handler) => provider.Subscribe(lifetime, value => handler(transform(value))));
-
     /// <summary>The values that pass the predicate.</summary>
     public static IDataProvider<T> Filter<T>(this IDataProvider<T> provider, Func<T, bool> predicate) =>
       new Pipe<T>((lifetime, handler) => provider.Subscribe(lifetime, value =>
@@ -101,14 +124,6 @@ namespace JetBrains.Common.Util.DataPipes
       });
     }
 
-    /// <summary>The property's value now and each new one.</summary>
-    public static IDataProvider<T> ToDataProvider<T>(this IProperty<T> property) =>
-      new Pipe<T>((lifetime, handler) =>
-      {
-        handler(property.Value);
-        property.Change.Advise(lifetime, args => handler(args.New));
-      });
-
     public static IDataSink<T> ToSink<T>(this IDataProvider<T> provider, Lifetime lifetime) => new Sink<T>(provider, lifetime);
 
     /// <summary>Subscribes the handler; an exception it throws is logged.</summary>
@@ -116,14 +131,19 @@ namespace JetBrains.Common.Util.DataPipes
       provider.Subscribe(lifetime, value => JetBrains.Util.Logging.Logger.Catch(() => handler(value)));
 
     /// <summary>The platform's property (JetBrains.DataFlow), told to a subscriber at once and then at each change.</summary>
-    private sealed class DataController<T> : Property<T>, IAsyncDataController<T>
+    private sealed class DataController<T> : Property<T>, IAsyncDataController<T>, IDataController<T>
     {
+      private readonly Signal<T> myRaised = new Signal<T>("RaiseChanged");
+
       public DataController(T value) : base(Lifetime.Eternal, null) { Value = value; }
+
+      public void RaiseChanged() => myRaised.Fire(Value);
 
       public void Subscribe(Lifetime lifetime, Action<T> handler)
       {
         handler(Value);
         Change.Advise(lifetime, args => handler(args.New));
+        myRaised.Advise(lifetime, handler);
       }
     }
 

@@ -39,13 +39,6 @@ namespace JetBrains.Lifetimes
       return definition;
     }
 
-    /// <summary>Runs the action with a lifetime that ends when it returns.</summary>
-    public static void Using(Action<Lifetime> action)
-    {
-      using var definition = new LifetimeDefinition();
-      action(definition.Lifetime);
-    }
-
     /// <summary>A lifetime that ends when this one or the other ends.</summary>
     public Lifetime Intersect(Lifetime other)
     {
@@ -55,6 +48,12 @@ namespace JetBrains.Lifetimes
     }
 
     public LifetimeDefinition CreateNested() => new LifetimeDefinition(this);
+
+    /// <summary>Runs the action with a lifetime that ends when it returns.</summary>
+    public static void Using(Action<Lifetime> action)
+    {
+      using (var definition = new LifetimeDefinition()) action(definition.Lifetime);
+    }
 
     public Lifetime OnTermination(Action action)
     {

@@ -45,6 +45,42 @@ namespace JetBrains.Util
     public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
 
     /// <summary>Runs the function; an exception it throws is logged and gives the default value.</summary>
+    public static void LogMessage(this ILogger logger, LoggingLevel level, string format, params object[] args) =>
+      logger.Log(level, args.Length == 0 ? format : format.Contains("{") ? string.Format(format, args) : format + " " + string.Join(" ", args));
+    public static void LogException(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.ERROR, exception.Message, exception);
+
+    public static void CatchSilent(this ILogger logger, Action action) => logger.CatchSilent(() =>
+    {
+      action();
+      return 0;
+    });
+
+    public static T CatchSilent<T>(this ILogger logger, Func<T> func)
+    {
+      try
+      {
+        return func();
+      }
+      catch (Exception e)
+      {
+        logger.LogExceptionSilently(e);
+        return default(T);
+      }
+    }
+
+    /// <summary>Runs the action; an exception it throws is only traced.</summary>
+    public static void CatchIgnore(this ILogger logger, Action action)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        logger.Log(LoggingLevel.TRACE, e.Message, e);
+      }
+    }
+
     public static T Catch<T>(this ILogger logger, Func<T> func)
     {
       try
@@ -64,19 +100,6 @@ namespace JetBrains.Util
       action();
       return true;
     });
-
-    /// <summary>Runs the action; an exception it throws is only traced.</summary>
-    public static void CatchIgnore(this ILogger logger, Action action)
-    {
-      try
-      {
-        action();
-      }
-      catch (Exception e)
-      {
-        logger.Trace(e, "ignored");
-      }
-    }
 
     public static void Error(this ILogger logger, Exception exception, string format, params object[] args) =>
       logger.Log(LoggingLevel.ERROR, string.Format(format, args), exception);
@@ -108,7 +131,6 @@ namespace JetBrains.Util.Logging
     public static ILogger GetLogger(Type type) => new CategoryLogger(type.FullName);
     public static ILogger GetLogger(string category) => new CategoryLogger(category);
 
-    public static void LogException(Exception exception) => GetLogger(typeof(Logger)).Error(exception);
 
     /// <summary>The listener gets the events of the categories that start with the given one, while the lifetime lasts.</summary>
     public static void AttachListener<T>(Lifetime lifetime, Func<T> createListener, string category, string id) where T : ILogEventListener
@@ -130,6 +152,31 @@ namespace JetBrains.Util.Logging
         GetLogger(typeof(Logger)).Error(e);
       }
     }
+
+    public static void CatchSilent(Action action) => CatchSilent(() =>
+    {
+      action();
+      return 0;
+    }, 0);
+
+    /// <summary>The function's value, or the default when it throws (logged).</summary>
+    public static T CatchSilent<T>(Func<T> func, T defaultValue)
+    {
+      try
+      {
+        return func();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).LogExceptionSilently(e);
+        return defaultValue;
+      }
+    }
+
+    public static void LogMessage(string format, params object[] args) => LogMessage(LoggingLevel.INFO, format, args);
+    public static void LogMessage(LoggingLevel level, string format, params object[] args) => GetLogger(typeof(Logger)).LogMessage(level, format, args);
+    public static void LogException(Exception exception) => GetLogger(typeof(Logger)).LogException(exception);
+    public static void LogExceptionSilently(Exception exception) => GetLogger(typeof(Logger)).LogExceptionSilently(exception);
 
     /// <summary>Runs the action; what it throws is logged as a message only, and goes no further.</summary>
     public static void CatchIgnore(Action action, string comment)
@@ -233,12 +280,6 @@ namespace JetBrains.Diagnostics
     public void Log(string message) => Logger.Log(LoggingLevel.TRACE, message);
   }
 
-  public static class LogExceptionEx
-  {
-    /// <summary>Logs the exception without reporting it as an error.</summary>
-    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.VERBOSE, exception.Message, exception);
-  }
-
   public static class TraceLogEx
   {
     public static TraceLog Trace(this ILogger logger) => logger.IsTraceEnabled() ? new TraceLog(logger) : null;
@@ -267,5 +308,14 @@ namespace JetBrains.Diagnostics
     /// <summary>The value, or an exception when it is null.</summary>
     public static T NotNull<T>(this T value, string message = null) where T : class =>
       value ?? throw new InvalidOperationException(message ?? typeof(T).Name + " is null");
+  }
+}
+
+namespace JetBrains.Util.Logging
+{
+  public static class LoggerEx
+  {
+    /// <summary>Logs the exception as a warning: the user is not told.</summary>
+    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.WARN, exception.Message, exception);
   }
 }

@@ -6,9 +6,9 @@ using DPA.Plugin.Interfaces;
 using JetBrains.Annotations;
 using JetBrains.Common.Util.Tasks;
 using JetBrains.Core;
-using JetBrains.Diagnostics;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
+using JetBrains.Util.Logging;
 using Logging = JetBrains.Util.Logging;
 using Microsoft.Win32.SafeHandles;
 
