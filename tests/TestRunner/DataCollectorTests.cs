@@ -27,7 +27,7 @@ public class SampleCollector : DataCollector, ITestExecutionEnvironmentSpecifier
   { return new[] { new KeyValuePair<string, string>(""COLLECTOR_DOMAIN"", AppDomain.CurrentDomain.FriendlyName), new KeyValuePair<string, string>(""COLLECTOR_SETTING"", mySetting) }; }
 }";
 
-    private static readonly TimeSpan ourTimeout = TimeSpan.FromSeconds(60);
+    internal static readonly TimeSpan ourTimeout = TimeSpan.FromSeconds(60);
 
     private readonly LifetimeDefinition myIde = new LifetimeDefinition();
     private readonly BlockingCollection<LogMessage> myLogs = new BlockingCollection<LogMessage>();
@@ -79,7 +79,7 @@ public class SampleCollector : DataCollector, ITestExecutionEnvironmentSpecifier
       }
     }
 
-    private static void AssertExits(Process process, int exitCode)
+    internal static void AssertExits(Process process, int exitCode)
     {
       var output = process.StandardOutput.ReadToEndAsync();
       var errors = process.StandardError.ReadToEndAsync();

@@ -22,6 +22,7 @@ namespace JetBrains.ReSharper.TestRunner.Logging
     public static void Setup(string file, LoggingLevel level)
     {
       ourMinLevel = ToNLog(level);
+      ourConfiguration.AddRule(LogLevel.Error, LogLevel.Fatal, new ConsoleTarget("Console") { Error = true });
       if (file != null)
         ourConfiguration.AddRule(ourMinLevel, LogLevel.Fatal, new FileTarget("File") { FileName = file });
       LogManager.Configuration = ourConfiguration;

@@ -41,7 +41,7 @@ namespace JetBrains.ReSharper.TestRunner.Adapters.UWP
                 AssemblyResolver = myDomain.CreateAndUnwrapFrom<Isolation.AssemblyLoader>(new LoggerProxy(logger))
                     .RegisterPathOf<Isolation.AssemblyLoader>().RegisterPathOf<UwpRunner>()
                     .RegisterPath(Environment.CurrentDirectory)
-                    .RegisterPath(Path.Combine(vsDirectory, @"Extensions\TestPlatform"))
+                    .RegisterPath(Path.Combine(vsDirectory, "Extensions", "TestPlatform"))
                     .RegisterPaths(probingPaths);
                 myRegistration = defaultDomainAssemblyResolver.ResolveRelativeTo(probingPaths);
             }
