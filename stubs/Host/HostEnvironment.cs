@@ -1,5 +1,6 @@
 // Stand-in for the IDE that loads the plug-ins: it turns the zones on, creates the shell components, opens a solution
-// with its solution components, and runs actions with a data context holding the solution.
+// (in the protocol too, whose frontend is bound in-process) with its solution components, runs actions with a data
+// context holding the solution, and builds options pages.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,11 +8,17 @@ using System.Reflection;
 using JetBrains.Application;
 using JetBrains.Application.Components;
 using JetBrains.Application.DataContext;
+using JetBrains.Application.Settings;
+using JetBrains.Application.Settings.Extentions;
+using JetBrains.Application.UI.Options;
+using JetBrains.Application.UI.Options.OptionsDialog;
 using JetBrains.Application.UI.Actions;
 using JetBrains.Application.UI.ActionsRevised.Menu;
+using JetBrains.IDE.UI.Options;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
+using SolutionModel = JetBrains.Rider.Model.SolutionModel;
 
 namespace JetBrains.Host
 {
@@ -30,6 +37,7 @@ namespace JetBrains.Host
       myTypes = assemblies.SelectMany(assembly => assembly.GetTypes()).Where(type => type.IsClass && !type.IsAbstract && Zones.IsEnabled(type)).ToList();
       myOnCreated = onCreated;
       Shell = new ComponentContainer(myLifetimeDefinition.Lifetime, "Shell", null, TypesWith<ShellComponentAttribute>(), onCreated);
+      Shell.Register(new JetBrains.Application.Environment.ShellPartCatalogSet(myTypes, onCreated));
       Shell.Compose();
     }
 
@@ -45,6 +53,7 @@ namespace JetBrains.Host
       var container = new ComponentContainer(Shell.Lifetime, "Solution", Shell, TypesWith<SolutionComponentAttribute>(), myOnCreated);
       mySolution = JetBrains.ProjectModel.Solution.Open(path, container);
       container.Register(mySolution);
+      Shell.GetComponent<SolutionModel>().OpenSolution(container.Lifetime, mySolution);
       container.Compose();
       return mySolution;
     }
@@ -56,16 +65,30 @@ namespace JetBrains.Host
     }
 
     /// <returns>null when no action has the id, else whether its update let it execute</returns>
-    public bool? ExecuteAction(string actionId)
+    /// <param name="context">what the action works on beside the solution (a focused tool window's selection)</param>
+    public bool? ExecuteAction(string actionId, DataContext context = null)
     {
       var actionType = myTypes.FirstOrDefault(type => type.IsDefined(typeof(ActionAttribute), false) && ActionAttribute.GetId(type) == actionId);
       if (actionType == null) return null;
       var action = (IExecutableAction) (mySolution?.Container ?? Shell).CreateTransient(actionType);
-      var context = new DataContext();
+      context = context ?? new DataContext(mySolution?.Container ?? Shell);
       if (mySolution != null) context.Add(ProjectModelDataConstants.SOLUTION, mySolution);
       if (!action.Update(context, new ActionPresentation(), () => false)) return false;
       action.Execute(context, () => { });
       return true;
+    }
+
+    /// <summary>Builds the options page as the settings dialog does: in a settings transaction (dropped when the lifetime
+    /// ends), with the page's context and its settings context.</summary>
+    /// <returns>null when no options page has the id</returns>
+    public BeSimpleOptionsPage BuildOptionsPage(Lifetime lifetime, string pageId)
+    {
+      var pageType = myTypes.FirstOrDefault(type => type.GetCustomAttribute<OptionsPageAttribute>(false)?.Id == pageId);
+      if (pageType == null) return null;
+      var store = Shell.GetComponent<ISettingsStore>();
+      var transaction = store.CreateNestedTransaction(lifetime, "Options dialog");
+      var context = new OptionsSettingsSmartContext(lifetime, transaction, ContextRange.ApplicationWide, store.BindToContextTransient(ContextRange.ApplicationWide));
+      return (BeSimpleOptionsPage) (mySolution?.Container ?? Shell).CreateTransient(pageType, lifetime, new OptionsPageContext(true), context);
     }
 
     private IEnumerable<Type> TypesWith<TAttribute>() where TAttribute : Attribute => myTypes.Where(type => type.IsDefined(typeof(TAttribute), false));
