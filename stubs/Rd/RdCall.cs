@@ -1,5 +1,6 @@
 // Stand-in for Rd calls (JetBrains.Rd.Tasks): the calling side sends a request under a new task id; the handling side
-// runs the handler set on its endpoint and sends the task's outcome back to that id.
+// runs the handler set on its endpoint (requests that come before it is set wait for it) and sends the task's outcome
+// back to that id.
 using System;
 using System.Threading.Tasks;
 using JetBrains.Lifetimes;
@@ -75,6 +76,7 @@ namespace JetBrains.Rd.Tasks
     private readonly CtxReadDelegate<TRes> myReadResponse;
     private readonly CtxWriteDelegate<TRes> myWriteResponse;
     private Func<Lifetime, TReq, RdTask<TRes>> myHandler;
+    private readonly System.Collections.Generic.List<UnsafeReader> myEarlyRequests = new System.Collections.Generic.List<UnsafeReader>();
     private Lifetime myBindLifetime;
 
     public RdCall(CtxReadDelegate<TReq> readRequest, CtxWriteDelegate<TReq> writeRequest,
@@ -102,7 +104,18 @@ namespace JetBrains.Rd.Tasks
       base.Init(lifetime);
     }
 
-    public void Set(Func<Lifetime, TReq, RdTask<TRes>> handler) => myHandler = handler;
+    /// <summary>Requests that came before the handler was set are handled now.</summary>
+    public void Set(Func<Lifetime, TReq, RdTask<TRes>> handler)
+    {
+      UnsafeReader[] early;
+      lock (myEarlyRequests)
+      {
+        myHandler = handler;
+        early = myEarlyRequests.ToArray();
+        myEarlyRequests.Clear();
+      }
+      foreach (var request in early) OnWireReceived(request);
+    }
 
     public IRdTask<TRes> Start(TReq request)
     {
@@ -146,6 +159,12 @@ namespace JetBrains.Rd.Tasks
     /// <summary>A request: the task id, then the request value.</summary>
     public override void OnWireReceived(UnsafeReader reader)
     {
+      lock (myEarlyRequests)
+        if (myHandler == null)
+        {
+          myEarlyRequests.Add(reader);
+          return;
+        }
       var proto = Proto;
       var ctx = SerializationContext;
       var taskId = RdId.Read(reader);
@@ -153,8 +172,7 @@ namespace JetBrains.Rd.Tasks
       RdTask<TRes> result;
       try
       {
-        result = myHandler?.Invoke(myBindLifetime, request) ??
-                 throw new InvalidOperationException($"No handler is set for {this}");
+        result = myHandler(myBindLifetime, request);
       }
       catch (Exception e)
       {
