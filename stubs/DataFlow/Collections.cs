@@ -98,7 +98,17 @@ namespace JetBrains.DataFlow
   public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
   {
     public ListEvents(Lifetime lifetime, string id) { }
+
+    public ListEvents<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
+    public void Add(T item, StandardPreconditions.ReadonlyToken token) => Add(item);
+    public bool Remove(T item, StandardPreconditions.ReadonlyToken token) => Remove(item);
   }
+
+  public class CollectionEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  {
+    public CollectionEvents(Lifetime lifetime, string id) { }
+  }
+
 
   public class DictionaryEvents<TKey, TValue> : CollectionEvents<KeyValuePair<TKey, TValue>, Dictionary<TKey, TValue>>, IDictionaryEvents<TKey, TValue>
   {
@@ -140,6 +150,14 @@ namespace JetBrains.DataFlow
         handler((itemLifetimes[item] = Lifetime.Define(lifetime)).Lifetime, item);
     }
 
+    /// <summary>As ForEachItem; the handler is called on the thread that changes the collection.</summary>
+    public static void ForEachItemFreeThreaded<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
+      collection.ForEachItem(lifetime, handler);
+
+    /// <summary>Advises the handler; an exception it throws is logged.</summary>
+    public static void AdviseHandleException<T>(this ISignal<T> signal, Lifetime lifetime, Action<T> handler) =>
+      signal.Advise(lifetime, value => Logger.Catch(() => handler(value)));
+
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       signal.Advise(lifetime, args =>
       {
@@ -149,8 +167,13 @@ namespace JetBrains.DataFlow
 
   public sealed class PropertyChangedEventArgs<T>
   {
-    public PropertyChangedEventArgs(T old, T @new) { New = @new; }
+    public PropertyChangedEventArgs(T old, T @new)
+    {
+      Old = old;
+      New = @new;
+    }
 
+    public T Old { get; }
     public T New { get; }
     public bool HasNew => true;
     /// <summary>Whether the event only tells a new handler the value there already: never here, a handler hears changes only.</summary>
@@ -178,6 +201,10 @@ namespace JetBrains.DataFlow
 
     public string Id { get; }
 
+    public Property<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
+    public void SetValue(T value) => Value = value;
+    public void SetValue(T value, StandardPreconditions.ReadonlyToken token) => Value = value;
+
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
 
     public T Value
@@ -191,5 +218,12 @@ namespace JetBrains.DataFlow
         Change.Fire(new PropertyChangedEventArgs<T>(old, value));
       }
     }
+  }
+
+  public static class SignalEx
+  {
+    /// <summary>Fires into the target what the function makes of each value the source fires.</summary>
+    public static void FlowInto<TSource, TTarget>(this ISignal<TSource> source, Lifetime lifetime, ISignal<TTarget> target, Func<TSource, TTarget> convert) =>
+      source.Advise(lifetime, value => target.Fire(convert(value)));
   }
 }
