@@ -42,6 +42,9 @@ namespace JetBrains.Application.Environment
 
 namespace JetBrains.Application.Components
 {
+  /// <summary>Marks a component that serves in place of another, which is then not made.</summary>
+  public interface IHideImplementation<T> { }
+
   /// <summary>The zones that are on: the host's environment zones and those that enabled activators turn on.</summary>
   public sealed class ZoneSet
   {
@@ -118,8 +121,11 @@ namespace JetBrains.Application.Components
       myParent = parent;
       myLifetimeDefinition = Lifetime.Define(parentLifetime, id);
       var types = componentTypes.ToList();
-      // where a base class and its subclass are both components, the subclass serves requests for the base
-      myTypes = types.Where(type => !types.Any(other => other != type && type.IsAssignableFrom(other))).ToList();
+      // where a base class and its subclass are both components, the subclass serves requests for the base; a component
+      // that hides another's implementation (IHideImplementation<T>) serves in its place
+      var hidden = types.SelectMany(type => type.GetInterfaces())
+        .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IHideImplementation<>)).Select(i => i.GetGenericArguments()[0]).ToList();
+      myTypes = types.Where(type => !types.Any(other => other != type && type.IsAssignableFrom(other)) && !hidden.Contains(type)).ToList();
       myOnCreated = onCreated ?? (_ => { });
     }
 
@@ -152,6 +158,8 @@ namespace JetBrains.Application.Components
       return constructor.Invoke(constructor.GetParameters()
         .Select(p => given.FirstOrDefault(p.ParameterType.IsInstanceOfType) ?? ResolveParameter(type, p)).ToArray());
     }
+
+    public IEnumerable<T> GetComponents<T>() where T : class => ResolveAll(typeof(T)).Cast<T>();
 
     private List<object> ResolveAll(Type type)
     {

@@ -15,6 +15,7 @@ namespace JetBrains.Application.Threading
   {
     TaskHost Tasks { get; }
     JetDispatcher Dispatcher { get; }
+    ReentrancyGuard ReentrancyGuard { get; }
   }
 
   public interface IShellLocks : IThreading
@@ -32,10 +33,24 @@ namespace JetBrains.Application.Threading
 
     public TaskHost Tasks { get; }
     public JetDispatcher Dispatcher { get; }
+    public ReentrancyGuard ReentrancyGuard => ReentrancyGuard.Current;
   }
 
   public static class ThreadingEx
   {
+    public static void ExecuteOrQueue(this IThreading threading, string name, Action action) =>
+      threading.ExecuteOrQueue(Lifetime.Eternal, name, action);
+
+    public static void ExecuteOrQueueEx(this IThreading threading, Lifetime lifetime, string name, Action action) =>
+      threading.ExecuteOrQueue(lifetime, name, action);
+
+    /// <summary>The IDE's read lock of its models; here they are read without locking.</summary>
+    public static IDisposable UsingReadLock(this IThreading threading) => null;
+
+    /// <summary>An event whose firings within the interval are grouped into one, which runs the action on the main thread.</summary>
+    public static GroupingEvent CreateGroupingEvent(this IThreading threading, Lifetime lifetime, string name, TimeSpan interval, Action action) =>
+      new GroupingEvent(lifetime, name, interval, threading.Dispatcher, action);
+
     /// <summary>Runs the action now on the main thread, else queues it there; nothing runs once the lifetime has ended.</summary>
     public static void ExecuteOrQueue(this IThreading threading, Lifetime lifetime, string name, Action action)
     {
@@ -45,6 +60,48 @@ namespace JetBrains.Application.Threading
 
     public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
       threading.ExecuteOrQueue(lifetime, name, action);
+  }
+}
+
+namespace JetBrains.Application.Threading
+{
+  /// <summary>Firings of <see cref="Incoming"/> within the interval of the first make one firing of <see cref="Outgoing"/>, on the main thread.</summary>
+  public sealed class GroupingEvent
+  {
+    private readonly Lifetime myLifetime;
+    private readonly TimeSpan myInterval;
+    private readonly JetDispatcher myDispatcher;
+    private readonly object myLock = new object();
+    private bool myPending;
+
+    public GroupingEvent(Lifetime lifetime, string name, TimeSpan interval, JetDispatcher dispatcher, Action action)
+    {
+      myLifetime = lifetime;
+      myInterval = interval;
+      myDispatcher = dispatcher;
+      Incoming = new JetBrains.DataFlow.SimpleSignal(lifetime, name + ".Incoming");
+      Outgoing = new JetBrains.DataFlow.SimpleSignal(lifetime, name + ".Outgoing");
+      Incoming.Advise(lifetime, _ => FireIncomingDontProlongate());
+      if (action != null) Outgoing.Advise(lifetime, _ => action());
+    }
+
+    public JetBrains.DataFlow.ISimpleSignal Incoming { get; }
+    public JetBrains.DataFlow.ISimpleSignal Outgoing { get; }
+
+    /// <summary>Fires <see cref="Outgoing"/> once the interval since the first firing not yet let out has passed.</summary>
+    public void FireIncomingDontProlongate()
+    {
+      lock (myLock)
+      {
+        if (myPending) return;
+        myPending = true;
+      }
+      Task.Delay(myInterval).ContinueWith(_ => myDispatcher.BeginInvoke(myLifetime, "GroupingEvent", () =>
+      {
+        lock (myLock) myPending = false;
+        Outgoing.Fire(JetBrains.Core.Unit.Instance);
+      }));
+    }
   }
 }
 
@@ -65,6 +122,8 @@ namespace JetBrains.Application.Threading.Tasks
 
     public TaskScheduler Scheduler => TaskScheduler.Default;
     public TaskScheduler GuardedMainThreadScheduler { get; }
+    public TaskScheduler UnguardedMainThreadScheduler => GuardedMainThreadScheduler;
+    public TaskFactory Factory { get; } = new TaskFactory(TaskScheduler.Default);
 
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
@@ -79,6 +138,9 @@ namespace JetBrains.Threading
 
     /// <summary>The guard of the current thread.</summary>
     public static ReentrancyGuard Current => ourCurrent ?? (ourCurrent = new ReentrancyGuard());
+
+    /// <summary>The IDE checks that guarded work runs on the main thread; the host runs some off it, so nothing is checked.</summary>
+    public void AssertGuarded() { }
   }
 
   public delegate void OnWaitTimeout();
@@ -110,6 +172,8 @@ namespace JetBrains.Threading
     public void AssertAccess() { }
 
     public void BeginInvoke(Lifetime lifetime, string name, Action action) => Queue(() => { if (lifetime.IsAlive) action(); });
+
+    public void BeginInvoke(string name, Action action) => Queue(action);
 
     internal void Queue(Action action)
     {

@@ -2,6 +2,7 @@
 // and health, the parameters of the workspace host process and the filters the engine adds of its own.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.Application.Progress;
 using JetBrains.Lifetimes;
@@ -21,7 +22,40 @@ namespace JetBrains.velriRo.ClientCore.Workspaces.Model.Interface
 {
   public interface IWorkspacesRegistry
   {
-    IEnumerable<IWorkspace> Workspaces { get; }
+    ViewableWorkspaces Workspaces { get; }
+  }
+
+  /// <summary>The workspaces open, each for the lifetime it stays open.</summary>
+  public sealed class ViewableWorkspaces : IEnumerable<IWorkspace>
+  {
+    private readonly List<IWorkspace> myItems = new List<IWorkspace>();
+    private readonly JetBrains.DataFlow.Signal<IWorkspace> myAdded = new JetBrains.DataFlow.Signal<IWorkspace>("WorkspaceAdded");
+
+    public int Count { get { lock (myItems) return myItems.Count; } }
+
+    public void Add(IWorkspace workspace)
+    {
+      lock (myItems) myItems.Add(workspace);
+      workspace.Lifetime.OnTermination(() => { lock (myItems) myItems.Remove(workspace); });
+      myAdded.Fire(workspace);
+    }
+
+    /// <summary>Calls the handler for each workspace open now and later, with the workspace's lifetime.</summary>
+    public void View(Lifetime lifetime, Action<Lifetime, IWorkspace> handler)
+    {
+      myAdded.Advise(lifetime, workspace => handler(Intersect(lifetime, workspace.Lifetime), workspace));
+      foreach (var workspace in this.ToList()) handler(Intersect(lifetime, workspace.Lifetime), workspace);
+    }
+
+    private static Lifetime Intersect(Lifetime lifetime, Lifetime other)
+    {
+      var definition = Lifetime.Define(lifetime);
+      other.OnTermination(definition.Terminate);
+      return definition.Lifetime;
+    }
+
+    public IEnumerator<IWorkspace> GetEnumerator() { lock (myItems) return myItems.ToList().GetEnumerator(); }
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   public interface IWorkspaceProgress

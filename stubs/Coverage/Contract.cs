@@ -10,6 +10,7 @@ using JetBrains.velriRo.Workspace.Contract.Reactive;
 using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.Util.Dotnet.TargetFrameworkIds;
+using JetBrains.velriRo.Workspace.Contract.Filtering;
 using JetBrains.velriRo.Shared.CoverageTree;
 using JetBrains.velriRo.Shared.LightContainer;
 using JetBrains.velriRo.Workspace.Contract.CoverageTree;
@@ -171,6 +172,8 @@ namespace JetBrains.velriRo.Workspace.Contract.CoverageTree
   public interface ICoverageTreeStructureProvider
   {
     Task<NodeInfo[]> GetChildrenAsync(CoverageNodeId? parentId);
+    /// <summary>Fires when the tree changes (data added or removed, filters changed).</summary>
+    ISimpleSignal StructureChanged { get; }
   }
 }
 
@@ -421,5 +424,195 @@ namespace JetBrains.velriRo.Workspace.Contract.Reporting
   public interface INDependReportBuilder
   {
     Task BuildReport(string fileName, bool includeSensitiveInfo, ProgressId progressId);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.CoverageAnalysis
+{
+  /// <summary>The coverage details of the snapshot's nodes; they change when data is added or removed.</summary>
+  public interface ICoverageDetailsProvider
+  {
+    ISimpleSignal DetailsChanged { get; }
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.DocumentsMarkup
+{
+  /// <summary>A statement of a method: its index among the method's statements. A synthetic one (typed in since the build) has no method.</summary>
+  public readonly struct StatementId : IEquatable<StatementId>
+  {
+    public StatementId(CoverageNodeId methodNodeId, int statementIndex)
+    {
+      MethodNodeId = methodNodeId;
+      StatementIndex = statementIndex;
+    }
+
+    public CoverageNodeId MethodNodeId { get; }
+    public int StatementIndex { get; }
+
+    public bool Equals(StatementId other) => MethodNodeId == other.MethodNodeId && StatementIndex == other.StatementIndex;
+    public override bool Equals(object obj) => obj is StatementId other && Equals(other);
+    public override int GetHashCode() => (MethodNodeId.GetHashCode() * 397) ^ StatementIndex;
+    public override string ToString() => MethodNodeId + ":" + StatementIndex;
+  }
+
+  /// <summary>A document's checksum, as a PDB holds it: the algorithm and the hash.</summary>
+  public sealed class DocumentChecksum : IEquatable<DocumentChecksum>
+  {
+    public DocumentChecksum(Guid algorithmId, byte[] value)
+    {
+      AlgorithmId = algorithmId;
+      Value = value;
+    }
+
+    public Guid AlgorithmId { get; }
+    public byte[] Value { get; }
+
+    public bool Equals(DocumentChecksum other) => other != null && AlgorithmId == other.AlgorithmId && Value.SequenceEqual(other.Value);
+    public override bool Equals(object obj) => Equals(obj as DocumentChecksum);
+    public override int GetHashCode() => Value.Aggregate(AlgorithmId.GetHashCode(), (hash, b) => hash * 31 + b);
+    public override string ToString() => AlgorithmId + ":" + string.Concat(Value.Select(b => b.ToString("X2")));
+  }
+
+  /// <summary>Lines and columns (1-based, the end column after the last character) of a statement in its document.</summary>
+  public readonly struct PdbTextRange
+  {
+    public PdbTextRange(int startLine, int startColumn, int endLine, int endColumn)
+    {
+      StartLine = startLine;
+      StartColumn = startColumn;
+      EndLine = endLine;
+      EndColumn = endColumn;
+    }
+
+    public int StartLine { get; }
+    public int StartColumn { get; }
+    public int EndLine { get; }
+    public int EndColumn { get; }
+  }
+
+  public sealed class PdbStatementRange
+  {
+    public PdbStatementRange(PdbTextRange range, StatementId statementId, IList<PdbStatementRange> nestedStatements = null)
+    {
+      Range = range;
+      StatementId = statementId;
+      NestedStatements = nestedStatements;
+    }
+
+    public PdbTextRange Range { get; }
+    public StatementId StatementId { get; }
+    public IList<PdbStatementRange> NestedStatements { get; }
+  }
+
+  /// <summary>The statements of a document as one PDB gives them, with the document's checksum there.</summary>
+  public sealed class DocumentPdbStatementRanges
+  {
+    public DocumentPdbStatementRanges(DocumentChecksum documentChecksum, IEnumerable<PdbStatementRange> statementRanges)
+    {
+      DocumentChecksum = documentChecksum;
+      StatementRanges = statementRanges.ToList();
+    }
+
+    public DocumentChecksum DocumentChecksum { get; }
+    public IList<PdbStatementRange> StatementRanges { get; }
+  }
+
+  public interface IStatementTextRange
+  {
+    JetBrains.Util.TextRange TextRange { get; }
+    StatementId StatementId { get; }
+    /// <summary>False once an edit has touched the statement's text.</summary>
+    bool IsValid { get; }
+    IList<StatementTextRange> NestedStatements { get; }
+  }
+
+  /// <summary>A statement's range in a document's text, moved or invalidated by the edits made since.</summary>
+  public sealed class StatementTextRange : IStatementTextRange
+  {
+    public StatementTextRange(JetBrains.Util.TextRange textRange, StatementId statementId, bool isValid, IList<StatementTextRange> nestedStatements)
+    {
+      TextRange = textRange;
+      StatementId = statementId;
+      IsValid = isValid;
+      NestedStatements = nestedStatements;
+    }
+
+    public JetBrains.Util.TextRange TextRange { get; set; }
+    public StatementId StatementId { get; }
+    public bool IsValid { get; set; }
+    public IList<StatementTextRange> NestedStatements { get; }
+
+    public override string ToString() => StatementId + " [" + TextRange.StartOffset + ", " + TextRange.EndOffset + ")" + (IsValid ? "" : " modified");
+  }
+
+  /// <summary>Which compiled assembly the document's code is looked up in.</summary>
+  public sealed class DocumentContext
+  {
+    public DocumentContext(string projectOutputAssemblyName, TargetFrameworkId targetFrameworkId)
+    {
+      ProjectOutputAssemblyName = projectOutputAssemblyName;
+      TargetFrameworkId = targetFrameworkId;
+    }
+
+    public string ProjectOutputAssemblyName { get; }
+    public TargetFrameworkId TargetFrameworkId { get; }
+  }
+
+  public interface IPdbStatementRangesProvider
+  {
+    /// <summary>The statements of the document in each PDB of the snapshot that has it (the context's assembly first).</summary>
+    Task<IEnumerable<DocumentPdbStatementRanges>> GetRanges(string documentPath, DocumentContext documentContext);
+    ISimpleSignal RangesChanged { get; }
+  }
+
+  public enum CoverageInfoType { CoveredStatements, UncoverableStatements }
+
+  /// <summary>Statements of a method: with <see cref="CoverageInfoType.CoveredStatements"/> those covered, else those not.</summary>
+  public sealed class StatementsCoverageInfo
+  {
+    public StatementsCoverageInfo(CoverageInfoType infoType, IEnumerable<int> statementIndices, bool outdated)
+    {
+      InfoType = infoType;
+      StatementIndices = statementIndices.ToArray();
+      Outdated = outdated;
+    }
+
+    public CoverageInfoType InfoType { get; }
+    public int[] StatementIndices { get; }
+    public bool Outdated { get; }
+
+    public bool StatementIsCovered(int statementIndex) => StatementIndices.Contains(statementIndex) == (InfoType == CoverageInfoType.CoveredStatements);
+  }
+
+  public sealed class MethodCoverageInfo
+  {
+    public MethodCoverageInfo(CoverageNodeId methodNodeId, StatementsCoverageInfo statementsCoverageInfo)
+    {
+      MethodNodeId = methodNodeId;
+      StatementsCoverageInfo = statementsCoverageInfo;
+    }
+
+    public CoverageNodeId MethodNodeId { get; }
+    public StatementsCoverageInfo StatementsCoverageInfo { get; }
+  }
+
+  public interface IDocumentStatementsCoverageProvider
+  {
+    /// <summary>The coverage of the statements of the methods in the document; of the given tests only, when given.</summary>
+    Task<IEnumerable<MethodCoverageInfo>> GetStatementsCoverage(string documentPath, string[] testIds);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
+{
+  /// <summary>Adds to and removes from the solution's cumulative snapshot, one task after the other.</summary>
+  public interface ICumulativeSnapshotUpdater
+  {
+    /// <summary>Completes once the tasks started so far have.</summary>
+    Task WhenIdle();
+    /// <summary>Takes the statements of the assemblies (not yet covered) into the snapshot, as the filters leave them.</summary>
+    Task AddDataFromAssembliesAsync(ProgressId progressId, string[] assemblyPaths, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters);
+    Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters);
   }
 }

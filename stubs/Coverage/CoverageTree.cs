@@ -14,7 +14,9 @@ using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.Util.Dotnet.TargetFrameworkIds;
 using JetBrains.velriRo.Shared.CoverageTree;
+using JetBrains.velriRo.Workspace.Contract.CoverageAnalysis;
 using JetBrains.velriRo.Workspace.Contract.CoverageTree;
+using JetBrains.velriRo.Workspace.Contract.DocumentsMarkup;
 using JetBrains.velriRo.Workspace.Contract.CoverageTreeQuickSearch;
 using JetBrains.velriRo.Workspace.Contract.DocumentsMarkup.PathMapping;
 using JetBrains.velriRo.Workspace.Contract.Filtering;
@@ -47,8 +49,10 @@ namespace JetBrains.velriRo.Engine
   public sealed class CoverageSnapshotModel : ICoverageTreeStructureProvider, IManualNodesFilterConfigurator, ICoverageFiltersFactory,
     ITargetFrameworkFilterConfigurator, INamespaceGroupingConfigurator, IDocumentsFilterConfigurator, IAutoPropertiesFilterConfigurator,
     ICoverageTreeQuickSearchService, IPathMappingRootConsumer, ISnapshotLocationProvider, IWorkspacePresentableNameManager,
-    IHtmlReportBuilder, IJsonReportBuilder, IXmlReportBuilder, IDetailedXmlReportBuilder, INDependReportBuilder
+    IHtmlReportBuilder, IJsonReportBuilder, IXmlReportBuilder, IDetailedXmlReportBuilder, INDependReportBuilder,
+    ICoverageDetailsProvider, IPdbStatementRangesProvider, IDocumentStatementsCoverageProvider
   {
+    private readonly Dictionary<SnapshotMethod, CoverageTreeNode> myMethodNodes = new Dictionary<SnapshotMethod, CoverageTreeNode>();
     private readonly Dictionary<string, CoverageNodeId> myIds = new Dictionary<string, CoverageNodeId>();
     private readonly HashSet<CoverageNodeId> myExcluded = new HashSet<CoverageNodeId>();
     private readonly HashSet<string> myExcludedFrameworks = new HashSet<string>();
@@ -65,9 +69,16 @@ namespace JetBrains.velriRo.Engine
       myName.Value = Path.GetFileNameWithoutExtension(location);
       GroupingEnabled = new Property<bool>(lifetime, "GroupingEnabled", true);
       AllTargetFrameworks = new Property<TargetFrameworkId[]>(lifetime, "AllTargetFrameworks");
+      StructureChanged = new SimpleSignal(lifetime, "StructureChanged");
+      DetailsChanged = new SimpleSignal(lifetime, "DetailsChanged");
+      RangesChanged = new SimpleSignal(lifetime, "RangesChanged");
       GroupingEnabled.Change.Advise(lifetime, _ => Rebuild());
       Rebuild();
     }
+
+    public ISimpleSignal StructureChanged { get; }
+    public ISimpleSignal DetailsChanged { get; }
+    public ISimpleSignal RangesChanged { get; }
 
     public CoverageSnapshot Snapshot { get; }
     public IProperty<string> SnapshotLocation { get; }
@@ -101,15 +112,40 @@ namespace JetBrains.velriRo.Engine
           foreach (var method in type.Methods)
           {
             var methodNode = Node(typeNode, CoverageNodeKind.Method, typeNode.Id.Value + ":" + method.Name, method.Name, assembly.Name, type.FullName, method.Name);
+            myMethodNodes[method] = methodNode;
             methodNode.Statements.AddRange(method.Statements.Where(s => !IsDocumentExcluded(s.Document.Path)));
           }
         }
       }
       myRoot = root;
+      foreach (var gone in myMethodNodes.Where(pair => !root.SelfAndDescendants.Contains(pair.Value)).ToList()) myMethodNodes.Remove(gone.Key);
       AllTargetFrameworks.Value = Snapshot.Assemblies.Select(a => a.TargetFramework).Distinct().OrderBy(f => f).Select(TargetFrameworkId.Create).ToArray();
       myHasExcludedDocuments.Value = Snapshot.Statements.Any(s => IsDocumentExcluded(s.Document.Path));
       Changed?.Invoke();
+      StructureChanged?.Fire(JetBrains.Core.Unit.Instance);
+      DetailsChanged?.Fire(JetBrains.Core.Unit.Instance);
     }
+
+    /// <summary>The methods with statements in the document, by the assembly they are in (the context's first).</summary>
+    private IEnumerable<(SnapshotAssembly Assembly, SnapshotDocument Document, List<(CoverageTreeNode Node, SnapshotMethod Method)> Methods)> InDocument(string documentPath, string assemblyName) =>
+      Snapshot.Assemblies.OrderBy(a => a.Name == assemblyName ? 0 : 1)
+        .SelectMany(a => a.Documents.Where(d => string.Equals(Path.GetFullPath(d.Path), Path.GetFullPath(documentPath), StringComparison.Ordinal)).Select(d => (a, d,
+          a.Types.SelectMany(t => t.Methods).Where(m => myMethodNodes.ContainsKey(m) && m.Statements.Any(st => st.Document == d))
+            .Select(m => (myMethodNodes[m], m)).ToList())));
+
+    public Task<IEnumerable<DocumentPdbStatementRanges>> GetRanges(string documentPath, DocumentContext documentContext) =>
+      Task.FromResult<IEnumerable<DocumentPdbStatementRanges>>(InDocument(documentPath, documentContext?.ProjectOutputAssemblyName)
+        .Select(d => new DocumentPdbStatementRanges(new DocumentChecksum(d.Document.ChecksumAlgorithm, d.Document.Checksum),
+          d.Methods.SelectMany(m => m.Method.Statements.Select((st, index) => (st, index)).Where(x => x.st.Document == d.Document)
+            .Select(x => new PdbStatementRange(new PdbTextRange(x.st.StartLine, x.st.StartColumn, x.st.EndLine, x.st.EndColumn), new StatementId(m.Node.Id, x.index))))))
+        .ToList());
+
+    public Task<IEnumerable<MethodCoverageInfo>> GetStatementsCoverage(string documentPath, string[] testIds) =>
+      Task.FromResult<IEnumerable<MethodCoverageInfo>>(InDocument(documentPath, null).SelectMany(d => d.Methods)
+        .Select(m => new MethodCoverageInfo(m.Node.Id, new StatementsCoverageInfo(CoverageInfoType.CoveredStatements,
+          m.Method.Statements.Select((st, index) => (st, index))
+            .Where(x => testIds == null ? x.st.Hits > 0 : x.st.Tests.Overlaps(testIds)).Select(x => x.index), false)))
+        .ToList());
 
     private CoverageTreeNode Node(CoverageTreeNode parent, CoverageNodeKind kind, string key, string name, string assembly = null, string @class = "*", string function = "*")
     {

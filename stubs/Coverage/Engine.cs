@@ -25,6 +25,7 @@ using JetBrains.velriRo.Workspace.ContainersFactory;
 using JetBrains.velriRo.Workspace.Contract.Filtering;
 using JetBrains.velriRo.Workspace.Contract.Infrastructure;
 using JetBrains.velriRo.Workspace.Contract.WorkspaceCore;
+using JetBrains.velriRo.Workspace.Contract.UnitTesting;
 
 namespace JetBrains.velriRo.Engine
 {
@@ -32,40 +33,6 @@ namespace JetBrains.velriRo.Engine
   public class WorkspacesRegistry : IWorkspacesRegistry
   {
     public ViewableWorkspaces Workspaces { get; } = new ViewableWorkspaces();
-    IEnumerable<IWorkspace> IWorkspacesRegistry.Workspaces => Workspaces;
-  }
-
-  /// <summary>The workspaces open, each for the lifetime it stays open.</summary>
-  public sealed class ViewableWorkspaces : IEnumerable<IWorkspace>
-  {
-    private readonly List<IWorkspace> myItems = new List<IWorkspace>();
-    private readonly Signal<IWorkspace> myAdded = new Signal<IWorkspace>("WorkspaceAdded");
-
-    public int Count { get { lock (myItems) return myItems.Count; } }
-
-    public void Add(IWorkspace workspace)
-    {
-      lock (myItems) myItems.Add(workspace);
-      workspace.Lifetime.OnTermination(() => { lock (myItems) myItems.Remove(workspace); });
-      myAdded.Fire(workspace);
-    }
-
-    /// <summary>Calls the handler for each workspace open now and later, with the workspace's lifetime.</summary>
-    public void View(Lifetime lifetime, Action<Lifetime, IWorkspace> handler)
-    {
-      myAdded.Advise(lifetime, workspace => handler(Intersect(lifetime, workspace.Lifetime), workspace));
-      foreach (var workspace in this.ToList()) handler(Intersect(lifetime, workspace.Lifetime), workspace);
-    }
-
-    private static Lifetime Intersect(Lifetime lifetime, Lifetime other)
-    {
-      var definition = Lifetime.Define(lifetime);
-      other.OnTermination(definition.Terminate);
-      return definition.Lifetime;
-    }
-
-    public IEnumerator<IWorkspace> GetEnumerator() { lock (myItems) return myItems.ToList().GetEnumerator(); }
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   [ShellComponent]
@@ -163,8 +130,9 @@ namespace JetBrains.velriRo.Engine
   }
 
   /// <summary>Opens snapshots in a workspace: the snapshot's data, its model and its container of components.</summary>
-  public sealed class WorkspaceSnapshotManager : IWorkspaceSnapshotManager
+  public sealed class WorkspaceSnapshotManager : IWorkspaceSnapshotManager, ICumulativeSnapshotUpdater
   {
+    private Task myLastTask = Task.CompletedTask;
     private readonly Lifetime myLifetime;
     private readonly CoverageWorkspace myWorkspace;
     private readonly WorkspaceContainersFactory myContainersFactory;
@@ -191,6 +159,41 @@ namespace JetBrains.velriRo.Engine
       if (create) snapshot.Save(snapshotPath);
       Open(snapshot, snapshotPath);
     });
+
+    public Task WhenIdle() { lock (this) return myLastTask.ContinueWith(_ => { }); }
+
+    /// <summary>Runs the change of the snapshot after those queued before, and shows it in the tree.</summary>
+    public Task Update(Action<CoverageSnapshot> change)
+    {
+      lock (this)
+        return myLastTask = myLastTask.ContinueWith(_ =>
+        {
+          var model = Model ?? throw new InvalidOperationException("No snapshot is open");
+          lock (model.Snapshot) change(model.Snapshot);
+          model.Rebuild();
+        }, TaskScheduler.Default);
+    }
+
+    public Task AddDataFromAssembliesAsync(ProgressId progressId, string[] assemblyPaths, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters) =>
+      Update(snapshot =>
+      {
+        foreach (var path in assemblyPaths.Where(p => File.Exists(p) && Included(Path.GetFileNameWithoutExtension(p), coverageFilters)))
+          snapshot.AddAssembly(path, TargetFrameworkOf(path));
+      });
+
+    public Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters) =>
+      Update(snapshot => snapshot.Assemblies.RemoveAll(a => !Included(a.Name, coverageFilters)));
+
+    /// <summary>Whether an enabled include filter takes the module and no exclude filter of the whole module leaves it out.</summary>
+    private static bool Included(string module, CoverageFilterSet filters) =>
+      filters.IncludeFilters.Any(f => f.IsEnabled && Matches(f.ModuleMask, module)) &&
+      !filters.ExcludeFilters.Any(f => f.IsEnabled && f.ClassMask == "*" && f.FunctionMask == "*" && Matches(f.ModuleMask, module));
+
+    private static bool Matches(string mask, string name) =>
+      System.Text.RegularExpressions.Regex.IsMatch(name, "^" + System.Text.RegularExpressions.Regex.Escape(mask).Replace("\\*", ".*").Replace("\\?", ".") + "$");
+
+    /// <summary>The framework folder of a build's output (bin/Debug/net10.0/App.dll).</summary>
+    private static string TargetFrameworkOf(string assemblyPath) => Path.GetFileName(Path.GetDirectoryName(assemblyPath));
 
     private void Open(CoverageSnapshot snapshot, string snapshotPath)
     {

@@ -77,12 +77,7 @@ namespace JetBrains.velriRo.Engine
         var name = (string) package.Attribute("name");
         var assemblyPath = assemblyFolders.Select(folder => System.IO.Path.Combine(folder, name + ".dll")).FirstOrDefault(File.Exists);
         if (assemblyPath == null) continue;
-        var assembly = Assemblies.FirstOrDefault(a => a.Name == name && a.TargetFramework == targetFramework);
-        if (assembly == null)
-        {
-          Assemblies.Add(assembly = new SnapshotAssembly { Name = name, Path = assemblyPath, TargetFramework = targetFramework });
-          ReadStatements(assembly);
-        }
+        var assembly = AddAssembly(assemblyPath, targetFramework);
         foreach (var @class in package.Descendants("class"))
         {
           var file = (string) @class.Attribute("filename");
@@ -100,6 +95,17 @@ namespace JetBrains.velriRo.Engine
           }
         }
       }
+    }
+
+    /// <summary>Takes the assembly's statements (not covered yet) into the snapshot, unless it is there already.</summary>
+    public SnapshotAssembly AddAssembly(string assemblyPath, string targetFramework)
+    {
+      var name = System.IO.Path.GetFileNameWithoutExtension(assemblyPath);
+      var assembly = Assemblies.FirstOrDefault(a => a.Name == name && a.TargetFramework == targetFramework);
+      if (assembly != null) return assembly;
+      Assemblies.Add(assembly = new SnapshotAssembly { Name = name, Path = assemblyPath, TargetFramework = targetFramework });
+      ReadStatements(assembly);
+      return assembly;
     }
 
     private static bool SamePath(string a, string b) => string.Equals(System.IO.Path.GetFullPath(a), System.IO.Path.GetFullPath(b), StringComparison.Ordinal);

@@ -95,9 +95,32 @@ namespace JetBrains.DataFlow
     }
   }
 
-  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }
+
+  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>, IReadonlyListEvents<T>
   {
+    private StandardPreconditions.ReadonlyToken myToken;
+
     public ListEvents(Lifetime lifetime, string id) { }
+
+    /// <summary>From now on only the holder of the token changes the list.</summary>
+    public ListEvents<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token)
+    {
+      myToken = token;
+      return this;
+    }
+
+    public void Add(T item, StandardPreconditions.ReadonlyToken token)
+    {
+      if (token != myToken) throw new InvalidOperationException("The list is read-only");
+      Add(item);
+    }
+
+    public bool Remove(T item, StandardPreconditions.ReadonlyToken token)
+    {
+      if (token != myToken) throw new InvalidOperationException("The list is read-only");
+      return Remove(item);
+    }
   }
 
   public class DictionaryEvents<TKey, TValue> : CollectionEvents<KeyValuePair<TKey, TValue>, Dictionary<TKey, TValue>>, IDictionaryEvents<TKey, TValue>
@@ -140,6 +163,9 @@ namespace JetBrains.DataFlow
         handler((itemLifetimes[item] = Lifetime.Define(lifetime)).Lifetime, item);
     }
 
+    public static void ForEachItemFreeThreaded<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
+      collection.ForEachItem(lifetime, handler);
+
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       signal.Advise(lifetime, args =>
       {
@@ -149,8 +175,13 @@ namespace JetBrains.DataFlow
 
   public sealed class PropertyChangedEventArgs<T>
   {
-    public PropertyChangedEventArgs(T old, T @new) { New = @new; }
+    public PropertyChangedEventArgs(T old, T @new)
+    {
+      Old = old;
+      New = @new;
+    }
 
+    public T Old { get; }
     public T New { get; }
     public bool HasNew => true;
     /// <summary>Whether the event only tells a new handler the value there already: never here, a handler hears changes only.</summary>

@@ -15,6 +15,17 @@ namespace JetBrains.DataFlow
     public static void Advise_NewNotNull<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime,
       Action<PropertyChangedEventArgs<T>> handler) where T : class => change.Advise(lifetime, args => { if (args.New != null) handler(args); });
 
+    public static void Advise_NoAcknowledgement<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime,
+      Action<PropertyChangedEventArgs<T>> handler) => change.Advise(lifetime, args => { if (!args.IsAcknowledging) handler(args); });
+
+    /// <summary>Fires the target each time the source fires, for the lifetime.</summary>
+    public static void FlowInto<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, Collections.Viewable.ISignal<T> target) =>
+      source.Advise(lifetime, target.Fire);
+
+    /// <summary>Logs each firing, when tracing.</summary>
+    public static void LogFirings<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, JetBrains.Util.ILogger logger) =>
+      source.Advise(lifetime, value => logger.Log(JetBrains.Diagnostics.LoggingLevel.TRACE, "Fired: " + value));
+
     public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
 
     /// <summary>Sets the value, and takes it back to the default when the lifetime ends (if it is still that value).</summary>
@@ -27,6 +38,13 @@ namespace JetBrains.DataFlow
       });
     }
 
+    /// <summary>Keeps the target's value the source's, for the lifetime (set on the thread pool, after the change).</summary>
+    public static void FlowDeferredInto<T>(this IProperty<T> source, Lifetime lifetime, IProperty<T> target)
+    {
+      target.Value = source.Value;
+      source.Change.Advise(lifetime, args => System.Threading.Tasks.Task.Run(() => { if (lifetime.IsAlive) target.Value = args.New; }));
+    }
+
     /// <summary>Keeps the target's value the source's, for the lifetime.</summary>
     public static void FlowInto<T>(this IProperty<T> source, Lifetime lifetime, IProperty<T> target)
     {
@@ -35,8 +53,42 @@ namespace JetBrains.DataFlow
     }
   }
 
+  public static class ReadonlyEx
+  {
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, StandardPreconditions.ReadonlyToken> ourTokens =
+      new System.Runtime.CompilerServices.ConditionalWeakTable<object, StandardPreconditions.ReadonlyToken>();
+
+    public static ISignal<T> EnsureReadonly<T>(this ISignal<T> signal, Lifetime lifetime, StandardPreconditions.ReadonlyToken token)
+    {
+      ourTokens.Add(signal, token);
+      return signal;
+    }
+
+    public static void Fire<T>(this ISignal<T> signal, T value, StandardPreconditions.ReadonlyToken token)
+    {
+      if (!ourTokens.TryGetValue(signal, out var owner) || owner != token) throw new InvalidOperationException("The signal is read-only");
+      signal.Fire(value);
+    }
+  }
+
+  public static class SimpleSignalEx
+  {
+    public static void Advise(this ISimpleSignal signal, Lifetime lifetime, Action handler) => signal.Advise(lifetime, _ => handler());
+    public static void Fire(this ISimpleSignal signal) => signal.Fire(JetBrains.Core.Unit.Instance);
+  }
+
   public static class PropertyBinding
   {
+    public static readonly IProperty<bool> True = new Property<bool>(Lifetime.Eternal, "PropertyBinding.True", true);
+
+    public static IProperty<bool> CreateAnd(Lifetime lifetime, IProperty<bool> first, IProperty<bool> second)
+    {
+      var result = new Property<bool>(lifetime, "PropertyBinding.And", first.Value && second.Value);
+      first.Change.Advise(lifetime, _ => result.Value = first.Value && second.Value);
+      second.Change.Advise(lifetime, _ => result.Value = first.Value && second.Value);
+      return result;
+    }
+
     public static void CreateBidirectional<T>(Lifetime lifetime, IProperty<T> first, IProperty<T> second)
     {
       second.Value = first.Value;
@@ -97,6 +149,24 @@ namespace JetBrains
 
     public static void WhenTrue(this IProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler) =>
       property.ForEachValue(lifetime, (valueLifetime, value) => { if (value) handler(valueLifetime); });
+
+    /// <summary>Calls the handler for each span of time that the value meets the condition.</summary>
+    public static void When<T>(this IProperty<T> property, Lifetime lifetime, Func<T, bool> condition, Action<Lifetime> handler) =>
+      property.ForEachValue(lifetime, (valueLifetime, value) => { if (condition(value)) handler(valueLifetime); });
+
+    public static void WhenFalse(this IProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler) =>
+      property.ForEachValue(lifetime, (valueLifetime, value) => { if (!value) handler(valueLifetime); });
+
+    /// <summary>Calls the action the first time the property is true (now, or later).</summary>
+    public static void WhenTrueOnce(this IProperty<bool> property, Lifetime lifetime, Action action)
+    {
+      var once = Lifetime.Define(lifetime);
+      property.WhenTrue(once.Lifetime, _ =>
+      {
+        if (once.IsAlive) action();
+        once.Terminate();
+      });
+    }
   }
 }
 
@@ -108,21 +178,4 @@ namespace JetBrains.DataFlow.StandardPreconditions
     public ReadonlyToken(string name) { }
   }
 
-  public static class ReadonlyEx
-  {
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, ReadonlyToken> ourTokens =
-      new System.Runtime.CompilerServices.ConditionalWeakTable<object, ReadonlyToken>();
-
-    public static ISignal<T> EnsureReadonly<T>(this ISignal<T> signal, Lifetime lifetime, ReadonlyToken token)
-    {
-      ourTokens.Add(signal, token);
-      return signal;
-    }
-
-    public static void Fire<T>(this ISignal<T> signal, T value, ReadonlyToken token)
-    {
-      if (!ourTokens.TryGetValue(signal, out var owner) || owner != token) throw new InvalidOperationException("The signal is read-only");
-      signal.Fire(value);
-    }
-  }
 }

@@ -32,6 +32,14 @@ namespace JetBrains.Diagnostics
 
   public static class LogEx
   {
+    public static JetBrains.Util.ILogger Assert(this JetBrains.Util.ILogger logger, bool condition, string message)
+    {
+      if (!condition) logger.Log(LoggingLevel.ERROR, "Assertion failed: " + message);
+      return logger;
+    }
+
+    public static TraceLog Trace(this JetBrains.Util.ILogger logger) => logger.IsEnabled(LoggingLevel.TRACE) ? new TraceLog(logger) : null;
+
     public static void Error(this ILog log, string format, params object[] args) => log.Error(null, string.Format(format, args));
   }
 }

@@ -41,34 +41,55 @@ namespace JetBrains.DocumentModel
   {
     IBuffer Buffer { get; }
     Encoding Encoding { get; }
+    /// <summary>What the document is (its file's path).</summary>
+    string Moniker { get; }
+    /// <summary>Grows with each change of the text.</summary>
+    int LastModificationStamp { get; }
     void ReplaceText(TextRange range, string text);
+  }
+
+  /// <summary>A change about to be made to a document.</summary>
+  public sealed class DocumentChange
+  {
+    public DocumentChange(IDocument document, int oldModificationStamp)
+    {
+      Document = document;
+      OldModificationStamp = oldModificationStamp;
+    }
+
+    public IDocument Document { get; }
+    public int OldModificationStamp { get; }
   }
 
   public sealed class Document : IDocument
   {
-    private readonly Action<IDocument> myChanged;
+    private readonly Action<DocumentChange> myChanging;
+    private readonly Action<ProjectFileDocumentChange> myChanged;
 
-    public Document(IBuffer buffer, Encoding encoding, Action<IDocument> changed)
+    public Document(IBuffer buffer, Encoding encoding, string moniker, Action<DocumentChange> changing, Action<ProjectFileDocumentChange> changed)
     {
       Buffer = buffer;
       Encoding = encoding;
+      Moniker = moniker;
+      myChanging = changing;
       myChanged = changed;
     }
 
     public IBuffer Buffer { get; private set; }
     public Encoding Encoding { get; }
+    public string Moniker { get; }
+    public int LastModificationStamp { get; private set; }
 
     public void ReplaceText(TextRange range, string text)
     {
       var old = Buffer.ToString();
-      SetText(old.Substring(0, range.StartOffset) + text + old.Substring(range.EndOffset));
+      myChanging(new DocumentChange(this, LastModificationStamp));
+      Buffer = new StringBuffer(old.Substring(0, range.StartOffset) + text + old.Substring(range.EndOffset));
+      LastModificationStamp++;
+      myChanged(new ProjectFileDocumentChange(this, range, text));
     }
 
-    internal void SetText(string text)
-    {
-      Buffer = new StringBuffer(text);
-      myChanged(this);
-    }
+    internal void SetText(string text) => ReplaceText(new TextRange(0, Buffer.Length), text);
   }
 }
 
@@ -76,9 +97,17 @@ namespace JetBrains.DocumentManagers.impl
 {
   public sealed class ProjectFileDocumentChange
   {
-    public ProjectFileDocumentChange(IDocument document) { Document = document; }
+    public ProjectFileDocumentChange(IDocument document, TextRange oldExtent, string newText)
+    {
+      Document = document;
+      OldExtent = oldExtent;
+      NewText = newText;
+    }
 
     public IDocument Document { get; }
+    public TextRange OldExtent { get; }
+    public string NewText { get; }
+    public int NewLength => NewText.Length;
   }
 }
 
@@ -107,6 +136,14 @@ namespace JetBrains.DocumentManagers
     }
 
     public IChangeProvider ChangeProvider { get; } = new DocumentChangeProvider();
+    public JetBrains.DataFlow.ISignal<DocumentChange> BeforeAnyDocumentChanged { get; } = new JetBrains.DataFlow.Signal<DocumentChange>("BeforeAnyDocumentChanged");
+
+    public IProjectFile TryGetProjectFile(IDocument document)
+    {
+      lock (myDocuments) return myDocuments.FirstOrDefault(pair => pair.Value == document).Key;
+    }
+
+    public FileSystemPath TryGetDocumentFilePath(IDocument document) => TryGetProjectFile(document)?.Location;
 
     public IDocument TryGetDocument(IProjectFile projectFile)
     {
@@ -114,8 +151,8 @@ namespace JetBrains.DocumentManagers
       {
         if (myDocuments.TryGetValue(projectFile, out var document)) return document;
         if (!TryRead(projectFile, out var text, out var encoding)) return null;
-        document = new Document(new StringBuffer(text), encoding,
-          changed => myChangeManager.Changed2.Fire(new ChangeEventArgs(new ChangeMap(ChangeProvider, new ProjectFileDocumentChange(changed)))));
+        document = new Document(new StringBuffer(text), encoding, projectFile.Location.FullPath, BeforeAnyDocumentChanged.Fire,
+          change => myChangeManager.Changed2.Fire(new ChangeEventArgs(new ChangeMap(ChangeProvider, change))));
         return myDocuments[projectFile] = document;
       }
     }

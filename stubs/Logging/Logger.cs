@@ -209,7 +209,6 @@ namespace JetBrains.Diagnostics
 
   public static class TraceLogEx
   {
-    public static TraceLog Trace(this ILogger logger) => logger.IsTraceEnabled() ? new TraceLog(logger) : null;
 
     /// <summary>Traces how long the scope took; nothing when tracing is off.</summary>
     public static IDisposable StopwatchCookie(this TraceLog log, string activity)
@@ -230,8 +229,16 @@ namespace JetBrains.Diagnostics
 
 namespace JetBrains.Diagnostics
 {
+  public static class Assertion
+  {
+    public static T NotNull<T>(T? value) where T : struct => value ?? throw new InvalidOperationException(typeof(T).Name + " is null");
+    public static T NotNull<T>(T value) where T : class => value ?? throw new InvalidOperationException(typeof(T).Name + " is null");
+  }
+
   public static class AssertionEx
   {
+    public static T NotNull<T>(this T? value) where T : struct => Assertion.NotNull(value);
+
     /// <summary>The value, or an exception when it is null.</summary>
     public static T NotNull<T>(this T value, string message = null) where T : class =>
       value ?? throw new InvalidOperationException(message ?? typeof(T).Name + " is null");

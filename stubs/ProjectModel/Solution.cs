@@ -6,15 +6,18 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using JetBrains.Application.Components;
+using JetBrains.Lifetimes;
 using JetBrains.Util;
+using JetBrains.Util.Dotnet.TargetFrameworkIds;
 
 namespace JetBrains.ProjectModel
 {
   [AttributeUsage(AttributeTargets.Class)]
   public class SolutionComponentAttribute : Attribute { }
 
-  public interface ISolution
+  public interface ISolution : JetBrains.Application.changes.IChangeProvider
   {
+    string Name { get; }
     FileSystemPath SolutionFilePath { get; }
     FileSystemPath SolutionDirectory { get; }
     IEnumerable<IProject> GetAllProjects();
@@ -23,12 +26,34 @@ namespace JetBrains.ProjectModel
 
   public interface IProject
   {
+    string Name { get; }
+    FileSystemPath ProjectFileLocation { get; }
+    /// <summary>The frameworks the project builds for (its TargetFramework or TargetFrameworks).</summary>
+    IReadOnlyList<TargetFrameworkId> TargetFrameworkIds { get; }
     IEnumerable<IProjectFile> GetAllProjectFiles();
   }
 
   public interface IProjectFile
   {
     FileSystemPath Location { get; }
+    IProject GetProject();
+  }
+
+  public static class SolutionEx
+  {
+    public static Lifetime GetLifetime(this ISolution solution) => ((Solution) solution).Container.Lifetime;
+
+    public static IEnumerable<T> GetComponents<T>(this ISolution solution) where T : class => ((Solution) solution).Container.GetComponents<T>();
+
+    /// <summary>The project's AssemblyName, else its name.</summary>
+    public static string GetOutputAssemblyName(this IProject project, TargetFrameworkId targetFrameworkId) =>
+      Regex.Match(File.ReadAllText(project.ProjectFileLocation.FullPath), "<AssemblyName>([^<]+)</AssemblyName>") is var match && match.Success
+        ? match.Groups[1].Value : project.Name;
+
+    /// <summary>Where a Debug build puts the project's assembly for the framework.</summary>
+    public static FileSystemPath GetOutputFilePath(this IProject project, TargetFrameworkId targetFrameworkId) =>
+      project.ProjectFileLocation.Directory / "bin" / "Debug" / ((Solution.Project) project).Moniker(targetFrameworkId) /
+      (project.GetOutputAssemblyName(targetFrameworkId) + ".dll");
   }
 
   public sealed class Solution : ISolution
@@ -59,25 +84,36 @@ namespace JetBrains.ProjectModel
     }
 
     public ComponentContainer Container { get; }
+    public string Name => SolutionFilePath.NameWithoutExtension;
     public FileSystemPath SolutionFilePath { get; }
     public FileSystemPath SolutionDirectory => SolutionFilePath.Directory;
     public IEnumerable<IProject> GetAllProjects() => myProjects;
     public T GetComponent<T>() where T : class => Container.GetComponent<T>();
 
-    private sealed class Project : IProject
+    internal sealed class Project : IProject
     {
       private readonly List<IProjectFile> myFiles;
+      private readonly string[] myMonikers;
 
       public Project(FileSystemPath projectFileLocation)
       {
+        ProjectFileLocation = projectFileLocation;
         var folder = projectFileLocation.Directory.FullPath;
         myFiles = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
           .Where(file => !IsOutput(folder, file) && file != projectFileLocation.FullPath)
-          .Select(file => (IProjectFile) new ProjectFile(FileSystemPath.Parse(file)))
+          .Select(file => (IProjectFile) new ProjectFile(FileSystemPath.Parse(file), this))
           .ToList();
+        var frameworks = Regex.Match(File.ReadAllText(projectFileLocation.FullPath), "<TargetFrameworks?>([^<]+)</TargetFrameworks?>");
+        myMonikers = frameworks.Success ? frameworks.Groups[1].Value.Split(';').Select(f => f.Trim()).Where(f => f.Length > 0).ToArray() : new string[0];
+        TargetFrameworkIds = myMonikers.Select(TargetFrameworkId.Create).ToList();
       }
 
+      public string Name => ProjectFileLocation.NameWithoutExtension;
+      public FileSystemPath ProjectFileLocation { get; }
+      public IReadOnlyList<TargetFrameworkId> TargetFrameworkIds { get; }
       public IEnumerable<IProjectFile> GetAllProjectFiles() => myFiles;
+      public string Moniker(TargetFrameworkId id) => myMonikers.FirstOrDefault(m => TargetFrameworkId.Create(m).Equals(id)) ?? myMonikers.FirstOrDefault();
+      public override string ToString() => Name;
 
       private static bool IsOutput(string folder, string file)
       {
@@ -88,9 +124,16 @@ namespace JetBrains.ProjectModel
 
     private sealed class ProjectFile : IProjectFile
     {
-      public ProjectFile(FileSystemPath location) { Location = location; }
+      private readonly IProject myProject;
+
+      public ProjectFile(FileSystemPath location, IProject project)
+      {
+        Location = location;
+        myProject = project;
+      }
 
       public FileSystemPath Location { get; }
+      public IProject GetProject() => myProject;
     }
   }
 }
@@ -108,5 +151,22 @@ namespace JetBrains.ProjectModel.DataContext
     /// <summary>A data context holding the solution (what settings bound to the solution's context read).</summary>
     public static JetBrains.Application.DataContext.IDataContext ToDataContext(this ISolution solution) =>
       new JetBrains.Application.DataContext.DataContext().Add(ProjectModelDataConstants.SOLUTION, solution);
+  }
+}
+
+namespace JetBrains.ProjectModel.Interfaces
+{
+  using JetBrains.DataFlow;
+  using JetBrains.Util.Dotnet.TargetFrameworkIds;
+
+  /// <summary>The target framework the editor shows each project's code for: its first one.</summary>
+  [SolutionComponent]
+  public class ProjectContext
+  {
+    public ProjectContext(JetBrains.Lifetimes.Lifetime lifetime) { ContextChanged = new SimpleSignal(lifetime, "ProjectContext.ContextChanged"); }
+
+    public ISimpleSignal ContextChanged { get; }
+
+    public TargetFrameworkId GetCurrentTargetFrameworkId(IProject project) => project.TargetFrameworkIds.FirstOrDefault();
   }
 }

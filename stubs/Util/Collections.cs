@@ -71,6 +71,8 @@ namespace JetBrains.Util
 
     public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
 
+    public static IList<T> AsList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
+
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
       dictionary.TryGetValue(key, out var value) ? value : default;
 
@@ -104,6 +106,8 @@ namespace JetBrains.Util
   /// <summary>A key maps to a set of values.</summary>
   public class JetHashSet<T> : HashSet<T>
   {
+    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
+
     public JetHashSet() { }
     public JetHashSet(IEnumerable<T> items) : base(items) { }
   }

@@ -5,11 +5,12 @@ using System.Collections.Generic;
 
 namespace JetBrains.Util.DataStructures
 {
-  public class ChunkList<T>
+  public class ChunkList<T> : IList<T>
   {
     private readonly List<T> myItems;
 
     public ChunkList(int capacity) { myItems = new List<T>(capacity); }
+    public ChunkList(bool autoTrim) { myItems = new List<T>(); }
 
     /// <returns>the index of the item</returns>
     public int Add(T item)
@@ -23,6 +24,19 @@ namespace JetBrains.Util.DataStructures
       get => myItems[index];
       set => myItems[index] = value;
     }
+
+    public int Count => myItems.Count;
+    public bool IsReadOnly => false;
+    void ICollection<T>.Add(T item) => myItems.Add(item);
+    public void Clear() => myItems.Clear();
+    public bool Contains(T item) => myItems.Contains(item);
+    public void CopyTo(T[] array, int arrayIndex) => myItems.CopyTo(array, arrayIndex);
+    public bool Remove(T item) => myItems.Remove(item);
+    public int IndexOf(T item) => myItems.IndexOf(item);
+    public void Insert(int index, T item) => myItems.Insert(index, item);
+    public void RemoveAt(int index) => myItems.RemoveAt(index);
+    public IEnumerator<T> GetEnumerator() => myItems.GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   /// <summary>A hash map kept in chunks, for many entries; here a dictionary.</summary>

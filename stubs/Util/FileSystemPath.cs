@@ -43,6 +43,14 @@ namespace JetBrains.Util
     public static FileSystemPath CreateByCanonicalPath(string path) => Parse(path);
     public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));
     public byte[] ReadAllBytes() => File.ReadAllBytes(FullPath);
+    public T ReadStream<T>(Func<Stream, T> read) { using (var stream = File.OpenRead(FullPath)) return read(stream); }
+    public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
+    public void Delete() { if (ExistsDirectory) System.IO.Directory.Delete(FullPath, true); else if (ExistsFile) File.Delete(FullPath); }
+    /// <summary>Deletes what the folder holds, and keeps the folder.</summary>
+    public void DeleteChildren()
+    {
+      foreach (var child in System.IO.Directory.EnumerateFileSystemEntries(FullPath)) Parse(child).Delete();
+    }
     public Stream OpenFileForReading() => File.OpenRead(FullPath);
     public FileSystemPath[] GetChildFiles() => Array.ConvertAll(System.IO.Directory.GetFiles(FullPath), Parse);
     public static FileSystemPath operator /(FileSystemPath path, string relativePath) => path.Combine(relativePath);

@@ -28,7 +28,7 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders
         info => info.MethodNodeId,
         info => info.StatementsCoverageInfo);
 
-      var readonlyToken = new StandardPreconditions.ReadonlyToken(nameof(SimpleCoverageDetailsCollection) + ".ReadonlyToken");
+      var readonlyToken = new DataFlow.StandardPreconditions.ReadonlyToken(nameof(SimpleCoverageDetailsCollection) + ".ReadonlyToken");
       CoverageDetailsChanged = new Signal<CoverageDetailsChangedEventArgs>(myLifetimeDefinition.Lifetime,
         nameof(SimpleCoverageDetailsCollection) + "." + nameof(CoverageDetailsChanged)).EnsureReadonly(myLifetimeDefinition.Lifetime, readonlyToken);
       CoverageDetailsChanged.LogFirings(myLifetimeDefinition.Lifetime, Logger.GetLogger(GetType()));

@@ -1,12 +1,8 @@
 using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.DataFlow;
 using JetBrains.velriRo.Interactive.Core;
-using JetBrains.Platform.RdFramework.Base;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
-using JetBrains.ProjectModel.Properties;
-using JetBrains.ReSharper.Feature.Services.CodeCompletion.InjectedCode;
-using JetBrains.ReSharper.Psi.Tree;
 using JetBrains.Util;
 
 namespace JetBrains.velriRo.Ide.Core

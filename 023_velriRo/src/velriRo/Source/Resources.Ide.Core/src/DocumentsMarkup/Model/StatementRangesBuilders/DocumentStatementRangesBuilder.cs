@@ -10,7 +10,6 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.StatementRangesBuilde
   using JetBrains.Annotations;
   using JetBrains.Application.BuildScript.Application.Zones;
   using JetBrains.Application.changes;
-  using JetBrains.Application.CommonProjectModel;
   using JetBrains.Application.DataContext;
   using JetBrains.Application.Threading;
   using JetBrains.Application.Threading.Tasks;
@@ -22,7 +21,6 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.StatementRangesBuilde
   using JetBrains.DocumentModel;
   using JetBrains.velriRo.Shared.LightContainer;
   using JetBrains.velriRo.Shared.Tasks;
-  using JetBrains.velriRo.ClientCore.CodeCoverage.Common.CoverageSession;
   using JetBrains.velriRo.ClientCore.Workspaces.Model.Interface;
   using JetBrains.velriRo.Workspace.Contract.DocumentsMarkup;
   using JetBrains.Lifetimes;
@@ -31,7 +29,6 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.StatementRangesBuilde
   using JetBrains.ReSharper.Resources.Shell;
   using JetBrains.Util;
   using JetBrains.Util.Collections;
-  using JetBrains.Util.Misc;
   using JetBrains.Util.DataStructures;
   using JetBrains.Util.dataStructures;
   using JetBrains.Threading;

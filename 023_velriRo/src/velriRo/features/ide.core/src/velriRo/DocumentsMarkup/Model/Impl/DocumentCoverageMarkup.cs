@@ -54,7 +54,7 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model
       myShellLocks = shellLocks;
       myReadonlyToken = new ReadonlyToken("DocumentCoverageMarkup.ReadonlyToken");
 
-      CoverageChanged = new Signal<CoverageChangedEventArgs>(myLifetimeDefinition.Lifetime,
+      CoverageChanged = new JetBrains.DataFlow.Signal<CoverageChangedEventArgs>(myLifetimeDefinition.Lifetime,
         "DocumentCoverageMarkup.CoverageChanged").EnsureReadonly(myLifetimeDefinition.Lifetime, myReadonlyToken);
 
       activeWorkspaceTracker.ActiveWorkspace.ForEachValue(myLifetimeDefinition.Lifetime, (workspaceActivityLifetime, workspace) =>
@@ -276,7 +276,7 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model
       return StatementRangeStatus.Modified;
     }
 
-    public ISignal<CoverageChangedEventArgs> CoverageChanged { get; }
+    public JetBrains.DataFlow.ISignal<CoverageChangedEventArgs> CoverageChanged { get; }
 
     public void Dispose()
     {
