@@ -1,12 +1,10 @@
 using JetBrains.Application.BuildScript.Application.Zones;
-using JetBrains.ReSharper.Host.Env;
 using JetBrains.ReSharper.Host.Product;
 
 namespace JetBrains.velriRo.RiderPlugin
 {
   [ZoneMarker]
-  public class ZoneMarker : IRequire<IRiderFeatureEnvironmentZone>,
-    IRequire<IRiderProductEnvironmentZone>
+  public class ZoneMarker : IRequire<IRiderProductEnvironmentZone>
   {
   }
 }
