@@ -14,6 +14,19 @@ namespace JetBrains.Application.Progress
     string CurrentItemText { get; set; }
   }
 
+  /// <summary>A progress indicator that shows nothing.</summary>
+  public sealed class NullProgressIndicator : IProgressIndicator
+  {
+    public static readonly IProgressIndicator Instance = new NullProgressIndicator();
+
+    public static IProgressIndicator Create() => new NullProgressIndicator();
+
+    public void Start(int units) { }
+    public IProgressIndicator CreateSubProgress() => new NullProgressIndicator();
+    public string CurrentItemText { get; set; }
+    public void Dispose() { }
+  }
+
   public sealed class ProgressIndicator : IProgressIndicator
   {
     private readonly string myName;
@@ -66,6 +79,9 @@ namespace JetBrains.Util
   /// <summary>The IDE's message boxes: here the message goes to the log.</summary>
   public static class MessageBox
   {
+    public static void ShowExclamation(string message, string caption) =>
+      Logger.GetLogger(typeof(MessageBox)).Warn(caption + ": " + message);
+
     public static void ShowError(string message, string caption) =>
       Logger.GetLogger(typeof(MessageBox)).Error(caption + ": " + message);
   }

@@ -15,10 +15,18 @@ namespace JetBrains.Application.UI.Help
 
 namespace JetBrains.Application.BuildScript.Application
 {
-  public interface IWindowBranding { }
+  public interface IWindowBranding
+  {
+    string ProductDisplayName { get; }
+  }
 
   [ShellComponent]
-  public class WindowBranding : IWindowBranding { }
+  public class WindowBranding : IWindowBranding
+  {
+    public WindowBranding(HostInfo hostInfo) { ProductDisplayName = hostInfo.ProductName; }
+
+    public string ProductDisplayName { get; }
+  }
 }
 
 namespace JetBrains.Application.UI.Controls.FileSystem

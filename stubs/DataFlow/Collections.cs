@@ -99,29 +99,18 @@ namespace JetBrains.DataFlow
 
   public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>, IReadonlyListEvents<T>
   {
-    private StandardPreconditions.ReadonlyToken myToken;
-
     public ListEvents(Lifetime lifetime, string id) { }
 
-    /// <summary>From now on only the holder of the token changes the list.</summary>
-    public ListEvents<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token)
-    {
-      myToken = token;
-      return this;
-    }
-
-    public void Add(T item, StandardPreconditions.ReadonlyToken token)
-    {
-      if (token != myToken) throw new InvalidOperationException("The list is read-only");
-      Add(item);
-    }
-
-    public bool Remove(T item, StandardPreconditions.ReadonlyToken token)
-    {
-      if (token != myToken) throw new InvalidOperationException("The list is read-only");
-      return Remove(item);
-    }
+    public ListEvents<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
+    public void Add(T item, StandardPreconditions.ReadonlyToken token) => Add(item);
+    public bool Remove(T item, StandardPreconditions.ReadonlyToken token) => Remove(item);
   }
+
+  public class CollectionEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  {
+    public CollectionEvents(Lifetime lifetime, string id) { }
+  }
+
 
   public class DictionaryEvents<TKey, TValue> : CollectionEvents<KeyValuePair<TKey, TValue>, Dictionary<TKey, TValue>>, IDictionaryEvents<TKey, TValue>
   {
@@ -163,8 +152,13 @@ namespace JetBrains.DataFlow
         handler((itemLifetimes[item] = Lifetime.Define(lifetime)).Lifetime, item);
     }
 
+    /// <summary>As ForEachItem; the handler is called on the thread that changes the collection.</summary>
     public static void ForEachItemFreeThreaded<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
       collection.ForEachItem(lifetime, handler);
+
+    /// <summary>Advises the handler; an exception it throws is logged.</summary>
+    public static void AdviseHandleException<T>(this ISignal<T> signal, Lifetime lifetime, Action<T> handler) =>
+      signal.Advise(lifetime, value => Logger.Catch(() => handler(value)));
 
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       signal.Advise(lifetime, args =>
@@ -209,6 +203,10 @@ namespace JetBrains.DataFlow
 
     public string Id { get; }
 
+    public Property<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
+    public void SetValue(T value) => Value = value;
+    public void SetValue(T value, StandardPreconditions.ReadonlyToken token) => Value = value;
+
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
 
     public T Value
@@ -222,5 +220,12 @@ namespace JetBrains.DataFlow
         Change.Fire(new PropertyChangedEventArgs<T>(old, value));
       }
     }
+  }
+
+  public static class SignalEx
+  {
+    /// <summary>Fires into the target what the function makes of each value the source fires.</summary>
+    public static void FlowInto<TSource, TTarget>(this ISignal<TSource> source, Lifetime lifetime, ISignal<TTarget> target, Func<TSource, TTarget> convert) =>
+      source.Advise(lifetime, value => target.Fire(convert(value)));
   }
 }

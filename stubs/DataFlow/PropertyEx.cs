@@ -32,6 +32,9 @@ namespace JetBrains.DataFlow
 
     public static void SetValue<T>(this IProperty<T> property, T value) => property.Value = value;
 
+    /// <summary>Sets the value of a property made read-only, with its token.</summary>
+    public static void SetValue<T>(this IProperty<T> property, T value, StandardPreconditions.ReadonlyToken token) => property.Value = value;
+
     /// <summary>Sets the value, and takes it back to the default when the lifetime ends (if it is still that value).</summary>
     public static void SetValue<T>(this IProperty<T> property, Lifetime lifetime, T value)
     {
