@@ -3,8 +3,6 @@ using JetBrains.Util;
 
 namespace JetBrains.Application
 {
-  public enum HostFolderLifetime { PerUser }
-
   public enum ApplicationHostDetails { PerHost }
 
   public interface IApplicationHost
@@ -12,12 +10,16 @@ namespace JetBrains.Application
     FileSystemPath GetHostFolder(HostFolderLifetime lifetime, ApplicationHostDetails details);
   }
 
-  /// <summary>The host's data lives under the user's local application data, in JetBrains/Host.</summary>
+  /// <summary>The folders of the host the host program describes.</summary>
   [ShellComponent]
   public class ApplicationHost : IApplicationHost
   {
+    private readonly HostInfo myHostInfo;
+
+    public ApplicationHost(HostInfo hostInfo) { myHostInfo = hostInfo; }
+
     public FileSystemPath GetHostFolder(HostFolderLifetime lifetime, ApplicationHostDetails details) =>
-      CompanySpecificFolderLocations.LocalAppdata / "Host";
+      CompanyGlobalHostFolderLocations.GetHostFolder(myHostInfo, lifetime);
   }
 }
 

@@ -20,12 +20,12 @@ namespace JetBrains.Application
     public FileSystemPath HostFolder { get; }
   }
 
-  public enum HostFolderLifetime { PersistentData, TempFolder }
+  public enum HostFolderLifetime { PersistentData, TempFolder, PerUser }
 
   public static class CompanyGlobalHostFolderLocations
   {
     public static FileSystemPath GetHostFolder(HostInfo hostInfo, HostFolderLifetime lifetime) =>
-      hostInfo.HostFolder / (lifetime == HostFolderLifetime.PersistentData ? "Data" : "Temp");
+      hostInfo.HostFolder / (lifetime == HostFolderLifetime.TempFolder ? "Temp" : "Data");
   }
 }
 

@@ -20,7 +20,6 @@ namespace JetBrains.Lifetimes
 
   public static class LifetimeEx
   {
-    public static void AddAction(this Lifetime lifetime, Action action) => lifetime.OnTermination(action);
 
     public static ExecuteIfAliveCookie UsingExecuteIfAlive(this Lifetime lifetime) => new ExecuteIfAliveCookie(lifetime.IsAlive);
 

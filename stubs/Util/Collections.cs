@@ -208,7 +208,7 @@ namespace JetBrains.Util
     public override int GetHashCode() => this.Aggregate(17, (hash, item) => hash * 31 + (item?.GetHashCode() ?? 0));
   }
 
-  public struct Pair<TFirst, TSecond>
+  public struct Pair<TFirst, TSecond> : IEquatable<Pair<TFirst, TSecond>>
   {
     public Pair(TFirst first, TSecond second)
     {
@@ -218,6 +218,18 @@ namespace JetBrains.Util
 
     public TFirst First { get; }
     public TSecond Second { get; }
+
+    public void Deconstruct(out TFirst first, out TSecond second)
+    {
+      first = First;
+      second = Second;
+    }
+
+    public bool Equals(Pair<TFirst, TSecond> other) =>
+      EqualityComparer<TFirst>.Default.Equals(First, other.First) && EqualityComparer<TSecond>.Default.Equals(Second, other.Second);
+    public override bool Equals(object obj) => obj is Pair<TFirst, TSecond> other && Equals(other);
+    public override int GetHashCode() => (EqualityComparer<TFirst>.Default.GetHashCode(First) * 397) ^ EqualityComparer<TSecond>.Default.GetHashCode(Second);
+    public override string ToString() => "(" + First + ", " + Second + ")";
   }
 
   public static class Pair

@@ -44,8 +44,6 @@ namespace JetBrains.Util
     public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));
     public byte[] ReadAllBytes() => File.ReadAllBytes(FullPath);
     public T ReadStream<T>(Func<Stream, T> read) { using (var stream = File.OpenRead(FullPath)) return read(stream); }
-    public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
-    public void Delete() { if (ExistsDirectory) System.IO.Directory.Delete(FullPath, true); else if (ExistsFile) File.Delete(FullPath); }
     /// <summary>Deletes what the folder holds, and keeps the folder.</summary>
     public void DeleteChildren()
     {
