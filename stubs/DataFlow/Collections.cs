@@ -21,13 +21,6 @@ namespace JetBrains.DataFlow
     public SimpleSignal(Lifetime lifetime, string id) { }
   }
 
-  public static class SimpleSignalEx
-  {
-    public static void Fire(this ISimpleSignal signal) => signal.Fire(JetBrains.Core.Unit.Instance);
-
-    public static void Advise(this ISimpleSignal signal, Lifetime lifetime, Action handler) => signal.Advise(lifetime, _ => handler());
-  }
-
   public sealed class AddRemoveEventArgs<T>
   {
     public AddRemoveEventArgs(AddRemove action, T value, bool isAcknowledging = false)
@@ -125,7 +118,9 @@ namespace JetBrains.DataFlow
     }
   }
 
-  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }
+
+  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>, IReadonlyListEvents<T>
   {
     public ListEvents(Lifetime lifetime, string id) { }
 

@@ -149,19 +149,4 @@ namespace JetBrains.Lifetimes
     public void Dispose() => Terminate();
   }
 
-  /// <summary>Lifetimes one after the other: the next one begins when the one before it is terminated.</summary>
-  public sealed class SequentialLifetimes
-  {
-    private readonly Lifetime myParent;
-    private LifetimeDefinition myCurrent;
-
-    public SequentialLifetimes(Lifetime parent) { myParent = parent; }
-
-    public Lifetime Next()
-    {
-      myCurrent?.Terminate();
-      myCurrent = new LifetimeDefinition(myParent);
-      return myCurrent.Lifetime;
-    }
-  }
 }

@@ -5,11 +5,12 @@ using System.Collections.Generic;
 
 namespace JetBrains.Util.DataStructures
 {
-  public class ChunkList<T>
+  public class ChunkList<T> : IList<T>
   {
     private T[] myItems;
 
     public ChunkList(int capacity) { myItems = new T[Math.Max(capacity, 1)]; }
+    public ChunkList(bool autoTrim) : this(4) { }
 
     /// <returns>the index of the item</returns>
     public int Add(T item)
@@ -32,6 +33,40 @@ namespace JetBrains.Util.DataStructures
       if ((uint) index >= (uint) Count) throw new ArgumentOutOfRangeException(nameof(index));
       return ref myItems[index];
     }
+
+    public bool IsReadOnly => false;
+    void ICollection<T>.Add(T item) => Add(item);
+    public void Clear() => Count = 0;
+    public bool Contains(T item) => IndexOf(item) >= 0;
+    public void CopyTo(T[] array, int arrayIndex) => Array.Copy(myItems, 0, array, arrayIndex, Count);
+    public int IndexOf(T item) => Array.IndexOf(myItems, item, 0, Count);
+
+    public void Insert(int index, T item)
+    {
+      Add(item);
+      Array.Copy(myItems, index, myItems, index + 1, Count - 1 - index);
+      myItems[index] = item;
+    }
+
+    public void RemoveAt(int index)
+    {
+      Array.Copy(myItems, index + 1, myItems, index, Count - 1 - index);
+      Count--;
+    }
+
+    public bool Remove(T item)
+    {
+      var index = IndexOf(item);
+      if (index >= 0) RemoveAt(index);
+      return index >= 0;
+    }
+
+    public IEnumerator<T> GetEnumerator()
+    {
+      for (var i = 0; i < Count; i++) yield return myItems[i];
+    }
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   /// <summary>An array of a fixed length, kept in chunks; here one array.</summary>
