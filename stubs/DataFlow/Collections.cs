@@ -95,7 +95,9 @@ namespace JetBrains.DataFlow
     }
   }
 
-  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }
+
+  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>, IReadonlyListEvents<T>
   {
     public ListEvents(Lifetime lifetime, string id) { }
 

@@ -20,6 +20,7 @@ namespace JetBrains.Lifetimes
 
   public static class LifetimeEx
   {
+
     public static ExecuteIfAliveCookie UsingExecuteIfAlive(this Lifetime lifetime) => new ExecuteIfAliveCookie(lifetime.IsAlive);
 
     public static void AddDispose(this Lifetime lifetime, IDisposable disposable) => lifetime.OnTermination(disposable);

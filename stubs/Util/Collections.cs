@@ -80,6 +80,8 @@ namespace JetBrains.Util
 
     public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
 
+    public static IList<T> AsList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
+
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
       dictionary.TryGetValue(key, out var value) ? value : default;
 
@@ -113,6 +115,8 @@ namespace JetBrains.Util
   /// <summary>A key maps to a set of values.</summary>
   public class JetHashSet<T> : HashSet<T>
   {
+    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
+
     public JetHashSet() { }
     public JetHashSet(IEnumerable<T> items) : base(items) { }
   }
@@ -204,7 +208,7 @@ namespace JetBrains.Util
     public override int GetHashCode() => this.Aggregate(17, (hash, item) => hash * 31 + (item?.GetHashCode() ?? 0));
   }
 
-  public struct Pair<TFirst, TSecond>
+  public struct Pair<TFirst, TSecond> : IEquatable<Pair<TFirst, TSecond>>
   {
     public Pair(TFirst first, TSecond second)
     {
@@ -214,6 +218,18 @@ namespace JetBrains.Util
 
     public TFirst First { get; }
     public TSecond Second { get; }
+
+    public void Deconstruct(out TFirst first, out TSecond second)
+    {
+      first = First;
+      second = Second;
+    }
+
+    public bool Equals(Pair<TFirst, TSecond> other) =>
+      EqualityComparer<TFirst>.Default.Equals(First, other.First) && EqualityComparer<TSecond>.Default.Equals(Second, other.Second);
+    public override bool Equals(object obj) => obj is Pair<TFirst, TSecond> other && Equals(other);
+    public override int GetHashCode() => (EqualityComparer<TFirst>.Default.GetHashCode(First) * 397) ^ EqualityComparer<TSecond>.Default.GetHashCode(Second);
+    public override string ToString() => "(" + First + ", " + Second + ")";
   }
 
   public static class Pair

@@ -43,6 +43,12 @@ namespace JetBrains.Util
     public static FileSystemPath CreateByCanonicalPath(string path) => Parse(path);
     public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));
     public byte[] ReadAllBytes() => File.ReadAllBytes(FullPath);
+    public T ReadStream<T>(Func<Stream, T> read) { using (var stream = File.OpenRead(FullPath)) return read(stream); }
+    /// <summary>Deletes what the folder holds, and keeps the folder.</summary>
+    public void DeleteChildren()
+    {
+      foreach (var child in System.IO.Directory.EnumerateFileSystemEntries(FullPath)) Parse(child).Delete();
+    }
     public Stream OpenFileForReading() => File.OpenRead(FullPath);
     public FileSystemPath[] GetChildFiles(string pattern = "*", PathSearchFlags flags = PathSearchFlags.None) =>
       ExistsDirectory ? Array.ConvertAll(System.IO.Directory.GetFiles(FullPath, pattern), Parse) : new FileSystemPath[0];
