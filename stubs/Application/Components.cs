@@ -14,8 +14,37 @@ namespace JetBrains.Application
   public class ShellComponentAttribute : Attribute { }
 }
 
+namespace JetBrains.Application.Parts
+{
+  /// <summary>Marks the classes that a container of some level creates; each level has its own attribute.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public abstract class ComponentAttribute : Attribute { }
+}
+
+namespace JetBrains.Application.Environment
+{
+  /// <summary>The plug-in classes whose zones are on, from which containers of any level pick their components.</summary>
+  public sealed class ShellPartCatalogSet
+  {
+    public ShellPartCatalogSet(IReadOnlyCollection<Type> types, Action<object> onCreated)
+    {
+      Types = types;
+      OnCreated = onCreated;
+    }
+
+    public IReadOnlyCollection<Type> Types { get; }
+    /// <summary>What the host does with each component created (prints it).</summary>
+    public Action<object> OnCreated { get; }
+
+    public IEnumerable<Type> TypesWith(Type attributeType) => Types.Where(type => type.IsDefined(attributeType, false));
+  }
+}
+
 namespace JetBrains.Application.Components
 {
+  /// <summary>Marks a component that serves in place of another, which is then not made.</summary>
+  public interface IHideImplementation<T> { }
+
   /// <summary>The zones that are on: the host's environment zones and those that enabled activators turn on.</summary>
   public sealed class ZoneSet
   {
@@ -42,9 +71,17 @@ namespace JetBrains.Application.Components
           activators.Remove(activator);
           if (!((IActivateDynamic) System.Activator.CreateInstance(activator)).ActivatorEnabled()) continue;
           foreach (var zone in GenericArguments(activator, typeof(IActivate<>)))
-            changed |= myActiveZones.Add(zone);
+            changed |= Activate(zone);
         }
       }
+    }
+
+    /// <summary>Turns the zone on, and the zones its definition requires.</summary>
+    private bool Activate(Type zone)
+    {
+      if (!myActiveZones.Add(zone)) return false;
+      foreach (var required in GenericArguments(zone, typeof(IRequire<>))) Activate(required);
+      return true;
     }
 
     /// <summary>The zones of the platform stand-in: the host's own environment.</summary>
@@ -68,8 +105,13 @@ namespace JetBrains.Application.Components
       type.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericInterface).Select(i => i.GetGenericArguments()[0]);
   }
 
+  public interface IComponentContainer
+  {
+    T GetComponent<T>();
+  }
+
   /// <summary>Creates the components of one level by constructor injection and ends them with its lifetime.</summary>
-  public sealed class ComponentContainer : IDisposable
+  public sealed class ComponentContainer : IComponentContainer, IDisposable
   {
     private readonly ComponentContainer myParent;
     private readonly LifetimeDefinition myLifetimeDefinition;
@@ -84,8 +126,11 @@ namespace JetBrains.Application.Components
       myParent = parent;
       myLifetimeDefinition = Lifetime.Define(parentLifetime, id);
       var types = componentTypes.ToList();
-      // where a base class and its subclass are both components, the subclass serves requests for the base
-      myTypes = types.Where(type => !types.Any(other => other != type && type.IsAssignableFrom(other))).ToList();
+      // where a base class and its subclass are both components, the subclass serves requests for the base; a component
+      // that hides another's implementation (IHideImplementation<T>) serves in its place
+      var hidden = types.SelectMany(type => type.GetInterfaces())
+        .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IHideImplementation<>)).Select(i => i.GetGenericArguments()[0]).ToList();
+      myTypes = types.Where(type => !types.Any(other => other != type && type.IsAssignableFrom(other)) && !hidden.Contains(type)).ToList();
       myOnCreated = onCreated ?? (_ => { });
     }
 
@@ -99,23 +144,28 @@ namespace JetBrains.Application.Components
       foreach (var type in myTypes) GetOrCreate(type);
     }
 
-    public T GetComponent<T>() where T : class =>
-      (T) TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`");
+    public T GetComponent<T>() =>
+      (T) (TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`"));
 
     public object TryResolve(Type type)
     {
+      if (type == typeof(IComponentContainer)) return this;
       var candidates = myInstances.Keys.Concat(myTypes).Distinct().Where(type.IsAssignableFrom).ToList();
       if (candidates.Count > 1)
         throw new InvalidOperationException($"Several components serve {type.FullName}: {string.Join(", ", candidates.Select(c => c.FullName))}");
       return candidates.Count == 1 ? GetOrCreate(candidates[0]) : myParent?.TryResolve(type);
     }
 
-    /// <summary>Creates an object that is not a component of the container, giving its constructor what it asks for.</summary>
-    public object CreateTransient(Type type)
+    /// <summary>Creates an object that is not a component of the container, giving its constructor what it asks for:
+    /// the given values first (by type), then components.</summary>
+    public object CreateTransient(Type type, params object[] given)
     {
       var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
-      return constructor.Invoke(constructor.GetParameters().Select(p => ResolveParameter(type, p)).ToArray());
+      return constructor.Invoke(constructor.GetParameters()
+        .Select(p => given.FirstOrDefault(p.ParameterType.IsInstanceOfType) ?? ResolveParameter(type, p)).ToArray());
     }
+
+    public IEnumerable<T> GetComponents<T>() where T : class => ResolveAll(typeof(T)).Cast<T>();
 
     private List<object> ResolveAll(Type type)
     {
@@ -140,6 +190,7 @@ namespace JetBrains.Application.Components
     {
       var type = parameter.ParameterType;
       if (type == typeof(Lifetime)) return Lifetime;
+      if (type == typeof(JetBrains.Util.ILogger)) return JetBrains.Util.Logging.Logger.GetLogger(owner);
       if (type.IsGenericType && type.GetGenericTypeDefinition().IsInterface && type.GetGenericArguments().Length == 1 &&
           typeof(IEnumerable<>).MakeGenericType(type.GetGenericArguments()).IsAssignableFrom(type))
       {

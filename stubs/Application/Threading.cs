@@ -1,32 +1,139 @@
-// Stand-in for the platform's shell locks component (JetBrains.Application.Threading), its task host and the reentrancy
-// guard of a thread (JetBrains.Threading).
+// Stand-in for the platform's threading (JetBrains.Application.Threading): the shell locks component with its main
+// thread (a dispatcher thread of its own, where guarded work runs one action at a time), its task host, and the
+// reentrancy guard of a thread (JetBrains.Threading).
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Threading.Tasks;
 using JetBrains.Application.Threading.Tasks;
 using JetBrains.Lifetimes;
 using JetBrains.Threading;
 
 namespace JetBrains.Application.Threading
 {
-  public interface IShellLocks
+  public interface IThreading
   {
     TaskHost Tasks { get; }
+    JetDispatcher Dispatcher { get; }
+    ReentrancyGuard ReentrancyGuard { get; }
+  }
+
+  public interface IShellLocks : IThreading
+  {
   }
 
   [ShellComponent]
   public class ShellLocks : IShellLocks
   {
-    public ShellLocks(Lifetime lifetime) { Tasks = new TaskHost(lifetime, ReentrancyGuard.Current); }
+    public ShellLocks(Lifetime lifetime)
+    {
+      Dispatcher = new JetDispatcher(lifetime, "Main");
+      Tasks = new TaskHost(lifetime, ReentrancyGuard.Current, Dispatcher);
+    }
 
     public TaskHost Tasks { get; }
+    public JetDispatcher Dispatcher { get; }
+    public ReentrancyGuard ReentrancyGuard => ReentrancyGuard.Current;
+  }
+
+  public static class ThreadingEx
+  {
+
+    public static void ExecuteOrQueueEx(this IThreading threading, Lifetime lifetime, string name, Action action) =>
+      threading.ExecuteOrQueue(lifetime, name, action);
+
+    /// <summary>The IDE's read lock of its models; here they are read without locking.</summary>
+    public static IDisposable UsingReadLock(this IThreading threading) => null;
+
+    /// <summary>An event whose firings within the interval are grouped into one, which runs the action on the main thread.</summary>
+    public static GroupingEvent CreateGroupingEvent(this IThreading threading, Lifetime lifetime, string name, TimeSpan interval, Action action) =>
+      new GroupingEvent(lifetime, name, interval, threading.Dispatcher, action);
+
+    /// <summary>Runs the action now on the main thread, else queues it there; nothing runs once the lifetime has ended.</summary>
+    public static void ExecuteOrQueue(this IThreading threading, Lifetime lifetime, string name, Action action)
+    {
+      if (threading.Dispatcher.CheckAccess()) { if (lifetime.IsAlive) action(); }
+      else threading.Dispatcher.BeginInvoke(lifetime, name, action);
+    }
+
+    public static void ExecuteOrQueue(this IThreading threading, string name, Action action) => threading.ExecuteOrQueue(Lifetime.Eternal, name, action);
+
+    public static void AssertMainThread(this IThreading threading) => threading.Dispatcher.AssertAccess();
+
+    public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
+      threading.ExecuteOrQueue(lifetime, name, action);
+
+  }
+}
+
+namespace JetBrains.Application.Threading
+{
+  /// <summary>Firings of <see cref="Incoming"/> within the interval of the first make one firing of <see cref="Outgoing"/>, on the main thread.</summary>
+  public sealed class GroupingEvent
+  {
+    private readonly Lifetime myLifetime;
+    private readonly TimeSpan myInterval;
+    private readonly JetDispatcher myDispatcher;
+    private readonly object myLock = new object();
+    private bool myPending;
+
+    public GroupingEvent(Lifetime lifetime, string name, TimeSpan interval, JetDispatcher dispatcher, Action action)
+    {
+      myLifetime = lifetime;
+      myInterval = interval;
+      myDispatcher = dispatcher;
+      Incoming = new JetBrains.DataFlow.SimpleSignal(lifetime, name + ".Incoming");
+      Outgoing = new JetBrains.DataFlow.SimpleSignal(lifetime, name + ".Outgoing");
+      Incoming.Advise(lifetime, _ => FireIncomingDontProlongate());
+      if (action != null) Outgoing.Advise(lifetime, _ => action());
+    }
+
+    public JetBrains.DataFlow.ISimpleSignal Incoming { get; }
+    public JetBrains.DataFlow.ISimpleSignal Outgoing { get; }
+
+    /// <summary>Fires <see cref="Outgoing"/> once the interval since the first firing not yet let out has passed.</summary>
+    public void FireIncomingDontProlongate()
+    {
+      lock (myLock)
+      {
+        if (myPending) return;
+        myPending = true;
+      }
+      Task.Delay(myInterval).ContinueWith(_ => myDispatcher.BeginInvoke(myLifetime, "GroupingEvent", () =>
+      {
+        lock (myLock) myPending = false;
+        Outgoing.Fire(JetBrains.Core.Unit.Instance);
+      }));
+    }
   }
 }
 
 namespace JetBrains.Application.Threading.Tasks
 {
-  /// <summary>Where the tasks of a lifetime would run; nothing here schedules any.</summary>
+  public enum Scheduling { MainGuard, MainDispatcher, FreeThreaded }
+
+  /// <summary>Where the tasks of a lifetime run: on the thread pool, or queued to the main thread.</summary>
   public sealed class TaskHost
   {
-    public TaskHost(Lifetime lifetime, ReentrancyGuard guard) { }
+    public TaskHost(Lifetime lifetime, ReentrancyGuard guard) : this(lifetime, guard, null) { }
+
+    /// <param name="dispatcher">the main thread; without one, guarded tasks run on the thread pool</param>
+    public TaskHost(Lifetime lifetime, ReentrancyGuard guard, JetDispatcher dispatcher)
+    {
+      GuardedMainThreadScheduler = dispatcher?.Scheduler ?? TaskScheduler.Default;
+    }
+
+    public TaskScheduler Scheduler => TaskScheduler.Default;
+    public TaskScheduler GuardedMainThreadScheduler { get; }
+    public TaskScheduler UnguardedMainThreadScheduler => GuardedMainThreadScheduler;
+    public TaskFactory Factory { get; } = new TaskFactory(TaskScheduler.Default);
+
+    public Task Create(Lifetime lifetime, Action action) => new Task(action, lifetime);
+
+    public void Start(Task task) => task.Start(Scheduler);
+
+    public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
+      Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
   }
 }
 
@@ -38,5 +145,101 @@ namespace JetBrains.Threading
 
     /// <summary>The guard of the current thread.</summary>
     public static ReentrancyGuard Current => ourCurrent ?? (ourCurrent = new ReentrancyGuard());
+
+    /// <summary>The IDE checks that guarded work runs on the main thread; the host runs some off it, so nothing is checked.</summary>
+    public void AssertGuarded() { }
+  }
+
+  public delegate void OnWaitTimeout();
+
+  /// <summary>The main thread: a thread of its own that runs the queued actions one at a time until its lifetime ends.</summary>
+  public sealed class JetDispatcher
+  {
+    private readonly BlockingCollection<Action> myQueue = new BlockingCollection<Action>();
+    private readonly Thread myThread;
+    [ThreadStatic] private static JetDispatcher ourCurrent;
+
+    public JetDispatcher(Lifetime lifetime, string name)
+    {
+      myThread = new Thread(() =>
+      {
+        ourCurrent = this;
+        foreach (var action in myQueue.GetConsumingEnumerable()) Run(action);
+      }) { Name = name, IsBackground = true };
+      myThread.Start();
+      Scheduler = new DispatcherTaskScheduler(this);
+      lifetime.OnTermination(myQueue.CompleteAdding);
+    }
+
+    public TaskScheduler Scheduler { get; }
+
+    public bool CheckAccess() => Thread.CurrentThread == myThread;
+
+    /// <summary>The host creates and ends components off the main thread, so this stand-in checks nothing.</summary>
+    public void AssertAccess() { }
+
+    public void BeginInvoke(Lifetime lifetime, string name, Action action) => Queue(() => { if (lifetime.IsAlive) action(); });
+
+    public void BeginInvoke(string name, Action action) => Queue(action);
+
+    /// <summary>Runs the action on the main thread and waits for it; what it throws is thrown here.</summary>
+    public void Invoke(string name, Action action)
+    {
+      if (CheckAccess())
+      {
+        action();
+        return;
+      }
+      Exception error = null;
+      using (var done = new ManualResetEventSlim())
+      {
+        Queue(() =>
+        {
+          try { action(); }
+          catch (Exception e) { error = e; }
+          finally { done.Set(); }
+        });
+        done.Wait();
+      }
+      if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    /// <summary>Lets the main thread run what is queued to it: it always does here.</summary>
+    public static void PumpMessagesOnce() { }
+
+    internal void Queue(Action action)
+    {
+      try { myQueue.Add(action); }
+      catch (InvalidOperationException) { /* the dispatcher's lifetime has ended: nothing runs any more */ }
+    }
+
+    private static void Run(Action action)
+    {
+      try { action(); }
+      catch (Exception e) { JetBrains.Util.Logging.Logger.GetLogger(typeof(JetDispatcher)).Error(e, "Main thread action failed"); }
+    }
+
+    /// <summary>Waits for the task; on the main thread it runs the queued actions meanwhile, so that the task can use that thread.</summary>
+    public static void RunOrSleep(Task task, TimeSpan timeout, OnWaitTimeout onTimeout = null)
+    {
+      var dispatcher = ourCurrent;
+      var deadline = timeout == TimeSpan.MaxValue ? DateTime.MaxValue : DateTime.UtcNow + timeout;
+      while (!task.IsCompleted)
+      {
+        if (DateTime.UtcNow >= deadline) { onTimeout?.Invoke(); return; }
+        if (dispatcher != null && dispatcher.myQueue.TryTake(out var action, 10)) Run(action);
+        else if (dispatcher == null) ((IAsyncResult) task).AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(100));
+      }
+      task.GetAwaiter().GetResult();
+    }
+
+    private sealed class DispatcherTaskScheduler : TaskScheduler
+    {
+      private readonly JetDispatcher myDispatcher;
+      public DispatcherTaskScheduler(JetDispatcher dispatcher) { myDispatcher = dispatcher; }
+      protected override void QueueTask(Task task) => myDispatcher.Queue(() => TryExecuteTask(task));
+      protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => myDispatcher.CheckAccess() && TryExecuteTask(task);
+      protected override System.Collections.Generic.IEnumerable<Task> GetScheduledTasks() => null;
+    }
   }
 }

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Collections.Viewable;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
@@ -11,17 +12,26 @@ using JetBrains.Util.Logging;
 namespace JetBrains.DataFlow
 {
   /// <summary>A signal without a value.</summary>
-  public interface ISimpleSignal
+  public interface ISimpleSignal : Collections.Viewable.ISignal<JetBrains.Core.Unit>
   {
+  }
+
+  public class SimpleSignal : Collections.Viewable.Signal<JetBrains.Core.Unit>, ISimpleSignal
+  {
+    public SimpleSignal(Lifetime lifetime, string id) { }
   }
 
   public sealed class AddRemoveEventArgs<T>
   {
-    public AddRemoveEventArgs(AddRemove action, T value)
+    public AddRemoveEventArgs(AddRemove action, T value, bool isAcknowledging = false)
     {
       Action = action;
       Value = value;
+      IsAcknowledging = isAcknowledging;
     }
+
+    /// <summary>Whether the event only tells a new handler of an item that was there already.</summary>
+    public bool IsAcknowledging { get; }
 
     public AddRemove Action { get; }
     public T Value { get; }
@@ -41,12 +51,30 @@ namespace JetBrains.DataFlow
     ISignal<AddRemoveEventArgs<KeyValuePair<TKey, TValue>>> AddRemove { get; }
   }
 
-  /// <summary>A collection whose changes are told to the handlers of AddRemove, after they are made.</summary>
+  /// <summary>
+  /// A collection whose changes are told to the handlers of AddRemove, after they are made; a handler advised is first
+  /// told of each item there (acknowledging adds).
+  /// </summary>
   public abstract class CollectionEvents<T, TCollection> : IReadonlyCollectionEvents<T> where TCollection : ICollection<T>, new()
   {
     protected readonly TCollection Items = new TCollection();
 
-    public ISignal<AddRemoveEventArgs<T>> AddRemove { get; } = new Signal<AddRemoveEventArgs<T>>("AddRemove");
+    protected CollectionEvents() { AddRemove = new AcknowledgingSignal(this); }
+
+    public ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
+
+    private sealed class AcknowledgingSignal : Signal<AddRemoveEventArgs<T>>, ISignal<AddRemoveEventArgs<T>>
+    {
+      private readonly CollectionEvents<T, TCollection> myOwner;
+      public AcknowledgingSignal(CollectionEvents<T, TCollection> owner) : base("AddRemove") { myOwner = owner; }
+
+      void Collections.Viewable.ISource<AddRemoveEventArgs<T>>.Advise(Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler)
+      {
+        foreach (var item in new List<T>(myOwner.Items))
+          handler(new AddRemoveEventArgs<T>(Collections.Viewable.AddRemove.Add, item, true));
+        Advise(lifetime, handler);
+      }
+    }
 
     /// <summary>Whether an exception of a handler is logged rather than thrown to the one who changed the collection.</summary>
     public bool SuppressItemErrors { get; set; }
@@ -90,10 +118,22 @@ namespace JetBrains.DataFlow
     }
   }
 
-  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }
+
+  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>, IReadonlyListEvents<T>
   {
     public ListEvents(Lifetime lifetime, string id) { }
+
+    public ListEvents<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
+    public void Add(T item, StandardPreconditions.ReadonlyToken token) => Add(item);
+    public bool Remove(T item, StandardPreconditions.ReadonlyToken token) => Remove(item);
   }
+
+  public class CollectionEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  {
+    public CollectionEvents(Lifetime lifetime, string id) { }
+  }
+
 
   public class DictionaryEvents<TKey, TValue> : CollectionEvents<KeyValuePair<TKey, TValue>, Dictionary<TKey, TValue>>, IDictionaryEvents<TKey, TValue>
   {
@@ -131,9 +171,23 @@ namespace JetBrains.DataFlow
         else if (itemLifetimes.TryGetValue(args.Value, out var itemLifetime) && itemLifetimes.Remove(args.Value))
           itemLifetime.Terminate();
       });
-      foreach (var item in new List<T>(collection))
-        handler((itemLifetimes[item] = Lifetime.Define(lifetime)).Lifetime, item);
     }
+
+    /// <summary>How many items the collection holds, kept up to date while the lifetime lasts.</summary>
+    public static IProperty<int> CreateCount<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime)
+    {
+      var count = new Property<int>(lifetime, "Count");
+      collection.AddRemove.Advise(lifetime, args => count.Value += args.Action == AddRemove.Add ? 1 : -1);
+      return count;
+    }
+
+    /// <summary>As ForEachItem; the handler is called on the thread that changes the collection.</summary>
+    public static void ForEachItemFreeThreaded<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
+      collection.ForEachItem(lifetime, handler);
+
+    /// <summary>Advises the handler; an exception it throws is logged.</summary>
+    public static void AdviseHandleException<T>(this ISignal<T> signal, Lifetime lifetime, Action<T> handler) =>
+      signal.Advise(lifetime, value => Logger.Catch(() => handler(value)));
 
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       signal.Advise(lifetime, args =>
@@ -144,8 +198,13 @@ namespace JetBrains.DataFlow
 
   public sealed class PropertyChangedEventArgs<T>
   {
-    public PropertyChangedEventArgs(T old, T @new) { New = @new; }
+    public PropertyChangedEventArgs(T old, T @new)
+    {
+      Old = old;
+      New = @new;
+    }
 
+    public T Old { get; }
     public T New { get; }
     public bool HasNew => true;
     /// <summary>Whether the event only tells a new handler the value there already: never here, a handler hears changes only.</summary>
@@ -154,6 +213,7 @@ namespace JetBrains.DataFlow
 
   public interface IProperty<T>
   {
+    string Id { get; }
     T Value { get; set; }
     ISignal<PropertyChangedEventArgs<T>> Change { get; }
   }
@@ -162,7 +222,19 @@ namespace JetBrains.DataFlow
   {
     private T myValue;
 
-    public Property(Lifetime lifetime, string id) { }
+    public Property(Lifetime lifetime, string id) { Id = id; }
+    public Property(Lifetime lifetime, string id, T value) : this(id, value) { }
+    public Property(string id, T value)
+    {
+      Id = id;
+      myValue = value;
+    }
+
+    public string Id { get; }
+
+    public Property<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
+    public void SetValue(T value) => Value = value;
+    public void SetValue(T value, StandardPreconditions.ReadonlyToken token) => Value = value;
 
     public ISignal<PropertyChangedEventArgs<T>> Change { get; } = new Signal<PropertyChangedEventArgs<T>>("Change");
 
@@ -177,5 +249,12 @@ namespace JetBrains.DataFlow
         Change.Fire(new PropertyChangedEventArgs<T>(old, value));
       }
     }
+  }
+
+  public static class SignalEx
+  {
+    /// <summary>Fires into the target what the function makes of each value the source fires.</summary>
+    public static void FlowInto<TSource, TTarget>(this ISignal<TSource> source, Lifetime lifetime, ISignal<TTarget> target, Func<TSource, TTarget> convert) =>
+      source.Advise(lifetime, value => target.Fire(convert(value)));
   }
 }

@@ -1,13 +1,18 @@
 // Stand-in for the platform's text documents (JetBrains.Text, JetBrains.DocumentModel, JetBrains.DocumentManagers):
-// a project file's document holds the file's text, decoded with the encoding its bytes show (a BOM, else UTF-8).
+// a project file's document holds the file's text, decoded with the encoding its bytes show (a BOM, else UTF-8); an edit,
+// or the file changed on disk, changes the document and is reported through the change manager.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using JetBrains.Application.changes;
 using JetBrains.DocumentModel;
+using JetBrains.DocumentManagers.impl;
+using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.Text;
+using JetBrains.Util;
 
 namespace JetBrains.Text
 {
@@ -24,6 +29,7 @@ namespace JetBrains.Text
     public StringBuffer(string text) { myText = text; }
 
     public int Length => myText.Length;
+    public override string ToString() => myText;
     public void CopyTo(int sourceIndex, char[] destinationArray, int destinationIndex, int length) =>
       myText.CopyTo(sourceIndex, destinationArray, destinationIndex, length);
   }
@@ -35,18 +41,55 @@ namespace JetBrains.DocumentModel
   {
     IBuffer Buffer { get; }
     Encoding Encoding { get; }
+    /// <summary>What the document is (its file's path).</summary>
+    string Moniker { get; }
+    /// <summary>Grows with each change of the text.</summary>
+    int LastModificationStamp { get; }
+    void ReplaceText(TextRange range, string text);
+  }
+
+  /// <summary>A change about to be made to a document.</summary>
+  public sealed class DocumentChange
+  {
+    public DocumentChange(IDocument document, int oldModificationStamp)
+    {
+      Document = document;
+      OldModificationStamp = oldModificationStamp;
+    }
+
+    public IDocument Document { get; }
+    public int OldModificationStamp { get; }
   }
 
   public sealed class Document : IDocument
   {
-    public Document(IBuffer buffer, Encoding encoding)
+    private readonly Action<DocumentChange> myChanging;
+    private readonly Action<ProjectFileDocumentChange> myChanged;
+
+    public Document(IBuffer buffer, Encoding encoding, string moniker, Action<DocumentChange> changing, Action<ProjectFileDocumentChange> changed)
     {
       Buffer = buffer;
       Encoding = encoding;
+      Moniker = moniker;
+      myChanging = changing;
+      myChanged = changed;
     }
 
-    public IBuffer Buffer { get; }
+    public IBuffer Buffer { get; private set; }
     public Encoding Encoding { get; }
+    public string Moniker { get; }
+    public int LastModificationStamp { get; private set; }
+
+    public void ReplaceText(TextRange range, string text)
+    {
+      var old = Buffer.ToString();
+      myChanging(new DocumentChange(this, LastModificationStamp));
+      Buffer = new StringBuffer(old.Substring(0, range.StartOffset) + text + old.Substring(range.EndOffset));
+      LastModificationStamp++;
+      myChanged(new ProjectFileDocumentChange(this, range, text));
+    }
+
+    internal void SetText(string text) => ReplaceText(new TextRange(0, Buffer.Length), text);
   }
 }
 
@@ -54,9 +97,17 @@ namespace JetBrains.DocumentManagers.impl
 {
   public sealed class ProjectFileDocumentChange
   {
-    public ProjectFileDocumentChange(IDocument document) { Document = document; }
+    public ProjectFileDocumentChange(IDocument document, TextRange oldExtent, string newText)
+    {
+      Document = document;
+      OldExtent = oldExtent;
+      NewText = newText;
+    }
 
     public IDocument Document { get; }
+    public TextRange OldExtent { get; }
+    public string NewText { get; }
+    public int NewLength => NewText.Length;
   }
 }
 
@@ -66,21 +117,57 @@ namespace JetBrains.DocumentManagers
   public class DocumentManager
   {
     private readonly Dictionary<IProjectFile, IDocument> myDocuments = new Dictionary<IProjectFile, IDocument>();
+    private readonly ChangeManager myChangeManager;
+
+    public DocumentManager(Lifetime lifetime, ISolution solution, ChangeManager changeManager)
+    {
+      myChangeManager = changeManager;
+      // a file changed on disk changes its open document, as the IDE reloads it
+      var watcher = new FileSystemWatcher(solution.SolutionDirectory.FullPath) { IncludeSubdirectories = true };
+      watcher.Changed += (_, args) =>
+      {
+        KeyValuePair<IProjectFile, IDocument> open;
+        lock (myDocuments) open = myDocuments.FirstOrDefault(pair => pair.Key.Location.FullPath == args.FullPath);
+        if (open.Value is Document document && TryRead(open.Key, out var text, out Encoding _) && text != document.Buffer.ToString())
+          document.SetText(text);
+      };
+      watcher.EnableRaisingEvents = true;
+      lifetime.OnTermination(watcher);
+    }
 
     public IChangeProvider ChangeProvider { get; } = new DocumentChangeProvider();
+    public JetBrains.DataFlow.ISignal<DocumentChange> BeforeAnyDocumentChanged { get; } = new JetBrains.DataFlow.Signal<DocumentChange>("BeforeAnyDocumentChanged");
+
+    public IProjectFile TryGetProjectFile(IDocument document)
+    {
+      lock (myDocuments) return myDocuments.FirstOrDefault(pair => pair.Value == document).Key;
+    }
+
+    public FileSystemPath TryGetDocumentFilePath(IDocument document) => TryGetProjectFile(document)?.Location;
 
     public IDocument TryGetDocument(IProjectFile projectFile)
     {
       lock (myDocuments)
       {
         if (myDocuments.TryGetValue(projectFile, out var document)) return document;
-        if (!projectFile.Location.ExistsFile) return null;
-        var bytes = File.ReadAllBytes(projectFile.Location.FullPath);
-        var encoding = DetectEncoding(bytes);
-        var preamble = encoding.GetPreamble().Length;
-        document = new Document(new StringBuffer(encoding.GetString(bytes, preamble, bytes.Length - preamble)), encoding);
+        if (!TryRead(projectFile, out var text, out var encoding)) return null;
+        document = new Document(new StringBuffer(text), encoding, projectFile.Location.FullPath, BeforeAnyDocumentChanged.Fire,
+          change => myChangeManager.Changed2.Fire(new ChangeEventArgs(new ChangeMap(ChangeProvider, change))));
         return myDocuments[projectFile] = document;
       }
+    }
+
+    private static bool TryRead(IProjectFile projectFile, out string text, out Encoding encoding)
+    {
+      text = null;
+      encoding = null;
+      byte[] bytes;
+      try { bytes = File.ReadAllBytes(projectFile.Location.FullPath); }
+      catch (IOException) { return false; } // missing, or still being written
+      encoding = DetectEncoding(bytes);
+      var preamble = encoding.GetPreamble().Length;
+      text = encoding.GetString(bytes, preamble, bytes.Length - preamble);
+      return true;
     }
 
     private static Encoding DetectEncoding(byte[] bytes)

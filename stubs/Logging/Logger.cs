@@ -15,9 +15,6 @@ using JetBrains.Util.Logging;
 
 namespace JetBrains.Util
 {
-  /// <summary>From the most severe: a level enables itself and those before it.</summary>
-  public enum LoggingLevel { OFF, FATAL, ERROR, WARN, INFO, VERBOSE, TRACE }
-
   /// <summary>Where an exception comes from: the product's own fault, the world outside it (files, processes), or the
   /// compiler and runtime.</summary>
   public enum ExceptionOrigin { Other, OuterWorld, CompilerAndRuntime }
@@ -49,6 +46,42 @@ namespace JetBrains.Util
     public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
 
     /// <summary>Runs the function; an exception it throws is logged and gives the default value.</summary>
+    public static void LogMessage(this ILogger logger, LoggingLevel level, string format, params object[] args) =>
+      logger.Log(level, args.Length == 0 ? format : format.Contains("{") ? string.Format(format, args) : format + " " + string.Join(" ", args));
+    public static void LogException(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.ERROR, exception.Message, exception);
+
+    public static void CatchSilent(this ILogger logger, Action action) => logger.CatchSilent(() =>
+    {
+      action();
+      return 0;
+    });
+
+    public static T CatchSilent<T>(this ILogger logger, Func<T> func)
+    {
+      try
+      {
+        return func();
+      }
+      catch (Exception e)
+      {
+        logger.LogExceptionSilently(e);
+        return default(T);
+      }
+    }
+
+    /// <summary>Runs the action; an exception it throws is only traced.</summary>
+    public static void CatchIgnore(this ILogger logger, Action action)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        logger.Log(LoggingLevel.TRACE, e.Message, e);
+      }
+    }
+
     public static T Catch<T>(this ILogger logger, Func<T> func)
     {
       try
@@ -61,6 +94,16 @@ namespace JetBrains.Util
         return default;
       }
     }
+
+    /// <summary>Runs the action; an exception it throws is logged.</summary>
+    public static void Catch(this ILogger logger, Action action) => logger.Catch(() =>
+    {
+      action();
+      return true;
+    });
+
+    public static void Error(this ILogger logger, Exception exception, string format, params object[] args) =>
+      logger.Log(LoggingLevel.ERROR, string.Format(format, args), exception);
 
     /// <summary>Runs the calculation and logs how long it took.</summary>
     public static T DoCalculation<T>(this ILogger logger, string name, string comment, Func<T> calculation)
@@ -88,6 +131,8 @@ namespace JetBrains.Util.Logging
 
     public static ILogger GetLogger<T>() => GetLogger(typeof(T));
     public static ILogger GetLogger(Type type) => new CategoryLogger(type.FullName);
+    public static ILogger GetLogger(string category) => new CategoryLogger(category);
+
 
     /// <summary>The listener gets the events of the categories that start with the given one, while the lifetime lasts.</summary>
     public static void AttachListener<T>(Lifetime lifetime, Func<T> createListener, string category, string id) where T : ILogEventListener
@@ -115,6 +160,44 @@ namespace JetBrains.Util.Logging
       catch (Exception e)
       {
         GetLogger(typeof(Logger)).Error(e);
+      }
+    }
+
+    public static void CatchSilent(Action action) => CatchSilent(() =>
+    {
+      action();
+      return 0;
+    }, 0);
+
+    /// <summary>The function's value, or the default when it throws (logged).</summary>
+    public static T CatchSilent<T>(Func<T> func, T defaultValue)
+    {
+      try
+      {
+        return func();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).LogExceptionSilently(e);
+        return defaultValue;
+      }
+    }
+
+    public static void LogMessage(string format, params object[] args) => LogMessage(LoggingLevel.INFO, format, args);
+    public static void LogMessage(LoggingLevel level, string format, params object[] args) => GetLogger(typeof(Logger)).LogMessage(level, format, args);
+    public static void LogException(Exception exception) => GetLogger(typeof(Logger)).LogException(exception);
+    public static void LogExceptionSilently(Exception exception) => GetLogger(typeof(Logger)).LogExceptionSilently(exception);
+
+    /// <summary>Runs the action; what it throws is logged as a message only, and goes no further.</summary>
+    public static void CatchIgnore(Action action, string comment)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        GetLogger(typeof(Logger)).Log(LoggingLevel.INFO, comment ?? e.Message);
       }
     }
 
@@ -214,6 +297,9 @@ namespace JetBrains.Util.Logging
 
 namespace JetBrains.Diagnostics
 {
+  /// <summary>From the most severe: a level enables itself and those before it.</summary>
+  public enum LoggingLevel { OFF, FATAL, ERROR, WARN, INFO, VERBOSE, TRACE }
+
   /// <summary>The logger's trace level, got only while it is enabled.</summary>
   public sealed class TraceLog
   {
@@ -225,7 +311,6 @@ namespace JetBrains.Diagnostics
 
   public static class TraceLogEx
   {
-    public static TraceLog Trace(this ILogger logger) => logger.IsTraceEnabled() ? new TraceLog(logger) : null;
 
     /// <summary>Traces how long the scope took; nothing when tracing is off.</summary>
     public static IDisposable StopwatchCookie(this TraceLog log, string activity)
@@ -248,13 +333,26 @@ namespace JetBrains.Diagnostics
 {
   public static class Assertion
   {
+    public static T NotNull<T>(T? value) where T : struct => value ?? throw new InvalidOperationException(typeof(T).Name + " is null");
+    public static T NotNull<T>(T value) where T : class => value ?? throw new InvalidOperationException(typeof(T).Name + " is null");
     public static T NotNull<T>(T value, string message) where T : class => value.NotNull(message);
   }
 
   public static class AssertionEx
   {
+    public static T NotNull<T>(this T? value) where T : struct => Assertion.NotNull(value);
+
     /// <summary>The value, or an exception when it is null.</summary>
     public static T NotNull<T>(this T value, string message = null) where T : class =>
       value ?? throw new InvalidOperationException(message ?? typeof(T).Name + " is null");
+  }
+}
+
+namespace JetBrains.Util.Logging
+{
+  public static class LoggerEx
+  {
+    /// <summary>Logs the exception as a warning: the user is not told.</summary>
+    public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.WARN, exception.Message, exception);
   }
 }

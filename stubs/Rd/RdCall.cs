@@ -1,5 +1,6 @@
 // Stand-in for Rd calls (JetBrains.Rd.Tasks): the calling side sends a request under a new task id; the handling side
-// runs the handler set on its endpoint and sends the task's outcome back to that id.
+// runs the handler set on its endpoint (requests that come before it is set wait for it) and sends the task's outcome
+// back to that id.
 using System;
 using System.Threading.Tasks;
 using JetBrains.Lifetimes;
@@ -37,6 +38,22 @@ namespace JetBrains.Rd.Tasks
     public Task<T> AsTask() => mySource.Task;
   }
 
+  public static class RdTaskEx
+  {
+    /// <summary>An Rd task that ends as the task does.</summary>
+    public static RdTask<T> ToRdTask<T>(this Task<T> task)
+    {
+      var result = new RdTask<T>();
+      task.ContinueWith(outcome =>
+      {
+        if (outcome.IsCanceled) result.Source.SetCanceled();
+        else if (outcome.IsFaulted) result.Source.SetException(outcome.Exception.GetBaseException());
+        else result.Source.SetResult(outcome.Result);
+      }, TaskContinuationOptions.ExecuteSynchronously);
+      return result;
+    }
+  }
+
   public interface IRdCall<in TReq, TRes>
   {
     IRdTask<TRes> Start(TReq request);
@@ -59,6 +76,7 @@ namespace JetBrains.Rd.Tasks
     private readonly CtxReadDelegate<TRes> myReadResponse;
     private readonly CtxWriteDelegate<TRes> myWriteResponse;
     private Func<Lifetime, TReq, RdTask<TRes>> myHandler;
+    private readonly System.Collections.Generic.List<UnsafeReader> myEarlyRequests = new System.Collections.Generic.List<UnsafeReader>();
     private Lifetime myBindLifetime;
 
     public RdCall(CtxReadDelegate<TReq> readRequest, CtxWriteDelegate<TReq> writeRequest,
@@ -86,7 +104,18 @@ namespace JetBrains.Rd.Tasks
       base.Init(lifetime);
     }
 
-    public void Set(Func<Lifetime, TReq, RdTask<TRes>> handler) => myHandler = handler;
+    /// <summary>Requests that came before the handler was set are handled now.</summary>
+    public void Set(Func<Lifetime, TReq, RdTask<TRes>> handler)
+    {
+      UnsafeReader[] early;
+      lock (myEarlyRequests)
+      {
+        myHandler = handler;
+        early = myEarlyRequests.ToArray();
+        myEarlyRequests.Clear();
+      }
+      foreach (var request in early) OnWireReceived(request);
+    }
 
     public IRdTask<TRes> Start(TReq request)
     {
@@ -130,6 +159,12 @@ namespace JetBrains.Rd.Tasks
     /// <summary>A request: the task id, then the request value.</summary>
     public override void OnWireReceived(UnsafeReader reader)
     {
+      lock (myEarlyRequests)
+        if (myHandler == null)
+        {
+          myEarlyRequests.Add(reader);
+          return;
+        }
       var proto = Proto;
       var ctx = SerializationContext;
       var taskId = RdId.Read(reader);
@@ -137,8 +172,7 @@ namespace JetBrains.Rd.Tasks
       RdTask<TRes> result;
       try
       {
-        result = myHandler?.Invoke(myBindLifetime, request) ??
-                 throw new InvalidOperationException($"No handler is set for {this}");
+        result = myHandler(myBindLifetime, request);
       }
       catch (Exception e)
       {

@@ -1,7 +1,9 @@
-// Stand-in for Rd properties (JetBrains.Rd.Impl.RdProperty): a value set on one side becomes the property's value there
-// and, written by the property's writer, on the other side of the wire, reaching the handlers of both; a handler advised
-// later gets the value first. Within a model's entity the property travels with its id and value.
+// Stand-in for Rd properties (JetBrains.Rd.Impl.RdProperty): a value set on one side, or that comes over the wire,
+// becomes the property's value and reaches its handlers; a handler advised later gets the value first. A value set on
+// this side goes over the wire, when the property is bound (one set before is sent at binding). Within a model's entity
+// the property travels with its id and value.
 using System;
+using System.Collections.Generic;
 using JetBrains.Collections.Viewable;
 using JetBrains.Lifetimes;
 using JetBrains.Rd.Base;
@@ -16,6 +18,7 @@ namespace JetBrains.Rd.Impl
     private readonly CtxWriteDelegate<T> myWriteValue;
     private T myValue;
     private bool myHasValue;
+    private bool mySetHere;
 
     public RdProperty(CtxReadDelegate<T> readValue, CtxWriteDelegate<T> writeValue)
     {
@@ -29,24 +32,20 @@ namespace JetBrains.Rd.Impl
       myHasValue = true;
     }
 
-    /// <summary>Nested values are not bound as entities: the stand-in's values never are, so this changes nothing.</summary>
-    public bool OptimizeNested { get; set; }
-
     public T Value
     {
       get => myValue;
       set
       {
-        if (myHasValue && Equals(myValue, value)) return;
-        var proto = Proto;
-        if (proto != null)
-        {
-          var ctx = SerializationContext;
-          proto.Wire.Send(RdId, writer => myWriteValue(ctx, writer, value));
-        }
+        if (myHasValue && EqualityComparer<T>.Default.Equals(myValue, value)) return;
+        mySetHere = true;
+        Send(value);
         Change(value);
       }
     }
+
+    /// <summary>Nested values are not bound as entities: the stand-in's values never are, so this changes nothing.</summary>
+    public bool OptimizeNested { get; set; }
 
     public void Advise(Lifetime lifetime, Action<T> handler)
     {
@@ -54,7 +53,25 @@ namespace JetBrains.Rd.Impl
       if (myHasValue && lifetime.IsAlive) handler(myValue);
     }
 
-    public override void OnWireReceived(UnsafeReader reader) => Change(myReadValue(SerializationContext, reader));
+    protected override void Init(Lifetime lifetime)
+    {
+      base.Init(lifetime);
+      if (mySetHere) Send(myValue);
+    }
+
+    private void Send(T value)
+    {
+      var proto = Proto;
+      if (proto == null) return;
+      var ctx = SerializationContext;
+      proto.Wire.Send(RdId, writer => myWriteValue(ctx, writer, value));
+    }
+
+    public override void OnWireReceived(UnsafeReader reader)
+    {
+      mySetHere = false;
+      Change(myReadValue(SerializationContext, reader));
+    }
 
     private void Change(T value)
     {

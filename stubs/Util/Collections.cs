@@ -27,6 +27,19 @@ namespace JetBrains.Util
     public static IEnumerable<T> Concat<T>(this IEnumerable<T> items, T item) => Enumerable.Concat(items, new[] { item });
 
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
+    public static IList<T> AsIList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
+    public static T[] ToArray<T>(IEnumerable<T> items) => items.ToArray();
+
+    public static ulong Sum<T>(this IEnumerable<T> items, Func<T, ulong> selector) => items.Aggregate(0UL, (sum, item) => sum + selector(item));
+
+    public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+    {
+      foreach (var item in items) action(item);
+    }
+
+    /// <summary>The key's value, or the default value given if the key is not there.</summary>
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
 
     /// <summary>The value under the key, or the default value.</summary>
     public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
@@ -60,6 +73,8 @@ namespace JetBrains.Util
   public static class EmptyList<T>
   {
     public static readonly IReadOnlyList<T> Instance = EmptyArray<T>.Instance;
+    public static readonly IList<T> InstanceList = EmptyArray<T>.Instance;
+    public static readonly IEnumerable<T> Enumerable = EmptyArray<T>.Instance;
   }
 
   public static class EnumerableEx
@@ -69,6 +84,13 @@ namespace JetBrains.Util
     /// <summary>The items but nulls (every caller imports JetBrains.Util).</summary>
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
+    public static T? FirstOrNull<T>(this IEnumerable<T> items, Func<T, bool> predicate) where T : struct
+    {
+      foreach (var item in items)
+        if (predicate(item)) return item;
+      return null;
+    }
+
 
     public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
       items.Select(selector).Where(item => item != null);
@@ -80,6 +102,20 @@ namespace JetBrains.Util
       foreach (var item in items)
         if (!found || key(item) < minKey) (min, minKey, found) = (item, key(item), true);
       return min;
+    }
+
+    public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+
+    public static IList<T> AsList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
+
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default;
+
+    /// <summary>Adds the entry, and removes it when the lifetime ends.</summary>
+    public static void Add<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, JetBrains.Lifetimes.Lifetime lifetime, TKey key, TValue value)
+    {
+      dictionary.Add(key, value);
+      lifetime.OnTermination(() => dictionary.Remove(key));
     }
 
     public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
@@ -103,6 +139,14 @@ namespace JetBrains.Util
   }
 
   /// <summary>A key maps to a set of values.</summary>
+  public class JetHashSet<T> : HashSet<T>
+  {
+    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
+
+    public JetHashSet() { }
+    public JetHashSet(IEnumerable<T> items) : base(items) { }
+  }
+
   public class OneToSetMap<TKey, TValue>
   {
     private readonly Dictionary<TKey, HashSet<TValue>> myMap;
@@ -160,6 +204,25 @@ namespace JetBrains.Util
     public int NearestIndexNotBelowTargetOrCount => myNotBelow;
   }
 
+  public static class BinarySearchUtil
+  {
+    /// <summary>The index of the item the comparer gives 0 for, or -(where it would go + 1); the comparer tells how the
+    /// target compares with an item of the list (below 0: the target goes after it).</summary>
+    public static int BinarySearch<T>(IList<T> list, Func<T, int> comparer)
+    {
+      int low = 0, high = list.Count - 1;
+      while (low <= high)
+      {
+        var middle = (low + high) / 2;
+        var comparison = comparer(list[middle]);
+        if (comparison == 0) return middle;
+        if (comparison > 0) low = middle + 1;
+        else high = middle - 1;
+      }
+      return -(low + 1);
+    }
+  }
+
   public static class BinarySearchEx
   {
     public static BinarySearchResult BinarySearch<T, TKey>(this IList<T> list, TKey target, Func<T, TKey> key) where TKey : IComparable<TKey>
@@ -178,5 +241,44 @@ namespace JetBrains.Util
 
       return new BinarySearchResult(FirstIndex(comparison => comparison > 0) - 1, FirstIndex(comparison => comparison >= 0));
     }
+  }
+
+  /// <summary>A list equal to another of equal items in the same order.</summary>
+  public class EquatableList<T> : List<T>, IEquatable<EquatableList<T>>
+  {
+    public EquatableList(IEnumerable<T> items) : base(items) { }
+
+    public bool Equals(EquatableList<T> other) => other != null && this.SequenceEqual(other);
+    public override bool Equals(object obj) => Equals(obj as EquatableList<T>);
+    public override int GetHashCode() => this.Aggregate(17, (hash, item) => hash * 31 + (item?.GetHashCode() ?? 0));
+  }
+
+  public struct Pair<TFirst, TSecond> : IEquatable<Pair<TFirst, TSecond>>
+  {
+    public Pair(TFirst first, TSecond second)
+    {
+      First = first;
+      Second = second;
+    }
+
+    public TFirst First { get; }
+    public TSecond Second { get; }
+
+    public void Deconstruct(out TFirst first, out TSecond second)
+    {
+      first = First;
+      second = Second;
+    }
+
+    public bool Equals(Pair<TFirst, TSecond> other) =>
+      EqualityComparer<TFirst>.Default.Equals(First, other.First) && EqualityComparer<TSecond>.Default.Equals(Second, other.Second);
+    public override bool Equals(object obj) => obj is Pair<TFirst, TSecond> other && Equals(other);
+    public override int GetHashCode() => (EqualityComparer<TFirst>.Default.GetHashCode(First) * 397) ^ EqualityComparer<TSecond>.Default.GetHashCode(Second);
+    public override string ToString() => "(" + First + ", " + Second + ")";
+  }
+
+  public static class Pair
+  {
+    public static Pair<TFirst, TSecond> Of<TFirst, TSecond>(TFirst first, TSecond second) => new Pair<TFirst, TSecond>(first, second);
   }
 }

@@ -7,17 +7,6 @@ namespace JetBrains.Util
   /// <summary>Whether a parsed path's text is shared with equal paths: the stand-in never shares, so this changes nothing.</summary>
   public enum FileSystemPathInternStrategy { INTERN, TRY_GET_INTERNED_BUT_DO_NOT_INTERN, DO_NOT_INTERN }
 
-  public static class FileSystemDefinition
-  {
-    /// <summary>A new folder in the parent, named by the prefix and a unique suffix.</summary>
-    public static FileSystemPath CreateTemporaryDirectory(FileSystemPath parent, string prefix)
-    {
-      var directory = parent / (prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-      System.IO.Directory.CreateDirectory(directory.FullPath);
-      return directory;
-    }
-  }
-
   public sealed class FileSystemPath : IEquatable<FileSystemPath>
   {
     public static readonly FileSystemPath Empty = new FileSystemPath("");
@@ -53,13 +42,59 @@ namespace JetBrains.Util
     public FileSystemPath Parent => Directory;
     public string ExtensionWithDot => Path.GetExtension(FullPath);
     public string ExtensionNoDot => ExtensionWithDot.TrimStart('.');
+    public string NameWithoutExtension => Path.GetFileNameWithoutExtension(FullPath);
     public FileSystemPath AddSuffix(string suffix) => new FileSystemPath(FullPath + suffix);
     public static FileSystemPath CreateByCanonicalPath(string path) => Parse(path);
     public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));
     public byte[] ReadAllBytes() => File.ReadAllBytes(FullPath);
+    public T ReadStream<T>(Func<Stream, T> read) { using (var stream = File.OpenRead(FullPath)) return read(stream); }
+    /// <summary>Deletes what the folder holds, and keeps the folder.</summary>
+    public void DeleteChildren()
+    {
+      foreach (var child in System.IO.Directory.EnumerateFileSystemEntries(FullPath)) Parse(child).Delete();
+    }
     public Stream OpenFileForReading() => File.OpenRead(FullPath);
-    public FileSystemPath[] GetChildFiles() => Array.ConvertAll(System.IO.Directory.GetFiles(FullPath), Parse);
+    public FileSystemPath[] GetChildFiles(string pattern = "*", PathSearchFlags flags = PathSearchFlags.None) =>
+      ExistsDirectory ? Array.ConvertAll(System.IO.Directory.GetFiles(FullPath, pattern), Parse) : new FileSystemPath[0];
+    public FileSystemPath[] GetChildDirectories(string pattern) =>
+      ExistsDirectory ? Array.ConvertAll(System.IO.Directory.GetDirectories(FullPath, pattern), Parse) : new FileSystemPath[0];
+    public long GetFileLength() => new FileInfo(FullPath).Length;
+    public DateTime FileLastAccessedTimeUtc => File.GetLastAccessTimeUtc(FullPath);
+    /// <summary>The file's times, or null when there is no file.</summary>
+    public FileSystemPathInfo Info => ExistsFile ? new FileSystemPathInfo(File.GetCreationTimeUtc(FullPath), File.GetLastWriteTimeUtc(FullPath)) : null;
+    public FileSystemPath GetRootDir() => Parse(Path.GetPathRoot(FullPath));
+    public System.Collections.Generic.IEnumerable<FileSystemPath> GetParentDirectories()
+    {
+      for (var directory = Directory; !directory.IsEmpty && directory != this; directory = directory.Directory == directory ? Empty : directory.Directory)
+        yield return directory;
+    }
+    /// <summary>Deletes the file, or the folder with all it holds.</summary>
+    public void Delete()
+    {
+      if (ExistsDirectory) System.IO.Directory.Delete(FullPath, true);
+      else File.Delete(FullPath);
+    }
+    public Stream OpenStream(FileMode mode, FileAccess access) => File.Open(FullPath, mode, access);
+    public Stream OpenFileForAppend() => new FileStream(FullPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+    public void WriteStream(Action<Stream> write)
+    {
+      using (var stream = File.Create(FullPath)) write(stream);
+    }
     public static FileSystemPath operator /(FileSystemPath path, string relativePath) => path.Combine(relativePath);
+    /// <summary>The path as the file functions of the OS take it.</summary>
+    public string FileAccessPath => FullPath;
+    public void DeleteFile() => File.Delete(FullPath);
+    public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
+    public string QuoteIfNeeded() => FullPath.IndexOf(' ') >= 0 ? "\"" + FullPath + "\"" : FullPath;
+
+    /// <summary>Opens the file; the handle is the caller's to close.</summary>
+    public Microsoft.Win32.SafeHandles.SafeFileHandle OpenFileHandle(FileMode mode, FileAccess access, FileShare share,
+      JetBrains.Interop.WinApi.Constants.FileFlagsAndAttributes flagsAndAttributes)
+    {
+      var stream = new FileStream(FullPath, mode, access, share, 1, FileOptions.None);
+      GC.SuppressFinalize(stream);
+      return stream.SafeFileHandle;
+    }
 
     /// <summary>The path as seen from the folder, `..` where it lies outside.</summary>
     public RelativePath MakeRelativeTo(FileSystemPath folder)
@@ -71,13 +106,6 @@ namespace JetBrains.Util
       var up = string.Concat(System.Linq.Enumerable.Repeat("../", folderParts.Length - common));
       return RelativePath.Parse(up + string.Join("/", parts, common, parts.Length - common));
     }
-
-    /// <summary>Deletes the file, or the folder with all it holds.</summary>
-    public void Delete()
-    {
-      if (ExistsDirectory) System.IO.Directory.Delete(FullPath, true);
-      else if (ExistsFile) File.Delete(FullPath);
-    }
     public static bool operator ==(FileSystemPath left, FileSystemPath right) => Equals(left, right);
     public static bool operator !=(FileSystemPath left, FileSystemPath right) => !Equals(left, right);
 
@@ -85,5 +113,47 @@ namespace JetBrains.Util
     public override bool Equals(object obj) => Equals(obj as FileSystemPath);
     public override int GetHashCode() => FullPath.GetHashCode();
     public override string ToString() => FullPath;
+  }
+
+  public enum PathSearchFlags { None }
+
+  public sealed class FileSystemPathInfo
+  {
+    public FileSystemPathInfo(DateTime creationTimeUtc, DateTime modificationTimeUtc)
+    {
+      CreationTimeUtc = creationTimeUtc;
+      ModificationTimeUtc = modificationTimeUtc;
+    }
+
+    public DateTime CreationTimeUtc { get; }
+    public DateTime ModificationTimeUtc { get; }
+  }
+
+  public static class FileSystemDefinition
+  {
+    /// <summary>A new folder in the parent, named by the prefix and a unique suffix.</summary>
+    public static FileSystemPath CreateTemporaryDirectory(FileSystemPath parent, string prefix)
+    {
+      var directory = parent / (prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+      System.IO.Directory.CreateDirectory(directory.FullPath);
+      return directory;
+    }
+
+    /// <summary>Creates an empty file of a new name (the prefix, a random part, the extension) in the folder.</summary>
+    public static FileSystemPath CreateTemporaryFile(FileSystemPath folder, string extension, string prefix)
+    {
+      while (true)
+      {
+        var path = folder.Combine(prefix + Guid.NewGuid().ToString("N").Substring(0, 8) + extension);
+        try
+        {
+          new FileStream(path.FullPath, FileMode.CreateNew).Dispose();
+          return path;
+        }
+        catch (IOException) when (path.ExistsFile)
+        {
+        }
+      }
+    }
   }
 }
