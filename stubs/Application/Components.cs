@@ -42,6 +42,9 @@ namespace JetBrains.Application.Environment
 
 namespace JetBrains.Application.Components
 {
+  /// <summary>Marks a component that serves in place of another, which is then not made.</summary>
+  public interface IHideImplementation<T> { }
+
   /// <summary>The zones that are on: the host's environment zones and those that enabled activators turn on.</summary>
   public sealed class ZoneSet
   {
@@ -107,6 +110,7 @@ namespace JetBrains.Application.Components
 
   public interface IComponentContainer
   {
+    T GetComponent<T>();
     object TryResolve(Type type);
   }
 
@@ -131,8 +135,11 @@ namespace JetBrains.Application.Components
       myParent = parent;
       myLifetimeDefinition = Lifetime.Define(parentLifetime, id);
       var types = componentTypes.ToList();
-      // where a base class and its subclass are both components, the subclass serves requests for the base
-      myTypes = types.Where(type => !types.Any(other => other != type && type.IsAssignableFrom(other))).ToList();
+      // where a base class and its subclass are both components, the subclass serves requests for the base; a component
+      // that hides another's implementation (IHideImplementation<T>) serves in its place
+      var hidden = types.SelectMany(type => type.GetInterfaces())
+        .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IHideImplementation<>)).Select(i => i.GetGenericArguments()[0]).ToList();
+      myTypes = types.Where(type => !types.Any(other => other != type && type.IsAssignableFrom(other)) && !hidden.Contains(type)).ToList();
       myOnCreated = onCreated ?? (_ => { });
     }
 
@@ -146,11 +153,12 @@ namespace JetBrains.Application.Components
       foreach (var type in myTypes) GetOrCreate(type);
     }
 
-    public T GetComponent<T>() where T : class =>
-      (T) TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`");
+    public T GetComponent<T>() =>
+      (T) (TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`"));
 
     public object TryResolve(Type type)
     {
+      if (type == typeof(IComponentContainer)) return this;
       var candidates = myInstances.Keys.Concat(myTypes).Distinct().Where(type.IsAssignableFrom).ToList();
       if (candidates.Count > 1)
         throw new InvalidOperationException($"Several components serve {type.FullName}: {string.Join(", ", candidates.Select(c => c.FullName))}");

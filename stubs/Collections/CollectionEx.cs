@@ -1,4 +1,5 @@
-// Stand-in for JetBrains.Collections.CollectionEx: a hash code made from a collection's items; a tree walk.
+// Stand-in for JetBrains.Collections.CollectionEx: a hash code made from a collection's items; a tree walk; a dictionary
+// entry taken apart into its key and value.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -32,6 +33,12 @@ namespace JetBrains.Collections
         foreach (var item in items) hash = hash * 31 + (item == null ? 0 : item.GetHashCode());
         return hash;
       }
+    }
+
+    public static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> entry, out TKey key, out TValue value)
+    {
+      key = entry.Key;
+      value = entry.Value;
     }
   }
 }

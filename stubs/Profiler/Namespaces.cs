@@ -20,3 +20,4 @@ namespace JetBrains.ReSharper.Feature.Services.Menu { }
 namespace JetBrains.ReSharper.Psi.CSharp.DeclaredElements { }
 namespace JetBrains.Common.Util.Goto { }
 namespace JetBrains.Profiler.Configuration.HostParameters { }
+namespace JetBrains.ProjectModel.ProjectItems.ProjectItemsContainers { }

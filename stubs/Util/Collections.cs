@@ -38,6 +38,25 @@ namespace JetBrains.Util
       foreach (var item in items) action(item);
     }
 
+    /// <summary>The key's value, or the default value given if the key is not there.</summary>
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+
+    /// <summary>The value under the key, or the default value.</summary>
+    public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default;
+
+    /// <summary>The first key whose value equals the given one, or the default key.</summary>
+    public static TKey FindKey<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TValue value) =>
+      dictionary.FirstOrDefault(entry => EqualityComparer<TValue>.Default.Equals(entry.Value, value)).Key;
+
+    /// <summary>The same items, in any order.</summary>
+    public static bool IsEquivalentTo<T>(this ICollection<T> items, ICollection<T> others) =>
+      items.Count == others.Count && items.All(others.Contains) && others.All(items.Contains);
+
+    /// <summary>The same items in the same order.</summary>
+    public static bool EqualEnumerables<T>(this IEnumerable<T> items, IEnumerable<T> others) => items.SequenceEqual(others);
+
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
     {
       if (dictionary.TryGetValue(key, out var existing)) return existing;
@@ -67,6 +86,13 @@ namespace JetBrains.Util
     /// <summary>The items but nulls (every caller imports JetBrains.Util).</summary>
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
+    public static T? FirstOrNull<T>(this IEnumerable<T> items, Func<T, bool> predicate) where T : struct
+    {
+      foreach (var item in items)
+        if (predicate(item)) return item;
+      return null;
+    }
+
 
     public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
       items.Select(selector).Where(item => item != null);
@@ -81,6 +107,8 @@ namespace JetBrains.Util
     }
 
     public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+
+    public static IList<T> AsList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
 
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
       dictionary.TryGetValue(key, out var value) ? value : default;
@@ -115,6 +143,8 @@ namespace JetBrains.Util
   /// <summary>A key maps to a set of values.</summary>
   public class JetHashSet<T> : HashSet<T>
   {
+    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
+
     public JetHashSet() { }
     public JetHashSet(IEnumerable<T> items) : base(items) { }
   }
@@ -176,6 +206,25 @@ namespace JetBrains.Util
     public int NearestIndexNotBelowTargetOrCount => myNotBelow;
   }
 
+  public static class BinarySearchUtil
+  {
+    /// <summary>The index of the item the comparer gives 0 for, or -(where it would go + 1); the comparer tells how the
+    /// target compares with an item of the list (below 0: the target goes after it).</summary>
+    public static int BinarySearch<T>(IList<T> list, Func<T, int> comparer)
+    {
+      int low = 0, high = list.Count - 1;
+      while (low <= high)
+      {
+        var middle = (low + high) / 2;
+        var comparison = comparer(list[middle]);
+        if (comparison == 0) return middle;
+        if (comparison > 0) low = middle + 1;
+        else high = middle - 1;
+      }
+      return -(low + 1);
+    }
+  }
+
   public static class BinarySearchEx
   {
     public static BinarySearchResult BinarySearch<T, TKey>(this IList<T> list, TKey target, Func<T, TKey> key) where TKey : IComparable<TKey>
@@ -206,7 +255,7 @@ namespace JetBrains.Util
     public override int GetHashCode() => this.Aggregate(17, (hash, item) => hash * 31 + (item?.GetHashCode() ?? 0));
   }
 
-  public struct Pair<TFirst, TSecond>
+  public struct Pair<TFirst, TSecond> : IEquatable<Pair<TFirst, TSecond>>
   {
     public Pair(TFirst first, TSecond second)
     {
@@ -222,6 +271,12 @@ namespace JetBrains.Util
       first = First;
       second = Second;
     }
+
+    public bool Equals(Pair<TFirst, TSecond> other) =>
+      EqualityComparer<TFirst>.Default.Equals(First, other.First) && EqualityComparer<TSecond>.Default.Equals(Second, other.Second);
+    public override bool Equals(object obj) => obj is Pair<TFirst, TSecond> other && Equals(other);
+    public override int GetHashCode() => (EqualityComparer<TFirst>.Default.GetHashCode(First) * 397) ^ EqualityComparer<TSecond>.Default.GetHashCode(Second);
+    public override string ToString() => "(" + First + ", " + Second + ")";
   }
 
   /// <summary>Keys, each with a list of values, in the order the keys came.</summary>

@@ -4,6 +4,9 @@ using System.IO;
 
 namespace JetBrains.Util
 {
+  /// <summary>Whether a parsed path's text is shared with equal paths: the stand-in never shares, so this changes nothing.</summary>
+  public enum FileSystemPathInternStrategy { INTERN, TRY_GET_INTERNED_BUT_DO_NOT_INTERN, DO_NOT_INTERN }
+
   public sealed class FileSystemPath : IEquatable<FileSystemPath>
   {
     public static readonly FileSystemPath Empty = new FileSystemPath("");
@@ -11,6 +14,7 @@ namespace JetBrains.Util
     private FileSystemPath(string fullPath) { FullPath = fullPath; }
 
     public static FileSystemPath Parse(string path) => path.Length == 0 ? Empty : new FileSystemPath(Path.GetFullPath(path));
+    public static FileSystemPath Parse(string path, FileSystemPathInternStrategy internStrategy) => Parse(path);
 
     public string FullPath { get; }
     public bool IsEmpty => FullPath.Length == 0;
@@ -46,6 +50,12 @@ namespace JetBrains.Util
     public static FileSystemPath CreateByCanonicalPath(string path) => Parse(path);
     public FileSystemPath ChangeExtension(string extension) => Parse(Path.ChangeExtension(FullPath, extension));
     public byte[] ReadAllBytes() => File.ReadAllBytes(FullPath);
+    public T ReadStream<T>(Func<Stream, T> read) { using (var stream = File.OpenRead(FullPath)) return read(stream); }
+    /// <summary>Deletes what the folder holds, and keeps the folder.</summary>
+    public void DeleteChildren()
+    {
+      foreach (var child in System.IO.Directory.EnumerateFileSystemEntries(FullPath)) Parse(child).Delete();
+    }
     public Stream OpenFileForReading() => File.OpenRead(FullPath);
     public FileSystemPath[] GetChildFiles(string pattern = "*", PathSearchFlags flags = PathSearchFlags.None) =>
       ExistsDirectory ? Array.ConvertAll(System.IO.Directory.GetFiles(FullPath, pattern), Parse) : new FileSystemPath[0];
@@ -61,7 +71,6 @@ namespace JetBrains.Util
       for (var directory = Directory; !directory.IsEmpty && directory != this; directory = directory.Directory == directory ? Empty : directory.Directory)
         yield return directory;
     }
-    public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
     /// <summary>Deletes the file, or the folder with all it holds.</summary>
     public void Delete()
     {
@@ -75,6 +84,31 @@ namespace JetBrains.Util
       using (var stream = File.Create(FullPath)) write(stream);
     }
     public static FileSystemPath operator /(FileSystemPath path, string relativePath) => path.Combine(relativePath);
+    /// <summary>The path as the file functions of the OS take it.</summary>
+    public string FileAccessPath => FullPath;
+    public void DeleteFile() => File.Delete(FullPath);
+    public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
+    public string QuoteIfNeeded() => FullPath.IndexOf(' ') >= 0 ? "\"" + FullPath + "\"" : FullPath;
+
+    /// <summary>Opens the file; the handle is the caller's to close.</summary>
+    public Microsoft.Win32.SafeHandles.SafeFileHandle OpenFileHandle(FileMode mode, FileAccess access, FileShare share,
+      JetBrains.Interop.WinApi.Constants.FileFlagsAndAttributes flagsAndAttributes)
+    {
+      var stream = new FileStream(FullPath, mode, access, share, 1, FileOptions.None);
+      GC.SuppressFinalize(stream);
+      return stream.SafeFileHandle;
+    }
+
+    /// <summary>The path as seen from the folder, `..` where it lies outside.</summary>
+    public RelativePath MakeRelativeTo(FileSystemPath folder)
+    {
+      var parts = FullPath.Split(Path.DirectorySeparatorChar);
+      var folderParts = folder.FullPath.Split(Path.DirectorySeparatorChar);
+      var common = 0;
+      while (common < parts.Length && common < folderParts.Length && parts[common] == folderParts[common]) common++;
+      var up = string.Concat(System.Linq.Enumerable.Repeat("../", folderParts.Length - common));
+      return RelativePath.Parse(up + string.Join("/", parts, common, parts.Length - common));
+    }
     public static bool operator ==(FileSystemPath left, FileSystemPath right) => Equals(left, right);
     public static bool operator !=(FileSystemPath left, FileSystemPath right) => !Equals(left, right);
 
@@ -100,6 +134,14 @@ namespace JetBrains.Util
 
   public static class FileSystemDefinition
   {
+    /// <summary>A new folder in the parent, named by the prefix and a unique suffix.</summary>
+    public static FileSystemPath CreateTemporaryDirectory(FileSystemPath parent, string prefix)
+    {
+      var directory = parent / (prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+      System.IO.Directory.CreateDirectory(directory.FullPath);
+      return directory;
+    }
+
     /// <summary>Creates an empty file of a new name (the prefix, a random part, the extension) in the folder.</summary>
     public static FileSystemPath CreateTemporaryFile(FileSystemPath folder, string extension, string prefix)
     {

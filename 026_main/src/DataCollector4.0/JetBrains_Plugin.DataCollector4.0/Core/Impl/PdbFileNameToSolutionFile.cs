@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using JetBrains.Annotations;
 using JetBrains.Application.Threading;
 using JetBrains.IDE.StackTrace;
 using JetBrains.ProjectModel;
