@@ -75,8 +75,8 @@ namespace Tests.WinFormsDesigner
 
       // Mono's form designer adds its menu commands again on a reload without having removed them: the reload fails,
       // and the designer says so to the IDE
-      ide.Next(designer.DesignerState, () => designer.ReloadSurface.Fire(DesignerIde.ToJson(ButtonAndLabel())), state => state == ExternalDesignerState.InternalError);
-      Assert.NotNull(designer.ErrorMessage.Value);
+      ide.Next(designer.ErrorMessage, () => designer.ReloadSurface.Fire(DesignerIde.ToJson(ButtonAndLabel())), error => error != null);
+      Assert.Equal(ExternalDesignerState.InternalError, designer.DesignerState.Value);
     }
 
     [Fact]
