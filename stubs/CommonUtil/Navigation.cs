@@ -49,7 +49,7 @@ namespace JetBrains.Common.Util.Metadata.Navigation
       Signature = open < 0 ? "" : SignaturePresenter.GetPresentation(
         new DotTrace.Dal.Timeline.NewMetadata.Parser.Visitors.SignatureDefinitionVisitor().Process(
           DotTrace.Dal.Timeline.NewMetadata.Parser.EtwSignatureParser.ParseSignature(methodName.Substring(open))), null);
-      var dot = name.EndsWith("..ctor") || name.EndsWith("..cctor") ? name.LastIndexOf("..", StringComparison.Ordinal) : name.LastIndexOf('.');
+      var dot = MemberDot(name);
       var typeName = dot < 0 ? "" : name.Substring(0, dot);
       var member = name.Substring(dot + 1);
       // a compiler-made type of lambdas and their closures belongs to the type around it
@@ -65,6 +65,17 @@ namespace JetBrains.Common.Util.Metadata.Navigation
       }
       else TypeMemberName = member;
       IsLambda |= userTypes.Length < types.Length;
+    }
+
+    /// <summary>Where the type's name ends in a method's full name: the last dot out of angle brackets ("T..ctor", "T+&lt;&gt;c.&lt;.cctor&gt;b__0").</summary>
+    internal static int MemberDot(string name)
+    {
+      var depth = 0;
+      for (var i = name.Length - 1; i >= 0; i--)
+        if (name[i] == '>') depth++;
+        else if (name[i] == '<') depth--;
+        else if (name[i] == '.' && depth == 0) return i > 0 && name[i - 1] == '.' ? i - 1 : i;
+      return -1;
     }
 
     public string AssemblyNameInfo { get; }

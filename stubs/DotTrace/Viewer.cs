@@ -414,7 +414,7 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
         var method = myFunctions.Method(fuid);
         if (method == null) continue;
         var name = method.Split('(')[0];
-        var dot = name.EndsWith("..ctor") || name.EndsWith("..cctor") ? name.LastIndexOf("..", StringComparison.Ordinal) : name.LastIndexOf('.');
+        var dot = CallTreeNavigationInfo.MemberDot(name);
         var node = root;
         foreach (var part in name.Substring(0, Math.Max(dot, 0)).Split('.', '+').Where(part => part.Length > 0))
           node = node.Child(part);
@@ -455,7 +455,7 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
 
       public IEnumerable<INamespaceTreeNode> GetNodes(string fullName)
       {
-        var dot = fullName.EndsWith("..ctor") || fullName.EndsWith("..cctor") ? fullName.LastIndexOf("..", StringComparison.Ordinal) : fullName.LastIndexOf('.');
+        var dot = CallTreeNavigationInfo.MemberDot(fullName);
         var node = myRoot;
         foreach (var part in fullName.Substring(0, Math.Max(dot, 0)).Split('.', '+').Where(part => part.Length > 0))
         {
