@@ -130,9 +130,19 @@ namespace JetBrains.Application.Settings.Storage
     internal void Save(string file)
     {
       Directory.CreateDirectory(Path.GetDirectoryName(file) ?? ".");
+      // written beside and moved over the file, so that a reader never sees it half written
+      var written = file + "." + Guid.NewGuid().ToString("N");
       lock (myValues)
         new XDocument(new XElement("Settings", myValues.Where(pair => pair.Value != null && pair.Value != ourRemoved)
-          .Select(pair => new XElement("Value", new XAttribute("Path", pair.Key), SettingsSchema.ToText(pair.Value))))).Save(file);
+          .Select(pair => new XElement("Value", new XAttribute("Path", pair.Key), SettingsSchema.ToText(pair.Value))))).Save(written);
+      try
+      {
+        File.Replace(written, file, null);
+      }
+      catch (FileNotFoundException)
+      {
+        File.Move(written, file);
+      }
     }
   }
 
