@@ -111,6 +111,30 @@ namespace JetBrains.Application.Threading.Tasks
 {
   public enum Scheduling { MainGuard, MainDispatcher, FreeThreaded }
 
+  /// <summary>Runs its tasks one at a time, in order, on the task host's threads.</summary>
+  public sealed class SingleThreadExecutor : TaskScheduler
+  {
+    private readonly object myLock = new object();
+    private Task myLast = Task.CompletedTask;
+
+    public SingleThreadExecutor(Lifetime lifetime, TaskHost tasks, string name) { }
+
+    protected override void QueueTask(Task task)
+    {
+      lock (myLock) myLast = myLast.ContinueWith(_ => TryExecuteTask(task), TaskScheduler.Default);
+    }
+
+    protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => false;
+    protected override System.Collections.Generic.IEnumerable<Task> GetScheduledTasks() => null;
+  }
+
+  public static class TaskAttachEx
+  {
+    /// <summary>Makes the task running now wait for this one, and fail with it.</summary>
+    public static void AttachToParentWithExceptionPropagation(this Task task) =>
+      task.ContinueWith(t => t.GetAwaiter().GetResult(), TaskContinuationOptions.AttachedToParent);
+  }
+
   /// <summary>Where the tasks of a lifetime run: on the thread pool, or queued to the main thread.</summary>
   public sealed class TaskHost
   {

@@ -6,6 +6,7 @@ using System.Linq;
 using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.Application.Progress;
 using JetBrains.Lifetimes;
+using JetBrains.velriRo.Shared.LightContainer;
 using JetBrains.velriRo.Shared.Logging;
 using JetBrains.velriRo.Workspace;
 using JetBrains.velriRo.Workspace.Contract.Filtering;
@@ -80,23 +81,10 @@ namespace JetBrains.velriRo.ClientCore.Workspaces.Model.Interface
   {
   }
 
-  public sealed class WorkspaceCreationResult
-  {
-    public WorkspaceCreationResult(IWorkspace workspace, LifetimeDefinition workspaceLifetimeDefinition)
-    {
-      Workspace = workspace;
-      WorkspaceLifetimeDefinition = workspaceLifetimeDefinition;
-    }
-
-    public IWorkspace Workspace { get; }
-    /// <summary>Ends the workspace when terminated.</summary>
-    public LifetimeDefinition WorkspaceLifetimeDefinition { get; }
-  }
-
   public interface IWorkspaceFactory
   {
     /// <summary>Makes the solution's own workspace, open until the lifetime or the result's definition ends.</summary>
-    System.Threading.Tasks.Task<WorkspaceCreationResult> CreateCoreAsync(Lifetime lifetime);
+    System.Threading.Tasks.Task<JetBrains.velriRo.DataAccess.WorkspaceCreationResult> CreateCoreAsync(Lifetime lifetime);
   }
 }
 
@@ -124,5 +112,30 @@ namespace JetBrains.velriRo.ClientCore.Filtering.Model.Interface
   public interface ISystemModuleFiltersProvider
   {
     IEnumerable<string> GetExcludeModuleMasks();
+  }
+}
+
+namespace JetBrains.velriRo.DataAccess
+{
+  public sealed class WorkspaceCreationResult
+  {
+    public WorkspaceCreationResult(IWorkspace workspace, LifetimeDefinition workspaceLifetimeDefinition)
+    {
+      Workspace = workspace;
+      WorkspaceLifetimeDefinition = workspaceLifetimeDefinition;
+    }
+
+    public IWorkspace Workspace { get; }
+    /// <summary>Ends the workspace when terminated.</summary>
+    public LifetimeDefinition WorkspaceLifetimeDefinition { get; }
+  }
+}
+
+namespace JetBrains.velriRo.ClientCore.Workspaces.Model.Interface
+{
+  public static class WorkspaceHealthEx
+  {
+    public static bool HasCommunicationIssues(this IWorkspace workspace) =>
+      workspace.WorkspaceContainer.TryGetComponent<IWorkspaceHealthTracker>()?.HasCommunicationIssues ?? true;
   }
 }

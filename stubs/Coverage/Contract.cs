@@ -612,7 +612,54 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
     /// <summary>Completes once the tasks started so far have.</summary>
     Task WhenIdle();
     /// <summary>Takes the statements of the assemblies (not yet covered) into the snapshot, as the filters leave them.</summary>
-    Task AddDataFromAssembliesAsync(ProgressId progressId, string[] assemblyPaths, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters);
+    /// <returns>true when data was replaced (an assembly rebuilt), false when only added</returns>
+    Task<bool> AddDataFromAssembliesAsync(ProgressId progressId, string[] assemblyPaths, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters);
     Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.SolutionBasedCoverageTree
+{
+  public sealed class ProjectOutputAssembly
+  {
+    public ProjectOutputAssembly(string assemblyName, TargetFrameworkId targetFrameworkId)
+    {
+      AssemblyName = assemblyName;
+      TargetFrameworkId = targetFrameworkId;
+    }
+
+    public string AssemblyName { get; }
+    public TargetFrameworkId TargetFrameworkId { get; }
+  }
+
+  public sealed class SolutionFolderNode
+  {
+    public SolutionFolderNode(string id, string parentId, string name)
+    {
+      Id = id;
+      ParentId = parentId;
+      Name = name;
+    }
+
+    public string Id { get; }
+    public string ParentId { get; }
+    public string Name { get; }
+  }
+
+  /// <summary>A project of the solution, under its folder (if any), with the assemblies it builds.</summary>
+  public sealed class ProjectNode
+  {
+    public ProjectNode(string id, string parentId, string name, ProjectOutputAssembly[] outputAssemblies)
+    {
+      Id = id;
+      ParentId = parentId;
+      Name = name;
+      OutputAssemblies = outputAssemblies;
+    }
+
+    public string Id { get; }
+    public string ParentId { get; }
+    public string Name { get; }
+    public ProjectOutputAssembly[] OutputAssemblies { get; }
   }
 }

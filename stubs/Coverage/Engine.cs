@@ -17,6 +17,7 @@ using JetBrains.Util;
 using JetBrains.Util.Logging;
 using JetBrains.velriRo.ClientCore.Filtering.Model.Interface;
 using JetBrains.velriRo.ClientCore.Workspaces.Model.Interface;
+using JetBrains.velriRo.DataAccess;
 using JetBrains.velriRo.Shared.LightContainer;
 using JetBrains.velriRo.Shared.Logging;
 using JetBrains.velriRo.Shared.TypedContext;
@@ -112,16 +113,21 @@ namespace JetBrains.velriRo.Engine
     private readonly WorkspaceContainersFactory myContainersFactory;
     private readonly WorkspacesRegistry myWorkspacesRegistry;
 
-    public WorkspaceFactory(ISolution solution, WorkspaceContainersFactory containersFactory, WorkspacesRegistry workspacesRegistry)
+    private readonly Lifetime mySolutionLifetime;
+
+    public WorkspaceFactory(Lifetime lifetime, ISolution solution, WorkspaceContainersFactory containersFactory, WorkspacesRegistry workspacesRegistry)
     {
+      mySolutionLifetime = lifetime;
       mySolution = solution;
       myContainersFactory = containersFactory;
       myWorkspacesRegistry = workspacesRegistry;
     }
 
+    /// <param name="lifetime">cancels the making; the workspace lives until the result's definition (or the solution) ends</param>
     public Task<WorkspaceCreationResult> CreateCoreAsync(Lifetime lifetime) => Task.Run(() =>
     {
-      var definition = Lifetime.Define(lifetime, "Workspace");
+      lifetime.ThrowIfNotAlive();
+      var definition = Lifetime.Define(mySolutionLifetime, "Workspace");
       var parent = new LightContainer(((JetBrains.ProjectModel.Solution) mySolution).Container);
       var workspace = new CoverageWorkspace(definition.Lifetime, myContainersFactory, parent, new WorkspaceContext(mySolution));
       myWorkspacesRegistry.Workspaces.Add(workspace);
@@ -132,7 +138,8 @@ namespace JetBrains.velriRo.Engine
   /// <summary>Opens snapshots in a workspace: the snapshot's data, its model and its container of components.</summary>
   public sealed class WorkspaceSnapshotManager : IWorkspaceSnapshotManager, ICumulativeSnapshotUpdater
   {
-    private Task myLastTask = Task.CompletedTask;
+    private readonly TaskCompletionSource<bool> mySnapshotOpened = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+    private Task myLastTask;
     private readonly Lifetime myLifetime;
     private readonly CoverageWorkspace myWorkspace;
     private readonly WorkspaceContainersFactory myContainersFactory;
@@ -145,6 +152,8 @@ namespace JetBrains.velriRo.Engine
       myWorkspace = workspace;
       myContainersFactory = containersFactory;
       myContext = context;
+      // the cumulative snapshot's changes wait for it to be open
+      myLastTask = mySnapshotOpened.Task;
       SnapshotPersistenceMode = new Property<SnapshotPersistenceMode>(lifetime, "SnapshotPersistenceMode", JetBrains.velriRo.Workspace.Contract.WorkspaceCore.SnapshotPersistenceMode.OnWorkspaceClosed);
     }
 
@@ -174,12 +183,15 @@ namespace JetBrains.velriRo.Engine
         }, TaskScheduler.Default);
     }
 
-    public Task AddDataFromAssembliesAsync(ProgressId progressId, string[] assemblyPaths, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters) =>
-      Update(snapshot =>
+    public Task<bool> AddDataFromAssembliesAsync(ProgressId progressId, string[] assemblyPaths, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters)
+    {
+      var replaced = false;
+      return Update(snapshot =>
       {
         foreach (var path in assemblyPaths.Where(p => File.Exists(p) && Included(Path.GetFileNameWithoutExtension(p), coverageFilters)))
-          snapshot.AddAssembly(path, TargetFrameworkOf(path));
-      });
+          replaced |= snapshot.AddAssembly(path, TargetFrameworkOf(path), out _);
+      }).ContinueWith(t => { t.GetAwaiter().GetResult(); return replaced; }, TaskContinuationOptions.ExecuteSynchronously);
+    }
 
     public Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters) =>
       Update(snapshot => snapshot.Assemblies.RemoveAll(a => !Included(a.Name, coverageFilters)));
@@ -209,6 +221,7 @@ namespace JetBrains.velriRo.Engine
       });
       var container = myContainersFactory.CreateSnapshotContainer(snapshotLifetime, myWorkspace.WorkspaceContainer, model, myContext);
       myWorkspace.SnapshotContainer.SetValue(snapshotLifetime, container);
+      mySnapshotOpened.TrySetResult(true);
     }
   }
 }

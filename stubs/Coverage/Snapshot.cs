@@ -77,7 +77,7 @@ namespace JetBrains.velriRo.Engine
         var name = (string) package.Attribute("name");
         var assemblyPath = assemblyFolders.Select(folder => System.IO.Path.Combine(folder, name + ".dll")).FirstOrDefault(File.Exists);
         if (assemblyPath == null) continue;
-        var assembly = AddAssembly(assemblyPath, targetFramework);
+        AddAssembly(assemblyPath, targetFramework, out var assembly);
         foreach (var @class in package.Descendants("class"))
         {
           var file = (string) @class.Attribute("filename");
@@ -97,15 +97,27 @@ namespace JetBrains.velriRo.Engine
       }
     }
 
-    /// <summary>Takes the assembly's statements (not covered yet) into the snapshot, unless it is there already.</summary>
-    public SnapshotAssembly AddAssembly(string assemblyPath, string targetFramework)
+    /// <summary>Takes the assembly's statements (not covered yet) into the snapshot, unless it is there already as built.</summary>
+    /// <returns>whether an older build of it was there, whose data is dropped</returns>
+    public bool AddAssembly(string assemblyPath, string targetFramework, out SnapshotAssembly assembly)
     {
       var name = System.IO.Path.GetFileNameWithoutExtension(assemblyPath);
-      var assembly = Assemblies.FirstOrDefault(a => a.Name == name && a.TargetFramework == targetFramework);
-      if (assembly != null) return assembly;
+      assembly = Assemblies.FirstOrDefault(a => a.Name == name && a.TargetFramework == targetFramework);
+      var checksums = DocumentChecksums(assemblyPath);
+      if (assembly != null && assembly.Documents.Select(d => d.Checksum.ToHexString()).SequenceEqual(checksums)) return false;
+      var replaced = assembly != null && Assemblies.Remove(assembly);
       Assemblies.Add(assembly = new SnapshotAssembly { Name = name, Path = assemblyPath, TargetFramework = targetFramework });
       ReadStatements(assembly);
-      return assembly;
+      return replaced;
+    }
+
+    /// <summary>The checksums of the sources the assembly was built from, as its PDB holds them.</summary>
+    private static IEnumerable<string> DocumentChecksums(string assemblyPath)
+    {
+      var path = FileSystemPath.Parse(assemblyPath);
+      var debugData = PdbReader.ReadPdb(path.ChangeExtension(".pdb"))?.DebugData ??
+                      PdbReader.ReadPdb(path, JetBrains.Metadata.Utils.PE.Directories.DebugInfoType.PortablePdb);
+      return debugData?.Documents.Select(d => d.Checksum.ToHexString()).ToList() ?? new List<string>();
     }
 
     private static bool SamePath(string a, string b) => string.Equals(System.IO.Path.GetFullPath(a), System.IO.Path.GetFullPath(b), StringComparison.Ordinal);

@@ -22,6 +22,10 @@ namespace JetBrains.DataFlow
     public static void FlowInto<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, Collections.Viewable.ISignal<T> target) =>
       source.Advise(lifetime, target.Fire);
 
+    /// <summary>Fires the signal each time the source fires, for the lifetime.</summary>
+    public static void FlowInto<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, ISimpleSignal target) =>
+      source.Advise(lifetime, _ => target.Fire(JetBrains.Core.Unit.Instance));
+
     /// <summary>Logs each firing, when tracing.</summary>
     public static void LogFirings<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, JetBrains.Util.ILogger logger) =>
       source.Advise(lifetime, value => logger.Log(JetBrains.Diagnostics.LoggingLevel.TRACE, "Fired: " + value));

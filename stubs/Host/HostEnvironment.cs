@@ -58,7 +58,8 @@ namespace JetBrains.Host
       mySolution = JetBrains.ProjectModel.Solution.Open(path, container);
       container.Register(mySolution);
       Shell.GetComponent<SolutionModel>().OpenSolution(container.Lifetime, mySolution);
-      container.Compose();
+      // as in the IDE, the solution's components are made on the main thread: work they queue there runs after them all
+      Shell.GetComponent<JetBrains.Application.Threading.IShellLocks>().Dispatcher.Invoke("OpenSolution", container.Compose);
       return mySolution;
     }
 

@@ -39,6 +39,16 @@ namespace JetBrains.Lifetimes
 
     public Lifetime OnTermination(IDisposable disposable) => OnTermination(disposable.Dispose);
 
+    public void AddAction(Action action) => OnTermination(action);
+
+    /// <summary>Runs the action if the lifetime is alive.</summary>
+    public ExecuteIfAliveCookie TryExecute(Action action)
+    {
+      if (IsNotAlive) return new ExecuteIfAliveCookie(false);
+      action();
+      return new ExecuteIfAliveCookie(true);
+    }
+
     /// <summary>Canceled when the lifetime ends.</summary>
     public static implicit operator CancellationToken(Lifetime lifetime) => lifetime.Definition.CancellationToken;
 

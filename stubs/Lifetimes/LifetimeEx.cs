@@ -24,7 +24,6 @@ namespace JetBrains.Lifetimes
     public static ExecuteIfAliveCookie UsingExecuteIfAlive(this Lifetime lifetime) => new ExecuteIfAliveCookie(lifetime.IsAlive);
 
     public static void AddDispose(this Lifetime lifetime, IDisposable disposable) => lifetime.OnTermination(disposable);
-    public static void AddAction(this Lifetime lifetime, Action action) => lifetime.OnTermination(action);
 
     /// <summary>Runs the opening now and the closing when the lifetime ends.</summary>
     public static void AddBracket(this Lifetime lifetime, Action opening, Action closing)

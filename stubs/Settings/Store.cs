@@ -28,7 +28,7 @@ namespace JetBrains.Application.Settings
       ToApplicationWide = toApplicationWide;
     }
 
-    internal IDataContext From { get; }
+    public IDataContext From { get; }
     internal bool ToApplicationWide { get; }
 
     public static ContextRange ApplicationWide { get; } = new ContextRange(null, true);

@@ -78,8 +78,6 @@ namespace JetBrains.Util
       return min;
     }
 
-    public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
-
     public static IList<T> AsList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
 
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
@@ -113,6 +111,16 @@ namespace JetBrains.Util
   }
 
   /// <summary>A key maps to a set of values.</summary>
+  public static class EnumerableExJet
+  {
+    public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+  }
+
+  public static class EmptyAction<T>
+  {
+    public static readonly Action<T> Instance = _ => { };
+  }
+
   public class JetHashSet<T> : HashSet<T>
   {
     public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
@@ -138,22 +146,39 @@ namespace JetBrains.Util
 
     public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
     public void Clear() => myMap.Clear();
+    public ICollection<TValue> Values => myMap.Values.SelectMany(values => values).ToList();
+    public void RemoveKey(TKey key) => myMap.Remove(key);
+
+    public void Remove(TKey key, TValue value)
+    {
+      if (myMap.TryGetValue(key, out var values) && values.Remove(value) && values.Count == 0) myMap.Remove(key);
+    }
   }
 
   /// <summary>Keys are held weakly: an entry goes away with its key.</summary>
-  public class WeakToStrongDictionary<TKey, TValue> where TKey : class where TValue : class
+  public class WeakToStrongDictionary<TKey, TValue> where TKey : class
   {
-    private readonly ConditionalWeakTable<TKey, TValue> myTable = new ConditionalWeakTable<TKey, TValue>();
+    private readonly ConditionalWeakTable<TKey, Box> myTable = new ConditionalWeakTable<TKey, Box>();
 
-    public bool TryGetValue(TKey key, out TValue value) => myTable.TryGetValue(key, out value);
+    public bool TryGetValue(TKey key, out TValue value)
+    {
+      var found = myTable.TryGetValue(key, out var box);
+      value = found ? box.Value : default;
+      return found;
+    }
 
     public TValue this[TKey key]
     {
       set
       {
         myTable.Remove(key);
-        myTable.Add(key, value);
+        myTable.Add(key, new Box { Value = value });
       }
+    }
+
+    private sealed class Box
+    {
+      public TValue Value;
     }
 
     public bool Remove(TKey key) => myTable.Remove(key);

@@ -42,6 +42,7 @@ namespace JetBrains.Util
     }
 
     public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
+    public static string Join(this IEnumerable<string> items) => string.Join(", ", items);
     public static string[] SplitByNewLine(this string text) => text.Split(new[] { "\r\n", "\n", "\r" }, System.StringSplitOptions.None);
     public static string ToHexString(this byte[] bytes) => string.Concat(bytes.Select(b => b.ToString("X2")));
 

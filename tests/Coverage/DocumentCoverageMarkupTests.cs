@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using JetBrains.DocumentManagers;
 using JetBrains.DocumentModel;
 using JetBrains.Lifetimes;
+using JetBrains.ProjectModel;
+using JetBrains.velriRo.Workspace;
 using JetBrains.Util;
 using JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface;
 using JetBrains.velriRo.Ide.Core.Highlighting.Model.Interface;
@@ -16,15 +18,15 @@ namespace Tests.Coverage
   public class DocumentCoverageMarkupTests
   {
     /// <summary>The document of a file of the sample, and its markup once the coverage of the snapshot shown is in.</summary>
-    internal static async Task<(IDocument Document, IDocumentCoverageMarkup Markup)> MarkupOf(CoverageWorkspaceHost host, string fileName, Lifetime lifetime)
+    internal static async Task<(IDocument Document, IDocumentCoverageMarkup Markup)> MarkupOf(ISolution solution, IWorkspace workspace, string fileName, Lifetime lifetime)
     {
-      var file = host.Solution.GetAllProjects().SelectMany(p => p.GetAllProjectFiles()).Single(f => f.Location.Name == fileName);
-      var document = host.Solution.GetComponent<DocumentManager>().TryGetDocument(file);
-      var markup = host.Solution.GetComponent<IDocumentCoverageMarkupProvider>().TryGetOrCreateCoverageMarkup(document, lifetime);
+      var file = solution.GetAllProjects().SelectMany(p => p.GetAllProjectFiles()).Single(f => f.Location.Name == fileName);
+      var document = solution.GetComponent<DocumentManager>().TryGetDocument(file);
+      var markup = solution.GetComponent<IDocumentCoverageMarkupProvider>().TryGetOrCreateCoverageMarkup(document, lifetime);
       var ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
       markup.CoverageChanged.Advise(lifetime, _ => { if (markup.GetCoverageOver(new TextRange(0, document.Buffer.Length)).Any()) ready.TrySetResult(true); });
       // the user turns the coverage highlighting on for the snapshot
-      host.Workspace.SnapshotContainer.Value.GetComponent<ISnapshotHighlightingState>().HighlightingEnabled.Value = true;
+      workspace.SnapshotContainer.Value.GetComponent<ISnapshotHighlightingState>().HighlightingEnabled.Value = true;
       await ready.Task.WaitAsync(TimeSpan.FromMinutes(1));
       return (document, markup);
     }
@@ -44,7 +46,7 @@ namespace Tests.Coverage
       using var host = new CoverageWorkspaceHost();
       host.OpenCoveredSnapshot();
       using var lifetime = new LifetimeDefinition();
-      var (document, markup) = await MarkupOf(host, "Calculator.cs", lifetime.Lifetime);
+      var (document, markup) = await MarkupOf(host.Solution, host.Workspace, "Calculator.cs", lifetime.Lifetime);
 
       var statements = Statements(document, markup);
       Assert.Contains(("return a + b;", StatementRangeStatus.Normal, true), statements);

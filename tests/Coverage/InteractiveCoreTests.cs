@@ -141,12 +141,14 @@ namespace Tests.Coverage
 
       var changed = 0;
       accessor.FilterSettingsChanged.Advise(Lifetime.Eternal, _ => changed++);
-      accessor.AddExcludeCoverageFilters(new[] { new CoverageFilter("App", "*", "Sample.Greeter", "*") });
+      host.Host.Shell.GetComponent<ISettingsStore>().BindToContextTransient(ContextRange.ApplicationWide)
+        .SetIndexedValue(FilteringSettings.IncludeCoverageFiltersExpression, "App;*;*;*", true);
       Assert.True(changed > 0);
+      accessor.AddExcludeCoverageFilters(new[] { new CoverageFilter("App", "*", "Sample.Greeter", "*") }); // the solution's
 
       var provider = host.Host.Shell.GetComponent<ICoverApplicationFiltersProvider>();
       var filters = provider.GetCoverageFilters();
-      Assert.Equal(new[] { "*" }, filters.IncludeFilters.Select(f => f.ModuleMask));
+      Assert.Equal(new[] { "App" }, filters.IncludeFilters.Select(f => f.ModuleMask));
       Assert.Contains(filters.ExcludeFilters, f => f.ModuleMask == "System.*");
       Assert.Contains(filters.ExcludeFilters, f => f.ClassMask == "Sample.Greeter");
 

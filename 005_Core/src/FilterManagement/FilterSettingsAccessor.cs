@@ -24,13 +24,15 @@ namespace JetBrains.velriRo.Interactive.Core.FilterManagement.Model
     public FilterSettingsAccessor(Lifetime lifetime, ISettingsStore settingsStore)
     {
       mySettingsStore = settingsStore;
-      myContextBoundSettingsStore = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
+      // read in the context of the moment (the solution's, once one is open); changes are told of the application-wide layers
+      myContextBoundSettingsStore = settingsStore.BindToContextLive(lifetime, ContextRange.Smart(new CurrentContext(this)));
       myIncludeCoverageFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.IncludeCoverageFiltersExpression);
       myExcludeCoverageFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.ExcludeCoverageFiltersExpression);
       myExcludeAttributeFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.ExcludeAttributeFiltersExpression);
       var filterSettingsChanged = new SimpleSignal(lifetime, "FilterSettingsAccessor.FilterSettingsChanged");
+      var applicationWideSettingsStore = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
       foreach (var entry in new[] { myIncludeCoverageFiltersSettingsEntry, myExcludeCoverageFiltersSettingsEntry, myExcludeAttributeFiltersSettingsEntry })
-        myContextBoundSettingsStore.AdviseChange(lifetime, entry, () => filterSettingsChanged.Fire(JetBrains.Core.Unit.Instance));
+        applicationWideSettingsStore.AdviseChange(lifetime, entry, () => filterSettingsChanged.Fire(JetBrains.Core.Unit.Instance));
       FilterSettingsChanged = filterSettingsChanged;
     }
 
@@ -77,5 +79,13 @@ namespace JetBrains.velriRo.Interactive.Core.FilterManagement.Model
     }
 
     protected virtual ContextRange GetContextRange() => ContextRange.ApplicationWide;
+
+    /// <summary>The data of the context range this accessor's filters are in when asked.</summary>
+    private sealed class CurrentContext : JetBrains.Application.DataContext.IDataContext
+    {
+      private readonly FilterSettingsAccessor myAccessor;
+      public CurrentContext(FilterSettingsAccessor accessor) { myAccessor = accessor; }
+      public T GetData<T>(JetBrains.Application.DataContext.DataConstant<T> constant) where T : class => myAccessor.GetContextRange().From?.GetData(constant);
+    }
   }
 }

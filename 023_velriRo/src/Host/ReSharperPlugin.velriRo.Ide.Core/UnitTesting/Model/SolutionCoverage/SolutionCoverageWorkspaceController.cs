@@ -152,7 +152,7 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.SolutionCoverage
 
             myWorkspaceBindingLifetimeDefinition?.Terminate();
             Task task = myWorkspaceBindingTask;
-            ITaskHostEx2.AttachedToParent(task);
+            task.AttachToParentWithExceptionPropagation();
             return;
           }
 

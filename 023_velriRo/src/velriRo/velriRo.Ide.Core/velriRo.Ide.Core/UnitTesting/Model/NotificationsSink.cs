@@ -16,14 +16,14 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model
   {
     private readonly IThreading myThreading;
     private readonly IDictionary<Pair<NotificationType, string>, int> myGroupedNotificationsCounters;
-    private readonly StandardPreconditions.ReadonlyToken myReadonlyToken;
+    private readonly DataFlow.StandardPreconditions.ReadonlyToken myReadonlyToken;
     private readonly ListEvents<Pair<NotificationType, string>> myNotifications;
 
     public NotificationsSink(Lifetime lifetime, IThreading threading)
     {
       myThreading = threading;
 
-      myReadonlyToken = new StandardPreconditions.ReadonlyToken("NotificationsSink.ReadonlyToken");
+      myReadonlyToken = new DataFlow.StandardPreconditions.ReadonlyToken("NotificationsSink.ReadonlyToken");
       myGroupedNotificationsCounters = new Dictionary<Pair<NotificationType, string>, int>();
       myNotifications =
         new ListEvents<Pair<NotificationType, string>>(lifetime, "NotificationsSink.Notifications").EnsureReadonly(myReadonlyToken);

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using JetBrains.Application.changes;
-using JetBrains.Application.PerformanceMonitoring;
-using JetBrains.Application.PerformanceMonitoring.Events;
 using JetBrains.Application.Threading;
 using JetBrains.DataFlow;
-using JetBrains.velriRo.DataAccess.Snapshots.CumulativeUpdateResults;
 using JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider.LaunchStages.Build;
 using JetBrains.velriRo.Ide.Core.UnitTesting.Model.HostProvider;
 using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
@@ -21,7 +18,6 @@ using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Features.SolutionBuilders;
 using JetBrains.ProjectModel.Tasks;
 using JetBrains.Util;
-using JetBrains.Util.NotificationStage;
 using JetBrains.velriRo.ClientCore.Workspaces.Model.Interface;
 
 namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.SolutionCoverage

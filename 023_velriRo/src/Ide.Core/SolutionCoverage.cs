@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using JetBrains.DataFlow;
+using JetBrains.DocumentModel;
+using JetBrains.Lifetimes;
+using JetBrains.ReSharper.UnitTestFramework.Session;
+using JetBrains.Util;
+using JetBrains.velriRo.ClientCore.Workspaces.Model.Interface;
+using JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.StatementRangesBuilders;
+using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface;
+using JetBrains.velriRo.Workspace;
+using JetBrains.velriRo.Workspace.Contract.DocumentsMarkup;
+
+namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface
+{
+  public enum NotificationType { Operation, Error, Warning }
+
+  /// <summary>What the coverage tool tells the user while it works: operations going on, errors, warnings.</summary>
+  public interface INotificationsSink
+  {
+    IReadonlyListEvents<Pair<NotificationType, string>> Notifications { get; }
+    void AddOperationNotification(string operationName, Task operationTask);
+    void AddOperationNotification(string operationName, Lifetime operationLifetime);
+    IDisposable AddOperationNotification(string operationName);
+    void AddErrorNotification(string message);
+    void AddErrorNotification(string message, Lifetime lifetime);
+    void AddWarningNotification(string message);
+    void AddWarningNotification(string message, Lifetime lifetime);
+    void ClearErrorsAndWarnings();
+  }
+
+  public interface IUnitTestSessionNotificationSinksRegistry
+  {
+    INotificationsSink GetOrCreateNotificationsSink(IUnitTestSession session);
+  }
+}
+
+namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage
+{
+  /// <summary>The solution's own workspace, where the coverage of all tests covered adds up.</summary>
+  public interface ISolutionCoverageWorkspaceController
+  {
+    Task BindToWorkspaceAsync(IWorkspaceFactory workspaceFactory);
+    ISignal<IWorkspace> BoundToWorkspace { get; }
+    bool TryExecuteWithWorkspace(Action<IWorkspace> action);
+    Task CloseWorkspaceAsync();
+  }
+
+  public interface ISolutionCoverageNotificationsSink : INotificationsSink { }
+
+  public interface ISolutionCoverageThreading
+  {
+    /// <summary>Runs the changes of the cumulative snapshot one at a time.</summary>
+    System.Threading.Tasks.TaskScheduler CumulativeSnapshotTasksScheduler { get; }
+  }
+
+  public interface ISolutionCoverageEvents
+  {
+    ISimpleSignal CoverageStarted { get; }
+  }
+
+  public interface ISolutionCoverageDataLocationProvider
+  {
+    /// <summary>Where the solution's cumulative coverage is kept.</summary>
+    FileSystemPath GetDirectory();
+  }
+
+  public interface ISolutionCoverageSnapshotAssembliesSynchronizer
+  {
+    /// <summary>Fires when the assemblies of rebuilt projects have been taken into the snapshot.</summary>
+    ISignal<AssembliesSynchronizedEventArgs> RebuiltAssembliesSynchronized { get; }
+  }
+}
+
+namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.StatementRangesBuilders.SolutionCoverage
+{
+  /// <summary>The edits of documents since their coverage was measured, so that their statements' ranges follow them.</summary>
+  public interface ISolutionCoverageDocumentChangesTracker
+  {
+    IProperty<bool> IsTracking { get; }
+    void StartTracking(Lifetime trackingLifetime);
+    ISignal<IDocument> DocumentChanged { get; }
+    bool HasChanges(IDocument document, int fromModificationStamp);
+    IReadOnlyList<DocumentChangeInfo> GetChanges(IDocument document, int fromModificationStamp);
+    bool TryGetDocumentInfoByChecksum(IDocument document, DocumentChecksum checksum, out int? modificationStamp, out DocumentLineInfo[] linesInfo);
+    bool TryGetLastSavedState(IDocument document, out int? modificationStamp, out DocumentLineInfo[] linesInfo);
+    IEnumerable<Pair<IDocument, int>> GetChangesHistoryLengthBeforeLastSave();
+    void ForgetOldChanges(IEnumerable<Pair<IDocument, int>> changesHistoryLengthToForget);
+  }
+}
