@@ -7,6 +7,7 @@ using System.Reflection;
 using JetBrains.Lifetimes;
 using JetBrains.ReSharper.TestRunner.Abstractions;
 using JetBrains.ReSharper.TestRunner.Abstractions.Objects;
+using JetBrains.ReSharper.TestRunner.Adapters.UWP.Tasks;
 using JetBrains.ReSharper.TestRunner.Implementation;
 using Xunit;
 using static Tests.TestRunner.DataCollectorTests;
@@ -16,15 +17,10 @@ namespace Tests.TestRunner
   /// <summary>The IDE's side of the test runner (010) under Mono, discovering and running tests with the UWP adapter (024).</summary>
   public sealed class TestRunnerTests : IDisposable
   {
-    private const string AppSource = @"namespace Microsoft.VisualStudio.TestTools.UnitTesting
-{
-  public class TestClassAttribute : System.Attribute { }
-  public class TestMethodAttribute : System.Attribute { }
-}
-namespace App
+    private const string AppSource = @"namespace App
 {
   using Microsoft.VisualStudio.TestTools.UnitTesting;
-  [TestClass] public class CalculatorTests { [TestMethod] public void Adds() { } [TestMethod] public void Subtracts() { } public void Helper() { } }
+  [TestClass] public class CalculatorTests { [TestMethod] public void Adds() { } [TestMethod] public void Subtracts() { Assert.AreEqual(0, 2 - 1); } public void Helper() { } }
 }";
 
     private readonly LifetimeDefinition myIde = new LifetimeDefinition();
@@ -32,13 +28,14 @@ namespace App
     private readonly TestRunnerServer myServer;
     private readonly string myFolder = Directory.CreateTempSubdirectory("testrunner-").FullName;
     private readonly Process myRunner;
+    private Process myHost;
 
     public TestRunnerTests()
     {
       myServer = new TestRunnerServer(myIde.Lifetime, message =>
       {
         myMessages.Add(message);
-        return null;
+        return message is UwpProcessStartRequest start ? new UwpProcessStartResult { ProcessId = StartHost(start).Id } : null;
       });
       myRunner = StartUnderMono(Program("TestRunner32", "ReSharperTestRunner32.exe"), "--port", myServer.Port.ToString(), "--runId", "run1");
     }
@@ -46,12 +43,21 @@ namespace App
     private static string VisualStudioDirectory => typeof(TestRunnerTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
       .Single(attribute => attribute.Key == "VisualStudioDirectory").Value;
 
-    private T Next<T>(Func<T, bool> condition = null) where T : IMessage
+    /// <summary>The IDE starts the test host that the UWP adapter asks for.</summary>
+    private Process StartHost(UwpProcessStartRequest request)
+    {
+      var start = new ProcessStartInfo(request.FileName, request.Arguments)
+        { WorkingDirectory = request.WorkingDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
+      foreach (var variable in request.EnvironmentVariables) start.Environment[variable.Key] = variable.Value;
+      return myHost = Process.Start(start);
+    }
+
+    private T Next<T>() where T : IMessage
     {
       while (true)
       {
         Assert.True(myMessages.TryTake(out var message, ourTimeout), "no " + typeof(T).Name);
-        if (message is T found && (condition == null || condition(found))) return found;
+        if (message is T found) return found;
       }
     }
 
@@ -65,12 +71,13 @@ namespace App
     private T Request<T>(string visualStudioDirectory) where T : TestRequest, new()
     {
       File.WriteAllText(Path.Combine(myFolder, "App.cs"), AppSource);
-      using (var compiler = Start("mcs", "-target:library", $"-out:{myFolder}/App.dll", $"{myFolder}/App.cs"))
+      using (var compiler = Start("mcs", "-target:library", $"-out:{myFolder}/App.dll", $"{myFolder}/App.cs",
+               $"-r:{VisualStudioDirectory}/Extensions/TestPlatform/Microsoft.VisualStudio.QualityTools.UnitTestFramework.dll"))
         AssertExits(compiler, 0);
       var request = new T
       {
         Container = new TestContainer { Location = Path.Combine(myFolder, "App.dll") },
-        RunSettings = "<RunSettings />",
+        RunSettings = "<RunSettings><RunConfiguration /></RunSettings>",
         Loader = new CustomLoader
         {
           Assembly = Program("UwpAdapter", "JetBrains.ReSharper.TestRunner.Adapters.UWP.dll"),
@@ -88,14 +95,18 @@ namespace App
       Assert.Null(Answer(Request<TestDiscoveryRequest>(VisualStudioDirectory)));
       Assert.Equal(new[] { "App.CalculatorTests.Adds", "App.CalculatorTests.Subtracts" }, Next<TestsDiscoveredMessage>().Tasks.Select(task => task.TestId));
 
-      // the run goes through the Visual Studio test platform's request manager, on the app's recipe
+      // the run goes through the Visual Studio test platform's request manager, on the app's recipe; the IDE starts its test host
       var run = Request<TestRunRequest>(VisualStudioDirectory);
       run.Selection = new[] { new RemoteTask { TestId = "App.CalculatorTests.Adds" } };
-      File.WriteAllText(Path.Combine(myFolder, "App.build.appxrecipe"),
-        "<Project><ItemGroup><AppXManifest><PackagePath>App.dll</PackagePath></AppXManifest></ItemGroup></Project>");
+      File.WriteAllText(Path.Combine(myFolder, "App.build.appxrecipe"), "<Project><ItemGroup><AppXManifest Include=\"AppxManifest.xml\" /></ItemGroup></Project>");
+      File.WriteAllText(Path.Combine(myFolder, "AppxManifest.xml"), "<Package><Applications><Application Executable=\"App.dll\" /></Applications></Package>");
       Assert.Null(Answer(run));
-      Next<LogMessage>(log => log.Text == "Execution started");
-      Next<LogMessage>(log => log.Text == "Execution completed");
+      Assert.Equal(2, Next<TestsDiscoveredMessage>().Tasks.Length);
+      Assert.Contains("testhost.x86.exe", Next<UwpProcessStartRequest>().Arguments);
+      var results = new[] { Next<TestFinishedMessage>(), Next<TestFinishedMessage>() }.ToDictionary(result => result.Task.TestId);
+      Assert.Equal("Passed", results["App.CalculatorTests.Adds"].Outcome);
+      Assert.Equal("Assert.AreEqual failed. Expected:<0>. Actual:<1>. ", results["App.CalculatorTests.Subtracts"].Message);
+      AssertExits(myHost, 0);
 
       myIde.Terminate();
       AssertExits(myRunner, 0);
