@@ -62,6 +62,7 @@ namespace JetBrains.Application.Threading
 
     public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
       threading.ExecuteOrQueue(lifetime, name, action);
+
   }
 }
 

@@ -37,6 +37,25 @@ namespace JetBrains.Util
       foreach (var item in items) action(item);
     }
 
+    /// <summary>The key's value, or the default value given if the key is not there.</summary>
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+
+    /// <summary>The value under the key, or the default value.</summary>
+    public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default;
+
+    /// <summary>The first key whose value equals the given one, or the default key.</summary>
+    public static TKey FindKey<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TValue value) =>
+      dictionary.FirstOrDefault(entry => EqualityComparer<TValue>.Default.Equals(entry.Value, value)).Key;
+
+    /// <summary>The same items, in any order.</summary>
+    public static bool IsEquivalentTo<T>(this ICollection<T> items, ICollection<T> others) =>
+      items.Count == others.Count && items.All(others.Contains) && others.All(items.Contains);
+
+    /// <summary>The same items in the same order.</summary>
+    public static bool EqualEnumerables<T>(this IEnumerable<T> items, IEnumerable<T> others) => items.SequenceEqual(others);
+
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
     {
       if (dictionary.TryGetValue(key, out var existing)) return existing;
@@ -65,6 +84,13 @@ namespace JetBrains.Util
     /// <summary>The items but nulls (every caller imports JetBrains.Util).</summary>
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
+    public static T? FirstOrNull<T>(this IEnumerable<T> items, Func<T, bool> predicate) where T : struct
+    {
+      foreach (var item in items)
+        if (predicate(item)) return item;
+      return null;
+    }
+
 
     public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
       items.Select(selector).Where(item => item != null);
@@ -176,6 +202,25 @@ namespace JetBrains.Util
     public int NearestIndexNotAboveTargetOrFirst => Math.Max(myNotAbove, 0);
     /// <summary>The first index whose key is not below the target, or the count.</summary>
     public int NearestIndexNotBelowTargetOrCount => myNotBelow;
+  }
+
+  public static class BinarySearchUtil
+  {
+    /// <summary>The index of the item the comparer gives 0 for, or -(where it would go + 1); the comparer tells how the
+    /// target compares with an item of the list (below 0: the target goes after it).</summary>
+    public static int BinarySearch<T>(IList<T> list, Func<T, int> comparer)
+    {
+      int low = 0, high = list.Count - 1;
+      while (low <= high)
+      {
+        var middle = (low + high) / 2;
+        var comparison = comparer(list[middle]);
+        if (comparison == 0) return middle;
+        if (comparison > 0) low = middle + 1;
+        else high = middle - 1;
+      }
+      return -(low + 1);
+    }
   }
 
   public static class BinarySearchEx

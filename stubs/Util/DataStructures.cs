@@ -7,17 +7,77 @@ namespace JetBrains.Util.DataStructures
 {
   public class ChunkList<T> : IList<T>
   {
-    private readonly List<T> myItems;
+    private T[] myItems;
 
-    public ChunkList(int capacity) { myItems = new List<T>(capacity); }
-    public ChunkList(bool autoTrim) { myItems = new List<T>(); }
+    public ChunkList(int capacity) { myItems = new T[Math.Max(capacity, 1)]; }
+    public ChunkList(bool autoTrim) : this(4) { }
 
     /// <returns>the index of the item</returns>
     public int Add(T item)
     {
-      myItems.Add(item);
-      return myItems.Count - 1;
+      if (Count == myItems.Length) Array.Resize(ref myItems, Count * 2);
+      myItems[Count] = item;
+      return Count++;
     }
+
+    public T this[int index]
+    {
+      get => GetByRef(index);
+      set => GetByRef(index) = value;
+    }
+
+    public int Count { get; private set; }
+
+    public ref T GetByRef(int index)
+    {
+      if ((uint) index >= (uint) Count) throw new ArgumentOutOfRangeException(nameof(index));
+      return ref myItems[index];
+    }
+
+    public bool IsReadOnly => false;
+    void ICollection<T>.Add(T item) => Add(item);
+    public void Clear() => Count = 0;
+    public bool Contains(T item) => IndexOf(item) >= 0;
+    public void CopyTo(T[] array, int arrayIndex) => Array.Copy(myItems, 0, array, arrayIndex, Count);
+    public int IndexOf(T item) => Array.IndexOf(myItems, item, 0, Count);
+
+    public void Insert(int index, T item)
+    {
+      Add(item);
+      Array.Copy(myItems, index, myItems, index + 1, Count - 1 - index);
+      myItems[index] = item;
+    }
+
+    public void RemoveAt(int index)
+    {
+      Array.Copy(myItems, index + 1, myItems, index, Count - 1 - index);
+      Count--;
+    }
+
+    public bool Remove(T item)
+    {
+      var index = IndexOf(item);
+      if (index >= 0) RemoveAt(index);
+      return index >= 0;
+    }
+
+    public IEnumerator<T> GetEnumerator()
+    {
+      for (var i = 0; i < Count; i++) yield return myItems[i];
+    }
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+  }
+
+  /// <summary>An array of a fixed length, kept in chunks; here one array.</summary>
+  public class ChunkArray<T> : IEnumerable<T>
+  {
+    private T[] myItems;
+
+    public ChunkArray(int length) { myItems = new T[length]; }
+
+    public int Length => myItems.Length;
+    public int Count => myItems.Length;
 
     public T this[int index]
     {
@@ -25,18 +85,31 @@ namespace JetBrains.Util.DataStructures
       set => myItems[index] = value;
     }
 
-    public int Count => myItems.Count;
-    public bool IsReadOnly => false;
-    void ICollection<T>.Add(T item) => myItems.Add(item);
-    public void Clear() => myItems.Clear();
-    public bool Contains(T item) => myItems.Contains(item);
-    public void CopyTo(T[] array, int arrayIndex) => myItems.CopyTo(array, arrayIndex);
-    public bool Remove(T item) => myItems.Remove(item);
-    public int IndexOf(T item) => myItems.IndexOf(item);
-    public void Insert(int index, T item) => myItems.Insert(index, item);
-    public void RemoveAt(int index) => myItems.RemoveAt(index);
-    public IEnumerator<T> GetEnumerator() => myItems.GetEnumerator();
+    public ref T GetByRef(int index) => ref myItems[index];
+
+    public void Fill(T value)
+    {
+      for (var i = 0; i < myItems.Length; i++) myItems[i] = value;
+    }
+
+    public static void Resize(ref ChunkArray<T> array, int length) => Array.Resize(ref array.myItems, length);
+
+    public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>) myItems).GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+  }
+
+  public static class PrimeFinder
+  {
+    /// <summary>The least prime not below the number.</summary>
+    public static int NextPrime(int number)
+    {
+      for (var candidate = Math.Max(number, 2);; candidate++)
+      {
+        var prime = true;
+        for (var divisor = 2; prime && (long) divisor * divisor <= candidate; divisor++) prime = candidate % divisor != 0;
+        if (prime) return candidate;
+      }
+    }
   }
 
   /// <summary>A hash map kept in chunks, for many entries; here a dictionary.</summary>
@@ -64,6 +137,11 @@ namespace JetBrains.Util.dataStructures
 
 namespace JetBrains.Util
 {
+  public static class Sizeof
+  {
+    public static int Type<T>() where T : struct => System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
+  }
+
   public sealed class Key<T>
   {
     public Key(string name) { Name = name; }
