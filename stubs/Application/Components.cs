@@ -84,9 +84,12 @@ namespace JetBrains.Application.Components
       return true;
     }
 
-    /// <summary>The zones of the platform stand-in: the host's own environment.</summary>
+    /// <summary>The zones of the platform stand-in: the host's own environment (the Windows zone on Windows, the internal
+    /// zone in internal mode).</summary>
     public static IEnumerable<Type> PlatformZones =>
-      typeof(IZone).Assembly.GetTypes().Where(type => type.IsInterface && type.IsDefined(typeof(ZoneDefinitionAttribute), false));
+      typeof(IZone).Assembly.GetTypes().Where(type => type.IsInterface && type.IsDefined(typeof(ZoneDefinitionAttribute), false))
+        .Where(type => type != typeof(IWindowsNtHostZone) || JetBrains.Util.PlatformUtil.IsRunningUnderWindows)
+        .Where(type => type != typeof(IInternalVisibilityZone) || new JetBrains.Application.Environment.RunsProducts.ProductConfigurations().IsInternal);
 
     public IReadOnlyCollection<Type> ActiveZones => myActiveZones;
 
@@ -108,6 +111,12 @@ namespace JetBrains.Application.Components
   public interface IComponentContainer
   {
     T GetComponent<T>();
+    object TryResolve(Type type);
+  }
+
+  public static class ComponentContainerEx
+  {
+    public static T TryGetComponent<T>(this IComponentContainer container) where T : class => (T) container.TryResolve(typeof(T));
   }
 
   /// <summary>Creates the components of one level by constructor injection and ends them with its lifetime.</summary>

@@ -27,6 +27,7 @@ namespace JetBrains.Util
 
   public static class ILoggerEx
   {
+
     public static bool IsTraceEnabled(this ILogger logger) => logger.IsEnabled(LoggingLevel.TRACE);
     public static void Trace(this ILogger logger, string message) => logger.Log(LoggingLevel.TRACE, message);
     public static void Trace(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.TRACE, string.Format(format, args));
@@ -354,5 +355,25 @@ namespace JetBrains.Util.Logging
   {
     /// <summary>Logs the exception as a warning: the user is not told.</summary>
     public static void LogExceptionSilently(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.WARN, exception.Message, exception);
+  }
+}
+
+namespace JetBrains.Util.Logging
+{
+  public static class LoggerStructuredEx
+  {
+    /// <summary>Logs, as a trace, how long the work until the cookie's disposal took.</summary>
+    public static IDisposable PerformanceCookie(ILogger logger, string name)
+    {
+      var watch = Stopwatch.StartNew();
+      return new Cookie(() => logger.Trace()?.Log(name + " took " + watch.ElapsedMilliseconds + " ms"));
+    }
+
+    private sealed class Cookie : IDisposable
+    {
+      private readonly Action myOnDispose;
+      public Cookie(Action onDispose) { myOnDispose = onDispose; }
+      public void Dispose() => myOnDispose();
+    }
   }
 }
