@@ -84,9 +84,12 @@ namespace JetBrains.Application.Components
       return true;
     }
 
-    /// <summary>The zones of the platform stand-in: the host's own environment.</summary>
+    /// <summary>The zones of the platform stand-in: the host's own environment (the Windows zone on Windows, the internal
+    /// zone in internal mode).</summary>
     public static IEnumerable<Type> PlatformZones =>
-      typeof(IZone).Assembly.GetTypes().Where(type => type.IsInterface && type.IsDefined(typeof(ZoneDefinitionAttribute), false));
+      typeof(IZone).Assembly.GetTypes().Where(type => type.IsInterface && type.IsDefined(typeof(ZoneDefinitionAttribute), false))
+        .Where(type => type != typeof(IWindowsNtHostZone) || JetBrains.Util.PlatformUtil.IsRunningUnderWindows)
+        .Where(type => type != typeof(IInternalVisibilityZone) || new JetBrains.Application.Environment.RunsProducts.ProductConfigurations().IsInternal);
 
     public IReadOnlyCollection<Type> ActiveZones => myActiveZones;
 
@@ -105,8 +108,19 @@ namespace JetBrains.Application.Components
       type.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == genericInterface).Select(i => i.GetGenericArguments()[0]);
   }
 
+  public interface IComponentContainer
+  {
+    T GetComponent<T>();
+    object TryResolve(Type type);
+  }
+
+  public static class ComponentContainerEx
+  {
+    public static T TryGetComponent<T>(this IComponentContainer container) where T : class => (T) container.TryResolve(typeof(T));
+  }
+
   /// <summary>Creates the components of one level by constructor injection and ends them with its lifetime.</summary>
-  public sealed class ComponentContainer : IDisposable
+  public sealed class ComponentContainer : IComponentContainer, IDisposable
   {
     private readonly ComponentContainer myParent;
     private readonly LifetimeDefinition myLifetimeDefinition;
@@ -139,11 +153,12 @@ namespace JetBrains.Application.Components
       foreach (var type in myTypes) GetOrCreate(type);
     }
 
-    public T GetComponent<T>() where T : class =>
-      (T) TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`");
+    public T GetComponent<T>() =>
+      (T) (TryResolve(typeof(T)) ?? throw new InvalidOperationException($"No component of type {typeof(T).FullName} in `{myLifetimeDefinition.Id}`"));
 
     public object TryResolve(Type type)
     {
+      if (type == typeof(IComponentContainer)) return this;
       var candidates = myInstances.Keys.Concat(myTypes).Distinct().Where(type.IsAssignableFrom).ToList();
       if (candidates.Count > 1)
         throw new InvalidOperationException($"Several components serve {type.FullName}: {string.Join(", ", candidates.Select(c => c.FullName))}");

@@ -46,7 +46,7 @@ namespace JetBrains.Application.Threading
     public static IDisposable UsingReadLock(this IThreading threading) => null;
 
     /// <summary>An event whose firings within the interval are grouped into one, which runs the action on the main thread.</summary>
-    public static GroupingEvent CreateGroupingEvent(this IThreading threading, Lifetime lifetime, string name, TimeSpan interval, Action action) =>
+    public static GroupingEvent CreateGroupingEvent(this IThreading threading, Lifetime lifetime, string name, TimeSpan interval, Action action = null) =>
       new GroupingEvent(lifetime, name, interval, threading.Dispatcher, action);
 
     /// <summary>Runs the action now on the main thread, else queues it there; nothing runs once the lifetime has ended.</summary>
@@ -62,6 +62,7 @@ namespace JetBrains.Application.Threading
 
     public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
       threading.ExecuteOrQueue(lifetime, name, action);
+
   }
 }
 
@@ -89,6 +90,8 @@ namespace JetBrains.Application.Threading
 
     public JetBrains.DataFlow.ISimpleSignal Incoming { get; }
     public JetBrains.DataFlow.ISimpleSignal Outgoing { get; }
+
+    public void FireIncoming() => FireIncomingDontProlongate();
 
     /// <summary>Fires <see cref="Outgoing"/> once the interval since the first firing not yet let out has passed.</summary>
     public void FireIncomingDontProlongate()
@@ -154,6 +157,9 @@ namespace JetBrains.Application.Threading.Tasks
     public Task Create(Lifetime lifetime, Action action) => new Task(action, lifetime);
 
     public void Start(Task task) => task.Start(Scheduler);
+
+    /// <summary>Runs the action on the thread pool while the lifetime lasts.</summary>
+    public Task Queue(Lifetime lifetime, Action action) => Task.Run(() => { if (lifetime.IsAlive) action(); });
 
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Collections.Viewable;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
@@ -22,11 +23,15 @@ namespace JetBrains.DataFlow
 
   public sealed class AddRemoveEventArgs<T>
   {
-    public AddRemoveEventArgs(AddRemove action, T value)
+    public AddRemoveEventArgs(AddRemove action, T value, bool isAcknowledging = false)
     {
       Action = action;
       Value = value;
+      IsAcknowledging = isAcknowledging;
     }
+
+    /// <summary>Whether the event only tells a new handler of an item that was there already.</summary>
+    public bool IsAcknowledging { get; }
 
     public AddRemove Action { get; }
     public T Value { get; }
@@ -46,12 +51,30 @@ namespace JetBrains.DataFlow
     ISignal<AddRemoveEventArgs<KeyValuePair<TKey, TValue>>> AddRemove { get; }
   }
 
-  /// <summary>A collection whose changes are told to the handlers of AddRemove, after they are made.</summary>
+  /// <summary>
+  /// A collection whose changes are told to the handlers of AddRemove, after they are made; a handler advised is first
+  /// told of each item there (acknowledging adds).
+  /// </summary>
   public abstract class CollectionEvents<T, TCollection> : IReadonlyCollectionEvents<T> where TCollection : ICollection<T>, new()
   {
     protected readonly TCollection Items = new TCollection();
 
-    public ISignal<AddRemoveEventArgs<T>> AddRemove { get; } = new Signal<AddRemoveEventArgs<T>>("AddRemove");
+    protected CollectionEvents() { AddRemove = new AcknowledgingSignal(this); }
+
+    public ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
+
+    private sealed class AcknowledgingSignal : Signal<AddRemoveEventArgs<T>>, ISignal<AddRemoveEventArgs<T>>
+    {
+      private readonly CollectionEvents<T, TCollection> myOwner;
+      public AcknowledgingSignal(CollectionEvents<T, TCollection> owner) : base("AddRemove") { myOwner = owner; }
+
+      void Collections.Viewable.ISource<AddRemoveEventArgs<T>>.Advise(Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler)
+      {
+        foreach (var item in new List<T>(myOwner.Items))
+          handler(new AddRemoveEventArgs<T>(Collections.Viewable.AddRemove.Add, item, true));
+        Advise(lifetime, handler);
+      }
+    }
 
     /// <summary>Whether an exception of a handler is logged rather than thrown to the one who changed the collection.</summary>
     public bool SuppressItemErrors { get; set; }
@@ -97,7 +120,9 @@ namespace JetBrains.DataFlow
 
   public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }
 
-  public class ListEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>, IReadonlyListEvents<T>
+  public interface IListEvents<T> : ICollectionEvents<T>, IReadonlyListEvents<T> { }
+
+  public class ListEvents<T> : CollectionEvents<T, List<T>>, IListEvents<T>
   {
     public ListEvents(Lifetime lifetime, string id) { }
 
@@ -148,8 +173,14 @@ namespace JetBrains.DataFlow
         else if (itemLifetimes.TryGetValue(args.Value, out var itemLifetime) && itemLifetimes.Remove(args.Value))
           itemLifetime.Terminate();
       });
-      foreach (var item in new List<T>(collection))
-        handler((itemLifetimes[item] = Lifetime.Define(lifetime)).Lifetime, item);
+    }
+
+    /// <summary>How many items the collection holds, kept up to date while the lifetime lasts.</summary>
+    public static IProperty<int> CreateCount<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime)
+    {
+      var count = new Property<int>(lifetime, "Count");
+      collection.AddRemove.Advise(lifetime, args => count.Value += args.Action == AddRemove.Add ? 1 : -1);
+      return count;
     }
 
     /// <summary>As ForEachItem; the handler is called on the thread that changes the collection.</summary>
@@ -159,6 +190,21 @@ namespace JetBrains.DataFlow
     /// <summary>Advises the handler; an exception it throws is logged.</summary>
     public static void AdviseHandleException<T>(this ISignal<T> signal, Lifetime lifetime, Action<T> handler) =>
       signal.Advise(lifetime, value => Logger.Catch(() => handler(value)));
+
+    /// <summary>Keeps the target holding what the function makes of the source's items that pass the filter, while the
+    /// lifetime lasts (the target is cleared when it ends).</summary>
+    public static void FlowInto<TSource, TTarget>(this IReadonlyCollectionEvents<TSource> source, Lifetime lifetime, ICollectionEvents<TTarget> target,
+      Func<TSource, TTarget> convert, Func<TSource, bool> filter)
+    {
+      target.Clear();
+      source.ForEachItem(lifetime, (itemLifetime, item) =>
+      {
+        if (!filter(item)) return;
+        var converted = convert(item);
+        target.Add(converted);
+        itemLifetime.OnTermination(() => target.Remove(converted));
+      });
+    }
 
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       signal.Advise(lifetime, args =>

@@ -141,7 +141,7 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
 
 namespace JetBrains.ProjectModel.Tasks
 {
-  public enum SolutionLoadTaskKinds { Done, AfterDone }
+  public enum SolutionLoadTaskKinds { Done, AfterDone, PrioritizedDone }
 
   public sealed class SolutionLoadTask
   {
@@ -182,8 +182,11 @@ namespace JetBrains.ProjectModel.Tasks
 namespace JetBrains.ProjectModel
 {
   /// <summary>A change of the project model (a project added, its properties or frameworks changed).</summary>
-  public sealed class ProjectModelChange
+  public class ProjectModelChange
   {
+    public virtual void Accept(RecursiveProjectModelChangeDeltaVisitor visitor) => visitor.VisitDelta(this);
+
+    public bool IsRemoved { get; set; }
     public bool IsOpeningSolution { get; set; }
     public bool IsClosingSolution { get; set; }
     public object ProjectModelElement { get; set; }
@@ -192,6 +195,34 @@ namespace JetBrains.ProjectModel
     public bool IsMovedIn { get; set; }
     public bool IsTargetFrameworkChanged { get; set; }
     public List<ProjectModelChange> Children { get; } = new List<ProjectModelChange>();
+  }
+
+  /// <summary>A change of a project or of an item in it.</summary>
+  public sealed class ProjectItemChange : ProjectModelChange
+  {
+    public IProjectElement ProjectItem => ProjectModelElement as IProjectElement;
+
+    public override void Accept(RecursiveProjectModelChangeDeltaVisitor visitor) => visitor.VisitItemDelta(this);
+  }
+
+  public sealed class AssemblyChange : ProjectModelChange { }
+  public sealed class AssemblyFileChange : ProjectModelChange { }
+  public sealed class ProjectSdkReferenceChange : ProjectModelChange { }
+  public sealed class ProjectReferenceChange : ProjectModelChange { }
+
+  /// <summary>Visits a change and the changes below it, each by its kind.</summary>
+  public abstract class RecursiveProjectModelChangeDeltaVisitor
+  {
+    public virtual void VisitDelta(ProjectModelChange change)
+    {
+      foreach (var child in change.Children) child.Accept(this);
+    }
+
+    public virtual void VisitItemDelta(ProjectItemChange change) => VisitDelta(change);
+    public virtual void VisitAssemblyDelta(AssemblyChange assemblyChange) => VisitDelta(assemblyChange);
+    public virtual void VisitAssemblyFileDelta(AssemblyFileChange change) => VisitDelta(change);
+    public virtual void VisitSdkReferenceDelta(ProjectSdkReferenceChange projectSdkReferenceChange) => VisitDelta(projectSdkReferenceChange);
+    public virtual void VisitProjectReferenceDelta(ProjectReferenceChange change) => VisitDelta(change);
   }
 
   public static class RecursiveProjectModelChangeDeltaVisitorEx
@@ -207,6 +238,16 @@ namespace JetBrains.ProjectModel
   {
     public static bool IsValid(this IProject project) => project.ProjectFileLocation.ExistsFile;
     public static bool IsProjectFromUserView(this IProject project) => true;
+
+    /// <summary>The project's file: what identifies it across sessions.</summary>
+    public static string GetPersistentID(this IProjectElement project) => ((IProject) project).ProjectFileLocation.FullPath;
+
+    /// <summary>An SDK-style web project (Microsoft.NET.Sdk.Web).</summary>
+    public static bool IsWebProject(this IProject project) => System.IO.File.ReadAllText(project.ProjectFileLocation.FullPath).Contains("Microsoft.NET.Sdk.Web");
+
+    /// <summary>A classic ASP.NET web application (its project type guid).</summary>
+    public static bool IsWebApplication(this IProject project) =>
+      System.IO.File.ReadAllText(project.ProjectFileLocation.FullPath).IndexOf("349c5851-65df-11da-9384-00065b846f21", StringComparison.OrdinalIgnoreCase) >= 0;
 
     /// <summary>The project's assembly for each framework it builds for.</summary>
     public static IEnumerable<FileSystemPath> GetOutputFilePaths(this IProject project) =>

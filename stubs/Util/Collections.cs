@@ -1,5 +1,6 @@
 // Stand-in for the JetBrains.Util collection helpers the parts call.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -37,6 +38,25 @@ namespace JetBrains.Util
       foreach (var item in items) action(item);
     }
 
+    /// <summary>The key's value, or the default value given if the key is not there.</summary>
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+
+    /// <summary>The value under the key, or the default value.</summary>
+    public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default;
+
+    /// <summary>The first key whose value equals the given one, or the default key.</summary>
+    public static TKey FindKey<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TValue value) =>
+      dictionary.FirstOrDefault(entry => EqualityComparer<TValue>.Default.Equals(entry.Value, value)).Key;
+
+    /// <summary>The same items, in any order.</summary>
+    public static bool IsEquivalentTo<T>(this ICollection<T> items, ICollection<T> others) =>
+      items.Count == others.Count && items.All(others.Contains) && others.All(items.Contains);
+
+    /// <summary>The same items in the same order.</summary>
+    public static bool EqualEnumerables<T>(this IEnumerable<T> items, IEnumerable<T> others) => items.SequenceEqual(others);
+
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
     {
       if (dictionary.TryGetValue(key, out var existing)) return existing;
@@ -62,9 +82,17 @@ namespace JetBrains.Util
   {
     public static bool IsEmpty<T>(this IEnumerable<T> items) => !items.Any();
     public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();
+    public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items) => items ?? Enumerable.Empty<T>();
     /// <summary>The items but nulls (every caller imports JetBrains.Util).</summary>
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
+    public static T? FirstOrNull<T>(this IEnumerable<T> items, Func<T, bool> predicate) where T : struct
+    {
+      foreach (var item in items)
+        if (predicate(item)) return item;
+      return null;
+    }
+
 
     public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
       items.Select(selector).Where(item => item != null);
@@ -203,6 +231,25 @@ namespace JetBrains.Util
     public int NearestIndexNotBelowTargetOrCount => myNotBelow;
   }
 
+  public static class BinarySearchUtil
+  {
+    /// <summary>The index of the item the comparer gives 0 for, or -(where it would go + 1); the comparer tells how the
+    /// target compares with an item of the list (below 0: the target goes after it).</summary>
+    public static int BinarySearch<T>(IList<T> list, Func<T, int> comparer)
+    {
+      int low = 0, high = list.Count - 1;
+      while (low <= high)
+      {
+        var middle = (low + high) / 2;
+        var comparison = comparer(list[middle]);
+        if (comparison == 0) return middle;
+        if (comparison > 0) low = middle + 1;
+        else high = middle - 1;
+      }
+      return -(low + 1);
+    }
+  }
+
   public static class BinarySearchEx
   {
     public static BinarySearchResult BinarySearch<T, TKey>(this IList<T> list, TKey target, Func<T, TKey> key) where TKey : IComparable<TKey>
@@ -255,6 +302,33 @@ namespace JetBrains.Util
     public override bool Equals(object obj) => obj is Pair<TFirst, TSecond> other && Equals(other);
     public override int GetHashCode() => (EqualityComparer<TFirst>.Default.GetHashCode(First) * 397) ^ EqualityComparer<TSecond>.Default.GetHashCode(Second);
     public override string ToString() => "(" + First + ", " + Second + ")";
+  }
+
+  /// <summary>Keys, each with a list of values, in the order the keys came.</summary>
+  public class OneToListMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, IList<TValue>>>
+  {
+    private readonly List<KeyValuePair<TKey, IList<TValue>>> myItems = new List<KeyValuePair<TKey, IList<TValue>>>();
+
+    private IList<TValue> Find(TKey key) => myItems.FirstOrDefault(item => EqualityComparer<TKey>.Default.Equals(item.Key, key)).Value;
+
+    public void Add(TKey key, TValue value) => AddValueRange(key, new[] { value });
+
+    public void AddValueRange(TKey key, IEnumerable<TValue> values)
+    {
+      var list = Find(key);
+      if (list == null) myItems.Add(new KeyValuePair<TKey, IList<TValue>>(key, list = new List<TValue>()));
+      foreach (var value in values) list.Add(value);
+    }
+
+    public IList<TValue> this[TKey key] => Find(key) ?? new List<TValue>();
+
+    public void RemoveKey(TKey key) => myItems.RemoveAll(item => EqualityComparer<TKey>.Default.Equals(item.Key, key));
+
+    public IEnumerable<TKey> Keys => myItems.Select(item => item.Key);
+    public IEnumerable<TValue> Values => myItems.SelectMany(item => item.Value);
+
+    public IEnumerator<KeyValuePair<TKey, IList<TValue>>> GetEnumerator() => myItems.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   public static class Pair

@@ -9,6 +9,7 @@ using JetBrains.Application.Threading;
 using JetBrains.Application.Threading.Tasks;
 using JetBrains.Collections;
 using JetBrains.DataFlow;
+using JetBrains.Diagnostics;
 using JetBrains.DotTrace.Ide.Core.Common.Interfaces;
 using JetBrains.Lifetimes;
 using JetBrains.Profiler.ProfilingSessions;

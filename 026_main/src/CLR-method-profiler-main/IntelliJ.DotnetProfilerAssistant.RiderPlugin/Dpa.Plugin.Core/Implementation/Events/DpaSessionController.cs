@@ -8,6 +8,8 @@ using JetBrains.Common.Util.Tasks;
 using JetBrains.Core;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
+using JetBrains.Util.Logging;
+using Logging = JetBrains.Util.Logging;
 using Microsoft.Win32.SafeHandles;
 
 namespace DPA.Plugin.Implementation.Events
