@@ -86,6 +86,14 @@ namespace JetBrains.velriRo.Shared.Tasks
 
   public static class TaskExtensions
   {
+    /// <summary>Runs the function after the task; when the task fails, the result fails with it.</summary>
+    public static Task<T> ContinueWithExceptionPropagation<T>(this Task task, Func<T> next, System.Threading.CancellationToken cancellationToken, TaskScheduler scheduler) =>
+      task.ContinueWith(t =>
+      {
+        t.GetAwaiter().GetResult();
+        return next();
+      }, cancellationToken, TaskContinuationOptions.None, scheduler);
+
     public static void LogOnFaulted(this Task task, ILogger logger, bool erase = false) =>
       task.ContinueWith(t => logger.LogAggregatedException(t.Exception, erase), TaskContinuationOptions.OnlyOnFaulted);
   }

@@ -77,6 +77,21 @@ namespace JetBrains.Util
       if (ExistsDirectory) System.IO.Directory.Delete(FullPath, true);
       else File.Delete(FullPath);
     }
+
+    /// <summary>Deletes, trying again (a file may be held for a moment) up to the times given.</summary>
+    public void Delete(int retries)
+    {
+      for (var attempt = 1; ; attempt++)
+        try
+        {
+          if (ExistsDirectory || ExistsFile) Delete();
+          return;
+        }
+        catch (IOException) when (attempt < retries)
+        {
+          System.Threading.Thread.Sleep(100);
+        }
+    }
     public Stream OpenStream(FileMode mode, FileAccess access) => File.Open(FullPath, mode, access);
     public Stream OpenFileForAppend() => new FileStream(FullPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
     public void WriteStream(Action<Stream> write)

@@ -14,6 +14,8 @@ using JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface;
 using JetBrains.velriRo.Ide.Core.Highlighting.Model.Interface;
 using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
 using JetBrains.velriRo.Ide.Core.Workspaces.Model.Interface;
+using JetBrains.velriRo.Interactive.Core.SnapshotCore.WorkspacePresentation.Interface;
+using JetBrains.velriRo.Interactive.Core.Workspaces;
 using JetBrains.velriRo.Shared.LightContainer;
 using JetBrains.velriRo.Workspace;
 using JetBrains.velriRo.Workspace.Contract.CoverageTree;
@@ -95,6 +97,29 @@ namespace Tests.Coverage
       // the snapshot is saved when the workspace closes
       await host.Solution.GetComponent<ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
       Assert.Contains("Sample.Calculator", File.ReadAllText(location));
+    }
+
+    [Fact]
+    public async Task DropDataActionClosesTheSolutionWorkspaceAndDeletesItsData()
+    {
+      using var host = new SolutionCoverageHost();
+      var workspace = await host.OpenWithKeptCoverage();
+      await SnapshotHolding(workspace, "App");
+      var directory = host.Solution.GetComponent<ISolutionCoverageDataLocationProvider>().GetDirectory();
+      host.Host.Shell.GetComponent<IWorkspacePresentationFactory>().CreatePresentation(workspace.Lifetime, workspace, new object[0]);
+      var closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+      workspace.Lifetime.OnTermination(() => closed.TrySetResult(true));
+
+      // the user answers yes to the question (the message box's answer)
+      var context = new JetBrains.Application.DataContext.DataContext(((Solution) host.Solution).Container)
+        .Add(WorkspaceDataConstants.FocusedWorkspaceId, workspace.GetComponent<WorkspaceId>());
+      Assert.True(host.Host.ExecuteAction("SolutionCoverageDropData", context));
+      await closed.Task.WaitAsync(TimeSpan.FromMinutes(1));
+      var deleted = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+      using var watcher = new FileSystemWatcher(directory.Directory.FullPath) { EnableRaisingEvents = true };
+      watcher.Deleted += (_, _) => { if (!directory.ExistsDirectory) deleted.TrySetResult(true); };
+      if (!directory.ExistsDirectory) deleted.TrySetResult(true);
+      await deleted.Task.WaitAsync(TimeSpan.FromMinutes(1));
     }
 
     [Fact]

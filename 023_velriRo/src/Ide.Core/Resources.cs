@@ -1,0 +1,14 @@
+namespace JetBrains.velriRo.Ide.Core.Resources
+{
+  /// <summary>The icons of the coverage actions (the frontend draws them).</summary>
+  public static class UnitTestingCoverageThemedIcons
+  {
+    public sealed class Cover { }
+    public sealed class CoverAll { }
+  }
+
+  public static class SnapshotManagementThemedIcons
+  {
+    public sealed class Trash { }
+  }
+}
