@@ -161,6 +161,12 @@ namespace JetBrains.Application.Threading.Tasks
     /// <summary>Runs the action on the thread pool while the lifetime lasts.</summary>
     public Task Queue(Lifetime lifetime, Action action) => Task.Run(() => { if (lifetime.IsAlive) action(); });
 
+    /// <summary>Continues on the thread pool, unless already off the main thread.</summary>
+    public Task YieldIfNeeded(Lifetime lifetime) => YieldTo(lifetime, Scheduling.FreeThreaded);
+
+    public Task YieldTo(Lifetime lifetime, Scheduling scheduling) =>
+      Task.Factory.StartNew(() => lifetime.ThrowIfNotAlive(), lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
+
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
   }

@@ -646,6 +646,16 @@ namespace JetBrains.velriRo.Workspace.Contract.SolutionBasedCoverageTree
     public string Name { get; }
   }
 
+  /// <summary>Groups the snapshot's assemblies under the solution's folders and projects.</summary>
+  public interface ISolutionBasedCoverageTreeBuilder
+  {
+    Task RebuildTree(IList<SolutionFolderNode> solutionFolders, IList<ProjectNode> projects);
+    Task AddOrUpdateSolutionFolderNode(string id, SolutionFolderNode node);
+    Task AddOrUpdateProjectNode(string id, ProjectNode node);
+    Task RemoveSolutionNode(string id);
+    void ResetTree();
+  }
+
   /// <summary>A project of the solution, under its folder (if any), with the assemblies it builds.</summary>
   public sealed class ProjectNode
   {

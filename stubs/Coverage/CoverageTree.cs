@@ -26,6 +26,7 @@ using JetBrains.velriRo.Workspace.Contract.Infrastructure;
 using JetBrains.velriRo.Workspace.Contract.Reactive;
 using JetBrains.velriRo.Workspace.Contract.Reporting;
 using JetBrains.velriRo.Workspace.Contract.SnapshotCore;
+using JetBrains.velriRo.Workspace.Contract.SolutionBasedCoverageTree;
 using JetBrains.velriRo.Workspace.Contract.WorkspaceCore;
 
 namespace JetBrains.velriRo.Engine
@@ -50,8 +51,10 @@ namespace JetBrains.velriRo.Engine
     ITargetFrameworkFilterConfigurator, INamespaceGroupingConfigurator, IDocumentsFilterConfigurator, IAutoPropertiesFilterConfigurator,
     ICoverageTreeQuickSearchService, IPathMappingRootConsumer, ISnapshotLocationProvider, IWorkspacePresentableNameManager,
     IHtmlReportBuilder, IJsonReportBuilder, IXmlReportBuilder, IDetailedXmlReportBuilder, INDependReportBuilder,
-    ICoverageDetailsProvider, IPdbStatementRangesProvider, IDocumentStatementsCoverageProvider
+    ICoverageDetailsProvider, IPdbStatementRangesProvider, IDocumentStatementsCoverageProvider, ISolutionBasedCoverageTreeBuilder
   {
+    private readonly Dictionary<string, SolutionFolderNode> myFolders = new Dictionary<string, SolutionFolderNode>();
+    private readonly Dictionary<string, ProjectNode> myProjects = new Dictionary<string, ProjectNode>();
     private readonly Dictionary<SnapshotMethod, CoverageTreeNode> myMethodNodes = new Dictionary<SnapshotMethod, CoverageTreeNode>();
     private readonly Dictionary<string, CoverageNodeId> myIds = new Dictionary<string, CoverageNodeId>();
     private readonly HashSet<CoverageNodeId> myExcluded = new HashSet<CoverageNodeId>();
@@ -95,10 +98,22 @@ namespace JetBrains.velriRo.Engine
     public void Rebuild()
     {
       var root = Node(null, CoverageNodeKind.Root, "root", "All");
+      // the solution's folders and projects, when the IDE has told them, hold the assemblies the projects build
+      var solutionNodes = new Dictionary<string, CoverageTreeNode>();
+      CoverageTreeNode SolutionNode(string id)
+      {
+        if (id == null) return root;
+        if (solutionNodes.TryGetValue(id, out var node)) return node;
+        if (myFolders.TryGetValue(id, out var folder))
+          return solutionNodes[id] = Node(SolutionNode(folder.ParentId), SolutionBasedCoverageNodeKind.SolutionFolder, "F:" + id, folder.Name);
+        var project = myProjects[id];
+        return solutionNodes[id] = Node(SolutionNode(project.ParentId), SolutionBasedCoverageNodeKind.Project, "P:" + id, project.Name);
+      }
       foreach (var assembly in Snapshot.Assemblies.Where(a => !myExcludedFrameworks.Contains(a.TargetFramework)))
       {
         var several = Snapshot.Assemblies.Count(a => a.Name == assembly.Name) > 1;
-        var assemblyNode = Node(root, CoverageNodeKind.Assembly, "A:" + assembly.Name + "|" + assembly.TargetFramework,
+        var project = myProjects.Values.FirstOrDefault(p => p.OutputAssemblies.Any(o => o.AssemblyName == assembly.Name));
+        var assemblyNode = Node(project == null ? root : SolutionNode(project.Id), CoverageNodeKind.Assembly, "A:" + assembly.Name + "|" + assembly.TargetFramework,
           several ? assembly.Name + " (" + assembly.TargetFramework + ")" : assembly.Name);
         assemblyNode.Assembly = assembly.Name;
         foreach (var type in assembly.Types.OrderBy(t => t.FullName))
@@ -124,6 +139,45 @@ namespace JetBrains.velriRo.Engine
       Changed?.Invoke();
       StructureChanged?.Fire(JetBrains.Core.Unit.Instance);
       DetailsChanged?.Fire(JetBrains.Core.Unit.Instance);
+    }
+
+    public Task RebuildTree(IList<SolutionFolderNode> solutionFolders, IList<ProjectNode> projects)
+    {
+      myFolders.Clear();
+      myProjects.Clear();
+      foreach (var folder in solutionFolders) myFolders[folder.Id] = folder;
+      foreach (var project in projects) myProjects[project.Id] = project;
+      Rebuild();
+      return Task.CompletedTask;
+    }
+
+    public Task AddOrUpdateSolutionFolderNode(string id, SolutionFolderNode node)
+    {
+      myFolders[id] = node;
+      Rebuild();
+      return Task.CompletedTask;
+    }
+
+    public Task AddOrUpdateProjectNode(string id, ProjectNode node)
+    {
+      myProjects[id] = node;
+      Rebuild();
+      return Task.CompletedTask;
+    }
+
+    public Task RemoveSolutionNode(string id)
+    {
+      myFolders.Remove(id);
+      myProjects.Remove(id);
+      Rebuild();
+      return Task.CompletedTask;
+    }
+
+    public void ResetTree()
+    {
+      myFolders.Clear();
+      myProjects.Clear();
+      Rebuild();
     }
 
     /// <summary>The methods with statements in the document, by the assembly they are in (the context's first).</summary>

@@ -131,9 +131,24 @@ namespace JetBrains.DataFlow
     public bool Remove(T item, StandardPreconditions.ReadonlyToken token) => Remove(item);
   }
 
-  public class CollectionEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>
+  /// <summary>Items that a handler views each for the lifetime the item stays.</summary>
+  public interface IViewable<T>
+  {
+    void View(Lifetime lifetime, Action<Lifetime, T> handler);
+  }
+
+  public class CollectionEvents<T> : CollectionEvents<T, List<T>>, ICollectionEvents<T>, IViewable<T>
   {
     public CollectionEvents(Lifetime lifetime, string id) { }
+
+    /// <summary>Adds the item, and removes it when the lifetime ends.</summary>
+    public void Add(Lifetime lifetime, T item)
+    {
+      Add(item);
+      lifetime.OnTermination(() => Remove(item));
+    }
+
+    public void View(Lifetime lifetime, Action<Lifetime, T> handler) => this.ForEachItem(lifetime, handler);
   }
 
 

@@ -95,12 +95,19 @@ namespace Tests.Coverage
     {
       var manager = (WorkspaceSnapshotManager) Workspace.GetComponent<IWorkspaceSnapshotManager>();
       manager.OpenOrCreateCumulativeSnapshotAsync(SnapshotPath, !File.Exists(SnapshotPath), NullProgressId.Instance).Wait();
-      if (manager.Model.Snapshot.Assemblies.Count == 0)
+      var model = manager.Model;
+      // the tree groups the assemblies under the solution's projects once the solution's structure is in
+      var structured = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+      void Check()
       {
-        manager.Model.Snapshot.AddCoberturaReport(CoveredSample.Cobertura, new[] { CoveredSample.Solution.TestsOutput }, "net10.0");
-        manager.Model.Rebuild();
+        if (model.Root.Children.Any(n => n.Kind == JetBrains.velriRo.Shared.CoverageTree.SolutionBasedCoverageNodeKind.Project)) structured.TrySetResult(true);
       }
-      return manager.Model;
+      model.StructureChanged.Advise(Workspace.Lifetime, _ => Check());
+      if (model.Snapshot.Assemblies.Count == 0)
+        manager.Update(snapshot => snapshot.AddCoberturaReport(CoveredSample.Cobertura, new[] { CoveredSample.Solution.TestsOutput }, "net10.0")).Wait();
+      Check();
+      structured.Task.Wait(TimeSpan.FromMinutes(1));
+      return model;
     }
 
     /// <summary>What an action of the coverage tree gets: the focused workspace, and the nodes selected.</summary>

@@ -51,8 +51,8 @@ namespace Tests.Coverage
     {
       using var host = new CoverageWorkspaceHost();
       var tree = new CoverageSnapshotModelTree(host.OpenCoveredSnapshot());
-      var greeter = await Node(tree, "App", "Sample", "Greeter");
-      var app = await Node(tree, "App");
+      var greeter = await Node(tree, "App", "App", "Sample", "Greeter");
+      var app = await Node(tree, "App", "App");
       Assert.Equal(KindOf(app), CoverageNodeKind.Assembly.ToString());
 
       var excluded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -60,7 +60,7 @@ namespace Tests.Coverage
       Assert.True(host.Host.ExecuteAction("ExcludeNodesAndCreateCoverageFilter", host.TreeContext(greeter.Id)));
       Assert.True(await excluded.Task.WaitAsync(TimeSpan.FromMinutes(1)));
 
-      var types = await tree.Provider.GetChildrenAsync((await Node(tree, "App", "Sample")).Id);
+      var types = await tree.Provider.GetChildrenAsync((await Node(tree, "App", "App", "Sample")).Id);
       Assert.Equal(new[] { "Calculator" }, types.Select(t => t.ShortPresentableName));
       var filters = host.Host.Shell.GetComponent<IFilterSettingsAccessor>().GetCoverageFilters().ExcludeFilters;
       Assert.Contains(filters, f => f.ToSettingsString() == "App;*;Sample.Greeter;*");
@@ -68,18 +68,18 @@ namespace Tests.Coverage
       // the root cannot go, all but a node can
       Assert.False(host.Host.ExecuteAction("ExcludeNodes", host.TreeContext(tree.Model.Root.Id)));
       await tree.Model.ResetExcludedNodes();
-      var divide = await Node(tree, "App", "Sample", "Calculator", "Divide");
+      var divide = await Node(tree, "App", "App", "Sample", "Calculator", "Divide");
       excluded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
       Assert.True(host.Host.ExecuteAction("ExcludeAllNodesExceptSelected", host.TreeContext(divide.Id)));
       await excluded.Task.WaitAsync(TimeSpan.FromMinutes(1));
-      Assert.Equal(new[] { "Divide" }, (await tree.Provider.GetChildrenAsync((await Node(tree, "App", "Sample", "Calculator")).Id)).Select(m => m.ShortPresentableName));
-      Assert.Equal(new[] { "Calculator" }, (await tree.Provider.GetChildrenAsync((await Node(tree, "App", "Sample")).Id)).Select(t => t.ShortPresentableName));
+      Assert.Equal(new[] { "Divide" }, (await tree.Provider.GetChildrenAsync((await Node(tree, "App", "App", "Sample", "Calculator")).Id)).Select(m => m.ShortPresentableName));
+      Assert.Equal(new[] { "Calculator" }, (await tree.Provider.GetChildrenAsync((await Node(tree, "App", "App", "Sample")).Id)).Select(t => t.ShortPresentableName));
     }
 
     private static string KindOf(NodeInfo node) => node.Kind.ToString();
 
     [Theory]
-    [InlineData("ExportHtmlCoverageReport", "<td style=\"padding-left:3em\">Calculator</td>")]
+    [InlineData("ExportHtmlCoverageReport", "<td style=\"padding-left:4em\">Calculator</td>")]
     [InlineData("ExportJsonCoverageReport", "\"Name\":\"Calculator\"")]
     [InlineData("ExportXmlCoverageReport", "<Type Name=\"Calculator\"")]
     [InlineData("ExportDetailedXmlCoverageReport", "<Statement File=")]

@@ -16,6 +16,7 @@ using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
 using JetBrains.velriRo.Ide.Core.Workspaces.Model.Interface;
 using JetBrains.velriRo.Interactive.Core.SnapshotCore.WorkspacePresentation.Interface;
 using JetBrains.velriRo.Interactive.Core.Workspaces;
+using JetBrains.velriRo.Shared.CoverageTree;
 using JetBrains.velriRo.Shared.LightContainer;
 using JetBrains.velriRo.Workspace;
 using JetBrains.velriRo.Workspace.Contract.CoverageTree;
@@ -63,6 +64,7 @@ namespace Tests.Coverage
       }
     }
 
+    /// <summary>The snapshot container of the workspace once its tree holds the project (or assembly) at its top.</summary>
     private static async Task<ILightContainer> SnapshotHolding(IWorkspace workspace, string assembly)
     {
       var loaded = new TaskCompletionSource<ILightContainer>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -90,7 +92,18 @@ namespace Tests.Coverage
       var location = container.GetComponent<ISnapshotLocationProvider>().SnapshotLocation.Value;
       Assert.EndsWith(Path.Combine("Snapshot", "snapshot.utdcvr"), location);
       Assert.Contains("CoverageData", location);
-      var app = (await container.GetComponent<ICoverageTreeStructureProvider>().GetChildrenAsync(null)).Single(n => n.ShortPresentableName == "App");
+      // under the solution's projects, once the solution's structure is in
+      var tree = container.GetComponent<ICoverageTreeStructureProvider>();
+      var structured = new TaskCompletionSource<NodeInfo>(TaskCreationOptions.RunContinuationsAsynchronously);
+      void Check()
+      {
+        var project = tree.GetChildrenAsync(null).Result.FirstOrDefault(n => n.ShortPresentableName == "App" && n.Kind == SolutionBasedCoverageNodeKind.Project);
+        if (project != null) structured.TrySetResult(project);
+      }
+      tree.StructureChanged.Advise(workspace.Lifetime, _ => Check());
+      Check();
+      var app = await structured.Task.WaitAsync(TimeSpan.FromMinutes(1));
+      Assert.Equal(new[] { "App" }, (await tree.GetChildrenAsync(app.Id)).Select(n => n.ShortPresentableName));
       Assert.Equal(0, app.CoveredStatements);
       Assert.True(app.TotalStatements > 0);
 

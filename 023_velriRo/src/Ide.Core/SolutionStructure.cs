@@ -73,3 +73,21 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.HostPro
     public virtual bool GetSuccess(BuildRequestBase request) => !request.HasErrors.Value && !request.HasCancelled.Value;
   }
 }
+
+namespace JetBrains.velriRo.Ide.Core.SolutionBasedCoverageTree.Model
+{
+  using JetBrains.velriRo.Ide.Core.SolutionInfrastructure.Model.Interface;
+
+  /// <summary>Takes the solution's structure into a snapshot's coverage tree.</summary>
+  public interface ISolutionStructureConsumer
+  {
+    void SetSolutionStructureProvider(Lifetime lifetime, ISolutionStructureProvider provider);
+  }
+
+  /// <summary>The consumers of the snapshots open, which the solution's structure is given to.</summary>
+  public interface ISolutionStructureConsumersRegistry
+  {
+    void RegisterConsumer(Lifetime lifetime, ISolutionStructureConsumer consumer);
+    IViewable<ISolutionStructureConsumer> Consumers { get; }
+  }
+}
