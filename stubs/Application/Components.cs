@@ -16,6 +16,10 @@ namespace JetBrains.Application
 
 namespace JetBrains.Application.Parts
 {
+  /// <summary>Marks the classes that some part of the IDE picks from the catalog by the attribute's type.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public abstract class PartAttribute : Attribute { }
+
   /// <summary>Marks the classes that a container of some level creates; each level has its own attribute.</summary>
   [AttributeUsage(AttributeTargets.Class)]
   public abstract class ComponentAttribute : Attribute { }

@@ -50,6 +50,7 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
     }
 
     public BuildSessionTarget Target { get; }
+    public Guid RequestId { get; } = Guid.NewGuid();
     public ListEvents<SessionProjectBuildRequest> Projects { get; }
     public Lifetime Lifetime => myLifetime.Lifetime;
     public Task Finished => myFinished.Task;

@@ -120,6 +120,12 @@ namespace JetBrains.Util.DataStructures
   public class ChunkHashSet<T> : HashSet<T>
   {
   }
+
+  public static class DictionaryDefaultEx
+  {
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
+  }
 }
 
 namespace JetBrains.Util.dataStructures

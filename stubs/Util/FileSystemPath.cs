@@ -21,6 +21,7 @@ namespace JetBrains.Util
     public string Name => Path.GetFileName(FullPath);
     public FileSystemPath Directory => IsEmpty ? Empty : Parse(Path.GetDirectoryName(FullPath) ?? "");
     public FileSystemPath Combine(string relativePath) => Parse(Path.Combine(FullPath, relativePath));
+    public FileSystemPath Combine(RelativePath relativePath) => Combine(relativePath.Path);
     public static FileSystemPath operator /(FileSystemPath path, RelativePath relativePath) => path.Combine(relativePath.Path);
     public bool ExistsFile => File.Exists(FullPath);
     public Existence Exists => ExistsFile ? Existence.File : ExistsDirectory ? Existence.Directory : Existence.Missing;
@@ -149,6 +150,8 @@ namespace JetBrains.Util
 
   public static class FileSystemDefinition
   {
+    public static FileSystemPath GetTempPath() => FileSystemPath.Parse(Path.GetTempPath());
+
     /// <summary>A new folder in the parent, named by the prefix and a unique suffix.</summary>
     public static FileSystemPath CreateTemporaryDirectory(FileSystemPath parent, string prefix)
     {

@@ -6,7 +6,7 @@ using JetBrains.Application.Settings;
 
 namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.ContinuousTesting.Settings
 {
-  [SettingsKey(typeof (WellKnownRootKeys.EnvironmentSettings), "Continuous testing")]
+  [SettingsKey(typeof (JetBrains.Application.Settings.WellKnownRootKeys.EnvironmentSettings), "Continuous testing")]
   public class ContinuousTestingSettings
   {
     public static readonly Expression<Func<ContinuousTestingSettings, ContinuousTestingTriggerMode>> TriggerModeExpression =

@@ -6,6 +6,7 @@ using JetBrains.DataFlow;
 using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.ContinuousTesting;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Features.SolutionBuilders;
+using JetBrains.Util;
 
 namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.Triggers
 {
