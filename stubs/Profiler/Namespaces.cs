@@ -21,3 +21,5 @@ namespace JetBrains.ReSharper.Psi.CSharp.DeclaredElements { }
 namespace JetBrains.Common.Util.Goto { }
 namespace JetBrains.Profiler.Configuration.HostParameters { }
 namespace JetBrains.ProjectModel.ProjectItems.ProjectItemsContainers { }
+// and that the coverage IDE core (023) imports
+namespace JetBrains.IDE.UI.Extensions.Icons { }

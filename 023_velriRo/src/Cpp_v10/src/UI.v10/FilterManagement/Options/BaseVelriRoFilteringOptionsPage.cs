@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Annotations;
 using JetBrains.Application.BuildScript.Application;
 using JetBrains.Application.Settings;
@@ -232,7 +233,7 @@ namespace JetBrains.velriRo.Ide.Core.FilterManagement.Options
     public static CoverageFilterData CreateDialogData(Lifetime lt, string value)
     {
       var data = new CoverageFilterData(lt);
-      if (!CoverageFilterSettingsStringParser.TryParse(value, out var filter))
+      if (!CoverageFilterSettingsStringParser.TryParse(value, out CoverageFilter filter))
         return data;
 
       data.AssemblyName.Value = filter.ModuleMask;
