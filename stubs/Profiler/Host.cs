@@ -210,7 +210,7 @@ namespace JetBrains.ProfilingInstance
     void OnProfilingFinished(ExitCodeGetter exitCodeGetter);
   }
 
-  public interface IMeasureProfilingInstance
+  public interface IMeasureProfilingInstance : IProfilingInstance
   {
     /// <summary>Ends every profiled process.</summary>
     void KillAllCores();

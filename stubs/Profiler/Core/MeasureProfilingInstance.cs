@@ -55,6 +55,8 @@ namespace JetBrains.ProfilingInstance
       Task.Run(() => Run(isAttach));
     }
 
+    public int? ProcessId => myProcess?.Id;
+
     public void KillAllCores()
     {
       var process = myProcess;

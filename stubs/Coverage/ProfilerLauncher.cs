@@ -1,0 +1,286 @@
+// Stand-in for the coverage profiler's launcher (JetBrains.velriRo.ClientCore.ProfilerLauncher): a configuration says
+// what program to start and what to measure of it (filters, attribute filters); the launcher starts it, and a test run
+// (`dotnet test`) is measured by coverlet (coverlet.collector, the run's data collector), whose Cobertura report, joined
+// to the statements of the assemblies' PDBs, becomes the run's snapshot. The results handler is told of the process,
+// its snapshot and the end of the run. Other programs run unmeasured: the host says so in an alert.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using JetBrains.Application;
+using JetBrains.Application.Progress;
+using JetBrains.Interop.WinApi;
+using JetBrains.Lifetimes;
+using JetBrains.Profiler.Configuration.Options;
+using JetBrains.Profiler.Host;
+using JetBrains.Profiler.Identities;
+using JetBrains.Profiler.Profile;
+using JetBrains.Profiler.Windows.Options;
+using JetBrains.ProfilingInstance;
+using JetBrains.Util;
+using JetBrains.Util.Logging;
+using JetBrains.velriRo.ClientCore.ProfilerLauncher.Model.Interface;
+using JetBrains.velriRo.Engine;
+using JetBrains.velriRo.Shared.Logging;
+using JetBrains.velriRo.Workspace.Contract.Filtering;
+using ControlKind = JetBrains.Profiler.Configuration.Options.ControlKind;
+
+namespace JetBrains.Profiler.Configuration.Options
+{
+  /// <summary>Who tells the coverage core when to measure: nobody (from start to end), the host, or the core starts paused.</summary>
+  public enum ControlKind { None, HostControl, Pause }
+}
+
+namespace JetBrains.Profiler.Windows.Options
+{
+  /// <summary>What the core logs (nothing: there is no core log here).</summary>
+  [Flags] public enum CoreLogMask { None = 0 }
+
+  /// <summary>What the PDB server logs (nothing here).</summary>
+  [Flags] public enum PdbServerLogMask { None = 0 }
+}
+
+namespace JetBrains.ProfilingInstance
+{
+  /// <summary>A run of the profiler on a program.</summary>
+  public interface IProfilingInstance
+  {
+    /// <summary>The profiled process, once started.</summary>
+    int? ProcessId { get; }
+  }
+}
+
+namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model.Interface
+{
+  /// <summary>What a configuration is made for.</summary>
+  public enum ConfigurationContext { Unknown, Stopper }
+
+  /// <summary>What to start under coverage and what to measure of it.</summary>
+  public interface ICoverageConfiguration
+  {
+    ConfigurationContext Context { get; }
+    string Executable { get; set; }
+    string Arguments { get; set; }
+    string WorkingDirectory { get; set; }
+    IDictionary<string, string> EnvironmentVariables { get; }
+    ControlKind ControlKind { get; set; }
+    CoverageFilterSet Filters { get; set; }
+    AttributeFilterSet AttributeFilters { get; set; }
+    /// <summary>Where the assemblies' symbols are looked for, beside the working directory.</summary>
+    string[] SymbolSearchPaths { get; set; }
+    CoreLogMask? CoreLogMask { get; set; }
+    PdbServerLogMask? PdbServerLogMask { get; set; }
+  }
+
+  public interface IConfigurationFactory
+  {
+    ICoverageConfiguration CreateConfiguration(ConfigurationContext context);
+  }
+
+  /// <summary>The profiler's configurators of the IDE: none here beside the configuration's own settings.</summary>
+  public interface IConfiguratorFacade { }
+
+  public interface IProfilerLauncher
+  {
+    /// <param name="snapshotsFolder">where the snapshot is written; null for the temporary folder</param>
+    IMeasureProfilingInstance StartProfiling(ICoverageConfiguration configuration, IProfilerResultsHandler resultsHandler,
+      IHostUI hostUI = null, IProgressIndicator progress = null, string snapshotsFolder = null);
+  }
+
+  public static class CoverageConfigurationEx
+  {
+    public static void SetStandaloneArgument(this ICoverageConfiguration configuration, string executable, string arguments, string workingDirectory,
+      bool profileChildProcesses, string runtimeVersion, bool inheritEnvironment, bool createNoWindow, bool useShellExecute)
+    {
+      configuration.Executable = executable;
+      configuration.Arguments = arguments;
+      configuration.WorkingDirectory = workingDirectory;
+    }
+
+    public static void SetUnityArgument(this ICoverageConfiguration configuration, string unityPath, string unityArgs)
+    {
+      configuration.Executable = unityPath;
+      configuration.Arguments = unityArgs;
+    }
+
+    public static void SetControlKindSettings(this ICoverageConfiguration configuration, ControlKind controlKind, string remoteEndPoint = null) =>
+      configuration.ControlKind = controlKind;
+
+    public static void SetFilters(this ICoverageConfiguration configuration, CoverageFilterSet filters) => configuration.Filters = filters;
+
+    public static void SetAttributeFilters(this ICoverageConfiguration configuration, AttributeFilterSet filters) => configuration.AttributeFilters = filters;
+
+    public static void SetSymbolSearchPaths(this ICoverageConfiguration configuration, string[] paths) => configuration.SymbolSearchPaths = paths;
+
+    public static void SetAdditionalEnvironmentVariables(this ICoverageConfiguration configuration, IDictionary<string, string> variables)
+    {
+      foreach (var variable in variables) configuration.EnvironmentVariables[variable.Key] = variable.Value;
+    }
+
+    public static void SetCoreConfiguration(this ICoverageConfiguration configuration, CoreLogMask coreLogMask) => configuration.CoreLogMask = coreLogMask;
+
+    // what the coverage core does and coverlet does not: debugging the profiled program, waiting for it after the run, its own
+    // symbol server, native images, method regions. Nothing to set here.
+    public static void SetDebugAllowed(this ICoverageConfiguration configuration, bool allowed) { }
+    public static void SetFinishProfilingAutomaticallyTimeout(this ICoverageConfiguration configuration, int seconds) { }
+    public static void SetSymbolSearchPolicy(this ICoverageConfiguration configuration, bool useSymbolServers, bool useSourceServers, bool searchNearAssemblies) { }
+    public static void SetUseNativeImages(this ICoverageConfiguration configuration, bool useNativeImages) { }
+    public static void SetMethodRegionsGathering(this ICoverageConfiguration configuration, bool gatherMethodRegions) { }
+  }
+}
+
+namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
+{
+  public sealed class CoverageConfiguration : ICoverageConfiguration
+  {
+    public CoverageConfiguration(ConfigurationContext context) { Context = context; }
+
+    public ConfigurationContext Context { get; }
+    public string Executable { get; set; }
+    public string Arguments { get; set; } = "";
+    public string WorkingDirectory { get; set; }
+    public IDictionary<string, string> EnvironmentVariables { get; } = new Dictionary<string, string>();
+    public ControlKind ControlKind { get; set; }
+    public CoverageFilterSet Filters { get; set; } = new CoverageFilterSet(new[] { new CoverageFilter("*") }, new CoverageFilter[0]);
+    public AttributeFilterSet AttributeFilters { get; set; } = new AttributeFilterSet(new AttributeFilter[0]);
+    public string[] SymbolSearchPaths { get; set; } = new string[0];
+    public CoreLogMask? CoreLogMask { get; set; }
+    public PdbServerLogMask? PdbServerLogMask { get; set; }
+  }
+
+  /// <summary>Makes configurations with the default log masks of the IDE's settings.</summary>
+  [ShellComponent]
+  public class ConfigurationFactory : IConfigurationFactory
+  {
+    public ConfigurationFactory(ILoggerProvider loggerProvider) { }
+
+    public ICoverageConfiguration CreateConfiguration(ConfigurationContext context) =>
+      new CoverageConfiguration(context) { CoreLogMask = GetDefaultCoreLogMask(), PdbServerLogMask = GetDefaultPdbServerLogMask() };
+
+    protected virtual CoreLogMask? GetDefaultCoreLogMask() => null;
+    protected virtual PdbServerLogMask? GetDefaultPdbServerLogMask() => null;
+  }
+
+  [ShellComponent]
+  public class ConfiguratorFacade : IConfiguratorFacade { }
+
+  [ShellComponent]
+  public class ProfilerLauncher : IProfilerLauncher
+  {
+    public IMeasureProfilingInstance StartProfiling(ICoverageConfiguration configuration, IProfilerResultsHandler resultsHandler,
+      IHostUI hostUI = null, IProgressIndicator progress = null, string snapshotsFolder = null) =>
+      new CoverageProfilingInstance(configuration, resultsHandler, snapshotsFolder ?? Path.GetTempPath());
+  }
+
+  /// <summary>The run of a program under coverage: see the top of the file.</summary>
+  public sealed class CoverageProfilingInstance : IMeasureProfilingInstance
+  {
+    private readonly ICoverageConfiguration myConfiguration;
+    private readonly List<IProfilerResultsHandler> myHandlers = new List<IProfilerResultsHandler>();
+    private ExitCodeGetter myFinished;
+    private Process myProcess;
+
+    public CoverageProfilingInstance(ICoverageConfiguration configuration, IProfilerResultsHandler resultsHandler, string snapshotsFolder)
+    {
+      myConfiguration = configuration;
+      myHandlers.Add(resultsHandler);
+      Task.Run(() => Run(snapshotsFolder));
+    }
+
+    public int? ProcessId => myProcess?.Id;
+
+    public void KillAllCores()
+    {
+      var process = myProcess;
+      if (process != null) Logger.Catch(() => process.Kill());
+    }
+
+    /// <summary>Tells the handler what the run reports from now on while the lifetime lasts (its end at once if it has ended).</summary>
+    public void AddProfilerResultsHandler(Lifetime lifetime, IProfilerResultsHandler handler)
+    {
+      ExitCodeGetter finished;
+      lock (myHandlers)
+      {
+        finished = myFinished;
+        if (finished == null) myHandlers.Add(handler);
+      }
+      if (finished != null) handler.OnProfilingFinished(finished);
+      else lifetime.OnTermination(() => { lock (myHandlers) myHandlers.Remove(handler); });
+    }
+
+    private void ForEach(Action<IProfilerResultsHandler> action)
+    {
+      IProfilerResultsHandler[] handlers;
+      lock (myHandlers) handlers = myHandlers.ToArray();
+      foreach (var handler in handlers) Logger.Catch(() => action(handler));
+    }
+
+    private void Run(string snapshotsFolder)
+    {
+      int? exitCode = null;
+      try
+      {
+        var resultsFolder = Path.Combine(Path.GetTempPath(), "velriRo-" + Guid.NewGuid().ToString("N"));
+        var measured = IsTestRun(myConfiguration);
+        var startInfo = new ProcessStartInfo(myConfiguration.Executable,
+          measured ? myConfiguration.Arguments + CoverletArguments(resultsFolder) : myConfiguration.Arguments)
+        {
+          UseShellExecute = false,
+          WorkingDirectory = myConfiguration.WorkingDirectory ?? Directory.GetCurrentDirectory(),
+        };
+        foreach (var variable in myConfiguration.EnvironmentVariables) startInfo.Environment[variable.Key] = variable.Value;
+        var process = myProcess = Process.Start(startInfo);
+        var processInfo = new ProfileeProcessInfo
+          { ProcessId = process.Id, Executable = myConfiguration.Executable, CommandLine = myConfiguration.Executable + " " + startInfo.Arguments };
+        ForEach(handler => handler.OnCoreConnected(new CoreIdentity(Guid.NewGuid(), Guid.NewGuid()), processInfo));
+        if (!measured)
+          ForEach(handler => handler.OnHostAlert(new AlertEventArgs("Coverage of " + myConfiguration.Executable +
+            " is not measured: coverlet measures test runs (dotnet test) here", HResults.S_OK)));
+        process.WaitForExit();
+        exitCode = process.ExitCode;
+        var reports = Directory.Exists(resultsFolder) ? Directory.GetFiles(resultsFolder, "coverage.cobertura.xml", SearchOption.AllDirectories) : new string[0];
+        if (reports.Length > 0)
+        {
+          var snapshot = new CoverageSnapshot();
+          var folders = myConfiguration.SymbolSearchPaths.Prepend(startInfo.WorkingDirectory).ToList();
+          foreach (var report in reports)
+            snapshot.AddCoberturaReport(report, folders, Path.GetFileName(startInfo.WorkingDirectory.TrimEnd('/', '\\')));
+          var snapshotPath = Path.Combine(snapshotsFolder, Guid.NewGuid().ToString("N") + ".dcvr");
+          snapshot.Save(snapshotPath);
+          Directory.Delete(resultsFolder, true);
+          ForEach(handler => handler.OnSnapshotDone(new SnapshotDoneEventArgs(FileSystemPath.Parse(snapshotPath)), processInfo));
+        }
+      }
+      catch (Exception e)
+      {
+        ForEach(handler => handler.OnHostAlert(new AlertEventArgs(e.Message, (HResults) e.HResult)));
+      }
+      finally
+      {
+        ExitCodeGetter finished = () => exitCode;
+        lock (myHandlers) myFinished = finished;
+        ForEach(handler => handler.OnProfilingFinished(finished));
+      }
+    }
+
+    private static bool IsTestRun(ICoverageConfiguration configuration) =>
+      Path.GetFileNameWithoutExtension(configuration.Executable) == "dotnet" && configuration.Arguments.TrimStart().StartsWith("test ");
+
+    /// <summary>The run's data collector is coverlet's, measuring the modules and classes that the filters take (coverlet
+    /// filters no single methods: a filter of a method is left to the snapshot's filters), not the code of the attributes.</summary>
+    private string CoverletArguments(string resultsFolder)
+    {
+      string Masks(IEnumerable<CoverageFilter> filters) =>
+        string.Join(",", filters.Where(f => f.IsEnabled && f.FunctionMask == "*").Select(f => "[" + f.ModuleMask + "]" + f.ClassMask));
+      const string configuration = " DataCollectionRunSettings.DataCollectors.DataCollector.Configuration.";
+      var attributes = string.Join(",", myConfiguration.AttributeFilters.ExcludeFilters.Where(f => f.IsEnabled).Select(f => f.ClassMask));
+      return $" --collect \"XPlat Code Coverage\" --results-directory \"{resultsFolder}\" --" +
+             configuration + "Format=cobertura" +
+             configuration + $"Include=\"{Masks(myConfiguration.Filters.IncludeFilters)}\"" +
+             configuration + $"Exclude=\"{Masks(myConfiguration.Filters.ExcludeFilters)}\"" +
+             (attributes.Length > 0 ? configuration + $"ExcludeByAttribute=\"{attributes}\"" : "");
+    }
+  }
+}
