@@ -20,6 +20,7 @@ namespace JetBrains.Application.Threading
 
   public interface IShellLocks : IThreading
   {
+    GroupingEventHosts GroupingEvents { get; }
   }
 
   [ShellComponent]
@@ -34,6 +35,7 @@ namespace JetBrains.Application.Threading
     public TaskHost Tasks { get; }
     public JetDispatcher Dispatcher { get; }
     public ReentrancyGuard ReentrancyGuard => ReentrancyGuard.Current;
+    public GroupingEventHosts GroupingEvents => new GroupingEventHosts(this);
   }
 
   public static class ThreadingEx
@@ -68,6 +70,16 @@ namespace JetBrains.Application.Threading
 
 namespace JetBrains.Application.Threading
 {
+  /// <summary>Where grouping events are made, for the reentrancy guard context their action runs in.</summary>
+  public sealed class GroupingEventHosts
+  {
+    private readonly IThreading myThreading;
+    public GroupingEventHosts(IThreading threading) { myThreading = threading; }
+
+    public GroupingEvent CreateEvent(Lifetime lifetime, string name, TimeSpan interval, JetBrains.Threading.Rgc rgc, Action action) =>
+      myThreading.CreateGroupingEvent(lifetime, name, interval, action);
+  }
+
   /// <summary>Firings of <see cref="Incoming"/> within the interval of the first make one firing of <see cref="Outgoing"/>, on the main thread.</summary>
   public sealed class GroupingEvent
   {
@@ -139,6 +151,12 @@ namespace JetBrains.Application.Threading.Tasks
 
 namespace JetBrains.Threading
 {
+  /// <summary>The reentrancy guard context an action runs in; invariant: the main thread, guarded or not.</summary>
+  public sealed class Rgc
+  {
+    public static readonly Rgc Invariant = new Rgc();
+  }
+
   public sealed class ReentrancyGuard
   {
     [ThreadStatic] private static ReentrancyGuard ourCurrent;

@@ -14,11 +14,14 @@ namespace JetBrains.DataFlow
   /// <summary>A signal without a value.</summary>
   public interface ISimpleSignal : Collections.Viewable.ISignal<JetBrains.Core.Unit>
   {
+    void Fire();
   }
 
   public class SimpleSignal : Collections.Viewable.Signal<JetBrains.Core.Unit>, ISimpleSignal
   {
     public SimpleSignal(Lifetime lifetime, string id) { }
+
+    public void Fire() => Fire(JetBrains.Core.Unit.Instance);
   }
 
   public sealed class AddRemoveEventArgs<T>
@@ -144,6 +147,12 @@ namespace JetBrains.DataFlow
     public bool ContainsKey(TKey key) => Items.ContainsKey(key);
     public bool TryGetValue(TKey key, out TValue value) => Items.TryGetValue(key, out value);
     public void Add(TKey key, TValue value) => Add(new KeyValuePair<TKey, TValue>(key, value));
+
+    /// <summary>Adding a pair that is there already changes nothing and tells nothing.</summary>
+    void ICollection<KeyValuePair<TKey, TValue>>.Add(KeyValuePair<TKey, TValue> item)
+    {
+      if (!Items.TryGetValue(item.Key, out var value) || !EqualityComparer<TValue>.Default.Equals(value, item.Value)) Add(item);
+    }
     public bool Remove(TKey key) => Items.TryGetValue(key, out var value) && Remove(new KeyValuePair<TKey, TValue>(key, value));
 
     /// <summary>Setting a key's value removes the pair it was in.</summary>

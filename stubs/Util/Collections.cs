@@ -267,3 +267,11 @@ namespace JetBrains.Util
     public static Pair<TFirst, TSecond> Of<TFirst, TSecond>(TFirst first, TSecond second) => new Pair<TFirst, TSecond>(first, second);
   }
 }
+
+namespace JetBrains
+{
+  public static class EnumEx
+  {
+    public static T[] GetValues<T>() where T : struct, Enum => (T[]) Enum.GetValues(typeof(T));
+  }
+}

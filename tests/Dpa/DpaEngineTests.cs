@@ -12,11 +12,11 @@ using DPA.Plugin.Implementation;
 using DPA.Plugin.Interfaces;
 using DPA.Plugin.Interfaces.Services;
 using DPA.Plugin.Model.Id;
-using DPA.Plugin.SolutionComponents;
-using JetBrains.Common.Util.DataPipes;
 using JetBrains.DataFlow;
 using JetBrains.DPA.StorageReader;
+using JetBrains.Application.ActivityTrackingNew;
 using JetBrains.Host;
+using DPA.Plugin.ShellComponents;
 using JetBrains.Lifetimes;
 using Xunit;
 using Issue = DPA.Plugin.Model.Issue;
@@ -29,27 +29,6 @@ namespace Tests.Dpa
 {
   public class DpaEngineTests
   {
-    /// <summary>The thresholds and filters that the user's settings would give.</summary>
-    private sealed class Settings : IThresholdSettings, IFilterSettings
-    {
-      private readonly IAsyncDataController<IReadOnlyDictionary<IssueType, long>> myThresholds = DataProviders.CreateAsync<IReadOnlyDictionary<IssueType, long>>(
-        new Dictionary<IssueType, long> { { IssueType.Closure, 50 << 20 }, { IssueType.TopSoh, 100 << 20 }, { IssueType.Loh, 50 << 20 }, { IssueType.LeakedAllocation, 0 } });
-
-      public Settings() { Sink = myThresholds.ToSink(Lifetime.Eternal); }
-
-      public IDataSink<IReadOnlyDictionary<IssueType, long>> Sink { get; }
-      public IDataProvider<IReadOnlyDictionary<IssueType, long>> DataProvider => myThresholds;
-      public void SetThreshold(IssueType type, long valueInBytes) => throw new NotSupportedException();
-      public IDataProvider<FilterState> Provider { get; } = DataProviders.CreateAsync(new FilterState(new IssueFilter[0], new IssueFilter[0]));
-      public void AddExcludeFilter(IssueFilter filter) => throw new NotSupportedException();
-    }
-
-    private static DpaSolution Open(TestSolution folder = null)
-    {
-      var settings = new Settings();
-      return new DpaSolution(folder, settings, settings);
-    }
-
     private static string FirstUserMethod(Issue issue) => issue.StackTrace.FirstUserFrame?.Method.NameParts.Name;
 
     [Fact]
@@ -65,7 +44,7 @@ namespace Tests.Dpa
         storage.Issues.ExcludeIssue(muted);
       }
 
-      using var dpa = Open(folder);
+      using var dpa = new DpaSolution(folder);
       await dpa.WhenIssuesReady();
 
       Assert.Equal(new[] { shown }, dpa.Issues.Select(issue => issue.IssueId));
@@ -94,12 +73,15 @@ namespace Tests.Dpa
       using var folder = new TestSolution();
       string storagePath;
       List<Issue> issues;
-      using (var dpa = Open(folder))
+      using (var dpa = new DpaSolution(folder))
       {
         await dpa.WhenIssuesReady();
+        var launched = dpa.Build<ICompletionSource>().LaunchedProcesses;
         await dpa.RunAttached(DpaSampleProgram.Path);
         issues = dpa.Issues;
         storagePath = dpa.StoragePath;
+        Assert.Equal(new[] { "Allocations.dll" }, launched);
+        Assert.Equal(1, dpa.Host.Shell.GetComponent<UsageStatistics>().GetCount(DpaStatistics.GroupId, "Suspicion published"));
       }
 
       var loh = issues.Single(issue => issue.Type == IssueType.Loh);
@@ -120,7 +102,7 @@ namespace Tests.Dpa
     [Fact]
     public async Task StreamGivesTheRundownThenTheRuntimeEventsUntilTheProcessEnds()
     {
-      using var dpa = Open();
+      using var dpa = new DpaSolution();
       await dpa.WhenIssuesReady();
       var events = new List<string>();
       var ticks = 0;
@@ -147,7 +129,7 @@ namespace Tests.Dpa
     [Fact]
     public async Task ChildProcessOfAWatchedProcessGetsASessionOfItsOwn()
     {
-      using var dpa = Open();
+      using var dpa = new DpaSolution();
       await dpa.WhenIssuesReady();
       var parent = Process.Start(new ProcessStartInfo("sh") { ArgumentList = { "-c", $"dotnet \"{DpaSampleProgram.Path}\" wait; exit" }, RedirectStandardInput = true, RedirectStandardOutput = true })!;
       var header = dpa.NextSessionHeader();
@@ -165,7 +147,7 @@ namespace Tests.Dpa
     [Fact]
     public async Task DetachedSessionEndsBeforeTheProcessDoes()
     {
-      using var dpa = Open();
+      using var dpa = new DpaSolution();
       await dpa.WhenIssuesReady();
       var program = DpaSampleProgram.Start(DpaSampleProgram.Path, new[] { "wait" });
       var header = dpa.NextSessionHeader();
@@ -184,7 +166,7 @@ namespace Tests.Dpa
     [Fact]
     public async Task ProcessThatAllocatesLittleLeavesNoIssues()
     {
-      using var dpa = Open();
+      using var dpa = new DpaSolution();
       await dpa.WhenIssuesReady();
       await dpa.RunAttached(DpaSampleProgram.Path, "quiet");
       Assert.Empty(dpa.Issues);
@@ -193,7 +175,7 @@ namespace Tests.Dpa
     [Fact]
     public async Task DebugInjectorStreamsTheProgramTheDebuggerWorkerStarts()
     {
-      using var dpa = Open();
+      using var dpa = new DpaSolution();
       await dpa.WhenIssuesReady();
       var header = dpa.NextSessionHeader();
       var started = (await dpa.Configuration.TryStartSuspendedRunSessionAsync(new ProcessInfo(DpaSampleProgram.Path), false, true)).Value;

@@ -37,15 +37,17 @@ namespace Tests.Dpa
   public sealed class DpaSolution : IDisposable
   {
     public const string ConfigurationId = "Debug|AnyCPU";
+    /// <summary>How long an awaited event may take before the test fails rather than hangs.</summary>
+    private static readonly TimeSpan ourEventTimeout = TimeSpan.FromMinutes(2);
     private readonly LifetimeDefinition myLifetime = new LifetimeDefinition();
     private readonly TestSolution myOwnFolder;
 
-    public DpaSolution(TestSolution folder = null, IThresholdSettings thresholds = null, IFilterSettings filters = null)
+    public DpaSolution(TestSolution folder = null)
     {
       Folder = folder ?? (myOwnFolder = new TestSolution());
       Host = new HostEnvironment(HostEnvironment.PluginAssemblies);
       Solution = Host.OpenSolution(Folder.Folder);
-      Scope = new DpaSolutionScope(myLifetime.Lifetime, new Configurator(Solution.GetComponent<IComponentContainer>(), thresholds, filters));
+      Scope = new DpaSolutionScope(myLifetime.Lifetime, new Configurator(Solution.GetComponent<IComponentContainer>()));
       Configuration = (BuildConfigurationCachedScope) Scope.GetBuildConfigurationCachedScope(
         new BuildConfigurationInfo { Identity = new BuildConfigurationId(ConfigurationId), Name = "Debug" });
     }
@@ -65,17 +67,18 @@ namespace Tests.Dpa
     public List<Issue> Issues => Build<IReadyIssuesProvider>().ActualIssues.Values.ToList();
 
     /// <summary>Completes when every session has ended and the issues are final (at first: when the configuration is loaded).</summary>
-    public Task WhenIssuesReady() => WhenValue(Build<IReadyIssuesProvider>().State, ProcessingState.Ready);
+    public Task WhenIssuesReady() => WhenValue(Build<IReadyIssuesProvider>().State, state => state == ProcessingState.Ready);
 
-    /// <summary>Completes when the provider gives the value, now or later.</summary>
-    public static Task WhenValue<T>(IDataProvider<T> provider, T value)
+    /// <summary>Completes when the provider gives a value that passes the predicate, now or later.</summary>
+    public static Task WhenValue<T>(IDataProvider<T> provider, Func<T, bool> predicate)
     {
       var reached = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-      provider.SubscribeFirst(Lifetime.Eternal, state => Equals(state, value), _ => reached.TrySetResult(true));
-      return reached.Task;
+      provider.SubscribeFirst(Lifetime.Eternal, predicate, _ => reached.TrySetResult(true));
+      return reached.Task.WaitAsync(ourEventTimeout);
     }
 
-    /// <summary>Completes with the stream header of the next session once the collector writes its stream.</summary>
+    /// <summary>Completes with the stream header of the next session once the collector writes its stream; fails if the
+    /// session ends without one.</summary>
     public Task<SessionHeader> NextSessionHeader()
     {
       var header = new TaskCompletionSource<SessionHeader>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -85,8 +88,10 @@ namespace Tests.Dpa
         if (args.Action != JetBrains.Collections.Viewable.AddRemove.Add || args.Value is not IEtwSession session) return;
         waiting.Terminate();
         session.StreamingDataProvider.OnSessionHeader.Advise(myLifetime.Lifetime, value => header.TrySetResult(value));
+        session.StreamingDataProvider.StreamingFinished.Advise(myLifetime.Lifetime,
+          _ => header.TrySetException(new InvalidOperationException("The session ended without a stream header")));
       });
-      return header.Task;
+      return header.Task.WaitAsync(ourEventTimeout);
     }
 
     /// <summary>Attaches DPA to the sample program run with the arguments, as Rider's attach does; lets it run to its end.</summary>
@@ -112,15 +117,8 @@ namespace Tests.Dpa
     private sealed class Configurator : IDpaScopeConfigurator
     {
       private readonly IComponentContainer myContainer;
-      private readonly IThresholdSettings myThresholds;
-      private readonly IFilterSettings myFilters;
 
-      public Configurator(IComponentContainer container, IThresholdSettings thresholds, IFilterSettings filters)
-      {
-        myContainer = container;
-        myThresholds = thresholds;
-        myFilters = filters;
-      }
+      public Configurator(IComponentContainer container) { myContainer = container; }
 
       public void SetupDpaScope(DpaSolutionScope scope)
       {
@@ -131,8 +129,9 @@ namespace Tests.Dpa
         builder.InjectFromContainer<DbDriverManager>(myContainer);
         builder.InjectFromContainer<ITaskSchedulerManager>(myContainer);
         builder.InjectFromContainer<IDpaStatistics>(myContainer);
-        builder.Treat<IThresholdSettings>().AsInstance(myThresholds);
-        builder.Treat<IFilterSettings>().AsInstance(myFilters);
+        builder.InjectFromContainer<ThresholdSettings>(myContainer);
+        builder.Treat<IThresholdSettings>().As<ThresholdSettings>();
+        builder.InjectFromContainer<IFilterSettings>(myContainer);
         builder.Treat<IStorageLocation>().AsCreated<StorageLocation>().AsSingleton();
       }
 
