@@ -1,5 +1,6 @@
 // Stand-in for the platform's change manager: Changed2 carries the changes that providers report.
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Collections.Viewable;
 
 namespace JetBrains.Application.changes
@@ -13,6 +14,8 @@ namespace JetBrains.Application.changes
     public ChangeMap(IChangeProvider provider, object change) { myChanges[provider] = change; }
 
     public T GetChange<T>(IChangeProvider provider) where T : class => myChanges.TryGetValue(provider, out var change) ? change as T : null;
+
+    public IEnumerable<T> GetChanges<T>() where T : class => myChanges.Values.OfType<T>();
   }
 
   public sealed class ChangeEventArgs

@@ -48,7 +48,7 @@ namespace JetBrains.Application.Threading
     public static IDisposable UsingReadLock(this IThreading threading) => null;
 
     /// <summary>An event whose firings within the interval are grouped into one, which runs the action on the main thread.</summary>
-    public static GroupingEvent CreateGroupingEvent(this IThreading threading, Lifetime lifetime, string name, TimeSpan interval, Action action) =>
+    public static GroupingEvent CreateGroupingEvent(this IThreading threading, Lifetime lifetime, string name, TimeSpan interval, Action action = null) =>
       new GroupingEvent(lifetime, name, interval, threading.Dispatcher, action);
 
     /// <summary>Runs the action now on the main thread, else queues it there; nothing runs once the lifetime has ended.</summary>
@@ -103,6 +103,8 @@ namespace JetBrains.Application.Threading
     public JetBrains.DataFlow.ISimpleSignal Incoming { get; }
     public JetBrains.DataFlow.ISimpleSignal Outgoing { get; }
 
+    public void FireIncoming() => FireIncomingDontProlongate();
+
     /// <summary>Fires <see cref="Outgoing"/> once the interval since the first firing not yet let out has passed.</summary>
     public void FireIncomingDontProlongate()
     {
@@ -124,6 +126,30 @@ namespace JetBrains.Application.Threading.Tasks
 {
   public enum Scheduling { MainGuard, MainDispatcher, FreeThreaded }
 
+  /// <summary>Runs its tasks one at a time, in order, on the task host's threads.</summary>
+  public sealed class SingleThreadExecutor : TaskScheduler
+  {
+    private readonly object myLock = new object();
+    private Task myLast = Task.CompletedTask;
+
+    public SingleThreadExecutor(Lifetime lifetime, TaskHost tasks, string name) { }
+
+    protected override void QueueTask(Task task)
+    {
+      lock (myLock) myLast = myLast.ContinueWith(_ => TryExecuteTask(task), TaskScheduler.Default);
+    }
+
+    protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => false;
+    protected override System.Collections.Generic.IEnumerable<Task> GetScheduledTasks() => null;
+  }
+
+  public static class TaskAttachEx
+  {
+    /// <summary>Makes the task running now wait for this one, and fail with it.</summary>
+    public static void AttachToParentWithExceptionPropagation(this Task task) =>
+      task.ContinueWith(t => t.GetAwaiter().GetResult(), TaskContinuationOptions.AttachedToParent);
+  }
+
   /// <summary>Where the tasks of a lifetime run: on the thread pool, or queued to the main thread.</summary>
   public sealed class TaskHost
   {
@@ -143,6 +169,15 @@ namespace JetBrains.Application.Threading.Tasks
     public Task Create(Lifetime lifetime, Action action) => new Task(action, lifetime);
 
     public void Start(Task task) => task.Start(Scheduler);
+
+    /// <summary>Runs the action on the thread pool while the lifetime lasts.</summary>
+    public Task Queue(Lifetime lifetime, Action action) => Task.Run(() => { if (lifetime.IsAlive) action(); });
+
+    /// <summary>Continues on the thread pool, unless already off the main thread.</summary>
+    public Task YieldIfNeeded(Lifetime lifetime) => YieldTo(lifetime, Scheduling.FreeThreaded);
+
+    public Task YieldTo(Lifetime lifetime, Scheduling scheduling) =>
+      Task.Factory.StartNew(() => lifetime.ThrowIfNotAlive(), lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
 
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);

@@ -55,6 +55,11 @@ namespace JetBrains.Lifetimes
       using (var definition = new LifetimeDefinition()) action(definition.Lifetime);
     }
 
+    public static T Using<T>(Func<Lifetime, T> action)
+    {
+      using (var definition = new LifetimeDefinition()) return action(definition.Lifetime);
+    }
+
     public Lifetime OnTermination(Action action)
     {
       Definition.Add(action);
@@ -62,6 +67,16 @@ namespace JetBrains.Lifetimes
     }
 
     public Lifetime OnTermination(IDisposable disposable) => OnTermination(disposable.Dispose);
+
+    public void AddAction(Action action) => OnTermination(action);
+
+    /// <summary>Runs the action if the lifetime is alive.</summary>
+    public ExecuteIfAliveCookie TryExecute(Action action)
+    {
+      if (IsNotAlive) return new ExecuteIfAliveCookie(false);
+      action();
+      return new ExecuteIfAliveCookie(true);
+    }
 
     /// <summary>Canceled when the lifetime ends.</summary>
     public static implicit operator CancellationToken(Lifetime lifetime) => lifetime.Definition.CancellationToken;

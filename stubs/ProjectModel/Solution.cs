@@ -15,16 +15,22 @@ namespace JetBrains.ProjectModel
   [AttributeUsage(AttributeTargets.Class)]
   public class SolutionComponentAttribute : Attribute { }
 
-  public interface ISolution : JetBrains.Application.changes.IChangeProvider
+  public interface ISolution : JetBrains.Application.changes.IChangeProvider, IProjectCollection
   {
     string Name { get; }
     FileSystemPath SolutionFilePath { get; }
     FileSystemPath SolutionDirectory { get; }
-    IEnumerable<IProject> GetAllProjects();
     T GetComponent<T>() where T : class;
   }
 
-  public interface IProject
+  public interface IProjectCollection
+  {
+    IEnumerable<IProject> GetAllProjects();
+  }
+
+  public interface IProjectElement { }
+
+  public interface IProject : IProjectElement
   {
     string Name { get; }
     FileSystemPath ProjectFileLocation { get; }

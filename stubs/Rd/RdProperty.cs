@@ -1,6 +1,7 @@
 // Stand-in for Rd properties (JetBrains.Rd.Impl.RdProperty): a value set on one side, or that comes over the wire,
 // becomes the property's value and reaches its handlers; a handler advised later gets the value first. A value set on
-// this side goes over the wire, when the property is bound (one set before is sent at binding).
+// this side goes over the wire, when the property is bound (one set before is sent at binding). Within a model's entity
+// the property travels with its id and value.
 using System;
 using System.Collections.Generic;
 using JetBrains.Collections.Viewable;
@@ -23,6 +24,12 @@ namespace JetBrains.Rd.Impl
     {
       myReadValue = readValue;
       myWriteValue = writeValue;
+    }
+
+    public RdProperty(CtxReadDelegate<T> readValue, CtxWriteDelegate<T> writeValue, T defaultValue) : this(readValue, writeValue)
+    {
+      myValue = defaultValue;
+      myHasValue = true;
     }
 
     public T Value
@@ -71,6 +78,21 @@ namespace JetBrains.Rd.Impl
       myValue = value;
       myHasValue = true;
       myChange.Fire(value);
+    }
+
+    /// <summary>The id, whether there is a value, then the value.</summary>
+    public static RdProperty<T> Read(SerializationCtx ctx, UnsafeReader reader, CtxReadDelegate<T> readValue, CtxWriteDelegate<T> writeValue)
+    {
+      var id = RdId.Read(reader);
+      var property = reader.ReadBool() ? new RdProperty<T>(readValue, writeValue, readValue(ctx, reader)) : new RdProperty<T>(readValue, writeValue);
+      return property.WithId(id);
+    }
+
+    public static void Write(SerializationCtx ctx, UnsafeWriter writer, RdProperty<T> property)
+    {
+      property.RdId.Write(writer);
+      writer.Write(property.myHasValue);
+      if (property.myHasValue) property.myWriteValue(ctx, writer, property.myValue);
     }
   }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the JetBrains.Util collection helpers the parts call.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -41,6 +42,21 @@ namespace JetBrains.Util
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
       dictionary.TryGetValue(key, out var value) ? value : defaultValue;
 
+    /// <summary>The value under the key, or the default value.</summary>
+    public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
+      dictionary.TryGetValue(key, out var value) ? value : default;
+
+    /// <summary>The first key whose value equals the given one, or the default key.</summary>
+    public static TKey FindKey<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TValue value) =>
+      dictionary.FirstOrDefault(entry => EqualityComparer<TValue>.Default.Equals(entry.Value, value)).Key;
+
+    /// <summary>The same items, in any order.</summary>
+    public static bool IsEquivalentTo<T>(this ICollection<T> items, ICollection<T> others) =>
+      items.Count == others.Count && items.All(others.Contains) && others.All(items.Contains);
+
+    /// <summary>The same items in the same order.</summary>
+    public static bool EqualEnumerables<T>(this IEnumerable<T> items, IEnumerable<T> others) => items.SequenceEqual(others);
+
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue value)
     {
       if (dictionary.TryGetValue(key, out var existing)) return existing;
@@ -66,6 +82,7 @@ namespace JetBrains.Util
   {
     public static bool IsEmpty<T>(this IEnumerable<T> items) => !items.Any();
     public static bool IsNullOrEmpty<T>(this IEnumerable<T> items) => items == null || !items.Any();
+    public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items) => items ?? Enumerable.Empty<T>();
     /// <summary>The items but nulls (every caller imports JetBrains.Util).</summary>
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
@@ -88,8 +105,6 @@ namespace JetBrains.Util
         if (!found || key(item) < minKey) (min, minKey, found) = (item, key(item), true);
       return min;
     }
-
-    public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
 
     public static IList<T> AsList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
 
@@ -124,6 +139,16 @@ namespace JetBrains.Util
   }
 
   /// <summary>A key maps to a set of values.</summary>
+  public static class EnumerableExJet
+  {
+    public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+  }
+
+  public static class EmptyAction<T>
+  {
+    public static readonly Action<T> Instance = _ => { };
+  }
+
   public class JetHashSet<T> : HashSet<T>
   {
     public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
@@ -149,22 +174,39 @@ namespace JetBrains.Util
 
     public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
     public void Clear() => myMap.Clear();
+    public ICollection<TValue> Values => myMap.Values.SelectMany(values => values).ToList();
+    public void RemoveKey(TKey key) => myMap.Remove(key);
+
+    public void Remove(TKey key, TValue value)
+    {
+      if (myMap.TryGetValue(key, out var values) && values.Remove(value) && values.Count == 0) myMap.Remove(key);
+    }
   }
 
   /// <summary>Keys are held weakly: an entry goes away with its key.</summary>
-  public class WeakToStrongDictionary<TKey, TValue> where TKey : class where TValue : class
+  public class WeakToStrongDictionary<TKey, TValue> where TKey : class
   {
-    private readonly ConditionalWeakTable<TKey, TValue> myTable = new ConditionalWeakTable<TKey, TValue>();
+    private readonly ConditionalWeakTable<TKey, Box> myTable = new ConditionalWeakTable<TKey, Box>();
 
-    public bool TryGetValue(TKey key, out TValue value) => myTable.TryGetValue(key, out value);
+    public bool TryGetValue(TKey key, out TValue value)
+    {
+      var found = myTable.TryGetValue(key, out var box);
+      value = found ? box.Value : default;
+      return found;
+    }
 
     public TValue this[TKey key]
     {
       set
       {
         myTable.Remove(key);
-        myTable.Add(key, value);
+        myTable.Add(key, new Box { Value = value });
       }
+    }
+
+    private sealed class Box
+    {
+      public TValue Value;
     }
 
     public bool Remove(TKey key) => myTable.Remove(key);
@@ -260,6 +302,33 @@ namespace JetBrains.Util
     public override bool Equals(object obj) => obj is Pair<TFirst, TSecond> other && Equals(other);
     public override int GetHashCode() => (EqualityComparer<TFirst>.Default.GetHashCode(First) * 397) ^ EqualityComparer<TSecond>.Default.GetHashCode(Second);
     public override string ToString() => "(" + First + ", " + Second + ")";
+  }
+
+  /// <summary>Keys, each with a list of values, in the order the keys came.</summary>
+  public class OneToListMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, IList<TValue>>>
+  {
+    private readonly List<KeyValuePair<TKey, IList<TValue>>> myItems = new List<KeyValuePair<TKey, IList<TValue>>>();
+
+    private IList<TValue> Find(TKey key) => myItems.FirstOrDefault(item => EqualityComparer<TKey>.Default.Equals(item.Key, key)).Value;
+
+    public void Add(TKey key, TValue value) => AddValueRange(key, new[] { value });
+
+    public void AddValueRange(TKey key, IEnumerable<TValue> values)
+    {
+      var list = Find(key);
+      if (list == null) myItems.Add(new KeyValuePair<TKey, IList<TValue>>(key, list = new List<TValue>()));
+      foreach (var value in values) list.Add(value);
+    }
+
+    public IList<TValue> this[TKey key] => Find(key) ?? new List<TValue>();
+
+    public void RemoveKey(TKey key) => myItems.RemoveAll(item => EqualityComparer<TKey>.Default.Equals(item.Key, key));
+
+    public IEnumerable<TKey> Keys => myItems.Select(item => item.Key);
+    public IEnumerable<TValue> Values => myItems.SelectMany(item => item.Value);
+
+    public IEnumerator<KeyValuePair<TKey, IList<TValue>>> GetEnumerator() => myItems.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   public static class Pair

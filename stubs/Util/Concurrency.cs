@@ -1,5 +1,6 @@
 // Stand-in for JetBrains.Util.Concurrency.JetThreadApartment, JetBrains.Util.Threading and JetBrains.Util.Internal.Memory:
 // the apartment of the current thread, a wait handle awaited as a task, and raw memory copies.
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -7,8 +8,12 @@ namespace JetBrains.Util.Concurrency
 {
   public static class JetThreadApartment
   {
-    /// <summary>Makes the current thread a single-threaded apartment where the system has apartments (Windows).</summary>
-    public static void STAThread() => Thread.CurrentThread.TrySetApartmentState(ApartmentState.STA);
+    /// <summary>Makes the current thread a single-threaded apartment where the system has apartments (Windows; Mono
+    /// refuses to change a running thread's state).</summary>
+    public static void STAThread()
+    {
+      if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) Thread.CurrentThread.TrySetApartmentState(ApartmentState.STA);
+    }
   }
 }
 

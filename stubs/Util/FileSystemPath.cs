@@ -4,6 +4,9 @@ using System.IO;
 
 namespace JetBrains.Util
 {
+  /// <summary>Whether a parsed path's text is shared with equal paths: the stand-in never shares, so this changes nothing.</summary>
+  public enum FileSystemPathInternStrategy { INTERN, TRY_GET_INTERNED_BUT_DO_NOT_INTERN, DO_NOT_INTERN }
+
   public sealed class FileSystemPath : IEquatable<FileSystemPath>
   {
     public static readonly FileSystemPath Empty = new FileSystemPath("");
@@ -11,14 +14,19 @@ namespace JetBrains.Util
     private FileSystemPath(string fullPath) { FullPath = fullPath; }
 
     public static FileSystemPath Parse(string path) => path.Length == 0 ? Empty : new FileSystemPath(Path.GetFullPath(path));
+    public static FileSystemPath Parse(string path, FileSystemPathInternStrategy internStrategy) => Parse(path);
 
     public string FullPath { get; }
     public bool IsEmpty => FullPath.Length == 0;
     public string Name => Path.GetFileName(FullPath);
     public FileSystemPath Directory => IsEmpty ? Empty : Parse(Path.GetDirectoryName(FullPath) ?? "");
     public FileSystemPath Combine(string relativePath) => Parse(Path.Combine(FullPath, relativePath));
+    public FileSystemPath Combine(RelativePath relativePath) => Combine(relativePath.Path);
     public static FileSystemPath operator /(FileSystemPath path, RelativePath relativePath) => path.Combine(relativePath.Path);
     public bool ExistsFile => File.Exists(FullPath);
+    public Existence Exists => ExistsFile ? Existence.File : ExistsDirectory ? Existence.Directory : Existence.Missing;
+
+    public enum Existence { Missing, File, Directory }
     public DateTime FileModificationTimeUtc => File.GetLastWriteTimeUtc(FullPath);
     public bool ExistsDirectory => System.IO.Directory.Exists(FullPath);
 
@@ -70,6 +78,21 @@ namespace JetBrains.Util
       if (ExistsDirectory) System.IO.Directory.Delete(FullPath, true);
       else File.Delete(FullPath);
     }
+
+    /// <summary>Deletes, trying again (a file may be held for a moment) up to the times given.</summary>
+    public void Delete(int retries)
+    {
+      for (var attempt = 1; ; attempt++)
+        try
+        {
+          if (ExistsDirectory || ExistsFile) Delete();
+          return;
+        }
+        catch (IOException) when (attempt < retries)
+        {
+          System.Threading.Thread.Sleep(100);
+        }
+    }
     public Stream OpenStream(FileMode mode, FileAccess access) => File.Open(FullPath, mode, access);
     public Stream OpenFileForAppend() => new FileStream(FullPath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
     public void WriteStream(Action<Stream> write)
@@ -90,6 +113,17 @@ namespace JetBrains.Util
       var stream = new FileStream(FullPath, mode, access, share, 1, FileOptions.None);
       GC.SuppressFinalize(stream);
       return stream.SafeFileHandle;
+    }
+
+    /// <summary>The path as seen from the folder, `..` where it lies outside.</summary>
+    public RelativePath MakeRelativeTo(FileSystemPath folder)
+    {
+      var parts = FullPath.Split(Path.DirectorySeparatorChar);
+      var folderParts = folder.FullPath.Split(Path.DirectorySeparatorChar);
+      var common = 0;
+      while (common < parts.Length && common < folderParts.Length && parts[common] == folderParts[common]) common++;
+      var up = string.Concat(System.Linq.Enumerable.Repeat("../", folderParts.Length - common));
+      return RelativePath.Parse(up + string.Join("/", parts, common, parts.Length - common));
     }
     public static bool operator ==(FileSystemPath left, FileSystemPath right) => Equals(left, right);
     public static bool operator !=(FileSystemPath left, FileSystemPath right) => !Equals(left, right);
@@ -116,6 +150,16 @@ namespace JetBrains.Util
 
   public static class FileSystemDefinition
   {
+    public static FileSystemPath GetTempPath() => FileSystemPath.Parse(Path.GetTempPath());
+
+    /// <summary>A new folder in the parent, named by the prefix and a unique suffix.</summary>
+    public static FileSystemPath CreateTemporaryDirectory(FileSystemPath parent, string prefix)
+    {
+      var directory = parent / (prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+      System.IO.Directory.CreateDirectory(directory.FullPath);
+      return directory;
+    }
+
     /// <summary>Creates an empty file of a new name (the prefix, a random part, the extension) in the folder.</summary>
     public static FileSystemPath CreateTemporaryFile(FileSystemPath folder, string extension, string prefix)
     {
