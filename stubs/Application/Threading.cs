@@ -167,6 +167,10 @@ namespace JetBrains.Application.Threading.Tasks
     public Task YieldTo(Lifetime lifetime, Scheduling scheduling) =>
       Task.Factory.StartNew(() => lifetime.ThrowIfNotAlive(), lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
 
+    /// <summary>Runs the asynchronous work; the task is that work's.</summary>
+    public Task StartNew(Lifetime lifetime, Scheduling scheduling, Func<Task> action) =>
+      Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler).Unwrap();
+
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
   }

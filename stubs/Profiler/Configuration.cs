@@ -245,7 +245,12 @@ namespace JetBrains.Profiler.Windows.Argument
     public string Arguments { get; set; }
     public string WorkingDirectory { get; set; }
     public bool ProfileChildProcesses { get; set; }
+    public ClrEngine ClrEngine { get; set; }
+    public bool CreateNoWindow { get; set; }
   }
+
+  /// <summary>The runtime an application runs on.</summary>
+  public enum ClrEngine { Net, Core, Mono, NetStandard }
 
   public class StandaloneArgument : StartArgument { }
   public class CoreClrArgument : StartArgument { }

@@ -214,6 +214,8 @@ namespace JetBrains.ProfilingInstance
   {
     /// <summary>Ends every profiled process.</summary>
     void KillAllCores();
+    /// <summary>Tells the handler what the run reports from now on while the lifetime lasts (its end at once if it has ended).</summary>
+    void AddProfilerResultsHandler(Lifetime lifetime, IProfilerResultsHandler handler);
   }
 
   /// <summary>Changes the alerts of a run before the handlers get them.</summary>
@@ -233,24 +235,37 @@ namespace JetBrains.ProfilingInstance
       myMessages.TryGetValue(args.HResult, out var message) ? new AlertEventArgs(message, args.HResult) : args;
   }
 
-  /// <summary>Handles alerts by the two functions given.</summary>
+  /// <summary>Handles what the run reports by the functions given (null for none).</summary>
   public class DelegateResultHandler : IProfilerResultsHandler
   {
     private readonly Action<AlertEventArgs> myOnHostAlert;
     private readonly Action<AlertEventArgs, int, string> myOnCoreAlert;
+    private readonly Action<CoreIdentity, ProfileeProcessInfo> myOnCoreConnected;
+    private readonly Action<LogDoneEventArgs, ProfileeProcessInfo> myOnLogDone;
+    private readonly Action<SnapshotDoneEventArgs, ProfileeProcessInfo> myOnSnapshotDone;
+    private readonly Action<ExitCodeGetter> myOnProfilingFinished;
 
     public DelegateResultHandler(Action<AlertEventArgs> onHostAlert, Action<AlertEventArgs, int, string> onCoreAlert)
+      : this(onHostAlert, onCoreAlert, null, null, null, null) { }
+
+    public DelegateResultHandler(Action<AlertEventArgs> onHostAlert, Action<AlertEventArgs, int, string> onCoreAlert,
+      Action<CoreIdentity, ProfileeProcessInfo> onCoreConnected, Action<LogDoneEventArgs, ProfileeProcessInfo> onLogDone,
+      Action<SnapshotDoneEventArgs, ProfileeProcessInfo> onSnapshotDone, Action<ExitCodeGetter> onProfilingFinished)
     {
       myOnHostAlert = onHostAlert;
       myOnCoreAlert = onCoreAlert;
+      myOnCoreConnected = onCoreConnected;
+      myOnLogDone = onLogDone;
+      myOnSnapshotDone = onSnapshotDone;
+      myOnProfilingFinished = onProfilingFinished;
     }
 
-    public void OnHostAlert(AlertEventArgs args) => myOnHostAlert(args);
-    public void OnCoreAlert(AlertEventArgs args, int processId, string executable) => myOnCoreAlert(args, processId, executable);
-    public void OnCoreConnected(CoreIdentity coreIdentity, ProfileeProcessInfo profileeProcessInfo) { }
-    public void OnLogDone(LogDoneEventArgs args, ProfileeProcessInfo processInfo) { }
-    public void OnSnapshotDone(SnapshotDoneEventArgs args, ProfileeProcessInfo processInfo) { }
-    public void OnProfilingFinished(ExitCodeGetter exitCodeGetter) { }
+    public void OnHostAlert(AlertEventArgs args) => myOnHostAlert?.Invoke(args);
+    public void OnCoreAlert(AlertEventArgs args, int processId, string executable) => myOnCoreAlert?.Invoke(args, processId, executable);
+    public void OnCoreConnected(CoreIdentity coreIdentity, ProfileeProcessInfo profileeProcessInfo) => myOnCoreConnected?.Invoke(coreIdentity, profileeProcessInfo);
+    public void OnLogDone(LogDoneEventArgs args, ProfileeProcessInfo processInfo) => myOnLogDone?.Invoke(args, processInfo);
+    public void OnSnapshotDone(SnapshotDoneEventArgs args, ProfileeProcessInfo processInfo) => myOnSnapshotDone?.Invoke(args, processInfo);
+    public void OnProfilingFinished(ExitCodeGetter exitCodeGetter) => myOnProfilingFinished?.Invoke(exitCodeGetter);
   }
 
   /// <summary>A viewer that hands what the run reports to the handlers added, each for its lifetime, alerts changed by

@@ -11,12 +11,13 @@ namespace JetBrains.ProfilingInstance.Diagnostics { }
 namespace JetBrains.Profiler.Windows.Impl { }
 namespace JetBrains.Profiler.Windows.HostCommon { }
 namespace JetBrains.Profiler.Windows.WinUtil { }
-// and that the IDE integration (017) imports
+// and that the IDE integration (017, 021) imports
 namespace JetBrains.Application.UI.PersistentState { }
 namespace JetBrains.Application.UI.PersistentMap { }
 namespace JetBrains.IDE.UI.Extensions.Properties { }
 namespace JetBrains.IDE.UI.OptionsDialog { }
-namespace JetBrains.ReSharper.Feature.Services.Menu { }
+namespace JetBrains.ReSharper.Feature.Services.Actions { }
+namespace JetBrains.Application.Configuration { }
 namespace JetBrains.ReSharper.Psi.CSharp.DeclaredElements { }
 namespace JetBrains.Common.Util.Goto { }
 namespace JetBrains.Profiler.Configuration.HostParameters { }

@@ -120,6 +120,22 @@ namespace JetBrains.ReSharper.Psi
     public IEnumerable<ITypeElement> GetTypeElements(string clrName) =>
       AllTypes(myCompilation.Value.Assembly.GlobalNamespace).Where(type => ClrName(type) == clrName).Select(type => (ITypeElement) Element(type));
 
+    /// <summary>The types declared in the project's files.</summary>
+    public IEnumerable<ITypeElement> GetTypeElements(IProject project)
+    {
+      var files = new HashSet<string>(project.GetAllProjectFiles().Select(file => file.Location.FullPath));
+      return AllTypes(myCompilation.Value.Assembly.GlobalNamespace)
+        .Where(type => type.DeclaringSyntaxReferences.Any(reference => files.Contains(reference.SyntaxTree.FilePath)))
+        .Select(type => (ITypeElement) Element(type));
+    }
+
+    /// <summary>The short names of the attributes written on the element ("Fact" for [Fact], [Xunit.FactAttribute]).</summary>
+    internal static IEnumerable<string> AttributeShortNames(IDeclaredElement element) =>
+      element.GetDeclarations().OfType<TreeNode>().Select(node => node.Syntax).OfType<MemberDeclarationSyntax>()
+        .SelectMany(member => member.AttributeLists.SelectMany(list => list.Attributes))
+        .Select(attribute => attribute.Name.ToString().Split('.').Last())
+        .Select(name => name.EndsWith("Attribute") ? name.Substring(0, name.Length - "Attribute".Length) : name);
+
     private static IEnumerable<INamedTypeSymbol> AllTypes(INamespaceOrTypeSymbol container) =>
       container.GetMembers().OfType<INamespaceOrTypeSymbol>().SelectMany(member =>
         member is INamedTypeSymbol type ? new[] { type }.Concat(AllTypes(type)) : AllTypes(member));

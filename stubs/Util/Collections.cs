@@ -71,6 +71,11 @@ namespace JetBrains.Util
     }
   }
 
+  public static class EmptyDictionary<TKey, TValue>
+  {
+    public static readonly IDictionary<TKey, TValue> Instance = new System.Collections.ObjectModel.ReadOnlyDictionary<TKey, TValue>(new Dictionary<TKey, TValue>());
+  }
+
   public static class EmptyList<T>
   {
     public static readonly IReadOnlyList<T> Instance = EmptyArray<T>.Instance;

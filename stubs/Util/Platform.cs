@@ -39,6 +39,9 @@ namespace JetBrains.Util
   public static class Lazy
   {
     public static Lazy<T> Of<T>(T value) => new Lazy<T>(() => value);
+
+    /// <param name="isThreadSafe">whether the value is made once when threads ask for it at the same time</param>
+    public static Lazy<T> Of<T>(Func<T> create, bool isThreadSafe) => new Lazy<T>(create, isThreadSafe);
   }
 
   public static class FileSystemPathEx

@@ -41,6 +41,8 @@ namespace JetBrains.ProfilingInstance
     private readonly FileSystemPath mySnapshotsFolder;
     private readonly LifetimeDefinition myLifetime = new LifetimeDefinition();
     private readonly Subscription mySubscription = new Subscription();
+    private readonly ProfilerResultsHandlersCollection myHandlers;
+    private ExitCodeGetter myFinished;
     private Process myProcess;
 
     /// <param name="snapshotsFolder">where the core writes its snapshots; null for the temporary folder</param>
@@ -50,6 +52,8 @@ namespace JetBrains.ProfilingInstance
     {
       myConfig = config;
       mySnapshotsFolder = FileSystemPath.Parse(snapshotsFolder ?? Path.GetTempPath());
+      myHandlers = new ProfilerResultsHandlersCollection(threading, modifier);
+      myHandlers.BeforeProfilingStarted(myLifetime.Lifetime, mySubscription);
       foreach (var viewer in customProfilingViewers)
         viewer.BeforeProfilingStarted(myLifetime.Lifetime, mySubscription);
       Task.Run(() => Run(isAttach));
@@ -59,6 +63,17 @@ namespace JetBrains.ProfilingInstance
     {
       var process = myProcess;
       if (process != null) Logger.Catch(() => process.Kill(true));
+    }
+
+    public void AddProfilerResultsHandler(Lifetime lifetime, IProfilerResultsHandler handler)
+    {
+      ExitCodeGetter finished;
+      lock (myHandlers)
+      {
+        finished = myFinished;
+        if (finished == null) myHandlers.AddProfilerResultsHandler(lifetime, handler);
+      }
+      if (finished != null) handler.OnProfilingFinished(finished);
     }
 
     private void Run(bool isAttach)
@@ -75,7 +90,9 @@ namespace JetBrains.ProfilingInstance
       }
       finally
       {
-        mySubscription.ProfilingFinished.Fire(() => exitCode);
+        ExitCodeGetter finished = () => exitCode;
+        lock (myHandlers) myFinished = finished;
+        mySubscription.ProfilingFinished.Fire(finished);
         myLifetime.Terminate();
       }
     }

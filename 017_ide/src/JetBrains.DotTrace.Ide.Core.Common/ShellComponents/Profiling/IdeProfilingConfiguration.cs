@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using JetBrains.Common.UnitTesting.HostController;
 using JetBrains.Profiler.Configuration.Argument;
+using JetBrains.Profiler.Windows.Options;
 
 namespace JetBrains.Profiler.Configuration
 {
@@ -8,14 +11,22 @@ namespace JetBrains.Profiler.Configuration
   public class IdeProfilingConfiguration
   {
     private readonly IArgument myArgument;
+    private readonly ControlKind? myControlKind;
 
-    private IdeProfilingConfiguration(IArgument argument, bool isUnitTestConfiguration)
+    private IdeProfilingConfiguration(IArgument argument, bool isUnitTestConfiguration, ControlKind? controlKind = null)
     {
       myArgument = argument ?? throw new ArgumentNullException(nameof(argument));
       IsUnitTestConfiguration = isUnitTestConfiguration;
+      myControlKind = controlKind;
     }
 
     public static IdeProfilingConfiguration Create(IArgument argument) => new IdeProfilingConfiguration(argument, false);
+
+    /// <summary>The test runner as the application, its core controlled as the runner's host says. The runner here starts
+    /// with the environment of the IDE: the additional environment and a chained profiler are not passed on.</summary>
+    public static IdeProfilingConfiguration CreateUnitTestConfiguration(IArgument argument, ControlKind? controlKind, string remoteEndPoint,
+      IDictionary<string, string> additionalEnvironment, ChainCoreInfo chainProfiler) =>
+      new IdeProfilingConfiguration(argument, true, controlKind);
 
     public bool IsUnitTestConfiguration { get; }
 
@@ -24,6 +35,7 @@ namespace JetBrains.Profiler.Configuration
     {
       var built = configuration.Clone();
       built.Argument = myArgument;
+      if (myControlKind != null) built.CoreOptions = new CoreOptions { ControlKind = myControlKind.Value };
       return built;
     }
 

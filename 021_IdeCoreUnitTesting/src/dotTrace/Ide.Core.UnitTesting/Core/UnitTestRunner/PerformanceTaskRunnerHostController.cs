@@ -22,6 +22,7 @@ using JetBrains.ReSharper.UnitTestFramework.Strategy;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 using ProfilerClrEngine = JetBrains.Profiler.Windows.Argument.ClrEngine;
+using ClrEngine = JetBrains.Common.UnitTesting.HostController.ClrEngine;
 
 namespace JetBrains.dotTrace.Ide.Core.UnitTesting.Core.UnitTestRunner
 {

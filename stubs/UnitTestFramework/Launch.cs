@@ -1,0 +1,312 @@
+// Stand-in for ReSharper's unit test framework (JetBrains.ReSharper.UnitTestFramework[.Launch|.Strategy]): the tests of
+// the solution (methods marked [Fact], [Theory], [Test] or [TestMethod] in its projects' code, found through the PSI), the
+// host providers ([UnitTestHostProvider]: run, debug, cover, profile) that UnitTestHost makes when first asked, and the
+// launch of tests with a host provider: the projects are built, the tests are split into runs (one per project and
+// framework, out of process) and the provider's host controller prepares and starts each run, all at once.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using JetBrains.Application;
+using JetBrains.Application.Components;
+using JetBrains.Application.Environment;
+using JetBrains.Lifetimes;
+using JetBrains.ProjectModel;
+using JetBrains.ProjectModel.Features.SolutionBuilders;
+using JetBrains.ReSharper.Psi;
+using JetBrains.ReSharper.UnitTestFramework.Launch;
+using JetBrains.ReSharper.UnitTestFramework.Strategy;
+using JetBrains.UI.Icons;
+using JetBrains.Util;
+using JetBrains.Util.Dotnet.TargetFrameworkIds;
+using JetBrains.Util.Logging;
+
+namespace JetBrains.ReSharper.UnitTestFramework
+{
+  public enum HostProviderAvailability { Available, NotAvailable, Limited, AVAILABLE = Available, NOT_AVAILABLE = NotAvailable, LIMITED = Limited }
+
+  public interface IHostProvider
+  {
+    string ID { get; }
+    HostProviderAvailability GetAvailability();
+    HostProviderAvailability GetAvailability(IUnitTestElement element);
+    bool SuppressBuild();
+    ITaskRunnerHostController CreateHostController(IUnitTestLaunch launch);
+  }
+
+  public interface IHostProviderDescriptor
+  {
+    string ID { get; }
+    IHostProvider Provider { get; }
+    int Priority { get; }
+    IconId Icon { get; }
+    string Format { get; }
+    string ShortText { get; }
+  }
+
+  /// <summary>Marks a host provider, which UnitTestHost makes in the shell when first asked for it.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class UnitTestHostProviderAttribute : Attribute { }
+
+  /// <summary>Marks a host provider that also describes itself in the menus.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class UnitTestHostProviderDescriptorAttribute : Attribute { }
+
+  /// <summary>A test framework's provider of tests.</summary>
+  public interface IUnitTestProvider
+  {
+    string ID { get; }
+    bool IsSupported(IHostProvider hostProvider, IProject project, TargetFrameworkId targetFrameworkId);
+  }
+
+  public sealed class UnitTestElementId
+  {
+    public UnitTestElementId(IUnitTestProvider provider, IProject project, TargetFrameworkId targetFrameworkId, string id)
+    {
+      Provider = provider;
+      Project = project;
+      TargetFrameworkId = targetFrameworkId;
+      Id = id;
+    }
+
+    public IUnitTestProvider Provider { get; }
+    public IProject Project { get; }
+    public TargetFrameworkId TargetFrameworkId { get; }
+    /// <summary>The test method's full name ("Ns.Class.Method").</summary>
+    public string Id { get; }
+
+    public override string ToString() => Id;
+  }
+
+  public interface IUnitTestElement
+  {
+    UnitTestElementId Id { get; }
+  }
+
+  /// <summary>Starts the runs of a launch: prepares each, then runs its tests.</summary>
+  public interface ITaskRunnerHostController
+  {
+    string HostId { get; }
+    Task PrepareForRun(IUnitTestRun run);
+    Task RunAsync(IUnitTestRun run);
+  }
+
+  /// <summary>The tests of one project and framework in a launch, and what the host keeps for them.</summary>
+  public interface IUnitTestRun
+  {
+    IUnitTestLaunch Launch { get; }
+    IProject Project { get; }
+    TargetFrameworkId TargetFrameworkId { get; }
+    IReadOnlyList<IUnitTestElement> Elements { get; }
+    IUnitTestRunStrategy RunStrategy { get; }
+    void PutData<T>(Key<T> key, T value);
+    T GetData<T>(Key<T> key);
+  }
+
+  /// <summary>The xUnit.net tests (and the other frameworks' test methods) of the solution's projects.</summary>
+  [SolutionComponent]
+  public class UnitTestElements : IUnitTestProvider
+  {
+    private static readonly string[] ourTestAttributes = { "Fact", "Theory", "Test", "TestMethod" };
+    private readonly ISolution mySolution;
+
+    public UnitTestElements(ISolution solution) { mySolution = solution; }
+
+    public string ID => "xUnit";
+
+    /// <summary>Tests run on .NET Framework and .NET Core, not on .NET Standard.</summary>
+    public bool IsSupported(IHostProvider hostProvider, IProject project, TargetFrameworkId targetFrameworkId) =>
+      targetFrameworkId.IsNetFramework || targetFrameworkId.IsNetCoreApp;
+
+    /// <summary>The tests of the project, for each framework it builds for.</summary>
+    public IReadOnlyList<IUnitTestElement> GetElements(IProject project) =>
+      mySolution.GetPsiServices().GetTypeElements(project).SelectMany(type => type.GetMembers().OfType<IMethod>()
+          .Where(method => PsiServices.AttributeShortNames(method).Any(ourTestAttributes.Contains))
+          .Select(method => type.GetClrName().FullName.Replace('+', '.') + "." + method.ShortName))
+        .SelectMany(name => project.TargetFrameworkIds.Select(framework => (IUnitTestElement) new Element(new UnitTestElementId(this, project, framework, name))))
+        .ToList();
+
+    public IReadOnlyList<IUnitTestElement> GetElements() => mySolution.GetAllProjects().SelectMany(GetElements).ToList();
+
+    private sealed class Element : IUnitTestElement
+    {
+      public Element(UnitTestElementId id) { Id = id; }
+      public UnitTestElementId Id { get; }
+      public override string ToString() => Id + " (" + Id.TargetFrameworkId.UniqueString + ")";
+    }
+  }
+
+  /// <summary>The host providers, made in the shell when first asked for (one whose components are not there is left out).</summary>
+  [ShellComponent]
+  public class UnitTestHost
+  {
+    private readonly ComponentContainer myShell;
+    private readonly ShellPartCatalogSet myCatalog;
+    private List<IHostProvider> myProviders;
+
+    public UnitTestHost(IComponentContainer shell, ShellPartCatalogSet catalog)
+    {
+      myShell = (ComponentContainer) shell;
+      myCatalog = catalog;
+      Instance = this;
+    }
+
+    public static UnitTestHost Instance { get; private set; }
+
+    private IEnumerable<IHostProvider> Providers
+    {
+      get
+      {
+        lock (this)
+          return myProviders ?? (myProviders = myCatalog.TypesWith(typeof(UnitTestHostProviderAttribute)).Select(type =>
+          {
+            try
+            {
+              return (IHostProvider) myShell.CreateTransient(type);
+            }
+            catch (InvalidOperationException e)
+            {
+              Logger.GetLogger<UnitTestHost>().Warn("No host provider " + type.Name + ": " + e.Message);
+              return null;
+            }
+          }).Where(provider => provider != null).ToList());
+      }
+    }
+
+    public IHostProvider GetProvider(string id) => Providers.FirstOrDefault(provider => provider.ID == id);
+
+    public IHostProviderDescriptor GetProviderDescriptor(string id) => GetProviderDescriptors().FirstOrDefault(descriptor => descriptor.ID == id);
+
+    public IEnumerable<IHostProviderDescriptor> GetProviderDescriptors() => Providers.OfType<IHostProviderDescriptor>();
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Strategy
+{
+  public interface IUnitTestRunStrategy { }
+
+  /// <summary>The tests run in a process of their own.</summary>
+  public interface IOutOfProcessUnitTestRunStrategy : IUnitTestRunStrategy { }
+
+  /// <summary>MSTest's tests of a Windows Store app.</summary>
+  public interface IMsTestMetroStrategy : IUnitTestRunStrategy { }
+
+  public sealed class OutOfProcessUnitTestRunStrategy : IOutOfProcessUnitTestRunStrategy
+  {
+    public static readonly OutOfProcessUnitTestRunStrategy Instance = new OutOfProcessUnitTestRunStrategy();
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Launch
+{
+  public interface IUnitTestLaunch
+  {
+    ISolution Solution { get; }
+    Lifetime Lifetime { get; }
+    IReadOnlyList<IUnitTestRun> Runs { get; }
+    /// <summary>Done when every run is, faulted with the first run's failure.</summary>
+    Task Completion { get; }
+  }
+
+  /// <summary>Launches tests with a host provider.</summary>
+  [SolutionComponent]
+  public class UnitTestLauncher
+  {
+    private readonly Lifetime myLifetime;
+    private readonly ISolution mySolution;
+    private readonly ISolutionBuilder myBuilder;
+
+    public UnitTestLauncher(Lifetime lifetime, ISolution solution, ISolutionBuilder builder)
+    {
+      myLifetime = lifetime;
+      mySolution = solution;
+      myBuilder = builder;
+    }
+
+    public IUnitTestLaunch Launch(IEnumerable<IUnitTestElement> elements, IHostProvider hostProvider)
+    {
+      var runnable = elements.Where(element => hostProvider.GetAvailability(element) == HostProviderAvailability.Available).ToList();
+      var launch = new UnitTestLaunch(myLifetime, mySolution);
+      launch.Start(runnable.GroupBy(element => (element.Id.Project, element.Id.TargetFrameworkId))
+        .Select(run => new UnitTestRun(launch, run.Key.Project, run.Key.TargetFrameworkId, run.ToList(), OutOfProcessUnitTestRunStrategy.Instance))
+        .ToList(), hostProvider, myBuilder);
+      return launch;
+    }
+
+    private sealed class UnitTestLaunch : IUnitTestLaunch
+    {
+      private readonly LifetimeDefinition myLifetime;
+
+      public UnitTestLaunch(Lifetime lifetime, ISolution solution)
+      {
+        myLifetime = Lifetime.Define(lifetime, "UnitTestLaunch");
+        Solution = solution;
+      }
+
+      public ISolution Solution { get; }
+      public Lifetime Lifetime => myLifetime.Lifetime;
+      public IReadOnlyList<IUnitTestRun> Runs { get; private set; }
+      public Task Completion { get; private set; }
+
+      public void Start(IReadOnlyList<IUnitTestRun> runs, IHostProvider hostProvider, ISolutionBuilder builder)
+      {
+        Runs = runs;
+        var controller = hostProvider.CreateHostController(this);
+        Completion = Task.Run(async () =>
+        {
+          try
+          {
+            if (!hostProvider.SuppressBuild())
+            {
+              var request = builder.CreateBuildRequest(BuildSessionTarget.Build, runs.Select(run => run.Project).Distinct().ToArray(),
+                SolutionBuilderRequestSilentMode.Silent, new SolutionBuilderRequestAdvancedSettings());
+              builder.ExecuteBuildRequest(request);
+              await request.Finished;
+              if (request.HasErrors.Value) throw new InvalidOperationException("The build failed");
+            }
+            await Task.WhenAll(runs.Select(async run =>
+            {
+              await controller.PrepareForRun(run);
+              await controller.RunAsync(run);
+            }));
+          }
+          finally
+          {
+            myLifetime.Terminate();
+          }
+        });
+      }
+    }
+
+    private sealed class UnitTestRun : IUnitTestRun
+    {
+      private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
+
+      public UnitTestRun(IUnitTestLaunch launch, IProject project, TargetFrameworkId targetFrameworkId, IReadOnlyList<IUnitTestElement> elements,
+        IUnitTestRunStrategy runStrategy)
+      {
+        Launch = launch;
+        Project = project;
+        TargetFrameworkId = targetFrameworkId;
+        Elements = elements;
+        RunStrategy = runStrategy;
+      }
+
+      public IUnitTestLaunch Launch { get; }
+      public IProject Project { get; }
+      public TargetFrameworkId TargetFrameworkId { get; }
+      public IReadOnlyList<IUnitTestElement> Elements { get; }
+      public IUnitTestRunStrategy RunStrategy { get; }
+
+      public void PutData<T>(Key<T> key, T value)
+      {
+        lock (myData) myData[key] = value;
+      }
+
+      public T GetData<T>(Key<T> key)
+      {
+        lock (myData) return myData.TryGetValue(key, out var value) ? (T) value : default;
+      }
+    }
+  }
+}
