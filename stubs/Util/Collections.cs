@@ -71,6 +71,11 @@ namespace JetBrains.Util
     }
   }
 
+  public static class EmptyDictionary<TKey, TValue>
+  {
+    public static readonly IDictionary<TKey, TValue> Instance = new System.Collections.ObjectModel.ReadOnlyDictionary<TKey, TValue>(new Dictionary<TKey, TValue>());
+  }
+
   public static class EmptyList<T>
   {
     public static readonly IReadOnlyList<T> Instance = EmptyArray<T>.Instance;
@@ -334,5 +339,13 @@ namespace JetBrains.Util
   public static class Pair
   {
     public static Pair<TFirst, TSecond> Of<TFirst, TSecond>(TFirst first, TSecond second) => new Pair<TFirst, TSecond>(first, second);
+  }
+}
+
+namespace JetBrains
+{
+  public static class EnumEx
+  {
+    public static T[] GetValues<T>() where T : struct, Enum => (T[]) Enum.GetValues(typeof(T));
   }
 }
