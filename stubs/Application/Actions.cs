@@ -32,6 +32,8 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
     public int Id { get; set; }
     public System.Type Icon { get; set; }
     public string DefaultShortcutText { get; set; }
+    public string[] VsShortcuts { get; set; }
+    public string[] IdeaShortcuts { get; set; }
     public JetBrains.Application.Shortcuts.ShortcutManager.ShortcutScope ShortcutScope { get; set; }
 
     /// <summary>The explicit id, else the class name without its "Action" suffix.</summary>
@@ -63,7 +65,7 @@ namespace JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu
 
   public interface IInsertFirst<TGroup> { }
 
-  public enum ActionGroupInsertStyles { None, Standard, Separated, Embedded, OnlyInSpecifiedMenu }
+  public enum ActionGroupInsertStyles { None, Standard, Separated, Embedded, OnlyInSpecifiedMenu, Submenu }
 
   /// <summary>A group of actions; with an id, an action itself.</summary>
   public sealed class ActionGroupAttribute : JetBrains.Application.UI.ActionsRevised.Menu.ActionAttribute

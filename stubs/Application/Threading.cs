@@ -183,6 +183,9 @@ namespace JetBrains.Application.Threading.Tasks
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Func<Task> action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler).Unwrap();
 
+    public Task<T> StartNew<T>(Lifetime lifetime, Scheduling scheduling, Func<T> function) =>
+      Task.Factory.StartNew(function, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
+
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
   }

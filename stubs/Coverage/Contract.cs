@@ -615,6 +615,79 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
     /// <returns>true when data was replaced (an assembly rebuilt), false when only added</returns>
     Task<bool> AddDataFromAssembliesAsync(ProgressId progressId, string[] assemblyPaths, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters);
     Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters);
+    /// <summary>Adds the coverage of a run's snapshot, which measured the test alone, as that test's coverage.</summary>
+    Task AddSnapshotAsync(ProgressId progressId, string snapshotPath, UnitTestSessionTestId coveringTest);
+  }
+
+  /// <summary>A test as a session ran it, by the test's persistent id.</summary>
+  public sealed class UnitTestSessionTestId : IEquatable<UnitTestSessionTestId>
+  {
+    public UnitTestSessionTestId(string sessionId, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId persistentElementId)
+    {
+      SessionId = sessionId;
+      PersistentElementId = persistentElementId;
+    }
+
+    public string SessionId { get; }
+    public JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId PersistentElementId { get; }
+
+    public override string ToString() => SessionId + "/" + PersistentElementId;
+
+    public static UnitTestSessionTestId Parse(string text) =>
+      new UnitTestSessionTestId(text.Substring(0, text.IndexOf('/')), JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId.Parse(text.Substring(text.IndexOf('/') + 1)));
+
+    public bool Equals(UnitTestSessionTestId other) => other != null && ToString() == other.ToString();
+    public override bool Equals(object obj) => Equals(obj as UnitTestSessionTestId);
+    public override int GetHashCode() => ToString().GetHashCode();
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.DocumentsMarkup.ReverseCoverage
+{
+  using JetBrains.velriRo.Workspace.Contract.Reactive;
+  using JetBrains.velriRo.Workspace.Contract.UnitTesting;
+
+  /// <summary>What one test covered of the methods of a document.</summary>
+  public sealed class TestCoverageInfo
+  {
+    public TestCoverageInfo(UnitTestSessionTestId sessionTestId, IEnumerable<MethodCoverageInfo> methodsCoverageInfo)
+    {
+      SessionTestId = sessionTestId;
+      MethodsCoverageInfo = methodsCoverageInfo.ToList();
+    }
+
+    public UnitTestSessionTestId SessionTestId { get; }
+    public IList<MethodCoverageInfo> MethodsCoverageInfo { get; }
+  }
+
+  /// <summary>Which tests covered the code of a document, where the snapshot measured tests one by one.</summary>
+  public interface IDocumentReverseCoverageProvider
+  {
+    IReadonlyReactiveProperty<bool> IsPerTestInfoAvailable { get; }
+    /// <summary>For each test that covered methods of the document (of the given tests only, when given), what it covered.</summary>
+    Task<IEnumerable<TestCoverageInfo>> GetTestsCoverageInfo(string documentPath, string[] testIds);
+  }
+}
+
+namespace JetBrains.velriRo.DataAccess.SnapshotCore.Dal.Interface
+{
+  using JetBrains.Profiler.Snapshot.Interface.Storage;
+
+  public interface ICoverageSnapshotManager
+  {
+    /// <summary>Deletes the snapshot and what is kept beside it; false when it could not.</summary>
+    bool TryDelete(FileSystemStorageDescriptor descriptor);
+  }
+}
+
+namespace JetBrains.Profiler.Snapshot.Interface.Storage
+{
+  /// <summary>A snapshot kept in a file.</summary>
+  public sealed class FileSystemStorageDescriptor
+  {
+    public FileSystemStorageDescriptor(JetBrains.Util.FileSystemPath indexFile) { IndexFile = indexFile; }
+
+    public JetBrains.Util.FileSystemPath IndexFile { get; }
   }
 }
 

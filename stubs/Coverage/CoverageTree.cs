@@ -19,6 +19,8 @@ using JetBrains.velriRo.Workspace.Contract.CoverageTree;
 using JetBrains.velriRo.Workspace.Contract.DocumentsMarkup;
 using JetBrains.velriRo.Workspace.Contract.CoverageTreeQuickSearch;
 using JetBrains.velriRo.Workspace.Contract.DocumentsMarkup.PathMapping;
+using JetBrains.velriRo.Workspace.Contract.DocumentsMarkup.ReverseCoverage;
+using JetBrains.velriRo.Workspace.Contract.UnitTesting;
 using JetBrains.velriRo.Workspace.Contract.Filtering;
 using JetBrains.velriRo.Workspace.Contract.Filtering.TargetFrameworkFilter;
 using JetBrains.velriRo.Workspace.Contract.Grouping;
@@ -51,8 +53,10 @@ namespace JetBrains.velriRo.Engine
     ITargetFrameworkFilterConfigurator, INamespaceGroupingConfigurator, IDocumentsFilterConfigurator, IAutoPropertiesFilterConfigurator,
     ICoverageTreeQuickSearchService, IPathMappingRootConsumer, ISnapshotLocationProvider, IWorkspacePresentableNameManager,
     IHtmlReportBuilder, IJsonReportBuilder, IXmlReportBuilder, IDetailedXmlReportBuilder, INDependReportBuilder,
-    ICoverageDetailsProvider, IPdbStatementRangesProvider, IDocumentStatementsCoverageProvider, ISolutionBasedCoverageTreeBuilder
+    ICoverageDetailsProvider, IPdbStatementRangesProvider, IDocumentStatementsCoverageProvider, ISolutionBasedCoverageTreeBuilder,
+    IDocumentReverseCoverageProvider
   {
+    private readonly ReactiveProperty<bool> myIsPerTestInfoAvailable = new ReactiveProperty<bool> { Value = false };
     private readonly Dictionary<string, SolutionFolderNode> myFolders = new Dictionary<string, SolutionFolderNode>();
     private readonly Dictionary<string, ProjectNode> myProjects = new Dictionary<string, ProjectNode>();
     private readonly Dictionary<SnapshotMethod, CoverageTreeNode> myMethodNodes = new Dictionary<SnapshotMethod, CoverageTreeNode>();
@@ -136,6 +140,7 @@ namespace JetBrains.velriRo.Engine
       foreach (var gone in myMethodNodes.Where(pair => !root.SelfAndDescendants.Contains(pair.Value)).ToList()) myMethodNodes.Remove(gone.Key);
       AllTargetFrameworks.Value = Snapshot.Assemblies.Select(a => a.TargetFramework).Distinct().OrderBy(f => f).Select(TargetFrameworkId.Create).ToArray();
       myHasExcludedDocuments.Value = Snapshot.Statements.Any(s => IsDocumentExcluded(s.Document.Path));
+      myIsPerTestInfoAvailable.Value = Snapshot.Tests.Count > 0;
       Changed?.Invoke();
       StructureChanged?.Fire(JetBrains.Core.Unit.Instance);
       DetailsChanged?.Fire(JetBrains.Core.Unit.Instance);
@@ -200,6 +205,19 @@ namespace JetBrains.velriRo.Engine
           m.Method.Statements.Select((st, index) => (st, index))
             .Where(x => testIds == null ? x.st.Hits > 0 : x.st.Tests.Overlaps(testIds)).Select(x => x.index), false)))
         .ToList());
+
+    public IReadonlyReactiveProperty<bool> IsPerTestInfoAvailable => myIsPerTestInfoAvailable;
+
+    public Task<IEnumerable<TestCoverageInfo>> GetTestsCoverageInfo(string documentPath, string[] testIds)
+    {
+      var methods = InDocument(documentPath, null).SelectMany(d => d.Methods).ToList();
+      return Task.FromResult<IEnumerable<TestCoverageInfo>>(methods.SelectMany(m => m.Method.Statements.SelectMany(st => st.Tests)).Distinct()
+        .Where(test => testIds == null || testIds.Contains(test))
+        .Select(test => new TestCoverageInfo(UnitTestSessionTestId.Parse(test), methods.Where(m => m.Method.Statements.Any(st => st.Tests.Contains(test)))
+          .Select(m => new MethodCoverageInfo(m.Node.Id, new StatementsCoverageInfo(CoverageInfoType.CoveredStatements,
+            m.Method.Statements.Select((st, index) => (st, index)).Where(x => x.st.Tests.Contains(test)).Select(x => x.index), false)))))
+        .ToList());
+    }
 
     private CoverageTreeNode Node(CoverageTreeNode parent, CoverageNodeKind kind, string key, string name, string assembly = null, string @class = "*", string function = "*")
     {

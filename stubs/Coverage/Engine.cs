@@ -52,6 +52,25 @@ namespace JetBrains.velriRo.Engine
     public IEnumerable<string> GetExcludeModuleMasks() => new[] { "mscorlib", "netstandard", "System", "System.*", "Microsoft.*" };
   }
 
+  /// <summary>Deletes snapshots and the settings kept beside them.</summary>
+  [ShellComponent]
+  public class CoverageSnapshotManager : JetBrains.velriRo.DataAccess.SnapshotCore.Dal.Interface.ICoverageSnapshotManager
+  {
+    public bool TryDelete(JetBrains.Profiler.Snapshot.Interface.Storage.FileSystemStorageDescriptor descriptor)
+    {
+      try
+      {
+        File.Delete(descriptor.IndexFile.FullPath);
+        File.Delete(descriptor.IndexFile.FullPath + ".settings");
+        return true;
+      }
+      catch (IOException)
+      {
+        return false;
+      }
+    }
+  }
+
   [ShellComponent]
   public class LoggerProvider : ILoggerProvider
   {
@@ -105,34 +124,45 @@ namespace JetBrains.velriRo.Engine
     }
   }
 
-  /// <summary>Makes the workspaces of a solution: their containers are under the solution's.</summary>
-  [SolutionComponent]
+  /// <summary>Makes the workspaces of the solution open (a host provider asks for it in the shell): their containers are
+  /// under the solution's.</summary>
+  [ShellComponent]
   public class WorkspaceFactory : IWorkspaceFactory
   {
-    private readonly ISolution mySolution;
     private readonly WorkspaceContainersFactory myContainersFactory;
     private readonly WorkspacesRegistry myWorkspacesRegistry;
+    private TaskCompletionSource<ISolution> mySolution = new TaskCompletionSource<ISolution>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    private readonly Lifetime mySolutionLifetime;
-
-    public WorkspaceFactory(Lifetime lifetime, ISolution solution, WorkspaceContainersFactory containersFactory, WorkspacesRegistry workspacesRegistry)
+    public WorkspaceFactory(WorkspaceContainersFactory containersFactory, WorkspacesRegistry workspacesRegistry)
     {
-      mySolutionLifetime = lifetime;
-      mySolution = solution;
       myContainersFactory = containersFactory;
       myWorkspacesRegistry = workspacesRegistry;
     }
 
+    /// <summary>Makes the workspaces of the solution while it is open.</summary>
+    public void Bind(Lifetime lifetime, ISolution solution)
+    {
+      mySolution.TrySetResult(solution);
+      lifetime.OnTermination(() => mySolution = new TaskCompletionSource<ISolution>(TaskCreationOptions.RunContinuationsAsynchronously));
+    }
+
     /// <param name="lifetime">cancels the making; the workspace lives until the result's definition (or the solution) ends</param>
-    public Task<WorkspaceCreationResult> CreateCoreAsync(Lifetime lifetime) => Task.Run(() =>
+    public Task<WorkspaceCreationResult> CreateCoreAsync(Lifetime lifetime) => mySolution.Task.ContinueWith(t =>
     {
       lifetime.ThrowIfNotAlive();
-      var definition = Lifetime.Define(mySolutionLifetime, "Workspace");
-      var parent = new LightContainer(((JetBrains.ProjectModel.Solution) mySolution).Container);
-      var workspace = new CoverageWorkspace(definition.Lifetime, myContainersFactory, parent, new WorkspaceContext(mySolution));
+      var solution = t.Result;
+      var definition = Lifetime.Define(solution.GetLifetime(), "Workspace");
+      var parent = new LightContainer(((JetBrains.ProjectModel.Solution) solution).Container);
+      var workspace = new CoverageWorkspace(definition.Lifetime, myContainersFactory, parent, new WorkspaceContext(solution));
       myWorkspacesRegistry.Workspaces.Add(workspace);
       return new WorkspaceCreationResult(workspace, definition);
-    });
+    }, TaskScheduler.Default);
+  }
+
+  [SolutionComponent]
+  public class SolutionWorkspaceFactoryBinder
+  {
+    public SolutionWorkspaceFactoryBinder(Lifetime lifetime, ISolution solution, WorkspaceFactory factory) => factory.Bind(lifetime, solution);
   }
 
   /// <summary>Opens snapshots in a workspace: the snapshot's data, its model and its container of components.</summary>
@@ -192,6 +222,9 @@ namespace JetBrains.velriRo.Engine
           replaced |= snapshot.AddAssembly(path, TargetFrameworkOf(path), out _);
       }).ContinueWith(t => { t.GetAwaiter().GetResult(); return replaced; }, TaskContinuationOptions.ExecuteSynchronously);
     }
+
+    public Task AddSnapshotAsync(ProgressId progressId, string snapshotPath, UnitTestSessionTestId coveringTest) =>
+      Update(snapshot => snapshot.AddSnapshot(CoverageSnapshot.Load(snapshotPath), coveringTest.ToString()));
 
     public Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters) =>
       Update(snapshot => snapshot.Assemblies.RemoveAll(a => !Included(a.Name, coverageFilters)));

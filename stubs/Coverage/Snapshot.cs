@@ -97,6 +97,31 @@ namespace JetBrains.velriRo.Engine
       }
     }
 
+    /// <summary>Adds the hits of another snapshot of the same builds, made by a run of the test alone: the statements it hit
+    /// are the test's.</summary>
+    public void AddSnapshot(CoverageSnapshot other, string coveringTest)
+    {
+      Tests[coveringTest] = true;
+      foreach (var assembly in other.Assemblies)
+      {
+        if (!Assemblies.Any(a => a.Name == assembly.Name && a.TargetFramework == assembly.TargetFramework)) AddAssembly(assembly.Path, assembly.TargetFramework, out _);
+        var mine = Assemblies.First(a => a.Name == assembly.Name && a.TargetFramework == assembly.TargetFramework);
+        foreach (var type in assembly.Types)
+        foreach (var method in type.Methods)
+        {
+          var statements = mine.Types.FirstOrDefault(t => t.FullName == type.FullName)?.Methods.FirstOrDefault(m => m.Name == method.Name)?.Statements;
+          if (statements == null) continue;
+          foreach (var statement in method.Statements.Where(s => s.Hits > 0))
+          foreach (var target in statements.Where(s => s.StartLine == statement.StartLine && s.StartColumn == statement.StartColumn &&
+                                                      s.EndLine == statement.EndLine && s.EndColumn == statement.EndColumn))
+          {
+            target.Hits += statement.Hits;
+            target.Tests.Add(coveringTest);
+          }
+        }
+      }
+    }
+
     /// <summary>Takes the assembly's statements (not covered yet) into the snapshot, unless it is there already as built.</summary>
     /// <returns>whether an older build of it was there, whose data is dropped</returns>
     public bool AddAssembly(string assemblyPath, string targetFramework, out SnapshotAssembly assembly)

@@ -7,6 +7,12 @@ using JetBrains.Lifetimes;
 
 namespace JetBrains.DataFlow
 {
+  public static class ISignalEx
+  {
+    /// <summary>Fires the target each time the source fires, for the lifetime.</summary>
+    public static void FlowInto<T>(Collections.Viewable.ISource<T> source, Lifetime lifetime, ISimpleSignal target) => source.Advise(lifetime, _ => target.Fire());
+  }
+
   public static class PropertyEx
   {
     public static void Advise_HasNew<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime,
@@ -17,6 +23,9 @@ namespace JetBrains.DataFlow
 
     public static void Advise_NoAcknowledgement<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime,
       Action<PropertyChangedEventArgs<T>> handler) => change.Advise(lifetime, args => { if (!args.IsAcknowledging) handler(args); });
+
+    public static void Advise_NoAcknowledgement<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime,
+      Action handler) => change.Advise_NoAcknowledgement(lifetime, _ => handler());
 
     /// <summary>Fires the target each time the source fires, for the lifetime.</summary>
     public static void FlowInto<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, Collections.Viewable.ISignal<T> target) =>

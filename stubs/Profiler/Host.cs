@@ -11,6 +11,7 @@ using JetBrains.Lifetimes;
 using JetBrains.Profiler.Host;
 using JetBrains.Profiler.Identities;
 using JetBrains.Profiler.Profile;
+using JetBrains.ProfilingInstance;
 using JetBrains.Util;
 
 namespace JetBrains.Interop.WinApi
@@ -125,8 +126,6 @@ namespace JetBrains.Profiler.Profile
   {
   }
 
-  /// <summary>The exit code of the profiled application, once it has ended.</summary>
-  public delegate int? ExitCodeGetter();
 
   /// <summary>The profiler core in one profiled process.</summary>
   public interface ICoreHostProfile
@@ -194,6 +193,9 @@ namespace JetBrains.Profiler.Launcher
 
 namespace JetBrains.ProfilingInstance
 {
+  /// <summary>The exit code of the profiled application, once it has ended.</summary>
+  public delegate int? ExitCodeGetter();
+
   /// <summary>Told of a profiling run before it starts, with the run's lifetime.</summary>
   public interface ICustomProfilingViewer
   {

@@ -24,3 +24,5 @@ namespace JetBrains.Profiler.Configuration.HostParameters { }
 namespace JetBrains.ProjectModel.ProjectItems.ProjectItemsContainers { }
 // and that the coverage IDE core (023) imports
 namespace JetBrains.IDE.UI.Extensions.Icons { }
+namespace JetBrains.ReSharper.Feature.Services.Project { }
+namespace JetBrains.ReSharper.UnitTestFramework.RemoteChannel { }

@@ -228,7 +228,7 @@ namespace JetBrains.ProjectModel
 
   public static class RecursiveProjectModelChangeDeltaVisitorEx
   {
-    public static void VisitDeltasRecursively(ProjectModelChange change, Action<ProjectModelChange> visit)
+    public static void VisitDeltasRecursively(this ProjectModelChange change, Action<ProjectModelChange> visit)
     {
       visit(change);
       foreach (var child in change.Children) VisitDeltasRecursively(child, visit);
@@ -238,6 +238,10 @@ namespace JetBrains.ProjectModel
   public static class ProjectEx
   {
     public static bool IsValid(this IProject project) => project.ProjectFileLocation.ExistsFile;
+
+    /// <summary>Whether the project builds a Windows Store (UWP) app.</summary>
+    public static bool IsWindows10UniversalProject(this IProject project) =>
+      System.IO.File.ReadAllText(project.ProjectFileLocation.FullPath).Contains("<TargetPlatformIdentifier>UAP</TargetPlatformIdentifier>");
     public static bool IsProjectFromUserView(this IProject project) => true;
 
     /// <summary>The project's file: what identifies it across sessions.</summary>

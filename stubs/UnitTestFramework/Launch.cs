@@ -74,13 +74,28 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public TargetFrameworkId TargetFrameworkId { get; }
     /// <summary>The test method's full name ("Ns.Class.Method").</summary>
     public string Id { get; }
+    public string ProjectId => Project.Name;
+    public string ProviderId => Provider.ID;
 
     public override string ToString() => Id;
+
+    public override bool Equals(object obj) => obj is UnitTestElementId other && other.Id == Id && other.ProjectId == ProjectId &&
+      Equals(other.TargetFrameworkId, TargetFrameworkId) && other.ProviderId == ProviderId;
+    public override int GetHashCode() => Id.GetHashCode() ^ ProjectId.GetHashCode();
   }
 
   public interface IUnitTestElement
   {
     UnitTestElementId Id { get; }
+    /// <summary>The element it is in (a test's class), null for none.</summary>
+    IUnitTestElement Parent { get; }
+    IEnumerable<IUnitTestElement> Children { get; }
+  }
+
+  public static class UnitTestElementEx
+  {
+    /// <summary>The elements here are test methods: tests.</summary>
+    public static bool IsOfKind(this IUnitTestElement element, UnitTestElementKind kind) => kind == UnitTestElementKind.Test;
   }
 
   /// <summary>Starts the runs of a launch: prepares each, then runs its tests.</summary>
@@ -99,6 +114,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
     TargetFrameworkId TargetFrameworkId { get; }
     IReadOnlyList<IUnitTestElement> Elements { get; }
     IUnitTestRunStrategy RunStrategy { get; }
+    IRuntimeEnvironment RuntimeEnvironment { get; }
     void PutData<T>(Key<T> key, T value);
     T GetData<T>(Key<T> key);
   }
@@ -132,6 +148,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
     {
       public Element(UnitTestElementId id) { Id = id; }
       public UnitTestElementId Id { get; }
+      public IUnitTestElement Parent => null;
+      public IEnumerable<IUnitTestElement> Children => new IUnitTestElement[0];
       public override string ToString() => Id + " (" + Id.TargetFrameworkId.UniqueString + ")";
     }
   }
@@ -202,6 +220,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
   public interface IUnitTestLaunch
   {
     ISolution Solution { get; }
+    /// <summary>The session whose tests run, which keeps their results.</summary>
+    Session.IUnitTestSession Session { get; }
     Lifetime Lifetime { get; }
     IReadOnlyList<IUnitTestRun> Runs { get; }
     /// <summary>Done when every run is, faulted with the first run's failure.</summary>
@@ -223,10 +243,11 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       myBuilder = builder;
     }
 
-    public IUnitTestLaunch Launch(IEnumerable<IUnitTestElement> elements, IHostProvider hostProvider)
+    /// <param name="session">the session to run the tests in; null for a new one</param>
+    public IUnitTestLaunch Launch(IEnumerable<IUnitTestElement> elements, IHostProvider hostProvider, Session.IUnitTestSession session = null)
     {
       var runnable = elements.Where(element => hostProvider.GetAvailability(element) == HostProviderAvailability.Available).ToList();
-      var launch = new UnitTestLaunch(myLifetime, mySolution);
+      var launch = new UnitTestLaunch(myLifetime, mySolution, session ?? mySolution.GetComponent<UnitTestSessionRepository>().CreateSession("Unit Test Session"));
       launch.Start(runnable.GroupBy(element => (element.Id.Project, element.Id.TargetFrameworkId))
         .Select(run => new UnitTestRun(launch, run.Key.Project, run.Key.TargetFrameworkId, run.ToList(), OutOfProcessUnitTestRunStrategy.Instance))
         .ToList(), hostProvider, myBuilder);
@@ -237,13 +258,15 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     {
       private readonly LifetimeDefinition myLifetime;
 
-      public UnitTestLaunch(Lifetime lifetime, ISolution solution)
+      public UnitTestLaunch(Lifetime lifetime, ISolution solution, Session.IUnitTestSession session)
       {
         myLifetime = Lifetime.Define(lifetime, "UnitTestLaunch");
         Solution = solution;
+        Session = session;
       }
 
       public ISolution Solution { get; }
+      public Session.IUnitTestSession Session { get; }
       public Lifetime Lifetime => myLifetime.Lifetime;
       public IReadOnlyList<IUnitTestRun> Runs { get; private set; }
       public Task Completion { get; private set; }
@@ -297,6 +320,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       public TargetFrameworkId TargetFrameworkId { get; }
       public IReadOnlyList<IUnitTestElement> Elements { get; }
       public IUnitTestRunStrategy RunStrategy { get; }
+      public IRuntimeEnvironment RuntimeEnvironment => new ProjectRuntimeEnvironment(Project, TargetFrameworkId);
 
       public void PutData<T>(Key<T> key, T value)
       {

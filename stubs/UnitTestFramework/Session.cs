@@ -36,6 +36,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
   public interface IUnitTestSessionRepository
   {
     ISignal<IUnitTestSession> SessionCreated { get; }
+    /// <returns>null when no session open has the id</returns>
+    IUnitTestSession GetById(string id);
   }
 
   /// <summary>The solution's unit test sessions: each made session lives until closed (or the solution closes).</summary>
@@ -52,6 +54,11 @@ namespace JetBrains.ReSharper.UnitTestFramework
     }
 
     public ISignal<IUnitTestSession> SessionCreated { get; }
+
+    public IUnitTestSession GetById(string id)
+    {
+      lock (mySessions) return mySessions.Find(session => session.Id == id);
+    }
 
     public IUnitTestSession CreateSession(string name)
     {

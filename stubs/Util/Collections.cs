@@ -21,6 +21,9 @@ namespace JetBrains.Util
   {
     public static T[] Add<T>(T[] array, T item) => array.Concat(new[] { item }).ToArray();
     public static T[] RemoveAt<T>(T[] array, int index) => array.Take(index).Concat(array.Skip(index + 1)).ToArray();
+    /// <summary>Whether both are null, or hold equal items in the same order.</summary>
+    public static bool Equals<T>(T[] a, T[] b) => a == null ? b == null : b != null && a.SequenceEqual(b);
+    public static int GetHashCode<T>(T[] array) => array == null ? 0 : array.Aggregate(17, (hash, item) => hash * 31 + (item?.GetHashCode() ?? 0));
   }
 
   public static class CollectionUtil
@@ -30,6 +33,7 @@ namespace JetBrains.Util
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
     public static IList<T> AsIList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
     public static T[] ToArray<T>(IEnumerable<T> items) => items.ToArray();
+    public static T[] ToArray<T>(this IList<T> items) => Enumerable.ToArray(items);
 
     public static ulong Sum<T>(this IEnumerable<T> items, Func<T, ulong> selector) => items.Aggregate(0UL, (sum, item) => sum + selector(item));
 
@@ -317,6 +321,7 @@ namespace JetBrains.Util
     private IList<TValue> Find(TKey key) => myItems.FirstOrDefault(item => EqualityComparer<TKey>.Default.Equals(item.Key, key)).Value;
 
     public void Add(TKey key, TValue value) => AddValueRange(key, new[] { value });
+    public void AddValue(TKey key, TValue value) => Add(key, value);
 
     public void AddValueRange(TKey key, IEnumerable<TValue> values)
     {

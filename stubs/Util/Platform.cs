@@ -36,6 +36,11 @@ namespace JetBrains.Util
     public static FileSystemPath GetPath(this System.Reflection.Assembly assembly) => FileSystemPath.Parse(assembly.Location);
   }
 
+  public static class TimeSpanEx
+  {
+    public static TimeSpan Second(this int seconds) => TimeSpan.FromSeconds(seconds);
+  }
+
   public static class Lazy
   {
     public static Lazy<T> Of<T>(T value) => new Lazy<T>(() => value);

@@ -11,7 +11,10 @@ namespace JetBrains.Util
     public string FullPath => Path;
     public string Name => Path.Substring(Path.LastIndexOf('/') + 1);
 
+    public static readonly RelativePath Empty = new RelativePath("");
+
     public static RelativePath Parse(string path) => new RelativePath(path);
+    public RelativePath Combine(string name) => Path.Length == 0 ? new RelativePath(name) : this / name;
     public static RelativePath TryParse(string path) => new RelativePath(path ?? "");
 
     public bool StartsWith(RelativePath prefix) =>

@@ -29,6 +29,7 @@ namespace JetBrains.Util
     public static T? ToEnum<T>(this string s) where T : struct => Enum.TryParse(s, true, out T value) ? value : (T?) null;
 
     public static string AggregateString<T>(this IEnumerable<T> items, Action<StringBuilder, T> appender) => items.AggregateString("", appender);
+    public static string AggregateString(this IEnumerable<string> items, string separator) => string.Join(separator, items);
 
     /// <summary>The same on every platform and run (FNV-1a), of the invariant lower case unless case sensitive.</summary>
     public static int GetPlatformIndependentHashCode(this string s, bool caseSensitive)

@@ -97,6 +97,8 @@ namespace {name}
     {
       public Element(UnitTestElementId id) { Id = id; }
       public UnitTestElementId Id { get; }
+      public IUnitTestElement Parent => null;
+      public IEnumerable<IUnitTestElement> Children => new IUnitTestElement[0];
     }
 
     [Fact]
@@ -136,6 +138,7 @@ namespace {name}
       public TargetFrameworkId TargetFrameworkId => Elements[0].Id.TargetFrameworkId;
       public IReadOnlyList<IUnitTestElement> Elements { get; }
       public IUnitTestRunStrategy RunStrategy { get; }
+      public IRuntimeEnvironment RuntimeEnvironment => null;
       public void PutData<T>(Key<T> key, T value) { }
       public T GetData<T>(Key<T> key) => default;
     }
@@ -144,6 +147,7 @@ namespace {name}
     {
       public Launch(ISolution solution) { Solution = solution; }
       public ISolution Solution { get; }
+      public JetBrains.ReSharper.UnitTestFramework.Session.IUnitTestSession Session => null;
       public Lifetime Lifetime => Lifetime.Eternal;
       public IReadOnlyList<IUnitTestRun> Runs => new IUnitTestRun[0];
       public Task Completion => Task.CompletedTask;

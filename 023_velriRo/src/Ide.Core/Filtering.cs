@@ -11,14 +11,17 @@ namespace JetBrains.velriRo.Ide.Core.Filtering.Model.Interface
     ISimpleSignal AssemblyNamesChanged { get; }
   }
 
+  /// <summary>The filters of covering the startup project.</summary>
+  public interface ICoverStartupProjectFiltersProvider : IFiltersProvider { }
+}
+
+namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.HostProvider
+{
   /// <summary>The filters of covering tests: the solution's assemblies, not the test runner's.</summary>
   public interface IUnitTestingFiltersProvider : IFiltersProvider
   {
     ISimpleSignal FiltersChanged { get; }
   }
-
-  /// <summary>The filters of covering the startup project.</summary>
-  public interface ICoverStartupProjectFiltersProvider : IFiltersProvider { }
 }
 
 namespace JetBrains.velriRo.Ide.Core.FilterManagement.Options

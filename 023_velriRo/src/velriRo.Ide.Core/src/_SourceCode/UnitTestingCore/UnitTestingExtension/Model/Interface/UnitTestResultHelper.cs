@@ -24,7 +24,7 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface
     /// Dirty status is defined as any of the statuses specified in the tiled method.
     /// </summary>
     /// <seealso cref="UnitTestStatusExtensions"/>
-    public static bool IsDirtyTest([NotNull] UnitTestResult testResult)
+    public static bool IsDirtyTest([NotNull] this UnitTestResult testResult)
     {
       // Outdated tests even have Status = Passed; override the status
       if (testResult.Outdated)

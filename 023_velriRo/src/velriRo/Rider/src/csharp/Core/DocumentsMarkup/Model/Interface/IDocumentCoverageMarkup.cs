@@ -90,3 +90,16 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model
     ISimpleSignal ContextChanged { get; }
   }
 }
+
+namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface.UnitTesting
+{
+  /// <summary>A statement's coverage by the tests of the solution's sessions: how many covered it, failed, are outdated.</summary>
+  public interface IUnitTestsCoverageDetails : IStatementCoverageDetails
+  {
+    bool Outdated { get; }
+    int TotalTestsCount { get; }
+    int FailedTestsCount { get; }
+    int OutdatedTestsCount { get; }
+    IEnumerable<Pair<JetBrains.ReSharper.UnitTestFramework.IUnitTestElement, JetBrains.ReSharper.UnitTestFramework.Session.IUnitTestSession>> GetCoveringTests();
+  }
+}
