@@ -49,7 +49,10 @@ namespace Tests.Dpa
 
       Assert.Equal(new[] { shown }, dpa.Issues.Select(issue => issue.IssueId));
       Assert.Equal(new[] { muted }, dpa.Build<IIssuesExcludeService>().ExcludedIssues.Keys);
-      Assert.Same(dpa.Configuration, dpa.Scope.GetBuildConfigurationCachedScope(new BuildConfigurationInfo { Identity = new BuildConfigurationId(DpaSolution.ConfigurationId) }));
+      var info = new BuildConfigurationInfo { Identity = new BuildConfigurationId(DpaSolution.ConfigurationId) };
+      Assert.Same(dpa.Configuration, dpa.Scope.GetBuildConfigurationCachedScope(info));
+      dpa.Scope.CreateBuildConfigurationPresentationScope(dpa.Lifetime, info);
+      Assert.Same(dpa.Build<IReadyIssuesProvider>(), dpa.PresentationScopes.Single().Builder.Build<IReadyIssuesProvider>());
     }
 
     private static IssueId WriteArchivedIssue(DpaStorage storage, string method)

@@ -47,7 +47,9 @@ namespace Tests.Dpa
       Folder = folder ?? (myOwnFolder = new TestSolution());
       Host = new HostEnvironment(HostEnvironment.PluginAssemblies);
       Solution = Host.OpenSolution(Folder.Folder);
-      Scope = new DpaSolutionScope(myLifetime.Lifetime, new Configurator(Solution.GetComponent<IComponentContainer>()));
+      var configurator = new Configurator(Solution.GetComponent<IComponentContainer>());
+      Scope = new DpaSolutionScope(myLifetime.Lifetime, configurator);
+      PresentationScopes = configurator.PresentationScopes;
       Configuration = (BuildConfigurationCachedScope) Scope.GetBuildConfigurationCachedScope(
         new BuildConfigurationInfo { Identity = new BuildConfigurationId(ConfigurationId), Name = "Debug" });
     }
@@ -57,6 +59,8 @@ namespace Tests.Dpa
     public ISolution Solution { get; }
     public DpaSolutionScope Scope { get; }
     public BuildConfigurationCachedScope Configuration { get; }
+    /// <summary>The presentation scopes made by the scope, as the IDE's configurators get them.</summary>
+    public IReadOnlyList<BuildConfigurationPresentationScope> PresentationScopes { get; }
     public Lifetime Lifetime => myLifetime.Lifetime;
 
     /// <summary>The database as the storage reader takes it.</summary>
@@ -141,9 +145,9 @@ namespace Tests.Dpa
         scope.Init();
       }
 
-      public void SetupBuildConfigurationPresentationScope(BuildConfigurationPresentationScope scope)
-      {
-      }
+      public void SetupBuildConfigurationPresentationScope(BuildConfigurationPresentationScope scope) => PresentationScopes.Add(scope);
+
+      public readonly List<BuildConfigurationPresentationScope> PresentationScopes = new List<BuildConfigurationPresentationScope>();
     }
   }
 
@@ -171,7 +175,7 @@ namespace Tests.Dpa
 
     private static string Compile(params string[] symbols)
     {
-      var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dpa-sample-" + Guid.NewGuid().ToString("N"));
+      var folder = System.IO.Path.Combine(AppContext.BaseDirectory, "DpaSample" + string.Concat(symbols));
       Directory.CreateDirectory(folder);
       var source = System.IO.Path.Combine(AppContext.BaseDirectory, "Dpa", "Sample", "Allocations.cs");
       var tree = CSharpSyntaxTree.ParseText(SourceText.From(File.ReadAllText(source), System.Text.Encoding.UTF8),
