@@ -125,11 +125,43 @@ namespace JetBrains.Application.UI.Utils
 
     public int Start { get; }
     public int Length { get; }
+    public int Count => Length;
   }
 }
 
 namespace JetBrains.Application.UI.PopupLayout
 {
   /// <summary>Where a popup that an action opens is placed (the frontend places it).</summary>
-  public class PopupWindowContextSource { }
+  public class PopupWindowContextSource
+  {
+    public PopupWindowContextSource() { }
+
+    public PopupWindowContextSource(System.Func<JetBrains.Lifetimes.Lifetime, PopupWindowContext> create) { }
+  }
+
+  /// <summary>Where a popup is shown.</summary>
+  public class PopupWindowContext { }
+}
+
+namespace JetBrains.Application.UI.BindableLinq.DataFlow
+{
+  using JetBrains.Application.UI.BindableLinq.Interfaces;
+
+  public static class BindableCollectionSignalEx
+  {
+    /// <summary>Fires the items each time one is added or removed, while the lifetime lasts.</summary>
+    public static JetBrains.Collections.Viewable.ISignal<IEnumerable<T>> ToSignal<T>(this IBindableView<T> view, JetBrains.Lifetimes.Lifetime lifetime)
+    {
+      var signal = new JetBrains.Collections.Viewable.Signal<IEnumerable<T>>();
+      void Fire(T _) => signal.Fire(view.ToList());
+      view.ItemAdded += Fire;
+      view.ItemRemoved += Fire;
+      lifetime.OnTermination(() =>
+      {
+        view.ItemAdded -= Fire;
+        view.ItemRemoved -= Fire;
+      });
+      return signal;
+    }
+  }
 }

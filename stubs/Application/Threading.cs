@@ -63,6 +63,10 @@ namespace JetBrains.Application.Threading
     public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
       threading.ExecuteOrQueue(lifetime, name, action);
 
+    /// <summary>Queues the action to the main thread once the time has passed, unless the lifetime has ended by then.</summary>
+    public static void QueueAt(this IThreading threading, Lifetime lifetime, string name, TimeSpan delay, Action action) =>
+      Task.Delay(delay, lifetime).ContinueWith(_ => threading.Dispatcher.BeginInvoke(lifetime, name, action), TaskContinuationOptions.OnlyOnRanToCompletion);
+
   }
 }
 
@@ -279,6 +283,98 @@ namespace JetBrains.Threading
       protected override void QueueTask(Task task) => myDispatcher.Queue(() => TryExecuteTask(task));
       protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => myDispatcher.CheckAccess() && TryExecuteTask(task);
       protected override System.Collections.Generic.IEnumerable<Task> GetScheduledTasks() => null;
+    }
+  }
+}
+
+namespace JetBrains.Application.Threading
+{
+  /// <summary>Tells the work of an interruptable activity to stop: it throws when the activity is interrupted.</summary>
+  public static class InterruptableActivityCookie
+  {
+    [ThreadStatic] internal static Func<bool> Interrupted;
+
+    public static void CheckAndThrow()
+    {
+      if (Interrupted?.Invoke() == true) throw new OperationCanceledException();
+    }
+  }
+
+  /// <summary>Work that reads the model in three steps: <see cref="FuncStart"/> at once on the calling thread, <see cref="FuncRun"/>
+  /// on a thread of the pool, then <see cref="FuncCompleted"/> on the main thread; when the condition interrupts the work
+  /// (or it throws <see cref="OperationCanceledException"/>), <see cref="FuncCancelled"/> runs on the main thread instead.</summary>
+  public class InterruptableReadActivityThe
+  {
+    private readonly Lifetime myLifetime;
+    private readonly IShellLocks myLocks;
+    private readonly Func<bool> myInterrupted;
+
+    public InterruptableReadActivityThe(Lifetime lifetime, IShellLocks locks, Func<bool> interrupted)
+    {
+      myLifetime = lifetime;
+      myLocks = locks;
+      myInterrupted = interrupted;
+    }
+
+    public Action FuncStart { get; set; }
+    public Action FuncRun { get; set; }
+    public Action FuncCompleted { get; set; }
+    public Action FuncCancelled { get; set; }
+
+    public void DoStart()
+    {
+      FuncStart?.Invoke();
+      Task.Run(() =>
+      {
+        InterruptableActivityCookie.Interrupted = myInterrupted;
+        try
+        {
+          FuncRun?.Invoke();
+          InterruptableActivityCookie.CheckAndThrow();
+        }
+        catch (OperationCanceledException)
+        {
+          myLocks.Dispatcher.BeginInvoke(myLifetime, "InterruptableReadActivity.Cancelled", () => FuncCancelled?.Invoke());
+          return;
+        }
+        finally
+        {
+          InterruptableActivityCookie.Interrupted = null;
+        }
+        myLocks.Dispatcher.BeginInvoke(myLifetime, "InterruptableReadActivity.Completed", () => FuncCompleted?.Invoke());
+      });
+    }
+  }
+}
+
+namespace JetBrains.Application.Threading
+{
+  public enum GroupingEventProlongation { None, Incoming }
+
+  /// <summary>Firings of the incoming event make one firing of <see cref="Outgoing"/> on a thread of the pool, once
+  /// <see cref="WaitTime"/> has passed since the last of them.</summary>
+  public sealed class FreeThreadedGroupingEvent
+  {
+    private readonly Lifetime myLifetime;
+    private int myGeneration;
+
+    public FreeThreadedGroupingEvent(Lifetime lifetime, Tasks.TaskHost tasks, GroupingEventProlongation prolongation, TimeSpan waitTime, bool isPersistent)
+    {
+      myLifetime = lifetime;
+      WaitTime = waitTime;
+      Outgoing = new JetBrains.DataFlow.SimpleSignal(lifetime, "FreeThreadedGroupingEvent.Outgoing");
+    }
+
+    public TimeSpan WaitTime { get; set; }
+    public JetBrains.DataFlow.ISimpleSignal Outgoing { get; }
+
+    public void FireIncoming()
+    {
+      var generation = Interlocked.Increment(ref myGeneration);
+      Task.Delay(WaitTime).ContinueWith(_ =>
+      {
+        if (generation == Volatile.Read(ref myGeneration) && myLifetime.IsAlive) Outgoing.Fire(JetBrains.Core.Unit.Instance);
+      });
     }
   }
 }

@@ -37,6 +37,30 @@ namespace JetBrains.Application.UI.Controls.FileSystem
   {
     /// <returns>the file chosen, or null when cancelled</returns>
     FileSystemPath SaveFile(string title, string proposedFileName);
+
+    /// <returns>the file chosen, or null when cancelled</returns>
+    FileSystemPath BrowseForSaveFile(string title, ChooseFileType fileTypes = null, FileSystemPath initialDirectory = null, string fileName = null);
+  }
+
+  /// <summary>The kinds of file a dialog offers: extension and description.</summary>
+  public sealed class ChooseFileType
+  {
+    private ChooseFileType(string extension, string description)
+    {
+      Extension = extension;
+      Description = description;
+    }
+
+    public string Extension { get; }
+    public string Description { get; }
+
+    public static ChooseFileType Add(string extension, string description) => new ChooseFileType(extension, description);
+  }
+
+  public static class CommonFileDialogsEx
+  {
+    public static FileSystemPath BrowseForSaveFile(this ICommonFileDialogs dialogs, string title, ChooseFileType fileTypes, FileSystemPath directory, string name) =>
+      dialogs.BrowseForSaveFile(title, fileTypes, initialDirectory: directory, fileName: name);
   }
 
   /// <summary>The dialogs as a user who takes what they propose: a file is saved in the host's Documents folder.</summary>
@@ -50,6 +74,17 @@ namespace JetBrains.Application.UI.Controls.FileSystem
     public FileSystemPath SaveFile(string title, string proposedFileName)
     {
       var path = myHostInfo.HostFolder / "Documents" / proposedFileName;
+      Console.WriteLine(title + ": save as " + path);
+      return path;
+    }
+
+    /// <summary>The file proposed: the name (else "untitled"; with the type's extension if it has none) in the folder (else the
+    /// Documents one).</summary>
+    public FileSystemPath BrowseForSaveFile(string title, ChooseFileType fileTypes = null, FileSystemPath initialDirectory = null, string fileName = null)
+    {
+      var folder = initialDirectory == null || initialDirectory.IsEmpty ? myHostInfo.HostFolder / "Documents" : initialDirectory;
+      var name = string.IsNullOrEmpty(fileName) ? "untitled" : fileName;
+      var path = folder / (System.IO.Path.HasExtension(name) ? name : name + fileTypes?.Extension);
       Console.WriteLine(title + ": save as " + path);
       return path;
     }

@@ -7,6 +7,8 @@ namespace JetBrains.Collections.Viewable
 {
   public static class SourceEx
   {
+    public static void Advise<T>(this ISource<T> source, Lifetime lifetime, Action handler) => source.Advise(lifetime, _ => handler());
+
     public static void Advise(this ISource<Unit> source, Lifetime lifetime, Action handler) =>
       source.Advise(lifetime, _ => handler());
   }

@@ -60,6 +60,16 @@ namespace JetBrains.Common.Util.Tasks
   }
 }
 
+namespace JetBrains.Common.Util.Tasks
+{
+  public static class TaskSuccessEx
+  {
+    /// <summary>Runs the action with the task's result, if it succeeds.</summary>
+    public static System.Threading.Tasks.Task OnSuccess<T>(this System.Threading.Tasks.Task<T> task, System.Action<T> action) =>
+      task.ContinueWith(t => action(t.Result), System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion);
+  }
+}
+
 namespace JetBrains.Common.Util.Tasks.Impl
 {
   public sealed class PriorityTaskScheduler

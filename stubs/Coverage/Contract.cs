@@ -36,6 +36,7 @@ namespace JetBrains.velriRo.Workspace
     private readonly Guid myId;
 
     public WorkspaceId(Guid id) { myId = id; }
+    public WorkspaceId(string id) : this(Guid.Parse(id)) { }
 
     public bool Equals(WorkspaceId other) => other != null && myId == other.myId;
     public override bool Equals(object obj) => Equals(obj as WorkspaceId);
@@ -60,31 +61,42 @@ namespace JetBrains.velriRo.Shared.CoverageTree
   {
     private readonly string myName;
 
-    public CoverageNodeKind(string name, bool isFunction = false)
+    public CoverageNodeKind(string name, bool isFunction = false, int priority = 0)
     {
       myName = name;
       IsFunction = isFunction;
+      Priority = priority;
     }
 
     public bool IsFunction { get; }
+    /// <summary>Where nodes of the kind come among their siblings (lower first).</summary>
+    public int Priority { get; }
 
     public static readonly CoverageNodeKind Root = new CoverageNodeKind("Root");
-    public static readonly CoverageNodeKind Assembly = new CoverageNodeKind("Assembly");
-    public static readonly CoverageNodeKind Namespace = new CoverageNodeKind("Namespace");
-    public static readonly CoverageNodeKind Type = new CoverageNodeKind("Type");
-    public static readonly CoverageNodeKind Method = new CoverageNodeKind("Method", true);
-    public static readonly CoverageNodeKind Property = new CoverageNodeKind("Property");
-    public static readonly CoverageNodeKind Event = new CoverageNodeKind("Event");
-    public static readonly CoverageNodeKind AnonymousMethod = new CoverageNodeKind("AnonymousMethod", true);
-    public static readonly CoverageNodeKind OwnCoverage = new CoverageNodeKind("OwnCoverage", true);
+    public static readonly CoverageNodeKind Assembly = new CoverageNodeKind("Assembly", priority: 2);
+    public static readonly CoverageNodeKind Namespace = new CoverageNodeKind("Namespace", priority: 3);
+    public static readonly CoverageNodeKind Type = new CoverageNodeKind("Type", priority: 4);
+    public static readonly CoverageNodeKind Method = new CoverageNodeKind("Method", true, 5);
+    public static readonly CoverageNodeKind Property = new CoverageNodeKind("Property", priority: 5);
+    public static readonly CoverageNodeKind Event = new CoverageNodeKind("Event", priority: 5);
+    public static readonly CoverageNodeKind AnonymousMethod = new CoverageNodeKind("AnonymousMethod", true, 6);
+    public static readonly CoverageNodeKind OwnCoverage = new CoverageNodeKind("OwnCoverage", true, 7);
 
     public override string ToString() => myName;
   }
 
   public static class SolutionBasedCoverageNodeKind
   {
-    public static readonly CoverageNodeKind Project = new CoverageNodeKind("Project");
+    public static readonly CoverageNodeKind Project = new CoverageNodeKind("Project", priority: 1);
     public static readonly CoverageNodeKind SolutionFolder = new CoverageNodeKind("SolutionFolder");
+  }
+
+  /// <summary>What sets a node's icon apart beside its kind (the snapshot keeps no access of code: none).</summary>
+  public enum CoverageNodeModifier { None }
+
+  public interface ICoverageNodeIconProvider
+  {
+    JetBrains.UI.Icons.IconId GetIcon(CoverageNodeKind kind, CoverageNodeModifier modifier);
   }
 }
 
@@ -147,7 +159,8 @@ namespace JetBrains.velriRo.Workspace.Contract.CoverageTree
   /// <summary>A node of the coverage tree: its kind, name and statements covered out of all.</summary>
   public sealed class NodeInfo
   {
-    public NodeInfo(CoverageNodeId id, CoverageNodeId? parentId, CoverageNodeKind kind, string shortPresentableName, int coveredStatements, int totalStatements)
+    public NodeInfo(CoverageNodeId id, CoverageNodeId? parentId, CoverageNodeKind kind, string shortPresentableName, int coveredStatements, int totalStatements,
+      bool hasChildren = false)
     {
       Id = id;
       ParentId = parentId;
@@ -155,12 +168,17 @@ namespace JetBrains.velriRo.Workspace.Contract.CoverageTree
       ShortPresentableName = shortPresentableName;
       CoveredStatements = coveredStatements;
       TotalStatements = totalStatements;
+      HasChildren = hasChildren;
     }
 
     public CoverageNodeId Id { get; }
     public CoverageNodeId? ParentId { get; }
     public CoverageNodeKind Kind { get; }
     public string ShortPresentableName { get; }
+    /// <summary>The name the tree shows.</summary>
+    public string FullPresentableName => ShortPresentableName;
+    public CoverageNodeModifier Modifier => CoverageNodeModifier.None;
+    public bool HasChildren { get; }
     public int CoveredStatements { get; }
     public int TotalStatements { get; }
     public int CoveragePercent => TotalStatements == 0 ? 0 : CoveredStatements * 100 / TotalStatements;
@@ -172,6 +190,15 @@ namespace JetBrains.velriRo.Workspace.Contract.CoverageTree
   public interface ICoverageTreeStructureProvider
   {
     Task<NodeInfo[]> GetChildrenAsync(CoverageNodeId? parentId);
+    Task<NodeInfo> GetRootNodeInfo();
+    /// <summary>The node, null when the tree does not show it.</summary>
+    Task<NodeInfo> GetNodeInfo(CoverageNodeId nodeId);
+    Task<NodeInfo[]> GetChildInfos(CoverageNodeId nodeId);
+    /// <summary>The ancestors of the node, its parent first; null when the tree does not show it.</summary>
+    Task<CoverageNodeId[]> GetParentIds(CoverageNodeId nodeId);
+    Task<int> GetEstimatedNodesCount();
+    /// <summary>Completes when the tree's changes under way are done.</summary>
+    Task WhenCurrentModificationFinished();
     /// <summary>Fires when the tree changes (data added or removed, filters changed).</summary>
     ISimpleSignal StructureChanged { get; }
   }
@@ -433,6 +460,23 @@ namespace JetBrains.velriRo.Workspace.Contract.CoverageAnalysis
   public interface ICoverageDetailsProvider
   {
     ISimpleSignal DetailsChanged { get; }
+    Task<CoverageDetails> GetRootDetails();
+    /// <summary>The details of the node's children, in the order the structure gives them.</summary>
+    Task<CoverageDetails[]> GetChildDetails(CoverageNodeId nodeId);
+  }
+
+  /// <summary>How much of a node's code was covered.</summary>
+  public sealed class CoverageDetails
+  {
+    public CoverageDetails(int coveredStatements, int totalStatements)
+    {
+      CoveredStatements = coveredStatements;
+      TotalStatements = totalStatements;
+    }
+
+    public int CoveredStatements { get; }
+    public int TotalStatements { get; }
+    public int CoveragePercent => TotalStatements == 0 ? 0 : CoveredStatements * 100 / TotalStatements;
   }
 }
 
@@ -615,6 +659,8 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
     /// <returns>true when data was replaced (an assembly rebuilt), false when only added</returns>
     Task<bool> AddDataFromAssembliesAsync(ProgressId progressId, string[] assemblyPaths, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters);
     Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters);
+    /// <summary>Whether an assembly's data is matched to the snapshot's by its name alone, whatever framework it was built for.</summary>
+    IProperty<bool> IgnoreTargetFrameworksWhenMatchingModules { get; }
   }
 }
 

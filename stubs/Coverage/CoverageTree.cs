@@ -220,8 +220,34 @@ namespace JetBrains.velriRo.Engine
     public NodeInfo Info(CoverageTreeNode node)
     {
       var statements = ShownStatements(node).ToList();
-      return new NodeInfo(node.Id, node.Parent?.Id, node.Kind, node.Name, statements.Count(s => s.Hits > 0), statements.Count);
+      return new NodeInfo(node.Id, node.Parent?.Id, node.Kind, node.Name, statements.Count(s => s.Hits > 0), statements.Count, Shown(node).Any());
     }
+
+    private CoverageDetails Details(CoverageTreeNode node)
+    {
+      var info = Info(node);
+      return new CoverageDetails(info.CoveredStatements, info.TotalStatements);
+    }
+
+    /// <summary>The node if the tree shows it (it is not excluded, nor under an excluded one).</summary>
+    private CoverageTreeNode FindShown(CoverageNodeId id)
+    {
+      var node = Find(id);
+      return node != null && Ancestors(node).Prepend(node).All(n => !myExcluded.Contains(n.Id)) ? node : null;
+    }
+
+    public Task<NodeInfo> GetRootNodeInfo() => Task.FromResult(Info(myRoot));
+    public Task<NodeInfo> GetNodeInfo(CoverageNodeId nodeId) => Task.FromResult(FindShown(nodeId) is { } node ? Info(node) : null);
+    public Task<NodeInfo[]> GetChildInfos(CoverageNodeId nodeId) => GetChildrenAsync(nodeId);
+    public Task<CoverageNodeId[]> GetParentIds(CoverageNodeId nodeId) =>
+      Task.FromResult(FindShown(nodeId) is { } node ? Ancestors(node).Select(n => n.Id).ToArray() : null);
+    public Task<int> GetEstimatedNodesCount() => Task.FromResult(myRoot.SelfAndDescendants.Count());
+    /// <summary>The tree is rebuilt at once on each change: no change is ever under way.</summary>
+    public Task WhenCurrentModificationFinished() => Task.CompletedTask;
+    public Task<CoverageDetails> GetRootDetails() => Task.FromResult(Details(myRoot));
+
+    public Task<CoverageDetails[]> GetChildDetails(CoverageNodeId nodeId) =>
+      Task.FromResult(FindShown(nodeId) is { } node ? Shown(node).Select(Details).ToArray() : new CoverageDetails[0]);
 
     public IEnumerable<SnapshotStatement> ShownStatements(CoverageTreeNode node) => node.Statements.Concat(Shown(node).SelectMany(ShownStatements));
 

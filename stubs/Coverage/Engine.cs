@@ -58,6 +58,14 @@ namespace JetBrains.velriRo.Engine
     public ILogger GetLogger(string category) => Logger.GetLogger(Type.GetType(category) ?? typeof(LoggerProvider));
   }
 
+  /// <summary>The icons of the coverage tree's nodes: one per kind.</summary>
+  [ShellComponent]
+  public class CoverageNodeIconProvider : JetBrains.velriRo.Shared.CoverageTree.ICoverageNodeIconProvider
+  {
+    public JetBrains.UI.Icons.IconId GetIcon(JetBrains.velriRo.Shared.CoverageTree.CoverageNodeKind kind, JetBrains.velriRo.Shared.CoverageTree.CoverageNodeModifier modifier) =>
+      new JetBrains.UI.Icons.IconId("CoverageTree." + kind);
+  }
+
   /// <summary>Builds the containers of workspaces and snapshots from the plug-in classes marked for them.</summary>
   [ShellComponent]
   public class WorkspaceContainersFactory : ShellBasedWorkspaceContainersFactoryBase<WorkspaceClientModelComponentAttribute, SnapshotClientModelComponentAttribute>
@@ -158,6 +166,7 @@ namespace JetBrains.velriRo.Engine
     }
 
     public IProperty<SnapshotPersistenceMode> SnapshotPersistenceMode { get; }
+    public IProperty<bool> IgnoreTargetFrameworksWhenMatchingModules { get; } = new Property<bool>("IgnoreTargetFrameworksWhenMatchingModules", false);
 
     /// <summary>The model of the snapshot open, null while none is.</summary>
     public CoverageSnapshotModel Model { get; private set; }

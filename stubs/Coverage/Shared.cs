@@ -94,6 +94,12 @@ namespace JetBrains.velriRo.Shared.Tasks
         return next();
       }, cancellationToken, TaskContinuationOptions.None, scheduler);
 
+    public static Task<T> ContinueWithExceptionPropagation<TSource, T>(this Task<TSource> task, Func<TSource, T> next, System.Threading.CancellationToken cancellationToken, TaskScheduler scheduler) =>
+      task.ContinueWith(t => next(t.GetAwaiter().GetResult()), cancellationToken, TaskContinuationOptions.None, scheduler);
+
+    public static Task ContinueWithExceptionPropagation<TSource>(this Task<TSource> task, Action<TSource> next, System.Threading.CancellationToken cancellationToken, TaskScheduler scheduler) =>
+      task.ContinueWith(t => next(t.GetAwaiter().GetResult()), cancellationToken, TaskContinuationOptions.None, scheduler);
+
     public static void LogOnFaulted(this Task task, ILogger logger, bool erase = false) =>
       task.ContinueWith(t => logger.LogAggregatedException(t.Exception, erase), TaskContinuationOptions.OnlyOnFaulted);
   }
@@ -109,5 +115,14 @@ namespace JetBrains.velriRo.Shared.Utils
   public static class TargetFrameworkPresentableNameProvider
   {
     public static string GetShortName(TargetFrameworkId id) => id.PresentableString;
+  }
+}
+
+namespace JetBrains.velriRo.Shared.Resources
+{
+  /// <summary>The product's icons (the frontend draws them).</summary>
+  public static class VelriRoProductThemedIcons
+  {
+    public sealed class VelriRo { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("VelriRo.Product"); }
   }
 }

@@ -141,6 +141,13 @@ namespace JetBrains.DataFlow
   {
     public CollectionEvents(Lifetime lifetime, string id) { }
 
+    /// <param name="suppressItemErrors">whether an exception of a handler is logged rather than thrown</param>
+    public CollectionEvents(Lifetime lifetime, string id, IEnumerable<T> items, bool suppressItemErrors)
+    {
+      Items.AddRange(items);
+      SuppressItemErrors = suppressItemErrors;
+    }
+
     /// <summary>Adds the item, and removes it when the lifetime ends.</summary>
     public void Add(Lifetime lifetime, T item)
     {
@@ -177,6 +184,8 @@ namespace JetBrains.DataFlow
 
   public static class CollectionEventsEx
   {
+    public static void View<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) => collection.ForEachItem(lifetime, handler);
+
     /// <summary>Calls the handler for each item there and each added later, with a lifetime that ends when the item is removed.</summary>
     public static void ForEachItem<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler)
     {

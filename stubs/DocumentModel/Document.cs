@@ -13,6 +13,7 @@ using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.Text;
 using JetBrains.Util;
+using JetBrains.Util.dataStructures.TypedIntrinsics;
 
 namespace JetBrains.Text
 {
@@ -46,6 +47,62 @@ namespace JetBrains.DocumentModel
     /// <summary>Grows with each change of the text.</summary>
     int LastModificationStamp { get; }
     void ReplaceText(TextRange range, string text);
+    DocumentRange DocumentRange { get; }
+    /// <summary>A marker of the range that follows the document's edits.</summary>
+    IRangeMarker CreateRangeMarker(TextRange range);
+  }
+
+  /// <summary>A range of a document's text.</summary>
+  public readonly struct DocumentRange
+  {
+    public DocumentRange(IDocument document, TextRange textRange)
+    {
+      Document = document;
+      TextRange = textRange;
+    }
+
+    public IDocument Document { get; }
+    public TextRange TextRange { get; }
+
+    public static implicit operator TextRange(DocumentRange range) => range.TextRange;
+    public override string ToString() => TextRange.ToString();
+  }
+
+  /// <summary>A range that moves with the edits before it and grows or shrinks with those within it.</summary>
+  public interface IRangeMarker
+  {
+    IDocument Document { get; }
+    DocumentRange DocumentRange { get; }
+    bool IsValid { get; }
+  }
+
+  /// <summary>A document's line, counted from 0.</summary>
+  public sealed class DocLine { }
+
+  public static class DocumentLinesEx
+  {
+    private static IReadOnlyList<TextRange> Lines(IDocument document)
+    {
+      var text = document.Buffer.ToString();
+      var lines = new List<TextRange>();
+      var start = 0;
+      for (var i = 0; i < text.Length; i++)
+        if (text[i] == '\n')
+        {
+          lines.Add(new TextRange(start, i > start && text[i - 1] == '\r' ? i - 1 : i));
+          start = i + 1;
+        }
+      lines.Add(new TextRange(start, text.Length));
+      return lines;
+    }
+
+    public static Int32<DocLine> GetLineCount(this IDocument document) => (Int32<DocLine>) Lines(document).Count;
+    public static int GetLineStartOffset(this IDocument document, Int32<DocLine> line) => Lines(document)[(int) line].StartOffset;
+    public static int GetLineEndOffsetNoLineBreak(this IDocument document, Int32<DocLine> line) => Lines(document)[(int) line].EndOffset;
+    public static string GetLineText(this IDocument document, Int32<DocLine> line) => document.GetText(Lines(document)[(int) line]);
+    public static string GetText(this IDocument document, TextRange range) => document.Buffer.ToString().Substring(range.StartOffset, range.Length);
+
+    public static IRangeMarker CreateRangeMarkerWithMappingToDocument(this TextRange range, IDocument document) => document.CreateRangeMarker(range);
   }
 
   /// <summary>A change about to be made to a document.</summary>
@@ -79,6 +136,15 @@ namespace JetBrains.DocumentModel
     public Encoding Encoding { get; }
     public string Moniker { get; }
     public int LastModificationStamp { get; private set; }
+    public DocumentRange DocumentRange => new DocumentRange(this, new TextRange(0, Buffer.Length));
+    private readonly List<WeakReference<RangeMarker>> myRangeMarkers = new List<WeakReference<RangeMarker>>();
+
+    public IRangeMarker CreateRangeMarker(TextRange range)
+    {
+      var marker = new RangeMarker(this, range);
+      lock (myRangeMarkers) myRangeMarkers.Add(new WeakReference<RangeMarker>(marker));
+      return marker;
+    }
 
     public void ReplaceText(TextRange range, string text)
     {
@@ -86,10 +152,38 @@ namespace JetBrains.DocumentModel
       myChanging(new DocumentChange(this, LastModificationStamp));
       Buffer = new StringBuffer(old.Substring(0, range.StartOffset) + text + old.Substring(range.EndOffset));
       LastModificationStamp++;
+      lock (myRangeMarkers)
+      {
+        myRangeMarkers.RemoveAll(reference => !reference.TryGetTarget(out _));
+        foreach (var reference in myRangeMarkers)
+          if (reference.TryGetTarget(out var marker)) marker.Change(range, text.Length);
+      }
       myChanged(new ProjectFileDocumentChange(this, range, text));
     }
 
     internal void SetText(string text) => ReplaceText(new TextRange(0, Buffer.Length), text);
+
+    private sealed class RangeMarker : IRangeMarker
+    {
+      private TextRange myRange;
+
+      public RangeMarker(IDocument document, TextRange range)
+      {
+        Document = document;
+        myRange = range;
+      }
+
+      public IDocument Document { get; }
+      public DocumentRange DocumentRange => new DocumentRange(Document, myRange);
+      public bool IsValid => true;
+
+      /// <summary>The old range replaced by text of the new length: offsets after it move, those within it go to its end.</summary>
+      public void Change(TextRange old, int newLength)
+      {
+        int Move(int offset) => offset >= old.EndOffset ? offset - old.Length + newLength : offset > old.StartOffset ? old.StartOffset + newLength : offset;
+        myRange = new TextRange(Move(myRange.StartOffset), Math.Max(Move(myRange.StartOffset), Move(myRange.EndOffset)));
+      }
+    }
   }
 }
 

@@ -241,7 +241,11 @@ namespace JetBrains.IDE.UI
 
   public interface IIconHost { }
 
-  public abstract class IconHostBase : IIconHost { }
+  public abstract class IconHostBase : IIconHost
+  {
+    /// <summary>The icon as the frontend draws it.</summary>
+    public JetBrains.Rider.Model.IconModel Transform(JetBrains.UI.Icons.IconId iconId) => iconId == null ? null : new JetBrains.Rider.Model.IconModel(iconId.Name);
+  }
 }
 
 namespace JetBrains.ReSharper.Host.Platform.Icons

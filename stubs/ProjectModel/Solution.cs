@@ -23,6 +23,11 @@ namespace JetBrains.ProjectModel
     T GetComponent<T>() where T : class;
   }
 
+  public static class SolutionComponentsEx
+  {
+    public static T TryGetComponent<T>(this ISolution solution) where T : class => ((Solution) solution).Container.TryGetComponent<T>();
+  }
+
   public interface IProjectCollection
   {
     IEnumerable<IProject> GetAllProjects();

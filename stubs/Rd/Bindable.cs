@@ -126,6 +126,12 @@ namespace JetBrains.Rd.Base
     public abstract void OnWireReceived(UnsafeReader reader);
   }
 
+  public static class RdPropertyValueEx
+  {
+    public static void Set<T>(this IViewableProperty<T> property, T value) => property.Value = value;
+    public static void SetValue<T>(this IViewableProperty<T> property, T value) => property.Value = value;
+  }
+
   public static class RdBindableEx
   {
     public static T WithId<T>(this T bindable, RdId id) where T : IRdBindable

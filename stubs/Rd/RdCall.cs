@@ -38,8 +38,24 @@ namespace JetBrains.Rd.Tasks
     public Task<T> AsTask() => mySource.Task;
   }
 
+  /// <summary>How long a call waits for its response.</summary>
+  public sealed class RpcTimeouts
+  {
+    public RpcTimeouts(TimeSpan warnAwaitTime, TimeSpan errorAwaitTime) { ErrorAwaitTime = errorAwaitTime; }
+
+    public TimeSpan ErrorAwaitTime { get; }
+  }
+
   public static class RdTaskEx
   {
+    /// <summary>An Rd task of no value that ends as the task does.</summary>
+    public static RdTask<JetBrains.Core.Unit> ToRdTask(this Task task) =>
+      task.ContinueWith(t =>
+      {
+        t.GetAwaiter().GetResult();
+        return JetBrains.Core.Unit.Instance;
+      }, TaskContinuationOptions.ExecuteSynchronously).ToRdTask();
+
     /// <summary>An Rd task that ends as the task does.</summary>
     public static RdTask<T> ToRdTask<T>(this Task<T> task)
     {
@@ -104,6 +120,9 @@ namespace JetBrains.Rd.Tasks
       base.Init(lifetime);
     }
 
+    /// <summary>A handler whose task the response waits for.</summary>
+    public void Set(Func<Lifetime, TReq, Task<TRes>> handler) => Set((lifetime, request) => handler(lifetime, request).ToRdTask());
+
     /// <summary>Requests that came before the handler was set are handled now.</summary>
     public void Set(Func<Lifetime, TReq, RdTask<TRes>> handler)
     {
@@ -148,11 +167,14 @@ namespace JetBrains.Rd.Tasks
       return task;
     }
 
-    public TRes Sync(TReq request)
+    public TRes Sync(TReq request) => Sync(request, new RpcTimeouts(ourSyncTimeout, ourSyncTimeout));
+
+    public TRes Sync(TReq request, RpcTimeouts timeouts)
     {
       var task = Start(request).AsTask();
-      if (!((IAsyncResult) task).AsyncWaitHandle.WaitOne(ourSyncTimeout))
-        throw new TimeoutException($"No response to {this} in {ourSyncTimeout}");
+      var timeout = timeouts.ErrorAwaitTime.TotalMilliseconds >= int.MaxValue ? System.Threading.Timeout.InfiniteTimeSpan : timeouts.ErrorAwaitTime;
+      if (!((IAsyncResult) task).AsyncWaitHandle.WaitOne(timeout))
+        throw new TimeoutException($"No response to {this} in {timeout}");
       return task.GetAwaiter().GetResult();
     }
 

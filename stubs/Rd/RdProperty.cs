@@ -39,12 +39,19 @@ namespace JetBrains.Rd.Impl
       {
         if (myHasValue && EqualityComparer<T>.Default.Equals(myValue, value)) return;
         mySetHere = true;
+        Identify(value);
         Send(value);
         Change(value);
       }
     }
 
-    /// <summary>Nested values are not bound as entities: the stand-in's values never are, so this changes nothing.</summary>
+    /// <summary>An entity set as the value gets ids under the property's, on the side that sets it.</summary>
+    private void Identify(T value)
+    {
+      if (value is IRdBindable bindable && Proto != null) bindable.Identify(Proto.Identities, Proto.Identities.Next(RdId));
+    }
+
+    /// <summary>Values that are entities are bound on both sides while they are the value; other values never are.</summary>
     public bool OptimizeNested { get; set; }
 
     public void Advise(Lifetime lifetime, Action<T> handler)
@@ -55,8 +62,24 @@ namespace JetBrains.Rd.Impl
 
     protected override void Init(Lifetime lifetime)
     {
+      myBindLifetime = lifetime;
       base.Init(lifetime);
-      if (mySetHere) Send(myValue);
+      if (!mySetHere) return;
+      Identify(myValue);
+      Send(myValue);
+      BindValue(myValue);
+    }
+
+    private Lifetime myBindLifetime;
+    private LifetimeDefinition myValueLifetime;
+
+    private void BindValue(T value)
+    {
+      myValueLifetime?.Terminate();
+      myValueLifetime = null;
+      if (!(value is IRdBindable bindable) || Proto == null) return;
+      myValueLifetime = Lifetime.Define(myBindLifetime);
+      bindable.Bind(myValueLifetime.Lifetime, this, "$");
     }
 
     private void Send(T value)
@@ -77,6 +100,7 @@ namespace JetBrains.Rd.Impl
     {
       myValue = value;
       myHasValue = true;
+      BindValue(value);
       myChange.Fire(value);
     }
 

@@ -20,7 +20,7 @@ namespace JetBrains.Platform.RdFramework.ExternalProcess
     protected ProtocolEndPoint(string parentProcessPidVariable)
     {
       myParentProcessPidVariable = parentProcessPidVariable;
-      Logger = Util.Logging.Logger.GetLogger(GetType());
+      Logger = JetBrains.Util.Logging.Logger.GetLogger(GetType());
     }
 
     protected ILogger Logger { get; }

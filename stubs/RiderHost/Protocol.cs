@@ -28,6 +28,25 @@ namespace JetBrains.Rider.Model
       myFrontend = new Protocol("Frontend", new Serializers(), new Identities(IdKind.Client), SynchronousScheduler.Instance, frontendWire, lifetime);
       Identify(backend.Identities, RdId.Root.Mix("SolutionModel"));
       Bind(lifetime, backend, "SolutionModel");
+      myFrontendRoot.Identify(myFrontend.Identities, RdId);
+      myFrontendRoot.Bind(lifetime, myFrontend, "SolutionModel");
+      myLifetime = lifetime;
+    }
+
+    private readonly Lifetime myLifetime;
+    private readonly Root myFrontendRoot = new Root();
+
+    /// <summary>The frontend's copy of the root, holding the frontend's copies of the shell's models.</summary>
+    public RdBindableBase Frontend => myFrontendRoot;
+
+    private sealed class Root : RdBindableBase { }
+
+    /// <summary>Binds a model of the shell with the frontend under the root, and its frontend copy (first, as the frontend has it).</summary>
+    public void AddShellExtension<T>(string name, T backend, T frontend) where T : class
+    {
+      myFrontendRoot.GetOrCreateExtension(name, () => frontend);
+      GetOrCreateExtension(name, () => backend);
+      Watch(myLifetime, frontend);
     }
 
     /// <summary>What reaches the frontend's side: `Location = value` for a property set, `Location fired value` for a signal.</summary>
@@ -56,6 +75,14 @@ namespace JetBrains.Rider.Model
       lock (mySolutions) return mySolutions.Single(pair => pair.solution == solution).entity;
     }
 
+    internal ISolution CurrentProjectSolution
+    {
+      get
+      {
+        lock (mySolutions) return mySolutions.LastOrDefault().solution;
+      }
+    }
+
     internal Solution CurrentSolution
     {
       get
@@ -74,10 +101,29 @@ namespace JetBrains.Rider.Model
       if (source != null && entity is RdBindableBase reactive)
         typeof(SolutionModel).GetMethod(nameof(Tell), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
           .MakeGenericMethod(source.GetGenericArguments()).Invoke(this, new[] { lifetime, entity, reactive.Location });
+      var map = entity.GetType().GetInterfaces().FirstOrDefault(type => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IViewableMap<,>));
+      if (map != null && entity is RdBindableBase viewable)
+        typeof(SolutionModel).GetMethod(nameof(TellEntries), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+          .MakeGenericMethod(map.GetGenericArguments()).Invoke(this, new[] { lifetime, entity, viewable.Location });
     }
 
-    private void Tell<T>(Lifetime lifetime, ISource<T> source, string location) =>
-      source.Advise(lifetime, value => FrontendReceived.Fire(location + (source is IViewableProperty<T> ? " = " : " fired ") + value.PrintToString()));
+    /// <summary>Tells each value, and what the entities among them receive while they are the value.</summary>
+    private void Tell<T>(Lifetime lifetime, ISource<T> source, string location)
+    {
+      var values = new SequentialLifetimes(lifetime);
+      source.Advise(lifetime, value =>
+      {
+        FrontendReceived.Fire(location + (source is IViewableProperty<T> ? " = " : " fired ") + value.PrintToString());
+        if (source is IViewableProperty<T> && value is RdBindableBase) Watch(values.Next(), value);
+      });
+    }
+
+    private void TellEntries<TKey, TValue>(Lifetime lifetime, IViewableMap<TKey, TValue> map, string location) =>
+      map.View(lifetime, (entryLifetime, key, value) =>
+      {
+        FrontendReceived.Fire($"{location}[{key}] = {value.PrintToString()}");
+        Watch(entryLifetime, value);
+      });
   }
 
   /// <summary>A solution in the protocol; plug-ins make their models on it as named extensions.</summary>

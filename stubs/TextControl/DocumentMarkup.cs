@@ -33,3 +33,73 @@ namespace JetBrains.TextControl.DocumentMarkup
       string.Join("_", name.Split(' ').Where(w => w.Length > 0).Select(w => w.ToUpperInvariant()));
   }
 }
+
+namespace JetBrains.TextControl.Data
+{
+  /// <summary>Something on a range of a document.</summary>
+  public interface IRangeable
+  {
+    JetBrains.DocumentModel.IDocument Document { get; }
+    JetBrains.Util.TextRange Range { get; }
+    bool IsValid { get; }
+  }
+
+  /// <summary>What an editor shows within the text at a highlighter (none here).</summary>
+  public interface IIntraTextAdornmentDataModel { }
+}
+
+namespace JetBrains.TextControl.DocumentMarkup
+{
+  public enum AreaType { EXACT_RANGE, LINES_IN_RANGE }
+
+  public enum HighlighterTooltipKind { DocumentMarkup, TextEditor }
+
+  /// <summary>The mark of a highlighter in the error stripe.</summary>
+  public sealed class ErrorStripeAttributes
+  {
+    public static readonly ErrorStripeAttributes DoNotShow = new ErrorStripeAttributes();
+  }
+
+  /// <summary>The gutter icon of a highlighter.</summary>
+  public interface IGutterMarkType { }
+
+  /// <summary>The look of a highlighter: the registered attribute of that id (the frontend's color scheme gives its colors).</summary>
+  public sealed class HighlighterAttributes
+  {
+    public static readonly HighlighterAttributes UNDEFINED = new HighlighterAttributes(null);
+
+    public HighlighterAttributes(string id) { Id = id; }
+
+    public string Id { get; }
+
+    public override string ToString() => Id ?? "<undefined>";
+  }
+
+  public interface IHighlightingAttributeRegistry
+  {
+    HighlighterAttributes GetAttributes(string attributeId);
+  }
+
+  [JetBrains.Application.ShellComponent]
+  public class HighlightingAttributeRegistry : IHighlightingAttributeRegistry
+  {
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, HighlighterAttributes> myAttributes =
+      new System.Collections.Concurrent.ConcurrentDictionary<string, HighlighterAttributes>();
+
+    public HighlighterAttributes GetAttributes(string attributeId) => myAttributes.GetOrAdd(attributeId, id => new HighlighterAttributes(id));
+  }
+
+  /// <summary>A mark on a range of a document: its look, layer, tooltip.</summary>
+  public interface IHighlighter : JetBrains.TextControl.Data.IRangeable
+  {
+    HighlighterAttributes Attributes { get; }
+    string Key { get; }
+    int Layer { get; }
+    AreaType AreaType { get; }
+    ErrorStripeAttributes ErrorStripeAttributes { get; }
+    JetBrains.UI.RichText.RichTextBlock TryGetTooltip(HighlighterTooltipKind where);
+    IGutterMarkType GutterMarkType { get; }
+    object UserData { get; set; }
+    JetBrains.TextControl.Data.IIntraTextAdornmentDataModel IntraTextAdornmentDataModel { get; }
+  }
+}

@@ -41,6 +41,10 @@ namespace JetBrains.UI.RichText
   {
     public static RichTextModel ToModelRichText(this RichText text) => new RichTextModel(text.Parts);
     public static RichTextModel ToModelRichText(this RichStringModel text) => new RichTextModel(new[] { text });
+
+    /// <summary>The lines as HTML, one paragraph each (null for none).</summary>
+    public static string ToHtml(this RichTextBlock block) =>
+      block == null ? null : string.Concat(block.Lines.Select(line => "<p>" + System.Net.WebUtility.HtmlEncode(line.Text) + "</p>"));
   }
 }
 
@@ -73,5 +77,23 @@ namespace JetBrains.Rider.Model
     public IReadOnlyList<RichStringModel> Parts { get; }
 
     public override string ToString() => string.Concat(Parts);
+  }
+}
+
+namespace JetBrains.UI.RichText
+{
+  /// <summary>Lines of rich text, as a tooltip shows them.</summary>
+  public class RichTextBlock
+  {
+    private readonly List<RichText> myLines = new List<RichText>();
+
+    public RichTextBlock() { }
+    public RichTextBlock(RichText line) { Add(line); }
+
+    public IReadOnlyList<RichText> Lines => myLines;
+
+    public void Add(RichText line) => myLines.Add(line);
+
+    public override string ToString() => string.Join("\n", myLines);
   }
 }

@@ -111,7 +111,17 @@ namespace JetBrains.Util
       return min;
     }
 
-    public static IList<T> AsList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
+    public static List<T> AsList<T>(this IEnumerable<T> items) => items as List<T> ?? items.ToList();
+    public static ICollection<T> AsCollection<T>(this IEnumerable<T> items) => items as ICollection<T> ?? items.ToList();
+
+    /// <summary>The items in lists of the limit's length (the last one shorter).</summary>
+    public static List<List<T>> SplitByLimit<T>(this IEnumerable<T> items, int limit) =>
+      items.Select((item, index) => (item, index)).GroupBy(pair => pair.index / limit, pair => pair.item).Select(group => group.ToList()).ToList();
+
+    /// <summary>Whether the two hold the same items, in whatever order.</summary>
+    public static bool IsEquivalentTo<T>(this IEnumerable<T> items, IEnumerable<T> others) => new HashSet<T>(items).SetEquals(others);
+
+    public static IOrderedEnumerable<T> OrderBy<T>(this IEnumerable<T> items) => items.OrderBy(item => item);
 
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
       dictionary.TryGetValue(key, out var value) ? value : default;
@@ -179,7 +189,14 @@ namespace JetBrains.Util
 
     public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
     public void Clear() => myMap.Clear();
+    public ICollection<TKey> Keys => myMap.Keys;
+    public int Count => myMap.Count;
     public ICollection<TValue> Values => myMap.Values.SelectMany(values => values).ToList();
+
+    public void AddRange(TKey key, IEnumerable<TValue> values)
+    {
+      foreach (var value in values) Add(key, value);
+    }
     public void RemoveKey(TKey key) => myMap.Remove(key);
 
     public void Remove(TKey key, TValue value)
@@ -234,6 +251,41 @@ namespace JetBrains.Util
     public int NearestIndexNotAboveTargetOrFirst => Math.Max(myNotAbove, 0);
     /// <summary>The first index whose key is not below the target, or the count.</summary>
     public int NearestIndexNotBelowTargetOrCount => myNotBelow;
+  }
+
+  /// <summary>Where a target is, or would be, in a list: the items around it.</summary>
+  public readonly struct BinarySearchResult<T>
+  {
+    public BinarySearchResult(int notAbove, int notBelow)
+    {
+      NearestIndexNotAboveTargetOrMinus1 = notAbove;
+      NearestIndexNotBelowTargetOrCount = notBelow;
+    }
+
+    public int NearestIndexNotAboveTargetOrMinus1 { get; }
+    public int NearestIndexNotBelowTargetOrCount { get; }
+  }
+
+  public static class BinarySearchListEx
+  {
+    /// <summary>Searches a list sorted for the comparer, which tells how an item compares with the target (below 0: the
+    /// item comes before it).</summary>
+    public static BinarySearchResult<T> BinarySearchEx<T>(this IList<T> list, Func<T, int> compareWithTarget)
+    {
+      int FirstIndex(Func<int, bool> isAtOrAfter)
+      {
+        int low = 0, high = list.Count;
+        while (low < high)
+        {
+          var middle = (low + high) / 2;
+          if (isAtOrAfter(compareWithTarget(list[middle]))) high = middle;
+          else low = middle + 1;
+        }
+        return low;
+      }
+
+      return new BinarySearchResult<T>(FirstIndex(comparison => comparison > 0) - 1, FirstIndex(comparison => comparison >= 0));
+    }
   }
 
   public static class BinarySearchUtil

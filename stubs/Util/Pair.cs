@@ -31,3 +31,25 @@ namespace JetBrains.Util.Collections
     }
   }
 }
+
+namespace JetBrains.Util.Collections
+{
+  public static class ViewableMapEx
+  {
+    /// <summary>Sets the entry, and removes it when the lifetime ends.</summary>
+    public static void Add<TKey, TValue>(this JetBrains.Collections.Viewable.IViewableMap<TKey, TValue> map, JetBrains.Lifetimes.Lifetime lifetime, TKey key, TValue value)
+    {
+      map[key] = value;
+      lifetime.OnTermination(() => map.Remove(key));
+    }
+  }
+}
+
+namespace JetBrains.Util
+{
+  public static class ViewableMapValueEx
+  {
+    public static TValue GetValueSafe<TKey, TValue>(this JetBrains.Collections.Viewable.IViewableMap<TKey, TValue> map, TKey key) =>
+      System.Linq.Enumerable.FirstOrDefault(map, entry => System.Collections.Generic.EqualityComparer<TKey>.Default.Equals(entry.Key, key)).Value;
+  }
+}

@@ -18,6 +18,8 @@ namespace JetBrains.Util
     public int StartOffset { get; }
     public int EndOffset { get; }
     public int Length => EndOffset - StartOffset;
+    public bool IsEmpty => Length == 0;
+    public override string ToString() => "(" + StartOffset + ", " + EndOffset + ")";
   }
 
   public static class StringUtil

@@ -69,6 +69,7 @@ namespace Tests.Activators
       Assert.Equal(dpa, bundled["DpaRider"].SubplatformName);
       Assert.Equal("plugins/dpa/DotFiles", bundled["DpaRider"].DotFilesFolder.ToString());
       Assert.Equal(dotTrace, bundled["DotTraceRider"].SubplatformName);
+      Assert.Equal(new SubplatformName((RelativePath) "velriRo/Rider/Plugin"), bundled["velriRoRider"].SubplatformName);
 
       var absent = new Dictionary<SubplatformName, string[]>();
       var none = BuildStepRunner.Run(plugins, new AllAssembliesOnSources(absent), new AllAssembliesOnEverything(absent));

@@ -8,12 +8,16 @@ using JetBrains.Host;
 using JetBrains.ProjectModel;
 using JetBrains.velriRo.ClientCore.Workspaces.Model.Interface;
 using JetBrains.velriRo.Engine;
-using JetBrains.velriRo.Interactive.Core.Reporting.Presenters.Interface;
 using JetBrains.velriRo.Interactive.Core.SnapshotCore.WorkspacePresentation.Interface;
 using JetBrains.velriRo.Interactive.Core.Workspaces;
 using JetBrains.velriRo.Workspace;
 using JetBrains.velriRo.Workspace.Contract.Infrastructure;
 using JetBrains.velriRo.Workspace.Contract.WorkspaceCore;
+using JetBrains.Application;
+using JetBrains.Rd.Tasks;
+using JetBrains.Rider.Model;
+using JetBrains.Rider.Model.Notifications;
+using JetBrains.Util;
 
 namespace Tests.Coverage
 {
@@ -71,17 +75,28 @@ namespace Tests.Coverage
     public static string Cobertura => ourRun.Value.Cobertura;
   }
 
-  /// <summary>The host on the covered sample, with the solution's coverage workspace, a snapshot of the run and its presentation.</summary>
-  public sealed class CoverageWorkspaceHost : IDisposable, IReportDialogsPresenter
+  /// <summary>The host (its data in a folder of its own) on the covered sample, with the solution's coverage workspace, a
+  /// snapshot of the run and its presentation (made by the Rider plug-in); the test plays the frontend's dialogs.</summary>
+  public sealed class CoverageWorkspaceHost : IDisposable
   {
     public CoverageWorkspaceHost()
     {
-      Host = new HostEnvironment(HostEnvironment.PluginAssemblies);
+      var hostFolder = Path.Combine(CoveredSample.Solution.Folder, "hosts", Guid.NewGuid().ToString("N"));
+      Documents = Directory.CreateDirectory(Path.Combine(hostFolder, "Documents")).FullName;
+      Host = new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("JetBrains Rider", FileSystemPath.Parse(hostFolder)));
       Solution = Host.OpenSolution(CoveredSample.Solution.Folder);
       var created = Solution.GetComponent<IWorkspaceFactory>().CreateCoreAsync(Host.Shell.Lifetime).Result;
       Workspace = created.Workspace;
       SnapshotPath = Path.Combine(CoveredSample.Solution.Folder, "snapshots", Guid.NewGuid().ToString("N"), "snapshot.utdcvr");
-      Presentation = Host.Shell.GetComponent<IWorkspacePresentationFactory>().CreatePresentation(Workspace.Lifetime, Workspace, new object[] { this });
+      Presentation = Host.Shell.GetComponent<IWorkspacePresentationsRegistry>().TryGetWorkspacePresentation(Workspace.GetComponent<WorkspaceId>());
+      // the frontend: what its message boxes ask (answered No) and its notifications say
+      Frontend = Host.Shell.GetComponent<SolutionModel>().Frontend.GetOrCreateExtension<NotificationsModel>("notificationsModel", null);
+      Frontend.MessageBox.Set((_, box) =>
+      {
+        Asked.TrySetResult(box.Message);
+        return RdTask<MessageBoxResponse>.Successful(MessageBoxResponse.No);
+      });
+      Frontend.NotificationReceived.Advise(Host.Shell.Lifetime, notification => Asked.TrySetResult(notification.Body));
     }
 
     public HostEnvironment Host { get; }
@@ -89,6 +104,9 @@ namespace Tests.Coverage
     public IWorkspace Workspace { get; }
     public IWorkspacePresentation Presentation { get; }
     public string SnapshotPath { get; }
+    /// <summary>The host's Documents folder, where the file dialogs propose to save at first.</summary>
+    public string Documents { get; }
+    public NotificationsModel Frontend { get; }
 
     /// <summary>Opens a snapshot with the sample's coverage in the workspace.</summary>
     public CoverageSnapshotModel OpenCoveredSnapshot()
@@ -112,16 +130,11 @@ namespace Tests.Coverage
 
     /// <summary>What an action of the coverage tree gets: the focused workspace, and the nodes selected.</summary>
     public DataContext TreeContext(params JetBrains.velriRo.Workspace.Contract.CoverageTree.CoverageNodeId[] selected) =>
-      new DataContext(((Solution) Solution).Container)
+      new DataContext(((JetBrains.ProjectModel.Solution) Solution).Container)
         .Add(WorkspaceDataConstants.FocusedWorkspaceId, Workspace.GetComponent<WorkspaceId>())
         .Add(JetBrains.velriRo.Interactive.Core.CoverageTree.CoverageTreeDataConstant.SELECTED_NODES, selected);
 
-    // the report dialogs: save where the test says, open nothing
-    public string ExportTo { get; set; }
     public TaskCompletionSource<string> Asked { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    public string ShowExportDialog(string presentName, string initFilename, string initDirectory, string defaultExtension) => ExportTo;
-    public bool ShowYesNoDialog(string message) { Asked.TrySetResult(message); return false; }
-    public void ShowErrorDialog(string errorMessage) => Asked.TrySetResult(errorMessage);
 
     public void Dispose() => Host.Dispose();
   }

@@ -88,18 +88,16 @@ namespace Tests.Coverage
     {
       using var host = new CoverageWorkspaceHost();
       host.OpenCoveredSnapshot();
-      var folder = Path.Combine(CoveredSample.Solution.Folder, "reports", Guid.NewGuid().ToString("N"));
-      Directory.CreateDirectory(folder);
-      host.ExportTo = Path.Combine(folder, "report.out");
 
+      // Rider's file dialog proposes the snapshot's name in the Documents folder at first
       Assert.True(host.Host.ExecuteAction(action, host.TreeContext()));
       Assert.Equal("Report has been successfully generated. Do you want to open it?", await host.Asked.Task.WaitAsync(TimeSpan.FromMinutes(1)));
 
-      var report = File.ReadAllText(host.ExportTo);
+      var report = File.ReadAllText(Directory.GetFiles(host.Documents, "snapshot.*").Single());
       Assert.Contains(expected, report);
       Assert.Contains("Greeter", report);
       var settings = host.Host.Shell.GetComponent<IGlobalSettingsProvider>();
-      Assert.Equal(folder, settings.GetValue((ReportingFeatureSettings s) => s.InitialDirectory));
+      Assert.Equal(host.Documents, settings.GetValue((ReportingFeatureSettings s) => s.InitialDirectory));
     }
 
     [Fact]

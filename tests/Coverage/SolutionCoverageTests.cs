@@ -30,7 +30,7 @@ namespace Tests.Coverage
   public class SolutionCoverageTests
   {
     /// <summary>The host on the covered sample, its solution's coverage data kept in a host folder of the test's own.</summary>
-    private sealed class SolutionCoverageHost : IDisposable
+    internal sealed class SolutionCoverageHost : IDisposable
     {
       private readonly string myHostFolder = Path.Combine(Path.GetTempPath(), "coverage-host-" + Guid.NewGuid().ToString("N"));
 
@@ -65,7 +65,7 @@ namespace Tests.Coverage
     }
 
     /// <summary>The snapshot container of the workspace once its tree holds the project (or assembly) at its top.</summary>
-    private static async Task<ILightContainer> SnapshotHolding(IWorkspace workspace, string assembly)
+    internal static async Task<ILightContainer> SnapshotHolding(IWorkspace workspace, string assembly)
     {
       var loaded = new TaskCompletionSource<ILightContainer>(TaskCreationOptions.RunContinuationsAsynchronously);
       workspace.SnapshotContainer.WhenNotNull(workspace.Lifetime, (lifetime, container) =>
@@ -119,7 +119,6 @@ namespace Tests.Coverage
       var workspace = await host.OpenWithKeptCoverage();
       await SnapshotHolding(workspace, "App");
       var directory = host.Solution.GetComponent<ISolutionCoverageDataLocationProvider>().GetDirectory();
-      host.Host.Shell.GetComponent<IWorkspacePresentationFactory>().CreatePresentation(workspace.Lifetime, workspace, new object[0]);
       var closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
       workspace.Lifetime.OnTermination(() => closed.TrySetResult(true));
 

@@ -71,7 +71,7 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.Options
       foreach (var mask in masks)
         try
         {
-          CoreLogMaskParser.Parse(mask);
+          CoreLogMaskParser.Parse(new[] { mask });
         }
         catch (Exception)
         {
@@ -89,7 +89,7 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.Options
       foreach (var mask in masks)
         try
         {
-          PdbServerLogMaskParser.Parse(mask);
+          PdbServerLogMaskParser.Parse(new[] { mask });
         }
         catch (Exception)
         {

@@ -3,10 +3,14 @@ using JetBrains.ProjectModel.Features.SolutionBuilders;
 namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.ContinuousTesting
 {
   /// <summary>What starts continuous testing: a build, or saving a file.</summary>
-  public enum ContinuousTestingTriggerMode { OnBuild, Save }
+  public enum ContinuousTestingTriggerMode { OnBuild, Save, WithBuild = OnBuild }
 
   /// <summary>What continuous testing builds before it runs tests.</summary>
-  public enum ContinuousTestingBuildMode { TestProjects, TestProjectsAndProjectsWithCoverage, WholeSolution }
+  public enum ContinuousTestingBuildMode
+  {
+    TestProjects, TestProjectsAndProjectsWithCoverage, WholeSolution,
+    OnlyContinuousTestingSessionProjects = TestProjects, IncludeCoverageRelatedProjects = TestProjectsAndProjectsWithCoverage
+  }
 
   /// <summary>The builds continuous testing started itself, which are no trigger for it.</summary>
   public interface IContinuousTestingOwnBuildsRegistry

@@ -1,5 +1,4 @@
 using JetBrains.Application.Settings;
-using JetBrains.Application.Settings.WellKnownRootKeys;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
@@ -8,16 +7,6 @@ using JetBrains.velriRo.Interactive.Core.Settings.Model.Interface;
 
 namespace JetBrains.velriRo.Ide.Core.Settings.Model.Interface
 {
-  [SettingsKey(typeof(EnvironmentSettings), "Coverage highlighting settings")]
-  public class HighlightingSettings
-  {
-    [SettingsEntry(false, "Whether the editor shows coverage")]
-    public readonly bool HighlightingEnabled;
-
-    [SettingsEntry("", "The snapshot whose coverage the editor shows")]
-    public readonly string HighlightingSourceSnapshotLocation;
-  }
-
   /// <summary>The settings of the user for the solution.</summary>
   public interface IPersonalSolutionSettingsProvider : ISettingsProvider
   {

@@ -65,3 +65,21 @@ namespace JetBrains.velriRo.Ide.Core.Workspaces.Model.Interface
     IProperty<bool> LoadingFinished { get; }
   }
 }
+
+namespace JetBrains.velriRo.Ide.Core.Workspaces.Model.External
+{
+  using JetBrains.Application.Settings;
+  using JetBrains.Diagnostics;
+  using JetBrains.velriRo.Interactive.Core.Workspaces.Model.External;
+  using JetBrains.velriRo.Shared.Logging;
+
+  /// <summary>How the IDE starts the workspace host process: with its log at the IDE's own level.</summary>
+  public class IdeWorkspaceHostProcessParameters : WorkspaceHostProcessParameters
+  {
+    public IdeWorkspaceHostProcessParameters(Lifetime lifetime, ILoggerProvider loggerProvider, ISettingsStore settingsStore)
+      : base(lifetime, loggerProvider, settingsStore) { }
+
+    /// <summary>The level the workspace host process logs at, null for no log.</summary>
+    public virtual LoggingLevel? LogLevel => JetBrains.Util.Logging.Logger.Level;
+  }
+}

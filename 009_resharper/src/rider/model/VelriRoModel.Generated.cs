@@ -44,6 +44,7 @@ namespace JetBrains.Rider.Model
     public static void RegisterDeclaredTypesSerializers(ISerializers serializers)
     {
       serializers.Register(RdVelriRoDataConstant.Read, RdVelriRoDataConstant.Write);
+      serializers.Register(RdVelriRoLineMarkerModel.Read, RdVelriRoLineMarkerModel.Write);
       serializers.RegisterToplevelOnce(typeof(VelriRoModel), RegisterDeclaredTypesSerializers);
     }
 
@@ -513,6 +514,24 @@ namespace JetBrains.Rider.Model
     [CanBeNull] public string MarkerAttributeId { get; }
     public RdVelriRoLineMarkerShape Shape { get; }
     public bool Faded { get; }
+    protected override string Details => " " + Shape + (Faded ? " faded" : "");
+
+    public new static CtxReadDelegate<RdVelriRoLineMarkerModel> Read = (ctx, reader) =>
+    {
+      var markerAttributeId = JetBrains.Rd.Impl.Serializers.ReadString.NullableClass()(ctx, reader);
+      var shape = (RdVelriRoLineMarkerShape) reader.ReadInt();
+      var faded = reader.ReadBool();
+      var b = HighlighterModel.Read(ctx, reader);
+      return new RdVelriRoLineMarkerModel(markerAttributeId, shape, faded, b.Layer, b.IsExactRange, b.DocumentVersion, b.IsGreedyToLeft,
+        b.IsGreedyToRight, b.IsThinErrorStripeMark, b.TextToHighlight, b.Id, b.AttributeId, b.Start, b.End);
+    };
+    public new static CtxWriteDelegate<RdVelriRoLineMarkerModel> Write = (ctx, writer, value) =>
+    {
+      JetBrains.Rd.Impl.Serializers.WriteString.NullableClass()(ctx, writer, value.MarkerAttributeId);
+      writer.Write((int) value.Shape);
+      writer.Write(value.Faded);
+      HighlighterModel.Write(ctx, writer, value);
+    };
   }
 
   /// <summary>What the frontend's coverage actions put in their data context: the workspace focused, Unity's extra arguments.</summary>

@@ -12,6 +12,15 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.Highlighting.Pencils
     protected static readonly Expression<System.Func<HighlightingSettings, bool>> ENABLE_HIGHLIGHTING_PROPERTY_PATH = settings => settings.HighlightingEnabled;
     protected static readonly Expression<System.Func<HighlightingSettings, HighlightingMode>> HIGHLIGHTING_MODE_PROPERTY_PATH = settings => settings.HighlightingMode;
 
+    protected VelriRoPencilsFilterBase(Lifetime lifetime, string id, string title, IProperty<bool> isVisible, bool isEnabledByDefault, ISettingsStore settingsStore)
+      : base(id, title, isVisible, isEnabledByDefault)
+    {
+      Changed = new SimpleSignal(lifetime, id + ".Changed");
+      var settings = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
+      settings.GetValueProperty(lifetime, ENABLE_HIGHLIGHTING_PROPERTY_PATH).Change.Advise(lifetime, _ => Changed.Fire());
+      settings.GetValueProperty(lifetime, HIGHLIGHTING_MODE_PROPERTY_PATH).Change.Advise(lifetime, _ => Changed.Fire());
+    }
+
     public override string Kind => null;
     public ISimpleSignal Changed { get; }
     protected abstract bool FromHighlightingSettings(bool highlightingEnable, HighlightingMode highlightingMode);

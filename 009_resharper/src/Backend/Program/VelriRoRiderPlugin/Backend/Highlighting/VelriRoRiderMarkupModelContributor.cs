@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
 using JetBrains.Application;
+using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
 using JetBrains.DataFlow;
 using JetBrains.Diagnostics;
@@ -47,6 +48,42 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.Highlighting
     private readonly IDictionary<IDocument, DocumentHighlightersInfo> myDocumentsInfo;
 
     private Task myUpdateHighlightersTask;
+
+    public VelriRoRiderMarkupModelContributor(Lifetime lifetime, ILogger logger, IGlobalHighlightingState highlightingState,
+      IHighlightingAttributeRegistry highlightingAttributeRegistry, ISimpleCoverageMarkerTooltipBuilder simpleCoverageMarkerTooltipBuilder,
+      IUnitTestsCoverageMarkerTooltipBuilder unitTestsCoverageMarkerTooltipBuilder, IShellLocks shellLocks, ISettingsStore settingsStore,
+      RiderMarkupHost riderMarkupHost, IDocumentCoverageMarkupProvider documentCoverageMarkupProvider)
+    {
+      myLifetime = lifetime;
+      myLogger = logger;
+      myHighlightingState = highlightingState;
+      myHighlightingAttributeRegistry = highlightingAttributeRegistry;
+      mySimpleCoverageMarkerTooltipBuilder = simpleCoverageMarkerTooltipBuilder;
+      myUnitTestsCoverageMarkerTooltipBuilder = unitTestsCoverageMarkerTooltipBuilder;
+      myShellLocks = shellLocks;
+      var settings = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
+      myHighlightingMode = settings.GetValueProperty(lifetime, (HighlightingSettings s) => s.HighlightingMode);
+      myUseShapedMarkers = settings.GetValueProperty(lifetime, (HighlightingSettings s) => s.UseShapedMarkers);
+      myConsiderTestResults = settings.GetValueProperty(lifetime, (HighlightingSettings s) => s.ConsiderUnitTestResultsInHighlightingColors);
+      myDocumentsInfo = new Dictionary<IDocument, DocumentHighlightersInfo>();
+      myUpdateHighlightersTask = Task.CompletedTask;
+
+      // each document open in an editor: its coverage markup's changes, and those of the settings, update its highlighters
+      riderMarkupHost.MarkupAdapters.View(lifetime, (adapterLifetime, adapter) =>
+      {
+        var documentCoverageMarkup = documentCoverageMarkupProvider.TryGetOrCreateCoverageMarkup(adapter.Document, adapterLifetime);
+        if (documentCoverageMarkup == null)
+          return;
+        var contributor = new RiderMarkupModelContributor(adapter);
+        void Update(CoverageChangedEventArgs args) => OnDocumentCoverageChanged(adapterLifetime, args, contributor, documentCoverageMarkup);
+        documentCoverageMarkup.CoverageChanged.Advise(adapterLifetime, Update);
+        myHighlightingMode.Change.Advise(adapterLifetime, _ => Update(CoverageChangedEventArgs.EverythingChanged));
+        foreach (var change in new[] { myUseShapedMarkers.Change, myConsiderTestResults.Change, highlightingState.HighlightingEnabled.Change })
+          change.Advise(adapterLifetime, _ => Update(CoverageChangedEventArgs.EverythingChanged));
+        adapterLifetime.OnTermination(() => shellLocks.ExecuteOrQueue(lifetime, "VelriRoRiderMarkupModelContributor.EditorClosed", () => myDocumentsInfo.Remove(adapter.Document)));
+        Update(CoverageChangedEventArgs.EverythingChanged);
+      });
+    }
 
     private void OnDocumentCoverageChanged(
       Lifetime lifetime, CoverageChangedEventArgs args,

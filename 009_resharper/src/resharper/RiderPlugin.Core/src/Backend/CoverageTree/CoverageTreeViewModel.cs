@@ -80,7 +80,7 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.CoverageTree
                     GroupingEventProlongation.Incoming, TimeSpan.Zero, isPersistent: true);
             searchQueryGroupingEvent.Outgoing.Advise(lifetime, OnSearchQueryUpdated);
 
-            SearchIsFinished = new Signal<bool>(lifetime, "RiderCoverageTreeSearchViewModel::" + nameof(SearchIsFinished));
+            SearchIsFinished = new JetBrains.DataFlow.Signal<bool>(lifetime, "RiderCoverageTreeSearchViewModel::" + nameof(SearchIsFinished));
             SearchInProgress = new Property<bool>(lifetime, "RiderCoverageTreeSearchViewModel::" + nameof(SearchInProgress));
             SearchQuery = new Property<string>(lifetime, "RiderCoverageTreeSearchViewModel::" + nameof(SearchQuery));
 
@@ -150,7 +150,7 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.CoverageTree
 
         public IProperty<bool> SearchInProgress { get; }
 
-        public ISignal<bool> SearchIsFinished { get; }
+        public JetBrains.DataFlow.ISignal<bool> SearchIsFinished { get; }
 
         public void Navigate(CoverageNodeId nodeId) => myCoverageTreeNavigationService
             .TryLocateCoverageNodeInCodeAsync(nodeId, new PopupWindowContextSource(_ => RiderMainWindowCenteredPopupWindowContextStub.Instance));

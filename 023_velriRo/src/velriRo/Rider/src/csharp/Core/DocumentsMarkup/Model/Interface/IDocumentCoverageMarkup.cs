@@ -44,7 +44,7 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface
   public enum StatementRangeStatus
   {
     /// <summary>As it was built.</summary>
-    Normal,
+    Normal, Valid = Normal,
     /// <summary>Edited since.</summary>
     Modified,
     /// <summary>Typed in since.</summary>

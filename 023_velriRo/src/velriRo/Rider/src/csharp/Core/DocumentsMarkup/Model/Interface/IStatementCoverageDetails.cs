@@ -2,6 +2,7 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface
 {
   public interface IStatementCoverageDetails
   {
+    bool IsCovered { get; }
   }
 
   public class SimpleCoverageDetails : IStatementCoverageDetails
