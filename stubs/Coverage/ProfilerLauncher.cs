@@ -35,11 +35,11 @@ namespace JetBrains.Profiler.Configuration.Options
 
 namespace JetBrains.Profiler.Windows.Options
 {
-  /// <summary>What the core logs (nothing: there is no core log here).</summary>
-  [Flags] public enum CoreLogMask { None = 0 }
+  /// <summary>What the core logs, by area (there is no core log here: the masks are only kept in the configuration).</summary>
+  [Flags] public enum CoreLogMask { None = 0, Common = 1, Module = 2, Class = 4, Function = 8, Jit = 16, Thread = 32, Instrumentation = 64, Coverage = 128 }
 
-  /// <summary>What the PDB server logs (nothing here).</summary>
-  [Flags] public enum PdbServerLogMask { None = 0 }
+  /// <summary>What the PDB server logs, by area (nothing here).</summary>
+  [Flags] public enum PdbServerLogMask { None = 0, Common = 1, Pdb = 2, SourceLink = 4 }
 }
 
 namespace JetBrains.ProfilingInstance

@@ -170,6 +170,8 @@ namespace JetBrains.Util.Logging
       return 0;
     }, 0);
 
+    public static T CatchSilent<T>(Func<T> func) => CatchSilent(func, default);
+
     /// <summary>The function's value, or the default when it throws (logged).</summary>
     public static T CatchSilent<T>(Func<T> func, T defaultValue)
     {

@@ -215,14 +215,6 @@ namespace JetBrains.Profiler.Windows.Options
 {
   public enum ControlKind { None, UseApi }
 
-  /// <summary>What the profiler core logs.</summary>
-  [Flags]
-  public enum CoreLogMask { None = 0, Common = 1, Module = 2, Class = 4, Function = 8, Jit = 16, Thread = 32, Instrumentation = 64, Coverage = 128 }
-
-  /// <summary>What the symbols (PDB) server of the profiler logs.</summary>
-  [Flags]
-  public enum PdbServerLogMask { None = 0, Common = 1, Pdb = 2, SourceLink = 4 }
-
   public class CoreOptions
   {
     public ControlKind ControlKind { get; set; }

@@ -23,6 +23,7 @@ using JetBrains.velriRo.Engine;
 using JetBrains.velriRo.Workspace;
 using JetBrains.velriRo.Workspace.Contract.WorkspaceCore;
 using JetBrains.Profiler.Windows.Options;
+using JetBrains.velriRo.ClientCore.ProfilerLauncher.Model.Interface;
 using Xunit;
 
 namespace Tests.Coverage
@@ -134,10 +135,11 @@ namespace Tests.Coverage
     {
       using var solution = new TestSolution();
       var (exitCode, output) = ProgramRun.Run(typeof(HostEnvironment).Assembly, "/internal " + solution.Folder +
-        " --options-page RiderVelriRoPageId --options-page RiderVelriRoHighlightingPageId --options-page RiderVelriRoContinuousTestingPageId");
+        " --options-page RiderVelriRoPageId --options-page RiderVelriRoFilteringPageId --options-page RiderVelriRoHighlightingPageId --options-page RiderVelriRoContinuousTestingPageId");
       Assert.Equal(0, exitCode);
       Assert.Contains("Created JetBrains.velriRo.RiderPlugin.Backend.Highlighting.VelriRoRiderMarkupModelContributor", output);
       Assert.Contains("Core: TextBox: \"\"", output);
+      Assert.Contains("List: Do not analyze code marked with attributes", output);
       Assert.Contains("(o) Both markers and line background", output);
       Assert.Contains("on: (o) Build  ( ) Save", output);
     }
@@ -165,17 +167,21 @@ namespace Tests.Coverage
     }
 
     [Fact]
-    public void LogMasksAreParsedCaseAsideAndTheDebugOptionsFollowRidersSettings()
+    public void ProfilerLogMasksAndDebugOptionsComeFromRidersSettings()
     {
-      Assert.Equal(CoreLogMask.Common | CoreLogMask.Jit, CoreLogMaskParser.Parse(new[] { "common", "Jit" }));
-      Assert.Equal(PdbServerLogMask.None, PdbServerLogMaskParser.Parse(new string[0]));
-      Assert.ThrowsAny<ArgumentException>(() => PdbServerLogMaskParser.Parse(new[] { "Pdb", "Bogus" }));
-
       using var host = new CoverageWorkspaceHost();
+      var settings = host.Host.Shell.GetComponent<ISettingsStore>().BindToContextTransient(ContextRange.ApplicationWide);
+      var factory = host.Host.Shell.GetComponent<IConfigurationFactory>();
+      Assert.Equal((null, null), (factory.CreateConfiguration(ConfigurationContext.Stopper).CoreLogMask, factory.CreateConfiguration(ConfigurationContext.Stopper).PdbServerLogMask));
+      // masks case aside, semicolon-separated; one that is no mask makes the whole setting none
+      settings.SetValue((RiderCoverageProfilerSettings s) => s.CoreLogMasks, " common;Jit; ");
+      settings.SetValue((RiderCoverageProfilerSettings s) => s.PdbServerLogMasks, "Pdb;Bogus");
+      var configuration = factory.CreateConfiguration(ConfigurationContext.Stopper);
+      Assert.Equal((CoreLogMask.Common | CoreLogMask.Jit, PdbServerLogMask.None), (configuration.CoreLogMask, configuration.PdbServerLogMask));
+
       var options = host.Solution.GetComponent<ICoverageHostControllerDebugModeOptions>();
       Assert.IsType<RiderCoverageHostControllerDebugModeOptions>(options);
-      host.Host.Shell.GetComponent<ISettingsStore>().BindToContextTransient(ContextRange.ApplicationWide)
-        .SetValue((RiderUnitTestingSettings s) => s.KeepIntermediateCoverageResults, true);
+      settings.SetValue((RiderUnitTestingSettings s) => s.KeepIntermediateCoverageResults, true);
       Assert.True(options.KeepIntermediateData);
     }
   }

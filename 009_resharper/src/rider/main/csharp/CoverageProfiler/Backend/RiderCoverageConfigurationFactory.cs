@@ -7,6 +7,7 @@ using JetBrains.velriRo.Shared.Logging;
 using JetBrains.Lifetimes;
 using JetBrains.Profiler.Windows.Options;
 using JetBrains.Util;
+using JetBrains.Util.Logging;
 
 namespace JetBrains.velriRo.RiderPlugin.Backend.ProfilerLauncher
 {
