@@ -44,7 +44,7 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface
   public enum StatementRangeStatus
   {
     /// <summary>As it was built.</summary>
-    Normal,
+    Normal, Valid = Normal,
     /// <summary>Edited since.</summary>
     Modified,
     /// <summary>Typed in since.</summary>
@@ -88,18 +88,5 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model
   {
     DocumentContext TryGetCurrentDocumentContext(IDocument document);
     ISimpleSignal ContextChanged { get; }
-  }
-}
-
-namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface.UnitTesting
-{
-  /// <summary>A statement's coverage by the tests of the solution's sessions: how many covered it, failed, are outdated.</summary>
-  public interface IUnitTestsCoverageDetails : IStatementCoverageDetails
-  {
-    bool Outdated { get; }
-    int TotalTestsCount { get; }
-    int FailedTestsCount { get; }
-    int OutdatedTestsCount { get; }
-    IEnumerable<Pair<JetBrains.ReSharper.UnitTestFramework.IUnitTestElement, JetBrains.ReSharper.UnitTestFramework.Session.IUnitTestSession>> GetCoveringTests();
   }
 }
