@@ -42,10 +42,6 @@ namespace JetBrains.Util
       foreach (var item in items) action(item);
     }
 
-    /// <summary>The key's value, or the default value given if the key is not there.</summary>
-    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
-      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
-
     /// <summary>The value under the key, or the default value.</summary>
     public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
       dictionary.TryGetValue(key, out var value) ? value : default;
@@ -176,7 +172,7 @@ namespace JetBrains.Util
     public JetHashSet(IEnumerable<T> items) : base(items) { }
   }
 
-  public class OneToSetMap<TKey, TValue>
+  public class OneToSetMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, ICollection<TValue>>>
   {
     private readonly Dictionary<TKey, HashSet<TValue>> myMap;
 
@@ -207,6 +203,10 @@ namespace JetBrains.Util
     {
       if (myMap.TryGetValue(key, out var values) && values.Remove(value) && values.Count == 0) myMap.Remove(key);
     }
+
+    public IEnumerator<KeyValuePair<TKey, ICollection<TValue>>> GetEnumerator() =>
+      myMap.Select(pair => new KeyValuePair<TKey, ICollection<TValue>>(pair.Key, pair.Value)).GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   /// <summary>Keys are held weakly: an entry goes away with its key.</summary>

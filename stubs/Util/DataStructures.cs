@@ -121,11 +121,6 @@ namespace JetBrains.Util.DataStructures
   {
   }
 
-  public static class DictionaryDefaultEx
-  {
-    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
-      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
-  }
 }
 
 namespace JetBrains.Util.dataStructures
@@ -185,5 +180,18 @@ namespace JetBrains.Util
       holder.PutData(key, value);
       return value;
     }
+  }
+}
+
+namespace JetBrains
+{
+  using System.Collections.Generic;
+
+  /// <summary>The key's value, or the default value given if the key is not there. The callers reach it in the namespace
+  /// that holds theirs (or that they import), whether they import JetBrains.Util, JetBrains.Util.DataStructures or both.</summary>
+  public static class DictionaryDefaultEx
+  {
+    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
+      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
   }
 }

@@ -10,6 +10,9 @@ using JetBrains.ProjectModel;
 using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Launch;
 using JetBrains.Util;
+using JetBrains.DocumentModel;
+using JetBrains.Lifetimes;
+using JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface.UnitTesting;
 using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
 using JetBrains.velriRo.Workspace;
 using JetBrains.velriRo.Workspace.Contract.CoverageTree;
@@ -21,16 +24,28 @@ namespace Tests.Coverage
   [Collection("One shell")]
   public class CoverTestsTests
   {
-    [Fact]
-    public async Task CoveringTheSolutionsTestsAddsEachTestsCoverageToTheSolutionsSnapshot()
+    /// <summary>Covers the solution's tests with the action, in a host of its own; gives the launch once it is done.</summary>
+    internal static async Task<IUnitTestLaunch> CoverAllTests(HostEnvironment host, ISolution solution)
     {
-      var hostFolder = Path.Combine(Path.GetTempPath(), "coverage-host-" + Guid.NewGuid().ToString("N"));
-      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("JetBrains Rider", FileSystemPath.Parse(hostFolder)));
-      var solution = host.OpenSolution(CoveredSample.Solution.Folder);
       var launches = new List<IUnitTestLaunch>();
       Assert.True(host.ExecuteAction("CoverAllTestsFromSolution", new DataContext(((Solution) solution).Container).Add(UnitTestDataConstants.Launches, launches)));
       var launch = Assert.Single(launches);
       await launch.Completion.WaitAsync(TimeSpan.FromMinutes(5));
+      return launch;
+    }
+
+    internal static HostEnvironment NewHost(out string hostFolder)
+    {
+      hostFolder = Path.Combine(Path.GetTempPath(), "coverage-host-" + Guid.NewGuid().ToString("N"));
+      return new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("JetBrains Rider", FileSystemPath.Parse(hostFolder)));
+    }
+
+    [Fact]
+    public async Task CoveringTheSolutionsTestsAddsEachTestsCoverageToTheSolutionsSnapshot()
+    {
+      using var host = NewHost(out var hostFolder);
+      var solution = host.OpenSolution(CoveredSample.Solution.Folder);
+      var launch = await CoverAllTests(host, solution);
 
       // each test ran alone under coverlet, and passed
       var results = solution.GetComponent<IUnitTestResultManager>();
@@ -51,5 +66,42 @@ namespace Tests.Coverage
       host.Dispose();
       Directory.Delete(hostFolder, true);
     }
-  }
+  
+    [Fact]
+    public async Task MarkupOfTheSolutionsCoverageCountsTheCoveringFailedAndOutdatedTests()
+    {
+      using var host = NewHost(out var hostFolder);
+      var solution = host.OpenSolution(CoveredSample.Solution.Folder);
+      var launch = await CoverAllTests(host, solution);
+      IWorkspace workspace = null;
+      solution.GetComponent<ISolutionCoverageWorkspaceController>().TryExecuteWithWorkspace(w => workspace = w);
+      using var lifetime = new LifetimeDefinition();
+      var (document, markup) = await DocumentCoverageMarkupTests.MarkupOf(solution, workspace, "Calculator.cs", lifetime.Lifetime);
+      var text = document.Buffer.ToString();
+      IUnitTestsCoverageDetails Details(string statement) => (IUnitTestsCoverageDetails) markup.GetCoverageOver(new TextRange(0, text.Length))
+        .Single(p => text.Substring(p.First.StartOffset, p.First.Length) == statement).Second.CoverageDetails;
+      (int, int, int) Counts(string statement) => (Details(statement).TotalTestsCount, Details(statement).FailedTestsCount, Details(statement).OutdatedTestsCount);
+
+      // each statement counts the tests that covered it, all passed and up to date
+      Assert.Equal((1, 0, 0), Counts("return a + b;"));
+      Assert.Equal((0, 0, 0), Counts("return 0;"));
+      var (adds, session) = Details("return a + b;").GetCoveringTests().Single();
+      Assert.Equal(("Sample.CalculatorTests.Adds", launch.Session), (adds.Id.Id, session));
+
+      // the markup follows the tests' results: one outdated, the other failed
+      var results = solution.GetComponent<IUnitTestResultManager>();
+      var changed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+      markup.CoverageChanged.Advise(lifetime.Lifetime, _ =>
+      {
+        if (Counts("return a + b;") == (1, 0, 1) && Counts("return a / b;") == (1, 1, 0)) changed.TrySetResult(true);
+      });
+      results.MarkOutdated(adds);
+      results.SetResult(Details("return a / b;").GetCoveringTests().Single().First, launch.Session, UnitTestStatus.Failed);
+      await changed.Task.WaitAsync(TimeSpan.FromMinutes(1));
+      lifetime.Terminate();
+      await solution.GetComponent<ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
+      host.Dispose();
+      Directory.Delete(hostFolder, true);
+    }
+}
 }

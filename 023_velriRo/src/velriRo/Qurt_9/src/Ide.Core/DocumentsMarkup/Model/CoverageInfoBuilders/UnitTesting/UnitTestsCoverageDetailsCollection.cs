@@ -6,6 +6,7 @@ using JetBrains.Application.Threading;
 using JetBrains.Application.Threading.Tasks;
 using JetBrains.Collections.Viewable;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface;
 using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface;
 using JetBrains.velriRo.Workspace.Contract.CoverageTree;
@@ -63,7 +64,7 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders.
       myLifetimeDefinition = Lifetime.Define();
 
       var readonlyToken = new StandardPreconditions.ReadonlyToken("UnitTestsCoverageDetailsCollection.ReadonlyToken");
-      CoverageDetailsChanged = new Signal<CoverageDetailsChangedEventArgs>(myLifetimeDefinition.Lifetime,
+      CoverageDetailsChanged = new JetBrains.DataFlow.Signal<CoverageDetailsChangedEventArgs>(myLifetimeDefinition.Lifetime,
           "UnitTestsCoverageDetailsCollection.CoverageDetailsChanged")
         .EnsureReadonly(myLifetimeDefinition.Lifetime, readonlyToken);
       CoverageDetailsChanged.LogFirings(myLifetimeDefinition.Lifetime, Logger.GetLogger(GetType()));
@@ -137,7 +138,7 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders.
 
     public Lifetime Lifetime => myLifetimeDefinition.Lifetime;
 
-    public ISignal<CoverageDetailsChangedEventArgs> CoverageDetailsChanged { get; }
+    public JetBrains.DataFlow.ISignal<CoverageDetailsChangedEventArgs> CoverageDetailsChanged { get; }
 
     public IStatementCoverageDetails GetCoverageDetails(StatementId statementId)
     {

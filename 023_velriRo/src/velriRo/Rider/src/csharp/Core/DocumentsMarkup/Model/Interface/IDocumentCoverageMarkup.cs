@@ -28,18 +28,6 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface
     IDocumentCoverageMarkup TryGetCoverageMarkup(IDocument document);
   }
 
-  public interface IStatementsCoverageDetailsCollection : IDisposable
-  {
-    Lifetime Lifetime { get; }
-    IStatementCoverageDetails GetCoverageDetails(StatementId statementId);
-    ISignal<CoverageDetailsChangedEventArgs> CoverageDetailsChanged { get; }
-  }
-
-  public interface IDocumentStatementsCoverageInfoBuilder
-  {
-    Task<IStatementsCoverageDetailsCollection> BuildCoverageInfoAsync(Lifetime lifetime, FileSystemPath documentFilePath, ILightContainer coverageSnapshotContainer);
-  }
-
   /// <summary>How a statement's range stands against the code that was measured.</summary>
   public enum StatementRangeStatus
   {
@@ -63,6 +51,18 @@ namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface
 namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model
 {
   using JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface;
+
+  public interface IStatementsCoverageDetailsCollection : IDisposable
+  {
+    Lifetime Lifetime { get; }
+    IStatementCoverageDetails GetCoverageDetails(StatementId statementId);
+    ISignal<CoverageDetailsChangedEventArgs> CoverageDetailsChanged { get; }
+  }
+
+  public interface IDocumentStatementsCoverageInfoBuilder
+  {
+    Task<IStatementsCoverageDetailsCollection> BuildCoverageInfoAsync(Lifetime lifetime, FileSystemPath documentFilePath, ILightContainer coverageSnapshotContainer);
+  }
 
   public interface IDocumentStatementRangesBuilder
   {

@@ -1,0 +1,4 @@
+// Namespaces that 023's files import and use nothing of.
+
+// TestCoverageInfoBuilder.cs: its base, SimpleCoverageInfoBuilder, is in the namespace above this one
+namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders.Normal { }
