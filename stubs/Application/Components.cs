@@ -121,6 +121,7 @@ namespace JetBrains.Application.Components
   public static class ComponentContainerEx
   {
     public static T TryGetComponent<T>(this IComponentContainer container) where T : class => (T) container.TryResolve(typeof(T));
+    public static bool HasComponent<T>(this IComponentContainer container) where T : class => container.TryResolve(typeof(T)) != null;
   }
 
   /// <summary>Creates the components of one level by constructor injection and ends them with its lifetime.</summary>

@@ -62,6 +62,10 @@ namespace JetBrains.Application.Threading
 
     public static void AssertMainThread(this IThreading threading) => threading.Dispatcher.AssertAccess();
 
+    /// <summary>Queues the action to the main thread, unless the lifetime has ended by then.</summary>
+    public static void Queue(this IThreading threading, Lifetime lifetime, string name, Action action) =>
+      threading.Dispatcher.BeginInvoke(lifetime, name, action);
+
     public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
       threading.ExecuteOrQueue(lifetime, name, action);
 
@@ -109,18 +113,24 @@ namespace JetBrains.Application.Threading
 
     public void FireIncoming() => FireIncomingDontProlongate();
 
+    private readonly JetBrains.DataFlow.Property<bool> myIsWaiting = new JetBrains.DataFlow.Property<bool>("GroupingEvent.IsWaiting", false);
+
+    /// <summary>True from a firing of Incoming until Outgoing fires for it.</summary>
+    public JetBrains.DataFlow.IProperty<bool> CreateIsWaitingProperty() => myIsWaiting;
+
     /// <summary>Fires <see cref="Outgoing"/> once the interval since the first firing not yet let out has passed.</summary>
     public void FireIncomingDontProlongate()
     {
       lock (myLock)
       {
         if (myPending) return;
-        myPending = true;
+        myPending = myIsWaiting.Value = true;
       }
       Task.Delay(myInterval).ContinueWith(_ => myDispatcher.BeginInvoke(myLifetime, "GroupingEvent", () =>
       {
         lock (myLock) myPending = false;
         Outgoing.Fire(JetBrains.Core.Unit.Instance);
+        lock (myLock) myIsWaiting.Value = myPending;
       }));
     }
   }
@@ -149,6 +159,15 @@ namespace JetBrains.Application.Threading.Tasks
 
   public static class TaskAttachEx
   {
+    /// <summary>Completes the source as the task completes.</summary>
+    public static void FlowInto<T>(this Task<T> task, TaskCompletionSource<T> source, TaskScheduler scheduler) =>
+      task.ContinueWith(t =>
+      {
+        if (t.IsCanceled) source.TrySetCanceled();
+        else if (t.IsFaulted) source.TrySetException(t.Exception.InnerExceptions);
+        else source.TrySetResult(t.Result);
+      }, scheduler);
+
     /// <summary>Makes the task running now wait for this one, and fail with it.</summary>
     public static void AttachToParentWithExceptionPropagation(this Task task) =>
       task.ContinueWith(t => t.GetAwaiter().GetResult(), TaskContinuationOptions.AttachedToParent);

@@ -1,4 +1,4 @@
-// Stand-in for dotTrace's common helpers (JetBrains.Common.Util): a hash set, valid file names, whether a file is
+// Stand-in for dotTrace's common helpers (JetBrains.Common.Util): valid file names, whether a file is
 // locked by another, the program's own module.
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -8,10 +8,6 @@ using JetBrains.Util;
 
 namespace JetBrains.Common.Util
 {
-  public class JetHashSet<T> : HashSet<T>
-  {
-  }
-
   public static class ValidFilenameHelper
   {
     /// <summary>The name with each character a file name may not hold replaced by `_`.</summary>

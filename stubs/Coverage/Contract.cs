@@ -371,6 +371,37 @@ namespace JetBrains.velriRo.Workspace.Contract.Filtering
   }
 }
 
+namespace JetBrains.velriRo.DataAccess.Filtering.Dal.Interface
+{
+  using JetBrains.Metadata.Utils;
+  using JetBrains.velriRo.Workspace.Contract.Filtering;
+
+  /// <summary>The enabled filters, as the profiler core takes them.</summary>
+  public sealed class ProfilerFilters
+  {
+    public ProfilerFilters(IEnumerable<CoverageFilter> include, IEnumerable<CoverageFilter> exclude)
+    {
+      Include = include.ToArray();
+      Exclude = exclude.ToArray();
+    }
+
+    public CoverageFilter[] Include { get; }
+    public CoverageFilter[] Exclude { get; }
+  }
+
+  public static class ProfilerFiltersEx
+  {
+    public static ProfilerFilters ToProfilerFilters(this CoverageFilterSet filters) =>
+      new ProfilerFilters(filters.IncludeFilters.Where(f => f.IsEnabled), filters.ExcludeFilters.Where(f => f.IsEnabled));
+
+    /// <summary>The filters as wildcards that metadata (modules, classes, functions) is matched against.</summary>
+    public static MetadataFilters ToWildcards(this ProfilerFilters filters) =>
+      new MetadataFilters(filters.Include.Select(Wildcard), filters.Exclude.Select(Wildcard));
+
+    private static MetadataFilter Wildcard(CoverageFilter filter) => new MetadataFilter(filter.ModuleMask, filter.ClassMask, filter.FunctionMask);
+  }
+}
+
 namespace JetBrains.velriRo.Workspace.Contract.Filtering.TargetFrameworkFilter
 {
   public interface ITargetFrameworkFilterConfigurator
@@ -663,6 +694,28 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
     IProperty<bool> IgnoreTargetFrameworksWhenMatchingModules { get; }
     /// <summary>Adds the coverage of a run's snapshot, which measured the test alone, as that test's coverage.</summary>
     Task AddSnapshotAsync(ProgressId progressId, string snapshotPath, UnitTestSessionTestId coveringTest);
+  }
+
+  /// <summary>Whether the snapshot holds up-to-date coverage of tests, told as the rule with its exceptions: all up to
+  /// date but those listed, or none but those listed.</summary>
+  public sealed class TestsCoverageDataStatus
+  {
+    public TestsCoverageDataStatus(bool coverageDataIsUpToDate, IEnumerable<JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId> excludingElementIds)
+    {
+      CoverageDataIsUpToDate = coverageDataIsUpToDate;
+      ExcludingElementIds = excludingElementIds.ToArray();
+    }
+
+    public bool CoverageDataIsUpToDate { get; }
+    public JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[] ExcludingElementIds { get; }
+  }
+
+  /// <summary>Tells which tests of a session the snapshot holds up-to-date coverage of.</summary>
+  public interface ITestsCoverageDataStatusChecker
+  {
+    Task<TestsCoverageDataStatus> CheckStatus(string sessionId, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[] elementIds);
+    /// <summary>Fires when the snapshot's coverage of tests changed.</summary>
+    JetBrains.DataFlow.ISimpleSignal CoverageDataChanged { get; }
   }
 
   /// <summary>A test as a session ran it, by the test's persistent id.</summary>

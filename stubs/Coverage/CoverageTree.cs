@@ -54,7 +54,7 @@ namespace JetBrains.velriRo.Engine
     ICoverageTreeQuickSearchService, IPathMappingRootConsumer, ISnapshotLocationProvider, IWorkspacePresentableNameManager,
     IHtmlReportBuilder, IJsonReportBuilder, IXmlReportBuilder, IDetailedXmlReportBuilder, INDependReportBuilder,
     ICoverageDetailsProvider, IPdbStatementRangesProvider, IDocumentStatementsCoverageProvider, ISolutionBasedCoverageTreeBuilder,
-    IDocumentReverseCoverageProvider
+    IDocumentReverseCoverageProvider, ITestsCoverageDataStatusChecker
   {
     private readonly ReactiveProperty<bool> myIsPerTestInfoAvailable = new ReactiveProperty<bool> { Value = false };
     private readonly Dictionary<string, SolutionFolderNode> myFolders = new Dictionary<string, SolutionFolderNode>();
@@ -207,6 +207,16 @@ namespace JetBrains.velriRo.Engine
         .ToList());
 
     public IReadonlyReactiveProperty<bool> IsPerTestInfoAvailable => myIsPerTestInfoAvailable;
+
+    public ISimpleSignal CoverageDataChanged => DetailsChanged;
+
+    /// <summary>Up to date but the tests the snapshot holds no coverage of (never covered, or their code rebuilt since).</summary>
+    public Task<TestsCoverageDataStatus> CheckStatus(string sessionId, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[] elementIds)
+    {
+      lock (Snapshot)
+        return Task.FromResult(new TestsCoverageDataStatus(true,
+          elementIds.Where(id => !Snapshot.Tests.ContainsKey(new UnitTestSessionTestId(sessionId, id).ToString())).ToList()));
+    }
 
     public Task<IEnumerable<TestCoverageInfo>> GetTestsCoverageInfo(string documentPath, string[] testIds)
     {

@@ -100,6 +100,10 @@ namespace JetBrains.velriRo.Shared.Tasks
     public static Task ContinueWithExceptionPropagation<TSource>(this Task<TSource> task, Action<TSource> next, System.Threading.CancellationToken cancellationToken, TaskScheduler scheduler) =>
       task.ContinueWith(t => next(t.GetAwaiter().GetResult()), cancellationToken, TaskContinuationOptions.None, scheduler);
 
+    public static void OnSuccess(this Task task, Action<Task> action) => task.ContinueWith(action, TaskContinuationOptions.OnlyOnRanToCompletion);
+
+    public static void OnFaulted(this Task task, Action<Task> action) => task.ContinueWith(action, TaskContinuationOptions.OnlyOnFaulted);
+
     public static void LogOnFaulted(this Task task, ILogger logger, bool erase = false) =>
       task.ContinueWith(t => logger.LogAggregatedException(t.Exception, erase), TaskContinuationOptions.OnlyOnFaulted);
   }

@@ -131,6 +131,8 @@ namespace JetBrains.velriRo.Engine
       var checksums = DocumentChecksums(assemblyPath);
       if (assembly != null && assembly.Documents.Select(d => d.Checksum.ToHexString()).SequenceEqual(checksums)) return false;
       var replaced = assembly != null && Assemblies.Remove(assembly);
+      // the tests that covered the old build's code have no coverage of the new one
+      if (replaced) foreach (var test in assembly.Types.SelectMany(t => t.Methods).SelectMany(m => m.Statements).SelectMany(st => st.Tests).ToList()) Tests.Remove(test);
       Assemblies.Add(assembly = new SnapshotAssembly { Name = name, Path = assemblyPath, TargetFramework = targetFramework });
       ReadStatements(assembly);
       return replaced;

@@ -145,7 +145,7 @@ namespace JetBrains.DataFlow
     public CollectionEvents(Lifetime lifetime, string id) { }
 
     /// <param name="suppressItemErrors">whether an exception of a handler is logged rather than thrown</param>
-    public CollectionEvents(Lifetime lifetime, string id, IEnumerable<T> items, bool suppressItemErrors)
+    public CollectionEvents(Lifetime lifetime, string id, IEnumerable<T> items, bool suppressItemErrors = false)
     {
       Items.AddRange(items);
       SuppressItemErrors = suppressItemErrors;
@@ -207,6 +207,24 @@ namespace JetBrains.DataFlow
           itemLifetime.Terminate();
       });
     }
+
+    /// <summary>Adds the item, and removes it when the lifetime ends.</summary>
+    public static void Add<T>(this ICollectionEvents<T> collection, Lifetime lifetime, T item)
+    {
+      collection.Add(item);
+      lifetime.OnTermination(() => collection.Remove(item));
+    }
+
+    /// <summary>Whether the collection is empty, kept up to date while the lifetime lasts.</summary>
+    public static IProperty<bool> CreateIsEmpty<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime)
+    {
+      var isEmpty = new Property<bool>(lifetime, "IsEmpty", !collection.Any());
+      collection.AddRemove.Advise(lifetime, _ => isEmpty.Value = !collection.Any());
+      return isEmpty;
+    }
+
+    public static IProperty<bool> CreateIsNotEmpty<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime) =>
+      PropertyBinding.CreateNot(collection.CreateIsEmpty(lifetime), lifetime);
 
     /// <summary>How many items the collection holds, kept up to date while the lifetime lasts.</summary>
     public static IProperty<int> CreateCount<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime)

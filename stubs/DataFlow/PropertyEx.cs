@@ -116,6 +116,14 @@ namespace JetBrains.DataFlow
       second.Change.Advise(lifetime, args => first.Value = args.New);
     }
 
+    /// <summary>Keeps the target holding what the function makes of the two sources' values, while the lifetime lasts.</summary>
+    public static void Create2<T1, T2, TResult>(Lifetime lifetime, IProperty<T1> first, IProperty<T2> second, IProperty<TResult> target, Func<T1, T2, TResult> map)
+    {
+      target.Value = map(first.Value, second.Value);
+      first.Change.Advise(lifetime, _ => target.Value = map(first.Value, second.Value));
+      second.Change.Advise(lifetime, _ => target.Value = map(first.Value, second.Value));
+    }
+
     public static IProperty<bool> CreateNot(IProperty<bool> source, Lifetime lifetime) => Create(source, lifetime, value => !value);
 
     public static IProperty<bool> CreateIsNotNull<T>(IProperty<T> source, Lifetime lifetime) where T : class => Create(source, lifetime, value => value != null);
@@ -174,8 +182,23 @@ namespace JetBrains
     public static void When<T>(this IProperty<T> property, Lifetime lifetime, Func<T, bool> condition, Action<Lifetime> handler) =>
       property.ForEachValue(lifetime, (valueLifetime, value) => { if (condition(value)) handler(valueLifetime); });
 
+    /// <summary>Calls the handler for each span of time that the property has the value.</summary>
+    public static void When<T>(this IProperty<T> property, Lifetime lifetime, T value, Action<Lifetime> handler) =>
+      property.When(lifetime, current => EqualityComparer<T>.Default.Equals(current, value), handler);
+
     public static void WhenFalse(this IProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler) =>
       property.ForEachValue(lifetime, (valueLifetime, value) => { if (!value) handler(valueLifetime); });
+
+    /// <summary>Calls the action the first time the property is false (now, or later).</summary>
+    public static void WhenFalseOnce(this IProperty<bool> property, Lifetime lifetime, Action action)
+    {
+      var once = Lifetime.Define(lifetime);
+      property.WhenFalse(once.Lifetime, _ =>
+      {
+        if (once.IsAlive) action();
+        once.Terminate();
+      });
+    }
 
     /// <summary>Calls the action the first time the property is true (now, or later).</summary>
     public static void WhenTrueOnce(this IProperty<bool> property, Lifetime lifetime, Action action)

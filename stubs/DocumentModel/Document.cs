@@ -276,5 +276,28 @@ namespace JetBrains.DocumentManagers
     }
 
     private sealed class DocumentChangeProvider : IChangeProvider { }
+
+    /// <summary>Whether an open document of the project's files holds edits not saved to its file.</summary>
+    internal bool HasUnsavedDocuments(IProject project)
+    {
+      List<KeyValuePair<IProjectFile, IDocument>> open;
+      lock (myDocuments) open = myDocuments.Where(pair => Equals(pair.Key.GetProject(), project)).ToList();
+      return open.Any(pair => !TryRead(pair.Key, out var text, out Encoding _) || text != pair.Value.Buffer.ToString());
+    }
+  }
+}
+
+namespace JetBrains.ProjectModel
+{
+  /// <summary>The solution's documents being changed (edited, not yet saved).</summary>
+  [SolutionComponent]
+  public class SolutionDocumentChangesService
+  {
+    private readonly JetBrains.DocumentManagers.DocumentManager myDocumentManager;
+
+    public SolutionDocumentChangesService(JetBrains.DocumentManagers.DocumentManager documentManager) { myDocumentManager = documentManager; }
+
+    /// <summary>Whether documents of the project are being changed: their builds and tests would not be what the user sees.</summary>
+    public bool HasChanging(IProject project) => myDocumentManager.HasUnsavedDocuments(project);
   }
 }

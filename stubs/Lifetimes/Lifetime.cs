@@ -78,6 +78,12 @@ namespace JetBrains.Lifetimes
       return new ExecuteIfAliveCookie(true);
     }
 
+    /// <summary>Runs the function if the lifetime is alive.</summary>
+    public LifetimeResult<T> TryExecute<T>(Func<T> action) => IsAlive ? new LifetimeResult<T>(true, action()) : default;
+
+    /// <summary>Disposes of it when the lifetime ends.</summary>
+    public void AddDispose(IDisposable disposable) => OnTermination(disposable);
+
     /// <summary>Canceled when the lifetime ends.</summary>
     public static implicit operator CancellationToken(Lifetime lifetime) => lifetime.Definition.CancellationToken;
 

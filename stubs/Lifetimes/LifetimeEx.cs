@@ -64,7 +64,8 @@ namespace JetBrains.Lifetimes
 
     public static ExecuteIfAliveCookie UsingExecuteIfAlive(this Lifetime lifetime) => new ExecuteIfAliveCookie(lifetime.IsAlive);
 
-    public static void AddDispose(this Lifetime lifetime, IDisposable disposable) => lifetime.OnTermination(disposable);
+    /// <summary>The task the guarded code gave; canceled when it did not run.</summary>
+    public static Task<T> UnwrapTask<T>(this LifetimeResult<Task<T>> result) => result.Succeed ? result.Value : Task.FromCanceled<T>(new CancellationToken(true));
 
     /// <summary>Runs the opening now and the closing when the lifetime ends.</summary>
     public static void AddBracket(this Lifetime lifetime, Action opening, Action closing)

@@ -43,6 +43,7 @@ namespace JetBrains.Util
       logger.Log(LoggingLevel.WARN, $"{comment} ({origin})", exception);
     public static void Trace(this ILogger logger, Exception exception, string message) => logger.Log(LoggingLevel.TRACE, message, exception);
     public static void Error(this ILogger logger, string message) => logger.Log(LoggingLevel.ERROR, message);
+    public static void Error(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.ERROR, string.Format(format, args));
     public static void Error(this ILogger logger, Exception exception, ExceptionOrigin origin, string comment) =>
       logger.Log(LoggingLevel.ERROR, $"{comment} ({origin})", exception);
     public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);

@@ -201,10 +201,59 @@ namespace JetBrains.Metadata.Utils
     private AssemblyNameInfo(System.Reflection.AssemblyName name) { AssemblyName = name; }
 
     public static AssemblyNameInfo Parse(string fullName) => new AssemblyNameInfo(new System.Reflection.AssemblyName(fullName));
+    public static AssemblyNameInfo Create(string name) => Parse(name);
 
     internal System.Reflection.AssemblyName AssemblyName { get; }
     public string FullName => AssemblyName.FullName;
     public override string ToString() => FullName;
+  }
+}
+
+namespace JetBrains.Metadata.Utils
+{
+  /// <summary>Wildcard masks (* and ?) of a module, a class and a function.</summary>
+  public sealed class MetadataFilter
+  {
+    public MetadataFilter(string moduleMask, string classMask, string functionMask)
+    {
+      ModuleMask = moduleMask;
+      ClassMask = classMask;
+      FunctionMask = functionMask;
+    }
+
+    public string ModuleMask { get; }
+    public string ClassMask { get; }
+    public string FunctionMask { get; }
+
+    /// <summary>Whether the filter is of whole modules (any class, any function).</summary>
+    public bool IsModuleFilter => ClassMask == "*" && FunctionMask == "*";
+
+    public bool MatchesModule(string module) =>
+      System.Text.RegularExpressions.Regex.IsMatch(module, "^" + System.Text.RegularExpressions.Regex.Escape(ModuleMask).Replace("\\*", ".*").Replace("\\?", ".") + "$",
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+  }
+
+  public sealed class MetadataFilters
+  {
+    public MetadataFilters(System.Collections.Generic.IEnumerable<MetadataFilter> include, System.Collections.Generic.IEnumerable<MetadataFilter> exclude)
+    {
+      Include = System.Linq.Enumerable.ToArray(include);
+      Exclude = System.Linq.Enumerable.ToArray(exclude);
+    }
+
+    public MetadataFilter[] Include { get; }
+    public MetadataFilter[] Exclude { get; }
+  }
+
+  public static class PatternMetadataFiltersMatcher
+  {
+    /// <summary>Whether the filters take the assembly: an include filter matches its name and no filter excludes the whole module.</summary>
+    public static bool Match(AssemblyNameInfo assembly, MetadataFilters filters, out MetadataFilter includedBy)
+    {
+      var name = assembly.AssemblyName.Name;
+      includedBy = System.Linq.Enumerable.FirstOrDefault(filters.Include, filter => filter.MatchesModule(name));
+      return includedBy != null && !System.Linq.Enumerable.Any(filters.Exclude, filter => filter.IsModuleFilter && filter.MatchesModule(name));
+    }
   }
 }
 

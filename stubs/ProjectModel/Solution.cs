@@ -61,6 +61,18 @@ namespace JetBrains.ProjectModel
       Regex.Match(File.ReadAllText(project.ProjectFileLocation.FullPath), "<AssemblyName>([^<]+)</AssemblyName>") is var match && match.Success
         ? match.Groups[1].Value : project.Name;
 
+    /// <summary>The projects the project references (its ProjectReference items, found in the solution).</summary>
+    public static ICollection<IProject> GetReferencedProjects(this IProject project, TargetFrameworkId targetFrameworkId)
+    {
+      var solution = ((Solution.Project) project).Solution;
+      return Regex.Matches(File.ReadAllText(project.ProjectFileLocation.FullPath), "<ProjectReference\\s+Include=\"([^\"]+)\"").Cast<Match>()
+        .Select(match => Path.GetFullPath(Path.Combine(project.ProjectFileLocation.Directory.FullPath, match.Groups[1].Value.Replace('\\', Path.DirectorySeparatorChar))))
+        .Select(path => solution.GetAllProjects().FirstOrDefault(p => p.ProjectFileLocation.FullPath == path)).Where(p => p != null).ToList();
+    }
+
+    public static FileSystemPath GetOutputDirectory(this IProject project, TargetFrameworkId targetFrameworkId) =>
+      project.GetOutputFilePath(targetFrameworkId).Directory;
+
     /// <summary>Where a Debug build puts the project's assembly for the framework.</summary>
     public static FileSystemPath GetOutputFilePath(this IProject project, TargetFrameworkId targetFrameworkId) =>
       project.ProjectFileLocation.Directory / "bin" / "Debug" / ((Solution.Project) project).Moniker(targetFrameworkId) /
@@ -80,7 +92,7 @@ namespace JetBrains.ProjectModel
         .Cast<Match>()
         .Select(match => SolutionDirectory.Combine(match.Groups[2].Value.Replace('\\', Path.DirectorySeparatorChar)))
         .Where(path => path.ExistsFile)
-        .Select(path => (IProject) new Project(path))
+        .Select(path => (IProject) new Project(path, this))
         .ToList();
     }
 
@@ -106,8 +118,9 @@ namespace JetBrains.ProjectModel
       private readonly List<IProjectFile> myFiles;
       private readonly string[] myMonikers;
 
-      public Project(FileSystemPath projectFileLocation)
+      public Project(FileSystemPath projectFileLocation, Solution solution)
       {
+        Solution = solution;
         ProjectFileLocation = projectFileLocation;
         var folder = projectFileLocation.Directory.FullPath;
         myFiles = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
@@ -120,6 +133,7 @@ namespace JetBrains.ProjectModel
       }
 
       public string Name => ProjectFileLocation.NameWithoutExtension;
+      public Solution Solution { get; }
       public FileSystemPath ProjectFileLocation { get; }
       public IReadOnlyList<TargetFrameworkId> TargetFrameworkIds { get; }
       public IEnumerable<IProjectFile> GetAllProjectFiles() => myFiles;

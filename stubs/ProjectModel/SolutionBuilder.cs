@@ -18,6 +18,12 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
   public enum BuildSessionTarget { Build, Rebuild }
   public enum SolutionBuilderRequestSilentMode { Default, Silent }
 
+  public static class BuildSessionTargetEx
+  {
+    /// <summary>Whether the target builds (rather than cleans).</summary>
+    public static bool IsBuilding(this BuildSessionTarget target) => target == BuildSessionTarget.Build || target == BuildSessionTarget.Rebuild;
+  }
+
   [SolutionComponent]
   public class SolutionBuilderRequestAdvancedSettings { }
 
@@ -50,6 +56,9 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
     }
 
     public BuildSessionTarget Target { get; }
+    public BuildSessionTarget BuildSessionTarget => Target;
+    /// <summary>Whether the builder skipped the request (never here: each request builds).</summary>
+    public IProperty<bool> Skipped { get; } = new Property<bool>(Lifetime.Eternal, "Skipped");
     public Guid RequestId { get; } = Guid.NewGuid();
     public ListEvents<SessionProjectBuildRequest> Projects { get; }
     public Lifetime Lifetime => myLifetime.Lifetime;

@@ -33,13 +33,13 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
   {
     protected abstract IHostProvider HostProvider { get; }
 
-    protected abstract IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElements elements);
+    protected abstract IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElementsSource elements);
 
     private List<IUnitTestElement> Runnable(IDataContext context, IHostProvider provider)
     {
       var solution = context.GetData(ProjectModelDataConstants.SOLUTION);
       if (solution == null || provider == null || provider.GetAvailability() != HostProviderAvailability.Available) return new List<IUnitTestElement>();
-      return GetElements(context, solution.GetComponent<UnitTestElements>())
+      return GetElements(context, solution.GetComponent<UnitTestElementsSource>())
         .Where(element => provider.GetAvailability(element) == HostProviderAvailability.Available).ToList();
     }
 
@@ -53,7 +53,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
     }
 
     /// <summary>The tests selected, else those of the test method, or of the class, at the caret.</summary>
-    protected static IEnumerable<IUnitTestElement> FromContext(IDataContext context, UnitTestElements elements)
+    protected static IEnumerable<IUnitTestElement> FromContext(IDataContext context, UnitTestElementsSource elements)
     {
       var selected = context.GetData(UnitTestDataConstants.Elements);
       if (selected != null) return selected;
@@ -76,7 +76,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
     protected override IHostProvider HostProvider => GetHostProvider();
 
     /// <summary>Of the tests, those of the project's first framework.</summary>
-    protected override IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElements elements) =>
+    protected override IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElementsSource elements) =>
       FromContext(context, elements).Where(element => Equals(element.Id.TargetFrameworkId, element.Id.Project.TargetFrameworkIds.FirstOrDefault()));
   }
 
@@ -85,7 +85,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
   {
     protected abstract IHostProvider GetHostProvider();
     protected override IHostProvider HostProvider => GetHostProvider();
-    protected override IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElements elements) => FromContext(context, elements);
+    protected override IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElementsSource elements) => FromContext(context, elements);
   }
 
   /// <summary>Runs every test of the solution.</summary>
@@ -93,7 +93,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
   {
     protected abstract IHostProvider GetHostProvider();
     protected override IHostProvider HostProvider => GetHostProvider();
-    protected override IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElements elements) => elements.GetElements();
+    protected override IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElementsSource elements) => elements.GetElements();
   }
 
   /// <summary>Runs the tests of the tests tree shown (those in the data context).</summary>
@@ -102,7 +102,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Actions
     protected abstract IHostProviderDescriptor GetHostProviderDescriptor();
     protected override IHostProvider HostProvider => GetHostProviderDescriptor()?.Provider;
 
-    protected override IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElements elements) =>
+    protected override IEnumerable<IUnitTestElement> GetElements(IDataContext context, UnitTestElementsSource elements) =>
       context.GetData(UnitTestDataConstants.Elements) ?? new IUnitTestElement[0];
   }
 

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using JetBrains.Application;
 using JetBrains.Application.Components;
 using JetBrains.Application.Environment;
+using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Features.SolutionBuilders;
@@ -121,12 +122,12 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
   /// <summary>The xUnit.net tests (and the other frameworks' test methods) of the solution's projects.</summary>
   [SolutionComponent]
-  public class UnitTestElements : IUnitTestProvider
+  public class UnitTestElementsSource : IUnitTestProvider
   {
     private static readonly string[] ourTestAttributes = { "Fact", "Theory", "Test", "TestMethod" };
     private readonly ISolution mySolution;
 
-    public UnitTestElements(ISolution solution) { mySolution = solution; }
+    public UnitTestElementsSource(ISolution solution) { mySolution = solution; }
 
     public string ID => "xUnit";
 
@@ -151,6 +152,68 @@ namespace JetBrains.ReSharper.UnitTestFramework
       public IUnitTestElement Parent => null;
       public IEnumerable<IUnitTestElement> Children => new IUnitTestElement[0];
       public override string ToString() => Id + " (" + Id.TargetFrameworkId.UniqueString + ")";
+      public override bool Equals(object obj) => obj is Element other && other.Id.Equals(Id);
+      public override int GetHashCode() => Id.GetHashCode();
+    }
+  }
+
+  /// <summary>The tests of the solution that a criterion selects.</summary>
+  public sealed class UnitTestElements
+  {
+    public UnitTestElements(Criteria.IUnitTestElementCriterion criterion) { Criterion = criterion; }
+
+    public Criteria.IUnitTestElementCriterion Criterion { get; }
+  }
+
+  /// <summary>Runs tests (those a criterion selects) with a host provider in a session: Run(criterion).Using(provider).In.Session(session).</summary>
+  public interface IUnitTestingFacade
+  {
+    UnitTestingRequest Run(Criteria.IUnitTestElementCriterion criterion);
+  }
+
+  public sealed class UnitTestingRequest
+  {
+    private readonly UnitTestLauncher myLauncher;
+    private readonly Criteria.IUnitTestElementCriterion myCriterion;
+    private IHostProvider myHostProvider;
+
+    internal UnitTestingRequest(UnitTestLauncher launcher, Criteria.IUnitTestElementCriterion criterion)
+    {
+      myLauncher = launcher;
+      myCriterion = criterion;
+    }
+
+    public UnitTestingRequest Using(IHostProvider hostProvider)
+    {
+      myHostProvider = hostProvider;
+      return this;
+    }
+
+    public UnitTestingRequest In => this;
+
+    public IUnitTestLaunch Session(Session.IUnitTestSession session) =>
+      myLauncher.BuildAndRunSession(session, new UnitTestElements(myCriterion), myHostProvider, BuildPolicy.BuildChanged);
+  }
+
+  /// <summary>The builds that launches of tests started, which are theirs.</summary>
+  public interface IUnitTestSolutionBuilder
+  {
+    bool IsOwnBuild(SolutionBuilderRequest request);
+  }
+
+  [SolutionComponent]
+  public class UnitTestSolutionBuilder : IUnitTestSolutionBuilder
+  {
+    private readonly HashSet<Guid> myRequests = new HashSet<Guid>();
+
+    internal void Register(SolutionBuilderRequest request)
+    {
+      lock (myRequests) myRequests.Add(request.RequestId);
+    }
+
+    public bool IsOwnBuild(SolutionBuilderRequest request)
+    {
+      lock (myRequests) return myRequests.Contains(request.RequestId);
     }
   }
 
@@ -223,78 +286,170 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
     /// <summary>The session whose tests run, which keeps their results.</summary>
     Session.IUnitTestSession Session { get; }
     Lifetime Lifetime { get; }
+    IHostProvider HostProvider { get; }
+    ITaskRunnerHostController HostController { get; }
     IReadOnlyList<IUnitTestRun> Runs { get; }
     /// <summary>Done when every run is, faulted with the first run's failure.</summary>
     Task Completion { get; }
+    IProperty<UnitTestLaunchStatus> Status { get; }
+    /// <summary>Where the launch is: building, then the test controller running the runs.</summary>
+    IProperty<UnitTestLaunchStageStatus> StageStatus { get; }
+    /// <summary>What the launch tells the user (the session's output).</summary>
+    ILogger Output { get; }
+    /// <summary>The launch's components: those its host provider registers.</summary>
+    ComponentContainer ComponentContainer { get; }
+    void PutData<T>(Key<T> key, T value);
+    T GetData<T>(Key<T> key);
+    /// <summary>Stops the launch: its runs end, and it completes aborted.</summary>
+    void Abort();
+  }
+
+  [Flags]
+  public enum UnitTestLaunchStatus { None = 0, Building = 1, Running = 2, Completed = 4, Aborted = 8 }
+
+  public enum UnitTestLaunchStageStatus { None, Running, Complete, Error, TestController }
+
+  public enum BuildPolicy { Never, BuildChanged, Always }
+
+  public interface IUnitTestLaunchManager
+  {
+    /// <summary>Launches the session's tests that the elements' criterion selects, in the session.</summary>
+    IUnitTestLaunch BuildAndRunSession(Session.IUnitTestSession session, UnitTestElements elements, IHostProvider hostProvider, BuildPolicy buildPolicy);
+  }
+
+  /// <summary>A step of a launch.</summary>
+  public abstract class UnitTestLaunchStage
+  {
+    public abstract Task Run(System.Threading.CancellationToken onCancel, System.Threading.CancellationToken onAbort);
+
+    /// <summary>A step that runs on the launch's own threads.</summary>
+    public abstract class WithDefaultScheduler : UnitTestLaunchStage { }
   }
 
   /// <summary>Launches tests with a host provider.</summary>
   [SolutionComponent]
-  public class UnitTestLauncher
+  public class UnitTestLauncher : IUnitTestLaunchManager, IUnitTestingFacade
   {
     private readonly Lifetime myLifetime;
     private readonly ISolution mySolution;
     private readonly ISolutionBuilder myBuilder;
+    private readonly UnitTestSolutionBuilder myOwnBuilds;
+    private readonly UnitTestElementsSource myElements;
+    private readonly JetBrains.Application.Threading.IShellLocks myLocks;
 
-    public UnitTestLauncher(Lifetime lifetime, ISolution solution, ISolutionBuilder builder)
+    public UnitTestLauncher(Lifetime lifetime, ISolution solution, ISolutionBuilder builder, UnitTestSolutionBuilder ownBuilds,
+      UnitTestElementsSource elements, JetBrains.Application.Threading.IShellLocks locks)
     {
       myLifetime = lifetime;
       mySolution = solution;
       myBuilder = builder;
+      myOwnBuilds = ownBuilds;
+      myElements = elements;
+      myLocks = locks;
     }
 
     /// <param name="session">the session to run the tests in; null for a new one</param>
-    public IUnitTestLaunch Launch(IEnumerable<IUnitTestElement> elements, IHostProvider hostProvider, Session.IUnitTestSession session = null)
+    public IUnitTestLaunch Launch(IEnumerable<IUnitTestElement> elements, IHostProvider hostProvider, Session.IUnitTestSession session = null) =>
+      Launch(elements, hostProvider, session, BuildPolicy.BuildChanged);
+
+    public IUnitTestLaunch BuildAndRunSession(Session.IUnitTestSession session, UnitTestElements elements, IHostProvider hostProvider, BuildPolicy buildPolicy) =>
+      Launch(myElements.GetElements().Where(elements.Criterion.Matches), hostProvider, session, buildPolicy);
+
+    public UnitTestingRequest Run(Criteria.IUnitTestElementCriterion criterion) => new UnitTestingRequest(this, criterion);
+
+    private IUnitTestLaunch Launch(IEnumerable<IUnitTestElement> elements, IHostProvider hostProvider, Session.IUnitTestSession session, BuildPolicy buildPolicy)
     {
       var runnable = elements.Where(element => hostProvider.GetAvailability(element) == HostProviderAvailability.Available).ToList();
-      var launch = new UnitTestLaunch(myLifetime, mySolution, session ?? mySolution.GetComponent<UnitTestSessionRepository>().CreateSession("Unit Test Session"));
+      session = session ?? mySolution.GetComponent<UnitTestSessionRepository>().CreateSession("Unit Test Session");
+      foreach (var element in runnable.Where(element => !session.Elements.Contains(element))) session.Elements.Add(element);
+      var launch = new UnitTestLaunch(myLifetime, mySolution, session, hostProvider);
       launch.Start(runnable.GroupBy(element => (element.Id.Project, element.Id.TargetFrameworkId))
         .Select(run => new UnitTestRun(launch, run.Key.Project, run.Key.TargetFrameworkId, run.ToList(), OutOfProcessUnitTestRunStrategy.Instance))
-        .ToList(), hostProvider, myBuilder);
+        .ToList(), buildPolicy != BuildPolicy.Never && !hostProvider.SuppressBuild() ? myBuilder : null, myOwnBuilds, myLocks);
       return launch;
     }
 
     private sealed class UnitTestLaunch : IUnitTestLaunch
     {
       private readonly LifetimeDefinition myLifetime;
+      private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
+      private readonly TaskCompletionSource<bool> myAborted = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-      public UnitTestLaunch(Lifetime lifetime, ISolution solution, Session.IUnitTestSession session)
+      public UnitTestLaunch(Lifetime lifetime, ISolution solution, Session.IUnitTestSession session, IHostProvider hostProvider)
       {
         myLifetime = Lifetime.Define(lifetime, "UnitTestLaunch");
         Solution = solution;
         Session = session;
+        HostProvider = hostProvider;
+        ComponentContainer = new ComponentContainer(myLifetime.Lifetime, "UnitTestLaunch", ((Solution) solution).Container, new Type[0], null);
+        Output = Logger.GetLogger("UnitTestLaunch");
       }
 
       public ISolution Solution { get; }
       public Session.IUnitTestSession Session { get; }
       public Lifetime Lifetime => myLifetime.Lifetime;
+      public IHostProvider HostProvider { get; }
+      public ITaskRunnerHostController HostController { get; private set; }
       public IReadOnlyList<IUnitTestRun> Runs { get; private set; }
       public Task Completion { get; private set; }
+      public IProperty<UnitTestLaunchStatus> Status { get; } = new Property<UnitTestLaunchStatus>(Lifetime.Eternal, "UnitTestLaunch.Status");
+      public IProperty<UnitTestLaunchStageStatus> StageStatus { get; } = new Property<UnitTestLaunchStageStatus>(Lifetime.Eternal, "UnitTestLaunch.StageStatus");
+      public ILogger Output { get; }
+      public ComponentContainer ComponentContainer { get; }
 
-      public void Start(IReadOnlyList<IUnitTestRun> runs, IHostProvider hostProvider, ISolutionBuilder builder)
+      public void PutData<T>(Key<T> key, T value)
+      {
+        lock (myData) myData[key] = value;
+      }
+
+      public T GetData<T>(Key<T> key)
+      {
+        lock (myData) return myData.TryGetValue(key, out var value) ? (T) value : default;
+      }
+
+      public void Abort()
+      {
+        Status.Value |= UnitTestLaunchStatus.Aborted;
+        myAborted.TrySetResult(true);
+      }
+
+      /// <param name="builder">builds the runs' projects first; null for no build</param>
+      public void Start(IReadOnlyList<IUnitTestRun> runs, ISolutionBuilder builder, UnitTestSolutionBuilder ownBuilds, JetBrains.Application.Threading.IShellLocks locks)
       {
         Runs = runs;
-        var controller = hostProvider.CreateHostController(this);
+        HostController = HostProvider.CreateHostController(this);
+        Session.Launch.Value = this;
         Completion = Task.Run(async () =>
         {
           try
           {
-            if (!hostProvider.SuppressBuild())
+            if (builder != null)
             {
+              Status.Value = UnitTestLaunchStatus.Building;
               var request = builder.CreateBuildRequest(BuildSessionTarget.Build, runs.Select(run => run.Project).Distinct().ToArray(),
                 SolutionBuilderRequestSilentMode.Silent, new SolutionBuilderRequestAdvancedSettings());
+              ownBuilds.Register(request);
               builder.ExecuteBuildRequest(request);
               await request.Finished;
               if (request.HasErrors.Value) throw new InvalidOperationException("The build failed");
             }
-            await Task.WhenAll(runs.Select(async run =>
+            Status.Value = UnitTestLaunchStatus.Running;
+            StageStatus.Value = UnitTestLaunchStageStatus.TestController;
+            var ran = Task.WhenAll(runs.Select(async run =>
             {
-              await controller.PrepareForRun(run);
-              await controller.RunAsync(run);
+              await HostController.PrepareForRun(run);
+              await HostController.RunAsync(run);
             }));
+            await Task.WhenAny(ran, myAborted.Task);
+            if (!myAborted.Task.IsCompleted) await ran;
           }
           finally
           {
+            Status.Value |= UnitTestLaunchStatus.Completed;
+            locks.Dispatcher.BeginInvoke("UnitTestLaunch.Completed", () =>
+            {
+              if (Session.Launch.Value == this) Session.Launch.Value = null;
+            });
             myLifetime.Terminate();
           }
         });
@@ -332,5 +487,15 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         lock (myData) return myData.TryGetValue(key, out var value) ? (T) value : default;
       }
     }
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages
+{
+  /// <summary>The build step of a launch, and what it leaves the launch.</summary>
+  public static class BuildStage
+  {
+    /// <summary>The projects the launch's build built.</summary>
+    public static readonly Key<ISet<IProject>> BuiltProjects = new Key<ISet<IProject>>("BuildStage.BuiltProjects");
   }
 }

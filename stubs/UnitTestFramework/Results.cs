@@ -151,9 +151,9 @@ namespace JetBrains.ReSharper.UnitTestFramework.Elements
   [SolutionComponent]
   public class UnitTestElementManager : IUnitTestElementManager
   {
-    private readonly UnitTestElements myElements;
+    private readonly UnitTestElementsSource myElements;
 
-    public UnitTestElementManager(Lifetime lifetime, UnitTestElements elements)
+    public UnitTestElementManager(Lifetime lifetime, UnitTestElementsSource elements)
     {
       myElements = elements;
       UnitTestElementsCreated = new Signal<ICollection<IUnitTestElement>>(lifetime, "UnitTestElementManager.UnitTestElementsCreated");

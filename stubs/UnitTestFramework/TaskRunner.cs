@@ -172,8 +172,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
   [SolutionComponent]
   public class UnitTestElementRepository : IUnitTestElementRepository
   {
-    private readonly UnitTestElements myElements;
-    public UnitTestElementRepository(UnitTestElements elements) { myElements = elements; }
+    private readonly UnitTestElementsSource myElements;
+    public UnitTestElementRepository(UnitTestElementsSource elements) { myElements = elements; }
     public IEnumerable<IUnitTestElement> GetBy(IProject project) => myElements.GetElements(project);
   }
 

@@ -164,14 +164,6 @@ namespace JetBrains.Util
     public static readonly Action<T> Instance = _ => { };
   }
 
-  public class JetHashSet<T> : HashSet<T>
-  {
-    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
-
-    public JetHashSet() { }
-    public JetHashSet(IEnumerable<T> items) : base(items) { }
-  }
-
   public class OneToSetMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, ICollection<TValue>>>
   {
     private readonly Dictionary<TKey, HashSet<TValue>> myMap;
@@ -188,6 +180,7 @@ namespace JetBrains.Util
     }
 
     public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
+    public bool ContainsPair(TKey key, TValue value) => myMap.TryGetValue(key, out var values) && values.Contains(value);
     public void Clear() => myMap.Clear();
     public ICollection<TKey> Keys => myMap.Keys;
     public int Count => myMap.Count;
@@ -401,6 +394,19 @@ namespace JetBrains.Util
 
 namespace JetBrains
 {
+  using System.Collections.Generic;
+
+  /// <summary>A hash set. In the namespace that holds the parts', as their files find it whether they import JetBrains.Util,
+  /// JetBrains.Common.Util, both or neither.</summary>
+  public class JetHashSet<T> : HashSet<T>
+  {
+    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
+
+    public JetHashSet() { }
+    public JetHashSet(IEnumerable<T> items) : base(items) { }
+    public JetHashSet(IEqualityComparer<T> comparer) : base(comparer) { }
+  }
+
   public static class EnumEx
   {
     public static T[] GetValues<T>() where T : struct, Enum => (T[]) Enum.GetValues(typeof(T));

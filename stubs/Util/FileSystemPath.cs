@@ -103,6 +103,17 @@ namespace JetBrains.Util
     /// <summary>The path as the file functions of the OS take it.</summary>
     public string FileAccessPath => FullPath;
     public void DeleteFile() => File.Delete(FullPath);
+
+    /// <summary>Copies the folder's files, those in its subfolders too, into the target folder.</summary>
+    public void CopyDirectory(FileSystemPath target, bool overwrite)
+    {
+      foreach (var file in System.IO.Directory.EnumerateFiles(FullPath, "*", SearchOption.AllDirectories))
+      {
+        var copy = Path.Combine(target.FullPath, file.Substring(FullPath.Length).TrimStart(Path.DirectorySeparatorChar));
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(copy));
+        File.Copy(file, copy, overwrite);
+      }
+    }
     public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
     public string QuoteIfNeeded() => FullPath.IndexOf(' ') >= 0 ? "\"" + FullPath + "\"" : FullPath;
 

@@ -35,6 +35,16 @@ namespace JetBrains.Util.Dotnet.TargetFrameworkIds
       return new TargetFrameworkId(identifier + ",Version=v" + version, identifier, version);
     }
 
+    /// <summary>Of a referenced project's frameworks, the one a project of this framework uses: the same, else the latest
+    /// of its kind not newer, else the latest .NET Standard; null when none fits.</summary>
+    public TargetFrameworkId SelectTargetFrameworkIdToReference(System.Collections.Generic.IEnumerable<TargetFrameworkId> candidates)
+    {
+      var fitting = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(candidates, c =>
+        c.Identifier == Identifier && c.Version <= Version || c.Identifier == ".NETStandard"));
+      return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.ThenByDescending(
+        System.Linq.Enumerable.OrderBy(fitting, c => c.Identifier == Identifier ? 0 : 1), c => c.Version));
+    }
+
     public bool Equals(TargetFrameworkId other) => other != null && UniqueString == other.UniqueString;
     public override bool Equals(object obj) => Equals(obj as TargetFrameworkId);
     public override int GetHashCode() => UniqueString.GetHashCode();

@@ -49,7 +49,7 @@ namespace Tests.Coverage
 
       // each test ran alone under coverlet, and passed
       var results = solution.GetComponent<IUnitTestResultManager>();
-      var tests = solution.GetComponent<UnitTestElements>().GetElements();
+      var tests = solution.GetComponent<UnitTestElementsSource>().GetElements();
       Assert.Equal(new[] { "Sample.CalculatorTests.Adds", "Sample.CalculatorTests.Divides" }, tests.Select(t => t.Id.Id).OrderBy(id => id));
       Assert.All(tests, test => Assert.Equal(UnitTestStatus.Success, results.GetResult(test, launch.Session).Status));
 

@@ -108,7 +108,7 @@ namespace {name}
       using (host)
       {
         var provider = UnitTestHost.Instance.GetProvider(PerformanceHostProvider.PerformanceProviderId);
-        var tests = solution.GetComponent<UnitTestElements>();
+        var tests = solution.GetComponent<UnitTestElementsSource>();
         var project = solution.GetAllProjects().Single();
         IUnitTestElement For(string framework) => new Element(new UnitTestElementId(tests, project, TargetFrameworkId.Create(framework), "First.Tests.CalcTests.SumsSquareRoots"));
 
@@ -151,6 +151,15 @@ namespace {name}
       public Lifetime Lifetime => Lifetime.Eternal;
       public IReadOnlyList<IUnitTestRun> Runs => new IUnitTestRun[0];
       public Task Completion => Task.CompletedTask;
+      public IHostProvider HostProvider => null;
+      public ITaskRunnerHostController HostController => null;
+      public JetBrains.DataFlow.IProperty<UnitTestLaunchStatus> Status => null;
+      public JetBrains.DataFlow.IProperty<UnitTestLaunchStageStatus> StageStatus => null;
+      public ILogger Output => null;
+      public JetBrains.Application.Components.ComponentContainer ComponentContainer => null;
+      public void PutData<T>(Key<T> key, T value) { }
+      public T GetData<T>(Key<T> key) => default;
+      public void Abort() { }
     }
 
     [Fact]
@@ -162,7 +171,7 @@ namespace {name}
         var provider = UnitTestHost.Instance.GetProvider(PerformanceHostProvider.PerformanceProviderId);
         var launch = new Launch(solution);
         var controller = provider.CreateHostController(launch);
-        var element = solution.GetComponent<UnitTestElements>().GetElements().Single();
+        var element = solution.GetComponent<UnitTestElementsSource>().GetElements().Single();
         Assert.Equal("First.Tests.CalcTests.SumsSquareRoots", element.Id.Id);
 
         var inProcess = controller.PrepareForRun(new Run(launch, element, new InProcess()));

@@ -2,3 +2,9 @@
 
 // TestCoverageInfoBuilder.cs: its base, SimpleCoverageInfoBuilder, is in the namespace above this one
 namespace JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.CoverageInfoBuilders.Normal { }
+
+// BuildStarter.cs
+namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.HostProvider.SolutionContextProviders { }
+
+// SolutionCoverageMissingCoverageInfoTracker.cs (a namespace of the unit test framework)
+namespace JetBrains.ReSharper.UnitTestFramework.Extensions { }

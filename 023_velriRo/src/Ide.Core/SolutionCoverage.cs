@@ -66,6 +66,37 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverag
     FileSystemPath GetDirectory();
   }
 
+  /// <summary>The tests of the sessions whose coverage the solution's snapshot lacks (never covered, or since changed).</summary>
+  public interface ISolutionCoverageMissingCoverageInfoTracker
+  {
+    /// <summary>Whether the solution's snapshot is open, so that the coverage of tests is known.</summary>
+    IProperty<bool> CoverageInfoExists { get; }
+    IReadonlyCollectionEvents<IUnitTestSession> SessionsWithMissingCoverageInfo { get; }
+    bool TestCoverageInfoIsMissing(IUnitTestSession session, ReSharper.UnitTestFramework.IUnitTestElement element);
+    ISimpleSignal CoverageInfoChanged { get; }
+    /// <summary>Completes once the checks started so far are told.</summary>
+    Task WhenIdle();
+  }
+
+  /// <summary>Covers the tests of a session whose coverage is missing.</summary>
+  public interface ICoverTestsWithMissingCoverageInfoRoutine
+  {
+    void Execute(IUnitTestSession session);
+  }
+
+  /// <summary>The tests whose coverage the solution's snapshot keeps: those run alone (a test, not a test with runnable children).</summary>
+  public interface ISolutionCoverageAnalyzableElementsProvider
+  {
+    bool IsAnalyzableElement(ReSharper.UnitTestFramework.IUnitTestElement element);
+    IReadOnlyCollection<ReSharper.UnitTestFramework.UnitTestPersistentElementId> GetAnalyzableElementIds(IEnumerable<ReSharper.UnitTestFramework.IUnitTestElement> elements);
+  }
+
+  /// <summary>Asks for the solution's coverage to be shown: when tests are being covered.</summary>
+  public interface ISolutionCoverageBrowserActivator
+  {
+    ISimpleSignal ActivationRequested { get; }
+  }
+
   public interface ISolutionCoverageSnapshotAssembliesSynchronizer
   {
     /// <summary>Fires when the assemblies of rebuilt projects have been taken into the snapshot.</summary>

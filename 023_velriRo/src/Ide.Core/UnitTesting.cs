@@ -37,10 +37,17 @@ using JetBrains.velriRo.Workspace.Contract.UnitTesting;
 namespace JetBrains.velriRo.Ide.Core.EvaluationTracker.Model.Interface
 {
   /// <summary>Tells whether the product may run (its evaluation, licence): here nothing is checked beyond the host's own.</summary>
-  public interface IEvaluationTrackerFacade { }
+  public interface IEvaluationTrackerFacade
+  {
+    /// <summary>Tells that a feature was used (for the evaluation's count of use).</summary>
+    void FireEntityUsedSignal();
+  }
 
   [ShellComponent]
-  public class EvaluationTrackerFacade : IEvaluationTrackerFacade { }
+  public class EvaluationTrackerFacade : IEvaluationTrackerFacade
+  {
+    public void FireEntityUsedSignal() { }
+  }
 }
 
 namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface
