@@ -65,6 +65,10 @@ namespace JetBrains.Application.Threading
     public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
       threading.ExecuteOrQueue(lifetime, name, action);
 
+    /// <summary>Runs the action on the main thread once the time has passed, unless the lifetime has ended by then.</summary>
+    public static void LifetimedExecute(this IThreading threading, Lifetime lifetime, Action action, TimeSpan delay) =>
+      threading.QueueAt(lifetime, "LifetimedExecute", delay, action);
+
     /// <summary>Queues the action to the main thread once the time has passed, unless the lifetime has ended by then.</summary>
     public static void QueueAt(this IThreading threading, Lifetime lifetime, string name, TimeSpan delay, Action action) =>
       Task.Delay(delay, lifetime).ContinueWith(_ => threading.Dispatcher.BeginInvoke(lifetime, name, action), TaskContinuationOptions.OnlyOnRanToCompletion);
@@ -185,6 +189,9 @@ namespace JetBrains.Application.Threading.Tasks
 
     /// <summary>Runs the asynchronous work; the task is that work's.</summary>
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Func<Task> action) =>
+      Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler).Unwrap();
+
+    public Task<T> StartNew<T>(Lifetime lifetime, Scheduling scheduling, Func<Task<T>> action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler).Unwrap();
 
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>

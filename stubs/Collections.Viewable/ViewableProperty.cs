@@ -26,6 +26,10 @@ namespace JetBrains.Collections.Viewable
       }
     }
 
+    /// <summary>The changes, without the current value.</summary>
+    public ISource<T> Change => myChange;
+    public JetBrains.Core.Maybe<T> Maybe => new JetBrains.Core.Maybe<T>(Value);
+
     public void Advise(Lifetime lifetime, Action<T> handler)
     {
       myChange.Advise(lifetime, handler);
@@ -35,6 +39,16 @@ namespace JetBrains.Collections.Viewable
 
   public static class ViewablePropertyEx
   {
+    /// <summary>Calls the handler with each value until it returns true.</summary>
+    public static void WhenTrue(this ISource<bool> source, Lifetime lifetime, Func<bool, bool> handler)
+    {
+      var until = lifetime.CreateNested();
+      source.Advise(until.Lifetime, value =>
+      {
+        if (handler(value)) until.Terminate();
+      });
+    }
+
     /// <summary>Each time the flag becomes true, runs the handler with a lifetime that ends when it turns false.</summary>
     public static void WhenTrue(this IViewableProperty<bool> property, Lifetime lifetime, Action<Lifetime> handler)
     {

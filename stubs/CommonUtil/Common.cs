@@ -17,6 +17,7 @@ namespace JetBrains.Common.Util
     public TransientLifetime(Lifetime parent) { myDefinition = new LifetimeDefinition(parent); }
 
     public Lifetime Lifetime => myDefinition.Lifetime;
+    public Lifetime Instance => myDefinition.Lifetime;
 
     public static implicit operator Lifetime(TransientLifetime transient) => transient.Lifetime;
 

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Application;
 using JetBrains.Application.Progress;
@@ -186,7 +187,10 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
     {
       myConfiguration = configuration;
       myHandlers.Add(resultsHandler);
-      Task.Run(() => Run(snapshotsFolder));
+      // the program runs once the instance is returned (its process id known), then is waited for
+      var started = new TaskCompletionSource<bool>();
+      Task.Run(() => Run(snapshotsFolder, started));
+      started.Task.Wait();
     }
 
     public int? ProcessId => myProcess?.Id;
@@ -217,7 +221,7 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
       foreach (var handler in handlers) Logger.Catch(() => action(handler));
     }
 
-    private void Run(string snapshotsFolder)
+    private void Run(string snapshotsFolder, TaskCompletionSource<bool> started)
     {
       int? exitCode = null;
       try
@@ -232,26 +236,42 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
         };
         foreach (var variable in myConfiguration.EnvironmentVariables) startInfo.Environment[variable.Key] = variable.Value;
         var process = myProcess = Process.Start(startInfo);
+        started.SetResult(true);
         var processInfo = new ProfileeProcessInfo
           { ProcessId = process.Id, Executable = myConfiguration.Executable, CommandLine = myConfiguration.Executable + " " + startInfo.Arguments };
         ForEach(handler => handler.OnCoreConnected(new CoreIdentity(Guid.NewGuid(), Guid.NewGuid()), processInfo));
         if (!measured)
           ForEach(handler => handler.OnHostAlert(new AlertEventArgs("Coverage of " + myConfiguration.Executable +
             " is not measured: coverlet measures test runs (dotnet test) here", HResults.S_OK)));
-        process.WaitForExit();
-        exitCode = process.ExitCode;
-        var reports = Directory.Exists(resultsFolder) ? Directory.GetFiles(resultsFolder, "coverage.cobertura.xml", SearchOption.AllDirectories) : new string[0];
-        if (reports.Length > 0)
+        // the snapshot is told of once coverlet has written its report, which it does before the run ends
+        var reported = 0;
+        void Report()
         {
+          var reports = Directory.Exists(resultsFolder) ? Directory.GetFiles(resultsFolder, "coverage.cobertura.xml", SearchOption.AllDirectories) : new string[0];
+          if (reports.Length == 0 || !reports.All(IsComplete) || Interlocked.Exchange(ref reported, 1) == 1) return;
           var snapshot = new CoverageSnapshot();
-          var folders = myConfiguration.SymbolSearchPaths.Prepend(startInfo.WorkingDirectory).ToList();
+          // a project's run: the assemblies are in its output folders
+          var outputs = startInfo.Arguments.Split(' ').Select(argument => argument.Trim('"')).Where(folder => Directory.Exists(Path.Combine(folder, "bin")))
+            .SelectMany(folder => Directory.GetDirectories(Path.Combine(folder, "bin"), "*", SearchOption.AllDirectories)).ToList();
+          var folders = myConfiguration.SymbolSearchPaths.Prepend(startInfo.WorkingDirectory).Concat(outputs).ToList();
           foreach (var report in reports)
-            snapshot.AddCoberturaReport(report, folders, Path.GetFileName(startInfo.WorkingDirectory.TrimEnd('/', '\\')));
+            snapshot.AddCoberturaReport(report, folders, Path.GetFileName((outputs.LastOrDefault() ?? startInfo.WorkingDirectory).TrimEnd('/', '\\')));
           var snapshotPath = Path.Combine(snapshotsFolder, Guid.NewGuid().ToString("N") + ".dcvr");
           snapshot.Save(snapshotPath);
           Directory.Delete(resultsFolder, true);
           ForEach(handler => handler.OnSnapshotDone(new SnapshotDoneEventArgs(FileSystemPath.Parse(snapshotPath)), processInfo));
         }
+        if (measured)
+        {
+          Directory.CreateDirectory(resultsFolder);
+          var watcher = new FileSystemWatcher(resultsFolder, "coverage.cobertura.xml") { IncludeSubdirectories = true, EnableRaisingEvents = true };
+          watcher.Created += (_, _) => Logger.Catch(Report);
+          watcher.Changed += (_, _) => Logger.Catch(Report);
+          using (watcher) process.WaitForExit();
+        }
+        else process.WaitForExit();
+        exitCode = process.ExitCode;
+        Report();
       }
       catch (Exception e)
       {
@@ -259,9 +279,24 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
       }
       finally
       {
+        started.TrySetResult(false);
         ExitCodeGetter finished = () => exitCode;
         lock (myHandlers) myFinished = finished;
         ForEach(handler => handler.OnProfilingFinished(finished));
+      }
+    }
+
+    /// <summary>Whether the report is all written (coverlet writes it at once, while the watcher may see it begun).</summary>
+    private static bool IsComplete(string report)
+    {
+      try
+      {
+        System.Xml.Linq.XDocument.Load(report);
+        return true;
+      }
+      catch (Exception e) when (e is IOException || e is System.Xml.XmlException)
+      {
+        return false;
       }
     }
 

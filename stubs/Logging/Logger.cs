@@ -42,6 +42,7 @@ namespace JetBrains.Util
       logger.Log(LoggingLevel.WARN, $"{comment} ({origin})", exception);
     public static void Trace(this ILogger logger, Exception exception, string message) => logger.Log(LoggingLevel.TRACE, message, exception);
     public static void Error(this ILogger logger, string message) => logger.Log(LoggingLevel.ERROR, message);
+    public static void Error(this ILogger logger, string format, params object[] args) => logger.Log(LoggingLevel.ERROR, string.Format(format, args));
     public static void Error(this ILogger logger, Exception exception, ExceptionOrigin origin, string comment) =>
       logger.Log(LoggingLevel.ERROR, $"{comment} ({origin})", exception);
     public static void Error(this ILogger logger, Exception exception, string message = null) => logger.Log(LoggingLevel.ERROR, message ?? exception.Message, exception);
@@ -129,6 +130,20 @@ namespace JetBrains.Util.Logging
     private static readonly List<KeyValuePair<LoggingLevel, ILogEventListener>> ourOmnipresentListeners = new List<KeyValuePair<LoggingLevel, ILogEventListener>>();
 
     public static LoggingLevel Level { get; set; } = LoggingLevel.WARN;
+
+    public const string JETLOGS_DIRECTORY_ENV_VARIABLE = "JETLOGS_DIRECTORY";
+
+    /// <summary>Where the logs go: the folder the environment names, else JetLogs in the temporary folder.</summary>
+    public static FileSystemPath LogFolderPath =>
+      FileSystemPath.Parse(Environment.GetEnvironmentVariable(JETLOGS_DIRECTORY_ENV_VARIABLE) ?? Path.Combine(Path.GetTempPath(), "JetLogs"));
+
+    /// <summary>Deletes the logs of the folder older than a week.</summary>
+    public static void CleanupOldLogFiles(FileSystemPath folder)
+    {
+      if (!Directory.Exists(folder.FullPath)) return;
+      foreach (var file in Directory.GetFiles(folder.FullPath, "*.log").Where(f => File.GetLastWriteTime(f) < DateTime.Now.AddDays(-7)))
+        Catch(() => File.Delete(file));
+    }
 
     public static ILogger GetLogger<T>() => GetLogger(typeof(T));
     public static ILogger GetLogger(Type type) => new CategoryLogger(type.FullName);

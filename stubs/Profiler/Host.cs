@@ -102,6 +102,8 @@ namespace JetBrains.Profiler.Profile
     public double Progress { get; }
   }
 
+  public enum AlertSeverity { Warning, Error, Fatal, WARNING = Warning }
+
   public sealed class AlertEventArgs
   {
     public AlertEventArgs(string message, HResults hResult)
@@ -112,6 +114,8 @@ namespace JetBrains.Profiler.Profile
 
     public string Message { get; }
     public HResults HResult { get; }
+    /// <summary>A failure's code is an error; a success's, a warning.</summary>
+    public AlertSeverity Severity => (int) HResult < 0 ? AlertSeverity.Error : AlertSeverity.Warning;
   }
 
   public sealed class SnapshotDoneEventArgs
@@ -123,6 +127,14 @@ namespace JetBrains.Profiler.Profile
 
   public sealed class LogDoneEventArgs
   {
+    public LogDoneEventArgs(string logSource, FileSystemPath logFile)
+    {
+      LogSource = logSource;
+      LogFile = logFile;
+    }
+
+    public string LogSource { get; }
+    public FileSystemPath LogFile { get; }
   }
 
   /// <summary>The exit code of the profiled application, once it has ended.</summary>

@@ -22,5 +22,7 @@ namespace JetBrains.ReSharper.Psi.CSharp.DeclaredElements { }
 namespace JetBrains.Common.Util.Goto { }
 namespace JetBrains.Profiler.Configuration.HostParameters { }
 namespace JetBrains.ProjectModel.ProjectItems.ProjectItemsContainers { }
-// and that the coverage IDE core (023) imports
+// and that the coverage IDE core (023) and the Unity coverage service (006, which compiles this file too) import
 namespace JetBrains.IDE.UI.Extensions.Icons { }
+namespace JetBrains.Profiler.Profile.Bridge { }
+namespace JetBrains.Profiler.Snapshot.Interface.Storage { }

@@ -100,10 +100,16 @@ namespace JetBrains.Rd.Base
 
     public ViewableProperty<bool> Connected { get; } = new ViewableProperty<bool>(false);
 
+    /// <summary>Whether the model is bound and its wire connected, so that the other side gets what it sends.</summary>
+    public ViewableProperty<bool> IsBoundProperty { get; } = new ViewableProperty<bool>(false);
+    public bool IsBound => IsBoundProperty.Value;
+
     protected override void Init(Lifetime lifetime)
     {
       Proto.Serializers.RegisterToplevelOnce(GetType(), Register);
       base.Init(lifetime);
+      Connected.Advise(lifetime, connected => IsBoundProperty.Value = connected);
+      lifetime.OnTermination(() => IsBoundProperty.Value = false);
       if (Proto.Wire is Impl.SocketWire.Base wire) wire.Connected.Advise(lifetime, connected => Connected.Value = connected);
       else Connected.Value = true;
     }

@@ -57,6 +57,7 @@ namespace JetBrains.Rd.Impl
     private readonly HashSet<Type> myToplevels = new HashSet<Type>();
 
     public Serializers() { }
+    public Serializers(Lifetime lifetime, TaskScheduler scheduler) { }
 
     /// <summary>Serializers that also hold the types the registrar registers.</summary>
     public Serializers(Lifetime lifetime, TaskScheduler scheduler, ITypesRegistrar registrar) => registrar.RegisterTypes(this);

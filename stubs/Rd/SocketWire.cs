@@ -164,6 +164,8 @@ namespace JetBrains.Rd.Impl
 
     public class Client : Base
     {
+      public Client(Lifetime lifetime, IScheduler scheduler, int port, string id) : this(lifetime, scheduler, new IPEndPoint(IPAddress.Loopback, port), id) { }
+
       public Client(Lifetime lifetime, IScheduler scheduler, IPEndPoint endPoint, string id) : base(lifetime, id)
       {
         RunInBackground(() =>

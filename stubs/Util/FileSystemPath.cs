@@ -103,6 +103,36 @@ namespace JetBrains.Util
     /// <summary>The path as the file functions of the OS take it.</summary>
     public string FileAccessPath => FullPath;
     public void DeleteFile() => File.Delete(FullPath);
+    public void WriteAllText(string text) => File.WriteAllText(FullPath, text);
+    public Stream OpenFileForWriting() => File.Open(FullPath, FileMode.Create, FileAccess.Write);
+    /// <summary>The path of the name under this folder (the short form of Windows' long paths is not made here).</summary>
+    public FileSystemPath CombineWithShortName(string name) => Combine(name);
+    public T ReadTextStream<T>(Func<TextReader, T> read)
+    {
+      using (var reader = File.OpenText(FullPath)) return read(reader);
+    }
+
+    /// <summary>The file's text, and its encoding.</summary>
+    public FileText ReadAllText2(System.Text.Encoding encoding)
+    {
+      using (var reader = new StreamReader(FullPath, encoding ?? System.Text.Encoding.UTF8, true))
+      {
+        var text = reader.ReadToEnd();
+        return new FileText(text, reader.CurrentEncoding);
+      }
+    }
+
+    public readonly struct FileText
+    {
+      public FileText(string text, System.Text.Encoding encoding)
+      {
+        Text = text;
+        Encoding = encoding;
+      }
+
+      public string Text { get; }
+      public System.Text.Encoding Encoding { get; }
+    }
     public void CreateDirectory() => System.IO.Directory.CreateDirectory(FullPath);
     public string QuoteIfNeeded() => FullPath.IndexOf(' ') >= 0 ? "\"" + FullPath + "\"" : FullPath;
 

@@ -63,6 +63,8 @@ namespace JetBrains.Util
 
   public static class FileSystemUtil
   {
+    public static FileSystemPath GetCurrentDirectory() => FileSystemPath.Parse(System.IO.Directory.GetCurrentDirectory());
+
     /// <summary>The path with every symbolic link in it resolved.</summary>
     public static FileSystemPath GetFinalPathName(FileSystemPath path)
     {
@@ -144,5 +146,15 @@ namespace JetBrains.Util
   public static class JetFunc<T>
   {
     public static readonly Func<T, bool> True = _ => true;
+  }
+}
+
+namespace JetBrains.Util
+{
+  public static class CommandLineUtil
+  {
+    /// <summary>The argument in quotes when it holds a space or a quote (its quotes escaped).</summary>
+    public static string QuoteIfNeeded(string argument) =>
+      argument.IndexOfAny(new[] { ' ', '\t', '"' }) < 0 && argument.Length > 0 ? argument : "\"" + argument.Replace("\"", "\\\"") + "\"";
   }
 }

@@ -4,7 +4,7 @@ using JetBrains.velriRo.UnityService.RdModel.Host;
 using JetBrains.Lifetimes;
 using JetBrains.Rd;
 using JetBrains.Rd.Impl;
-using JetBrains.Rd.Impl.SocketWire;
+using static JetBrains.Rd.Impl.SocketWire;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 

@@ -9,7 +9,7 @@ using JetBrains.velriRo.Shared.ConsoleTools;
 using JetBrains.velriRo.Shared.VelriRoHost;
 using JetBrains.velriRo.Shared.RiderPlugin;
 using JetBrains.velriRo.UnityService.Parameters;
-using JetBrains.Interop.WinApi.Declarations.Constants;
+using static JetBrains.Interop.WinApi.Constants;
 using JetBrains.Lifetimes;
 using JetBrains.Platform.RdFramework.Impl;
 using JetBrains.Util;
@@ -48,7 +48,7 @@ namespace JetBrains.velriRo.UnityService {
           var isDebugMode = commandLine.IsKeyDefined("DebugMode");
           if (isDebugMode) {
             if (PlatformUtil.IsRunningUnderWindows) {
-              Debugger.Launch();
+              System.Diagnostics.Debugger.Launch();
             }
             else {
               // Default Unity editor liveness timeout is 2 minutes. Wait for 1 minute to attach a debugger.

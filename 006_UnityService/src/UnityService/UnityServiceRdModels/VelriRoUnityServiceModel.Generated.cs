@@ -193,6 +193,11 @@ namespace JetBrains.velriRo.UnityService.RdModel.Host
   }
   
   //enums
+  public enum AlertEventSeverity {
+    Warning,
+    Error,
+    Fatal
+  }
   
   //aliases
   

@@ -19,7 +19,7 @@ using JetBrains.ProjectModel;
 using JetBrains.Profiler.Profile;
 using JetBrains.Rd;
 using JetBrains.Rd.Impl;
-using JetBrains.Rd.Impl.SocketWire;
+using static JetBrains.Rd.Impl.SocketWire;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 
@@ -257,7 +257,7 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.UnitTesting.UnityPlugin
         {
           var severity = args.Severity == AlertEventSeverity.Fatal
             ? AlertSeverity.Fatal
-            : AlertSeverity.Error;
+            : args.Severity == AlertEventSeverity.Warning ? AlertSeverity.WARNING : AlertSeverity.Error;
           coverageResultsHandler.OnAlert(args.Message, severity);
         });
       });

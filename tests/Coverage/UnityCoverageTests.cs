@@ -1,0 +1,80 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using JetBrains.Application;
+using JetBrains.Host;
+using JetBrains.Profiler.Profile;
+using JetBrains.Util;
+using JetBrains.velriRo.RiderPlugin.Backend.UnitTesting.UnityPlugin;
+using Xunit;
+
+namespace Tests.Coverage
+{
+  /// <summary>Unity under coverage from Rider (009) through the Unity coverage service (006).</summary>
+  public class UnityCoverageTests
+  {
+    private sealed class ResultsHandler : IRiderUnityCoverageResultsHandler
+    {
+      public TaskCompletionSource<FileSystemPath> Snapshot { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+      public void OnSnapshotDone(FileSystemPath snapshotIndexFile) => Snapshot.TrySetResult(snapshotIndexFile);
+      public void OnLogDone(FileSystemPath logFile) { }
+      public void OnAlert(string message, AlertSeverity severity) => Snapshot.TrySetException(new Exception(severity + ": " + message));
+    }
+
+    [Fact]
+    public async Task RiderStartsUnityUnderTheCoverageServiceAndGetsItsSnapshot()
+    {
+      // a Unity project (its editor's version), whose editor's stand-in runs the project's tests
+      using var sample = new SampleSolution();
+      Directory.CreateDirectory(Path.Combine(sample.Folder, "ProjectSettings"));
+      File.WriteAllText(Path.Combine(sample.Folder, "ProjectSettings", "ProjectVersion.txt"), "m_EditorVersion: 2021.3.5f1\n");
+      var hostFolder = Path.Combine(sample.Folder, "host");
+      var connections = Directory.CreateDirectory(Path.Combine(hostFolder, "Data", "UnityCoverage", "ServiceConnections")).FullName;
+      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("JetBrains Rider", FileSystemPath.Parse(hostFolder)));
+      var solution = host.OpenSolution(sample.Folder);
+      var connectionFile = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+      using var watcher = new FileSystemWatcher(connections) { EnableRaisingEvents = true };
+      watcher.Changed += (_, args) => { if (File.Exists(args.FullPath) && File.ReadAllText(args.FullPath).Contains(',')) connectionFile.TrySetResult(args.FullPath); };
+
+      Assert.True(host.ExecuteAction("RiderVelriRoStartUnityAction"));
+      // the service says how to reach it in a file named by Unity's process id: its own process id and its port
+      var file = await connectionFile.Task.WaitAsync(TimeSpan.FromMinutes(2));
+      Assert.True(ConnectionFileReader.TryReadConnectionFile(FileSystemPath.Parse(file), out var servicePid, out var port));
+      using var service = Process.GetProcessById(servicePid);
+      Assert.Equal("dotnet", Process.GetProcessById(int.Parse(Path.GetFileName(file))).ProcessName);
+
+      var controller = solution.GetComponent<IRiderUnityCoverageController>();
+      var handler = new ResultsHandler();
+      controller.AdviseOnCoverageResults(host.Shell.Lifetime, handler);
+      Assert.True(await controller.EnsureUnityCoverageServiceIsConnected(host.Shell.Lifetime, int.Parse(Path.GetFileName(file))).WaitAsync(TimeSpan.FromMinutes(1)));
+      var snapshot = await handler.Snapshot.Task.WaitAsync(TimeSpan.FromMinutes(3));
+      Assert.Contains("Sample.Calculator", File.ReadAllText(snapshot.FullPath));
+      snapshot.DeleteFile();
+
+      // Unity's end ends the service, which takes its connection file away
+      await service.WaitForExitAsync().WaitAsync(TimeSpan.FromMinutes(1));
+      Assert.False(File.Exists(file));
+    }
+
+    [Fact]
+    public void ConnectionFileHoldsTheServicesProcessAndPort()
+    {
+      var file = FileSystemPath.Parse(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+      try
+      {
+        file.WriteAllText("1234,5678");
+        Assert.True(ConnectionFileReader.TryReadConnectionFile(file, out var pid, out var port));
+        Assert.Equal((1234, 5678), (pid, port));
+        file.WriteAllText("1234");
+        Assert.False(ConnectionFileReader.TryReadConnectionFile(file, out _, out _));
+        file.WriteAllText("1234,port");
+        Assert.False(ConnectionFileReader.TryReadConnectionFile(file, out _, out _));
+      }
+      finally
+      {
+        file.DeleteFile();
+      }
+    }
+  }
+}
