@@ -14,7 +14,6 @@ using JetBrains.Lifetimes;
 using JetBrains.Util;
 using JetBrains.Util.Logging;
 using JetBrains.velriRo.ClientCore.ProfilerLauncher.Model;
-using JetBrains.velriRo.DataAccess.SnapshotCore.Dal.Interface;
 using JetBrains.velriRo.Shared.Logging;
 using JetBrains.velriRo.Shared.SimpleContainer;
 
@@ -46,7 +45,7 @@ namespace JetBrains.velriRo.DataAccess.SimpleContainer
 {
   public static class DataAccessComponentsFactory
   {
-    public static void AddShellComponents(SimpleComponentContainer container) => container.AddComponent(new CoverageSnapshotManager());
+    public static void AddShellComponents(SimpleComponentContainer container) => container.AddComponent(new Engine.CoverageSnapshotManager());
   }
 }
 
@@ -58,41 +57,6 @@ namespace JetBrains.velriRo.ClientCore.SimpleContainer
     {
       container.AddComponent(new ConfigurationFactory(container.GetComponent<ILoggerProvider>()));
       container.AddComponent(new ProfilerLauncher.Model.ProfilerLauncher());
-    }
-  }
-}
-
-namespace JetBrains.velriRo.DataAccess.SnapshotCore.Dal.Interface
-{
-  /// <summary>Where a snapshot is kept.</summary>
-  public sealed class FileSystemStorageDescriptor
-  {
-    public FileSystemStorageDescriptor(FileSystemPath indexFile) { IndexFile = indexFile; }
-
-    public FileSystemPath IndexFile { get; }
-  }
-
-  public interface ICoverageSnapshotManager
-  {
-    /// <summary>Deletes the snapshot's files; false when they could not be.</summary>
-    bool TryDelete(FileSystemStorageDescriptor descriptor);
-  }
-
-  /// <summary>The snapshots of the engine stand-in are one file each (and the settings beside it).</summary>
-  [JetBrains.Application.ShellComponent]
-  public class CoverageSnapshotManager : ICoverageSnapshotManager
-  {
-    public bool TryDelete(FileSystemStorageDescriptor descriptor)
-    {
-      try
-      {
-        foreach (var file in new[] { descriptor.IndexFile.FullPath, descriptor.IndexFile.FullPath + ".settings" }.Where(File.Exists)) File.Delete(file);
-        return true;
-      }
-      catch (IOException)
-      {
-        return false;
-      }
     }
   }
 }

@@ -11,6 +11,7 @@ using JetBrains.Lifetimes;
 using JetBrains.Profiler.Host;
 using JetBrains.Profiler.Identities;
 using JetBrains.Profiler.Profile;
+using JetBrains.ProfilingInstance;
 using JetBrains.Util;
 
 namespace JetBrains.Interop.WinApi
@@ -137,8 +138,6 @@ namespace JetBrains.Profiler.Profile
     public FileSystemPath LogFile { get; }
   }
 
-  /// <summary>The exit code of the profiled application, once it has ended.</summary>
-  public delegate int? ExitCodeGetter();
 
   /// <summary>The profiler core in one profiled process.</summary>
   public interface ICoreHostProfile
@@ -206,6 +205,9 @@ namespace JetBrains.Profiler.Launcher
 
 namespace JetBrains.ProfilingInstance
 {
+  /// <summary>The exit code of the profiled application, once it has ended.</summary>
+  public delegate int? ExitCodeGetter();
+
   /// <summary>Told of a profiling run before it starts, with the run's lifetime.</summary>
   public interface ICustomProfilingViewer
   {

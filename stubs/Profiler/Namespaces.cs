@@ -25,4 +25,5 @@ namespace JetBrains.ProjectModel.ProjectItems.ProjectItemsContainers { }
 // and that the coverage IDE core (023) and the Unity coverage service (006, which compiles this file too) import
 namespace JetBrains.IDE.UI.Extensions.Icons { }
 namespace JetBrains.Profiler.Profile.Bridge { }
-namespace JetBrains.Profiler.Snapshot.Interface.Storage { }
+namespace JetBrains.ReSharper.Feature.Services.Project { }
+namespace JetBrains.ReSharper.UnitTestFramework.RemoteChannel { }
