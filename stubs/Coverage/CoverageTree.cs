@@ -101,6 +101,12 @@ namespace JetBrains.velriRo.Engine
     /// <summary>Builds the tree again from the snapshot's data.</summary>
     public void Rebuild()
     {
+      // one rebuild at a time: the snapshot's updates and the solution's structure come on threads of their own
+      lock (myIds) RebuildTree();
+    }
+
+    private void RebuildTree()
+    {
       var root = Node(null, CoverageNodeKind.Root, "root", "All");
       // the solution's folders and projects, when the IDE has told them, hold the assemblies the projects build
       var solutionNodes = new Dictionary<string, CoverageTreeNode>();

@@ -108,7 +108,9 @@ namespace JetBrains.Rd.Base
     {
       Proto.Serializers.RegisterToplevelOnce(GetType(), Register);
       base.Init(lifetime);
-      Connected.Advise(lifetime, connected => IsBoundProperty.Value = connected);
+      // told on the protocol's scheduler, after what runs there now (a client binding the model and advising this)
+      var scheduler = Proto.Scheduler;
+      Connected.Advise(lifetime, connected => scheduler.Queue(() => IsBoundProperty.Value = connected && lifetime.IsAlive));
       lifetime.OnTermination(() => IsBoundProperty.Value = false);
       if (Proto.Wire is Impl.SocketWire.Base wire) wire.Connected.Advise(lifetime, connected => Connected.Value = connected);
       else Connected.Value = true;
