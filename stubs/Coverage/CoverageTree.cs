@@ -103,6 +103,9 @@ namespace JetBrains.velriRo.Engine
     {
       // one rebuild at a time: the snapshot's updates and the solution's structure come on threads of their own
       lock (myIds) RebuildTree();
+      Changed?.Invoke();
+      StructureChanged?.Fire(JetBrains.Core.Unit.Instance);
+      DetailsChanged?.Fire(JetBrains.Core.Unit.Instance);
     }
 
     private void RebuildTree()
@@ -147,9 +150,6 @@ namespace JetBrains.velriRo.Engine
       AllTargetFrameworks.Value = Snapshot.Assemblies.Select(a => a.TargetFramework).Distinct().OrderBy(f => f).Select(TargetFrameworkId.Create).ToArray();
       myHasExcludedDocuments.Value = Snapshot.Statements.Any(s => IsDocumentExcluded(s.Document.Path));
       myIsPerTestInfoAvailable.Value = Snapshot.Tests.Count > 0;
-      Changed?.Invoke();
-      StructureChanged?.Fire(JetBrains.Core.Unit.Instance);
-      DetailsChanged?.Fire(JetBrains.Core.Unit.Instance);
     }
 
     public Task RebuildTree(IList<SolutionFolderNode> solutionFolders, IList<ProjectNode> projects)
