@@ -101,6 +101,15 @@ namespace JetBrains.velriRo.Engine
     /// <summary>Builds the tree again from the snapshot's data.</summary>
     public void Rebuild()
     {
+      // one rebuild at a time: the snapshot's updates and the solution's structure come on threads of their own
+      lock (myIds) RebuildTree();
+      Changed?.Invoke();
+      StructureChanged?.Fire(JetBrains.Core.Unit.Instance);
+      DetailsChanged?.Fire(JetBrains.Core.Unit.Instance);
+    }
+
+    private void RebuildTree()
+    {
       var root = Node(null, CoverageNodeKind.Root, "root", "All");
       // the solution's folders and projects, when the IDE has told them, hold the assemblies the projects build
       var solutionNodes = new Dictionary<string, CoverageTreeNode>();
@@ -141,9 +150,6 @@ namespace JetBrains.velriRo.Engine
       AllTargetFrameworks.Value = Snapshot.Assemblies.Select(a => a.TargetFramework).Distinct().OrderBy(f => f).Select(TargetFrameworkId.Create).ToArray();
       myHasExcludedDocuments.Value = Snapshot.Statements.Any(s => IsDocumentExcluded(s.Document.Path));
       myIsPerTestInfoAvailable.Value = Snapshot.Tests.Count > 0;
-      Changed?.Invoke();
-      StructureChanged?.Fire(JetBrains.Core.Unit.Instance);
-      DetailsChanged?.Fire(JetBrains.Core.Unit.Instance);
     }
 
     public Task RebuildTree(IList<SolutionFolderNode> solutionFolders, IList<ProjectNode> projects)

@@ -132,6 +132,20 @@ namespace JetBrains.Util.Logging
 
     public static LoggingLevel Level { get; set; } = LoggingLevel.WARN;
 
+    public const string JETLOGS_DIRECTORY_ENV_VARIABLE = "JETLOGS_DIRECTORY";
+
+    /// <summary>Where the logs go: the folder the environment names, else JetLogs in the temporary folder.</summary>
+    public static FileSystemPath LogFolderPath =>
+      FileSystemPath.Parse(Environment.GetEnvironmentVariable(JETLOGS_DIRECTORY_ENV_VARIABLE) ?? Path.Combine(Path.GetTempPath(), "JetLogs"));
+
+    /// <summary>Deletes the logs of the folder older than a week.</summary>
+    public static void CleanupOldLogFiles(FileSystemPath folder)
+    {
+      if (!Directory.Exists(folder.FullPath)) return;
+      foreach (var file in Directory.GetFiles(folder.FullPath, "*.log").Where(f => File.GetLastWriteTime(f) < DateTime.Now.AddDays(-7)))
+        Catch(() => File.Delete(file));
+    }
+
     public static ILogger GetLogger<T>() => GetLogger(typeof(T));
     public static ILogger GetLogger(Type type) => new CategoryLogger(type.FullName);
     public static ILogger GetLogger(string category) => new CategoryLogger(category);
