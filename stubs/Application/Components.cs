@@ -188,16 +188,20 @@ namespace JetBrains.Application.Components
       return all;
     }
 
+    /// <summary>One thread at a time: another host's components may ask for one (UnitTestHost.Instance is the last made).</summary>
     private object GetOrCreate(Type type)
     {
-      if (myInstances.TryGetValue(type, out var existing)) return existing;
-      if (!myCreating.Add(type)) throw new InvalidOperationException("Circular component dependency at " + type.FullName);
-      var instance = CreateTransient(type);
-      myCreating.Remove(type);
-      myInstances[type] = instance;
-      if (instance is IDisposable disposable) Lifetime.OnTermination(disposable);
-      myOnCreated(instance);
-      return instance;
+      lock (myCreating)
+      {
+        if (myInstances.TryGetValue(type, out var existing)) return existing;
+        if (!myCreating.Add(type)) throw new InvalidOperationException("Circular component dependency at " + type.FullName);
+        var instance = CreateTransient(type);
+        myCreating.Remove(type);
+        myInstances[type] = instance;
+        if (instance is IDisposable disposable) Lifetime.OnTermination(disposable);
+        myOnCreated(instance);
+        return instance;
+      }
     }
 
     private object ResolveParameter(Type owner, ParameterInfo parameter)
