@@ -39,7 +39,7 @@ namespace JetBrains.Rider.Model
   }
 
   [Flags]
-  public enum RdUnitTestStatus { Unknown = 0, Success = 1, Failed = 2, Ignored = 4, Running = 8, Aborted = 16 }
+  public enum RdUnitTestStatus { Unknown = 0, Success = 1, Failed = 2, Ignored = 4, Running = 8, Aborted = 16, Pending = 32 }
 
   /// <summary>What the frontend puts in the data context of an action it invokes.</summary>
   public abstract class RdDataConstant { }
@@ -256,6 +256,30 @@ namespace JetBrains.ReSharper.Host.Features.ProjectModel
 
 namespace JetBrains.ReSharper.Host.Features.UnitTesting
 {
+  public static class RdUnitTestStatusEx
+  {
+    public static bool Has(this RdUnitTestStatus status, RdUnitTestStatus flag) => (status & flag) != 0;
+
+    /// <summary>The test's status as the frontend shows it.</summary>
+    public static RdUnitTestStatus ToRd(this JetBrains.ReSharper.UnitTestFramework.UnitTestStatus status) =>
+      (RdUnitTestStatus) Enum.Parse(typeof(RdUnitTestStatus), status.ToString() == "Inconclusive" ? "Unknown" : status.ToString().Split(',')[0].Trim());
+  }
+
+  /// <summary>Whether Rider can cover a test: that of a runtime its coverage measures (.NET or .NET Framework), else in part.</summary>
+  public interface IRiderUnitTestCoverageAvailabilityChecker
+  {
+    JetBrains.ReSharper.UnitTestFramework.HostProviderAvailability GetAvailability(JetBrains.ReSharper.UnitTestFramework.IUnitTestElement element);
+  }
+
+  [ShellComponent]
+  public class RiderUnitTestCoverageAvailabilityChecker : IRiderUnitTestCoverageAvailabilityChecker
+  {
+    public JetBrains.ReSharper.UnitTestFramework.HostProviderAvailability GetAvailability(JetBrains.ReSharper.UnitTestFramework.IUnitTestElement element) =>
+      element.Id.TargetFrameworkId.IsNetCoreApp || element.Id.TargetFrameworkId.IsNetFramework
+        ? JetBrains.ReSharper.UnitTestFramework.HostProviderAvailability.Available
+        : JetBrains.ReSharper.UnitTestFramework.HostProviderAvailability.Limited;
+  }
+
   /// <summary>Projects whose output another IDE builds (Unity's projects): where that output is.</summary>
   public interface IRiderAlternateProjectOutputProvider
   {

@@ -23,7 +23,7 @@ using JetBrains.Util.Logging;
 
 namespace JetBrains.ReSharper.UnitTestFramework
 {
-  public enum HostProviderAvailability { Available, NotAvailable, Limited, AVAILABLE = Available, NOT_AVAILABLE = NotAvailable, LIMITED = Limited }
+  public enum HostProviderAvailability { Available, NotAvailable, Limited, PossiblyAvailable, AVAILABLE = Available, NOT_AVAILABLE = NotAvailable, LIMITED = Limited }
 
   public interface IHostProvider
   {
@@ -176,7 +176,9 @@ namespace JetBrains.ReSharper.UnitTestFramework
       get
       {
         lock (this)
-          return myProviders ?? (myProviders = myCatalog.TypesWith(typeof(UnitTestHostProviderAttribute)).Select(type =>
+          // a provider whose subclass is a provider too is served by the subclass
+          return myProviders ?? (myProviders = myCatalog.TypesWith(typeof(UnitTestHostProviderAttribute))
+            .Where((type, _) => !myCatalog.TypesWith(typeof(UnitTestHostProviderAttribute)).Any(other => other != type && type.IsAssignableFrom(other))).Select(type =>
           {
             try
             {

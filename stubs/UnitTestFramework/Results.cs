@@ -21,6 +21,11 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     /// <summary>The status a run reported last (one at a time here).</summary>
     public static UnitTestStatus GetCurrentStatus(this UnitTestStatus status) => status;
+
+    /// <summary>The outcome among the statuses: failed, aborted, ignored or passed, else how far the run came.</summary>
+    public static UnitTestStatus GetResultStatus(this UnitTestStatus status) =>
+      new[] { UnitTestStatus.Failed, UnitTestStatus.Aborted, UnitTestStatus.Ignored, UnitTestStatus.Success, UnitTestStatus.Running, UnitTestStatus.Pending }
+        .FirstOrDefault(flag => status.Has(flag));
   }
 
   /// <summary>A test's result in a session; outdated once its code (or the code it covers) changed since.</summary>
@@ -34,6 +39,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     public UnitTestStatus Status { get; }
     public bool Outdated { get; }
+    /// <summary>What the run said of the test beside its status: runs tell nothing more here.</summary>
+    public string ShortMessage => null;
   }
 
   public sealed class UnitTestResultEventArgs
@@ -172,5 +179,42 @@ namespace JetBrains.ReSharper.UnitTestFramework.Elements
     }
 
     public IUnitTestElement GetElementById(UnitTestElementId id) => myElements.GetElements().FirstOrDefault(element => element.Id.Equals(id));
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework
+{
+  public sealed class UnitTestNamespace
+  {
+    public UnitTestNamespace(string qualifiedName) { QualifiedName = qualifiedName; }
+
+    public string QualifiedName { get; }
+  }
+
+  public static class UnitTestElementPresentationEx
+  {
+    /// <summary>The namespace of the test's class ("Ns" of "Ns.Class.Method").</summary>
+    public static UnitTestNamespace GetNamespace(this IUnitTestElement element)
+    {
+      var parts = element.Id.Id.Split('.');
+      return new UnitTestNamespace(string.Join(".", parts.Take(Math.Max(parts.Length - 2, 0))));
+    }
+
+    /// <summary>The test's name, qualified by its class unless shown under it.</summary>
+    public static string GetPresentation(this IUnitTestElement element, IUnitTestElement parent, bool full)
+    {
+      var parts = element.Id.Id.Split('.');
+      return full || parent == null ? string.Join(".", parts.Skip(Math.Max(parts.Length - 2, 0))) : parts.Last();
+    }
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.UI
+{
+  /// <summary>The icons of tests' states, as the unit test windows show them.</summary>
+  public static class UnitTestIconManager
+  {
+    public static JetBrains.UI.Icons.IconId GetStateImage(UnitTestStatus status, bool outdated) =>
+      new JetBrains.UI.Icons.IconId("UnitTesting." + status.GetResultStatus() + (outdated ? ".Outdated" : ""));
   }
 }

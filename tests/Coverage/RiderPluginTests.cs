@@ -186,3 +186,44 @@ namespace Tests.Coverage
     }
   }
 }
+
+namespace Tests.Coverage
+{
+  /// <summary>The coverage plug-in's markers of the tests covered with Rider's "Cover" (009 over 023).</summary>
+  [Collection("One shell")]
+  public class RiderUnitTestCoverageTests
+  {
+    [Fact]
+    public async Task MarkersOfCoveredTestsShowTheirResultsAndTheTestsThatCoveredTheLine()
+    {
+      using var host = CoverTestsTests.NewHost(out var hostFolder);
+      var solution = host.OpenSolution(CoveredSample.Solution.Folder);
+      Assert.IsType<JetBrains.velriRo.RiderPlugin.Backend.UnitTesting.RiderCoverageHostProvider>(JetBrains.ReSharper.UnitTestFramework.UnitTestHost.Instance.GetProvider("Cover"));
+      await CoverTestsTests.CoverAllTests(host, solution);
+      IWorkspace workspace = null;
+      solution.GetComponent<JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage.ISolutionCoverageWorkspaceController>().TryExecuteWithWorkspace(w => workspace = w);
+
+      using var editor = new LifetimeDefinition();
+      var (document, _) = await DocumentCoverageMarkupTests.MarkupOf(solution, workspace, "Calculator.cs", editor.Lifetime);
+      var markup = solution.GetProtocolSolution().Frontend.GetMarkupModel(document);
+      var marker = new TaskCompletionSource<RdVelriRoLineMarkerModel>(TaskCreationOptions.RunContinuationsAsynchronously);
+      markup.Highlighters.View(editor.Lifetime, (_, _, model) =>
+      {
+        if (model is RdVelriRoLineMarkerModel m && document.GetText(new TextRange(m.Start, m.End)) == "return a + b;") marker.TrySetResult(m);
+      });
+      solution.GetComponent<RiderMarkupHost>().OpenEditor(editor.Lifetime, document);
+      var adds = await marker.Task.WaitAsync(TimeSpan.FromMinutes(1));
+      Assert.Equal("velriRo Code Marker (Covered by Successful Tests)", adds.MarkerAttributeId);
+
+      // the frontend asks for the marker's covering tests, page by page
+      var provider = markup.GetOrCreateExtension<RdVelriRoLineMarkerCoveringTestsProviderModel>("DOT_COVER_COVERING_TESTS_PROVIDER_KEY", null);
+      var page = await provider.GetCoveringTests.Start(new RdVelriRoCoveringTestsRequest(adds.Id, 0)).AsTask();
+      Assert.Equal(("CalculatorTests.Adds", "Sample", RdUnitTestStatus.Success, false), (page.Tests.Single().Presentation, page.Tests.Single().Namespace, page.Tests.Single().Status, page.HasMore));
+      Assert.Empty((await provider.GetCoveringTests.Start(new RdVelriRoCoveringTestsRequest(adds.Id, 1)).AsTask()).Tests);
+      editor.Terminate();
+      await solution.GetComponent<JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage.ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
+      host.Dispose();
+      System.IO.Directory.Delete(hostFolder, true);
+    }
+  }
+}

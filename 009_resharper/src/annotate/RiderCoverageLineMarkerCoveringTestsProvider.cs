@@ -118,7 +118,7 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.Highlighting.LineMarkers
                 var state = result.Status.GetResultStatus();
                 var iconId = UnitTestIconManager.GetStateImage(result.Status, result.Outdated);
                 lock (loadedTestsById)
-                  loadedTestsById[element.Id] = new RdVelriRoCoveringTest(element.Id.ToString(),
+                  loadedTestsById[element.Id.ToString()] = new RdVelriRoCoveringTest(element.Id.ToString(),
                     element.GetNamespace().QualifiedName,
                     element.GetPresentation((IUnitTestElement)null, false),
                     session.Id,
