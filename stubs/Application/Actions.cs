@@ -22,12 +22,17 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
   [AttributeUsage(AttributeTargets.Class)]
   public class ActionAttribute : Attribute
   {
-    public ActionAttribute(string actionId, string text) { ActionId = actionId; }
+    public ActionAttribute(string actionId, string text)
+    {
+      ActionId = actionId;
+      Text = text;
+    }
 
     /// <summary>An action whose id is its class name without the "Action" suffix.</summary>
-    public ActionAttribute(string text) { }
+    public ActionAttribute(string text) { Text = text; }
 
     public string ActionId { get; }
+    public string Text { get; }
     /// <summary>The action's number in the IDE's action list (not its id here).</summary>
     public int Id { get; set; }
     public System.Type Icon { get; set; }
@@ -63,20 +68,83 @@ namespace JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu
 
   public interface IInsertFirst<TGroup> { }
 
+  public interface IInsertAfter<TGroup, TAction> { }
+
   public enum ActionGroupInsertStyles { None, Standard, Separated, Embedded, OnlyInSpecifiedMenu }
 
   /// <summary>A group of actions; with an id, an action itself.</summary>
   public sealed class ActionGroupAttribute : JetBrains.Application.UI.ActionsRevised.Menu.ActionAttribute
   {
+    public ActionGroupAttribute() : base(null, null) { }
     public ActionGroupAttribute(ActionGroupInsertStyles insertStyles) : base(null, null) { }
     public ActionGroupAttribute(string actionId, ActionGroupInsertStyles insertStyles) : base(actionId, null) { }
 
     public string Description { get; set; }
-    public string Text { get; set; }
+    public new string Text { get; set; }
   }
 }
 
 namespace JetBrains.Application.Shortcuts.ShortcutManager
 {
   public enum ShortcutScope { Global, TextEditor }
+}
+
+namespace JetBrains.Application.UI.ActionsRevised.Loader
+{
+  using System.Collections.Generic;
+  using System.Linq;
+  using JetBrains.Application.UI.ActionsRevised.Menu;
+  using JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu;
+
+  /// <summary>An action or action group as the action system knows it: its id, its text, a group's actions in order.</summary>
+  public interface IActionDefWithId
+  {
+    string ActionId { get; }
+    string Text { get; }
+    string DefaultShortcutText { get; }
+    IReadOnlyList<IActionDefWithId> Children { get; }
+  }
+
+  public interface IActionDefs
+  {
+    IActionDefWithId GetActionDef<TActionNodeClass>() where TActionNodeClass : IAction;
+    string GetActionId<TActionNodeClass>() where TActionNodeClass : IAction;
+    IActionDefWithId GetActionDef(Type actionType);
+  }
+
+  /// <summary>The actions and groups by their classes; a group's actions are its constructor's parameters.</summary>
+  [ShellComponent]
+  public class ActionDefs : IActionDefs
+  {
+    private readonly JetBrains.Application.Environment.ShellPartCatalogSet myCatalog;
+
+    public ActionDefs(JetBrains.Application.Environment.ShellPartCatalogSet catalog) { myCatalog = catalog; }
+
+    public IActionDefWithId GetActionDef<TActionNodeClass>() where TActionNodeClass : IAction => GetActionDef(typeof(TActionNodeClass));
+
+    public string GetActionId<TActionNodeClass>() where TActionNodeClass : IAction => ActionAttribute.GetId(typeof(TActionNodeClass));
+
+    /// <summary>The action or group with the id, among the plug-ins' classes.</summary>
+    public IActionDefWithId TryGetActionDef(string actionId) =>
+      myCatalog.TypesWith(typeof(ActionAttribute)).Where(type => ActionAttribute.GetId(type) == actionId).Select(GetActionDef).FirstOrDefault();
+
+    public IActionDefWithId GetActionDef(Type actionType) => new ActionDef(actionType);
+
+    private sealed class ActionDef : IActionDefWithId
+    {
+      private readonly Type myType;
+
+      public ActionDef(Type type) { myType = type; }
+
+      public string ActionId => ActionAttribute.GetId(myType);
+      public string Text => myType.GetCustomAttributes(typeof(ActionAttribute), false).OfType<ActionAttribute>().FirstOrDefault()?.Text;
+      public string DefaultShortcutText => myType.GetCustomAttributes(typeof(ActionAttribute), false).OfType<ActionAttribute>().FirstOrDefault()?.DefaultShortcutText;
+
+      public IReadOnlyList<IActionDefWithId> Children =>
+        myType.IsDefined(typeof(ActionGroupAttribute), false)
+          ? myType.GetConstructors().SelectMany(c => c.GetParameters()).Where(p => typeof(IAction).IsAssignableFrom(p.ParameterType))
+            .Select(p => (IActionDefWithId) new ActionDef(p.ParameterType)).ToList()
+          : new List<IActionDefWithId>();
+    }
+  }
 }

@@ -131,5 +131,13 @@ namespace JetBrains.Application.UI.Utils
 namespace JetBrains.Application.UI.PopupLayout
 {
   /// <summary>Where a popup that an action opens is placed (the frontend places it).</summary>
-  public class PopupWindowContextSource { }
+  public class PopupWindowContextSource
+  {
+    public PopupWindowContextSource() { }
+
+    /// <summary>A source whose context the function makes for a popup's lifetime.</summary>
+    public PopupWindowContextSource(System.Func<JetBrains.Lifetimes.Lifetime, object> create) { Create = create; }
+
+    public System.Func<JetBrains.Lifetimes.Lifetime, object> Create { get; }
+  }
 }

@@ -116,6 +116,8 @@ namespace JetBrains.Application.Components
   {
     T GetComponent<T>();
     object TryResolve(Type type);
+    /// <summary>The components of this level and those above it that serve the type.</summary>
+    IEnumerable<T> GetComponents<T>() where T : class;
   }
 
   public static class ComponentContainerEx

@@ -1,34 +1,75 @@
-// Stand-in for the platform's data contexts: what an action is given to work on, looked up by typed constants.
+// Stand-in for the platform's data contexts: what an action is given to work on, looked up by typed constants, and the
+// data rules that give a constant's value.
+using System;
 using System.Collections.Generic;
 
 namespace JetBrains.Application.DataContext
 {
-  public sealed class DataConstant<T> where T : class
+  public sealed class DataConstant<T>
   {
-    public DataConstant(string name) { }
+    public DataConstant(string name) { Name = name; }
+
+    public string Name { get; }
+
+    public override string ToString() => Name;
   }
 
   public interface IDataContext
   {
-    T GetData<T>(DataConstant<T> constant) where T : class;
+    T GetData<T>(DataConstant<T> constant);
+  }
+
+  /// <summary>Gives the value of a constant in a context.</summary>
+  public interface IDataRule
+  {
+    object Constant { get; }
+    object GetValue(IDataContext context);
+  }
+
+  public class DataRule<T> : IDataRule
+  {
+    private readonly Func<IDataContext, T> myGetValue;
+
+    public DataRule(string name, DataConstant<T> constant, T value) : this(name, constant, _ => value) { }
+
+    public DataRule(string name, DataConstant<T> constant, Func<IDataContext, T> getValue)
+    {
+      Name = name;
+      DataConstant = constant;
+      myGetValue = getValue;
+    }
+
+    public string Name { get; }
+    public DataConstant<T> DataConstant { get; }
+    object IDataRule.Constant => DataConstant;
+    public object GetValue(IDataContext context) => myGetValue(context);
   }
 
   public sealed class DataContext : IDataContext
   {
     private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
+    private readonly Dictionary<object, IDataRule> myRules = new Dictionary<object, IDataRule>();
 
     public DataContext(JetBrains.Application.Components.ComponentContainer container = null) { Container = container; }
 
     /// <summary>The components of the level the context was made at (the shell, or the solution).</summary>
     public JetBrains.Application.Components.ComponentContainer Container { get; }
 
-    public DataContext Add<T>(DataConstant<T> constant, T value) where T : class
+    public DataContext Add<T>(DataConstant<T> constant, T value)
     {
       myData[constant] = value;
       return this;
     }
 
-    public T GetData<T>(DataConstant<T> constant) where T : class => myData.TryGetValue(constant, out var value) ? (T) value : null;
+    /// <summary>The rule gives its constant's value when asked.</summary>
+    public DataContext Add(IDataRule rule)
+    {
+      myRules[rule.Constant] = rule;
+      return this;
+    }
+
+    public T GetData<T>(DataConstant<T> constant) =>
+      myData.TryGetValue(constant, out var value) ? (T) value : myRules.TryGetValue(constant, out var rule) ? (T) rule.GetValue(this) : default;
   }
 
   public static class DataContextEx

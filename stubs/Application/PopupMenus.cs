@@ -51,12 +51,54 @@ namespace JetBrains.Application.UI.DataContext
 
 namespace JetBrains.Application.UI.Controls.JetPopupMenu
 {
-  public enum MenuItemStyle { None, Enabled }
+  [Flags]
+  public enum MenuItemStyle { None = 0, Enabled = 1, Separator = 2, CanExpand = 4 }
 
   public sealed class MenuItemDescriptor
   {
+    public MenuItemDescriptor() { }
+    public MenuItemDescriptor(object key) { Key = key; }
+
+    public object Key { get; }
     public RichText Text { get; set; }
+    public JetBrains.UI.Icons.IconId Icon { get; set; }
+    public RichText ShortcutText { get; set; }
     public MenuItemStyle Style { get; set; }
+
+    public override string ToString() => (Icon == null ? "" : "[" + Icon + "] ") + Text + (ShortcutText == null || ShortcutText.IsEmpty ? "" : " " + ShortcutText.Text.Trim());
+  }
+
+  /// <summary>An item the menu adds itself, described already.</summary>
+  public sealed class JetPopupMenuItem
+  {
+    public JetPopupMenuItem(object key, MenuItemDescriptor descriptor)
+    {
+      Key = key;
+      Descriptor = descriptor;
+    }
+
+    public object Key { get; }
+    public MenuItemDescriptor Descriptor { get; }
+  }
+
+  /// <summary>Changes the items a menu shows.</summary>
+  public delegate IReadOnlyList<(object Key, MenuItemDescriptor Descriptor)> JetPopupMenuFilter(IReadOnlyList<(object Key, MenuItemDescriptor Descriptor)> items);
+
+  public sealed class JetPopupMenuItemsContainer
+  {
+    public CollectionEvents<JetPopupMenuFilter> Filters { get; } = new CollectionEvents<JetPopupMenuFilter>(Lifetime.Eternal, "Filters");
+  }
+
+  public sealed class JetPopupMenuDocument
+  {
+    public JetPopupMenuItemsContainer ItemsContainer { get; } = new JetPopupMenuItemsContainer();
+  }
+
+  public static class FixedSizeViewport
+  {
+    /// <summary>Shows at most the size's items, and the item given after them when there are more.</summary>
+    public static JetPopupMenuFilter CreateFilter(Lifetime lifetime, int size, JetPopupMenuItem etcItem) =>
+      items => items.Count <= size ? items : items.Take(size).Append((etcItem.Key, etcItem.Descriptor)).ToList();
   }
 
   public sealed class DescribeItemEventArgs
@@ -74,13 +116,15 @@ namespace JetBrains.Application.UI.Controls.JetPopupMenu
 
     public void Advise(Action<T> handler) => mySignal.Advise(Lifetime.Eternal, handler);
 
+    public void Advise(Lifetime lifetime, Action<T> handler) => mySignal.Advise(lifetime, handler);
+
     public void Fire(T value) => mySignal.Fire(value);
   }
 
   public class JetPopupMenu
   {
     [Flags]
-    public enum ShowWhen { Default = 0, NoItemsBannerIfNoItems = 1, AutoExecuteIfSingleEnabledItem = 2 }
+    public enum ShowWhen { Default = 0, NoItemsBannerIfNoItems = 1, AutoExecuteIfSingleEnabledItem = 2, AfterFrameUpdate = 4 }
 
     public JetBrains.DataFlow.IProperty<WindowlessControlAutomation> Caption { get; } = new Property<WindowlessControlAutomation>("Caption", null);
     public List<object> ItemKeys { get; } = new List<object>();
@@ -88,14 +132,16 @@ namespace JetBrains.Application.UI.Controls.JetPopupMenu
     public WindowlessControlAutomation NoItemsBanner { get; set; }
     public MenuSignal<DescribeItemEventArgs> DescribeItem { get; } = new MenuSignal<DescribeItemEventArgs>();
     public MenuSignal<object> ItemClicked { get; } = new MenuSignal<object>();
+    public JetPopupMenuDocument Document { get; } = new JetPopupMenuDocument();
 
-    /// <summary>The items as the menu shows them, described by its handlers.</summary>
-    public IReadOnlyList<(object Key, MenuItemDescriptor Descriptor)> Describe() => ItemKeys.Select(key =>
-    {
-      var args = new DescribeItemEventArgs(key);
-      DescribeItem.Fire(args);
-      return (key, args.Descriptor);
-    }).ToList();
+    /// <summary>The items as the menu shows them, described by its handlers, through its filters.</summary>
+    public IReadOnlyList<(object Key, MenuItemDescriptor Descriptor)> Describe() =>
+      Document.ItemsContainer.Filters.Aggregate((IReadOnlyList<(object, MenuItemDescriptor)>) ItemKeys.Select(key =>
+      {
+        var args = new DescribeItemEventArgs(key);
+        DescribeItem.Fire(args);
+        return (key, args.Descriptor);
+      }).ToList(), (items, filter) => filter(items));
   }
 
   [ShellComponent]
@@ -124,13 +170,13 @@ namespace JetBrains.Application.UI.Controls.JetPopupMenu
         if ((when & JetPopupMenu.ShowWhen.NoItemsBannerIfNoItems) != 0) Console.WriteLine("Popup: " + menu.NoItemsBanner);
         return;
       }
-      var enabled = items.Where(item => item.Descriptor.Style == MenuItemStyle.Enabled).ToList();
+      var enabled = items.Where(item => (item.Descriptor.Style & MenuItemStyle.Enabled) != 0).ToList();
       if ((when & JetPopupMenu.ShowWhen.AutoExecuteIfSingleEnabledItem) != 0 && enabled.Count == 1)
       {
         menu.ItemClicked.Fire(enabled[0].Key);
         return;
       }
-      Console.WriteLine("Popup menu " + menu.Caption.Value + ": " + string.Join(", ", items.Select(item => item.Descriptor.Text)));
+      Console.WriteLine("Popup menu " + menu.Caption.Value + ": " + string.Join(", ", items.Select(item => item.Descriptor)));
       Shown.Fire(menu);
     }
   }

@@ -14,6 +14,13 @@ namespace JetBrains.Application.Progress
     string CurrentItemText { get; set; }
   }
 
+  /// <summary>What a progress shows: its task's name and the item worked on.</summary>
+  public interface IProgressIndicatorModel
+  {
+    string TaskName { get; }
+    string CurrentItemText { get; }
+  }
+
   /// <summary>A progress indicator that shows nothing.</summary>
   public sealed class NullProgressIndicator : IProgressIndicator
   {
@@ -81,6 +88,8 @@ namespace JetBrains.Util
   {
     public static void ShowExclamation(string message, string caption) =>
       Logger.GetLogger(typeof(MessageBox)).Warn(caption + ": " + message);
+
+    public static void ShowInfo(string message, string caption) => Console.WriteLine(caption + ": " + message);
 
     public static void ShowError(string message, string caption) =>
       Logger.GetLogger(typeof(MessageBox)).Error(caption + ": " + message);

@@ -20,6 +20,27 @@ namespace JetBrains.Application.Threading
 
   public interface IShellLocks : IThreading
   {
+    /// <summary>Makes grouping events that run on the main thread, by the kind of context they run in.</summary>
+    GroupingEventHosts GroupingEvents { get; }
+  }
+
+  public sealed class GroupingEventHosts
+  {
+    private readonly JetDispatcher myDispatcher;
+
+    internal GroupingEventHosts(JetDispatcher dispatcher) { myDispatcher = dispatcher; }
+
+    public GroupingEventHost this[Rgc context] => new GroupingEventHost(myDispatcher);
+  }
+
+  public sealed class GroupingEventHost
+  {
+    private readonly JetDispatcher myDispatcher;
+
+    internal GroupingEventHost(JetDispatcher dispatcher) { myDispatcher = dispatcher; }
+
+    public GroupingEvent CreateEvent(Lifetime lifetime, string name, TimeSpan interval, Action action = null) =>
+      new GroupingEvent(lifetime, name, interval, myDispatcher, action);
   }
 
   [ShellComponent]
@@ -29,7 +50,10 @@ namespace JetBrains.Application.Threading
     {
       Dispatcher = new JetDispatcher(lifetime, "Main");
       Tasks = new TaskHost(lifetime, ReentrancyGuard.Current, Dispatcher);
+      GroupingEvents = new GroupingEventHosts(Dispatcher);
     }
+
+    public GroupingEventHosts GroupingEvents { get; }
 
     public TaskHost Tasks { get; }
     public JetDispatcher Dispatcher { get; }
@@ -178,6 +202,9 @@ namespace JetBrains.Application.Threading.Tasks
 
 namespace JetBrains.Threading
 {
+  /// <summary>The kind of context grouped work runs in.</summary>
+  public enum Rgc { Invariant, Guarded }
+
   public sealed class ReentrancyGuard
   {
     [ThreadStatic] private static ReentrancyGuard ourCurrent;

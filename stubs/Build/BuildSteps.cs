@@ -128,6 +128,16 @@ namespace JetBrains.Application.Build.Validation
         return package == null ? null : new PackageZoningInvalid(package);
       }
     }
+
+    /// <summary>Exempts the assemblies that use a zone's types from declaring that they require it.</summary>
+    public sealed class SuppressMissingRequirementValidation : ZonesValidationResult
+    {
+      private SuppressMissingRequirementValidation(Type zone) { Zone = zone; }
+
+      public Type Zone { get; }
+
+      public static SuppressMissingRequirementValidation Create<TZone>() => new SuppressMissingRequirementValidation(typeof(TZone));
+    }
   }
 }
 

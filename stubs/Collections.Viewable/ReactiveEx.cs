@@ -18,6 +18,20 @@ namespace JetBrains.Collections.Viewable
       });
     }
 
+    /// <summary>Views the values that are not null.</summary>
+    public static void ViewNotNull<T>(this IViewableProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
+      property.View(lifetime, (valueLifetime, value) =>
+      {
+        if (value != null) handler(valueLifetime, value);
+      });
+
+    /// <summary>Handles the values that are not null.</summary>
+    public static void AdviseNotNull<T>(this ISource<T> source, Lifetime lifetime, Action<T> handler) where T : class =>
+      source.Advise(lifetime, value =>
+      {
+        if (value != null) handler(value);
+      });
+
     public static void AdviseOnce<T>(this ISource<T> source, Lifetime lifetime, Action<T> handler)
     {
       var once = lifetime.CreateNested();

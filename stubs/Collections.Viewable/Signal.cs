@@ -19,6 +19,10 @@ namespace JetBrains.Collections.Viewable
   public interface IViewableProperty<T> : ISource<T>
   {
     T Value { get; set; }
+    /// <summary>The value, if one was set.</summary>
+    JetBrains.Core.Maybe<T> Maybe { get; }
+    /// <summary>Each new value.</summary>
+    ISource<T> Change { get; }
   }
 
   public class Signal<T> : ISignal<T>

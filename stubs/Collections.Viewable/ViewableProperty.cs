@@ -26,6 +26,9 @@ namespace JetBrains.Collections.Viewable
       }
     }
 
+    public JetBrains.Core.Maybe<T> Maybe => new JetBrains.Core.Maybe<T>(myValue);
+    public ISource<T> Change => myChange;
+
     public void Advise(Lifetime lifetime, Action<T> handler)
     {
       myChange.Advise(lifetime, handler);

@@ -108,3 +108,132 @@ namespace JetBrains.Common.Util.Metadata
     public IEnumerable<string> Types { get; }
   }
 }
+
+namespace JetBrains.Common.Util
+{
+  /// <summary>Things to close together, once.</summary>
+  public sealed class ClosableList
+  {
+    private readonly List<Action> myActions = new List<Action>();
+
+    public void Add(Action close)
+    {
+      lock (myActions) myActions.Add(close);
+    }
+
+    public void Close()
+    {
+      Action[] actions;
+      lock (myActions)
+      {
+        actions = myActions.ToArray();
+        myActions.Clear();
+      }
+      foreach (var action in actions) action();
+    }
+  }
+
+  /// <summary>An operation running in the background.</summary>
+  public interface IAsyncOperation
+  {
+    string Name { get; }
+  }
+
+  /// <summary>Shows the progress of operations in the foreground (a run manager window).</summary>
+  public interface IForegroundProgressPresenter
+  {
+    void ShowOperationProgress(IAsyncOperation asyncOperation);
+    void InjectProgressIndicator(JetBrains.Lifetimes.Lifetime lifetime, JetBrains.Application.Progress.IProgressIndicator progress);
+  }
+
+  public static class HumanReadableTimePresenter
+  {
+    /// <summary>A UTC time in local time: "Today 14:05", "Yesterday 09:30", else the date and time.</summary>
+    public static string ConvertUtcToHumanReadableDateAndTime(this DateTime utc)
+    {
+      var local = utc.ToLocalTime();
+      var day = local.Date == DateTime.Today ? "Today" : local.Date == DateTime.Today.AddDays(-1) ? "Yesterday" : local.ToString("yyyy-MM-dd");
+      return day + " " + local.ToString("HH:mm");
+    }
+  }
+
+  public static class TimeUnitsEx
+  {
+    public static double MsToSec(this int milliseconds) => milliseconds / 1000.0;
+    public static TimeSpan Min(this int minutes) => TimeSpan.FromMinutes(minutes);
+    public static long ToMs(this TimeSpan time) => (long) time.TotalMilliseconds;
+  }
+}
+
+namespace JetBrains.Common.Util
+{
+  using JetBrains.Application.Threading;
+
+  /// <summary>Changes to a collection, grouped: they are made together when the grouping event lets them out (on the main
+  /// thread), and then the action after them runs.</summary>
+  public sealed class GroupingEventForCollection<T>
+  {
+    private readonly List<Action<IList<T>>> myPending = new List<Action<IList<T>>>();
+    private readonly GroupingEvent myEvent;
+
+    public GroupingEventForCollection(Lifetime lifetime, Func<Lifetime, GroupingEvent> createEvent)
+    {
+      myEvent = createEvent(lifetime);
+      myEvent.Outgoing.Advise(lifetime, _ => Flush());
+    }
+
+    public IList<T> TargetCollection { get; set; }
+    public Action AfterOutgoingEvent { get; set; }
+
+    public void EnqueueAdd(T item) => Enqueue(items => items.Add(item));
+
+    public void EnqueueRemoveAll(Predicate<T> match) => Enqueue(items =>
+    {
+      for (var i = items.Count - 1; i >= 0; i--)
+        if (match(items[i])) items.RemoveAt(i);
+    });
+
+    private void Enqueue(Action<IList<T>> change)
+    {
+      lock (myPending) myPending.Add(change);
+      myEvent.FireIncoming();
+    }
+
+    private void Flush()
+    {
+      Action<IList<T>>[] changes;
+      lock (myPending)
+      {
+        changes = myPending.ToArray();
+        myPending.Clear();
+      }
+      foreach (var change in changes) change(TargetCollection);
+      AfterOutgoingEvent?.Invoke();
+    }
+  }
+}
+
+namespace JetBrains.Common.Util.Shell.Remoting.ShellComponents
+{
+  using JetBrains.Application.Settings;
+  using JetBrains.Common.Util.DataPipes;
+
+  [SettingsKey(typeof(JetBrains.Application.Settings.WellKnownRootKeys.EnvironmentSettings), "dotTrace's external storage")]
+  public class ExternalStorageSettings
+  {
+    [SettingsEntry(true, "Keep snapshots' data in the external storage process")]
+    public bool UseExternalStorage;
+  }
+
+  /// <summary>Whether snapshots' data is kept in the external storage process, by the setting.</summary>
+  public class UseExternalStorageSettingComponent
+  {
+    public UseExternalStorageSettingComponent(Lifetime lifetime, ISettingsStore settingsStore)
+    {
+      var settings = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
+      UseExternalStorage = settings.GetValueProperty(lifetime, (ExternalStorageSettings key) => key.UseExternalStorage).ToDataProvider().ToSink(lifetime);
+    }
+
+    public IDataSink<bool> UseExternalStorage { get; protected set; }
+  }
+}

@@ -72,3 +72,20 @@ namespace JetBrains.Common.Util.Units
     }
   }
 }
+
+namespace JetBrains.Common.Util.Shell.Actions
+{
+  using JetBrains.Application.DataContext;
+
+  public static class DefaultDataRules
+  {
+    public static IDataRule CreateDataRule<T>(DataConstant<T> constant, T value) => new DataRule<T>(constant.Name, constant, value);
+  }
+
+  public static class DataRulesEx
+  {
+    public static IDataRule CreateDataRule<T>(this DataConstant<T> constant, T value) => new DataRule<T>(constant.Name, constant, value);
+
+    public static IDataRule CreateDataRule<T>(this DataConstant<T> constant, System.Func<IDataContext, T> getValue) => new DataRule<T>(constant.Name, constant, getValue);
+  }
+}

@@ -15,5 +15,6 @@ namespace JetBrains.Core
 
     public bool HasValue { get; }
     public T ValueOrDefault => HasValue ? myValue : default;
+    public T Value => HasValue ? myValue : throw new System.InvalidOperationException("Maybe.None has no value");
   }
 }

@@ -105,7 +105,7 @@ namespace JetBrains.DataFlow
     public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-    private void Fire(AddRemove action, T item)
+    protected void Fire(AddRemove action, T item)
     {
       try
       {
@@ -120,11 +120,50 @@ namespace JetBrains.DataFlow
 
   public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }
 
-  public interface IListEvents<T> : ICollectionEvents<T>, IReadonlyListEvents<T> { }
+  public interface IListEvents<T> : ICollectionEvents<T>, IReadonlyListEvents<T>, IList<T> { }
 
+  /// <summary>A list events collection: an item put at an index is told as added, one taken from it as removed.</summary>
   public class ListEvents<T> : CollectionEvents<T, List<T>>, IListEvents<T>
   {
     public ListEvents(Lifetime lifetime, string id) { }
+
+    public T this[int index]
+    {
+      get => Items[index];
+      set
+      {
+        RemoveAt(index);
+        Insert(index, value);
+      }
+    }
+
+    public int IndexOf(T item) => Items.IndexOf(item);
+
+    public void Insert(int index, T item)
+    {
+      Items.Insert(index, item);
+      Fire(Collections.Viewable.AddRemove.Add, item);
+    }
+
+    public void RemoveAt(int index)
+    {
+      var item = Items[index];
+      Items.RemoveAt(index);
+      Fire(Collections.Viewable.AddRemove.Remove, item);
+    }
+
+    public void RemoveAll(Predicate<T> match)
+    {
+      for (var i = Items.Count - 1; i >= 0; i--)
+        if (match(Items[i])) RemoveAt(i);
+    }
+
+    /// <summary>Adds the item, and removes it when the lifetime ends.</summary>
+    public void Add(Lifetime lifetime, T item)
+    {
+      Add(item);
+      lifetime.OnTermination(() => Remove(item));
+    }
 
     public ListEvents<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
     public void Add(T item, StandardPreconditions.ReadonlyToken token) => Add(item);
@@ -220,6 +259,14 @@ namespace JetBrains.DataFlow
         itemLifetime.OnTermination(() => target.Remove(converted));
       });
     }
+
+    /// <summary>As ForEachItem: each item, there or added later, with a lifetime that ends when it is removed.</summary>
+    public static void View<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
+      collection.ForEachItem(lifetime, handler);
+
+    /// <summary>Keeps the target holding the source's items while the lifetime lasts (it is cleared when it ends).</summary>
+    public static void BridgeInto<T>(this IReadonlyCollectionEvents<T> source, Lifetime lifetime, ICollectionEvents<T> target) =>
+      source.FlowInto(lifetime, target, item => item, item => true);
 
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       signal.Advise(lifetime, args =>

@@ -18,6 +18,17 @@ namespace JetBrains.DataFlow
     public static void Advise_NoAcknowledgement<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime,
       Action<PropertyChangedEventArgs<T>> handler) => change.Advise(lifetime, args => { if (!args.IsAcknowledging) handler(args); });
 
+    public static void Advise_NoAcknowledgement<T>(this Collections.Viewable.ISignal<PropertyChangedEventArgs<T>> change, Lifetime lifetime, Action handler) =>
+      change.Advise_NoAcknowledgement(lifetime, _ => handler());
+
+    /// <summary>A property holding what the function makes of the source's value, kept up to date.</summary>
+    public static IProperty<TResult> Select<T, TResult>(this IProperty<T> source, Lifetime lifetime, string id, Func<T, TResult> select)
+    {
+      var result = new Property<TResult>(lifetime, id, select(source.Value));
+      source.Change.Advise(lifetime, args => result.Value = select(args.New));
+      return result;
+    }
+
     /// <summary>Fires the target each time the source fires, for the lifetime.</summary>
     public static void FlowInto<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, Collections.Viewable.ISignal<T> target) =>
       source.Advise(lifetime, target.Fire);

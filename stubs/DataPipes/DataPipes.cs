@@ -32,6 +32,22 @@ namespace JetBrains.Common.Util.DataPipes
   /// <summary>Tells its subscribers that something changed.</summary>
   public interface IDataSignal
   {
+    void Raise();
+    void Subscribe(Lifetime lifetime, Action handler);
+  }
+
+  /// <summary>The lifetime of a pipe's asynchronous work.</summary>
+  public sealed class DataPipeLifetime
+  {
+    public DataPipeLifetime(Lifetime lifetime) { Lifetime = lifetime; }
+
+    public Lifetime Lifetime { get; }
+  }
+
+  /// <summary>Tells asynchronous work whether it should stop (its result is no longer wanted).</summary>
+  public interface IExecutionController
+  {
+    bool IsInterrupted { get; }
   }
 
   public interface IAsyncDataProvider<out T> : IDataProvider<T>
@@ -95,9 +111,6 @@ namespace JetBrains.Common.Util.DataPipes
       provider.Subscribe(lifetime, value => property.Value = value);
       return property;
     }
-
-    public static void BindToRd<T>(this IDataProvider<T> provider, Lifetime lifetime, JetBrains.Collections.Viewable.IViewableProperty<T> target) =>
-      provider.Subscribe(lifetime, value => target.Value = value);
 
     /// <summary>The value (a collection changed in place), told anew at each RaiseChanged.</summary>
     public static IDataController<T> AsDataController<T>(this T value) => new DataController<T>(value);
@@ -166,6 +179,113 @@ namespace JetBrains.Common.Util.DataPipes
 
     public static IDataSink<T> ToSink<T>(this IDataProvider<T> provider, Lifetime lifetime) => new Sink<T>(provider, lifetime);
 
+    public static readonly IDataProvider<bool> False = CreateConst(false);
+
+    public static IDataProvider<T> Null<T>() where T : class => CreateConst<T>(null);
+
+    public static IDataProvider<T> AsDataProvider<T>(this T value) => CreateConst(value);
+
+    public static IDataSignal CreateSignal() => new DataSignal();
+
+    public static DataPipeLifetime CreateDataPipeLifetime(this Lifetime lifetime) => new DataPipeLifetime(lifetime);
+
+    /// <summary>The provider's value now.</summary>
+    public static T GetValue<T>(this IDataProvider<T> provider)
+    {
+      var value = default(T);
+      Lifetime.Using(lifetime => provider.Subscribe(lifetime, current => value = current));
+      return value;
+    }
+
+    /// <summary>The property's values, told to a subscriber at once and then at each change.</summary>
+    public static IDataProvider<T> ToDataProvider<T>(this JetBrains.Collections.Viewable.IViewableProperty<T> property, Lifetime lifetime) =>
+      new Pipe<T>((subscription, handler) => property.Advise(subscription, handler));
+
+    /// <summary>A property holding the controller's value, which sets the controller's value when set.</summary>
+    public static IProperty<T> ToPropertyTwoWay<T>(this IDataController<T> controller, Lifetime lifetime, string id)
+    {
+      var property = new Property<T>(lifetime, id, controller.Value);
+      controller.Subscribe(lifetime, value => property.Value = value);
+      property.Change.Advise(lifetime, args => controller.Value = args.New);
+      return property;
+    }
+
+    /// <summary>The property takes the provider's values.</summary>
+    public static void FlowIntoProperty<T>(this IDataProvider<T> provider, Lifetime lifetime, IProperty<T> property) =>
+      provider.Subscribe(lifetime, value => property.Value = value);
+
+    public static IDataProvider<(T1, T2)> Combine<T1, T2>(this IDataProvider<T1> first, IDataProvider<T2> second) => first.Combine(second, (a, b) => (a, b));
+
+    public static void Subscribe<T1, T2>(this IDataProvider<(T1, T2)> provider, Lifetime lifetime, Action<T1, T2> handler) =>
+      provider.Subscribe(lifetime, value => handler(value.Item1, value.Item2));
+
+    public static IDataProvider<TResult> Transform<T1, T2, TResult>(this IDataProvider<(T1, T2)> provider, Func<T1, T2, TResult> transform) =>
+      provider.Transform(value => transform(value.Item1, value.Item2));
+
+    public static IDataProvider<bool> And(this IDataProvider<bool> first, IDataProvider<bool> second) => first.Combine(second, (a, b) => a && b);
+
+    public static void Subscribe<T>(this IDataProvider<T> provider, Lifetime lifetime, Action<Lifetime, T> handler) =>
+      provider.SubscribeWithLifetimeSafe(lifetime, handler);
+
+    /// <summary>Each value with a lifetime that ends with the next value.</summary>
+    public static void SubscribeWithLifetimeSafe<T>(this IDataProvider<T> provider, Lifetime lifetime, Action<Lifetime, T> handler)
+    {
+      LifetimeDefinition current = null;
+      provider.Subscribe(lifetime, value =>
+      {
+        current?.Terminate();
+        current = Lifetime.Define(lifetime);
+        var valueLifetime = current.Lifetime;
+        JetBrains.Util.Logging.Logger.Catch(() => handler(valueLifetime, value));
+      });
+    }
+
+    /// <summary>The transform of each value, made with a lifetime that ends with the next value (default for a default value).</summary>
+    public static IDataProvider<TResult> TransformWithLifetimeSafe<T, TResult>(this IDataProvider<T> provider, Func<Lifetime, T, TResult> transform) =>
+      new Pipe<TResult>((lifetime, handler) =>
+        provider.SubscribeWithLifetimeSafe(lifetime, (valueLifetime, value) => handler(value == null ? default : transform(valueLifetime, value))));
+
+    /// <summary>The values of the providers the provider gives, each while it is the current one.</summary>
+    public static IDataProvider<T> Flatten<T>(this IDataProvider<IDataProvider<T>> provider) =>
+      new Pipe<T>((lifetime, handler) => provider.SubscribeWithLifetimeSafe(lifetime, (innerLifetime, inner) =>
+      {
+        if (inner == null) handler(default);
+        else inner.Subscribe(innerLifetime, handler);
+      }));
+
+    /// <summary>The provider's values while the flag is on; none while it is off.</summary>
+    public static IDataProvider<T> ControlActivation<T>(this IDataProvider<T> provider, IDataProvider<bool> active) =>
+      new Pipe<T>((lifetime, handler) => active.SubscribeWithLifetimeSafe(lifetime, (activeLifetime, isActive) =>
+      {
+        if (isActive) provider.Subscribe(activeLifetime, handler);
+      }));
+
+    /// <summary>The value the getter reads from the owner, read again each time the owner's event (subscribed by the
+    /// actions given) fires.</summary>
+    public static IDataProvider<TValue> AsDataProvider<TOwner, TValue, TArgs>(this TOwner owner, Func<TOwner, TValue> getValue,
+      Action<TOwner, Action<TArgs>> subscribe, Action<TOwner, Action<TArgs>> unsubscribe) =>
+      new Pipe<TValue>((lifetime, handler) =>
+      {
+        Action<TArgs> changed = _ => handler(getValue(owner));
+        subscribe(owner, changed);
+        lifetime.OnTermination(() => unsubscribe(owner, changed));
+        handler(getValue(owner));
+      });
+
+    /// <summary>The transform of each value, made on a thread of its own; a new value interrupts the work for the last one,
+    /// whose result is then dropped.</summary>
+    public static IDataProvider<TResult> TransformAsync<T, TResult>(this IDataProvider<T> provider, DataPipeLifetime pipeLifetime,
+      Func<T, IExecutionController, TResult> transform) =>
+      new Pipe<TResult>((lifetime, handler) => provider.SubscribeWithLifetimeSafe(lifetime, (valueLifetime, value) =>
+      {
+        var controller = new ExecutionController(valueLifetime);
+        System.Threading.Tasks.Task.Run(() =>
+        {
+          var result = transform(value, controller);
+          if (!controller.IsInterrupted && pipeLifetime.Lifetime.IsAlive) handler(result);
+        });
+      }));
+
     /// <summary>Subscribes the handler; an exception it throws is logged.</summary>
     public static void SubscribeSafe<T>(this IDataProvider<T> provider, Lifetime lifetime, Action<T> handler) =>
       provider.Subscribe(lifetime, value => JetBrains.Util.Logging.Logger.Catch(() => handler(value)));
@@ -209,6 +329,23 @@ namespace JetBrains.Common.Util.DataPipes
         mySource.ForEachValue(lifetime, (sourceLifetime, source) => source?.Subscribe(sourceLifetime, handler));
     }
 
+    private sealed class ExecutionController : IExecutionController
+    {
+      private readonly Lifetime myLifetime;
+
+      public ExecutionController(Lifetime lifetime) { myLifetime = lifetime; }
+
+      public bool IsInterrupted => myLifetime.IsNotAlive;
+    }
+
+    private sealed class DataSignal : IDataSignal
+    {
+      private readonly Signal<JetBrains.Core.Unit> mySignal = new Signal<JetBrains.Core.Unit>("DataSignal");
+
+      public void Raise() => mySignal.Fire(JetBrains.Core.Unit.Instance);
+      public void Subscribe(Lifetime lifetime, Action handler) => mySignal.Advise(lifetime, _ => handler());
+    }
+
     private sealed class AsyncDataControllerGroup : IAsyncDataControllerGroup
     {
     }
@@ -221,5 +358,38 @@ namespace JetBrains.Common.Util.DataPipes
 
       public void Subscribe(Lifetime lifetime, Action<T> handler) => mySubscribe(lifetime, handler);
     }
+  }
+}
+
+namespace JetBrains.Common.Util.DataPipes
+{
+  /// <summary>Pipes bound into the Rd properties of the frontend's models.</summary>
+  public static class FlowIntoRd
+  {
+    public static void BindToRd<T>(this IDataProvider<T> provider, Lifetime lifetime, JetBrains.Collections.Viewable.IViewableProperty<T> target) =>
+      provider.Subscribe(lifetime, value => target.Value = value);
+
+    public static void BindToRd<T, TTarget>(this IDataProvider<T> provider, Lifetime lifetime,
+      JetBrains.Collections.Viewable.IViewableProperty<TTarget> target, Func<T, TTarget> convert) =>
+      provider.Subscribe(lifetime, value => target.Value = convert(value));
+
+    public static void BindToRd<T, TTarget>(this IDataProvider<T> provider, Lifetime lifetime,
+      JetBrains.Collections.Viewable.IViewableProperty<TTarget> target, Func<Lifetime, T, TTarget> convert) =>
+      provider.SubscribeWithLifetimeSafe(lifetime, (valueLifetime, value) => target.Value = convert(valueLifetime, value));
+
+    /// <summary>The target follows the controller's value, and a value the target gets (from the frontend) is set on the controller.</summary>
+    public static void BindTwoWayRd<T>(this IDataController<T> controller, Lifetime lifetime, JetBrains.Collections.Viewable.IViewableProperty<T> target)
+    {
+      controller.Subscribe(lifetime, value => target.Value = value);
+      target.Advise(lifetime, value =>
+      {
+        if (!Equals(controller.Value, value)) controller.Value = value;
+      });
+    }
+  }
+
+  public static class BoolEx
+  {
+    public static IDataProvider<bool> Or(IDataProvider<bool> first, IDataProvider<bool> second) => first.Combine(second, (a, b) => a || b);
   }
 }

@@ -20,6 +20,9 @@ using JetBrains.Common.Util.SignatureTree;
 using JetBrains.DotTrace.DalInterface.Zones;
 using JetBrains.DotTrace.DataStructures.Filters;
 using JetBrains.DotTrace.DataStructures.Other;
+using JetBrains.DotTrace.DataStructures.Processing;
+using JetBrains.DotTrace.Features.ConverterComponents.Local;
+using JetBrains.DotTrace.Features.SnapshotComponents.Local.Common.Filters;
 using JetBrains.DotTrace.DataStructures.Snapshot;
 using JetBrains.DotTrace.DataStructures.ViewModelSharedInterfaces;
 using JetBrains.DotTrace.Features.NamespaceTree;
@@ -58,6 +61,9 @@ namespace JetBrains.Common.Util.SignatureTree
 
   public interface ISnapshotNamespaceTree
   {
+    /// <summary>The tree's root, the global namespace.</summary>
+    INamespaceTreeNode Root { get; }
+
     /// <summary>The nodes with the full name ("Ns.Type" for a type, "Ns.Type.Method" for each overload of a method).</summary>
     IEnumerable<INamespaceTreeNode> GetNodes(string fullName);
   }
@@ -91,7 +97,7 @@ namespace JetBrains.DotTrace.Common.DalInterface.Zones
 
 namespace JetBrains.DotTrace.DataStructures.Other
 {
-  public enum SnapshotOpeningScenario { Unknown, SingleClick, DoubleClick, RestoreSnapshotsList, SnapshotListItem }
+  public enum SnapshotOpeningScenario { Unknown, SingleClick, DoubleClick, RestoreSnapshotsList, SnapshotListItem, FromTraceTreeSearch, Opening, Reprocessing }
 }
 
 namespace JetBrains.DotTrace.DataStructures.Snapshot
@@ -120,7 +126,7 @@ namespace JetBrains.DotTrace.DataStructures.Filters
 namespace JetBrains.DotTrace.Features.SnapshotComponents.Local.Common.Filters
 {
   /// <summary>What the snapshot's times are of (the analysis subject filter group).</summary>
-  public abstract class AnalysisSubjectContainer
+  public abstract class AnalysisSubjectContainer : IAnalysisSubjectContainer
   {
     public abstract FilterRadioGroup AnalysisSubjectGroup { get; }
   }
@@ -191,11 +197,11 @@ namespace JetBrains.DotTrace.DataStructures.CallTree.Actions
     void Execute(IDataContext context);
   }
 
-  public static class CallTreeDataConstants
+  public static class CallTreeSelectionEx
   {
-    public static readonly DataConstant<CurrentSelection> Selection = new DataConstant<CurrentSelection>("CallTreeSelection");
-
-    public static CurrentSelection GetCurrentCallTreeSelection(this IDataContext context) => context.GetData(Selection) ?? new CurrentSelection(null);
+    /// <summary>The function of the call tree's node selected in the context.</summary>
+    public static CurrentSelection GetCurrentCallTreeSelection(this IDataContext context) =>
+      new CurrentSelection(context.GetData(Backend.CallTreeDataConstants.SelectedFuid));
   }
 }
 
@@ -219,7 +225,7 @@ namespace JetBrains.DotTrace.DataStructures
 
 namespace JetBrains.DotTrace.DataStructures.resources.DotTraceCore.ThemedIcons
 {
-  public static class DotTraceCoreThemedIcons
+  public static partial class DotTraceCoreThemedIcons
   {
     public sealed class TempStorage { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("DotTraceCore.TempStorage"); }
   }
@@ -283,7 +289,13 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
   {
     private readonly ShellPartCatalogSet myCatalog;
 
-    public SnapshotComponentContainerBuilder(ShellPartCatalogSet catalog) { myCatalog = catalog; }
+    private readonly JetBrains.Application.Threading.IShellLocks myLocks;
+
+    public SnapshotComponentContainerBuilder(ShellPartCatalogSet catalog, JetBrains.Application.Threading.IShellLocks locks)
+    {
+      myCatalog = catalog;
+      myLocks = locks;
+    }
 
     public bool IsSnapshotSignatureSupported(FileSystemPath path) => ReadMagic(path) != null;
 
@@ -305,23 +317,76 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
     {
       var magic = ReadMagic(path);
       if (magic == null) return DataProviders.CreateConst(ContainerBuildResult.Error(ContainerResult.UnsupportedFormat));
+      if (magic == SnapshotSections.PerformanceMagic) return DataProviders.CreateConst(Build(lifetime, path, presentableName, parentContainer, false, null));
+      // a timeline snapshot is processed first (its stacks read), in a container of its own that shows the processing
+      var result = DataProviders.Create<ContainerBuildResult>(null);
+      var processing = Lifetime.Define(lifetime, "Processing " + presentableName);
+      var processor = new SnapshotProcessorComponent();
+      var converter = new ComponentContainer(processing.Lifetime, "Processing " + presentableName, (ComponentContainer) parentContainer,
+        myCatalog.TypesWith(typeof(SnapshotConvertorComponentAttribute)), myCatalog.OnCreated);
+      converter.Register(processor);
+      converter.Compose();
+      result.Value = ContainerBuildResult.Success(converter);
+      var pipe = processor.ProcessingPipe;
+      System.Threading.Tasks.Task.Run(() =>
+      {
+        SnapshotFunctions functions = null;
+        try
+        {
+          functions = new SnapshotFunctions(path);
+          pipe.Messages.Add(new ProcessingMessage(ProcessingMessageLevel.Info,
+            $"Read {functions.Stacks.Count} call stacks of {functions.Stacks.Select(stack => stack.Thread).Distinct().Count()} threads"));
+          if (functions.Stacks.Count == 0) pipe.Messages.Add(new ProcessingMessage(ProcessingMessageLevel.Warning, "The snapshot has no samples"));
+        }
+        catch (Exception e) when (e is IOException || e is InvalidOperationException)
+        {
+          pipe.Messages.Add(new ProcessingMessage(ProcessingMessageLevel.Error, e.Message));
+        }
+        pipe.HasWarnings.Value = pipe.Messages.Any(message => message.Level == ProcessingMessageLevel.Warning);
+        pipe.FinishedNoErrors.Value = functions != null;
+        pipe.Progress.Value.Value = 100;
+        pipe.Progress.State.Value = AsyncComputationState.Terminated;
+        if (functions == null) return;
+        pipe.ActivateDespiteWarnings.Subscribe(processing.Lifetime, activate =>
+        {
+          if (pipe.HasWarnings.Value && !activate) return;
+          myLocks.Dispatcher.BeginInvoke(processing.Lifetime, "Show " + presentableName, () =>
+          {
+            processing.Terminate();
+            result.Value = Build(lifetime, path, presentableName, parentContainer, true, functions);
+          });
+        });
+      });
+      return result;
+    }
+
+    private ContainerBuildResult Build(Lifetime lifetime, FileSystemPath path, string presentableName, IComponentContainer parentContainer, bool timeline,
+      SnapshotFunctions functions)
+    {
       try
       {
-        var timeline = magic == SnapshotSections.TimelineMagic;
         var types = myCatalog.TypesWith(typeof(SnapshotComponentAttribute)).Where(type => timeline || !RequiresTimeline(type));
         var container = new ComponentContainer(lifetime, "Snapshot " + presentableName, (ComponentContainer) parentContainer, types, myCatalog.OnCreated);
-        var functions = new SnapshotFunctions(path);
+        functions = functions ?? new SnapshotFunctions(path);
         container.Register(new CallTree(functions));
         container.Register(new NamespaceTreeBuildingManager(functions));
         container.Register(new NavigationInfoAccessor(functions));
         if (timeline) container.Register(new FiltrationModel());
+        else container.Register(new NoAnalysisSubjects());
+        CallTreeEngine.Register(container, lifetime, functions, !timeline);
         container.Compose();
-        return DataProviders.CreateConst(ContainerBuildResult.Success(container));
+        return ContainerBuildResult.Success(container);
       }
       catch (Exception e) when (e is IOException || e is InvalidOperationException)
       {
-        return DataProviders.CreateConst(ContainerBuildResult.Error(ContainerResult.ExceptionOccurred, e.Message));
+        return ContainerBuildResult.Error(ContainerResult.ExceptionOccurred, e.Message);
       }
+    }
+
+    /// <summary>A performance snapshot's times are of one subject.</summary>
+    private sealed class NoAnalysisSubjects : IAnalysisSubjectContainer
+    {
+      public FilterRadioGroup AnalysisSubjectGroup => null;
     }
 
     /// <summary>Whether a zone marker over the type's namespace requires the timeline snapshots' zone.</summary>
@@ -337,25 +402,42 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
   }
 
   /// <summary>The functions of a snapshot: the distinct frames of its sampled call stacks ("Module!Ns.Type.Method(...)",
-  /// or the module alone for a native frame).</summary>
+  /// or the module alone for a native frame), and the stacks as the functions' ids, root first, with their thread and
+  /// samples.</summary>
   internal sealed class SnapshotFunctions
   {
+    private static readonly string[] ourSystemModules = { "System.", "Microsoft.", "mscorlib", "netstandard" };
+
     public SnapshotFunctions(FileSystemPath indexFile)
     {
       var frames = new List<string>();
+      var ids = new Dictionary<string, int>();
+      var stacks = new List<(int, int, int[])>();
       using (var storage = SnapshotUtil.Open(indexFile, FileShare.Read))
         foreach (var section in storage.Sections.Where(section => section.Type == SnapshotSections.CallStacks))
           using (var reader = section.GetReader())
-            for (var stacks = reader.ReadInt32(); stacks > 0; stacks--)
+            for (var count = reader.ReadInt32(); count > 0; count--)
             {
-              reader.ReadInt32();
-              reader.ReadInt32();
-              for (var count = reader.ReadInt32(); count > 0; count--) frames.Add(reader.ReadString());
+              var samples = reader.ReadInt32();
+              var thread = reader.ReadInt32();
+              var stack = new int[reader.ReadInt32()];
+              for (var i = 0; i < stack.Length; i++)
+              {
+                var frame = reader.ReadString();
+                if (!ids.TryGetValue(frame, out stack[i]))
+                {
+                  stack[i] = ids[frame] = frames.Count;
+                  frames.Add(frame);
+                }
+              }
+              stacks.Add((samples, thread, stack));
             }
-      Frames = frames.Distinct().ToList();
+      Frames = frames;
+      Stacks = stacks;
     }
 
     public IReadOnlyList<string> Frames { get; }
+    public IReadOnlyList<(int Samples, int Thread, int[] Frames)> Stacks { get; }
 
     public FunctionUIDm Fuid(int index) => new FunctionUIDm(index, !Frames[index].Contains("!"));
 
@@ -363,6 +445,9 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
 
     /// <summary>The method's ETW name without the module.</summary>
     public string Method(FunctionUIDm fuid) => fuid.IsNative ? null : Frames[fuid.Id].Substring(Frames[fuid.Id].IndexOf('!') + 1);
+
+    /// <summary>A native function, or one of the framework's modules.</summary>
+    public bool IsSystem(int index) => !Frames[index].Contains("!") || ourSystemModules.Any(prefix => Frames[index].StartsWith(prefix, StringComparison.Ordinal));
   }
 
   internal sealed class CallTree : ICallTreeCommandsExecutor
@@ -453,6 +538,8 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
 
       public Tree(Node root) { myRoot = root; }
 
+      public INamespaceTreeNode Root => myRoot;
+
       public IEnumerable<INamespaceTreeNode> GetNodes(string fullName)
       {
         var dot = CallTreeNavigationInfo.MemberDot(fullName);
@@ -468,13 +555,18 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
   }
 }
 
-namespace JetBrains.DotTrace.DataStructures.Settings
+namespace JetBrains.Common.Util.DataPipes
 {
   using System.Linq.Expressions;
   using JetBrains.Application.Settings;
 
   public static class SettingsDataPipesEx
   {
+    /// <summary>The entry's value, told anew at each change.</summary>
+    public static IDataProvider<TEntryValue> GetValueProvider<TKeyClass, TEntryValue>(this IContextBoundSettingsStoreLive settings, Lifetime lifetime,
+      Expression<Func<TKeyClass, TEntryValue>> lambdaExpression) =>
+      settings.GetValueProperty(lifetime, lambdaExpression).ToDataProvider();
+
     /// <summary>A controller holding the entry's value; a value set on it is written to the settings.</summary>
     public static IDataController<TEntryValue> GetValueController<TKeyClass, TEntryValue>(this IContextBoundSettingsStore settings, Lifetime lifetime,
       Expression<Func<TKeyClass, TEntryValue>> lambdaExpression)

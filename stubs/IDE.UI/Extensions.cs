@@ -13,6 +13,9 @@ using JetBrains.UI.RichText;
 
 namespace JetBrains.IDE.UI.Extensions
 {
+  using JetBrains.Common.Util.DataPipes;
+  using JetBrains.UI.Icons;
+
   public static class BeControls
   {
     public static BeSpacer GetSpacer() => new BeSpacer();
@@ -32,30 +35,110 @@ namespace JetBrains.IDE.UI.Extensions
     public static BeGrid GetAutoGrid(GridOrientation orientation, BeControl[] controls) =>
       GetGrid(orientation, controls.Select(control => (control, BeSizingType.Content)).ToArray());
 
+    public static BeGrid GetAutoGrid(GridOrientation orientation = GridOrientation.Horizontal) => new BeGrid(orientation);
+
+    public static BeGrid GetEmptyGrid(GridOrientation orientation = GridOrientation.Horizontal, BeMarginType margin = BeMarginType.None) => new BeGrid(orientation);
+
     public static BeLinkButton GetLinkButton(string text, Lifetime lifetime, Action action) => new BeLinkButton(text, action);
 
     public static BeGrid GetGrid(GridOrientation orientation) => new BeGrid(orientation);
 
-    public static BeLabel GetRichText(string text) => text.GetBeLabel();
+    public static BeRichText GetRichText(string text) => new BeRichText(text.ToModelRichText());
+
+    public static BeRichText GetRichText(bool wrap = false) => new BeRichText(new RichTextModel(new RichStringModel[0]));
+
+    public static BeHeader GetHeader(string text, IconModel icon = null, HeaderStyle style = HeaderStyle.L1) => new BeHeader(style, text, icon);
+
+    public static BeCheckbox GetCheckBox(string text, string id, bool isChecked = false)
+    {
+      var checkbox = new BeCheckbox(text);
+      checkbox.ControlId.Value = id;
+      checkbox.Property.Value = isChecked;
+      return checkbox;
+    }
+
+    public static BeRadioButton GetRadioButton(string text, bool isChecked)
+    {
+      var button = new BeRadioButton(text);
+      button.Property.Value = isChecked;
+      return button;
+    }
+
+    public static BeButton GetButton(string text, Lifetime lifetime, Action action) => new BeButton(text, action);
+
+    public static BeButton GetButton(BeControl content, Lifetime lifetime, Action action) => new BeButton(content, action);
+
+    public static BeActionButton GetActionButton(string groupId, string actionId, string text) => new BeActionButton(groupId, actionId, text);
+
+    public static IconModel GetIcon(IconId icon, IIconHost iconHost) => ((IconHostBase) iconHost).Transform(icon);
+
+    public static BeToggleButton GetToggleButton(IconModel icon, Lifetime lifetime, string tooltip)
+    {
+      var button = new BeToggleButton(null, icon);
+      button.Tooltip.Value = tooltip;
+      return button;
+    }
+
+    public static BeToggleButton GetToggleButton(BeControl content, Lifetime lifetime, string tooltip)
+    {
+      var button = new BeToggleButton(content);
+      button.Tooltip.Value = tooltip;
+      return button;
+    }
+
+    public static BeSplitControl GetSplitControl(BeControl first, BeControl second, float proportion) => new BeSplitControl(first, second, proportion);
+
+    /// <summary>A combo box of the items, each shown by the presenter; choosing one (the frontend's Select) calls the action.</summary>
+    public static BeChoice GetComboBox(Lifetime lifetime, IEnumerable<object> items, Func<Lifetime, object, object, BeControl> present, object selected,
+      string id, Action<object> onSelected)
+    {
+      var list = items.ToList();
+      var comboBox = new BeChoice(list.Select(item => present(lifetime, item, null)).ToList(), onSelected, list);
+      comboBox.ControlId.Value = id;
+      comboBox.Selected.Value = list.IndexOf(selected);
+      return comboBox;
+    }
   }
 
   public static class BeCreationExtensions
   {
-    public static BeLabel GetBeLabel(this string text) => new BeLabel(new RichText(text).ToModelRichText());
-
-    public static BeLabel GetBeRichText(this RichTextModel text, object tooltip, bool wrap, object color) => new BeLabel(text);
-
-    public static BeLabel GetBeRichText(this RichText text) => new BeLabel(text.ToModelRichText());
+    public static BeLabel GetBeLabel(this string text, IconModel icon = null, bool wrap = false) => new BeLabel(text, icon);
 
     /// <summary>A label showing the property's text, kept up to date.</summary>
-    public static BeLabel GetBeRichText(this IProperty<RichText> text, Lifetime lifetime)
+    public static BeLabel GetBeLabel(this IProperty<string> text, Lifetime lifetime)
     {
-      var label = new BeLabel(text.Value?.ToModelRichText() ?? new RichText("").ToModelRichText());
-      text.Change.Advise(lifetime, change => label.Text = change.New.ToModelRichText());
+      var label = new BeLabel(text.Value);
+      text.Change.Advise(lifetime, change => label.Text.Value = change.New);
       return label;
     }
 
-    public static BeIcon GetBeIcon(this JetBrains.UI.Icons.IconId icon, IconHostBase iconHost) => new BeIcon(icon);
+    public static RichTextModel ToModelRichText(this string text) => new RichTextModel(new[] { new RichStringModel(text) });
+
+    public static BeRichText GetBeRichText(this RichTextModel text, IconModel icon = null, bool wrap = false, string tooltip = null)
+    {
+      var richText = new BeRichText(text);
+      richText.Icon.Value = icon;
+      richText.Tooltip.Value = tooltip;
+      return richText;
+    }
+
+    public static BeRichText GetBeRichText(this RichText text) => new BeRichText(text.ToModelRichText());
+
+    public static BeRichText GetBeRichText(this RichStringModel text) => new BeRichText(new RichTextModel(new[] { text }));
+
+    /// <summary>A label showing the property's text, kept up to date.</summary>
+    public static BeRichText GetBeRichText(this IProperty<RichText> text, Lifetime lifetime)
+    {
+      var label = new BeRichText(text.Value?.ToModelRichText() ?? new RichText("").ToModelRichText());
+      text.Change.Advise(lifetime, change => label.Text.Value = change.New.ToModelRichText());
+      return label;
+    }
+
+    public static BeIcon GetBeIcon(this IconId icon, IconHostBase iconHost) => new BeIcon(iconHost.Transform(icon));
+
+    public static BeIcon GetBeIcon(this IconModel icon) => new BeIcon(icon);
+
+    public static IconModel GetIcon(this IconId icon, IIconHost iconHost) => ((IconHostBase) iconHost).Transform(icon);
 
     /// <summary>The control as the content of a dialog, whose buttons are added to it.</summary>
     public static BeDialog InDialog(this BeControl control, string title, string id) => new BeDialog(title, control, () => { });
@@ -66,7 +149,7 @@ namespace JetBrains.IDE.UI.Extensions
       return dialog;
     }
 
-    public static BeLabel GetMultilineLabel(this string text, string separator) => new BeLabel(new RichText(text).ToModelRichText());
+    public static BeLabel GetMultilineLabel(this string text, string separator) => new BeLabel(text);
 
     public static BeButton GetButton(this string text, Lifetime lifetime, Action action) => new BeButton(text, action);
 
@@ -80,6 +163,9 @@ namespace JetBrains.IDE.UI.Extensions
       textBox.Text.Advise(lifetime, _ => textBox.Validate());
       return textBox;
     }
+
+    public static BeTextBox GetBeTextBox(this IProperty<string> property, Lifetime lifetime, bool readOnly, ValidationStyle validationStyle,
+      BeInvalidValuePropagation propagation) => property.GetBeTextBox(lifetime);
 
     public static BeComboBox GetEditableBeComboBox(this IProperty<string> property, Lifetime lifetime, IEnumerable<string> items)
     {
@@ -96,27 +182,54 @@ namespace JetBrains.IDE.UI.Extensions
       return spinner;
     }
 
-    public static BeCheckbox GetBeCheckBox(this IProperty<bool> property, Lifetime lifetime, string text)
+    public static BeCheckbox GetBeCheckBox(this IProperty<bool> property, Lifetime lifetime, string text, bool enabled = true, bool threeState = false)
     {
       var checkbox = new BeCheckbox(text);
       property.Bind(lifetime, checkbox.Property, value => value, value => value);
       return checkbox;
     }
 
+    /// <summary>A toggle button showing the icons of its state, bound to the property both ways.</summary>
+    public static BeToggleButton GetBeIconToggleButton(this IProperty<bool> property, Lifetime lifetime, IconModel icon, IconModel checkedIcon = null)
+    {
+      var button = new BeToggleButton(null, icon, checkedIcon);
+      property.Bind(lifetime, button.IsChecked, value => value, value => value);
+      return button;
+    }
+
+    public static BeToggleButton GetToggleButton(this BeLabel label, Lifetime lifetime, string tooltip) => BeControls.GetToggleButton(label, lifetime, tooltip);
+
+    /// <summary>Radio buttons of which one is checked at a time.</summary>
+    public static void SetSingleSelection(this IEnumerable<BeCheckbox> buttons, Lifetime lifetime)
+    {
+      var all = buttons.ToList();
+      foreach (var button in all)
+        button.Property.Advise(lifetime, isChecked =>
+        {
+          if (!isChecked) return;
+          foreach (var other in all.Where(other => other != button)) other.Property.Value = false;
+        });
+    }
+
     public static BeControl WithDescription<T>(this T control, string description, Lifetime lifetime) where T : BeControl =>
       new BeLabeledControl(description, control);
 
-    public static T WithMargin<T>(this T control, BeMargin margin) where T : BeControl
-    {
-      control.Margin = margin;
-      return control;
-    }
 
-    public static BeLabel WithCustomTextSize(this BeLabel label, BeFontSize size)
+
+    public static T WithCustomTextSize<T>(this T label, BeFontSize size) where T : BeControl
     {
-      label.FontSize = size;
+      switch (label)
+      {
+        case BeLabel plain:
+          plain.FontSize = size;
+          break;
+        case BeRichText rich:
+          rich.FontSize = size;
+          break;
+      }
       return label;
     }
+
 
     /// <summary>A tree of the items and, under each, the items its children give (following the collections as they
     /// change); each node's row is what the factory makes for the item, its checkbox and its tree properties.</summary>
@@ -147,6 +260,11 @@ namespace JetBrains.IDE.UI.Extensions
       source.Change.Advise(lifetime, change => target.Value = convert(change.New));
     }
 
+    public static void FlowIntoRd<T>(this IProperty<T> source, Lifetime lifetime, IViewableProperty<T> target) => source.FlowIntoRd(lifetime, target, value => value);
+
+    public static void FlowIntoRd<T>(this IViewableProperty<T> source, Lifetime lifetime, IViewableProperty<T> target) =>
+      source.Advise(lifetime, value => target.Value = value);
+
     /// <summary>Binds a control's property to the source both ways, converting between their values.</summary>
     internal static void Bind<T, TControl>(this IProperty<T> source, Lifetime lifetime, IViewableProperty<TControl> control,
       Func<T, TControl> convert, Func<TControl, T> convertBack)
@@ -155,6 +273,73 @@ namespace JetBrains.IDE.UI.Extensions
       source.Change.Advise(lifetime, change => control.Value = convert(change.New));
       control.Advise(lifetime, value => source.Value = convertBack(value));
     }
+  }
+}
+
+namespace JetBrains.IDE.UI.Extensions
+{
+  using JetBrains.Common.Util.DataPipes;
+
+  public static class RdListEx
+  {
+    /// <summary>Keeps the Rd list holding what the function makes of the list's items, in their order, while the lifetime lasts.</summary>
+    public static void BindToRdList<T, TView>(this ListEvents<T> list, Lifetime lifetime, IViewableList<TView> rdList, Func<T, TView> convert)
+    {
+      var sources = new List<T>();
+      rdList.Clear();
+      list.AddRemove.Advise(lifetime, args =>
+      {
+        if (args.Action == AddRemove.Add)
+        {
+          var index = args.IsAcknowledging ? sources.Count : list.IndexOf(args.Value);
+          sources.Insert(index, args.Value);
+          rdList.Insert(index, convert(args.Value));
+        }
+        else
+        {
+          var index = sources.IndexOf(args.Value);
+          sources.RemoveAt(index);
+          rdList.RemoveAt(index);
+        }
+      });
+      lifetime.OnTermination(rdList.Clear);
+    }
+  }
+
+  public static class BeLayouterExtensions
+  {
+    public static T WithMargin<T>(this T control, BeMargin margin) where T : BeControl
+    {
+      control.Margin = margin;
+      return control;
+    }
+
+    public static T WithMargin<T>(this T control, BeMargin margin, Lifetime lifetime) where T : BeControl => control.WithMargin(margin);
+
+    public static T WithColor<T>(this T control, AbstractColor color, Lifetime lifetime) where T : BeControl
+    {
+      control.Color = color;
+      return control;
+    }
+  }
+
+  public static class BeContainerExtensions
+  {
+    public static BeToolbar InToolbar(this BeGrid grid) => new BeToolbar(grid);
+
+    public static BeBorder InBorder(this BeControl control, BeShowBorders borders = BeShowBorders.All) => new BeBorder(control, borders);
+
+    /// <summary>The control with an indefinite progress over it while the flag is on.</summary>
+    public static BeIndefiniteProgress WithIndefiniteProgress(this BeControl control, Lifetime lifetime, IDataProvider<bool> inProgress)
+    {
+      var progress = new BeIndefiniteProgress(control);
+      inProgress?.Subscribe(lifetime, value => progress.InProgress.Value = value);
+      return progress;
+    }
+
+    /// <summary>The controls under this one, depth first.</summary>
+    public static IEnumerable<T> Descendants<T>(this BeControl control) where T : BeControl =>
+      control.Children.SelectMany(child => (child is T found ? new[] { found } : new T[0]).Concat(child.Descendants<T>()));
   }
 }
 
@@ -241,7 +426,11 @@ namespace JetBrains.IDE.UI
 
   public interface IIconHost { }
 
-  public abstract class IconHostBase : IIconHost { }
+  /// <summary>Gives the frontend's model of an icon.</summary>
+  public abstract class IconHostBase : IIconHost
+  {
+    public JetBrains.Rider.Model.IconModel Transform(JetBrains.UI.Icons.IconId icon) => icon == null ? null : new JetBrains.Rider.Model.IconModel(icon.Name);
+  }
 }
 
 namespace JetBrains.ReSharper.Host.Platform.Icons

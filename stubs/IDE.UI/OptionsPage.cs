@@ -61,7 +61,7 @@ namespace JetBrains.IDE.UI.Options
       return new IndentCookie(this);
     }
 
-    public void AddHeader(string text) => AddControl(new BeLabel(new RichStringModel(text, fontStyle: FontStyle.BOLD).ToModelRichText()));
+    public void AddHeader(string text) => AddControl(new BeRichText(new RichStringModel(text, fontStyle: FontStyle.Bold).ToModelRichText()));
     public void AddText(string text) => AddControl(text.GetBeLabel());
     public void AddCommentText(string text) => AddControl(CreateCommentText(text));
     public void AddSpacer() => AddControl(new BeSpacer());
@@ -154,13 +154,13 @@ namespace JetBrains.IDE.UI.Options
       if (addHelpLink) page.AddLinkButton("SolutionLayer", "Learn more", () => helpSystem.ShowHelp("Sharing_Configuration_Options"));
     }
 
-    public static BeLabel CreateCommentText(string text) => new BeLabel(new RichStringModel(text, ColorId.Label).ToModelRichText());
+    public static BeRichText CreateCommentText(string text) => new BeRichText(new RichStringModel(text, ColorId.Label).ToModelRichText());
 
     protected static RichTextModel GetColoredRichTextModel(params (string text, ColorId? color)[] parts) =>
       GetColoredRichTextModel((IEnumerable<(string, ColorId?)>) parts);
 
     protected static RichTextModel GetColoredRichTextModel(IEnumerable<(string text, ColorId? color)> parts) =>
-      new RichTextModel(parts.Select(part => new RichStringModel(part.text, part.color)));
+      new RichTextModel(parts.Select(part => new RichStringModel(part.text, part.color.HasValue ? new ThemeColorId(part.color.Value) : null)));
 
     protected static BeGrid GetGrid(GridOrientation orientation, params (BeControl control, BeSizingType sizing)[] controls) =>
       BeControls.GetGrid(orientation, controls);

@@ -116,6 +116,7 @@ namespace JetBrains.Lifetimes
     public string Id { get; set; }
     public Lifetime Lifetime => new Lifetime(this);
     public bool IsAlive { get { lock (myActions) return !myTerminated; } }
+    public bool IsTerminated => !IsAlive;
 
     internal void Add(Action action)
     {

@@ -76,6 +76,8 @@ namespace JetBrains.Lifetimes
     /// <summary>A lifetime nested in this one, which ends with it.</summary>
     public static Lifetime CreateSubLifetime(this Lifetime lifetime, string id) => Lifetime.Define(lifetime, id).Lifetime;
 
+    public static LifetimeDefinition CreateSubLifetimeDefinition(this Lifetime lifetime, string id) => Lifetime.Define(lifetime, id);
+
     public static void ThrowIfNotAlive(this Lifetime lifetime)
     {
       if (lifetime.IsNotAlive) throw new LifetimeCanceledException(lifetime);

@@ -18,6 +18,15 @@ namespace JetBrains.Lifetimes
       myCurrent = Lifetime.Define(myParent);
       return myCurrent.Lifetime;
     }
+
+    /// <summary>Starts the next lifetime and runs the action with it.</summary>
+    public void Next(Action<Lifetime> action) => action(Next());
+
+    public void TerminateCurrent()
+    {
+      myCurrent?.Terminate();
+      myCurrent = null;
+    }
   }
 
   public sealed class SynchronizedLifetime

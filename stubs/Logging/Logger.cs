@@ -118,6 +118,8 @@ namespace JetBrains.Util
     public static T DoCalculation<T>(this ILogger logger, string name, Func<T> calculation) => logger.DoCalculation(name, null, calculation);
 
     public static IDisposable StopwatchCookie(this ILogger logger, string activity) => logger.Trace().StopwatchCookie(activity);
+
+    public static IDisposable StopwatchCookie(this ILogger logger, string owner, string activity) => logger.StopwatchCookie(owner + ": " + activity);
   }
 }
 
@@ -133,6 +135,8 @@ namespace JetBrains.Util.Logging
     public static ILogger GetLogger<T>() => GetLogger(typeof(T));
     public static ILogger GetLogger(Type type) => new CategoryLogger(type.FullName);
     public static ILogger GetLogger(string category) => new CategoryLogger(category);
+
+    public static void LogError(string message) => GetLogger("Logger").Error(message);
 
 
     /// <summary>The listener gets the events of the categories that start with the given one, while the lifetime lasts.</summary>

@@ -45,6 +45,9 @@ namespace JetBrains.Profiler.Configuration
 
     public bool IsAttach() => Argument is Windows.Argument.AttachArgument;
 
+    /// <summary>Whether the application is a web one (on IIS or IIS Express).</summary>
+    public bool IsWeb() => Argument is Windows.Argument.IISArgument || Argument is Windows.Argument.IISExpressArgument;
+
     /// <summary>The configuration to start elevated: on this machine the profiler runs as the user who starts it.</summary>
     public ProfileConfiguration PerformElevation() => this;
   }
@@ -106,6 +109,11 @@ namespace JetBrains.Profiler.Configuration
         if (propertyValue == null) continue;
         if (IsSimple(property.PropertyType))
           element.AppendChild(document.CreateElement(property.Name)).InnerText = Convert.ToString(propertyValue, CultureInfo.InvariantCulture);
+        else if (propertyValue is Array items)
+        {
+          var list = element.AppendChild(document.CreateElement(property.Name));
+          foreach (var item in items) list.AppendChild(Write(document, "Item", item));
+        }
         else
           element.AppendChild(Write(document, property.Name, propertyValue));
       }
@@ -120,7 +128,21 @@ namespace JetBrains.Profiler.Configuration
         var type = property.PropertyType;
         if (IsSimple(type))
         {
-          property.SetValue(target, type.IsEnum ? Enum.Parse(type, child.InnerText) : Convert.ChangeType(child.InnerText, type, CultureInfo.InvariantCulture));
+          property.SetValue(target, type.IsEnum ? Enum.Parse(type, child.InnerText) : type == typeof(Version) ? Version.Parse(child.InnerText) :
+            Convert.ChangeType(child.InnerText, type, CultureInfo.InvariantCulture));
+          continue;
+        }
+        if (type.IsArray)
+        {
+          var items = child.ChildNodes.OfType<XmlElement>().ToList();
+          var array = Array.CreateInstance(type.GetElementType(), items.Count);
+          for (var i = 0; i < items.Count; i++)
+          {
+            var item = resurrector.Create(items[i].GetAttribute(TypeAttribute));
+            Read(items[i], item, resurrector);
+            array.SetValue(item, i);
+          }
+          property.SetValue(target, array);
           continue;
         }
         var value = resurrector.Create(child.GetAttribute(TypeAttribute));
@@ -132,7 +154,7 @@ namespace JetBrains.Profiler.Configuration
     private static PropertyInfo[] Properties(Type type) =>
       type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanRead && p.CanWrite).ToArray();
 
-    private static bool IsSimple(Type type) => type.IsPrimitive || type.IsEnum || type == typeof(string);
+    private static bool IsSimple(Type type) => type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Version);
   }
 }
 
@@ -213,11 +235,25 @@ namespace JetBrains.Profiler.Windows.Info
 
 namespace JetBrains.Profiler.Windows.Options
 {
-  public enum ControlKind { None, UseApi }
+  /// <summary>Who starts and stops measuring: the user, or the profiled program through the profiling API.</summary>
+  public enum ControlKind { User, ProfilingApi }
+
+  /// <summary>What the core logs, by area.</summary>
+  [Flags]
+  public enum CoreLogMask : long { None = 0 }
+
+  /// <summary>An environment variable the profiled program is started with.</summary>
+  public class KeyValueItem
+  {
+    public string Key { get; set; }
+    public string Value { get; set; }
+  }
 
   public class CoreOptions
   {
     public ControlKind ControlKind { get; set; }
+    public CoreLogMask CoreLogMask { get; set; }
+    public KeyValueItem[] AdditionalEnvironmentVariables { get; set; }
   }
 }
 
@@ -247,20 +283,38 @@ namespace JetBrains.Profiler.Windows.Argument
     public bool ProfileChildProcesses { get; set; }
     public ClrEngine ClrEngine { get; set; }
     public bool CreateNoWindow { get; set; }
+    public bool UseExternalConsole { get; set; }
   }
 
   /// <summary>The runtime an application runs on.</summary>
   public enum ClrEngine { Net, Core, Mono, NetStandard }
 
   public class StandaloneArgument : StartArgument { }
-  public class CoreClrArgument : StartArgument { }
-  public class MonoArgument : StartArgument { }
-  public class UnityArgument : StartArgument { }
+
+  /// <summary>A .NET Core application, run by the dotnet given (a .dll), maybe opening a browser at the start.</summary>
+  public class CoreClrArgument : StartArgument
+  {
+    public string DotNetExecutable { get; set; }
+    public bool RunBrowser { get; set; }
+    public string RunBrowserArgument { get; set; }
+  }
+
+  public class MonoArgument : StartArgument
+  {
+    public string MonoRuntimePath { get; set; }
+  }
+
+  public class UnityArgument : StartArgument
+  {
+    public string MonoRuntimePath { get; set; }
+  }
 
   public class AttachArgument : IArgument
   {
     public int ProcessId { get; set; }
     public string DisplayName { get; set; }
+    public JetBrains.Profiler.Host.RuntimeType RuntimeType { get; set; }
+    public Version RuntimeVersion { get; set; }
   }
 
   public class EverythingArgument : IArgument { }
@@ -291,5 +345,74 @@ namespace JetBrains.Profiler.Windows.Argument
   public class WindowsServiceArgument : IArgument
   {
     public string DisplayServiceName { get; set; }
+  }
+}
+
+namespace JetBrains.Profiler.Windows.Argument.Utils
+{
+  using System.Collections.Generic;
+  using JetBrains.Profiler.Configuration.Argument;
+
+  /// <summary>IIS Express runs: its command line read back into the site's application path and configuration.</summary>
+  public static class IISConfigurationBuilderUtil
+  {
+    /// <summary>The browser's argument: the URL to open.</summary>
+    public static string GetBrowserArgument(string url) => url;
+
+    /// <summary>Reads `/path:` (the application's folder) and `/config:` (the applicationhost.config IIS Express runs the
+    /// site with) from IIS Express's command line; null for one that is missing.</summary>
+    public static void ParseCommandLine_IISExpress(string arguments, out string applicationPath, out string workerPath)
+    {
+      var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+      foreach (System.Text.RegularExpressions.Match option in System.Text.RegularExpressions.Regex.Matches(arguments ?? "", "/(\\w+):(\"[^\"]*\"|\\S+)"))
+        options[option.Groups[1].Value] = option.Groups[2].Value.Trim('"');
+      options.TryGetValue("path", out applicationPath);
+      options.TryGetValue("config", out workerPath);
+    }
+
+    public static IArgument MakeIISExpressArgument(string exePath, string applicationPath, string workerPath, string url, bool runBrowser) =>
+      new IISExpressArgument { LaunchType = applicationPath != null ? IISExpressLaunchType.ApplicationPath : IISExpressLaunchType.Site, ApplicationPath = applicationPath, Site = url };
+  }
+}
+
+namespace JetBrains.Profiler.Windows.Argument.Presenter
+{
+  /// <summary>The names the profiler's UI gives the options of an application to start.</summary>
+  public static class StandaloneArgumentPresenter
+  {
+    public static string GetProfileChildProcessesName() => "Profile child processes";
+  }
+}
+
+namespace JetBrains.Profiler.Windows.Info.Presenter
+{
+  using JetBrains.Profiler.Windows.Info;
+
+  /// <summary>The names the profiler's UI gives the options of measuring.</summary>
+  public static class PerformanceInfoPresenter
+  {
+    public static string GetEnableJitInliningName() => "Enable inlining";
+    public static string GetPrecisionModeName() => "High accuracy";
+    public static string GetStartImmediatelyName() => "Collect profiling data from start";
+
+    public static string GetMeterKindName(MeterKind kind)
+    {
+      switch (kind)
+      {
+        case MeterKind.WallTime: return "Wall time (performance counter)";
+        case MeterKind.CpuTime: return "Thread time";
+        case MeterKind.CpuCycleCount: return "Wall time (CPU instruction)";
+        default: return kind.ToString();
+      }
+    }
+  }
+
+  public static class TimelineInfoPresenter
+  {
+    public static string GetProfileNativeName() => "Collect native allocations' call stacks";
+    public static string GetLoadPdbName() => "Load native symbols";
+    public static string GetEnableTplName() => "Analyze async calls";
+    public static string GetEnableDebugOutputName() => "Collect debug output";
+    public static string GetEnableNativeAllocationsName() => "Collect native allocations";
   }
 }

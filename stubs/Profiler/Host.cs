@@ -4,6 +4,7 @@
 // one by one. The run itself is MeasureProfilingInstance (Core/).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Application;
 using JetBrains.DataFlow;
 using JetBrains.Interop.WinApi;
@@ -79,13 +80,20 @@ namespace JetBrains.Profiler.Profile
   {
     NOT_INITALIZED = 0,
     /// <summary>Connected, not measuring.</summary>
-    StateRunning = 1, CORE_READY = StateRunning,
-    StateRunningMeasuring = 2, CAPTURING = StateRunningMeasuring,
+    StateRunning = 1, CORE_READY = StateRunning, Ready = StateRunning,
+    StateRunningMeasuring = 2, CAPTURING = StateRunningMeasuring, Measure = StateRunningMeasuring,
     StateRunningToCompleteMeasuring = 3,
     StateRunningToDropMeasuring = 4,
-    StateFinishing = 5,
-    StateDisconnected = 6, CORE_ERROR = StateDisconnected,
+    StateFinishing = 5, SnapshotLoading = StateFinishing,
+    StateDisconnected = 6, CORE_ERROR = StateDisconnected, FatalError = StateDisconnected,
+    /// <summary>A snapshot was taken and waits to be saved.</summary>
+    SnapshotDone = 7,
   }
+
+  /// <summary>How a core can be closed: its process killed, or the profiler detached from it.</summary>
+  public enum CoreCloseWay { Kill, Detach }
+
+  public enum AlertSeverity { Info, Warning, Error }
 
   public enum StartProgressFinish { StartSession, Progress, FinishSession }
 
@@ -141,6 +149,7 @@ namespace JetBrains.Profiler.Profile
   public interface IMeasureCoreHostProfile : ICoreHostProfile
   {
     IProperty<MeasureCoreHostProfileStates> MeasureState { get; }
+    bool CanClose(CoreCloseWay way);
   }
 
   /// <summary>What a profiling run reports: its cores while they are connected, the host's alerts, its end.</summary>
@@ -149,6 +158,8 @@ namespace JetBrains.Profiler.Profile
     IReadonlyCollectionEvents<ICoreHostProfile> Connections { get; }
     ISignal<AlertEventArgs> HostAlert { get; }
     ISignal<ExitCodeGetter> ProfilingFinished { get; }
+    /// <summary>How the cores of the run can be closed.</summary>
+    IReadOnlyCollection<CoreCloseWay> SupportedCoreCloseWays { get; }
   }
 
   /// <summary>The user interface of the profiler host.</summary>
@@ -174,6 +185,8 @@ namespace JetBrains.Profiler.Profile
     public HResults HResult { get; }
     public int ProcessId { get; }
     public string Executable { get; }
+    /// <summary>A failure's HRESULT is an error; another is a warning.</summary>
+    public AlertSeverity Severity => (int) HResult < 0 ? AlertSeverity.Error : AlertSeverity.Warning;
   }
 
   /// <summary>Keeps the messages of a profiling run.</summary>
@@ -337,11 +350,81 @@ namespace JetBrains.Profiler.Host
     }
   }
 
+  public sealed class UserInfo
+  {
+    public UserInfo(string name) { Name = name; }
+
+    public string Name { get; }
+  }
+
+  /// <summary>A process of the host that the profiler can attach to, with the runtimes it runs.</summary>
+  public sealed class ProcessInfo
+  {
+    public int ProcessId { get; set; }
+    public string ProcessName { get; set; }
+    public string CommandLine { get; set; }
+    public RuntimeInfo[] Runtimes { get; set; }
+    public UserInfo UserInfo { get; set; }
+  }
+
+  /// <summary>The machine that profiles.</summary>
+  public interface IHost
+  {
+    IEnumerable<ProcessInfo> GetProcessesToAttach();
+  }
+
   /// <summary>The machine that profiles, as its host parameters name it.</summary>
-  public sealed class ProfilerHost
+  public sealed class ProfilerHost : IHost
   {
     /// <summary>The Windows Store packages: none off Windows, and not listed here on Windows either.</summary>
     public PackageInfo[] GetMetroPackages() => new PackageInfo[0];
+
+    /// <summary>The .NET processes that take a profiler: those whose runtime listens on a diagnostic port (a socket in the
+    /// temporary folder off Windows, a named pipe on Windows), with the runtime's version (from the libraries it loaded).</summary>
+    public IEnumerable<ProcessInfo> GetProcessesToAttach()
+    {
+      var ports = JetBrains.Util.PlatformUtil.IsRunningUnderWindows
+        ? System.IO.Directory.GetFiles(@"\\.\pipe\").Select(System.IO.Path.GetFileName).Where(name => name.StartsWith("dotnet-diagnostic-"))
+        : System.IO.Directory.GetFiles(System.IO.Path.GetTempPath(), "dotnet-diagnostic-*-socket").Select(System.IO.Path.GetFileName);
+      var ids = ports.Select(name => int.TryParse(name.Split('-')[2], out var id) ? id : 0).Where(id => id > 0).Distinct();
+      foreach (var id in ids)
+      {
+        System.Diagnostics.Process process;
+        try
+        {
+          process = System.Diagnostics.Process.GetProcessById(id);
+        }
+        catch (ArgumentException)
+        {
+          continue;
+        }
+        yield return new ProcessInfo
+        {
+          ProcessId = id,
+          ProcessName = process.ProcessName,
+          CommandLine = CommandLine(id) ?? process.ProcessName,
+          Runtimes = new[] { new RuntimeInfo(RuntimeType.CoreCLR, RuntimeVersion(id) ?? new Version(0, 0)) },
+          UserInfo = new UserInfo(Environment.UserName),
+        };
+      }
+    }
+
+    private static string CommandLine(int id)
+    {
+      var path = $"/proc/{id}/cmdline";
+      return System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path).Replace('\0', ' ').TrimEnd() : null;
+    }
+
+    /// <summary>The version of the Microsoft.NETCore.App folder the process loaded its runtime from.</summary>
+    private static Version RuntimeVersion(int id)
+    {
+      var path = $"/proc/{id}/maps";
+      if (!System.IO.File.Exists(path)) return null;
+      var match = System.Linq.Enumerable.Select(System.IO.File.ReadLines(path),
+          line => System.Text.RegularExpressions.Regex.Match(line, @"Microsoft\.NETCore\.App/(\d+\.\d+\.\d+)[^/]*/"))
+        .FirstOrDefault(m => m.Success);
+      return match != null ? Version.Parse(match.Groups[1].Value) : null;
+    }
   }
 
   public static class HostUtil

@@ -81,6 +81,10 @@ namespace JetBrains.Profiler.Snapshot.Storage
     public static IEnumerable<FileSystemPath> GetFiles(FileSystemPath indexFile) =>
       new[] { indexFile }.Concat(indexFile.Directory.GetChildFiles(indexFile.Name + ".*")).Distinct();
 
+    /// <summary>The bytes of the snapshot's files.</summary>
+    public static long GetLength(IProgressIndicator progress, FileSystemPath indexFile) =>
+      GetFiles(indexFile).Where(file => file.ExistsFile).Sum(file => new FileInfo(file.FullPath).Length);
+
     public static void Delete(IProgressIndicator progress, FileSystemPath indexFile)
     {
       foreach (var file in GetFiles(indexFile).ToList()) File.Delete(file.FullPath);

@@ -12,5 +12,7 @@ namespace JetBrains.Profiler.UiExtensions
       var application = commandLine.Split(' ').Select(argument => argument.Trim('"')).FirstOrDefault(argument => argument.EndsWith(".dll"));
       return application != null ? Path.GetFileNameWithoutExtension(application) : processName;
     }
+
+    public static string GetPresentableName(this JetBrains.Profiler.Host.ProcessInfo process) => process.ProcessName.GetPresentableName(process.CommandLine);
   }
 }

@@ -26,6 +26,13 @@ namespace JetBrains.Rd.Tasks
       return task;
     }
 
+    public static RdTask<T> Cancelled()
+    {
+      var task = new RdTask<T>();
+      task.mySource.SetCanceled();
+      return task;
+    }
+
     public static RdTask<T> Faulted(Exception exception)
     {
       var task = new RdTask<T>();
@@ -116,6 +123,9 @@ namespace JetBrains.Rd.Tasks
       }
       foreach (var request in early) OnWireReceived(request);
     }
+
+    /// <summary>A handler that answers at once.</summary>
+    public void Set(Func<TReq, TRes> handler) => Set((lifetime, request) => RdTask<TRes>.Successful(handler(request)));
 
     public IRdTask<TRes> Start(TReq request)
     {

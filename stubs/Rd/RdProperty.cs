@@ -1,7 +1,8 @@
 // Stand-in for Rd properties (JetBrains.Rd.Impl.RdProperty): a value set on one side, or that comes over the wire,
 // becomes the property's value and reaches its handlers; a handler advised later gets the value first. A value set on
 // this side goes over the wire, when the property is bound (one set before is sent at binding). Within a model's entity
-// the property travels with its id and value.
+// the property travels with its id and value. A value that is an entity of the model is bound under the property on
+// both sides (given its ids by the side that sets it) until the next value.
 using System;
 using System.Collections.Generic;
 using JetBrains.Collections.Viewable;
@@ -19,6 +20,8 @@ namespace JetBrains.Rd.Impl
     private T myValue;
     private bool myHasValue;
     private bool mySetHere;
+    private Lifetime myBindLifetime;
+    private LifetimeDefinition myValueLifetime;
 
     public RdProperty(CtxReadDelegate<T> readValue, CtxWriteDelegate<T> writeValue)
     {
@@ -39,10 +42,15 @@ namespace JetBrains.Rd.Impl
       {
         if (myHasValue && EqualityComparer<T>.Default.Equals(myValue, value)) return;
         mySetHere = true;
+        BindValue(value, true);
         Send(value);
-        Change(value);
+        Put(value);
       }
     }
+
+    public ISource<T> Change => myChange;
+
+    public JetBrains.Core.Maybe<T> Maybe => myHasValue ? new JetBrains.Core.Maybe<T>(myValue) : JetBrains.Core.Maybe<T>.None;
 
     /// <summary>Nested values are not bound as entities: the stand-in's values never are, so this changes nothing.</summary>
     public bool OptimizeNested { get; set; }
@@ -55,8 +63,22 @@ namespace JetBrains.Rd.Impl
 
     protected override void Init(Lifetime lifetime)
     {
+      myBindLifetime = lifetime;
       base.Init(lifetime);
-      if (mySetHere) Send(myValue);
+      if (!mySetHere) return;
+      BindValue(myValue, true);
+      Send(myValue);
+    }
+
+    private void BindValue(T value, bool identify)
+    {
+      myValueLifetime?.Terminate();
+      myValueLifetime = null;
+      var proto = Proto;
+      if (!(value is IRdBindable bindable) || proto == null) return;
+      if (identify) bindable.Identify(proto.Identities, proto.Identities.Next(RdId));
+      myValueLifetime = Lifetime.Define(myBindLifetime);
+      bindable.Bind(myValueLifetime.Lifetime, this, "$");
     }
 
     private void Send(T value)
@@ -70,14 +92,22 @@ namespace JetBrains.Rd.Impl
     public override void OnWireReceived(UnsafeReader reader)
     {
       mySetHere = false;
-      Change(myReadValue(SerializationContext, reader));
+      var value = myReadValue(SerializationContext, reader);
+      BindValue(value, false);
+      Put(value);
     }
 
-    private void Change(T value)
+    private void Put(T value)
     {
       myValue = value;
       myHasValue = true;
       myChange.Fire(value);
+    }
+
+    public override void Print(JetBrains.Rd.Util.PrettyPrinter printer)
+    {
+      if (myHasValue) myValue.PrintEx(printer);
+      else printer.Print("<not set>");
     }
 
     /// <summary>The id, whether there is a value, then the value.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for the platform's icons (JetBrains.UI.Icons): an icon is known by its id; the themed icon packs that the
-// plug-ins name hold the ids of their icons.
+// plug-ins name hold the ids of their icons; the frontend gets an icon model by the id.
 namespace JetBrains.UI.Icons
 {
   public sealed class IconId
@@ -17,6 +17,9 @@ namespace JetBrains.Application.UI.Icons.CommonThemedIcons
   public static class CommonThemedIcons
   {
     public sealed class Filter { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("Common.Filter"); }
+    public sealed class Warning { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("Common.Warning"); }
+    public sealed class ErrorOn { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("Common.ErrorOn"); }
+    public sealed class MessageInfo { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("Common.MessageInfo"); }
   }
 }
 
@@ -34,5 +37,23 @@ namespace JetBrains.ReSharper.Psi.Resources
   {
     public sealed class Class { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("PsiSymbols.Class"); }
     public sealed class Method { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("PsiSymbols.Method"); }
+  }
+}
+
+namespace JetBrains.Rider.Model
+{
+  /// <summary>An icon as the frontend gets it: by the id it is known by.</summary>
+  public sealed class IconModel
+  {
+    public IconModel(string id) { Id = id; }
+
+    public string Id { get; }
+
+    public override string ToString() => Id;
+    public override bool Equals(object obj) => obj is IconModel other && other.Id == Id;
+    public override int GetHashCode() => Id.GetHashCode();
+
+    public static readonly JetBrains.Rd.CtxReadDelegate<IconModel> Read = (ctx, reader) => new IconModel(reader.ReadString());
+    public static readonly JetBrains.Rd.CtxWriteDelegate<IconModel> Write = (ctx, writer, value) => writer.Write(value.Id);
   }
 }

@@ -54,7 +54,7 @@ namespace JetBrains.Common.UnitTesting.HostController
   public class ControlKindProvider : IControlKindProvider
   {
     public ControlKindSettings GetControlKindSettings(IUnitTestRun run, ControlKindProviderMode mode) =>
-      new ControlKindSettings { ControlKind = Profiler.Windows.Options.ControlKind.None };
+      new ControlKindSettings { ControlKind = Profiler.Windows.Options.ControlKind.User };
   }
 
   public abstract class ProfilerTaskRunnerHostController : ITaskRunnerHostController

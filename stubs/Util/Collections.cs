@@ -111,7 +111,44 @@ namespace JetBrains.Util
       return min;
     }
 
-    public static IList<T> AsList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
+    public static List<T> AsList<T>(this IEnumerable<T> items) => items as List<T> ?? items.ToList();
+
+    public static T? ToNullable<T>(this T value) where T : struct => value;
+
+    /// <summary>Whether the value is its type's default.</summary>
+    public static bool IsDefault<T>(this T value) where T : struct => EqualityComparer<T>.Default.Equals(value, default);
+
+    /// <summary>Adds the item, and removes it when the lifetime ends.</summary>
+    public static void Add<T>(this ICollection<T> collection, JetBrains.Lifetimes.Lifetime lifetime, T item)
+    {
+      collection.Add(item);
+      lifetime.OnTermination(() => collection.Remove(item));
+    }
+
+    /// <summary>The index of the first item that matches, -1 for none.</summary>
+    public static int IndexWhere<T>(this IEnumerable<T> items, Func<T, bool> match)
+    {
+      var index = 0;
+      foreach (var item in items)
+      {
+        if (match(item)) return index;
+        index++;
+      }
+      return -1;
+    }
+
+    /// <summary>The greatest value the selector gives, the default for no items.</summary>
+    public static TResult MaxSafe<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) =>
+      items.Select(selector).DefaultIfEmpty().Max();
+
+    public static IReadOnlyList<T> ToIReadOnlyList<T>(this IEnumerable<T> items) => items.ToList();
+
+    /// <summary>Runs the action on the value and gives the value.</summary>
+    public static T Set<T>(this T value, Action<T> action)
+    {
+      action(value);
+      return value;
+    }
 
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
       dictionary.TryGetValue(key, out var value) ? value : default;

@@ -53,11 +53,12 @@ public static class Program
       Host = new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("Tests", FileSystemPath.Parse(Folder)));
     }
 
-    /// <summary>Profilee.dll, which computes for half a second in Program.Work and exits with 3.</summary>
-    public string CompileProfilee()
+    /// <summary>Profilee.dll (or the assembly at the path), which computes for half a second in Program.Work and exits with 3.</summary>
+    public string CompileProfilee(string path = null)
     {
-      var path = Path.Combine(Folder, "Profilee.dll");
-      var compilation = CSharpCompilation.Create("Profilee", new[] { CSharpSyntaxTree.ParseText(ProfileeSource) },
+      path = path ?? Path.Combine(Folder, "Profilee.dll");
+      Directory.CreateDirectory(Path.GetDirectoryName(path));
+      var compilation = CSharpCompilation.Create(Path.GetFileNameWithoutExtension(path), new[] { CSharpSyntaxTree.ParseText(ProfileeSource) },
         DebuggerSymbols.SampleAssembly.FrameworkReferences(), new CSharpCompilationOptions(OutputKind.ConsoleApplication));
       var result = compilation.Emit(path);
       if (!result.Success) throw new InvalidOperationException(string.Join("\n", result.Diagnostics));

@@ -85,7 +85,8 @@ namespace JetBrains.velriRo.Interactive.Core.FilterManagement.Model
     {
       private readonly FilterSettingsAccessor myAccessor;
       public CurrentContext(FilterSettingsAccessor accessor) { myAccessor = accessor; }
-      public T GetData<T>(JetBrains.Application.DataContext.DataConstant<T> constant) where T : class => myAccessor.GetContextRange().From?.GetData(constant);
+      public T GetData<T>(JetBrains.Application.DataContext.DataConstant<T> constant) =>
+        myAccessor.GetContextRange().From is JetBrains.Application.DataContext.IDataContext from ? from.GetData(constant) : default;
     }
   }
 }

@@ -22,8 +22,7 @@ namespace JetBrains.Rider.Model
   
   public enum ProfilingAction {
     Attach,
-    Run,
-    Profile = Run
+    Run
   }
   
   public sealed class ConfigurationId : IEquatable<ConfigurationId> {
@@ -37,6 +36,9 @@ namespace JetBrains.Rider.Model
     public override bool Equals(object obj) => Equals(obj as ConfigurationId);
     public override int GetHashCode() => Id.GetHashCode();
     public override string ToString() => "ConfigurationId (" + Id + ")";
+
+    public static JetBrains.Rd.CtxReadDelegate<ConfigurationId> Read = (ctx, reader) => new ConfigurationId(reader.ReadGuid());
+    public static JetBrains.Rd.CtxWriteDelegate<ConfigurationId> Write = (ctx, writer, value) => writer.Write(value.Id);
   }
   
   public sealed class TemplateId : IEquatable<TemplateId> {
@@ -50,5 +52,8 @@ namespace JetBrains.Rider.Model
     public override bool Equals(object obj) => Equals(obj as TemplateId);
     public override int GetHashCode() => Id.GetHashCode();
     public override string ToString() => "TemplateId (" + Id + ")";
+
+    public static JetBrains.Rd.CtxReadDelegate<TemplateId> Read = (ctx, reader) => new TemplateId(reader.ReadGuid());
+    public static JetBrains.Rd.CtxWriteDelegate<TemplateId> Write = (ctx, writer, value) => writer.Write(value.Id);
   }
 }

@@ -101,12 +101,14 @@ namespace JetBrains.ProfilingInstance
     {
       var port = Path.Combine(Path.GetTempPath(), "dotTrace-" + Guid.NewGuid().ToString("N").Substring(0, 12));
       var isDll = argument.FileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
-      var startInfo = new ProcessStartInfo(isDll ? "dotnet" : argument.FileName,
+      var startInfo = new ProcessStartInfo(isDll ? (argument as CoreClrArgument)?.DotNetExecutable ?? "dotnet" : argument.FileName,
         isDll ? $"\"{argument.FileName}\" {argument.Arguments}" : argument.Arguments ?? "")
       {
         UseShellExecute = false,
         WorkingDirectory = string.IsNullOrEmpty(argument.WorkingDirectory) ? Path.GetDirectoryName(Path.GetFullPath(argument.FileName)) : argument.WorkingDirectory,
       };
+      foreach (var variable in myConfig.CoreOptions?.AdditionalEnvironmentVariables ?? new JetBrains.Profiler.Windows.Options.KeyValueItem[0])
+        startInfo.Environment[variable.Key] = variable.Value;
       // the runtime connects to the profiler's port at its start and waits there until the profiler resumes it
       startInfo.Environment["DOTNET_DiagnosticPorts"] = port;
       var connecting = new CancellationTokenSource();
@@ -259,6 +261,8 @@ namespace JetBrains.ProfilingInstance
       IReadonlyCollectionEvents<ICoreHostProfile> IHostProfileSubscription.Connections => Connections;
       public ISignal<AlertEventArgs> HostAlert { get; } = new Signal<AlertEventArgs>("HostAlert");
       public ISignal<ExitCodeGetter> ProfilingFinished { get; } = new Signal<ExitCodeGetter>("ProfilingFinished");
+      /// <summary>A core's process can be killed (KillAllCores); the core does not detach.</summary>
+      public IReadOnlyCollection<CoreCloseWay> SupportedCoreCloseWays { get; } = new[] { CoreCloseWay.Kill };
     }
 
     private sealed class Core : IMeasureCoreHostProfile
@@ -284,6 +288,7 @@ namespace JetBrains.ProfilingInstance
       public ISignal<AlertEventArgs> Alert { get; } = new Signal<AlertEventArgs>("Alert");
       public ISignal<SnapshotDoneEventArgs> SnapshotDone { get; } = new Signal<SnapshotDoneEventArgs>("SnapshotDone");
       public IProperty<MeasureCoreHostProfileStates> MeasureState { get; } = new Property<MeasureCoreHostProfileStates>(Lifetime.Eternal, "MeasureState");
+      public bool CanClose(CoreCloseWay way) => way == CoreCloseWay.Kill;
     }
   }
 }

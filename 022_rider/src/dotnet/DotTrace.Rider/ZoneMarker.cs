@@ -4,6 +4,7 @@ using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.Common.SubsystemsManagement;
 using JetBrains.Common.Timeline.Framework.Interface;
 using JetBrains.Common.Util.Shell;
+using JetBrains.Common.Util.Shell.Remoting.Zones;
 using JetBrains.DotTrace.DataStructures.Zones;
 using JetBrains.ProjectModel;
 using JetBrains.Profiler.ProfilingSessions;
@@ -23,6 +24,7 @@ namespace JetBrains.DotTrace.Ide.Rider {
     IRequire<IDotTraceZone>,
     IRequire<ISubsystemsManagementZone>,
     IRequire<ITimelineFrameworkZone>,
-    IRequire<IRiderProductEnvironmentZone> {
+    IRequire<IRiderProductEnvironmentZone>,
+    IRequire<ILocalSideZone> {
   }
 }

@@ -5,6 +5,11 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Interfaces
         CustomApplication,
         StartupProject,
         Tests,
-        UnitTestPerformance
+        UnitTestPerformance,
+        Attach,
+        Process,
+        StandaloneProfile,
+        FromAs,
+        FromFeature
     }
 }

@@ -14,6 +14,12 @@ namespace JetBrains.DotTrace.Ide.Rider.ConverterComponents.Local
     {
       myLifetime = lifetime;
     }
+
+    public void AlterTitle(string currentTitle, System.Action<string> modifyTitle)
+    {
+      modifyTitle(currentTitle + " (processing)");
+      myLifetime.OnTermination(() => modifyTitle(currentTitle));
+    }
   }
 
   [ZoneMarker]

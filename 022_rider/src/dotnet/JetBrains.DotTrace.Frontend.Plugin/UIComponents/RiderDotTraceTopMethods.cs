@@ -5,9 +5,9 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
   using System.Linq;
   using Annotations;
   using Application.UI.ActionsRevised.Loader;
-  using Common.Ide.Core.BeControlsEx;
-  using Common.Timeline.Framework.Interface.Theming;
-  using Common.UI.WPF.Theming;
+  using JetBrains.Common.Ide.Core.BeControlsEx;
+  using JetBrains.Common.Timeline.Framework.Interface.Theming;
+  using JetBrains.Common.UI.WPF.Theming;
   using CallTree;
   using DataFlow;
   using DotTrace.DataStructures.Other;
@@ -18,7 +18,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
   using DotTrace.Features.SnapshotComponents.Local.Common.CallTree;
   using DotTrace.Ide.Rider.Helpers;
   using DotTrace.Ide.Rider.Settings;
-  using Common.Util.DataPipes;
+  using JetBrains.Common.Util.DataPipes;
   using DataStructures.Navigation;
   using DotTrace.Features.TopMethods;
   using DotTrace.Features.Util;
@@ -32,7 +32,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
   using JetBrains.Rider.Model.UIAutomation;
   using JetBrains.Util;
   using UI.RichText;
-  using Util.Logging;
+  using JetBrains.Util.Logging;
   using BeContainerExtensions = IDE.UI.Extensions.BeContainerExtensions;
   using BeLayouterExtensions = IDE.UI.Extensions.BeLayouterExtensions;
   using BeTreeGridExtensions = IDE.UI.Extensions.BeTreeGridExtensions;
@@ -210,7 +210,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
       {
         if (toCodeNavigation.CanNavigate(modelNode.Fuid))
         {
-          toCodeNavigation.Navigate(modelNode.Fuid);
+          toCodeNavigation.Navigate(modelNode.Fuid, false);
         }
       });
     }

@@ -7,7 +7,6 @@ using JetBrains.Application.UI.UIAutomation;
 using JetBrains.Common.Util.DataPipes;
 using JetBrains.DotTrace.DataStructures.ViewModelSharedInterfaces;
 using JetBrains.DotTrace.Ide.Core.Common.Options;
-using JetBrains.DotTrace.Ide.Rider.ViewModels;
 using JetBrains.Lifetimes;
 using JetBrains.Platform.RdFramework.Actions.Backend;
 using JetBrains.Rider.Model;

@@ -10,5 +10,8 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Options
     {
       // override this method to customize
     }
+
+    /// <summary>The profiler distribution to use; null for the one that comes with the IDE.</summary>
+    public virtual JetBrains.DotTrace.Ide.Core.Common.Models.ProfilerLocationInfo? ProfilerDistributionPath => null;
   }
 }

@@ -245,7 +245,7 @@ namespace JetBrains.DotTrace.Ide.Core.Common.Options
     {
       BeControl label;
       if (isBold)
-        label = new RichStringModel(text, fontStyle: FontStyle.BOLD).ToModelRichText().GetBeRichText(null, false, null);
+        label = new RichStringModel(text, fontStyle: FontStyle.Bold).ToModelRichText().GetBeRichText(null, false, null);
       else
         label = text.GetBeLabel();
       return label;

@@ -3,13 +3,13 @@ namespace JetBrains.DotTrace.Ide.Rider.FlameGraph
   using System.Collections.Generic;
   using System.Linq;
   using Application.DataContext;
-  using Common.Util;
+  using JetBrains.Common.Util;
   using DataStructures.CallTree;
   using DataStructures.CallTree.Backend;
   using Features.CallTree.StaticTree;
   using DataStructures.ViewModelSharedInterfaces;
-  using Rider.Model;
-  using Common.Util.Metadata;
+  using JetBrains.Rider.Model;
+  using JetBrains.Common.Util.Metadata;
 
   public class IcicleGraphDataRuleProvider
   {

@@ -8,7 +8,6 @@ using JetBrains.Application.UI.ActionsRevised.Loader;
 using JetBrains.Collections.Viewable;
 using JetBrains.DataFlow;
 using JetBrains.DotTrace.Ide.Core.Common.Interfaces;
-using JetBrains.DotTrace.Ide.Rider.DataRules;
 using JetBrains.DotTrace.Ide.Rider.Helpers.Actions;
 using JetBrains.DotTrace.Ide.Rider.SnapshotsList;
 using JetBrains.IDE.UI;
@@ -24,7 +23,6 @@ using JetBrains.Rider.Model;
 using JetBrains.Rider.Model.UIAutomation;
 using JetBrains.Threading;
 using JetBrains.Util;
-using JetBrains.DotTrace.Util.Common;
 using JetBrains.Common.Util;
 using JetBrains.Common.Util.DataPipes;
 using JetBrains.Common.Util.Units;
@@ -84,7 +82,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Snapshot
 
       snapshotsView.SortKeys.Value = new[]
       {
-        new SortKey(1, OrderBy.Descending)
+        new JetBrains.Rider.Model.UIAutomation.SortKey(1, OrderBy.Descending)
       };
       var comparers = new[]
       {

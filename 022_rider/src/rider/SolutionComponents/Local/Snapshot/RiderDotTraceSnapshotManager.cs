@@ -20,7 +20,6 @@ using JetBrains.Rider.Model.Notifications;
 using JetBrains.Rider.Model.UIAutomation;
 using JetBrains.Util;
 using JetBrains.Common.Util.DataPipes;
-using JetBrains.DotTrace.Util.Common;
 using JetBrains.Common.Util;
 using JetBrains.Common.Util.Shell.Viewers.InstanceManager;
 using JetBrains.Util.Interop;

@@ -8,7 +8,6 @@ using JetBrains.DotTrace.DataStructures.Profiling;
 using JetBrains.DotTrace.DataStructures.Timing;
 using JetBrains.DotTrace.Dump;
 using JetBrains.DotTrace.Ide.Rider.ShellComponents;
-using JetBrains.DotTrace.Util.Common;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.Util;

@@ -2,7 +2,6 @@ using JetBrains.Annotations;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
 using JetBrains.DotTrace.Ide.Core.Common.Interfaces;
-using JetBrains.DotTrace.Shell.Settings;
 using JetBrains.Profiler.EtwManagement;
 using JetBrains.Profiler.ProfilingSessions;
 using JetBrains.Profiler.ProfilingSessions.RecentSnapshots;

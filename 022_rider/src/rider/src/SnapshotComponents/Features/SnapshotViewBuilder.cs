@@ -2,7 +2,6 @@ using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.Common.Util.DataPipes;
 using JetBrains.DotTrace.DataStructures.Snapshot;
 using JetBrains.DotTrace.Ide.Rider.Settings;
-using JetBrains.DotTrace.Ide.Rider.ViewModels;
 using JetBrains.Lifetimes;
 using JetBrains.Rider.Model;
 using JetBrains.Rider.Model.UIAutomation;

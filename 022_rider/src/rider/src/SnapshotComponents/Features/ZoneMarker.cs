@@ -1,6 +1,5 @@
 using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.DotTrace.Common.DalInterface.Zones;
-using JetBrains.DotTrace.Ide.Rider.Common;
 
 namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
 {

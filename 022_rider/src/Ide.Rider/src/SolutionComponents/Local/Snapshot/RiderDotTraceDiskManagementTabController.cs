@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using JetBrains.Application.DataContext;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
+using JetBrains.Collections.Viewable;
 using JetBrains.Application.UI.ActionsRevised.Loader;
 using JetBrains.Application.UI.Options.OptionsDialog;
 using JetBrains.Common.Util;
@@ -107,7 +109,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Snapshot
         .EnableThrottlingAndSorting(
           lt => locks.GroupingEvents[Rgc.Invariant].CreateEvent(lt, "ArtifactsToUI", TimeSpan.FromMilliseconds(100)),
           comparersList,
-          new SortKey(0, OrderBy.Desc)
+          new JetBrains.Rider.Model.UIAutomation.SortKey(0, OrderBy.Descending)
         )
         .WithContextMenu(
           actionHost,

@@ -6,7 +6,6 @@ using JetBrains.Application;
 using JetBrains.Application.Settings;
 using JetBrains.DotTrace.Ide.Core.Common.Interfaces;
 using JetBrains.DotTrace.Ide.Core.Common.ShellComponents.Profiling;
-using JetBrains.DotTrace.Ide.Core.UnitTesting.Profiling;
 using JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations;
 using JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local;
 using JetBrains.Lifetimes;
@@ -53,10 +52,13 @@ namespace JetBrains.DotTrace.Ide.Rider.ShellComponents
       switch (source)
       {
         case ConfigurationSource.Attach:
+        case ConfigurationSource.FromFeature:
           configurationId = host.RdHost.ActiveAttachConfiguration.Value;
           break;
         case ConfigurationSource.Process:
         case ConfigurationSource.StandaloneProfile:
+        case ConfigurationSource.FromAs:
+        case ConfigurationSource.UnitTestPerformance:
           configurationId = host.RdHost.ActiveProfileConfiguration.Value;
           break;
       }

@@ -7,9 +7,9 @@ using JetBrains.Rd.Tasks;
 namespace JetBrains.DotTrace.Ide.Rider.Helpers
 {
   using DataStructures.CallTree;
-  using Rider.Model;
-  using Common.Util.FormattedText;
-  using Common.Timeline.Framework.Interface.Theming;
+  using JetBrains.Rider.Model;
+  using JetBrains.Common.Util.FormattedText;
+  using JetBrains.Common.Timeline.Framework.Interface.Theming;
 
   public static class ConvertersEx
   {

@@ -3,9 +3,9 @@ namespace JetBrains.DotTrace.Ide.Rider.Helpers
   using System.Collections.Generic;
   using System.Linq;
   using Lifetimes;
-  using Rider.Model;
-  using Rider.Model.UIAutomation;
-  using Common.Util.DataPipes;
+  using JetBrains.Rider.Model;
+  using JetBrains.Rider.Model.UIAutomation;
+  using JetBrains.Common.Util.DataPipes;
   using DataStructures.Filters;
   using DataStructures.Other;
   using Features.Filtration;

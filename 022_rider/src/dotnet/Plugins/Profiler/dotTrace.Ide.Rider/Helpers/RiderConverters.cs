@@ -4,9 +4,9 @@ namespace JetBrains.DotTrace.Ide.Rider.Helpers
   using System.Linq;
   using DataStructures.CallTree;
   using UI.RichText;
-  using Rider.Model;
-  using Common.Util.FormattedText;
-  using Common.Timeline.Framework.Interface.Theming;
+  using JetBrains.Rider.Model;
+  using JetBrains.Common.Util.FormattedText;
+  using JetBrains.Common.Timeline.Framework.Interface.Theming;
   using Color = System.Drawing.Color;
   using FontStyle = JetBrains.Rider.Model.FontStyle;
 

@@ -92,11 +92,11 @@ namespace JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations
     public static BeControl BuildEditorBeControl(Lifetime typeLifetime, Node typeRoot,
       ConfigurationEntry entry, [CanBeNull] string unavailableText, [NotNull] IconHostBase iconHost)
     {
-      var beTextBox = entry.Name.GetBeTextBox(typeLifetime, false, ValidationStyle.ERROR_INDICATOR, BeInvalidValuePropagation.FLOW_INTO_FIELD);
-      var panel = BeControls.GetGrid(GridOrientation.HORIZONTAL, new (BeControl, BeSizingType)[]
+      var beTextBox = entry.Name.GetBeTextBox(typeLifetime, false, ValidationStyle.ErrorIndicator, BeInvalidValuePropagation.FlowIntoField);
+      var panel = BeControls.GetGrid(GridOrientation.Horizontal, new (BeControl, BeSizingType)[]
         {
-          ("Name: ".GetBeLabel(), BeSizingType.AUTO),
-          (beTextBox, BeSizingType.FILL),
+          ("Name: ".GetBeLabel(), BeSizingType.Auto),
+          (beTextBox, BeSizingType.Fill),
         }
       );
 
@@ -105,18 +105,18 @@ namespace JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations
       foreach (var line in BuildTypeLines(typeLifetime, typeRoot, entry.Configuration, bindingPropertyStorage))
         typeGrid.AddColumnElementToNewRow(line);
 
-      var rootPanel = BeControls.GetEmptyGrid(GridOrientation.VERTICAL).AddElements(
-        (panel, BeSizingType.AUTO),
-        (typeGrid, BeSizingType.FILL)
+      var rootPanel = BeControls.GetEmptyGrid(GridOrientation.Vertical).AddElements(
+        (panel, BeSizingType.Auto),
+        (typeGrid, BeSizingType.Fill)
       );
 
       if (unavailableText != null)
       {
-        var profilingIsNotAvailablePanel = BeControls.GetEmptyGrid(GridOrientation.VERTICAL, BeMarginType.None).AddElements(
-          new BeHeader(HeaderStyle.START),
+        var profilingIsNotAvailablePanel = BeControls.GetEmptyGrid(GridOrientation.Vertical, BeMarginType.None).AddElements(
+          new BeHeader(HeaderStyle.Start),
           unavailableText.GetBeLabel(iconHost.Transform(DotTraceCoreThemedIcons.ProfilingNotAvailable.Id))
         );
-        rootPanel.AddElement(profilingIsNotAvailablePanel, BeSizingType.AUTO, BeAlignment.MIDDLE_LEFT);
+        rootPanel.AddElement(profilingIsNotAvailablePanel, BeSizingType.Auto, BeAlignment.MiddleLeft);
       }
 
       return rootPanel;
@@ -201,9 +201,9 @@ namespace JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations
               var comboBox = BeControls.GetComboBox(typeLifetime, items, (l, element, properties) => 
                   PresentComboboxItem(ourEnumValueDescriptions[enumType](element)),
                 Enum.Parse(enumType, bindTarget.GetDynamicFieldOrProperty(bindTargetFieldName).ToString()), "", o => bindTarget.SetDynamicFieldOrProperty(bindTargetFieldName, o));
-              var panel = BeControls.GetGrid(GridOrientation.HORIZONTAL,
-                (description, BeSizingType.AUTO),
-                (comboBox, BeSizingType.FILL)
+              var panel = BeControls.GetGrid(GridOrientation.Horizontal,
+                (description, BeSizingType.Auto),
+                (comboBox, BeSizingType.Fill)
               );
 
               lines.Add(panel);
@@ -277,7 +277,7 @@ namespace JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations
 
     private static BeControl PresentComboboxItem(string str)
     {
-      return str.GetBeLabel().WithMargin(BeMargins.Create((BeMarginType.TopMargin, 2)));
+      return str.GetBeLabel().WithMargin(BeMargins.Create((BeMarginType.Top, 2)));
     }
 
     private static IEnumerable<BeControl> StartModeLines(Lifetime lifetime, Node node, StartMode startMode,
@@ -301,7 +301,7 @@ namespace JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations
       new[] { controlManually, controlViaApi }.SetSingleSelection(lifetime);
 
       yield return controlManually;
-      yield return startImmediately.WithMargin(BeMargins.Create((BeMarginType.LeftMargin, 1)));
+      yield return startImmediately.WithMargin(BeMargins.Create((BeMarginType.Left, 1)));
       yield return controlViaApi;
     }
 

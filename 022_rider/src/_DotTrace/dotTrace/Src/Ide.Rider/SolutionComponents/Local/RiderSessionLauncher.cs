@@ -127,7 +127,12 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local
       yield return new ContinuousUpdatingViewer(UIResources.Snapshot.Files,
         new CollectionFilesPreventConnection(myListOfFilesToPreventConnecting),
         0.MsToSec());
-      yield return sessionDataHandler;
+      var logKeeper = new LogKeeper();
+      yield return myDotTraceSessionViewers.CustomViewerToHandlersAdapter(session.Lifetime, sessionDataHandler,
+        myDotTraceSessionViewers.ErrorsHandler(session.Lifetime, logKeeper, sessionFolder));
+      var controller = new RiderProfilingController(session.Source, sessionController, logKeeper, myThreading, myDispatcher);
+      myDataRulesController.BindToController(controller);
+      yield return controller;
       var onProfilingLifetimeReadyAction = onProfilingLifetimeReady ?? (lt => lt.OnTermination(() => { }));
       yield return new CustomProfilingKillingViewer(
         UIResources.Attach.NamedPipeServerTitle, 2.Min().ToMs());

@@ -11,7 +11,6 @@ using JetBrains.IDE.UI.Extensions;
 using JetBrains.Rider.Model.UIAutomation;
 using JetBrains.DotTrace.DataStructures.Other;
 using JetBrains.DotTrace.Features.Themed.CallTree;
-using JetBrains.DotTrace.Ide.Rider.UI;
 using JetBrains.DotTrace.Features.Actions.Perfmon.CounterTree;
 using JetBrains.DotTrace.Features.Actions.Perfmon;
 using JetBrains.DotTrace.Features.SnapshotComponents.Local.Common.CallTree;
@@ -20,7 +19,6 @@ using JetBrains.DotTrace.Dal.Interface.Helpers;
 using JetBrains.DotTrace.Features.Actions.CallTree;
 using JetBrains.DotTrace.Features.Interface.Helpers;
 using JetBrains.DotTrace.Features.Themed.GlyphMeasures;
-using JetBrains.DotTrace.Ide.Rider.DataRules;
 using JetBrains.DotTrace.Features.Actions.Locator;
 using JetBrains.DotTrace.Ide.Rider.Helpers.Actions;
 

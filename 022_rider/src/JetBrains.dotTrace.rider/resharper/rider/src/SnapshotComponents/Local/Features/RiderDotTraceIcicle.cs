@@ -16,7 +16,6 @@ using JetBrains.DotTrace.Features.Filtration.InstantiatedFilters;
 using JetBrains.DotTrace.Ide.Rider.FlameGraph;
 using JetBrains.DotTrace.Ide.Rider.Helpers.Actions;
 using JetBrains.DotTrace.Ide.Rider.Settings;
-using IDotTraceRiderSharedActionsManager = JetBrains.DotTrace.Ide.Rider.Actions.IDotTraceRiderSharedActionsManager;
 using JetBrains.DotTrace.Ide.Rider.ShellComponents;
 using JetBrains.IDE.UI.Extensions;
 using JetBrains.Lifetimes;

@@ -292,7 +292,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
     private JetPopupMenuItem CreateEtcItem()
     {
       var descriptor = new MenuItemDescriptor(ourEtcItemKey)
-        {Text = new RichText("Too many items, list truncated", new TextStyle(FontStyle.Bold)), Icon = CommonThemedIcons.Warning.Id, Style = MenuItemStyle.Enabled | MenuItemStyle.CanExpand};
+        {Text = new RichText("Too many items, list truncated", new TextStyle(System.Drawing.FontStyle.Bold)), Icon = CommonThemedIcons.Warning.Id, Style = MenuItemStyle.Enabled | MenuItemStyle.CanExpand};
       var etcItem = new JetPopupMenuItem(ourEtcItemKey, descriptor);
 
       return etcItem;
@@ -334,7 +334,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
 
       if (percents.HasValue)
       {
-        mergedPayload.Append(percents.ToString().PadLeft(8), new TextStyle(FontStyle.Bold, color))
+        mergedPayload.Append(percents.ToString().PadLeft(8), new TextStyle(System.Drawing.FontStyle.Bold, color))
           .Append("%");
       }
 

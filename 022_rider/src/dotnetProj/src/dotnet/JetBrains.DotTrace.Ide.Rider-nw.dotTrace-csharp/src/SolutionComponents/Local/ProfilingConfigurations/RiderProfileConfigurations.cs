@@ -39,7 +39,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.ProfilingConfigu
       var osAndRuntimeProvider = host.OsAndRuntime.ToDataProvider(lifetime);
       var osAndRuntimeSink = osAndRuntimeProvider.ToSink(lifetime);
 
-      FilterAndMapToView(storeManager.AllConfigurations, ProfilingAction.Profile, osAndRuntimeProvider)
+      FilterAndMapToView(storeManager.AllConfigurations, ProfilingAction.Run, osAndRuntimeProvider)
         .BindToRd(lifetime, host.AllProfileConfigurations);
 
       FilterAndMapToView(storeManager.AllConfigurations, ProfilingAction.Attach, osAndRuntimeProvider)
@@ -56,7 +56,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.ProfilingConfigu
 
       host.EditConfigurationsDialog.ViewNotNull(lifetime, (dialogLifetime, dialog) =>
       {
-        var selectedId = dialog.ProfileAction == ProfilingAction.Profile
+        var selectedId = dialog.ProfileAction == ProfilingAction.Run
           ? host.ActiveProfileConfiguration.Maybe
           : host.ActiveAttachConfiguration.Maybe;
 
@@ -126,7 +126,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.ProfilingConfigu
          myIconHost.Transform(Templates.FirstOrDefault(entry.TemplateId).IconId), isAvailable);
     }
 
-    private void BuildDialog(Lifetime lifetime, EditConfigurationsDialog dialog, Maybe<ConfigurationId> preselectedId,
+    private void BuildDialog(Lifetime lifetime, EditConfigurationsDialog dialog, JetBrains.Core.Maybe<ConfigurationId> preselectedId,
       OsAndRuntime osAndRuntime, ConfigurationStoreManager.Transaction storeInTransaction)
     {
       var configurations = new ListEvents<ConfigurationEntry>(lifetime, "DialogConfigurations");
