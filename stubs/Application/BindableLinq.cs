@@ -125,6 +125,7 @@ namespace JetBrains.Application.UI.Utils
 
     public int Start { get; }
     public int Length { get; }
+    public int Count => Length;
   }
 }
 
@@ -135,9 +136,32 @@ namespace JetBrains.Application.UI.PopupLayout
   {
     public PopupWindowContextSource() { }
 
-    /// <summary>A source whose context the function makes for a popup's lifetime.</summary>
-    public PopupWindowContextSource(System.Func<JetBrains.Lifetimes.Lifetime, object> create) { Create = create; }
+    public PopupWindowContextSource(System.Func<JetBrains.Lifetimes.Lifetime, PopupWindowContext> create) { }
+  }
 
-    public System.Func<JetBrains.Lifetimes.Lifetime, object> Create { get; }
+  /// <summary>Where a popup is shown.</summary>
+  public class PopupWindowContext { }
+}
+
+namespace JetBrains.Application.UI.BindableLinq.DataFlow
+{
+  using JetBrains.Application.UI.BindableLinq.Interfaces;
+
+  public static class BindableCollectionSignalEx
+  {
+    /// <summary>Fires the items each time one is added or removed, while the lifetime lasts.</summary>
+    public static JetBrains.Collections.Viewable.ISignal<IEnumerable<T>> ToSignal<T>(this IBindableView<T> view, JetBrains.Lifetimes.Lifetime lifetime)
+    {
+      var signal = new JetBrains.Collections.Viewable.Signal<IEnumerable<T>>();
+      void Fire(T _) => signal.Fire(view.ToList());
+      view.ItemAdded += Fire;
+      view.ItemRemoved += Fire;
+      lifetime.OnTermination(() =>
+      {
+        view.ItemAdded -= Fire;
+        view.ItemRemoved -= Fire;
+      });
+      return signal;
+    }
   }
 }

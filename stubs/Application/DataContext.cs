@@ -22,8 +22,8 @@ namespace JetBrains.Application.DataContext
   /// <summary>Gives the value of a constant in a context.</summary>
   public interface IDataRule
   {
-    object Constant { get; }
-    object GetValue(IDataContext context);
+    /// <summary>Puts the rule's value into the context.</summary>
+    void Apply(DataContext context);
   }
 
   public class DataRule<T> : IDataRule
@@ -41,14 +41,12 @@ namespace JetBrains.Application.DataContext
 
     public string Name { get; }
     public DataConstant<T> DataConstant { get; }
-    object IDataRule.Constant => DataConstant;
-    public object GetValue(IDataContext context) => myGetValue(context);
+    public void Apply(DataContext context) => context.Add(DataConstant, myGetValue(context));
   }
 
   public sealed class DataContext : IDataContext
   {
     private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
-    private readonly Dictionary<object, IDataRule> myRules = new Dictionary<object, IDataRule>();
 
     public DataContext(JetBrains.Application.Components.ComponentContainer container = null) { Container = container; }
 
@@ -61,15 +59,7 @@ namespace JetBrains.Application.DataContext
       return this;
     }
 
-    /// <summary>The rule gives its constant's value when asked.</summary>
-    public DataContext Add(IDataRule rule)
-    {
-      myRules[rule.Constant] = rule;
-      return this;
-    }
-
-    public T GetData<T>(DataConstant<T> constant) =>
-      myData.TryGetValue(constant, out var value) ? (T) value : myRules.TryGetValue(constant, out var rule) ? (T) rule.GetValue(this) : default;
+    public T GetData<T>(DataConstant<T> constant) => myData.TryGetValue(constant, out var value) ? (T) value : default;
   }
 
   public static class DataContextEx

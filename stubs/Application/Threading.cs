@@ -20,27 +20,7 @@ namespace JetBrains.Application.Threading
 
   public interface IShellLocks : IThreading
   {
-    /// <summary>Makes grouping events that run on the main thread, by the kind of context they run in.</summary>
     GroupingEventHosts GroupingEvents { get; }
-  }
-
-  public sealed class GroupingEventHosts
-  {
-    private readonly JetDispatcher myDispatcher;
-
-    internal GroupingEventHosts(JetDispatcher dispatcher) { myDispatcher = dispatcher; }
-
-    public GroupingEventHost this[Rgc context] => new GroupingEventHost(myDispatcher);
-  }
-
-  public sealed class GroupingEventHost
-  {
-    private readonly JetDispatcher myDispatcher;
-
-    internal GroupingEventHost(JetDispatcher dispatcher) { myDispatcher = dispatcher; }
-
-    public GroupingEvent CreateEvent(Lifetime lifetime, string name, TimeSpan interval, Action action = null) =>
-      new GroupingEvent(lifetime, name, interval, myDispatcher, action);
   }
 
   [ShellComponent]
@@ -50,14 +30,12 @@ namespace JetBrains.Application.Threading
     {
       Dispatcher = new JetDispatcher(lifetime, "Main");
       Tasks = new TaskHost(lifetime, ReentrancyGuard.Current, Dispatcher);
-      GroupingEvents = new GroupingEventHosts(Dispatcher);
     }
-
-    public GroupingEventHosts GroupingEvents { get; }
 
     public TaskHost Tasks { get; }
     public JetDispatcher Dispatcher { get; }
     public ReentrancyGuard ReentrancyGuard => ReentrancyGuard.Current;
+    public GroupingEventHosts GroupingEvents => new GroupingEventHosts(this);
   }
 
   public static class ThreadingEx
@@ -87,11 +65,43 @@ namespace JetBrains.Application.Threading
     public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
       threading.ExecuteOrQueue(lifetime, name, action);
 
+    /// <summary>Queues the action to the main thread once the time has passed, unless the lifetime has ended by then.</summary>
+    public static void QueueAt(this IThreading threading, Lifetime lifetime, string name, TimeSpan delay, Action action) =>
+      Task.Delay(delay, lifetime).ContinueWith(_ => threading.Dispatcher.BeginInvoke(lifetime, name, action), TaskContinuationOptions.OnlyOnRanToCompletion);
+
   }
 }
 
 namespace JetBrains.Application.Threading
 {
+  /// <summary>Where grouping events are made, for the reentrancy guard context their action runs in.</summary>
+  public sealed class GroupingEventHosts
+  {
+    private readonly IThreading myThreading;
+    public GroupingEventHosts(IThreading threading) { myThreading = threading; }
+
+    public GroupingEvent CreateEvent(Lifetime lifetime, string name, TimeSpan interval, JetBrains.Threading.Rgc rgc, Action action) =>
+      myThreading.CreateGroupingEvent(lifetime, name, interval, action);
+
+    /// <summary>The grouping events of the context.</summary>
+    public GroupingEventHost this[JetBrains.Threading.Rgc rgc] => new GroupingEventHost(this, rgc);
+  }
+
+  public sealed class GroupingEventHost
+  {
+    private readonly GroupingEventHosts myHosts;
+    private readonly JetBrains.Threading.Rgc myRgc;
+
+    internal GroupingEventHost(GroupingEventHosts hosts, JetBrains.Threading.Rgc rgc)
+    {
+      myHosts = hosts;
+      myRgc = rgc;
+    }
+
+    public GroupingEvent CreateEvent(Lifetime lifetime, string name, TimeSpan interval, Action action = null) =>
+      myHosts.CreateEvent(lifetime, name, interval, myRgc, action);
+  }
+
   /// <summary>Firings of <see cref="Incoming"/> within the interval of the first make one firing of <see cref="Outgoing"/>, on the main thread.</summary>
   public sealed class GroupingEvent
   {
@@ -195,6 +205,9 @@ namespace JetBrains.Application.Threading.Tasks
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Func<Task> action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler).Unwrap();
 
+    public Task<T> StartNew<T>(Lifetime lifetime, Scheduling scheduling, Func<T> function) =>
+      Task.Factory.StartNew(function, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
+
     public Task StartNew(Lifetime lifetime, Scheduling scheduling, Action action) =>
       Task.Factory.StartNew(action, lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
   }
@@ -202,8 +215,11 @@ namespace JetBrains.Application.Threading.Tasks
 
 namespace JetBrains.Threading
 {
-  /// <summary>The kind of context grouped work runs in.</summary>
-  public enum Rgc { Invariant, Guarded }
+  /// <summary>The reentrancy guard context an action runs in; invariant: the main thread, guarded or not.</summary>
+  public sealed class Rgc
+  {
+    public static readonly Rgc Invariant = new Rgc();
+  }
 
   public sealed class ReentrancyGuard
   {
@@ -306,6 +322,98 @@ namespace JetBrains.Threading
       protected override void QueueTask(Task task) => myDispatcher.Queue(() => TryExecuteTask(task));
       protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued) => myDispatcher.CheckAccess() && TryExecuteTask(task);
       protected override System.Collections.Generic.IEnumerable<Task> GetScheduledTasks() => null;
+    }
+  }
+}
+
+namespace JetBrains.Application.Threading
+{
+  /// <summary>Tells the work of an interruptable activity to stop: it throws when the activity is interrupted.</summary>
+  public static class InterruptableActivityCookie
+  {
+    [ThreadStatic] internal static Func<bool> Interrupted;
+
+    public static void CheckAndThrow()
+    {
+      if (Interrupted?.Invoke() == true) throw new OperationCanceledException();
+    }
+  }
+
+  /// <summary>Work that reads the model in three steps: <see cref="FuncStart"/> at once on the calling thread, <see cref="FuncRun"/>
+  /// on a thread of the pool, then <see cref="FuncCompleted"/> on the main thread; when the condition interrupts the work
+  /// (or it throws <see cref="OperationCanceledException"/>), <see cref="FuncCancelled"/> runs on the main thread instead.</summary>
+  public class InterruptableReadActivityThe
+  {
+    private readonly Lifetime myLifetime;
+    private readonly IShellLocks myLocks;
+    private readonly Func<bool> myInterrupted;
+
+    public InterruptableReadActivityThe(Lifetime lifetime, IShellLocks locks, Func<bool> interrupted)
+    {
+      myLifetime = lifetime;
+      myLocks = locks;
+      myInterrupted = interrupted;
+    }
+
+    public Action FuncStart { get; set; }
+    public Action FuncRun { get; set; }
+    public Action FuncCompleted { get; set; }
+    public Action FuncCancelled { get; set; }
+
+    public void DoStart()
+    {
+      FuncStart?.Invoke();
+      Task.Run(() =>
+      {
+        InterruptableActivityCookie.Interrupted = myInterrupted;
+        try
+        {
+          FuncRun?.Invoke();
+          InterruptableActivityCookie.CheckAndThrow();
+        }
+        catch (OperationCanceledException)
+        {
+          myLocks.Dispatcher.BeginInvoke(myLifetime, "InterruptableReadActivity.Cancelled", () => FuncCancelled?.Invoke());
+          return;
+        }
+        finally
+        {
+          InterruptableActivityCookie.Interrupted = null;
+        }
+        myLocks.Dispatcher.BeginInvoke(myLifetime, "InterruptableReadActivity.Completed", () => FuncCompleted?.Invoke());
+      });
+    }
+  }
+}
+
+namespace JetBrains.Application.Threading
+{
+  public enum GroupingEventProlongation { None, Incoming }
+
+  /// <summary>Firings of the incoming event make one firing of <see cref="Outgoing"/> on a thread of the pool, once
+  /// <see cref="WaitTime"/> has passed since the last of them.</summary>
+  public sealed class FreeThreadedGroupingEvent
+  {
+    private readonly Lifetime myLifetime;
+    private int myGeneration;
+
+    public FreeThreadedGroupingEvent(Lifetime lifetime, Tasks.TaskHost tasks, GroupingEventProlongation prolongation, TimeSpan waitTime, bool isPersistent)
+    {
+      myLifetime = lifetime;
+      WaitTime = waitTime;
+      Outgoing = new JetBrains.DataFlow.SimpleSignal(lifetime, "FreeThreadedGroupingEvent.Outgoing");
+    }
+
+    public TimeSpan WaitTime { get; set; }
+    public JetBrains.DataFlow.ISimpleSignal Outgoing { get; }
+
+    public void FireIncoming()
+    {
+      var generation = Interlocked.Increment(ref myGeneration);
+      Task.Delay(WaitTime).ContinueWith(_ =>
+      {
+        if (generation == Volatile.Read(ref myGeneration) && myLifetime.IsAlive) Outgoing.Fire(JetBrains.Core.Unit.Instance);
+      });
     }
   }
 }

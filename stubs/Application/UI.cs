@@ -39,24 +39,34 @@ namespace JetBrains.Application.UI.Controls.FileSystem
     /// <returns>the file chosen, or null when cancelled</returns>
     FileSystemPath SaveFile(string title, string proposedFileName);
 
+    /// <returns>the file chosen, or null when cancelled</returns>
+    FileSystemPath BrowseForSaveFile(string title, ChooseFileType fileTypes = null, FileSystemPath initialDirectory = null, string fileName = null);
+
     /// <returns>the files chosen, none when cancelled</returns>
     IReadOnlyList<FileSystemPath> OpenFiles(string title, ChooseFileType fileTypes);
   }
 
-  /// <summary>The kinds of files a dialog offers, by their extensions.</summary>
+  /// <summary>The kinds of file a dialog offers: extensions and description.</summary>
   public sealed class ChooseFileType
   {
-    private ChooseFileType(string[] extensions, string name)
+    private ChooseFileType(string[] extensions, string description)
     {
       Extensions = extensions;
-      Name = name;
+      Description = description;
     }
 
     public string[] Extensions { get; }
-    public string Name { get; }
+    public string Extension => Extensions[0];
+    public string Description { get; }
 
-    public static ChooseFileType Add(string[] extensions, string name) => new ChooseFileType(extensions, name);
-    public static ChooseFileType Add(string extension, string name) => new ChooseFileType(new[] { extension }, name);
+    public static ChooseFileType Add(string extension, string description) => new ChooseFileType(new[] { extension }, description);
+    public static ChooseFileType Add(string[] extensions, string description) => new ChooseFileType(extensions, description);
+  }
+
+  public static class CommonFileDialogsEx
+  {
+    public static FileSystemPath BrowseForSaveFile(this ICommonFileDialogs dialogs, string title, ChooseFileType fileTypes, FileSystemPath directory, string name) =>
+      dialogs.BrowseForSaveFile(title, fileTypes, initialDirectory: directory, fileName: name);
   }
 
   /// <summary>The dialogs as a user who takes what they propose: a file is saved in the host's Documents folder.</summary>
@@ -70,6 +80,17 @@ namespace JetBrains.Application.UI.Controls.FileSystem
     public FileSystemPath SaveFile(string title, string proposedFileName)
     {
       var path = myHostInfo.HostFolder / "Documents" / proposedFileName;
+      Console.WriteLine(title + ": save as " + path);
+      return path;
+    }
+
+    /// <summary>The file proposed: the name (else "untitled"; with the type's extension if it has none) in the folder (else the
+    /// Documents one).</summary>
+    public FileSystemPath BrowseForSaveFile(string title, ChooseFileType fileTypes = null, FileSystemPath initialDirectory = null, string fileName = null)
+    {
+      var folder = initialDirectory == null || initialDirectory.IsEmpty ? myHostInfo.HostFolder / "Documents" : initialDirectory;
+      var name = string.IsNullOrEmpty(fileName) ? "untitled" : fileName;
+      var path = folder / (System.IO.Path.HasExtension(name) ? name : name + fileTypes?.Extension);
       Console.WriteLine(title + ": save as " + path);
       return path;
     }

@@ -14,11 +14,14 @@ namespace JetBrains.DataFlow
   /// <summary>A signal without a value.</summary>
   public interface ISimpleSignal : Collections.Viewable.ISignal<JetBrains.Core.Unit>
   {
+    void Fire();
   }
 
   public class SimpleSignal : Collections.Viewable.Signal<JetBrains.Core.Unit>, ISimpleSignal
   {
     public SimpleSignal(Lifetime lifetime, string id) { }
+
+    public void Fire() => Fire(JetBrains.Core.Unit.Instance);
   }
 
   public sealed class AddRemoveEventArgs<T>
@@ -180,6 +183,13 @@ namespace JetBrains.DataFlow
   {
     public CollectionEvents(Lifetime lifetime, string id) { }
 
+    /// <param name="suppressItemErrors">whether an exception of a handler is logged rather than thrown</param>
+    public CollectionEvents(Lifetime lifetime, string id, IEnumerable<T> items, bool suppressItemErrors)
+    {
+      Items.AddRange(items);
+      SuppressItemErrors = suppressItemErrors;
+    }
+
     /// <summary>Adds the item, and removes it when the lifetime ends.</summary>
     public void Add(Lifetime lifetime, T item)
     {
@@ -200,6 +210,12 @@ namespace JetBrains.DataFlow
     public bool ContainsKey(TKey key) => Items.ContainsKey(key);
     public bool TryGetValue(TKey key, out TValue value) => Items.TryGetValue(key, out value);
     public void Add(TKey key, TValue value) => Add(new KeyValuePair<TKey, TValue>(key, value));
+
+    /// <summary>Adding a pair that is there already changes nothing and tells nothing.</summary>
+    void ICollection<KeyValuePair<TKey, TValue>>.Add(KeyValuePair<TKey, TValue> item)
+    {
+      if (!Items.TryGetValue(item.Key, out var value) || !EqualityComparer<TValue>.Default.Equals(value, item.Value)) Add(item);
+    }
     public bool Remove(TKey key) => Items.TryGetValue(key, out var value) && Remove(new KeyValuePair<TKey, TValue>(key, value));
 
     /// <summary>Setting a key's value removes the pair it was in.</summary>
@@ -216,6 +232,8 @@ namespace JetBrains.DataFlow
 
   public static class CollectionEventsEx
   {
+    public static void View<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) => collection.ForEachItem(lifetime, handler);
+
     /// <summary>Calls the handler for each item there and each added later, with a lifetime that ends when the item is removed.</summary>
     public static void ForEachItem<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler)
     {
@@ -259,10 +277,6 @@ namespace JetBrains.DataFlow
         itemLifetime.OnTermination(() => target.Remove(converted));
       });
     }
-
-    /// <summary>As ForEachItem: each item, there or added later, with a lifetime that ends when it is removed.</summary>
-    public static void View<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) =>
-      collection.ForEachItem(lifetime, handler);
 
     /// <summary>Keeps the target holding the source's items while the lifetime lasts (it is cleared when it ends).</summary>
     public static void BridgeInto<T>(this IReadonlyCollectionEvents<T> source, Lifetime lifetime, ICollectionEvents<T> target) =>

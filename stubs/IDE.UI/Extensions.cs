@@ -426,10 +426,10 @@ namespace JetBrains.IDE.UI
 
   public interface IIconHost { }
 
-  /// <summary>Gives the frontend's model of an icon.</summary>
   public abstract class IconHostBase : IIconHost
   {
-    public JetBrains.Rider.Model.IconModel Transform(JetBrains.UI.Icons.IconId icon) => icon == null ? null : new JetBrains.Rider.Model.IconModel(icon.Name);
+    /// <summary>The icon as the frontend draws it.</summary>
+    public JetBrains.Rider.Model.IconModel Transform(JetBrains.UI.Icons.IconId iconId) => iconId == null ? null : new JetBrains.Rider.Model.IconModel(iconId.Name);
   }
 }
 

@@ -13,6 +13,23 @@ using JetBrains.Rd.Util;
 using JetBrains.Rider.Model;
 using JetBrains.Rider.Model.UIAutomation;
 
+namespace JetBrains.Rider.Model
+{
+  /// <summary>The data constant of an action the frontend invokes on a Be control: the control's id and the ids of the
+  /// items selected in it.</summary>
+  public sealed class BeControlDataConstant : RdDataConstant
+  {
+    public BeControlDataConstant(string controlId, List<string> ids)
+    {
+      ControlId = controlId;
+      Ids = ids;
+    }
+
+    public string ControlId { get; }
+    public List<string> Ids { get; }
+  }
+}
+
 namespace JetBrains.Rider.Model.UIAutomation
 {
   public enum BeTreeSelection { Single, Multiple }
@@ -298,12 +315,13 @@ namespace JetBrains.IDE.UI.Extensions
         lock (myProviders) myProviders.Remove(controlId);
       });
 
-    public IEnumerable<IDataRule> GetDataRules(JetBrains.Platform.RdFramework.Actions.Backend.RdDataConstant constant)
+    public IEnumerable<IDataRule> GetDataRules(RdDataConstant constant)
     {
       Func<List<string>, IEnumerable<IDataRule>> provider;
+      var control = constant as BeControlDataConstant;
       lock (myProviders)
-        if (constant.ControlId == null || !myProviders.TryGetValue(constant.ControlId, out provider)) return Enumerable.Empty<IDataRule>();
-      return provider(constant.Ids);
+        if (control == null || !myProviders.TryGetValue(control.ControlId, out provider)) return Enumerable.Empty<IDataRule>();
+      return provider(control.Ids);
     }
   }
 }

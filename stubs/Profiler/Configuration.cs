@@ -238,10 +238,6 @@ namespace JetBrains.Profiler.Windows.Options
   /// <summary>Who starts and stops measuring: the user, or the profiled program through the profiling API.</summary>
   public enum ControlKind { User, ProfilingApi }
 
-  /// <summary>What the core logs, by area.</summary>
-  [Flags]
-  public enum CoreLogMask : long { None = 0 }
-
   /// <summary>An environment variable the profiled program is started with.</summary>
   public class KeyValueItem
   {

@@ -76,3 +76,7 @@ namespace JetBrains.RdBackend.Common.Features.BuildSettings { }
 namespace JetBrains.RdBackend.Common.Features.Diff { }
 namespace JetBrains.RdBackend.Common.Features.Stages { }
 namespace JetBrains.ReSharper.Host.Features.Goto { }
+// and that the coverage IDE core (023) imports
+namespace JetBrains.IDE.UI.Extensions.Icons { }
+namespace JetBrains.ReSharper.Feature.Services.Project { }
+namespace JetBrains.ReSharper.UnitTestFramework.RemoteChannel { }

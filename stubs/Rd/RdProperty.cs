@@ -1,8 +1,8 @@
 // Stand-in for Rd properties (JetBrains.Rd.Impl.RdProperty): a value set on one side, or that comes over the wire,
 // becomes the property's value and reaches its handlers; a handler advised later gets the value first. A value set on
 // this side goes over the wire, when the property is bound (one set before is sent at binding). Within a model's entity
-// the property travels with its id and value. A value that is an entity of the model is bound under the property on
-// both sides (given its ids by the side that sets it) until the next value.
+// the property travels with its id and value; a value that is an entity of the model is bound on both sides while it
+// is the value.
 using System;
 using System.Collections.Generic;
 using JetBrains.Collections.Viewable;
@@ -20,8 +20,6 @@ namespace JetBrains.Rd.Impl
     private T myValue;
     private bool myHasValue;
     private bool mySetHere;
-    private Lifetime myBindLifetime;
-    private LifetimeDefinition myValueLifetime;
 
     public RdProperty(CtxReadDelegate<T> readValue, CtxWriteDelegate<T> writeValue)
     {
@@ -42,18 +40,24 @@ namespace JetBrains.Rd.Impl
       {
         if (myHasValue && EqualityComparer<T>.Default.Equals(myValue, value)) return;
         mySetHere = true;
-        BindValue(value, true);
+        Identify(value);
         Send(value);
         Put(value);
       }
     }
 
+    /// <summary>An entity set as the value gets ids under the property's, on the side that sets it.</summary>
+    private void Identify(T value)
+    {
+      if (value is IRdBindable bindable && Proto != null) bindable.Identify(Proto.Identities, Proto.Identities.Next(RdId));
+    }
+
+    /// <summary>Values that are entities are bound on both sides while they are the value; other values never are.</summary>
+    public bool OptimizeNested { get; set; }
+
     public ISource<T> Change => myChange;
 
     public JetBrains.Core.Maybe<T> Maybe => myHasValue ? new JetBrains.Core.Maybe<T>(myValue) : JetBrains.Core.Maybe<T>.None;
-
-    /// <summary>Nested values are not bound as entities: the stand-in's values never are, so this changes nothing.</summary>
-    public bool OptimizeNested { get; set; }
 
     public void Advise(Lifetime lifetime, Action<T> handler)
     {
@@ -66,17 +70,19 @@ namespace JetBrains.Rd.Impl
       myBindLifetime = lifetime;
       base.Init(lifetime);
       if (!mySetHere) return;
-      BindValue(myValue, true);
+      Identify(myValue);
       Send(myValue);
+      BindValue(myValue);
     }
 
-    private void BindValue(T value, bool identify)
+    private Lifetime myBindLifetime;
+    private LifetimeDefinition myValueLifetime;
+
+    private void BindValue(T value)
     {
       myValueLifetime?.Terminate();
       myValueLifetime = null;
-      var proto = Proto;
-      if (!(value is IRdBindable bindable) || proto == null) return;
-      if (identify) bindable.Identify(proto.Identities, proto.Identities.Next(RdId));
+      if (!(value is IRdBindable bindable) || Proto == null) return;
       myValueLifetime = Lifetime.Define(myBindLifetime);
       bindable.Bind(myValueLifetime.Lifetime, this, "$");
     }
@@ -92,15 +98,14 @@ namespace JetBrains.Rd.Impl
     public override void OnWireReceived(UnsafeReader reader)
     {
       mySetHere = false;
-      var value = myReadValue(SerializationContext, reader);
-      BindValue(value, false);
-      Put(value);
+      Put(myReadValue(SerializationContext, reader));
     }
 
     private void Put(T value)
     {
       myValue = value;
       myHasValue = true;
+      BindValue(value);
       myChange.Fire(value);
     }
 

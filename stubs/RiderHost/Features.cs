@@ -1,7 +1,6 @@
 // Stand-in for Rider host features the plug-ins' backends use: action groups sent to the frontend (with their actions'
-// texts and shortcuts), background tasks and notifications shown by the frontend (printed as what reaches it), the
-// solution's toolset (the dotnet and mono the machine has), the shell's Rd dispatcher (the main thread), and the run
-// configurations' project properties.
+// texts and shortcuts, printed as what reaches it), the solution's toolset (the dotnet and mono the machine has), the
+// shell's Rd dispatcher (the main thread), and the run configurations' project properties.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -71,60 +70,6 @@ namespace JetBrains.Rider.Model
   }
 }
 
-namespace JetBrains.Rider.Model.Notifications
-{
-  public enum RdNotificationEntryType { INFO, WARN, ERROR }
-
-  public sealed class NotificationHyperlink
-  {
-    public NotificationHyperlink(string text, Action action)
-    {
-      Text = text;
-      Action = action;
-    }
-
-    public string Text { get; }
-    public Action Action { get; }
-  }
-
-  public sealed class NotificationModel
-  {
-    public NotificationModel(string title, string body, bool isImportant, RdNotificationEntryType type, List<NotificationHyperlink> hyperlinks)
-    {
-      Title = title;
-      Body = body;
-      IsImportant = isImportant;
-      Type = type;
-      Hyperlinks = hyperlinks;
-    }
-
-    public string Title { get; }
-    public string Body { get; }
-    public bool IsImportant { get; }
-    public RdNotificationEntryType Type { get; }
-    public List<NotificationHyperlink> Hyperlinks { get; }
-
-    public override string ToString() => $"{Type} {Title}: {Body}";
-  }
-
-  /// <summary>The frontend's balloon notifications.</summary>
-  [ShellComponent]
-  public class NotificationsModel
-  {
-    private readonly SolutionModel mySolutionModel;
-
-    public NotificationsModel(SolutionModel solutionModel) { mySolutionModel = solutionModel; }
-
-    public JetBrains.Collections.Viewable.ISignal<NotificationModel> Notified { get; } = new JetBrains.Collections.Viewable.Signal<NotificationModel>();
-
-    public void Notification(NotificationModel notification)
-    {
-      mySolutionModel.FrontendReceived.Fire("NotificationsModel.notification fired " + notification);
-      Notified.Fire(notification);
-    }
-  }
-}
-
 namespace JetBrains.IDE.UI
 {
   /// <summary>Describes the actions of a group for the frontend; a subclass changes what some of them show.</summary>
@@ -177,71 +122,6 @@ namespace JetBrains.ReSharper.Host.Features.Actions
       lock (Groups) Groups[groupId] = actions;
       mySolutionModel.FrontendReceived.Fire($"ActionGroups[{groupId}] = [{string.Join(", ", actions)}]");
     }
-  }
-}
-
-namespace JetBrains.ReSharper.Host.Features.BackgroundTasks
-{
-  /// <summary>A background task the frontend shows in its status bar while the task's lifetime lasts.</summary>
-  public sealed class RiderBackgroundTaskBuilder
-  {
-    public string Title { get; private set; }
-    public string Header { get; private set; }
-    public bool IsCancelable { get; private set; } = true;
-    public bool IsIndeterminate { get; private set; }
-
-    public static RiderBackgroundTaskBuilder Create() => new RiderBackgroundTaskBuilder();
-
-    /// <summary>A task showing what the progress shows.</summary>
-    public static RiderBackgroundTaskBuilder FromProgressIndicator(JetBrains.Application.Progress.IProgressIndicatorModel progress) =>
-      Create().WithTitle(progress.TaskName).WithHeader(progress.CurrentItemText);
-
-    public RiderBackgroundTaskBuilder WithTitle(string title)
-    {
-      Title = title;
-      return this;
-    }
-
-    public RiderBackgroundTaskBuilder WithHeader(string header)
-    {
-      Header = header;
-      return this;
-    }
-
-    public RiderBackgroundTaskBuilder AsNonCancelable()
-    {
-      IsCancelable = false;
-      return this;
-    }
-
-    public RiderBackgroundTaskBuilder AsIndeterminate()
-    {
-      IsIndeterminate = true;
-      return this;
-    }
-
-    public override string ToString() => Title + (Header == null ? "" : " / " + Header);
-  }
-
-  [ShellComponent]
-  public class RiderBackgroundTaskHost
-  {
-    private readonly SolutionModel mySolutionModel;
-
-    public RiderBackgroundTaskHost(SolutionModel solutionModel) { mySolutionModel = solutionModel; }
-
-    public List<RiderBackgroundTaskBuilder> Tasks { get; } = new List<RiderBackgroundTaskBuilder>();
-
-    public void AddNewTask(Lifetime lifetime, RiderBackgroundTaskBuilder task) =>
-      lifetime.Bracket(() =>
-      {
-        lock (Tasks) Tasks.Add(task);
-        mySolutionModel.FrontendReceived.Fire("BackgroundTasks added " + task);
-      }, () =>
-      {
-        lock (Tasks) Tasks.Remove(task);
-        mySolutionModel.FrontendReceived.Fire("BackgroundTasks removed " + task);
-      });
   }
 }
 
@@ -317,7 +197,7 @@ namespace JetBrains.ReSharper.Host.Features.Toolset
 namespace JetBrains.ReSharper.Host.Features.Services
 {
   /// <summary>Where the frontend shows a popup: under the component it anchors to.</summary>
-  public sealed class RiderFrontendComponentPopupWindowContext
+  public sealed class RiderFrontendComponentPopupWindowContext : JetBrains.Application.UI.PopupLayout.PopupWindowContext
   {
     public RiderFrontendComponentPopupWindowContext(string componentAnchorId) { ComponentAnchorId = componentAnchorId; }
 

@@ -21,6 +21,9 @@ namespace JetBrains.Util
   {
     public static T[] Add<T>(T[] array, T item) => array.Concat(new[] { item }).ToArray();
     public static T[] RemoveAt<T>(T[] array, int index) => array.Take(index).Concat(array.Skip(index + 1)).ToArray();
+    /// <summary>Whether both are null, or hold equal items in the same order.</summary>
+    public static bool Equals<T>(T[] a, T[] b) => a == null ? b == null : b != null && a.SequenceEqual(b);
+    public static int GetHashCode<T>(T[] array) => array == null ? 0 : array.Aggregate(17, (hash, item) => hash * 31 + (item?.GetHashCode() ?? 0));
   }
 
   public static class CollectionUtil
@@ -30,6 +33,7 @@ namespace JetBrains.Util
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
     public static IList<T> AsIList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
     public static T[] ToArray<T>(IEnumerable<T> items) => items.ToArray();
+    public static T[] ToArray<T>(this IList<T> items) => Enumerable.ToArray(items);
 
     public static ulong Sum<T>(this IEnumerable<T> items, Func<T, ulong> selector) => items.Aggregate(0UL, (sum, item) => sum + selector(item));
 
@@ -150,6 +154,17 @@ namespace JetBrains.Util
       return value;
     }
 
+    public static ICollection<T> AsCollection<T>(this IEnumerable<T> items) => items as ICollection<T> ?? items.ToList();
+
+    /// <summary>The items in lists of the limit's length (the last one shorter).</summary>
+    public static List<List<T>> SplitByLimit<T>(this IEnumerable<T> items, int limit) =>
+      items.Select((item, index) => (item, index)).GroupBy(pair => pair.index / limit, pair => pair.item).Select(group => group.ToList()).ToList();
+
+    /// <summary>Whether the two hold the same items, in whatever order.</summary>
+    public static bool IsEquivalentTo<T>(this IEnumerable<T> items, IEnumerable<T> others) => new HashSet<T>(items).SetEquals(others);
+
+    public static IOrderedEnumerable<T> OrderBy<T>(this IEnumerable<T> items) => items.OrderBy(item => item);
+
     public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
       dictionary.TryGetValue(key, out var value) ? value : default;
 
@@ -216,7 +231,14 @@ namespace JetBrains.Util
 
     public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
     public void Clear() => myMap.Clear();
+    public ICollection<TKey> Keys => myMap.Keys;
+    public int Count => myMap.Count;
     public ICollection<TValue> Values => myMap.Values.SelectMany(values => values).ToList();
+
+    public void AddRange(TKey key, IEnumerable<TValue> values)
+    {
+      foreach (var value in values) Add(key, value);
+    }
     public void RemoveKey(TKey key) => myMap.Remove(key);
 
     public void Remove(TKey key, TValue value)
@@ -271,6 +293,41 @@ namespace JetBrains.Util
     public int NearestIndexNotAboveTargetOrFirst => Math.Max(myNotAbove, 0);
     /// <summary>The first index whose key is not below the target, or the count.</summary>
     public int NearestIndexNotBelowTargetOrCount => myNotBelow;
+  }
+
+  /// <summary>Where a target is, or would be, in a list: the items around it.</summary>
+  public readonly struct BinarySearchResult<T>
+  {
+    public BinarySearchResult(int notAbove, int notBelow)
+    {
+      NearestIndexNotAboveTargetOrMinus1 = notAbove;
+      NearestIndexNotBelowTargetOrCount = notBelow;
+    }
+
+    public int NearestIndexNotAboveTargetOrMinus1 { get; }
+    public int NearestIndexNotBelowTargetOrCount { get; }
+  }
+
+  public static class BinarySearchListEx
+  {
+    /// <summary>Searches a list sorted for the comparer, which tells how an item compares with the target (below 0: the
+    /// item comes before it).</summary>
+    public static BinarySearchResult<T> BinarySearchEx<T>(this IList<T> list, Func<T, int> compareWithTarget)
+    {
+      int FirstIndex(Func<int, bool> isAtOrAfter)
+      {
+        int low = 0, high = list.Count;
+        while (low < high)
+        {
+          var middle = (low + high) / 2;
+          if (isAtOrAfter(compareWithTarget(list[middle]))) high = middle;
+          else low = middle + 1;
+        }
+        return low;
+      }
+
+      return new BinarySearchResult<T>(FirstIndex(comparison => comparison > 0) - 1, FirstIndex(comparison => comparison >= 0));
+    }
   }
 
   public static class BinarySearchUtil
@@ -354,6 +411,7 @@ namespace JetBrains.Util
     private IList<TValue> Find(TKey key) => myItems.FirstOrDefault(item => EqualityComparer<TKey>.Default.Equals(item.Key, key)).Value;
 
     public void Add(TKey key, TValue value) => AddValueRange(key, new[] { value });
+    public void AddValue(TKey key, TValue value) => Add(key, value);
 
     public void AddValueRange(TKey key, IEnumerable<TValue> values)
     {
@@ -376,5 +434,13 @@ namespace JetBrains.Util
   public static class Pair
   {
     public static Pair<TFirst, TSecond> Of<TFirst, TSecond>(TFirst first, TSecond second) => new Pair<TFirst, TSecond>(first, second);
+  }
+}
+
+namespace JetBrains
+{
+  public static class EnumEx
+  {
+    public static T[] GetValues<T>() where T : struct, Enum => (T[]) Enum.GetValues(typeof(T));
   }
 }

@@ -74,8 +74,6 @@ namespace Tests.DotTrace
     {
       var (host, solution, profilee) = Open();
       using var _ = host;
-      host.Host.Shell.GetComponent<SolutionModel>().FrontendReceived.Advise(Lifetime.Eternal, m => Console.WriteLine("FE: " + m));
-      JetBrains.Util.Logging.Logger.Level = JetBrains.Diagnostics.LoggingLevel.VERBOSE;
       var frontend = Frontend(solution);
       frontend.OsAndRuntime.Value = new OsAndRuntime(Os.Linux, Runtime.DotNetCore);
 
@@ -86,18 +84,16 @@ namespace Tests.DotTrace
       Assert.Equal("App", item.Application);
 
       var container = ((JetBrains.ProjectModel.Solution) solution).Container;
-      Assert.True(host.Host.ExecuteAction("RiderOpenSnapshotFromList", RdDataContexts.Create(container, "SnapshotsList", item.Id)));
+      var context = host.Get<RdDataContextFactory>().CreateDataContext(container, new BeControlDataConstant("SnapshotsList", new List<string> { item.Id }));
+      Assert.True(host.Host.ExecuteAction("RiderOpenSnapshotFromList", context));
       var opened = AwaitItems(frontend.OpenedSnapshots, list => list.Count > 0, "the snapshot's tab").Single();
-      var view = Await(opened.View, control => control != null, "the snapshot's view").PrintToString();
-      Console.WriteLine(view);
-      Assert.Contains("Program.*Work*", view);
+      Assert.Contains("Program.*Work*", Await(opened.View, control => control != null, "the snapshot's view").PrintToString());
+
       var snapshot = (BeSnapshot) Backend(solution).OpenedSnapshots.Single().View.Value;
-      var toggle = snapshot.CallTree.Descendants<BeToggleButton>().Single(button => button.Tooltip.Value == "Flame graph");
-      Console.WriteLine(Print(snapshot));
-      toggle.IsChecked.Value = true;
+      snapshot.CallTree.Descendants<BeToggleButton>().Single(button => button.Tooltip.Value == "Flame graph").IsChecked.Value = true;
       var graph = snapshot.FlameGraph.Descendants<BeFlameGraph>().Single();
-      var tree = Await(graph.Tree, t => t != null, "the flame graph");
-      Console.WriteLine(Print(snapshot));
+      Await(graph.Tree, tree => tree != null, "the flame graph");
+      Assert.Contains("Program.Work", Print(graph));
     }
   }
 }

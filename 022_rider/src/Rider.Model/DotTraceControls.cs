@@ -1,6 +1,7 @@
 // The dotTrace plug-in's own controls in its Rider model, which the frontend draws: a snapshot's view (call tree, top
 // methods, filters, flame graph), the flame graph, the processing of a snapshot, and the filters' buttons.
 using System.Collections.Generic;
+using System.Linq;
 using JetBrains.Collections.Viewable;
 using JetBrains.Rd.Base;
 using JetBrains.Rd.Util;
@@ -52,13 +53,9 @@ namespace JetBrains.Rider.Model
       var tree = Tree.Value;
       PrintLine(printer, "Flame graph" + (tree == null ? " (empty)" : ""));
       if (tree == null || tree.Nodes.Count == 0) return;
-      var children = new List<int>[tree.Nodes.Count];
-      for (var i = 0; i < tree.Nodes.Count; i++)
-      {
-        children[i] = new List<int>();
-        var parent = tree.Nodes[i].ParentOffset;
-        if (parent >= 0 && parent < tree.Nodes.Count) children[parent].Add(i);
-      }
+      var children = tree.Nodes.Select(_ => new List<int>()).ToArray();
+      foreach (var node in tree.Nodes)
+        if (node.ParentOffset >= 0 && node.ParentOffset < tree.Nodes.Count) children[node.ParentOffset].Add(node.Index);
       using (printer.IndentCookie()) Print(printer, tree, children, tree.Nodes.Count - 1);
     }
 

@@ -3,6 +3,7 @@ using System.Linq;
 using JetBrains.Application.DataContext;
 using JetBrains.Lifetimes;
 using JetBrains.Platform.RdFramework.Actions.Backend;
+using JetBrains.Rider.Model;
 
 namespace JetBrains.DotTrace.Ide.Rider.ShellComponents
 {
@@ -27,10 +28,11 @@ namespace JetBrains.DotTrace.Ide.Rider.ShellComponents
     public IEnumerable<IDataRule> GetDataRules(RdDataConstant constant)
     {
       GetDataRules provider;
+      var control = constant as BeControlDataConstant;
       lock (myProviders)
-        if (constant.ControlId == null || !myProviders.TryGetValue(constant.ControlId, out provider))
+        if (control == null || !myProviders.TryGetValue(control.ControlId, out provider))
           return Enumerable.Empty<IDataRule>();
-      return provider(constant.Ids);
+      return provider(control.Ids);
     }
   }
 

@@ -22,6 +22,7 @@ using JetBrains.Profiler.Windows.Argument.Presenter;
 using JetBrains.Profiler.Windows.Info;
 using JetBrains.Profiler.Windows.Info.Presenter;
 using JetBrains.Profiler.Windows.Options;
+using ControlKind = JetBrains.Profiler.Windows.Options.ControlKind;
 using JetBrains.Reflection;
 using JetBrains.Rider.Model;
 using JetBrains.Rider.Model.UIAutomation;
