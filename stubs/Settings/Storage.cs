@@ -319,7 +319,8 @@ namespace JetBrains.Application.Settings
 
     public ISignal<SettingsStoreChangeArgs> Changed => myStorage.Changed;
 
-    public IIndexedKey<TKeyClass> CreateIndexedKey<TKeyClass>(object index) => new IndexedKey<TKeyClass>(myStore, index);
+    public IIndexedKey<TKeyClass> CreateIndexedKey<TKeyClass>(object index) =>
+      new IndexedKey<TKeyClass>(myStore, index, () => IsIndexedKeyDefined<TKeyClass>(index));
 
     public IEnumerable<IIndexedKey<TKeyClass>> GetAllKeys<TKeyClass>()
     {
@@ -341,11 +342,13 @@ namespace JetBrains.Application.Settings
     {
       private readonly ContextBoundSettingsStore myStore;
       private readonly object myIndex;
+      private readonly Func<bool> myIsDefined;
 
-      public IndexedKey(ContextBoundSettingsStore store, object index)
+      public IndexedKey(ContextBoundSettingsStore store, object index, Func<bool> isDefined)
       {
         myStore = store;
         myIndex = index;
+        myIsDefined = isDefined;
       }
 
       public TKeyClass GetEntry() => myStore.ReadKey<TKeyClass>(myIndex);
@@ -353,10 +356,16 @@ namespace JetBrains.Application.Settings
       public void SetEntry(TKeyClass value) => myStore.Write(SettingsSchema.KeyOf(typeof(TKeyClass)).Entries.OfType<SettingsScalarEntry>()
         .Select(entry => new SettingsWrite(entry, myIndex, null, false, entry.ValueOf(value))).ToList());
 
+      /// <summary>The entry's value while the key is there: once the key is deleted, the property keeps its last value.</summary>
       public IProperty<TEntryValue> GetProperty<TEntryValue>(Expression<Func<TKeyClass, TEntryValue>> lambdaExpression, Lifetime lifetime)
       {
         var entry = SettingsSchema.EntryOf(lambdaExpression);
-        return SettingsStoreEx.BindProperty(lifetime, myStore.Changed, entry,
+        var changed = new Signal<SettingsStoreChangeArgs>("IndexedKey.Changed");
+        myStore.Changed.Advise(lifetime, args =>
+        {
+          if (myIsDefined()) changed.Fire(args);
+        });
+        return SettingsStoreEx.BindProperty(lifetime, changed, entry,
           () => (TEntryValue) myStore.Read(entry, myIndex, null, out _),
           value => myStore.Write(new[] { new SettingsWrite(entry, myIndex, null, false, value) }));
       }

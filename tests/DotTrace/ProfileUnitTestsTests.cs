@@ -13,11 +13,13 @@ using JetBrains.Profiler.ProfilingSessions.RecentSnapshots;
 using JetBrains.Profiler.ProfilingSessions.Sessions;
 using JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions;
 using JetBrains.ProjectModel;
+using JetBrains.ReSharper.Host.Features;
 using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Launch;
 using JetBrains.ReSharper.UnitTestFramework.Strategy;
 using JetBrains.Util;
 using JetBrains.Util.Dotnet.TargetFrameworkIds;
+using JetBrains.Rider.Model;
 using Xunit;
 
 namespace Tests.DotTrace
@@ -27,7 +29,8 @@ namespace Tests.DotTrace
   [CollectionDefinition("One shell", DisableParallelization = true)]
   public class OneShellCollection { }
 
-  /// <summary>"Profile unit tests" (021) with the Rider plug-in's session launcher, on test projects of its own.</summary>
+  /// <summary>"Profile unit tests" (021) with the Rider plug-in's session launcher (022's RiderSessionLauncher, which the
+  /// solution open registers with), on test projects of its own.</summary>
   [Collection("One shell")]
   public class ProfileUnitTestsTests
   {
@@ -48,37 +51,9 @@ namespace {name}
   }}
 }}";
 
-    /// <summary>The Rider plug-in's launcher (RiderSessionLauncher.StartNewSession): one session for a launch, whose
-    /// profiled runs add their snapshots to it and to the recent snapshots.</summary>
-    private sealed class SessionLauncher : IUnitTestSessionLauncher
-    {
-      private readonly DotTraceHost myHost;
-
-      public SessionLauncher(DotTraceHost host) { myHost = host; }
-
-      public UnitTestProfileSession StartNewSession(Lifetime launchLifetime)
-      {
-        var viewers = myHost.Get<DotTraceSessionProfilingViewers>();
-        var sessionFolder = viewers.CreateSessionFolder();
-        var controller = new LifetimeControlled(launchLifetime, myHost.Get<CurrentSessionTrackerBuilder>().Build(sessionFolder));
-        var options = new ProfileInstanceOptions();
-        options.AutoOpenAnyProcess();
-        var handler = viewers.SessionController(launchLifetime, options, controller, _ => { });
-        return new UnitTestProfileSession(configuration =>
-        {
-          controller.SetProfileConfiguration(configuration);
-          return myHost.Get<ProfilingInstanceFactory>().StartProfile(configuration, new[]
-          {
-            viewers.CustomViewerToHandlersAdapter(launchLifetime, handler, viewers.ErrorsHandler(launchLifetime, new LogKeeper(), sessionFolder)),
-          });
-        });
-      }
-    }
-
     private static (DotTraceHost host, ISolution solution) OpenTests(params string[] projects)
     {
       var host = new DotTraceHost();
-      host.Host.Shell.Register(new SessionLauncher(host));
       var sln = "";
       foreach (var project in projects)
       {
@@ -90,7 +65,10 @@ namespace {name}
         sln += $"Project(\"{{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}}\") = \"{project}\", \"{project}\\{project}.csproj\", \"{{{Guid.NewGuid()}}}\"\nEndProject\n";
       }
       File.WriteAllText(Path.Combine(host.Folder, "Tests.sln"), sln);
-      return (host, host.Host.OpenSolution(host.Folder));
+      var solution = host.Host.OpenSolution(host.Folder);
+      // the frontend tells the runtime of the run configuration, which selects the active profiling configuration
+      solution.GetProtocolSolution().Frontend.GetDotTraceHost().OsAndRuntime.Value = new OsAndRuntime(Os.Linux, Runtime.DotNetCore);
+      return (host, solution);
     }
 
     private sealed class Element : IUnitTestElement
@@ -185,7 +163,7 @@ namespace {name}
         var snapshots = host.Get<IRecentSnapshotsCollection>();
         snapshots.ForceInitialize();
         var launches = new List<IUnitTestLaunch>();
-        var context = new DataContext(((Solution) solution).Container).Add(UnitTestDataConstants.Launches, launches);
+        var context = new DataContext(((JetBrains.ProjectModel.Solution) solution).Container).Add(UnitTestDataConstants.Launches, launches);
 
         Assert.True(host.Host.ExecuteAction("ProfileAllTestsFromSolution", context));
         var launch = Assert.Single(launches);

@@ -44,7 +44,7 @@ namespace JetBrains.DotTrace.Ide.Rider.ShellComponents
       var profileOrdering = settings.Schema.GetEntry((ConfigurationsStore key) => key.ConfigurationsOrdering);
       
       var removedConfigurationsEntry =
-        settings.Schema.GetEntry((ConfigurationsStore key) => key.Configurations);
+        settings.Schema.GetEntry((ConfigurationsStore key) => key.RemovedDefaultConfigurations);
       
       var selectedProfile =
         settings.Schema.GetEntry((ConfigurationsStore key) => key.SelectedProfileConfigurationId);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using JetBrains.Application.DataContext;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
@@ -142,6 +143,8 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Snapshot
 
       var clearTempSnapshots = BeControls.GetLinkButton("Clear all temporary snapshots", lifetime, () =>
         {
+          foreach (var snapshot in snapshotsCollection.TempSnapshots.Where(sn => sn.IsTemporary).ToList())
+            snapshotsCollection.TryRemoveSnapshot(snapshot, true, false);
         });
 
       linksGrid.AddElement(manageStorageSettingsLink.WithMargin(Margin(0, 4, 4, 0)));
