@@ -94,8 +94,6 @@ namespace JetBrains.Profiler.Profile
   /// <summary>How a core can be closed: its process killed, or the profiler detached from it.</summary>
   public enum CoreCloseWay { Kill, Detach }
 
-  public enum AlertSeverity { Info, Warning, Error }
-
   public enum StartProgressFinish { StartSession, Progress, FinishSession }
 
   /// <summary>A step of a core's long operation: writing a snapshot, from its start to its finish.</summary>
@@ -111,6 +109,8 @@ namespace JetBrains.Profiler.Profile
     public double Progress { get; }
   }
 
+  public enum AlertSeverity { Warning, Error, Fatal, WARNING = Warning }
+
   public sealed class AlertEventArgs
   {
     public AlertEventArgs(string message, HResults hResult)
@@ -121,6 +121,8 @@ namespace JetBrains.Profiler.Profile
 
     public string Message { get; }
     public HResults HResult { get; }
+    /// <summary>A failure's code is an error; a success's, a warning.</summary>
+    public AlertSeverity Severity => (int) HResult < 0 ? AlertSeverity.Error : AlertSeverity.Warning;
   }
 
   public sealed class SnapshotDoneEventArgs
@@ -132,6 +134,14 @@ namespace JetBrains.Profiler.Profile
 
   public sealed class LogDoneEventArgs
   {
+    public LogDoneEventArgs(string logSource, FileSystemPath logFile)
+    {
+      LogSource = logSource;
+      LogFile = logFile;
+    }
+
+    public string LogSource { get; }
+    public FileSystemPath LogFile { get; }
   }
 
 

@@ -76,7 +76,8 @@ namespace JetBrains.RdBackend.Common.Features.BuildSettings { }
 namespace JetBrains.RdBackend.Common.Features.Diff { }
 namespace JetBrains.RdBackend.Common.Features.Stages { }
 namespace JetBrains.ReSharper.Host.Features.Goto { }
-// and that the coverage IDE core (023) imports
+// and that the coverage IDE core (023) and the Unity coverage service (006, which compiles this file too) import
 namespace JetBrains.IDE.UI.Extensions.Icons { }
+namespace JetBrains.Profiler.Profile.Bridge { }
 namespace JetBrains.ReSharper.Feature.Services.Project { }
 namespace JetBrains.ReSharper.UnitTestFramework.RemoteChannel { }
