@@ -1,16 +1,47 @@
-// Stand-in for the platform's data contexts: what an action is given to work on, looked up by typed constants.
+// Stand-in for the platform's data contexts: what an action is given to work on, looked up by typed constants, and the
+// data rules that give a constant's value.
+using System;
 using System.Collections.Generic;
 
 namespace JetBrains.Application.DataContext
 {
-  public sealed class DataConstant<T> where T : class
+  public sealed class DataConstant<T>
   {
-    public DataConstant(string name) { }
+    public DataConstant(string name) { Name = name; }
+
+    public string Name { get; }
+
+    public override string ToString() => Name;
   }
 
   public interface IDataContext
   {
-    T GetData<T>(DataConstant<T> constant) where T : class;
+    T GetData<T>(DataConstant<T> constant);
+  }
+
+  /// <summary>Gives the value of a constant in a context.</summary>
+  public interface IDataRule
+  {
+    /// <summary>Puts the rule's value into the context.</summary>
+    void Apply(DataContext context);
+  }
+
+  public class DataRule<T> : IDataRule
+  {
+    private readonly Func<IDataContext, T> myGetValue;
+
+    public DataRule(string name, DataConstant<T> constant, T value) : this(name, constant, _ => value) { }
+
+    public DataRule(string name, DataConstant<T> constant, Func<IDataContext, T> getValue)
+    {
+      Name = name;
+      DataConstant = constant;
+      myGetValue = getValue;
+    }
+
+    public string Name { get; }
+    public DataConstant<T> DataConstant { get; }
+    public void Apply(DataContext context) => context.Add(DataConstant, myGetValue(context));
   }
 
   public sealed class DataContext : IDataContext
@@ -22,13 +53,13 @@ namespace JetBrains.Application.DataContext
     /// <summary>The components of the level the context was made at (the shell, or the solution).</summary>
     public JetBrains.Application.Components.ComponentContainer Container { get; }
 
-    public DataContext Add<T>(DataConstant<T> constant, T value) where T : class
+    public DataContext Add<T>(DataConstant<T> constant, T value)
     {
       myData[constant] = value;
       return this;
     }
 
-    public T GetData<T>(DataConstant<T> constant) where T : class => myData.TryGetValue(constant, out var value) ? (T) value : null;
+    public T GetData<T>(DataConstant<T> constant) => myData.TryGetValue(constant, out var value) ? (T) value : default;
   }
 
   public static class DataContextEx

@@ -90,6 +90,24 @@ namespace JetBrains.Application.Threading
 
     public GroupingEvent CreateEvent(Lifetime lifetime, string name, TimeSpan interval, JetBrains.Threading.Rgc rgc, Action action) =>
       myThreading.CreateGroupingEvent(lifetime, name, interval, action);
+
+    /// <summary>The grouping events of the context.</summary>
+    public GroupingEventHost this[JetBrains.Threading.Rgc rgc] => new GroupingEventHost(this, rgc);
+  }
+
+  public sealed class GroupingEventHost
+  {
+    private readonly GroupingEventHosts myHosts;
+    private readonly JetBrains.Threading.Rgc myRgc;
+
+    internal GroupingEventHost(GroupingEventHosts hosts, JetBrains.Threading.Rgc rgc)
+    {
+      myHosts = hosts;
+      myRgc = rgc;
+    }
+
+    public GroupingEvent CreateEvent(Lifetime lifetime, string name, TimeSpan interval, Action action = null) =>
+      myHosts.CreateEvent(lifetime, name, interval, myRgc, action);
   }
 
   /// <summary>Firings of <see cref="Incoming"/> within the interval of the first make one firing of <see cref="Outgoing"/>, on the main thread.</summary>

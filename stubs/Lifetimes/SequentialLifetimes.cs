@@ -19,7 +19,7 @@ namespace JetBrains.Lifetimes
       return myCurrent.Lifetime;
     }
 
-    /// <summary>Ends the current lifetime and runs the action in the next one.</summary>
+    /// <summary>Starts the next lifetime and runs the action with it.</summary>
     public void Next(Action<Lifetime> action) => action(Next());
 
     public void TerminateCurrent()

@@ -1,7 +1,8 @@
 // Stand-in for Rd properties (JetBrains.Rd.Impl.RdProperty): a value set on one side, or that comes over the wire,
 // becomes the property's value and reaches its handlers; a handler advised later gets the value first. A value set on
 // this side goes over the wire, when the property is bound (one set before is sent at binding). Within a model's entity
-// the property travels with its id and value.
+// the property travels with its id and value; a value that is an entity of the model is bound on both sides while it
+// is the value.
 using System;
 using System.Collections.Generic;
 using JetBrains.Collections.Viewable;
@@ -41,7 +42,7 @@ namespace JetBrains.Rd.Impl
         mySetHere = true;
         Identify(value);
         Send(value);
-        Change(value);
+        Put(value);
       }
     }
 
@@ -53,6 +54,10 @@ namespace JetBrains.Rd.Impl
 
     /// <summary>Values that are entities are bound on both sides while they are the value; other values never are.</summary>
     public bool OptimizeNested { get; set; }
+
+    public ISource<T> Change => myChange;
+
+    public JetBrains.Core.Maybe<T> Maybe => myHasValue ? new JetBrains.Core.Maybe<T>(myValue) : JetBrains.Core.Maybe<T>.None;
 
     public void Advise(Lifetime lifetime, Action<T> handler)
     {
@@ -93,15 +98,21 @@ namespace JetBrains.Rd.Impl
     public override void OnWireReceived(UnsafeReader reader)
     {
       mySetHere = false;
-      Change(myReadValue(SerializationContext, reader));
+      Put(myReadValue(SerializationContext, reader));
     }
 
-    private void Change(T value)
+    private void Put(T value)
     {
       myValue = value;
       myHasValue = true;
       BindValue(value);
       myChange.Fire(value);
+    }
+
+    public override void Print(JetBrains.Rd.Util.PrettyPrinter printer)
+    {
+      if (myHasValue) myValue.PrintEx(printer);
+      else printer.Print("<not set>");
     }
 
     /// <summary>The id, whether there is a value, then the value.</summary>

@@ -17,6 +17,9 @@ namespace JetBrains.Application.UI.Icons.CommonThemedIcons
   public static class CommonThemedIcons
   {
     public sealed class Filter { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("Common.Filter"); }
+    public sealed class Warning { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("Common.Warning"); }
+    public sealed class ErrorOn { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("Common.ErrorOn"); }
+    public sealed class MessageInfo { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("Common.MessageInfo"); }
   }
 }
 
