@@ -694,6 +694,11 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
     IProperty<bool> IgnoreTargetFrameworksWhenMatchingModules { get; }
     /// <summary>Adds the coverage of a run's snapshot, which measured the test alone, as that test's coverage.</summary>
     Task AddSnapshotAsync(ProgressId progressId, string snapshotPath, UnitTestSessionTestId coveringTest);
+    /// <summary>Adds the coverage of the core's raw snapshots, each group of them measuring the tests the map names, run in the
+    /// session (none for the empty id).</summary>
+    /// <param name="ignoreTargetFrameworks">whether an assembly is matched by its name alone (Unity builds its own)</param>
+    Task AddDataFromRawSnapshotsAsync(ProgressId progressId, string[] rawSnapshotPaths, string sessionId,
+      IReadOnlyDictionary<string, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[]> groupNamesToElementIds, bool ignoreTargetFrameworks);
   }
 
   /// <summary>Whether the snapshot holds up-to-date coverage of tests, told as the rule with its exceptions: all up to

@@ -140,6 +140,7 @@ namespace JetBrains.velriRo.Engine
     private readonly WorkspaceContainersFactory myContainersFactory;
     private readonly WorkspacesRegistry myWorkspacesRegistry;
     private TaskCompletionSource<ISolution> mySolution = new TaskCompletionSource<ISolution>(TaskCreationOptions.RunContinuationsAsynchronously);
+    private WorkspaceCreationResult myWorkspace;
 
     public WorkspaceFactory(WorkspaceContainersFactory containersFactory, WorkspacesRegistry workspacesRegistry)
     {
@@ -155,15 +156,20 @@ namespace JetBrains.velriRo.Engine
     }
 
     /// <param name="lifetime">cancels the making; the workspace lives until the result's definition (or the solution) ends</param>
+    /// <returns>the solution's workspace: one, made again once it has ended</returns>
     public Task<WorkspaceCreationResult> CreateCoreAsync(Lifetime lifetime) => mySolution.Task.ContinueWith(t =>
     {
       lifetime.ThrowIfNotAlive();
-      var solution = t.Result;
-      var definition = Lifetime.Define(solution.GetLifetime(), "Workspace");
-      var parent = new LightContainer(((JetBrains.ProjectModel.Solution) solution).Container);
-      var workspace = new CoverageWorkspace(definition.Lifetime, myContainersFactory, parent, new WorkspaceContext(solution));
-      myWorkspacesRegistry.Workspaces.Add(workspace);
-      return new WorkspaceCreationResult(workspace, definition);
+      lock (this)
+      {
+        if (myWorkspace != null && myWorkspace.WorkspaceLifetimeDefinition.Lifetime.IsAlive) return myWorkspace;
+        var solution = t.Result;
+        var definition = Lifetime.Define(solution.GetLifetime(), "Workspace");
+        var parent = new LightContainer(((JetBrains.ProjectModel.Solution) solution).Container);
+        var workspace = new CoverageWorkspace(definition.Lifetime, myContainersFactory, parent, new WorkspaceContext(solution));
+        myWorkspacesRegistry.Workspaces.Add(workspace);
+        return myWorkspace = new WorkspaceCreationResult(workspace, definition);
+      }
     }, TaskScheduler.Default);
   }
 
@@ -183,6 +189,7 @@ namespace JetBrains.velriRo.Engine
     private readonly WorkspaceContainersFactory myContainersFactory;
     private readonly WorkspaceContext myContext;
     private LifetimeDefinition mySnapshotLifetime;
+    private bool myOpenRequested;
 
     public WorkspaceSnapshotManager(Lifetime lifetime, CoverageWorkspace workspace, WorkspaceContainersFactory containersFactory, WorkspaceContext context)
     {
@@ -201,12 +208,31 @@ namespace JetBrains.velriRo.Engine
     /// <summary>The model of the snapshot open, null while none is.</summary>
     public CoverageSnapshotModel Model { get; private set; }
 
-    public Task OpenOrCreateCumulativeSnapshotAsync(string snapshotPath, bool create, ProgressId progressId) => Task.Run(() =>
+    /// <summary>Opens the snapshot: the first at once, the changes waiting for it; another after the changes queued, the one
+    /// open closed first (saved, as its mode says), so that the same snapshot read again keeps what it held.</summary>
+    public Task OpenOrCreateCumulativeSnapshotAsync(string snapshotPath, bool create, ProgressId progressId)
     {
-      var snapshot = create ? new CoverageSnapshot() : CoverageSnapshot.Load(snapshotPath);
-      if (create) snapshot.Save(snapshotPath);
-      Open(snapshot, snapshotPath);
-    });
+      void OpenFile()
+      {
+        try
+        {
+          mySnapshotLifetime?.Terminate();
+          var snapshot = create ? new CoverageSnapshot() : CoverageSnapshot.Load(snapshotPath);
+          if (create) snapshot.Save(snapshotPath);
+          Open(snapshot, snapshotPath);
+        }
+        finally
+        {
+          mySnapshotOpened.TrySetResult(true);
+        }
+      }
+      lock (this)
+      {
+        if (myOpenRequested) return myLastTask = myLastTask.ContinueWith(_ => OpenFile(), TaskScheduler.Default);
+        myOpenRequested = true;
+        return Task.Run(OpenFile);
+      }
+    }
 
     public Task WhenIdle() { lock (this) return myLastTask.ContinueWith(_ => { }); }
 
@@ -233,7 +259,17 @@ namespace JetBrains.velriRo.Engine
     }
 
     public Task AddSnapshotAsync(ProgressId progressId, string snapshotPath, UnitTestSessionTestId coveringTest) =>
-      Update(snapshot => snapshot.AddSnapshot(CoverageSnapshot.Load(snapshotPath), coveringTest.ToString()));
+      Update(snapshot => snapshot.AddSnapshot(CoverageSnapshot.Load(snapshotPath), false, coveringTest.ToString()));
+
+    /// <summary>The raw snapshots' groups are the map's tests. The stand-in's core measures a process as one group: its
+    /// hits are those of all the tests the map names, which ran in it.</summary>
+    public Task AddDataFromRawSnapshotsAsync(ProgressId progressId, string[] rawSnapshotPaths, string sessionId,
+      IReadOnlyDictionary<string, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[]> groupNamesToElementIds, bool ignoreTargetFrameworks) =>
+      Update(snapshot =>
+      {
+        var tests = groupNamesToElementIds.Values.SelectMany(ids => ids).Select(id => new UnitTestSessionTestId(sessionId, id).ToString()).ToArray();
+        foreach (var path in rawSnapshotPaths) snapshot.AddSnapshot(CoverageSnapshot.Load(path), ignoreTargetFrameworks, tests);
+      });
 
     public Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters) =>
       Update(snapshot => snapshot.Assemblies.RemoveAll(a => !Included(a.Name, coverageFilters)));

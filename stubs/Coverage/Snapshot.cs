@@ -97,15 +97,17 @@ namespace JetBrains.velriRo.Engine
       }
     }
 
-    /// <summary>Adds the hits of another snapshot of the same builds, made by a run of the test alone: the statements it hit
-    /// are the test's.</summary>
-    public void AddSnapshot(CoverageSnapshot other, string coveringTest)
+    /// <summary>Adds the hits of another snapshot of the same builds, made by a run of the tests (one test alone, or those a
+    /// run measured as one): the statements it hit are the tests'.</summary>
+    /// <param name="ignoreTargetFrameworks">whether an assembly is matched by its name alone, whatever framework it was built for</param>
+    public void AddSnapshot(CoverageSnapshot other, bool ignoreTargetFrameworks, params string[] coveringTests)
     {
-      Tests[coveringTest] = true;
+      foreach (var test in coveringTests) Tests[test] = true;
       foreach (var assembly in other.Assemblies)
       {
-        if (!Assemblies.Any(a => a.Name == assembly.Name && a.TargetFramework == assembly.TargetFramework)) AddAssembly(assembly.Path, assembly.TargetFramework, out _);
-        var mine = Assemblies.First(a => a.Name == assembly.Name && a.TargetFramework == assembly.TargetFramework);
+        bool Same(SnapshotAssembly a) => a.Name == assembly.Name && (ignoreTargetFrameworks || a.TargetFramework == assembly.TargetFramework);
+        if (!Assemblies.Any(Same)) AddAssembly(assembly.Path, assembly.TargetFramework, out _);
+        var mine = Assemblies.First(Same);
         foreach (var type in assembly.Types)
         foreach (var method in type.Methods)
         {
@@ -116,7 +118,7 @@ namespace JetBrains.velriRo.Engine
                                                       s.EndLine == statement.EndLine && s.EndColumn == statement.EndColumn))
           {
             target.Hits += statement.Hits;
-            target.Tests.Add(coveringTest);
+            target.Tests.UnionWith(coveringTests);
           }
         }
       }

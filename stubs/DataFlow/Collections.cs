@@ -73,6 +73,8 @@ namespace JetBrains.DataFlow
 
       void Collections.Viewable.ISource<AddRemoveEventArgs<T>>.Advise(Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler)
       {
+        // as the library's: nothing is told on a lifetime that has ended
+        if (lifetime.IsNotAlive) return;
         foreach (var item in new List<T>(myOwner.Items))
           handler(new AddRemoveEventArgs<T>(Collections.Viewable.AddRemove.Add, item, true));
         Advise(lifetime, handler);

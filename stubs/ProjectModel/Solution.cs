@@ -56,6 +56,8 @@ namespace JetBrains.ProjectModel
 
     public static IEnumerable<T> GetComponents<T>(this ISolution solution) where T : class => ((Solution) solution).Container.GetComponents<T>();
 
+    public static ISolution GetSolution(this IProject project) => ((Solution.Project) project).Solution;
+
     /// <summary>The project's AssemblyName, else its name.</summary>
     public static string GetOutputAssemblyName(this IProject project, TargetFrameworkId targetFrameworkId) =>
       Regex.Match(File.ReadAllText(project.ProjectFileLocation.FullPath), "<AssemblyName>([^<]+)</AssemblyName>") is var match && match.Success

@@ -86,6 +86,8 @@ namespace JetBrains.Common.UnitTesting.HostController
 
     protected abstract Task<IMeasureProfilingInstance> StartMetroTestsProfiling(IUnitTestRun run, string packageFullName);
 
+    public ReSharper.TaskRunnerFramework.ClientControllerInfo GetClientControllerInfo(IUnitTestRun run) => null;
+
     protected ControlKindSettings GetControlKindSettings(IUnitTestRun run) => myControlKindProvider.GetControlKindSettings(run, ControlKindProviderMode);
 
     /// <summary>The runtime of the run's framework (its version for .NET Core).</summary>

@@ -1,8 +1,9 @@
 // Stand-in for ReSharper's unit test framework (JetBrains.ReSharper.UnitTestFramework[.Launch|.Strategy]): the tests of
 // the solution (methods marked [Fact], [Theory], [Test] or [TestMethod] in its projects' code, found through the PSI), the
 // host providers ([UnitTestHostProvider]: run, debug, cover, profile) that UnitTestHost makes when first asked, and the
-// launch of tests with a host provider: the projects are built, the tests are split into runs (one per project and
-// framework, out of process) and the provider's host controller prepares and starts each run, all at once.
+// launch of tests with a host provider: the projects are built, the tests are split into runs (one per project,
+// framework and run strategy: out of process, unless a strategy provider of the solution runs them its way) and the
+// provider's host controller prepares and starts each run, all at once.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -105,11 +106,14 @@ namespace JetBrains.ReSharper.UnitTestFramework
     string HostId { get; }
     Task PrepareForRun(IUnitTestRun run);
     Task RunAsync(IUnitTestRun run);
+    /// <summary>The host's side that the test runner loads, null for none.</summary>
+    TaskRunnerFramework.ClientControllerInfo GetClientControllerInfo(IUnitTestRun run);
   }
 
   /// <summary>The tests of one project and framework in a launch, and what the host keeps for them.</summary>
   public interface IUnitTestRun
   {
+    string Id { get; }
     IUnitTestLaunch Launch { get; }
     IProject Project { get; }
     TargetFrameworkId TargetFrameworkId { get; }
@@ -266,7 +270,18 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
 namespace JetBrains.ReSharper.UnitTestFramework.Strategy
 {
-  public interface IUnitTestRunStrategy { }
+  public interface IUnitTestRunStrategy
+  {
+    /// <summary>Runs the run's tests.</summary>
+    Task Run(IUnitTestRun run);
+  }
+
+  /// <summary>Runs the tests of some projects its own way (Unity's editor those of a Unity project).</summary>
+  public interface IUnitTestRunStrategyProvider
+  {
+    /// <returns>null for an element it does not run</returns>
+    IUnitTestRunStrategy GetRunStrategy(IUnitTestElement element);
+  }
 
   /// <summary>The tests run in a process of their own.</summary>
   public interface IOutOfProcessUnitTestRunStrategy : IUnitTestRunStrategy { }
@@ -277,6 +292,9 @@ namespace JetBrains.ReSharper.UnitTestFramework.Strategy
   public sealed class OutOfProcessUnitTestRunStrategy : IOutOfProcessUnitTestRunStrategy
   {
     public static readonly OutOfProcessUnitTestRunStrategy Instance = new OutOfProcessUnitTestRunStrategy();
+
+    /// <summary>The host controller starts the test runner's process.</summary>
+    public Task Run(IUnitTestRun run) => run.Launch.HostController.RunAsync(run);
   }
 }
 
@@ -284,6 +302,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
 {
   public interface IUnitTestLaunch
   {
+    string Id { get; }
     ISolution Solution { get; }
     /// <summary>The session whose tests run, which keeps their results.</summary>
     Session.IUnitTestSession Session { get; }
@@ -365,8 +384,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       session = session ?? mySolution.GetComponent<UnitTestSessionRepository>().CreateSession("Unit Test Session");
       foreach (var element in runnable.Where(element => !session.Elements.Contains(element))) session.Elements.Add(element);
       var launch = new UnitTestLaunch(myLifetime, mySolution, session, hostProvider);
-      launch.Start(runnable.GroupBy(element => (element.Id.Project, element.Id.TargetFrameworkId))
-        .Select(run => new UnitTestRun(launch, run.Key.Project, run.Key.TargetFrameworkId, run.ToList(), OutOfProcessUnitTestRunStrategy.Instance))
+      launch.Start(runnable.GroupBy(element => (element.Id.Project, element.Id.TargetFrameworkId, Strategy: element.GetRunStrategy(hostProvider)))
+        .Select(run => new UnitTestRun(launch, run.Key.Project, run.Key.TargetFrameworkId, run.ToList(), run.Key.Strategy))
         .ToList(), buildPolicy != BuildPolicy.Never && !hostProvider.SuppressBuild() ? myBuilder : null, myOwnBuilds, myLocks);
       return launch;
     }
@@ -387,6 +406,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         Output = Logger.GetLogger("UnitTestLaunch");
       }
 
+      public string Id { get; } = Guid.NewGuid().ToString("N");
       public ISolution Solution { get; }
       public Session.IUnitTestSession Session { get; }
       public Lifetime Lifetime => myLifetime.Lifetime;
@@ -472,6 +492,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         RunStrategy = runStrategy;
       }
 
+      public string Id { get; } = Guid.NewGuid().ToString("N");
       public IUnitTestLaunch Launch { get; }
       public IProject Project { get; }
       public TargetFrameworkId TargetFrameworkId { get; }

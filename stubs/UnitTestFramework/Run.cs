@@ -33,6 +33,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
       public Task PrepareForRun(IUnitTestRun run) => Task.CompletedTask;
 
+      public TaskRunnerFramework.ClientControllerInfo GetClientControllerInfo(IUnitTestRun run) => null;
+
       public async Task RunAsync(IUnitTestRun run)
       {
         var output = run.Project.GetOutputFilePath(run.TargetFrameworkId).Directory;

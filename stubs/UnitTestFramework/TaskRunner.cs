@@ -36,6 +36,19 @@ namespace JetBrains.ReSharper.TaskRunnerFramework
 
   public enum PlatformMonoPreference { NoMono, PreferMono }
 
+  /// <summary>The host's side that a test runner loads: an assembly and the type in it.</summary>
+  public sealed class ClientControllerInfo
+  {
+    public ClientControllerInfo(string codeBase, string typeName)
+    {
+      CodeBase = codeBase;
+      TypeName = typeName;
+    }
+
+    public string CodeBase { get; }
+    public string TypeName { get; }
+  }
+
 }
 
 namespace JetBrains.ReSharper.UnitTestFramework.TestRunner
@@ -251,8 +264,10 @@ namespace JetBrains.ReSharper.UnitTestFramework
     /// <summary>The run's tasks: each test, by its name.</summary>
     public static ITestRunnerRemoteTaskDepot GetRemoteTaskDepot(this IUnitTestRun run) => new TaskDepot(run.Elements);
 
-    /// <summary>How the host provider runs the element: out of process.</summary>
-    public static IUnitTestRunStrategy GetRunStrategy(this IUnitTestElement element, IHostProvider hostProvider) => OutOfProcessUnitTestRunStrategy.Instance;
+    /// <summary>How the host provider runs the element: as a strategy provider of the solution runs it, else out of process.</summary>
+    public static IUnitTestRunStrategy GetRunStrategy(this IUnitTestElement element, IHostProvider hostProvider) =>
+      element.Id.Project.GetSolution().GetComponents<IUnitTestRunStrategyProvider>().Select(provider => provider.GetRunStrategy(element))
+        .FirstOrDefault(strategy => strategy != null) ?? OutOfProcessUnitTestRunStrategy.Instance;
 
     /// <summary>Whether a test runner of the strategy can be started before its run: not `dotnet test`, which needs its tests at start.</summary>
     public static bool SupportsPreloading(this IOutOfProcessUnitTestRunStrategy strategy) => false;
@@ -291,5 +306,8 @@ namespace JetBrains.ReSharper.UnitTesting.MSTest.Provider.New
 namespace JetBrains.ReSharper.UnitTesting.MSTest.Provider.Vanilla.V1
 {
   /// <summary>How MSTest v1 runs its tests (through vstest on Windows).</summary>
-  public sealed class MsTestRunStrategy : JetBrains.ReSharper.UnitTestFramework.Strategy.IUnitTestRunStrategy { }
+  public sealed class MsTestRunStrategy : JetBrains.ReSharper.UnitTestFramework.Strategy.IUnitTestRunStrategy
+  {
+    public System.Threading.Tasks.Task Run(JetBrains.ReSharper.UnitTestFramework.IUnitTestRun run) => run.Launch.HostController.RunAsync(run);
+  }
 }

@@ -39,6 +39,7 @@ namespace JetBrains.Util
   public static class TimeSpanEx
   {
     public static TimeSpan Second(this int seconds) => TimeSpan.FromSeconds(seconds);
+    public static TimeSpan Seconds(this int seconds) => TimeSpan.FromSeconds(seconds);
   }
 
   public static class Lazy

@@ -100,7 +100,10 @@ namespace {name}
       }
     }
 
-    private sealed class InProcess : IUnitTestRunStrategy { }
+    private sealed class InProcess : IUnitTestRunStrategy
+    {
+      public Task Run(IUnitTestRun run) => Task.CompletedTask;
+    }
 
     private sealed class Run : IUnitTestRun
     {
@@ -111,6 +114,7 @@ namespace {name}
         RunStrategy = strategy;
       }
 
+      public string Id => "";
       public IUnitTestLaunch Launch { get; }
       public IProject Project => Elements[0].Id.Project;
       public TargetFrameworkId TargetFrameworkId => Elements[0].Id.TargetFrameworkId;
@@ -124,6 +128,7 @@ namespace {name}
     private sealed class Launch : IUnitTestLaunch
     {
       public Launch(ISolution solution) { Solution = solution; }
+      public string Id => "";
       public ISolution Solution { get; }
       public JetBrains.ReSharper.UnitTestFramework.Session.IUnitTestSession Session => null;
       public Lifetime Lifetime => Lifetime.Eternal;

@@ -140,6 +140,8 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.HostPro
       }
 
       public Task RunAsync(IUnitTestRun run) => myController.RunAsync(run);
+
+      public ReSharper.TaskRunnerFramework.ClientControllerInfo GetClientControllerInfo(IUnitTestRun run) => myController.GetClientControllerInfo(run);
     }
   }
 

@@ -94,10 +94,16 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.HostProvider
 {
   public interface ICoverageHostProvider : IHostProvider, IHostProviderDescriptor { }
 
-  /// <summary>Adds to the configuration of a run's coverage (the Rider plug-in's, none here).</summary>
+  /// <summary>Takes the coverage of the runs it applies to, which its own process measures (the Rider plug-in's: Unity's
+  /// editor under coverage runs them).</summary>
   public interface ICoverageTaskRunnerHostControllerExtension
   {
-    void Configure(ICoverageConfiguration configuration, IUnitTestRun run);
+    bool IsApplicable(IUnitTestRun run);
+    /// <summary>The host's side that the run's test runner loads.</summary>
+    ClientControllerInfo ClientControllerInfo { get; }
+    Task PrepareForRun(IUnitTestRun run);
+    Task CleanupAfterRun(IUnitTestRun run);
+    void Cancel(IUnitTestRun run);
   }
 }
 
@@ -154,10 +160,35 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.HostProvider
       if (!myWorkspaceController.TryExecuteWithWorkspace(_ => { }))
         await myWorkspaceController.BindToWorkspaceAsync(myWorkspaceFactory);
       mySolutionCoverageEvents.CoverageStarted.Fire();
+      var extension = GetExtension(run);
+      if (extension == null) return;
+      // its preparation ends with the launch, an aborted one too
+      myLaunch.Lifetime.OnTermination(() => extension.Cancel(run));
+      await extension.PrepareForRun(run);
     }
 
+    private ICoverageTaskRunnerHostControllerExtension GetExtension(IUnitTestRun run) => myExtensions.FirstOrDefault(extension => extension.IsApplicable(run));
+
+    public ClientControllerInfo GetClientControllerInfo(IUnitTestRun run) => GetExtension(run)?.ClientControllerInfo;
+
+    /// <summary>A run that an extension takes runs as its strategy runs it (Unity's: in the editor), the extension then
+    /// cleaning up after it.</summary>
     public async Task RunAsync(IUnitTestRun run)
     {
+      var extension = GetExtension(run);
+      if (extension != null)
+      {
+        try
+        {
+          await run.RunStrategy.Run(run);
+        }
+        finally
+        {
+          await extension.CleanupAfterRun(run);
+        }
+        return;
+      }
+
       var sink = mySinksRegistry.GetOrCreateNotificationsSink(myLaunch.Session);
       var results = myLaunch.Solution.GetComponent<IUnitTestResultManager>();
       var output = run.Project.GetOutputFilePath(run.TargetFrameworkId).Directory;
@@ -169,7 +200,6 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.HostProvider
         configuration.SetControlKindSettings(ControlKind.None);
         configuration.SetFilters(myFiltersProvider.GetCoverageFilters());
         configuration.SetAttributeFilters(myFiltersProvider.GetAttributeFilters());
-        foreach (var extension in myExtensions) extension.Configure(configuration, run);
 
         var handler = new RunResultsHandler();
         myProfilerLauncher.StartProfiling(configuration, handler);
