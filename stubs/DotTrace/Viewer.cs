@@ -567,12 +567,18 @@ namespace JetBrains.Common.Util.DataPipes
       Expression<Func<TKeyClass, TEntryValue>> lambdaExpression) =>
       settings.GetValueProperty(lifetime, lambdaExpression).ToDataProvider();
 
-    /// <summary>A controller holding the entry's value; a value set on it is written to the settings.</summary>
+    /// <summary>A controller holding the entry's value; a value set on it is written to the settings, and a live store's
+    /// changes of the entry are set on it.</summary>
     public static IDataController<TEntryValue> GetValueController<TKeyClass, TEntryValue>(this IContextBoundSettingsStore settings, Lifetime lifetime,
       Expression<Func<TKeyClass, TEntryValue>> lambdaExpression)
     {
       var controller = DataProviders.Create(settings.GetValue(lambdaExpression));
       controller.Subscribe(lifetime, value => settings.SetValue(lambdaExpression, value));
+      if (settings is IContextBoundSettingsStoreLive live)
+        live.GetValueProperty(lifetime, lambdaExpression).Change.Advise(lifetime, change =>
+        {
+          if (!Equals(controller.Value, change.New)) controller.Value = change.New;
+        });
       return controller;
     }
   }

@@ -216,8 +216,8 @@ namespace JetBrains.Platform.RdFramework.Actions.Backend
     }
   }
 
-  /// <summary>The data context of an action the frontend invokes: the solution's components, and what the rules (the shell's
-  /// providers and the container's own) make of the data constants sent.</summary>
+  /// <summary>The data context of an action the frontend invokes: the solution's components, and what the rules make of the
+  /// data constants sent.</summary>
   [ShellComponent]
   public class RdDataContextFactory
   {
@@ -228,8 +228,7 @@ namespace JetBrains.Platform.RdFramework.Actions.Backend
     public DataContext CreateDataContext(ComponentContainer container, params RdDataConstant[] constants)
     {
       var context = new DataContext(container);
-      var providers = myProviders.Concat(container.GetComponents<IRdDataRuleProvider>()).Distinct().ToList();
-      foreach (var rule in constants.SelectMany(constant => providers.SelectMany(provider => provider.GetDataRules(constant)))) rule.Apply(context);
+      foreach (var rule in constants.SelectMany(constant => myProviders.SelectMany(provider => provider.GetDataRules(constant)))) rule.Apply(context);
       return context;
     }
   }

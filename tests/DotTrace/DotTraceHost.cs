@@ -24,11 +24,17 @@ public static class Program
     return sum;
   }
 
-  public static int Main()
+  public static int Main(string[] args)
   {
     var watch = System.Diagnostics.Stopwatch.StartNew();
+    var stopped = false;
+    if (args.Length > 0)
+    {
+      Console.WriteLine(""ready"");
+      new System.Threading.Thread(() => { Console.ReadLine(); stopped = true; }) { IsBackground = true }.Start();
+    }
     double total = 0;
-    while (watch.ElapsedMilliseconds < 500) total += Work(100000);
+    while (args.Length > 0 ? !stopped : watch.ElapsedMilliseconds < 500) total += Work(100000);
     Console.WriteLine(total);
     return 3;
   }
@@ -53,7 +59,8 @@ public static class Program
       Host = new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("Tests", FileSystemPath.Parse(Folder)));
     }
 
-    /// <summary>Profilee.dll (or the assembly at the path), which computes for half a second in Program.Work and exits with 3.</summary>
+    /// <summary>Profilee.dll (or the assembly at the path), which computes for half a second in Program.Work and exits with 3;
+    /// given an argument, it prints "ready" and computes until it reads a line.</summary>
     public string CompileProfilee(string path = null)
     {
       path = path ?? Path.Combine(Folder, "Profilee.dll");

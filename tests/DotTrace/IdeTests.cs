@@ -78,7 +78,13 @@ namespace App
     }
 
     /// <summary>A snapshot of a run of the process, with its modules and one call stack of the frames.</summary>
-    private static FileSystemPath WriteSnapshot(DotTraceHost host, string name, string process, string module, params string[] frames)
+    private static FileSystemPath WriteSnapshot(DotTraceHost host, string name, string process, string module, params string[] frames) =>
+      WriteSnapshot(host, name, process, module, (10, 1, frames));
+
+    /// <summary>A snapshot of a run of the process, with its modules and call stacks (their samples, thread, and frames from
+    /// the root).</summary>
+    internal static FileSystemPath WriteSnapshot(DotTraceHost host, string name, string process, string module,
+      params (int Samples, int Thread, string[] Frames)[] stacks)
     {
       var path = FileSystemPath.Parse(Path.Combine(host.Folder, name));
       var configuration = new ProfileConfiguration { Argument = new StandaloneArgument { FileName = process }, Info = new PerformanceInfo() };
@@ -101,18 +107,21 @@ namespace App
         }),
         (SnapshotSections.CallStacks, writer =>
         {
-          writer.Write(1);
-          writer.Write(10);
-          writer.Write(1);
-          writer.Write(frames.Length);
-          foreach (var frame in frames) writer.Write(frame);
+          writer.Write(stacks.Length);
+          foreach (var (samples, thread, frames) in stacks)
+          {
+            writer.Write(samples);
+            writer.Write(thread);
+            writer.Write(frames.Length);
+            foreach (var frame in frames) writer.Write(frame);
+          }
         }),
       });
       return path;
     }
 
     /// <summary>Waits until the collection, told each change, holds what the check asks for.</summary>
-    private static void AwaitItems<T>(IReadonlyCollectionEvents<T> collection, Func<IEnumerable<T>, bool> check, string what)
+    internal static void AwaitItems<T>(IReadonlyCollectionEvents<T> collection, Func<IEnumerable<T>, bool> check, string what)
     {
       using var lifetime = new LifetimeDefinition();
       var done = new ManualResetEventSlim();
@@ -121,7 +130,7 @@ namespace App
       DotTraceHost.Await(done, what);
     }
 
-    private static IRecentSnapshot AddSnapshot(DotTraceHost host, FileSystemPath path, bool temporary)
+    internal static IRecentSnapshot AddSnapshot(DotTraceHost host, FileSystemPath path, bool temporary)
     {
       var snapshots = host.Get<IRecentSnapshotsCollection>();
       snapshots.ForceInitialize();

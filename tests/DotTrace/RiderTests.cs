@@ -1,43 +1,70 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using JetBrains.Application.Settings;
+using JetBrains.Application.UI.Controls.FileSystem;
 using JetBrains.Collections.Viewable;
 using JetBrains.Core;
+using JetBrains.DotTrace.DataStructures.CallTree.Backend;
+using JetBrains.DotTrace.Ide.Core.Common.Interfaces;
+using JetBrains.DotTrace.Ide.Rider.Settings;
+using JetBrains.DotTrace.Ide.Rider.ShellComponents;
+using JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Controller;
 using JetBrains.Lifetimes;
 using JetBrains.Platform.RdFramework.Actions.Backend;
 using JetBrains.IDE.UI.Extensions;
+using JetBrains.Profiler.Configuration.Argument;
+using JetBrains.Profiler.ProfilingSessions.RecentSnapshots;
+using JetBrains.Profiler.Windows.Argument;
 using JetBrains.ProjectModel;
 using JetBrains.Rd.Base;
 using JetBrains.ReSharper.Host.Features;
+using JetBrains.ReSharper.Host.Features.Actions;
 using JetBrains.Rider.Model;
 using JetBrains.Rider.Model.UIAutomation;
+using JetBrains.Util;
 using Xunit;
+using FrontendHost = JetBrains.Rider.Model.DotTraceHost;
 
 namespace Tests.DotTrace
 {
-  /// <summary>dotTrace in Rider (022) on a solution of its own, the test playing Rider's frontend.</summary>
-  public class RiderTests
+  /// <summary>dotTrace in Rider (022) on App.sln, whose project App's output is the profilee; the test plays Rider's
+  /// frontend through the solution's dotTrace model.</summary>
+  internal sealed class RiderSolution : IDisposable
   {
-    /// <summary>The host on a folder holding App.sln, whose project App's output is the profilee.</summary>
-    private static (DotTraceHost host, ISolution solution, string app) Open()
+    public RiderSolution()
     {
-      var host = new DotTraceHost();
-      Directory.CreateDirectory(Path.Combine(host.Folder, "App"));
-      File.WriteAllText(Path.Combine(host.Folder, "App", "App.csproj"),
+      Host = new DotTraceHost();
+      Directory.CreateDirectory(Path.Combine(Host.Folder, "App"));
+      File.WriteAllText(Path.Combine(Host.Folder, "App", "App.csproj"),
         "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
-      File.WriteAllText(Path.Combine(host.Folder, "App.sln"),
+      File.WriteAllText(Path.Combine(Host.Folder, "App.sln"),
         "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"App\", \"App\\App.csproj\", \"{11111111-1111-1111-1111-111111111111}\"\nEndProject\n");
-      var app = host.CompileProfilee(Path.Combine(host.Folder, "App", "bin", "Debug", "net10.0", "App.dll"));
-      return (host, host.Host.OpenSolution(host.Folder), app);
+      App = Path.Combine(Host.Folder, "App", "bin", "Debug", "net10.0", "App.dll");
+      Solution = Host.Host.OpenSolution(Host.Folder);
+      Frontend.OsAndRuntime.Value = new OsAndRuntime(Os.Linux, JetBrains.Rider.Model.Runtime.DotNetCore);
     }
 
-    private static JetBrains.Rider.Model.DotTraceHost Frontend(ISolution solution) => solution.GetProtocolSolution().Frontend.GetDotTraceHost();
-    private static JetBrains.Rider.Model.DotTraceHost Backend(ISolution solution) => solution.GetProtocolSolution().GetDotTraceHost();
+    public DotTraceHost Host { get; }
+    public ISolution Solution { get; }
+    public string App { get; }
+    public FrontendHost Frontend => Solution.GetProtocolSolution().Frontend.GetDotTraceHost();
+    public FrontendHost Backend => Solution.GetProtocolSolution().GetDotTraceHost();
+
+    public T Get<T>() where T : class => Solution.GetComponent<T>();
+
+    /// <summary>Runs the action as the frontend does on a control with these of its items selected.</summary>
+    public bool? Execute(string actionId, string controlId, params string[] ids) => Host.Host.ExecuteAction(actionId,
+      Host.Get<RdDataContextFactory>().CreateDataContext(((JetBrains.ProjectModel.Solution) Solution).Container,
+        new BeControlDataConstant(controlId, ids.ToList())));
 
     /// <summary>Waits until the source tells a value the check holds for (or holds already).</summary>
-    private static T Await<T>(ISource<T> source, Func<T, bool> check, string what)
+    public static T Await<T>(ISource<T> source, Func<T, bool> check, string what)
     {
       using var lifetime = new LifetimeDefinition();
       var done = new ManualResetEventSlim();
@@ -52,7 +79,7 @@ namespace Tests.DotTrace
       return found;
     }
 
-    private static IReadOnlyList<T> AwaitItems<T>(IViewableList<T> list, Func<IReadOnlyList<T>, bool> check, string what)
+    public static List<T> AwaitItems<T>(IViewableList<T> list, Func<List<T>, bool> check, string what)
     {
       using var lifetime = new LifetimeDefinition();
       var done = new ManualResetEventSlim();
@@ -62,38 +89,303 @@ namespace Tests.DotTrace
       return list.ToList();
     }
 
-    private static string Print(IPrintable control)
+    /// <summary>Waits until the snapshot list, told by the batches of changes the backend sends (each followed by the
+    /// view's order), holds what the check asks for.</summary>
+    public List<DotTraceSnapshotListItem> AwaitSnapshots(Func<List<DotTraceSnapshotListItem>, bool> check, string what)
+    {
+      var view = Frontend.SnapshotsView.Value;
+      Await(view.ViewToModelMap, _ => check(view.Items.ToList()), what);
+      return view.Items.ToList();
+    }
+
+    public static string Print(IPrintable control)
     {
       var printer = new JetBrains.Rd.Util.PrettyPrinter();
       control.Print(printer);
       return printer.ToString();
     }
 
+    /// <summary>Opens the snapshot as the list's Enter does, and gives its view once built.</summary>
+    public BeSnapshot Open(string path)
+    {
+      Get<ISnapshotActivator>().Activate(FileSystemPath.Parse(path), JetBrains.DotTrace.DataStructures.Other.SnapshotOpeningScenario.SnapshotListItem);
+      AwaitItems(Frontend.OpenedSnapshots, list => list.Any(tab => tab.Path == path), "the snapshot's tab");
+      return (BeSnapshot) Await(Backend.OpenedSnapshots.Single(tab => tab.Path == path).View, view => view != null, "the snapshot's view");
+    }
+
+    public void Dispose() => Host.Dispose();
+  }
+
+  /// <summary>The jobs that profile: a run configuration, a process attached to, and the rule of the argument.</summary>
+  public class RiderProfilingTests
+  {
     [Fact]
     public void ProfilingARunConfigurationEndsWithItsSnapshotInTheListWhoseViewHasTheCallTreeAndFlameGraph()
     {
-      var (host, solution, profilee) = Open();
-      using var _ = host;
-      var frontend = Frontend(solution);
-      frontend.OsAndRuntime.Value = new OsAndRuntime(Os.Linux, Runtime.DotNetCore);
-
-      var request = new DotTraceProfileRequest(profilee, host.Folder, "", false,
+      using var rider = new RiderSolution();
+      var profilee = rider.Host.CompileProfilee(rider.App);
+      var request = new DotTraceProfileRequest(profilee, rider.Host.Folder, "", false,
         new ProjectProperties(RunnableProjectKind.DotNetExe, "net10.0", false, null), new List<EnvironmentVariable>());
-      frontend.ProfileRequestCall.Start(request).AsTask().Wait();
-      var item = AwaitItems(frontend.SnapshotsView.Value.Items, list => list.Count > 0, "the snapshot in the list").Single();
+      rider.Frontend.ProfileRequestCall.Start(request).AsTask().Wait();
+      var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
+      var item = rider.AwaitSnapshots(list => list.Count > 0, "the snapshot in the list").Single();
       Assert.Equal("App", item.Application);
+      // the live session's process and snapshot, as the session's controller tells them
+      RiderSolution.Await(session.SessionProcesses.Single().Status, status => status == RdControllerProcessStatus.Success, "the process done");
+      Assert.Equal(item.Path, RiderSolution.Await(session.SessionSnapshots.Single().Path, path => !string.IsNullOrEmpty(path), "the session's snapshot"));
 
-      var container = ((JetBrains.ProjectModel.Solution) solution).Container;
-      var context = host.Get<RdDataContextFactory>().CreateDataContext(container, new BeControlDataConstant("SnapshotsList", new List<string> { item.Id }));
-      Assert.True(host.Host.ExecuteAction("RiderOpenSnapshotFromList", context));
-      var opened = AwaitItems(frontend.OpenedSnapshots, list => list.Count > 0, "the snapshot's tab").Single();
-      Assert.Contains("Program.*Work*", Await(opened.View, control => control != null, "the snapshot's view").PrintToString());
-
-      var snapshot = (BeSnapshot) Backend(solution).OpenedSnapshots.Single().View.Value;
+      Assert.True(rider.Execute("RiderOpenSnapshotFromList", "SnapshotsList", item.Id));
+      var opened = RiderSolution.AwaitItems(rider.Frontend.OpenedSnapshots, list => list.Count > 0, "the snapshot's tab").Single();
+      Assert.Equal("App", opened.TabName.Value);
+      Assert.Contains("Program.*Work*", RiderSolution.Await(opened.View, view => view != null, "the snapshot's view").PrintToString());
+      var snapshot = (BeSnapshot) rider.Backend.OpenedSnapshots.Single().View.Value;
       snapshot.CallTree.Descendants<BeToggleButton>().Single(button => button.Tooltip.Value == "Flame graph").IsChecked.Value = true;
       var graph = snapshot.FlameGraph.Descendants<BeFlameGraph>().Single();
-      Await(graph.Tree, tree => tree != null, "the flame graph");
-      Assert.Contains("Program.Work", Print(graph));
+      RiderSolution.Await(graph.Tree, tree => tree != null, "the flame graph");
+      Assert.Contains("Program.Work", RiderSolution.Print(graph));
+    }
+
+    [Fact]
+    public void AttachingToARunningProcessListedForAttachProfilesItUntilItEnds()
+    {
+      using var rider = new RiderSolution();
+      var profilee = rider.Host.CompileProfilee(rider.App);
+      using var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{profilee}\" until-input")
+        { RedirectStandardInput = true, RedirectStandardOutput = true });
+      try
+      {
+        Assert.Equal("ready", process.StandardOutput.ReadLine());
+        var processes = rider.Frontend.UpdateProcessesListRequest.Start(Unit.Instance).AsTask().Result;
+        var listed = processes.Single(p => p.Pid == process.Id);
+        Assert.Equal("CoreCLR/" + Environment.Version, listed.Version);
+
+        Assert.Null(rider.Frontend.ActiveAttachConfiguration.Value); // none by default: the user picks one
+        rider.Frontend.ActiveAttachConfiguration.Value = rider.Frontend.AllAttachConfigurations.Value.Single(c => c.Name == "Sampling").Id;
+        rider.Frontend.AttachRequestCall.Start(new DotTraceAttachRequest(process.Id)).AsTask().Wait();
+        var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
+        RiderSolution.AwaitItems(session.SessionProcesses, list => list.Any(p => p.Pid == process.Id), "the process attached to");
+        process.StandardInput.WriteLine();
+        Assert.True(process.WaitForExit(60000));
+        Assert.Equal(3, process.ExitCode);
+        rider.AwaitSnapshots(list => list.Count > 0, "the snapshot in the list");
+      }
+      finally
+      {
+        if (!process.HasExited) process.Kill();
+      }
+    }
+
+    /// <summary>The argument a run configuration is profiled with, by runtime and project kind.</summary>
+    [Fact]
+    public void TheArgumentFollowsTheRuntimeAndProjectKind()
+    {
+      using var rider = new RiderSolution();
+      var start = rider.Get<RiderDotTraceStartProfiling>();
+      var create = typeof(RiderDotTraceStartProfiling).GetMethod("CreateArgument", BindingFlags.Instance | BindingFlags.NonPublic);
+      IArgument Argument(JetBrains.Rider.Model.Runtime runtime, RunnableProjectKind? kind, string framework, string path, string arguments = "") =>
+        (IArgument) create.Invoke(start, new object[]
+        {
+          kind == null ? null : new ProjectProperties(kind.Value, framework, true, "http://localhost:5000"), runtime, arguments, false, "/work", path
+        });
+
+      Assert.IsType<MonoArgument>(Argument(JetBrains.Rider.Model.Runtime.Mono, RunnableProjectKind.DotNetExe, "net48", "/app/App.exe"));
+      Assert.IsType<UnityArgument>(Argument(JetBrains.Rider.Model.Runtime.Unity, null, null, "/app/Unity"));
+      var dll = Assert.IsType<CoreClrArgument>(Argument(JetBrains.Rider.Model.Runtime.DotNetCore, RunnableProjectKind.DotNetExe, "net48", "/app/App.dll"));
+      Assert.False(dll.RunBrowser); // only on Windows
+      Assert.Equal("http://localhost:5000", dll.RunBrowserArgument);
+      Assert.IsType<CoreClrArgument>(Argument(JetBrains.Rider.Model.Runtime.DotNetCore, RunnableProjectKind.DotNetExe, "netcoreapp3.1", "/app/App"));
+      Assert.IsType<CoreClrArgument>(Argument(JetBrains.Rider.Model.Runtime.DotNetCore, RunnableProjectKind.DotNetExe, ".NETCoreApp,Version=v8.0", "/app/App"));
+      Assert.IsType<StandaloneArgument>(Argument(JetBrains.Rider.Model.Runtime.DotNetFramework, RunnableProjectKind.DotNetExe, "net48", "/app/App.exe"));
+      Assert.IsType<CoreClrArgument>(Argument(JetBrains.Rider.Model.Runtime.DotNetFramework, RunnableProjectKind.DotNetExe, "net5.0-windows", "/app/App.exe"));
+      var iis = Assert.IsType<IISExpressArgument>(Argument(JetBrains.Rider.Model.Runtime.DotNetFramework, RunnableProjectKind.IisExpress, "net48",
+        "/iis/iisexpress.exe", "/config:\"/app/applicationhost.config\" /path:/app/web"));
+      Assert.Equal("/app/web", iis.ApplicationPath);
+      Assert.Null(Argument(JetBrains.Rider.Model.Runtime.DotNetFramework, RunnableProjectKind.IisExpress, "net48", "/iis/iisexpress.exe", "/path:/app/web"));
+      Assert.IsType<CoreClrArgument>(Argument(JetBrains.Rider.Model.Runtime.DotNetCore, null, null, "/app/App.dll"));
+      Assert.IsType<StandaloneArgument>(Argument(JetBrains.Rider.Model.Runtime.DotNetCore, null, null, "/app/App"));
+    }
+  }
+
+  /// <summary>The jobs that the user answers (questions, file dialogs): Unity, and opening snapshots from a file. The
+  /// answers are the process's, so these run alone.</summary>
+  [Collection("One shell")]
+  public class RiderAnswersTests
+  {
+    [Fact]
+    public void ProfilingUnityChecksTheVersionAndAsksToCloseARunningEditorThenProfilesTheEditorFound()
+    {
+      using var rider = new RiderSolution();
+      var editor = rider.Host.CompileProfilee(Path.Combine(rider.Host.Folder, "Unity", "Unity.dll"));
+      TaskStatus Request(string version, int? pid, string path) =>
+        rider.Frontend.UnityProfileRequestCall.Start(new DotTraceUnityProfileRequest(version, pid, path, "")).AsTask().ContinueWith(task => task.Status).Result;
+      var asked = new List<string>();
+      MessageBox.YesNoAnswer = (message, caption) =>
+      {
+        asked.Add(message);
+        return false;
+      };
+      try
+      {
+        Assert.Equal(TaskStatus.Canceled, Request("2018.2", null, editor));
+        Assert.Equal(TaskStatus.Canceled, Request(null, null, editor));
+        Assert.StartsWith("Unable to determine Unity version", Assert.Single(asked));
+        // an editor running: the user is asked to close it (its path is not kept: .NET tells no start info of a process
+        // it did not start)
+        Assert.Equal(TaskStatus.Canceled, Request("2019.4", Environment.ProcessId, editor));
+
+        Assert.Equal(TaskStatus.RanToCompletion, Request("2019.4.1f1", null, editor));
+        rider.Frontend.SnapshotsView.Value.FilterBySolution.Value = false; // the editor is not the solution's
+        var item = rider.AwaitSnapshots(list => list.Count > 0, "the editor's snapshot").Single();
+        Assert.Equal("Unity", item.Application);
+      }
+      finally
+      {
+        MessageBox.YesNoAnswer = (message, caption) => true;
+      }
+    }
+
+    [Fact]
+    public void SnapshotsOpenFromAFileAndTheListFilterByTheSolutionCloseAndAreDeleted()
+    {
+      using var rider = new RiderSolution();
+      var frames = new[] { "App!App.Program.Main()", "App!App.Program.Work(int32)" };
+      var mine = IdeTests.AddSnapshot(rider.Host, IdeTests.WriteSnapshot(rider.Host, "mine.dtp", "/usr/bin/dotnet", "App.dll", (5, 1, frames)), true);
+      IdeTests.AddSnapshot(rider.Host, IdeTests.WriteSnapshot(rider.Host, "theirs.dtp", "/usr/bin/dotnet", "Other.dll", (5, 1, frames)), true);
+      var view = rider.Frontend.SnapshotsView.Value;
+      rider.AwaitSnapshots(list => list.Count == 1, "the solution's snapshot only");
+      view.FilterBySolution.Value = false;
+      rider.AwaitSnapshots(list => list.Count == 2, "both snapshots in the list");
+      view.FilterBySolution.Value = true;
+      var item = rider.AwaitSnapshots(list => list.Count == 1, "the solution's snapshot only").Single();
+      Assert.Equal(mine.IndexFilePath.FullPath, item.Path);
+
+      CommonFileDialogs.OpenFilesAnswer = (title, types) => new[] { FileSystemPath.Parse(Path.Combine(rider.Host.Folder, "theirs.dtp")) };
+      try
+      {
+        Assert.True(rider.Host.Host.ExecuteAction("RiderOpenSnapshotFromDialog"));
+      }
+      finally
+      {
+        CommonFileDialogs.OpenFilesAnswer = (title, types) => new FileSystemPath[0];
+      }
+      var theirs = RiderSolution.AwaitItems(rider.Frontend.OpenedSnapshots, list => list.Count == 1, "the tab of the file opened").Single();
+      Assert.Equal("theirs.dtp", theirs.TabName.Value);
+      Assert.Equal(theirs.Path, rider.Frontend.OpenedSnapshotPath.Value);
+      rider.Frontend.CloseSnapshotByPathRequest.Fire(theirs.Path);
+      RiderSolution.AwaitItems(rider.Frontend.OpenedSnapshots, list => list.Count == 0, "the tab closed");
+
+      rider.Open(mine.IndexFilePath.FullPath);
+      Assert.True(rider.Execute("DotInstantDeleteNode", "SnapshotsList", item.Id));
+      rider.AwaitSnapshots(list => list.Count == 0, "the snapshot deleted");
+      Assert.Empty(rider.Frontend.OpenedSnapshots);
+      Assert.False(mine.IndexFilePath.ExistsFile);
+    }
+  }
+
+  /// <summary>The jobs that need no run: the configurations dialog, the viewer's rules, the storage tab and the shell's
+  /// customisations.</summary>
+  public class RiderViewTests
+  {
+    [Fact]
+    public void TheConfigurationsDialogAddsClonesMovesAndRemovesConfigurationsAndSavesThem()
+    {
+      using var rider = new RiderSolution();
+      var frontend = rider.Frontend;
+      var active = RiderSolution.Await(frontend.ActiveProfileConfiguration, id => id != null, "the active configuration");
+      var before = RiderSolution.Await(frontend.AllProfileConfigurations, list => list != null && list.Count > 0, "the configurations");
+      var templates = RiderSolution.Await(frontend.AllTemplates, list => list != null && list.Count > 0, "the templates");
+      var tracing = templates.Single(t => t.Name == "Tracing");
+
+      var dialog = new EditConfigurationsDialog(ProfilingAction.Run);
+      frontend.EditConfigurationsDialog.Value = dialog;
+      Assert.Equal(active, dialog.SelectedId.Value);
+      // the editor's controls are the backend's (the frontend draws them)
+      var editor = RiderSolution.Await(rider.Backend.EditConfigurationsDialog.Value.SelectedView, control => control != null, "the selected configuration's editor");
+      Assert.Contains("(o) Control profiling manually", RiderSolution.Print(editor));
+      var count = dialog.Configurations.Count;
+
+      dialog.Add.Fire(tracing.Id);
+      var added = dialog.Configurations.Last();
+      Assert.Equal(added.Id, dialog.SelectedId.Value);
+      var name = RiderSolution.Await(rider.Backend.EditConfigurationsDialog.Value.SelectedView, control => control != editor, "the new configuration's editor")
+        .Descendants<BeTextBox>().First();
+      name.Text.Value = "Mine";
+      Assert.Equal("Mine", added.Name.Value);
+      dialog.Clone.Fire(added.Id);
+      Assert.Equal(count + 2, dialog.Configurations.Count);
+      var clone = dialog.Configurations.Last();
+      Assert.Equal("Mine", clone.Name.Value);
+      Assert.Equal(clone.Id, dialog.SelectedId.Value);
+      dialog.Move.Fire(new MoveConfiguration(clone.Id, -1));
+      Assert.Equal(new[] { clone.Id, added.Id }, dialog.Configurations.Skip(count).Select(c => c.Id));
+      dialog.Move.Fire(new MoveConfiguration(clone.Id, -count - 5)); // out of the list: nothing moves
+      Assert.Equal(clone.Id, dialog.Configurations[count].Id);
+      dialog.Remove.Fire(added.Id);
+      Assert.Equal(count + 1, dialog.Configurations.Count);
+      Assert.Equal(clone.Id, dialog.SelectedId.Value); // the one before the last removed
+
+      Assert.Equal(before.Count, frontend.AllProfileConfigurations.Value.Count); // not saved yet
+      dialog.Save.Fire(Unit.Instance);
+      var saved = RiderSolution.Await(frontend.AllProfileConfigurations, list => list.Count == before.Count + 1, "the configurations saved");
+      Assert.Equal("Mine", saved.Single(c => c.Id.Equals(clone.Id)).Name);
+      Assert.Equal(active, frontend.ActiveProfileConfiguration.Value);
+      frontend.EditConfigurationsDialog.Value = null;
+    }
+
+    [Fact]
+    public void TheFlameGraphIsTheCallTreeInPostOrderWithParentAndFirstDescendantIndices()
+    {
+      using var rider = new RiderSolution();
+      var path = IdeTests.WriteSnapshot(rider.Host, "app.dtp", "/usr/bin/dotnet", "App.dll",
+        (3, 1, new[] { "App!App.Program.Main()", "App!App.Program.A()", "App!App.Program.B()" }),
+        (1, 1, new[] { "App!App.Program.Main()", "App!App.Program.C()" }),
+        (2, 2, new[] { "App!App.Worker.Run()" }));
+      var snapshot = rider.Open(path.FullPath);
+      snapshot.CallTree.Descendants<BeToggleButton>().Single(button => button.Tooltip.Value == "Flame graph").IsChecked.Value = true;
+      var graph = snapshot.FlameGraph.Descendants<BeFlameGraph>().Single();
+      var tree = RiderSolution.Await(graph.Tree, t => t != null, "the flame graph");
+
+      Assert.Equal(new[] { "Program.B", "Program.A", "Program.C", "Program.Main", "Thread #1", "Worker.Run", "Thread #2", "FakeNode" },
+        tree.Metadata.Select(node => node.Name));
+      Assert.Equal(Enumerable.Range(0, 8), tree.Nodes.Select(node => node.Index));
+      Assert.Equal(new[] { 1, 3, 3, 4, 7, 6, 7, -1 }, tree.Nodes.Select(node => node.ParentOffset));
+      Assert.Equal(new[] { 0, 0, 2, 0, 0, 5, 5, 0 }, tree.Nodes.Select(node => node.LeftOffset));
+      Assert.Equal(new long[] { 3, 3, 1, 4, 4, 2, 2, 6 }.Select(samples => samples * tree.Nodes[2].Payload), tree.Nodes.Select(node => node.Payload));
+
+      // a node picked in the graph is the call tree's selection, with its path from the thread (the fake root left out)
+      var facade = rider.Host.Get<RdDataContextFactory>().CreateDataContext(((JetBrains.ProjectModel.Solution) rider.Solution).Container,
+        new BeControlDataConstant(graph.ControlId.Value, new List<string> { "0" })).GetData(CallTreeDataConstants.CallTreeModelFacade);
+      Assert.Equal(4, facade.GetSelectedNodePath().Keys.Count);
+      var stack = facade.GetSelectedSubtreeClipboardData();
+      Assert.EndsWith("Program.B\nProgram.A\nProgram.Main\nThread #1\n", stack.Replace("\r", ""));
+    }
+
+    [Fact]
+    public void TheStorageTabFromTheViewOptionsClearsTemporarySnapshotsAndTheShellsPartsAreJoined()
+    {
+      using var rider = new RiderSolution();
+      var snapshot = IdeTests.AddSnapshot(rider.Host, IdeTests.WriteSnapshot(rider.Host, "temp.dtp", "/usr/bin/dotnet", "App.dll",
+        (1, 1, new[] { "App!App.Program.Main()" })), true);
+      Assert.Null(rider.Frontend.DiskManagementTab.Value);
+      rider.Host.Get<ISettingsStore>().BindToContextTransient(ContextRange.ApplicationWide)
+        .SetValue((RiderIntegrationViewOptions options) => options.ShowDiskManagementTab, true);
+      RiderSolution.Await(rider.Frontend.DiskManagementTabIsEnabled, enabled => enabled, "the tab enabled");
+      var tab = RiderSolution.Await(rider.Frontend.DiskManagementTab, control => control != null, "the storage tab");
+      Assert.Contains("temp.dtp", RiderSolution.Print(tab));
+      rider.Backend.DiskManagementTab.Value.Descendants<BeLinkButton>().Single(link => link.Text == "Clear all temporary snapshots").Click();
+      Assert.False(snapshot.IndexFilePath.ExistsFile);
+      IdeTests.AwaitItems(rider.Host.Get<IRecentSnapshotsCollection>().TempSnapshots, items => !items.Any(), "the temporary snapshots removed");
+
+      // the frontend's switch turns profiling off; the groups of the snapshot lists' menus were sent
+      rider.Frontend.DisableProfiling.Value = true;
+      Assert.False(rider.Host.Get<ICanStartProfiling>().CanStart());
+      var groups = rider.Host.Get<RiderActionGroupHost>().Groups;
+      Assert.Contains("RiderOpenSnapshotFromList", string.Join(" ", groups["RiderSnapshotListContextMenu"]));
+      // the build step that lets the plug-in go without the snapshot features' zone
+      var exempt = JetBrains.Build.BuildStepRunner.Run(typeof(RiderDotTraceStartProfiling).Assembly,
+        new JetBrains.Application.BuildScript.Solution.AllAssembliesOnEverything(new Dictionary<JetBrains.Application.BuildScript.Solution.SubplatformName, string[]>()));
+      Assert.Contains(exempt.OfType<JetBrains.Application.Build.Validation.ZonesValidationResult.SuppressMissingRequirementValidation>(),
+        result => result.Zone == typeof(JetBrains.DotTrace.Common.DalInterface.Zones.ISnapshotFeaturesZone));
     }
   }
 }

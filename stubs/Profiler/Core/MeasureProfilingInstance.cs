@@ -42,6 +42,7 @@ namespace JetBrains.ProfilingInstance
     private readonly LifetimeDefinition myLifetime = new LifetimeDefinition();
     private readonly Subscription mySubscription = new Subscription();
     private readonly ProfilerResultsHandlersCollection myHandlers;
+    private readonly IThreading myThreading;
     private ExitCodeGetter myFinished;
     private Process myProcess;
 
@@ -51,6 +52,7 @@ namespace JetBrains.ProfilingInstance
       ICustomProfilingViewer[] customProfilingViewers)
     {
       myConfig = config;
+      myThreading = threading;
       mySnapshotsFolder = FileSystemPath.Parse(snapshotsFolder ?? Path.GetTempPath());
       myHandlers = new ProfilerResultsHandlersCollection(threading, modifier);
       myHandlers.BeforeProfilingStarted(myLifetime.Lifetime, mySubscription);
@@ -94,8 +96,12 @@ namespace JetBrains.ProfilingInstance
       {
         ExitCodeGetter finished = () => exitCode;
         lock (myHandlers) myFinished = finished;
-        mySubscription.ProfilingFinished.Fire(finished);
-        myLifetime.Terminate();
+        // on the main thread, after what the cores' events queued there (their snapshots' processing)
+        myThreading.ExecuteOrQueue("ProfilingFinished", () =>
+        {
+          mySubscription.ProfilingFinished.Fire(finished);
+          myLifetime.Terminate();
+        });
       }
     }
 
