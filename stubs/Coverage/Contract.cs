@@ -694,26 +694,30 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
     IProperty<bool> IgnoreTargetFrameworksWhenMatchingModules { get; }
     /// <summary>Adds the coverage of a run's snapshot, which measured the test alone, as that test's coverage.</summary>
     Task AddSnapshotAsync(ProgressId progressId, string snapshotPath, UnitTestSessionTestId coveringTest);
+    /// <summary>Drops the coverage of the tests of sessions other than these.</summary>
+    Task RemoveInvalidSessionsDataAsync(ProgressId progressId, string[] validSessionIds);
+    Task RemoveElementsDataAsync(ProgressId progressId, string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds);
+    Task RemoveSessionDataAsync(ProgressId progressId, string sessionId);
   }
 
   /// <summary>Whether the snapshot holds up-to-date coverage of tests, told as the rule with its exceptions: all up to
   /// date but those listed, or none but those listed.</summary>
   public sealed class TestsCoverageDataStatus
   {
-    public TestsCoverageDataStatus(bool coverageDataIsUpToDate, IEnumerable<JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId> excludingElementIds)
+    public TestsCoverageDataStatus(bool coverageDataIsUpToDate, IEnumerable<JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId> excludingElementIds)
     {
       CoverageDataIsUpToDate = coverageDataIsUpToDate;
       ExcludingElementIds = excludingElementIds.ToArray();
     }
 
     public bool CoverageDataIsUpToDate { get; }
-    public JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[] ExcludingElementIds { get; }
+    public JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] ExcludingElementIds { get; }
   }
 
   /// <summary>Tells which tests of a session the snapshot holds up-to-date coverage of.</summary>
   public interface ITestsCoverageDataStatusChecker
   {
-    Task<TestsCoverageDataStatus> CheckStatus(string sessionId, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[] elementIds);
+    Task<TestsCoverageDataStatus> CheckStatus(string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds);
     /// <summary>Fires when the snapshot's coverage of tests changed.</summary>
     JetBrains.DataFlow.ISimpleSignal CoverageDataChanged { get; }
   }
@@ -721,19 +725,19 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
   /// <summary>A test as a session ran it, by the test's persistent id.</summary>
   public sealed class UnitTestSessionTestId : IEquatable<UnitTestSessionTestId>
   {
-    public UnitTestSessionTestId(string sessionId, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId persistentElementId)
+    public UnitTestSessionTestId(string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId persistentElementId)
     {
       SessionId = sessionId;
       PersistentElementId = persistentElementId;
     }
 
     public string SessionId { get; }
-    public JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId PersistentElementId { get; }
+    public JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId PersistentElementId { get; }
 
     public override string ToString() => SessionId + "/" + PersistentElementId;
 
     public static UnitTestSessionTestId Parse(string text) =>
-      new UnitTestSessionTestId(text.Substring(0, text.IndexOf('/')), JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId.Parse(text.Substring(text.IndexOf('/') + 1)));
+      new UnitTestSessionTestId(text.Substring(0, text.IndexOf('/')), JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId.Parse(text.Substring(text.IndexOf('/') + 1)));
 
     public bool Equals(UnitTestSessionTestId other) => other != null && ToString() == other.ToString();
     public override bool Equals(object obj) => Equals(obj as UnitTestSessionTestId);

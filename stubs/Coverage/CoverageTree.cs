@@ -217,7 +217,7 @@ namespace JetBrains.velriRo.Engine
     public ISimpleSignal CoverageDataChanged => DetailsChanged;
 
     /// <summary>Up to date but the tests the snapshot holds no coverage of (never covered, or their code rebuilt since).</summary>
-    public Task<TestsCoverageDataStatus> CheckStatus(string sessionId, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[] elementIds)
+    public Task<TestsCoverageDataStatus> CheckStatus(string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds)
     {
       lock (Snapshot)
         return Task.FromResult(new TestsCoverageDataStatus(true,

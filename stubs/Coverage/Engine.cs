@@ -235,6 +235,15 @@ namespace JetBrains.velriRo.Engine
     public Task AddSnapshotAsync(ProgressId progressId, string snapshotPath, UnitTestSessionTestId coveringTest) =>
       Update(snapshot => snapshot.AddSnapshot(CoverageSnapshot.Load(snapshotPath), coveringTest.ToString()));
 
+    public Task RemoveInvalidSessionsDataAsync(ProgressId progressId, string[] validSessionIds) =>
+      Update(snapshot => snapshot.RemoveTests(test => !validSessionIds.Contains(UnitTestSessionTestId.Parse(test).SessionId)));
+
+    public Task RemoveElementsDataAsync(ProgressId progressId, string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds) =>
+      Update(snapshot => snapshot.RemoveTests(test => elementIds.Any(id => new UnitTestSessionTestId(sessionId, id).ToString() == test)));
+
+    public Task RemoveSessionDataAsync(ProgressId progressId, string sessionId) =>
+      Update(snapshot => snapshot.RemoveTests(test => UnitTestSessionTestId.Parse(test).SessionId == sessionId));
+
     public Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters) =>
       Update(snapshot => snapshot.Assemblies.RemoveAll(a => !Included(a.Name, coverageFilters)));
 

@@ -122,6 +122,14 @@ namespace JetBrains.velriRo.Engine
       }
     }
 
+    /// <summary>Drops the coverage of the tests: a statement that only they covered is not covered any more.</summary>
+    public void RemoveTests(Func<string, bool> removed)
+    {
+      foreach (var test in Tests.Keys.Where(removed).ToList()) Tests.Remove(test);
+      foreach (var statement in Statements)
+        if (statement.Tests.RemoveWhere(test => removed(test)) > 0 && statement.Tests.Count == 0) statement.Hits = 0;
+    }
+
     /// <summary>Takes the assembly's statements (not covered yet) into the snapshot, unless it is there already as built.</summary>
     /// <returns>whether an older build of it was there, whose data is dropped</returns>
     public bool AddAssembly(string assemblyPath, string targetFramework, out SnapshotAssembly assembly)

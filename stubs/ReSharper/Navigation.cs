@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using JetBrains.Application;
 using JetBrains.Application.BuildScript.Application.Zones;
 using JetBrains.Application.Components;
@@ -87,6 +88,9 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation
       Offset = offset;
     }
 
+    public ProjectFileTextRange(JetBrains.ProjectModel.IProjectFile file, JetBrains.Util.TextRange range, object textControlId)
+      : this(file.Location, range.StartOffset) { }
+
     public FileSystemPath File { get; }
     public int Offset { get; }
 
@@ -94,6 +98,33 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation
     {
       var text = System.IO.File.ReadAllText(File.FullPath).Substring(0, Offset);
       return $"{File}:{text.Count(c => c == '\n') + 1}:{Offset - text.LastIndexOf('\n')}";
+    }
+  }
+
+  public enum TabOptions { Default, RequestForegroundActivation }
+
+  /// <summary>How to navigate: from which window, whether the editor takes the focus.</summary>
+  public sealed class NavigationOptions
+  {
+    private NavigationOptions(bool activate) { Activate = activate; }
+
+    public bool Activate { get; }
+
+    public static NavigationOptions FromWindowContext(PopupWindowContextSource source, JetBrains.UI.RichText.RichText title, bool activate = true,
+      TabOptions tabOptions = TabOptions.Default) => new NavigationOptions(activate);
+  }
+
+  /// <summary>A place in a file to navigate to.</summary>
+  public sealed class TextNavigationPoint
+  {
+    private readonly ProjectFileTextRange myRange;
+
+    public TextNavigationPoint(ProjectFileTextRange range) { myRange = range; }
+
+    public Task<bool> Navigate(NavigationOptions options)
+    {
+      Resources.Shell.Shell.Instance.GetComponent<NavigationManager>().Navigate(myRange, options.Activate);
+      return Task.FromResult(true);
     }
   }
 

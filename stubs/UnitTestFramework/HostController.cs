@@ -108,3 +108,26 @@ namespace JetBrains.Common.UnitTesting.HostController
     }
   }
 }
+
+namespace JetBrains.Common.UnitTesting.HostController.StrategyBasedControlKindProviders.VanillaMSTestV1
+{
+  /// <summary>Names the group of a snapshot that an MSTest v1 test case's coverage goes to (the in-process data
+  /// collector of vstest, Windows only).</summary>
+  public interface IGroupIdGenerator
+  {
+    string GenerateGroupId(string testCaseFqn);
+    string DefaultGroupId { get; }
+  }
+
+  public interface IGroupIdGeneratorFactory
+  {
+    IGroupIdGenerator TryCreate(IUnitTestRun run);
+  }
+
+  /// <summary>No groups: a run's coverage is one.</summary>
+  [SolutionComponent]
+  public class NullGroupIdGeneratorFactory : IGroupIdGeneratorFactory
+  {
+    public IGroupIdGenerator TryCreate(IUnitTestRun run) => null;
+  }
+}

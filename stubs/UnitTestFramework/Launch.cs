@@ -95,8 +95,49 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
   public static class UnitTestElementEx
   {
-    /// <summary>The elements here are test methods: tests.</summary>
-    public static bool IsOfKind(this IUnitTestElement element, UnitTestElementKind kind) => kind == UnitTestElementKind.Test;
+    /// <summary>A test class is a container of tests; other elements here are tests.</summary>
+    public static bool IsOfKind(this IUnitTestElement element, UnitTestElementKind kind) =>
+      kind == (element is UnitTestElementsSource.Element { IsContainer: true } ? UnitTestElementKind.TestContainer : UnitTestElementKind.Test);
+  }
+
+  /// <summary>Where an element is written: its declarations' names.</summary>
+  public sealed class UnitTestElementDisposition
+  {
+    public UnitTestElementDisposition(IEnumerable<UnitTestElementLocation> locations) { Locations = locations.ToList(); }
+
+    public IList<UnitTestElementLocation> Locations { get; }
+  }
+
+  public sealed class UnitTestElementLocation
+  {
+    public UnitTestElementLocation(IProjectFile projectFile, TextRange navigationRange)
+    {
+      ProjectFile = projectFile;
+      NavigationRange = navigationRange;
+    }
+
+    public IProjectFile ProjectFile { get; }
+    public TextRange NavigationRange { get; }
+  }
+
+  public static class UnitTestElementDispositionEx
+  {
+    /// <summary>The declarations of the test's method (of the class, for a class of tests), found through the PSI.</summary>
+    public static UnitTestElementDisposition GetDisposition(this IUnitTestElement element)
+    {
+      var project = element.Id.Project;
+      var psi = ((Solution.Project) project).Solution.GetPsiServices();
+      var type = element.Parent ?? element;
+      var declarations = psi.GetTypeElements(project).Where(t => t.GetClrName().FullName.Replace('+', '.') == type.Id.Id)
+        .SelectMany(t => element.Parent == null ? new IDeclaredElement[] { t } : (IEnumerable<IDeclaredElement>) t.GetMembers().Where(m => m.ShortName == element.Id.Id.Split('.').Last()))
+        .SelectMany(declared => declared.GetDeclarations());
+      return new UnitTestElementDisposition(declarations.Select(declaration =>
+      {
+        var file = project.GetAllProjectFiles().FirstOrDefault(f => f.Location == declaration.GetSourceFilePath());
+        var name = declaration.DeclaredElement.ShortName;
+        return file == null ? null : new UnitTestElementLocation(file, new TextRange(declaration.GetNameOffset(), declaration.GetNameOffset() + name.Length));
+      }).Where(location => location != null));
+    }
   }
 
   /// <summary>Starts the runs of a launch: prepares each, then runs its tests.</summary>
@@ -107,18 +148,6 @@ namespace JetBrains.ReSharper.UnitTestFramework
     Task RunAsync(IUnitTestRun run);
   }
 
-  /// <summary>The tests of one project and framework in a launch, and what the host keeps for them.</summary>
-  public interface IUnitTestRun
-  {
-    IUnitTestLaunch Launch { get; }
-    IProject Project { get; }
-    TargetFrameworkId TargetFrameworkId { get; }
-    IReadOnlyList<IUnitTestElement> Elements { get; }
-    IUnitTestRunStrategy RunStrategy { get; }
-    IRuntimeEnvironment RuntimeEnvironment { get; }
-    void PutData<T>(Key<T> key, T value);
-    T GetData<T>(Key<T> key);
-  }
 
   /// <summary>The xUnit.net tests (and the other frameworks' test methods) of the solution's projects.</summary>
   [SolutionComponent]
@@ -137,20 +166,31 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     /// <summary>The tests of the project, for each framework it builds for.</summary>
     public IReadOnlyList<IUnitTestElement> GetElements(IProject project) =>
-      mySolution.GetPsiServices().GetTypeElements(project).SelectMany(type => type.GetMembers().OfType<IMethod>()
-          .Where(method => PsiServices.AttributeShortNames(method).Any(ourTestAttributes.Contains))
-          .Select(method => type.GetClrName().FullName.Replace('+', '.') + "." + method.ShortName))
-        .SelectMany(name => project.TargetFrameworkIds.Select(framework => (IUnitTestElement) new Element(new UnitTestElementId(this, project, framework, name))))
-        .ToList();
+      mySolution.GetPsiServices().GetTypeElements(project).SelectMany(type => project.TargetFrameworkIds.SelectMany(framework =>
+      {
+        var testClass = new Element(new UnitTestElementId(this, project, framework, type.GetClrName().FullName.Replace('+', '.')), null);
+        return type.GetMembers().OfType<IMethod>().Where(method => PsiServices.AttributeShortNames(method).Any(ourTestAttributes.Contains))
+          .Select(method => (IUnitTestElement) new Element(new UnitTestElementId(this, project, framework, testClass.Id.Id + "." + method.ShortName), testClass));
+      })).ToList();
 
     public IReadOnlyList<IUnitTestElement> GetElements() => mySolution.GetAllProjects().SelectMany(GetElements).ToList();
 
-    private sealed class Element : IUnitTestElement
+    /// <summary>A test method, or the class of test methods that holds them.</summary>
+    internal sealed class Element : IUnitTestElement
     {
-      public Element(UnitTestElementId id) { Id = id; }
+      private readonly List<IUnitTestElement> myChildren = new List<IUnitTestElement>();
+
+      public Element(UnitTestElementId id, Element parent)
+      {
+        Id = id;
+        Parent = parent;
+        parent?.myChildren.Add(this);
+      }
+
       public UnitTestElementId Id { get; }
-      public IUnitTestElement Parent => null;
-      public IEnumerable<IUnitTestElement> Children => new IUnitTestElement[0];
+      public IUnitTestElement Parent { get; }
+      public IEnumerable<IUnitTestElement> Children => myChildren;
+      public bool IsContainer => Parent == null;
       public override string ToString() => Id + " (" + Id.TargetFrameworkId.UniqueString + ")";
       public override bool Equals(object obj) => obj is Element other && other.Id.Equals(Id);
       public override int GetHashCode() => Id.GetHashCode();
@@ -282,6 +322,19 @@ namespace JetBrains.ReSharper.UnitTestFramework.Strategy
 
 namespace JetBrains.ReSharper.UnitTestFramework.Launch
 {
+  /// <summary>The tests of one project and framework in a launch, and what the host keeps for them.</summary>
+  public interface IUnitTestRun
+  {
+    IUnitTestLaunch Launch { get; }
+    IProject Project { get; }
+    TargetFrameworkId TargetFrameworkId { get; }
+    IReadOnlyList<IUnitTestElement> Elements { get; }
+    IUnitTestRunStrategy RunStrategy { get; }
+    IRuntimeEnvironment RuntimeEnvironment { get; }
+    void PutData<T>(Key<T> key, T value);
+    T GetData<T>(Key<T> key);
+  }
+
   public interface IUnitTestLaunch
   {
     ISolution Solution { get; }
@@ -365,9 +418,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       session = session ?? mySolution.GetComponent<UnitTestSessionRepository>().CreateSession("Unit Test Session");
       foreach (var element in runnable.Where(element => !session.Elements.Contains(element))) session.Elements.Add(element);
       var launch = new UnitTestLaunch(myLifetime, mySolution, session, hostProvider);
-      launch.Start(runnable.GroupBy(element => (element.Id.Project, element.Id.TargetFrameworkId))
-        .Select(run => new UnitTestRun(launch, run.Key.Project, run.Key.TargetFrameworkId, run.ToList(), OutOfProcessUnitTestRunStrategy.Instance))
-        .ToList(), buildPolicy != BuildPolicy.Never && !hostProvider.SuppressBuild() ? myBuilder : null, myOwnBuilds, myLocks);
+      launch.Start(runnable, buildPolicy != BuildPolicy.Never && !hostProvider.SuppressBuild() ? myBuilder : null, myOwnBuilds, myLocks);
       return launch;
     }
 
@@ -383,7 +434,15 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         Solution = solution;
         Session = session;
         HostProvider = hostProvider;
-        ComponentContainer = new ComponentContainer(myLifetime.Lifetime, "UnitTestLaunch", ((Solution) solution).Container, new Type[0], null);
+        // the launch's components: the platform's, and those of the attributes the host provider's namespace declares
+        // (CoverTestsLaunchComponent beside the "Cover" provider)
+        var providerNamespaces = new HashSet<string>();
+        for (var type = hostProvider.GetType(); type != null; type = type.BaseType) providerNamespaces.Add(type.Namespace);
+        var launchComponents = solution.GetComponent<ShellPartCatalogSet>().Types.Where(type => type.GetCustomAttributes(false).OfType<JetBrains.Application.Parts.PartAttribute>()
+          .Any(attribute => attribute.GetType().Name.EndsWith("LaunchComponentAttribute") && providerNamespaces.Contains(attribute.GetType().Namespace)));
+        ComponentContainer = new ComponentContainer(myLifetime.Lifetime, "UnitTestLaunch", ((Solution) solution).Container,
+          new[] { typeof(Stages.BuildPipelineStage.DistributeElementsIntoRunsStage.UnitTestRunBuilder) }.Concat(launchComponents), null);
+        ComponentContainer.Register(this);
         Output = Logger.GetLogger("UnitTestLaunch");
       }
 
@@ -416,10 +475,16 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       }
 
       /// <param name="builder">builds the runs' projects first; null for no build</param>
-      public void Start(IReadOnlyList<IUnitTestRun> runs, ISolutionBuilder builder, UnitTestSolutionBuilder ownBuilds, JetBrains.Application.Threading.IShellLocks locks)
+      public void Start(IReadOnlyList<IUnitTestElement> elements, ISolutionBuilder builder, UnitTestSolutionBuilder ownBuilds, JetBrains.Application.Threading.IShellLocks locks)
       {
-        Runs = runs;
         HostController = HostProvider.CreateHostController(this);
+        // the run builder puts the tests into runs
+        var runBuilder = ComponentContainer.GetComponent<Stages.BuildPipelineStage.DistributeElementsIntoRunsStage.UnitTestRunBuilder>();
+        foreach (var element in elements)
+          ((Stages.BuildPipelineStage.DistributeElementsIntoRunsStage.UnitTestRun) runBuilder.GetOrCreateRun(element, HostController,
+            OutOfProcessUnitTestRunStrategy.Instance, new ProjectRuntimeEnvironment(element.Id.Project, element.Id.TargetFrameworkId))).Add(element);
+        var runs = runBuilder.Runs.ToList();
+        Runs = runs;
         Session.Launch.Value = this;
         Completion = Task.Run(async () =>
         {
@@ -457,38 +522,6 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         });
       }
     }
-
-    private sealed class UnitTestRun : IUnitTestRun
-    {
-      private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
-
-      public UnitTestRun(IUnitTestLaunch launch, IProject project, TargetFrameworkId targetFrameworkId, IReadOnlyList<IUnitTestElement> elements,
-        IUnitTestRunStrategy runStrategy)
-      {
-        Launch = launch;
-        Project = project;
-        TargetFrameworkId = targetFrameworkId;
-        Elements = elements;
-        RunStrategy = runStrategy;
-      }
-
-      public IUnitTestLaunch Launch { get; }
-      public IProject Project { get; }
-      public TargetFrameworkId TargetFrameworkId { get; }
-      public IReadOnlyList<IUnitTestElement> Elements { get; }
-      public IUnitTestRunStrategy RunStrategy { get; }
-      public IRuntimeEnvironment RuntimeEnvironment => new ProjectRuntimeEnvironment(Project, TargetFrameworkId);
-
-      public void PutData<T>(Key<T> key, T value)
-      {
-        lock (myData) myData[key] = value;
-      }
-
-      public T GetData<T>(Key<T> key)
-      {
-        lock (myData) return myData.TryGetValue(key, out var value) ? (T) value : default;
-      }
-    }
   }
 }
 
@@ -499,5 +532,83 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages
   {
     /// <summary>The projects the launch's build built.</summary>
     public static readonly Key<ISet<IProject>> BuiltProjects = new Key<ISet<IProject>>("BuildStage.BuiltProjects");
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages.BuildPipelineStage.DistributeElementsIntoRunsStage
+{
+  /// <summary>Puts the tests of a launch into runs: one for each project and framework. A launch component: a host
+  /// provider's subclass of it serves in its place.</summary>
+  public class UnitTestRunBuilder
+  {
+    private readonly IUnitTestLaunch myLaunch;
+    private readonly Dictionary<(IProject, TargetFrameworkId), IUnitTestRun> myRuns = new Dictionary<(IProject, TargetFrameworkId), IUnitTestRun>();
+
+    public UnitTestRunBuilder(IUnitTestLaunch launch, IUnitTestingSettings settings) { myLaunch = launch; }
+
+    public virtual IEnumerable<IUnitTestRun> Runs => myRuns.Values;
+
+    public virtual IUnitTestRun GetOrCreateRun(IUnitTestElement element, ITaskRunnerHostController runController, IUnitTestRunStrategy runStrategy,
+      IRuntimeEnvironment environment)
+    {
+      var key = (element.Id.Project, element.Id.TargetFrameworkId);
+      if (!myRuns.TryGetValue(key, out var run))
+        myRuns[key] = run = new UnitTestRun(new UnitTestRunProperties(element.Id.Provider, runStrategy, element.Id.TargetFrameworkId, environment)
+          .EnsureLifetime(myLaunch), myLaunch, runController);
+      return run;
+    }
+  }
+
+  /// <summary>What the tests of a run share: their provider, how they run, their framework and runtime.</summary>
+  public sealed class UnitTestRunProperties
+  {
+    public UnitTestRunProperties(IUnitTestProvider provider, IUnitTestRunStrategy runStrategy, TargetFrameworkId targetFrameworkId, IRuntimeEnvironment environment)
+    {
+      Provider = provider;
+      RunStrategy = runStrategy;
+      TargetFrameworkId = targetFrameworkId;
+      RuntimeEnvironment = environment;
+    }
+
+    public IUnitTestProvider Provider { get; }
+    public IUnitTestRunStrategy RunStrategy { get; }
+    public TargetFrameworkId TargetFrameworkId { get; }
+    public IRuntimeEnvironment RuntimeEnvironment { get; }
+
+    /// <summary>The properties of a run that lives as long as the launch (every run here).</summary>
+    public UnitTestRunProperties EnsureLifetime(IUnitTestLaunch launch) => this;
+  }
+
+  /// <summary>The tests of a run, and what the host keeps for it.</summary>
+  public sealed class UnitTestRun : IUnitTestRun
+  {
+    private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
+    private readonly List<IUnitTestElement> myElements = new List<IUnitTestElement>();
+    private readonly UnitTestRunProperties myProperties;
+
+    public UnitTestRun(UnitTestRunProperties properties, IUnitTestLaunch launch, ITaskRunnerHostController hostController)
+    {
+      myProperties = properties;
+      Launch = launch;
+    }
+
+    public IUnitTestLaunch Launch { get; }
+    public IProject Project => ((IRuntimeEnvironmentWithProject) myProperties.RuntimeEnvironment).Project;
+    public TargetFrameworkId TargetFrameworkId => myProperties.TargetFrameworkId;
+    public IReadOnlyList<IUnitTestElement> Elements => myElements;
+    public IUnitTestRunStrategy RunStrategy => myProperties.RunStrategy;
+    public IRuntimeEnvironment RuntimeEnvironment => myProperties.RuntimeEnvironment;
+
+    internal void Add(IUnitTestElement element) => myElements.Add(element);
+
+    public void PutData<T>(Key<T> key, T value)
+    {
+      lock (myData) myData[key] = value;
+    }
+
+    public T GetData<T>(Key<T> key)
+    {
+      lock (myData) return myData.TryGetValue(key, out var value) ? (T) value : default;
+    }
   }
 }

@@ -7,6 +7,7 @@ using System.Linq;
 using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
+using JetBrains.ReSharper.TaskRunnerFramework;
 using JetBrains.ReSharper.UnitTestFramework.Elements;
 using JetBrains.ReSharper.UnitTestFramework.Session;
 
@@ -101,6 +102,21 @@ namespace JetBrains.ReSharper.UnitTestFramework
     }
   }
 
+  public static class UnitTestElementIdEx
+  {
+    public static UnitTestPersistentElementId ToPersistent(this UnitTestElementId id) =>
+      new UnitTestPersistentElementId(id.Id, id.ProjectId, id.TargetFrameworkId.UniqueString, id.ProviderId);
+  }
+
+  /// <summary>The unit test framework's lock over its elements and results: the PSI's read lock covers them here.</summary>
+  public static class UT
+  {
+    public static IDisposable ReadLock() => JetBrains.ReSharper.Resources.Shell.ReadLockCookie.Create();
+  }
+}
+
+namespace JetBrains.ReSharper.TaskRunnerFramework
+{
   /// <summary>A test's id that outlives the element: its name, project, framework and provider.</summary>
   public sealed class UnitTestPersistentElementId : IEquatable<UnitTestPersistentElementId>
   {
@@ -128,18 +144,6 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public bool Equals(UnitTestPersistentElementId other) => other != null && ToString() == other.ToString();
     public override bool Equals(object obj) => Equals(obj as UnitTestPersistentElementId);
     public override int GetHashCode() => ToString().GetHashCode();
-  }
-
-  public static class UnitTestElementIdEx
-  {
-    public static UnitTestPersistentElementId ToPersistent(this UnitTestElementId id) =>
-      new UnitTestPersistentElementId(id.Id, id.ProjectId, id.TargetFrameworkId.UniqueString, id.ProviderId);
-  }
-
-  /// <summary>The unit test framework's lock over its elements and results: the PSI's read lock covers them here.</summary>
-  public static class UT
-  {
-    public static IDisposable ReadLock() => JetBrains.ReSharper.Resources.Shell.ReadLockCookie.Create();
   }
 }
 

@@ -125,6 +125,9 @@ namespace JetBrains.ReSharper.UnitTestFramework
   public interface IUnitTestSessionRepository
   {
     ISignal<IUnitTestSession> SessionCreated { get; }
+    ISignal<IUnitTestSession> SessionDestroyed { get; }
+    /// <summary>Fires once the sessions kept from before are restored (none are kept here), when the solution has loaded.</summary>
+    ISimpleSignal SessionsLoaded { get; }
     /// <returns>null when no session open has the id</returns>
     IUnitTestSession GetById(string id);
     IEnumerable<IUnitTestSession> Query();
@@ -137,13 +140,19 @@ namespace JetBrains.ReSharper.UnitTestFramework
     private readonly Lifetime myLifetime;
     private readonly List<IUnitTestSession> mySessions = new List<IUnitTestSession>();
 
-    public UnitTestSessionRepository(Lifetime lifetime)
+    public UnitTestSessionRepository(Lifetime lifetime, JetBrains.ProjectModel.Tasks.ISolutionLoadTasksScheduler loadTasks)
     {
       myLifetime = lifetime;
       SessionCreated = new Signal<IUnitTestSession>(lifetime, "UnitTestSessionRepository.SessionCreated");
+      SessionDestroyed = new Signal<IUnitTestSession>(lifetime, "UnitTestSessionRepository.SessionDestroyed");
+      SessionsLoaded = new SimpleSignal(lifetime, "UnitTestSessionRepository.SessionsLoaded");
+      loadTasks.EnqueueTask(new JetBrains.ProjectModel.Tasks.SolutionLoadTask("UnitTestSessionRepository.SessionsLoaded",
+        JetBrains.ProjectModel.Tasks.SolutionLoadTaskKinds.Done, () => SessionsLoaded.Fire()));
     }
 
     public ISignal<IUnitTestSession> SessionCreated { get; }
+    public ISignal<IUnitTestSession> SessionDestroyed { get; }
+    public ISimpleSignal SessionsLoaded { get; }
 
     public IUnitTestSession GetById(string id)
     {
@@ -160,7 +169,11 @@ namespace JetBrains.ReSharper.UnitTestFramework
       var definition = Lifetime.Define(myLifetime, "UnitTestSession");
       var session = new UnitTestSession(definition.Lifetime, Guid.NewGuid().ToString("N"), name);
       lock (mySessions) mySessions.Add(session);
-      definition.Lifetime.OnTermination(() => { lock (mySessions) mySessions.Remove(session); });
+      definition.Lifetime.OnTermination(() =>
+      {
+        lock (mySessions) mySessions.Remove(session);
+        SessionDestroyed.Fire(session);
+      });
       SessionCreated.Fire(session);
       return session;
     }

@@ -64,6 +64,9 @@ namespace JetBrains.Util
       return value;
     }
 
+    public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, TValue> create) =>
+      dictionary.TryGetValue(key, out var value) ? value : dictionary[key] = create(key);
+
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TValue> create)
     {
       if (dictionary.TryGetValue(key, out var existing)) return existing;

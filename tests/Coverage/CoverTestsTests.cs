@@ -45,7 +45,11 @@ namespace Tests.Coverage
     {
       using var host = NewHost(out var hostFolder);
       var solution = host.OpenSolution(CoveredSample.Solution.Folder);
+      // the solution's coverage asks to be shown once the tests are being covered
+      var activated = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+      solution.GetComponent<ISolutionCoverageBrowserActivator>().ActivationRequested.Advise(solution.GetLifetime(), _ => activated.TrySetResult(true));
       var launch = await CoverAllTests(host, solution);
+      Assert.True(activated.Task.IsCompleted);
 
       // each test ran alone under coverlet, and passed
       var results = solution.GetComponent<IUnitTestResultManager>();
@@ -62,6 +66,12 @@ namespace Tests.Coverage
       Assert.Equal(0, types.Single(t => t.ShortPresentableName == "Greeter").CoveredStatements);
       var add = model.Snapshot.Statements.First(s => s.StartLine == 7);
       Assert.Equal(new[] { "Sample.CalculatorTests.Adds" }, add.Tests.Select(t => t.Split("::").Last()));
+
+      // a test taken out of its session takes its coverage along
+      var dropped = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+      model.DetailsChanged.Advise(workspace.Lifetime, _ => { if (add.Tests.Count == 0 && add.Hits == 0) dropped.TrySetResult(true); });
+      launch.Session.Elements.Remove(launch.Session.Elements.Single(e => e.Id.Id == "Sample.CalculatorTests.Adds"));
+      await dropped.Task.WaitAsync(TimeSpan.FromMinutes(1));
       await solution.GetComponent<ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
       host.Dispose();
       Directory.Delete(hostFolder, true);

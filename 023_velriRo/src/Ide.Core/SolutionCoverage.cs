@@ -88,7 +88,7 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverag
   public interface ISolutionCoverageAnalyzableElementsProvider
   {
     bool IsAnalyzableElement(ReSharper.UnitTestFramework.IUnitTestElement element);
-    IReadOnlyCollection<ReSharper.UnitTestFramework.UnitTestPersistentElementId> GetAnalyzableElementIds(IEnumerable<ReSharper.UnitTestFramework.IUnitTestElement> elements);
+    IReadOnlyCollection<ReSharper.TaskRunnerFramework.UnitTestPersistentElementId> GetAnalyzableElementIds(IEnumerable<ReSharper.UnitTestFramework.IUnitTestElement> elements);
   }
 
   /// <summary>Asks for the solution's coverage to be shown: when tests are being covered.</summary>

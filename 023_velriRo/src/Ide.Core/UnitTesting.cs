@@ -208,3 +208,12 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.HostProvider
     }
   }
 }
+
+namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface
+{
+  /// <summary>Goes to a test's code in the editor.</summary>
+  public interface IUnitTestNavigator
+  {
+    Task<bool> TryNavigateTo(IUnitTestElement test);
+  }
+}
