@@ -221,6 +221,8 @@ namespace JetBrains.Application.Threading.Tasks
     /// <summary>Continues on the thread pool, unless already off the main thread.</summary>
     public Task YieldIfNeeded(Lifetime lifetime) => YieldTo(lifetime, Scheduling.FreeThreaded);
 
+    public Task YieldToIfNeeded(Lifetime lifetime) => YieldIfNeeded(lifetime);
+
     public Task YieldTo(Lifetime lifetime, Scheduling scheduling) =>
       Task.Factory.StartNew(() => lifetime.ThrowIfNotAlive(), lifetime, TaskCreationOptions.None, scheduling == Scheduling.FreeThreaded ? Scheduler : GuardedMainThreadScheduler);
 

@@ -123,12 +123,121 @@ namespace JetBrains.Common.Util.Metadata.Navigation.ETW
 
 namespace JetBrains.Common.Util.Navigation
 {
-  /// <summary>The navigation info as the code's search takes it.</summary>
-  public sealed class NavigationInfoContainer
+  /// <summary>The navigation info as the code's search takes it: a snapshot function's frame (dotTrace), or the names of
+  /// a type, a member or a nested function (the coverage tool's).</summary>
+  public class NavigationInfoContainer
   {
     public NavigationInfoContainer(CallTreeNavigationInfo info) { Info = info; }
 
+    private NavigationInfoContainer() { }
+
     public CallTreeNavigationInfo Info { get; }
+
+    public sealed class Type : NavigationInfoContainer
+    {
+      public Type(ITypeNavigationInfo info) { TypeInfo = info; }
+      public ITypeNavigationInfo TypeInfo { get; }
+    }
+
+    public sealed class PropertyOrEvent : NavigationInfoContainer
+    {
+      public PropertyOrEvent(IPropertyOrEventNavigationInfo info) { MemberInfo = info; }
+      public IPropertyOrEventNavigationInfo MemberInfo { get; }
+    }
+
+    public sealed class Method : NavigationInfoContainer
+    {
+      public Method(IMethodNavigationInfo info) { MethodInfo = info; }
+      public IMethodNavigationInfo MethodInfo { get; }
+    }
+
+    public sealed class NestedFunction : NavigationInfoContainer
+    {
+      public NestedFunction(INestedFunctionNavigationInfo info) { FunctionInfo = info; }
+      public INestedFunctionNavigationInfo FunctionInfo { get; }
+    }
+  }
+
+  public interface ITypeNavigationInfo
+  {
+    /// <summary>"Ns.Outer+Inner".</summary>
+    string GetFullyQualifiedTypeName();
+    bool TryGetAssemblyName(out string assemblyName);
+    bool TryGetAssemblyNameInfo(out JetBrains.Metadata.Utils.AssemblyNameInfo assemblyNameInfo);
+    bool TryGetPlatformID(out JetBrains.Util.Dotnet.TargetFrameworkIds.TargetFrameworkId platformId);
+  }
+
+  public interface ITypeMemberNavigationInfo
+  {
+    ITypeNavigationInfo GetDeclaringTypeNavigationInfo();
+    string GetShortTypeMemberName();
+    bool TryGetExplicitlyImplementedInterfaceSignature(out string signature, out SignaturePresenter signaturePresenter);
+  }
+
+  public interface IPropertyOrEventNavigationInfo : ITypeMemberNavigationInfo { }
+
+  public interface IMethodNavigationInfo : ITypeMemberNavigationInfo
+  {
+    bool TryGetMethodSignature(out string signature, out SignaturePresenter signaturePresenter);
+  }
+
+  public interface INestedFunctionPathItem
+  {
+    string Signature { get; }
+  }
+
+  public sealed class LambdaPathItem : INestedFunctionPathItem
+  {
+    public LambdaPathItem(int index, string signature)
+    {
+      Index = index;
+      Signature = signature;
+    }
+
+    public int Index { get; }
+    public string Signature { get; }
+  }
+
+  public sealed class LocalFunctionPathItem : INestedFunctionPathItem
+  {
+    public LocalFunctionPathItem(string shortName, string signature)
+    {
+      ShortName = shortName;
+      Signature = signature;
+    }
+
+    public string ShortName { get; }
+    public string Signature { get; }
+  }
+
+  public interface INestedFunctionNavigationInfo
+  {
+    IMethodNavigationInfo GetParentMethodNavigationInfo();
+    SignaturePresenter GetSignaturePresenter();
+    string GetSignature();
+    bool TryGetNestedFunctionsPath(out IEnumerable<INestedFunctionPathItem> nestedFunctionsPath);
+  }
+
+  /// <summary>The signatures of the code's elements, as the coverage tool presents them.</summary>
+  public static class PsiSignaturesFactory
+  {
+    private sealed class Getter<T> : IGetter<T>
+    {
+      private readonly Func<T> myGet;
+      public Getter(Func<T> get) { myGet = get; }
+      public T Get() => myGet();
+    }
+
+    public static TypeSignature CreateTypeSignature(IDeclaredType type) => new TypeSignature(type?.GetClrName().FullName ?? "");
+
+    public static TypeInfoSignature CreateTypeInfoSignature(ITypeElement type) => new TypeInfoSignature(type.GetClrName().FullName);
+
+    public static MethodSignature CreateMethodSignature(IParametersOwner function) =>
+      new MethodSignature(
+        new Getter<FunctionSignature>(() => new FunctionSignature(new Getter<TypeSignature>(() => CreateTypeSignature(function.ReturnType)),
+          new Getter<ParameterSignature[]>(() => function.Parameters.Select(p => new ParameterSignature(p.ShortName, CreateTypeSignature(p.Type))).ToArray()))),
+        new Getter<string[]>(() => function.TypeParameterNames),
+        new Getter<TypeInfoSignature>(() => function is ITypeMember member && member.GetContainingType() is ITypeElement type ? CreateTypeInfoSignature(type) : null));
   }
 
   public static class NavigationInfoContainerBuilder
@@ -165,6 +274,19 @@ namespace JetBrains.Common.Util.Navigation
   {
     public static IEnumerable<IDeclaredElement> GetDeclaredElementsByNavigationInfo(ISolution solution, NavigationInfoContainer container, bool exact)
     {
+      switch (container)
+      {
+        case NavigationInfoContainer.Type type:
+          return solution.GetPsiServices().GetTypeElements(type.TypeInfo.GetFullyQualifiedTypeName());
+        case NavigationInfoContainer.PropertyOrEvent member:
+          return Members(solution, member.MemberInfo);
+        case NavigationInfoContainer.Method methodContainer:
+          return Members(solution, methodContainer.MethodInfo).Where(m => !methodContainer.MethodInfo.TryGetMethodSignature(out var signature, out var presenter) ||
+            string.IsNullOrEmpty(signature) || m is IParametersOwner function && presenter.GetPresentation(PsiSignaturesFactory.CreateMethodSignature(function), null) == signature);
+        // a nested function is found in the method around it
+        case NavigationInfoContainer.NestedFunction nested:
+          return GetDeclaredElementsByNavigationInfo(solution, new NavigationInfoContainer.Method(nested.FunctionInfo.GetParentMethodNavigationInfo()), exact);
+      }
       var info = container.Info;
       var types = solution.GetPsiServices().GetTypeElements(info.NavigationTypeFQN);
       if (info.IsLambda)
@@ -174,6 +296,10 @@ namespace JetBrains.Common.Util.Navigation
         .SelectMany(member => member is IProperty property ? new ITypeMember[] { property.Getter, property.Setter } : new[] { member })
         .OfType<IFunction>().Where(function => Psi.PsiMethodMatchingEx.MatchMethod(function, method));
     }
+
+    private static IEnumerable<ITypeMember> Members(ISolution solution, ITypeMemberNavigationInfo info) =>
+      solution.GetPsiServices().GetTypeElements(info.GetDeclaringTypeNavigationInfo().GetFullyQualifiedTypeName())
+        .SelectMany(type => type.GetMembers()).Where(member => member.ShortName == info.GetShortTypeMemberName());
 
     public static IEnumerable<ReSharper.Feature.Services.Navigation.ProjectFileTextRange> GetProjectFileTextRangesByDeclaredElement(ISolution solution, IDeclaredElement element) =>
       element.GetDeclarations().Select(declaration => new ReSharper.Feature.Services.Navigation.ProjectFileTextRange(declaration.GetSourceFilePath(), declaration.GetNameOffset()));

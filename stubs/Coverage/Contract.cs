@@ -849,3 +849,77 @@ namespace JetBrains.velriRo.Workspace.Contract.SolutionBasedCoverageTree
     public ProjectOutputAssembly[] OutputAssemblies { get; }
   }
 }
+
+namespace JetBrains.velriRo.Workspace.Contract.SourceCodeMapping
+{
+  using JetBrains.Util.Dotnet.TargetFrameworkIds;
+  using JetBrains.velriRo.Workspace.Contract.CoverageTree;
+
+  /// <summary>A lambda or local function on the way from a member to the code: its signature, and its name (a local
+  /// function) or its index among the member's lambdas (a lambda).</summary>
+  public sealed class NestedFunctionInfo
+  {
+    public string Signature { get; set; }
+    public string ShortName { get; set; }
+    public int? Index { get; set; }
+
+    public override string ToString() => (ShortName ?? "lambda#" + Index) + Signature;
+  }
+
+  /// <summary>Where code is, as names: the assembly, the namespace, the types (outer first), the member, its signature
+  /// and the nested functions on the way.</summary>
+  public sealed class SourceCodeInfo
+  {
+    public string AssemblyName { get; set; }
+    public TargetFrameworkId TargetFrameworkId { get; set; }
+    public string NamespaceName { get; set; }
+    public string[] TypeNames { get; set; }
+    public string TypeMemberName { get; set; }
+    public string MethodSignature { get; set; }
+    public string ExplicitlyImplementedInterfaceSignature { get; set; }
+    public NestedFunctionInfo[] NestedFunctionsPath { get; set; }
+
+    /// <summary>"Ns.Outer+Inner", as metadata names the type.</summary>
+    public string TypeFullName => (string.IsNullOrEmpty(NamespaceName) ? "" : NamespaceName + ".") + string.Join("+", TypeNames ?? new string[0]);
+
+    public override string ToString() => TypeFullName + (TypeMemberName == null ? "" : "." + TypeMemberName + MethodSignature);
+  }
+
+  public sealed class SourceCodeInfoEqualityComparer : IEqualityComparer<SourceCodeInfo>
+  {
+    /// <summary>Equal in every name.</summary>
+    public static readonly SourceCodeInfoEqualityComparer Full = new SourceCodeInfoEqualityComparer();
+
+    private static string Key(SourceCodeInfo info) => string.Join("|", info.AssemblyName, info.TargetFrameworkId?.UniqueString, info.TypeFullName,
+      info.TypeMemberName, info.MethodSignature, info.ExplicitlyImplementedInterfaceSignature, string.Join(";", (info.NestedFunctionsPath ?? new NestedFunctionInfo[0]).Select(n => n.ToString())));
+
+    public bool Equals(SourceCodeInfo x, SourceCodeInfo y) => ReferenceEquals(x, y) || x != null && y != null && Key(x) == Key(y);
+    public int GetHashCode(SourceCodeInfo obj) => Key(obj).GetHashCode();
+  }
+
+  /// <summary>Finds the node of the coverage tree that holds the code.</summary>
+  public interface ISourceCodeToCoverageTreeMapper
+  {
+    /// <returns>the node, the default id when the tree has none for the code</returns>
+    Task<CoverageNodeId> TryFindCoverageNode(SourceCodeInfo sourceCodeInfo);
+  }
+
+  /// <summary>The code that a node of the coverage tree stands for.</summary>
+  public interface ICoverageNodesSourceCodeInfoProvider
+  {
+    /// <returns>null for a node of no code of its own (an assembly, a namespace)</returns>
+    Task<SourceCodeInfo> TryGetSourceCodeInfo(CoverageNodeId nodeId);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.CoverageTreeReverseCoverage
+{
+  using JetBrains.velriRo.Workspace.Contract.CoverageTree;
+  using JetBrains.velriRo.Workspace.Contract.UnitTesting;
+
+  /// <summary>Which tests covered the code of a node of the tree, where the snapshot measured tests one by one.</summary>
+  public interface ICoverageTreeReverseCoverageProvider
+  {
+    Task<IEnumerable<UnitTestSessionTestId>> GetTestsCoveringNode(CoverageNodeId nodeId);
+  }
+}

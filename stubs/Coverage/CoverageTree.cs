@@ -54,7 +54,9 @@ namespace JetBrains.velriRo.Engine
     ICoverageTreeQuickSearchService, IPathMappingRootConsumer, ISnapshotLocationProvider, IWorkspacePresentableNameManager,
     IHtmlReportBuilder, IJsonReportBuilder, IXmlReportBuilder, IDetailedXmlReportBuilder, INDependReportBuilder,
     ICoverageDetailsProvider, IPdbStatementRangesProvider, IDocumentStatementsCoverageProvider, ISolutionBasedCoverageTreeBuilder,
-    IDocumentReverseCoverageProvider, ITestsCoverageDataStatusChecker
+    IDocumentReverseCoverageProvider, ITestsCoverageDataStatusChecker, JetBrains.velriRo.Workspace.Contract.SourceCodeMapping.ISourceCodeToCoverageTreeMapper,
+    JetBrains.velriRo.Workspace.Contract.SourceCodeMapping.ICoverageNodesSourceCodeInfoProvider,
+    JetBrains.velriRo.Workspace.Contract.CoverageTreeReverseCoverage.ICoverageTreeReverseCoverageProvider
   {
     private readonly ReactiveProperty<bool> myIsPerTestInfoAvailable = new ReactiveProperty<bool> { Value = false };
     private readonly Dictionary<string, SolutionFolderNode> myFolders = new Dictionary<string, SolutionFolderNode>();
@@ -215,6 +217,36 @@ namespace JetBrains.velriRo.Engine
     public IReadonlyReactiveProperty<bool> IsPerTestInfoAvailable => myIsPerTestInfoAvailable;
 
     public ISimpleSignal CoverageDataChanged => DetailsChanged;
+
+    /// <summary>The node of the code's type, or of its member (a method, or the accessor of a property: the snapshot's
+    /// methods hold their lambdas and overloads).</summary>
+    public Task<CoverageNodeId> TryFindCoverageNode(JetBrains.velriRo.Workspace.Contract.SourceCodeMapping.SourceCodeInfo info)
+    {
+      var type = myRoot.SelfAndDescendants.FirstOrDefault(n => n.Kind == CoverageNodeKind.Type && n.Class == info.TypeFullName &&
+        (info.AssemblyName == null || n.Assembly == info.AssemblyName));
+      var member = info.TypeMemberName == null ? null : type?.Children.FirstOrDefault(n => n.Function == info.TypeMemberName ||
+        n.Function == "get_" + info.TypeMemberName || n.Function == "set_" + info.TypeMemberName);
+      return Task.FromResult((info.TypeMemberName == null ? type : member)?.Id ?? default);
+    }
+
+    public Task<JetBrains.velriRo.Workspace.Contract.SourceCodeMapping.SourceCodeInfo> TryGetSourceCodeInfo(CoverageNodeId nodeId)
+    {
+      var node = myRoot.SelfAndDescendants.FirstOrDefault(n => n.Id == nodeId);
+      if (node == null || node.Kind != CoverageNodeKind.Type && node.Kind != CoverageNodeKind.Method) return Task.FromResult<JetBrains.velriRo.Workspace.Contract.SourceCodeMapping.SourceCodeInfo>(null);
+      var dot = node.Class.LastIndexOf('.');
+      return Task.FromResult(new JetBrains.velriRo.Workspace.Contract.SourceCodeMapping.SourceCodeInfo
+      {
+        AssemblyName = node.Assembly, NamespaceName = dot < 0 ? "" : node.Class.Substring(0, dot), TypeNames = node.Class.Substring(dot + 1).Split('+'),
+        TypeMemberName = node.Kind == CoverageNodeKind.Method ? node.Function : null
+      });
+    }
+
+    public Task<IEnumerable<UnitTestSessionTestId>> GetTestsCoveringNode(CoverageNodeId nodeId)
+    {
+      lock (Snapshot)
+        return Task.FromResult<IEnumerable<UnitTestSessionTestId>>((myRoot.SelfAndDescendants.FirstOrDefault(n => n.Id == nodeId)?.AllStatements ?? new SnapshotStatement[0])
+          .SelectMany(st => st.Tests).Distinct().Select(UnitTestSessionTestId.Parse).ToList());
+    }
 
     /// <summary>Up to date but the tests the snapshot holds no coverage of (never covered, or their code rebuilt since).</summary>
     public Task<TestsCoverageDataStatus> CheckStatus(string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds)

@@ -305,6 +305,12 @@ namespace JetBrains.DataFlow
       {
         if (args.Action == AddRemove.Add) handler(args);
       });
+
+    public static void Advise_Remove<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
+      signal.Advise(lifetime, args =>
+      {
+        if (args.Action == AddRemove.Remove) handler(args);
+      });
   }
 
   public sealed class PropertyChangedEventArgs<T>

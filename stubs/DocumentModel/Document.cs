@@ -61,11 +61,30 @@ namespace JetBrains.DocumentModel
       TextRange = textRange;
     }
 
+    /// <summary>The empty range at the offset.</summary>
+    public DocumentRange(IDocument document, int offset) : this(document, new TextRange(offset, offset)) { }
+
     public IDocument Document { get; }
     public TextRange TextRange { get; }
 
+    public bool IsValid() => Document != null && TextRange.StartOffset >= 0 && TextRange.EndOffset <= Document.Buffer.Length;
+    public DocumentRange Shift(int offset) => new DocumentRange(Document, TextRange.Shift(offset));
+
     public static implicit operator TextRange(DocumentRange range) => range.TextRange;
     public override string ToString() => TextRange.ToString();
+  }
+
+  /// <summary>A place in a document's text.</summary>
+  public readonly struct DocumentOffset
+  {
+    public DocumentOffset(IDocument document, int offset)
+    {
+      Document = document;
+      Offset = offset;
+    }
+
+    public IDocument Document { get; }
+    public int Offset { get; }
   }
 
   /// <summary>A range that moves with the edits before it and grows or shrinks with those within it.</summary>
@@ -199,9 +218,12 @@ namespace JetBrains.DocumentManagers.impl
     }
 
     public IDocument Document { get; }
+    /// <summary>The document's project file (set by the document manager that tells the change).</summary>
+    public JetBrains.ProjectModel.IProjectFile ProjectFile { get; internal set; }
     public TextRange OldExtent { get; }
     public string NewText { get; }
     public int NewLength => NewText.Length;
+    public int OldLength => OldExtent.Length;
   }
 }
 
@@ -246,7 +268,11 @@ namespace JetBrains.DocumentManagers
         if (myDocuments.TryGetValue(projectFile, out var document)) return document;
         if (!TryRead(projectFile, out var text, out var encoding)) return null;
         document = new Document(new StringBuffer(text), encoding, projectFile.Location.FullPath, BeforeAnyDocumentChanged.Fire,
-          change => myChangeManager.Changed2.Fire(new ChangeEventArgs(new ChangeMap(ChangeProvider, change))));
+          change =>
+          {
+            change.ProjectFile = projectFile;
+            myChangeManager.Changed2.Fire(new ChangeEventArgs(new ChangeMap(ChangeProvider, change)));
+          });
         return myDocuments[projectFile] = document;
       }
     }
@@ -299,5 +325,22 @@ namespace JetBrains.ProjectModel
 
     /// <summary>Whether documents of the project are being changed: their builds and tests would not be what the user sees.</summary>
     public bool HasChanging(IProject project) => myDocumentManager.HasUnsavedDocuments(project);
+  }
+}
+
+namespace JetBrains.DocumentModel.DataContext
+{
+  /// <summary>The editor of the context: its document and caret.</summary>
+  public sealed class DocumentEditorContext
+  {
+    public DocumentEditorContext(DocumentOffset caretOffset) { CaretOffset = caretOffset; }
+
+    public DocumentOffset CaretOffset { get; }
+  }
+
+  public static class DocumentModelDataConstants
+  {
+    public static readonly JetBrains.Application.DataContext.DataConstant<DocumentEditorContext> EDITOR_CONTEXT =
+      new JetBrains.Application.DataContext.DataConstant<DocumentEditorContext>("EDITOR_CONTEXT");
   }
 }

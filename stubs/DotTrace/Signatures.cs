@@ -115,6 +115,21 @@ namespace JetBrains.Common.SignatureDefinitions
 
     public SignaturePresenter(SignaturePresenterConfiguration configuration) { myConfiguration = configuration; }
 
+    /// <summary>Presents types by their full names.</summary>
+    public static SignaturePresenter Full { get; } = new SignaturePresenter(SignaturePresenterConfiguration.FullConfiguration);
+
+    /// <summary>The parameter types in parentheses ("(System.Int32, System.String)"), after the type parameters' count.</summary>
+    public string GetPresentation(MethodSignature signature, object context)
+    {
+      if (signature == null) return null;
+      var typeParameters = signature.TypeParameters.Get();
+      return (typeParameters.Length == 0 ? "" : "`" + typeParameters.Length) +
+             "(" + string.Join(", ", signature.Function.Get().Parameters.Get().Select(p => GetPresentation(p.Type, context))) + ")";
+    }
+
+    public string GetPresentation(TypeSignature signature, object context) =>
+      myConfiguration.FullTypeNames ? signature.FullName : signature.FullName.Substring(signature.FullName.LastIndexOfAny(new[] { '.', '+' }) + 1);
+
     /// <summary>The parameter types, without "class"/"valuetype", and by default without their namespaces.</summary>
     public string GetPresentation(FunctionSignatureDefinition signature, object context) =>
       string.Join(", ", signature.ParameterTypes.Select(type =>
@@ -122,5 +137,68 @@ namespace JetBrains.Common.SignatureDefinitions
         type = type.StartsWith("class ") ? type.Substring(6) : type.StartsWith("valuetype ") ? type.Substring(10) : type;
         return myConfiguration.FullTypeNames ? type : string.Join("<", type.Split('<').Select(part => part.Substring(part.LastIndexOf('.') + 1)));
       }));
+  }
+}
+
+namespace JetBrains.Common.SignatureDefinitions
+{
+  /// <summary>A part of a signature, made when first asked for.</summary>
+  public interface IGetter<out T>
+  {
+    T Get();
+  }
+
+  /// <summary>A type, by its CLR full name.</summary>
+  public sealed class TypeSignature
+  {
+    public TypeSignature(string fullName) { FullName = fullName; }
+    public string FullName { get; }
+  }
+
+  /// <summary>The type that declares a method.</summary>
+  public sealed class TypeInfoSignature
+  {
+    public TypeInfoSignature(string fullName) { FullName = fullName; }
+    public string FullName { get; }
+  }
+
+  public sealed class ParameterSignature
+  {
+    public ParameterSignature(string name, TypeSignature type)
+    {
+      Name = name;
+      Type = type;
+    }
+
+    public string Name { get; }
+    public TypeSignature Type { get; }
+  }
+
+  /// <summary>A function's return type and parameters.</summary>
+  public sealed class FunctionSignature
+  {
+    public FunctionSignature(IGetter<TypeSignature> returnType, IGetter<ParameterSignature[]> parameters)
+    {
+      ReturnType = returnType;
+      Parameters = parameters;
+    }
+
+    public IGetter<TypeSignature> ReturnType { get; }
+    public IGetter<ParameterSignature[]> Parameters { get; }
+  }
+
+  /// <summary>A method: its function signature, its type parameters and the type declaring it.</summary>
+  public sealed class MethodSignature
+  {
+    public MethodSignature(IGetter<FunctionSignature> function, IGetter<string[]> typeParameters, IGetter<TypeInfoSignature> declaringType)
+    {
+      Function = function;
+      TypeParameters = typeParameters;
+      DeclaringType = declaringType;
+    }
+
+    public IGetter<FunctionSignature> Function { get; }
+    public IGetter<string[]> TypeParameters { get; }
+    public IGetter<TypeInfoSignature> DeclaringType { get; }
   }
 }

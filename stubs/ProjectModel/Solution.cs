@@ -188,10 +188,38 @@ namespace JetBrains.ProjectModel.Interfaces
   [SolutionComponent]
   public class ProjectContext
   {
-    public ProjectContext(JetBrains.Lifetimes.Lifetime lifetime) { ContextChanged = new SimpleSignal(lifetime, "ProjectContext.ContextChanged"); }
+    public ProjectContext(JetBrains.Lifetimes.Lifetime lifetime) { ContextChanged = new Signal<Search.ProjectSearchDescriptor>(lifetime, "ProjectContext.ContextChanged"); }
 
-    public ISimpleSignal ContextChanged { get; }
+    /// <summary>Fires with the project whose context (framework) the user changed.</summary>
+    public ISignal<Search.ProjectSearchDescriptor> ContextChanged { get; }
 
     public TargetFrameworkId GetCurrentTargetFrameworkId(IProject project) => project.TargetFrameworkIds.FirstOrDefault();
+  }
+}
+
+namespace JetBrains.ProjectModel.Search
+{
+  /// <summary>What finds a project: its file.</summary>
+  public sealed class ProjectSearchDescriptor
+  {
+    public ProjectSearchDescriptor(IProject project) { ProjectFileLocation = project.ProjectFileLocation; }
+
+    public JetBrains.Util.FileSystemPath ProjectFileLocation { get; }
+  }
+
+  public interface IBackendProjectModelLocator
+  {
+    IProject TryFindProject(ProjectSearchDescriptor descriptor);
+  }
+
+  [SolutionComponent]
+  public class BackendProjectModelLocator : IBackendProjectModelLocator
+  {
+    private readonly ISolution mySolution;
+
+    public BackendProjectModelLocator(ISolution solution) { mySolution = solution; }
+
+    public IProject TryFindProject(ProjectSearchDescriptor descriptor) =>
+      mySolution.GetAllProjects().FirstOrDefault(project => project.ProjectFileLocation == descriptor.ProjectFileLocation);
   }
 }

@@ -247,6 +247,7 @@ namespace JetBrains.ProjectModel
   public static class ProjectEx
   {
     public static bool IsValid(this IProject project) => project.ProjectFileLocation.ExistsFile;
+    public static bool IsValid(this IProjectFile file) => file.Location.ExistsFile;
 
     /// <summary>Whether the project builds a Windows Store (UWP) app.</summary>
     public static bool IsWindows10UniversalProject(this IProject project) =>

@@ -101,7 +101,7 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation
     }
   }
 
-  public enum TabOptions { Default, RequestForegroundActivation }
+  public enum TabOptions { Default, RequestForegroundActivation, ForceNewTab }
 
   /// <summary>How to navigate: from which window, whether the editor takes the focus.</summary>
   public sealed class NavigationOptions
@@ -132,6 +132,17 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation
   [ShellComponent]
   public class NavigationManager
   {
+    public static NavigationManager GetInstance(JetBrains.ProjectModel.ISolution solution) => solution.GetComponent<NavigationManager>();
+
+    /// <summary>Goes to the first target (the frontend offers the others).</summary>
+    /// <returns>whether there was a target</returns>
+    public bool Navigate<TProvider, TTarget>(IEnumerable<TTarget> targets, NavigationOptions options) where TProvider : NavigationProviders.INavigationProvider
+    {
+      var first = targets.OfType<ProjectFileTextRange>().FirstOrDefault();
+      if (first != null) Navigate(first, options.Activate);
+      return first != null;
+    }
+
     public Collections.Viewable.ISignal<ProjectFileTextRange> Navigated { get; } = new Collections.Viewable.Signal<ProjectFileTextRange>();
 
     public void Navigate(ProjectFileTextRange range, bool transferFocus)
@@ -193,10 +204,26 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation.ContextNavigation
 
   public enum NavigationActionGroup { Important, Blessed, Other }
 
-  /// <summary>The "Navigate To" workflow.</summary>
-  public sealed class ContextNavigation { }
+  /// <summary>An item of the "Navigate To" menu: what it is called, and what it does.</summary>
+  public sealed class ContextNavigation
+  {
+    public ContextNavigation(string title, JetBrains.UI.Icons.IconId icon, NavigationActionGroup actionGroup, Action execute, object descriptor, string actionId)
+    {
+      Title = title;
+      ActionGroup = actionGroup;
+      Execute = execute;
+    }
 
-  public interface INavigateFromHereProvider { }
+    public string Title { get; }
+    public NavigationActionGroup ActionGroup { get; }
+    public Action Execute { get; }
+  }
+
+  /// <summary>A provider of the "Navigate To" menu's items for the context.</summary>
+  public interface INavigateFromHereProvider
+  {
+    IEnumerable<ContextNavigation> CreateWorkflow(IDataContext dataContext);
+  }
 
   /// <summary>Where a navigation shows its results.</summary>
   public interface INavigationExecutionHost { }
@@ -243,15 +270,41 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation.ContextNavigation
     public string GetMenuTitle(IDataContext context) => IsAvailable(context) ? GetNavigationMenuTitle(context) : null;
 
     public void Execute(IDataContext context, INavigationExecutionHost host) => Execute(context, AvailableSearches(context), host);
+
+    /// <summary>The menu's item, when the searches are available.</summary>
+    public IEnumerable<ContextNavigation> CreateWorkflow(IDataContext context)
+    {
+      if (IsAvailable(context))
+        yield return new ContextNavigation(GetNavigationMenuTitle(context), null, ActionGroup, () => Execute(context, DefaultNavigationExecutionHost.Instance), null,
+          GetActionId(context));
+    }
   }
 
   /// <summary>The action of a provider: available when the provider's searches are.</summary>
-  public abstract class ContextNavigationActionBase<TProvider> : IExecutableAction where TProvider : class, IContextNavigationProvider
+  public abstract class ContextNavigationActionBase<TProvider> : IExecutableAction where TProvider : class
   {
-    public bool Update(IDataContext context, ActionPresentation presentation, DelegateUpdate nextUpdate) =>
-      context.TryGetComponent<TProvider>()?.IsAvailable(context) == true;
+    public bool Update(IDataContext context, ActionPresentation presentation, DelegateUpdate nextUpdate)
+    {
+      var provider = context.TryGetComponent<TProvider>();
+      return provider is IContextNavigationProvider search ? search.IsAvailable(context)
+        : provider is INavigateFromHereProvider workflows && workflows.CreateWorkflow(context).Any();
+    }
 
-    public void Execute(IDataContext context, DelegateExecute nextExecute) =>
-      context.GetComponent<TProvider>().Execute(context, DefaultNavigationExecutionHost.Instance);
+    /// <summary>Runs the provider's searches, or its first workflow.</summary>
+    public void Execute(IDataContext context, DelegateExecute nextExecute)
+    {
+      var provider = context.GetComponent<TProvider>();
+      if (provider is IContextNavigationProvider search) search.Execute(context, DefaultNavigationExecutionHost.Instance);
+      else ((INavigateFromHereProvider) provider).CreateWorkflow(context).FirstOrDefault()?.Execute();
+    }
   }
+}
+
+namespace JetBrains.ReSharper.Feature.Services.Navigation.NavigationProviders
+{
+  /// <summary>Navigates to targets of a kind.</summary>
+  public interface INavigationProvider { }
+
+  /// <summary>Navigates to places in files.</summary>
+  public interface IProjectFileTextRangeNavigationProvider : INavigationProvider { }
 }

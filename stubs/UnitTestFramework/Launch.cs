@@ -88,6 +88,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
   public interface IUnitTestElement
   {
     UnitTestElementId Id { get; }
+    /// <summary>The test method's (or class's) name.</summary>
+    string ShortName { get; }
     /// <summary>The element it is in (a test's class), null for none.</summary>
     IUnitTestElement Parent { get; }
     IEnumerable<IUnitTestElement> Children { get; }
@@ -188,6 +190,7 @@ namespace JetBrains.ReSharper.UnitTestFramework
       }
 
       public UnitTestElementId Id { get; }
+      public string ShortName => Id.Id.Substring(Id.Id.LastIndexOf('.') + 1);
       public IUnitTestElement Parent { get; }
       public IEnumerable<IUnitTestElement> Children => myChildren;
       public bool IsContainer => Parent == null;

@@ -167,6 +167,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
   public interface IUnitTestElementRepository
   {
     IEnumerable<IUnitTestElement> GetBy(IProject project);
+    /// <summary>The tests declared in the file.</summary>
+    IEnumerable<IUnitTestElement> GetBy(IProjectFile file);
   }
 
   [SolutionComponent]
@@ -175,6 +177,9 @@ namespace JetBrains.ReSharper.UnitTestFramework
     private readonly UnitTestElementsSource myElements;
     public UnitTestElementRepository(UnitTestElementsSource elements) { myElements = elements; }
     public IEnumerable<IUnitTestElement> GetBy(IProject project) => myElements.GetElements(project);
+
+    public IEnumerable<IUnitTestElement> GetBy(IProjectFile file) =>
+      myElements.GetElements(file.GetProject()).Where(element => element.GetDisposition().Locations.Any(location => location.ProjectFile.Location == file.Location));
   }
 
   /// <summary>The IDE's unit testing settings: the runtime to run tests on, and the test runner's environment.</summary>

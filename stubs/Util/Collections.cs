@@ -64,6 +64,23 @@ namespace JetBrains.Util
       return value;
     }
 
+    public static bool AnyItem<T>(this IEnumerable<T> items) => items.Any();
+
+    public static void RemoveRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+    {
+      foreach (var item in items.ToList()) collection.Remove(item);
+    }
+
+    /// <summary>Calls the action for the node and, depth first, for each node below it.</summary>
+    public static void Dfs<T>(this T node, Func<T, IEnumerable<T>> children, Action<T> action)
+    {
+      action(node);
+      foreach (var child in children(node)) child.Dfs(children, action);
+    }
+
+    public static TimeSpan Milliseconds(this int milliseconds) => TimeSpan.FromMilliseconds(milliseconds);
+    public static TimeSpan Seconds(this int seconds) => TimeSpan.FromSeconds(seconds);
+
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, TValue> create) =>
       dictionary.TryGetValue(key, out var value) ? value : dictionary[key] = create(key);
 
@@ -227,9 +244,13 @@ namespace JetBrains.Util
     public int Count => myMap.Count;
     public ICollection<TValue> Values => myMap.Values.SelectMany(values => values).ToList();
 
-    public void AddRange(TKey key, IEnumerable<TValue> values)
+    /// <returns>whether a value was not there yet</returns>
+    public bool AddRange(TKey key, IEnumerable<TValue> values)
     {
-      foreach (var value in values) Add(key, value);
+      if (!myMap.TryGetValue(key, out var set)) myMap[key] = set = new HashSet<TValue>();
+      var added = false;
+      foreach (var value in values) added |= set.Add(value);
+      return added;
     }
     public void RemoveKey(TKey key) => myMap.Remove(key);
 

@@ -20,6 +20,16 @@ namespace JetBrains.Util
     public int Length => EndOffset - StartOffset;
     public bool IsEmpty => Length == 0;
     public override string ToString() => "(" + StartOffset + ", " + EndOffset + ")";
+
+    public void Deconstruct(out int startOffset, out int endOffset)
+    {
+      startOffset = StartOffset;
+      endOffset = EndOffset;
+    }
+
+    public TextRange Shift(int offset) => new TextRange(StartOffset + offset, EndOffset + offset);
+    public TextRange ExtendRight(int length) => new TextRange(StartOffset, EndOffset + length);
+    public bool Contains(ref TextRange range) => StartOffset <= range.StartOffset && range.EndOffset <= EndOffset;
   }
 
   public static class StringUtil

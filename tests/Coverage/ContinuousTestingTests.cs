@@ -78,5 +78,48 @@ namespace Tests.Coverage
       host.Dispose();
       Directory.Delete(hostFolder, true);
     }
+    [Fact]
+    public async Task EditingATestsBodyOrTheCodeItCoveredMarksTheTestOutdated()
+    {
+      using var host = CoverTestsTests.NewHost(out var hostFolder);
+      var solution = host.OpenSolution(CoveredSample.Solution.Folder);
+      var launch = await CoverTestsTests.CoverAllTests(host, solution);
+      var results = solution.GetComponent<IUnitTestResultManager>();
+      var outdated = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
+      results.UnitTestResultUpdated.Advise(solution.GetLifetime(), args =>
+      {
+        if (results.GetResult(args.Element, args.Session).Outdated) outdated[args.Element.Id.Id] = true;
+      });
+
+      // the user opens the test's file and the code's, and types into a method of each
+      var listener = solution.GetComponent<JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBasedAffectedTestsDetection.PsiChangesListener>();
+      JetBrains.DocumentModel.IDocument Open(string name)
+      {
+        var file = solution.GetAllProjects().SelectMany(p => p.GetAllProjectFiles()).Single(f => f.Location.Name == name);
+        var document = solution.GetComponent<JetBrains.DocumentManagers.DocumentManager>().TryGetDocument(file);
+        solution.GetComponent<JetBrains.TextControl.TextControlManager>().OpenTextControl(solution.GetLifetime(), document);
+        // the listener has read the document's members once it is processed
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => listener.DocumentProcessed(document), TimeSpan.FromMinutes(1)));
+        return document;
+      }
+      async Task TypeInto(JetBrains.DocumentModel.IDocument document, string before, string test)
+      {
+        var marked = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        results.UnitTestResultUpdated.Advise(solution.GetLifetime(), args => { if (args.Element.Id.Id == test && results.GetResult(args.Element, args.Session).Outdated) marked.TrySetResult(true); });
+        var offset = document.Buffer.ToString().IndexOf(before, StringComparison.Ordinal);
+        host.Shell.GetComponent<JetBrains.Application.Threading.IShellLocks>().Dispatcher.Invoke("Typing", () =>
+          document.ReplaceText(new JetBrains.Util.TextRange(offset, offset), "0 + "));
+        await marked.Task.WaitAsync(TimeSpan.FromMinutes(1));
+      }
+
+      // a test whose body changed is outdated
+      await TypeInto(Open("CalculatorTests.cs"), "new Calculator().Divide", "Sample.CalculatorTests.Divides");
+      // as is a test that covered code that changed
+      await TypeInto(Open("Calculator.cs"), "a + b", "Sample.CalculatorTests.Adds");
+      Assert.Equal(new[] { "Sample.CalculatorTests.Adds", "Sample.CalculatorTests.Divides" }, outdated.Keys.OrderBy(k => k));
+      await solution.GetComponent<ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
+      host.Dispose();
+      Directory.Delete(hostFolder, true);
+    }
   }
 }

@@ -75,6 +75,7 @@ namespace {name}
     {
       public Element(UnitTestElementId id) { Id = id; }
       public UnitTestElementId Id { get; }
+      public string ShortName => Id.Id;
       public IUnitTestElement Parent => null;
       public IEnumerable<IUnitTestElement> Children => new IUnitTestElement[0];
     }

@@ -30,7 +30,7 @@ using JetBrains.Util.Logging;
 namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBasedAffectedTestsDetection
 {
   [SolutionComponent]
-  public class PsiChangesListener : IAsyncCommitClient, IPsiChangesNotifier
+  public partial class PsiChangesListener : IAsyncCommitClient, IPsiChangesNotifier
   {
     private readonly Lifetime myLifetime;
     private readonly ILogger myLogger;
