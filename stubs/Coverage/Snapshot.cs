@@ -122,6 +122,14 @@ namespace JetBrains.velriRo.Engine
       }
     }
 
+    /// <summary>Drops the coverage of the tests: a statement that only they covered is not covered any more.</summary>
+    public void RemoveTests(Func<string, bool> removed)
+    {
+      foreach (var test in Tests.Keys.Where(removed).ToList()) Tests.Remove(test);
+      foreach (var statement in Statements)
+        if (statement.Tests.RemoveWhere(test => removed(test)) > 0 && statement.Tests.Count == 0) statement.Hits = 0;
+    }
+
     /// <summary>Takes the assembly's statements (not covered yet) into the snapshot, unless it is there already as built.</summary>
     /// <returns>whether an older build of it was there, whose data is dropped</returns>
     public bool AddAssembly(string assemblyPath, string targetFramework, out SnapshotAssembly assembly)
@@ -131,6 +139,8 @@ namespace JetBrains.velriRo.Engine
       var checksums = DocumentChecksums(assemblyPath);
       if (assembly != null && assembly.Documents.Select(d => d.Checksum.ToHexString()).SequenceEqual(checksums)) return false;
       var replaced = assembly != null && Assemblies.Remove(assembly);
+      // the tests that covered the old build's code have no coverage of the new one
+      if (replaced) foreach (var test in assembly.Types.SelectMany(t => t.Methods).SelectMany(m => m.Statements).SelectMany(st => st.Tests).ToList()) Tests.Remove(test);
       Assemblies.Add(assembly = new SnapshotAssembly { Name = name, Path = assemblyPath, TargetFramework = targetFramework });
       ReadStatements(assembly);
       return replaced;

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using JetBrains.Application;
 using JetBrains.Application.Components;
 using JetBrains.Application.Environment;
+using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Features.SolutionBuilders;
@@ -87,6 +88,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
   public interface IUnitTestElement
   {
     UnitTestElementId Id { get; }
+    /// <summary>The test method's (or class's) name.</summary>
+    string ShortName { get; }
     /// <summary>The element it is in (a test's class), null for none.</summary>
     IUnitTestElement Parent { get; }
     IEnumerable<IUnitTestElement> Children { get; }
@@ -94,8 +97,49 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
   public static class UnitTestElementEx
   {
-    /// <summary>The elements here are test methods: tests.</summary>
-    public static bool IsOfKind(this IUnitTestElement element, UnitTestElementKind kind) => kind == UnitTestElementKind.Test;
+    /// <summary>A test class is a container of tests; other elements here are tests.</summary>
+    public static bool IsOfKind(this IUnitTestElement element, UnitTestElementKind kind) =>
+      kind == (element is UnitTestElementsSource.Element { IsContainer: true } ? UnitTestElementKind.TestContainer : UnitTestElementKind.Test);
+  }
+
+  /// <summary>Where an element is written: its declarations' names.</summary>
+  public sealed class UnitTestElementDisposition
+  {
+    public UnitTestElementDisposition(IEnumerable<UnitTestElementLocation> locations) { Locations = locations.ToList(); }
+
+    public IList<UnitTestElementLocation> Locations { get; }
+  }
+
+  public sealed class UnitTestElementLocation
+  {
+    public UnitTestElementLocation(IProjectFile projectFile, TextRange navigationRange)
+    {
+      ProjectFile = projectFile;
+      NavigationRange = navigationRange;
+    }
+
+    public IProjectFile ProjectFile { get; }
+    public TextRange NavigationRange { get; }
+  }
+
+  public static class UnitTestElementDispositionEx
+  {
+    /// <summary>The declarations of the test's method (of the class, for a class of tests), found through the PSI.</summary>
+    public static UnitTestElementDisposition GetDisposition(this IUnitTestElement element)
+    {
+      var project = element.Id.Project;
+      var psi = ((Solution.Project) project).Solution.GetPsiServices();
+      var type = element.Parent ?? element;
+      var declarations = psi.GetTypeElements(project).Where(t => t.GetClrName().FullName.Replace('+', '.') == type.Id.Id)
+        .SelectMany(t => element.Parent == null ? new IDeclaredElement[] { t } : (IEnumerable<IDeclaredElement>) t.GetMembers().Where(m => m.ShortName == element.Id.Id.Split('.').Last()))
+        .SelectMany(declared => declared.GetDeclarations());
+      return new UnitTestElementDisposition(declarations.Select(declaration =>
+      {
+        var file = project.GetAllProjectFiles().FirstOrDefault(f => f.Location == declaration.GetSourceFilePath());
+        var name = declaration.DeclaredElement.ShortName;
+        return file == null ? null : new UnitTestElementLocation(file, new TextRange(declaration.GetNameOffset(), declaration.GetNameOffset() + name.Length));
+      }).Where(location => location != null));
+    }
   }
 
   /// <summary>Starts the runs of a launch: prepares each, then runs its tests.</summary>
@@ -106,27 +150,15 @@ namespace JetBrains.ReSharper.UnitTestFramework
     Task RunAsync(IUnitTestRun run);
   }
 
-  /// <summary>The tests of one project and framework in a launch, and what the host keeps for them.</summary>
-  public interface IUnitTestRun
-  {
-    IUnitTestLaunch Launch { get; }
-    IProject Project { get; }
-    TargetFrameworkId TargetFrameworkId { get; }
-    IReadOnlyList<IUnitTestElement> Elements { get; }
-    IUnitTestRunStrategy RunStrategy { get; }
-    IRuntimeEnvironment RuntimeEnvironment { get; }
-    void PutData<T>(Key<T> key, T value);
-    T GetData<T>(Key<T> key);
-  }
 
   /// <summary>The xUnit.net tests (and the other frameworks' test methods) of the solution's projects.</summary>
   [SolutionComponent]
-  public class UnitTestElements : IUnitTestProvider
+  public class UnitTestElementsSource : IUnitTestProvider
   {
     private static readonly string[] ourTestAttributes = { "Fact", "Theory", "Test", "TestMethod" };
     private readonly ISolution mySolution;
 
-    public UnitTestElements(ISolution solution) { mySolution = solution; }
+    public UnitTestElementsSource(ISolution solution) { mySolution = solution; }
 
     public string ID => "xUnit";
 
@@ -136,21 +168,95 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     /// <summary>The tests of the project, for each framework it builds for.</summary>
     public IReadOnlyList<IUnitTestElement> GetElements(IProject project) =>
-      mySolution.GetPsiServices().GetTypeElements(project).SelectMany(type => type.GetMembers().OfType<IMethod>()
-          .Where(method => PsiServices.AttributeShortNames(method).Any(ourTestAttributes.Contains))
-          .Select(method => type.GetClrName().FullName.Replace('+', '.') + "." + method.ShortName))
-        .SelectMany(name => project.TargetFrameworkIds.Select(framework => (IUnitTestElement) new Element(new UnitTestElementId(this, project, framework, name))))
-        .ToList();
+      mySolution.GetPsiServices().GetTypeElements(project).SelectMany(type => project.TargetFrameworkIds.SelectMany(framework =>
+      {
+        var testClass = new Element(new UnitTestElementId(this, project, framework, type.GetClrName().FullName.Replace('+', '.')), null);
+        return type.GetMembers().OfType<IMethod>().Where(method => PsiServices.AttributeShortNames(method).Any(ourTestAttributes.Contains))
+          .Select(method => (IUnitTestElement) new Element(new UnitTestElementId(this, project, framework, testClass.Id.Id + "." + method.ShortName), testClass));
+      })).ToList();
 
     public IReadOnlyList<IUnitTestElement> GetElements() => mySolution.GetAllProjects().SelectMany(GetElements).ToList();
 
-    private sealed class Element : IUnitTestElement
+    /// <summary>A test method, or the class of test methods that holds them.</summary>
+    internal sealed class Element : IUnitTestElement
     {
-      public Element(UnitTestElementId id) { Id = id; }
+      private readonly List<IUnitTestElement> myChildren = new List<IUnitTestElement>();
+
+      public Element(UnitTestElementId id, Element parent)
+      {
+        Id = id;
+        Parent = parent;
+        parent?.myChildren.Add(this);
+      }
+
       public UnitTestElementId Id { get; }
-      public IUnitTestElement Parent => null;
-      public IEnumerable<IUnitTestElement> Children => new IUnitTestElement[0];
+      public string ShortName => Id.Id.Substring(Id.Id.LastIndexOf('.') + 1);
+      public IUnitTestElement Parent { get; }
+      public IEnumerable<IUnitTestElement> Children => myChildren;
+      public bool IsContainer => Parent == null;
       public override string ToString() => Id + " (" + Id.TargetFrameworkId.UniqueString + ")";
+      public override bool Equals(object obj) => obj is Element other && other.Id.Equals(Id);
+      public override int GetHashCode() => Id.GetHashCode();
+    }
+  }
+
+  /// <summary>The tests of the solution that a criterion selects.</summary>
+  public sealed class UnitTestElements
+  {
+    public UnitTestElements(Criteria.IUnitTestElementCriterion criterion) { Criterion = criterion; }
+
+    public Criteria.IUnitTestElementCriterion Criterion { get; }
+  }
+
+  /// <summary>Runs tests (those a criterion selects) with a host provider in a session: Run(criterion).Using(provider).In.Session(session).</summary>
+  public interface IUnitTestingFacade
+  {
+    UnitTestingRequest Run(Criteria.IUnitTestElementCriterion criterion);
+  }
+
+  public sealed class UnitTestingRequest
+  {
+    private readonly UnitTestLauncher myLauncher;
+    private readonly Criteria.IUnitTestElementCriterion myCriterion;
+    private IHostProvider myHostProvider;
+
+    internal UnitTestingRequest(UnitTestLauncher launcher, Criteria.IUnitTestElementCriterion criterion)
+    {
+      myLauncher = launcher;
+      myCriterion = criterion;
+    }
+
+    public UnitTestingRequest Using(IHostProvider hostProvider)
+    {
+      myHostProvider = hostProvider;
+      return this;
+    }
+
+    public UnitTestingRequest In => this;
+
+    public IUnitTestLaunch Session(Session.IUnitTestSession session) =>
+      myLauncher.BuildAndRunSession(session, new UnitTestElements(myCriterion), myHostProvider, BuildPolicy.BuildChanged);
+  }
+
+  /// <summary>The builds that launches of tests started, which are theirs.</summary>
+  public interface IUnitTestSolutionBuilder
+  {
+    bool IsOwnBuild(SolutionBuilderRequest request);
+  }
+
+  [SolutionComponent]
+  public class UnitTestSolutionBuilder : IUnitTestSolutionBuilder
+  {
+    private readonly HashSet<Guid> myRequests = new HashSet<Guid>();
+
+    internal void Register(SolutionBuilderRequest request)
+    {
+      lock (myRequests) myRequests.Add(request.RequestId);
+    }
+
+    public bool IsOwnBuild(SolutionBuilderRequest request)
+    {
+      lock (myRequests) return myRequests.Contains(request.RequestId);
     }
   }
 
@@ -219,110 +325,141 @@ namespace JetBrains.ReSharper.UnitTestFramework.Strategy
 
 namespace JetBrains.ReSharper.UnitTestFramework.Launch
 {
+  /// <summary>The tests of one project and framework in a launch, and what the host keeps for them.</summary>
+  public interface IUnitTestRun
+  {
+    IUnitTestLaunch Launch { get; }
+    IProject Project { get; }
+    TargetFrameworkId TargetFrameworkId { get; }
+    IReadOnlyList<IUnitTestElement> Elements { get; }
+    IUnitTestRunStrategy RunStrategy { get; }
+    IRuntimeEnvironment RuntimeEnvironment { get; }
+    void PutData<T>(Key<T> key, T value);
+    T GetData<T>(Key<T> key);
+  }
+
   public interface IUnitTestLaunch
   {
     ISolution Solution { get; }
     /// <summary>The session whose tests run, which keeps their results.</summary>
     Session.IUnitTestSession Session { get; }
     Lifetime Lifetime { get; }
+    IHostProvider HostProvider { get; }
+    ITaskRunnerHostController HostController { get; }
     IReadOnlyList<IUnitTestRun> Runs { get; }
     /// <summary>Done when every run is, faulted with the first run's failure.</summary>
     Task Completion { get; }
+    IProperty<UnitTestLaunchStatus> Status { get; }
+    /// <summary>Where the launch is: building, then the test controller running the runs.</summary>
+    IProperty<UnitTestLaunchStageStatus> StageStatus { get; }
+    /// <summary>What the launch tells the user (the session's output).</summary>
+    ILogger Output { get; }
+    /// <summary>The launch's components: those its host provider registers.</summary>
+    ComponentContainer ComponentContainer { get; }
+    void PutData<T>(Key<T> key, T value);
+    T GetData<T>(Key<T> key);
+    /// <summary>Stops the launch: its runs end, and it completes aborted.</summary>
+    void Abort();
+  }
+
+  [Flags]
+  public enum UnitTestLaunchStatus { None = 0, Building = 1, Running = 2, Completed = 4, Aborted = 8 }
+
+  public enum UnitTestLaunchStageStatus { None, Running, Complete, Error, TestController }
+
+  public enum BuildPolicy { Never, BuildChanged, Always }
+
+  public interface IUnitTestLaunchManager
+  {
+    /// <summary>Launches the session's tests that the elements' criterion selects, in the session.</summary>
+    IUnitTestLaunch BuildAndRunSession(Session.IUnitTestSession session, UnitTestElements elements, IHostProvider hostProvider, BuildPolicy buildPolicy);
+  }
+
+  /// <summary>A step of a launch.</summary>
+  public abstract class UnitTestLaunchStage
+  {
+    public abstract Task Run(System.Threading.CancellationToken onCancel, System.Threading.CancellationToken onAbort);
+
+    /// <summary>A step that runs on the launch's own threads.</summary>
+    public abstract class WithDefaultScheduler : UnitTestLaunchStage { }
   }
 
   /// <summary>Launches tests with a host provider.</summary>
   [SolutionComponent]
-  public class UnitTestLauncher
+  public class UnitTestLauncher : IUnitTestLaunchManager, IUnitTestingFacade
   {
     private readonly Lifetime myLifetime;
     private readonly ISolution mySolution;
     private readonly ISolutionBuilder myBuilder;
+    private readonly UnitTestSolutionBuilder myOwnBuilds;
+    private readonly UnitTestElementsSource myElements;
+    private readonly JetBrains.Application.Threading.IShellLocks myLocks;
 
-    public UnitTestLauncher(Lifetime lifetime, ISolution solution, ISolutionBuilder builder)
+    public UnitTestLauncher(Lifetime lifetime, ISolution solution, ISolutionBuilder builder, UnitTestSolutionBuilder ownBuilds,
+      UnitTestElementsSource elements, JetBrains.Application.Threading.IShellLocks locks)
     {
       myLifetime = lifetime;
       mySolution = solution;
       myBuilder = builder;
+      myOwnBuilds = ownBuilds;
+      myElements = elements;
+      myLocks = locks;
     }
 
     /// <param name="session">the session to run the tests in; null for a new one</param>
-    public IUnitTestLaunch Launch(IEnumerable<IUnitTestElement> elements, IHostProvider hostProvider, Session.IUnitTestSession session = null)
+    public IUnitTestLaunch Launch(IEnumerable<IUnitTestElement> elements, IHostProvider hostProvider, Session.IUnitTestSession session = null) =>
+      Launch(elements, hostProvider, session, BuildPolicy.BuildChanged);
+
+    public IUnitTestLaunch BuildAndRunSession(Session.IUnitTestSession session, UnitTestElements elements, IHostProvider hostProvider, BuildPolicy buildPolicy) =>
+      Launch(myElements.GetElements().Where(elements.Criterion.Matches), hostProvider, session, buildPolicy);
+
+    public UnitTestingRequest Run(Criteria.IUnitTestElementCriterion criterion) => new UnitTestingRequest(this, criterion);
+
+    private IUnitTestLaunch Launch(IEnumerable<IUnitTestElement> elements, IHostProvider hostProvider, Session.IUnitTestSession session, BuildPolicy buildPolicy)
     {
       var runnable = elements.Where(element => hostProvider.GetAvailability(element) == HostProviderAvailability.Available).ToList();
-      var launch = new UnitTestLaunch(myLifetime, mySolution, session ?? mySolution.GetComponent<UnitTestSessionRepository>().CreateSession("Unit Test Session"));
-      launch.Start(runnable.GroupBy(element => (element.Id.Project, element.Id.TargetFrameworkId))
-        .Select(run => new UnitTestRun(launch, run.Key.Project, run.Key.TargetFrameworkId, run.ToList(), OutOfProcessUnitTestRunStrategy.Instance))
-        .ToList(), hostProvider, myBuilder);
+      session = session ?? mySolution.GetComponent<UnitTestSessionRepository>().CreateSession("Unit Test Session");
+      foreach (var element in runnable.Where(element => !session.Elements.Contains(element))) session.Elements.Add(element);
+      var launch = new UnitTestLaunch(myLifetime, mySolution, session, hostProvider);
+      launch.Start(runnable, buildPolicy != BuildPolicy.Never && !hostProvider.SuppressBuild() ? myBuilder : null, myOwnBuilds, myLocks);
       return launch;
     }
 
     private sealed class UnitTestLaunch : IUnitTestLaunch
     {
       private readonly LifetimeDefinition myLifetime;
+      private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
+      private readonly TaskCompletionSource<bool> myAborted = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-      public UnitTestLaunch(Lifetime lifetime, ISolution solution, Session.IUnitTestSession session)
+      public UnitTestLaunch(Lifetime lifetime, ISolution solution, Session.IUnitTestSession session, IHostProvider hostProvider)
       {
         myLifetime = Lifetime.Define(lifetime, "UnitTestLaunch");
         Solution = solution;
         Session = session;
+        HostProvider = hostProvider;
+        // the launch's components: the platform's, and those of the attributes the host provider's namespace declares
+        // (CoverTestsLaunchComponent beside the "Cover" provider)
+        var providerNamespaces = new HashSet<string>();
+        for (var type = hostProvider.GetType(); type != null; type = type.BaseType) providerNamespaces.Add(type.Namespace);
+        var launchComponents = solution.GetComponent<ShellPartCatalogSet>().Types.Where(type => type.GetCustomAttributes(false).OfType<JetBrains.Application.Parts.PartAttribute>()
+          .Any(attribute => attribute.GetType().Name.EndsWith("LaunchComponentAttribute") && providerNamespaces.Contains(attribute.GetType().Namespace)));
+        ComponentContainer = new ComponentContainer(myLifetime.Lifetime, "UnitTestLaunch", ((Solution) solution).Container,
+          new[] { typeof(Stages.BuildPipelineStage.DistributeElementsIntoRunsStage.UnitTestRunBuilder) }.Concat(launchComponents), null);
+        ComponentContainer.Register(this);
+        Output = Logger.GetLogger("UnitTestLaunch");
       }
 
       public ISolution Solution { get; }
       public Session.IUnitTestSession Session { get; }
       public Lifetime Lifetime => myLifetime.Lifetime;
+      public IHostProvider HostProvider { get; }
+      public ITaskRunnerHostController HostController { get; private set; }
       public IReadOnlyList<IUnitTestRun> Runs { get; private set; }
       public Task Completion { get; private set; }
-
-      public void Start(IReadOnlyList<IUnitTestRun> runs, IHostProvider hostProvider, ISolutionBuilder builder)
-      {
-        Runs = runs;
-        var controller = hostProvider.CreateHostController(this);
-        Completion = Task.Run(async () =>
-        {
-          try
-          {
-            if (!hostProvider.SuppressBuild())
-            {
-              var request = builder.CreateBuildRequest(BuildSessionTarget.Build, runs.Select(run => run.Project).Distinct().ToArray(),
-                SolutionBuilderRequestSilentMode.Silent, new SolutionBuilderRequestAdvancedSettings());
-              builder.ExecuteBuildRequest(request);
-              await request.Finished;
-              if (request.HasErrors.Value) throw new InvalidOperationException("The build failed");
-            }
-            await Task.WhenAll(runs.Select(async run =>
-            {
-              await controller.PrepareForRun(run);
-              await controller.RunAsync(run);
-            }));
-          }
-          finally
-          {
-            myLifetime.Terminate();
-          }
-        });
-      }
-    }
-
-    private sealed class UnitTestRun : IUnitTestRun
-    {
-      private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
-
-      public UnitTestRun(IUnitTestLaunch launch, IProject project, TargetFrameworkId targetFrameworkId, IReadOnlyList<IUnitTestElement> elements,
-        IUnitTestRunStrategy runStrategy)
-      {
-        Launch = launch;
-        Project = project;
-        TargetFrameworkId = targetFrameworkId;
-        Elements = elements;
-        RunStrategy = runStrategy;
-      }
-
-      public IUnitTestLaunch Launch { get; }
-      public IProject Project { get; }
-      public TargetFrameworkId TargetFrameworkId { get; }
-      public IReadOnlyList<IUnitTestElement> Elements { get; }
-      public IUnitTestRunStrategy RunStrategy { get; }
-      public IRuntimeEnvironment RuntimeEnvironment => new ProjectRuntimeEnvironment(Project, TargetFrameworkId);
+      public IProperty<UnitTestLaunchStatus> Status { get; } = new Property<UnitTestLaunchStatus>(Lifetime.Eternal, "UnitTestLaunch.Status");
+      public IProperty<UnitTestLaunchStageStatus> StageStatus { get; } = new Property<UnitTestLaunchStageStatus>(Lifetime.Eternal, "UnitTestLaunch.StageStatus");
+      public ILogger Output { get; }
+      public ComponentContainer ComponentContainer { get; }
 
       public void PutData<T>(Key<T> key, T value)
       {
@@ -333,6 +470,148 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
       {
         lock (myData) return myData.TryGetValue(key, out var value) ? (T) value : default;
       }
+
+      public void Abort()
+      {
+        Status.Value |= UnitTestLaunchStatus.Aborted;
+        myAborted.TrySetResult(true);
+      }
+
+      /// <param name="builder">builds the runs' projects first; null for no build</param>
+      public void Start(IReadOnlyList<IUnitTestElement> elements, ISolutionBuilder builder, UnitTestSolutionBuilder ownBuilds, JetBrains.Application.Threading.IShellLocks locks)
+      {
+        HostController = HostProvider.CreateHostController(this);
+        // the run builder puts the tests into runs
+        var runBuilder = ComponentContainer.GetComponent<Stages.BuildPipelineStage.DistributeElementsIntoRunsStage.UnitTestRunBuilder>();
+        foreach (var element in elements)
+          ((Stages.BuildPipelineStage.DistributeElementsIntoRunsStage.UnitTestRun) runBuilder.GetOrCreateRun(element, HostController,
+            OutOfProcessUnitTestRunStrategy.Instance, new ProjectRuntimeEnvironment(element.Id.Project, element.Id.TargetFrameworkId))).Add(element);
+        var runs = runBuilder.Runs.ToList();
+        Runs = runs;
+        Session.Launch.Value = this;
+        Completion = Task.Run(async () =>
+        {
+          try
+          {
+            if (builder != null)
+            {
+              Status.Value = UnitTestLaunchStatus.Building;
+              var request = builder.CreateBuildRequest(BuildSessionTarget.Build, runs.Select(run => run.Project).Distinct().ToArray(),
+                SolutionBuilderRequestSilentMode.Silent, new SolutionBuilderRequestAdvancedSettings());
+              ownBuilds.Register(request);
+              builder.ExecuteBuildRequest(request);
+              await request.Finished;
+              if (request.HasErrors.Value) throw new InvalidOperationException("The build failed");
+            }
+            Status.Value = UnitTestLaunchStatus.Running;
+            StageStatus.Value = UnitTestLaunchStageStatus.TestController;
+            var ran = Task.WhenAll(runs.Select(async run =>
+            {
+              await HostController.PrepareForRun(run);
+              await HostController.RunAsync(run);
+            }));
+            await Task.WhenAny(ran, myAborted.Task);
+            if (!myAborted.Task.IsCompleted) await ran;
+          }
+          finally
+          {
+            Status.Value |= UnitTestLaunchStatus.Completed;
+            locks.Dispatcher.BeginInvoke("UnitTestLaunch.Completed", () =>
+            {
+              if (Session.Launch.Value == this) Session.Launch.Value = null;
+            });
+            myLifetime.Terminate();
+          }
+        });
+      }
+    }
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages
+{
+  /// <summary>The build step of a launch, and what it leaves the launch.</summary>
+  public static class BuildStage
+  {
+    /// <summary>The projects the launch's build built.</summary>
+    public static readonly Key<ISet<IProject>> BuiltProjects = new Key<ISet<IProject>>("BuildStage.BuiltProjects");
+  }
+}
+
+namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages.BuildPipelineStage.DistributeElementsIntoRunsStage
+{
+  /// <summary>Puts the tests of a launch into runs: one for each project and framework. A launch component: a host
+  /// provider's subclass of it serves in its place.</summary>
+  public class UnitTestRunBuilder
+  {
+    private readonly IUnitTestLaunch myLaunch;
+    private readonly Dictionary<(IProject, TargetFrameworkId), IUnitTestRun> myRuns = new Dictionary<(IProject, TargetFrameworkId), IUnitTestRun>();
+
+    public UnitTestRunBuilder(IUnitTestLaunch launch, IUnitTestingSettings settings) { myLaunch = launch; }
+
+    public virtual IEnumerable<IUnitTestRun> Runs => myRuns.Values;
+
+    public virtual IUnitTestRun GetOrCreateRun(IUnitTestElement element, ITaskRunnerHostController runController, IUnitTestRunStrategy runStrategy,
+      IRuntimeEnvironment environment)
+    {
+      var key = (element.Id.Project, element.Id.TargetFrameworkId);
+      if (!myRuns.TryGetValue(key, out var run))
+        myRuns[key] = run = new UnitTestRun(new UnitTestRunProperties(element.Id.Provider, runStrategy, element.Id.TargetFrameworkId, environment)
+          .EnsureLifetime(myLaunch), myLaunch, runController);
+      return run;
+    }
+  }
+
+  /// <summary>What the tests of a run share: their provider, how they run, their framework and runtime.</summary>
+  public sealed class UnitTestRunProperties
+  {
+    public UnitTestRunProperties(IUnitTestProvider provider, IUnitTestRunStrategy runStrategy, TargetFrameworkId targetFrameworkId, IRuntimeEnvironment environment)
+    {
+      Provider = provider;
+      RunStrategy = runStrategy;
+      TargetFrameworkId = targetFrameworkId;
+      RuntimeEnvironment = environment;
+    }
+
+    public IUnitTestProvider Provider { get; }
+    public IUnitTestRunStrategy RunStrategy { get; }
+    public TargetFrameworkId TargetFrameworkId { get; }
+    public IRuntimeEnvironment RuntimeEnvironment { get; }
+
+    /// <summary>The properties of a run that lives as long as the launch (every run here).</summary>
+    public UnitTestRunProperties EnsureLifetime(IUnitTestLaunch launch) => this;
+  }
+
+  /// <summary>The tests of a run, and what the host keeps for it.</summary>
+  public sealed class UnitTestRun : IUnitTestRun
+  {
+    private readonly Dictionary<object, object> myData = new Dictionary<object, object>();
+    private readonly List<IUnitTestElement> myElements = new List<IUnitTestElement>();
+    private readonly UnitTestRunProperties myProperties;
+
+    public UnitTestRun(UnitTestRunProperties properties, IUnitTestLaunch launch, ITaskRunnerHostController hostController)
+    {
+      myProperties = properties;
+      Launch = launch;
+    }
+
+    public IUnitTestLaunch Launch { get; }
+    public IProject Project => ((IRuntimeEnvironmentWithProject) myProperties.RuntimeEnvironment).Project;
+    public TargetFrameworkId TargetFrameworkId => myProperties.TargetFrameworkId;
+    public IReadOnlyList<IUnitTestElement> Elements => myElements;
+    public IUnitTestRunStrategy RunStrategy => myProperties.RunStrategy;
+    public IRuntimeEnvironment RuntimeEnvironment => myProperties.RuntimeEnvironment;
+
+    internal void Add(IUnitTestElement element) => myElements.Add(element);
+
+    public void PutData<T>(Key<T> key, T value)
+    {
+      lock (myData) myData[key] = value;
+    }
+
+    public T GetData<T>(Key<T> key)
+    {
+      lock (myData) return myData.TryGetValue(key, out var value) ? (T) value : default;
     }
   }
 }

@@ -7,6 +7,7 @@ using System.Linq;
 using JetBrains.DataFlow;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
+using JetBrains.ReSharper.TaskRunnerFramework;
 using JetBrains.ReSharper.UnitTestFramework.Elements;
 using JetBrains.ReSharper.UnitTestFramework.Session;
 
@@ -101,6 +102,21 @@ namespace JetBrains.ReSharper.UnitTestFramework
     }
   }
 
+  public static class UnitTestElementIdEx
+  {
+    public static UnitTestPersistentElementId ToPersistent(this UnitTestElementId id) =>
+      new UnitTestPersistentElementId(id.Id, id.ProjectId, id.TargetFrameworkId.UniqueString, id.ProviderId);
+  }
+
+  /// <summary>The unit test framework's lock over its elements and results: the PSI's read lock covers them here.</summary>
+  public static class UT
+  {
+    public static IDisposable ReadLock() => JetBrains.ReSharper.Resources.Shell.ReadLockCookie.Create();
+  }
+}
+
+namespace JetBrains.ReSharper.TaskRunnerFramework
+{
   /// <summary>A test's id that outlives the element: its name, project, framework and provider.</summary>
   public sealed class UnitTestPersistentElementId : IEquatable<UnitTestPersistentElementId>
   {
@@ -129,18 +145,6 @@ namespace JetBrains.ReSharper.UnitTestFramework
     public override bool Equals(object obj) => Equals(obj as UnitTestPersistentElementId);
     public override int GetHashCode() => ToString().GetHashCode();
   }
-
-  public static class UnitTestElementIdEx
-  {
-    public static UnitTestPersistentElementId ToPersistent(this UnitTestElementId id) =>
-      new UnitTestPersistentElementId(id.Id, id.ProjectId, id.TargetFrameworkId.UniqueString, id.ProviderId);
-  }
-
-  /// <summary>The unit test framework's lock over its elements and results: the PSI's read lock covers them here.</summary>
-  public static class UT
-  {
-    public static IDisposable ReadLock() => JetBrains.ReSharper.Resources.Shell.ReadLockCookie.Create();
-  }
 }
 
 namespace JetBrains.ReSharper.UnitTestFramework.Elements
@@ -158,9 +162,9 @@ namespace JetBrains.ReSharper.UnitTestFramework.Elements
   [SolutionComponent]
   public class UnitTestElementManager : IUnitTestElementManager
   {
-    private readonly UnitTestElements myElements;
+    private readonly UnitTestElementsSource myElements;
 
-    public UnitTestElementManager(Lifetime lifetime, UnitTestElements elements)
+    public UnitTestElementManager(Lifetime lifetime, UnitTestElementsSource elements)
     {
       myElements = elements;
       UnitTestElementsCreated = new Signal<ICollection<IUnitTestElement>>(lifetime, "UnitTestElementManager.UnitTestElementsCreated");

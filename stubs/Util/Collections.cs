@@ -64,6 +64,26 @@ namespace JetBrains.Util
       return value;
     }
 
+    public static bool AnyItem<T>(this IEnumerable<T> items) => items.Any();
+
+    public static void RemoveRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+    {
+      foreach (var item in items.ToList()) collection.Remove(item);
+    }
+
+    /// <summary>Calls the action for the node and, depth first, for each node below it.</summary>
+    public static void Dfs<T>(this T node, Func<T, IEnumerable<T>> children, Action<T> action)
+    {
+      action(node);
+      foreach (var child in children(node)) child.Dfs(children, action);
+    }
+
+    public static TimeSpan Milliseconds(this int milliseconds) => TimeSpan.FromMilliseconds(milliseconds);
+    public static TimeSpan Seconds(this int seconds) => TimeSpan.FromSeconds(seconds);
+
+    public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TKey, TValue> create) =>
+      dictionary.TryGetValue(key, out var value) ? value : dictionary[key] = create(key);
+
     public static TValue GetOrCreateValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, Func<TValue> create)
     {
       if (dictionary.TryGetValue(key, out var existing)) return existing;
@@ -202,14 +222,6 @@ namespace JetBrains.Util
     public static readonly Action<T> Instance = _ => { };
   }
 
-  public class JetHashSet<T> : HashSet<T>
-  {
-    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
-
-    public JetHashSet() { }
-    public JetHashSet(IEnumerable<T> items) : base(items) { }
-  }
-
   public class OneToSetMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, ICollection<TValue>>>
   {
     private readonly Dictionary<TKey, HashSet<TValue>> myMap;
@@ -226,14 +238,19 @@ namespace JetBrains.Util
     }
 
     public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
+    public bool ContainsPair(TKey key, TValue value) => myMap.TryGetValue(key, out var values) && values.Contains(value);
     public void Clear() => myMap.Clear();
     public ICollection<TKey> Keys => myMap.Keys;
     public int Count => myMap.Count;
     public ICollection<TValue> Values => myMap.Values.SelectMany(values => values).ToList();
 
-    public void AddRange(TKey key, IEnumerable<TValue> values)
+    /// <returns>whether a value was not there yet</returns>
+    public bool AddRange(TKey key, IEnumerable<TValue> values)
     {
-      foreach (var value in values) Add(key, value);
+      if (!myMap.TryGetValue(key, out var set)) myMap[key] = set = new HashSet<TValue>();
+      var added = false;
+      foreach (var value in values) added |= set.Add(value);
+      return added;
     }
     public void RemoveKey(TKey key) => myMap.Remove(key);
 
@@ -439,6 +456,19 @@ namespace JetBrains.Util
 
 namespace JetBrains
 {
+  using System.Collections.Generic;
+
+  /// <summary>A hash set. In the namespace that holds the parts', as their files find it whether they import JetBrains.Util,
+  /// JetBrains.Common.Util, both or neither.</summary>
+  public class JetHashSet<T> : HashSet<T>
+  {
+    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
+
+    public JetHashSet() { }
+    public JetHashSet(IEnumerable<T> items) : base(items) { }
+    public JetHashSet(IEqualityComparer<T> comparer) : base(comparer) { }
+  }
+
   public static class EnumEx
   {
     public static T[] GetValues<T>() where T : struct, Enum => (T[]) Enum.GetValues(typeof(T));
