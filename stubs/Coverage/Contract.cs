@@ -698,27 +698,31 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
     /// session (none for the empty id).</summary>
     /// <param name="ignoreTargetFrameworks">whether an assembly is matched by its name alone (Unity builds its own)</param>
     Task AddDataFromRawSnapshotsAsync(ProgressId progressId, string[] rawSnapshotPaths, string sessionId,
-      IReadOnlyDictionary<string, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[]> groupNamesToElementIds, bool ignoreTargetFrameworks);
+      IReadOnlyDictionary<string, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[]> groupNamesToElementIds, bool ignoreTargetFrameworks);
+    /// <summary>Drops the coverage of the tests of sessions other than these (that of tests of no session stays).</summary>
+    Task RemoveInvalidSessionsDataAsync(ProgressId progressId, string[] validSessionIds);
+    Task RemoveElementsDataAsync(ProgressId progressId, string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds);
+    Task RemoveSessionDataAsync(ProgressId progressId, string sessionId);
   }
 
   /// <summary>Whether the snapshot holds up-to-date coverage of tests, told as the rule with its exceptions: all up to
   /// date but those listed, or none but those listed.</summary>
   public sealed class TestsCoverageDataStatus
   {
-    public TestsCoverageDataStatus(bool coverageDataIsUpToDate, IEnumerable<JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId> excludingElementIds)
+    public TestsCoverageDataStatus(bool coverageDataIsUpToDate, IEnumerable<JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId> excludingElementIds)
     {
       CoverageDataIsUpToDate = coverageDataIsUpToDate;
       ExcludingElementIds = excludingElementIds.ToArray();
     }
 
     public bool CoverageDataIsUpToDate { get; }
-    public JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[] ExcludingElementIds { get; }
+    public JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] ExcludingElementIds { get; }
   }
 
   /// <summary>Tells which tests of a session the snapshot holds up-to-date coverage of.</summary>
   public interface ITestsCoverageDataStatusChecker
   {
-    Task<TestsCoverageDataStatus> CheckStatus(string sessionId, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[] elementIds);
+    Task<TestsCoverageDataStatus> CheckStatus(string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds);
     /// <summary>Fires when the snapshot's coverage of tests changed.</summary>
     JetBrains.DataFlow.ISimpleSignal CoverageDataChanged { get; }
   }
@@ -726,19 +730,19 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
   /// <summary>A test as a session ran it, by the test's persistent id.</summary>
   public sealed class UnitTestSessionTestId : IEquatable<UnitTestSessionTestId>
   {
-    public UnitTestSessionTestId(string sessionId, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId persistentElementId)
+    public UnitTestSessionTestId(string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId persistentElementId)
     {
       SessionId = sessionId;
       PersistentElementId = persistentElementId;
     }
 
     public string SessionId { get; }
-    public JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId PersistentElementId { get; }
+    public JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId PersistentElementId { get; }
 
     public override string ToString() => SessionId + "/" + PersistentElementId;
 
     public static UnitTestSessionTestId Parse(string text) =>
-      new UnitTestSessionTestId(text.Substring(0, text.IndexOf('/')), JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId.Parse(text.Substring(text.IndexOf('/') + 1)));
+      new UnitTestSessionTestId(text.Substring(0, text.IndexOf('/')), JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId.Parse(text.Substring(text.IndexOf('/') + 1)));
 
     public bool Equals(UnitTestSessionTestId other) => other != null && ToString() == other.ToString();
     public override bool Equals(object obj) => Equals(obj as UnitTestSessionTestId);
@@ -848,5 +852,79 @@ namespace JetBrains.velriRo.Workspace.Contract.SolutionBasedCoverageTree
     public string ParentId { get; }
     public string Name { get; }
     public ProjectOutputAssembly[] OutputAssemblies { get; }
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.SourceCodeMapping
+{
+  using JetBrains.Util.Dotnet.TargetFrameworkIds;
+  using JetBrains.velriRo.Workspace.Contract.CoverageTree;
+
+  /// <summary>A lambda or local function on the way from a member to the code: its signature, and its name (a local
+  /// function) or its index among the member's lambdas (a lambda).</summary>
+  public sealed class NestedFunctionInfo
+  {
+    public string Signature { get; set; }
+    public string ShortName { get; set; }
+    public int? Index { get; set; }
+
+    public override string ToString() => (ShortName ?? "lambda#" + Index) + Signature;
+  }
+
+  /// <summary>Where code is, as names: the assembly, the namespace, the types (outer first), the member, its signature
+  /// and the nested functions on the way.</summary>
+  public sealed class SourceCodeInfo
+  {
+    public string AssemblyName { get; set; }
+    public TargetFrameworkId TargetFrameworkId { get; set; }
+    public string NamespaceName { get; set; }
+    public string[] TypeNames { get; set; }
+    public string TypeMemberName { get; set; }
+    public string MethodSignature { get; set; }
+    public string ExplicitlyImplementedInterfaceSignature { get; set; }
+    public NestedFunctionInfo[] NestedFunctionsPath { get; set; }
+
+    /// <summary>"Ns.Outer+Inner", as metadata names the type.</summary>
+    public string TypeFullName => (string.IsNullOrEmpty(NamespaceName) ? "" : NamespaceName + ".") + string.Join("+", TypeNames ?? new string[0]);
+
+    public override string ToString() => TypeFullName + (TypeMemberName == null ? "" : "." + TypeMemberName + MethodSignature);
+  }
+
+  public sealed class SourceCodeInfoEqualityComparer : IEqualityComparer<SourceCodeInfo>
+  {
+    /// <summary>Equal in every name.</summary>
+    public static readonly SourceCodeInfoEqualityComparer Full = new SourceCodeInfoEqualityComparer();
+
+    private static string Key(SourceCodeInfo info) => string.Join("|", info.AssemblyName, info.TargetFrameworkId?.UniqueString, info.TypeFullName,
+      info.TypeMemberName, info.MethodSignature, info.ExplicitlyImplementedInterfaceSignature, string.Join(";", (info.NestedFunctionsPath ?? new NestedFunctionInfo[0]).Select(n => n.ToString())));
+
+    public bool Equals(SourceCodeInfo x, SourceCodeInfo y) => ReferenceEquals(x, y) || x != null && y != null && Key(x) == Key(y);
+    public int GetHashCode(SourceCodeInfo obj) => Key(obj).GetHashCode();
+  }
+
+  /// <summary>Finds the node of the coverage tree that holds the code.</summary>
+  public interface ISourceCodeToCoverageTreeMapper
+  {
+    /// <returns>the node, the default id when the tree has none for the code</returns>
+    Task<CoverageNodeId> TryFindCoverageNode(SourceCodeInfo sourceCodeInfo);
+  }
+
+  /// <summary>The code that a node of the coverage tree stands for.</summary>
+  public interface ICoverageNodesSourceCodeInfoProvider
+  {
+    /// <returns>null for a node of no code of its own (an assembly, a namespace)</returns>
+    Task<SourceCodeInfo> TryGetSourceCodeInfo(CoverageNodeId nodeId);
+  }
+}
+
+namespace JetBrains.velriRo.Workspace.Contract.CoverageTreeReverseCoverage
+{
+  using JetBrains.velriRo.Workspace.Contract.CoverageTree;
+  using JetBrains.velriRo.Workspace.Contract.UnitTesting;
+
+  /// <summary>Which tests covered the code of a node of the tree, where the snapshot measured tests one by one.</summary>
+  public interface ICoverageTreeReverseCoverageProvider
+  {
+    Task<IEnumerable<UnitTestSessionTestId>> GetTestsCoveringNode(CoverageNodeId nodeId);
   }
 }

@@ -264,12 +264,21 @@ namespace JetBrains.velriRo.Engine
     /// <summary>The raw snapshots' groups are the map's tests. The stand-in's core measures a process as one group: its
     /// hits are those of all the tests the map names, which ran in it.</summary>
     public Task AddDataFromRawSnapshotsAsync(ProgressId progressId, string[] rawSnapshotPaths, string sessionId,
-      IReadOnlyDictionary<string, JetBrains.ReSharper.UnitTestFramework.UnitTestPersistentElementId[]> groupNamesToElementIds, bool ignoreTargetFrameworks) =>
+      IReadOnlyDictionary<string, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[]> groupNamesToElementIds, bool ignoreTargetFrameworks) =>
       Update(snapshot =>
       {
         var tests = groupNamesToElementIds.Values.SelectMany(ids => ids).Select(id => new UnitTestSessionTestId(sessionId, id).ToString()).ToArray();
         foreach (var path in rawSnapshotPaths) snapshot.AddSnapshot(CoverageSnapshot.Load(path), ignoreTargetFrameworks, tests);
       });
+
+    public Task RemoveInvalidSessionsDataAsync(ProgressId progressId, string[] validSessionIds) =>
+      Update(snapshot => snapshot.RemoveTests(test => UnitTestSessionTestId.Parse(test).SessionId is var id && id.Length > 0 && !validSessionIds.Contains(id)));
+
+    public Task RemoveElementsDataAsync(ProgressId progressId, string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds) =>
+      Update(snapshot => snapshot.RemoveTests(test => elementIds.Any(id => new UnitTestSessionTestId(sessionId, id).ToString() == test)));
+
+    public Task RemoveSessionDataAsync(ProgressId progressId, string sessionId) =>
+      Update(snapshot => snapshot.RemoveTests(test => UnitTestSessionTestId.Parse(test).SessionId == sessionId));
 
     public Task ApplyFiltersAsync(ProgressId progressId, CoverageFilterSet coverageFilters, AttributeFilterSet attributeFilters) =>
       Update(snapshot => snapshot.Assemblies.RemoveAll(a => !Included(a.Name, coverageFilters)));

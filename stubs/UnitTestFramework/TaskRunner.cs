@@ -180,6 +180,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
   public interface IUnitTestElementRepository
   {
     IEnumerable<IUnitTestElement> GetBy(IProject project);
+    /// <summary>The tests declared in the file.</summary>
+    IEnumerable<IUnitTestElement> GetBy(IProjectFile file);
   }
 
   [SolutionComponent]
@@ -188,6 +190,9 @@ namespace JetBrains.ReSharper.UnitTestFramework
     private readonly UnitTestElementsSource myElements;
     public UnitTestElementRepository(UnitTestElementsSource elements) { myElements = elements; }
     public IEnumerable<IUnitTestElement> GetBy(IProject project) => myElements.GetElements(project);
+
+    public IEnumerable<IUnitTestElement> GetBy(IProjectFile file) =>
+      myElements.GetElements(file.GetProject()).Where(element => element.GetDisposition().Locations.Any(location => location.ProjectFile.Location == file.Location));
   }
 
   /// <summary>The IDE's unit testing settings: the runtime to run tests on, and the test runner's environment.</summary>
@@ -308,6 +313,6 @@ namespace JetBrains.ReSharper.UnitTesting.MSTest.Provider.Vanilla.V1
   /// <summary>How MSTest v1 runs its tests (through vstest on Windows).</summary>
   public sealed class MsTestRunStrategy : JetBrains.ReSharper.UnitTestFramework.Strategy.IUnitTestRunStrategy
   {
-    public System.Threading.Tasks.Task Run(JetBrains.ReSharper.UnitTestFramework.IUnitTestRun run) => run.Launch.HostController.RunAsync(run);
+    public System.Threading.Tasks.Task Run(JetBrains.ReSharper.UnitTestFramework.Launch.IUnitTestRun run) => run.Launch.HostController.RunAsync(run);
   }
 }

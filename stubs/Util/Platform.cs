@@ -39,7 +39,6 @@ namespace JetBrains.Util
   public static class TimeSpanEx
   {
     public static TimeSpan Second(this int seconds) => TimeSpan.FromSeconds(seconds);
-    public static TimeSpan Seconds(this int seconds) => TimeSpan.FromSeconds(seconds);
   }
 
   public static class Lazy
