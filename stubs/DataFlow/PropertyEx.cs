@@ -79,6 +79,14 @@ namespace JetBrains.DataFlow
       target.Value = source.Value;
       source.Change.Advise(lifetime, args => target.Value = args.New);
     }
+
+    /// <summary>Keeps the (frontend's) property holding what the function makes of the source's value, for the lifetime.</summary>
+    public static void FlowInto<T, TTarget>(this IProperty<T> source, Lifetime lifetime, Collections.Viewable.IViewableProperty<TTarget> target,
+      Func<T, TTarget> convert)
+    {
+      target.Value = convert(source.Value);
+      source.Change.Advise(lifetime, args => target.Value = convert(args.New));
+    }
   }
 
   public static class ReadonlyEx

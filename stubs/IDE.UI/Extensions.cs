@@ -254,11 +254,8 @@ namespace JetBrains.IDE.UI.Extensions
       });
 
     /// <summary>The target takes the source's value, converted, now and at each change.</summary>
-    public static void FlowIntoRd<T, TTarget>(this IProperty<T> source, Lifetime lifetime, IViewableProperty<TTarget> target, Func<T, TTarget> convert)
-    {
-      target.Value = convert(source.Value);
-      source.Change.Advise(lifetime, change => target.Value = convert(change.New));
-    }
+    public static void FlowIntoRd<T, TTarget>(this IProperty<T> source, Lifetime lifetime, IViewableProperty<TTarget> target, Func<T, TTarget> convert) =>
+      source.FlowInto(lifetime, target, convert);
 
     public static void FlowIntoRd<T>(this IProperty<T> source, Lifetime lifetime, IViewableProperty<T> target) => source.FlowIntoRd(lifetime, target, value => value);
 

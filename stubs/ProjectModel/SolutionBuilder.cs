@@ -24,8 +24,20 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
     public static bool IsBuilding(this BuildSessionTarget target) => target == BuildSessionTarget.Build || target == BuildSessionTarget.Rebuild;
   }
 
-  [SolutionComponent]
-  public class SolutionBuilderRequestAdvancedSettings { }
+  public class SolutionBuilderRequestAdvancedSettings
+  {
+    public SolutionBuilderRequestAdvancedSettings() { }
+
+    /// <summary>A request to build with this version of the build tool.</summary>
+    public SolutionBuilderRequestAdvancedSettings(Version2 buildToolVersion, bool isRestoreRequired)
+    {
+      BuildToolVersion = buildToolVersion;
+      IsRestoreRequired = isRestoreRequired;
+    }
+
+    public Version2 BuildToolVersion { get; }
+    public bool IsRestoreRequired { get; }
+  }
 
   public abstract class BuildRequestBase
   {

@@ -1,6 +1,6 @@
 // Stand-in for Rider host features the plug-ins' backends use: action groups sent to the frontend (with their actions'
 // texts and shortcuts, printed as what reaches it), the solution's toolset (the dotnet and mono the machine has), the
-// shell's Rd dispatcher (the main thread), and the run configurations' project properties.
+// the build tool (the SDK's MSBuild), the shell's Rd dispatcher (the main thread), and the run configurations' project properties.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -169,6 +169,7 @@ namespace JetBrains.ReSharper.Host.Features.Toolset
   {
     MonoRuntime GetMonoRuntime();
     DotNetCoreToolset GetDotNetCoreToolset();
+    JetBrains.ProjectModel.BuildTools.IBuildTool GetBuildTool();
   }
 
   /// <summary>The mono and dotnet found on the PATH (dotnet also where DOTNET_ROOT points, or beside the running runtime).</summary>
@@ -186,11 +187,40 @@ namespace JetBrains.ReSharper.Host.Features.Toolset
       return dotnet == null ? null : new DotNetCoreToolset(new DotNetCoreCli(dotnet));
     }
 
+    private JetBrains.ProjectModel.BuildTools.IBuildTool myBuildTool;
+
+    /// <summary>The MSBuild of the dotnet found, which builds the projects here, of the version it tells (null without dotnet).</summary>
+    public JetBrains.ProjectModel.BuildTools.IBuildTool GetBuildTool()
+    {
+      if (myBuildTool != null || !(GetDotNetCoreToolset()?.Cli.ExePath is FileSystemPath dotnet)) return myBuildTool;
+      var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dotnet.FullPath, "msbuild -version -nologo")
+        { RedirectStandardOutput = true, UseShellExecute = false });
+      var output = process.StandardOutput.ReadToEnd().Split('\n').Select(line => line.Trim()).LastOrDefault(line => line.Length > 0);
+      process.WaitForExit();
+      return myBuildTool = Version.TryParse(output, out var version) ? new MsBuild(new Version2((uint) version.Major, (uint) version.Minor)) : null;
+    }
+
+    private sealed class MsBuild : JetBrains.ProjectModel.BuildTools.IBuildTool
+    {
+      public MsBuild(Version2 version) { Version = version; }
+
+      public Version2 Version { get; }
+    }
+
     private static string ExeName(string name) => PlatformUtil.IsRunningUnderWindows ? name + ".exe" : name;
 
     private static FileSystemPath Find(string name) =>
       (Environment.GetEnvironmentVariable("PATH") ?? "").Split(System.IO.Path.PathSeparator).Where(folder => folder.Length > 0)
       .Select(folder => FileSystemPath.Parse(System.IO.Path.Combine(folder, ExeName(name)))).FirstOrDefault(path => path.ExistsFile);
+  }
+}
+
+namespace JetBrains.ProjectModel.BuildTools
+{
+  /// <summary>The tool that builds the solution's projects.</summary>
+  public interface IBuildTool
+  {
+    Version2 Version { get; }
   }
 }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Rider host's services with the frontend that plug-ins use: icons as the frontend draws them, the data
 // context of an action the frontend invokes (made by the data rule providers from the data constants it sends), the
-// message boxes and notifications, background tasks, the diagnostics' special paths, the solution manager and the
+// message boxes and notifications, background tasks, the diagnostics' special paths, the unit test host's continuous
+// testing properties, the solution manager and the
 // alternate project outputs (Unity projects built elsewhere; none here).
 using System;
 using System.Collections.Generic;
@@ -91,6 +92,69 @@ namespace JetBrains.Rider.Model
   public static class SolutionDiagnosticsModelEx
   {
     public static DiagnosticsModel GetDiagnosticsModel(this Solution solution) => solution.GetOrCreateExtension("diagnosticsModel", () => new DiagnosticsModel());
+  }
+
+  public enum RdContinuousTestingTriggerMode { With_build, On_save }
+
+  /// <summary>A continuous testing mode the frontend offers a session.</summary>
+  public sealed class RdContinuousTestingModeDescriptor : IPrintable
+  {
+    public RdContinuousTestingModeDescriptor(int id, string presentableName, IconModel icon)
+    {
+      Id = id;
+      PresentableName = presentableName;
+      Icon = icon;
+    }
+
+    public int Id { get; }
+    public string PresentableName { get; }
+    public IconModel Icon { get; }
+
+    public void Print(PrettyPrinter printer) => printer.Print($"{Id} {PresentableName} ({Icon?.Id})");
+
+    public static readonly CtxReadDelegate<RdContinuousTestingModeDescriptor> Read = (ctx, reader) =>
+      new RdContinuousTestingModeDescriptor(reader.ReadInt(), reader.ReadString(), reader.ReadBool() ? IconModel.Read(ctx, reader) : null);
+    public static readonly CtxWriteDelegate<RdContinuousTestingModeDescriptor> Write = (ctx, writer, value) =>
+    {
+      writer.Write(value.Id);
+      writer.Write(value.PresentableName);
+      writer.Write(value.Icon != null);
+      if (value.Icon != null) IconModel.Write(ctx, writer, value.Icon);
+    };
+  }
+
+  /// <summary>The modes of continuous testing the frontend offers, and when it triggers.</summary>
+  public sealed class RdContinuousTestingProperties : RdBindableBase
+  {
+    private readonly RdList<RdContinuousTestingModeDescriptor> _AvailableRunModes =
+      new RdList<RdContinuousTestingModeDescriptor>(RdContinuousTestingModeDescriptor.Read, RdContinuousTestingModeDescriptor.Write);
+    private readonly RdProperty<RdContinuousTestingTriggerMode> _TriggerMode = new RdProperty<RdContinuousTestingTriggerMode>(
+      (ctx, reader) => (RdContinuousTestingTriggerMode) reader.ReadInt(), (ctx, writer, value) => writer.Write((int) value));
+
+    public RdContinuousTestingProperties()
+    {
+      BindableChildren.Add(new KeyValuePair<string, object>("availableRunModes", _AvailableRunModes));
+      BindableChildren.Add(new KeyValuePair<string, object>("triggerMode", _TriggerMode));
+    }
+
+    public IViewableList<RdContinuousTestingModeDescriptor> AvailableRunModes => _AvailableRunModes;
+    public IViewableProperty<RdContinuousTestingTriggerMode> TriggerMode => _TriggerMode;
+  }
+
+  /// <summary>The solution's unit test host with the frontend: here its continuous testing properties.</summary>
+  public sealed class RdUnitTestHost : RdExtBase
+  {
+    public RdUnitTestHost() { BindableChildren.Add(new KeyValuePair<string, object>("continuousTestingProperties", ContinuousTestingProperties)); }
+
+    public RdContinuousTestingProperties ContinuousTestingProperties { get; } = new RdContinuousTestingProperties();
+
+    protected override long SerializationHash => 0;
+    protected override Action<ISerializers> Register => _ => { };
+  }
+
+  public static class SolutionRdUnitTestHostEx
+  {
+    public static RdUnitTestHost GetRdUnitTestHost(this Solution solution) => solution.GetOrCreateExtension("rdUnitTestHost", () => new RdUnitTestHost());
   }
 }
 

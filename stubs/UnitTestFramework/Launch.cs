@@ -308,6 +308,12 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
     public IEnumerable<IHostProviderDescriptor> GetProviderDescriptors() => Providers.OfType<IHostProviderDescriptor>();
   }
+
+  public interface IUnitTestLaunchManager
+  {
+    /// <summary>Launches the session's tests that the elements' criterion selects, in the session.</summary>
+    Launch.IUnitTestLaunch BuildAndRunSession(Session.IUnitTestSession session, UnitTestElements elements, IHostProvider hostProvider, Launch.BuildPolicy buildPolicy);
+  }
 }
 
 namespace JetBrains.ReSharper.UnitTestFramework.Strategy
@@ -387,12 +393,6 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
   public enum UnitTestLaunchStageStatus { None, Running, Complete, Error, TestController }
 
   public enum BuildPolicy { Never, BuildChanged, Always }
-
-  public interface IUnitTestLaunchManager
-  {
-    /// <summary>Launches the session's tests that the elements' criterion selects, in the session.</summary>
-    IUnitTestLaunch BuildAndRunSession(Session.IUnitTestSession session, UnitTestElements elements, IHostProvider hostProvider, BuildPolicy buildPolicy);
-  }
 
   /// <summary>A step of a launch.</summary>
   public abstract class UnitTestLaunchStage

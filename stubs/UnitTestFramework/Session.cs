@@ -61,18 +61,18 @@ namespace JetBrains.ReSharper.UnitTestFramework.ContinuousTesting
   {
     public static readonly ContinuousTestingMode Off = new ContinuousTestingMode(0, "Off");
 
-    private ContinuousTestingMode(int id, string name)
+    private ContinuousTestingMode(int id, string presentableName)
     {
       Id = id;
-      Name = name;
+      PresentableName = presentableName;
     }
 
     public int Id { get; }
-    public string Name { get; }
+    public string PresentableName { get; }
 
     public static ContinuousTestingMode CreateContinuousTestingMode(int id, string name) => new ContinuousTestingMode(id, name);
 
-    public override string ToString() => Name;
+    public override string ToString() => PresentableName;
   }
 }
 

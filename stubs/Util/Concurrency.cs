@@ -81,6 +81,8 @@ namespace JetBrains.Util
   /// <summary>A version of two parts, major and minor.</summary>
   public sealed class Version2 : IComparable<Version2>
   {
+    public Version2() : this(0, 0) { }
+
     public Version2(uint major, uint minor)
     {
       Major = major;

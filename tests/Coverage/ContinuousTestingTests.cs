@@ -3,18 +3,24 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using JetBrains.Application.Settings;
+using JetBrains.Core;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.Features.SolutionBuilders;
 using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Launch;
+using JetBrains.ReSharper.Host.Features;
 using JetBrains.ReSharper.UnitTestFramework.Session;
+using JetBrains.Rider.Model;
 using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.ContinuousTesting;
+using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.ContinuousTesting.Settings;
 using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
 using Xunit;
 
 namespace Tests.Coverage
 {
-  /// <summary>Continuous testing (023): a build the user starts triggers it for the sessions that have it on.</summary>
+  /// <summary>Continuous testing (023, and Rider's: 009): a build the user starts, or a save in Rider, triggers it for the
+  /// sessions that have it on.</summary>
   [Collection("One shell")]
   public class ContinuousTestingTests
   {
@@ -32,7 +38,7 @@ namespace Tests.Coverage
       var launches = new List<IUnitTestLaunch>();
       IUnitTestSession Session(JetBrains.ReSharper.UnitTestFramework.ContinuousTesting.ContinuousTestingMode mode)
       {
-        var session = solution.GetComponent<UnitTestSessionRepository>().CreateSession(mode.Name);
+        var session = solution.GetComponent<UnitTestSessionRepository>().CreateSession(mode.PresentableName);
         session.Elements.Add(adds);
         session.Elements.Add(divides);
         results.SetResult(divides, session, UnitTestStatus.Success);
@@ -75,6 +81,44 @@ namespace Tests.Coverage
       Check();
       await known.Task.WaitAsync(TimeSpan.FromMinutes(1));
       await solution.GetComponent<ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
+      host.Dispose();
+      Directory.Delete(hostFolder, true);
+    }
+    [Fact]
+    public async Task SavingInRiderRunsTheContinuousSessionsTestsUntilARunConfigurationStarts()
+    {
+      using var sample = new SampleSolution();
+      using var host = CoverTestsTests.NewHost(out var hostFolder);
+      host.Shell.GetComponent<ISettingsStore>().BindToContextTransient(ContextRange.ApplicationWide)
+        .SetValue(ContinuousTestingSettings.TriggerModeExpression, ContinuousTestingTriggerMode.Save);
+      var solution = host.OpenSolution(sample.Folder);
+      var frontend = solution.GetProtocolSolution().Frontend;
+      var properties = frontend.GetRdUnitTestHost().ContinuousTestingProperties;
+      Assert.Equal(RdContinuousTestingTriggerMode.On_save, properties.TriggerMode.Value);
+      Assert.Equal(new[] { "Run All Tests", "Run New and Outdated Tests", "Cover New and Outdated Tests" }, properties.AvailableRunModes.Select(m => m.PresentableName));
+
+      var session = solution.GetComponent<UnitTestSessionRepository>().CreateSession("Continuous");
+      foreach (var test in solution.GetComponent<UnitTestElementsSource>().GetElements()) session.Elements.Add(test);
+      session.ContinuousTestingMode.Value = VelriRoContinuousTestingModes.RunAll;
+      session.ContinuousTestingIsOn.Value = true;
+      var launched = new TaskCompletionSource<IUnitTestLaunch>(TaskCreationOptions.RunContinuationsAsynchronously);
+      session.Launch.Change.Advise(session.Lifetime, args => { if (args.New != null) launched.TrySetResult(args.New); });
+
+      // the user saves in Rider: the session's tests are built and run
+      var notifier = frontend.GetVelriRoModel().IdeActionsNotifier;
+      notifier.SaveActionPerformed.Fire(Unit.Instance);
+      var launch = await launched.Task.WaitAsync(TimeSpan.FromMinutes(5));
+      await launch.Completion.WaitAsync(TimeSpan.FromMinutes(5));
+      var results = solution.GetComponent<IUnitTestResultManager>();
+      Assert.Equal(new[] { UnitTestStatus.Success, UnitTestStatus.Success }, session.Elements.Select(t => results.GetResult(t, session).Status));
+
+      // once a run configuration starts, a save triggers nothing
+      var trigger = solution.GetComponents<IContinuousTestingTrigger>().Single(t => t.GetType().Name == "RiderContinuousTestingOnSaveTrigger");
+      var fired = 0;
+      trigger.Fired.Advise(solution.GetLifetime(), _ => fired++);
+      notifier.ProcessStartScheduled.Fire("App");
+      notifier.SaveActionPerformed.Fire(Unit.Instance);
+      Assert.Equal(0, fired);
       host.Dispose();
       Directory.Delete(hostFolder, true);
     }

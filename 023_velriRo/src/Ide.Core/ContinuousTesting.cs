@@ -26,6 +26,16 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.ContinuousTesti
     void Resume();
     bool IsSuspended();
   }
+
+  public static class ContinuousTestingTriggerSuspenderEx
+  {
+    /// <summary>Holds the triggers off while the lifetime lasts.</summary>
+    public static void Suspend(this IContinuousTestingTriggerSuspender suspender, JetBrains.Lifetimes.Lifetime lifetime)
+    {
+      suspender.Suspend();
+      lifetime.OnTermination(suspender.Resume);
+    }
+  }
 }
 
 namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.HostProvider

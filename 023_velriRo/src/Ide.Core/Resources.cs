@@ -5,6 +5,9 @@ namespace JetBrains.velriRo.Ide.Core.Resources
   {
     public sealed class Cover { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("UnitTestingCoverage.Cover"); }
     public sealed class CoverAll { }
+    public sealed class ContinuousTestingModeRunAll { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("UnitTestingCoverage.ContinuousTestingModeRunAll"); }
+    public sealed class ContinuousTestingModeRunOutdated { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("UnitTestingCoverage.ContinuousTestingModeRunOutdated"); }
+    public sealed class ContinuousTestingModeCover { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("UnitTestingCoverage.ContinuousTestingModeCover"); }
   }
 
   public static class SnapshotManagementThemedIcons
