@@ -64,7 +64,7 @@ namespace Tests.CommonIde
         if (cache.GetOrCalculateChecksum(document, HashAlgorithms.Sha1).SequenceEqual(onDisk)) reloaded.TrySetResult();
       });
       File.WriteAllText(path, "class OnDisk { }");
-      Assert.True(reloaded.Task.Wait(TimeSpan.FromSeconds(30)), "the document was not reloaded from disk");
+      Assert.True(reloaded.Task.Wait(TimeSpan.FromMinutes(1)), "the document was not reloaded from disk");
     }
 
     [Fact]

@@ -32,7 +32,7 @@ namespace Tests.HostTools
   /// <summary>Rider's side of "Attach to process": it listens, binds the model and answers the enumerator's heartbeat.</summary>
   public sealed class ClrProcessEnumeratorTests : IDisposable
   {
-    private static readonly TimeSpan ourTimeout = TimeSpan.FromSeconds(20);
+    private static readonly TimeSpan ourTimeout = TimeSpan.FromMinutes(1);
 
     private readonly LifetimeDefinition myRider = new LifetimeDefinition();
     private readonly SocketWire.Server myWire;

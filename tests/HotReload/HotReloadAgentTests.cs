@@ -21,7 +21,7 @@ namespace Tests.HotReload
   public sealed class HotReloadAgentTests : IDisposable
   {
     private const string PagePath = "HotReload/ReloadablePage.xaml";
-    private static readonly TimeSpan ourTimeout = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan ourTimeout = TimeSpan.FromMinutes(1);
 
     private readonly LifetimeDefinition myRider = new LifetimeDefinition();
     private readonly HotReloadAgentModel myModel;

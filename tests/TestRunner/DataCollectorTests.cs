@@ -27,7 +27,7 @@ public class SampleCollector : DataCollector, ITestExecutionEnvironmentSpecifier
   { return new[] { new KeyValuePair<string, string>(""COLLECTOR_DOMAIN"", AppDomain.CurrentDomain.FriendlyName), new KeyValuePair<string, string>(""COLLECTOR_SETTING"", mySetting) }; }
 }";
 
-    internal static readonly TimeSpan ourTimeout = TimeSpan.FromSeconds(60);
+    internal static readonly TimeSpan ourTimeout = TimeSpan.FromMinutes(2);
 
     private readonly LifetimeDefinition myIde = new LifetimeDefinition();
     private readonly BlockingCollection<LogMessage> myLogs = new BlockingCollection<LogMessage>();

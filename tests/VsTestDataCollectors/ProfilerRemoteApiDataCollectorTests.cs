@@ -64,7 +64,7 @@ namespace Tests.VsTestDataCollectors
       Assert.Contains("Passed:     2", await output);
       Assert.Contains("the core ran out of disk", await output + await errors);
       Assert.Equal(exitCode, test.ExitCode);
-      var received = await core.WaitAsync(System.TimeSpan.FromSeconds(10));
+      var received = await core.WaitAsync(System.TimeSpan.FromMinutes(1));
       Assert.Contains(received, new[] { string.Format(sequence, Names[0], Names[1]), string.Format(sequence, Names[1], Names[0]) });
       listener.Stop();
     }

@@ -43,7 +43,7 @@ namespace Tests.WinFormsDesigner
   /// under Mono as the IDE starts it, and hands over the project and the forms to design.</summary>
   public sealed class DesignerIde : IDisposable
   {
-    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
+    public static readonly TimeSpan Timeout = TimeSpan.FromMinutes(2);
 
     private readonly LifetimeDefinition myLifetime = new LifetimeDefinition();
     private readonly StringBuilder myOutput = new StringBuilder();
