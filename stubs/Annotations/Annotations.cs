@@ -27,8 +27,4 @@ namespace JetBrains.Annotations
   /// <summary>The classes marked with an attribute so marked are used by reflection (components).</summary>
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class MeansImplicitUseAttribute : Attribute { }
-
-  /// <summary>The class is not safe to use from several threads at once.</summary>
-  [AttributeUsage(AttributeTargets.Class)]
-  public sealed class ThreadUnsafeAttribute : Attribute { }
 }

@@ -22,12 +22,17 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
   [AttributeUsage(AttributeTargets.Class)]
   public class ActionAttribute : Attribute
   {
-    public ActionAttribute(string actionId, string text) { ActionId = actionId; }
+    public ActionAttribute(string actionId, string text)
+    {
+      ActionId = actionId;
+      Text = text;
+    }
 
     /// <summary>An action whose id is its class name without the "Action" suffix.</summary>
-    public ActionAttribute(string text) { }
+    public ActionAttribute(string text) { Text = text; }
 
     public string ActionId { get; }
+    public string Text { get; set; }
     /// <summary>The action's number in the IDE's action list (not its id here).</summary>
     public int Id { get; set; }
     public System.Type Icon { get; set; }
@@ -72,7 +77,52 @@ namespace JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu
     public ActionGroupAttribute(string actionId, ActionGroupInsertStyles insertStyles) : base(actionId, null) { }
 
     public string Description { get; set; }
-    public string Text { get; set; }
+  }
+}
+
+namespace JetBrains.Application.UI.ActionsRevised.Loader
+{
+  using JetBrains.Application.UI.ActionsRevised.Menu;
+
+  /// <summary>An action as the action system knows it: its id, text and default shortcut.</summary>
+  public interface IActionDefWithId
+  {
+    string ActionId { get; }
+    string Text { get; }
+    string DefaultShortcutText { get; }
+  }
+
+  /// <summary>The actions the plug-ins declare.</summary>
+  public interface IActionDefs
+  {
+    string GetActionId<TAction>();
+    IActionDefWithId GetActionDef<TAction>();
+  }
+
+  [ShellComponent]
+  public class ActionDefs : IActionDefs
+  {
+    public string GetActionId<TAction>() => ActionAttribute.GetId(typeof(TAction));
+
+    public IActionDefWithId GetActionDef<TAction>()
+    {
+      var attribute = (ActionAttribute) Attribute.GetCustomAttribute(typeof(TAction), typeof(ActionAttribute));
+      return new ActionDef(GetActionId<TAction>(), attribute.Text, attribute.DefaultShortcutText);
+    }
+
+    private sealed class ActionDef : IActionDefWithId
+    {
+      public ActionDef(string actionId, string text, string defaultShortcutText)
+      {
+        ActionId = actionId;
+        Text = text;
+        DefaultShortcutText = defaultShortcutText;
+      }
+
+      public string ActionId { get; }
+      public string Text { get; }
+      public string DefaultShortcutText { get; }
+    }
   }
 }
 

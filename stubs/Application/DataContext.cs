@@ -13,6 +13,12 @@ namespace JetBrains.Application.DataContext
     T GetData<T>(DataConstant<T> constant) where T : class;
   }
 
+  /// <summary>Puts a value into an action's data context.</summary>
+  public interface IDataRule
+  {
+    void Apply(DataContext context);
+  }
+
   public sealed class DataContext : IDataContext
   {
     private readonly Dictionary<object, object> myData = new Dictionary<object, object>();

@@ -18,6 +18,10 @@ namespace JetBrains.Application.Threading
     ReentrancyGuard ReentrancyGuard { get; }
   }
 
+  /// <summary>The class is not safe to use from several threads at once.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class ThreadUnsafeAttribute : Attribute { }
+
   public interface IShellLocks : IThreading
   {
     GroupingEventHosts GroupingEvents { get; }

@@ -18,6 +18,16 @@ namespace JetBrains.Collections.Viewable
       });
     }
 
+    /// <summary>Calls the handler with each value until it returns true.</summary>
+    public static void AdviseUntil<T>(this ISource<T> source, Lifetime lifetime, Func<T, bool> handler)
+    {
+      var until = lifetime.CreateNested();
+      source.Advise(until.Lifetime, value =>
+      {
+        if (until.IsAlive && handler(value)) until.Terminate();
+      });
+    }
+
     public static void AdviseOnce<T>(this ISource<T> source, Lifetime lifetime, Action<T> handler)
     {
       var once = lifetime.CreateNested();

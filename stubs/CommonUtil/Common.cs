@@ -1,10 +1,26 @@
 // Stand-in for the dotTrace common library's helpers (JetBrains.Common.Util): a read-only list, an optional value, a
-// binary heap, a lifetime kept for one operation and the short names of a CLR type name.
+// binary heap, a lifetime kept for one operation, the short names of a CLR type name, an exception as text.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Lifetimes;
+
+namespace JetBrains.Common.Util.Exceptions
+{
+  /// <summary>An exception as text: its message, and the whole of it (type, stack, inner exceptions).</summary>
+  public sealed class ExceptionText
+  {
+    public ExceptionText(Exception exception)
+    {
+      Message = exception.Message;
+      FullText = exception.ToString();
+    }
+
+    public string Message { get; }
+    public string FullText { get; }
+  }
+}
 
 namespace JetBrains.Common.Util
 {

@@ -1,5 +1,6 @@
 // Stand-in for dotTrace's shell helpers (JetBrains.Common.Util.Shell.*, JetBrains.Common.Util.Units): the running
-// standalone viewers (none here), actions told to interceptors before they run, sizes in words.
+// standalone viewers (none here), actions told to interceptors before they run, the data rules of a tool window's
+// selection, sizes in words.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -54,6 +55,28 @@ namespace JetBrains.Common.Util.Shell.Actions
       var interceptors = (context as JetBrains.Application.DataContext.DataContext)?.Container?.GetComponents<TInterceptor>() ?? Enumerable.Empty<TInterceptor>();
       foreach (var interceptor in interceptors.OrderBy(i => i.Priority)) interceptor.DoBeforeExecute(GetType());
       PerformExecute(context, nextExecute);
+    }
+  }
+}
+
+namespace JetBrains.Common.Util.Shell.Actions
+{
+  public static class DefaultDataRules
+  {
+    public static IDataRule CreateDataRule<T>(DataConstant<T> constant, T value) where T : class => new DataRule<T>(constant, value);
+
+    private sealed class DataRule<T> : IDataRule where T : class
+    {
+      private readonly DataConstant<T> myConstant;
+      private readonly T myValue;
+
+      public DataRule(DataConstant<T> constant, T value)
+      {
+        myConstant = constant;
+        myValue = value;
+      }
+
+      public void Apply(DataContext context) => context.Add(myConstant, myValue);
     }
   }
 }

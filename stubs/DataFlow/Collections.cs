@@ -38,20 +38,24 @@ namespace JetBrains.DataFlow
 
     public AddRemove Action { get; }
     public T Value { get; }
+    public bool IsAdding => Action == Collections.Viewable.AddRemove.Add;
+    public bool IsRemoving => Action == Collections.Viewable.AddRemove.Remove;
   }
 
   public interface IReadonlyCollectionEvents<T> : IEnumerable<T>
   {
     ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
+    int Count { get; }
   }
 
   public interface ICollectionEvents<T> : IReadonlyCollectionEvents<T>, ICollection<T>
   {
+    new int Count { get; }
   }
 
-  public interface IDictionaryEvents<TKey, TValue> : IDictionary<TKey, TValue>
+  public interface IDictionaryEvents<TKey, TValue> : IDictionary<TKey, TValue>, IReadonlyCollectionEvents<KeyValuePair<TKey, TValue>>
   {
-    ISignal<AddRemoveEventArgs<KeyValuePair<TKey, TValue>>> AddRemove { get; }
+    new int Count { get; }
   }
 
   /// <summary>
@@ -63,6 +67,8 @@ namespace JetBrains.DataFlow
     protected readonly TCollection Items = new TCollection();
 
     protected CollectionEvents() { AddRemove = new AcknowledgingSignal(this); }
+
+    protected CollectionEvents(TCollection items) : this() { Items = items; }
 
     public ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
 
@@ -159,6 +165,9 @@ namespace JetBrains.DataFlow
   {
     public DictionaryEvents(Lifetime lifetime, string id) { }
 
+    /// <summary>Keys compared as the dictionary given (empty) compares them.</summary>
+    public DictionaryEvents(Lifetime lifetime, PropertyId<KeyValuePair<TKey, TValue>> id, Dictionary<TKey, TValue> items) : base(items) { }
+
     public ICollection<TKey> Keys => Items.Keys;
     public ICollection<TValue> Values => Items.Values;
     public bool ContainsKey(TKey key) => Items.ContainsKey(key);
@@ -184,8 +193,19 @@ namespace JetBrains.DataFlow
     }
   }
 
+  /// <summary>The name of a property or a collection of values of the type.</summary>
+  public sealed class PropertyId<T>
+  {
+    public PropertyId(string name) { Name = name; }
+
+    public string Name { get; }
+  }
+
   public static class CollectionEventsEx
   {
+    /// <summary>Removes the key's pair, if it is there.</summary>
+    public static void RemoveIfExist<TKey, TValue>(this IDictionaryEvents<TKey, TValue> dictionary, TKey key, TValue value) => dictionary.Remove(key);
+
     /// <summary>Calls the handler for each item there and each added later, with a lifetime that ends when the item is removed.</summary>
     public static void ForEachItem<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler)
     {

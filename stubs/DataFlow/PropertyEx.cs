@@ -39,6 +39,12 @@ namespace JetBrains.DataFlow
     /// <summary>Sets the value of a property made read-only, with its token.</summary>
     public static void SetValue<T>(this IProperty<T> property, T value, StandardPreconditions.ReadonlyToken token) => property.Value = value;
 
+    /// <summary>The property, to be set only with the token (which the stand-in does not check).</summary>
+    public static IProperty<T> EnsureReadonly<T>(this IProperty<T> property, StandardPreconditions.ReadonlyToken token) => property;
+
+    /// <summary>Calls the handler at each firing, whatever the value.</summary>
+    public static void Advise<T>(this ISignal<T> signal, Lifetime lifetime, Action handler) => signal.Advise(lifetime, _ => handler());
+
     /// <summary>Sets the value, and takes it back to the default when the lifetime ends (if it is still that value).</summary>
     public static void SetValue<T>(this IProperty<T> property, Lifetime lifetime, T value)
     {

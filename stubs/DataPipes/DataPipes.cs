@@ -80,6 +80,13 @@ namespace JetBrains.Common.Util.DataPipes
     /// <summary>The values, told once the thread that set them is done; here, at once.</summary>
     public static IDataProvider<T> DeferUpdate<T>(this IDataProvider<T> provider) => provider;
 
+    /// <summary>The values, told once they have stood for the interval; here, at once.</summary>
+    public static IDataProvider<T> DeferUpdate<T>(this IDataProvider<T> provider, TimeSpan interval) => provider;
+
+    /// <summary>The property takes each value of the provider.</summary>
+    public static void FlowIntoProperty<T>(this IDataProvider<T> provider, Lifetime lifetime, IProperty<T> property) =>
+      provider.Subscribe(lifetime, value => property.Value = value);
+
     /// <summary>The items of the collection, told anew at each change.</summary>
     public static IDataProvider<IReadOnlyCollection<T>> ToDataProvider<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime) =>
       new Pipe<IReadOnlyCollection<T>>((subscription, handler) =>
@@ -147,6 +154,14 @@ namespace JetBrains.Common.Util.DataPipes
       {
         if (predicate(value)) handler(value);
       }));
+
+    public static IAsyncDataProvider<TResult> Combine<T1, T2, T3, TResult>(this IDataProvider<T1> first, IDataProvider<T2> second,
+      IDataProvider<T3> third, Func<T1, T2, T3, TResult> combine) =>
+      first.Combine(second, (a, b) => (a, b)).Combine(third, (ab, c) => combine(ab.a, ab.b, c));
+
+    /// <summary>Subscribes the handler to the parts of each pair of a pair and a value.</summary>
+    public static void Subscribe<T1, T2, T3>(this IDataProvider<Pair<Pair<T1, T2>, T3>> provider, Lifetime lifetime, Action<T1, T2, T3> handler) =>
+      provider.Subscribe(lifetime, value => handler(value.First.First, value.First.Second, value.Second));
 
     public static IAsyncDataProvider<TResult> Combine<T1, T2, T3, T4, TResult>(this IDataProvider<T1> first, IDataProvider<T2> second,
       IDataProvider<T3> third, IDataProvider<T4> fourth, Func<T1, T2, T3, T4, TResult> combine) =>
@@ -221,5 +236,13 @@ namespace JetBrains.Common.Util.DataPipes
 
       public void Subscribe(Lifetime lifetime, Action<T> handler) => mySubscribe(lifetime, handler);
     }
+  }
+
+  /// <summary>Binds the frontend's properties to providers.</summary>
+  public static class FlowIntoRd
+  {
+    /// <summary>The property takes each value of the provider.</summary>
+    public static void BindToRd<T, TRd>(IDataProvider<T> provider, Lifetime lifetime, JetBrains.Collections.Viewable.IViewableProperty<TRd> target) where T : TRd =>
+      provider.Subscribe(lifetime, value => target.Value = value);
   }
 }

@@ -12,8 +12,8 @@ using JetBrains.Rider.Model;
 namespace JetBrains.Rider.Model.UIAutomation
 {
   public enum GridOrientation { Horizontal, Vertical }
-  public enum BeSizingType { Fill, Star, Content }
-  public enum BeMarginType { None, Small, Basic, Pixel, PixelScaled, SpaceUnit }
+  public enum BeSizingType { Fill, Star, Content, AutoSize }
+  public enum BeMarginType { None, Small, Basic, Pixel, PixelScaled, SpaceUnit, PX }
 
   [Flags]
   public enum BeCommonBehavior { None = 0, IsDefaultButton = 1, DialogOkButton = 2, DialogCancelButton = 4, IsDefaultCancelButton = 8 }
@@ -118,9 +118,14 @@ namespace JetBrains.Rider.Model.UIAutomation
   {
     private readonly List<Func<string, string>> myRules = new List<Func<string, string>>();
 
+    /// <summary>Asks the frontend to focus the text box.</summary>
+    public ISignal<JetBrains.Core.Unit> Focus { get; } = new Signal<JetBrains.Core.Unit>();
+
     public IViewableProperty<string> Text { get; } = new ViewableProperty<string>();
     /// <summary>What the first failing validation rule says of the text, null while all pass.</summary>
     public IViewableProperty<string> ValidationError { get; } = new ViewableProperty<string>();
+    /// <summary>The variants the frontend offers for the text typed, if any.</summary>
+    public AutoCompleteSource AutoComplete { get; set; }
 
     internal void AddRule(Func<string, string> rule)
     {
@@ -131,7 +136,8 @@ namespace JetBrains.Rider.Model.UIAutomation
     internal void Validate() => ValidationError.Value = myRules.Select(rule => rule(Text.Value ?? "")).FirstOrDefault(error => error != null);
 
     public override void Print(PrettyPrinter printer) =>
-      PrintLine(printer, "TextBox: \"" + Text.Value + "\"" + (ValidationError.Value == null ? "" : " (error: " + ValidationError.Value + ")"));
+      PrintLine(printer, "TextBox: \"" + Text.Value + "\"" + (ValidationError.Value == null ? "" : " (error: " + ValidationError.Value + ")") +
+        (AutoComplete == null ? "" : " (completion: " + string.Join(", ", AutoComplete.GetVariants(Text.Value ?? "")) + ")"));
   }
 
   public class BeComboBox : BeTextBox
@@ -184,9 +190,9 @@ namespace JetBrains.Rider.Model.UIAutomation
 
   public class BeIcon : BeControl
   {
-    public BeIcon(JetBrains.UI.Icons.IconId icon) { Icon = icon; }
+    public BeIcon(IconModel icon) { Icon = icon; }
 
-    public JetBrains.UI.Icons.IconId Icon { get; }
+    public IconModel Icon { get; }
 
     public override void Print(PrettyPrinter printer) => PrintLine(printer, "Icon: " + Icon);
   }
@@ -256,6 +262,9 @@ namespace JetBrains.Rider.Model.UIAutomation
       Rows.Add(new List<BeControl> { element });
 
     public void AddColumnElementToLastRow(BeControl element) => Rows.Last().Add(element);
+
+    public void AddColumnElementsToNewRow(BeSizingType sizing, bool atEnd = false, params (BeControl control, int span)[] columns) =>
+      Rows.Add(columns.Select(column => column.control).ToList());
 
     public override void Print(PrettyPrinter printer)
     {

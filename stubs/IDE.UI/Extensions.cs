@@ -37,10 +37,25 @@ namespace JetBrains.IDE.UI.Extensions
     public static BeGrid GetGrid(GridOrientation orientation) => new BeGrid(orientation);
 
     public static BeLabel GetRichText(string text) => text.GetBeLabel();
+
+    public static BeLabel GetHeader(string text) => new BeLabel(new RichStringModel(text, fontStyle: FontStyle.BOLD).ToModelRichText());
+
+    public static BeSpanGrid GetSpanGrid(string columns, BeMarginType margin) => new BeSpanGrid(columns);
+
+    public static IndefiniteProgress GetIndefiniteProgress() => new IndefiniteProgress();
   }
 
   public static class BeCreationExtensions
   {
+    public static RichTextModel ToModelRichText(this string text) => new RichText(text).ToModelRichText();
+
+    /// <summary>The frontend offers the variants the function gives for the text typed.</summary>
+    public static BeTextBox WithSimpleCompletion(this BeTextBox textBox, Lifetime lifetime, Func<string, IEnumerable<string>> variants)
+    {
+      textBox.AutoComplete = new AutoCompleteSource(variants);
+      return textBox;
+    }
+
     public static BeLabel GetBeLabel(this string text) => new BeLabel(new RichText(text).ToModelRichText());
 
     public static BeLabel GetBeRichText(this RichTextModel text, object tooltip, bool wrap, object color) => new BeLabel(text);
@@ -55,7 +70,7 @@ namespace JetBrains.IDE.UI.Extensions
       return label;
     }
 
-    public static BeIcon GetBeIcon(this JetBrains.UI.Icons.IconId icon, IconHostBase iconHost) => new BeIcon(icon);
+    public static BeIcon GetBeIcon(this JetBrains.UI.Icons.IconId icon, IconHostBase iconHost) => new BeIcon(iconHost.Transform(icon));
 
     /// <summary>The control as the content of a dialog, whose buttons are added to it.</summary>
     public static BeDialog InDialog(this BeControl control, string title, string id) => new BeDialog(title, control, () => { });
@@ -158,6 +173,16 @@ namespace JetBrains.IDE.UI.Extensions
   }
 }
 
+namespace JetBrains.IDE.UI.Extensions.BeUtil
+{
+  public static class BeUtilEx
+  {
+    /// <summary>The frontend's property takes the property's value, now and at each change.</summary>
+    public static void FlowIntoRd<T>(this IProperty<T> source, Lifetime lifetime, IViewableProperty<T> target) =>
+      source.FlowIntoRd(lifetime, target, value => value);
+  }
+}
+
 namespace JetBrains.IDE.UI.Extensions.Validation
 {
   public static class BeValidationExtensions
@@ -241,7 +266,11 @@ namespace JetBrains.IDE.UI
 
   public interface IIconHost { }
 
-  public abstract class IconHostBase : IIconHost { }
+  public abstract class IconHostBase : IIconHost
+  {
+    /// <summary>The icon as the frontend draws it.</summary>
+    public JetBrains.Rider.Model.IconModel Transform(JetBrains.UI.Icons.IconId iconId) => iconId == null ? null : new JetBrains.Rider.Model.IconModel(iconId.Name);
+  }
 }
 
 namespace JetBrains.ReSharper.Host.Platform.Icons

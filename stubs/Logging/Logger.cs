@@ -50,6 +50,22 @@ namespace JetBrains.Util
     public static void LogMessage(this ILogger logger, LoggingLevel level, string format, params object[] args) =>
       logger.Log(level, args.Length == 0 ? format : format.Contains("{") ? string.Format(format, args) : format + " " + string.Join(" ", args));
     public static void LogException(this ILogger logger, Exception exception) => logger.Log(LoggingLevel.ERROR, exception.Message, exception);
+    public static void LogException(this ILogger logger, LoggingLevel level, Exception exception, ExceptionOrigin origin) =>
+      logger.Log(level, $"{exception.Message} ({origin})", exception);
+
+    /// <summary>Logs how long the work until the cookie is disposed took.</summary>
+    public static IDisposable PerformanceCookie(this ILogger logger, string name)
+    {
+      var watch = Stopwatch.StartNew();
+      return new Cookie(() => logger.Verbose(name + ": " + watch.ElapsedMilliseconds + " ms"));
+    }
+
+    private sealed class Cookie : IDisposable
+    {
+      private readonly Action myDispose;
+      public Cookie(Action dispose) { myDispose = dispose; }
+      public void Dispose() => myDispose();
+    }
 
     public static void CatchSilent(this ILogger logger, Action action) => logger.CatchSilent(() =>
     {

@@ -24,3 +24,13 @@ namespace JetBrains.Profiler.Configuration.HostParameters { }
 namespace JetBrains.ProjectModel.ProjectItems.ProjectItemsContainers { }
 // and that the coverage IDE core (023) imports
 namespace JetBrains.IDE.UI.Extensions.Icons { }
+// and that DPA in the IDE (003, 026) imports
+namespace JetBrains.UI.Options { }
+namespace JetBrains.UI.Options.Generator { }
+namespace JetBrains.Rider.Model.Icons.BeIconModels { }
+namespace JetBrains.IDE.UI.Extensions.Controls { }
+namespace JetBrains.IDE.UI.Automation.Options { }
+namespace JetBrains.IDE.UI.Options.MvvmLink { }
+namespace JetBrains.ReSharper.Feature.Services.UI.Automation { }
+namespace JetBrains.Util.DataStructures.Collections { }
+namespace JetBrains.ReSharper.ExternalSources.ILViewer.RangeTree { }

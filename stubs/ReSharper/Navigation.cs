@@ -1,6 +1,7 @@
 // Stand-in for ReSharper's feature services of navigation (JetBrains.ReSharper.Feature.Services.Navigation...): the
 // "Navigate To" providers that gather the context searches (feature parts) applicable to the caret and run them, their
-// actions, and the navigation to a declaration in the editor (the frontend opens the file; here it is printed and told).
+// actions, the navigation to a declaration in the editor (the frontend opens the file; here it is printed and told), and
+// to the place that a stack trace frame's text names.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -222,5 +223,45 @@ namespace JetBrains.ReSharper.Feature.Services.Navigation.ContextNavigation
 
     public void Execute(IDataContext context, DelegateExecute nextExecute) =>
       context.GetComponent<TProvider>().Execute(context, DefaultNavigationExecutionHost.Instance);
+  }
+}
+
+namespace JetBrains.ReSharper.Feature.Services.Navigation.FqnNavigation
+{
+  public enum ElementKind { Location }
+
+  /// <summary>What to navigate to: a place written as a stack trace writes a frame ("at Ns.Type.Method() in /path/File.cs:line 12 column 5").</summary>
+  public sealed class Element
+  {
+    public Element(ElementKind kind, string fqn)
+    {
+      Kind = kind;
+      Fqn = fqn;
+    }
+
+    public ElementKind Kind { get; }
+    public string Fqn { get; }
+  }
+
+  /// <summary>Navigates to the file and line that a frame's text names.</summary>
+  [JetBrains.ProjectModel.SolutionComponent]
+  public class FqnNavigator
+  {
+    private readonly NavigationManager myNavigationManager;
+
+    public FqnNavigator(NavigationManager navigationManager) { myNavigationManager = navigationManager; }
+
+    /// <returns>whether the place was found</returns>
+    public bool NavigateTo(Element element)
+    {
+      var location = System.Text.RegularExpressions.Regex.Match(element.Fqn, @" in (.+):line (\d+)(?: column (\d+))?");
+      var file = location.Success ? FileSystemPath.Parse(location.Groups[1].Value) : null;
+      if (file == null || !file.ExistsFile) return false;
+      var lines = System.IO.File.ReadAllText(file.FullPath).Split('\n');
+      var line = Math.Min(int.Parse(location.Groups[2].Value), lines.Length) - 1;
+      var column = location.Groups[3].Success ? int.Parse(location.Groups[3].Value) - 1 : 0;
+      myNavigationManager.Navigate(new ProjectFileTextRange(file, lines.Take(line).Sum(text => text.Length + 1) + Math.Max(0, column)), true);
+      return true;
+    }
   }
 }

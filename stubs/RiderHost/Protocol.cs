@@ -136,3 +136,29 @@ namespace JetBrains.ReSharper.Host.Features
     public static Rider.Model.Solution GetCurrentSolution(this SolutionModel solutionModel) => solutionModel.CurrentSolution;
   }
 }
+
+namespace JetBrains.Rider.Model
+{
+  /// <summary>A build configuration and platform of the solution, as the frontend names it ("Debug", "Any CPU").</summary>
+  public sealed class RdConfigurationAndPlatform : JetBrains.Rd.Base.IPrintable
+  {
+    public RdConfigurationAndPlatform(string configuration, string platform)
+    {
+      Configuration = configuration;
+      Platform = platform;
+    }
+
+    public string Configuration { get; }
+    public string Platform { get; }
+
+    public void Print(JetBrains.Rd.Util.PrettyPrinter printer) => printer.Print(Configuration + " | " + Platform);
+
+    public static readonly CtxReadDelegate<RdConfigurationAndPlatform> Read = (ctx, reader) =>
+      new RdConfigurationAndPlatform(reader.ReadString(), reader.ReadString());
+    public static readonly CtxWriteDelegate<RdConfigurationAndPlatform> Write = (ctx, writer, value) =>
+    {
+      writer.Write(value.Configuration);
+      writer.Write(value.Platform);
+    };
+  }
+}

@@ -5,6 +5,9 @@ namespace JetBrains.ReSharper.Host.Env
 {
   [ZoneDefinition]
   public interface IRiderFeatureEnvironmentZone : IZone { }
+
+  [ZoneDefinition]
+  public interface IRiderFeatureZone : IZone { }
 }
 
 namespace JetBrains.ReSharper.Host.Product
@@ -18,4 +21,11 @@ namespace JetBrains.Rider.Model
   /// <summary>The protocol models with the frontend.</summary>
   [ZoneDefinition]
   public interface IRiderModelZone : IZone { }
+}
+
+namespace JetBrains.Platform.RdFramework
+{
+  /// <summary>The Rd protocol with the frontend.</summary>
+  [ZoneDefinition]
+  public interface IRdFrameworkZone : IZone { }
 }

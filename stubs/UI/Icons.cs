@@ -1,14 +1,63 @@
 // Stand-in for the platform's icons (JetBrains.UI.Icons): an icon is known by its id; the themed icon packs that the
-// plug-ins name hold the ids of their icons.
+// plug-ins name hold the ids of their icons; a compiled icon class gives its images (SVG) per theme.
 namespace JetBrains.UI.Icons
 {
-  public sealed class IconId
+  public class IconId
   {
     public IconId(string name) { Name = name; }
 
     public string Name { get; }
 
     public override string ToString() => Name;
+  }
+
+  /// <summary>An icon's image in a theme ("Color", "Gray", "GrayDark", ...), made when asked for.</summary>
+  public sealed class ThemedIconThemeImage
+  {
+    public ThemedIconThemeImage(string theme, System.Func<JetBrains.Util.Icons.TiImage> load)
+    {
+      Theme = theme;
+      Load = load;
+    }
+
+    public string Theme { get; }
+    public System.Func<JetBrains.Util.Icons.TiImage> Load { get; }
+  }
+}
+
+namespace JetBrains.Util.Icons
+{
+  /// <summary>An image: here the SVG it was made from.</summary>
+  public sealed class TiImage
+  {
+    internal TiImage(string svg) { Svg = svg; }
+
+    public string Svg { get; }
+  }
+
+  public static class TiImageConverter
+  {
+    public static TiImage FromTiSvg(string svg) => new TiImage(svg);
+  }
+}
+
+namespace JetBrains.Application.Icons.CompiledIconsCs
+{
+  [System.AttributeUsage(System.AttributeTargets.Class)]
+  public sealed class CompiledIconCsAttribute : System.Attribute { }
+
+  /// <summary>A compiled icon: its images per theme.</summary>
+  public abstract class CompiledIconCsClass
+  {
+    public abstract JetBrains.UI.Icons.ThemedIconThemeImage[] GetThemeImages();
+  }
+
+  /// <summary>The id of a compiled icon: its class's name within its pack ("DpaCoreThemedIcons.DpaOff").</summary>
+  public sealed class CompiledIconCsId : JetBrains.UI.Icons.IconId
+  {
+    public CompiledIconCsId(System.Type iconClass) : base(iconClass.DeclaringType?.Name + "." + iconClass.Name) { IconClass = iconClass; }
+
+    public System.Type IconClass { get; }
   }
 }
 
@@ -34,5 +83,35 @@ namespace JetBrains.ReSharper.Psi.Resources
   {
     public sealed class Class { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("PsiSymbols.Class"); }
     public sealed class Method { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("PsiSymbols.Method"); }
+  }
+}
+
+namespace JetBrains.Rider.Model
+{
+  using JetBrains.Rd;
+  using JetBrains.Rd.Base;
+  using JetBrains.Rd.Util;
+
+  /// <summary>An icon as the frontend draws it: by its id.</summary>
+  public sealed class IconModel : IPrintable
+  {
+    public IconModel(string id) { Id = id; }
+
+    public string Id { get; }
+
+    public void Print(PrettyPrinter printer) => printer.Print(Id);
+
+    public static readonly CtxReadDelegate<IconModel> Read = (ctx, reader) => new IconModel(reader.ReadString());
+    public static readonly CtxWriteDelegate<IconModel> Write = (ctx, writer, value) => writer.Write(value.Id);
+  }
+
+  /// <summary>The variants a text box offers for the text typed.</summary>
+  public sealed class AutoCompleteSource
+  {
+    private readonly System.Func<string, System.Collections.Generic.IEnumerable<string>> myVariants;
+
+    public AutoCompleteSource(System.Func<string, System.Collections.Generic.IEnumerable<string>> variants) { myVariants = variants; }
+
+    public System.Collections.Generic.IEnumerable<string> GetVariants(string text) => myVariants(text);
   }
 }

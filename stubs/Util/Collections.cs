@@ -102,6 +102,9 @@ namespace JetBrains.Util
     public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) where TResult : class =>
       items.Select(selector).Where(item => item != null);
 
+    public static IEnumerable<TResult> SelectNotNull<T, TResult>(this IEnumerable<T> items, Func<T, TResult?> selector) where TResult : struct =>
+      items.Select(selector).Where(item => item.HasValue).Select(item => item.Value);
+
     /// <summary>The item with the least key; default when there is none.</summary>
     public static T TakeMin<T>(this IEnumerable<T> items, Func<T, int> key)
     {

@@ -139,10 +139,35 @@ namespace JetBrains.Util.dataStructures
     public void Add(T item) => (myItems ?? (myItems = new List<T>())).Add(item);
     public T[] ToArray() => myItems?.ToArray() ?? new T[0];
   }
+
+  /// <summary>Pairs looked up from either side.</summary>
+  public class BidirectionalMapOnDictionary<TLeft, TRight> : IEnumerable<KeyValuePair<TLeft, TRight>>
+  {
+    private readonly Dictionary<TLeft, TRight> myRightByLeft = new Dictionary<TLeft, TRight>();
+    private readonly Dictionary<TRight, TLeft> myLeftByRight = new Dictionary<TRight, TLeft>();
+
+    public void Add(TLeft left, TRight right)
+    {
+      myRightByLeft.Add(left, right);
+      myLeftByRight.Add(right, left);
+    }
+
+    public TRight GetRightByLeft(TLeft left) => myRightByLeft[left];
+    public bool TryGetLeftByRight(TRight right, out TLeft left) => myLeftByRight.TryGetValue(right, out left);
+
+    public IEnumerator<KeyValuePair<TLeft, TRight>> GetEnumerator() => myRightByLeft.GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+  }
 }
 
 namespace JetBrains.Util
 {
+  public static class ExceptionDataEx
+  {
+    /// <summary>Adds the text to what the exception's report holds.</summary>
+    public static void AddSimpleData(this Exception exception, string key, string value) => exception.Data[key] = value;
+  }
+
   public static class Sizeof
   {
     public static int Type<T>() where T : struct => System.Runtime.CompilerServices.Unsafe.SizeOf<T>();

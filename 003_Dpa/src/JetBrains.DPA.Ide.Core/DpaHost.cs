@@ -51,11 +51,11 @@ namespace JetBrains.DPA.Ide.Core.IdeEvents
 
       switch (state)
       {
-        case ProcessingState.ComponentIsActive:
+        case ProcessingState.Processing:
           return (
             Tooltip: issuesCount > 0 ? IssuesFound(issuesCount) : InProgress(),
             Icon: DpaIndicatorRoundImages.ourProgressAnimationImages);
-        case ProcessingState.ComponentContainsResults:
+        case ProcessingState.Ready:
           if (!etwHostIsRunning)
             return (Tooltip: $"{DynamicProgramAnalysis} is not active. Double-click the icon to see how to fix.",
               Icon: new[] {DpaIndicatorRoundImages.ourEtwHostNotRunningImage});

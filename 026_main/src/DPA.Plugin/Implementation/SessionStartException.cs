@@ -6,7 +6,8 @@ namespace DPA.Plugin.Implementation
   {
     public enum Cause
     {
-      EtwCollectorNotStarted
+      EtwCollectorNotStarted,
+      NotSupported
     }
 
     public SessionStartException(Cause cause)

@@ -71,7 +71,7 @@ namespace JetBrains.DPA.Ide.Core.IdeEvents
       try
       {
         sessionId = await buildConfigurationScope.StartSessionAsync(new ProcessInfo(exePath, pid),
-          startImmediately: true, closeTestProcess: true, childrenOnly: childrenOnly, procFilter: null);
+          withRundown: true, attachChildren: true, onlyChildren: childrenOnly, rootProcessFilter: null);
       }
       catch (SessionStartException e)
       {
@@ -98,7 +98,7 @@ namespace JetBrains.DPA.Ide.Core.IdeEvents
       try
       {
         StartedSessionInfo? res = await processingScope.TryStartSuspendedRunSessionAsync(
-          new ProcessInfo(exePath), startImmediately: true, createDetacher: createDetacher);
+          new ProcessInfo(exePath), attachChildren: true, createDetacher: createDetacher);
         
         if (res == null) return new PrepareForRunResult(PreparationResult.DpaLoadFailed, 0, 0, 0, string.Empty);
         

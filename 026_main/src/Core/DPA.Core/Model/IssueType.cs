@@ -17,6 +17,8 @@ namespace DPA.Plugin.Model {
           return "Large Object Heap";
         case IssueType.TopSoh:
           return "Small Object Heap";
+        case IssueType.LeakedAllocation:
+          return "Leaked Allocation";
         default:
           throw new ArgumentOutOfRangeException(nameof(type), type, null);
       }

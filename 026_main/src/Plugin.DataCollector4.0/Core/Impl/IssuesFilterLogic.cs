@@ -142,7 +142,7 @@ namespace DPA.Plugin.Implementation
       }
     }
 
-    public static string GetProcessNameFromSession(SessionInfo sessionInfo)
+    public static string GetProcessNameFromSession(this SessionInfo sessionInfo)
     {
       return sessionInfo.Name;
     }

@@ -29,7 +29,7 @@ namespace JetBrains.DPA.Ide.Core.Presentation {
       return IssueTypeEx.Present(issueType) + " (MB)";
     }
 
-    public ThresholdsToolWindow(Lifetime lifetime, Rider.Model.DpaModel dpaModel, ThresholdSettings settings) {
+    public ThresholdsToolWindow(Lifetime lifetime, JetBrains.Rider.Model.DpaModel dpaModel, ThresholdSettings settings) {
       var header = BeControls.GetHeader("Threshold values by issue type");
 
       var controls = BeControls.GetSpanGrid("auto,auto,*", BeMarginType.Small);

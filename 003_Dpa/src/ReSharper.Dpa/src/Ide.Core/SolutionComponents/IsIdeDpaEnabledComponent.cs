@@ -1,6 +1,7 @@
 using DPA.Plugin.Settings;
 using JetBrains.Application.Settings;
 using JetBrains.DataFlow;
+using StandardPreconditions = JetBrains.DataFlow.StandardPreconditions;
 using JetBrains.ProjectModel;
 
 namespace JetBrains.DPA.Ide.Core.SolutionComponents

@@ -8,7 +8,7 @@ namespace JetBrains.DPA.Ide.Core
   {
     public static ISolutionConfigurationAndPlatform
       CreateSolutionConfigurationAndPlatform(
-        [CanBeNull] RdConfigurationAndPlatform configurationAndPlatform) =>
+        [CanBeNull] this RdConfigurationAndPlatform configurationAndPlatform) =>
       configurationAndPlatform != null
         ? new SolutionConfigurationAndPlatform(configurationAndPlatform.Configuration,
           configurationAndPlatform.Platform)

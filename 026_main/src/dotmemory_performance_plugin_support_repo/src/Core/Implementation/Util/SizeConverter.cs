@@ -5,7 +5,7 @@ using JetBrains.Annotations;
 
 namespace DPA.Plugin.Implementation.Util
 {
-  public class SizeConverter
+  public static class SizeConverter
   {
     [NotNull]
     public static string ConvertToMB(long value)
@@ -44,12 +44,12 @@ namespace DPA.Plugin.Implementation.Util
       return null;
     }
 
-    public static int BytesToMBCeiling(long bytes)
+    public static int BytesToMBCeiling(this long bytes)
     {
       return (int)Math.Ceiling(bytes / 1024.0 / 1024.0);
     }
 
-    public static long MBToBytes(int megabytes)
+    public static long MBToBytes(this int megabytes)
     {
       return megabytes * 1024L * 1024;
     }

@@ -24,7 +24,7 @@ using DPA.Plugin.Dal.Storage.Impl;
 namespace JetBrains.DPA.Ide.Core.Presentation
 {
   [UsedImplicitly]
-  public class IssuesToolWindow
+  public partial class IssuesToolWindow
   {
     private static void BindEmptyText(IViewableProperty<BeEmptyText> emptyTextProperty, Lifetime lifetime,
       IDataProvider<int> incomingIssuesCount, IDataProvider<Matchers> matchersProvider,
@@ -35,7 +35,7 @@ namespace JetBrains.DPA.Ide.Core.Presentation
         incomingIssuesCount.Combine(matchersProvider, processingState,
           (incoming, matchers, state) => new {incoming, matchers, state}).Transform(value =>
         {
-          if (value.state == ProcessingState.InProgress)
+          if (value.state == ProcessingState.Processing)
             return new BeEmptyText("Waiting for data...".ToModelRichText());
 
           if (value.incoming == 0)
@@ -140,7 +140,7 @@ namespace JetBrains.DPA.Ide.Core.Presentation
           return iconHostBase.Transform(DpaCoreThemedIcons.Closure.Id);
         case IssueType.Loh:
           return iconHostBase.Transform(DpaCoreThemedIcons.Loh.Id);
-        case IssueType.Soh:
+        case IssueType.TopSoh:
           return iconHostBase.Transform(DpaCoreThemedIcons.Soh.Id);
         default:
           throw new ApplicationException();
