@@ -1,6 +1,6 @@
 // Stand-in for Rider's tree grid (JetBrains.Rider.Model.UIAutomation.BeTreeGrid) as the backend fills it: rows of cells
 // under columns, the text shown when there are none, a progress bar while the rows are being made, the actions its rows
-// offer, and the data rules that make an action's data context from the rows selected.
+// offer, and the data rules that make an action's data context from the rows selected; and a text box's completion.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -110,6 +110,16 @@ namespace JetBrains.Rider.Model
     public IconModel Icon { get; }
 
     public override string ToString() => Text + (string.IsNullOrEmpty(Shortcut) ? "" : " (" + Shortcut + ")");
+  }
+
+  /// <summary>The variants a text box offers for the text typed.</summary>
+  public sealed class AutoCompleteSource
+  {
+    private readonly Func<string, IEnumerable<string>> myVariants;
+
+    public AutoCompleteSource(Func<string, IEnumerable<string>> variants) { myVariants = variants; }
+
+    public IEnumerable<string> GetVariants(string text) => myVariants(text);
   }
 }
 

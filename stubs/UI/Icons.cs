@@ -85,33 +85,3 @@ namespace JetBrains.ReSharper.Psi.Resources
     public sealed class Method { public static readonly JetBrains.UI.Icons.IconId Id = new JetBrains.UI.Icons.IconId("PsiSymbols.Method"); }
   }
 }
-
-namespace JetBrains.Rider.Model
-{
-  using JetBrains.Rd;
-  using JetBrains.Rd.Base;
-  using JetBrains.Rd.Util;
-
-  /// <summary>An icon as the frontend draws it: by its id.</summary>
-  public sealed class IconModel : IPrintable
-  {
-    public IconModel(string id) { Id = id; }
-
-    public string Id { get; }
-
-    public void Print(PrettyPrinter printer) => printer.Print(Id);
-
-    public static readonly CtxReadDelegate<IconModel> Read = (ctx, reader) => new IconModel(reader.ReadString());
-    public static readonly CtxWriteDelegate<IconModel> Write = (ctx, writer, value) => writer.Write(value.Id);
-  }
-
-  /// <summary>The variants a text box offers for the text typed.</summary>
-  public sealed class AutoCompleteSource
-  {
-    private readonly System.Func<string, System.Collections.Generic.IEnumerable<string>> myVariants;
-
-    public AutoCompleteSource(System.Func<string, System.Collections.Generic.IEnumerable<string>> variants) { myVariants = variants; }
-
-    public System.Collections.Generic.IEnumerable<string> GetVariants(string text) => myVariants(text);
-  }
-}
