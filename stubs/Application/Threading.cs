@@ -66,6 +66,11 @@ namespace JetBrains.Application.Threading
 
     public static void AssertMainThread(this IThreading threading) => threading.Dispatcher.AssertAccess();
 
+    public static bool IsOnMainThreadGuarded(this IThreading threading) => threading.Dispatcher.CheckAccess();
+
+    /// <summary>Whether the models may be read here: always, as they are read without locking.</summary>
+    public static bool IsReadAccessAllowed(this IThreading threading) => true;
+
     public static void ExecuteOrQueueWhenNotGuarded(this IThreading threading, Lifetime lifetime, string name, Action action) =>
       threading.ExecuteOrQueue(lifetime, name, action);
 

@@ -39,6 +39,11 @@ namespace JetBrains.Common.Util
     public void Dispose() => myDefinition.Terminate();
   }
 
+  public static class Are
+  {
+    public static bool AllNotNull(params object[] values) => values.All(value => value != null);
+  }
+
   public static class CollectionsEx
   {
     public static IReadOnlyList<T> ToReadonlyList<T>(this IEnumerable<T> items) => items.ToList();

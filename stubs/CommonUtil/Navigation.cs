@@ -92,6 +92,19 @@ namespace JetBrains.Common.Util.Metadata.Navigation
   }
 }
 
+namespace JetBrains.DotTrace.Dal.Timeline.NewMetadata.Navigation
+{
+  public static class ETWNavigation
+  {
+    /// <summary>The navigation info of a method as ETW names it: its name, its type ("Ns.Outer+Inner") and its signature
+    /// ("instance void  (int32,class System.String)", whose parameters are taken).</summary>
+    public static JetBrains.Common.Util.Metadata.Navigation.CallTreeNavigationInfo BuildCallTreeNavigationInfoFromETW(string name, string namespaceAndType,
+      string etwSignature) =>
+      new JetBrains.Common.Util.Metadata.Navigation.CallTreeNavigationInfo(null,
+        namespaceAndType + "." + name + (etwSignature.IndexOf('(') is var open && open >= 0 ? etwSignature.Substring(open) : "()"));
+  }
+}
+
 namespace JetBrains.Common.Util.Metadata.Navigation.ETW
 {
   public class TimelineTypeNavigationInfo

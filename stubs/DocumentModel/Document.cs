@@ -73,11 +73,47 @@ namespace JetBrains.DocumentModel
   {
     IDocument Document { get; }
     DocumentRange DocumentRange { get; }
+    TextRange Range { get; }
     bool IsValid { get; }
+    /// <summary>Whether text typed at the start (end) of the range joins it.</summary>
+    bool IsGreedyToLeft { get; set; }
+    bool IsGreedyToRight { get; set; }
+    /// <summary>Whether text typed into the empty range joins it.</summary>
+    bool ReallyGreedy { get; set; }
   }
 
   /// <summary>A document's line, counted from 0.</summary>
   public sealed class DocLine { }
+
+  /// <summary>A column of a document's line, counted from 0.</summary>
+  public sealed class DocColumn { }
+
+  public readonly struct DocumentCoords
+  {
+    public DocumentCoords(Int32<DocLine> line, Int32<DocColumn> column)
+    {
+      Line = line;
+      Column = column;
+    }
+
+    public Int32<DocLine> Line { get; }
+    public Int32<DocColumn> Column { get; }
+
+    public override string ToString() => $"({Line}:{Column})";
+  }
+
+  /// <summary>A checksum of a document's text, and the algorithm it was made with.</summary>
+  public sealed class DocumentChecksumPair
+  {
+    public DocumentChecksumPair(Guid algorithmId, byte[] value)
+    {
+      AlgorithmId = algorithmId;
+      Value = value;
+    }
+
+    public Guid AlgorithmId { get; }
+    public byte[] Value { get; }
+  }
 
   public static class DocumentLinesEx
   {
@@ -103,6 +139,33 @@ namespace JetBrains.DocumentModel
     public static string GetText(this IDocument document, TextRange range) => document.Buffer.ToString().Substring(range.StartOffset, range.Length);
 
     public static IRangeMarker CreateRangeMarkerWithMappingToDocument(this TextRange range, IDocument document) => document.CreateRangeMarker(range);
+    public static IRangeMarker CreateRangeMarker(this TextRange range, IDocument document) => document.CreateRangeMarker(range);
+
+    public static DocumentCoords GetCoordsByOffset(this IDocument document, int offset)
+    {
+      var lines = Lines(document);
+      var line = lines.Count - 1;
+      while (line > 0 && lines[line].StartOffset > offset) line--;
+      return new DocumentCoords((Int32<DocLine>) line, (Int32<DocColumn>) (offset - lines[line].StartOffset));
+    }
+
+    /// <summary>The range between the coordinates of a PDB's sequence point (lines and columns from 1), invalid when
+    /// the document has no such lines.</summary>
+    public static TextRange TextRangeFromSequencePointCoords(this IDocument document, Int32<DocLine> startLine, Int32<DocColumn> startColumn,
+      Int32<DocLine> endLine, Int32<DocColumn> endColumn)
+    {
+      var lines = Lines(document);
+      int Offset(Int32<DocLine> line, Int32<DocColumn> column) =>
+        (int) line < 1 || (int) line > lines.Count ? -1 : Math.Min(lines[(int) line - 1].StartOffset + Math.Max(0, (int) column - 1), lines[(int) line - 1].EndOffset);
+      var start = Offset(startLine, startColumn);
+      var end = Offset(endLine, endColumn);
+      return start < 0 || end < start ? TextRange.InvalidRange : new TextRange(start, end);
+    }
+
+    /// <summary>The document's file (its moniker), or the empty path.</summary>
+    public static FileSystemPath TryGetFilePath(this IDocument document) => FileSystemPath.TryParse(document.Moniker);
+
+    public static string GetShortDocumentMoniker(this IDocument document) => System.IO.Path.GetFileName(document.Moniker);
   }
 
   /// <summary>A change about to be made to a document.</summary>
@@ -175,13 +238,20 @@ namespace JetBrains.DocumentModel
 
       public IDocument Document { get; }
       public DocumentRange DocumentRange => new DocumentRange(Document, myRange);
+      public TextRange Range => myRange;
       public bool IsValid => true;
+      public bool IsGreedyToLeft { get; set; }
+      public bool IsGreedyToRight { get; set; } = true;
+      public bool ReallyGreedy { get; set; }
 
-      /// <summary>The old range replaced by text of the new length: offsets after it move, those within it go to its end.</summary>
+      /// <summary>The old range replaced by text of the new length: offsets after it move, those within it go to its end;
+      /// text typed at an end of the range joins it as that end is greedy.</summary>
       public void Change(TextRange old, int newLength)
       {
-        int Move(int offset) => offset >= old.EndOffset ? offset - old.Length + newLength : offset > old.StartOffset ? old.StartOffset + newLength : offset;
-        myRange = new TextRange(Move(myRange.StartOffset), Math.Max(Move(myRange.StartOffset), Move(myRange.EndOffset)));
+        int Move(int offset, bool keepAtInsertion) => old.Length == 0 && offset == old.StartOffset && keepAtInsertion ? offset :
+          offset >= old.EndOffset ? offset - old.Length + newLength : offset > old.StartOffset ? old.StartOffset + newLength : offset;
+        var start = Move(myRange.StartOffset, IsGreedyToLeft);
+        myRange = new TextRange(start, Math.Max(start, Move(myRange.EndOffset, !IsGreedyToRight)));
       }
     }
   }

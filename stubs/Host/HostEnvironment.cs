@@ -60,7 +60,10 @@ namespace JetBrains.Host
       container.Register(mySolution);
       Shell.GetComponent<SolutionModel>().OpenSolution(container.Lifetime, mySolution);
       // as in the IDE, the solution's components are made on the main thread: work they queue there runs after them all
-      Shell.GetComponent<JetBrains.Application.Threading.IShellLocks>().Dispatcher.Invoke("OpenSolution", container.Compose);
+      var dispatcher = Shell.GetComponent<JetBrains.Application.Threading.IShellLocks>().Dispatcher;
+      dispatcher.Invoke("OpenSolution", container.Compose);
+      // the solution is loaded once its load tasks, which its components queue there, have run
+      dispatcher.Invoke("SolutionLoaded", () => { });
       return mySolution;
     }
 

@@ -45,6 +45,9 @@ namespace JetBrains.Rider.Model.UIAutomation
   {
     public static BeMargin Create(int left, int top, int right = 0, int bottom = 0) => new BeMargin(left, top, right, bottom);
 
+    /// <summary>A margin on one side (Left, Top) or all around (All).</summary>
+    public static BeMargin Create((BeMarginType type, int value) margin) => new BeMargin(margin.value, margin.value, margin.value, margin.value);
+
     public static BeMargin Create((BeMarginType type, int value) left, (BeMarginType type, int value) top,
       (BeMarginType type, int value) right, (BeMarginType type, int value) bottom) => new BeMargin(left.value, top.value, right.value, bottom.value);
   }

@@ -52,6 +52,9 @@ namespace JetBrains.IDE.UI.Options
 
     public void AddControl(BeControl control, bool fill = false) => myControls.Add((myIndent, control));
 
+    /// <summary>The controls the frontend shows, one under another.</summary>
+    public IEnumerable<BeControl> Controls => myControls.Select(item => item.control);
+
     /// <summary>A word the settings dialog's search finds the page by.</summary>
     public void AddKeyword(string keyword) => myKeywords.Add(keyword);
 

@@ -142,7 +142,7 @@ namespace JetBrains.ProjectModel.Features.SolutionBuilders
 
 namespace JetBrains.ProjectModel.Tasks
 {
-  public enum SolutionLoadTaskKinds { Done, AfterDone, PrioritizedDone }
+  public enum SolutionLoadTaskKinds { Done, AfterDone, PrioritizedDone, SolutionDependentComponentsInstantiated }
 
   public sealed class SolutionLoadTask
   {

@@ -1,11 +1,18 @@
 // Stand-in for ReSharper's PSI (JetBrains.ReSharper.Psi[.Tree|.CSharp.Tree]): the solution's C# code as a tree of nodes
-// with the elements they declare (types, methods, constructors, properties and their accessors, fields, lambdas), read
-// by Roslyn (Microsoft.CodeAnalysis.CSharp) from the projects' .cs files, and found again by their CLR names.
+// with the elements they declare (types, methods, constructors, properties and their accessors, fields, lambdas) and
+// the attributes written on them, read by Roslyn (Microsoft.CodeAnalysis.CSharp) from the documents of the projects' .cs
+// files (read again once a document changes), found again by their CLR names or by pointers; an attribute added to a
+// member's declaration is written into its document.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Application.BuildScript.Application.Zones;
+using JetBrains.Application.changes;
+using JetBrains.DocumentManagers;
+using JetBrains.DocumentManagers.impl;
+using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
+using JetBrains.ReSharper.Psi.Files;
 using JetBrains.ReSharper.Psi.CSharp.Tree;
 using JetBrains.ReSharper.Psi.Tree;
 using JetBrains.Util;
@@ -19,7 +26,57 @@ namespace JetBrains.ReSharper.Psi
   {
     /// <summary>"Ns.Outer+Inner`1", as metadata names the type.</summary>
     string FullName { get; }
+    /// <summary>"Inner`1".</summary>
+    string ShortName { get; }
   }
+
+  public sealed class ClrTypeName : IClrTypeName
+  {
+    public ClrTypeName(string fullName) { FullName = fullName; }
+    public string FullName { get; }
+    public string ShortName => FullName.Substring(FullName.LastIndexOfAny(new[] { '.', '+' }) + 1);
+    public override string ToString() => FullName;
+  }
+
+  public enum AttributesSource { Self, All }
+
+  public interface IAttributesOwner : IDeclaredElement
+  {
+    /// <summary>The attributes of the type written on the element.</summary>
+    IList<IAttributeInstance> GetAttributeInstances(IClrTypeName clrName, AttributesSource attributesSource);
+  }
+
+  public interface IAttributeInstance
+  {
+    AttributeValue PositionParameter(int paramIndex);
+    AttributeValue NamedParameter(string name);
+  }
+
+  /// <summary>An argument of an attribute: a constant, or not (a type, an array, or missing).</summary>
+  public sealed class AttributeValue
+  {
+    public AttributeValue(ConstantValue constantValue) { ConstantValue = constantValue; }
+
+    public bool IsConstant => ConstantValue != null;
+    public ConstantValue ConstantValue { get; }
+  }
+
+  public sealed class ConstantValue
+  {
+    public ConstantValue(object value) { Value = value; }
+
+    public object Value { get; }
+    public bool IsString() => Value is string;
+  }
+
+  /// <summary>The code resolved against every module (here the one compilation of all the solution's code).</summary>
+  public sealed class UniversalModuleReferenceContext : JetBrains.Metadata.Reader.API.IModuleReferenceResolveContext
+  {
+    public static readonly UniversalModuleReferenceContext Instance = new UniversalModuleReferenceContext();
+  }
+
+  /// <summary>A shell component of the PSI.</summary>
+  public sealed class PsiSharedComponentAttribute : JetBrains.Application.ShellComponentAttribute { }
 
   public interface IDeclaredElement
   {
@@ -80,6 +137,7 @@ namespace JetBrains.ReSharper.Psi
   public static class CompilationContextCookie
   {
     public static IDisposable GetExplicitUniversalContextIfNotSet() => null;
+    public static IDisposable GetOrCreate(JetBrains.Metadata.Reader.API.IModuleReferenceResolveContext context) => null;
   }
 
   public static class PsiServicesEx
@@ -87,24 +145,34 @@ namespace JetBrains.ReSharper.Psi
     public static PsiServices GetPsiServices(this ISolution solution) => solution.GetComponent<PsiServices>();
   }
 
-  /// <summary>The code of the solution's projects, read at the first question.</summary>
+  /// <summary>The code of the solution's projects, read at the first question after a document changed.</summary>
   [SolutionComponent]
   public class PsiServices
   {
     private readonly ISolution mySolution;
-    private readonly Lazy<CSharpCompilation> myCompilation;
+    private readonly DocumentManager myDocumentManager;
+    private Lazy<CSharpCompilation> myCompilation;
 
-    public PsiServices(ISolution solution)
+    public PsiServices(Lifetime lifetime, ISolution solution, DocumentManager documentManager, ChangeManager changeManager)
     {
       mySolution = solution;
+      myDocumentManager = documentManager;
       myCompilation = new Lazy<CSharpCompilation>(Compile);
+      changeManager.Changed2.Advise(lifetime, args =>
+      {
+        if (args.ChangeMap.GetChange<ProjectFileDocumentChange>(documentManager.ChangeProvider) != null)
+          myCompilation = new Lazy<CSharpCompilation>(Compile);
+      });
+      Files = new PsiFiles(this);
     }
+
+    public PsiFiles Files { get; }
 
     private CSharpCompilation Compile()
     {
       var trees = mySolution.GetAllProjects().SelectMany(project => project.GetAllProjectFiles())
         .Where(file => file.Location.ExtensionWithDot == ".cs")
-        .Select(file => CSharpSyntaxTree.ParseText(System.IO.File.ReadAllText(file.Location.FullPath), path: file.Location.FullPath));
+        .Select(file => CSharpSyntaxTree.ParseText(myDocumentManager.TryGetDocument(file)?.Buffer.ToString() ?? "", path: file.Location.FullPath));
       var platform = ((string) AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES") ?? "").Split(System.IO.Path.PathSeparator)
         .Where(path => path.Length > 0).Select(path => MetadataReference.CreateFromFile(path));
       return CSharpCompilation.Create("Solution", trees, platform, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
@@ -114,6 +182,32 @@ namespace JetBrains.ReSharper.Psi
     {
       var tree = myCompilation.Value.SyntaxTrees.FirstOrDefault(t => t.FilePath == path.FullPath);
       return tree == null ? null : (ICSharpFile) TreeNode.Wrap(this, tree.GetRoot());
+    }
+
+    /// <summary>The type with that CLR name, in the code or in the assemblies it references.</summary>
+    public ITypeElement GetTypeElementByClrName(IClrTypeName clrName) =>
+      myCompilation.Value.GetTypeByMetadataName(clrName.FullName) is INamedTypeSymbol type ? new TypeElement(this, type) : null;
+
+    /// <summary>The names of the members that an attribute of the short name ("SuppressMessage[Attribute]") is written on.</summary>
+    public IEnumerable<string> GetMembersByAttributeName(string shortName) =>
+      myCompilation.Value.SyntaxTrees.SelectMany(tree => tree.GetRoot().DescendantNodes().OfType<AttributeSyntax>())
+        .Where(attribute => AttributeShortName(attribute) == AttributeShortName(shortName))
+        .Select(attribute => attribute.Parent?.Parent is MemberDeclarationSyntax member ? Model(member.SyntaxTree).GetDeclaredSymbol(member)?.MetadataName : null)
+        .Where(name => name != null).Distinct();
+
+    private static string AttributeShortName(AttributeSyntax attribute) => AttributeShortName(attribute.Name.ToString().Split('.').Last());
+
+    private static string AttributeShortName(string name) => name.EndsWith("Attribute") ? name.Substring(0, name.Length - "Attribute".Length) : name;
+
+    /// <summary>The element that the declaration id (Roslyn's documentation id) names in the code as it is now.</summary>
+    internal IDeclaredElement FindElement(string declarationId) =>
+      Element(DocumentationCommentId.GetFirstSymbolForDeclarationId(declarationId, myCompilation.Value));
+
+    /// <summary>Writes the text into the file's document at the offset.</summary>
+    internal void InsertText(string path, int offset, string text)
+    {
+      var file = mySolution.GetAllProjects().SelectMany(project => project.GetAllProjectFiles()).First(f => f.Location.FullPath == path);
+      myDocumentManager.TryGetDocument(file).ReplaceText(new TextRange(offset, offset), text);
     }
 
     /// <summary>The source types with that CLR name ("Ns.Outer+Inner").</summary>
@@ -167,13 +261,6 @@ namespace JetBrains.ReSharper.Psi
       }
     }
 
-    private sealed class ClrTypeName : IClrTypeName
-    {
-      public ClrTypeName(string fullName) { FullName = fullName; }
-      public string FullName { get; }
-      public override string ToString() => FullName;
-    }
-
     private sealed class DeclaredType : IDeclaredType
     {
       private readonly ITypeSymbol myType;
@@ -200,7 +287,13 @@ namespace JetBrains.ReSharper.Psi
       public IDeclaredType Type { get; }
     }
 
-    private abstract class SymbolElement<TSymbol> : IDeclaredElement where TSymbol : ISymbol
+    internal interface ISymbolElement
+    {
+      PsiServices Services { get; }
+      string DeclarationId { get; }
+    }
+
+    private abstract class SymbolElement<TSymbol> : IAttributesOwner, ISymbolElement where TSymbol : ISymbol
     {
       protected SymbolElement(PsiServices services, TSymbol symbol)
       {
@@ -208,8 +301,13 @@ namespace JetBrains.ReSharper.Psi
         Symbol = symbol;
       }
 
-      protected PsiServices Services { get; }
+      public PsiServices Services { get; }
       protected TSymbol Symbol { get; }
+      public string DeclarationId => Symbol.GetDocumentationCommentId();
+
+      public IList<IAttributeInstance> GetAttributeInstances(IClrTypeName clrName, AttributesSource attributesSource) =>
+        Symbol.GetAttributes().Where(attribute => attribute.AttributeClass != null && ClrName(attribute.AttributeClass) == clrName.FullName)
+          .Select(attribute => (IAttributeInstance) new AttributeInstance(attribute)).ToList();
 
       public virtual string ShortName => Symbol.MetadataName;
       public bool IsStatic => Symbol.IsStatic;
@@ -225,6 +323,21 @@ namespace JetBrains.ReSharper.Psi
       public override bool Equals(object obj) => obj is SymbolElement<TSymbol> other && SymbolEqualityComparer.Default.Equals(Symbol, other.Symbol);
       public override int GetHashCode() => SymbolEqualityComparer.Default.GetHashCode(Symbol);
       public override string ToString() => Symbol.ToDisplayString();
+    }
+
+    private sealed class AttributeInstance : IAttributeInstance
+    {
+      private readonly AttributeData myAttribute;
+
+      public AttributeInstance(AttributeData attribute) { myAttribute = attribute; }
+
+      public AttributeValue PositionParameter(int paramIndex) =>
+        Value(paramIndex < myAttribute.ConstructorArguments.Length ? myAttribute.ConstructorArguments[paramIndex] : default);
+
+      public AttributeValue NamedParameter(string name) => Value(myAttribute.NamedArguments.FirstOrDefault(argument => argument.Key == name).Value);
+
+      private static AttributeValue Value(TypedConstant argument) =>
+        new AttributeValue(argument.Kind == TypedConstantKind.Primitive || argument.Kind == TypedConstantKind.Enum ? new ConstantValue(argument.Value) : null);
     }
 
     private sealed class TypeElement : SymbolElement<INamedTypeSymbol>, ITypeElement
@@ -294,6 +407,11 @@ namespace JetBrains.ReSharper.Psi.Tree
 
   public static class TreeNodeEx
   {
+    public static TextRange Translate(this ICSharpFile file, JetBrains.DocumentModel.DocumentRange range) => range.TextRange;
+
+    /// <summary>The innermost node of the type at the offset.</summary>
+    public static T GetContainingNodeAt<T>(this ICSharpFile file, int offset) where T : class, ITreeNode => file.FindNodeAt(offset).GetContainingNode<T>(true);
+
     public static T GetContainingNode<T>(this ITreeNode node, bool returnThis = false) where T : class, ITreeNode
     {
       for (var current = returnThis ? node : node?.Parent; current != null; current = current.Parent)
@@ -310,7 +428,7 @@ namespace JetBrains.ReSharper.Psi.Tree
       Syntax = syntax;
     }
 
-    protected PsiServices Services { get; }
+    internal PsiServices Services { get; }
     public SyntaxNode Syntax { get; }
 
     public ITreeNode Parent => Syntax.Parent == null ? null : Wrap(Services, Syntax.Parent);
@@ -320,7 +438,7 @@ namespace JetBrains.ReSharper.Psi.Tree
       switch (syntax)
       {
         case CompilationUnitSyntax _: return new CSharpFile(services, syntax);
-        case BaseMethodDeclarationSyntax _:
+        case BaseMethodDeclarationSyntax _: return new MethodDeclaration(services, syntax);
         case AccessorDeclarationSyntax _: return new FunctionDeclaration(services, syntax);
         case PropertyDeclarationSyntax _: return new PropertyDeclaration(services, syntax);
         case AnonymousFunctionExpressionSyntax _: return new LambdaExpression(services, syntax);
@@ -355,12 +473,18 @@ namespace JetBrains.ReSharper.Psi.Tree
     }
   }
 
-  internal sealed class FunctionDeclaration : Declaration, IFunctionDeclaration
+  internal class FunctionDeclaration : Declaration, IFunctionDeclaration
   {
     public FunctionDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
   }
 
-  internal sealed class PropertyDeclaration : Declaration, IPropertyDeclaration
+  /// <summary>A method's, constructor's or operator's declaration.</summary>
+  internal sealed class MethodDeclaration : FunctionDeclaration, IClassMemberDeclaration
+  {
+    public MethodDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+  }
+
+  internal sealed class PropertyDeclaration : Declaration, IPropertyDeclaration, IClassMemberDeclaration
   {
     public PropertyDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
   }
@@ -380,6 +504,15 @@ namespace JetBrains.ReSharper.Psi.Tree
 
 namespace JetBrains.ReSharper.Psi.CSharp.Tree
 {
+  /// <summary>A member's declaration in a type.</summary>
+  public interface IClassMemberDeclaration : IDeclaration { }
+
+  /// <summary>An attribute as written in code ("[Ns.Attr(1)]").</summary>
+  public interface IAttribute
+  {
+    string GetText();
+  }
+
   public interface ILambdaExpression : IDeclaration { }
 
   public interface IPropertyDeclaration : IDeclaration { }
@@ -394,6 +527,94 @@ namespace JetBrains.ReSharper.Psi.CSharp.Tree
 namespace JetBrains.ReSharper.Psi.CSharp
 {
   [ZoneDefinition] public interface ILanguageCSharpZone : IZone { }
+
+  public sealed class CSharpLanguage { }
+
+  /// <summary>Makes C# code elements for the code around the context node.</summary>
+  public sealed class CSharpElementFactory
+  {
+    private CSharpElementFactory() { }
+
+    public static CSharpElementFactory GetInstance(ITreeNode context) => new CSharpElementFactory();
+
+    public IAttribute CreateAttribute(string text) => new Attribute(text);
+
+    private sealed class Attribute : IAttribute
+    {
+      private readonly string myText;
+      public Attribute(string text) { myText = text; }
+      public string GetText() => myText;
+    }
+  }
+}
+
+namespace JetBrains.ReSharper.Psi.Files
+{
+  using System.Threading.Tasks;
+  using JetBrains.DocumentModel;
+
+  /// <summary>The PSI files of documents; the documents are always committed here (the code is read from them).</summary>
+  public sealed class PsiFiles
+  {
+    private readonly PsiServices myServices;
+
+    internal PsiFiles(PsiServices services) { myServices = services; }
+
+    /// <summary>Where work that reads the committed code runs: the thread pool.</summary>
+    public TaskScheduler OnCommitBackgroundReadLockScheduler => TaskScheduler.Default;
+
+    public void AssertAllDocumentAreCommitted(string reason = null) { }
+
+    public ICSharpFile GetPsiFile<TLanguage>(DocumentRange range) => myServices.GetPsiFile(range.Document.TryGetFilePath());
+  }
+}
+
+namespace JetBrains.ReSharper.Psi.Impl.Reflection2.ExternalAnnotations
+{
+  /// <summary>Names attributes whose presence on members the PSI's caches keep track of.</summary>
+  public interface IExternalAnnotationsAttributeWatcher
+  {
+    IEnumerable<IClrTypeName> AttributeClrNamesToWatch { get; }
+  }
+}
+
+namespace JetBrains.ReSharper.Psi.Caches
+{
+  public static class PsiCachesEx
+  {
+    /// <summary>The names of the solution's members that an attribute of the short name is written on.</summary>
+    public static IEnumerable<string> GetMembersByAttributeName(this ISolution solution, string shortName) =>
+      solution.GetPsiServices().GetMembersByAttributeName(shortName);
+  }
+}
+
+namespace JetBrains.ReSharper.Psi.Pointers
+{
+  public interface IDeclaredElementPointer<out T> where T : IDeclaredElement
+  {
+    /// <summary>The element in the code as it is now, or null when it is gone.</summary>
+    T FindDeclaredElement();
+  }
+
+  public static class DeclaredElementPointerEx
+  {
+    public static IDeclaredElementPointer<T> CreateElementPointer<T>(this T element) where T : class, IDeclaredElement =>
+      new Pointer<T>((PsiServices.ISymbolElement) element);
+
+    private sealed class Pointer<T> : IDeclaredElementPointer<T> where T : class, IDeclaredElement
+    {
+      private readonly PsiServices myServices;
+      private readonly string myDeclarationId;
+
+      public Pointer(PsiServices.ISymbolElement element)
+      {
+        myServices = element.Services;
+        myDeclarationId = element.DeclarationId;
+      }
+
+      public T FindDeclaredElement() => myServices.FindElement(myDeclarationId) as T;
+    }
+  }
 }
 
 namespace JetBrains.ReSharper.Psi.DataContext

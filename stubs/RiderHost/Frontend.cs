@@ -33,6 +33,7 @@ namespace JetBrains.Rider.Model
     public string Id { get; }
 
     public void Print(PrettyPrinter printer) => printer.Print(Id);
+    public override string ToString() => Id;
 
     public static readonly CtxReadDelegate<IconModel> Read = (ctx, reader) => new IconModel(reader.ReadString());
     public static readonly CtxWriteDelegate<IconModel> Write = (ctx, writer, value) => writer.Write(value.Id);

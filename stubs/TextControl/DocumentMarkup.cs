@@ -1,5 +1,6 @@
 // Stand-in for the platform's document markup (JetBrains.TextControl.DocumentMarkup): the names under which a plug-in's
-// highlighter attributes appear in the settings and in Rider's color scheme.
+// highlighter attributes appear in the settings and in Rider's color scheme; a document's markup, whose highlighters
+// follow the document's edits and give their tooltips.
 using System.Linq;
 using System.Text;
 
@@ -52,7 +53,7 @@ namespace JetBrains.TextControl.DocumentMarkup
 {
   public enum AreaType { EXACT_RANGE, LINES_IN_RANGE }
 
-  public enum HighlighterTooltipKind { DocumentMarkup, TextEditor }
+  public enum HighlighterTooltipKind { DocumentMarkup, TextEditor, Breakpoint }
 
   /// <summary>The mark of a highlighter in the error stripe.</summary>
   public sealed class ErrorStripeAttributes
@@ -101,5 +102,145 @@ namespace JetBrains.TextControl.DocumentMarkup
     IGutterMarkType GutterMarkType { get; }
     object UserData { get; set; }
     JetBrains.TextControl.Data.IIntraTextAdornmentDataModel IntraTextAdornmentDataModel { get; }
+  }
+}
+
+namespace JetBrains.TextControl.DocumentMarkup
+{
+  using System;
+  using System.Collections.Generic;
+  using System.Runtime.CompilerServices;
+  using JetBrains.DocumentModel;
+  using JetBrains.TextControl.Data;
+  using JetBrains.UI.RichText;
+  using JetBrains.Util;
+
+  public interface IHighlighterTooltipProvider
+  {
+    RichTextBlock TryGetTooltip(IHighlighter highlighter, HighlighterTooltipKind where);
+  }
+
+  public enum HighlighterGroupPriority { RUNTIME_ERROR }
+
+  public enum EffectType { LOWER_BORDER }
+
+  /// <summary>Registers a group of highlighter attributes (what the settings and the color scheme list).</summary>
+  [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+  public sealed class RegisterHighlighterGroupAttribute : Attribute
+  {
+    public RegisterHighlighterGroupAttribute(string id, string presentableName) { Id = id; }
+
+    public string Id { get; }
+    public HighlighterGroupPriority Layer { get; set; }
+    public Type RiderNamesProviderType { get; set; }
+  }
+
+  /// <summary>Registers a highlighter attribute: its effect and colors.</summary>
+  [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+  public sealed class RegisterHighlighterAttribute : Attribute
+  {
+    public RegisterHighlighterAttribute(string id) { Id = id; }
+
+    public string Id { get; }
+    public EffectType EffectType { get; set; }
+    public string BackgroundColor { get; set; }
+    public string DarkBackgroundColor { get; set; }
+    public bool TransmitUpdates { get; set; }
+  }
+
+  /// <summary>The highlighters on a document.</summary>
+  public interface IDocumentMarkup
+  {
+    IDocument Document { get; }
+    IEnumerable<IHighlighter> GetHighlightersEnumerable(string key);
+    /// <summary>The highlighters whose range meets the range.</summary>
+    IEnumerable<IHighlighter> GetHighlightersOver(TextRange range);
+    IHighlighter AddHighlighterRegistered(string key, TextRange range, AreaType areaType, int layer, string attributeId,
+      ErrorStripeAttributes errorStripeAttributes, IHighlighterTooltipProvider tooltipProvider, IIntraTextAdornmentDataModel adornment,
+      IUserDataHolder userData);
+    void RemoveHighlighter(IHighlighter highlighter);
+  }
+
+  public interface IDocumentMarkupManager
+  {
+    IDocumentMarkup GetMarkupModel(IDocument document);
+  }
+
+  [JetBrains.Application.ShellComponent]
+  public class DocumentMarkupManager : IDocumentMarkupManager
+  {
+    private readonly ConditionalWeakTable<IDocument, DocumentMarkup> myMarkups = new ConditionalWeakTable<IDocument, DocumentMarkup>();
+
+    public IDocumentMarkup GetMarkupModel(IDocument document) => myMarkups.GetValue(document, d => new DocumentMarkup(d));
+
+    private sealed class DocumentMarkup : IDocumentMarkup
+    {
+      private readonly List<IHighlighter> myHighlighters = new List<IHighlighter>();
+
+      public DocumentMarkup(IDocument document) { Document = document; }
+
+      public IDocument Document { get; }
+
+      public IEnumerable<IHighlighter> GetHighlightersEnumerable(string key)
+      {
+        lock (myHighlighters) return myHighlighters.Where(highlighter => highlighter.Key == key).ToList();
+      }
+
+      public IEnumerable<IHighlighter> GetHighlightersOver(TextRange range)
+      {
+        lock (myHighlighters)
+          return myHighlighters.Where(highlighter => highlighter.Range.StartOffset <= range.EndOffset && range.StartOffset <= highlighter.Range.EndOffset).ToList();
+      }
+
+      public IHighlighter AddHighlighterRegistered(string key, TextRange range, AreaType areaType, int layer, string attributeId,
+        ErrorStripeAttributes errorStripeAttributes, IHighlighterTooltipProvider tooltipProvider, IIntraTextAdornmentDataModel adornment,
+        IUserDataHolder userData)
+      {
+        var highlighter = new Highlighter(Document.CreateRangeMarker(range), key, areaType, layer, new HighlighterAttributes(attributeId),
+          errorStripeAttributes, tooltipProvider, adornment);
+        lock (myHighlighters) myHighlighters.Add(highlighter);
+        return highlighter;
+      }
+
+      public void RemoveHighlighter(IHighlighter highlighter)
+      {
+        lock (myHighlighters) myHighlighters.Remove(highlighter);
+      }
+    }
+
+    private sealed class Highlighter : IHighlighter
+    {
+      private readonly IRangeMarker myMarker;
+      private readonly IHighlighterTooltipProvider myTooltipProvider;
+
+      public Highlighter(IRangeMarker marker, string key, AreaType areaType, int layer, HighlighterAttributes attributes,
+        ErrorStripeAttributes errorStripeAttributes, IHighlighterTooltipProvider tooltipProvider, IIntraTextAdornmentDataModel adornment)
+      {
+        myMarker = marker;
+        Key = key;
+        AreaType = areaType;
+        Layer = layer;
+        Attributes = attributes;
+        ErrorStripeAttributes = errorStripeAttributes;
+        myTooltipProvider = tooltipProvider;
+        IntraTextAdornmentDataModel = adornment;
+      }
+
+      public IDocument Document => myMarker.Document;
+      public TextRange Range => myMarker.Range;
+      public bool IsValid => myMarker.IsValid;
+      public HighlighterAttributes Attributes { get; }
+      public string Key { get; }
+      public int Layer { get; }
+      public AreaType AreaType { get; }
+      public ErrorStripeAttributes ErrorStripeAttributes { get; }
+      public IGutterMarkType GutterMarkType => null;
+      public object UserData { get; set; }
+      public IIntraTextAdornmentDataModel IntraTextAdornmentDataModel { get; }
+
+      public RichTextBlock TryGetTooltip(HighlighterTooltipKind where) => myTooltipProvider?.TryGetTooltip(this, where);
+
+      public override string ToString() => $"{Key} {Range}";
+    }
   }
 }

@@ -52,10 +52,15 @@ namespace JetBrains.Rider.Model
 {
   public enum ColorId { Jetbrains, Label }
 
-  public enum FontStyle { REGULAR, BOLD }
+  public enum FontStyle { REGULAR, BOLD, Underline }
+
+  public enum EffectStyle { None }
 
   public sealed class RichStringModel
   {
+    public RichStringModel(string text, ColorId? color, ColorId? background, ColorId? effectColor, EffectStyle effect, FontStyle fontStyle)
+      : this(text, color, fontStyle) { }
+
     public RichStringModel(string text, ColorId? color = null, FontStyle fontStyle = FontStyle.REGULAR)
     {
       Text = text;
@@ -89,6 +94,8 @@ namespace JetBrains.UI.RichText
 
     public RichTextBlock() { }
     public RichTextBlock(RichText line) { Add(line); }
+
+    public static implicit operator RichTextBlock(string text) => new RichTextBlock(new RichText(text));
 
     public IReadOnlyList<RichText> Lines => myLines;
 

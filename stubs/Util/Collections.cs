@@ -21,6 +21,9 @@ namespace JetBrains.Util
   {
     public static T[] Add<T>(T[] array, T item) => array.Concat(new[] { item }).ToArray();
     public static T[] RemoveAt<T>(T[] array, int index) => array.Take(index).Concat(array.Skip(index + 1)).ToArray();
+    public static T[] WhereNotNull<T>(T[] array) where T : class => array.Where(item => item != null).ToArray();
+    /// <summary>Whether both are null, or hold the same items.</summary>
+    public static bool Equals<T>(T[] first, T[] second) => first == null ? second == null : second != null && first.SequenceEqual(second);
   }
 
   public static class CollectionUtil
@@ -90,6 +93,27 @@ namespace JetBrains.Util
     public static IEnumerable<T> EmptyIfNull<T>(this IEnumerable<T> items) => items ?? Enumerable.Empty<T>();
     /// <summary>The items but nulls (every caller imports JetBrains.Util).</summary>
     public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> items) where T : class => items.Where(item => item != null);
+    public static IEnumerable<T?> WhereNotNull<T>(this IEnumerable<T?> items) where T : struct => items.Where(item => item.HasValue);
+
+    /// <summary>The only item, or the default when there are none or several.</summary>
+    public static T SingleItem<T>(this IEnumerable<T> items)
+    {
+      var list = items.Take(2).ToList();
+      return list.Count == 1 ? list[0] : default;
+    }
+
+    public static ISet<T> AsSet<T>(this IEnumerable<T> items) => items as ISet<T> ?? new HashSet<T>(items);
+
+    public static List<TResult> ToList<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) => items.Select(selector).ToList();
+
+    /// <summary>Adds the items, and gives the collection.</summary>
+    public static TCollection AddRangeFluent<TCollection, T>(this TCollection collection, IEnumerable<T> items) where TCollection : ICollection<T>
+    {
+      foreach (var item in items) collection.Add(item);
+      return collection;
+    }
+
+    public static TimeSpan Milliseconds(this int milliseconds) => TimeSpan.FromMilliseconds(milliseconds);
     public static T FirstNotNull<T>(this IEnumerable<T> items) where T : class => items.FirstOrDefault(item => item != null);
     public static T? FirstOrNull<T>(this IEnumerable<T> items, Func<T, bool> predicate) where T : struct
     {
@@ -160,6 +184,7 @@ namespace JetBrains.Util
   public static class EnumerableExJet
   {
     public static JetHashSet<T> ToJetHashSet<T>(this IEnumerable<T> items) => new JetHashSet<T>(items);
+    public static JetHashSet<TKey> ToJetHashSet<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key) => new JetHashSet<TKey>(items.Select(key));
   }
 
   public static class EmptyAction<T>

@@ -200,6 +200,9 @@ namespace JetBrains.Util
     public void PutData<T>(Key<T> key, T value) => myData[key] = value;
   }
 
+  /// <summary>The user data of something that holds none of its own (a highlighter's).</summary>
+  public class UserDataWrapper : UserDataHolder { }
+
   public static class UserDataHolderEx
   {
     /// <summary>The value under the key, made by the factory the first time; callers that race must not mind.</summary>

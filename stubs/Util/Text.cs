@@ -19,6 +19,9 @@ namespace JetBrains.Util
     public int EndOffset { get; }
     public int Length => EndOffset - StartOffset;
     public bool IsEmpty => Length == 0;
+    public bool IsValid => StartOffset >= 0 && EndOffset >= StartOffset;
+    public static readonly TextRange InvalidRange = new TextRange(-1, -1);
+    public bool ContainedIn(TextRange other) => other.StartOffset <= StartOffset && EndOffset <= other.EndOffset;
     public override string ToString() => "(" + StartOffset + ", " + EndOffset + ")";
   }
 
@@ -31,6 +34,7 @@ namespace JetBrains.Util
     public static T? ToEnum<T>(this string s) where T : struct => Enum.TryParse(s, true, out T value) ? value : (T?) null;
 
     public static string AggregateString<T>(this IEnumerable<T> items, Action<StringBuilder, T> appender) => items.AggregateString("", appender);
+    public static string AggregateString<T>(this IEnumerable<T> items, string separator) => string.Join(separator, items);
 
     /// <summary>The same on every platform and run (FNV-1a), of the invariant lower case unless case sensitive.</summary>
     public static int GetPlatformIndependentHashCode(this string s, bool caseSensitive)
@@ -45,6 +49,8 @@ namespace JetBrains.Util
 
     public static string Join(this IEnumerable<string> items, string separator) => string.Join(separator, items);
     public static string Join(this IEnumerable<string> items) => string.Join(", ", items);
+    /// <summary>"issue" for one, "issues" for another count.</summary>
+    public static string ToPluralOrSingular(this string noun, int count) => count == 1 ? noun : noun + "s";
     public static string[] SplitByNewLine(this string text) => text.Split(new[] { "\r\n", "\n", "\r" }, System.StringSplitOptions.None);
     public static string ToHexString(this byte[] bytes) => string.Concat(bytes.Select(b => b.ToString("X2")));
 

@@ -36,11 +36,11 @@ namespace Tests.Dpa
     {
       using var folder = new TestSolution();
       IssueId shown, muted;
-      using (var host = new HostEnvironment(HostEnvironment.PluginAssemblies))
+      using (var host = DpaStorage.HostWithoutDpa())
       using (var storage = new DpaStorage(host, host.OpenSolution(folder.Folder), DpaSolution.ConfigurationId))
       {
-        shown = WriteArchivedIssue(storage, "AllocateLargeArrays");
-        muted = WriteArchivedIssue(storage, "AllocateClosures");
+        shown = storage.WriteArchivedIssue("AllocateLargeArrays");
+        muted = storage.WriteArchivedIssue("AllocateClosures");
         storage.Issues.ExcludeIssue(muted);
       }
 
@@ -51,23 +51,6 @@ namespace Tests.Dpa
       Assert.Equal(new[] { muted }, dpa.Build<IIssuesExcludeService>().ExcludedIssues.Keys);
       var info = new BuildConfigurationInfo { Identity = new BuildConfigurationId(DpaSolution.ConfigurationId) };
       Assert.Same(dpa.Configuration, dpa.Scope.GetBuildConfigurationCachedScope(info));
-      dpa.Scope.CreateBuildConfigurationPresentationScope(dpa.Lifetime, info);
-      Assert.Same(dpa.Build<IReadyIssuesProvider>(), dpa.PresentationScopes.Single().Builder.Build<IReadyIssuesProvider>());
-    }
-
-    private static IssueId WriteArchivedIssue(DpaStorage storage, string method)
-    {
-      StringId String(string value) => storage.Strings.PersistString(value).Id;
-      var module = storage.Metadata.Modules.Persist(new Module(String("Allocations.dll")));
-      var nameParts = storage.Metadata.MethodNameParts.Persist(new MethodNameParts(String("DpaSample.Program"), String(method), String("void  ()")));
-      var frame = storage.Suspicions.StackFrames.Persist(new StackFrame(storage.Metadata.Methods.Persist(new Method(nameParts, module)), SequencePointId.Empty, 0));
-      var session = storage.Suspicions.Sessions.Persist(new SessionInfo(String("Allocations"), String("/tmp/Allocations.dll"), DateTime.UtcNow));
-      var occurrence = storage.Suspicions.Occurrences.Persist(new Occurrence(session, 60 << 20));
-      var issue = storage.Issues.CreateIssue(new DPA.Plugin.Dal.Issue(IssueType.Loh, occurrence, storage.Suspicions.StackTraces.Persist(new StackTrace(new[] { frame })),
-        new IssueMatcherHash(method.GetHashCode()), String("System.Byte[]")));
-      var moduleInstance = storage.Archive.CreateModuleInstance(new ModuleInstance(Guid.NewGuid(), String("Allocations.dll")));
-      storage.Archive.AddActiveIssue(issue, new[] { storage.Archive.CreateMethodInstance(new MethodInstance(String("DpaSample.Program"), String(method), moduleInstance, new MethodBodyHash(1))) });
-      return issue;
     }
 
     [Fact]

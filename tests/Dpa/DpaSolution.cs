@@ -4,19 +4,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Armature;
 using DPA.Plugin.Assembler;
-using DPA.Plugin.Dal.Storage;
-using DPA.Plugin.Dal.Storage.Impl;
 using DPA.Plugin.EtwStreamingDal;
 using DPA.Plugin.Interfaces;
 using DPA.Plugin.Interfaces.Services;
 using DPA.Plugin.Model;
 using DPA.Plugin.Model.Id;
-using DPA.Plugin.SolutionComponents;
 using JetBrains.Application.Components;
-using JetBrains.Application.PersistentMap;
-using JetBrains.Application.Threading;
+using JetBrains.DPA.Ide.Core.Assembler;
 using JetBrains.Common.Util.DataPipes;
 using JetBrains.Host;
 using JetBrains.Lifetimes;
@@ -31,12 +26,13 @@ using Tests.DebuggerSymbols;
 namespace Tests.Dpa
 {
   /// <summary>
-  /// DPA put together as the IDE puts it: the host's solution, its DPA scope (set up from the host's components as
-  /// 003's and 001's scope configurators do) and the scope of the solution's build configuration.
+  /// DPA put together as the IDE puts it: the host's solution, its DPA scope (set up by 003's and 001's scope
+  /// configurators from the host's components, as 003's entry point does, which stays idle here) and the scope of the
+  /// solution's active build configuration.
   /// </summary>
   public sealed class DpaSolution : IDisposable
   {
-    public const string ConfigurationId = "Debug|AnyCPU";
+    public const string ConfigurationId = "Debug|Any CPU";
     /// <summary>How long an awaited event may take before the test fails rather than hangs.</summary>
     private static readonly TimeSpan ourEventTimeout = TimeSpan.FromMinutes(2);
     private readonly LifetimeDefinition myLifetime = new LifetimeDefinition();
@@ -45,11 +41,10 @@ namespace Tests.Dpa
     public DpaSolution(TestSolution folder = null)
     {
       Folder = folder ?? (myOwnFolder = new TestSolution());
-      Host = new HostEnvironment(HostEnvironment.PluginAssemblies);
+      Host = DpaStorage.HostWithoutDpa();
       Solution = Host.OpenSolution(Folder.Folder);
-      var configurator = new Configurator(Solution.GetComponent<IComponentContainer>());
-      Scope = new DpaSolutionScope(myLifetime.Lifetime, configurator);
-      PresentationScopes = configurator.PresentationScopes;
+      var container = Solution.GetComponent<IComponentContainer>();
+      Scope = new DpaSolutionScope(myLifetime.Lifetime, new CommonIdeDpaScopeConfigurator(container, container.GetComponent<IDpaScopeConfigurator>()));
       Configuration = (BuildConfigurationCachedScope) Scope.GetBuildConfigurationCachedScope(
         new BuildConfigurationInfo { Identity = new BuildConfigurationId(ConfigurationId), Name = "Debug" });
     }
@@ -59,8 +54,6 @@ namespace Tests.Dpa
     public ISolution Solution { get; }
     public DpaSolutionScope Scope { get; }
     public BuildConfigurationCachedScope Configuration { get; }
-    /// <summary>The presentation scopes made by the scope, as the IDE's configurators get them.</summary>
-    public IReadOnlyList<BuildConfigurationPresentationScope> PresentationScopes { get; }
     public Lifetime Lifetime => myLifetime.Lifetime;
 
     /// <summary>The database as the storage reader takes it.</summary>
@@ -116,38 +109,6 @@ namespace Tests.Dpa
       myLifetime.Terminate();
       Host.Dispose();
       myOwnFolder?.Dispose();
-    }
-
-    private sealed class Configurator : IDpaScopeConfigurator
-    {
-      private readonly IComponentContainer myContainer;
-
-      public Configurator(IComponentContainer container) { myContainer = container; }
-
-      public void SetupDpaScope(DpaSolutionScope scope)
-      {
-        var builder = scope.Builder;
-        builder.InjectFromContainer<IShellLocks>(myContainer);
-        builder.InjectFromContainer<ISolution>(myContainer);
-        builder.InjectFromContainer<ISolutionCaches>(myContainer);
-        builder.InjectFromContainer<DbDriverManager>(myContainer);
-        builder.InjectFromContainer<ITaskSchedulerManager>(myContainer);
-        builder.InjectFromContainer<IDpaStatistics>(myContainer);
-        builder.InjectFromContainer<ThresholdSettings>(myContainer);
-        builder.Treat<IThresholdSettings>().As<ThresholdSettings>();
-        builder.InjectFromContainer<IFilterSettings>(myContainer);
-        builder.Treat<IStorageLocation>().AsCreated<StorageLocation>().AsSingleton();
-      }
-
-      public void SetupBuildConfigurationCachedScope(BuildConfigurationCachedScope scope)
-      {
-        scope.Builder.RegisterBackendBuildConfigurationCashedScopeComponents();
-        scope.Init();
-      }
-
-      public void SetupBuildConfigurationPresentationScope(BuildConfigurationPresentationScope scope) => PresentationScopes.Add(scope);
-
-      public readonly List<BuildConfigurationPresentationScope> PresentationScopes = new List<BuildConfigurationPresentationScope>();
     }
   }
 

@@ -54,7 +54,7 @@ namespace Tests.Dpa
     public void CleanerDropsOutdatedIssuesPastItsAgeAndCountLimitsWithWhatOnlyTheyUsed()
     {
       using var solutionFolder = new TestSolution();
-      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
+      using var host = DpaStorage.HostWithoutDpa();
       using var storage = new DpaStorage(host, host.OpenSolution(solutionFolder.Folder));
       var constants = new StorageCleanerConstants();
       var now = DateTime.UtcNow;

@@ -39,7 +39,7 @@ namespace Tests.Dpa
     public void WhatTheStorageWroteIsReadBackOnceTheDatabaseIsReopened()
     {
       using var solutionFolder = new TestSolution();
-      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
+      using var host = DpaStorage.HostWithoutDpa();
       var solution = host.OpenSolution(solutionFolder.Folder);
       var started = new DateTime(2024, 5, 1, 12, 0, 0, DateTimeKind.Utc);
       (IssueId Issue, IssueMatcherHash Hash, StackTraceId StackTrace, StackFrameId Frame) written;
@@ -84,7 +84,7 @@ namespace Tests.Dpa
     public void IssuesOfOneMatcherHashShareItsBucketUntilRemoved()
     {
       using var solutionFolder = new TestSolution();
-      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
+      using var host = DpaStorage.HostWithoutDpa();
       using var storage = new DpaStorage(host, host.OpenSolution(solutionFolder.Folder));
       var first = WriteIssue(storage, DateTime.UtcNow);
       var issue = storage.Issues.GetIssue(first.Issue);
@@ -103,7 +103,7 @@ namespace Tests.Dpa
     public void CleaningTakesAwayTheMatchedEntriesAndTheirHashes()
     {
       using var solutionFolder = new TestSolution();
-      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
+      using var host = DpaStorage.HostWithoutDpa();
       using var storage = new DpaStorage(host, host.OpenSolution(solutionFolder.Folder));
       var written = WriteIssue(storage, DateTime.UtcNow);
       var frames = storage.Suspicions.StackTraces.Load(written.StackTrace).StackFrames;
@@ -125,7 +125,7 @@ namespace Tests.Dpa
     public void StorageReaderDumpsTheDatabaseWithTheIssuesExpanded()
     {
       using var solutionFolder = new TestSolution();
-      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
+      using var host = DpaStorage.HostWithoutDpa();
       var solution = host.OpenSolution(solutionFolder.Folder);
       string database;
       using (var storage = new DpaStorage(host, solution))

@@ -1,5 +1,6 @@
 using System;
 using JetBrains.Util;
+using JetBrains.Util.Logging;
 
 namespace JetBrains.DPA.Ide.Core.IdeEvents
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DPA.Plugin.Model;
 using JetBrains.Annotations;
+using JetBrains.Collections;
 using JetBrains.Common.Util;
 using JetBrains.Util.dataStructures;
 
@@ -47,7 +48,7 @@ namespace DPA.Plugin.Implementation.Highlightings
       };
 
     [NotNull]
-    public static IEnumerable<Node> TraverseTree([NotNull] this Node root)
+    public static IEnumerable<Node> TraverseTree([NotNull] Node root)
     {
       return root.TraverseTree(n => n.Children);
     }

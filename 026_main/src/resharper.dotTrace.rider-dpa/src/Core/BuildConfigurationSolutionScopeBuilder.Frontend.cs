@@ -1,5 +1,6 @@
 using Armature;
 using Armature.Core;
+using DPA.Plugin.Dal.Storage.Impl;
 using DPA.Plugin.Implementation;
 using DPA.Plugin.Implementation.Highlightings;
 using DPA.Plugin.Interfaces;

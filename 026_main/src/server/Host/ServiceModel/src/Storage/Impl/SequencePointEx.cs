@@ -7,7 +7,7 @@ namespace DPA.Plugin.Dal.Storage.Impl
   {
     /// <summary>The line and column (from 1) where the sequence point is now: where its range went in the edited
     /// document when it was last closed, else where the PDB puts it.</summary>
-    public static (int Line, int Column) GetActualPosition(this SequencePoint sequencePoint, [CanBeNull] ModifiedRangeStorage modifiedRangeStorage) =>
+    public static (int Line, int Column) GetActualPosition(this Model.SequencePoint sequencePoint, [CanBeNull] ModifiedRangeStorage modifiedRangeStorage) =>
       modifiedRangeStorage != null && modifiedRangeStorage.TryGetValue(sequencePoint.Id, out var modified)
         ? ((int) modified.Coords.Line + 1, (int) modified.Coords.Column + 1)
         : (sequencePoint.DocumentPosition.StartLine, sequencePoint.DocumentPosition.StartColumn);
