@@ -23,22 +23,40 @@ namespace JetBrains.Common.Util.Tasks
     Task<T> Schedule<T>(Func<IExecutionController, T> task);
   }
 
-  /// <summary>A lifetime whose work is started only while it is alive, and canceled by its token when it ends.</summary>
+  /// <summary>A lifetime whose work is started only while it is alive, and canceled by its token when it ends; the work
+  /// started ends before it does (so that what the work reads is still there), unless it is ended by that work.</summary>
   public sealed class AsyncLifetime
   {
+    private readonly List<Task> myTasks = new List<Task>();
+
     public AsyncLifetime(Lifetime lifetime, string id)
     {
       Instance = lifetime;
       Id = id;
+      lifetime.OnTermination(() =>
+      {
+        Task[] tasks;
+        lock (myTasks) tasks = myTasks.ToArray();
+        if (!Impl.PriorityTaskScheduler.IsRunningWork)
+          try { Task.WaitAll(tasks); }
+          catch (AggregateException) { /* the work's own outcome */ }
+      });
     }
 
     public Lifetime Instance { get; }
     public string Id { get; }
     public CancellationToken Token => Instance;
 
-    public Task TrackTask(Func<Task> start) => Instance.IsAlive ? start() : Task.FromCanceled(Token);
+    public Task TrackTask(Func<Task> start) => Instance.IsAlive ? Track(start()) : Task.FromCanceled(Token);
 
-    public Task<T> TrackTask<T>(Func<Task<T>> start) => Instance.IsAlive ? start() : Task.FromCanceled<T>(Token);
+    public Task<T> TrackTask<T>(Func<Task<T>> start) => Instance.IsAlive ? Track(start()) : Task.FromCanceled<T>(Token);
+
+    private TTask Track<TTask>(TTask task) where TTask : Task
+    {
+      lock (myTasks) myTasks.Add(task);
+      task.ContinueWith(_ => { lock (myTasks) myTasks.Remove(task); }, TaskContinuationOptions.ExecuteSynchronously);
+      return task;
+    }
 
     public static implicit operator Lifetime(AsyncLifetime lifetime) => lifetime.Instance;
   }
@@ -107,20 +125,33 @@ namespace JetBrains.Common.Util.Tasks.Impl
       Task.Factory.StartNew(Pump, myLifetime.Token, TaskCreationOptions.None, myScheduler);
     }
 
+    [ThreadStatic] private static bool ourRunningWork;
+
+    /// <summary>Whether the current thread runs work of a scheduler.</summary>
+    public static bool IsRunningWork => ourRunningWork;
+
     private void Pump()
     {
-      while (true)
+      ourRunningWork = true;
+      try
       {
-        Action work = null;
-        lock (myGroups)
+        while (true)
         {
-          if (myGroups.FirstOrDefault(group => group.Queue.TryDequeue(out work)) == null)
+          Action work = null;
+          lock (myGroups)
           {
-            myRunning--;
-            return;
+            if (myGroups.FirstOrDefault(group => group.Queue.TryDequeue(out work)) == null)
+            {
+              myRunning--;
+              return;
+            }
           }
+          work();
         }
-        work();
+      }
+      finally
+      {
+        ourRunningWork = false;
       }
     }
 

@@ -70,8 +70,8 @@ namespace Tests.CommonIde
     [Fact]
     public void StreamChecksumStartsFromTheBeginningAndRejectsAnUnknownAlgorithm()
     {
-      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
       using var solutionFolder = new TestSolution();
+      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
       var calculator = host.OpenSolution(solutionFolder.Folder).GetComponent<IDocumentChecksumsCalculator>();
       var stream = new MemoryStream(Encoding.UTF8.GetBytes("some text"));
       stream.Position = 4;

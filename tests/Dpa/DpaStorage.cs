@@ -58,12 +58,12 @@ namespace Tests.Dpa
     /// <summary>Writes an issue as a session leaves it, 60 MB allocated by the method (of the type, with the ETW signature,
     /// at the sequence point), and as the configuration's archive keeps it: alive while its method is unchanged.</summary>
     public IssueId WriteArchivedIssue(string method, IssueType type = IssueType.Loh, string allocatedType = "System.Byte[]",
-      string declaringType = "DpaSample.Program", string signature = "void  ()", SequencePointId sequencePoint = default)
+      string declaringType = "DpaSample.Program", string signature = "void  ()", SequencePointId? sequencePoint = null)
     {
       StringId String(string value) => Strings.PersistString(value).Id;
       var module = Metadata.Modules.Persist(new Dal.Module(String("Allocations.dll")));
       var nameParts = Metadata.MethodNameParts.Persist(new Dal.MethodNameParts(String(declaringType), String(method), String(signature)));
-      var frame = Suspicions.StackFrames.Persist(new Dal.StackFrame(Metadata.Methods.Persist(new Dal.Method(nameParts, module)), sequencePoint, 0));
+      var frame = Suspicions.StackFrames.Persist(new Dal.StackFrame(Metadata.Methods.Persist(new Dal.Method(nameParts, module)), sequencePoint ?? SequencePointId.Empty, 0));
       var session = Suspicions.Sessions.Persist(new Dal.SessionInfo(String("Allocations"), String("/tmp/Allocations.dll"), DateTime.UtcNow));
       var occurrence = Suspicions.Occurrences.Persist(new Dal.Occurrence(session, 60 << 20));
       var issue = Issues.CreateIssue(new Dal.Issue(type, occurrence, Suspicions.StackTraces.Persist(new Dal.StackTrace(new[] { frame })),
