@@ -24,6 +24,8 @@ namespace JetBrains.Profiler.Configuration.HostParameters { }
 namespace JetBrains.ProjectModel.ProjectItems.ProjectItemsContainers { }
 // and that the coverage IDE core (023) imports
 namespace JetBrains.IDE.UI.Extensions.Icons { }
+namespace JetBrains.ReSharper.Feature.Services.Project { }
+namespace JetBrains.ReSharper.UnitTestFramework.RemoteChannel { }
 // and that DPA in the IDE (003, 026) imports
 namespace JetBrains.UI.Options { }
 namespace JetBrains.UI.Options.Generator { }

@@ -22,8 +22,9 @@ namespace JetBrains.Util
     public static T[] Add<T>(T[] array, T item) => array.Concat(new[] { item }).ToArray();
     public static T[] RemoveAt<T>(T[] array, int index) => array.Take(index).Concat(array.Skip(index + 1)).ToArray();
     public static T[] WhereNotNull<T>(T[] array) where T : class => array.Where(item => item != null).ToArray();
-    /// <summary>Whether both are null, or hold the same items.</summary>
-    public static bool Equals<T>(T[] first, T[] second) => first == null ? second == null : second != null && first.SequenceEqual(second);
+    /// <summary>Whether both are null, or hold equal items in the same order.</summary>
+    public static bool Equals<T>(T[] a, T[] b) => a == null ? b == null : b != null && a.SequenceEqual(b);
+    public static int GetHashCode<T>(T[] array) => array == null ? 0 : array.Aggregate(17, (hash, item) => hash * 31 + (item?.GetHashCode() ?? 0));
   }
 
   public static class CollectionUtil
@@ -33,6 +34,7 @@ namespace JetBrains.Util
     public static T[] AsArray<T>(this IEnumerable<T> items) => items as T[] ?? items.ToArray();
     public static IList<T> AsIList<T>(this IEnumerable<T> items) => items as IList<T> ?? items.ToList();
     public static T[] ToArray<T>(IEnumerable<T> items) => items.ToArray();
+    public static T[] ToArray<T>(this IList<T> items) => Enumerable.ToArray(items);
 
     public static ulong Sum<T>(this IEnumerable<T> items, Func<T, ulong> selector) => items.Aggregate(0UL, (sum, item) => sum + selector(item));
 
@@ -40,10 +42,6 @@ namespace JetBrains.Util
     {
       foreach (var item in items) action(item);
     }
-
-    /// <summary>The key's value, or the default value given if the key is not there.</summary>
-    public static TValue GetValueSafe<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key, TValue defaultValue) =>
-      dictionary.TryGetValue(key, out var value) ? value : defaultValue;
 
     /// <summary>The value under the key, or the default value.</summary>
     public static TValue TryGetValue<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) =>
@@ -200,7 +198,7 @@ namespace JetBrains.Util
     public JetHashSet(IEnumerable<T> items) : base(items) { }
   }
 
-  public class OneToSetMap<TKey, TValue>
+  public class OneToSetMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, ICollection<TValue>>>
   {
     private readonly Dictionary<TKey, HashSet<TValue>> myMap;
 
@@ -231,6 +229,10 @@ namespace JetBrains.Util
     {
       if (myMap.TryGetValue(key, out var values) && values.Remove(value) && values.Count == 0) myMap.Remove(key);
     }
+
+    public IEnumerator<KeyValuePair<TKey, ICollection<TValue>>> GetEnumerator() =>
+      myMap.Select(pair => new KeyValuePair<TKey, ICollection<TValue>>(pair.Key, pair.Value)).GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
   }
 
   /// <summary>Keys are held weakly: an entry goes away with its key.</summary>
@@ -397,6 +399,7 @@ namespace JetBrains.Util
     private IList<TValue> Find(TKey key) => myItems.FirstOrDefault(item => EqualityComparer<TKey>.Default.Equals(item.Key, key)).Value;
 
     public void Add(TKey key, TValue value) => AddValueRange(key, new[] { value });
+    public void AddValue(TKey key, TValue value) => Add(key, value);
 
     public void AddValueRange(TKey key, IEnumerable<TValue> values)
     {

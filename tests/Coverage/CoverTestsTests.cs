@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using JetBrains.Application;
+using JetBrains.Application.DataContext;
+using JetBrains.Host;
+using JetBrains.ProjectModel;
+using JetBrains.ReSharper.UnitTestFramework;
+using JetBrains.ReSharper.UnitTestFramework.Launch;
+using JetBrains.Util;
+using JetBrains.DocumentModel;
+using JetBrains.Lifetimes;
+using JetBrains.velriRo.Ide.Core.DocumentsMarkup.Model.Interface.UnitTesting;
+using JetBrains.velriRo.Ide.Core.UnitTesting.Model.Interface.SolutionCoverage;
+using JetBrains.velriRo.Workspace;
+using JetBrains.velriRo.Workspace.Contract.CoverageTree;
+using Xunit;
+
+namespace Tests.Coverage
+{
+  /// <summary>Covering tests (023) with the host provider "Cover", as its actions start it.</summary>
+  [Collection("One shell")]
+  public class CoverTestsTests
+  {
+    /// <summary>Covers the solution's tests with the action, in a host of its own; gives the launch once it is done.</summary>
+    internal static async Task<IUnitTestLaunch> CoverAllTests(HostEnvironment host, ISolution solution)
+    {
+      var launches = new List<IUnitTestLaunch>();
+      Assert.True(host.ExecuteAction("CoverAllTestsFromSolution", new DataContext(((Solution) solution).Container).Add(UnitTestDataConstants.Launches, launches)));
+      var launch = Assert.Single(launches);
+      await launch.Completion.WaitAsync(TimeSpan.FromMinutes(5));
+      return launch;
+    }
+
+    internal static HostEnvironment NewHost(out string hostFolder)
+    {
+      hostFolder = Path.Combine(Path.GetTempPath(), "coverage-host-" + Guid.NewGuid().ToString("N"));
+      return new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("JetBrains Rider", FileSystemPath.Parse(hostFolder)));
+    }
+
+    [Fact]
+    public async Task CoveringTheSolutionsTestsAddsEachTestsCoverageToTheSolutionsSnapshot()
+    {
+      using var host = NewHost(out var hostFolder);
+      var solution = host.OpenSolution(CoveredSample.Solution.Folder);
+      var launch = await CoverAllTests(host, solution);
+
+      // each test ran alone under coverlet, and passed
+      var results = solution.GetComponent<IUnitTestResultManager>();
+      var tests = solution.GetComponent<UnitTestElements>().GetElements();
+      Assert.Equal(new[] { "Sample.CalculatorTests.Adds", "Sample.CalculatorTests.Divides" }, tests.Select(t => t.Id.Id).OrderBy(id => id));
+      Assert.All(tests, test => Assert.Equal(UnitTestStatus.Success, results.GetResult(test, launch.Session).Status));
+
+      // the solution's workspace shows the classes covered, each method by the test that covered it
+      IWorkspace workspace = null;
+      solution.GetComponent<ISolutionCoverageWorkspaceController>().TryExecuteWithWorkspace(w => workspace = w);
+      var model = ((JetBrains.velriRo.Engine.WorkspaceSnapshotManager) workspace.GetComponent<JetBrains.velriRo.Workspace.Contract.WorkspaceCore.IWorkspaceSnapshotManager>()).Model;
+      var types = model.Root.SelfAndDescendants.Where(n => n.Kind == JetBrains.velriRo.Shared.CoverageTree.CoverageNodeKind.Type).Select(model.Info).ToList();
+      Assert.True(types.Single(t => t.ShortPresentableName == "Calculator").CoveredStatements > 0);
+      Assert.Equal(0, types.Single(t => t.ShortPresentableName == "Greeter").CoveredStatements);
+      var add = model.Snapshot.Statements.First(s => s.StartLine == 7);
+      Assert.Equal(new[] { "Sample.CalculatorTests.Adds" }, add.Tests.Select(t => t.Split("::").Last()));
+      await solution.GetComponent<ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
+      host.Dispose();
+      Directory.Delete(hostFolder, true);
+    }
+  
+    [Fact]
+    public async Task MarkupOfTheSolutionsCoverageCountsTheCoveringFailedAndOutdatedTests()
+    {
+      using var host = NewHost(out var hostFolder);
+      var solution = host.OpenSolution(CoveredSample.Solution.Folder);
+      var launch = await CoverAllTests(host, solution);
+      IWorkspace workspace = null;
+      solution.GetComponent<ISolutionCoverageWorkspaceController>().TryExecuteWithWorkspace(w => workspace = w);
+      using var lifetime = new LifetimeDefinition();
+      var (document, markup) = await DocumentCoverageMarkupTests.MarkupOf(solution, workspace, "Calculator.cs", lifetime.Lifetime);
+      var text = document.Buffer.ToString();
+      IUnitTestsCoverageDetails Details(string statement) => (IUnitTestsCoverageDetails) markup.GetCoverageOver(new TextRange(0, text.Length))
+        .Single(p => text.Substring(p.First.StartOffset, p.First.Length) == statement).Second.CoverageDetails;
+      (int, int, int) Counts(string statement) => (Details(statement).TotalTestsCount, Details(statement).FailedTestsCount, Details(statement).OutdatedTestsCount);
+
+      // each statement counts the tests that covered it, all passed and up to date
+      Assert.Equal((1, 0, 0), Counts("return a + b;"));
+      Assert.Equal((0, 0, 0), Counts("return 0;"));
+      var (adds, session) = Details("return a + b;").GetCoveringTests().Single();
+      Assert.Equal(("Sample.CalculatorTests.Adds", launch.Session), (adds.Id.Id, session));
+
+      // the markup follows the tests' results: one outdated, the other failed
+      var results = solution.GetComponent<IUnitTestResultManager>();
+      var changed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+      markup.CoverageChanged.Advise(lifetime.Lifetime, _ =>
+      {
+        if (Counts("return a + b;") == (1, 0, 1) && Counts("return a / b;") == (1, 1, 0)) changed.TrySetResult(true);
+      });
+      results.MarkOutdated(adds);
+      results.SetResult(Details("return a / b;").GetCoveringTests().Single().First, launch.Session, UnitTestStatus.Failed);
+      await changed.Task.WaitAsync(TimeSpan.FromMinutes(1));
+      lifetime.Terminate();
+      await solution.GetComponent<ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
+      host.Dispose();
+      Directory.Delete(hostFolder, true);
+    }
+}
+}
