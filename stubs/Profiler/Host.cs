@@ -103,6 +103,8 @@ namespace JetBrains.Profiler.Profile
     public double Progress { get; }
   }
 
+  public enum AlertSeverity { Warning, Error, Fatal, WARNING = Warning }
+
   public sealed class AlertEventArgs
   {
     public AlertEventArgs(string message, HResults hResult)
@@ -113,6 +115,8 @@ namespace JetBrains.Profiler.Profile
 
     public string Message { get; }
     public HResults HResult { get; }
+    /// <summary>A failure's code is an error; a success's, a warning.</summary>
+    public AlertSeverity Severity => (int) HResult < 0 ? AlertSeverity.Error : AlertSeverity.Warning;
   }
 
   public sealed class SnapshotDoneEventArgs
@@ -124,6 +128,14 @@ namespace JetBrains.Profiler.Profile
 
   public sealed class LogDoneEventArgs
   {
+    public LogDoneEventArgs(string logSource, FileSystemPath logFile)
+    {
+      LogSource = logSource;
+      LogFile = logFile;
+    }
+
+    public string LogSource { get; }
+    public FileSystemPath LogFile { get; }
   }
 
 
