@@ -32,7 +32,7 @@ namespace JetBrains.Application.UI.ActionsRevised.Menu
     public ActionAttribute(string text) { Text = text; }
 
     public string ActionId { get; }
-    public string Text { get; set; }
+    public string Text { get; }
     /// <summary>The action's number in the IDE's action list (not its id here).</summary>
     public int Id { get; set; }
     public System.Type Icon { get; set; }
@@ -70,65 +70,83 @@ namespace JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu
 
   public interface IInsertFirst<TGroup> { }
 
+  public interface IInsertAfter<TGroup, TAction> { }
+
   public enum ActionGroupInsertStyles { None, Standard, Separated, Embedded, OnlyInSpecifiedMenu, Submenu }
 
   /// <summary>A group of actions; with an id, an action itself.</summary>
   public sealed class ActionGroupAttribute : JetBrains.Application.UI.ActionsRevised.Menu.ActionAttribute
   {
+    public ActionGroupAttribute() : base(null, null) { }
     public ActionGroupAttribute(ActionGroupInsertStyles insertStyles) : base(null, null) { }
     public ActionGroupAttribute(string actionId, ActionGroupInsertStyles insertStyles) : base(actionId, null) { }
 
     public string Description { get; set; }
-  }
-}
-
-namespace JetBrains.Application.UI.ActionsRevised.Loader
-{
-  using JetBrains.Application.UI.ActionsRevised.Menu;
-
-  /// <summary>An action as the action system knows it: its id, text and default shortcut.</summary>
-  public interface IActionDefWithId
-  {
-    string ActionId { get; }
-    string Text { get; }
-    string DefaultShortcutText { get; }
-  }
-
-  /// <summary>The actions the plug-ins declare.</summary>
-  public interface IActionDefs
-  {
-    string GetActionId<TAction>();
-    IActionDefWithId GetActionDef<TAction>();
-  }
-
-  [ShellComponent]
-  public class ActionDefs : IActionDefs
-  {
-    public string GetActionId<TAction>() => ActionAttribute.GetId(typeof(TAction));
-
-    public IActionDefWithId GetActionDef<TAction>()
-    {
-      var attribute = (ActionAttribute) Attribute.GetCustomAttribute(typeof(TAction), typeof(ActionAttribute));
-      return new ActionDef(GetActionId<TAction>(), attribute.Text, attribute.DefaultShortcutText);
-    }
-
-    private sealed class ActionDef : IActionDefWithId
-    {
-      public ActionDef(string actionId, string text, string defaultShortcutText)
-      {
-        ActionId = actionId;
-        Text = text;
-        DefaultShortcutText = defaultShortcutText;
-      }
-
-      public string ActionId { get; }
-      public string Text { get; }
-      public string DefaultShortcutText { get; }
-    }
+    public new string Text { get; set; }
   }
 }
 
 namespace JetBrains.Application.Shortcuts.ShortcutManager
 {
   public enum ShortcutScope { Global, TextEditor }
+}
+
+namespace JetBrains.Application.UI.ActionsRevised.Loader
+{
+  using System.Collections.Generic;
+  using System.Linq;
+  using JetBrains.Application.UI.ActionsRevised.Menu;
+  using JetBrains.Application.UI.ActionSystem.ActionsRevised.Menu;
+
+  /// <summary>An action or action group as the action system knows it: its id, its text, a group's actions in order.</summary>
+  public interface IActionDefWithId
+  {
+    string ActionId { get; }
+    string Text { get; }
+    string DefaultShortcutText { get; }
+    IReadOnlyList<IActionDefWithId> Children { get; }
+  }
+
+  public interface IActionDefs
+  {
+    IActionDefWithId GetActionDef<TActionNodeClass>() where TActionNodeClass : IAction;
+    string GetActionId<TActionNodeClass>() where TActionNodeClass : IAction;
+    IActionDefWithId GetActionDef(Type actionType);
+  }
+
+  /// <summary>The actions and groups by their classes; a group's actions are its constructor's parameters.</summary>
+  [ShellComponent]
+  public class ActionDefs : IActionDefs
+  {
+    private readonly JetBrains.Application.Environment.ShellPartCatalogSet myCatalog;
+
+    public ActionDefs(JetBrains.Application.Environment.ShellPartCatalogSet catalog) { myCatalog = catalog; }
+
+    public IActionDefWithId GetActionDef<TActionNodeClass>() where TActionNodeClass : IAction => GetActionDef(typeof(TActionNodeClass));
+
+    public string GetActionId<TActionNodeClass>() where TActionNodeClass : IAction => ActionAttribute.GetId(typeof(TActionNodeClass));
+
+    /// <summary>The action or group with the id, among the plug-ins' classes.</summary>
+    public IActionDefWithId TryGetActionDef(string actionId) =>
+      myCatalog.TypesWith(typeof(ActionAttribute)).Where(type => ActionAttribute.GetId(type) == actionId).Select(GetActionDef).FirstOrDefault();
+
+    public IActionDefWithId GetActionDef(Type actionType) => new ActionDef(actionType);
+
+    private sealed class ActionDef : IActionDefWithId
+    {
+      private readonly Type myType;
+
+      public ActionDef(Type type) { myType = type; }
+
+      public string ActionId => ActionAttribute.GetId(myType);
+      public string Text => myType.GetCustomAttributes(typeof(ActionAttribute), false).OfType<ActionAttribute>().FirstOrDefault()?.Text;
+      public string DefaultShortcutText => myType.GetCustomAttributes(typeof(ActionAttribute), false).OfType<ActionAttribute>().FirstOrDefault()?.DefaultShortcutText;
+
+      public IReadOnlyList<IActionDefWithId> Children =>
+        myType.IsDefined(typeof(ActionGroupAttribute), false)
+          ? myType.GetConstructors().SelectMany(c => c.GetParameters()).Where(p => typeof(IAction).IsAssignableFrom(p.ParameterType))
+            .Select(p => (IActionDefWithId) new ActionDef(p.ParameterType)).ToList()
+          : new List<IActionDefWithId>();
+    }
+  }
 }

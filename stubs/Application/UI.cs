@@ -2,6 +2,7 @@
 // help page of a keyword), the window branding, the file dialogs, and the product configurations (internal mode when
 // the IDE was started with /internal).
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace JetBrains.Application.UI.Help
@@ -40,21 +41,26 @@ namespace JetBrains.Application.UI.Controls.FileSystem
 
     /// <returns>the file chosen, or null when cancelled</returns>
     FileSystemPath BrowseForSaveFile(string title, ChooseFileType fileTypes = null, FileSystemPath initialDirectory = null, string fileName = null);
+
+    /// <returns>the files chosen, none when cancelled</returns>
+    IReadOnlyList<FileSystemPath> OpenFiles(string title, ChooseFileType fileTypes);
   }
 
-  /// <summary>The kinds of file a dialog offers: extension and description.</summary>
+  /// <summary>The kinds of file a dialog offers: extensions and description.</summary>
   public sealed class ChooseFileType
   {
-    private ChooseFileType(string extension, string description)
+    private ChooseFileType(string[] extensions, string description)
     {
-      Extension = extension;
+      Extensions = extensions;
       Description = description;
     }
 
-    public string Extension { get; }
+    public string[] Extensions { get; }
+    public string Extension => Extensions[0];
     public string Description { get; }
 
-    public static ChooseFileType Add(string extension, string description) => new ChooseFileType(extension, description);
+    public static ChooseFileType Add(string extension, string description) => new ChooseFileType(new[] { extension }, description);
+    public static ChooseFileType Add(string[] extensions, string description) => new ChooseFileType(extensions, description);
   }
 
   public static class CommonFileDialogsEx
@@ -87,6 +93,16 @@ namespace JetBrains.Application.UI.Controls.FileSystem
       var path = folder / (System.IO.Path.HasExtension(name) ? name : name + fileTypes?.Extension);
       Console.WriteLine(title + ": save as " + path);
       return path;
+    }
+
+    /// <summary>The files the user picks in an open dialog (none unless the one who plays the user says otherwise).</summary>
+    public static Func<string, ChooseFileType, IReadOnlyList<FileSystemPath>> OpenFilesAnswer { get; set; } = (title, types) => new FileSystemPath[0];
+
+    public IReadOnlyList<FileSystemPath> OpenFiles(string title, ChooseFileType fileTypes)
+    {
+      var files = OpenFilesAnswer(title, fileTypes).Where(file => fileTypes.Extensions.Any(extension => file.FullPath.EndsWith(extension, StringComparison.OrdinalIgnoreCase))).ToList();
+      Console.WriteLine(title + " (" + string.Join(", ", fileTypes.Extensions) + "): " + (files.Count == 0 ? "cancelled" : string.Join(", ", files)));
+      return files;
     }
   }
 }

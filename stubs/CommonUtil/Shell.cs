@@ -1,6 +1,5 @@
 // Stand-in for dotTrace's shell helpers (JetBrains.Common.Util.Shell.*, JetBrains.Common.Util.Units): the running
-// standalone viewers (none here), actions told to interceptors before they run, the data rules of a tool window's
-// selection, sizes in words.
+// standalone viewers (none here), actions told to interceptors before they run, sizes in words.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -59,28 +58,6 @@ namespace JetBrains.Common.Util.Shell.Actions
   }
 }
 
-namespace JetBrains.Common.Util.Shell.Actions
-{
-  public static class DefaultDataRules
-  {
-    public static IDataRule CreateDataRule<T>(DataConstant<T> constant, T value) where T : class => new DataRule<T>(constant, value);
-
-    private sealed class DataRule<T> : IDataRule where T : class
-    {
-      private readonly DataConstant<T> myConstant;
-      private readonly T myValue;
-
-      public DataRule(DataConstant<T> constant, T value)
-      {
-        myConstant = constant;
-        myValue = value;
-      }
-
-      public void Apply(DataContext context) => context.Add(myConstant, myValue);
-    }
-  }
-}
-
 namespace JetBrains.Common.Util.Units
 {
   public static class FileSizeToStringConverter
@@ -93,5 +70,22 @@ namespace JetBrains.Common.Util.Units
       for (; size >= 1024 && unit < units.Length - 1; unit++) size /= 1024;
       return size.ToString(unit == 0 ? "0" : "0.#", culture) + " " + units[unit];
     }
+  }
+}
+
+namespace JetBrains.Common.Util.Shell.Actions
+{
+  using JetBrains.Application.DataContext;
+
+  public static class DefaultDataRules
+  {
+    public static IDataRule CreateDataRule<T>(DataConstant<T> constant, T value) => new DataRule<T>(constant.Name, constant, value);
+  }
+
+  public static class DataRulesEx
+  {
+    public static IDataRule CreateDataRule<T>(this DataConstant<T> constant, T value) => new DataRule<T>(constant.Name, constant, value);
+
+    public static IDataRule CreateDataRule<T>(this DataConstant<T> constant, System.Func<IDataContext, T> getValue) => new DataRule<T>(constant.Name, constant, getValue);
   }
 }

@@ -114,7 +114,7 @@ namespace JetBrains.DataFlow
     public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-    private void Fire(AddRemove action, T item)
+    protected void Fire(AddRemove action, T item)
     {
       try
       {
@@ -129,11 +129,50 @@ namespace JetBrains.DataFlow
 
   public interface IReadonlyListEvents<T> : IReadonlyCollectionEvents<T> { }
 
-  public interface IListEvents<T> : ICollectionEvents<T>, IReadonlyListEvents<T> { }
+  public interface IListEvents<T> : ICollectionEvents<T>, IReadonlyListEvents<T>, IList<T> { }
 
+  /// <summary>A list events collection: an item put at an index is told as added, one taken from it as removed.</summary>
   public class ListEvents<T> : CollectionEvents<T, List<T>>, IListEvents<T>
   {
     public ListEvents(Lifetime lifetime, string id) { }
+
+    public T this[int index]
+    {
+      get => Items[index];
+      set
+      {
+        RemoveAt(index);
+        Insert(index, value);
+      }
+    }
+
+    public int IndexOf(T item) => Items.IndexOf(item);
+
+    public void Insert(int index, T item)
+    {
+      Items.Insert(index, item);
+      Fire(Collections.Viewable.AddRemove.Add, item);
+    }
+
+    public void RemoveAt(int index)
+    {
+      var item = Items[index];
+      Items.RemoveAt(index);
+      Fire(Collections.Viewable.AddRemove.Remove, item);
+    }
+
+    public void RemoveAll(Predicate<T> match)
+    {
+      for (var i = Items.Count - 1; i >= 0; i--)
+        if (match(Items[i])) RemoveAt(i);
+    }
+
+    /// <summary>Adds the item, and removes it when the lifetime ends.</summary>
+    public void Add(Lifetime lifetime, T item)
+    {
+      Add(item);
+      lifetime.OnTermination(() => Remove(item));
+    }
 
     public ListEvents<T> EnsureReadonly(StandardPreconditions.ReadonlyToken token) => this;
     public void Add(T item, StandardPreconditions.ReadonlyToken token) => Add(item);
@@ -151,7 +190,7 @@ namespace JetBrains.DataFlow
     public CollectionEvents(Lifetime lifetime, string id) { }
 
     /// <param name="suppressItemErrors">whether an exception of a handler is logged rather than thrown</param>
-    public CollectionEvents(Lifetime lifetime, string id, IEnumerable<T> items, bool suppressItemErrors)
+    public CollectionEvents(Lifetime lifetime, string id, IEnumerable<T> items, bool suppressItemErrors = false)
     {
       Items.AddRange(items);
       SuppressItemErrors = suppressItemErrors;
@@ -228,6 +267,24 @@ namespace JetBrains.DataFlow
       });
     }
 
+    /// <summary>Adds the item, and removes it when the lifetime ends.</summary>
+    public static void Add<T>(this ICollectionEvents<T> collection, Lifetime lifetime, T item)
+    {
+      collection.Add(item);
+      lifetime.OnTermination(() => collection.Remove(item));
+    }
+
+    /// <summary>Whether the collection is empty, kept up to date while the lifetime lasts.</summary>
+    public static IProperty<bool> CreateIsEmpty<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime)
+    {
+      var isEmpty = new Property<bool>(lifetime, "IsEmpty", !collection.Any());
+      collection.AddRemove.Advise(lifetime, _ => isEmpty.Value = !collection.Any());
+      return isEmpty;
+    }
+
+    public static IProperty<bool> CreateIsNotEmpty<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime) =>
+      PropertyBinding.CreateNot(collection.CreateIsEmpty(lifetime), lifetime);
+
     /// <summary>How many items the collection holds, kept up to date while the lifetime lasts.</summary>
     public static IProperty<int> CreateCount<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime)
     {
@@ -258,6 +315,10 @@ namespace JetBrains.DataFlow
         itemLifetime.OnTermination(() => target.Remove(converted));
       });
     }
+
+    /// <summary>Keeps the target holding the source's items while the lifetime lasts (it is cleared when it ends).</summary>
+    public static void BridgeInto<T>(this IReadonlyCollectionEvents<T> source, Lifetime lifetime, ICollectionEvents<T> target) =>
+      source.FlowInto(lifetime, target, item => item, item => true);
 
     public static void Advise_Add<T>(this ISignal<AddRemoveEventArgs<T>> signal, Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler) =>
       signal.Advise(lifetime, args =>

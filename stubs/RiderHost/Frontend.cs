@@ -217,8 +217,8 @@ namespace JetBrains.Platform.RdFramework.Actions.Backend
     }
   }
 
-  /// <summary>The data context of an action the frontend invokes: the solution's components, and what the rules make of the
-  /// data constants sent.</summary>
+  /// <summary>The data context of an action the frontend invokes: the solution's components, and what the rules (the shell's
+  /// providers and the container's own) make of the data constants sent.</summary>
   [ShellComponent]
   public class RdDataContextFactory
   {
@@ -229,7 +229,8 @@ namespace JetBrains.Platform.RdFramework.Actions.Backend
     public DataContext CreateDataContext(ComponentContainer container, params RdDataConstant[] constants)
     {
       var context = new DataContext(container);
-      foreach (var rule in constants.SelectMany(constant => myProviders.SelectMany(provider => provider.GetDataRules(constant)))) rule.Apply(context);
+      var providers = myProviders.Concat(container.GetComponents<IRdDataRuleProvider>()).Distinct().ToList();
+      foreach (var rule in constants.SelectMany(constant => providers.SelectMany(provider => provider.GetDataRules(constant)))) rule.Apply(context);
       return context;
     }
   }
@@ -315,9 +316,13 @@ namespace JetBrains.ReSharper.Host.Features.BackgroundTasks
     public RiderBackgroundTaskBuilder WithHeader(string header) { Header = header; return this; }
     public RiderBackgroundTaskBuilder AsNonCancelable() => this;
     public RiderBackgroundTaskBuilder AsIndeterminate() => this;
+
+    /// <summary>A task showing what the progress shows.</summary>
+    public static RiderBackgroundTaskBuilder FromProgressIndicator(JetBrains.Application.Progress.IProgressIndicatorModel progress) =>
+      Create().WithTitle(progress.TaskName).WithHeader(progress.CurrentItemText);
   }
 
-  [SolutionComponent]
+  [ShellComponent]
   public class RiderBackgroundTaskHost
   {
     public RiderBackgroundTaskHost(Lifetime lifetime) { Tasks = new CollectionEvents<string>(lifetime, "RiderBackgroundTaskHost.Tasks"); }

@@ -5,9 +5,6 @@ namespace JetBrains.ReSharper.Host.Env
 {
   [ZoneDefinition]
   public interface IRiderFeatureEnvironmentZone : IZone { }
-
-  [ZoneDefinition]
-  public interface IRiderFeatureZone : IZone { }
 }
 
 namespace JetBrains.ReSharper.Host.Product

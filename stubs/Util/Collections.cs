@@ -137,6 +137,44 @@ namespace JetBrains.Util
     }
 
     public static List<T> AsList<T>(this IEnumerable<T> items) => items as List<T> ?? items.ToList();
+
+    public static T? ToNullable<T>(this T value) where T : struct => value;
+
+    /// <summary>Whether the value is its type's default.</summary>
+    public static bool IsDefault<T>(this T value) where T : struct => EqualityComparer<T>.Default.Equals(value, default);
+
+    /// <summary>Adds the item, and removes it when the lifetime ends.</summary>
+    public static void Add<T>(this ICollection<T> collection, JetBrains.Lifetimes.Lifetime lifetime, T item)
+    {
+      collection.Add(item);
+      lifetime.OnTermination(() => collection.Remove(item));
+    }
+
+    /// <summary>The index of the first item that matches, -1 for none.</summary>
+    public static int IndexWhere<T>(this IEnumerable<T> items, Func<T, bool> match)
+    {
+      var index = 0;
+      foreach (var item in items)
+      {
+        if (match(item)) return index;
+        index++;
+      }
+      return -1;
+    }
+
+    /// <summary>The greatest value the selector gives, the default for no items.</summary>
+    public static TResult MaxSafe<T, TResult>(this IEnumerable<T> items, Func<T, TResult> selector) =>
+      items.Select(selector).DefaultIfEmpty().Max();
+
+    public static IReadOnlyList<T> ToIReadOnlyList<T>(this IEnumerable<T> items) => items.ToList();
+
+    /// <summary>Runs the action on the value and gives the value.</summary>
+    public static T Set<T>(this T value, Action<T> action)
+    {
+      action(value);
+      return value;
+    }
+
     public static ICollection<T> AsCollection<T>(this IEnumerable<T> items) => items as ICollection<T> ?? items.ToList();
 
     /// <summary>The items in lists of the limit's length (the last one shorter).</summary>
@@ -190,14 +228,6 @@ namespace JetBrains.Util
     public static readonly Action<T> Instance = _ => { };
   }
 
-  public class JetHashSet<T> : HashSet<T>
-  {
-    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
-
-    public JetHashSet() { }
-    public JetHashSet(IEnumerable<T> items) : base(items) { }
-  }
-
   public class OneToSetMap<TKey, TValue> : IEnumerable<KeyValuePair<TKey, ICollection<TValue>>>
   {
     private readonly Dictionary<TKey, HashSet<TValue>> myMap;
@@ -214,6 +244,7 @@ namespace JetBrains.Util
     }
 
     public bool ContainsKey(TKey key) => myMap.ContainsKey(key);
+    public bool ContainsPair(TKey key, TValue value) => myMap.TryGetValue(key, out var values) && values.Contains(value);
     public void Clear() => myMap.Clear();
     public ICollection<TKey> Keys => myMap.Keys;
     public int Count => myMap.Count;
@@ -427,6 +458,19 @@ namespace JetBrains.Util
 
 namespace JetBrains
 {
+  using System.Collections.Generic;
+
+  /// <summary>A hash set. In the namespace that holds the parts', as their files find it whether they import JetBrains.Util,
+  /// JetBrains.Common.Util, both or neither.</summary>
+  public class JetHashSet<T> : HashSet<T>
+  {
+    public static readonly JetHashSet<T> Empty = new JetHashSet<T>();
+
+    public JetHashSet() { }
+    public JetHashSet(IEnumerable<T> items) : base(items) { }
+    public JetHashSet(IEqualityComparer<T> comparer) : base(comparer) { }
+  }
+
   public static class EnumEx
   {
     public static T[] GetValues<T>() where T : struct, Enum => (T[]) Enum.GetValues(typeof(T));

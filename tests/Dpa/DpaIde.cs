@@ -9,12 +9,10 @@ using JetBrains.Application.Threading;
 using JetBrains.Collections.Viewable;
 using JetBrains.DPA.Ide.Core.SolutionComponents;
 using JetBrains.Host;
-using JetBrains.IDE.UI.Options;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ReSharper.Host.Features;
 using JetBrains.Rider.Model;
-using JetBrains.Rider.Model.UIAutomation;
 
 namespace Tests.Dpa
 {
@@ -103,22 +101,6 @@ namespace Tests.Dpa
 
     /// <summary>Lets the main thread run what is queued to it by now.</summary>
     public void RunMainThread() => Host.Shell.GetComponent<IShellLocks>().Dispatcher.Invoke("Test", () => { });
-
-    /// <summary>The controls of the type in the control or under it, in order.</summary>
-    public static IEnumerable<T> Find<T>(BeControl control) where T : BeControl
-    {
-      var children = control switch
-      {
-        BeGrid grid => grid.Items.Select(item => item.control),
-        BeSpanGrid grid => grid.Rows.SelectMany(row => row),
-        BeLabeledControl labeled => new[] { labeled.Control },
-        BeDialog dialog => new[] { dialog.Content },
-        _ => Enumerable.Empty<BeControl>()
-      };
-      return (control is T found ? new[] { found } : Enumerable.Empty<T>()).Concat(children.SelectMany(Find<T>));
-    }
-
-    public static IEnumerable<T> Find<T>(BeSimpleOptionsPage page) where T : BeControl => page.Controls.SelectMany(Find<T>);
 
     public void Dispose() => Host.Dispose();
   }

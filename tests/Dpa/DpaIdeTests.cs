@@ -13,7 +13,11 @@ using JetBrains.DocumentManagers;
 using JetBrains.DocumentModel;
 using JetBrains.DPA.Ide.Core.Options;
 using JetBrains.IDE.UI;
+using JetBrains.IDE.UI.Extensions;
 using JetBrains.IDE.UI.Options;
+using JetBrains.Platform.RdFramework.Actions.Backend;
+using JetBrains.Application.Components;
+using System.Collections.Generic;
 using JetBrains.Lifetimes;
 using JetBrains.Rd.Base;
 using JetBrains.ReSharper.Feature.Services.Daemon;
@@ -63,7 +67,7 @@ namespace Tests.Dpa
       program.StandardInput.WriteLine();
       await program.WaitForExitAsync();
       await ide.WhenStatus("Dynamic Program Analysis: 0 issues found");
-      Assert.Empty(DpaIde.Find<BeTreeGrid>(ide.Backend.IssuesTab.Value).Single().Rows);
+      Assert.Empty(ide.Backend.IssuesTab.Value.Descendants<BeTreeGrid>().Single().Rows);
 
       var run = await ide.Frontend.PrepareForRun.Start(new PrepareForRunArgs(DpaIde.Configuration, false, DpaSampleProgram.Path)).AsTask();
       Assert.Equal(PreparationResult.Success, run.Result);
@@ -75,7 +79,7 @@ namespace Tests.Dpa
     {
       await ide.WhenStatus("Dynamic Program Analysis: 1 issue found");
       ide.Frontend.IsToolWindowVisible.Value = true;
-      return DpaIde.Find<BeTreeGrid>(ide.Backend.IssuesTab.Value).Single();
+      return ide.Backend.IssuesTab.Value.Descendants<BeTreeGrid>().Single();
     }
 
     [Fact]
@@ -86,15 +90,15 @@ namespace Tests.Dpa
       var grid = await OpenToolWindow(ide);
 
       Assert.Contains("Program.AllocateLarge", ide.Frontend.IssuesTab.Value.PrintToString());
-      Assert.Equal("Large Object Heap", ((DPA.Plugin.Actions.IssueNode) grid.Rows.Single().Node).PresentableIssueType);
-      var search = DpaIde.Find<BeTextBox>(ide.Backend.IssuesTab.Value).Single();
+      Assert.Equal("Large Object Heap", ((DPA.Plugin.Actions.IssueNode) grid.Rows.Single().Item).PresentableIssueType);
+      var search = ide.Backend.IssuesTab.Value.Descendants<BeTextBox>().Single();
       search.Text.Value = "Closure";
       Assert.Empty(grid.Rows);
       Assert.Equal("No matching issues found.", grid.EmptyText.Value.Text.ToString());
       search.Text.Value = "AlLa";
       Assert.Single(grid.Rows);
 
-      var loh = DpaIde.Find<BeLabeledControl>(ide.Backend.ThresholdsTab.Value).Single(control => control.Description == "Large Object Heap (MB)");
+      var loh = ide.Backend.ThresholdsTab.Value.Descendants<BeLabeledControl>().Single(control => control.Description == "Large Object Heap (MB)");
       Assert.Equal(50, ((BeSpinner) loh.Control).Value.Value);
       ((BeSpinner) loh.Control).Value.Value = 70;
       await DpaSolution.WhenValue(ide.Solution.GetComponent<ThresholdSettings>().DataProvider, thresholds => thresholds[IssueType.Loh] == 70L << 20);
@@ -108,13 +112,13 @@ namespace Tests.Dpa
       using var ide = new DpaIde(folder);
       using var dialog = new LifetimeDefinition();
       var page = ide.Host.BuildOptionsPage(dialog.Lifetime, IdeDpaFilteringOptionsPage.PageId);
-      var exclude = DpaIde.Find<CheckedStringList>(page).Last();
+      var exclude = page.Controls.SelectMany(control => control.Descendants<CheckedStringList>()).Last();
       var dialogs = ide.Host.Shell.GetComponent<DialogHost>().Dialog;
       string[] ExcludeFilters() => page.OptionsSettingsSmartContext.StoreOptionsTransactionContext
         .EnumIndexedValues(page.OptionsSettingsSmartContext.StoreOptionsTransactionContext.Schema.GetIndexedEntry(DpaSettings.ExcludeFiltersExpr)).Keys.Cast<string>().ToArray();
 
       exclude.AddButton.Click();
-      var boxes = DpaIde.Find<BeTextBox>(dialogs.Value).ToList();
+      var boxes = dialogs.Value.Descendants<BeTextBox>().ToList();
       boxes[1].Text.Value = "Allocations.dll";
       boxes[3].Text.Value = "AllocateLargeArrays";
       dialogs.Value.Ok();
@@ -122,7 +126,7 @@ namespace Tests.Dpa
 
       exclude.Selected.Value = exclude.Items.Single();
       exclude.EditButton.Click();
-      boxes = DpaIde.Find<BeTextBox>(dialogs.Value).ToList();
+      boxes = dialogs.Value.Descendants<BeTextBox>().ToList();
       Assert.Equal("Allocations.dll", boxes[1].Text.Value);
       boxes[3].Text.Value = "AllocateClosures;";
       Assert.Equal("Mask can't contain ';' or ','", boxes[3].ValidationError.Value);
@@ -137,7 +141,8 @@ namespace Tests.Dpa
       using var folder = DpaIde.WithIssues(out var file);
       using var ide = new DpaIde(folder);
       var grid = await OpenToolWindow(ide);
-      var context = ide.Solution.GetComponent<BeControlsDataRuleProvider>().CreateDataContext(grid, 0);
+      var context = ide.Host.Shell.GetComponent<RdDataContextFactory>().CreateDataContext((ComponentContainer) ide.Solution.GetComponent<IComponentContainer>(),
+        new BeControlDataConstant(grid.ControlId.Value, new List<string> { grid.Rows.Single().List.Id.Value }));
       var clipboard = ide.Host.Shell.GetComponent<Clipboard>();
       var line = File.ReadAllLines(file).ToList().FindIndex(text => text.Contains("new byte")) + 1;
 

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using JetBrains.Application.DataContext;
 using JetBrains.Application.Settings;
 using JetBrains.Application.Threading;
+using JetBrains.Collections.Viewable;
 using JetBrains.Application.UI.ActionsRevised.Loader;
 using JetBrains.Application.UI.Options.OptionsDialog;
 using JetBrains.Common.Util;
@@ -107,7 +110,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Snapshot
         .EnableThrottlingAndSorting(
           lt => locks.GroupingEvents[Rgc.Invariant].CreateEvent(lt, "ArtifactsToUI", TimeSpan.FromMilliseconds(100)),
           comparersList,
-          new SortKey(0, OrderBy.Desc)
+          new JetBrains.Rider.Model.UIAutomation.SortKey(0, OrderBy.Descending)
         )
         .WithContextMenu(
           actionHost,
@@ -140,6 +143,8 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.Snapshot
 
       var clearTempSnapshots = BeControls.GetLinkButton("Clear all temporary snapshots", lifetime, () =>
         {
+          foreach (var snapshot in snapshotsCollection.TempSnapshots.Where(sn => sn.IsTemporary).ToList())
+            snapshotsCollection.TryRemoveSnapshot(snapshot, true, false);
         });
 
       linksGrid.AddElement(manageStorageSettingsLink.WithMargin(Margin(0, 4, 4, 0)));

@@ -29,7 +29,7 @@ namespace JetBrains.DPA.Ide.Core.Presentation
     public IssuesToolWindow(Lifetime lifetime, DpaModel dpaModel, ICodebaseFilterService codebaseFilterService,
       IDataProvider<ProcessingState> processingState, IReadyIssuesProvider readyIssuesProvider, FilterBySequencePoint filterBySequencePoint,
       ModifiedRangeStorage rangeStorage, IconHostBase iconHost, IdeCustomization ideCustomization, IActionDefs actionDefs,
-      IOptionsDialogViewOwner optionsUtils, ILogger logger)
+      BeControlsDataRuleProvider dataRuleProvider, IOptionsDialogViewOwner optionsUtils, ILogger logger)
     {
       myLogger = logger;
       var searchText = new Property<string>(lifetime, "IssuesToolWindow.SearchText", "");
@@ -43,24 +43,23 @@ namespace JetBrains.DPA.Ide.Core.Presentation
       foreach (var toggle in typeToggles.Values) toggle.Change.Advise(lifetime, _ => UpdateMatchers());
       filterBySequencePoint.Applied.Change.Advise_NewNotNull(lifetime, ids => searchText.Value = Matchers.GenerateSequencePointSearchString(ids.New));
 
-      var grid = new BeTreeGrid("Issue", "Allocated", "Type", "Method")
+      var shownIssues = new CollectionEvents<IssueNode>(lifetime, "IssuesToolWindow.ShownIssues");
+      var grid = shownIssues.GetBeList(lifetime, (rowLifetime, node, properties) => new List<BeControl>
+        {
+          new BeIcon(GetIcon(iconHost, node.IssueType)).WithMargin(ItemMargin()), node.Payload.GetBeLabel().WithMargin(ItemMargin()),
+          node.AllocatedTypeName.GetBeLabel().WithMargin(ItemMargin()), node.MethodNameParts.TypeAndName.GetBeLabel().WithMargin(ItemMargin())
+        }, new TreeConfiguration())
         .WithIndefiniteProgress(lifetime, processingState.Transform(state => state == ProcessingState.Processing));
-      grid.SetDataRules(new IssuesGridDataRules(rangeStorage, () => searchBox.Focus.Fire(JetBrains.Core.Unit.Instance), readyIssuesProvider.OutdateIssue));
+      grid.RegisterDataRulesProvider(lifetime, dataRuleProvider,
+        new IssuesGridDataRules(rangeStorage, () => searchBox.Focus.Fire(JetBrains.Core.Unit.Instance), readyIssuesProvider.OutdateIssue));
       var incomingIssuesCount = DataProviders.Create(0);
       void ShowIssues()
       {
         var issues = codebaseFilterService.ActiveIssues.Values.ToList();
         incomingIssuesCount.Value = issues.Count;
-        grid.Rows.Clear();
+        shownIssues.Clear();
         foreach (var issue in issues.Where(matchers.Value.Match).OrderByDescending(issue => issue.Occurrence.TotalAmount).Take(MaxShownCount))
-        {
-          var node = CreateNode(issue);
-          grid.Rows.Add((node, new BeControl[]
-          {
-            new BeIcon(GetIcon(iconHost, node.IssueType)).WithMargin(ItemMargin()), node.Payload.GetBeLabel().WithMargin(ItemMargin()),
-            node.AllocatedTypeName.GetBeLabel().WithMargin(ItemMargin()), node.MethodNameParts.TypeAndName.GetBeLabel().WithMargin(ItemMargin())
-          }));
-        }
+          shownIssues.Add(CreateNode(issue));
       }
       matchers.Subscribe(lifetime, _ => ShowIssues());
       codebaseFilterService.ActiveIssues.AddRemove.Advise(lifetime, ShowIssues);
@@ -77,12 +76,12 @@ namespace JetBrains.DPA.Ide.Core.Presentation
         }, optionsUtils);
 
       var transformer = ideCustomization.GetActionTransformer() ?? new ActionModelTransformer();
-      grid.Actions.AddRange(new[]
+      grid.Actions.AddRange(transformer.TransformActions(new[]
       {
         actionDefs.GetActionDef<NavigateToMethodAction>(), actionDefs.GetActionDef<CopySummaryAction>(),
         actionDefs.GetActionDef<CopySummaryWithCallStackAction>(), actionDefs.GetActionDef<HideSmallerAction>(),
         actionDefs.GetActionDef<ExcludeByModuleAction>(), actionDefs.GetActionDef<ExcludeByProcessAction>()
-      }.Select(transformer.Transform));
+      }));
 
       var toolbar = BeControls.GetGrid(GridOrientation.Horizontal, new[] {searchBox.WithDescription("Search", lifetime)}
         .Concat(typeToggles.Select(pair => pair.Value.GetBeCheckBox(lifetime, pair.Key.Present()))).ToArray());
