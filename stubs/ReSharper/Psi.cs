@@ -1,8 +1,9 @@
-// Stand-in for ReSharper's PSI (JetBrains.ReSharper.Psi[.Tree|.CSharp.Tree]): the solution's C# code as a tree of nodes
-// with the elements they declare (types, methods, constructors, properties and their accessors, fields, lambdas) and
-// the attributes written on them, read by Roslyn (Microsoft.CodeAnalysis.CSharp) from the documents of the projects' .cs
-// files (read again once a document changes), found again by their CLR names or by pointers; an attribute added to a
-// member's declaration is written into its document.
+// Stand-in for ReSharper's PSI (JetBrains.ReSharper.Psi[.Tree|.CSharp.Tree|.Files]): the solution's C# code as a tree of
+// nodes with the elements they declare (types, interfaces, methods, constructors, local functions, properties and their
+// accessors, fields, events, lambdas), read by Roslyn (Microsoft.CodeAnalysis.CSharp) from the documents of the
+// projects' .cs files (read again once a document changes), and found again by their CLR names; the documents' PSI
+// files, and the commits that clients of the PSI ask for to read it after documents changed. `PsiCode.cs`: the attributes
+// written on the elements, pointers to elements, the members an attribute is written on, attributes added to code.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,6 +13,7 @@ using JetBrains.DocumentManagers;
 using JetBrains.DocumentManagers.impl;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
+using JetBrains.ReSharper.Psi.CSharp.DeclaredElements;
 using JetBrains.ReSharper.Psi.Files;
 using JetBrains.ReSharper.Psi.CSharp.Tree;
 using JetBrains.ReSharper.Psi.Tree;
@@ -28,6 +30,23 @@ namespace JetBrains.ReSharper.Psi
     string FullName { get; }
     /// <summary>"Inner`1".</summary>
     string ShortName { get; }
+    /// <summary>"Ns", ... of the namespace.</summary>
+    IEnumerable<string> NamespaceNames { get; }
+    /// <summary>The types, outer first.</summary>
+    IEnumerable<ClrTypeNamePart> TypeNames { get; }
+  }
+
+  /// <summary>A type's name and its number of type parameters ("Inner" and 1 of "Inner`1").</summary>
+  public sealed class ClrTypeNamePart
+  {
+    public ClrTypeNamePart(string typeName, int typeParametersNumber)
+    {
+      TypeName = typeName;
+      TypeParametersNumber = typeParametersNumber;
+    }
+
+    public string TypeName { get; }
+    public int TypeParametersNumber { get; }
   }
 
   public sealed class ClrTypeName : IClrTypeName
@@ -35,38 +54,54 @@ namespace JetBrains.ReSharper.Psi
     public ClrTypeName(string fullName) { FullName = fullName; }
     public string FullName { get; }
     public string ShortName => FullName.Substring(FullName.LastIndexOfAny(new[] { '.', '+' }) + 1);
+    private string TypePart => FullName.Split('+')[0] is var outer && outer.LastIndexOf('.') is var dot && dot >= 0 ? FullName.Substring(dot + 1) : FullName;
+    public IEnumerable<string> NamespaceNames => FullName.Length == TypePart.Length ? new string[0] : FullName.Substring(0, FullName.Length - TypePart.Length - 1).Split('.');
+    public IEnumerable<ClrTypeNamePart> TypeNames => TypePart.Split('+').Select(name =>
+      name.IndexOf('`') is var tick && tick >= 0 ? new ClrTypeNamePart(name.Substring(0, tick), int.Parse(name.Substring(tick + 1))) : new ClrTypeNamePart(name, 0));
     public override string ToString() => FullName;
   }
 
-  public enum AttributesSource { Self, All }
-
-  public interface IAttributesOwner : IDeclaredElement
+  /// <summary>The code a declaration belongs to: its project.</summary>
+  public interface IPsiModule
   {
-    /// <summary>The attributes of the type written on the element.</summary>
-    IList<IAttributeInstance> GetAttributeInstances(IClrTypeName clrName, AttributesSource attributesSource);
+    IProject Project { get; }
   }
 
-  public interface IAttributeInstance
+  public sealed class PredefinedType
   {
-    AttributeValue PositionParameter(int paramIndex);
-    AttributeValue NamedParameter(string name);
+    internal PredefinedType(IDeclaredType @void) { Void = @void; }
+    public IDeclaredType Void { get; }
   }
 
-  /// <summary>An argument of an attribute: a constant, or not (a type, an array, or missing).</summary>
-  public sealed class AttributeValue
+  public static class PredefinedTypeExtensions
   {
-    public AttributeValue(ConstantValue constantValue) { ConstantValue = constantValue; }
-
-    public bool IsConstant => ConstantValue != null;
-    public ConstantValue ConstantValue { get; }
+    public static PredefinedType GetPredefinedType(this IPsiModule module) => new PredefinedType(new PsiServices.NamedType("System.Void"));
   }
 
-  public sealed class ConstantValue
+  /// <summary>The PSI: the documents' files, and the state of its caches (always ready here).</summary>
+  public interface IPsiServices
   {
-    public ConstantValue(object value) { Value = value; }
+    PsiFiles Files { get; }
+    PsiCachesState CachesState { get; }
+  }
 
-    public object Value { get; }
-    public bool IsString() => Value is string;
+  public sealed class PsiCachesState
+  {
+    public JetBrains.DataFlow.IProperty<bool> IsIdle { get; } = new JetBrains.DataFlow.Property<bool>("PsiCachesState.IsIdle", true);
+  }
+
+  /// <summary>A language of PSI files: the known ones (C# here).</summary>
+  public class KnownLanguage { }
+
+  [Flags]
+  public enum PsiLanguageCategories { None = 0, Primary = 1, Dominant = 2, Secondary = 4, All = Primary | Dominant | Secondary }
+
+  /// <summary>A file of code of a project, as the PSI reads it: its document's text.</summary>
+  public interface IPsiSourceFile
+  {
+    IProjectFile ProjectFile { get; }
+    JetBrains.DocumentModel.IDocument Document { get; }
+    JetBrains.Metadata.Reader.API.IModuleReferenceResolveContext GetResolveContext();
   }
 
   /// <summary>The code resolved against every module (here the one compilation of all the solution's code).</summary>
@@ -75,8 +110,24 @@ namespace JetBrains.ReSharper.Psi
     public static readonly UniversalModuleReferenceContext Instance = new UniversalModuleReferenceContext();
   }
 
-  /// <summary>A shell component of the PSI.</summary>
-  public sealed class PsiSharedComponentAttribute : JetBrains.Application.ShellComponentAttribute { }
+  public static class PsiSourceFileEx
+  {
+    /// <summary>The source file of the document of a .cs file of the solution, else null.</summary>
+    public static IPsiSourceFile GetPsiSourceFile(this JetBrains.DocumentModel.IDocument document, ISolution solution)
+    {
+      var file = solution.GetComponent<DocumentManager>().TryGetProjectFile(document);
+      return file == null || file.Location.ExtensionWithDot != ".cs" ? null : new PsiServices.SourceFile(file, document);
+    }
+  }
+
+  /// <summary>Visits a tree: before and after each node's interior, which it may skip.</summary>
+  public interface IRecursiveElementProcessor
+  {
+    bool InteriorShouldBeProcessed(ITreeNode element);
+    bool ProcessingIsFinished { get; }
+    void ProcessBeforeInterior(ITreeNode element);
+    void ProcessAfterInterior(ITreeNode element);
+  }
 
   public interface IDeclaredElement
   {
@@ -88,7 +139,11 @@ namespace JetBrains.ReSharper.Psi
   {
     IClrTypeName GetClrName();
     IEnumerable<ITypeMember> GetMembers();
+    IEnumerable<IConstructor> Constructors { get; }
+    IPsiModule Module { get; }
   }
+
+  public interface IInterface : ITypeElement { }
 
   public interface ITypeMember : IDeclaredElement
   {
@@ -111,12 +166,17 @@ namespace JetBrains.ReSharper.Psi
   public interface IParametersOwner : IDeclaredElement
   {
     IList<IParameter> Parameters { get; }
+    IDeclaredType ReturnType { get; }
+    string[] TypeParameterNames { get; }
   }
 
   /// <summary>A method, constructor (".ctor", ".cctor") or accessor ("get_Name").</summary>
   public interface IFunction : ITypeMember, IParametersOwner { }
 
   public interface IMethod : IFunction { }
+
+  /// <summary>An instance (".ctor") or static (".cctor") constructor.</summary>
+  public interface IConstructor : IFunction { }
 
   public interface IProperty : ITypeMember
   {
@@ -147,7 +207,7 @@ namespace JetBrains.ReSharper.Psi
 
   /// <summary>The code of the solution's projects, read at the first question after a document changed.</summary>
   [SolutionComponent]
-  public class PsiServices
+  public class PsiServices : IPsiServices
   {
     private readonly ISolution mySolution;
     private readonly DocumentManager myDocumentManager;
@@ -167,6 +227,7 @@ namespace JetBrains.ReSharper.Psi
     }
 
     public PsiFiles Files { get; }
+    public PsiCachesState CachesState { get; } = new PsiCachesState();
 
     private CSharpCompilation Compile()
     {
@@ -182,32 +243,6 @@ namespace JetBrains.ReSharper.Psi
     {
       var tree = myCompilation.Value.SyntaxTrees.FirstOrDefault(t => t.FilePath == path.FullPath);
       return tree == null ? null : (ICSharpFile) TreeNode.Wrap(this, tree.GetRoot());
-    }
-
-    /// <summary>The type with that CLR name, in the code or in the assemblies it references.</summary>
-    public ITypeElement GetTypeElementByClrName(IClrTypeName clrName) =>
-      myCompilation.Value.GetTypeByMetadataName(clrName.FullName) is INamedTypeSymbol type ? new TypeElement(this, type) : null;
-
-    /// <summary>The names of the members that an attribute of the short name ("SuppressMessage[Attribute]") is written on.</summary>
-    public IEnumerable<string> GetMembersByAttributeName(string shortName) =>
-      myCompilation.Value.SyntaxTrees.SelectMany(tree => tree.GetRoot().DescendantNodes().OfType<AttributeSyntax>())
-        .Where(attribute => AttributeShortName(attribute) == AttributeShortName(shortName))
-        .Select(attribute => attribute.Parent?.Parent is MemberDeclarationSyntax member ? Model(member.SyntaxTree).GetDeclaredSymbol(member)?.MetadataName : null)
-        .Where(name => name != null).Distinct();
-
-    private static string AttributeShortName(AttributeSyntax attribute) => AttributeShortName(attribute.Name.ToString().Split('.').Last());
-
-    private static string AttributeShortName(string name) => name.EndsWith("Attribute") ? name.Substring(0, name.Length - "Attribute".Length) : name;
-
-    /// <summary>The element that the declaration id (Roslyn's documentation id) names in the code as it is now.</summary>
-    internal IDeclaredElement FindElement(string declarationId) =>
-      Element(DocumentationCommentId.GetFirstSymbolForDeclarationId(declarationId, myCompilation.Value));
-
-    /// <summary>Writes the text into the file's document at the offset.</summary>
-    internal void InsertText(string path, int offset, string text)
-    {
-      var file = mySolution.GetAllProjects().SelectMany(project => project.GetAllProjectFiles()).First(f => f.Location.FullPath == path);
-      myDocumentManager.TryGetDocument(file).ReplaceText(new TextRange(offset, offset), text);
     }
 
     /// <summary>The source types with that CLR name ("Ns.Outer+Inner").</summary>
@@ -236,6 +271,52 @@ namespace JetBrains.ReSharper.Psi
 
     internal SemanticModel Model(SyntaxTree tree) => myCompilation.Value.GetSemanticModel(tree);
 
+    internal CSharpCompilation Compilation => myCompilation.Value;
+
+    /// <summary>The project whose file declares the symbol.</summary>
+    internal IProject ProjectOf(ISymbol symbol)
+    {
+      var path = symbol.DeclaringSyntaxReferences.FirstOrDefault()?.SyntaxTree.FilePath;
+      return mySolution.GetAllProjects().FirstOrDefault(project => project.GetAllProjectFiles().Any(file => file.Location.FullPath == path));
+    }
+
+    internal static ISymbol SymbolOf(IDeclaredElement element) => (element as ISymbolElement)?.Symbol;
+
+    internal IDeclaredElement LambdaOf(AnonymousFunctionExpressionSyntax lambda) => Element(Model(lambda.SyntaxTree).GetSymbolInfo(lambda).Symbol);
+
+    internal JetBrains.DocumentModel.IDocument DocumentOf(string path)
+    {
+      var file = mySolution.GetAllProjects().SelectMany(project => project.GetAllProjectFiles()).FirstOrDefault(f => f.Location.FullPath == path);
+      return file == null ? null : myDocumentManager.TryGetDocument(file);
+    }
+
+    internal sealed class SourceFile : IPsiSourceFile
+    {
+      public SourceFile(IProjectFile projectFile, JetBrains.DocumentModel.IDocument document)
+      {
+        ProjectFile = projectFile;
+        Document = document;
+      }
+
+      public IProjectFile ProjectFile { get; }
+      public JetBrains.DocumentModel.IDocument Document { get; }
+      public JetBrains.Metadata.Reader.API.IModuleReferenceResolveContext GetResolveContext() => UniversalModuleReferenceContext.Instance;
+    }
+
+    /// <summary>A type known by its CLR name only.</summary>
+    internal sealed class NamedType : IDeclaredType
+    {
+      private readonly string myClrName;
+      public NamedType(string clrName) { myClrName = clrName; }
+      public IClrTypeName GetClrName() => new ClrTypeName(myClrName);
+    }
+
+    private sealed class Module : IPsiModule
+    {
+      public Module(IProject project) { Project = project; }
+      public IProject Project { get; }
+    }
+
     internal static string ClrName(ITypeSymbol type)
     {
       switch (type)
@@ -252,8 +333,11 @@ namespace JetBrains.ReSharper.Psi
     {
       switch (symbol)
       {
+        case INamedTypeSymbol type when type.TypeKind == TypeKind.Interface: return new InterfaceElement(this, type);
         case INamedTypeSymbol type: return new TypeElement(this, type);
         case IMethodSymbol method when method.MethodKind == MethodKind.AnonymousFunction: return new AnonymousMethod(this, method);
+        case IMethodSymbol method when method.MethodKind == MethodKind.LocalFunction: return new LocalFunction(this, method);
+        case IMethodSymbol method when method.MethodKind == MethodKind.Constructor || method.MethodKind == MethodKind.StaticConstructor: return new Constructor(this, method);
         case IMethodSymbol method: return new Method(this, method);
         case IPropertySymbol property: return new Property(this, property);
         case IFieldSymbol field: return new Field(this, field);
@@ -290,7 +374,7 @@ namespace JetBrains.ReSharper.Psi
     internal interface ISymbolElement
     {
       PsiServices Services { get; }
-      string DeclarationId { get; }
+      ISymbol Symbol { get; }
     }
 
     private abstract class SymbolElement<TSymbol> : IAttributesOwner, ISymbolElement where TSymbol : ISymbol
@@ -303,13 +387,10 @@ namespace JetBrains.ReSharper.Psi
 
       public PsiServices Services { get; }
       protected TSymbol Symbol { get; }
-      public string DeclarationId => Symbol.GetDocumentationCommentId();
-
-      public IList<IAttributeInstance> GetAttributeInstances(IClrTypeName clrName, AttributesSource attributesSource) =>
-        Symbol.GetAttributes().Where(attribute => attribute.AttributeClass != null && ClrName(attribute.AttributeClass) == clrName.FullName)
-          .Select(attribute => (IAttributeInstance) new AttributeInstance(attribute)).ToList();
+      ISymbol ISymbolElement.Symbol => Symbol;
 
       public virtual string ShortName => Symbol.MetadataName;
+      public IList<IAttributeInstance> GetAttributeInstances(IClrTypeName clrName, AttributesSource attributesSource) => AttributeInstance.Of(Symbol, clrName);
       public bool IsStatic => Symbol.IsStatic;
       public bool IsAbstract => Symbol.IsAbstract;
 
@@ -319,30 +400,20 @@ namespace JetBrains.ReSharper.Psi
       public ITypeElement GetContainingType() => Symbol.ContainingType == null ? null : new TypeElement(Services, Symbol.ContainingType);
 
       public IList<IParameter> Parameters => ((Symbol as IMethodSymbol)?.Parameters ?? default).Select(p => (IParameter) new Parameter(p)).ToList();
+      public IDeclaredType ReturnType => Symbol is IMethodSymbol method ? new DeclaredType(method.ReturnType, false) : null;
+      public string[] TypeParameterNames => ((Symbol as IMethodSymbol)?.TypeParameters ?? default).Select(p => p.Name).ToArray();
 
       public override bool Equals(object obj) => obj is SymbolElement<TSymbol> other && SymbolEqualityComparer.Default.Equals(Symbol, other.Symbol);
       public override int GetHashCode() => SymbolEqualityComparer.Default.GetHashCode(Symbol);
       public override string ToString() => Symbol.ToDisplayString();
     }
 
-    private sealed class AttributeInstance : IAttributeInstance
-    {
-      private readonly AttributeData myAttribute;
-
-      public AttributeInstance(AttributeData attribute) { myAttribute = attribute; }
-
-      public AttributeValue PositionParameter(int paramIndex) =>
-        Value(paramIndex < myAttribute.ConstructorArguments.Length ? myAttribute.ConstructorArguments[paramIndex] : default);
-
-      public AttributeValue NamedParameter(string name) => Value(myAttribute.NamedArguments.FirstOrDefault(argument => argument.Key == name).Value);
-
-      private static AttributeValue Value(TypedConstant argument) =>
-        new AttributeValue(argument.Kind == TypedConstantKind.Primitive || argument.Kind == TypedConstantKind.Enum ? new ConstantValue(argument.Value) : null);
-    }
-
-    private sealed class TypeElement : SymbolElement<INamedTypeSymbol>, ITypeElement
+    private class TypeElement : SymbolElement<INamedTypeSymbol>, ITypeElement
     {
       public TypeElement(PsiServices services, INamedTypeSymbol symbol) : base(services, symbol) { }
+
+      public IEnumerable<IConstructor> Constructors => Symbol.Constructors.Select(c => (IConstructor) new Constructor(Services, c));
+      public IPsiModule Module => new Module(Services.ProjectOf(Symbol));
 
       public IClrTypeName GetClrName() => new ClrTypeName(ClrName(Symbol));
 
@@ -350,9 +421,24 @@ namespace JetBrains.ReSharper.Psi
         .Where(member => !(member is IMethodSymbol method && method.AssociatedSymbol != null)).Select(Services.Element).OfType<ITypeMember>();
     }
 
+    private sealed class InterfaceElement : TypeElement, IInterface
+    {
+      public InterfaceElement(PsiServices services, INamedTypeSymbol symbol) : base(services, symbol) { }
+    }
+
     private sealed class Method : SymbolElement<IMethodSymbol>, IMethod
     {
       public Method(PsiServices services, IMethodSymbol symbol) : base(services, symbol) { }
+    }
+
+    private sealed class Constructor : SymbolElement<IMethodSymbol>, IConstructor
+    {
+      public Constructor(PsiServices services, IMethodSymbol symbol) : base(services, symbol) { }
+    }
+
+    private sealed class LocalFunction : SymbolElement<IMethodSymbol>, ILocalFunction
+    {
+      public LocalFunction(PsiServices services, IMethodSymbol symbol) : base(services, symbol) { }
     }
 
     private sealed class Property : SymbolElement<IPropertySymbol>, IProperty
@@ -407,10 +493,29 @@ namespace JetBrains.ReSharper.Psi.Tree
 
   public static class TreeNodeEx
   {
+    /// <summary>Visits the node's descendants, each before and after its interior.</summary>
+    public static void ProcessDescendants(this ITreeNode node, IRecursiveElementProcessor processor)
+    {
+      foreach (var child in ((TreeNode) node).Syntax.ChildNodes().Select(syntax => TreeNode.Wrap(((TreeNode) node).Services, syntax)))
+      {
+        if (processor.ProcessingIsFinished) return;
+        processor.ProcessBeforeInterior(child);
+        if (processor.InteriorShouldBeProcessed(child)) child.ProcessDescendants(processor);
+        processor.ProcessAfterInterior(child);
+      }
+    }
+
+    /// <summary>The node's text in its document.</summary>
+    public static JetBrains.DocumentModel.DocumentRange GetDocumentRange(this ITreeNode node)
+    {
+      var tree = (TreeNode) node;
+      var document = tree.Services.DocumentOf(tree.Syntax.SyntaxTree.FilePath);
+      return new JetBrains.DocumentModel.DocumentRange(document, new TextRange(tree.Syntax.SpanStart, tree.Syntax.Span.End));
+    }
+
     public static TextRange Translate(this ICSharpFile file, JetBrains.DocumentModel.DocumentRange range) => range.TextRange;
 
-    /// <summary>The innermost node of the type at the offset.</summary>
-    public static T GetContainingNodeAt<T>(this ICSharpFile file, int offset) where T : class, ITreeNode => file.FindNodeAt(offset).GetContainingNode<T>(true);
+    public static ITreeNode FindNodeAt(this ICSharpFile file, TextRange range) => file.FindNodeAt(Math.Min(range.StartOffset, ((TreeNode) file).Syntax.Span.End));
 
     public static T GetContainingNode<T>(this ITreeNode node, bool returnThis = false) where T : class, ITreeNode
     {
@@ -442,6 +547,10 @@ namespace JetBrains.ReSharper.Psi.Tree
         case AccessorDeclarationSyntax _: return new FunctionDeclaration(services, syntax);
         case PropertyDeclarationSyntax _: return new PropertyDeclaration(services, syntax);
         case AnonymousFunctionExpressionSyntax _: return new LambdaExpression(services, syntax);
+        case LocalFunctionStatementSyntax _: return new FunctionDeclaration(services, syntax);
+        case VariableDeclaratorSyntax _ when syntax.Parent?.Parent is FieldDeclarationSyntax field:
+          return field.Modifiers.Any(SyntaxKind.ConstKeyword) ? new ConstantDeclaration(services, syntax) : (ITreeNode) new FieldDeclaration(services, syntax);
+        case EventFieldDeclarationSyntax _: return new MultipleEventDeclaration(services, syntax);
         case BaseTypeDeclarationSyntax _:
         case VariableDeclaratorSyntax _: return new Declaration(services, syntax);
         default: return new TreeNode(services, syntax);
@@ -484,6 +593,25 @@ namespace JetBrains.ReSharper.Psi.Tree
     public MethodDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
   }
 
+  internal sealed class FieldDeclaration : Declaration, IFieldDeclaration
+  {
+    public FieldDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+  }
+
+  internal sealed class ConstantDeclaration : Declaration, IConstantDeclaration
+  {
+    public ConstantDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+  }
+
+  /// <summary>"event Action A, B;": the declarations of its events.</summary>
+  internal sealed class MultipleEventDeclaration : TreeNode, IMultipleEventDeclaration
+  {
+    public MultipleEventDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+
+    public IList<IDeclaration> Declarators =>
+      ((EventFieldDeclarationSyntax) Syntax).Declaration.Variables.Select(v => (IDeclaration) new Declaration(Services, v)).ToList();
+  }
+
   internal sealed class PropertyDeclaration : Declaration, IPropertyDeclaration, IClassMemberDeclaration
   {
     public PropertyDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
@@ -504,16 +632,19 @@ namespace JetBrains.ReSharper.Psi.Tree
 
 namespace JetBrains.ReSharper.Psi.CSharp.Tree
 {
-  /// <summary>A member's declaration in a type.</summary>
-  public interface IClassMemberDeclaration : IDeclaration { }
+  public interface ILambdaExpression : IDeclaration { }
 
-  /// <summary>An attribute as written in code ("[Ns.Attr(1)]").</summary>
-  public interface IAttribute
+  public interface IFieldDeclaration : IDeclaration { }
+
+  public interface IConstantDeclaration : IDeclaration { }
+
+  /// <summary>A declaration of several elements ("int a, b;").</summary>
+  public interface IMultipleDeclaration : ITreeNode
   {
-    string GetText();
+    IList<IDeclaration> Declarators { get; }
   }
 
-  public interface ILambdaExpression : IDeclaration { }
+  public interface IMultipleEventDeclaration : IMultipleDeclaration { }
 
   public interface IPropertyDeclaration : IDeclaration { }
 
@@ -527,94 +658,6 @@ namespace JetBrains.ReSharper.Psi.CSharp.Tree
 namespace JetBrains.ReSharper.Psi.CSharp
 {
   [ZoneDefinition] public interface ILanguageCSharpZone : IZone { }
-
-  public sealed class CSharpLanguage { }
-
-  /// <summary>Makes C# code elements for the code around the context node.</summary>
-  public sealed class CSharpElementFactory
-  {
-    private CSharpElementFactory() { }
-
-    public static CSharpElementFactory GetInstance(ITreeNode context) => new CSharpElementFactory();
-
-    public IAttribute CreateAttribute(string text) => new Attribute(text);
-
-    private sealed class Attribute : IAttribute
-    {
-      private readonly string myText;
-      public Attribute(string text) { myText = text; }
-      public string GetText() => myText;
-    }
-  }
-}
-
-namespace JetBrains.ReSharper.Psi.Files
-{
-  using System.Threading.Tasks;
-  using JetBrains.DocumentModel;
-
-  /// <summary>The PSI files of documents; the documents are always committed here (the code is read from them).</summary>
-  public sealed class PsiFiles
-  {
-    private readonly PsiServices myServices;
-
-    internal PsiFiles(PsiServices services) { myServices = services; }
-
-    /// <summary>Where work that reads the committed code runs: the thread pool.</summary>
-    public TaskScheduler OnCommitBackgroundReadLockScheduler => TaskScheduler.Default;
-
-    public void AssertAllDocumentAreCommitted(string reason = null) { }
-
-    public ICSharpFile GetPsiFile<TLanguage>(DocumentRange range) => myServices.GetPsiFile(range.Document.TryGetFilePath());
-  }
-}
-
-namespace JetBrains.ReSharper.Psi.Impl.Reflection2.ExternalAnnotations
-{
-  /// <summary>Names attributes whose presence on members the PSI's caches keep track of.</summary>
-  public interface IExternalAnnotationsAttributeWatcher
-  {
-    IEnumerable<IClrTypeName> AttributeClrNamesToWatch { get; }
-  }
-}
-
-namespace JetBrains.ReSharper.Psi.Caches
-{
-  public static class PsiCachesEx
-  {
-    /// <summary>The names of the solution's members that an attribute of the short name is written on.</summary>
-    public static IEnumerable<string> GetMembersByAttributeName(this ISolution solution, string shortName) =>
-      solution.GetPsiServices().GetMembersByAttributeName(shortName);
-  }
-}
-
-namespace JetBrains.ReSharper.Psi.Pointers
-{
-  public interface IDeclaredElementPointer<out T> where T : IDeclaredElement
-  {
-    /// <summary>The element in the code as it is now, or null when it is gone.</summary>
-    T FindDeclaredElement();
-  }
-
-  public static class DeclaredElementPointerEx
-  {
-    public static IDeclaredElementPointer<T> CreateElementPointer<T>(this T element) where T : class, IDeclaredElement =>
-      new Pointer<T>((PsiServices.ISymbolElement) element);
-
-    private sealed class Pointer<T> : IDeclaredElementPointer<T> where T : class, IDeclaredElement
-    {
-      private readonly PsiServices myServices;
-      private readonly string myDeclarationId;
-
-      public Pointer(PsiServices.ISymbolElement element)
-      {
-        myServices = element.Services;
-        myDeclarationId = element.DeclarationId;
-      }
-
-      public T FindDeclaredElement() => myServices.FindElement(myDeclarationId) as T;
-    }
-  }
 }
 
 namespace JetBrains.ReSharper.Psi.DataContext
@@ -625,5 +668,135 @@ namespace JetBrains.ReSharper.Psi.DataContext
   {
     /// <summary>The nodes at the editor's caret or selection.</summary>
     public static readonly DataConstant<ITreeNode[]> SELECTED_TREE_NODES = new DataConstant<ITreeNode[]>("SELECTED_TREE_NODES");
+  }
+}
+
+namespace JetBrains.ReSharper.Psi.CSharp.DeclaredElements
+{
+  /// <summary>A local function, in the member it is written in.</summary>
+  public interface ILocalFunction : IParametersOwner { }
+}
+
+namespace JetBrains.ReSharper.Psi.Files
+{
+  using System.Threading.Tasks;
+  using JetBrains.Application.Threading;
+  using JetBrains.DocumentModel;
+
+  /// <summary>The PSI files of documents; the documents are always committed here (the code is read from them).</summary>
+  public sealed class PsiFiles
+  {
+    private readonly PsiServices myServices;
+
+    internal PsiFiles(PsiServices services) { myServices = services; }
+
+    public void AssertAllDocumentAreCommitted(string reason = null) { }
+
+    /// <summary>Where work that reads the committed code runs: the thread pool.</summary>
+    public TaskScheduler OnCommitBackgroundReadLockScheduler => TaskScheduler.Default;
+
+    public ICSharpFile GetPsiFile<TLanguage>(DocumentRange range) => myServices.GetPsiFile(FileSystemPath.Parse(range.Document.Moniker));
+
+    /// <summary>The C# file of the source file (its only language here).</summary>
+    public IEnumerable<ICSharpFile> GetPsiFiles<TLanguage>(IPsiSourceFile sourceFile, PsiLanguageCategories categories) =>
+      new[] { myServices.GetPsiFile(sourceFile.ProjectFile.Location) }.Where(file => file != null);
+  }
+
+  public static class PsiSourceFilePsiEx
+  {
+    public static ICSharpFile GetPsiFile<TLanguage>(this IPsiSourceFile sourceFile, DocumentRange range) =>
+      sourceFile.ProjectFile.GetProject() is Solution.Project project ? project.Solution.GetPsiServices().Files.GetPsiFile<TLanguage>(range) : null;
+  }
+
+  /// <summary>A client of the PSI that reads it after documents changed: told before the commit, its action run after it.</summary>
+  public interface IAsyncCommitClient
+  {
+    Action BeforeCommit();
+    /// <summary>Told when its work was interrupted (by typing), to ask again.</summary>
+    void OnInterrupt();
+  }
+
+  /// <summary>Commits the documents for the clients that ask: once the main thread is free, each client's BeforeCommit,
+  /// then (the documents being committed) the action it gave.</summary>
+  [SolutionComponent]
+  public class AsyncCommitService
+  {
+    private readonly Lifetime myLifetime;
+    private readonly IShellLocks myLocks;
+    private readonly HashSet<IAsyncCommitClient> myRequests = new HashSet<IAsyncCommitClient>();
+
+    public AsyncCommitService(Lifetime lifetime, IShellLocks locks)
+    {
+      myLifetime = lifetime;
+      myLocks = locks;
+    }
+
+    public void RequestCommit(IAsyncCommitClient client)
+    {
+      lock (myRequests)
+        if (!myRequests.Add(client)) return;
+      myLocks.Dispatcher.BeginInvoke(myLifetime, "AsyncCommitService.Commit", () =>
+      {
+        lock (myRequests)
+          if (!myRequests.Remove(client)) return;
+        client.BeforeCommit()?.Invoke();
+      });
+    }
+
+    public void DropRequest(IAsyncCommitClient client)
+    {
+      lock (myRequests) myRequests.Remove(client);
+    }
+  }
+}
+
+namespace JetBrains.Common.Util.Navigation
+{
+  using JetBrains.ReSharper.Psi;
+
+  /// <summary>What the coverage tool's source code mapping reads of the code's elements: their assembly and framework,
+  /// the interface a member implements explicitly, and the lambdas of members (their places among the others).</summary>
+  public static class PsiCodeElementsEx
+  {
+    public static string GetAssemblyName(this ITypeElement type) =>
+      type.Module.Project is IProject project ? project.GetOutputAssemblyName(project.TargetFrameworkIds.FirstOrDefault()) : null;
+
+    public static JetBrains.Util.Dotnet.TargetFrameworkIds.TargetFrameworkId GetPlatformId(this ITypeElement type) =>
+      type.Module.Project?.TargetFrameworkIds.FirstOrDefault();
+
+    /// <summary>The interface of an explicit implementation ("void IFoo.Bar()"), else null.</summary>
+    public static IDeclaredType GetExplicitlyImplementedInterface(this ITypeMember member)
+    {
+      var symbol = PsiServices.SymbolOf(member);
+      var implemented = (symbol as IMethodSymbol)?.ExplicitInterfaceImplementations.FirstOrDefault()?.ContainingType ??
+                        (symbol as IPropertySymbol)?.ExplicitInterfaceImplementations.FirstOrDefault()?.ContainingType;
+      return implemented == null ? null : new PsiServices.NamedType(PsiServices.ClrName(implemented));
+    }
+
+    /// <summary>Whether the constructor calls another of its type (": this(...)").</summary>
+    public static bool HasThisInitializer(this IConstructor constructor) =>
+      PsiServices.SymbolOf(constructor).DeclaringSyntaxReferences.Select(r => r.GetSyntax()).OfType<ConstructorDeclarationSyntax>()
+        .Any(c => c.Initializer != null && c.Initializer.IsKind(SyntaxKind.ThisConstructorInitializer));
+
+    /// <summary>How many lambdas the function's code holds before the lambda (its index among them).</summary>
+    public static int GetCountOfPrecedingAnonymousMethods(this IParametersOwner function, IAnonymousMethod lambda) =>
+      Lambdas(PsiServices.SymbolOf(function)).TakeWhile(l => l.SpanStart < Start(lambda)).Count();
+
+    /// <summary>How many lambdas of that signature the initializers of the type's (static or instance) fields hold.</summary>
+    public static int GetCountOfAnonymousMethodsInFields(this ITypeElement type, string signature, JetBrains.Common.SignatureDefinitions.SignaturePresenter presenter, bool isStatic) =>
+      FieldLambdas(type, isStatic).Count(l => ((PsiServices.ISymbolElement) type).Services.LambdaOf(l) is IParametersOwner owner &&
+        presenter.GetPresentation(PsiSignaturesFactory.CreateMethodSignature(owner), null) == signature);
+
+    /// <summary>How many lambdas the initializers of the type's (static or instance) fields hold before the lambda.</summary>
+    public static int GetCountOfPrecedingAnonymousMethodsInFields(this ITypeElement type, IAnonymousMethod lambda, bool isStatic) =>
+      FieldLambdas(type, isStatic).TakeWhile(l => l.SpanStart < Start(lambda)).Count();
+
+    private static int Start(IDeclaredElement element) => PsiServices.SymbolOf(element).DeclaringSyntaxReferences.First().Span.Start;
+
+    private static IEnumerable<AnonymousFunctionExpressionSyntax> Lambdas(ISymbol symbol) =>
+      symbol.DeclaringSyntaxReferences.SelectMany(r => r.GetSyntax().DescendantNodes().OfType<AnonymousFunctionExpressionSyntax>()).OrderBy(l => l.SpanStart);
+
+    private static IEnumerable<AnonymousFunctionExpressionSyntax> FieldLambdas(ITypeElement type, bool isStatic) =>
+      ((INamedTypeSymbol) PsiServices.SymbolOf(type)).GetMembers().OfType<IFieldSymbol>().Where(f => f.IsStatic == isStatic).SelectMany(Lambdas).OrderBy(l => l.SpanStart);
   }
 }

@@ -16,6 +16,8 @@ namespace JetBrains.TextControl
   public interface ITextControlManager
   {
     IReadonlyCollectionEvents<ITextControl> VisibleTextControls { get; }
+    /// <summary>The editors open (all are visible here).</summary>
+    IReadonlyCollectionEvents<ITextControl> TextControls { get; }
   }
 
   [SolutionComponent]
@@ -26,6 +28,7 @@ namespace JetBrains.TextControl
     public TextControlManager(Lifetime lifetime) { myTextControls = new CollectionEvents<ITextControl>(lifetime, "VisibleTextControls"); }
 
     public IReadonlyCollectionEvents<ITextControl> VisibleTextControls => myTextControls;
+    public IReadonlyCollectionEvents<ITextControl> TextControls => myTextControls;
 
     /// <summary>What the frontend does when the user opens an editor on the document: an editor, until the lifetime ends.</summary>
     public ITextControl OpenTextControl(Lifetime lifetime, IDocument document)

@@ -23,6 +23,16 @@ namespace JetBrains.Util
     public static readonly TextRange InvalidRange = new TextRange(-1, -1);
     public bool ContainedIn(TextRange other) => other.StartOffset <= StartOffset && EndOffset <= other.EndOffset;
     public override string ToString() => "(" + StartOffset + ", " + EndOffset + ")";
+
+    public void Deconstruct(out int startOffset, out int endOffset)
+    {
+      startOffset = StartOffset;
+      endOffset = EndOffset;
+    }
+
+    public TextRange Shift(int offset) => new TextRange(StartOffset + offset, EndOffset + offset);
+    public TextRange ExtendRight(int length) => new TextRange(StartOffset, EndOffset + length);
+    public bool Contains(ref TextRange range) => StartOffset <= range.StartOffset && range.EndOffset <= EndOffset;
   }
 
   public static class StringUtil
