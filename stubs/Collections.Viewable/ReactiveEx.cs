@@ -18,6 +18,16 @@ namespace JetBrains.Collections.Viewable
       });
     }
 
+    /// <summary>Calls the handler with each value until it returns true.</summary>
+    public static void AdviseUntil<T>(this ISource<T> source, Lifetime lifetime, Func<T, bool> handler)
+    {
+      var until = lifetime.CreateNested();
+      source.Advise(until.Lifetime, value =>
+      {
+        if (until.IsAlive && handler(value)) until.Terminate();
+      });
+    }
+
     /// <summary>Views the values that are not null.</summary>
     public static void ViewNotNull<T>(this IViewableProperty<T> property, Lifetime lifetime, Action<Lifetime, T> handler) where T : class =>
       property.View(lifetime, (valueLifetime, value) =>

@@ -694,7 +694,12 @@ namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
     IProperty<bool> IgnoreTargetFrameworksWhenMatchingModules { get; }
     /// <summary>Adds the coverage of a run's snapshot, which measured the test alone, as that test's coverage.</summary>
     Task AddSnapshotAsync(ProgressId progressId, string snapshotPath, UnitTestSessionTestId coveringTest);
-    /// <summary>Drops the coverage of the tests of sessions other than these.</summary>
+    /// <summary>Adds the coverage of the core's raw snapshots, each group of them measuring the tests the map names, run in the
+    /// session (none for the empty id).</summary>
+    /// <param name="ignoreTargetFrameworks">whether an assembly is matched by its name alone (Unity builds its own)</param>
+    Task AddDataFromRawSnapshotsAsync(ProgressId progressId, string[] rawSnapshotPaths, string sessionId,
+      IReadOnlyDictionary<string, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[]> groupNamesToElementIds, bool ignoreTargetFrameworks);
+    /// <summary>Drops the coverage of the tests of sessions other than these (that of tests of no session stays).</summary>
     Task RemoveInvalidSessionsDataAsync(ProgressId progressId, string[] validSessionIds);
     Task RemoveElementsDataAsync(ProgressId progressId, string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds);
     Task RemoveSessionDataAsync(ProgressId progressId, string sessionId);

@@ -38,20 +38,24 @@ namespace JetBrains.DataFlow
 
     public AddRemove Action { get; }
     public T Value { get; }
+    public bool IsAdding => Action == Collections.Viewable.AddRemove.Add;
+    public bool IsRemoving => Action == Collections.Viewable.AddRemove.Remove;
   }
 
   public interface IReadonlyCollectionEvents<T> : IEnumerable<T>
   {
     ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
+    int Count { get; }
   }
 
   public interface ICollectionEvents<T> : IReadonlyCollectionEvents<T>, ICollection<T>
   {
+    new int Count { get; }
   }
 
-  public interface IDictionaryEvents<TKey, TValue> : IDictionary<TKey, TValue>
+  public interface IDictionaryEvents<TKey, TValue> : IDictionary<TKey, TValue>, IReadonlyCollectionEvents<KeyValuePair<TKey, TValue>>
   {
-    ISignal<AddRemoveEventArgs<KeyValuePair<TKey, TValue>>> AddRemove { get; }
+    new int Count { get; }
   }
 
   /// <summary>
@@ -64,6 +68,8 @@ namespace JetBrains.DataFlow
 
     protected CollectionEvents() { AddRemove = new AcknowledgingSignal(this); }
 
+    protected CollectionEvents(TCollection items) : this() { Items = items; }
+
     public ISignal<AddRemoveEventArgs<T>> AddRemove { get; }
 
     private sealed class AcknowledgingSignal : Signal<AddRemoveEventArgs<T>>, ISignal<AddRemoveEventArgs<T>>
@@ -73,6 +79,8 @@ namespace JetBrains.DataFlow
 
       void Collections.Viewable.ISource<AddRemoveEventArgs<T>>.Advise(Lifetime lifetime, Action<AddRemoveEventArgs<T>> handler)
       {
+        // as the library's: nothing is told on a lifetime that has ended
+        if (lifetime.IsNotAlive) return;
         foreach (var item in new List<T>(myOwner.Items))
           handler(new AddRemoveEventArgs<T>(Collections.Viewable.AddRemove.Add, item, true));
         Advise(lifetime, handler);
@@ -205,6 +213,9 @@ namespace JetBrains.DataFlow
   {
     public DictionaryEvents(Lifetime lifetime, string id) { }
 
+    /// <summary>Keys compared as the dictionary given (empty) compares them.</summary>
+    public DictionaryEvents(Lifetime lifetime, PropertyId<KeyValuePair<TKey, TValue>> id, Dictionary<TKey, TValue> items) : base(items) { }
+
     public ICollection<TKey> Keys => Items.Keys;
     public ICollection<TValue> Values => Items.Values;
     public bool ContainsKey(TKey key) => Items.ContainsKey(key);
@@ -230,8 +241,19 @@ namespace JetBrains.DataFlow
     }
   }
 
+  /// <summary>The name of a property or a collection of values of the type.</summary>
+  public sealed class PropertyId<T>
+  {
+    public PropertyId(string name) { Name = name; }
+
+    public string Name { get; }
+  }
+
   public static class CollectionEventsEx
   {
+    /// <summary>Removes the key's pair, if it is there.</summary>
+    public static void RemoveIfExist<TKey, TValue>(this IDictionaryEvents<TKey, TValue> dictionary, TKey key, TValue value) => dictionary.Remove(key);
+
     public static void View<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime, Action<Lifetime, T> handler) => collection.ForEachItem(lifetime, handler);
 
     /// <summary>Calls the handler for each item there and each added later, with a lifetime that ends when the item is removed.</summary>

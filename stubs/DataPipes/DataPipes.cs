@@ -96,6 +96,9 @@ namespace JetBrains.Common.Util.DataPipes
     /// <summary>The values, told once the thread that set them is done; here, at once.</summary>
     public static IDataProvider<T> DeferUpdate<T>(this IDataProvider<T> provider) => provider;
 
+    /// <summary>The values, told once they have stood for the interval; here, at once.</summary>
+    public static IDataProvider<T> DeferUpdate<T>(this IDataProvider<T> provider, TimeSpan interval) => provider;
+
     /// <summary>The items of the collection, told anew at each change.</summary>
     public static IDataProvider<IReadOnlyCollection<T>> ToDataProvider<T>(this IReadonlyCollectionEvents<T> collection, Lifetime lifetime) =>
       new Pipe<IReadOnlyCollection<T>>((subscription, handler) =>
@@ -160,6 +163,14 @@ namespace JetBrains.Common.Util.DataPipes
       {
         if (predicate(value)) handler(value);
       }));
+
+    public static IAsyncDataProvider<TResult> Combine<T1, T2, T3, TResult>(this IDataProvider<T1> first, IDataProvider<T2> second,
+      IDataProvider<T3> third, Func<T1, T2, T3, TResult> combine) =>
+      first.Combine(second, (a, b) => (a, b)).Combine(third, (ab, c) => combine(ab.a, ab.b, c));
+
+    /// <summary>Subscribes the handler to the parts of each pair of a pair and a value.</summary>
+    public static void Subscribe<T1, T2, T3>(this IDataProvider<Pair<Pair<T1, T2>, T3>> provider, Lifetime lifetime, Action<T1, T2, T3> handler) =>
+      provider.Subscribe(lifetime, value => handler(value.First.First, value.First.Second, value.Second));
 
     public static IAsyncDataProvider<TResult> Combine<T1, T2, T3, T4, TResult>(this IDataProvider<T1> first, IDataProvider<T2> second,
       IDataProvider<T3> third, IDataProvider<T4> fourth, Func<T1, T2, T3, T4, TResult> combine) =>
@@ -369,9 +380,10 @@ namespace JetBrains.Common.Util.DataPipes
     public static void BindToRd<T>(this IDataProvider<T> provider, Lifetime lifetime, JetBrains.Collections.Viewable.IViewableProperty<T> target) =>
       provider.Subscribe(lifetime, value => target.Value = value);
 
+    /// <summary>The target takes each value, converted (by default: as it is).</summary>
     public static void BindToRd<T, TTarget>(this IDataProvider<T> provider, Lifetime lifetime,
-      JetBrains.Collections.Viewable.IViewableProperty<TTarget> target, Func<T, TTarget> convert) =>
-      provider.Subscribe(lifetime, value => target.Value = convert(value));
+      JetBrains.Collections.Viewable.IViewableProperty<TTarget> target, Func<T, TTarget> convert = null) =>
+      provider.Subscribe(lifetime, value => target.Value = convert != null ? convert(value) : (TTarget) (object) value);
 
     public static void BindToRd<T, TTarget>(this IDataProvider<T> provider, Lifetime lifetime,
       JetBrains.Collections.Viewable.IViewableProperty<TTarget> target, Func<Lifetime, T, TTarget> convert) =>

@@ -175,6 +175,8 @@ namespace JetBrains.UI.RichText
     public RichTextBlock() { }
     public RichTextBlock(RichText line) { Add(line); }
 
+    public static implicit operator RichTextBlock(string text) => new RichTextBlock(new RichText(text));
+
     public IReadOnlyList<RichText> Lines => myLines;
 
     public void Add(RichText line) => myLines.Add(line);

@@ -2,7 +2,8 @@
 // the solution (methods marked [Fact], [Theory], [Test] or [TestMethod] in its projects' code, found through the PSI), the
 // host providers ([UnitTestHostProvider]: run, debug, cover, profile) that UnitTestHost makes when first asked, and the
 // launch of tests with a host provider: the projects are built, the tests are split into runs (one per project and
-// framework, out of process) and the provider's host controller prepares and starts each run, all at once.
+// framework, out of process unless a strategy provider of the solution runs them its way) and the provider's host
+// controller prepares and starts each run, all at once.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -148,6 +149,8 @@ namespace JetBrains.ReSharper.UnitTestFramework
     string HostId { get; }
     Task PrepareForRun(IUnitTestRun run);
     Task RunAsync(IUnitTestRun run);
+    /// <summary>The host's side that the test runner loads, null for none.</summary>
+    TaskRunnerFramework.ClientControllerInfo GetClientControllerInfo(IUnitTestRun run);
   }
 
 
@@ -309,7 +312,18 @@ namespace JetBrains.ReSharper.UnitTestFramework
 
 namespace JetBrains.ReSharper.UnitTestFramework.Strategy
 {
-  public interface IUnitTestRunStrategy { }
+  public interface IUnitTestRunStrategy
+  {
+    /// <summary>Runs the run's tests.</summary>
+    Task Run(IUnitTestRun run);
+  }
+
+  /// <summary>Runs the tests of some projects its own way (Unity's editor those of a Unity project).</summary>
+  public interface IUnitTestRunStrategyProvider
+  {
+    /// <returns>null for an element it does not run</returns>
+    IUnitTestRunStrategy GetRunStrategy(IUnitTestElement element);
+  }
 
   /// <summary>The tests run in a process of their own.</summary>
   public interface IOutOfProcessUnitTestRunStrategy : IUnitTestRunStrategy { }
@@ -320,6 +334,9 @@ namespace JetBrains.ReSharper.UnitTestFramework.Strategy
   public sealed class OutOfProcessUnitTestRunStrategy : IOutOfProcessUnitTestRunStrategy
   {
     public static readonly OutOfProcessUnitTestRunStrategy Instance = new OutOfProcessUnitTestRunStrategy();
+
+    /// <summary>The host controller starts the test runner's process.</summary>
+    public Task Run(IUnitTestRun run) => run.Launch.HostController.RunAsync(run);
   }
 }
 
@@ -328,6 +345,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
   /// <summary>The tests of one project and framework in a launch, and what the host keeps for them.</summary>
   public interface IUnitTestRun
   {
+    string Id { get; }
     IUnitTestLaunch Launch { get; }
     IProject Project { get; }
     TargetFrameworkId TargetFrameworkId { get; }
@@ -340,6 +358,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
 
   public interface IUnitTestLaunch
   {
+    string Id { get; }
     ISolution Solution { get; }
     /// <summary>The session whose tests run, which keeps their results.</summary>
     Session.IUnitTestSession Session { get; }
@@ -449,6 +468,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         Output = Logger.GetLogger("UnitTestLaunch");
       }
 
+      public string Id { get; } = Guid.NewGuid().ToString("N");
       public ISolution Solution { get; }
       public Session.IUnitTestSession Session { get; }
       public Lifetime Lifetime => myLifetime.Lifetime;
@@ -485,7 +505,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
         var runBuilder = ComponentContainer.GetComponent<Stages.BuildPipelineStage.DistributeElementsIntoRunsStage.UnitTestRunBuilder>();
         foreach (var element in elements)
           ((Stages.BuildPipelineStage.DistributeElementsIntoRunsStage.UnitTestRun) runBuilder.GetOrCreateRun(element, HostController,
-            OutOfProcessUnitTestRunStrategy.Instance, new ProjectRuntimeEnvironment(element.Id.Project, element.Id.TargetFrameworkId))).Add(element);
+            element.GetRunStrategy(HostProvider), new ProjectRuntimeEnvironment(element.Id.Project, element.Id.TargetFrameworkId))).Add(element);
         var runs = runBuilder.Runs.ToList();
         Runs = runs;
         Session.Launch.Value = this;
@@ -595,6 +615,7 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch.Stages.BuildPipelineStage
       Launch = launch;
     }
 
+    public string Id { get; } = Guid.NewGuid().ToString("N");
     public IUnitTestLaunch Launch { get; }
     public IProject Project => ((IRuntimeEnvironmentWithProject) myProperties.RuntimeEnvironment).Project;
     public TargetFrameworkId TargetFrameworkId => myProperties.TargetFrameworkId;
