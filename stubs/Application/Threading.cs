@@ -18,6 +18,10 @@ namespace JetBrains.Application.Threading
     ReentrancyGuard ReentrancyGuard { get; }
   }
 
+  /// <summary>The class is not safe to use from several threads at once.</summary>
+  [AttributeUsage(AttributeTargets.Class)]
+  public sealed class ThreadUnsafeAttribute : Attribute { }
+
   public interface IShellLocks : IThreading
   {
     GroupingEventHosts GroupingEvents { get; }
@@ -61,6 +65,11 @@ namespace JetBrains.Application.Threading
     public static void ExecuteOrQueue(this IThreading threading, string name, Action action) => threading.ExecuteOrQueue(Lifetime.Eternal, name, action);
 
     public static void AssertMainThread(this IThreading threading) => threading.Dispatcher.AssertAccess();
+
+    public static bool IsOnMainThreadGuarded(this IThreading threading) => threading.Dispatcher.CheckAccess();
+
+    /// <summary>Whether the models may be read here: always, as they are read without locking.</summary>
+    public static bool IsReadAccessAllowed(this IThreading threading) => true;
 
     /// <summary>Queues the action to the main thread, unless the lifetime has ended by then.</summary>
     public static void Queue(this IThreading threading, Lifetime lifetime, string name, Action action) =>

@@ -12,9 +12,9 @@ using JetBrains.Rider.Model;
 namespace JetBrains.Rider.Model.UIAutomation
 {
   public enum GridOrientation { Horizontal, Vertical }
-  public enum BeSizingType { Fill, Star, Content, Fit, Auto, Measure }
+  public enum BeSizingType { Fill, Star, Content, Fit, Auto, Measure, AutoSize }
   public enum BeAlignment { Start, Center, Stretch, MiddleLeft, MiddleRight }
-  public enum BeMarginType { None, Small, Basic, Pixel, PixelScaled, SpaceUnit, All, Left, Top, StandardPadding5 }
+  public enum BeMarginType { None, Small, Basic, Pixel, PixelScaled, SpaceUnit, All, Left, Top, StandardPadding5, PX }
   public enum ControlVisibility { Visible, Collapsed }
   public enum HeaderStyle { L1, Start }
   public enum BeShowBorders { None, Columns, Right, All }
@@ -168,6 +168,8 @@ namespace JetBrains.Rider.Model.UIAutomation
     public IViewableProperty<string> Text { get; } = new ViewableProperty<string>();
     /// <summary>What the first failing validation rule says of the text, null while all pass.</summary>
     public IViewableProperty<string> ValidationError { get; } = new ViewableProperty<string>();
+    /// <summary>The variants the frontend offers for the text typed, if any.</summary>
+    public AutoCompleteSource AutoComplete { get; set; }
 
     internal void AddRule(Func<string, string> rule)
     {
@@ -178,7 +180,8 @@ namespace JetBrains.Rider.Model.UIAutomation
     internal void Validate() => ValidationError.Value = myRules.Select(rule => rule(Text.Value ?? "")).FirstOrDefault(error => error != null);
 
     public override void Print(PrettyPrinter printer) =>
-      PrintLine(printer, "TextBox: \"" + Text.Value + "\"" + (ValidationError.Value == null ? "" : " (error: " + ValidationError.Value + ")"));
+      PrintLine(printer, "TextBox: \"" + Text.Value + "\"" + (ValidationError.Value == null ? "" : " (error: " + ValidationError.Value + ")") +
+        (AutoComplete == null ? "" : " (completion: " + string.Join(", ", AutoComplete.GetVariants(Text.Value ?? "")) + ")"));
   }
 
   public class BeComboBox : BeTextBox
@@ -333,6 +336,9 @@ namespace JetBrains.Rider.Model.UIAutomation
       Rows.Add(new List<BeControl> { element });
 
     public void AddColumnElementToLastRow(BeControl element) => Rows.Last().Add(element);
+
+    public void AddColumnElementsToNewRow(BeSizingType sizing, bool atEnd = false, params (BeControl control, int span)[] columns) =>
+      Rows.Add(columns.Select(column => column.control).ToList());
 
     public override void Print(PrettyPrinter printer)
     {
@@ -693,8 +699,18 @@ namespace JetBrains.Rider.Model.UIAutomation
   {
     public BeEmptyText(RichTextModel text, object icon, object link, object action) { Text = text; }
 
-    public RichTextModel Text { get; }
+    /// <summary>The text, a hint under it, and what clicking them does.</summary>
+    public BeEmptyText(RichTextModel text, RichTextModel hint = null, List<BeUserAction> clickActions = null)
+    {
+      Text = text;
+      Hint = hint;
+      ClickActions = clickActions ?? new List<BeUserAction>();
+    }
 
-    public override string ToString() => Text.ToString();
+    public RichTextModel Text { get; }
+    public RichTextModel Hint { get; }
+    public List<BeUserAction> ClickActions { get; }
+
+    public override string ToString() => Text + (Hint == null ? "" : " (" + Hint + ")");
   }
 }

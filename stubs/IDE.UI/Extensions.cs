@@ -98,10 +98,21 @@ namespace JetBrains.IDE.UI.Extensions
       comboBox.Selected.Value = list.IndexOf(selected);
       return comboBox;
     }
+
+    public static BeSpanGrid GetSpanGrid(string columns, BeMarginType margin) => new BeSpanGrid(columns);
+
+    public static IndefiniteProgress GetIndefiniteProgress() => new IndefiniteProgress();
   }
 
   public static class BeCreationExtensions
   {
+    /// <summary>The frontend offers the variants the function gives for the text typed.</summary>
+    public static BeTextBox WithSimpleCompletion(this BeTextBox textBox, Lifetime lifetime, Func<string, IEnumerable<string>> variants)
+    {
+      textBox.AutoComplete = new AutoCompleteSource(variants);
+      return textBox;
+    }
+
     public static BeLabel GetBeLabel(this string text, IconModel icon = null, bool wrap = false) => new BeLabel(text, icon);
 
     /// <summary>A label showing the property's text, kept up to date.</summary>
@@ -270,6 +281,16 @@ namespace JetBrains.IDE.UI.Extensions
       source.Change.Advise(lifetime, change => control.Value = convert(change.New));
       control.Advise(lifetime, value => source.Value = convertBack(value));
     }
+  }
+}
+
+namespace JetBrains.IDE.UI.Extensions.BeUtil
+{
+  public static class BeUtilEx
+  {
+    /// <summary>The frontend's property takes the property's value, now and at each change.</summary>
+    public static void FlowIntoRd<T>(this IProperty<T> source, Lifetime lifetime, IViewableProperty<T> target) =>
+      source.FlowIntoRd(lifetime, target, value => value);
   }
 }
 

@@ -170,6 +170,10 @@ namespace JetBrains.Rider.Model.UIAutomation
 
     public BeTreeConfiguration Configuration { get; }
     public IViewableProperty<BeEmptyText> EmptyText { get; } = new ViewableProperty<BeEmptyText>();
+    /// <summary>The progress shown over the rows while they are being made.</summary>
+    public IViewableProperty<IndefiniteProgress> Progress { get; } = new ViewableProperty<IndefiniteProgress>();
+    /// <summary>The actions the rows offer, as the frontend shows them.</summary>
+    public List<ActionDescriptionModel> Actions { get; } = new List<ActionDescriptionModel>();
 
     /// <summary>The top rows, sorted by the configured sort key.</summary>
     public IReadOnlyList<BeTreeRow> Rows

@@ -81,3 +81,13 @@ namespace JetBrains.IDE.UI.Extensions.Icons { }
 namespace JetBrains.Profiler.Profile.Bridge { }
 namespace JetBrains.ReSharper.Feature.Services.Project { }
 namespace JetBrains.ReSharper.UnitTestFramework.RemoteChannel { }
+// and that DPA in the IDE (003, 026) imports
+namespace JetBrains.UI.Options { }
+namespace JetBrains.UI.Options.Generator { }
+namespace JetBrains.Rider.Model.Icons.BeIconModels { }
+namespace JetBrains.IDE.UI.Extensions.Controls { }
+namespace JetBrains.IDE.UI.Automation.Options { }
+namespace JetBrains.IDE.UI.Options.MvvmLink { }
+namespace JetBrains.ReSharper.Feature.Services.UI.Automation { }
+namespace JetBrains.Util.DataStructures.Collections { }
+namespace JetBrains.ReSharper.ExternalSources.ILViewer.RangeTree { }

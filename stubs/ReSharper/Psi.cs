@@ -2,7 +2,8 @@
 // nodes with the elements they declare (types, interfaces, methods, constructors, local functions, properties and their
 // accessors, fields, events, lambdas), read by Roslyn (Microsoft.CodeAnalysis.CSharp) from the documents of the
 // projects' .cs files (read again once a document changes), and found again by their CLR names; the documents' PSI
-// files, and the commits that clients of the PSI ask for to read it after documents changed.
+// files, and the commits that clients of the PSI ask for to read it after documents changed. `PsiCode.cs`: the attributes
+// written on the elements, pointers to elements, the members an attribute is written on, attributes added to code.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -270,6 +271,8 @@ namespace JetBrains.ReSharper.Psi
 
     internal SemanticModel Model(SyntaxTree tree) => myCompilation.Value.GetSemanticModel(tree);
 
+    internal CSharpCompilation Compilation => myCompilation.Value;
+
     /// <summary>The project whose file declares the symbol.</summary>
     internal IProject ProjectOf(ISymbol symbol)
     {
@@ -374,7 +377,7 @@ namespace JetBrains.ReSharper.Psi
       ISymbol Symbol { get; }
     }
 
-    private abstract class SymbolElement<TSymbol> : IDeclaredElement, ISymbolElement where TSymbol : ISymbol
+    private abstract class SymbolElement<TSymbol> : IAttributesOwner, ISymbolElement where TSymbol : ISymbol
     {
       protected SymbolElement(PsiServices services, TSymbol symbol)
       {
@@ -387,6 +390,7 @@ namespace JetBrains.ReSharper.Psi
       ISymbol ISymbolElement.Symbol => Symbol;
 
       public virtual string ShortName => Symbol.MetadataName;
+      public IList<IAttributeInstance> GetAttributeInstances(IClrTypeName clrName, AttributesSource attributesSource) => AttributeInstance.Of(Symbol, clrName);
       public bool IsStatic => Symbol.IsStatic;
       public bool IsAbstract => Symbol.IsAbstract;
 
@@ -539,7 +543,7 @@ namespace JetBrains.ReSharper.Psi.Tree
       switch (syntax)
       {
         case CompilationUnitSyntax _: return new CSharpFile(services, syntax);
-        case BaseMethodDeclarationSyntax _:
+        case BaseMethodDeclarationSyntax _: return new MethodDeclaration(services, syntax);
         case AccessorDeclarationSyntax _: return new FunctionDeclaration(services, syntax);
         case PropertyDeclarationSyntax _: return new PropertyDeclaration(services, syntax);
         case AnonymousFunctionExpressionSyntax _: return new LambdaExpression(services, syntax);
@@ -578,9 +582,15 @@ namespace JetBrains.ReSharper.Psi.Tree
     }
   }
 
-  internal sealed class FunctionDeclaration : Declaration, IFunctionDeclaration
+  internal class FunctionDeclaration : Declaration, IFunctionDeclaration
   {
     public FunctionDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
+  }
+
+  /// <summary>A method's, constructor's or operator's declaration.</summary>
+  internal sealed class MethodDeclaration : FunctionDeclaration, IClassMemberDeclaration
+  {
+    public MethodDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
   }
 
   internal sealed class FieldDeclaration : Declaration, IFieldDeclaration
@@ -602,7 +612,7 @@ namespace JetBrains.ReSharper.Psi.Tree
       ((EventFieldDeclarationSyntax) Syntax).Declaration.Variables.Select(v => (IDeclaration) new Declaration(Services, v)).ToList();
   }
 
-  internal sealed class PropertyDeclaration : Declaration, IPropertyDeclaration
+  internal sealed class PropertyDeclaration : Declaration, IPropertyDeclaration, IClassMemberDeclaration
   {
     public PropertyDeclaration(PsiServices services, SyntaxNode syntax) : base(services, syntax) { }
   }
@@ -681,6 +691,9 @@ namespace JetBrains.ReSharper.Psi.Files
     internal PsiFiles(PsiServices services) { myServices = services; }
 
     public void AssertAllDocumentAreCommitted(string reason = null) { }
+
+    /// <summary>Where work that reads the committed code runs: the thread pool.</summary>
+    public TaskScheduler OnCommitBackgroundReadLockScheduler => TaskScheduler.Default;
 
     public ICSharpFile GetPsiFile<TLanguage>(DocumentRange range) => myServices.GetPsiFile(FileSystemPath.Parse(range.Document.Moniker));
 

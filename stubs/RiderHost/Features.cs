@@ -23,16 +23,18 @@ namespace JetBrains.Rider.Model
   /// <summary>An action as the frontend shows it in a menu.</summary>
   public sealed class ActionDescriptionModel
   {
-    public ActionDescriptionModel(string id, string text, string shortcut)
+    public ActionDescriptionModel(string id, string text, string shortcut, IconModel icon = null)
     {
       Id = id;
       Text = text;
       Shortcut = shortcut;
+      Icon = icon;
     }
 
     public string Id { get; }
     public string Text { get; }
     public string Shortcut { get; }
+    public IconModel Icon { get; }
 
     public override string ToString() => Id + (Text == null ? "" : " \"" + Text + "\"") + (Shortcut == null ? "" : " (" + Shortcut + ")");
   }
@@ -72,18 +74,29 @@ namespace JetBrains.Rider.Model
 
 namespace JetBrains.IDE.UI
 {
-  /// <summary>Describes the actions of a group for the frontend; a subclass changes what some of them show.</summary>
-  public class ActionModelOverridingTransformer
+  /// <summary>Describes actions for the frontend: those of a group, or those given.</summary>
+  public class ActionModelTransformer
   {
-    public ActionModelOverridingTransformer(IconHostBase iconHost) { }
+    public IReadOnlyList<ActionDescriptionModel> Transform(IActionDefWithId group) => TransformActions(group.Children);
 
-    public IReadOnlyList<ActionDescriptionModel> Transform(IActionDefWithId group) => group.Children.Select(TransformAction).ToList();
+    public IReadOnlyList<ActionDescriptionModel> TransformActions(IEnumerable<IActionDefWithId> actions) => actions.Select(TransformAction).ToList();
 
     protected virtual ActionDescriptionModel TransformAction(IActionDefWithId actionWithId) =>
       new ActionDescriptionModel(actionWithId.ActionId, actionWithId.Text, actionWithId.DefaultShortcutText);
+  }
+
+  /// <summary>A transformer whose subclass changes what some of the actions show.</summary>
+  public class ActionModelOverridingTransformer : ActionModelTransformer
+  {
+    private readonly IconHostBase myIconHost;
+
+    public ActionModelOverridingTransformer(IconHostBase iconHost) { myIconHost = iconHost; }
 
     protected ActionDescriptionModel Override(IActionDefWithId actionWithId, string text, string shortcut) =>
       new ActionDescriptionModel(actionWithId.ActionId, text ?? actionWithId.Text, shortcut ?? actionWithId.DefaultShortcutText);
+
+    protected ActionDescriptionModel Override(IActionDefWithId actionWithId, string text, string shortcut, JetBrains.UI.Icons.IconId icon) =>
+      new ActionDescriptionModel(actionWithId.ActionId, text ?? actionWithId.Text, shortcut ?? actionWithId.DefaultShortcutText, myIconHost.Transform(icon));
   }
 }
 

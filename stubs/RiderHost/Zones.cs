@@ -19,3 +19,10 @@ namespace JetBrains.Rider.Model
   [ZoneDefinition]
   public interface IRiderModelZone : IZone { }
 }
+
+namespace JetBrains.Platform.RdFramework
+{
+  /// <summary>The Rd protocol with the frontend.</summary>
+  [ZoneDefinition]
+  public interface IRdFrameworkZone : IZone { }
+}

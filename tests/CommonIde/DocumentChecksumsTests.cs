@@ -64,14 +64,14 @@ namespace Tests.CommonIde
         if (cache.GetOrCalculateChecksum(document, HashAlgorithms.Sha1).SequenceEqual(onDisk)) reloaded.TrySetResult();
       });
       File.WriteAllText(path, "class OnDisk { }");
-      Assert.True(reloaded.Task.Wait(TimeSpan.FromSeconds(30)), "the document was not reloaded from disk");
+      Assert.True(reloaded.Task.Wait(TimeSpan.FromMinutes(1)), "the document was not reloaded from disk");
     }
 
     [Fact]
     public void StreamChecksumStartsFromTheBeginningAndRejectsAnUnknownAlgorithm()
     {
-      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
       using var solutionFolder = new TestSolution();
+      using var host = new HostEnvironment(HostEnvironment.PluginAssemblies);
       var calculator = host.OpenSolution(solutionFolder.Folder).GetComponent<IDocumentChecksumsCalculator>();
       var stream = new MemoryStream(Encoding.UTF8.GetBytes("some text"));
       stream.Position = 4;

@@ -13,6 +13,7 @@ using JetBrains.Collections.Viewable;
 using JetBrains.DocumentManagers;
 using JetBrains.IDE.StackTrace;
 using JetBrains.IDE.UI;
+using JetBrains.IDE.UI.Extensions;
 using JetBrains.IDE.UI.Extensions.Properties;
 using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
