@@ -121,19 +121,6 @@ namespace JetBrains.DocumentModel
     public override string ToString() => $"({Line}:{Column})";
   }
 
-  /// <summary>A checksum of a document's text, and the algorithm it was made with.</summary>
-  public sealed class DocumentChecksumPair
-  {
-    public DocumentChecksumPair(Guid algorithmId, byte[] value)
-    {
-      AlgorithmId = algorithmId;
-      Value = value;
-    }
-
-    public Guid AlgorithmId { get; }
-    public byte[] Value { get; }
-  }
-
   public static class DocumentLinesEx
   {
     private static IReadOnlyList<TextRange> Lines(IDocument document)
