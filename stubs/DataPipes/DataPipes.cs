@@ -1,6 +1,6 @@
 // Stand-in for dotTrace's data pipes (JetBrains.Common.Util.DataPipes): a value that tells its subscribers what it is
 // and each change of it, the controllers that set it, and pipes made of them. Everything is told on the thread that
-// sets the value.
+// sets the value; a controller and a combination tell one value at a time, so that the last told is the last set.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -133,16 +133,22 @@ namespace JetBrains.Common.Util.DataPipes
     public static IAsyncDataProvider<TResult> Combine<T1, T2, TResult>(this IDataProvider<T1> first, IDataProvider<T2> second, Func<T1, T2, TResult> combine) =>
       new Pipe<TResult>((lifetime, handler) =>
       {
-        var (value1, has1, value2, has2) = (default(T1), false, default(T2), false);
+        var (value1, has1, value2, has2, gate) = (default(T1), false, default(T2), false, new object());
         first.Subscribe(lifetime, value =>
         {
-          (value1, has1) = (value, true);
-          if (has2) handler(combine(value1, value2));
+          lock (gate)
+          {
+            (value1, has1) = (value, true);
+            if (has2) handler(combine(value1, value2));
+          }
         });
         second.Subscribe(lifetime, value =>
         {
-          (value2, has2) = (value, true);
-          if (has1) handler(combine(value1, value2));
+          lock (gate)
+          {
+            (value2, has2) = (value, true);
+            if (has1) handler(combine(value1, value2));
+          }
         });
       });
 
@@ -305,16 +311,29 @@ namespace JetBrains.Common.Util.DataPipes
     private sealed class DataController<T> : Property<T>, IAsyncDataController<T>, IDataController<T>
     {
       private readonly Signal<T> myRaised = new Signal<T>("RaiseChanged");
+      private readonly object myLock = new object();
 
       public DataController(T value) : base(Lifetime.Eternal, null) { Value = value; }
 
-      public void RaiseChanged() => myRaised.Fire(Value);
+      public new T Value
+      {
+        get => base.Value;
+        set { lock (myLock) base.Value = value; }
+      }
+
+      public void RaiseChanged()
+      {
+        lock (myLock) myRaised.Fire(Value);
+      }
 
       public void Subscribe(Lifetime lifetime, Action<T> handler)
       {
-        handler(Value);
-        Change.Advise(lifetime, args => handler(args.New));
-        myRaised.Advise(lifetime, handler);
+        lock (myLock)
+        {
+          handler(Value);
+          Change.Advise(lifetime, args => handler(args.New));
+          myRaised.Advise(lifetime, handler);
+        }
       }
     }
 

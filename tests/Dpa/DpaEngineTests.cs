@@ -92,6 +92,7 @@ namespace Tests.Dpa
       await dpa.WhenIssuesReady();
       var events = new List<string>();
       var ticks = 0;
+      var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
       dpa.Build<ISessionsControllerFacade>().Sessions.AddRemove.Advise_Add(dpa.Lifetime, args =>
       {
         var stream = ((IEtwSession) args.Value).StreamingDataProvider;
@@ -99,10 +100,16 @@ namespace Tests.Dpa
         stream.OnModuleLoad.Advise(dpa.Lifetime, load => events.Add(Path.GetFileName(load.IlPath)));
         stream.RundownFinished.Advise(dpa.Lifetime, () => events.Add("rundown finished"));
         stream.OnCompoundAllocationTick.Advise(dpa.Lifetime, _ => ticks++);
-        stream.StreamingFinished.Advise(dpa.Lifetime, () => events.Add("finished"));
+        stream.StreamingFinished.Advise(dpa.Lifetime, () =>
+        {
+          events.Add("finished");
+          finished.SetResult();
+        });
       });
 
       await dpa.RunAttached(DpaSampleProgram.Path);
+      // the session ends as its inspections finish, on the same signal: its handlers after theirs may still be running
+      await finished.Task;
 
       var rundownFinished = events.IndexOf("rundown finished");
       Assert.InRange(events.IndexOf("Allocations.dll"), 0, rundownFinished);
