@@ -60,6 +60,8 @@ namespace JetBrains.Application.UI.Progress
 
   public enum TaskCancelable { No, Yes }
 
+  public enum TaskThreadAffinity { MainThread, SeparateThread }
+
   public interface ITaskExecutor
   {
     bool ExecuteTask(string title, TaskCancelable cancelable, Action<IProgressIndicator> task);
@@ -68,16 +70,30 @@ namespace JetBrains.Application.UI.Progress
   [ShellComponent]
   public class UITaskExecutor
   {
-    public ITaskExecutor FreeThreaded { get; } = new Executor();
+    public ITaskExecutor FreeThreaded { get; } = new Executor(false);
 
-    private sealed class Executor : ITaskExecutor
+    /// <summary>Runs a task on the calling thread, or on a thread of its own (the caller waiting for it).</summary>
+    protected sealed class Executor : ITaskExecutor
     {
+      private readonly bool mySeparateThread;
+
+      public Executor(bool separateThread) { mySeparateThread = separateThread; }
+
       public bool ExecuteTask(string title, TaskCancelable cancelable, Action<IProgressIndicator> task)
       {
-        task(new ProgressIndicator(title));
+        if (mySeparateThread) System.Threading.Tasks.Task.Factory.StartNew(() => task(new ProgressIndicator(title)),
+          System.Threading.Tasks.TaskCreationOptions.LongRunning).Wait();
+        else task(new ProgressIndicator(title));
         return true;
       }
     }
+  }
+
+  /// <summary>The task executor that runs each task where the caller asks.</summary>
+  [ShellComponent]
+  public class UITaskExecutorSwitchingImplementation : UITaskExecutor
+  {
+    public ITaskExecutor CreateExecutor(TaskThreadAffinity affinity, object owner) => new Executor(affinity == TaskThreadAffinity.SeparateThread);
   }
 }
 

@@ -91,6 +91,17 @@ namespace JetBrains.Application.Threading
 
 namespace JetBrains.Application.Threading
 {
+  public static class GroupingEventEx
+  {
+    /// <summary>The target takes the source's value once the grouping event lets out the source's changes, for the lifetime.</summary>
+    public static void FlowIntoViaGroupingEvent<T>(this JetBrains.DataFlow.IProperty<T> source, Lifetime lifetime, JetBrains.DataFlow.IProperty<T> target,
+      GroupingEvent groupingEvent)
+    {
+      source.Change.Advise(lifetime, _ => groupingEvent.FireIncoming());
+      groupingEvent.Outgoing.Advise(lifetime, _ => target.Value = source.Value);
+    }
+  }
+
   /// <summary>Where grouping events are made, for the reentrancy guard context their action runs in.</summary>
   public sealed class GroupingEventHosts
   {
@@ -270,6 +281,16 @@ namespace JetBrains.Threading
   }
 
   public delegate void OnWaitTimeout();
+
+  public static class RunOrSleepEx
+  {
+    /// <summary>Waits for the task as <see cref="JetDispatcher.RunOrSleep"/> does; a fault is thrown.</summary>
+    public static void RunOrSleep(this Task task)
+    {
+      JetDispatcher.RunOrSleep(task, TimeSpan.MaxValue);
+      task.Wait();
+    }
+  }
 
   /// <summary>The main thread: a thread of its own that runs the queued actions one at a time until its lifetime ends.</summary>
   public sealed class JetDispatcher

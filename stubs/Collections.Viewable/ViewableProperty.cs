@@ -39,6 +39,8 @@ namespace JetBrains.Collections.Viewable
 
   public static class ViewablePropertyEx
   {
+    public static bool HasValue<T>(this IViewableProperty<T> property) => property.Maybe.HasValue;
+
     /// <summary>Calls the handler with each value until it returns true.</summary>
     public static void WhenTrue(this ISource<bool> source, Lifetime lifetime, Func<bool, bool> handler)
     {

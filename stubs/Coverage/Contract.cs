@@ -436,6 +436,12 @@ namespace JetBrains.velriRo.Workspace.Contract.SnapshotCore
   {
     IProperty<string> SnapshotLocation { get; }
   }
+
+  public interface ISnapshotSaver
+  {
+    /// <summary>Saves the snapshot open, as it is now, to the file.</summary>
+    Task SaveSnapshotAsync(string path, ProgressId progressId);
+  }
 }
 
 namespace JetBrains.velriRo.Workspace.Contract.WorkspaceCore
@@ -681,6 +687,15 @@ namespace JetBrains.velriRo.Workspace.Contract.DocumentsMarkup
 
 namespace JetBrains.velriRo.Workspace.Contract.UnitTesting
 {
+  /// <summary>Which tests' coverage the coverage tree counts: all the snapshot's, a session's, or some tests of a session.</summary>
+  public interface IUnitTestsCoverageTreeConfigurator
+  {
+    Task SetTotalGroupAsActiveAsync();
+    /// <param name="sessionId">null for no session: nothing is counted as covered</param>
+    Task SetUnitTestSessionTotalGroupAsActiveAsync(string sessionId);
+    Task SetActiveElementsAsync(string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds);
+  }
+
   /// <summary>Adds to and removes from the solution's cumulative snapshot, one task after the other.</summary>
   public interface ICumulativeSnapshotUpdater
   {

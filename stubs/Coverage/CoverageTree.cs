@@ -56,7 +56,8 @@ namespace JetBrains.velriRo.Engine
     ICoverageDetailsProvider, IPdbStatementRangesProvider, IDocumentStatementsCoverageProvider, ISolutionBasedCoverageTreeBuilder,
     IDocumentReverseCoverageProvider, ITestsCoverageDataStatusChecker, JetBrains.velriRo.Workspace.Contract.SourceCodeMapping.ISourceCodeToCoverageTreeMapper,
     JetBrains.velriRo.Workspace.Contract.SourceCodeMapping.ICoverageNodesSourceCodeInfoProvider,
-    JetBrains.velriRo.Workspace.Contract.CoverageTreeReverseCoverage.ICoverageTreeReverseCoverageProvider
+    JetBrains.velriRo.Workspace.Contract.CoverageTreeReverseCoverage.ICoverageTreeReverseCoverageProvider,
+    IUnitTestsCoverageTreeConfigurator, ISnapshotSaver
   {
     private readonly ReactiveProperty<bool> myIsPerTestInfoAvailable = new ReactiveProperty<bool> { Value = false };
     private readonly Dictionary<string, SolutionFolderNode> myFolders = new Dictionary<string, SolutionFolderNode>();
@@ -70,6 +71,8 @@ namespace JetBrains.velriRo.Engine
     private readonly ReactiveProperty<string> myName = new ReactiveProperty<string>();
     private string[] myDocumentMasks = new string[0];
     private CoverageTreeNode myRoot;
+    /// <summary>Whether the tests counted (all, by default) covered a statement.</summary>
+    private Func<SnapshotStatement, bool> myCovered = statement => statement.Hits > 0;
 
     public CoverageSnapshotModel(Lifetime lifetime, CoverageSnapshot snapshot, string location)
     {
@@ -286,8 +289,28 @@ namespace JetBrains.velriRo.Engine
     public NodeInfo Info(CoverageTreeNode node)
     {
       var statements = ShownStatements(node).ToList();
-      return new NodeInfo(node.Id, node.Parent?.Id, node.Kind, node.Name, statements.Count(s => s.Hits > 0), statements.Count, Shown(node).Any());
+      return new NodeInfo(node.Id, node.Parent?.Id, node.Kind, node.Name, statements.Count(myCovered), statements.Count, Shown(node).Any());
     }
+
+    public Task SetTotalGroupAsActiveAsync() => CountCoverageOf(statement => statement.Hits > 0);
+
+    public Task SetUnitTestSessionTotalGroupAsActiveAsync(string sessionId) =>
+      CountCoverageOf(statement => statement.Tests.Any(test => sessionId != null && UnitTestSessionTestId.Parse(test).SessionId == sessionId));
+
+    public Task SetActiveElementsAsync(string sessionId, JetBrains.ReSharper.TaskRunnerFramework.UnitTestPersistentElementId[] elementIds)
+    {
+      var tests = new HashSet<string>(elementIds.Select(id => new UnitTestSessionTestId(sessionId, id).ToString()));
+      return CountCoverageOf(statement => statement.Tests.Overlaps(tests));
+    }
+
+    private Task CountCoverageOf(Func<SnapshotStatement, bool> covered)
+    {
+      myCovered = covered;
+      DetailsChanged.Fire(JetBrains.Core.Unit.Instance);
+      return Task.CompletedTask;
+    }
+
+    public Task SaveSnapshotAsync(string path, ProgressId progressId) => Task.Run(() => { lock (Snapshot) Snapshot.Save(path); });
 
     private CoverageDetails Details(CoverageTreeNode node)
     {

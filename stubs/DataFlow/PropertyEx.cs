@@ -39,6 +39,14 @@ namespace JetBrains.DataFlow
     public static void FlowInto<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, Collections.Viewable.ISignal<T> target) =>
       source.Advise(lifetime, target.Fire);
 
+    /// <summary>Fires the target each time the source fires, for the lifetime.</summary>
+    public static void Advise<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, Collections.Viewable.ISignal<T> target) =>
+      source.FlowInto(lifetime, target);
+
+    /// <summary>The property takes each value of the source, for the lifetime.</summary>
+    public static void FlowInto<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, IProperty<T> target) =>
+      source.Advise(lifetime, value => target.Value = value);
+
     /// <summary>Fires the signal each time the source fires, for the lifetime.</summary>
     public static void FlowInto<T>(this Collections.Viewable.ISource<T> source, Lifetime lifetime, ISimpleSignal target) =>
       source.Advise(lifetime, _ => target.Fire(JetBrains.Core.Unit.Instance));

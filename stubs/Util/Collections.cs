@@ -193,6 +193,10 @@ namespace JetBrains.Util
       return value;
     }
 
+    /// <summary>The nodes and every node below them, each before its children.</summary>
+    public static IEnumerable<T> Traverse<T>(this IEnumerable<T> nodes, Func<T, IEnumerable<T>> children) =>
+      nodes.SelectMany(node => JetBrains.Collections.CollectionEx.TraverseTree(node, children));
+
     public static ICollection<T> AsCollection<T>(this IEnumerable<T> items) => items as ICollection<T> ?? items.ToList();
 
     /// <summary>The items in lists of the limit's length (the last one shorter).</summary>

@@ -1,6 +1,6 @@
 // Stand-in for JetBrains.Util.Concurrency.JetThreadApartment, JetBrains.Util.Threading, JetBrains.Util.Internal.Memory and
 // JetBrains.Util's timers: the apartment of the current thread, a wait handle awaited as a task, raw memory copies, a timer
-// kept for a lifetime, and two-part versions.
+// kept for a lifetime, two-part versions, and a task completion source cancelled with its lifetime.
 using System;
 using JetBrains.Lifetimes;
 using System.Runtime.InteropServices;
@@ -17,6 +17,16 @@ namespace JetBrains.Util.Concurrency
     {
       if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) Thread.CurrentThread.TrySetApartmentState(ApartmentState.STA);
     }
+  }
+}
+
+namespace JetBrains.Util.Concurrency.Threading.Tasks
+{
+  /// <summary>A task completion source whose task is cancelled when the lifetime ends before it completes.</summary>
+  public sealed class LifetimedTaskCompletionSource<T> : TaskCompletionSource<T>
+  {
+    public LifetimedTaskCompletionSource(Lifetime lifetime) : base(TaskCreationOptions.RunContinuationsAsynchronously) =>
+      lifetime.OnTermination(() => TrySetCanceled());
   }
 }
 

@@ -7,6 +7,7 @@ using JetBrains.Application;
 using JetBrains.Application.DataContext;
 using JetBrains.Host;
 using JetBrains.ProjectModel;
+using JetBrains.ReSharper.Host.Features;
 using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Launch;
 using JetBrains.Util;
@@ -20,7 +21,8 @@ using Xunit;
 
 namespace Tests.Coverage
 {
-  /// <summary>Covering tests (023) with the host provider "Cover", as its actions start it.</summary>
+  /// <summary>Covering tests (023) with the host provider "Cover", as its actions start it; Rider's "Unit Tests Coverage"
+  /// window (009).</summary>
   [Collection("One shell")]
   public class CoverTestsTests
   {
@@ -109,6 +111,51 @@ namespace Tests.Coverage
       results.SetResult(Details("return a / b;").GetCoveringTests().Single().First, launch.Session, UnitTestStatus.Failed);
       await changed.Task.WaitAsync(TimeSpan.FromMinutes(1));
       lifetime.Terminate();
+      await solution.GetComponent<ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
+      host.Dispose();
+      Directory.Delete(hostFolder, true);
+    }
+
+    [Fact]
+    public async Task TheUnitTestsCoverageWindowCountsTheSessionsOrItsSelectedTestsCoverageAndSavesTheSnapshot()
+    {
+      using var host = NewHost(out var hostFolder);
+      var solution = host.OpenSolution(CoveredSample.Solution.Folder);
+      var launch = await CoverAllTests(host, solution);
+      IWorkspace workspace = null;
+      solution.GetComponent<ISolutionCoverageWorkspaceController>().TryExecuteWithWorkspace(w => workspace = w);
+      var model = ((JetBrains.velriRo.Engine.WorkspaceSnapshotManager) workspace.GetComponent<JetBrains.velriRo.Workspace.Contract.WorkspaceCore.IWorkspaceSnapshotManager>()).Model;
+      var browser = JetBrains.Rider.Model.SolutionVelriRoModelEx.GetVelriRoModel(solution.GetProtocolSolution().Frontend).SolutionCoverageBrowser;
+      Assert.Equal(workspace.GetComponent<WorkspaceId>().ToString(), browser.WorkspaceId.Value);
+      (int, int) Covered() => (model.Info(model.Root.SelfAndDescendants.Single(n => n.Name == "Add")).CoveredStatements,
+        model.Info(model.Root.SelfAndDescendants.Single(n => n.Name == "Divide")).CoveredStatements);
+      var total = Covered();
+      Assert.True(total.Item1 > 0 && total.Item2 > 0);
+
+      // the frontend, on the main thread as Rider's messages come: the session's tab is active, the window counts its
+      // selected tests (none, then Adds), then the whole session
+      var main = host.Shell.GetComponent<JetBrains.Application.Threading.IShellLocks>().Dispatcher;
+      var session = new JetBrains.ReSharper.Host.Features.UnitTesting.Sessions.RiderUnitTestSessionDescriptor(launch.Session);
+      async Task Counts((int, int) expected, Action frontend)
+      {
+        var counted = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        model.DetailsChanged.Advise(workspace.Lifetime, _ => { if (Covered() == expected) counted.TrySetResult(true); });
+        main.Invoke("Frontend", frontend);
+        await counted.Task.WaitAsync(TimeSpan.FromMinutes(1));
+      }
+      await Counts((0, 0), () =>
+      {
+        solution.GetComponent<JetBrains.ReSharper.Host.Features.UnitTesting.Sessions.RiderUnitTestSessionConductor>().ActiveSession.Value = session;
+        browser.StatisticsType.Value = JetBrains.Rider.Model.RdVelriRoCoverageTreeStatisticsType.SelectedTests;
+      });
+      var adds = launch.Session.Elements.Single(e => e.Id.Id == "Sample.CalculatorTests.Adds");
+      await Counts((total.Item1, 0), () => session.RdSession.TreeDescriptor.SelectedNodes.Value = new List<int> { session.TreeHost.GetId(adds) });
+      await Counts(total, () => browser.StatisticsType.Value = JetBrains.Rider.Model.RdVelriRoCoverageTreeStatisticsType.Session);
+
+      // the snapshot saved where the file dialog proposes
+      Assert.Null(await browser.SaveData.Start(JetBrains.Core.Unit.Instance).AsTask().WaitAsync(TimeSpan.FromMinutes(1)));
+      var saved = JetBrains.velriRo.Engine.CoverageSnapshot.Load(Path.Combine(hostFolder, "Documents", "untitled.dcvr"));
+      Assert.Equal(model.Snapshot.Statements.Count(s => s.Hits > 0), saved.Statements.Count(s => s.Hits > 0));
       await solution.GetComponent<ISolutionCoverageWorkspaceController>().CloseWorkspaceAsync();
       host.Dispose();
       Directory.Delete(hostFolder, true);

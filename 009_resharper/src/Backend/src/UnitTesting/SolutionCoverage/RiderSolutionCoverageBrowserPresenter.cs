@@ -187,7 +187,7 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.UnitTesting.SolutionCoverage
               }
               catch (AggregateException aggregateException)
               {
-                myLogger.LogAggregatedException(aggregateException, rethrow: true);
+                myLogger.LogAggregatedException(aggregateException, true);
 
                 errorMessage = ErrorsProcessingHelper.GetErrorMessageByException(aggregateException);
               }
