@@ -508,7 +508,6 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
             element.GetRunStrategy(HostProvider), new ProjectRuntimeEnvironment(element.Id.Project, element.Id.TargetFrameworkId))).Add(element);
         var runs = runBuilder.Runs.ToList();
         Runs = runs;
-        Session.Launch.Value = this;
         Completion = Task.Run(async () =>
         {
           try
@@ -543,6 +542,8 @@ namespace JetBrains.ReSharper.UnitTestFramework.Launch
             myLifetime.Terminate();
           }
         });
+        // the session shows the launch once it has its completion
+        Session.Launch.Value = this;
       }
     }
   }
