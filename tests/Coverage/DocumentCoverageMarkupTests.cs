@@ -24,7 +24,7 @@ namespace Tests.Coverage
       var document = solution.GetComponent<DocumentManager>().TryGetDocument(file);
       var markup = solution.GetComponent<IDocumentCoverageMarkupProvider>().TryGetOrCreateCoverageMarkup(document, lifetime);
       var ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-      void CheckCoverage() { if (markup.GetCoverageOver(new TextRange(0, document.Buffer.Length)).Any()) ready.TrySetResult(true); }
+      void CheckCoverage() { if (markup.GetCoverageOver(new TextRange(0, document.Buffer.Length)).Any(p => p.Second.CoverageDetails.IsCovered)) ready.TrySetResult(true); }
       markup.CoverageChanged.Advise(lifetime, _ => CheckCoverage());
       // the user turns the coverage highlighting on for the snapshot (it may be on, its coverage in, already)
       workspace.SnapshotContainer.Value.GetComponent<ISnapshotHighlightingState>().HighlightingEnabled.Value = true;

@@ -107,8 +107,14 @@ namespace Tests.Coverage
       host.OpenCoveredSnapshot();
       var search = host.Presentation.GetComponent<ICoverageTreeQuickSearchPresenter>();
       Assert.True(await search.PrepareQuickSearch("grtr"));
-      var greeter = search.QuickSearchMatchingSymbolIndices.Keys.Single();
-      Assert.Equal(new[] { (0, 2), (4, 1), (6, 1) }, search.GetQuickSearchHighlightings(greeter, "Greeter").Select(r => (r.Start, r.Length)));
+      // read on the main thread, as the tree's view model does: there a change of the tree's structure repeats the search
+      var highlightings = Array.Empty<(int, int)>();
+      host.Host.Shell.GetComponent<JetBrains.Application.Threading.IShellLocks>().Dispatcher.Invoke("Quick search", () =>
+      {
+        var greeter = search.QuickSearchMatchingSymbolIndices.Keys.Single();
+        highlightings = search.GetQuickSearchHighlightings(greeter, "Greeter").Select(r => (r.Start, r.Length)).ToArray();
+      });
+      Assert.Equal(new[] { (0, 2), (4, 1), (6, 1) }, highlightings);
 
       var frameworks = host.Presentation.GetComponent<ITargetFrameworkFilterFeaturePresenter>();
       Assert.Equal(new[] { ".NETCoreApp,Version=v10.0" }, frameworks.AllItems.Select(f => f.UniqueString));

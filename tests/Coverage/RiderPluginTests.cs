@@ -206,14 +206,15 @@ namespace Tests.Coverage
       using var editor = new LifetimeDefinition();
       var (document, _) = await DocumentCoverageMarkupTests.MarkupOf(solution, workspace, "Calculator.cs", editor.Lifetime);
       var markup = solution.GetProtocolSolution().Frontend.GetMarkupModel(document);
+      // the line's marker once the covering tests' results are in (until then the line's statements may show uncovered)
       var marker = new TaskCompletionSource<RdVelriRoLineMarkerModel>(TaskCreationOptions.RunContinuationsAsynchronously);
       markup.Highlighters.View(editor.Lifetime, (_, _, model) =>
       {
-        if (model is RdVelriRoLineMarkerModel m && document.GetText(new TextRange(m.Start, m.End)) == "return a + b;") marker.TrySetResult(m);
+        if (model is RdVelriRoLineMarkerModel m && document.GetText(new TextRange(m.Start, m.End)) == "return a + b;"
+            && m.MarkerAttributeId == "velriRo Code Marker (Covered by Successful Tests)") marker.TrySetResult(m);
       });
       solution.GetComponent<RiderMarkupHost>().OpenEditor(editor.Lifetime, document);
       var adds = await marker.Task.WaitAsync(TimeSpan.FromMinutes(1));
-      Assert.Equal("velriRo Code Marker (Covered by Successful Tests)", adds.MarkerAttributeId);
 
       // the frontend asks for the marker's covering tests, page by page
       var provider = markup.GetOrCreateExtension<RdVelriRoLineMarkerCoveringTestsProviderModel>("DOT_COVER_COVERING_TESTS_PROVIDER_KEY", null);
