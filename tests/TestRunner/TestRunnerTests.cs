@@ -106,7 +106,8 @@ namespace Tests.TestRunner
       var results = new[] { Next<TestFinishedMessage>(), Next<TestFinishedMessage>() }.ToDictionary(result => result.Task.TestId);
       Assert.Equal("Passed", results["App.CalculatorTests.Adds"].Outcome);
       Assert.Equal("Assert.AreEqual failed. Expected:<0>. Actual:<1>. ", results["App.CalculatorTests.Subtracts"].Message);
-      AssertExits(myHost, 0);
+      // the test platform ends the test host: it tells it to exit, and kills it when it is slow to (under load)
+      Assert.True(myHost.WaitForExit(ourTimeout));
 
       myIde.Terminate();
       AssertExits(myRunner, 0);
