@@ -11,15 +11,15 @@ using JetBrains.Rider.Model;
 
 namespace JetBrains.Rider.Model.UIAutomation
 {
-  public enum GridOrientation { Horizontal, Vertical }
-  public enum BeSizingType { Fill, Star, Content, Fit, Auto, Measure, AutoSize }
-  public enum BeAlignment { Start, Center, Stretch, MiddleLeft, MiddleRight }
-  public enum BeMarginType { None, Small, Basic, Pixel, PixelScaled, SpaceUnit, All, Left, Top, StandardPadding5, PX }
+  public enum GridOrientation { Horizontal, Vertical, HORIZONTAL = Horizontal, ROW = Horizontal, X_AXIS = Horizontal, VERTICAL = Vertical, COLUMN = Vertical, Y_AXIS = Vertical }
+  public enum BeSizingType { Fill, Star, Content, Fit, Auto, Measure, AutoSize, FILL = Fill, FULL = Fill, AUTO = Auto }
+  public enum BeAlignment { Start, Center, Stretch, MiddleLeft, MiddleRight, STRETCH = Stretch, MIDDLE_LEFT = MiddleLeft, MIDDLE_RIGHT = MiddleRight }
+  public enum BeMarginType { None, Small, Basic, Pixel, PixelScaled, SpaceUnit, All, Left, Top, StandardPadding5, PX, ALL = All }
   public enum ControlVisibility { Visible, Collapsed }
-  public enum HeaderStyle { L1, Start }
-  public enum BeShowBorders { None, Columns, Right, All }
-  public enum ValidationStyle { ErrorIndicator }
-  public enum BeInvalidValuePropagation { FlowIntoField }
+  public enum HeaderStyle { L1, Start, START = Start }
+  public enum BeShowBorders { None, Columns, Right, All, COLUMNS = Columns }
+  public enum ValidationStyle { ErrorIndicator, ERROR_INDICATOR = ErrorIndicator }
+  public enum BeInvalidValuePropagation { FlowIntoField, FLOW_INTO_FIELD = FlowIntoField }
 
   [Flags]
   public enum BeCommonBehavior { None = 0, IsDefaultButton = 1, DialogOkButton = 2, DialogCancelButton = 4, IsDefaultCancelButton = 8 }
@@ -33,7 +33,7 @@ namespace JetBrains.Rider.Model.UIAutomation
     public int Value { get; }
   }
   public enum BeFontSize { Par }
-  public enum BeScrollSettings { Both, VerticalScrollbar }
+  public enum BeScrollSettings { Both, VerticalScrollbar, VERTICAL_SCROLLBAR = VerticalScrollbar }
   public enum ValidationStates { Success, Error }
 
   public sealed class BeMargin

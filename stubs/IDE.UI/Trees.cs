@@ -32,8 +32,8 @@ namespace JetBrains.Rider.Model
 
 namespace JetBrains.Rider.Model.UIAutomation
 {
-  public enum BeTreeSelection { Single, Multiple }
-  public enum ChildOffsetSize { S, Minimal }
+  public enum BeTreeSelection { Single, Multiple, SINGLE = Single }
+  public enum ChildOffsetSize { S, Minimal, MINIMAL = Minimal }
   public enum OrderBy { Ascending, Descending }
 
   /// <summary>The column a list is sorted by, and the order.</summary>

@@ -68,7 +68,7 @@ namespace JetBrains.Rider.Model
 
   public enum FontStyle { Regular, Bold, Italic, Underline, CALLTREE_REGULAR, CALLTREE_BOLD }
 
-  public enum EffectStyle { None, Stroke, Waved }
+  public enum EffectStyle { None, Stroke, Waved, NONE = None, STROKE = Stroke }
 
   /// <summary>A colour: of the IDE's theme, or one for the light and one for the dark theme.</summary>
   public abstract class AbstractColor

@@ -33,9 +33,9 @@ namespace JetBrains.DotTrace.Ide.Rider.ConverterComponents.Local
       textStyleItalic.FontStyle = System.Drawing.FontStyle.Italic;
       var detailsLabel = new RichText("Select message on the left to see details", textStyleItalic).GetBeRichText();
 
-      var detailsGrid = BeControls.GetGrid(GridOrientation.Vertical,
-        (detailsLabel, BeSizingType.Fill),
-        (new BeSpacer(), BeSizingType.Fill));
+      var detailsGrid = BeControls.GetGrid(GridOrientation.COLUMN,
+        (detailsLabel, BeSizingType.FILL),
+        (new BeSpacer(), BeSizingType.FULL));
 
       var messages = new ListEvents<MessageItem>(lifetime, "MessagesViewList");
       var counterLifetimeDef = lifetime.CreateSubLifetimeDefinition("CounterRow");
@@ -79,7 +79,7 @@ namespace JetBrains.DotTrace.Ide.Rider.ConverterComponents.Local
         messages.Insert(messages.Count - (counterLifetimeDef.IsTerminated ? 0 : 1), item);
       });
 
-      var marginSize = (BeMarginType.All, 5);
+      var marginSize = (BeMarginType.ALL, 5);
 
       var messagesGrid = messages.GetBeList(lifetime, (nodeLifetime, node, properties) =>
       {
@@ -89,49 +89,49 @@ namespace JetBrains.DotTrace.Ide.Rider.ConverterComponents.Local
             detailsLabel.SetText(node.Message);
         });
 
-        var score = BeControls.GetEmptyGrid(GridOrientation.Horizontal);
+        var score = BeControls.GetEmptyGrid(GridOrientation.ROW);
         if (node.IsTimestampDynamic)
         {
           var dynamicTimestampLabel = node.DynamicTimestamp.Value.GetBeLabel(null, false).Set(it => it.ControlId.Value = "LabelId");
           node.DynamicTimestamp.FlowIntoRd(nodeLifetime, dynamicTimestampLabel.Text);
-          score.AddElement(dynamicTimestampLabel, BeSizingType.Fill, BeAlignment.MiddleRight);
+          score.AddElement(dynamicTimestampLabel, BeSizingType.FILL, BeAlignment.MIDDLE_RIGHT);
         }
         else
-          score.AddElement((node.StaticTimestamp ?? "").GetBeLabel(null, false), BeSizingType.Fill, BeAlignment.MiddleRight);
+          score.AddElement((node.StaticTimestamp ?? "").GetBeLabel(null, false), BeSizingType.FILL, BeAlignment.MIDDLE_RIGHT);
         if (node.Icon != null)
-          score.AddElement(node.Icon.GetBeIcon(), BeSizingType.Fill, BeAlignment.MiddleRight);
-        score.AddElement((node.Message ?? "").GetBeLabel(null, false), BeSizingType.Fill, BeAlignment.MiddleRight);
+          score.AddElement(node.Icon.GetBeIcon(), BeSizingType.FILL, BeAlignment.MIDDLE_RIGHT);
+        score.AddElement((node.Message ?? "").GetBeLabel(null, false), BeSizingType.FULL, BeAlignment.MIDDLE_RIGHT);
 
         return new List<BeControl>
         {
           score.WithMargin(BeMargins.Create(marginSize))
         };
-      }, new TreeConfiguration(BeTreeSelection.Single, ChildOffsetSize.Minimal, false, BeShowBorders.None, false), "MessagesBeList");
-      messagesGrid.Configuration.AutoScroll.Value = BeScrollSettings.VerticalScrollbar;
+      }, new TreeConfiguration(BeTreeSelection.SINGLE, ChildOffsetSize.MINIMAL, false, BeShowBorders.None, false), "MessagesBeList");
+      messagesGrid.Configuration.AutoScroll.Value = BeScrollSettings.VERTICAL_SCROLLBAR;
 
       var progressBar = new BeProgressBar();
       model.Progress.Value.BindToRd(lifetime, progressBar.Value, (_, d) => (double)d / 100);
 
-      var spaceControl = BeControls.GetEmptyGrid(GridOrientation.Vertical)
-        .AddElement(progressBar, BeSizingType.Fill, BeAlignment.MiddleRight)
-        .AddElement(messagesGrid, BeSizingType.Fill, BeAlignment.MiddleRight);
+      var spaceControl = BeControls.GetEmptyGrid(GridOrientation.COLUMN)
+        .AddElement(progressBar, BeSizingType.FILL, BeAlignment.MIDDLE_RIGHT)
+        .AddElement(messagesGrid, BeSizingType.FULL, BeAlignment.MIDDLE_RIGHT);
 
       var splitControl = BeControls.GetSplitControl(spaceControl, detailsGrid, 0.75f);
 
-      var warningGrid = BeControls.GetGrid(GridOrientation.Horizontal);
+      var warningGrid = BeControls.GetGrid(GridOrientation.ROW);
 
       var buttonShowSnapshot = BeControls.GetButton("Show snapshot", lifetime, () =>
         {
           model.ActivateDespiteWarnings.Value = true;
         });
       model.FinishedNoErrors.And(model.HasWarnings).BindToRd(lifetime, buttonShowSnapshot.Enabled);
-      warningGrid.AddElement(buttonShowSnapshot, BeSizingType.Fill, BeAlignment.MiddleRight);
+      warningGrid.AddElement(buttonShowSnapshot, BeSizingType.FILL, BeAlignment.MIDDLE_RIGHT);
 
       var richText = "Due to the data collection problems, the data in the snapshot may be unreliable.".ToModelRichText().GetBeRichText();
       richText.Icon.Value = iconHost.Transform(ourWarningIcon);
       model.HasWarnings.BindToRd(lifetime, richText.Visible, (_, v) => v ? ControlVisibility.Visible : ControlVisibility.Collapsed);
       
-      warningGrid.AddElement(richText, BeSizingType.Fill, BeAlignment.MiddleRight);
+      warningGrid.AddElement(richText, BeSizingType.FILL, BeAlignment.MIDDLE_RIGHT);
 
       var mainMargins = BeMargins.Create(marginSize, marginSize, marginSize, marginSize);
       var controls = new BeProcessing(warningGrid.WithMargin(mainMargins), splitControl);

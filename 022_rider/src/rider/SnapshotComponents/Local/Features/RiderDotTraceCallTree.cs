@@ -60,7 +60,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
             RiderDotTraceCallTreeToolbar toolbarFactory)
         {
             myIconHost = iconHost;
-            var stackPanel = BeControls.GetEmptyGrid(GridOrientation.Vertical);
+            var stackPanel = BeControls.GetEmptyGrid(GridOrientation.Y_AXIS);
 
             var toolbar = toolbarFactory.CreateToolbar(lifetime);
 
@@ -93,12 +93,12 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
                         }
                     }
                 });
-            stackPanel.AddElement(toolbar, BeSizingType.Auto, BeAlignment.Stretch);
+            stackPanel.AddElement(toolbar, BeSizingType.AUTO, BeAlignment.STRETCH);
             var header = CommonParts.TableHeader(lifetime, DataProviders.Null<string>(), callTreePanelModel.RootStack.IsBacktrace, "Call Tree");
-            stackPanel.AddElement(header, BeSizingType.Auto, BeAlignment.Stretch);
+            stackPanel.AddElement(header, BeSizingType.AUTO, BeAlignment.STRETCH);
 
-            var config = new TreeConfiguration(BeTreeSelection.Single, ChildOffsetSize.S, false,
-                BeShowBorders.Columns, false, false, new BeBackendContextMenu("CallTreeContextMenu")).GetBeTreeConfiguration();
+            var config = new TreeConfiguration(BeTreeSelection.SINGLE, ChildOffsetSize.S, false,
+                BeShowBorders.COLUMNS, false, false, new BeBackendContextMenu("CallTreeContextMenu")).GetBeTreeConfiguration();
 
             var root = callTreeContainer.Data.ToProperty(lifetime, "CurrentCallTree");
             var tree = root.GetBeTree<ICallTree, object>(lifetime, (callTreeLifetime, ct) =>
@@ -174,7 +174,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
 
             var progressAndTitleModel = callTreePanelModel.ProgressSource?.CreateProgressModel();
             var treeWithProgress = tree.WithIndefiniteProgress(lifetime, progressAndTitleModel?.DeferredInProgress);
-            stackPanel.AddElement(treeWithProgress, BeSizingType.Fill, BeAlignment.Stretch);
+            stackPanel.AddElement(treeWithProgress, BeSizingType.FILL, BeAlignment.STRETCH);
             Data = stackPanel;
         }
 
@@ -229,12 +229,12 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
             AbstractColor defaultColor = new ThemeColorId(default(ColorId));
             if (modelNode.IsSystem)
                 defaultColor = TimelineThemeColor.SystemFrameForeground.ToDualColor();
-            var effectStyle = modelNode.IsStrokeOut ? EffectStyle.Stroke : EffectStyle.None;
-            var nodeDescription = BeControls.GetAutoGrid(GridOrientation.Horizontal);
+            var effectStyle = modelNode.IsStrokeOut ? EffectStyle.STROKE : EffectStyle.NONE;
+            var nodeDescription = BeControls.GetAutoGrid(GridOrientation.X_AXIS);
             if (modelNode.IsSystemFoldable)
-                nodeDescription.AddElement(SystemFoldingToggleButton(lifetime, modelNode), BeSizingType.Auto, BeAlignment.Stretch);
+                nodeDescription.AddElement(SystemFoldingToggleButton(lifetime, modelNode), BeSizingType.AUTO, BeAlignment.STRETCH);
             if (modelNode.IsRecursiveFoldable)
-                nodeDescription.AddElement(RecursiveFoldingToggleButton(lifetime, modelNode), BeSizingType.Auto, BeAlignment.Stretch);
+                nodeDescription.AddElement(RecursiveFoldingToggleButton(lifetime, modelNode), BeSizingType.AUTO, BeAlignment.STRETCH);
 
             DualColor excludedPayloadColor = null;
             if (modelNode.ShowExcludedPayload)
@@ -272,7 +272,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SnapshotComponents.Local.Features
             var richText = nodeDescriptionRichConent.GetBeRichText();
             if (modelNode.NamePair.Tooltip != null) 
                 richText.Tooltip.Value = modelNode.NamePair.Tooltip.ToString();
-            nodeDescription.AddElement(richText, BeSizingType.Auto, BeAlignment.Stretch);
+            nodeDescription.AddElement(richText, BeSizingType.AUTO, BeAlignment.STRETCH);
             return nodeDescription;
         }
 

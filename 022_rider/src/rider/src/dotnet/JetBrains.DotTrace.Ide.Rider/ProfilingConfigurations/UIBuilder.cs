@@ -93,11 +93,11 @@ namespace JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations
     public static BeControl BuildEditorBeControl(Lifetime typeLifetime, Node typeRoot,
       ConfigurationEntry entry, [CanBeNull] string unavailableText, [NotNull] IconHostBase iconHost)
     {
-      var beTextBox = entry.Name.GetBeTextBox(typeLifetime, false, ValidationStyle.ErrorIndicator, BeInvalidValuePropagation.FlowIntoField);
-      var panel = BeControls.GetGrid(GridOrientation.Horizontal, new (BeControl, BeSizingType)[]
+      var beTextBox = entry.Name.GetBeTextBox(typeLifetime, false, ValidationStyle.ERROR_INDICATOR, BeInvalidValuePropagation.FLOW_INTO_FIELD);
+      var panel = BeControls.GetGrid(GridOrientation.HORIZONTAL, new (BeControl, BeSizingType)[]
         {
-          ("Name: ".GetBeLabel(), BeSizingType.Auto),
-          (beTextBox, BeSizingType.Fill),
+          ("Name: ".GetBeLabel(), BeSizingType.AUTO),
+          (beTextBox, BeSizingType.FILL),
         }
       );
 
@@ -106,18 +106,18 @@ namespace JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations
       foreach (var line in BuildTypeLines(typeLifetime, typeRoot, entry.Configuration, bindingPropertyStorage))
         typeGrid.AddColumnElementToNewRow(line);
 
-      var rootPanel = BeControls.GetEmptyGrid(GridOrientation.Vertical).AddElements(
-        (panel, BeSizingType.Auto),
-        (typeGrid, BeSizingType.Fill)
+      var rootPanel = BeControls.GetEmptyGrid(GridOrientation.VERTICAL).AddElements(
+        (panel, BeSizingType.AUTO),
+        (typeGrid, BeSizingType.FILL)
       );
 
       if (unavailableText != null)
       {
-        var profilingIsNotAvailablePanel = BeControls.GetEmptyGrid(GridOrientation.Vertical, BeMarginType.None).AddElements(
-          new BeHeader(HeaderStyle.Start),
+        var profilingIsNotAvailablePanel = BeControls.GetEmptyGrid(GridOrientation.VERTICAL, BeMarginType.None).AddElements(
+          new BeHeader(HeaderStyle.START),
           unavailableText.GetBeLabel(iconHost.Transform(DotTraceCoreThemedIcons.ProfilingNotAvailable.Id))
         );
-        rootPanel.AddElement(profilingIsNotAvailablePanel, BeSizingType.Auto, BeAlignment.MiddleLeft);
+        rootPanel.AddElement(profilingIsNotAvailablePanel, BeSizingType.AUTO, BeAlignment.MIDDLE_LEFT);
       }
 
       return rootPanel;
@@ -202,9 +202,9 @@ namespace JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations
               var comboBox = BeControls.GetComboBox(typeLifetime, items, (l, element, properties) => 
                   PresentComboboxItem(ourEnumValueDescriptions[enumType](element)),
                 Enum.Parse(enumType, bindTarget.GetDynamicFieldOrProperty(bindTargetFieldName).ToString()), "", o => bindTarget.SetDynamicFieldOrProperty(bindTargetFieldName, o));
-              var panel = BeControls.GetGrid(GridOrientation.Horizontal,
-                (description, BeSizingType.Auto),
-                (comboBox, BeSizingType.Fill)
+              var panel = BeControls.GetGrid(GridOrientation.HORIZONTAL,
+                (description, BeSizingType.AUTO),
+                (comboBox, BeSizingType.FILL)
               );
 
               lines.Add(panel);
