@@ -295,15 +295,18 @@ namespace JetBrains.DocumentManagers
     public DocumentManager(Lifetime lifetime, ISolution solution, ChangeManager changeManager)
     {
       myChangeManager = changeManager;
-      // a file changed on disk changes its open document, as the IDE reloads it
+      // a file changed on disk (or replaced by another moved over it, as editors save) changes its open document, as
+      // the IDE reloads it
       var watcher = new FileSystemWatcher(solution.SolutionDirectory.FullPath) { IncludeSubdirectories = true };
-      watcher.Changed += (_, args) =>
+      FileSystemEventHandler reload = (_, args) =>
       {
         KeyValuePair<IProjectFile, IDocument> open;
         lock (myDocuments) open = myDocuments.FirstOrDefault(pair => pair.Key.Location.FullPath == args.FullPath);
         if (open.Value is Document document && TryRead(open.Key, out var text, out Encoding _) && text != document.Buffer.ToString())
           document.SetText(text);
       };
+      watcher.Changed += reload;
+      watcher.Renamed += (sender, args) => reload(sender, args);
       watcher.EnableRaisingEvents = true;
       lifetime.OnTermination(watcher);
     }

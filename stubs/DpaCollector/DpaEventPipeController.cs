@@ -61,11 +61,13 @@ namespace DPA.Plugin.DpaCollector.EventPipe
         ? new SafeFileHandle((IntPtr) handle, false)
         : File.OpenHandle($"/proc/{handleOwnerPid}/fd/{handle}", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
       var (writing, stop) = Start(lifetime, fileHandle, !ownHandle, out var global);
+      RingWriter rundown = null;
+      LifetimeDefinition end = null;
       try
       {
         var metadata = new RingWriter(writing.Lifetime, global, SectionType.RuntimeMetadata, stop.Token);
         var data = new RingWriter(writing.Lifetime, global, SectionType.RuntimeData, stop.Token);
-        var rundown = new RingWriter(writing.Lifetime, global, SectionType.Rundown, stop.Token);
+        rundown = new RingWriter(writing.Lifetime, global, SectionType.Rundown, stop.Token);
 
         var client = new DiagnosticsClient(targetPid);
         var session = Connect(() => client.StartEventPipeSession(new[]
@@ -74,7 +76,7 @@ namespace DPA.Plugin.DpaCollector.EventPipe
 
         var thread = new Thread(() => StreamRuntime(session, metadata, data)) {IsBackground = true, Name = $"DPA EventPipe {targetPid}"};
         thread.Start();
-        Stop(lifetime, writing, stop, thread, session);
+        end = Stop(lifetime, writing, stop, thread, session);
         if (withRundown) WriteRundown(client, rundown);
         ourLogger.Catch(() =>
         {
@@ -91,8 +93,14 @@ namespace DPA.Plugin.DpaCollector.EventPipe
       }
       catch
       {
-        stop.Cancel();
-        writing.Terminate();
+        // the backend reads the rundown before the rest: it learns there that the stream ends
+        rundown?.Write(EventType.Finished, long.MaxValue, _ => { });
+        if (end != null) end.Terminate(); // the writing thread ends before the file is unmapped
+        else
+        {
+          stop.Cancel();
+          writing.Terminate();
+        }
         throw;
       }
     }
@@ -114,7 +122,7 @@ namespace DPA.Plugin.DpaCollector.EventPipe
     }
 
     /// <summary>When the session's (or the controller's) lifetime ends: the writing stops, its thread ends, the file is unmapped.</summary>
-    private void Stop(Lifetime lifetime, LifetimeDefinition writing, CancellationTokenSource stop, Thread thread, EventPipeSession session)
+    private LifetimeDefinition Stop(Lifetime lifetime, LifetimeDefinition writing, CancellationTokenSource stop, Thread thread, EventPipeSession session)
     {
       var end = Lifetime.Define(myLifetime);
       lifetime.OnTermination(end.Terminate);
@@ -126,6 +134,7 @@ namespace DPA.Plugin.DpaCollector.EventPipe
         session?.Dispose();
         writing.Terminate();
       });
+      return end;
     }
 
     /// <summary>Starts the session, waiting for the process's diagnostic port to appear.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for JetBrains.Lifetimes: a lifetime is a scope that runs its termination actions, last added first,
-// when its definition (or the parent it was defined in) is terminated.
+// when its definition (or the parent it was defined in) is terminated; an action that throws is logged, and the others run.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -165,7 +165,15 @@ namespace JetBrains.Lifetimes
         actions = myActions.ToArray();
         myActions.Clear();
       }
-      for (var i = actions.Length - 1; i >= 0; i--) actions[i]();
+      for (var i = actions.Length - 1; i >= 0; i--)
+        try
+        {
+          actions[i]();
+        }
+        catch (Exception e)
+        {
+          JetBrains.Diagnostics.Log.GetLog(nameof(LifetimeDefinition)).Error(e, "A termination action failed");
+        }
     }
 
     public void Dispose() => Terminate();

@@ -65,6 +65,13 @@ namespace Tests.CommonIde
       });
       File.WriteAllText(path, "class OnDisk { }");
       Assert.True(reloaded.Task.Wait(TimeSpan.FromMinutes(1)), "the document was not reloaded from disk");
+
+      // saved as many editors save: a new file moved over the old one
+      onDisk = SHA1.HashData(Encoding.UTF8.GetBytes("class Moved { }"));
+      reloaded = new TaskCompletionSource();
+      File.WriteAllText(path + ".new", "class Moved { }");
+      File.Move(path + ".new", path, true);
+      Assert.True(reloaded.Task.Wait(TimeSpan.FromMinutes(1)), "the document was not reloaded when its file was replaced");
     }
 
     [Fact]

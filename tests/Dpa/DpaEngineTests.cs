@@ -27,6 +27,7 @@ using BuildConfigurationInfo = DPA.Plugin.Model.BuildConfigurationInfo;
 
 namespace Tests.Dpa
 {
+  [Collection("DPA sessions")]
   public class DpaEngineTests
   {
     private static string FirstUserMethod(Issue issue) => issue.StackTrace.FirstUserFrame?.Method.NameParts.Name;
@@ -172,11 +173,13 @@ namespace Tests.Dpa
       await dpa.WhenIssuesReady();
       var header = dpa.NextSessionHeader();
       var started = (await dpa.Configuration.TryStartSuspendedRunSessionAsync(new ProcessInfo(DpaSampleProgram.Path), false, true)).Value;
+      // the worker and the injector in the injector's output folder, as they are deployed
+      var injector = TestRunner.DataCollectorTests.Program("DpaDebugInjector", "JetBrains.DPA.DebugInjector.dll", "net10.0");
       var worker = Process.Start(new ProcessStartInfo("dotnet")
       {
         ArgumentList =
         {
-          typeof(JetBrains.Debugger.Worker.Program).Assembly.Location, typeof(JetBrains.DPA.DebugInjector.DpaDebugInjector).Assembly.Location,
+          Path.Combine(Path.GetDirectoryName(injector)!, "DebuggerWorker.dll"), injector,
           started.Handle.Handle.ToString(), started.Handle.OwnerPid.ToString(), DpaSampleProgram.Path, "wait"
         },
         RedirectStandardInput = true, RedirectStandardOutput = true

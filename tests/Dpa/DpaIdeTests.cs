@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using DPA.Plugin.Implementation;
 using DPA.Plugin.Model;
@@ -31,6 +32,9 @@ using Xunit;
 
 namespace Tests.Dpa
 {
+  // the tests that run DPA sessions run one at a time: a session's stream (jb.dpa.*.mms in the temporary folder) is
+  // then known by the test that began it
+  [Collection("DPA sessions")]
   public class DpaIdeTests
   {
     [Fact]
@@ -60,10 +64,15 @@ namespace Tests.Dpa
 
       ide.Frontend.IsToolWindowVisible.Value = true;
       var program = DpaSampleProgram.Start(DpaSampleProgram.Path, new[] { "wait" });
+      var streams = Directory.GetFiles(Path.GetTempPath(), "jb.dpa.*.mms");
       var attached = await ide.Frontend.Attach.Start(new AttachArgs(DpaIde.Configuration, false, false, DpaSampleProgram.Path, DpaSampleProgram.ReadPid(program))).AsTask();
       Assert.Equal(PreparationResult.Success, attached.Result);
+      // the session's stream and that of the child processes' watch, which lasts while the program runs
+      streams = Directory.GetFiles(Path.GetTempPath(), "jb.dpa.*.mms").Except(streams).ToArray();
+      Assert.Equal(2, streams.Length);
       await ide.WhenStatus("Dynamic Program Analysis is in progress");
       ide.Frontend.DetachSession.Fire(new DetachSessionArgs(DpaIde.Configuration, attached.SessionId));
+      Assert.True(SpinWait.SpinUntil(() => streams.Count(File.Exists) == 1, TimeSpan.FromMinutes(2)), "the detached session goes on");
       program.StandardInput.WriteLine();
       await program.WaitForExitAsync();
       await ide.WhenStatus("Dynamic Program Analysis: 0 issues found");

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Tests.Dpa
 {
+  [Collection("DPA sessions")]
   public class DpaIssueRulesTests
   {
     private static Issue Single(DpaSolution dpa, IssueType type) => dpa.Issues.Single(issue => issue.Type == type);

@@ -43,13 +43,13 @@ public class SampleCollector : DataCollector, ITestExecutionEnvironmentSpecifier
       });
     }
 
-    internal static string Program(string folder, string exe)
+    internal static string Program(string folder, string exe, string framework = "net48")
     {
       var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)); // tests/bin/<Configuration>/net10.0
       var root = bin;
       while (!File.Exists(Path.Combine(root.FullName, "Plugins.sln")))
         root = root.Parent;
-      return Path.Combine(root.FullName, "build", folder, "bin", bin.Parent.Name, "net48", exe);
+      return Path.Combine(root.FullName, "build", folder, "bin", bin.Parent.Name, framework, exe);
     }
 
     private static string DataCollectorExe => Program("DataCollector", "JetBrains.ReSharper.TestRunner.DataCollector.exe");
