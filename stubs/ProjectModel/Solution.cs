@@ -1,5 +1,5 @@
-// Stand-in for the platform's project model: a solution opened from a .sln (or the folder holding one), its projects as
-// the .sln lists them, and each project's files: those under its folder, bin and obj left out.
+// Stand-in for the platform's project model: a solution opened from a .sln or .slnx (or the folder holding one), its
+// projects as it lists them, and each project's files: those under its folder, bin and obj left out.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -90,21 +90,23 @@ namespace JetBrains.ProjectModel
       SolutionFilePath = solutionFilePath;
       Container = container;
       var text = File.ReadAllText(solutionFilePath.FullPath);
-      myProjects = Regex.Matches(text, "^Project\\(\"[^\"]*\"\\)\\s*=\\s*\"([^\"]*)\",\\s*\"([^\"]*)\"", RegexOptions.Multiline)
-        .Cast<Match>()
-        .Select(match => SolutionDirectory.Combine(match.Groups[2].Value.Replace('\\', Path.DirectorySeparatorChar)))
+      // a .slnx lists its projects as <Project Path="..."/>, in <Folder>s or not
+      myProjects = (solutionFilePath.ExtensionNoDot == "slnx"
+          ? System.Xml.Linq.XDocument.Parse(text).Descendants("Project").Select(project => (string) project.Attribute("Path"))
+          : Regex.Matches(text, "^Project\\(\"[^\"]*\"\\)\\s*=\\s*\"([^\"]*)\",\\s*\"([^\"]*)\"", RegexOptions.Multiline).Cast<Match>().Select(match => match.Groups[2].Value))
+        .Select(path => SolutionDirectory.Combine(path.Replace('\\', Path.DirectorySeparatorChar)))
         .Where(path => path.ExistsFile)
         .Select(path => (IProject) new Project(path, this))
         .ToList();
     }
 
-    /// <summary>Opens the .sln at the path, or the one in the folder at the path.</summary>
+    /// <summary>Opens the .sln or .slnx at the path, or the one in the folder at the path.</summary>
     public static Solution Open(string path, ComponentContainer container)
     {
       var location = FileSystemPath.Parse(path);
       if (location.ExistsDirectory)
-        location = FileSystemPath.Parse(Directory.GetFiles(location.FullPath, "*.sln").OrderBy(f => f).FirstOrDefault()
-                                        ?? throw new FileNotFoundException("No .sln in " + location));
+        location = FileSystemPath.Parse(Directory.GetFiles(location.FullPath, "*.sln").Concat(Directory.GetFiles(location.FullPath, "*.slnx")).OrderBy(f => f).FirstOrDefault()
+                                        ?? throw new FileNotFoundException("No .sln or .slnx in " + location));
       return new Solution(location, container);
     }
 

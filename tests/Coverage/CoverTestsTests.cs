@@ -80,6 +80,24 @@ namespace Tests.Coverage
     }
   
     [Fact]
+    public void HostCoversTheTestsOfItsSlnxWithTheActionBeforeItClosesTheSolution()
+    {
+      using var sample = new SampleSolution();
+      File.Delete(Path.Combine(sample.Folder, "Sample.sln"));
+      File.WriteAllText(Path.Combine(sample.Folder, "Sample.slnx"),
+        "<Solution><Project Path=\"App/App.csproj\" /><Folder Name=\"/tests/\"><Project Path=\"App.Tests/App.Tests.csproj\" /></Folder></Solution>");
+      var (exitCode, output) = ProgramRun.Run(typeof(HostEnvironment).Assembly, sample.Folder + " --action CoverAllTestsFromSolution /internal");
+      Assert.True(exitCode == 0, output);
+      Assert.Contains("Launch in Unit Test Session: ended", output);
+
+      // the solution's coverage, saved as it closed, has both tests' (its folder in the host's data, the frontend told)
+      var data = System.Text.RegularExpressions.Regex.Match(output, "Unit Tests Coverage directory: (.*)").Groups[1].Value.Trim();
+      var snapshot = JetBrains.velriRo.Engine.CoverageSnapshot.Load(Path.Combine(data, "Snapshot", "snapshot.utdcvr"));
+      Directory.Delete(data, true);
+      Assert.Equal(new[] { "Sample.CalculatorTests.Adds", "Sample.CalculatorTests.Divides" }, snapshot.Tests.Keys.Select(t => t.Split("::").Last()).OrderBy(id => id));
+    }
+
+    [Fact]
     public async Task MarkupOfTheSolutionsCoverageCountsTheCoveringFailedAndOutdatedTests()
     {
       using var host = NewHost(out var hostFolder);
