@@ -77,9 +77,12 @@ namespace JetBrains.Application.UI.Controls.FileSystem
 
     public CommonFileDialogs(HostInfo hostInfo) { myHostInfo = hostInfo; }
 
+    /// <summary>The host's Documents folder, made when first proposed.</summary>
+    private FileSystemPath Documents => FileSystemPath.Parse(System.IO.Directory.CreateDirectory((myHostInfo.HostFolder / "Documents").FullPath).FullName);
+
     public FileSystemPath SaveFile(string title, string proposedFileName)
     {
-      var path = myHostInfo.HostFolder / "Documents" / proposedFileName;
+      var path = Documents / proposedFileName;
       Console.WriteLine(title + ": save as " + path);
       return path;
     }
@@ -88,7 +91,7 @@ namespace JetBrains.Application.UI.Controls.FileSystem
     /// Documents one).</summary>
     public FileSystemPath BrowseForSaveFile(string title, ChooseFileType fileTypes = null, FileSystemPath initialDirectory = null, string fileName = null)
     {
-      var folder = initialDirectory == null || initialDirectory.IsEmpty ? myHostInfo.HostFolder / "Documents" : initialDirectory;
+      var folder = initialDirectory == null || initialDirectory.IsEmpty ? Documents : initialDirectory;
       var name = string.IsNullOrEmpty(fileName) ? "untitled" : fileName;
       var path = folder / (System.IO.Path.HasExtension(name) ? name : name + fileTypes?.Extension);
       Console.WriteLine(title + ": save as " + path);

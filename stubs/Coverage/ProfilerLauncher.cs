@@ -235,6 +235,9 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
           WorkingDirectory = myConfiguration.WorkingDirectory ?? Directory.GetCurrentDirectory(),
         };
         foreach (var variable in myConfiguration.EnvironmentVariables) startInfo.Environment[variable.Key] = variable.Value;
+        // a project's run: its assemblies are in its output folders, built for the framework that MSBuild evaluates for it
+        var projects = myConfiguration.Arguments.Split(' ').Select(argument => argument.Trim('"')).Where(folder => Directory.Exists(folder) && Directory.GetFiles(folder, "*.*proj").Length > 0).ToList();
+        var framework = !measured || projects.Count == 0 ? Path.GetFileName(startInfo.WorkingDirectory.TrimEnd('/', '\\')) : TargetFramework(projects.Last());
         var process = myProcess = Process.Start(startInfo);
         started.SetResult(true);
         var processInfo = new ProfileeProcessInfo
@@ -245,17 +248,21 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
             " is not measured: coverlet measures test runs (dotnet test) here", HResults.S_OK)));
         // the snapshot is told of once coverlet has written its report, which it does before the run ends
         var reported = 0;
+        // one at a time: the run's end is told of after the snapshot that the watcher is making
         void Report()
+        {
+          lock (startInfo) MakeSnapshot();
+        }
+        void MakeSnapshot()
         {
           var reports = Directory.Exists(resultsFolder) ? Directory.GetFiles(resultsFolder, "coverage.cobertura.xml", SearchOption.AllDirectories) : new string[0];
           if (reports.Length == 0 || !reports.All(IsComplete) || Interlocked.Exchange(ref reported, 1) == 1) return;
           var snapshot = new CoverageSnapshot();
-          // a project's run: the assemblies are in its output folders
-          var outputs = startInfo.Arguments.Split(' ').Select(argument => argument.Trim('"')).Where(folder => Directory.Exists(Path.Combine(folder, "bin")))
+          var outputs = projects.Where(folder => Directory.Exists(Path.Combine(folder, "bin")))
             .SelectMany(folder => Directory.GetDirectories(Path.Combine(folder, "bin"), "*", SearchOption.AllDirectories)).ToList();
           var folders = myConfiguration.SymbolSearchPaths.Prepend(startInfo.WorkingDirectory).Concat(outputs).ToList();
           foreach (var report in reports)
-            snapshot.AddCoberturaReport(report, folders, Path.GetFileName((outputs.LastOrDefault() ?? startInfo.WorkingDirectory).TrimEnd('/', '\\')));
+            snapshot.AddCoberturaReport(report, folders, framework);
           var snapshotPath = Path.Combine(snapshotsFolder, Guid.NewGuid().ToString("N") + ".dcvr");
           snapshot.Save(snapshotPath);
           Directory.Delete(resultsFolder, true);
@@ -300,6 +307,14 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
       }
     }
 
+    /// <summary>The framework that the project builds for (its first, when it builds for several), as MSBuild evaluates it.</summary>
+    private static string TargetFramework(string project)
+    {
+      var msbuild = Process.Start(new ProcessStartInfo("dotnet", $"msbuild \"{project}\" -getProperty:TargetFramework -getProperty:TargetFrameworks")
+        { UseShellExecute = false, RedirectStandardOutput = true });
+      return System.Text.RegularExpressions.Regex.Match(msbuild.StandardOutput.ReadToEnd(), "\"TargetFrameworks?\": \"([^\";]+)").Groups[1].Value;
+    }
+
     private static bool IsTestRun(ICoverageConfiguration configuration) =>
       Path.GetFileNameWithoutExtension(configuration.Executable) == "dotnet" && configuration.Arguments.TrimStart().StartsWith("test ");
 
@@ -313,6 +328,8 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
       var attributes = string.Join(",", myConfiguration.AttributeFilters.ExcludeFilters.Where(f => f.IsEnabled).Select(f => f.ClassMask));
       return $" --collect \"XPlat Code Coverage\" --results-directory \"{resultsFolder}\" --" +
              configuration + "Format=cobertura" +
+             // the snapshot shows the test assemblies too
+             configuration + "IncludeTestAssembly=true" +
              configuration + $"Include=\"{Masks(myConfiguration.Filters.IncludeFilters)}\"" +
              configuration + $"Exclude=\"{Masks(myConfiguration.Filters.ExcludeFilters)}\"" +
              (attributes.Length > 0 ? configuration + $"ExcludeByAttribute=\"{attributes}\"" : "");

@@ -66,6 +66,7 @@ namespace Tests.Coverage
       var types = model.Root.SelfAndDescendants.Where(n => n.Kind == JetBrains.velriRo.Shared.CoverageTree.CoverageNodeKind.Type).Select(model.Info).ToList();
       Assert.True(types.Single(t => t.ShortPresentableName == "Calculator").CoveredStatements > 0);
       Assert.Equal(0, types.Single(t => t.ShortPresentableName == "Greeter").CoveredStatements);
+      Assert.True(types.Single(t => t.ShortPresentableName == "CalculatorTests").CoveredStatements > 0);
       var add = model.Snapshot.Statements.First(s => s.StartLine == 7);
       Assert.Equal(new[] { "Sample.CalculatorTests.Adds" }, add.Tests.Select(t => t.Split("::").Last()));
 

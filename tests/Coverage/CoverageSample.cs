@@ -82,7 +82,7 @@ namespace Tests.Coverage
     public CoverageWorkspaceHost()
     {
       var hostFolder = Path.Combine(CoveredSample.Solution.Folder, "hosts", Guid.NewGuid().ToString("N"));
-      Documents = Directory.CreateDirectory(Path.Combine(hostFolder, "Documents")).FullName;
+      Documents = Path.Combine(hostFolder, "Documents");
       Host = new HostEnvironment(HostEnvironment.PluginAssemblies, hostInfo: new HostInfo("JetBrains Rider", FileSystemPath.Parse(hostFolder)));
       Solution = Host.OpenSolution(CoveredSample.Solution.Folder);
       var created = Solution.GetComponent<IWorkspaceFactory>().CreateCoreAsync(Host.Shell.Lifetime).Result;

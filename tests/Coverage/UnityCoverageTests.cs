@@ -68,7 +68,10 @@ namespace Tests.Coverage
       controller.AdviseOnCoverageResults(host.Shell.Lifetime, handler);
       Assert.True(await controller.EnsureUnityCoverageServiceIsConnected(host.Shell.Lifetime, int.Parse(Path.GetFileName(file))).WaitAsync(TimeSpan.FromMinutes(1)));
       var snapshot = await handler.Snapshot.Task.WaitAsync(TimeSpan.FromMinutes(3));
-      Assert.Contains("Sample.Calculator", File.ReadAllText(snapshot.FullPath));
+      var text = File.ReadAllText(snapshot.FullPath);
+      Assert.Contains("Sample.Calculator", text);
+      // its assemblies' framework is the one the test project builds for (not a folder of resources under its bin)
+      Assert.Equal(new[] { "net10.0" }, System.Text.RegularExpressions.Regex.Matches(text, "TargetFramework=\"([^\"]*)\"").Select(m => m.Groups[1].Value).Distinct());
       snapshot.DeleteFile();
 
       // Unity's end ends the service, which takes its connection file away
