@@ -78,7 +78,12 @@ namespace JetBrains.Util
     /// <summary>When the variable names a process id, this process exits once that process has ended.</summary>
     public static void StartWatchdogForPidEnvironmentVariable(string variable)
     {
-      if (!int.TryParse(Environment.GetEnvironmentVariable(variable), out var pid)) return;
+      if (int.TryParse(Environment.GetEnvironmentVariable(variable), out var pid)) StartWatchdogForPid(pid);
+    }
+
+    /// <summary>This process exits once the process of the id has ended.</summary>
+    public static void StartWatchdogForPid(int pid)
+    {
       new Thread(() =>
       {
         try

@@ -119,10 +119,11 @@ public class SampleCollector : DataCollector, ITestExecutionEnvironmentSpecifier
     }
 
     [Fact]
-    public void MissingVisualStudioFoldersGiveNoEnvironmentAndAreLogged()
+    public void MissingVisualStudioFoldersGiveNoEnvironmentAndAreLoggedWhileTheParentProcessLives()
     {
       Directory.CreateDirectory(Path.Combine(myFolder, "PrivateAssemblies", "DataCollectors"));
-      using var process = StartUnderMono(DataCollectorExe, "--port", myServer.Port.ToString(), "--runId", "run2");
+      using var parent = Process.Start(new ProcessStartInfo("cat") { RedirectStandardInput = true }); // lives until its input ends
+      using var process = StartUnderMono(DataCollectorExe, "--port", myServer.Port.ToString(), "--runId", "run2", "--parentProcessId", parent.Id.ToString());
 
       foreach (var missing in new[] { Path.Combine(myFolder, "Missing", "PrivateAssemblies", "DataCollectors"), Path.Combine(myFolder, "Extensions", "TestPlatform") })
       {
@@ -131,7 +132,8 @@ public class SampleCollector : DataCollector, ITestExecutionEnvironmentSpecifier
         Assert.Empty(result.EnvironmentVariables);
         WaitForLog("Cannot instantiate data collectors. Directory does not exist: " + missing);
       }
-      myServer.Send(new DataCollectorFinalizeMessage());
+      // it ends with its parent
+      parent.StandardInput.Close();
       AssertExits(process, 0);
     }
 

@@ -37,7 +37,9 @@ namespace Tests.TestRunner
         myMessages.Add(message);
         return message is UwpProcessStartRequest start ? new UwpProcessStartResult { ProcessId = StartHost(start).Id } : null;
       });
-      myRunner = StartUnderMono(Program("TestRunner32", "ReSharperTestRunner32.exe"), "--port", myServer.Port.ToString(), "--runId", "run1");
+      // started by the IDE, whose process it watches
+      myRunner = StartUnderMono(Program("TestRunner32", "ReSharperTestRunner32.exe"), "--port", myServer.Port.ToString(), "--runId", "run1",
+        "--parentProcessId", Environment.ProcessId.ToString());
     }
 
     private static string VisualStudioDirectory => typeof(TestRunnerTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()

@@ -1,7 +1,6 @@
 // Stand-in for the test runner's start (JetBrains.ReSharper.TestRunner.Bootstrapper): logging as the command line sets
 // it, an end with the parent process, and the container that creates the application, with the program's modules.
 using System;
-using System.Diagnostics;
 using System.Threading;
 using Autofac;
 using JetBrains.ReSharper.TestRunner.Abstractions;
@@ -19,11 +18,7 @@ namespace JetBrains.ReSharper.TestRunner
         while (!System.Diagnostics.Debugger.IsAttached) Thread.Sleep(100);
       Log.Setup(options.Log, options.LogLevel);
       if (options.ParentProcessId.HasValue)
-        new Thread(() =>
-        {
-          Process.GetProcessById(options.ParentProcessId.Value).WaitForExit();
-          Environment.Exit(0);
-        }) { IsBackground = true }.Start();
+        JetBrains.Util.ProcessWatchdog.StartWatchdogForPid(options.ParentProcessId.Value);
 
       var builder = new ContainerBuilder();
       builder.RegisterInstance(options).As<IApplicationOptions>();
