@@ -195,6 +195,10 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
 
     public int? ProcessId => myProcess?.Id;
 
+    /// <summary>The host's test runs take turns with a measured one: coverlet instruments the assemblies in place, which
+    /// another run must not load meanwhile.</summary>
+    public static readonly SemaphoreSlim TestRuns = new SemaphoreSlim(1, 1);
+
     public void KillAllCores()
     {
       var process = myProcess;
@@ -224,10 +228,11 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
     private void Run(string snapshotsFolder, TaskCompletionSource<bool> started)
     {
       int? exitCode = null;
+      var measured = IsTestRun(myConfiguration);
+      if (measured) TestRuns.Wait();
       try
       {
         var resultsFolder = Path.Combine(Path.GetTempPath(), "velriRo-" + Guid.NewGuid().ToString("N"));
-        var measured = IsTestRun(myConfiguration);
         var startInfo = new ProcessStartInfo(myConfiguration.Executable,
           measured ? myConfiguration.Arguments + CoverletArguments(resultsFolder) : myConfiguration.Arguments)
         {
@@ -286,6 +291,7 @@ namespace JetBrains.velriRo.ClientCore.ProfilerLauncher.Model
       }
       finally
       {
+        if (measured) TestRuns.Release();
         started.TrySetResult(false);
         ExitCodeGetter finished = () => exitCode;
         lock (myHandlers) myFinished = finished;

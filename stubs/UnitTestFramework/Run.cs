@@ -43,11 +43,20 @@ namespace JetBrains.ReSharper.UnitTestFramework
         var start = new ProcessStartInfo("dotnet", $"test \"{run.Project.ProjectFileLocation.FullPath}\" --no-build --framework {output.Name} " +
           $"--filter \"{filter}\" --logger \"trx;LogFileName=run.trx\" --results-directory \"{results}\"")
           { WorkingDirectory = output.FullPath, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        using (var process = Process.Start(start))
+        // in turn with a covered run, whose coverlet instruments the assemblies in place
+        await JetBrains.velriRo.ClientCore.ProfilerLauncher.Model.CoverageProfilingInstance.TestRuns.WaitAsync();
+        try
         {
-          var errors = process.StandardError.ReadToEndAsync();
-          myLaunch.Output.Verbose(await process.StandardOutput.ReadToEndAsync() + await errors);
-          process.WaitForExit();
+          using (var process = Process.Start(start))
+          {
+            var errors = process.StandardError.ReadToEndAsync();
+            myLaunch.Output.Verbose(await process.StandardOutput.ReadToEndAsync() + await errors);
+            process.WaitForExit();
+          }
+        }
+        finally
+        {
+          JetBrains.velriRo.ClientCore.ProfilerLauncher.Model.CoverageProfilingInstance.TestRuns.Release();
         }
         var resultManager = myLaunch.Solution.GetComponent<IUnitTestResultManager>();
         var trx = Path.Combine(results, "run.trx");
