@@ -66,6 +66,7 @@ namespace Tests.Coverage
       var types = model.Root.SelfAndDescendants.Where(n => n.Kind == JetBrains.velriRo.Shared.CoverageTree.CoverageNodeKind.Type).Select(model.Info).ToList();
       Assert.True(types.Single(t => t.ShortPresentableName == "Calculator").CoveredStatements > 0);
       Assert.Equal(0, types.Single(t => t.ShortPresentableName == "Greeter").CoveredStatements);
+      Assert.True(types.Single(t => t.ShortPresentableName == "CalculatorTests").CoveredStatements > 0);
       var add = model.Snapshot.Statements.First(s => s.StartLine == 7);
       Assert.Equal(new[] { "Sample.CalculatorTests.Adds" }, add.Tests.Select(t => t.Split("::").Last()));
 
@@ -79,6 +80,24 @@ namespace Tests.Coverage
       Directory.Delete(hostFolder, true);
     }
   
+    [Fact]
+    public void HostCoversTheTestsOfItsSlnxWithTheActionBeforeItClosesTheSolution()
+    {
+      using var sample = new SampleSolution();
+      File.Delete(Path.Combine(sample.Folder, "Sample.sln"));
+      File.WriteAllText(Path.Combine(sample.Folder, "Sample.slnx"),
+        "<Solution><Project Path=\"App/App.csproj\" /><Folder Name=\"/tests/\"><Project Path=\"App.Tests/App.Tests.csproj\" /></Folder></Solution>");
+      var (exitCode, output) = ProgramRun.Run(typeof(HostEnvironment).Assembly, sample.Folder + " --action CoverAllTestsFromSolution /internal");
+      Assert.True(exitCode == 0, output);
+      Assert.Contains("Launch in Unit Test Session: ended", output);
+
+      // the solution's coverage, saved as it closed, has both tests' (its folder in the host's data, the frontend told)
+      var data = System.Text.RegularExpressions.Regex.Match(output, "Unit Tests Coverage directory: (.*)").Groups[1].Value.Trim();
+      var snapshot = JetBrains.velriRo.Engine.CoverageSnapshot.Load(Path.Combine(data, "Snapshot", "snapshot.utdcvr"));
+      Directory.Delete(data, true);
+      Assert.Equal(new[] { "Sample.CalculatorTests.Adds", "Sample.CalculatorTests.Divides" }, snapshot.Tests.Keys.Select(t => t.Split("::").Last()).OrderBy(id => id));
+    }
+
     [Fact]
     public async Task MarkupOfTheSolutionsCoverageCountsTheCoveringFailedAndOutdatedTests()
     {
