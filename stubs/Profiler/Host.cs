@@ -159,6 +159,8 @@ namespace JetBrains.Profiler.Profile
   {
     IProperty<MeasureCoreHostProfileStates> MeasureState { get; }
     bool CanClose(CoreCloseWay way);
+    /// <summary>Runs the command after those before it.</summary>
+    void Execute(MeasureCoreCommand command);
   }
 
   /// <summary>What a profiling run reports: its cores while they are connected, the host's alerts, its end.</summary>
@@ -216,6 +218,8 @@ namespace JetBrains.Profiler.Launcher
 
 namespace JetBrains.ProfilingInstance
 {
+  public enum MeasureCoreCommand { TakeTimeline, TakeSnapshot, StartNewSession, EndCurrentSession, StartSamplingService, StopSamplingService, ShowLogForProcess, Detach }
+
   /// <summary>The exit code of the profiled application, once it has ended.</summary>
   public delegate int? ExitCodeGetter();
 

@@ -3,7 +3,7 @@
 // processes that are not to be profiled apart (told as host alerts, as the cores here cannot refuse to connect), alert
 // when no process connects in time, hand the host's errors to the session's errors handler, and close what waits for the
 // profiled processes when the last one disconnects. Compiled into Plugins, as they work over 015's session types and 022's
-// model; the core stand-in takes no commands (API control of measuring is not rebuilt).
+// model; the cores' controller hands the session's commands to the cores.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -139,15 +139,13 @@ namespace JetBrains.ProfilingInstance
     }
   }
 
-  public enum MeasureCoreCommand { TakeTimeline, TakeSnapshot, StartNewSession, EndCurrentSession, StartSamplingService, StopSamplingService, ShowLogForProcess, Detach }
-
-  /// <summary>Commands for the measuring of the run's cores, run on the cores the selector picks of those connected.</summary>
-  public sealed class MeasureProfilerCoresController
+  /// <summary>Commands for the measuring of the run's cores (a viewer of the run), run on the cores the selector picks of
+  /// those connected; each core runs its commands in order.</summary>
+  public sealed class MeasureProfilerCoresController : ICustomProfilingViewer
   {
-    private static readonly ILogger ourLogger = Logger.GetLogger<MeasureProfilerCoresController>();
     private readonly List<IMeasureCoreHostProfile> myCores = new List<IMeasureCoreHostProfile>();
 
-    public MeasureProfilerCoresController(Lifetime profilerLifetime, IHostProfileSubscription subscription) =>
+    public void BeforeProfilingStarted(Lifetime profilerLifetime, IHostProfileSubscription subscription) =>
       subscription.Connections.ForEachItem(profilerLifetime, (coreLifetime, core) =>
       {
         if (!(core is IMeasureCoreHostProfile measured)) return;
@@ -161,8 +159,7 @@ namespace JetBrains.ProfilingInstance
     {
       List<IMeasureCoreHostProfile> cores;
       lock (myCores) cores = selector(myCores.ToList()).ToList();
-      foreach (var core in cores)
-        ourLogger.Warn($"{command} for {core.CoreIdentity.ToLog()}: the core measures from its start to its end and takes no commands");
+      foreach (var core in cores) core.Execute(command);
     }
   }
 }

@@ -24,17 +24,26 @@ public static class Program
     return sum;
   }
 
+  public static double Rest(int n)
+  {
+    double product = 1;
+    for (var i = 1; i < n; i++) product *= 1 + Math.Cos(i) / n;
+    return product;
+  }
+
   public static int Main(string[] args)
   {
     var watch = System.Diagnostics.Stopwatch.StartNew();
-    var stopped = false;
+    var lines = 0;
     if (args.Length > 0)
     {
       Console.WriteLine(""ready"");
-      new System.Threading.Thread(() => { Console.ReadLine(); stopped = true; }) { IsBackground = true }.Start();
+      new System.Threading.Thread(() => { while (Console.ReadLine() != null) lines++; }) { IsBackground = true }.Start();
     }
     double total = 0;
-    while (args.Length > 0 ? !stopped : watch.ElapsedMilliseconds < 500) total += Work(100000);
+    while (args.Length > 0 ? lines == 0 : watch.ElapsedMilliseconds < 500) total += Work(100000);
+    if (args.Length > 0) Console.WriteLine(""resting "" + Rest(3000000));
+    while (lines == 1) total += Rest(100000);
     Console.WriteLine(total);
     return 3;
   }
@@ -60,7 +69,8 @@ public static class Program
     }
 
     /// <summary>Profilee.dll (or the assembly at the path), which computes for half a second in Program.Work and exits with 3;
-    /// given an argument, it prints "ready" and computes until it reads a line.</summary>
+    /// given an argument, it prints "ready" and computes in Work until it reads a line, then prints "resting" and computes
+    /// in Program.Rest until it reads another.</summary>
     public string CompileProfilee(string path = null)
     {
       path = path ?? Path.Combine(Folder, "Profilee.dll");

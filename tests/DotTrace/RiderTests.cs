@@ -145,29 +145,78 @@ namespace Tests.DotTrace
       Assert.Contains("Program.Work", RiderSolution.Print(graph));
     }
 
+    /// <summary>The profilee, computing until it reads lines.</summary>
+    private static Process StartProfilee(RiderSolution rider) =>
+      Process.Start(new ProcessStartInfo("dotnet", $"\"{rider.Host.CompileProfilee(rider.App)}\" until-input")
+        { RedirectStandardInput = true, RedirectStandardOutput = true });
+
+    /// <summary>Attaches to the process, listed for attach, as the frontend does.</summary>
+    private static DotTraceActiveSession Attach(RiderSolution rider, Process process)
+    {
+      Assert.Equal("ready", process.StandardOutput.ReadLine());
+      var processes = rider.Frontend.UpdateProcessesListRequest.Start(Unit.Instance).AsTask().Result;
+      var pid = process.Id;
+      Assert.Equal("CoreCLR/" + Environment.Version, processes.Single(p => p.Pid == pid).Version);
+
+      Assert.Null(rider.Frontend.ActiveAttachConfiguration.Value); // none by default: the user picks one
+      rider.Frontend.ActiveAttachConfiguration.Value = rider.Frontend.AllAttachConfigurations.Value.Single(c => c.Name == "Sampling").Id;
+      rider.Frontend.AttachRequestCall.Start(new DotTraceAttachRequest(pid)).AsTask().Wait();
+      var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
+      RiderSolution.AwaitItems(session.SessionProcesses, list => list.Any(p => p.Pid == pid), "the process attached to");
+      return session;
+    }
+
     [Fact]
     public void AttachingToARunningProcessListedForAttachProfilesItUntilItEnds()
     {
       using var rider = new RiderSolution();
-      var profilee = rider.Host.CompileProfilee(rider.App);
-      using var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{profilee}\" until-input")
-        { RedirectStandardInput = true, RedirectStandardOutput = true });
+      using var process = StartProfilee(rider);
       try
       {
-        Assert.Equal("ready", process.StandardOutput.ReadLine());
-        var processes = rider.Frontend.UpdateProcessesListRequest.Start(Unit.Instance).AsTask().Result;
-        var listed = processes.Single(p => p.Pid == process.Id);
-        Assert.Equal("CoreCLR/" + Environment.Version, listed.Version);
-
-        Assert.Null(rider.Frontend.ActiveAttachConfiguration.Value); // none by default: the user picks one
-        rider.Frontend.ActiveAttachConfiguration.Value = rider.Frontend.AllAttachConfigurations.Value.Single(c => c.Name == "Sampling").Id;
-        rider.Frontend.AttachRequestCall.Start(new DotTraceAttachRequest(process.Id)).AsTask().Wait();
-        var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
-        RiderSolution.AwaitItems(session.SessionProcesses, list => list.Any(p => p.Pid == process.Id), "the process attached to");
+        var session = Attach(rider, process);
+        process.StandardInput.WriteLine();
         process.StandardInput.WriteLine();
         Assert.True(process.WaitForExit(60000));
         Assert.Equal(3, process.ExitCode);
         rider.AwaitSnapshots(list => list.Count > 0, "the snapshot in the list");
+        RiderSolution.Await(rider.Frontend.CanStartProfiling, can => can, "the profiling's end");
+        Assert.Empty(session.ErrorMessages);
+      }
+      finally
+      {
+        if (!process.HasExited) process.Kill();
+      }
+    }
+
+    [Fact]
+    public void TheLiveSessionsCommandsTakeASnapshotOfWhatRanSinceTheLastAndDetachLeavingTheProgramToItsEnd()
+    {
+      using var rider = new RiderSolution();
+      using var process = StartProfilee(rider);
+      try
+      {
+        var session = Attach(rider, process);
+        Assert.True(session.IsDetachAvailable.Value);
+        string TakeSnapshot(int count)
+        {
+          session.SessionCommand.Fire(ProfilerCoreCommand.TakeSnapshot);
+          var snapshot = RiderSolution.AwaitItems(session.SessionSnapshots, list => list.Count == count, "snapshot " + count)[count - 1];
+          return RiderSolution.Await(snapshot.Path, path => !string.IsNullOrEmpty(path), "snapshot " + count + " saved");
+        }
+        var first = TakeSnapshot(1);
+        process.StandardInput.WriteLine(); // on to Program.Rest, after the first snapshot
+        Assert.StartsWith("resting", process.StandardOutput.ReadLine());
+        var second = TakeSnapshot(2);
+        Assert.DoesNotContain("Program.*Rest*", RiderSolution.Print(rider.Open(first).TopMethods));
+        Assert.Contains("Program.*Rest*", RiderSolution.Print(rider.Open(second).TopMethods));
+
+        session.SessionCommand.Fire(ProfilerCoreCommand.Detach);
+        RiderSolution.Await(rider.Frontend.CanStartProfiling, can => can, "the profiling's end");
+        Assert.False(process.HasExited);
+        process.StandardInput.WriteLine();
+        Assert.True(process.WaitForExit(60000));
+        Assert.Equal(3, process.ExitCode);
+        Assert.Equal(2, session.SessionSnapshots.Count);
       }
       finally
       {

@@ -1,8 +1,11 @@
 // Stand-in for the dotTrace profiler's launcher and core (JetBrains.ProfilingInstance.MeasureProfilingInstance): a run
 // starts the configured application (a .dll through `dotnet`) with the runtime told to wait on a diagnostic port for the
-// profiler, or attaches to a running process; its core connects over EventPipe, samples the threads' stacks (the
-// runtime's sample profiler) and the modules loaded, and when the process ends writes a snapshot of what it measured.
-// It reports the core's connection, measuring states, alerts, the snapshot and the end of the run to the viewers.
+// profiler, or attaches to a running process; its core connects over EventPipe and, while it collects (from the start,
+// unless the configuration leaves that to commands), samples the threads' stacks (the runtime's sample profiler) and the
+// modules loaded. The core's commands start and end collecting, take a snapshot of what was collected since the last
+// one, and detach (the process runs on, unprofiled); when the process ends, what was collected since the last snapshot
+// is written as a snapshot. It reports the core's connection, measuring states, alerts, the snapshots and the end of the
+// run to the viewers.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -108,7 +111,8 @@ namespace JetBrains.ProfilingInstance
     private int? Launch(StartArgument argument)
     {
       var port = Path.Combine(Path.GetTempPath(), "dotTrace-" + Guid.NewGuid().ToString("N").Substring(0, 12));
-      var isDll = argument.FileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
+      // a .dll runs through dotnet; one that is not there is started itself, and fails as a missing program does
+      var isDll = argument.FileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) && File.Exists(argument.FileName);
       var startInfo = new ProcessStartInfo(isDll ? (argument as CoreClrArgument)?.DotNetExecutable ?? "dotnet" : argument.FileName,
         isDll ? $"\"{argument.FileName}\" {argument.Arguments}" : argument.Arguments ?? "")
       {
@@ -152,80 +156,52 @@ namespace JetBrains.ProfilingInstance
     {
       var process = myProcess = Process.GetProcessById(argument.ProcessId);
       var executable = process.MainModule?.FileName ?? argument.DisplayName;
-      Measure(new DiagnosticsClient(argument.ProcessId), process, executable, executable, resume: false);
-      return process.HasExited ? process.ExitCode : (int?) null;
+      // the program of `dotnet X.dll` is the .dll its command line (Linux's /proc) names: its main module is the dotnet host
+      var cmdline = $"/proc/{process.Id}/cmdline";
+      var arguments = File.Exists(cmdline) ? File.ReadAllText(cmdline).TrimEnd('\0').Split('\0') : new[] { executable };
+      var dll = Path.GetFileNameWithoutExtension(executable) == "dotnet" ? arguments.Skip(1).FirstOrDefault(a => a.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) : null;
+      if (dll != null) executable = Path.GetFullPath(dll, new DirectoryInfo($"/proc/{process.Id}/cwd").LinkTarget ?? "/");
+      Measure(new DiagnosticsClient(argument.ProcessId), process, executable, string.Join(" ", arguments), resume: false);
+      // the exit code of a process not started here is not told
+      return null;
     }
 
-    /// <summary>Connects the core, samples the process until it ends, writes the snapshot and disconnects.</summary>
+    /// <summary>Connects the core, which collects and runs its commands until the process ends (then snapshots what it
+    /// collected since the last snapshot) or it detaches, and disconnects it.</summary>
     private void Measure(DiagnosticsClient client, Process process, string executable, string commandLine, bool resume)
     {
-      var startTime = DateTime.UtcNow;
-      var trace = mySnapshotsFolder.Combine($"{Path.GetFileNameWithoutExtension(executable)}-{process.Id}-{Guid.NewGuid():N}");
-      var providers = new[]
-      {
-        new EventPipeProvider("Microsoft-DotNETCore-SampleProfiler", EventLevel.Informational),
-        new EventPipeProvider("Microsoft-Windows-DotNETRuntime", EventLevel.Informational, (long) ClrTraceEventParser.Keywords.Default),
-      };
-      var core = new Core(process.Id, executable, commandLine);
-      using (var session = client.StartEventPipeSession(providers, true))
-      {
-        var copying = Task.Run(() =>
-        {
-          using (var file = File.Create(trace.FullPath + ".nettrace")) session.EventStream.CopyTo(file);
-        });
-        if (resume) client.ResumeRuntime();
-        mySubscription.Connections.Add(core);
-        core.MeasureState.Value = myConfig.Info is PerformanceInfo performance && !performance.StartImmediately ||
-                                  myConfig.Info is TimelineInfo timeline && !timeline.StartImmediately
-          ? MeasureCoreHostProfileStates.StateRunning
-          : MeasureCoreHostProfileStates.StateRunningMeasuring;
-        // the runtime ends the session's stream when the process ends
-        copying.Wait();
-        process.WaitForExit();
-      }
-
-      core.MeasureState.Value = MeasureCoreHostProfileStates.StateFinishing;
-      core.Operation.Fire(new OperationEventArgs(StartProgressFinish.StartSession, 0));
-      var indexFile = trace.AddSuffix(myConfig.Info is TimelineInfo ? ".dtt" : ".dtp");
-      try
-      {
-        WriteSnapshot(trace.FullPath + ".nettrace", trace.FullPath + ".etlx", indexFile, core.ProfileeProcessInfo, startTime);
-        core.Operation.Fire(new OperationEventArgs(StartProgressFinish.Progress, 1));
-        core.SnapshotDone.Fire(new SnapshotDoneEventArgs(indexFile));
-      }
-      catch (Exception e)
-      {
-        ourLogger.Warn(e, "No snapshot");
-        core.Alert.Fire(new AlertEventArgs("The snapshot could not be written: " + e.Message, (HResults) e.HResult));
-      }
-      finally
-      {
-        File.Delete(trace.FullPath + ".nettrace");
-        File.Delete(trace.FullPath + ".etlx");
-        core.Operation.Fire(new OperationEventArgs(StartProgressFinish.FinishSession, 1));
-        mySubscription.Connections.Remove(core);
-      }
+      var core = new Core(this, client, process.Id, executable, commandLine);
+      var collect = !(myConfig.Info is PerformanceInfo performance && !performance.StartImmediately ||
+                      myConfig.Info is TimelineInfo timeline && !timeline.StartImmediately);
+      if (collect) core.StartCollecting();
+      if (resume) client.ResumeRuntime();
+      mySubscription.Connections.Add(core);
+      core.MeasureState.Value = collect ? MeasureCoreHostProfileStates.StateRunningMeasuring : MeasureCoreHostProfileStates.StateRunning;
+      Task.WaitAny(process.WaitForExitAsync(), core.Detached.Task);
+      core.Run(core.Finish).Wait();
+      mySubscription.Connections.Remove(core);
     }
 
-    /// <summary>The call stacks sampled and the modules loaded, read from the trace, with the run.</summary>
-    private void WriteSnapshot(string nettrace, string etlx, FileSystemPath indexFile, ProfileeProcessInfo info, DateTime startTime)
+    /// <summary>The call stacks sampled and the modules loaded, read from the traces, with the run.</summary>
+    private void WriteSnapshot(IEnumerable<string> traces, FileSystemPath indexFile, ProfileeProcessInfo info, DateTime startTime)
     {
       var stacks = new Dictionary<(int Thread, string Frames), int>();
       var modules = new Dictionary<string, HashSet<string>>();
-      using (var log = new TraceLog(TraceLog.CreateFromEventPipeDataFile(nettrace, etlx)))
-      {
-        foreach (var sample in log.Events.Where(e => e.ProviderName == "Microsoft-DotNETCore-SampleProfiler" && e.EventName == "Thread/Sample"))
+      foreach (var nettrace in traces)
+        using (var log = new TraceLog(TraceLog.CreateFromEventPipeDataFile(nettrace, nettrace + ".etlx")))
         {
-          var frames = new List<string>();
-          for (var frame = sample.CallStack(); frame != null; frame = frame.Caller)
-            frames.Add(frame.CodeAddress.FullMethodName is var method && !string.IsNullOrEmpty(method) ? $"{frame.CodeAddress.ModuleName}!{method}" : frame.CodeAddress.ModuleName);
-          frames.Reverse();
-          var key = (sample.ThreadID, string.Join("\n", frames));
-          stacks[key] = stacks.TryGetValue(key, out var count) ? count + 1 : 1;
+          foreach (var sample in log.Events.Where(e => e.ProviderName == "Microsoft-DotNETCore-SampleProfiler" && e.EventName == "Thread/Sample"))
+          {
+            var frames = new List<string>();
+            for (var frame = sample.CallStack(); frame != null; frame = frame.Caller)
+              frames.Add(frame.CodeAddress.FullMethodName is var method && !string.IsNullOrEmpty(method) ? $"{frame.CodeAddress.ModuleName}!{method}" : frame.CodeAddress.ModuleName);
+            frames.Reverse();
+            var key = (sample.ThreadID, string.Join("\n", frames));
+            stacks[key] = stacks.TryGetValue(key, out var count) ? count + 1 : 1;
+          }
+          foreach (var module in log.Processes.SelectMany(process => process.LoadedModules).Where(module => !string.IsNullOrEmpty(module.FilePath)))
+            modules.GetOrCreateValue(Path.GetFileName(module.FilePath), () => new HashSet<string>()).Add(module.FilePath);
         }
-        foreach (var module in log.Processes.SelectMany(process => process.LoadedModules).Where(module => !string.IsNullOrEmpty(module.FilePath)))
-          modules.GetOrCreateValue(Path.GetFileName(module.FilePath), () => new HashSet<string>()).Add(module.FilePath);
-      }
 
       SnapshotWriter.Write(indexFile, myConfig.Info is TimelineInfo ? SnapshotSections.TimelineMagic : SnapshotSections.PerformanceMagic,
         new (int, Action<BinaryWriter>)[]
@@ -269,14 +245,27 @@ namespace JetBrains.ProfilingInstance
       IReadonlyCollectionEvents<ICoreHostProfile> IHostProfileSubscription.Connections => Connections;
       public ISignal<AlertEventArgs> HostAlert { get; } = new Signal<AlertEventArgs>("HostAlert");
       public ISignal<ExitCodeGetter> ProfilingFinished { get; } = new Signal<ExitCodeGetter>("ProfilingFinished");
-      /// <summary>A core's process can be killed (KillAllCores); the core does not detach.</summary>
-      public IReadOnlyCollection<CoreCloseWay> SupportedCoreCloseWays { get; } = new[] { CoreCloseWay.Kill };
+      /// <summary>A core can detach (its Kill command is not the core's: the session's controller handles it).</summary>
+      public IReadOnlyCollection<CoreCloseWay> SupportedCoreCloseWays { get; } = new[] { CoreCloseWay.Detach };
     }
 
+    /// <summary>The core in the profiled process: it collects over EventPipe sessions, each written to a trace, and runs
+    /// its commands and its finish one at a time, in order.</summary>
     private sealed class Core : IMeasureCoreHostProfile
     {
-      public Core(int processId, string executable, string commandLine)
+      private readonly MeasureProfilingInstance myInstance;
+      private readonly DiagnosticsClient myClient;
+      /// <summary>The traces collected since the last snapshot, the last one while collecting.</summary>
+      private readonly List<string> myTraces = new List<string>();
+      private DateTime myCollectingSince;
+      private EventPipeSession mySession;
+      private Task myCopying;
+      private Task myWork = Task.CompletedTask;
+
+      public Core(MeasureProfilingInstance instance, DiagnosticsClient client, int processId, string executable, string commandLine)
       {
+        myInstance = instance;
+        myClient = client;
         CoreIdentity = new CoreIdentity(Guid.NewGuid(), Guid.NewGuid());
         ProfileeProcessInfo = new ProfileeProcessInfo
         {
@@ -296,7 +285,120 @@ namespace JetBrains.ProfilingInstance
       public ISignal<AlertEventArgs> Alert { get; } = new Signal<AlertEventArgs>("Alert");
       public ISignal<SnapshotDoneEventArgs> SnapshotDone { get; } = new Signal<SnapshotDoneEventArgs>("SnapshotDone");
       public IProperty<MeasureCoreHostProfileStates> MeasureState { get; } = new Property<MeasureCoreHostProfileStates>(Lifetime.Eternal, "MeasureState");
-      public bool CanClose(CoreCloseWay way) => way == CoreCloseWay.Kill;
+      public TaskCompletionSource<bool> Detached { get; } = new TaskCompletionSource<bool>();
+      public bool CanClose(CoreCloseWay way) => way == CoreCloseWay.Detach;
+
+      public void Execute(MeasureCoreCommand command) => Run(() =>
+      {
+        if (MeasureState.Value == MeasureCoreHostProfileStates.StateFinishing || Detached.Task.IsCompleted) return;
+        var collecting = mySession != null;
+        switch (command)
+        {
+          case MeasureCoreCommand.StartNewSession:
+            StartCollecting();
+            MeasureState.Value = MeasureCoreHostProfileStates.StateRunningMeasuring;
+            break;
+          case MeasureCoreCommand.EndCurrentSession:
+            StopCollecting(true);
+            MeasureState.Value = MeasureCoreHostProfileStates.StateRunning;
+            break;
+          case MeasureCoreCommand.TakeSnapshot:
+            StopCollecting(true);
+            var traces = myTraces.ToList();
+            var since = myCollectingSince;
+            myTraces.Clear();
+            if (collecting) StartCollecting();
+            TakeSnapshot(traces, since, MeasureState.Value);
+            break;
+          case MeasureCoreCommand.Detach:
+            StopCollecting(true);
+            foreach (var trace in myTraces) File.Delete(trace);
+            Detached.SetResult(true);
+            break;
+          default:
+            ourLogger.Warn($"{command} for {CoreIdentity.ToLog()}: the core does not take it");
+            break;
+        }
+      });
+
+      /// <summary>Runs the work after the core's work before it.</summary>
+      public Task Run(Action work)
+      {
+        lock (this) return myWork = myWork.ContinueWith(_ => ourLogger.Catch(work));
+      }
+
+      /// <summary>After the process has ended: the snapshot of what was collected since the last one.</summary>
+      public void Finish()
+      {
+        if (Detached.Task.IsCompleted) return;
+        MeasureState.Value = MeasureCoreHostProfileStates.StateFinishing;
+        StopCollecting(false);
+        TakeSnapshot(myTraces.ToList(), myCollectingSince, MeasureCoreHostProfileStates.StateFinishing);
+      }
+
+      public void StartCollecting()
+      {
+        var providers = new[]
+        {
+          new EventPipeProvider("Microsoft-DotNETCore-SampleProfiler", EventLevel.Informational),
+          new EventPipeProvider("Microsoft-Windows-DotNETRuntime", EventLevel.Informational, (long) ClrTraceEventParser.Keywords.Default),
+        };
+        var trace = myInstance.mySnapshotsFolder.Combine($"{Path.GetFileNameWithoutExtension(ProfileeProcessInfo.Executable)}-{ProfileeProcessInfo.ProcessId}-{Guid.NewGuid():N}.nettrace").FullPath;
+        var session = mySession = myClient.StartEventPipeSession(providers, true);
+        myCopying = Task.Run(() =>
+        {
+          using (var file = File.Create(trace)) session.EventStream.CopyTo(file);
+        });
+        if (myTraces.Count == 0) myCollectingSince = DateTime.UtcNow;
+        myTraces.Add(trace);
+      }
+
+      /// <summary>Ends the session collecting, if one is: stopped (its rundown names the methods), else ended by the runtime
+      /// with the process.</summary>
+      private void StopCollecting(bool stop)
+      {
+        if (mySession == null) return;
+        if (stop) mySession.Stop();
+        myCopying.Wait();
+        mySession.Dispose();
+        mySession = null;
+      }
+
+      /// <summary>Writes the snapshot of the traces, and reports it on the main thread, then the state after it.</summary>
+      private void TakeSnapshot(List<string> traces, DateTime since, MeasureCoreHostProfileStates after)
+      {
+        if (traces.Count == 0) return;
+        var config = myInstance.myConfig;
+        var indexFile = myInstance.mySnapshotsFolder.Combine($"{Path.GetFileNameWithoutExtension(ProfileeProcessInfo.Executable)}-{ProfileeProcessInfo.ProcessId}-{Guid.NewGuid():N}" +
+                                                             (config.Info is TimelineInfo ? ".dtt" : ".dtp"));
+        try
+        {
+          myInstance.WriteSnapshot(traces, indexFile, ProfileeProcessInfo, since);
+        }
+        catch (Exception e)
+        {
+          ourLogger.Warn(e, "No snapshot");
+          Alert.Fire(new AlertEventArgs("The snapshot could not be written: " + e.Message, (HResults) e.HResult));
+          return;
+        }
+        finally
+        {
+          foreach (var trace in traces)
+          {
+            File.Delete(trace);
+            File.Delete(trace + ".etlx");
+          }
+        }
+        myInstance.myThreading.Dispatcher.Invoke("SnapshotDone", () =>
+        {
+          MeasureState.Value = MeasureCoreHostProfileStates.SnapshotDone;
+          Operation.Fire(new OperationEventArgs(StartProgressFinish.StartSession, 0));
+          Operation.Fire(new OperationEventArgs(StartProgressFinish.Progress, 1));
+          SnapshotDone.Fire(new SnapshotDoneEventArgs(indexFile));
+          Operation.Fire(new OperationEventArgs(StartProgressFinish.FinishSession, 1));
+          MeasureState.Value = after;
+        });
+      }
     }
   }
 }

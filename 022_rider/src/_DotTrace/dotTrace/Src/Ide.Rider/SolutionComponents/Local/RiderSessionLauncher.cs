@@ -134,6 +134,21 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local
       myDataRulesController.BindToController(controller);
       yield return controller;
       var onProfilingLifetimeReadyAction = onProfilingLifetimeReady ?? (lt => lt.OnTermination(() => { }));
+      var coresController = new MeasureProfilerCoresController();
+      onProfilingLifetimeReadyAction += lt =>
+      {
+        session.Source.SessionCommand.Advise(lt, command =>
+        {
+          if (command != ProfilerCoreCommand.Drop && command != ProfilerCoreCommand.Kill)
+            OnSessionCommandIssued(coresController, controller, ToCoreCommand(command));
+        });
+        session.Source.CoreCommand.Advise(lt, command =>
+        {
+          if (command.Command != ProfilerCoreCommand.Drop && command.Command != ProfilerCoreCommand.Kill)
+            ExecuteOrQueueCommandOnSpecificCore(coresController, ToCoreCommand(command.Command), command.Pid);
+        });
+      };
+      yield return coresController;
       yield return new CustomProfilingKillingViewer(
         UIResources.Attach.NamedPipeServerTitle, 2.Min().ToMs());
 
