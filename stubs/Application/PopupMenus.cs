@@ -121,13 +121,19 @@ namespace JetBrains.Application.UI.Controls.JetPopupMenu
     public void Fire(T value) => mySignal.Fire(value);
   }
 
+  /// <summary>The keys of a menu's items: a range of any items adds each of them.</summary>
+  public sealed class MenuItemKeys : List<object>
+  {
+    public void AddRange(System.Collections.IEnumerable keys) => base.AddRange(keys.Cast<object>());
+  }
+
   public class JetPopupMenu
   {
     [Flags]
     public enum ShowWhen { Default = 0, NoItemsBannerIfNoItems = 1, AutoExecuteIfSingleEnabledItem = 2, AfterFrameUpdate = 4 }
 
     public JetBrains.DataFlow.IProperty<WindowlessControlAutomation> Caption { get; } = new Property<WindowlessControlAutomation>("Caption", null);
-    public List<object> ItemKeys { get; } = new List<object>();
+    public MenuItemKeys ItemKeys { get; } = new MenuItemKeys();
     public PopupWindowContextSource PopupWindowContextSource { get; set; }
     public WindowlessControlAutomation NoItemsBanner { get; set; }
     public MenuSignal<DescribeItemEventArgs> DescribeItem { get; } = new MenuSignal<DescribeItemEventArgs>();

@@ -573,6 +573,9 @@ namespace JetBrains.DotTrace.Features.Filtration.InstantiatedFilters
     /// <summary>Whether the native threads show (a timeline's initial visibility).</summary>
     internal Func<bool> ShowNativeThreads { get; }
     public IDataController<IReadOnlyCollection<int>> SelectedThreads { get; } = DataProviders.Create<IReadOnlyCollection<int>>(new int[0]);
+    /// <summary>The call tree's node selected: the call tree filter, whose subtree the top methods following it are of.</summary>
+    internal IDataController<JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode> CallTreeNode { get; } =
+      DataProviders.Create<JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode>(null);
   }
 
   /// <summary>The call tree of the stacks the filters keep, as the flame graph reads it.</summary>
@@ -704,14 +707,17 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
   internal sealed class CallTreeViewModel : ICallTree, ITreeListStructureProvider<ICallTreeNodeViewModel>
   {
     private readonly StaticCallTree myTree;
+    private readonly IDataController<CallNode> myFilter;
     private readonly Dictionary<CallNode, NodeViewModel> myNodes = new Dictionary<CallNode, NodeViewModel>();
     private readonly IDataController<ICallTreeNodeViewModel> mySelectedNode = DataProviders.Create<ICallTreeNodeViewModel>(null);
 
-    public CallTreeViewModel(StaticCallTree tree)
+    /// <param name="filter">the call tree filter, which the node selected sets</param>
+    public CallTreeViewModel(StaticCallTree tree, IDataController<CallNode> filter)
     {
       myTree = tree;
+      myFilter = filter;
       Root = new NodeViewModel(this, null) { Expanded = true };
-      mySelectedNode.Value = Root;
+      Select(Root);
     }
 
     public NodeViewModel Root { get; }
@@ -737,7 +743,11 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
       NodeUpdated?.Invoke(new NodeUpdatedEventArgs<ICallTreeNodeViewModel>(model, null, null, -1));
     }
 
-    internal void Select(NodeViewModel node) => mySelectedNode.Value = node;
+    internal void Select(NodeViewModel node)
+    {
+      mySelectedNode.Value = node;
+      myFilter.Value = node.Node;
+    }
 
     public bool IsPrefixNodeSelected => false;
     public bool HasSelectedNode => mySelectedNode.Value != null;
@@ -836,9 +846,9 @@ namespace JetBrains.DotTrace.Features.Remoting.Interfaces
       container.Register(new DataContainer<InstantiatedFilters>(filters));
       container.Register(new DataContainer<InstantiatedCallTreeFilter>(new InstantiatedCallTreeFilter(
         filters.SelectedThreads.Transform(threads => (IStaticTree) new StaticCallTree(functions, threads)))));
-      container.Register(new ProviderContainer<ICallTree>(filters.SelectedThreads.Transform(threads => (ICallTree) new CallTreeViewModel(new StaticCallTree(functions, threads)))));
+      container.Register(new ProviderContainer<ICallTree>(filters.SelectedThreads.Transform(threads => (ICallTree) new CallTreeViewModel(new StaticCallTree(functions, threads), filters.CallTreeNode))));
       container.Register(new CallTreePanelModel());
-      container.Register(new TopMethodsModel(lifetime, functions, filters.SelectedThreads));
+      container.Register(new TopMethodsModel(lifetime, functions, filters.SelectedThreads, filters.CallTreeNode));
       container.Register(new ClearFiltersModelBuilder(filters));
       container.Register(new DataContainer<IRemotablePair<DataPipeLifetime>>(new RemotablePair<DataPipeLifetime>(lifetime.CreateDataPipeLifetime())));
       container.Register(new MethodPrinter(functions));

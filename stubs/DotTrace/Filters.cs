@@ -1,7 +1,8 @@
 // Stand-in for dotTrace's filters panel (JetBrains.DotTrace.Features.Filtration, JetBrains.DotTrace.DataStructures.Filters):
 // the panel builder asks its subclass for a view of each filter (the threads, picked by their ids; the call tree's subtree;
 // a timeline's analysis subject) and of the panel; picking threads filters the stacks the call tree, the flame graph and
-// the top methods are made of; the clear-all model resets them.
+// the top methods are made of; the call tree's node selected is the call tree filter, which the top methods follow when
+// asked to; the clear-all model resets them.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -264,15 +265,17 @@ namespace JetBrains.DotTrace.Features.Filtration
     public IDataProvider<bool> IsDefaultAnalysisSubject { get; }
   }
 
-  /// <summary>A filter applied from the call tree (its subtree), shown as a button that clears it.</summary>
+  /// <summary>The filter applied from the call tree (the node selected, its subtree), shown as a button that clears it.</summary>
   public sealed class ButtonWithIconModel
   {
-    private readonly IDataController<object> myContent = DataProviders.Create<object>(null);
+    private readonly IDataController<JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode> myNode;
 
-    public IDataProvider<bool> IsApplied => myContent.Transform(content => content != null);
-    public IDataProvider<object> Content => myContent;
-    public IDataProvider<object> Tooltip => myContent.Transform(content => (object) (content == null ? "No call tree filter" : "Filtered by " + content));
-    public void Clear() => myContent.Value = null;
+    internal ButtonWithIconModel(IDataController<JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode> node) { myNode = node; }
+
+    public IDataProvider<bool> IsApplied => myNode.Transform(node => node != null);
+    public IDataProvider<object> Content => myNode.Transform(node => (object) node?.NodeName);
+    public IDataProvider<object> Tooltip => myNode.Transform(node => (object) (node == null ? "No call tree filter" : "Filtered by " + node.Name));
+    public void Clear() => myNode.Value = null;
   }
 
   /// <summary>How many filters are applied, and the action that clears them all.</summary>
@@ -280,8 +283,12 @@ namespace JetBrains.DotTrace.Features.Filtration
   {
     internal ClearFiltersModelBuilder(AppliedFilters filters)
     {
-      NumberOfAppliedFilters = filters.SelectedThreads.Transform(threads => threads.Count > 0 ? 1 : 0);
-      ClearAllActionProvider = DataProviders.CreateConst<Action>(() => filters.SelectedThreads.Value = new int[0]);
+      NumberOfAppliedFilters = filters.SelectedThreads.Combine(filters.CallTreeNode, (threads, node) => (threads.Count > 0 ? 1 : 0) + (node != null ? 1 : 0));
+      ClearAllActionProvider = DataProviders.CreateConst<Action>(() =>
+      {
+        filters.SelectedThreads.Value = new int[0];
+        filters.CallTreeNode.Value = null;
+      });
     }
 
     public IDataProvider<int> NumberOfAppliedFilters { get; }
@@ -293,7 +300,6 @@ namespace JetBrains.DotTrace.Features.Filtration
   {
     private readonly FilterRadioGroup myAnalysisSubjectGroup;
     private readonly AppliedFilters myFilters;
-    private readonly ButtonWithIconModel myCallTreeFilter = new ButtonWithIconModel();
 
     protected FiltersPanelBuilder(DataPipeLifetime lifetime, IMethodPrinter methodPrinter, ICacheProviderContainer<IAccessor<IMetadataReaderMerged>> metadata,
       RawPayloadPresenter payloadPresenter, FilterRadioGroup analysisSubjectGroup, bool isPerformanceSnapshot, IDataContainer<FilterPresentationMode> threadFilterMode,
@@ -327,7 +333,7 @@ namespace JetBrains.DotTrace.Features.Filtration
         myFilters.SelectedThreads, DataProviders.CreateConst<IList<int>>(threads.Select(thread => thread.Value.Id).Take(EnumFilterTopElementsCount(ExpanderKeys.Threads)).ToList()),
         thread => new FilterValuePresentationModel(new FilterPresentationModel(PresentationModelType.Thread, "Thread #" + thread, thread, ThreadPresentation.ManagedThread, true),
           PayloadPresenter.Present(myFilters.Threads[thread]), new Percents(total == 0 ? 0 : Math.Round(100.0 * myFilters.Threads[thread] / total, 2))))));
-      items.Add(BuildCallTreeFilterViewModel(myCallTreeFilter));
+      items.Add(BuildCallTreeFilterViewModel(new ButtonWithIconModel(myFilters.CallTreeNode)));
       return BuildPanelViewModel(items);
     }
 

@@ -72,14 +72,16 @@ namespace JetBrains.DotTrace.Features.TopMethods
     IDataController<CallTreePath> CallTreePrefix { get; }
   }
 
-  /// <summary>The top methods of the stacks of the threads picked, made anew when the filter, the order, the search or the
-  /// system functions' button change.</summary>
+  /// <summary>The top methods of the stacks of the threads picked (of the call tree node's subtree while they follow the call
+  /// tree), made anew when the filters, the following, the order, the search or the system functions' button change.</summary>
   internal sealed class TopMethodsModel : ITopMethodsModel
   {
-    public TopMethodsModel(Lifetime lifetime, SnapshotFunctions functions, IDataProvider<IReadOnlyCollection<int>> threads)
+    public TopMethodsModel(Lifetime lifetime, SnapshotFunctions functions, IDataProvider<IReadOnlyCollection<int>> threads, IDataProvider<CallNode> callTreeNode)
     {
-      MethodsListModel = threads.Combine(SortByTotal, AreSystemFunctionsShown, Search, (picked, byTotal, showSystem, search) =>
-        Compute(functions, picked, byTotal, showSystem, search));
+      var followed = FollowCallTree.Combine(callTreeNode, (follow, node) => follow ? node : null);
+      RootMethodName = followed.Transform(node => node?.NodeName.ToString());
+      MethodsListModel = threads.Combine(followed).Combine(SortByTotal, AreSystemFunctionsShown, Search, (picked, byTotal, showSystem, search) =>
+        Compute(functions, picked.Item1, picked.Item2, byTotal, showSystem, search));
       NoItemsText = MethodsListModel.Transform(model => model.Items.Count == 0 ? "No methods" : null);
       HideSystemFunctionsButtonState = AreSystemFunctionsShown.Invert();
     }
@@ -88,7 +90,7 @@ namespace JetBrains.DotTrace.Features.TopMethods
     public IDataController<bool> FollowCallTree { get; } = DataProviders.Create(false);
     public IDataController<bool> SortByTotal { get; } = DataProviders.Create(false);
     public IDataController<string> Search { get; } = DataProviders.Create("");
-    public IDataProvider<string> RootMethodName { get; } = DataProviders.Null<string>();
+    public IDataProvider<string> RootMethodName { get; }
     public IDataProvider<string> NoItemsText { get; }
     public ProgressModel ProgressModel { get; } = new ProgressModel();
     public IDataProvider<MethodsListModel> MethodsListModel { get; }
@@ -100,20 +102,24 @@ namespace JetBrains.DotTrace.Features.TopMethods
 
     private static long Get(Dictionary<int, long> payloads, int frame) => payloads.TryGetValue(frame, out var payload) ? payload : 0;
 
-    internal static MethodsListModel Compute(SnapshotFunctions functions, IReadOnlyCollection<int> threads, bool byTotal, bool showSystem, string search)
+    /// <param name="node">the call tree's node whose subtree's stacks, from the node, are counted; null for all stacks</param>
+    internal static MethodsListModel Compute(SnapshotFunctions functions, IReadOnlyCollection<int> threads, CallNode node, bool byTotal, bool showSystem, string search)
     {
       var own = new Dictionary<int, long>();
       var total = new Dictionary<int, long>();
       long all = 0;
-      foreach (var stack in functions.Stacks.Where(stack => threads.Count == 0 || threads.Contains(stack.Thread)))
+      var path = node?.Path.Keys.ToList();
+      foreach (var (samples, thread, stackFrames) in functions.Stacks.Where(stack => threads.Count == 0 || threads.Contains(stack.Thread)))
       {
-        all += stack.Samples;
-        foreach (var frame in stack.Frames.Distinct()) total[frame] = Get(total, frame) + stack.Samples;
+        if (path != null && (thread != path[0] || !stackFrames.Take(path.Count - 1).SequenceEqual(path.Skip(1)))) continue;
+        var frames = path == null ? stackFrames : stackFrames.Skip(Math.Max(path.Count - 2, 0)).ToArray();
+        all += samples;
+        foreach (var frame in frames.Distinct()) total[frame] = Get(total, frame) + samples;
         // with system functions hidden, the leaf is the last user function of the stack (or the system one if there is none)
-        var leaf = stack.Frames.Length == 0 ? -1 : stack.Frames[stack.Frames.Length - 1];
+        var leaf = frames.Length == 0 ? -1 : frames[frames.Length - 1];
         if (!showSystem && leaf >= 0 && functions.IsSystem(leaf))
-          leaf = Enumerable.Reverse(stack.Frames).Where(frame => !functions.IsSystem(frame)).DefaultIfEmpty(leaf).First();
-        if (leaf >= 0) own[leaf] = Get(own, leaf) + stack.Samples;
+          leaf = Enumerable.Reverse(frames).Where(frame => !functions.IsSystem(frame)).DefaultIfEmpty(leaf).First();
+        if (leaf >= 0) own[leaf] = Get(own, leaf) + samples;
       }
       var items = total.Keys
         .Where(frame => showSystem || !functions.IsSystem(frame) || own.ContainsKey(frame))

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Application.Settings;
+using JetBrains.Application.UI.Controls.JetPopupMenu;
 using JetBrains.Application.UI.Controls.FileSystem;
 using JetBrains.Collections.Viewable;
 using JetBrains.Core;
@@ -381,15 +382,17 @@ namespace Tests.DotTrace
       frontend.EditConfigurationsDialog.Value = null;
     }
 
+    /// <summary>A snapshot of thread 1 in Program.Main calling A calling B (3 samples) and C (1), and of thread 2 in Worker.Run (2).</summary>
+    private static BeSnapshot OpenTwoThreads(RiderSolution rider) => rider.Open(IdeTests.WriteSnapshot(rider.Host, "app.dtp", "/usr/bin/dotnet", "App.dll",
+      (3, 1, new[] { "App!App.Program.Main()", "App!App.Program.A()", "App!App.Program.B()" }),
+      (1, 1, new[] { "App!App.Program.Main()", "App!App.Program.C()" }),
+      (2, 2, new[] { "App!App.Worker.Run()" })).FullPath);
+
     [Fact]
     public void TheFlameGraphIsTheCallTreeInPostOrderWithParentAndFirstDescendantIndices()
     {
       using var rider = new RiderSolution();
-      var path = IdeTests.WriteSnapshot(rider.Host, "app.dtp", "/usr/bin/dotnet", "App.dll",
-        (3, 1, new[] { "App!App.Program.Main()", "App!App.Program.A()", "App!App.Program.B()" }),
-        (1, 1, new[] { "App!App.Program.Main()", "App!App.Program.C()" }),
-        (2, 2, new[] { "App!App.Worker.Run()" }));
-      var snapshot = rider.Open(path.FullPath);
+      var snapshot = OpenTwoThreads(rider);
       snapshot.CallTree.Descendants<BeToggleButton>().Single(button => button.Tooltip.Value == "Flame graph").IsChecked.Value = true;
       var graph = snapshot.FlameGraph.Descendants<BeFlameGraph>().Single();
       var tree = RiderSolution.Await(graph.Tree, t => t != null, "the flame graph");
@@ -407,6 +410,55 @@ namespace Tests.DotTrace
       Assert.Equal(4, facade.GetSelectedNodePath().Keys.Count);
       var stack = facade.GetSelectedSubtreeClipboardData();
       Assert.EndsWith("Program.B\nProgram.A\nProgram.Main\nThread #1\n", stack.Replace("\r", ""));
+    }
+
+    [Fact]
+    public void PickingAThreadLeavesItsCallsAndTheCallTreesSelectionIsTheFilterThatTheTopMethodsFollow()
+    {
+      using var rider = new RiderSolution();
+      var snapshot = OpenTwoThreads(rider);
+      var threads = snapshot.FiltersPanel.Descendants<EnumFilterButton>().Single(button => button.Header == "Threads");
+      var callTreeFilter = snapshot.FiltersPanel.Descendants<EnumFilterButton>().Single(button => button.Header == "Call Tree");
+      string CallTree() => RiderSolution.Print(snapshot.CallTree);
+      string TopMethods() => RiderSolution.Print(snapshot.TopMethods);
+
+      // the user picks thread 2 in the menu the threads' button opens
+      var keys = new List<object>();
+      using (var menu = new LifetimeDefinition())
+      {
+        rider.Host.Get<JetPopupMenus>().Shown.Advise(menu.Lifetime, shown =>
+        {
+          keys.AddRange(shown.Describe().Select(item => item.Key).OfType<int>().Cast<object>());
+          shown.ItemClicked.Fire(2);
+        });
+        threads.OnClick.Fire(new ClickArgs("threads"));
+      }
+      Assert.Equal(new object[] { 1, 2 }, keys);
+      Assert.Equal("Thread #2", threads.AppliedValue.Value.Text);
+      Assert.DoesNotContain("Thread #1", CallTree());
+      Assert.Contains("Worker.*Run*", TopMethods());
+      Assert.DoesNotContain("Program.", TopMethods());
+      snapshot.FiltersPanel.Descendants<FilterButton>().Single(button => button.Text.Value == "Reset").OnClick.Fire(new ClickArgs("reset"));
+      Assert.Contains("Thread #1", CallTree());
+      Assert.Contains("Program.*B*", TopMethods());
+
+      // the node selected in the call tree is its filter, whose subtree the top methods show when they follow it
+      var tree = snapshot.CallTree.Descendants<BeTreeGrid>().First();
+      BeTreeRow Row(string text) => tree.AllRows.First(row => row.Controls.Any(control => RiderSolution.Print(control).Contains(text)));
+      Row("Thread #1").Tree.Expanded.Value = true;
+      Row("Program.*Main*").Tree.Expanded.Value = true;
+      Row("Program.*A*").List.Selected.Value = true;
+      Assert.Equal("Program.A", callTreeFilter.AppliedValue.Value.Text);
+      Assert.Contains("Worker.*Run*", TopMethods());
+      snapshot.TopMethods.Descendants<BeToggleButton>().Single(button => button.Tooltip.Value == "Show the top methods of the call tree's selection")
+        .IsChecked.Value = true;
+      Assert.Contains("Top Methods under 'Program.A'", TopMethods());
+      Assert.Contains("Program.*B*", TopMethods());
+      Assert.DoesNotContain("Program.*C*", TopMethods());
+      Assert.DoesNotContain("Worker.*Run*", TopMethods());
+      callTreeFilter.OnClick.Fire(new ClickArgs("callTree"));
+      Assert.Equal("All", callTreeFilter.AppliedValue.Value.Text);
+      Assert.Contains("Worker.*Run*", TopMethods());
     }
 
     [Fact]
