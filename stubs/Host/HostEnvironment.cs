@@ -1,6 +1,6 @@
 // Stand-in for the IDE that loads the plug-ins: it turns the zones on, creates the shell components, opens a solution
-// (in the protocol too, whose frontend is bound in-process) with its solution components, runs actions with a data
-// context holding the solution, and builds options pages.
+// (in the protocol too, whose frontend is bound in-process and tells the profiler what Rider's frontend tells of the
+// machine) with its solution components, runs actions with a data context holding the solution, and builds options pages.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +19,8 @@ using JetBrains.Lifetimes;
 using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
 using JetBrains.Util;
+using JetBrains.Rider.Model;
+using Solution = JetBrains.ProjectModel.Solution;
 using SolutionModel = JetBrains.Rider.Model.SolutionModel;
 
 namespace JetBrains.Host
@@ -58,7 +60,13 @@ namespace JetBrains.Host
       var container = new ComponentContainer(Shell.Lifetime, "Solution", Shell, TypesWith<SolutionComponentAttribute>(), myOnCreated);
       mySolution = JetBrains.ProjectModel.Solution.Open(path, container);
       container.Register(mySolution);
-      Shell.GetComponent<SolutionModel>().OpenSolution(container.Lifetime, mySolution);
+      var entity = Shell.GetComponent<SolutionModel>().OpenSolution(container.Lifetime, mySolution);
+      // the frontend tells the profiler the OS and the runtime its run configurations run on: this machine's, the projects'
+      entity.Frontend.GetDotTraceHost().OsAndRuntime.Value = new OsAndRuntime(
+        PlatformUtil.IsRunningUnderWindows ? Os.Windows : PlatformUtil.RuntimePlatform == PlatformUtil.Platform.MacOsX ? Os.MacOs : Os.Linux,
+        mySolution.GetAllProjects().SelectMany(project => project.TargetFrameworkIds).DefaultIfEmpty().All(framework => framework?.IsNetFramework == true)
+          ? PlatformUtil.IsRunningUnderWindows ? Runtime.DotNetFramework : Runtime.Mono
+          : Runtime.DotNetCore);
       // as in the IDE, the solution's components are made on the main thread: work they queue there runs after them all
       var dispatcher = Shell.GetComponent<JetBrains.Application.Threading.IShellLocks>().Dispatcher;
       dispatcher.Invoke("OpenSolution", container.Compose);

@@ -13,13 +13,11 @@ using JetBrains.Profiler.ProfilingSessions.RecentSnapshots;
 using JetBrains.Profiler.ProfilingSessions.Sessions;
 using JetBrains.Profiler.ProfilingSessions.ShellComponents.Sessions;
 using JetBrains.ProjectModel;
-using JetBrains.ReSharper.Host.Features;
 using JetBrains.ReSharper.UnitTestFramework;
 using JetBrains.ReSharper.UnitTestFramework.Launch;
 using JetBrains.ReSharper.UnitTestFramework.Strategy;
 using JetBrains.Util;
 using JetBrains.Util.Dotnet.TargetFrameworkIds;
-using JetBrains.Rider.Model;
 using Xunit;
 
 namespace Tests.DotTrace
@@ -65,10 +63,7 @@ namespace {name}
         sln += $"Project(\"{{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}}\") = \"{project}\", \"{project}\\{project}.csproj\", \"{{{Guid.NewGuid()}}}\"\nEndProject\n";
       }
       File.WriteAllText(Path.Combine(host.Folder, "Tests.sln"), sln);
-      var solution = host.Host.OpenSolution(host.Folder);
-      // the frontend tells the runtime of the run configuration, which selects the active profiling configuration
-      solution.GetProtocolSolution().Frontend.GetDotTraceHost().OsAndRuntime.Value = new OsAndRuntime(Os.Linux, Runtime.DotNetCore);
-      return (host, solution);
+      return (host, host.Host.OpenSolution(host.Folder));
     }
 
     private sealed class Element : IUnitTestElement

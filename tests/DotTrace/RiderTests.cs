@@ -48,7 +48,6 @@ namespace Tests.DotTrace
         "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"App\", \"App\\App.csproj\", \"{11111111-1111-1111-1111-111111111111}\"\nEndProject\n");
       App = Path.Combine(Host.Folder, "App", "bin", "Debug", "net10.0", "App.dll");
       Solution = Host.Host.OpenSolution(Host.Folder);
-      Frontend.OsAndRuntime.Value = new OsAndRuntime(Os.Linux, JetBrains.Rider.Model.Runtime.DotNetCore);
     }
 
     public DotTraceHost Host { get; }
