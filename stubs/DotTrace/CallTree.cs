@@ -549,6 +549,7 @@ namespace JetBrains.DotTrace.Features.Filtration.InstantiatedFilters
 {
   using JetBrains.Common.Timeline.EventLog.Interface;
   using JetBrains.DotTrace.Features.CallTree.StaticTree;
+  using CallNode = JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode;
 
   /// <summary>The filters applied to the snapshot: the threads whose stacks are kept (all while none is picked).</summary>
   public sealed class InstantiatedFilters
@@ -574,8 +575,7 @@ namespace JetBrains.DotTrace.Features.Filtration.InstantiatedFilters
     internal Func<bool> ShowNativeThreads { get; }
     public IDataController<IReadOnlyCollection<int>> SelectedThreads { get; } = DataProviders.Create<IReadOnlyCollection<int>>(new int[0]);
     /// <summary>The call tree's node selected: the call tree filter, whose subtree the top methods following it are of.</summary>
-    internal IDataController<JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode> CallTreeNode { get; } =
-      DataProviders.Create<JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode>(null);
+    internal IDataController<CallNode> CallTreeNode { get; } = DataProviders.Create<CallNode>(null);
   }
 
   /// <summary>The call tree of the stacks the filters keep, as the flame graph reads it.</summary>

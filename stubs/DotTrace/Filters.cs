@@ -95,6 +95,7 @@ namespace JetBrains.DotTrace.Features.Filtration
   using JetBrains.DotTrace.Features.SnapshotSelector.Selectors.DalAdapters;
   using JetBrains.DotTrace.DataStructures.Other.Payloads;
   using AppliedFilters = JetBrains.DotTrace.Features.Filtration.InstantiatedFilters.InstantiatedFilters;
+  using CallNode = JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode;
 
   public interface ICacheProviderContainer<out T>
   {
@@ -268,9 +269,9 @@ namespace JetBrains.DotTrace.Features.Filtration
   /// <summary>The filter applied from the call tree (the node selected, its subtree), shown as a button that clears it.</summary>
   public sealed class ButtonWithIconModel
   {
-    private readonly IDataController<JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode> myNode;
+    private readonly IDataController<CallNode> myNode;
 
-    internal ButtonWithIconModel(IDataController<JetBrains.DotTrace.Features.Remoting.Interfaces.CallNode> node) { myNode = node; }
+    internal ButtonWithIconModel(IDataController<CallNode> node) { myNode = node; }
 
     public IDataProvider<bool> IsApplied => myNode.Transform(node => node != null);
     public IDataProvider<object> Content => myNode.Transform(node => (object) node?.NodeName);

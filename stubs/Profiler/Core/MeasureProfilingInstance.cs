@@ -343,7 +343,7 @@ namespace JetBrains.ProfilingInstance
           new EventPipeProvider("Microsoft-DotNETCore-SampleProfiler", EventLevel.Informational),
           new EventPipeProvider("Microsoft-Windows-DotNETRuntime", EventLevel.Informational, (long) ClrTraceEventParser.Keywords.Default),
         };
-        var trace = myInstance.mySnapshotsFolder.Combine($"{Path.GetFileNameWithoutExtension(ProfileeProcessInfo.Executable)}-{ProfileeProcessInfo.ProcessId}-{Guid.NewGuid():N}.nettrace").FullPath;
+        var trace = NewFile(".nettrace").FullPath;
         var session = mySession = myClient.StartEventPipeSession(providers, true);
         myCopying = Task.Run(() =>
         {
@@ -352,6 +352,10 @@ namespace JetBrains.ProfilingInstance
         if (myTraces.Count == 0) myCollectingSince = DateTime.UtcNow;
         myTraces.Add(trace);
       }
+
+      /// <summary>A new file of the process in the snapshots' folder.</summary>
+      private FileSystemPath NewFile(string extension) => myInstance.mySnapshotsFolder.Combine(
+        $"{Path.GetFileNameWithoutExtension(ProfileeProcessInfo.Executable)}-{ProfileeProcessInfo.ProcessId}-{Guid.NewGuid():N}{extension}");
 
       /// <summary>Ends the session collecting, if one is: stopped (its rundown names the methods), else ended by the runtime
       /// with the process.</summary>
@@ -368,9 +372,7 @@ namespace JetBrains.ProfilingInstance
       private void TakeSnapshot(List<string> traces, DateTime since, MeasureCoreHostProfileStates after)
       {
         if (traces.Count == 0) return;
-        var config = myInstance.myConfig;
-        var indexFile = myInstance.mySnapshotsFolder.Combine($"{Path.GetFileNameWithoutExtension(ProfileeProcessInfo.Executable)}-{ProfileeProcessInfo.ProcessId}-{Guid.NewGuid():N}" +
-                                                             (config.Info is TimelineInfo ? ".dtt" : ".dtp"));
+        var indexFile = NewFile(myInstance.myConfig.Info is TimelineInfo ? ".dtt" : ".dtp");
         try
         {
           myInstance.WriteSnapshot(traces, indexFile, ProfileeProcessInfo, since);
