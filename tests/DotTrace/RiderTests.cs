@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Application.Settings;
+using JetBrains.Application.UI.Controls.JetPopupMenu;
 using JetBrains.Application.UI.Controls.FileSystem;
 using JetBrains.Collections.Viewable;
 using JetBrains.Core;
@@ -47,7 +48,6 @@ namespace Tests.DotTrace
         "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"App\", \"App\\App.csproj\", \"{11111111-1111-1111-1111-111111111111}\"\nEndProject\n");
       App = Path.Combine(Host.Folder, "App", "bin", "Debug", "net10.0", "App.dll");
       Solution = Host.Host.OpenSolution(Host.Folder);
-      Frontend.OsAndRuntime.Value = new OsAndRuntime(Os.Linux, JetBrains.Rider.Model.Runtime.DotNetCore);
     }
 
     public DotTraceHost Host { get; }
@@ -145,29 +145,78 @@ namespace Tests.DotTrace
       Assert.Contains("Program.Work", RiderSolution.Print(graph));
     }
 
+    /// <summary>The profilee, computing until it reads lines.</summary>
+    private static Process StartProfilee(RiderSolution rider) =>
+      Process.Start(new ProcessStartInfo("dotnet", $"\"{rider.Host.CompileProfilee(rider.App)}\" until-input")
+        { RedirectStandardInput = true, RedirectStandardOutput = true });
+
+    /// <summary>Attaches to the process, listed for attach, as the frontend does.</summary>
+    private static DotTraceActiveSession Attach(RiderSolution rider, Process process)
+    {
+      Assert.Equal("ready", process.StandardOutput.ReadLine());
+      var processes = rider.Frontend.UpdateProcessesListRequest.Start(Unit.Instance).AsTask().Result;
+      var pid = process.Id;
+      Assert.Equal("CoreCLR/" + Environment.Version, processes.Single(p => p.Pid == pid).Version);
+
+      Assert.Null(rider.Frontend.ActiveAttachConfiguration.Value); // none by default: the user picks one
+      rider.Frontend.ActiveAttachConfiguration.Value = rider.Frontend.AllAttachConfigurations.Value.Single(c => c.Name == "Sampling").Id;
+      rider.Frontend.AttachRequestCall.Start(new DotTraceAttachRequest(pid)).AsTask().Wait();
+      var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
+      RiderSolution.AwaitItems(session.SessionProcesses, list => list.Any(p => p.Pid == pid), "the process attached to");
+      return session;
+    }
+
     [Fact]
     public void AttachingToARunningProcessListedForAttachProfilesItUntilItEnds()
     {
       using var rider = new RiderSolution();
-      var profilee = rider.Host.CompileProfilee(rider.App);
-      using var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{profilee}\" until-input")
-        { RedirectStandardInput = true, RedirectStandardOutput = true });
+      using var process = StartProfilee(rider);
       try
       {
-        Assert.Equal("ready", process.StandardOutput.ReadLine());
-        var processes = rider.Frontend.UpdateProcessesListRequest.Start(Unit.Instance).AsTask().Result;
-        var listed = processes.Single(p => p.Pid == process.Id);
-        Assert.Equal("CoreCLR/" + Environment.Version, listed.Version);
-
-        Assert.Null(rider.Frontend.ActiveAttachConfiguration.Value); // none by default: the user picks one
-        rider.Frontend.ActiveAttachConfiguration.Value = rider.Frontend.AllAttachConfigurations.Value.Single(c => c.Name == "Sampling").Id;
-        rider.Frontend.AttachRequestCall.Start(new DotTraceAttachRequest(process.Id)).AsTask().Wait();
-        var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
-        RiderSolution.AwaitItems(session.SessionProcesses, list => list.Any(p => p.Pid == process.Id), "the process attached to");
+        var session = Attach(rider, process);
+        process.StandardInput.WriteLine();
         process.StandardInput.WriteLine();
         Assert.True(process.WaitForExit(60000));
         Assert.Equal(3, process.ExitCode);
         rider.AwaitSnapshots(list => list.Count > 0, "the snapshot in the list");
+        RiderSolution.Await(rider.Frontend.CanStartProfiling, can => can, "the profiling's end");
+        Assert.Empty(session.ErrorMessages);
+      }
+      finally
+      {
+        if (!process.HasExited) process.Kill();
+      }
+    }
+
+    [Fact]
+    public void TheLiveSessionsCommandsTakeASnapshotOfWhatRanSinceTheLastAndDetachLeavingTheProgramToItsEnd()
+    {
+      using var rider = new RiderSolution();
+      using var process = StartProfilee(rider);
+      try
+      {
+        var session = Attach(rider, process);
+        Assert.True(session.IsDetachAvailable.Value);
+        string TakeSnapshot(int count)
+        {
+          session.SessionCommand.Fire(ProfilerCoreCommand.TakeSnapshot);
+          var snapshot = RiderSolution.AwaitItems(session.SessionSnapshots, list => list.Count == count, "snapshot " + count)[count - 1];
+          return RiderSolution.Await(snapshot.Path, path => !string.IsNullOrEmpty(path), "snapshot " + count + " saved");
+        }
+        var first = TakeSnapshot(1);
+        process.StandardInput.WriteLine(); // on to Program.Rest, after the first snapshot
+        Assert.StartsWith("resting", process.StandardOutput.ReadLine());
+        var second = TakeSnapshot(2);
+        Assert.DoesNotContain("Program.*Rest*", RiderSolution.Print(rider.Open(first).TopMethods));
+        Assert.Contains("Program.*Rest*", RiderSolution.Print(rider.Open(second).TopMethods));
+
+        session.SessionCommand.Fire(ProfilerCoreCommand.Detach);
+        RiderSolution.Await(rider.Frontend.CanStartProfiling, can => can, "the profiling's end");
+        Assert.False(process.HasExited);
+        process.StandardInput.WriteLine();
+        Assert.True(process.WaitForExit(60000));
+        Assert.Equal(3, process.ExitCode);
+        Assert.Equal(2, session.SessionSnapshots.Count);
       }
       finally
       {
@@ -332,15 +381,17 @@ namespace Tests.DotTrace
       frontend.EditConfigurationsDialog.Value = null;
     }
 
+    /// <summary>A snapshot of thread 1 in Program.Main calling A calling B (3 samples) and C (1), and of thread 2 in Worker.Run (2).</summary>
+    private static BeSnapshot OpenTwoThreads(RiderSolution rider) => rider.Open(IdeTests.WriteSnapshot(rider.Host, "app.dtp", "/usr/bin/dotnet", "App.dll",
+      (3, 1, new[] { "App!App.Program.Main()", "App!App.Program.A()", "App!App.Program.B()" }),
+      (1, 1, new[] { "App!App.Program.Main()", "App!App.Program.C()" }),
+      (2, 2, new[] { "App!App.Worker.Run()" })).FullPath);
+
     [Fact]
     public void TheFlameGraphIsTheCallTreeInPostOrderWithParentAndFirstDescendantIndices()
     {
       using var rider = new RiderSolution();
-      var path = IdeTests.WriteSnapshot(rider.Host, "app.dtp", "/usr/bin/dotnet", "App.dll",
-        (3, 1, new[] { "App!App.Program.Main()", "App!App.Program.A()", "App!App.Program.B()" }),
-        (1, 1, new[] { "App!App.Program.Main()", "App!App.Program.C()" }),
-        (2, 2, new[] { "App!App.Worker.Run()" }));
-      var snapshot = rider.Open(path.FullPath);
+      var snapshot = OpenTwoThreads(rider);
       snapshot.CallTree.Descendants<BeToggleButton>().Single(button => button.Tooltip.Value == "Flame graph").IsChecked.Value = true;
       var graph = snapshot.FlameGraph.Descendants<BeFlameGraph>().Single();
       var tree = RiderSolution.Await(graph.Tree, t => t != null, "the flame graph");
@@ -358,6 +409,55 @@ namespace Tests.DotTrace
       Assert.Equal(4, facade.GetSelectedNodePath().Keys.Count);
       var stack = facade.GetSelectedSubtreeClipboardData();
       Assert.EndsWith("Program.B\nProgram.A\nProgram.Main\nThread #1\n", stack.Replace("\r", ""));
+    }
+
+    [Fact]
+    public void PickingAThreadLeavesItsCallsAndTheCallTreesSelectionIsTheFilterThatTheTopMethodsFollow()
+    {
+      using var rider = new RiderSolution();
+      var snapshot = OpenTwoThreads(rider);
+      var threads = snapshot.FiltersPanel.Descendants<EnumFilterButton>().Single(button => button.Header == "Threads");
+      var callTreeFilter = snapshot.FiltersPanel.Descendants<EnumFilterButton>().Single(button => button.Header == "Call Tree");
+      string CallTree() => RiderSolution.Print(snapshot.CallTree);
+      string TopMethods() => RiderSolution.Print(snapshot.TopMethods);
+
+      // the user picks thread 2 in the menu the threads' button opens
+      var keys = new List<object>();
+      using (var menu = new LifetimeDefinition())
+      {
+        rider.Host.Get<JetPopupMenus>().Shown.Advise(menu.Lifetime, shown =>
+        {
+          keys.AddRange(shown.Describe().Select(item => item.Key).OfType<int>().Cast<object>());
+          shown.ItemClicked.Fire(2);
+        });
+        threads.OnClick.Fire(new ClickArgs("threads"));
+      }
+      Assert.Equal(new object[] { 1, 2 }, keys);
+      Assert.Equal("Thread #2", threads.AppliedValue.Value.Text);
+      Assert.DoesNotContain("Thread #1", CallTree());
+      Assert.Contains("Worker.*Run*", TopMethods());
+      Assert.DoesNotContain("Program.", TopMethods());
+      snapshot.FiltersPanel.Descendants<FilterButton>().Single(button => button.Text.Value == "Reset").OnClick.Fire(new ClickArgs("reset"));
+      Assert.Contains("Thread #1", CallTree());
+      Assert.Contains("Program.*B*", TopMethods());
+
+      // the node selected in the call tree is its filter, whose subtree the top methods show when they follow it
+      var tree = snapshot.CallTree.Descendants<BeTreeGrid>().First();
+      BeTreeRow Row(string text) => tree.AllRows.First(row => row.Controls.Any(control => RiderSolution.Print(control).Contains(text)));
+      Row("Thread #1").Tree.Expanded.Value = true;
+      Row("Program.*Main*").Tree.Expanded.Value = true;
+      Row("Program.*A*").List.Selected.Value = true;
+      Assert.Equal("Program.A", callTreeFilter.AppliedValue.Value.Text);
+      Assert.Contains("Worker.*Run*", TopMethods());
+      snapshot.TopMethods.Descendants<BeToggleButton>().Single(button => button.Tooltip.Value == "Show the top methods of the call tree's selection")
+        .IsChecked.Value = true;
+      Assert.Contains("Top Methods under 'Program.A'", TopMethods());
+      Assert.Contains("Program.*B*", TopMethods());
+      Assert.DoesNotContain("Program.*C*", TopMethods());
+      Assert.DoesNotContain("Worker.*Run*", TopMethods());
+      callTreeFilter.OnClick.Fire(new ClickArgs("callTree"));
+      Assert.Equal("All", callTreeFilter.AppliedValue.Value.Text);
+      Assert.Contains("Worker.*Run*", TopMethods());
     }
 
     [Fact]
