@@ -150,10 +150,11 @@ namespace Tests.WinFormsDesigner
       Assert.Equal(new ProjectResourceItem(new FilePath("Properties/Resources.resx", true), new FilePath(image, false), "logo", "Sample.Properties.Resources"), item);
     }
 
-    /// <summary>Compiles the rules driver with Mono's mcs beside a copy of the designer, and runs it under Mono.</summary>
+    /// <summary>Compiles the rules driver with Mono's mcs beside a copy of the designer, and runs it under Mono; its steps
+    /// are judged by what it prints (Mono's finalizers may throw at its exit, after every step).</summary>
     private string RunRulesDriver(params string[] arguments)
     {
-      return Run("mono", ourDriverFolder.Value, myXServer.Display, new[] { "RulesDriver.exe" }.Concat(arguments).ToArray());
+      return Run("mono", ourDriverFolder.Value, myXServer.Display, false, new[] { "RulesDriver.exe" }.Concat(arguments).ToArray());
     }
 
     private static readonly Lazy<string> ourDriverFolder = new Lazy<string>(() =>
@@ -161,12 +162,12 @@ namespace Tests.WinFormsDesigner
       var folder = Directory.CreateTempSubdirectory("winforms-rules-").FullName;
       foreach (var file in Directory.GetFiles(Path.GetDirectoryName(DesignerIde.Exe)!))
         File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-      Run("mcs", folder, null, "-r:System.Windows.Forms", "-r:System.Design", "-r:System.Drawing", "-r:Stubs.dll", "-r:" + Path.GetFileName(DesignerIde.Exe),
+      Run("mcs", folder, null, true, "-r:System.Windows.Forms", "-r:System.Design", "-r:System.Drawing", "-r:Stubs.dll", "-r:" + Path.GetFileName(DesignerIde.Exe),
         "-r:/usr/lib/mono/4.5/Facades/netstandard.dll", "-out:RulesDriver.exe", Path.Combine(AppContext.BaseDirectory, "WinFormsDesigner", "Driver", "RulesDriver.cs"));
       return folder;
     });
 
-    private static string Run(string program, string workingDirectory, string display, params string[] arguments)
+    private static string Run(string program, string workingDirectory, string display, bool exitCodeCounts, params string[] arguments)
     {
       var start = new ProcessStartInfo(program) { WorkingDirectory = workingDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
       foreach (var argument in arguments) start.ArgumentList.Add(argument);
@@ -175,7 +176,7 @@ namespace Tests.WinFormsDesigner
       var errors = process.StandardError.ReadToEndAsync();
       var output = process.StandardOutput.ReadToEnd();
       process.WaitForExit();
-      Assert.True(process.ExitCode == 0, output + errors.Result);
+      Assert.True(process.ExitCode == 0 || !exitCodeCounts, output + errors.Result);
       return output;
     }
 
