@@ -39,6 +39,7 @@ public static class Program
     {
       Console.WriteLine(""ready"");
       new System.Threading.Thread(() => { while (Console.ReadLine() != null) lines++; }) { IsBackground = true }.Start();
+      if (Environment.GetEnvironmentVariable(""PROFILEE_READY"") is string ready) System.IO.File.WriteAllText(ready, """");
     }
     double total = 0;
     while (args.Length > 0 ? lines == 0 : watch.ElapsedMilliseconds < 500) total += Work(100000);
@@ -69,7 +70,7 @@ public static class Program
     }
 
     /// <summary>Profilee.dll (or the assembly at the path), which computes for half a second in Program.Work and exits with 3;
-    /// given an argument, it prints "ready" and computes in Work until it reads a line, then prints "resting" and computes
+    /// given an argument, it prints "ready" (and makes the file that PROFILEE_READY names) and computes in Work until it reads a line, then prints "resting" and computes
     /// in Program.Rest until it reads another.</summary>
     public string CompileProfilee(string path = null)
     {

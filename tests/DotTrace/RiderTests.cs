@@ -188,6 +188,14 @@ namespace Tests.DotTrace
       }
     }
 
+    /// <summary>Takes the session's next snapshot as the Run window's "Get snapshot" does, and gives its file.</summary>
+    private static string TakeSnapshot(DotTraceActiveSession session, int count)
+    {
+      session.SessionCommand.Fire(ProfilerCoreCommand.TakeSnapshot);
+      var snapshot = RiderSolution.AwaitItems(session.SessionSnapshots, list => list.Count == count, "snapshot " + count)[count - 1];
+      return RiderSolution.Await(snapshot.Path, path => !string.IsNullOrEmpty(path), "snapshot " + count + " saved");
+    }
+
     [Fact]
     public void TheLiveSessionsCommandsTakeASnapshotOfWhatRanSinceTheLastAndDetachLeavingTheProgramToItsEnd()
     {
@@ -197,16 +205,10 @@ namespace Tests.DotTrace
       {
         var session = Attach(rider, process);
         Assert.True(session.IsDetachAvailable.Value);
-        string TakeSnapshot(int count)
-        {
-          session.SessionCommand.Fire(ProfilerCoreCommand.TakeSnapshot);
-          var snapshot = RiderSolution.AwaitItems(session.SessionSnapshots, list => list.Count == count, "snapshot " + count)[count - 1];
-          return RiderSolution.Await(snapshot.Path, path => !string.IsNullOrEmpty(path), "snapshot " + count + " saved");
-        }
-        var first = TakeSnapshot(1);
+        var first = TakeSnapshot(session, 1);
         process.StandardInput.WriteLine(); // on to Program.Rest, after the first snapshot
         Assert.StartsWith("resting", process.StandardOutput.ReadLine());
-        var second = TakeSnapshot(2);
+        var second = TakeSnapshot(session, 2);
         Assert.DoesNotContain("Program.*Rest*", RiderSolution.Print(rider.Open(first).TopMethods));
         Assert.Contains("Program.*Rest*", RiderSolution.Print(rider.Open(second).TopMethods));
 
@@ -217,11 +219,41 @@ namespace Tests.DotTrace
         Assert.True(process.WaitForExit(60000));
         Assert.Equal(3, process.ExitCode);
         Assert.Equal(2, session.SessionSnapshots.Count);
+        rider.AwaitSnapshots(list => list.Count == 2, "both snapshots in the solution's list");
       }
       finally
       {
         if (!process.HasExited) process.Kill();
       }
+    }
+
+    /// <summary>A run traced from its start: the snapshots taken while it runs are the solution's, their frames named by
+    /// the modules' files.</summary>
+    [Fact]
+    public void TheSnapshotsOfARunConfigurationTakenWhileItRunsAreListedForTheSolution()
+    {
+      using var rider = new RiderSolution();
+      // in Program.Work, once ready, until it reads a line, which the test's input does not give
+      var ready = Path.Combine(rider.Host.Folder, "ready");
+      var request = new DotTraceProfileRequest(rider.Host.CompileProfilee(rider.App), rider.Host.Folder, "until-input", false,
+        new ProjectProperties(RunnableProjectKind.DotNetExe, "net10.0", false, null), new List<EnvironmentVariable> { new("PROFILEE_READY", ready) });
+      rider.Frontend.ProfileRequestCall.Start(request).AsTask().Wait();
+      var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
+      var pid = RiderSolution.AwaitItems(session.SessionProcesses, list => list.Count == 1, "the process").Single().Pid;
+      try
+      {
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(ready), TimeSpan.FromMinutes(1)), "Timed out waiting for the program");
+        var first = TakeSnapshot(session, 1);
+        TakeSnapshot(session, 2);
+        Assert.Contains("Label:  • App\n", RiderSolution.Print(rider.Open(first).TopMethods)); // Program.Work's module
+        session.SessionCommand.Fire(ProfilerCoreCommand.Detach);
+        rider.AwaitSnapshots(list => list.Count == 2, "both snapshots in the solution's list");
+      }
+      finally
+      {
+        Process.GetProcessById(pid).Kill();
+      }
+      RiderSolution.Await(rider.Frontend.CanStartProfiling, can => can, "the profiling's end");
     }
 
     /// <summary>The argument a run configuration is profiled with, by runtime and project kind.</summary>

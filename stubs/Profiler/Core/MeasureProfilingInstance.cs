@@ -33,6 +33,7 @@ using JetBrains.Util.Logging;
 using Microsoft.Diagnostics.NETCore.Client;
 using Microsoft.Diagnostics.Tracing.Etlx;
 using Microsoft.Diagnostics.Tracing.Parsers;
+using Microsoft.Diagnostics.Tracing.Parsers.Clr;
 
 namespace JetBrains.ProfilingInstance
 {
@@ -190,17 +191,25 @@ namespace JetBrains.ProfilingInstance
       foreach (var nettrace in traces)
         using (var log = new TraceLog(TraceLog.CreateFromEventPipeDataFile(nettrace, nettrace + ".etlx")))
         {
+          // TraceEvent lower-cases the path of a module it first meets through a load event: the runtime's events spell it as on disk
+          var onDisk = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+          foreach (var load in log.Events.ByEventType<ModuleLoadUnloadTraceData>().Where(load => !string.IsNullOrEmpty(load.ModuleILPath)))
+            onDisk[load.ModuleILPath] = load.ModuleILPath;
+          string OnDisk(string path) => path != null && onDisk.TryGetValue(path, out var spelt) ? spelt : path;
           foreach (var sample in log.Events.Where(e => e.ProviderName == "Microsoft-DotNETCore-SampleProfiler" && e.EventName == "Thread/Sample"))
           {
             var frames = new List<string>();
             for (var frame = sample.CallStack(); frame != null; frame = frame.Caller)
-              frames.Add(frame.CodeAddress.FullMethodName is var method && !string.IsNullOrEmpty(method) ? $"{frame.CodeAddress.ModuleName}!{method}" : frame.CodeAddress.ModuleName);
+            {
+              var module = frame.CodeAddress.ModuleFile is { } file ? Path.GetFileNameWithoutExtension(OnDisk(file.FilePath)) : frame.CodeAddress.ModuleName;
+              frames.Add(frame.CodeAddress.FullMethodName is var method && !string.IsNullOrEmpty(method) ? $"{module}!{method}" : module);
+            }
             frames.Reverse();
             var key = (sample.ThreadID, string.Join("\n", frames));
             stacks[key] = stacks.TryGetValue(key, out var count) ? count + 1 : 1;
           }
           foreach (var module in log.Processes.SelectMany(process => process.LoadedModules).Where(module => !string.IsNullOrEmpty(module.FilePath)))
-            modules.GetOrCreateValue(Path.GetFileName(module.FilePath), () => new HashSet<string>()).Add(module.FilePath);
+            modules.GetOrCreateValue(Path.GetFileName(OnDisk(module.FilePath)), () => new HashSet<string>()).Add(OnDisk(module.FilePath));
         }
 
       SnapshotWriter.Write(indexFile, myConfig.Info is TimelineInfo ? SnapshotSections.TimelineMagic : SnapshotSections.PerformanceMagic,
@@ -208,7 +217,8 @@ namespace JetBrains.ProfilingInstance
         {
           (SnapshotSections.Run, writer =>
           {
-            writer.Write(info.Executable);
+            // the process's name: its program's file name, as the solution's outputs are named
+            writer.Write(Path.GetFileName(info.Executable));
             writer.Write(info.CommandLine);
             writer.Write(startTime.Ticks);
             writer.Write(DateTime.UtcNow.Ticks);
