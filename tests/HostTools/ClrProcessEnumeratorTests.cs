@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,34 +31,56 @@ using Xunit;
 
 namespace Tests.HostTools
 {
-  /// <summary>Rider's side of "Attach to process": it listens, binds the model and answers the enumerator's heartbeat.</summary>
+  /// <summary>Rider's side of "Attach to process": it listens (or connects), binds the model and answers the enumerator's heartbeat.</summary>
   public sealed class ClrProcessEnumeratorTests : IDisposable
   {
     private static readonly TimeSpan ourTimeout = TimeSpan.FromMinutes(1);
 
     private readonly LifetimeDefinition myRider = new LifetimeDefinition();
+    private readonly IScheduler myScheduler;
     private readonly SocketWire.Server myWire;
     private readonly DebuggerProcessAgentModel myModel;
 
     public ClrProcessEnumeratorTests()
     {
-      var lifetime = myRider.Lifetime;
-      var scheduler = SingleThreadScheduler.RunOnSeparateThread(lifetime, "Rider");
-      myWire = new SocketWire.Server(lifetime, scheduler, null, "Rider");
-      myModel = new DebuggerProcessAgentModel(lifetime,
-        new Protocol("Rider", new Serializers(), new Identities(IdKind.Server), scheduler, myWire, lifetime));
-      ((IRdEndpoint<Unit, Unit>) myModel.HeartbeatPong).Set((_, _) => RdTask<Unit>.Successful(Unit.Instance));
+      myScheduler = SingleThreadScheduler.RunOnSeparateThread(myRider.Lifetime, "Rider");
+      myWire = new SocketWire.Server(myRider.Lifetime, myScheduler, null, "Rider");
+      myModel = Bind(myWire, IdKind.Server);
     }
 
-    [Fact]
-    public void EnumeratorListsTheClientAsADotNetProcessAndExitsWhenTheHeartbeatStops()
+    private DebuggerProcessAgentModel Bind(IWire wire, IdKind kind)
     {
-      var start = new ProcessStartInfo("dotnet", $"\"{typeof(EntryPoint).Assembly.Location}\" {myWire.Port}");
+      var lifetime = myRider.Lifetime;
+      var model = new DebuggerProcessAgentModel(lifetime, new Protocol("Rider", new Serializers(), new Identities(kind), myScheduler, wire, lifetime));
+      ((IRdEndpoint<Unit, Unit>) model.HeartbeatPong).Set((_, _) => RdTask<Unit>.Successful(Unit.Instance));
+      return model;
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)] // remote debugging: Rider connects to the listening enumerator more than a heartbeat period later
+    public void EnumeratorListsTheClientAsADotNetProcessAndExitsWhenTheHeartbeatStops(bool listening)
+    {
+      var start = new ProcessStartInfo("dotnet", $"\"{typeof(EntryPoint).Assembly.Location}\"" + (listening ? "" : $" {myWire.Port}"));
       start.Environment[EntryPoint.ENUMERATOR_PARENT_PROCESS_PID] = Environment.ProcessId.ToString();
       start.Environment["RESHARPER_HOST_LOG_DIR"] = Directory.CreateTempSubdirectory().FullName;
       using var enumerator = Process.Start(start)!;
+      var model = myModel;
+      if (listening)
+      {
+        var port = new IPEndPoint(IPAddress.Loopback, DebuggerProcessAgentMaster.RemoteAgentListenPort);
+        bool Listens()
+        {
+          using var probe = new TcpClient(); // says no hello, so the enumerator takes it for no Rider
+          try { probe.Connect(port); return true; }
+          catch (SocketException) { Thread.Sleep(100); return false; }
+        }
+        Assert.True(SpinWait.SpinUntil(Listens, ourTimeout));
+        Thread.Sleep(TimeSpan.FromSeconds(6)); // more than the heartbeat period (5 s)
+        model = Bind(new SocketWire.Client(myRider.Lifetime, myScheduler, port, "Rider"), IdKind.Client);
+      }
 
-      var processes = ((IRdCall<bool, CalculateProcessesResult>) myModel.CalculateProcesses).Sync(true).Processes;
+      var processes = ((IRdCall<bool, CalculateProcessesResult>) model.CalculateProcesses).Sync(true).Processes;
 
       var self = Assert.IsType<GenericProcessInfo>(Assert.Single(processes, process => process.Pid == Environment.ProcessId));
       Assert.Equal(Process.GetCurrentProcess().ProcessName, self.Name);

@@ -42,11 +42,12 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
         while (myLifetime.IsAlive) model.LogError.Fire(await myLogChannel.ReceiveAsync());
       }, myLifetime);
 
-      _ = WhenHeartBeatNotAlive(model, () =>
+      // listening, the heartbeat is for the Rider that connects
+      (myPort == 0 ? model.Connected : new ViewableProperty<bool>(true)).WhenTrue(myLifetime, _ => WhenHeartBeatNotAlive(model, () =>
       {
         ILoggerEx.Info(myLogger, "The heartbeat has stopped");
         myDef.Terminate();
-      });
+      }));
       using (var ended = new ManualResetEventSlim())
       {
         myLifetime.OnTermination(ended.Set);
