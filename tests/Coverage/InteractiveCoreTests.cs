@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using JetBrains.Application.Settings;
 using JetBrains.Lifetimes;
+using JetBrains.ProjectModel.DataContext;
 using JetBrains.velriRo.Interactive.Core.CoverageTree.Presenters.Interface;
 using JetBrains.velriRo.Interactive.Core.FilterManagement.Migration;
 using JetBrains.velriRo.Interactive.Core.FilterManagement.Model;
@@ -159,6 +160,19 @@ namespace Tests.Coverage
       host.Host.Shell.GetComponent<ISettingsStore>().BindToContextTransient(ContextRange.ApplicationWide)
         .SetValue(FilteringSettings.ExcludeSystemAssembliesExpression, false);
       Assert.DoesNotContain(provider.GetCoverageFilters().ExcludeFilters, f => f.ModuleMask == "System.*");
+    }
+
+    [Fact]
+    public void FilterSettingsTellAChangeInTheOpenSolutionsLayer()
+    {
+      using var host = new CoverageWorkspaceHost();
+      var accessor = host.Host.Shell.GetComponent<IFilterSettingsAccessor>();
+      var changed = 0;
+      accessor.FilterSettingsChanged.Advise(Lifetime.Eternal, _ => changed++);
+      host.Host.Shell.GetComponent<ISettingsStore>().BindToContextTransient(ContextRange.Smart(host.Solution.ToDataContext()))
+        .SetIndexedValue(FilteringSettings.IncludeCoverageFiltersExpression, "App;*;*;*", true);
+      Assert.Contains("App", accessor.GetCoverageFilters().IncludeFilters.Select(f => f.ModuleMask));
+      Assert.True(changed > 0);
     }
 
     [Theory]

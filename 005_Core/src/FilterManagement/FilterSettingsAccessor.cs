@@ -24,19 +24,23 @@ namespace JetBrains.velriRo.Interactive.Core.FilterManagement.Model
     public FilterSettingsAccessor(Lifetime lifetime, ISettingsStore settingsStore)
     {
       mySettingsStore = settingsStore;
-      // read in the context of the moment (the solution's, once one is open); changes are told of the application-wide layers
+      // read in the context of the moment (the solution's, once one is open); changes are told of the application-wide layers, and of the solution's by a subclass
       myContextBoundSettingsStore = settingsStore.BindToContextLive(lifetime, ContextRange.Smart(new CurrentContext(this)));
       myIncludeCoverageFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.IncludeCoverageFiltersExpression);
       myExcludeCoverageFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.ExcludeCoverageFiltersExpression);
       myExcludeAttributeFiltersSettingsEntry = settingsStore.Schema.GetIndexedEntry(FilteringSettings.ExcludeAttributeFiltersExpression);
-      var filterSettingsChanged = new SimpleSignal(lifetime, "FilterSettingsAccessor.FilterSettingsChanged");
-      var applicationWideSettingsStore = settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide);
-      foreach (var entry in new[] { myIncludeCoverageFiltersSettingsEntry, myExcludeCoverageFiltersSettingsEntry, myExcludeAttributeFiltersSettingsEntry })
-        applicationWideSettingsStore.AdviseChange(lifetime, entry, () => filterSettingsChanged.Fire(JetBrains.Core.Unit.Instance));
-      FilterSettingsChanged = filterSettingsChanged;
+      FilterSettingsChanged = new SimpleSignal(lifetime, "FilterSettingsAccessor.FilterSettingsChanged");
+      AdviseChange(lifetime, settingsStore.BindToContextLive(lifetime, ContextRange.ApplicationWide));
     }
 
     public ISimpleSignal FilterSettingsChanged { get; }
+
+    /// <summary>Tells the changes of the filters in the store's layers.</summary>
+    protected void AdviseChange(Lifetime lifetime, IContextBoundSettingsStoreLive store)
+    {
+      foreach (var entry in new[] { myIncludeCoverageFiltersSettingsEntry, myExcludeCoverageFiltersSettingsEntry, myExcludeAttributeFiltersSettingsEntry })
+        store.AdviseChange(lifetime, entry, FilterSettingsChanged.Fire);
+    }
 
     public CoverageFilterSet GetCoverageFilters()
     {

@@ -3,6 +3,7 @@ using JetBrains.Application.Settings;
 using JetBrains.velriRo.Ide.Core.SolutionInfrastructure.Model.Interface;
 using JetBrains.velriRo.Interactive.Core.FilterManagement.Model;
 using JetBrains.Lifetimes;
+using JetBrains.ProjectModel;
 using JetBrains.ProjectModel.DataContext;
 
 namespace JetBrains.velriRo.Ide.Core.FilterManagement.Model
@@ -17,6 +18,8 @@ namespace JetBrains.velriRo.Ide.Core.FilterManagement.Model
       : base(lifetime, settingsStore)
     {
       mySolutionStateTracker = solutionStateTracker;
+      solutionStateTracker.AfterSolutionOpened.Advise(lifetime, solution => AdviseChange(solution.GetLifetime(),
+        settingsStore.BindToContextLive(solution.GetLifetime(), ContextRange.Custom(solution.ToDataContext(), solution.ToDataContext()))));
     }
 
     protected override ContextRange GetContextRange()
