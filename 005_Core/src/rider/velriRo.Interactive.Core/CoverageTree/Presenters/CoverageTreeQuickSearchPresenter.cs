@@ -133,7 +133,7 @@ namespace JetBrains.velriRo.Interactive.Core.CoverageTree.Presenters
       return task.ContinueWith(
         t =>
         {
-          if (t.Status != TaskStatus.RanToCompletion)
+          if (t.Status != TaskStatus.RanToCompletion || quickSearchFilter != QuickSearchFilter)
             return false;
 
           myQuickSearchMatchingSymbolIndices.Clear();
