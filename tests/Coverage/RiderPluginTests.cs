@@ -66,6 +66,7 @@ namespace Tests.Coverage
       }
       var greeter = await Node("App", "App", "Sample", "Greeter");
       Assert.Equal((0, greeter.TotalStatements), (greeter.CoveragePercent, greeter.UncoveredStatements));
+      Assert.False(await tree.HasChildren.Start((await tree.GetChildren.Start(greeter.Id).AsTask()).Single().Id).AsTask()); // Greet, a leaf
 
       // the user selects Greeter and excludes it: the action's context is made from the frontend's data constant
       tree.SelectedNodes.Value = new List<int> { greeter.Id };
@@ -87,6 +88,7 @@ namespace Tests.Coverage
       Assert.Equal(new[] { "Greeter" }, (await tree.GetChildren.Start(sample.Id).AsTask()).Select(n => n.Name));
       Assert.Equal(new[] { new RdVelriRoCoverageNodeHighlightingRange(0, 2), new(4, 5), new(6, 7) }.Select(r => (r.Start, r.End)),
         (await tree.GetChildren.Start(sample.Id).AsTask()).Single().Highlightings.Select(r => (r.Start, r.End)));
+      Assert.False(await tree.HasChildren.Start((await tree.GetChildren.Start((await Node("App", "App", "Sample", "Greeter")).Id).AsTask()).Single().Id).AsTask());
     }
 
     [Fact]

@@ -108,7 +108,7 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.CoverageTree
 
         public async System.Threading.Tasks.Task<bool> HasChildren(CoverageNodeId nodeId)
         {
-            if (!myCoverageTreeQuickSearchPresenter.NodeHasQuickSearchMatchingChildren(nodeId))
+            if (!string.IsNullOrEmpty(myCoverageTreeQuickSearchPresenter.QuickSearchFilter) && myCoverageTreeQuickSearchPresenter.NodeHasQuickSearchMatchingChildren(nodeId))
                 return true;
 
             var nodeInfo = await myTreeStructureProvider.GetNodeInfo(nodeId);
