@@ -144,5 +144,7 @@ namespace Xamarin.Forms
         return Task.FromException<T>(e);
       }
     }
+
+    public static Task<T> InvokeOnMainThreadAsync<T>(Func<Task<T>> funcTask) => InvokeOnMainThreadAsync<Task<T>>(funcTask).Unwrap();
   }
 }

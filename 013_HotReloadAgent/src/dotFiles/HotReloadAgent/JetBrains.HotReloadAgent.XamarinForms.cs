@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using JetBrains.Rider.Model.HotReloadAgentModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -483,6 +484,28 @@ namespace JetBrains.HotReloadAgent.XamarinForms
       }
 
       value.Invoke(page, null, attributesProperty);
+    }
+
+    private static void InvokeOnMainThreadAndWait(Func<Task> action)
+    {
+      var result = Device.InvokeOnMainThreadAsync(async () =>
+      {
+        try
+        {
+          await action();
+          return true;
+        }
+        catch (Exception e)
+        {
+          HotReloadAgent.Log(e);
+          return false;
+        }
+      }).Result;
+
+      if (!result)
+      {
+        throw new Exception("Unable to perform operation on the main device thread");
+      }
     }
 
     private static void InvokeOnMainThreadAndWait(Action action)
