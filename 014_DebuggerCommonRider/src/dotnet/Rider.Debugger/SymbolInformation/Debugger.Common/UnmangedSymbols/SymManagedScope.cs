@@ -57,7 +57,7 @@ public class SymManagedScope : IManagedLocalScope
           return null;
         }
 
-        for (var scope = rangeMethod.RootScope; scope != null; scope = scope.Parent)
+        for (var scope = rangeMethod.RootScope; scope != null; scope = scope.Children.FirstOrDefault(x => x.StartOffset <= StartOffset && EndOffset <= x.EndOffset))
           if (scope.StartOffset == StartOffset && scope.EndOffset == EndOffset)
             return scope.ImportScope;
         return null;
