@@ -70,6 +70,10 @@ namespace Debugger.Common.SymReaders
 
     public bool TryGetTypeDefinitionInfo(int typeDefinitionToken, out string namespaceName, out string typeName, out TypeAttributes attributes)
     {
+      namespaceName = null;
+      typeName = null;
+      attributes = default;
+      if (myLifetime.IsNotAlive) return false;
       var type = myReader.GetTypeDefinition((TypeDefinitionHandle)MetadataTokens.Handle(typeDefinitionToken));
       namespaceName = myReader.GetString(type.Namespace);
       typeName = myReader.GetString(type.Name);
@@ -79,6 +83,9 @@ namespace Debugger.Common.SymReaders
 
     public bool TryGetTypeReferenceInfo(int typeReferenceToken, out string namespaceName, out string typeName)
     {
+      namespaceName = null;
+      typeName = null;
+      if (myLifetime.IsNotAlive) return false;
       var type = myReader.GetTypeReference((TypeReferenceHandle)MetadataTokens.Handle(typeReferenceToken));
       namespaceName = myReader.GetString(type.Namespace);
       typeName = myReader.GetString(type.Name);
