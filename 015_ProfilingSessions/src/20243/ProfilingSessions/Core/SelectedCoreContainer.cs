@@ -140,6 +140,10 @@ namespace JetBrains.Profiler.ProfilingSessions.Core
     {
       myThreading.AssertMainThread();
       var measureCore = core as IMeasureCoreHostProfile;
+      if (measureCore == null)
+      {
+        return;
+      }
 
       var conn = new ConnectionInfoAdapter(measureCore);
       myLiveCores.Add(conn, MeasureCoreHostProfileStates.NOT_INITALIZED);
