@@ -83,6 +83,27 @@ namespace Tests.DotTrace
     }
 
     [Fact]
+    public void ATimelineSnapshotWithoutModulesIsAddedToItsSession()
+    {
+      using var lifetime = new LifetimeDefinition();
+      var threading = new ShellLocks(lifetime.Lifetime);
+      var folder = FileSystemPath.Parse(Path.Combine(Path.GetTempPath(), "dottrace-session-" + Guid.NewGuid().ToString("N")));
+      folder.CreateDirectory();
+      var snapshot = folder.Combine("app.dtt");
+      SnapshotWriter.Write(snapshot, SnapshotSections.TimelineMagic, new (int, Action<BinaryWriter>)[] { (SnapshotSections.Run, writer => writer.Write("App")) });
+      var configuration = new ProfileConfiguration { Argument = new StandaloneArgument { FileName = "/apps/App" }, Info = new TimelineInfo() };
+
+      threading.Dispatcher.Invoke("Session", () =>
+      {
+        var session = SessionData.CreateSession(threading, folder, HostXmlUtil.ToXmlDocument(configuration).FirstChild);
+        session.AddSnapshot(snapshot, "/apps/App");
+        Assert.Single(session.Artifacts);
+        session.Finish();
+        Assert.True(session.TryDelete());
+      });
+    }
+
+    [Fact]
     public void SessionIndexesTellTheApplicationKindAndEqualAttachSessionsCompareEqual()
     {
       Assert.Equal(ApplicationKind.CoreClr, ApplicationKinds.GuessKind("CoreClrArgument"));

@@ -42,7 +42,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
     {
       var availableModulesOffset = native ? GetNativeOffsets(NativeModuleSectionType, 0) : GetNativeOffsets(ManagedModuleSectionType, 8);
 
-      var moduleSection = myStorage.Sections.First(s => s.Type == ModuleSectionType);
+      var moduleSection = myStorage.Sections.FirstOrDefault(s => s.Type == ModuleSectionType);
       if (moduleSection == null || availableModulesOffset.Count < 1) return;
       using (var reader = moduleSection.GetReader())
       {
@@ -61,7 +61,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
     private IList<long> GetNativeOffsets( int sectionType, int offset )
     {
       var infoOffsets = new List<long>();
-      var availableOffsetsSection = myStorage.Sections.First(s => s.Type == sectionType);
+      var availableOffsetsSection = myStorage.Sections.FirstOrDefault(s => s.Type == sectionType);
       if (availableOffsetsSection == null) return infoOffsets;
       using (var reader = availableOffsetsSection.GetReader())
         while (reader.BaseStream.Position < availableOffsetsSection.Size)
