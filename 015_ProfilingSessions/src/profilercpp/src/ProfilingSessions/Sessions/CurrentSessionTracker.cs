@@ -97,8 +97,10 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
     [CanBeNull]
     public SessionData FinishCurrentSession()
     {
-      mySessionData?.Finish();
-      return mySessionData;
+      var sessionData = mySessionData;
+      sessionData?.Finish();
+      mySessionData = null;
+      return sessionData;
     }
   }
 }
