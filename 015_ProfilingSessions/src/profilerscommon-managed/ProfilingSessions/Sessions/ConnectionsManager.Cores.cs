@@ -14,7 +14,8 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
 
       Logger.Info("+++Added Core [" + core.CoreIdentity.ProcessGuid + "] with state " + perfCore.MeasureState.Value);
 
-      myLiveCoresStates[perfCore] = perfCore.MeasureState.Value;
+      lock (myLiveCoresStates)
+        myLiveCoresStates[perfCore] = perfCore.MeasureState.Value;
       perfCore.MeasureState.Change.Advise(myLifetime, args => OnCoreStateChanged(perfCore, args.Old, args.New));
 
       myThreading.ExecuteOrQueue("CoreAdded", () =>

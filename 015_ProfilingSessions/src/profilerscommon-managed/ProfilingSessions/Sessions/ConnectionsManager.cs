@@ -52,22 +52,31 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
 
     public bool AllCoresStates(Predicate<MeasureCoreHostProfileStates> what)
     {
-      return myLiveCoresStates.Keys.All(core => what(myLiveCoresStates[core]));
+      List<MeasureCoreHostProfileStates> states;
+      lock (myLiveCoresStates)
+        states = myLiveCoresStates.Values.ToList();
+      return states.All(state => what(state));
     }
 
     public bool AllCores(Predicate<IMeasureCoreHostProfile> what)
     {
-      return myLiveCoresStates.Keys.All(core => what(core));
+      List<IMeasureCoreHostProfile> cores;
+      lock (myLiveCoresStates)
+        cores = myLiveCoresStates.Keys.ToList();
+      return cores.All(core => what(core));
     }
 
     public bool ContainsCore(int processId)
     {
-      return myLiveCoresStates.Keys.Any(core => processId == core.ProfileeProcessInfo.ProcessId);
+      lock (myLiveCoresStates)
+        return myLiveCoresStates.Keys.Any(core => processId == core.ProfileeProcessInfo.ProcessId);
     }
 
     public Guid? GetCoreGuid(int processId)
     {
-      var core = myLiveCoresStates.Keys.FirstOrDefault(c => c.ProfileeProcessInfo.ProcessId == processId);
+      IMeasureCoreHostProfile core;
+      lock (myLiveCoresStates)
+        core = myLiveCoresStates.Keys.FirstOrDefault(c => c.ProfileeProcessInfo.ProcessId == processId);
       return core?.CoreIdentity.CoreGuid;
     }
 
@@ -127,7 +136,8 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
       if (oldState != newState)
       {
         myThreading.ExecuteOrQueue("CoreStateChanged", () => CoreStateChanged(core, oldState, newState));
-        myLiveCoresStates[perfCore] = newState;
+        lock (myLiveCoresStates)
+          myLiveCoresStates[perfCore] = newState;
       }
     }
   }
