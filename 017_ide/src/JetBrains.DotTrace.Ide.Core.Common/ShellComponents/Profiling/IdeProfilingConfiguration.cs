@@ -39,11 +39,12 @@ namespace JetBrains.Profiler.Configuration
       return built;
     }
 
-    /// <summary>The configuration to keep for the next time: the one built, with the user's application back.</summary>
+    /// <summary>The configuration to keep for the next time: the one built, with the user's application and core options back.</summary>
     public ProfileConfiguration CleanupConfiguration(ProfileConfiguration built, ProfileConfiguration original)
     {
       var kept = built.Clone();
       kept.Argument = original.Argument;
+      if (myControlKind != null) kept.CoreOptions = original.CoreOptions;
       return kept;
     }
   }
