@@ -45,8 +45,8 @@ namespace JetBrains.DotTrace.Ide.Core.Common.ShellComponents.Profiling
       var packages = Lifetime.Using(lifetime => HostUtil.CreateHost(localHostParameters, lifetime, this.myHostManager).GetMetroPackages())
         ?? EmptyArray<PackageInfo>.Instance;
       var appUserModelId = packages
-        .First(x => x.FullName == packageFullName)
-        .Applications.FirstOrDefault();
+        .FirstOrDefault(x => x.FullName == packageFullName)
+        ?.Applications.FirstOrDefault();
       if (appUserModelId == null)
       {
         return;
