@@ -12,7 +12,7 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External.Surface.Servic
   /// into one of them; left as it is, the property keeps its image (a resource of the form itself).</summary>
   internal class JetResourceEditorDialog : ResourceEditor
   {
-    private readonly ListBox myResources = new ListBox { Dock = DockStyle.Fill };
+    private readonly ListBox myResources = new ListBox { Dock = DockStyle.Fill, FormattingEnabled = true };
     private readonly List<ProjectResourceFile> myFiles;
 
     public JetResourceEditorDialog(IServiceProvider provider, ProjectResource projectResource) : this(provider)
