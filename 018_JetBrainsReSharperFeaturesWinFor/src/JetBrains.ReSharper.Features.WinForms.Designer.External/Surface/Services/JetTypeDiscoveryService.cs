@@ -23,7 +23,7 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External.Surface.Servic
 
       foreach (var assembly in setOfAssemblies)
         foreach (var curClassType in assembly.ExportedTypes)
-          if (curClassType.IsSubclassOf(baseType))
+          if (baseType == null || baseType.IsAssignableFrom(curClassType))
             result.Add(curClassType);
 
       return result;
