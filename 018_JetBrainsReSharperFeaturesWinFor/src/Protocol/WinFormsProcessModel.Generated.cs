@@ -1089,7 +1089,7 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.Protocol.Model {
     public bool Equals(DesignerStructureUpdate other) {
       if (other == null) return false;
       if (ReferenceEquals(this, other)) return true;
-      return Equals(InitializeComponent, other.InitializeComponent) && Equals(Fields, other.Fields) && Resources.SequenceEqual(other.Resources) && Equals(ChangedElements, other.ChangedElements);
+      return Equals(InitializeComponent, other.InitializeComponent) && Equals(Fields, other.Fields) && (ReferenceEquals(Resources, other.Resources) || (Resources != null && other.Resources != null && Resources.SequenceEqual(other.Resources))) && Equals(ChangedElements, other.ChangedElements);
     }
     #endregion
     #region Hash code
