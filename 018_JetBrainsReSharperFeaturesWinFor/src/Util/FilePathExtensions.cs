@@ -12,7 +12,7 @@ namespace JetBrains.ReSharper.Features.WinForms.Designer.External.Surface.Servic
 
         public static RelativePath TryGetRelativePath(this FilePath path, FileSystemPath relativeTo)
         {
-            if (!path.IsRelative)
+            if (path.IsRelative)
                 return null;
 
             var relativePath = FileSystemPath.Parse(path.Path, default(FileSystemPathInternStrategy));
