@@ -90,11 +90,12 @@ namespace JetBrains.Common.UnitTesting.HostController
 
     protected ControlKindSettings GetControlKindSettings(IUnitTestRun run) => myControlKindProvider.GetControlKindSettings(run, ControlKindProviderMode);
 
-    /// <summary>The runtime of the run's framework (its version for .NET Core).</summary>
+    /// <summary>The runtime of the run's framework (its version for .NET Core); .NET Framework runs on Mono off Windows.</summary>
     protected ClrEngine GetClrEngine(IUnitTestRun run, out Version netCoreAppVersion)
     {
       netCoreAppVersion = run.TargetFrameworkId.IsNetCoreApp ? run.TargetFrameworkId.Version : null;
-      return run.TargetFrameworkId.IsNetCoreApp ? ClrEngine.DotNetCore : run.TargetFrameworkId.IsNetFramework ? ClrEngine.NetClassic : ClrEngine.NetStandard;
+      return run.TargetFrameworkId.IsNetCoreApp ? ClrEngine.DotNetCore : !run.TargetFrameworkId.IsNetFramework ? ClrEngine.NetStandard
+        : PlatformUtil.IsRunningUnderWindows ? ClrEngine.NetClassic : ClrEngine.Mono;
     }
 
     /// <summary>Starts the run's tests in their test assembly under the profiler; done when the profiling ends.</summary>

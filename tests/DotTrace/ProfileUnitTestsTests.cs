@@ -165,6 +165,21 @@ namespace {name}
     }
 
     [Fact]
+    public void FrameworkTestsRunOnMonoOffWindowsAreProfiled()
+    {
+      if (PlatformUtil.IsRunningUnderWindows) return;
+      var (host, solution) = OpenTests("First.Tests");
+      using (host)
+      {
+        var launch = new Launch(solution);
+        var controller = UnitTestHost.Instance.GetProvider(PerformanceHostProvider.PerformanceProviderId).CreateHostController(launch);
+        var element = solution.GetComponent<UnitTestElementsSource>().GetElements().Single();
+        var framework = new Element(new UnitTestElementId(element.Id.Provider, element.Id.Project, TargetFrameworkId.Create("net48"), element.Id.Id));
+        Assert.True(controller.PrepareForRun(new Run(launch, framework, OutOfProcessUnitTestRunStrategy.Instance)).Wait(TimeSpan.FromMinutes(1)));
+      }
+    }
+
+    [Fact]
     public void ProfilingTheSolutionsTestsGivesASessionWithASnapshotOfEachRunOneAfterTheOther()
     {
       var (host, solution) = OpenTests("First.Tests", "Second.Tests");

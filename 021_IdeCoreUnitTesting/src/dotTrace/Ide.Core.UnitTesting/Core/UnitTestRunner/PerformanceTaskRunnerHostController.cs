@@ -160,7 +160,7 @@ namespace JetBrains.dotTrace.Ide.Core.UnitTesting.Core.UnitTestRunner
       if (PlatformUtil.IsRunningUnderWindows || clrEngine == ClrEngine.NetStandard)
         return true;
 
-      if (clrEngine == ClrEngine.NetClassic)
+      if (clrEngine == ClrEngine.Mono)
         return true;
       if (clrEngine == ClrEngine.DotNetCore && netCoreAppVersion.NotNull().Major >= 2)
         return true;
