@@ -413,6 +413,16 @@ namespace Tests.DotTrace
       frontend.EditConfigurationsDialog.Value = null;
     }
 
+    [Fact]
+    public void WithNoActiveConfigurationProfilingTakesTheDefaultOne()
+    {
+      using var rider = new RiderSolution();
+      rider.Frontend.OsAndRuntime.Value = null;
+      Assert.Null(rider.Frontend.ActiveProfileConfiguration.Value);
+      var configuration = rider.Host.Get<IProfileConfigurationManager>().PrepareProfileConfiguration(ConfigurationSource.UnitTestPerformance, ShowArgumentsMode.DoNotShow, "Profile Unit Tests");
+      Assert.IsType<JetBrains.Profiler.Windows.Info.TimelineInfo>(configuration.Info);
+    }
+
     /// <summary>A snapshot of thread 1 in Program.Main calling A calling B (3 samples) and C (1), and of thread 2 in Worker.Run (2).</summary>
     private static BeSnapshot OpenTwoThreads(RiderSolution rider) => rider.Open(IdeTests.WriteSnapshot(rider.Host, "app.dtp", "/usr/bin/dotnet", "App.dll",
       (3, 1, new[] { "App!App.Program.Main()", "App!App.Program.A()", "App!App.Program.B()" }),

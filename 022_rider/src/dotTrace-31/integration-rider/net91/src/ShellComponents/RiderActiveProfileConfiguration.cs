@@ -39,6 +39,9 @@ namespace JetBrains.DotTrace.Ide.Rider.ShellComponents
         return base.GetProfileConfiguration(source);
 
       ConfigurationId configurationId = GetConfigurationId(source, host);
+      if (configurationId == null ||
+          !myStoreManager.AllConfigurations.Value.Any(c => c.ConfigurationId.Equals(configurationId)))
+        return base.GetProfileConfiguration(source);
 
       var profileConfiguration = CreateConfiguration(configurationId);
       AddCoreOptions(profileConfiguration, host.RdHost.CoreLogOptions.Value);
