@@ -414,6 +414,18 @@ namespace Tests.DotTrace
     }
 
     [Fact]
+    public void TheConfigurationsDialogOpensBeforeTheFrontendTellsItsOsAndRuntime()
+    {
+      using var rider = new RiderSolution();
+      rider.Frontend.OsAndRuntime.Value = null;
+      var dialog = new EditConfigurationsDialog(ProfilingAction.Run);
+      rider.Frontend.EditConfigurationsDialog.Value = dialog;
+      Assert.NotEmpty(dialog.Configurations);
+      dialog.SelectedId.Value = dialog.Configurations.First().Id;
+      RiderSolution.Await(rider.Backend.EditConfigurationsDialog.Value.SelectedView, control => control != null, "the selected configuration's editor");
+    }
+
+    [Fact]
     public void WithNoActiveConfigurationProfilingTakesTheDefaultOne()
     {
       using var rider = new RiderSolution();

@@ -133,7 +133,7 @@ namespace JetBrains.DotTrace.Ide.Rider.SolutionComponents.Local.ProfilingConfigu
       configurations.BindToRdList(lifetime, dialog.Configurations,
         entry => ToLiveView(entry, AvailableInOsAndRuntimeAndAction(entry, osAndRuntime, dialog.ProfileAction)));
       var toAdd = storeInTransaction.AllConfigurations()
-        .Where(entry => AvailableInOs(entry, osAndRuntime.Os));
+        .Where(entry => AvailableInOs(entry, osAndRuntime?.Os));
       configurations.AddRange(toAdd);
 
       if (preselectedId.HasValue)
