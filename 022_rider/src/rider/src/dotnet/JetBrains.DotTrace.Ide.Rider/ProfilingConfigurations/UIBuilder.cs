@@ -237,7 +237,7 @@ namespace JetBrains.DotTrace.Ide.Rider.ProfilingConfigurations
       {
         if (value.BindTo.TryGetValue(st.info.GetType(), out var fieldName))
           return (st.info, fieldName);
-        if (value.BindTo.TryGetValue(st.argument.GetType(), out fieldName))
+        if (st.argument != null && value.BindTo.TryGetValue(st.argument.GetType(), out fieldName))
           return (st.argument, fieldName);
         if (value.BindTo.TryGetValue(st.coreOptions.GetType(), out fieldName))
           return (st.coreOptions, fieldName);
