@@ -29,7 +29,7 @@ namespace JetBrains.velriRo.Ide.Core.SourceCodeMapping.Model
       if (psiSourceFile == null)
         return null;
 
-      var documentRange = new DocumentRange(documentOffset.Document, documentOffset.Offset).Shift(1);
+      var documentRange = new DocumentRange(documentOffset.Document, documentOffset.Offset);
       var file = psiSourceFile.GetPsiFile<KnownLanguage>(documentRange);
       if (file == null)
         return null;
