@@ -22,6 +22,10 @@ namespace JetBrains.Util.Dotnet.TargetFrameworkIds
     public bool IsNetCoreApp => Identifier == ".NETCoreApp";
     public string PresentableString => (IsNetFramework ? ".NET Framework " : IsNetCoreApp ? Version.Major >= 5 ? ".NET " : ".NET Core " : ".NET Standard ") + Version;
 
+    /// <summary>The framework's moniker, as `dotnet` takes it: net48, netcoreapp3.1, net8.0, netstandard2.0.</summary>
+    public string TryGetShortIdentifier() => IsNetFramework ? "net" + Version.ToString().Replace(".", "")
+      : (IsNetCoreApp ? Version.Major >= 5 ? "net" : "netcoreapp" : "netstandard") + Version.ToString(2);
+
     public static TargetFrameworkId Create(string uniqueString)
     {
       var full = Regex.Match(uniqueString, @"^(\.[A-Za-z]+),Version=v([\d.]+)");

@@ -195,7 +195,7 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.HostProvider
       foreach (var group in myGroupsInfoProvider.GetRawSnapshotGroupNamesToElementIdsMap(run))
       {
         var configuration = myConfigurationFactory.CreateConfiguration(ConfigurationContext.Unknown);
-        configuration.SetStandaloneArgument("dotnet", $"test \"{run.Project.ProjectFileLocation.FullPath}\" --no-build --framework {output.Name} " +
+        configuration.SetStandaloneArgument("dotnet", $"test \"{run.Project.ProjectFileLocation.FullPath}\" --no-build --framework {run.TargetFrameworkId.TryGetShortIdentifier() ?? output.Name} " +
           $"--filter \"FullyQualifiedName={group.Key}\"", output.FullPath, true, null, true, false, false);
         configuration.SetControlKindSettings(ControlKind.None);
         configuration.SetFilters(myFiltersProvider.GetCoverageFilters());
