@@ -305,7 +305,7 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBase
             return;
           }
 
-          foreach (var document in documentsToProcess.Where(document => !rangesSourceCodeInfo.ContainsKey(document)))
+          foreach (var document in documentsToProcess)
           {
             myDirtyDocuments.Add(document);
           }
