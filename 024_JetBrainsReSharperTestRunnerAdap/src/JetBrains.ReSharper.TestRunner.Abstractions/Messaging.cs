@@ -58,11 +58,13 @@ namespace JetBrains.ReSharper.TestRunner.Abstractions
     public override void SetResult(object result)
     {
       mySource.SetResult((TResult) result);
+      base.SetResult(result);
     }
 
     public override void SetException(Exception exception)
     {
       mySource.SetException(exception);
+      base.SetException(exception);
     }
   }
 
