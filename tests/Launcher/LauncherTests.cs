@@ -101,14 +101,14 @@ public static class Entry
       foreach (var dll in Directory.GetFiles(Path.GetDirectoryName(LauncherExe), "*.dll"))
         File.Copy(dll, Path.Combine(folder, Path.GetFileName(dll)));
 
-      // the product content pack: only the files marked SaveFile are installed
+      // the product content pack: the files marked SaveFile and those with no action marker are installed
       var content = new MemoryStream();
       using (var zip = new ZipArchive(content, ZipArchiveMode.Create, true))
       {
         zip.CreateEntryFromFile(ourTarget.Value, "Target.(PCFAction SaveFile).dll");
         using (var writer = new StreamWriter(zip.CreateEntry("readme.(PCFAction SaveFile).txt").Open()))
           writer.Write("Content from the pack");
-        zip.CreateEntry("skipped.txt");
+        zip.CreateEntry("plain.txt");
       }
 
       // the entry file: the launcher with its resources appended as a zip, the way it carries them off Windows
@@ -138,7 +138,7 @@ public static class Entry
       Assert.Equal(7, exit);
       Assert.Equal("Content from the pack", output);
       var cache = Path.Combine(temp, "Acme", "Demo", "v1.2", "ProductContentCache", "0102030405060708");
-      Assert.Equal(new[] { "Target.dll", "readme.txt" }, Directory.GetFiles(cache).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+      Assert.Equal(new[] { "Target.dll", "plain.txt", "readme.txt" }, Directory.GetFiles(cache).Select(Path.GetFileName).Order(StringComparer.Ordinal));
     }
   }
 }

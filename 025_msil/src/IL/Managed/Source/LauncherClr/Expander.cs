@@ -274,14 +274,14 @@ internal static class Expander
         const string sActionIndicator = ".(PCFAction";
         int idxStart = wsPathName.IndexOf(sActionIndicator, StringComparison.Ordinal);
         if (idxStart < 0)
-            return new NameAndFlags { Name = wsPathName };
+            return new NameAndFlags { Name = wsPathName, ExpansionFlags = ExpansionFlags.SaveFile };
 
         const string sActionIndicator2 = ".(PCFAction).";
         int idxStrip = wsPathName.IndexOf(sActionIndicator2, StringComparison.Ordinal);
         if (idxStrip >= 0)
         {
             string sStripped = wsPathName.Remove(idxStrip, sActionIndicator2.Length - 1);
-            return new NameAndFlags { Name = sStripped };
+            return new NameAndFlags { Name = sStripped, ExpansionFlags = ExpansionFlags.SaveFile };
         }
 
         int idxFileName = wsPathName.IndexOf(").", idxStart, StringComparison.Ordinal);
