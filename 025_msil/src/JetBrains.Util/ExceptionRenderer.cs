@@ -122,7 +122,7 @@ namespace JetBrains.Util
         exdata.AddLine("ERROR RENDERING EXCEPTION", e.ToString());
       }
 
-      return PrintExDatas(Enumerable.Repeat(exdatas.First(), 1)
+      return PrintExDatas(exdatas
         .ToArray());
     }
 
