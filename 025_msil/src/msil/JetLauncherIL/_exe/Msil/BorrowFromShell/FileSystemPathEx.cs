@@ -15,7 +15,7 @@ namespace JetBrains.Launcher.Msil.BorrowFromShell
       if (dir == null)
         return;
       const string MOVEASIDE_INFIX = ".MoveAside.Tmp";
-      foreach (var oldfile in dir.GetFiles(path.Name + ".*" + MOVEASIDE_INFIX, SearchOption.TopDirectoryOnly))
+      foreach (var oldfile in dir.GetFiles("~" + path.Name + ".*" + MOVEASIDE_INFIX, SearchOption.TopDirectoryOnly))
       {
         try
         {
