@@ -64,7 +64,7 @@ namespace DPA.Plugin.Implementation
 
           var fromSource = ((IEnumerable<KeyValuePair<TKey, TValue>>) source).ToArray();
           foreach(var pair in fromSource)
-            if(predicate(pair.Value))
+            if(predicate(pair.Value) && !target.ContainsKey(pair.Key))
               target.Add(pair, logger);
         }
       });
