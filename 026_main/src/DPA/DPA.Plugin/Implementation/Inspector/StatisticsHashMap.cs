@@ -123,6 +123,7 @@ namespace DPA.Plugin.Implementation.Inspector
       else
       {
         Cleanup();
+        hashIndex = GetHashIndex(hashCode);
         entryIndex = GetLastEntryIndex();
       }
 
