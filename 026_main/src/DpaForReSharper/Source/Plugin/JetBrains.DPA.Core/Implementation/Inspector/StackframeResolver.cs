@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DPA.Plugin.EtwStreamingDal;
 using DPA.Plugin.Interfaces;
 using DPA.Plugin.Metadata;
@@ -72,6 +73,8 @@ namespace DPA.Plugin.Implementation.Inspector
       if (info.Method != null)
       {
         info.Method.SetOffsets(methodOffsets.IlOffsets, methodOffsets.NativeOffsets);
+        foreach (var address in myStackFramesCache.Where(pair => pair.Value?.Method == info.Method).Select(pair => pair.Key).ToList())
+          myStackFramesCache.Remove(address);
         return;
       }
 
@@ -104,6 +107,8 @@ namespace DPA.Plugin.Implementation.Inspector
         info.Method.SetOffsets(info.Offsets.Item1, info.Offsets.Item2);
 
       myIntervalMap.Insert(methodLoad.StartAddress, methodLoad.StartAddress + methodLoad.Size - 1, method);
+      foreach (var address in myStackFramesCache.Keys.Where(address => address >= methodLoad.StartAddress && address < methodLoad.StartAddress + methodLoad.Size).ToList())
+        myStackFramesCache.Remove(address);
     }
   }
 }
