@@ -305,7 +305,7 @@ namespace JetBrains.ReSharperAutomationTools.ReSharperHost.MsClrProcessEnumerato
 
     private static bool IsUWPApp(System.Diagnostics.Process process, string commandLine)
     {
-      return commandLine.Contains("-ServerName:");
+      return commandLine != null && commandLine.Contains("-ServerName:");
     }
 
     private static unsafe string GetProcessUser(void* hProcess)
