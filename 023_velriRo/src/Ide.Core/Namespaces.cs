@@ -9,7 +9,7 @@ namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.HostPro
 // SolutionCoverageMissingCoverageInfoTracker.cs (a namespace of the unit test framework)
 namespace JetBrains.ReSharper.UnitTestFramework.Extensions { }
 
-// PsiChangesNotifier.cs, PsiBasedAffectedTestsDetector.cs
+// PsiChange.cs, PsiBasedAffectedTestsDetector.cs
 namespace JetBrains.velriRo.Ide.Core.UnitTesting.Model.ContinuousTesting.PsiBasedAffectedTestsDetection.AstProcessing { }
 
 // PsiBasedAffectedTestsDetector.cs (the coverage engine's data model of tests)
