@@ -569,22 +569,22 @@ namespace JetBrains.velriRo.RiderPlugin.Backend.Highlighting
           .ToList();
       if (unitTestsStatementsCoverageInfo.Count > 0)
       {
-        bool allStatementsAreCovered =
+        bool allStatementsAreValid =
           unitTestsStatementsCoverageInfo.All(info => info.StatementInfo.RangeStatus is StatementRangeStatus.Valid);
         bool anyStatementIsOutdated = unitTestsStatementsCoverageInfo.Any(statement => statement.CoverageDetails.Outdated);
         int testsCount = unitTestsStatementsCoverageInfo.Min(statement => statement.CoverageDetails.TotalTestsCount);
-        int passedTestsCount = unitTestsStatementsCoverageInfo.Max(statement => statement.CoverageDetails.FailedTestsCount);
+        int failedTestsCount = unitTestsStatementsCoverageInfo.Max(statement => statement.CoverageDetails.FailedTestsCount);
         int outdatedTestsCount = unitTestsStatementsCoverageInfo.Max(statement => statement.CoverageDetails.OutdatedTestsCount);
 
         if (testsCount == 0)
           attributeId = "velriRo Code Marker (Uncovered)";
         else if (myConsiderTestResults.Value)
-          attributeId = passedTestsCount > 0
+          attributeId = failedTestsCount > 0
             ? "velriRo Code Marker (Covered by Failed Tests)"
             : "velriRo Code Marker (Covered by Successful Tests)";
         else
           attributeId = "velriRo Code Marker (Covered)";
-        faded = !allStatementsAreCovered || anyStatementIsOutdated ||
+        faded = !allStatementsAreValid || anyStatementIsOutdated ||
                 (myConsiderTestResults.Value && outdatedTestsCount > 0);
 
         richTextToolTip =
