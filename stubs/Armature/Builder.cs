@@ -170,7 +170,7 @@ namespace Armature
 
     internal object Build(UnitInfo unit, object[] arguments)
     {
-      var argumentMatchers = (arguments ?? new object[0]).Select(argument => (IUnitSequenceMatcher) new LastUnitSequenceMatcher(
+      var argumentMatchers = (arguments ?? new object[0]).Select(argument => new LastUnitSequenceMatcher(
         new ParameterByTypeMatcher(argument.GetType(), true), 1000).AddBuildAction(BuildStage.Create, new InstanceBuildAction(argument))).ToList();
       lock (ourBuildLock)
       {

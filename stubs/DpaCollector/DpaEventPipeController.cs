@@ -173,7 +173,7 @@ namespace DPA.Plugin.DpaCollector.EventPipe
             foreach (var address in stack)
               if (e.PointerSize == 4) writer.Write((uint) address);
               else writer.Write(address);
-            writer.Write((ulong) e.TypeID);
+            writer.Write(e.TypeID);
             WriteString(writer, e.TypeName);
             writer.Write(e.AllocationAmount64);
             writer.Write((int) e.AllocationKind);
