@@ -107,8 +107,17 @@ namespace Tests.DotTrace
       var removed = new ManualResetEventSlim();
       var live = new LiveCores(host, events, removed);
 
-      StartProfile(host, lifetime.Lifetime, FromTemplate(host.CompileProfilee()), _ => { }, live);
+      var finished = new ManualResetEventSlim();
+      SessionData session = null;
+      var controller = StartProfile(host, lifetime.Lifetime, FromTemplate(host.CompileProfilee()), _ => { }, live);
+      controller.SessionFinished.Advise(lifetime.Lifetime, s =>
+      {
+        session = s;
+        finished.Set();
+      });
       DotTraceHost.Await(removed, "the core's removal");
+      DotTraceHost.Await(finished, "the session's end");
+      Assert.Equal(new[] { live.ProcessGuid }, session.ProfiledProcesses);
 
       host.Threading.Dispatcher.Invoke("Check", () =>
       {
@@ -134,6 +143,7 @@ namespace Tests.DotTrace
       }
 
       public SelectedCoreContainer Selected { get; private set; }
+      public Guid ProcessGuid { get; private set; }
 
       public void BeforeProfilingStarted(Lifetime profilerLifetime, IHostProfileSubscription subscription)
       {
@@ -142,7 +152,11 @@ namespace Tests.DotTrace
         var downloads = new SnapshotsDownloadEvents(profilerLifetime, subscription);
         connections.ProfileStarted += _ => Add("started");
         connections.ProfileFinished += _ => Add("finished");
-        connections.ConnectionAdded += _ => Add("added");
+        connections.ConnectionAdded += core =>
+        {
+          ProcessGuid = core.CoreIdentity.ProcessGuid;
+          Add("added");
+        };
         Selected.CurrentCoreChanged += core => Add(core == null ? null : "current " + new ConnectionInfoAdapter((IMeasureCoreHostProfile) core).ProcessName);
         downloads.SnapshotStarted += _ => Add("snapshot started");
         downloads.SnapshotFinished += _ => Add("snapshot finished");

@@ -76,9 +76,9 @@ namespace DPA.Plugin.Implementation
 
     private void TryRaise()
     {
-      IsDpaDisabled = true;
       if(!myDisableRequested)
         return;
+      IsDpaDisabled = true;
       if(myRundownWaitRequired && !myRundownFinished)
         return;
       if(DpaDisableRequested == null)

@@ -82,7 +82,7 @@ namespace JetBrains.Profiler.ProfilingSessions.Sessions
       myLogger.Verbose("OnCoreConnected");
       if (!myTracker.HasActiveSession)
         StartNewSession();
-      myTracker.AddProfiledProcess(coreIdentity.CoreGuid, profileeProcessInfo.Executable);
+      myTracker.AddProfiledProcess(coreIdentity.ProcessGuid, profileeProcessInfo.Executable);
     }
 
     public virtual void OnProfilingFinished(ExitCodeGetter exitCodeGetter)
