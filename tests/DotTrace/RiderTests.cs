@@ -24,6 +24,7 @@ using JetBrains.Profiler.ProfilingSessions.RecentSnapshots;
 using JetBrains.Profiler.Windows.Argument;
 using JetBrains.ProjectModel;
 using JetBrains.Rd.Base;
+using JetBrains.Rd.Tasks;
 using JetBrains.ReSharper.Host.Features;
 using JetBrains.ReSharper.Host.Features.Actions;
 using JetBrains.Rider.Model;
@@ -98,6 +99,14 @@ namespace Tests.DotTrace
       return view.Items.ToList();
     }
 
+    /// <summary>Starts the frontend's call on the main thread, where Rider's backend handles the frontend's requests.</summary>
+    public Task<TRes> Start<TReq, TRes>(IRdCall<TReq, TRes> call, TReq request)
+    {
+      Task<TRes> task = null;
+      Host.Threading.Dispatcher.Invoke("Frontend request", () => task = call.Start(request).AsTask());
+      return task;
+    }
+
     public static string Print(IPrintable control)
     {
       var printer = new JetBrains.Rd.Util.PrettyPrinter();
@@ -126,7 +135,7 @@ namespace Tests.DotTrace
       var profilee = rider.Host.CompileProfilee(rider.App);
       var request = new DotTraceProfileRequest(profilee, rider.Host.Folder, "", false,
         new ProjectProperties(RunnableProjectKind.DotNetExe, "net10.0", false, null), new List<EnvironmentVariable>());
-      rider.Frontend.ProfileRequestCall.Start(request).AsTask().Wait();
+      rider.Start(rider.Frontend.ProfileRequestCall, request).Wait();
       var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
       var item = rider.AwaitSnapshots(list => list.Count > 0, "the snapshot in the list").Single();
       Assert.Equal("App", item.Application);
@@ -160,7 +169,7 @@ namespace Tests.DotTrace
 
       Assert.Null(rider.Frontend.ActiveAttachConfiguration.Value); // none by default: the user picks one
       rider.Frontend.ActiveAttachConfiguration.Value = rider.Frontend.AllAttachConfigurations.Value.Single(c => c.Name == "Sampling").Id;
-      rider.Frontend.AttachRequestCall.Start(new DotTraceAttachRequest(pid)).AsTask().Wait();
+      rider.Start(rider.Frontend.AttachRequestCall, new DotTraceAttachRequest(pid)).Wait();
       var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
       RiderSolution.AwaitItems(session.SessionProcesses, list => list.Any(p => p.Pid == pid), "the process attached to");
       return session;
@@ -237,7 +246,7 @@ namespace Tests.DotTrace
       var ready = Path.Combine(rider.Host.Folder, "ready");
       var request = new DotTraceProfileRequest(rider.Host.CompileProfilee(rider.App), rider.Host.Folder, "until-input", false,
         new ProjectProperties(RunnableProjectKind.DotNetExe, "net10.0", false, null), new List<EnvironmentVariable> { new("PROFILEE_READY", ready) });
-      rider.Frontend.ProfileRequestCall.Start(request).AsTask().Wait();
+      rider.Start(rider.Frontend.ProfileRequestCall, request).Wait();
       var session = RiderSolution.Await(rider.Frontend.ActiveSession, s => s != null, "the live session");
       var pid = RiderSolution.AwaitItems(session.SessionProcesses, list => list.Count == 1, "the process").Single().Pid;
       try
@@ -298,7 +307,7 @@ namespace Tests.DotTrace
       using var rider = new RiderSolution();
       var editor = rider.Host.CompileProfilee(Path.Combine(rider.Host.Folder, "Unity", "Unity.dll"));
       TaskStatus Request(string version, int? pid, string path) =>
-        rider.Frontend.UnityProfileRequestCall.Start(new DotTraceUnityProfileRequest(version, pid, path, "")).AsTask().ContinueWith(task => task.Status).Result;
+        rider.Start(rider.Frontend.UnityProfileRequestCall, new DotTraceUnityProfileRequest(version, pid, path, "")).ContinueWith(task => task.Status).Result;
       var asked = new List<string>();
       MessageBox.YesNoAnswer = (message, caption) =>
       {
